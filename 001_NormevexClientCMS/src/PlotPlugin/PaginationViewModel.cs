@@ -1,0 +1,128 @@
+using Normevex.Client.CMS.Commands;
+using Normevex.Client.CMS.PlotPlugin;
+using Normevex.Client.CMS.Services;
+using Normevex.Client.CMS.ViewModels;
+using Normevex.Client.CMS.Widgets.Plot;
+using Normevex.Core;
+using Normevex.Core.Client;
+using Normevex.Core.Client.Commands;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Setpoint.Core.Interfaces;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+namespace Normevex.Client.CMS.PlotPlugin
+{
+	public class PaginationViewModel : ViewModel<Location>, IPlotContext, INameId
+	{
+		private volatile PageLayout currentPageLayout;
+
+		private List<Plot> currentContexts = new List<Plot>();
+
+		private readonly IPaginator paginator;
+
+		public PaginationViewModel(IStore store, IPaginator paginator)
+			: base("Pagination", store, false, false, (IValidationEngine)null, (Func<Location, string, bool>)null)
+		{
+			this.paginator = paginator;
+			EnableUpdates = true;
+			EnableAdds = true;
+			EnableDeletes = true;
+		}
+
+		protected override void OnItemsLoaded()
+		{
+			base.OnItemsLoaded();
+			HandleLocationChange(Items);
+		}
+
+		protected override void OnAdded(IEnumerable<Record> updates)
+		{
+			base.OnAdded(updates);
+			HandleLocationChange(updates);
+		}
+
+		protected override void OnUpdated(IEnumerable<Record> updates)
+		{
+			base.OnUpdated(updates);
+			HandleLocationChange(updates);
+		}
+
+		private void HandleLocationChange(IEnumerable<Record> a)
+		{
+			// The layout preference is read again on every location change, so a changed
+			// preference takes effect on the next load, add or update.
+			currentPageLayout = GeneralPreference.GetGlobalPreference().PageLayout;
+			UI.BeginUpdate(delegate
+			{
+				Paginate(currentPageLayout);
+			});
+		}
+		private void Paginate(PageLayout pageLayout)
+		{
+			// User, scatter and text-editor plots take no part in pagination.
+			var containedPlots = currentContexts.Where((Plot tp) => tp.Type != PlotType.User && tp.Type != PlotType.ScatterPlot && tp.Type != PlotType.TextEditor);
+			List<Plot> list = Paginator.Sort(containedPlots);
+			// Fewer than two charts always use one chart per page, and fewer than three turn a
+			// two-by-two layout into one-by-two, so a page is never left mostly empty.
+			pageLayout = ((list.Count < 2) ? PageLayout.OneByOneChartsPerPage : ((list.Count < 3 && pageLayout == PageLayout.TwoByTwo) ? PageLayout.OneByTwoChartsPerPage : pageLayout));
+			(int, int, int) tuple = pageLayout switch
+			{
+				PageLayout.OneByOneChartsPerPage => (1, 1, 1), 
+				PageLayout.OneByTwoChartsPerPage => (1, 2, 2), 
+				PageLayout.TwoByOne => (2, 1, 2), 
+				PageLayout.TwoByTwo => (2, 2, 4), 
+				_ => (1, 1, 1), 
+			};
+			(int columnsPerRow, int rowsPerPage, int chartsPerPage) = tuple;
+			// The paginator advances the slot counter in pairs, so a page holds twice
+			// chartsPerPage slots. For TwoByTwo that is 4 charts and 8 slots.
+			int num = chartsPerPage * 2;
+			Plot plot = null;
+			int num2 = 0;
+			while (num2 < list.Count)
+			{
+				int num3 = 0;
+				// A chart is only placed while two slots remain on the current page, and the outer
+				// loop then starts a new page at slot zero.
+				while (num3 < num && num2 < list.Count && num3 + 2 <= num)
+				{
+					plot = paginator.Paginate(list[num2++], ref num3, columnsPerRow, rowsPerPage);
+				}
+
+				if (plot != null)
+				{
+					// The last chart placed on each page is widened to the full span of 4.
+					plot.ColumnSpan = 4.0;
+				}
+			}
+		}
+
+		public void SetContextIds(List<Plot> adds)
+		{
+			currentContexts = adds;
+			Items.Clear();
+
+			UI.BeginUpdate(delegate
+			{
+				Paginate(currentPageLayout);
+			});
+		}
+
+		public void Start()
+		{
+			Active = true;
+		}
+
+		public void DataUpdateStarting()
+		{
+		}
+
+		public void DataUpdateComplete()
+		{
+		}
+	}
+}

@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using Normevex.Client.CMS.Commands;
+using Normevex.Client.CMS.Data.Events;
+using Normevex.Client.CMS.EventLibrary;
+using Normevex.Client.CMS.Services;
+using Normevex.Client.CMS.Services.DataRetrieval;
+using Normevex.Client.CMS.ViewModels;
+using Normevex.Core.Client.DatabaseWrapper;
+using Normevex.Core.Client.Helpers;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Client.Repository;
+using Normevex.Core.Expressions;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Domain.Trend;
+using Normevex.Core.Domain.Utility;
+using Normevex.Core.Extensions;
+using Normevex.Core.Model;
+namespace Normevex.Client.CMS.Reports
+{
+    public class ExportBookmarkedPlots : ExportPlotsCommand
+    {
+        private readonly BookmarkManager bookmarkManager;
+        private string bookmark = "";
+
+        public ExportBookmarkedPlots(IStore store, ResourceService resources, TimeViewModel time, BookmarkManager bmManager)
+            : base(store, resources, time, 12.0)
+        {
+            Command = CmsCommands.GenerateReport;
+            NameId = "CreateReport";
+            bookmarkManager = bmManager;
+        }
+
+        protected override List<PlotRecordView> GetPlots()
+        {
+            //Get the root
+            var root = Core.Client.Helpers.All.AllStores[Stores.Cms].All<Location>(new Location()).First();
+            // The first bookmark location whose user name contains the requested text is used, so
+            // an empty bookmark matches the first bookmark location.
+            var result = bookmarkManager.RetrieveViews(Store.All<Location>(new Location()).FirstOrDefault(l => l.IsBookmarkLocation && l.UserName.Contains(bookmark)),root);
+            return result;
+
+        }
+
+        protected override IDisposable InitializeWriter()
+        {
+            // The template is copied to the output path before the writer opens, and File.Copy
+            // throws if the output file already exists.
+            if(!string.IsNullOrEmpty(TemplateFile))
+                File.Copy(TemplateFile, OutputFile);
+            return base.InitializeWriter();
+        }
+        protected override void ProcessArguments(object arguments)
+        {
+            if (!(arguments is List<string> args))
+                return;
+
+            foreach (var arg in args)
+            {
+                // Only the text between the first and second equals sign is kept, so a value
+                // containing "=" is cut short.
+                if (arg.Contains("TemplateFile="))
+                    TemplateFile = arg.Split('=').Skip(1).First();
+
+                if (arg.Contains("Bookmark="))
+                    bookmark = arg.Split('=').Skip(1).First();
+            }
+        }
+    }
+}

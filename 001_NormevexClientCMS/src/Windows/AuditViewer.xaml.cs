@@ -1,0 +1,19 @@
+using Normevex.Client.CMS.Services;
+using System.Windows;
+
+namespace Normevex.Client.CMS.Windows
+{
+    /// <summary>
+    /// Interaction logic for AuditViewer.xaml
+    /// </summary>
+    public partial class AuditViewer : Window, IAuditViewer
+    {
+        /// <summary>
+        /// Window behind IAuditViewer; its Save button and lists have no handlers here.
+        /// </summary>
+        public AuditViewer()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using System.Diagnostics;
+using System.ServiceProcess;
+
+namespace Collector.Service
+{
+    partial class NormevexCollectorService
+    {
+        /// <summary>
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+
+        /// <summary>
+        /// Required method for Designer support - do not modify
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.collectorEventLog = new System.Diagnostics.EventLog();
+            ((System.ComponentModel.ISupportInitialize)(this.collectorEventLog)).BeginInit();
+            // 
+            // NormevexCollectorService
+            // 
+            this.ServiceName = "Tordator - PI Adapter";
+            ((System.ComponentModel.ISupportInitialize)(this.collectorEventLog)).EndInit();
+
+        }
+
+        #endregion
+
+        private EventLog collectorEventLog;
+    }
+}

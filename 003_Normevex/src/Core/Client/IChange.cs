@@ -1,0 +1,10 @@
+namespace Normevex.Core.Client
+{
+    /// <summary>
+    /// Implemented by objects that must be told that their content has changed.
+    /// </summary>
+    public interface IChange
+    {
+        void Changed();
+    }
+}

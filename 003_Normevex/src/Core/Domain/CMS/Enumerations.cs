@@ -1,0 +1,172 @@
+using System;
+
+namespace Normevex.Core.Domain.CMS
+{
+	public enum AutoScaleBehaviors
+	{
+		AutoEach,
+		AutoAll
+	}
+
+	/// <summary>
+	/// Axes combine bitwise, for example AutoX | AutoY = 3.
+	/// </summary>
+	[Flags]
+	public enum AutoScales
+	{
+		NoAutoScales = 0,
+		AutoX = 1,
+		AutoY = 2,
+		AutoZ = 4
+	}
+
+	public enum ConnectionType 
+	{
+		OSIPI, CMSFILE, REMOTE, NONE
+	}
+
+	[Flags]
+	public enum CursorTypes
+	{
+		None = 0,
+		Single = 1,
+        Harmonic = 2,
+        Sideband = 4,
+		Difference = 8,
+		Simple = 16,
+		Bearings = 32,
+        Band = 64,
+	}
+
+	public enum DatabaseType
+	{
+		OSIPI,
+		CMSFILE,
+		OPC,
+		MENU,
+		INESS,
+		REMOTE,
+		MAPPING, 
+		PISERVER,
+		REMOTE_CONFIG
+	}
+
+	public enum Default3DViews
+	{
+		View2D,
+		View3DSSW,  // south, south, west
+		View3DSW,   // south, west
+		View3DSE,   // south, east
+	}
+
+	public enum DisplayLimits
+	{
+		Fifity = 50,
+		OneHundred = 100,
+		TwoFiftySix = 256,
+        FiveHundred = 500,
+	}
+
+	public enum LineStyle
+	{
+		Line,
+		Scatter,
+		Bar,
+		Dot,
+		Label,
+		FreqMarker,
+		State,
+		CompressorMap,
+		ChannelMarker,
+		DangerLimit,
+		AlertLimit,
+	}
+
+	public enum NXFilters
+	{
+		/// <summary>
+		/// Filter1X is 0 and Filter2X is pinned to 2, so FilterNX becomes 3; the number is not the
+		/// harmonic order.
+		/// </summary>
+		Filter1X,
+		Filter2X = 2,
+		FilterNX,
+	}
+
+	public enum NumberOfLines
+	{
+		TwoHundred = 200,
+		FourHundred = 400,
+		EightHundred = 800, 
+		SixteenHundred = 1600,
+		ThirtyTwoHundered = 3200,
+		SixtyFourHundered = 6400,
+		TwelveThousandEightHundred = 12800,
+	}
+
+	public enum PageLayout
+	{
+		OnePlot,
+		TwoPlotsHorizontal,
+		TwoPlotsVertical,
+		FourPlot,
+	}
+
+	public enum PlaybackDuration
+	{
+		ThirtySeconds = 30,
+		SixtySeconds = 60,
+		OneHundredEightySeconds = 180,
+		ThreeHundredSeconds = 300,
+		SixHundredSeconds = 600,
+	}
+
+	[Flags]
+	public enum PlotFlags
+	{
+		None = 0,
+		Pinned = 1,
+		Frozen = 2,
+        FullScreen = 4,
+	}
+
+	[Flags]
+	public enum PlotTypes
+	{
+		NoPlot = 0,
+		Time = 2,
+		Trend = 4,
+		Orbit = 8,
+		Interestingness = 16,
+		AirGap = 32,
+		Spectrum = 64,
+		OrbitTimeBase = 128,
+		Bode = 256,
+		ShaftCenterline = 512,
+		Compensated = 1024,
+		Polar = 2048,
+		DataTable = 4096,
+		Waterfall = 8192,
+		Cascade = 16384,
+		Filtered = 32768,
+		Full = 65536,
+		References = 131072,
+		AlarmEvents = 262144, // bit 18
+		SystemEvents = 524288,  // bit 19. Note this start the bits relevant to the new alarm recorder
+		/// <summary>
+		/// Timeline jumps to 2097152 (bit 21), and bit 20 (1048576) is used further down by
+		/// RotorProfile; check every member for a clash before adding a new value.
+		/// </summary>
+		Timeline = 2097152,
+		Magnified = 4194304,
+		RecipCrankAngle = 8388608,
+		Integrated = 16777216,
+		RecipRodPosition = 33554432,
+        Asynchronous = 67108864,
+        RecipDisplacedVolume = 134217728,
+        ReferenceDataTable = 268435456,
+		CompressorMap    = 536870912,
+		RotorProfile = 1048576,
+		StatorProfile =  1073741824,
+    }
+}

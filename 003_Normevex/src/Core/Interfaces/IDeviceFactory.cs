@@ -1,0 +1,20 @@
+using System;
+using Normevex.Core.Domain.Service;
+using Normevex.Core.Client;
+using System.Net.Sockets;
+
+namespace Normevex.Core.Interfaces
+{
+    /// <summary>
+    /// Creates protocol objects for a rack at a network address.
+    /// </summary>
+    public interface IDeviceFactory : IDisposable
+    {
+        DeviceProtocols CreateVc8k(Guid rackId, string ipAddress, int port);
+        /// <summary>
+        /// Unlike CreateVc8k, no port is passed here.
+        /// </summary>
+        Setpoint.Core.Interfaces.HalfDomeProtocols CreateHalfDome(Guid rackId, string ipAddress);
+    }
+
+}

@@ -1,0 +1,15 @@
+using Normevex.Core.Model;
+using Normevex.Core.Utilities;
+
+namespace Normevex.Core.Interfaces
+{
+    /// <summary>
+    /// Lets a node walk upward one level at a time; RelativeId identifies the node relative to its
+    /// parent.
+    /// </summary>
+    public interface INavigable
+    {
+        INavigable GetParentNode();
+        object RelativeId { get; }
+    }
+}

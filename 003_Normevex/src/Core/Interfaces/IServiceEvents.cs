@@ -1,0 +1,11 @@
+using System;
+
+namespace Normevex.Core.Interfaces
+{
+    public interface IServiceEvents
+    {
+        event Action StopEvent;
+
+        void Stop();
+    }
+}

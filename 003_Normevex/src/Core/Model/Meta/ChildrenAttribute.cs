@@ -1,0 +1,9 @@
+namespace Normevex.Core.Model.Meta
+{
+	public class ChildrenAttribute : RelationshipAttribute
+	{
+		public ChildrenAttribute()
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Normevex.Core.Model.Meta
+{
+	public class CompositeAttribute : Attribute
+	{
+		public CompositeAttribute()
+		{
+		}
+	}
+}

@@ -1,0 +1,19 @@
+namespace Normevex.Core
+{
+    /// <summary>
+    /// How a time series is read: from stored history, live, or by replaying history.
+    /// </summary>
+    public enum TimeSeriesMode
+    {
+        Historical,
+        Running,
+        HistoricalPlayback,
+    }
+
+    public enum TimeSeriesType
+    {
+        Default,
+        Element,
+        EventFrame,
+    }
+}

@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls.Primitives;
+
+
+namespace Normevex.CoreDisplay.Controls
+{
+    public class CornerToggleButton : ToggleButton
+    {
+        /// <summary>
+        /// CornerRadius for templates to bind. The null default does not match the CornerRadius
+        /// struct type.
+        /// </summary>
+        public static readonly DependencyProperty CornerRadiusProperty =
+          DependencyProperty.Register("CornerRadius",
+                                      typeof(CornerRadius),
+                                      typeof(CornerToggleButton),
+                                      new UIPropertyMetadata(null));
+
+        public CornerRadius CornerRadius
+        {
+            get { return (CornerRadius)GetValue(CornerRadiusProperty); }
+            set { SetValue(CornerRadiusProperty, value); }
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+
+namespace Normevex.CoreDisplay.DataConverters
+{
+    using Normevex.Core;
+    using Normevex.Core.Domain;
+    using Normevex.Core.Interfaces;
+
+    internal class ChannelReader
+    {
+        private IAttributeProvider provider;
+
+        internal ChannelReader(IAttributeProvider p)
+        {
+            this.provider = p;
+        }
+
+        /// <summary>
+        /// Returns the mounting angle in degrees; clockwise angles are mirrored, so 90 becomes 270
+        /// and 0 stays 0. Any failure to read either attribute is logged and yields 0.
+        /// </summary>
+        internal float GetAngle(Guid chanId)
+        {
+            try
+            {
+                var x = (float)this.provider.GetAttributeValue(chanId, "Orientation", DateTime.MinValue);
+                var d = (OrientationDirection)this.provider.GetAttributeValue(chanId, "Direction", DateTime.MinValue);
+
+                var y = d == OrientationDirection.Clockwise ? (360 - x) % 360 : x;
+
+                return y;
+            }
+            catch (Exception ex)
+            {
+                Log.AtError(ex.ToString(), "GetChannelAngle");
+                return 0f;
+            }
+        }
+    }
+}

@@ -1,0 +1,188 @@
+using Normevex.Core;
+using Normevex.Core.Client.Helpers;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Extensions;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.CoreDisplay.DataConverters;
+using Normevex.CoreDisplay.Helpers.Generators;
+using Normevex.CoreDisplay.Interfaces;
+using Normevex.CoreDisplay.Plots;
+using System.Collections.Generic;
+using System.Linq;
+using System;
+using Normevex.CoreDisplay.Helpers;
+
+namespace Normevex.CoreDisplay.Factory
+{
+    public class BargraphFactory : BaseFactory
+    {
+        private string measurementName = "Measurement";
+        /// <summary>
+        /// This single converter list is shared by every trace this factory creates.
+        /// </summary>
+        List<IDataConverter> converters = new List<IDataConverter>
+        {
+            new ExistingDataPointsRemoverConverter(),
+            new TrendAdderConverter(null, false, true),
+            new StatusEventConverter(ActiveStatusType.TimedActive, false, "ValidDataBrush"),
+            new TimeSeriesErrorAndStatusConverter()
+        };
+
+        public BargraphFactory(IStore locationStore, IProvider provider, IStore preferences) : base(preferences, provider, locationStore, null)
+        {
+            RelevantFlags = (uint)PlotTypes.Bargraph;
+        }
+
+        public override IList<Plot> CreatePlots(uint plot_flags, Location rootLocation, Location currentContext, FactoryLocations locations, IList<Plot> origPlots)
+        {
+            var plots = new List<Plot>();
+
+            // Only the root location is used; the current context and the original plots are
+            // ignored.
+            if (plot_flags.HasFlag(PlotTypes.Bargraph))
+            {
+                BuildBargraphs(plot_flags, rootLocation, plots);
+            }
+
+            return plots;
+        }
+        
+        private void BuildBargraphs(uint plot_flags, Location context, IList<Plot> plots)
+        {
+            var assets = asset_provider.GetGuids(context.AssetId, NormevexAFElementType.Measurement);
+            // Each measurement under the asset becomes its own plot, in the order
+            // SortedMeasurements returns.
+            var sorted_guids = SortedMeasurements(assets.Cast<Guid>().ToList());
+            foreach (var measurement in sorted_guids)
+            {
+                // The container takes the measurement's Name attribute at server time. The trace
+                // title comes from GetName instead.
+                var name = Convert.ToString(asset_provider.GetAttributeValue(measurement, "Name", asset_provider.GetServerTime()));
+
+                Plot bar_plot = new Plot(PlotTypes.Bargraph)
+                {
+                    NameId = "Bargraph",
+                    Id = Guid.NewGuid(),
+                    LocationId = context.Id,
+                };
+
+                var bar_container = Container.Create(name, new Location { AssetId = measurement }, PlotTypes.Bargraph, "", "");
+                bar_container.PlotId = bar_plot.Id;
+                // The container's PlotId has to be set before the traces are built so they can
+                // point back to this plot.
+                var measurements = CreateMeasurement(measurement, RelevantFlags, bar_container);
+
+                bar_plot.PlotComponents.Append(bar_container);
+                bar_plot.Containers.Add(bar_container);
+                bar_plot.PlotComponents.Append(measurements);
+
+                plots.Add(bar_plot);
+            }
+        }
+
+        private IList<Record> CreateMeasurement(Guid measurement, uint types, Container meas_container)
+        {
+            var components = new List<Record>();
+
+            var name = measurementName;
+			
+            // Every trace is named with the fixed measurementName and not the measurement's own
+            // name.
+            CreateTraces(measurement, components, meas_container, types, name);
+
+            return components;
+        }
+
+        private void CreateTraces(Guid meas_id, List<Record> components, Container meas_container, uint types, string name, int order = 0, string child_source = "")
+        {
+            List<Relationship> relationships = new List<Relationship>
+            {
+                new Relationship
+                {
+                    Id = Guid.NewGuid(),
+                    ChildId = meas_id,
+                    TypeId = DataReference.HasValue,
+                    Order = order,
+                    RelationshipType = RelationshipTypes.Measurement,
+                    Name = "Measurement",
+                    ChildSource = child_source
+                }
+            };
+
+            var list = converters;
+            var scale = GetScale(relationships.First());
+
+            // GetScale returns (unit, subunit), which is the reverse of the order CreateTrace
+            // expects, so the tuple items are swapped here.
+            var trace = CreateTrace(meas_id, meas_container.Id, name, relationships, scale.Item2, scale.Item1);
+
+            SetBargraphProperties(meas_container, trace, meas_id);
+
+            // These overwrite the values set in CreateTrace: no-data support is turned off for bar
+            // graphs.
+            trace.SupportsNoData = false;
+            trace.Active = true;
+            trace.Converters = list;
+
+            // The setpoint traces are added before the measurement trace, so the measurement trace
+            // comes last in Traces.
+            meas_container.Traces.Append(CreateSetpointTraces(meas_id, meas_container, relationships));
+            meas_container.Traces.Add(trace);
+            components.Append(trace).Append(relationships);
+        }
+
+        private void SetBargraphProperties(Container meas_container, Trace trace, Guid meas_id)
+        {
+            SetFullScale(trace, meas_id);
+            // set bar graph min max values
+        }
+
+        private void SetFullScale(Trace trace, Guid meas_id)
+        {
+            // A missing attribute falls back to 0. The cast requires the stored value to be a
+            // boxed float.
+            trace.AmplitudeMaximum = (float)(asset_provider.GetAttributeValue(meas_id, "Maximum", asset_provider.GetServerTime()) ?? 0.0f);
+            trace.AmplitudeMinimum = (float)(asset_provider.GetAttributeValue(meas_id, "Minimum", asset_provider.GetServerTime()) ?? 0.0f);
+        }
+
+        protected Tuple<Guid, SubUnits> GetScale(Relationship relationship)
+        {
+            // Both attributes are cast without checks, so a missing or differently typed value
+            // throws here.
+            var unit = (Unit)asset_provider.GetAttributeValue(relationship.ChildId, "Unit", asset_provider.GetServerTime());
+            SubUnits subUnits = (SubUnits)asset_provider.GetAttributeValue(relationship.ChildId, "Subunit", asset_provider.GetServerTime());
+            return Tuple.Create(unit.Id, subUnits);
+        }
+
+        public Trace CreateTrace(Guid meas_id, Guid container_id, string nameId, List<Relationship> relationships, SubUnits subunit, Guid unit)
+        {
+            var trace_id = Guid.NewGuid();
+
+            // Every relationship is re-parented to the new trace's id before the trace is built.
+            relationships.ForEach(r => r.ParentId = trace_id);
+
+            Trace trace = new Trace
+            {
+                Id = trace_id,
+                ContainerId = container_id,
+                TraceTitle = asset_provider.GetName(meas_id),
+                Description = asset_provider.GetDescription(meas_id),
+                XPath = "DateTime",
+                PointId = meas_id,
+                NameId = nameId,
+                Relationships = relationships,
+                Active = true,
+                SubUnitId = (int)subunit,
+                UnitId = unit,
+                YPath = "Double",
+                SupportsNoData = true,
+                IsReversed = false,
+                UseVirtualMemory = false
+            };
+
+            return trace;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Normevex.CoreDisplay.Factory.Traces
+{
+    public enum OrbitTraceTypes
+    {
+        Orbit,
+        X,
+        Y
+    }
+}
