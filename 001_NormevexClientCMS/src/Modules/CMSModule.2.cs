@@ -567,7 +567,7 @@ namespace Normevex.Client.CMS.Modules
 
             // DisplayApplication receives every ViewModel plus named slots for its main screens.
             // Each slot must resolve, otherwise building the application fails.
-            builder.Register(c => new DisplayApplication(new[] { "/Setpoint.Client.CMS;component/Themes/Root.xaml" }, c.Resolve<IEnumerable<ViewModel>>(), c.Resolve<AnalyzeViewModel>(), c.Resolve<TreeHierarchyViewModel>(), new RecordQueryModel("Records", c.Resolve<IEnumerable<IStore>>()), c.Resolve<IConnector>())
+            builder.Register(c => new DisplayApplication(new[] { "/Normevex.Client.CMS;component/Themes/Root.xaml" }, c.Resolve<IEnumerable<ViewModel>>(), c.Resolve<AnalyzeViewModel>(), c.Resolve<TreeHierarchyViewModel>(), new RecordQueryModel("Records", c.Resolve<IEnumerable<IStore>>()), c.Resolve<IConnector>())
             {
                 // The file and database open buttons follow the import permission and the narrowed
                 // AF check.

@@ -164,7 +164,7 @@ namespace Normevex.Client.CMS.Modules
       {
         ApplicationName = Setpoint.Core.Strings.CMSAppTitle + " 2024",
         ApplicationType = type,
-        ImageSource = "pack://application:,,,/Setpoint.Client.CMS;component/Windows/Images/Splash.png",
+        ImageSource = "pack://application:,,,/Normevex.Client.CMS;component/Windows/Images/Splash.png",
         LabelVisible = themeType.IsNotNullOrEmpty() ? Visibility.Hidden : Visibility.Visible
       };
       splash.Show();

@@ -31,7 +31,7 @@ namespace Normevex.Client.CMS.Modules
         {
             // The theme is loaded from a pack URI into this assembly's resources, so the assembly
             // name in the path must match.
-            return new DisplayApplication(new[] { "/Setpoint.Client.CMS;component/Themes/Root.xaml" }, 
+            return new DisplayApplication(new[] { "/Normevex.Client.CMS;component/Themes/Root.xaml" }, 
                 c.Resolve<IEnumerable<ViewModel>>(), c.Resolve<AnalyzeViewModel>(), c.Resolve<TreeHierarchyViewModel>(), new RecordQueryModel("Records", c.Resolve<IEnumerable<IStore>>()), c.Resolve<IConnector>())
             {
                 // Debug mode and culture come from the module's base settings. The file and AF

@@ -5,7 +5,7 @@ namespace Normevex.Client.CMS.ViewModels
     /// </summary>
     public static class Icons
     {
-        public const string Bookmark = @"pack://application:,,,/Setpoint.Client.CMS;component/Windows/Icons/bookmark.png";
-        public const string Help = @"pack://application:,,,/Setpoint.Client.CMS;component/Windows/Icons/Help.png";
+        public const string Bookmark = @"pack://application:,,,/Normevex.Client.CMS;component/Windows/Icons/bookmark.png";
+        public const string Help = @"pack://application:,,,/Normevex.Client.CMS;component/Windows/Icons/Help.png";
     }
 }

@@ -16,7 +16,7 @@ namespace Normevex.Client.CMS.Windows
         {
             // Runs once, before the first CMSWindow is built, and merges the style into
             // application-wide resources; Application.Current must exist.
-            ResourceDictionary prev = Application.LoadComponent(new Uri("/Setpoint.Client.CMS;component/Themes/LightStyle.xaml", UriKind.Relative)) as ResourceDictionary;
+            ResourceDictionary prev = Application.LoadComponent(new Uri("/Normevex.Client.CMS;component/Themes/LightStyle.xaml", UriKind.Relative)) as ResourceDictionary;
             // This only skips a root of another type; a missing resource throws instead.
             if (prev != null)
             {

@@ -144,7 +144,7 @@ namespace Normevex.CoreDisplay.ViewModels
                     Category = "Bookmark",
                     Text = i.IsBookmarkLocation ? "Load " + i.UserName : "Show " + i.Name,
                     Command = i.Command,
-                    Icon = "pack://application:,,,/Setpoint.Client.CMS;component/Windows/Icons/bookmark.png",
+                    Icon = "pack://application:,,,/Normevex.Client.CMS;component/Windows/Icons/bookmark.png",
                     Parameter = i,
                 }).ToList();
         }

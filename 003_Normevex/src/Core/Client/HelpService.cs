@@ -36,7 +36,7 @@ namespace Normevex.Core.Client
                     // A keyword whose TopicId has no bookmark is skipped.
                     if (bm.IsNotNull())
                     {
-                        returnList.Add(new SearchResult() { Command = NormevexCommands.ShowHelp, Parameter = bm.Id, Text = bm.DisplayName, Icon = "pack://application:,,,/Setpoint.Client.CMS;component/Windows/Icons/Help.png", Category = "help" });
+                        returnList.Add(new SearchResult() { Command = NormevexCommands.ShowHelp, Parameter = bm.Id, Text = bm.DisplayName, Icon = "pack://application:,,,/Normevex.Client.CMS;component/Windows/Icons/Help.png", Category = "help" });
                     }
                 }
             }

@@ -454,9 +454,9 @@ namespace Normevex.Core.Domain
 			// A failed lookup is cached as null too, so a name that does not resolve is not looked
 			// for again on later calls.
 			if (TypeNameCache.TryGetValue(className, out result)) return result;
-			// First throws if no assembly named Setpoint.Core is loaded in the AppDomain yet.
+			// First throws if no assembly named Normevex.Core is loaded in the AppDomain yet.
 			var assembly = AppDomain.CurrentDomain.GetAssemblies().First(
-				x => x.GetName().Name.Equals("Setpoint.Core", StringComparison.OrdinalIgnoreCase));
+				x => x.GetName().Name.Equals("Normevex.Core", StringComparison.OrdinalIgnoreCase));
 			try
 			{
 				var type = assembly.GetTypes().FirstOrDefault(t => t.Name.Equals(className, StringComparison.OrdinalIgnoreCase));

@@ -32,7 +32,7 @@ namespace Normevex.Core.Collection
         /// <summary>
         /// Resource dictionary paths handed to the application when it is created.
         /// </summary>
-        public static List<string> CommonResources = new List<string> { @"/Setpoint.Collector.Service;component/Windows/Original.xaml" };
+        public static List<string> CommonResources = new List<string> { @"/Normevex.Collector.Service;component/Windows/Original.xaml" };
         private string serviceName;
         /// <summary>
         /// One instance of each record type the setup client accepts in configuration files.

@@ -6,7 +6,7 @@ namespace Normevex.Core.Client.ViewModels
         /// Relative path, unlike the pack URIs below, so it resolves against the current location.
         /// </summary>
         public const string FileOpen = "../open.png";
-        public const string Bookmark = "pack://application:,,,/Setpoint.Client.CMS;component/Windows/Icons/bookmark.png";
-        public const string Help = "pack://application:,,,/Setpoint.Client.CMS;component/Windows/Icons/Help.png";
+        public const string Bookmark = "pack://application:,,,/Normevex.Client.CMS;component/Windows/Icons/bookmark.png";
+        public const string Help = "pack://application:,,,/Normevex.Client.CMS;component/Windows/Icons/Help.png";
     }
 }

@@ -258,7 +258,7 @@ namespace Normevex.Core.Domain.CMS
 
         private Guid<IDataConverter> converterTypeId = Guid<IDataConverter>.Empty;
 
-        [DataMember, ProtoMember(12), Options("Normevex.CoreDisplay.Model.DataConverterReference, Setpoint.CoreDisplay")]
+        [DataMember, ProtoMember(12), Options("Normevex.CoreDisplay.Model.DataConverterReference, Normevex.CoreDisplay")]
         public Guid ConverterTypeIdRaw
         {
             get
