@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Input;
 using Normevex.Core.Client;
 using Setpoint.Core;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 
 namespace Normevex.Client.CMS.Commands
 {

@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using Normevex.Core.Client;
 using Normevex.Core.Interfaces;
 using Setpoint.Core;
-using Setpoint.Core.Interfaces;
 using Microsoft.Win32;
 
 namespace Normevex.Client.CMS.Commands

@@ -6,7 +6,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
-using Tordator.Core.Extensions;
 
 namespace Normevex.Client.CMS.Converters;
 

@@ -9,7 +9,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
-using Tordator.Core;
 
 namespace Normevex.Client.CMS.DataConverters
 {

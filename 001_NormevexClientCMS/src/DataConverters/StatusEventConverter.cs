@@ -5,7 +5,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
-using Tordator.Core;
+using Normevex.Core;
 using StringExtensions = Normevex.Core.Extensions.StringExtensions;
 
 namespace Normevex.Client.CMS.DataConverters

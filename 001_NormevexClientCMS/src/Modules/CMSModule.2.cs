@@ -24,8 +24,6 @@ using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
 using Setpoint.Core.Model;
 using Setpoint.Core.Model.MigrationRules;
-using Setpoint.Core.Modules;
-using Setpoint.Core.Threading;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,7 +33,6 @@ using System.Windows;
 using Normevex.Client.CMS.Commands;
 using Normevex.Client.CMS.Controls.Cursors;
 using Normevex.Core.Client;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Client.CMS.Modules
 {

@@ -13,7 +13,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
-using Setpoint.Core.Interfaces;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

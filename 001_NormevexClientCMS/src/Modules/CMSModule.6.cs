@@ -24,7 +24,6 @@ using Normevex.CoreDisplay.ViewModels;
 using Normevex.Pi.DataSourceProvider;
 using Setpoint.Core.Model.CrossReferences;
 using Setpoint.Core.Model.SampleData;
-using Setpoint.Core.Modules;
 using Setpoint.Core.Repository;
 using Setpoint.Pi.ViewModel;
 using System;

@@ -12,7 +12,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Setpoint.Core;
-using Setpoint.Core.Modules;
+using Normevex.Core.Modules;
 
 namespace Normevex.Client.CMS.Modules
 {

@@ -15,7 +15,6 @@ namespace Normevex.Client.CMS.PlotPlugin
 	using Normevex.Core.Search;
 	using Setpoint.Core;
 	using Setpoint.Core.Collections;
-	using Setpoint.Core.Interfaces;
 
 	public class AutoScaleViewModel : ViewModel<GeneralPreference>, IPlotContext, INameId
 	{

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Normevex.Core.Domain.CMS;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 
 namespace Normevex.Client.CMS.PlotPlugin
 {

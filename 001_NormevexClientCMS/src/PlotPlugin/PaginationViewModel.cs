@@ -9,7 +9,6 @@ using Normevex.Core.Client.Commands;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Setpoint.Core.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -18,7 +18,6 @@ using Normevex.Core.Model;
 using Normevex.Core.Threading;
 using Normevex.CoreDisplay;
 using Normevex.CoreDisplay.Services;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Client.CMS.PlotPlugin
 {

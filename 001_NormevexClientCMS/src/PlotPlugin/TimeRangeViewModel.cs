@@ -11,7 +11,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Windows.Threading;
 using Normevex.Core.Interfaces;
-using Setpoint.Core.Interfaces;
 namespace Normevex.Client.CMS.PlotPlugin
 {
 	public class TimeRangeViewModel : ViewModel, IPlotContext, INameId

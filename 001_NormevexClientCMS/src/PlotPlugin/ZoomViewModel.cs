@@ -5,7 +5,7 @@ using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Client.Widgets;
 using Normevex.Core.Domain.CMS;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

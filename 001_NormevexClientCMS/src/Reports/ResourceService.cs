@@ -8,7 +8,6 @@ using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
 
-using Tordator.Core;
 
 using System;
 using System.Collections.Generic;

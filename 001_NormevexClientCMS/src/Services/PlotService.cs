@@ -16,7 +16,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
-using Setpoint.Core.Interfaces;
 
 #endregion
 

@@ -5,7 +5,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.PropertyChangeEvents;
-using Tordator.Core.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -14,7 +14,6 @@ using Normevex.Core.Configuration;
 using Normevex.Core.Extensions;
 using Normevex.Client.CMS.ViewModels.Connectors;
 using Normevex.CoreDisplay.ViewModels.Trial;
-using Tordator.Core;
 using Tordator.CoreDisplay.Configuration;
 using Normevex.CoreDisplay;
 

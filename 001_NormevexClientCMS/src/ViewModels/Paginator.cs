@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 
 namespace Normevex.Client.CMS.ViewModels
 {

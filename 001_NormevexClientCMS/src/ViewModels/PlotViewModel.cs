@@ -6,7 +6,6 @@ using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Setpoint.Core.Interfaces;
 using Normevex.CoreDisplay.Services;
 
 namespace Normevex.Client.CMS.ViewModels

@@ -9,7 +9,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Client.CMS.ViewModels
 {

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 
 namespace Normevex.Client.CMS.ViewModels
 {

@@ -4,7 +4,6 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core;
-using Tordator.Core.Interfaces;
 
 namespace Normevex.Client.CMS.ViewModels
 {

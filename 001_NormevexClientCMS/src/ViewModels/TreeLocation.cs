@@ -1,6 +1,6 @@
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
-using Tordator.Core;
+using Normevex.Core;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

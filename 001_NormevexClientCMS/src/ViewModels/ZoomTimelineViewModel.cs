@@ -1,7 +1,7 @@
 using Normevex.Client.CMS.Commands;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
-using Tordator.Core;
+using Normevex.Core;
 using System.Collections.Generic;
 using System.Windows.Input;
 

@@ -7,7 +7,6 @@ namespace Normevex.CoreDisplay.Extensions
   using Normevex.Core.Domain;
   using Normevex.Core.Domain.DataRecords;
   using Normevex.Core.Model;
-  using Tordator.Core.Domain;
 
   /// <summary>Helper class for things related to configuration</summary>
   public static class ConfigurationHelper

@@ -15,7 +15,6 @@ using Normevex.Core.Model;
 using Normevex.CoreDisplay.Plots;
 using Normevex.CoreDisplay.ViewModels;
 using Setpoint.Core.Domain.CMS;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.CoreDisplay.Services
 {

@@ -1,7 +1,6 @@
 using Normevex.Charting;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
-using Tordator.Core.Domain.CMS;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Setpoint.Client.CMS.Controls;
+using Normevex.Client.CMS.Controls;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
 using System.Windows;
-using Setpoint.Client.CMS.Controls.Cursors;
+using Normevex.Client.CMS.Controls.Cursors;
 
 namespace Normevex.Client.CMS.Controls.Cursors
 {

@@ -10,7 +10,6 @@ using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Tordator.Core;
 using System;
 using System.Linq;
 using System.Threading;

@@ -4,8 +4,8 @@ namespace Normevex.Client.CMS.ViewModels.Export
     using System.Collections.Generic;
     using System.Windows.Input;
     using Normevex.Core.Client;
-    using Tordator.Core;
-    using Tordator.Core.Interfaces;
+    using Normevex.Core;
+    using Normevex.Core.Interfaces;
 
     /// <summary>
     /// Delegates export to the first child exporter whose command can currently execute.

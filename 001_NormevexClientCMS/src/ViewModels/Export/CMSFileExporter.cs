@@ -3,7 +3,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Client;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 
 #endregion
 

@@ -9,7 +9,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Core.Client
 {

@@ -1,5 +1,5 @@
 using Normevex.Core.Model;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 
 using System;
 using System.Collections.ObjectModel;

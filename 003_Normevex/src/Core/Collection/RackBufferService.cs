@@ -1,4 +1,3 @@
-using Setpoint.Core.Interfaces;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.DataTranslator;

@@ -9,7 +9,6 @@ using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Core.DataTranslator {
     public class MediaDataAdapter : IMediaDataAdapter {

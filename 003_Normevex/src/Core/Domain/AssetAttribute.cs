@@ -11,7 +11,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 using SubSonic.SqlGeneration.Schema;
 
 namespace Normevex.Core.Domain

@@ -10,7 +10,6 @@ using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using Normevex.Core.Repository;
 using Setpoint.Core.Domain;
-using Setpoint.Core.Interfaces;
 using SubSonic.Repository;
 using SubSonic.SqlGeneration.Schema;
 using System;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Model;
-using Setpoint.Core.Interfaces;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model.Meta;
 using ProtoBuf;

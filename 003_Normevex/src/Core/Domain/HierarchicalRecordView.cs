@@ -12,7 +12,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows;
-using Setpoint.Core.Interfaces;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Threading.Tasks;

@@ -14,7 +14,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Services;
 using ProtoBuf;
 using Normevex.Core.Services.Serialization;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Core.Domain
 {

@@ -9,7 +9,6 @@ using Normevex.Core.Model.Meta;
 using Normevex.Core.Extensions;
 using Normevex.Core.Services;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 using SubSonic.SqlGeneration.Schema;
 
 namespace Normevex.Core.Domain

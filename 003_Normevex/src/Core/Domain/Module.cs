@@ -13,7 +13,6 @@ using ProtoBuf;
 using Setpoint.Core.Config;
 using Setpoint.Core.Domain;
 using Setpoint.Core.Extensions;
-using Setpoint.Core.Interfaces;
 using Setpoint.Core.Support;
 using Setpoint.Core.Types;
 using System;

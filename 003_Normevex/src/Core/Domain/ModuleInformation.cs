@@ -1,7 +1,6 @@
 using SubSonic.SqlGeneration.Schema;
 using Normevex.Core.Model;
 using Normevex.Core.Interfaces;
-using Setpoint.Core.Interfaces;
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;

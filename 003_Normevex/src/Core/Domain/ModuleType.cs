@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
 
-using Setpoint.Core.Interfaces;
 
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;

@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 using SubSonic.SqlGeneration.Schema;
 
 namespace Normevex.Core.Domain

@@ -5,7 +5,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using ProtoBuf;
 using SubSonic.SqlGeneration.Schema;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Core.Domain
 {

@@ -14,7 +14,6 @@ namespace Normevex.Core.Domain
 
     using ProtoBuf;
 
-    using Setpoint.Core.Interfaces;
 
     using SubSonic.Repository;
     using SubSonic.SqlGeneration.Schema;

@@ -12,7 +12,6 @@ namespace Normevex.Core.Domain {
 	using System.Diagnostics.CodeAnalysis;
 	using System.Runtime.Serialization;
 	using Normevex.Core.Client.Helpers;
-	using Setpoint.Core.Interfaces;
 
 	[Serializable]
 	[DataContract]

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.ServiceModel;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 using Normevex.Core.Domain.DataRecords;
 
 namespace Normevex.Core.Interfaces

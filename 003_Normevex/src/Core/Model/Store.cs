@@ -9,7 +9,6 @@ namespace Normevex.Core.Model
     using Normevex.Core.Model.Meta;
     using Normevex.Core.Repository;
     using ProtoBuf;
-    using Setpoint.Core.Interfaces;
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Setpoint.Core.Interfaces;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;

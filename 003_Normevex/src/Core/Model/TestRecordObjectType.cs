@@ -1,7 +1,6 @@
 using System.Runtime.Serialization;
 using Normevex.Core.Interfaces;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Core.Model
 {

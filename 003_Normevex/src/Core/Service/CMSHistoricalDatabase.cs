@@ -10,7 +10,7 @@ namespace Normevex.Core.Service
     using Interfaces;
     using Model;
     using Threading;
-    using Setpoint.Core.Interfaces;
+    using Normevex.Core.Interfaces;
     using System;
     using System.Collections.Generic;
     using System.Collections.Concurrent;

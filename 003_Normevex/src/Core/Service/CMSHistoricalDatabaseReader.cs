@@ -8,7 +8,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service.Adapter.File;
 using Normevex.Core.Threading;
-using Setpoint.Core.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;

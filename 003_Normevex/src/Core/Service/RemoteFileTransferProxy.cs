@@ -1,6 +1,5 @@
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Extensions;
-using Setpoint.Core.Interfaces;
 using Setpoint.Core.Service;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Service.Adapter.File;

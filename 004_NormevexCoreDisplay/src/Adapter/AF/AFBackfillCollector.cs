@@ -22,7 +22,6 @@ using OSIsoft.AF.PI;
 using OSIsoft.AF.Time;
 using Setpoint.Core;
 using Setpoint.Core.Client;
-using Setpoint.Core.Interfaces;
 using Setpoint.Core.Utility;
 using System;
 using System.Collections;

@@ -20,7 +20,6 @@ using OSIsoft.AF.Time;
 using Setpoint.Core.Client;
 using Setpoint.Core.Domain;
 using Setpoint.Core.Extensions;
-using Setpoint.Core.Interfaces;
 using Setpoint.Core.Interfaces.Service.Adapter;
 using Setpoint.Core.Service.Adapter;
 using System;

@@ -28,7 +28,7 @@ using Setpoint.Core.Calculation;
 using Setpoint.Core.Domain;
 using Normevex.Core.Client.Helpers;
 using Normevex.CoreDisplay.Adapter.Common;
-using Setpoint.Core.Services;
+using Normevex.Core.Services;
 using Normevex.Core.Client.Services;
 using Normevex.CoreDisplay.Domain;
 using Setpoint.Core.Workflows;

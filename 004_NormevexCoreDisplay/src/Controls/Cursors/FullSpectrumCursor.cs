@@ -1,5 +1,4 @@
 using Normevex.Core.Domain.CMS;
-using Tordator.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using System;
 using System.Collections.Generic;

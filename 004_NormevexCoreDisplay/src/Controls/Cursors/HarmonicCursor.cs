@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Domain.CMS;
-using Tordator.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Client.Display;
 using Normevex.Core.Client.Helpers;

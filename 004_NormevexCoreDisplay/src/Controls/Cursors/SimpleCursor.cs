@@ -7,7 +7,6 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
-using Tordator.Core.Domain.CMS;
 using Normevex.CoreDisplay.ViewModels;
 using Normevex.CoreDisplay.Controls.Markers;
 using Normevex.CoreDisplay.Controls.Freq;

@@ -8,7 +8,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Messaging;
-using Setpoint.Core.Interfaces;
 using Setpoint.Core.Extensions;
 using Normevex.Client.Core.ViewModels;
 using Setpoint.Core.Model;

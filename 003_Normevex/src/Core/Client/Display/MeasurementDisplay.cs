@@ -16,7 +16,6 @@ using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using ProtoBuf;
 using SubSonic.SqlGeneration.Schema;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Core.Client.Display
 {

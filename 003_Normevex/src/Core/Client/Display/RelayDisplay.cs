@@ -4,7 +4,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 using System;
 using System.Runtime.Serialization;
 using System.Windows;

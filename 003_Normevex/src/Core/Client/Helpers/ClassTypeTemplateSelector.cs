@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Extensions;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 
 namespace Normevex.Core.Client.Helpers
 {

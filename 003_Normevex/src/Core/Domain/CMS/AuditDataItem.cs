@@ -6,7 +6,6 @@ using Normevex.Core.Model;
 
 using ProtoBuf;
 
-using Setpoint.Core.Interfaces;
 
 using SubSonic.SqlGeneration.Schema;
 

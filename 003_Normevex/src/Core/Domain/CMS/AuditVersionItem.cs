@@ -4,7 +4,6 @@ using Normevex.Core.DataRecords.Conventions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 
 
 namespace Normevex.Core.Domain.CMS

@@ -4,7 +4,6 @@ using System;
 using System.Linq.Expressions;
 using System.Runtime.Serialization;
 using Normevex.Core.Model.Meta;
-using Setpoint.Core.Interfaces;
 using SubSonic.SqlGeneration.Schema;
 using Normevex.Core.IoC;
 using ProtoBuf;

@@ -2,7 +2,7 @@ namespace Normevex.Core.Domain.CMS
 {
     using Setpoint.Core.Domain.CMS;
     using Normevex.Core.Extensions;
-    using Setpoint.Core.Interfaces;
+    using Normevex.Core.Interfaces;
     using Normevex.Core.Model;
     using System;
     using System.Collections.Generic;

@@ -14,7 +14,6 @@ using Normevex.Core.Domain.CMS;
 using ProtoBuf;
 using System.Runtime.Serialization;
 using SubSonic.SqlGeneration.Schema;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Core.Domain.CMS {
     /// <summary>

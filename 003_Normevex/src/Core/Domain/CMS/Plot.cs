@@ -14,7 +14,6 @@ using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using ProtoBuf;
 using Setpoint.Core.Domain.CMS;
-using Setpoint.Core.Interfaces;
 using SubSonic.Repository;
 using SubSonic.SqlGeneration.Schema;
 

@@ -12,7 +12,6 @@ using System.Windows;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Client;
 using System.ComponentModel;
-using Setpoint.Core.Interfaces;
 namespace Normevex.Core.Domain.CMS
 {
     /// <summary>

@@ -9,7 +9,7 @@ namespace Normevex.Core.Domain.CMS
     using Client.Helpers;
     using Extensions;
     using Model;
-    using Setpoint.Core.Interfaces;
+    using Normevex.Core.Interfaces;
 
     /// <summary>
     /// Scale that points to a ScaleType by Id and may override its range.

@@ -8,7 +8,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 using SubSonic.SqlGeneration.Schema;
 
 namespace Normevex.Core.Domain.CMS

@@ -20,7 +20,6 @@ using SubSonic.Repository;
 using SubSonic.SqlGeneration.Schema;
 using Range = Normevex.Core.Client.Helpers.Range;
 using Setpoint.Core.Extensions;
-using Setpoint.Core.Interfaces;
 
 #endregion
 

@@ -12,7 +12,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Threading;
 using Normevex.Core.Wcf;
 using Normevex.Core.Wcf.Behaviors;
-using Setpoint.Core.Interfaces;
 using Setpoint.Core.Service.SetpointConnector;
 using SetpointConnector.Data;
 using BKVibro.Network.Clients.Mqtt;

@@ -4,7 +4,6 @@ using Normevex.Core.Client.ViewModels;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Threading;
-using Setpoint.Core.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

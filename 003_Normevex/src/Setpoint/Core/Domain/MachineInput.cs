@@ -7,7 +7,6 @@ using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using ProtoBuf;
 using Setpoint.Core.Extensions;
-using Setpoint.Core.Interfaces;
 using SubSonic.SqlGeneration.Schema;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 using SubSonic.SqlGeneration.Schema;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using ProtoBuf;
-using Setpoint.Core.Interfaces;
 using SubSonic.Repository;
 using SubSonic.SqlGeneration.Schema;
 using System;

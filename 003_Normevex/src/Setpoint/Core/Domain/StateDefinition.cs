@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Setpoint.Core.Interfaces;
 
 namespace Setpoint.Core.Domain
 {

@@ -7,7 +7,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Threading;
-using Setpoint.Core.Interfaces;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

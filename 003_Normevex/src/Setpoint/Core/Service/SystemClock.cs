@@ -1,5 +1,5 @@
 using System;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 
 namespace Setpoint.Core.Service
 {

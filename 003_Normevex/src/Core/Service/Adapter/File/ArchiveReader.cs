@@ -5,7 +5,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Threading;
-using Setpoint.Core.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;

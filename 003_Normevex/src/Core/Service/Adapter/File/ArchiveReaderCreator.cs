@@ -2,7 +2,7 @@ using Normevex.Core;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Extensions;
 using Normevex.Core.Service.Adapter.File;
-using Setpoint.Core.Interfaces;
+using Normevex.Core.Interfaces;
 using System;
 
 namespace Normevex.Core.Service.Adapter.File

@@ -9,7 +9,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Threading;
-using Setpoint.Core.Interfaces;
 
 namespace Normevex.Core.Service.Adapter.File
 {

@@ -1,4 +1,4 @@
-using Setpoint.Core.Modules;
+using Normevex.Core.Modules;
 using System;
 using System.Collections.Generic;
 using System.IO;

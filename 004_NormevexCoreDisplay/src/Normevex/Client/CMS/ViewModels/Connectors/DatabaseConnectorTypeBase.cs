@@ -8,7 +8,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Messaging;
 using Normevex.Core.Model;
-using Setpoint.Core.Interfaces;
 using Setpoint.Core.Messaging;
 using Setpoint.Core.Model;
 using System.Collections.Generic;
