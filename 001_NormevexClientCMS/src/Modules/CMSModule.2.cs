@@ -100,7 +100,7 @@ namespace Normevex.Client.CMS.Modules
 
             // The crash module is always added, whatever the permissions. Its
             // SupportedCrashFileTypes is also used when the Processed store is built further down.
-            modules.Add(new CrashModule("CMSReader"));
+            modules.Add(new CrashModule(false, "CMSReader"));
 
             //Loads the Media data into the CMS builder
             modules.Add(new MediaDataModule(false, "CMSReader"));

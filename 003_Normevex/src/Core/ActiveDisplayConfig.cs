@@ -14,6 +14,7 @@ using Normevex.Core.Model;
 using Normevex.Core.Updates;
 
 using Task = System.Threading.Tasks.Task;
+using Module = Normevex.Core.Domain.Module;
 using System.Collections.ObjectModel;
 using System.Collections.Concurrent;
 using System.Reflection;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Normevex.Core.Client.Controls;
-using Normevex.Core.Client.UI;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;

@@ -7,7 +7,7 @@ namespace Normevex.Core.Client
     /// <summary>
     /// Notifier and observer are reserved for messages to be added to ALL ILayouts
     /// </summary>
-    public class Notifier : Normevex.Core.Model.ViewModel
+    public class Notifier : Normevex.Core.Client.ViewModel
     {
         object bannerNotify = string.Empty;
         object bannerStatement = string.Empty;

@@ -1,5 +1,4 @@
 using Normevex.Core.CommunicationDevice;
-using Normevex.Core.CommunicationDevice.DeviceSelector;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;

@@ -9,7 +9,6 @@ using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.Exceptions;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;

@@ -4,14 +4,10 @@ using Autofac.Core.Lifetime;
 using Autofac.Core.Registration;
 using Autofac.Integration.Wcf;
 using ICSharpCode.SharpZipLib.Zip;
-using Normevex.Core.Conversion;
 using Normevex.Core.Domain;
-using Normevex.Core.Domain.Comparers;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Interfaces.SnapshotState;
 using Normevex.Core.Model;
-using Normevex.Core.Persistence;
 using Normevex.Core.Wcf;
 using System;
 using System.Collections.Concurrent;
@@ -22,7 +18,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.CodeDom.Compiler;
 using static Normevex.Core.Extensions.CoreExtensions;
-using Normevex.Core.Properties;
 
 namespace Normevex.Core.Collection
 {

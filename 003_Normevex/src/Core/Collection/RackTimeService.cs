@@ -1,7 +1,6 @@
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Persistence;
 using System;
 using System.CodeDom.Compiler;
 using System.Linq;

@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
 using System.IO;
-using Normevex.Core.ExceptionTypes;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.MessageTypes;
 using Normevex.Core.Model;
 using Normevex.Core.Wcf;
 

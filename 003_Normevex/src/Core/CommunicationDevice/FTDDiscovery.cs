@@ -6,7 +6,6 @@ using System.Threading;
 using FTD2XX_NET;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
-using Normevex.Core.NativeAPIs.Microsoft;
 
 namespace Normevex.Core.CommunicationDevice
 {

@@ -1,5 +1,4 @@
 using Autofac;
-using Normevex.Core.DataAccess;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
-using Normevex.Core.Bases;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
-using Normevex.Core.SystemVar;
 using System.Collections;
 
 namespace Normevex.Core.CommunicationDevice

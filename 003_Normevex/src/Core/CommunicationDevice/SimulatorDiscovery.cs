@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Normevex.Core.TimeData;
 
 
 namespace Normevex.Core.CommunicationDevice

@@ -3,15 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Client;
-using Normevex.Core.Client.Async;
-using Normevex.Core.Client.Data_Source;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.Repositories.SqlServer;
 using Setpoint.Core.Domain;
 
 namespace Normevex.Core.Config

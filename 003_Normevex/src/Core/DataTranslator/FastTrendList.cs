@@ -6,7 +6,6 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.IoCModule;
 
 namespace Normevex.Core.DataTranslator
 {

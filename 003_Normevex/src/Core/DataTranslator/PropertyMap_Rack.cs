@@ -3,10 +3,8 @@ using System.Globalization;
 using System.Linq.Expressions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Domain.Service;
-using Normevex.Core.Domain.Service.Xml;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
-using Normevex.Core.Service.Providers;
 
 namespace Normevex.Core.DataTranslator
 {

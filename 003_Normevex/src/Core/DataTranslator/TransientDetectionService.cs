@@ -4,6 +4,7 @@ using System.Linq;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Extensions;
 using Setpoint.Core.Extensions;
+using Normevex.Core.Domain;
 
 namespace Normevex.Core.DataTranslator
 {

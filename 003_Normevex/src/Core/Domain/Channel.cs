@@ -2,7 +2,6 @@ using Normevex.Core.Client;
 using Normevex.Core.Client.Display;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.CommunicationDevice;
-using Normevex.Core.Converters;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;

@@ -1,12 +1,10 @@
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.CoreModels;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
-using Normevex.Core.Shapes;
 using Newtonsoft.Json;
 using ProtoBuf;
 using System;

@@ -15,7 +15,7 @@ namespace Normevex.Core.Domain
 
     [DataContract]
     [ProtoContract]
-    public class HydroAsset : Record, IChild2, IViewSelectable, Setpoint.Core.Interfaces.INamed
+    public class HydroAsset : Record, IChild2, IViewSelectable, Normevex.Core.Interfaces.INamed
     {
         public const string PoleCountCheck = "PoleCountCheck";
         public const string InvalidPoleCountId = "InvalidPoleCount";

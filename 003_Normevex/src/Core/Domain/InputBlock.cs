@@ -1,9 +1,7 @@
 using Normevex.Core.Client;
-using Normevex.Core.Client.Extensions;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Client.Helpers.FunctionalSafety;
 using Normevex.Core.CommunicationDevice;
-using Normevex.Core.CommunicationDevice.DeviceSelector;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;

@@ -1,4 +1,3 @@
-using Normevex.Core.Helpers;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Extensions;

@@ -7,11 +7,8 @@ using System.Linq.Expressions;
 using System.Runtime.Serialization;
 using System.Windows;
 using Normevex.Core.Client;
-using Normevex.Core.Client.Configurations;
 using Normevex.Core.Client.Display;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.Client.Parser;
-using Normevex.Core.Client.Properties;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
@@ -27,7 +24,7 @@ namespace Normevex.Core.Domain
     [DataContract]
     [ProtoContract]
     [Aggregate]
-    public class Measurement : Record, IChild2, IChild3, INavigable, ITemplateRoot, Setpoint.Core.Interfaces.ITyped, IAsset, Setpoint.Core.Interfaces.INamed
+    public class Measurement : Record, IChild2, IChild3, INavigable, ITemplateRoot, Normevex.Core.Interfaces.ITyped, IAsset, Normevex.Core.Interfaces.INamed
     {
         public Measurement()
         {

@@ -2,7 +2,6 @@ using Autofac;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
-using Normevex.Core.Services.Interfaces;
 using SubSonic.Repository;
 using SubSonic.SqlGeneration.Schema;
 using System;
@@ -11,9 +10,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Linq.Expressions;
 using Normevex.Core.Extensions;
-using Normevex.Core.Services;
 using ProtoBuf;
-using Normevex.Core.Services.Serialization;
 
 namespace Normevex.Core.Domain
 {

@@ -7,7 +7,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using Normevex.Core.Extensions;
-using Normevex.Core.Services;
 using ProtoBuf;
 using SubSonic.SqlGeneration.Schema;
 

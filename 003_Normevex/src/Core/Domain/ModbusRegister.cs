@@ -1,7 +1,5 @@
-using Normevex.Core.Domain.Modbus;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Interfaces.Domain;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using System;

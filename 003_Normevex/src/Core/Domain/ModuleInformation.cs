@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Normevex.Core.Model.Meta;
 using System.Runtime.Serialization;
 using Normevex.Core.Extensions;
-using Normevex.Core.Data.Entity;
 using System.Linq;
 using protobuf_net = ProtoBuf;
 using Normevex.Core;

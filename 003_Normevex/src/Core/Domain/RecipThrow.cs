@@ -18,11 +18,12 @@ namespace Normevex.Core.Domain
     using System.Runtime.Serialization;
     using System.Reflection;
     using System.Text;
+    using Normevex.Core.Domain.CMS;
     /// <summary>
     /// The recipthrow.
     /// </summary>
     [DataContract, ProtoContract,Aggregate]
-    public class RecipThrow : Record, IChild2,ITemplateRoot,IViewSelectable,IAsset,Setpoint.Core.Interfaces.INamed
+    public class RecipThrow : Record, IChild2,ITemplateRoot,IViewSelectable,IAsset,Normevex.Core.Interfaces.INamed
     {
         public const string UnusedRecipThrowCheckError = "UnusedRecipThrowCheckError";
         public const string UnusedRecipThrowCheck = "UnusedRecipThrowCheck";

@@ -1,5 +1,4 @@
 using Normevex.Core.Interfaces;
-using Normevex.Core.Localization;
 using Normevex.Core.Model;
 using ProtoBuf;
 using System;

@@ -11,14 +11,11 @@ namespace Normevex.Core.Domain
     using System.Windows.Input;
 
     using Normevex.Core.Client.Helpers;
-    using Normevex.Core.Common;
     using Normevex.Core.Domain;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
     using Normevex.Core.Model;
     using Normevex.Core.Model.Meta;
-    using Normevex.Core.Model.Simulation;
-    using Normevex.Core.CommunicationDevice.DeviceSelector;
     using Normevex.Core.Client.Helpers.FunctionalSafety;
 
     using ProtoBuf;

@@ -4,7 +4,6 @@ using System.Windows;
 namespace Normevex.Core.Domain
 {
     using Normevex.Core.Client;
-    using Normevex.Core.Client.Display.Graphics;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
     using Normevex.Core.Model;

@@ -1,4 +1,3 @@
-using Normevex.Core.Domain.Attributes;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using System;

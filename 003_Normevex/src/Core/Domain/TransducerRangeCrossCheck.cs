@@ -4,6 +4,7 @@ namespace Normevex.Core.Domain
    using System.Linq;
    using Normevex.Core.Extensions;
    using Normevex.Core.Model;
+   using Normevex.Core.Interfaces;
 
    /// <summary>
    /// Base class for range checks.

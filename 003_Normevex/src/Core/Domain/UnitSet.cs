@@ -4,7 +4,6 @@ namespace Normevex.Core.Domain
     using Normevex.Core.Model;
     using Normevex.Core.Model.Meta;
     using ProtoBuf;
-    using Setpoint.Core.Interfaces.Serveralized;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -7,7 +7,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.Model.First;
 using ProtoBuf;
 using SubSonic.Core.Collections;
 using SubSonic.Extensions;

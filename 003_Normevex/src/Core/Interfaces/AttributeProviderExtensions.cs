@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Normevex.Core.DataAcquisition.Namespace;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
 

@@ -14,7 +14,7 @@ namespace Normevex.Core.Interfaces
         /// <summary>
         /// Unlike CreateVc8k, no port is passed here.
         /// </summary>
-        Setpoint.Core.Interfaces.HalfDomeProtocols CreateHalfDome(Guid rackId, string ipAddress);
+        Normevex.Core.Interfaces.HalfDomeProtocols CreateHalfDome(Guid rackId, string ipAddress);
     }
 
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Normevex.Core.Domain;
 
 namespace Normevex.Core.Interfaces
 {

@@ -1,5 +1,4 @@
 using Normevex.Core.Model;
-using Normevex.Core.Utilities;
 
 namespace Normevex.Core.Interfaces
 {

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Domain.RemoteConnector;
-using Normevex.Core.Facades;
-using Normevex.Core.Utilities.Concurrency;
 
 namespace Normevex.Core.Interfaces
 {

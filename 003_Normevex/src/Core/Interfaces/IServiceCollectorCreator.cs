@@ -1,6 +1,5 @@
 using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Domain.Service;
-using Normevex.Core.Utilities;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;

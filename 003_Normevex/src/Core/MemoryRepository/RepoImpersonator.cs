@@ -6,6 +6,7 @@ using SubSonic.Repository;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Setpoint.Core.Repository;
 
 namespace Normevex.Core.MemoryRepository
 {

@@ -5,7 +5,6 @@ using Autofac.Core;
 using Normevex.Core.Service;
 using Normevex.Core.Wcf;
 using Normevex.Core.Events;
-using Normevex.Core.Backup;
 using Normevex.Core.Interfaces;
 using Normevex.Core.CommunicationDevice;
 using System.Collections.Generic;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Normevex.Core.Domain;
 
 namespace Normevex.Core.Model
 {

@@ -20,7 +20,7 @@ using RemoteRackConnection = Setpoint.Core.Domain.RemoteRackConnection;
 
 namespace Normevex.Core.Model
 {
-    public class PreferenceModule : Module
+    public class PreferenceModule : Autofac.Module
     {
         /// <summary>
         /// The record types this store can hold; everything from FileRevision onward is needed for

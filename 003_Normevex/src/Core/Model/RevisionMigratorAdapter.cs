@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Domain.Local;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Extensions;

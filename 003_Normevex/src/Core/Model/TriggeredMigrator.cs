@@ -4,8 +4,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
-using Setpoint.Core.Domain.ActivityObjects;
-using Setpoint.Core.Domain.ActivityObjects.Templates;
 using Setpoint.Core.Model.MigrationRules;
 using Setpoint.Core.Model.ReferenceRecords;
 using System;

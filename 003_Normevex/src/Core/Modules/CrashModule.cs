@@ -8,7 +8,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
 using Normevex.Core.Service.Adapter.File;
-using Normevex.Core.Service.Adapter.File.WriterOperation;
 
 using TransducerType = Normevex.Core.Domain.TransducerType;
 using Database = Normevex.Core.Domain.CMS.Database;

@@ -8,7 +8,6 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Is;
 using Core = Normevex.Core;
 using Model = Normevex.Core.Model;
 using Normevex.Core.Repository;
@@ -22,7 +21,7 @@ namespace Normevex.Core.Modules
     /// Registers rack configuration validators, the device factory, the collection metadata store
     /// and the collection helpers named "Collection".
     /// </summary>
-    public class RackCollectionModule : Module
+    public class RackCollectionModule : Autofac.Module
     {
         private readonly bool isServiceSide;
         private readonly bool isFrontPanel;

@@ -6,7 +6,6 @@ using Normevex.Core.DataTranslator;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Service;
 using Normevex.Core.Service.Adapter;
-using Normevex.Core.Is;
 using Normevex.Core.Threading;
 
 namespace Normevex.Core.Modules

@@ -12,7 +12,6 @@ using Normevex.Core.CacheStore;
 using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Domain.SPM;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;

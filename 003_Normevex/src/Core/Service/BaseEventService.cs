@@ -2,9 +2,7 @@ namespace Normevex.Core.Service
 {
     using global::Common.Extensions;
 
-    using Normevex.Client.Helpers;
     using Normevex.Core.Client.Helpers;
-    using Normevex.Core.Client.Stores;
     using Normevex.Core.Domain;
     using Normevex.Core.Domain.CMS;
     using Normevex.Core.Extensions;

@@ -35,7 +35,7 @@ namespace Normevex.Core.Service
 
         public CMSDatabase(IBufferedDataRetrieval bufferedData, IFileTimeHelper fileNameTimeService,
             IFileTimeHelper fileContentTimeService, IBufferedDataWriterEvents writerEvents, 
-            Setpoint.Core.Interfaces.IArchiveReaderCreator archiveReaderCreator, string nameId)
+            Normevex.Core.Interfaces.IArchiveReaderCreator archiveReaderCreator, string nameId)
             : base(fileNameTimeService, fileContentTimeService, archiveReaderCreator, nameId)
         {
             this.bufferedData = bufferedData;

@@ -5,7 +5,6 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Interfaces.CMS;
 using Normevex.Core.Model;
 using System;
 using System.Collections.Concurrent;

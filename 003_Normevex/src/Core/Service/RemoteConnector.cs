@@ -2,11 +2,8 @@ using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Extensions;
 using Normevex.Core.Service.Adapter;
 using Normevex.Core.Cache;
-using Normevex.Core.Technical;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Wcf;
-using Normevex.Core.Security.Adapter;
-using Normevex.Core.Security.Protocol;
 
 using System;
 using System.Net.NetworkInformation;

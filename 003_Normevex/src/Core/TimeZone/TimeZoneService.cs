@@ -3,7 +3,6 @@ using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.Serializer;
 using System;
 using System.Collections.Generic;
 using System.Linq;

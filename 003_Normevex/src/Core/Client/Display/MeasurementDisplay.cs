@@ -7,7 +7,7 @@ using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Media;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.Client.SignalR;
+using Normevex.Core.TimeZone;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;

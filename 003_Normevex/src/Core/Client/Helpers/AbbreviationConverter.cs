@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using Normevex.Core.EventSynchronization;
 using Normevex.Core.Extensions;
 using System.Windows.Data;
 

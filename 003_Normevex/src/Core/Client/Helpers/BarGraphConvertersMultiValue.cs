@@ -6,7 +6,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using Normevex.Core.Domain;
 using Normevex.Core.Model;
-using Normevex.Core.Reports;
 using System.Windows.Shapes;
 using Autofac;
 using System.Windows.Controls;

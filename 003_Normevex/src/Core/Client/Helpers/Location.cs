@@ -1,10 +1,10 @@
-namespace Normevex.Core.Client.Helpers
+namespace Normevex.Core.Domain.CMS
 {
     /// <summary>
     /// Unit strings compared exactly against the bound unit in MultiDigitsConverter; changing case
     /// or symbols changes which rounding applies.
     /// </summary>
-    public abstract class Location
+    public partial class Location
     {
         #region UOM types
 

@@ -7,18 +7,6 @@ using Normevex.Core.Extensions;
 
 namespace Normevex.Core.Client.Helpers
 {
-    public enum VisConverter
-    {
-        // ReSharper disable once UnusedMember.Global
-        Bool,
-        // ReSharper disable once UnusedMember.Global
-        AnyString,
-        // ReSharper disable once UnusedMember.Global
-        AnyItems,
-        // ReSharper disable once UnusedMember.Global
-        EnumMask
-    }
-
     // ReSharper disable UnusedAutoPropertyAccessor.Global
     public class VisBinding : Binding
     {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Normevex.Core.Database;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
-using Normevex.Core.StringTable;
 using System.IO;
 using System.Linq;
 using System.Reflection;

@@ -6,7 +6,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service.Adapter;
 using Normevex.Core.Extensions;
-using Normevex.Core.ViewModels;
 
 namespace Normevex.Core.Client.ViewModels
 {

@@ -8,7 +8,6 @@ using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Service.Adapter;
-using Normevex.Core.ViewModels;
 
 namespace Normevex.Core.Client.ViewModels
 {

@@ -11,7 +11,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.ViewModels;
 
 namespace Normevex.Core.Client.ViewModels
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using Normevex.Core.DataRecords.Conventions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using ProtoBuf;

@@ -4,7 +4,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Extensions;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Service.Adapter;
-using Normevex.Core.Annotations;
 using Normevex.Core.Model;
 using Normevex.Core.Client.Helpers;
 using System.Runtime.Serialization;

@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using System.Runtime.Serialization;
 using Normevex.Core.Model.Meta;
 using SubSonic.SqlGeneration.Schema;
-using Normevex.Core.IoC;
 using ProtoBuf;
 
 namespace Normevex.Core.Domain.CMS

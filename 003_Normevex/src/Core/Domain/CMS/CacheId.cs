@@ -1,5 +1,4 @@
 using BKVibro.Network.Clients.Mqtt.SharedModels;
-using Normevex.Core.Data;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using System;

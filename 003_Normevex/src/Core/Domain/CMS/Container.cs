@@ -24,7 +24,7 @@ namespace Normevex.Core.Domain.CMS
 {
     [Serializable, DataContract, ProtoContract]
     public class Container : Record, IParent, IAssetParent, IChild2, IChild3, INavigable,
-        IScalable, Setpoint.Core.Interfaces.INamed, Setpoint.Core.Interfaces.INameId
+        IScalable, Normevex.Core.Interfaces.INamed, Normevex.Core.Interfaces.INameId
     {
 		private PlotTypes type;
         private Guid scaleId = Guid.Empty;

@@ -24,7 +24,7 @@ namespace Normevex.Core.Domain.CMS {
     [Serializable]
     [DataContract]
     [ProtoContract]
-    public class Location : Record, IParent, IAssetParent, INavigable, INamed, IDescribed {
+    public partial class Location : Record, IParent, IAssetParent, INavigable, INamed, IDescribed {
         #region Properties
 
         #region New Commands

@@ -1,7 +1,6 @@
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.Truncating;
 using Newtonsoft.Json;
 using SubSonic.Repository;
 using SubSonic.SqlGeneration.Schema;

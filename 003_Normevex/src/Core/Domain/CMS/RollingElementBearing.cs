@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Normevex.Utilities;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Extensions;

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Media;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.Client.NetworkExceptionHandling;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;

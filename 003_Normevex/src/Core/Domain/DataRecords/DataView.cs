@@ -6,11 +6,10 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using SubSonic.Repository;
-using Setpoint.Core.Client.Model;
 using SubSonic.SqlGeneration.Schema;
 using ProtoBuf;
 using DataFormat = ProtoBuf.DataFormat;
-using Module = Setpoint.Core.Domain.Module;
+using Module = Normevex.Core.Domain.Module;
 using Relay = Setpoint.Core.Domain.Relay;
 
 namespace Normevex.Core.Domain.DataRecords
@@ -21,7 +20,7 @@ namespace Normevex.Core.Domain.DataRecords
   /// </summary>
   [ DataContract ]
   [ ProtoContract ]
-  public class DataView: Record, Setpoint.Core.Interfaces.INamed
+  public class DataView: Record, Normevex.Core.Interfaces.INamed
   {
     /// <summary>
     /// Checked in order; the first flag set in Data.Status wins, so Bypass outranks danger, which

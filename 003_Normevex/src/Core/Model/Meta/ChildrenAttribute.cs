@@ -1,3 +1,4 @@
+using Normevex.Core.Domain;
 namespace Normevex.Core.Model.Meta
 {
 	public class ChildrenAttribute : RelationshipAttribute

@@ -11,7 +11,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Threading;
 using Normevex.Core.Wcf;
-using Normevex.Core.Wcf.Behaviors;
 using Setpoint.Core.Service.SetpointConnector;
 using SetpointConnector.Data;
 using BKVibro.Network.Clients.Mqtt;

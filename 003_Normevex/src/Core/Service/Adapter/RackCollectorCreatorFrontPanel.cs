@@ -7,7 +7,6 @@ using Normevex.Core.Collection;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Net.Protocol;
 
 namespace Normevex.Core.Service.Adapter
 {

@@ -9,8 +9,6 @@ using Normevex.Core.Domain.Service;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.Service.History;
-using Normevex.Core.Service.Scheduler;
 
 namespace Normevex.Core.Service.Adapter
 {

@@ -9,7 +9,6 @@ namespace Normevex.Core.Service.Adapter
     using Normevex.Core.Domain.DataRecords;
     using Normevex.Core.Domain.Service;
     using Normevex.Core.Events;
-    using Normevex.Core.Events.Data;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
     using Normevex.Core.Model;

@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using BKVibro.Common.Wcf;
 using Normevex.Core.Collection;
-using Normevex.Core.Common;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Service.FileTransfer;
 
 namespace Normevex.Core.Service.Adapter
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Extensions;
-using Normevex.Core.File;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Wcf;

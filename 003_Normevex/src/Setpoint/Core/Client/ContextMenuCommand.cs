@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Normevex.Core.Client;
-using Normevex.Core.EventSynchronization;
 using Normevex.Core.Interfaces;
 
 namespace Setpoint.Core.Client

@@ -9,6 +9,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Domain;
 using Normevex.Core.Client.Helpers;
+using Tordator.Core.Client;
 namespace Setpoint.Core.Client
 {
     public class ResourceUsageService : IClientService, IOverrangeDetector

@@ -1,11 +1,9 @@
 using Normevex.Core;
 using Normevex.Core.Client;
-using Normevex.Core.Client.Interfaces;
 using Normevex.Core.Client.ViewModels;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Jobs;
 using Normevex.Core.Model;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
-using Setpoint.Data;
 
 namespace Setpoint.Core.Domain
 {

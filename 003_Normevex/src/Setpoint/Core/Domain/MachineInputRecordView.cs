@@ -1,7 +1,6 @@
 using Normevex.Core;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
-using Normevex.Core.Instrumentation;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using ProtoBuf;

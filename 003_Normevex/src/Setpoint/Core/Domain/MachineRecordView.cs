@@ -15,7 +15,6 @@ namespace Setpoint.Core.Domain
 	using Normevex.Core.Extensions;
 	
 	using Normevex;
-	using Normevex.Core.Project;
 	
 	using SubSonic;
 	using SubSonic.Repository;

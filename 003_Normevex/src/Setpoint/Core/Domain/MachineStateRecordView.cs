@@ -1,6 +1,5 @@
 using Normevex.Core;
 using Normevex.Core.Extensions;
-using Normevex.Core.Instrumentation;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;

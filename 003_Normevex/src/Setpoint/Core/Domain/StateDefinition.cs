@@ -1,10 +1,8 @@
 using Normevex.Core;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
-using Normevex.Core.Instrumentation;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.Utilities;
 using ProtoBuf;
 using SubSonic.SqlGeneration.Schema;
 using System;

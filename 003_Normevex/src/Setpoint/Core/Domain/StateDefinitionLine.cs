@@ -1,6 +1,5 @@
 using Normevex.Core;
 using Normevex.Core.Domain;
-using Normevex.Core.Instrumentation;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using ProtoBuf;
@@ -8,7 +7,6 @@ using SubSonic.SqlGeneration.Schema;
 using System;
 using System.Linq;
 using System.Runtime.Serialization;
-using Normevex.Core.Utilities;
 
 namespace Setpoint.Core.Domain
 {

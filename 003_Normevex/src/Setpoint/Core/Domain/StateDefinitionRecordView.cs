@@ -8,7 +8,6 @@ using Normevex.Core.Attributes;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Extensions;
 using Normevex.Core;
-using Normevex.Core.Services;
 using Normevex.Core.Model.Meta;
 using ProtoBuf;
 using SubSonic.Repository;

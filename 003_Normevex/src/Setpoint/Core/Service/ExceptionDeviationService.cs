@@ -12,8 +12,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
-using Normevex.Core.Settings;
-using Normevex.Core.Settings.Configs;
 namespace Setpoint.Core.Service
 {
     /// <summary>

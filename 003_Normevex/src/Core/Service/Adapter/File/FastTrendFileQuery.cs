@@ -9,6 +9,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Threading;
+using Normevex.Core.Domain;
 
 namespace Normevex.Core.Service.Adapter.File
 {

@@ -10,11 +10,8 @@ using CsvHelper;
 using CsvHelper.Configuration;
 using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.EventSynchronization;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.NormevexData;
-using Setpoint.Core.Commands;
 
 namespace Setpoint.Core.Client.Commands
 {

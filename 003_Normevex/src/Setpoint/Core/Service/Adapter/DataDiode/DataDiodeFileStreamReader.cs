@@ -11,7 +11,6 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
     using Normevex.Core.Domain;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
-    using Normevex.Core.Messages;
     using Normevex.Core.Model;
     using ProtoBuf;
     using Setpoint.Core.Model;
