@@ -1,0 +1,10 @@
+namespace Normevex.Core.Interfaces
+{
+    /// <summary>
+    /// A record with a free-text description.
+    /// </summary>
+    public interface IDescribed
+    {
+        string Description { get; set; }
+    }
+}

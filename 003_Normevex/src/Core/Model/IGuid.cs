@@ -1,0 +1,10 @@
+namespace Normevex.Core.Model
+{
+    /// <summary>
+    /// A typed identifier that wraps a plain Guid.
+    /// </summary>
+    public interface IGuid
+    {
+        System.Guid RawGuid { get; }
+    }
+}

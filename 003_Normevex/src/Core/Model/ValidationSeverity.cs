@@ -1,0 +1,9 @@
+namespace Normevex.Core.Model
+{
+    public enum ValidationSeverity
+    {
+        Error,
+        Warning,
+        Information
+    }
+}
