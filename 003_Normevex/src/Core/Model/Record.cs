@@ -226,6 +226,55 @@ namespace Normevex.Core.Model
             Resolved.Clear();
         }
 
+        /// <summary>
+        /// Raises PropertyChanged for every property.
+        /// </summary>
+        public void NotifyAll()
+        {
+            Notify(string.Empty);
+        }
+
+        /// <summary>
+        /// Gives the store the current value of each property it watches, so the first change
+        /// reported afterwards is compared with these values.
+        /// </summary>
+        public void RegisterNotifyProperties()
+        {
+            if (Store == null)
+            {
+                return;
+            }
+
+            foreach (var name in Store.GetPropertyWatchList().ToList())
+            {
+                var property = GetType().GetProperty(name);
+                if (property != null && property.CanRead && property.GetIndexParameters().Length == 0)
+                {
+                    Store.RegisterInitialNotifyValue(this, property.GetValue(this, null), name);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Copies the stored values of a record of the same type into this one, through the
+        /// setters so the changes are notified; resolved values are dropped.
+        /// </summary>
+        public void UpdateProperties(Record source)
+        {
+            if (source == null || source.GetType() != GetType())
+            {
+                return;
+            }
+
+            foreach (var property in GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.IsDefined(typeof(DataMemberAttribute), true)))
+            {
+                property.SetValue(this, property.GetValue(source, null), null);
+            }
+
+            Clear();
+        }
+
         #endregion Change notification
 
         #region Resolving related records
@@ -352,6 +401,36 @@ namespace Normevex.Core.Model
         {
             var value = criteria.IsNotNullOrEmpty() ? GetType().GetProperty(criteria)?.GetValue(this, null) : null;
             return DisplayName + " " + value;
+        }
+
+        public Type GetRootType()
+        {
+            return GetRoot()?.GetType();
+        }
+
+        /// <summary>
+        /// The value at a property path such as "Meta.MaximumChannelPosition"; null when a step is
+        /// missing or null.
+        /// </summary>
+        public T Value<T>(string path)
+        {
+            object current = this;
+            foreach (var name in path.Split('.'))
+            {
+                var property = current?.GetType().GetProperty(name);
+                current = property?.GetValue(current, null);
+            }
+
+            return current is T value ? value : default(T);
+        }
+
+        /// <summary>
+        /// The value at the path named by the attribute of the given type on the property.
+        /// </summary>
+        public T Value<T>(string property, Type attributeType)
+        {
+            var meta = GetType().GetProperty(property)?.GetCustomAttributes(attributeType, true).OfType<IMetaValue>().FirstOrDefault();
+            return meta == null ? default(T) : Value<T>(meta.Name);
         }
 
         #endregion Record structure
