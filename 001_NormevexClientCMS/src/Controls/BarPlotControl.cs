@@ -13,6 +13,7 @@ using Normevex.Core.Client.ViewModel;
 using Normevex.Core.Client.Helpers;
 using System;
 using Normevex.Core.ViewModel;
+using Normevex.CoreDisplay.Controls;
 using LineStyle = Normevex.Core.Domain.CMS.LineStyle;
 
 namespace Normevex.Client.CMS.Controls

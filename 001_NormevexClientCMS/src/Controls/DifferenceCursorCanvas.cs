@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using Normevex.CoreDisplay.Controls;
 
 namespace Normevex.Client.CMS.Controls
 {

@@ -1,4 +1,4 @@
-using Normevex.Client.CMS.Controls.Automation;
+using Normevex.CoreDisplay.Controls.Automation;
 using Normevex.Client.CMS.Converters;
 using Normevex.Core;
 using Normevex.Core.Client;

@@ -1,6 +1,6 @@
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
-using Normevex.Client.CMS.Controls.Automation;
+using Normevex.CoreDisplay.Controls.Automation;
 
 namespace Normevex.Client.CMS.Controls
 {

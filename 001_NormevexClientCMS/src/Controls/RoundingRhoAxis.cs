@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Automation.Peers;
-using Normevex.Client.CMS.Controls.Automation;
+using Normevex.CoreDisplay.Controls.Automation;
 using Normevex.Core.Extensions;
 using Mindscape.WpfElements.Charting;
 

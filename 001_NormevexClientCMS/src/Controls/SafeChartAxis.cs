@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Media;
-using Normevex.Client.CMS.Controls.Automation;
+using Normevex.CoreDisplay.Controls.Automation;
 using Mindscape.WpfElements.Charting;
 
 namespace Normevex.Client.CMS.Controls

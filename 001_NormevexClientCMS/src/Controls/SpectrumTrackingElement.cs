@@ -6,6 +6,7 @@ using System.Windows.Input;
 using Mindscape.WpfElements.Charting;
 using Normevex.Core.Domain.CMS;
 using Normevex.Client.CMS.Controls.Cursors;
+using Normevex.CoreDisplay.Controls.Cursors;
 
 namespace Normevex.Client.CMS.Controls
 {

@@ -10,6 +10,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Protocols;
 using Normevex.Client.CMS.Commands;
 using Normevex.Core.Domain;
+using Normevex.CoreDisplay.Controls;
 
 namespace Normevex.Client.CMS.Controls
 {

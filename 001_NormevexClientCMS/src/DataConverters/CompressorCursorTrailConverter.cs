@@ -3,6 +3,7 @@ using System.Linq;
 using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
+using Normevex.CoreDisplay.DataConverters;
 
 namespace Normevex.Client.CMS.DataConverters
 {

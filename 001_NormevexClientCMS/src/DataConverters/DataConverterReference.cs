@@ -10,6 +10,7 @@ using Normevex.Core.Model.Meta;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.ExceptionHandling;
+using Normevex.CoreDisplay.DataConverters;
 
 namespace Normevex.Client.CMS.DataConverters
 {

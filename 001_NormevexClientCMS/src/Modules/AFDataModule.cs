@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Autofac;
 using Normevex.Core.Interfaces;
 using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
 using Normevex.CoreDisplay.DataSources;

@@ -1,7 +1,6 @@
 using Autofac;
 using Normevex.Client.CMS.Services;
-using Normevex.Client.CMS.ViewModels;
-using Normevex.Client.CMS.ViewModels.Audit;
+using Normevex.CoreDisplay.ViewModels.Audit;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;

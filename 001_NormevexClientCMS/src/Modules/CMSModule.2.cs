@@ -2,9 +2,11 @@ using Autofac;
 using Autofac.Core;
 using Normevex.Client.CMS.Migration;
 using Normevex.Client.CMS.PlotFactory;
+using Normevex.CoreDisplay.Plots;
 using Normevex.Client.CMS.PlotPlugin;
 using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Client.CMS.ViewModels.Connectors;
 using Normevex.Client.CMS.Windows;
 using Normevex.Client.ViewModels;
@@ -22,6 +24,7 @@ using Normevex.Core.Wcf;
 using Normevex.CoreDisplay.DataSources;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
 using Setpoint.Core.Model;
 using Setpoint.Core.Model.MigrationRules;
 using System;
@@ -33,6 +36,7 @@ using System.Windows;
 using Normevex.Client.CMS.Commands;
 using Normevex.Client.CMS.Controls.Cursors;
 using Normevex.Core.Client;
+using Normevex.CoreDisplay.Modules;
 
 namespace Normevex.Client.CMS.Modules
 {

@@ -1,12 +1,14 @@
 using Autofac;
-using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
 using System.Collections.Generic;
 using Normevex.Core.Client;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Client.CMS.PlotFactory;
+using Normevex.CoreDisplay.Factory;
 using Normevex.Client.CMS.PlotFactory.Traces;
+using Normevex.CoreDisplay.Factory.Traces;
 
 namespace Normevex.Client.CMS.Modules
 {

@@ -8,6 +8,8 @@ using System.Windows.Threading;
 using Autofac;
 using Normevex.Client.CMS.PlotPlugin;
 using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.Interfaces;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Client.CMS.Windows;
 using Normevex.Core.Client;
 using Normevex.Core.Extensions;

@@ -3,6 +3,7 @@ using Normevex.Client.CMS.Commands;
 using Normevex.Client.CMS.PlotPlugin;
 using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core.Client;
 using Normevex.Core.Client.ViewModels;
 using Normevex.Core.Domain.CMS;
@@ -17,7 +18,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
-using ITimeService = Normevex.CoreDisplay.Services.ITimeService;
+using ITimeService = Normevex.Core.Interfaces.ITimeService;
 
 namespace Normevex.Client.CMS.Modules
 {

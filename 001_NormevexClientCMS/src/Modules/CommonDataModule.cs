@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Autofac;
-using Normevex.Client.CMS.DataExporters;
+using Normevex.CoreDisplay.DataExporters;
 using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.ViewModels.Audit;
+using Normevex.CoreDisplay.ViewModels.Audit;
 using Normevex.Client.CMS.ViewModels.Export;
 using Normevex.Client.CMS.ViewModels.Import;
 using Normevex.Core.Client;

@@ -1,6 +1,6 @@
 using Autofac;
 using Normevex.Client.CMS.Services;
-using Normevex.Client.CMS.Services.Files;
+using Normevex.CoreDisplay.Files;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;

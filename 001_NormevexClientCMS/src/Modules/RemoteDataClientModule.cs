@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using Autofac;
 using Normevex.Client.CMS.Services;
-using Normevex.Client.CMS.Services.Files;
+using Normevex.CoreDisplay.Files;
 using Normevex.Client.CMS.ViewModels.Connectors;
 using Normevex.Client.CMS.ViewModels.Export;
 using Normevex.Client.CMS.Windows;

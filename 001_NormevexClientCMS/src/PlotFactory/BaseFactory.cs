@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Normevex.Client.CMS.DataConverters;
-using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.CoreDisplay.Asset;
 using Normevex.CoreDisplay.DataConverters;
 using Normevex.CoreDisplay.Interfaces;
@@ -16,6 +16,7 @@ using Setpoint.Core;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
+using Normevex.CoreDisplay.Plots;
 
 
 namespace Normevex.Client.CMS.PlotFactory

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Normevex.Client.CMS.DataConverters;
-using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
@@ -12,6 +12,7 @@ using Normevex.Core.Model;
 using Normevex.Core.Service;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.CoreDisplay.Services;
+using Normevex.CoreDisplay.Plots;
 using Strings = Setpoint.Core.Strings;
 
 namespace Normevex.Client.CMS.PlotFactory

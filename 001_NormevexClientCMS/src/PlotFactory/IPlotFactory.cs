@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Normevex.Core.Domain.CMS;
+using Normevex.CoreDisplay.Plots;
 
 namespace Normevex.Client.CMS.PlotFactory
 {

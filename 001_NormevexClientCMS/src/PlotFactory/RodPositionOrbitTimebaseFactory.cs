@@ -1,7 +1,9 @@
 using Normevex.Client.CMS.PlotFactory.Traces;
+using Normevex.CoreDisplay.Factory.Traces;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Services;
+using Normevex.CoreDisplay.Factory;
 
 namespace Normevex.Client.CMS.PlotFactory
 {

@@ -1,6 +1,6 @@
 using Autofac.Features.OwnedInstances;
 using Normevex.Client.CMS.DataConverters;
-using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
@@ -16,6 +16,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using Normevex.CoreDisplay.Plots;
 
 namespace Normevex.Client.CMS.PlotFactory
 {

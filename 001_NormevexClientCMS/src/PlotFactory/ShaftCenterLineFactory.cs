@@ -12,6 +12,7 @@ using Normevex.Core.Model;
 using Normevex.CoreDisplay.Services;
 using OSIsoft.AF.Asset;
 using Setpoint.Core;
+using Normevex.CoreDisplay.Plots;
 
 namespace Normevex.Client.CMS.PlotFactory
 {

@@ -13,7 +13,8 @@ using Normevex.Client.CMS.Extensions;
 using Normevex.Client.CMS.Services;
 using System.Collections.ObjectModel;
 using Normevex.CoreDisplay.Interfaces;
-using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
+using Normevex.CoreDisplay.Plots;
 
 namespace Normevex.Client.CMS.PlotFactory
 {

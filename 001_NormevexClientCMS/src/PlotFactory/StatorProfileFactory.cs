@@ -1,5 +1,5 @@
 using Normevex.Client.CMS.DataConverters;
-using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
@@ -10,6 +10,7 @@ using Normevex.CoreDisplay.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Normevex.CoreDisplay.Plots;
 
 namespace Normevex.Client.CMS.PlotFactory
 {

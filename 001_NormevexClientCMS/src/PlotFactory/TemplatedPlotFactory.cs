@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
@@ -9,6 +9,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Interfaces.Factory;
 using Normevex.Core.Model;
+using Normevex.CoreDisplay.Plots;
 
 namespace Normevex.Client.CMS.PlotFactory
 {

@@ -13,6 +13,7 @@ using Setpoint.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Normevex.CoreDisplay.Plots;
 
 namespace Normevex.Client.CMS.PlotFactory
 {

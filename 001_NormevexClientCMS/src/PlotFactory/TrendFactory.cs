@@ -16,6 +16,7 @@ using Normevex.CoreDisplay.Interfaces;
 using Setpoint.Core;
 using Setpoint.Core.Extensions;
 using Setpoint.Core.Service.Adapter;
+using Normevex.CoreDisplay.Plots;
 
 namespace Normevex.Client.CMS.PlotFactory
 {

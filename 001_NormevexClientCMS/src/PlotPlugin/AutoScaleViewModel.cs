@@ -15,6 +15,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 	using Normevex.Core.Search;
 	using Setpoint.Core;
 	using Setpoint.Core.Collections;
+	using Normevex.CoreDisplay.ViewModels;
 
 	public class AutoScaleViewModel : ViewModel<GeneralPreference>, IPlotContext, INameId
 	{

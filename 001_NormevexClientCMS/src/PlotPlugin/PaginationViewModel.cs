@@ -1,7 +1,8 @@
 using Normevex.Client.CMS.Commands;
 using Normevex.Client.CMS.PlotPlugin;
 using Normevex.Client.CMS.Services;
-using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.Interfaces;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Client.CMS.Widgets.Plot;
 using Normevex.Core;
 using Normevex.Core.Client;

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Normevex.Client.CMS.Commands;
 using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Domain;
@@ -16,7 +17,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Threading;
-using Normevex.CoreDisplay;
+using Normevex.Core.Client.Display;
 using Normevex.CoreDisplay.Services;
 
 namespace Normevex.Client.CMS.PlotPlugin

@@ -1,5 +1,5 @@
 using Normevex.Client.CMS.Commands;
-using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;

@@ -1,5 +1,6 @@
 using Normevex.Client.CMS.Commands;
 using Normevex.Client.CMS.PlotPlugin;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;

@@ -20,6 +20,7 @@ using Normevex.Core.Domain.Trend;
 using Normevex.Core.Domain.Utility;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
+using Normevex.CoreDisplay.Reports;
 namespace Normevex.Client.CMS.Reports
 {
     public class ExportBookmarkedPlots : ExportPlotsCommand

@@ -14,7 +14,9 @@ using Setpoint.Core;
 using System.IO;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Client.CMS.Commands;
+using Normevex.CoreDisplay.Reports;
 
 namespace Normevex.Client.CMS.Reports
 {

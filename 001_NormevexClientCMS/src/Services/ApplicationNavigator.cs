@@ -22,7 +22,7 @@ namespace Normevex.Client.CMS.Services
     using Normevex.Core.Threading;
     using Normevex.CoreDisplay.Interfaces;
     using Setpoint.Core;
-    using Normevex.CoreDisplay.Services;
+    using Setpoint.Core.Domain.CMS;
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true, MaxItemsInObjectGraph = int.MaxValue)]
     public partial class ApplicationNavigator : IApplicationNavigator, IService, IClientService

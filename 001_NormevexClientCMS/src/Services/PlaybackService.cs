@@ -14,6 +14,7 @@ using Normevex.Client.CMS.Commands;
 using Normevex.CoreDisplay.Helpers;
 using Normevex.CoreDisplay.Services;
 using Normevex.CoreDisplay.ViewModels;
+using Normevex.CoreDisplay.Interfaces;
 
 namespace Normevex.Client.CMS.Services
 {

@@ -11,7 +11,7 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Xml;
-using Normevex.Client.CMS.DataExporters;
+using Normevex.CoreDisplay.DataExporters;
 using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core;
 using Normevex.Core.Client;

@@ -15,6 +15,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Services;
 using Setpoint.Core;
+using Normevex.CoreDisplay.ViewModels;
 
 namespace Normevex.Client.CMS.ViewModels
 {

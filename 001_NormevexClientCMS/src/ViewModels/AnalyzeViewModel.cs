@@ -1,4 +1,4 @@
-using Normevex.Client.CMS.Services;
+using Normevex.CoreDisplay.Services;
 using Normevex.Core.Client;
 using System.Collections.Generic;
 

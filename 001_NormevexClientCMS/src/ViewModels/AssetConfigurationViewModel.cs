@@ -11,6 +11,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.CoreDisplay.ViewModels;
 
 namespace Normevex.Client.CMS.ViewModels
 {

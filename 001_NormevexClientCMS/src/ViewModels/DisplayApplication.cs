@@ -16,6 +16,7 @@ using Normevex.Client.CMS.ViewModels.Connectors;
 using Normevex.CoreDisplay.ViewModels.Trial;
 using Tordator.CoreDisplay.Configuration;
 using Normevex.CoreDisplay;
+using Normevex.CoreDisplay.ViewModels;
 
 namespace Normevex.Client.CMS.ViewModels
 {

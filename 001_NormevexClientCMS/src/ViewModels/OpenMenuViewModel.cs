@@ -9,6 +9,7 @@ using Normevex.Core.Model;
 using Normevex.Core.Client;
 using Normevex.Core.Extensions;
 using Normevex.Core;
+using Normevex.CoreDisplay.ViewModels;
 
 namespace Normevex.Client.CMS.ViewModels
 {

@@ -1,5 +1,5 @@
 using Normevex.Core.Client;
-using Normevex.CoreDisplay.Services;
+using Normevex.Core.Interfaces;
 using System;
 using Normevex.Core.Extensions;
 using System.IO;

@@ -8,7 +8,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Extensions;
-using Normevex.Client.CMS.PlotPlugin;
+using Normevex.CoreDisplay.ViewModels;
 
 namespace Normevex.Client.CMS.ViewModels
 {

@@ -21,6 +21,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Normevex.CoreDisplay.ViewModels;
 using UiClient = Normevex.Core.Client.UI;
 
 namespace Normevex.Client.CMS.ViewModels {

@@ -14,6 +14,7 @@ namespace Normevex.Client.CMS.ViewModels
 	using Normevex.Core.Interfaces;
 	using Normevex.Core.Model;
 	using Normevex.CoreDisplay.Interfaces;
+	using Normevex.CoreDisplay.ViewModels;
 
 	using Application = Normevex.Core.Client.UI;
 	using CoreGuid = Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>;

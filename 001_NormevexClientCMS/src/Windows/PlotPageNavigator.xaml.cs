@@ -1,5 +1,5 @@
 using System.Collections.ObjectModel;
-using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core.Client.Utilities;
 using System.Windows;
 using System.Windows.Controls;

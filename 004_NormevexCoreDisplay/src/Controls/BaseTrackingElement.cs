@@ -22,6 +22,7 @@ using Normevex.Core.Framework;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Controls;
 using Normevex.CoreDisplay.Controls.Cursors;
+using Normevex.Client.CMS.Controls.Cursors;
 using System.Collections;
 using System.Threading;
 using Mindscape.WpfElements.Charting;

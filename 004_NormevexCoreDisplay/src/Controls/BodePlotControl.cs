@@ -11,6 +11,7 @@ namespace Normevex.CoreDisplay.Controls
     using Core.Client;
     using Core.Client.Helpers;
     using Core.Domain.CMS;
+    using Normevex.Client.CMS.Controls;
 
     /// <summary>
     /// Bode plot that draws each trace twice: once as coloured state segments and once as a whole

@@ -1,6 +1,7 @@
 using Normevex.Core.Extensions;
 using System;
 using System.Windows;
+using Normevex.Client.CMS.Controls;
 
 namespace Normevex.CoreDisplay.Controls
 {

@@ -11,6 +11,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.ViewModels;
+using Normevex.Client.CMS.ViewModels;
 
 namespace Normevex.CoreDisplay.Controls
 {

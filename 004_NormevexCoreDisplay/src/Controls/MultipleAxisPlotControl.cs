@@ -1,3 +1,5 @@
+using Normevex.Client.CMS.Controls;
+
 namespace Normevex.CoreDisplay.Controls
 {
 	/// <summary>

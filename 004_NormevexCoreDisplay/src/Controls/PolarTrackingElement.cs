@@ -4,7 +4,7 @@ namespace Normevex.CoreDisplay.Controls
     using System.Collections.Generic;
     using System.Windows;
     using System.Windows.Controls;
-    using Normevex.CoreDisplay.Controls.Cursors;
+    using Normevex.Client.CMS.Controls.Cursors;
     using Normevex.CoreDisplay.Controls.EventSelectionAdorner;
     using Normevex.CoreDisplay.Controls.Strategies;
     using Normevex.Core;

@@ -12,6 +12,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 
 using System.Windows;
+using Normevex.Client.CMS.Controls;
 
 namespace Normevex.CoreDisplay.Controls
 {

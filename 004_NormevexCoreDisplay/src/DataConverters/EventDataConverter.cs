@@ -10,6 +10,7 @@ namespace Normevex.CoreDisplay.DataConverters
     using Normevex.Core.Interfaces;
     using Normevex.Core.Model;
     using Normevex.CoreDisplay.Interfaces;
+    using Normevex.Client.CMS.DataConverters;
 
     /// <summary>
     /// Converter that converts the results of a query in the CMS database into

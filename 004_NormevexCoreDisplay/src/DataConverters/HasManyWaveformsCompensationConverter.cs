@@ -5,6 +5,7 @@ using Normevex.Core.Domain.Spectral;
 using Normevex.Core.Extensions;
 using System;
 using System.Collections.Generic;
+using Normevex.Client.CMS.DataConverters;
 namespace Normevex.CoreDisplay.DataConverters
 {
     

@@ -7,6 +7,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Extensions;
+using Normevex.Client.CMS.DataConverters;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

@@ -13,6 +13,7 @@ using Normevex.Core.DataTranslator;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
+using Normevex.Client.CMS.DataConverters;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

@@ -11,6 +11,7 @@ namespace Normevex.CoreDisplay.DataConverters
 	using Normevex.Core.Domain.CMS;
 	using Normevex.Core.Extensions;
 	using Normevex.CoreDisplay.Interfaces;
+	using Normevex.Client.CMS.DataConverters;
 
 	/// <summary>
 	/// Builds synthetic orbit waveforms for channels A and B from the first filtered amplitude and

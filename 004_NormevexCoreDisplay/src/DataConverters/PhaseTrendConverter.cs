@@ -6,6 +6,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.CoreDisplay.Interfaces;
+using Normevex.Client.CMS.DataConverters;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

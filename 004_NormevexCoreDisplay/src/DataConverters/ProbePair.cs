@@ -3,6 +3,7 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using System;
+using Normevex.Client.CMS.DataConverters;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

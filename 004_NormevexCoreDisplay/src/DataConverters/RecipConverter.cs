@@ -8,6 +8,7 @@ using Normevex.CoreDisplay.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Normevex.Client.CMS.DataConverters;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

@@ -9,6 +9,7 @@ using Normevex.Core.DataTranslator;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.DataConverters;
+using Normevex.Client.CMS.DataConverters;
 using System.Windows.Media;
 
 namespace Normevex.CoreDisplay.DataConverters

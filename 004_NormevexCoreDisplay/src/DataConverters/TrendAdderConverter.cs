@@ -9,6 +9,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Windows.Media;
+using Normevex.Client.CMS.DataConverters;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

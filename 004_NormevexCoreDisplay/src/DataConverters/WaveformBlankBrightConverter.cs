@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media;
+using Normevex.Client.CMS.DataConverters;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

@@ -8,6 +8,7 @@ using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core.Interfaces;
 using System;
 using Normevex.Core.Domain;
+using Normevex.Client.CMS.DataConverters;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

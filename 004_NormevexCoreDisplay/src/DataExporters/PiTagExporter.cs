@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
+using Normevex.CoreDisplay.Adapter;
 using Normevex.Core.Extensions;
 using Normevex.CoreDisplay.Adapter.AF;
 using OSIsoft.AF.PI;

@@ -12,6 +12,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
 
 namespace Normevex.CoreDisplay.DataSources{
     /// <summary>

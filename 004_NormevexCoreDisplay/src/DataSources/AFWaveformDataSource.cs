@@ -14,6 +14,7 @@ using Normevex.Core.Model;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.Data;
 using OSIsoft.AF.PI;

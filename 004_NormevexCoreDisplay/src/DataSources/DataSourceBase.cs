@@ -13,6 +13,7 @@ using Normevex.Core.Model;
 using Normevex.Core.Threading;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
 using Setpoint.Core.Extensions;
 using System.Threading;
 using Normevex.Core.Domain.CMS;

@@ -14,6 +14,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Threading;
 using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
 
 namespace Normevex.CoreDisplay.DataSources
 {

@@ -11,7 +11,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Setpoint.Core.Extensions;
-using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
 
 namespace Normevex.CoreDisplay.DataSources
 {

@@ -9,9 +9,10 @@ using Normevex.Core.Graph;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Extensions;
-using Normevex.CoreDisplay.Model;
+using Normevex.Client.CMS.DataConverters;
 using Normevex.CoreDisplay.Plots;
 using Normevex.CoreDisplay.ViewModels;
+using Normevex.Client.CMS.PlotFactory;
 
 namespace Normevex.CoreDisplay.Factory {
     #region AirGap Factory

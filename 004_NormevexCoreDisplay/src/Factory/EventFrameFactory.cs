@@ -5,11 +5,12 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Service;
-using Normevex.CoreDisplay.Model;
+using Normevex.Client.CMS.DataConverters;
 using Normevex.CoreDisplay.Plots;
 using System.Linq;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
+using Normevex.Client.CMS.PlotFactory;
 
 namespace Normevex.CoreDisplay.Factory
 {

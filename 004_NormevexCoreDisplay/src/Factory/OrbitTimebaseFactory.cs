@@ -7,9 +7,11 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Factory.Traces;
-using Normevex.CoreDisplay.Model;
+using Normevex.Client.CMS.PlotFactory.Traces;
+using Normevex.Client.CMS.DataConverters;
 using Normevex.CoreDisplay.Plots;
 using Normevex.CoreDisplay.ViewModels;
+using Normevex.Client.CMS.PlotFactory;
 
 namespace Normevex.CoreDisplay.Factory
 {

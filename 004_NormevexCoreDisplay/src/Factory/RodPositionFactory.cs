@@ -6,6 +6,7 @@ using Normevex.CoreDisplay.Plots;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Normevex.Client.CMS.PlotFactory;
 
 
 namespace Normevex.CoreDisplay.Factory

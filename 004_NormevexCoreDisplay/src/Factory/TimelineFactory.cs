@@ -5,9 +5,10 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.CoreDisplay.Model;
+using Normevex.Client.CMS.DataConverters;
 using Normevex.CoreDisplay.Plots;
 using Normevex.CoreDisplay.ViewModels;
+using Normevex.Client.CMS.PlotFactory;
 
 namespace Normevex.CoreDisplay.Factory
 {

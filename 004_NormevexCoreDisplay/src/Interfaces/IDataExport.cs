@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Normevex.Core.Domain.CMS;
-using Normevex.CoreDisplay.Services;
+using Normevex.Core.Interfaces;
 
 namespace Normevex.CoreDisplay.Interfaces
 {

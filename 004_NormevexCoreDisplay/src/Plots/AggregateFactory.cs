@@ -9,7 +9,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.CoreDisplay.Interfaces;
+using Normevex.Client.CMS.PlotFactory;
 using NormevexAFElementType = Normevex.Core.Interfaces.NormevexAFElementType;
 
 namespace Normevex.CoreDisplay.Plots

@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Normevex.Client.CMS.Reports;
 namespace Normevex.CoreDisplay.Reports
 {
     public class OpenXmlReportBase

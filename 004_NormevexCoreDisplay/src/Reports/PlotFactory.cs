@@ -1,7 +1,6 @@
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
-using Normevex.CoreDisplay.Factory;
-using Normevex.CoreDisplay.Interfaces;
+using Normevex.Client.CMS.PlotFactory;
 using Normevex.CoreDisplay.Plots;
 using System;
 using System.Collections.Generic;

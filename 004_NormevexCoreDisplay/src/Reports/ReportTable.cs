@@ -2,6 +2,7 @@ using System;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using Normevex.Client.CMS.Reports;
 
 namespace Normevex.CoreDisplay.Reports
 {

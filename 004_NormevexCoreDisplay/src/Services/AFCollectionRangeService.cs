@@ -10,7 +10,6 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.CoreDisplay.Annotations;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.CoreDisplay.Interfaces;
 using OSIsoft.AF.Asset;

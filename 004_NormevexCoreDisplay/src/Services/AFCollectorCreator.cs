@@ -16,6 +16,7 @@ using Normevex.CoreDisplay.Adapter.AF;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core.Collection;
 using Exocortex.DSP;
+using Normevex.Core.Service;
 
 namespace Normevex.CoreDisplay.Services
 {

@@ -13,6 +13,7 @@ using Normevex.Core.Service;
 using System.Runtime.CompilerServices;
 using Normevex.Core.Client.Helpers;
 using Microsoft.Win32.SafeHandles;
+using Normevex.Client.CMS.Services;
 
 namespace Normevex.CoreDisplay.Services
 {

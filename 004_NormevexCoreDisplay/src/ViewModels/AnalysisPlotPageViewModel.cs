@@ -1,5 +1,7 @@
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
+using Normevex.Client.CMS.PlotPlugin;
+using Normevex.Client.CMS.ViewModels;
 
 namespace Normevex.CoreDisplay.ViewModels
 {

@@ -9,6 +9,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Client.CMS.ViewModels;
 
 namespace Normevex.CoreDisplay.ViewModels
 {

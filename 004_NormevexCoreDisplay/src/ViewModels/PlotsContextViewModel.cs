@@ -9,6 +9,7 @@ using Normevex.Core.Extensions;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using Normevex.Client.CMS.PlotPlugin;
 
 namespace Normevex.CoreDisplay.ViewModels
 {

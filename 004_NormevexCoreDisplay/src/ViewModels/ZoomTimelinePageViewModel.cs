@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
+using Normevex.Client.CMS.PlotPlugin;
+using Normevex.Client.CMS.ViewModels;
 
 namespace Normevex.CoreDisplay.ViewModels
 {

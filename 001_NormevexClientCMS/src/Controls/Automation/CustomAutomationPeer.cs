@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Automation.Peers;
+using Normevex.CoreDisplay.Controls.Automation;
 
 namespace Normevex.Client.CMS.Controls.Automation
 {

@@ -1,6 +1,7 @@
 using System.Windows.Automation.Peers;
 using Mindscape.WpfElements;
 using Mindscape.WpfElements.Charting;
+using Normevex.CoreDisplay.Controls.Automation;
 
 namespace Normevex.Client.CMS.Controls.Automation
 {

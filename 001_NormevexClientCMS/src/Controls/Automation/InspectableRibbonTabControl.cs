@@ -1,5 +1,6 @@
 using System.Windows.Automation.Peers;
 using Fluent;
+using Normevex.CoreDisplay.Controls.Automation;
 
 namespace Normevex.Client.CMS.Controls.Automation
 {

@@ -6,6 +6,7 @@ using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
 using Mindscape.WpfElements.Charting;
+using Normevex.CoreDisplay.Controls.Cursors;
 
 namespace Normevex.Client.CMS.Controls.Cursors
 {

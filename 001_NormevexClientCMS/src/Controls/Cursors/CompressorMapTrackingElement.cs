@@ -1,3 +1,5 @@
+using Normevex.CoreDisplay.Controls.Cursors;
+
 namespace Normevex.Client.CMS.Controls.Cursors
 {
     /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using Normevex.Core.Client;
-using Normevex.CoreDisplay.Services;
+using Normevex.Core.Interfaces;
 
 namespace Normevex.Client.CMS.Controls.Cursors
 {

@@ -9,6 +9,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Model;
 using System.Windows;
 using Normevex.Client.CMS.Controls.Cursors;
+using Normevex.CoreDisplay.Controls.Cursors;
 
 namespace Normevex.Client.CMS.Controls.Cursors
 {

@@ -10,6 +10,7 @@ using Normevex.Core.Model;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Forms;
 using Normevex.CoreDisplay.ViewModels;
+using Normevex.Client.CMS.PlotPlugin;
 using Normevex.Core.Client.ToolPanes;
 
 namespace Normevex.PlotPlugin

@@ -10,6 +10,7 @@ using Normevex.Client.CMS.DataConverters;
 using Normevex.Core.Model;
 using Normevex.Core.Domain.Controls;
 using Normevex.Core.Client.Helpers;
+using Normevex.CoreDisplay.Factory.Traces;
 
 namespace Normevex.Client.CMS.PlotFactory.Traces
 {

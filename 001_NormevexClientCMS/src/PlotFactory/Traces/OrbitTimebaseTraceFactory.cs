@@ -2,6 +2,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Client.CMS.DataConverters;
+using Normevex.CoreDisplay.Factory.Traces;
 
 namespace Normevex.Client.CMS.PlotFactory.Traces
 {

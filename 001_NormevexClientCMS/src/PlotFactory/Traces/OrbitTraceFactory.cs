@@ -3,13 +3,15 @@ using System.Collections.Generic;
 using static System.Convert;
 using System.Linq;
 using Normevex.Client.CMS.DataConverters;
-using Normevex.Client.CMS.ViewModels;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
+using Normevex.CoreDisplay.Factory;
+using Normevex.CoreDisplay.Factory.Traces;
 
 namespace Normevex.Client.CMS.PlotFactory.Traces {
   public class OrbitTraceFactory {

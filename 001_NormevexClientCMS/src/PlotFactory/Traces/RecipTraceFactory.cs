@@ -7,6 +7,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.CoreDisplay.Factory.Traces;
 
 namespace Normevex.Client.CMS.PlotFactory.Traces
 {

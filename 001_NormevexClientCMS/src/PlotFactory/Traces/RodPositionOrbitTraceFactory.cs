@@ -5,6 +5,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.CoreDisplay.Factory.Traces;
 using Scale = Normevex.Core.Domain.CMS.Scale;
 using TraceTypes = Normevex.Core.Domain.CMS.TraceTypes;
 

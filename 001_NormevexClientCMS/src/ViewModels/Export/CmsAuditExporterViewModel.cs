@@ -7,8 +7,9 @@ using Normevex.CoreDisplay.Interfaces;
 using System.Threading;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain.CMS;
-using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
 using Setpoint.Core;
+using Normevex.CoreDisplay.ViewModels.Export;
 
 #endregion
 

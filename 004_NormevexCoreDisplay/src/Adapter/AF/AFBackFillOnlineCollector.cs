@@ -15,7 +15,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
-using Normevex.CoreDisplay.Services;
+using Normevex.Core.Service;
 using OSIsoft.AF;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.Data;

@@ -5,6 +5,7 @@ using System.Linq.Expressions;
 
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
+using Normevex.Client.CMS.Controls.Cursors;
 
 namespace Normevex.CoreDisplay.Controls.Cursors
 {

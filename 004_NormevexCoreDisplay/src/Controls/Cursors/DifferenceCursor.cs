@@ -6,6 +6,7 @@ using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Setpoint.Core.Domain.CMS;
+using Normevex.Client.CMS.Controls.Cursors;
 
 namespace Normevex.CoreDisplay.Controls.Cursors
 {

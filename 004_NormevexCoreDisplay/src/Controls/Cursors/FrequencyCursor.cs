@@ -1,5 +1,6 @@
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
+using Normevex.Client.CMS.Controls.Cursors;
 
 namespace Normevex.CoreDisplay.Controls.Cursors
 {

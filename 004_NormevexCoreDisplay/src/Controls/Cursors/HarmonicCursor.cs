@@ -7,6 +7,8 @@ using Normevex.Core.Client.Display;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core;
 using Normevex.Core.Interfaces;
+using Normevex.Client.CMS.Controls;
+using Normevex.Client.CMS.Controls.Cursors;
 
 namespace Normevex.CoreDisplay.Controls.Cursors
 {

@@ -6,6 +6,8 @@ using System.Windows.Media;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Setpoint.Core.Domain.CMS;
+using Normevex.Client.CMS.Controls;
+using Normevex.Client.CMS.Controls.Cursors;
 
 namespace Normevex.CoreDisplay.Controls.Cursors
 {

@@ -10,6 +10,7 @@ using Normevex.Core.Extensions;
 using Normevex.CoreDisplay.ViewModels;
 using Normevex.CoreDisplay.Controls.Markers;
 using Normevex.CoreDisplay.Controls.Freq;
+using Normevex.Client.CMS.Controls.Cursors;
 
 namespace Normevex.CoreDisplay.Controls.Cursors
 {

@@ -7,7 +7,8 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.CoreDisplay.Model;
+using Normevex.Client.CMS.DataConverters;
+using Normevex.Client.CMS.PlotFactory.Traces;
 
 namespace Normevex.CoreDisplay.Factory.Traces
 {

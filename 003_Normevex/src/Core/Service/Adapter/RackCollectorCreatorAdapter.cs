@@ -6,6 +6,7 @@ using Normevex.Core.Client;
 using Normevex.Core.Client.Controls;
 using Normevex.Core.Collection;
 using Normevex.Core.Domain.CMS;
+using Normevex.CoreDisplay.Adapter;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
