@@ -59,7 +59,7 @@ namespace Normevex.CoreDisplay.Factory
             {
                 if (this.context != contextId)
                 {
-                    Log.AtInfo("LocationCache::Changing Location from {0} to {1}".Fmt(this.context, contextId));
+                    Log.AtInfo("LocationCache::Changing Location from {0} to {1}".FormatWith(this.context, contextId));
 
                     ClearCache();
                     this.context = contextId;

@@ -55,7 +55,7 @@ namespace Normevex.Client.CMS.Services.Files
             {
                 // Any failure while opening is logged and reported as a false return rather than
                 // thrown to the caller.
-                ex.Log("Opening remote connection {0} failed".F(source.ConnectionString));
+                ex.Log("Opening remote connection {0} failed".FormatWith(source.ConnectionString));
             }
             return openedFile;
         }

@@ -107,6 +107,16 @@ namespace Normevex.Core.Extensions
             return predicate;
         }
 
+        public static bool Unless(this bool predicate, Action actionUnless)
+        {
+            if (!predicate) {
+                actionUnless();
+            }
+            return predicate;
+        }
+
+        public static Guid GenerateGuid() => Guid.NewGuid();
+
         public static T GetRandomItem<T>(this IList<T> items)
         {
             return GetRandomItem(items, Rand);

@@ -1,6 +1,7 @@
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Meta = Normevex.Core.Model.Meta;
 using Normevex.Core.Truncating;
 using Newtonsoft.Json;
 using SubSonic.Repository;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Meta = Normevex.Core.Model.Meta;
 using ProtoBuf;
 using System.Runtime.Serialization;
 using Normevex.Core.Extensions;

@@ -8,7 +8,7 @@ namespace Normevex.Core.Domain.DataRecords
     using System.Runtime.Serialization;
     using System.Windows;
     using Interfaces;
-    using Meta;
+    using Model.Meta;
     using Model;
     using ProtoBuf;
     using SubSonic.SqlGeneration.Schema;
