@@ -966,6 +966,15 @@ namespace Normevex.Core.Domain
         UserOff,
     }
 
+    /// <summary>
+    /// A setpoint's severity as its SeverityId stores it; the values match Severity.
+    /// </summary>
+    public enum SetPointSeverityType
+    {
+        Danger = 1,
+        Alert = 2,
+    }
+
     public enum Severity
     {
         Alarm,
@@ -1037,6 +1046,15 @@ namespace Normevex.Core.Domain
 		Thermocouple,
 		RTD,
 		NotApplicable
+	}
+
+	/// <summary>
+	/// Which side the transducer is mounted on, seen against the shaft's rotation.
+	/// </summary>
+	public enum TransducerLocation
+	{
+		Same,
+		Opposite,
 	}
 
 	public enum TransducerPower

@@ -41,7 +41,11 @@ namespace Normevex.Core.Domain.Service
     {
         NA = 0,
         Pass = 1,
-        Fail = 2
+        Fail = 2,
+        Warning = 3,
+        NotApplicable = NA,
+        Success = Pass,
+        Failure = Fail
     }
 
 }
