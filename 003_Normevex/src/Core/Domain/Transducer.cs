@@ -70,7 +70,6 @@ namespace Normevex.Core.Domain
 
         [DataMember]
         [ProtoMember(4)]
-        [Model.Meta.ScaleType("", UseMetadata = true)]
         public Guid UnitId
         {
             get { return unitId; }
