@@ -1,4 +1,3 @@
-using SetpointConnector.Data.Protocol;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -6,9 +6,7 @@ using System.Runtime.Serialization;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 
-using DCALsDatabase;
 
-using BKVibro.Utils;
 using ProtoBuf;
 
 namespace Normevex.Core.Domain

@@ -13,7 +13,6 @@ namespace Normevex.Core.Domain
     using Normevex.Core.Client;
     using Normevex.Core.Client.Helpers;
     using Interfaces;
-    using Libraries;
     using SubSonic.SqlGeneration.Schema;
     using System.Runtime.Serialization;
     using System.Reflection;

@@ -12,14 +12,12 @@ namespace Normevex.Core.Events {
   using TimeZone;
   using System.Threading;
   using System.Timers;
-  using CommLibrary.Constants;
   using Extensions;
   using Interfaces;
   using Timer = System.Timers.Timer;
   using ServiceBehavior = System.ServiceModel.ServiceBehaviorAttribute;
   using System.Diagnostics.CodeAnalysis;
   using Wcf;
-  using Sts.Utility;
 
   [ServiceBehavior(
     InstanceContextMode = InstanceContextMode.PerSession,

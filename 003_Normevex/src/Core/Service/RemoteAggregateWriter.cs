@@ -20,7 +20,6 @@ using Normevex.Core.Service.Database;
 using Normevex.Core.Service.DataIntegrity;
 using Normevex.Core.Service.Integrations;
 using BKVibro.Network.Clients.Mqtt;
-using BKVibro.Network.JsonRpc;
 using BKVibro.Network.MqttApi;
 using log4net;
 using Newtonsoft.Json;

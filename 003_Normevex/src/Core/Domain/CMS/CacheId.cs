@@ -1,4 +1,3 @@
-using BKVibro.Network.Clients.Mqtt.SharedModels;
 using Normevex.Core.Data;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;

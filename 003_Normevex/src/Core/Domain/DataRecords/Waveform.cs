@@ -12,7 +12,6 @@ namespace Normevex.Core.Domain.DataRecords
     using Model;
     using ProtoBuf;
     using SubSonic.SqlGeneration.Schema;
-    using Connector.Data;
     using Interfaces;
     using Normevex.Core.Interfaces;
     using Normevex.Core.Extensions;

@@ -24,7 +24,6 @@ namespace Setpoint.Core.Domain
 	using Microsoft.CSharp;
 
 	using ProtoBuf;
-	using Monitor.Core.Model;
 	using Normevex.Core.Extensions;
 	using SubSonic.DataProviders;
 	using SubSonic.SqlGeneration;

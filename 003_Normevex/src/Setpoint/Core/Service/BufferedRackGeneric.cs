@@ -13,7 +13,7 @@ using Normevex.Core.Model;
 using Normevex.Core.Utilities;
 using Newtonsoft.Json;
 using ProtoBuf;
-using SetpointConnector.Data.DeviceConfig;
+using DeviceType = SetpointConnector.Data.DeviceConfig.DeviceType;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -427,7 +427,7 @@ using Normevex.Core.Service.Adapter;
                         // the VCM3 devices and once for the BKWBox devices.
                         var licenseTrackerDataTask = licenseClient.GetLicenseTrackerData();
 
-                        List<LicenseTrackerData> vcm3TrackerData = licenseTrackerDataTask.Result.Where(x => x.DeviceType == SetpointConnector.Data.DeviceConfig.DeviceType.VCM3).ToList();
+                        List<LicenseTrackerData> vcm3TrackerData = licenseTrackerDataTask.Result.Where(x => x.DeviceType == global::SetpointConnector.Data.DeviceConfig.DeviceType.VCM3).ToList();
                         var vcm3DevicesStatusesList = GetVcm3DevicesStatuses(license, vcm3TrackerData, componentName, deviceId);
                         statusList.AddRange(vcm3DevicesStatusesList);
 
@@ -454,7 +454,7 @@ using Normevex.Core.Service.Adapter;
                         // setup is fetched with a blocking call, one after another.
                         var configuredSerials = setupClient.GetSetupList().Result
                             .Select(id => setupClient.GetSetup(id).Result)
-                            .Where(d => d != null && d.DeviceType == SetpointConnector.Data.DeviceConfig.DeviceType.BKWBox)
+                            .Where(d => d != null && d.DeviceType == global::SetpointConnector.Data.DeviceConfig.DeviceType.BKWBox)
                             .Where(d => d.Modules.Any(m => m.Channels.Any()))
                             .Select(x => x.SerialNumber)
                             .ToList();
@@ -463,7 +463,7 @@ using Normevex.Core.Service.Adapter;
                         // with the latest last contact is kept per serial; the checks below then
                         // see at most one entry per sensor.
                         List<LicenseTrackerData> wirelessTrackerData = licenseTrackerDataTask.Result
-                            .Where(x => x.DeviceType == SetpointConnector.Data.DeviceConfig.DeviceType.BKWBox)
+                            .Where(x => x.DeviceType == global::SetpointConnector.Data.DeviceConfig.DeviceType.BKWBox)
                             .GroupBy(x => x.SerialNumber)
                             .Select(group => group.OrderByDescending(x => x.TimeOfLastContact).First())
                             .ToList();

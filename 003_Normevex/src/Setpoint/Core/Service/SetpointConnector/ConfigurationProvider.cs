@@ -20,7 +20,7 @@ namespace Setpoint.Core.Service.SetpointConnector
         public static string CustomerConfigurationFilePath => Path.
             Combine(ConfigurationFolder, "Customer.Configuration.json");
 
-        public NorsaVex.Common.Interfaces.IJsonSerializer JsonSerializer { get; set; }
+        public BKVibro.Common.Interfaces.IJsonSerializer JsonSerializer { get; set; }
 
         public IFile File { get; set; }
 
