@@ -12,7 +12,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Repository;
 using BKVibro.Network.Clients.Mqtt;
-using BKVibro.Network.JsonRpc;
 using BKVibro.Network.MqttApi;
 using log4net;
 using Newtonsoft.Json;

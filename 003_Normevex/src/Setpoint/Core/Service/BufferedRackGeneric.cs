@@ -10,7 +10,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Newtonsoft.Json;
 using ProtoBuf;
-using SetpointConnector.Data.DeviceConfig;
+using DeviceType = SetpointConnector.Data.DeviceConfig.DeviceType;
 using System;
 using System.Collections.Generic;
 using System.IO;
