@@ -27,7 +27,7 @@ namespace Normevex.Client.CMS.Reports
     /// to set Count, then a RunStep that is called once per step inside the writer returned by
     /// InitializeWriter.
     /// </summary>
-    public abstract class FileCommandBase : Core.Client.ViewModel, Core.Interfaces.IClientService, Setpoint.Core.Interfaces.IProgressViewModel
+    public abstract class FileCommandBase : Core.Client.ViewModel, Core.Interfaces.IClientService, Normevex.Core.Interfaces.IProgressViewModel
     {
         /// <summary>
         /// Smallest width and height, in the same units SetContext receives, that the report viewer

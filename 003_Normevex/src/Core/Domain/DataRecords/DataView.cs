@@ -10,7 +10,7 @@ using SubSonic.SqlGeneration.Schema;
 using ProtoBuf;
 using DataFormat = ProtoBuf.DataFormat;
 using Module = Normevex.Core.Domain.Module;
-using Relay = Setpoint.Core.Domain.Relay;
+using Relay = Normevex.Core.Domain.Relay;
 
 namespace Normevex.Core.Domain.DataRecords
 {

@@ -5,6 +5,7 @@ using System.Runtime.Serialization;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Core.Model.Meta;
 using ProtoBuf;
 using SubSonic.SqlGeneration.Schema;
 

@@ -195,4 +195,97 @@ namespace Normevex.Core.Domain.Service
             };
         }
     }
+
+    /// <summary>
+    /// The device connection group of a rack or other Setpoint device: name, type and collection
+    /// flag, with its address, port, whether it needs the connection protocols, and its rack set
+    /// file. Address and port start empty and zero.
+    /// </summary>
+    public class SetpointDeviceConnectionAttributes : DeviceConnectionAttributes
+    {
+        private readonly bool needsConnectionProtocols;
+
+        public SetpointDeviceConnectionAttributes(DeviceType devType, string devName, bool isEnabled, bool needsProtocols)
+            : base(devType, devName, isEnabled)
+        {
+            needsConnectionProtocols = needsProtocols;
+        }
+
+        public override IList<Tuple<string, string, DataType, object, string>> GetDefaultAttributes()
+        {
+            var attributes = base.GetDefaultAttributes();
+            attributes.Add(Tuple.Create("DeviceIPAddress", "IP Address", DataType.String, (object)string.Empty, "DeviceConnectionCategory"));
+            attributes.Add(Tuple.Create("DevicePort", "Port", DataType.Int, (object)0, "DeviceConnectionCategory"));
+            attributes.Add(Tuple.Create("DeviceNeedsConnectionProtocols", "Needs Connection Protocols", DataType.Bool, (object)needsConnectionProtocols, "DeviceConnectionCategory"));
+            attributes.Add(Tuple.Create("RackSetFile", "Rack Set File", DataType.String, (object)string.Empty, "DeviceConnectionCategory"));
+            return attributes;
+        }
+    }
+
+    /// <summary>
+    /// How a device's data is collected; both flags start false.
+    /// </summary>
+    public class DeviceCollectionAttributes : AdapterAttributes
+    {
+        public override IList<Tuple<string, string, DataType, object, string>> GetDefaultAttributes()
+        {
+            return new List<Tuple<string, string, DataType, object, string>>()
+            {
+                Tuple.Create("SetTimeEnabled", "Set Time", DataType.Bool, (object)false, "DeviceCollectionCategory"),
+                Tuple.Create("AdaptiveCompressionEnabled", "Adaptive Compression", DataType.Bool, (object)false, "DeviceCollectionCategory"),
+            };
+        }
+    }
+
+    /// <summary>
+    /// The AF server and database the data is shared to. The root path starts empty and test
+    /// stand mode off.
+    /// </summary>
+    public class AFConnectionAttributes : AdapterAttributes
+    {
+        private readonly string afServerName;
+        private readonly string afDatabaseName;
+        private readonly bool isAfActive;
+
+        public AFConnectionAttributes(string serverName, string databaseName, bool isActive)
+        {
+            afServerName = serverName;
+            afDatabaseName = databaseName;
+            isAfActive = isActive;
+        }
+
+        public override IList<Tuple<string, string, DataType, object, string>> GetDefaultAttributes()
+        {
+            return new List<Tuple<string, string, DataType, object, string>>()
+            {
+                Tuple.Create("AFServerName", "AF Server Name", DataType.String, (object)afServerName, "AFConnectionCategory"),
+                Tuple.Create("AFDatabaseName", "AF Database Name", DataType.String, (object)afDatabaseName, "AFConnectionCategory"),
+                Tuple.Create("AFActive", "Is Active", DataType.Bool, (object)isAfActive, "AFConnectionCategory"),
+                Tuple.Create("AFRootPath", "AF Root Path", DataType.String, (object)string.Empty, "AFConnectionCategory"),
+                Tuple.Create("AFTestStandMode", "Test Stand Mode", DataType.Bool, (object)false, "AFConnectionCategory"),
+            };
+        }
+    }
+
+    /// <summary>
+    /// The one-way link: a file connection of type "DD" on the read folder, plus the folder the
+    /// data is written to.
+    /// </summary>
+    public class DataDiodeConnectionAttributes : FileConnectionAttributes
+    {
+        private readonly string writeFolder;
+
+        public DataDiodeConnectionAttributes(string readFolderName, string writeFolderName, string databaseName, bool isDataDiodeActive) :
+            base("DD", readFolderName, databaseName, isDataDiodeActive)
+        {
+            writeFolder = writeFolderName;
+        }
+
+        public override IList<Tuple<string, string, DataType, object, string>> GetDefaultAttributes()
+        {
+            var attributes = base.GetDefaultAttributes();
+            attributes.Add(Tuple.Create("DDWriteFileFolder", "Write File Folder", DataType.String, (object)writeFolder, "DDFileConnectionCategory"));
+            return attributes;
+        }
+    }
 }

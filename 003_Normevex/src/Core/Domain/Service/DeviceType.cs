@@ -36,6 +36,8 @@ namespace Normevex.Core.Domain.Service
         DataDiode = 4,
         Import = 5,
         Export = 6,
-        PiSystem = 7
+        PiSystem = 7,
+        Pcom = 8,
+        Smart = 9
     }
 }

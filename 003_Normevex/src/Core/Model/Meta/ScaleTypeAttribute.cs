@@ -1,4 +1,5 @@
 using System;
+using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 
 namespace Normevex.Core.Model.Meta
@@ -24,16 +25,22 @@ namespace Normevex.Core.Model.Meta
         public Guid ScaleTypeId { get; }
 
         /// <summary>
+        /// When set, the scale type is the one named by the record's metadata (its ScaleId).
+        /// </summary>
+        public bool UseMetadata { get; set; }
+
+        /// <summary>
         /// The scale type, looked up in the record's store and then in the metadata store.
         /// </summary>
         public ScaleType Resolve(Record record)
         {
-            if (ScaleTypeId == Guid.Empty)
+            var scaleTypeId = UseMetadata ? (record.Meta as IUserScaled)?.ScaleId ?? Guid.Empty : ScaleTypeId;
+            if (scaleTypeId == Guid.Empty)
             {
                 return null;
             }
 
-            var query = new ScaleType { Id = ScaleTypeId };
+            var query = new ScaleType { Id = scaleTypeId };
             return record.Store?.Single(query) ?? Metadata.Store?.Single(query);
         }
     }
