@@ -43,6 +43,11 @@ namespace Normevex.Core.Client
 
         public int PrintFontSize { get; set; }
 
+        /// <summary>
+        /// The container built by RunAsync; Stop disposes it.
+        /// </summary>
+        private IContainer runningContainer;
+
         public virtual bool UseStringTableCulture
         {
             get
@@ -138,6 +143,21 @@ namespace Normevex.Core.Client
                     () =>
                     container.Resolve<IEnumerable<IChannelWrapper>>().Each(x => x.Start()));
             }
+        }
+
+        /// <summary>
+        /// Hands the container to the WCF hosts, opens every registered host and starts the
+        /// client channel wrappers.
+        /// </summary>
+        private void LoadWCFServices(IContainer container)
+        {
+            SelfHostingWcfService.Container = container;
+
+            Log.It(
+                "Hosted services",
+                () => container.Resolve<IEnumerable<IHostedService>>().Each(x => Log.AtInfo("Hosted service running: " + x.IsRunning)));
+
+            this.StartWcfClientHosts(container);
         }
 
         private void LoadServices(IContainer container)
@@ -321,6 +341,7 @@ namespace Normevex.Core.Client
                 () => build.RegisterModule(this));
 
             IContainer container = build.Build();
+            this.runningContainer = container;
 
             Log.It("Loading Services", () => this.LoadServices(container));
 
@@ -329,6 +350,21 @@ namespace Normevex.Core.Client
             Log.It("Starting Pollers", () => this.StartPollers(container));
 
             return container;
+        }
+
+        /// <summary>
+        /// Disposes the container built by RunAsync, which closes the WCF hosts and channels and
+        /// every other disposable service it started.
+        /// </summary>
+        public void Stop()
+        {
+            var container = this.runningContainer;
+            this.runningContainer = null;
+
+            if (container != null)
+            {
+                Log.It(LogAt.Info, "Stopping Services", () => container.Dispose());
+            }
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ namespace Normevex.Core.Collection
                     UseExceptionDeviation = this.useExceptionDeviation
                 };
                 return adapter;
-            }).Named<IRackCollectorCreator>("Adapter").As<IRackCollectorCreator>().SingleInstance();
+            }).Named<IDeviceCollectorCreator>("Adapter").As<IDeviceCollectorCreator>().SingleInstance();
             Log.AtInfo("CollectionClientModule::Load.  IsServer=False");
             // Migrator reads the backup.met file under the common application data path; the
             // trailing 1, 0 and 3000 are passed through unchanged.

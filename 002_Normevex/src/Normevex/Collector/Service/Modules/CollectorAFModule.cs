@@ -7,6 +7,7 @@ using Normevex.CoreDisplay.Adapter.AF;
 using Normevex.CoreDisplay.DataSources;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
+using AFCollectorCreator = Normevex.CoreDisplay.Adapter.AF.AFCollectorCreator;
 
 namespace Normevex.Collector.Service.Modules
 {
@@ -113,11 +114,11 @@ namespace Normevex.Collector.Service.Modules
 
             // AFCulture is turned into a CultureInfo at resolve time, so an unknown culture name
             // fails on first resolve, not during Load.
-            builder.Register(c => new TordatorPiAFManager(new CultureInfo(AFCulture), CodePage, c.ResolveKeyed<IStore>(Stores.Normevex), c.Resolve<InstrumentResolver>(), c.Resolve<IJobService>()) { IsBackFillSupported = IsBackfillSupported })
-                .As<TordatorPiAFManager>()
+            builder.Register(c => new SetpointPiAFManager(new CultureInfo(AFCulture), CodePage, c.ResolveKeyed<IStore>(Stores.Normevex), c.Resolve<InstrumentResolver>(), c.Resolve<IJobService>()) { IsBackFillSupported = IsBackfillSupported })
+                .As<SetpointPiAFManager>()
                 .SingleInstance();
             // The value 1000 is passed positionally; its meaning is defined by AFCollectorCreator.
-            builder.Register(c => new AFCollectorCreator(c.ResolveNamed<IAFProvider>("AF"), c.ResolveKeyed<IStore>(Stores.Normevex), c.Resolve<InstrumentResolver>(), c.ResolveNamed<IExceptionDeviationHelper>("Collection"), c.ResolveNamed<ITransientDetection>("Collection"), 1000, c.ResolveNamed<IBufferedDataRetrieval>("AF"), c.ResolveNamed<IAFPIWrapper>("AF"), c.ResolveNamed<ICollectionRangeService>("AF"), c.ResolveNamed<ICollectionRangeServiceEvents>("AF"), c.Resolve<TordatorPiAFManager>())
+            builder.Register(c => new AFCollectorCreator(c.ResolveNamed<IAFProvider>("AF"), c.ResolveKeyed<IStore>(Stores.Normevex), c.Resolve<InstrumentResolver>(), c.ResolveNamed<IExceptionDeviationHelper>("Collection"), c.ResolveNamed<ITransientDetection>("Collection"), 1000, c.ResolveNamed<IBufferedDataRetrieval>("AF"), c.ResolveNamed<IAFPIWrapper>("AF"), c.ResolveNamed<ICollectionRangeService>("AF"), c.ResolveNamed<ICollectionRangeServiceEvents>("AF"), c.Resolve<SetpointPiAFManager>())
                    {
                        NoCompressionInTransient = NoCompressionInTransient,
                        InstrumentRootPath = InstrumentRootPath,
@@ -143,7 +144,7 @@ namespace Normevex.Collector.Service.Modules
             // The offline creator uses the offline provider, range service and retrieval but the
             // shared online PI wrapper.
             builder.Register(c => new AFCollectorBackFillOfflineCreator(c.ResolveKeyed<IStore>(Stores.Normevex), c.Resolve<InstrumentResolver>(),
-                                   c.Resolve<TordatorPiAFManager>(), c.ResolveNamed<IBufferedDataRetrieval>("AF OFFLINE"), c.ResolveNamed<IAFPIWrapper>("AF"),
+                                   c.Resolve<SetpointPiAFManager>(), c.ResolveNamed<IBufferedDataRetrieval>("AF OFFLINE"), c.ResolveNamed<IAFPIWrapper>("AF"),
                                    c.ResolveNamed<ICollectionRangeService>("AF OFFLINE"), 1000, c.ResolveNamed<IFileTimeHelper>("FileNameTime"), c.ResolveNamed<IFileTimeHelper>("Default"),
                                    c.ResolveNamed<IAFProvider>("AF OFFLINE"), c.ResolveNamed<IExceptionDeviationHelper>("Collection"), c.ResolveNamed<ITransientDetection>("Collection"))
             {

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using Normevex.Core;
+using Normevex.Core.Client;
+using Normevex.Core.Domain.Service;
+using Normevex.Core.Extensions;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.Core.Wcf;
+
+namespace Normevex.Collector.Service.ViewModels
+{
+	/// <summary>
+	/// Lists the racks the service collects and keeps each rack's component statuses current:
+	/// the poller asks the service for them, and the status callbacks push changes in between.
+	/// The filter, when given, limits the racks shown (the "Uploads" view shows offline racks).
+	/// </summary>
+	public class RackConfigurationViewModel : ViewModel<RackCollectionConfigurationView>
+	{
+		#region Constructors
+
+		public RackConfigurationViewModel(IStore store, ChannelWrapper<IServiceComponentStatusService> statusFactory, ChannelWrapper<IServiceValidationService> validationFactory, IServiceComponentStatusEvents statusEvents, IServiceValidationEvents validationEvents, IValidationEngine engine, IPoller statusPoller, Func<RackCollectionConfigurationView, bool> where)
+			: base("Racks", store, false, false, engine, where == null ? (Func<RackCollectionConfigurationView, string, bool>)null : (r, s) => where(r))
+		{
+			this.statusFactory = statusFactory;
+			this.validationFactory = validationFactory;
+			this.statusEvents = statusEvents;
+			this.validationEvents = validationEvents;
+			this.statusPoller = statusPoller;
+
+			this.statusEvents.ComponentStatusChangedEvent += this.OnComponentStatusChanged;
+			this.validationEvents.ValidationCompletedEvent += this.RefreshStatuses;
+			this.statusPoller.Loop(this.RefreshStatuses);
+		}
+
+		#endregion
+
+		#region Properties
+
+		private readonly ChannelWrapper<IServiceComponentStatusService> statusFactory;
+		private readonly ChannelWrapper<IServiceValidationService> validationFactory;
+		private readonly IServiceComponentStatusEvents statusEvents;
+		private readonly IServiceValidationEvents validationEvents;
+		private readonly IPoller statusPoller;
+		protected bool isBackfillSupported;
+
+		public bool IsBackfillSupported { get { return isBackfillSupported; } set { Set(ref isBackfillSupported, value, () => IsBackfillSupported); } }
+
+		#endregion
+
+		#region Methods
+
+		/// <summary>
+		/// Validates the racks on the service once they are loaded, so their statuses reflect the
+		/// current configuration.
+		/// </summary>
+		protected override void OnItemsLoaded()
+		{
+			base.OnItemsLoaded();
+			try
+			{
+				validationFactory.Get().Validate();
+			}
+			catch (Exception e)
+			{
+				e.Log("RackConfigurationViewModel: validation failed");
+			}
+
+			RefreshStatuses();
+		}
+
+		/// <summary>
+		/// Asks the service for the statuses of every rack shown.
+		/// </summary>
+		private void RefreshStatuses()
+		{
+			foreach (var rack in Items.OfType<RackCollectionConfigurationView>().ToList())
+			{
+				try
+				{
+					rack.Update(statusFactory.Get().GetStatuses(rack.Id));
+				}
+				catch (Exception e)
+				{
+					e.Log("RackConfigurationViewModel: status of rack " + rack.Id);
+				}
+			}
+		}
+
+		private void OnComponentStatusChanged(IList<RackComponentStatus> statusList)
+		{
+			foreach (var group in statusList.GroupBy(s => s.AdapterRackRecordId))
+			{
+				var rack = Items.OfType<RackCollectionConfigurationView>().FirstOrDefault(r => r.Id == group.Key);
+				if (rack.IsNotNull())
+				{
+					rack.Update(group.ToList());
+				}
+			}
+		}
+
+		#endregion
+	}
+}
