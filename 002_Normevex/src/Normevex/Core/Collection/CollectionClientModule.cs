@@ -45,13 +45,13 @@ namespace Normevex.Core.Collection
             // adds a null entry to the list rather than failing resolution.
             builder.Register<RackCollectorCreatorAdapter>(delegate (IComponentContext c)
             {
-                RackCollectorCreatorAdapter adapter = new RackCollectorCreatorAdapter(c.Resolve<IEnumerable<IDeviceFactory>>(), new List<ICollectorCreator>
+                RackCollectorCreatorAdapter adapter = new RackCollectorCreatorAdapter(c.Resolve<IEnumerable<IDeviceFactory>>(), new List<IServiceCollectorCreator>
                 {
-                    c.ResolveOptionalNamed<ICollectorCreator>("Iness"),
-                    c.ResolveOptionalNamed<ICollectorCreator>("AF"),
-                    c.ResolveOptionalNamed<ICollectorCreator>("AF OFFLINE"),
-                    c.ResolveOptionalNamed<ICollectorCreator>("File"),
-                    c.ResolveOptionalNamed<ICollectorCreator>("File OFFLINE")
+                    c.ResolveOptionalNamed<IServiceCollectorCreator>("Iness"),
+                    c.ResolveOptionalNamed<IServiceCollectorCreator>("AF"),
+                    c.ResolveOptionalNamed<IServiceCollectorCreator>("AF OFFLINE"),
+                    c.ResolveOptionalNamed<IServiceCollectorCreator>("File"),
+                    c.ResolveOptionalNamed<IServiceCollectorCreator>("File OFFLINE")
                 }, c.ResolveKeyed<IStore>(Stores.Present), c.Resolve<IServiceComponentStatusService>(), c.Resolve<IServiceComponentStatusEvents>(), c.ResolveNamed<IFileTimeHelper>("FileNameTime"), c.ResolveNamed<IFileTimeHelper>("Default"), c.ResolveNamed<IExceptionDeviationHelper>("Collection"), c.ResolveNamed<ITransientDetection>("Collection"), this.RackHeartbeatRate, this.CollectionRate) {
                     // Set after construction, so changing these properties on the module affects
                     // only instances resolved afterwards.
