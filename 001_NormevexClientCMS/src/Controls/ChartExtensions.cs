@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
+using Normevex.CoreDisplay.Controls;
 
 namespace Normevex.Client.CMS.Controls
 {

@@ -17,7 +17,6 @@ using Normevex.CoreDisplay.Services;
 using IConfigExporter = Normevex.CoreDisplay.Interfaces.IConfigExporter;
 using IDataExporter = Normevex.CoreDisplay.Interfaces.IDataExporter;
 using IDataExport = Normevex.CoreDisplay.Interfaces.IDataExport;
-using IDataImporter = Normevex.CoreDisplay.Interfaces.IDataImporter;
 
 namespace Normevex.Client.CMS.Modules;
 

@@ -21,7 +21,7 @@ namespace Normevex.CoreDisplay.Interfaces
         /// <summary>
         /// Item1 is the server and Item2 is the database that the provider currently uses.
         /// </summary>
-        Tuple<AFServer, AFDatabase> GetServerAndDatabase();
+        Tuple<object, object> GetServerAndDatabase();
         AFElementTemplate GetATemplate(NormevexAFElementType element);
         AFElementTemplate GetATemplate(string templateName);
         AFCategory GetACategory(NormevexAFElementType element);

@@ -1029,6 +1029,9 @@ namespace Normevex.Core.Domain
 		EditReferenceData = 8, // The Edit Refernece button was pressed in the History Map View
 		Temporary = 16, // A milestone was selected in the history map
         IsInstantaneousOverlay = 32, // instantaneousWave is gottn
+		None = 0, // no particular time source (no flags set)
+		Oem = 64, // the maker's (OEM) reference
+		SampleInterval = 128, // the sample interval of a trend or event query
 	}
 	
 	public enum TowardsTransducerVoltageChange

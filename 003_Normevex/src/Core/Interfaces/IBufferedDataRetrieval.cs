@@ -21,7 +21,9 @@ namespace Normevex.Core.Interfaces
     {
         Recorded = 1,
         PlotValues = 2,
-        OnlyRecorded =3
+        OnlyRecorded =3,
+        Interpolation = 4,
+        Expand = 5
     }
 
     /// <summary>

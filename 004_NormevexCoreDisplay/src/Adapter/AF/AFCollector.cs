@@ -13,6 +13,7 @@ using Normevex.Core.Service.Adapter;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
 using Normevex.CoreDisplay.Utilities;
+using Setpoint.Core.Service;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -253,7 +254,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                                     adaptiveExceptionDeviationService = new ExceptionDeviationService(SetpointRackService, SetpointRackEvents, MyExceptionDeviationSetting, MyTransientDetection, "PI Adaptive")
                                                                         {
                                                                             IsActive = IsAdaptiveCompression,
-                                                                            ExcDevRecalculationRateInMinutes = AdaptiveRecalculationRateInMinutes
+                                                                            AdaptiveRecalculationRateInMinutes = AdaptiveRecalculationRateInMinutes
                                                                         };
                                 }
                                 adaptiveExceptionDeviationService.Initialize(MyConfigRecords, true);

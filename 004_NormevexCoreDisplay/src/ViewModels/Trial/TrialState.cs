@@ -6,6 +6,16 @@ namespace Normevex.CoreDisplay.ViewModels.Trial
     public enum TrialState
     {
         /// <summary>
+        /// Never run (or a new version): the trial has not begun yet
+        /// </summary>
+        NotStarted,
+
+        /// <summary>
+        /// No trial period is granted
+        /// </summary>
+        NoTrialAvailable,
+
+        /// <summary>
         /// First time application start
         /// </summary>
         TrialFirstRun,
