@@ -901,7 +901,7 @@ namespace Normevex.Core.Repository
         private static IDataProvider GetDataProvider(string database, string path)
         {
             // The result is a SQLite file named like Store3.db inside the given directory.
-            return ProviderFactory.GetProvider(string.Format(@"Data Source={0}\" + database + DatabaseSuffix, path), "System.Data.SQLite");
+            return ProviderFactory.GetProvider("Data Source=" + Path.Combine(path, database + DatabaseSuffix), "System.Data.SQLite");
         }
         private const string DatabaseSuffix = ".db";
         /// <summary>
