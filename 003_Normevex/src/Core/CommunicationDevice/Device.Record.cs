@@ -30,6 +30,13 @@ namespace Normevex.Core.CommunicationDevice
         private uint? configurationSequenceNumber;
         private int transactionCounter;
 
+        /// <summary>
+        /// Set by the host when it runs as (or beside) a rack front panel.
+        /// </summary>
+        public static bool FrontPanel { get; set; }
+
+        public static bool PCFrontPanel { get; set; }
+
         protected override IQueryableRecord GetQuery()
         {
             return new RecordQuery<Device>(this);

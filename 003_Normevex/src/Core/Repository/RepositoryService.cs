@@ -8,7 +8,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
-using Normevex.Core.CacheStore;
 using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;

@@ -11,6 +11,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.MemoryRepository;
 using Normevex.Core.Model;
 using Normevex.Core.Repository;
 
@@ -53,6 +54,19 @@ namespace Setpoint.Core.Repository
         }
 
         public void Migrate(Stores store, IList<Record> migrations)
+        {
+        }
+
+        /// <summary>
+        /// Every store of this service is held in memory, so there is no read cache to open: the
+        /// calling thread's id is handed back for EndCacheAction, which has nothing to release.
+        /// </summary>
+        public int BeginCacheAction(Stores store)
+        {
+            return Thread.CurrentThread.ManagedThreadId;
+        }
+
+        public void EndCacheAction(Stores store, int id)
         {
         }
 
@@ -385,7 +399,7 @@ namespace Setpoint.Core.Repository
             }
         }
 
-        private IEnumerable<T> InnerAll<T>(Stores store)
+        internal IEnumerable<T> InnerAll<T>(Stores store)
         {
             IEnumerable<Record> source = null;
             try
@@ -439,7 +453,7 @@ namespace Setpoint.Core.Repository
             return results;
         }
 
-        private Record InnerSingle(Stores store, Guid id)
+        internal Record InnerSingle(Stores store, Guid id)
         {
             try
             {
@@ -678,41 +692,6 @@ namespace Setpoint.Core.Repository
             }
 
             return results;
-        }
-
-        /// <summary>
-        /// Lets SubSonic-style queries and derivations read one store of this service. Reads go
-        /// through InnerAll and InnerSingle, which return clones. AddMany only logs a warning, so a
-        /// query cannot write through it.
-        /// </summary>
-        private readonly struct RepoImpersonator : SubSonic.Repository.IRepository
-        {
-            private readonly MemoryRepositoryService service;
-            private readonly Stores store;
-
-            public RepoImpersonator(MemoryRepositoryService service, Stores store)
-            {
-                this.service = service;
-                this.store = store;
-            }
-
-            public void AddMany<T>(IEnumerable<T> items) where T : class, new()
-            {
-                Log.AtWarning("Add many not supported while impersonating");
-            }
-
-            public IQueryable<T> All<T>() where T : class, new()
-            {
-                return service.InnerAll<T>(store).AsQueryable();
-            }
-
-            public T Single<T>(object key) where T : class, new()
-            {
-                // The key must be a boxed Guid, otherwise the cast throws InvalidCastException.
-                // Returns null when the Id is not in the store.
-                return (T)(object)service.InnerSingle(store, (Guid) key);
-            }
-
         }
     }
 }
