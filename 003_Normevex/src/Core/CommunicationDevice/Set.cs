@@ -5,18 +5,15 @@ using System.ServiceModel;
 namespace Normevex.Core.CommunicationDevice
 {
     /// <summary>
-    /// A resource written to a device slot: the data as a stream in the body, the rest in the
-    /// headers.
+    /// Streamed WCF message that writes a body to a resource of one device; the headers name the
+    /// device, the resource, the target slot and the message, so progress and cancel can find it.
     /// </summary>
     [MessageContract]
-    public class Set
+    public class Set : IDisposable
     {
         [MessageHeader]
         public Guid DeviceId { get; set; }
 
-        /// <summary>
-        /// Identifies the transfer, for its progress updates and for cancelling it.
-        /// </summary>
         [MessageHeader]
         public Guid MessageId { get; set; }
 
@@ -28,5 +25,14 @@ namespace Normevex.Core.CommunicationDevice
 
         [MessageBodyMember]
         public Stream Body { get; set; }
+
+        public void Dispose()
+        {
+            if (Body != null)
+            {
+                Body.Dispose();
+                Body = null;
+            }
+        }
     }
 }

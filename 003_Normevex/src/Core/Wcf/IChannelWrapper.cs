@@ -1,7 +1,7 @@
 namespace Normevex.Core.Wcf
 {
     /// <summary>
-    /// A client channel to a WCF service, started once the application is up.
+    /// A client channel to a WCF service; Start opens it and begins its heartbeat.
     /// </summary>
     public interface IChannelWrapper
     {

@@ -1,9 +1,10 @@
 namespace Normevex.Core.Wcf
 {
     /// <summary>
-    /// Marks a WCF service hosted in this process, so the container holds one of each.
+    /// A WCF service host owned by the container; disposing the container closes it.
     /// </summary>
     public interface IHostedService
     {
+        bool IsRunning { get; set; }
     }
 }
