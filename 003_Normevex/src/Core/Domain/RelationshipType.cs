@@ -33,6 +33,9 @@ namespace Normevex.Core.Domain
         private string name = string.Empty;
         private string parentTypeName = string.Empty;
         private string childTypeName = string.Empty;
+        private Guid associationInputParentId = Guid.Empty;
+        private bool canHaveRelationshipAssociation;
+        private int maximum;
 
         protected override IQueryableRecord GetQuery()
         {
@@ -67,6 +70,36 @@ namespace Normevex.Core.Domain
         {
             get { return childTypeName; }
             set { Set(ref childTypeName, value, "ChildTypeName"); }
+        }
+
+        /// <summary>
+        /// The measurement type whose measurements take association inputs of this kind.
+        /// </summary>
+        [DataMember]
+        [ProtoMember(4)]
+        public Guid AssociationInputParentId
+        {
+            get { return associationInputParentId; }
+            set { Set(ref associationInputParentId, value, "AssociationInputParentId"); }
+        }
+
+        [DataMember]
+        [ProtoMember(5)]
+        public bool CanHaveRelationshipAssociation
+        {
+            get { return canHaveRelationshipAssociation; }
+            set { Set(ref canHaveRelationshipAssociation, value, "CanHaveRelationshipAssociation"); }
+        }
+
+        /// <summary>
+        /// The most association inputs of this kind a measurement can have.
+        /// </summary>
+        [DataMember]
+        [ProtoMember(6)]
+        public int Maximum
+        {
+            get { return maximum; }
+            set { Set(ref maximum, value, "Maximum"); }
         }
 
         [IgnoreDataMember]

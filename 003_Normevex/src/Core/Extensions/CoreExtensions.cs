@@ -228,6 +228,38 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// The records as one serialized RecordSet, the form ToObjects reads; the stream is
+        /// rewound.
+        /// </summary>
+        public static MemoryStream ToStream<T>(this IEnumerable<T> records) where T : Record
+        {
+            var stream = new MemoryStream();
+            records.ToStream(stream);
+            stream.Position = 0;
+            return stream;
+        }
+
+        /// <summary>
+        /// Writes the records as one serialized RecordSet at the stream's position.
+        /// </summary>
+        public static void ToStream<T>(this IEnumerable<T> records, Stream stream) where T : Record
+        {
+            Serializer.Serialize(stream, new RecordSet { Records = records.Cast<Record>().ToList() });
+        }
+
+        /// <summary>
+        /// Writes the records to a MET file of the given kind at path.
+        /// </summary>
+        public static void ToMetFile(this IEnumerable<Record> records, MetFileType type, string path)
+        {
+            using (var file = File.Create(path))
+            using (var contents = records.ToStream())
+            {
+                new MetFile(type).ToStream(file, contents);
+            }
+        }
+
+        /// <summary>
         /// Packs the range's length into Value as milliseconds; ToRange reverses it. Example:
         /// 12:00:00 to 12:00:01.5 gives 1500. A float holds whole milliseconds exactly only up to
         /// 16,777,216, about 4.7 hours.
