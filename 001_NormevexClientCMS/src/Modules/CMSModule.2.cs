@@ -45,7 +45,7 @@ namespace Normevex.Client.CMS.Modules
     /// optional feature modules go into a local list and are registered last. This lets every flag
     /// and the AF check be settled before any of those modules is built.
     /// </summary>
-    public class CMSModule : ApplicationModule
+    public partial class CMSModule : ApplicationModule
     {
         /// <summary>
         /// Load AF and CMS modules during the start of a CMS application

@@ -16,7 +16,7 @@ using Normevex.Core.Modules;
 
 namespace Normevex.Client.CMS.Modules
 {
-    public class CMSModule : ApplicationModule
+    public partial class CMSModule : ApplicationModule
     {
         public string Host { get; set; }
         public bool MemoryUsage { get; set; }

@@ -1,3 +1,4 @@
+using Normevex.CoreDisplay.Controls;
 using Normevex.CoreDisplay.Controls.Cursors;
 
 namespace Normevex.Client.CMS.Controls.Cursors

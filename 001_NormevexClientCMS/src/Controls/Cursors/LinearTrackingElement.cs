@@ -2,6 +2,7 @@ using Normevex.Core.Domain.CMS;
 using System;
 using System.Linq;
 using System.Windows;
+using Normevex.CoreDisplay.Controls;
 using Normevex.CoreDisplay.Controls.Cursors;
 
 namespace Normevex.Client.CMS.Controls.Cursors

@@ -8,6 +8,7 @@ using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Mindscape.WpfElements.Charting;
+using Normevex.CoreDisplay.Controls;
 using Normevex.CoreDisplay.Controls.Cursors;
 
 namespace Normevex.Client.CMS.Controls.Cursors
