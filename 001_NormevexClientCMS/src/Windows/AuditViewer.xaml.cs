@@ -1,4 +1,5 @@
 using Normevex.Client.CMS.Services;
+using Normevex.Core.Interfaces;
 using System.Windows;
 
 namespace Normevex.Client.CMS.Windows

@@ -1,0 +1,9 @@
+namespace Normevex.Client.CMS.Windows
+{
+    /// <summary>
+    /// Dialog that edits a custom event; registered with UI.RegisterDialog under this type.
+    /// </summary>
+    public interface ICustomEventEditor
+    {
+    }
+}
