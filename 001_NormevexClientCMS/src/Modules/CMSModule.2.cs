@@ -226,6 +226,7 @@ namespace Normevex.Client.CMS.Modules
             // Crash file types come from CrashModule so both agree on which files are accepted.
             builder.Register(c => new Store(new SimpleFactory<IRepositoryService>(c.ResolveNamed<IRepositoryService>("Memory"), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.Processed, RepositoryService.ApplicationDataPath, CrashModule.SupportedCrashFileTypes) { MigrateConfig = false, UseWorkQueueTransactions = true })
                 .Keyed<IStore>(Stores.Processed)
+                .Keyed<IStore>(Stores.Snapshot)
                 .SingleInstance()
                 .As<IStore>();
 

@@ -128,19 +128,23 @@ namespace Normevex.Client.CMS.Modules
                 As<IChannelWrapper>().
                 SingleInstance();
 
+			// The other pieces of this module name these stores by other keys (Application, Trend and
+			// Edit for the plots; Configuration, Settings and Preference for the preferences;
+			// Transient and Measurement for the reference data; Intermediate, Demo and File for the
+			// locations), so each store is keyed under each of its names.
             builder.Register(c =>
 				new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("Memory"), c.Resolve<IRepositoryServiceEvents>(), Stores.Location,
 					applicationDataPath,
 					SupportedPlotRecords)
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
-				Keyed<IStore>(Stores.Location).SingleInstance().As<IStore>();
+				Keyed<IStore>(Stores.Location).Keyed<IStore>(Stores.Application).Keyed<IStore>(Stores.Trend).Keyed<IStore>(Stores.Edit).SingleInstance().As<IStore>();
 
             builder.Register(c =>
                 new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("Memory"), c.Resolve<IRepositoryServiceEvents>(), Stores.Ui,
                     applicationDataPath,
                     GetDistinctRecordTypes(Metadata.SupportedTemplateRecordTypes, SupportedPlotRecords, PreferenceModule.SupportedPreferenceRecordTypes, CrashModule.SupportedCrashFileTypes, new List<Record> { new TestRecordObject(), new ModuleInformation(), new AdapterDevice(), new AssetAttribute() }))
                 { UseWorkQueueTransactions = true, GetDiagnosticInfo = true }).
-                Keyed<IStore>(Stores.Ui).SingleInstance().As<IStore>();
+                Keyed<IStore>(Stores.Ui).Keyed<IStore>(Stores.LayoutUi).Keyed<IStore>(Stores.Configuration).Keyed<IStore>(Stores.Settings).Keyed<IStore>(Stores.Preference).SingleInstance().As<IStore>();
 
             // The audit store resolves the "Memory" repository directly through a SimpleFactory
             // instead of through the WCF channel wrapper that the location, UI and configuration
@@ -157,7 +161,7 @@ namespace Normevex.Client.CMS.Modules
 				applicationDataPath,
 				new List<Record> { new ReferenceData(), new ReferenceDataRecordView() })
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
-				Keyed<IStore>(Stores.Configuration).SingleInstance().As<IStore>();
+				Keyed<IStore>(Stores.Transient).Keyed<IStore>(Stores.Measurement).SingleInstance().As<IStore>();
 
 			// This store is the only one reading from the "RepositoryChannelWrapper" channel and
 			// the common application data path, so it needs RegisterRepositoryWrapper to have run
@@ -180,7 +184,7 @@ namespace Normevex.Client.CMS.Modules
 				applicationDataPath,
 				SupportedLocationRecords)
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
-				Keyed<IStore>(Stores.AssetClassificationAttribute).SingleInstance().As<IStore>();
+				Keyed<IStore>(Stores.AssetClassificationAttribute).Keyed<IStore>(Stores.Intermediate).Keyed<IStore>(Stores.Demo).Keyed<IStore>(Stores.File).SingleInstance().As<IStore>();
 
 			builder.Register(c => new ApplicationNavigator(c.ResolveKeyed<IStore>(Stores.Location), c.ResolveKeyed<IStore>(Stores.LayoutUi), c.Resolve<IBookmarkManager>(), 
 				c.ResolveKeyed<IStore>(Stores.AssetClassificationAttribute), c.Resolve<IProvider>(), c.Resolve<ViewModelConfigurator>(), c.Resolve<IConnector>(), c.Resolve<TimeViewModel>(), new ShowMessage())).
