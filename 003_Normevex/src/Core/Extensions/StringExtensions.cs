@@ -34,6 +34,14 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// Reads a two-letter language code (any case) as one of the offered languages.
+        /// </summary>
+        public static bool TryParseLanguage(this string code, out Domain.Languages language)
+        {
+            return Enum.TryParse(code, true, out language) && Enum.IsDefined(typeof(Domain.Languages), language);
+        }
+
+        /// <summary>
         /// Translates a name that is not itself a key, such as a default record name: the key is
         /// the name reduced to letters, digits and dots behind "Gen_" ("1X Alert" is looked up as
         /// "Gen_1XAlert"). Without an entry the name comes back unchanged, or

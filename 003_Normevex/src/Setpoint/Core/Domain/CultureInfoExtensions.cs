@@ -23,10 +23,9 @@ namespace Setpoint.Core.Domain
             return language;
         }
 
-        public static Vc8000Languages ToVc8000Language(this CultureInfo cultureInfo)
+        public static Languages ToVc8000Language(this CultureInfo cultureInfo)
         {
-            // Casts by numeric value, so the two enums must keep matching member values.
-            return (Vc8000Languages)cultureInfo.ToLanguage();
+            return cultureInfo.ToLanguage();
         }
     }    
 }
