@@ -3,6 +3,8 @@ namespace Normevex.Client.CMS.Windows
     using System.Windows;
     using System.Windows.Data;
 
+    using Core.Interfaces;
+
     /// <summary>
     /// Dialog behind ISetCursorTime, showing the cursor time to set. The window shows its data context, the view model, through the data templates of the
     /// application resources.
