@@ -4,8 +4,8 @@ namespace Normevex.Client.CMS.Windows
     using System.Windows.Data;
 
     /// <summary>
-    /// Dialog behind IAssetConfigWindow, showing the asset configuration. The window shows its data context, the view model, through the data templates of the
-    /// application resources.
+    /// Dialog behind IAssetConfigWindow, showing the asset configuration. The window shows its data
+    /// context, the view model, through the data templates of the application resources.
     /// </summary>
     public class AssetConfigWindow : Window, IAssetConfigWindow
     {

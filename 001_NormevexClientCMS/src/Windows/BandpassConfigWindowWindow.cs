@@ -4,8 +4,8 @@ namespace Normevex.Client.CMS.Windows
     using System.Windows.Data;
 
     /// <summary>
-    /// Dialog behind IBandpassConfigWindow, showing the bandpass configuration. The window shows its data context, the view model, through the data templates of the
-    /// application resources.
+    /// Dialog behind IBandpassConfigWindow, showing the bandpass configuration. The window shows
+    /// its data context, the view model, through the data templates of the application resources.
     /// </summary>
     public class BandpassConfigWindowWindow : Window, IBandpassConfigWindow
     {

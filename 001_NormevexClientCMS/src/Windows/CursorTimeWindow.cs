@@ -6,8 +6,8 @@ namespace Normevex.Client.CMS.Windows
     using Core.Interfaces;
 
     /// <summary>
-    /// Dialog behind ISetCursorTime, showing the cursor time to set. The window shows its data context, the view model, through the data templates of the
-    /// application resources.
+    /// Dialog behind ISetCursorTime, showing the cursor time to set. The window shows its data
+    /// context, the view model, through the data templates of the application resources.
     /// </summary>
     public class CursorTimeWindow : Window, ISetCursorTime
     {

@@ -1,0 +1,10 @@
+namespace Normevex.CoreDisplay.Services
+{
+    /// <summary>
+    /// One source of reference data registered under this type; the reference data provider gathers
+    /// every one of them.
+    /// </summary>
+    public interface IReferenceDataProviderType : IReferenceDataProvider
+    {
+    }
+}

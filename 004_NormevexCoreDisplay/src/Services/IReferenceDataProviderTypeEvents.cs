@@ -1,0 +1,10 @@
+namespace Normevex.CoreDisplay.Services
+{
+    /// <summary>
+    /// The events of one source of reference data registered under this type; the reference data
+    /// provider listens to every one of them.
+    /// </summary>
+    public interface IReferenceDataProviderTypeEvents : IReferenceDataProviderEvents
+    {
+    }
+}
