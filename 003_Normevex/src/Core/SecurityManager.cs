@@ -229,6 +229,21 @@ namespace Normevex.Core
             passwordMap[PasswordType.ViewData] = viewPassword.IsNotNull() ? viewPassword.Password : string.Empty;
         }
 
+		/// <summary>
+		/// Registers this client with the service so it receives the password events.
+		/// </summary>
+		public void RegisterEvents( IService serviceEvents )
+		{
+			serviceEvents.Register();
+		}
+
+		/// <summary>
+		/// The service's heartbeat needs no answer here.
+		/// </summary>
+		public void HeartBeat()
+		{
+		}
+
 		public event Action PasswordChangedEvent;
 
 		public void PasswordChanged()

@@ -64,9 +64,9 @@ namespace Normevex.Core.Domain
 
         [DataMember]
         [ProtoMember(2)]
-        [RequiredRevision("ParentModule", 3, 80, (int) DiscreteContactType.CONTACT_1)]
-        [RequiredRevision("ParentModule", 3, 80, (int) DiscreteContactType.CONTACT_3)]
-        [RequiredRevision("ParentModule", 3, 80, (int) DiscreteContactType.CONTACT_2)]
+        [RequiredRevision("ParentModule", 3, 80, (int) DiscreteContactType.ContactBypass)]
+        [RequiredRevision("ParentModule", 3, 80, (int) DiscreteContactType.ContactInhibit)]
+        [RequiredRevision("ParentModule", 3, 80, (int) DiscreteContactType.ContactTripMultiply)]
         public int ContactMask
         {
             get { return contactMask; }
@@ -210,19 +210,19 @@ namespace Normevex.Core.Domain
         {
             switch (ContactMask)
             {
-                case (int) DiscreteContactType.CONTACT_1:
+                case (int) DiscreteContactType.ContactBypass:
                     ContactEventType = (int) EventArchiveClient.EventType.BypassEvent;
                     break;
 
-                case (int) DiscreteContactType.CONTACT_2:
+                case (int) DiscreteContactType.ContactTripMultiply:
                     ContactEventType = (int) EventArchiveClient.EventType.ContactEvent;
                     break;
 
-                case (int) DiscreteContactType.CONTACT_3:
+                case (int) DiscreteContactType.ContactInhibit:
                     ContactEventType = (int) EventArchiveClient.EventType.ScreenEvent;
                     break;
 
-                case (int) DiscreteContactType.NONE:
+                case (int) DiscreteContactType.ContactNone:
                     ContactEventType = (int) EventArchiveClient.EventType.NONE;
                     break;
 
@@ -297,7 +297,7 @@ namespace Normevex.Core.Domain
             }
             // This is the complement of contactsToUpdate, so every relationship of an ungrouped
             // contact or a NONE contact is removed even if its tag still exists.
-            var contactsWithoutGroup = allContacts.Where(ct => ct.ContactMask == (int) DiscreteContactType.NONE || ct.ContactGroupName == String.Empty);
+            var contactsWithoutGroup = allContacts.Where(ct => ct.ContactMask == (int) DiscreteContactType.ContactNone || ct.ContactGroupName == String.Empty);
             foreach (var nfc in contactsWithoutGroup)
             {
                 var rels = allContactRels.Where(r => r.ChildId == nfc.Id);
@@ -342,9 +342,9 @@ namespace Normevex.Core.Domain
         {
             var message = string.Empty;
 
-            // A CONTACT_1 contact may not share its group with its own channel. The advisory is
+            // A bypass contact may not share its group with its own channel. The advisory is
             // raised when a tag of the group points to ChannelId.
-            if (this.ContactMask == (int) DiscreteContactType.CONTACT_1 && store.All(new Tag()).Where(t =>
+            if (this.ContactMask == (int) DiscreteContactType.ContactBypass && store.All(new Tag()).Where(t =>
                         t.TagName == this.ContactGroupName && t.SourceId == this.ChannelId).Any())
             {
                 message = StringTable.Get(ChannelContactCannotBeAssociatedWithGroup);
@@ -365,7 +365,7 @@ namespace Normevex.Core.Domain
         {
             var message = String.Empty;
 
-            if (this.ContactMask != (int) DiscreteContactType.NONE)
+            if (this.ContactMask != (int) DiscreteContactType.ContactNone)
             {
                 // Module firmware data is read from the in-memory store, while tags and channels
                 // come from the store that was passed in.
@@ -406,7 +406,7 @@ namespace Normevex.Core.Domain
         {
             var message = String.Empty;
 
-            if (this.ContactMask != (int) DiscreteContactType.NONE)
+            if (this.ContactMask != (int) DiscreteContactType.ContactNone)
             {
                 var inMemStore = All.AllStores[Stores.InMemory];
                 // Only the SAM entry whose NumberUI is 2 is checked. When no such entry exists,
@@ -454,7 +454,7 @@ namespace Normevex.Core.Domain
         {
             var message = String.Empty;
 
-            if (ContactMask != (int) DiscreteContactType.NONE)
+            if (ContactMask != (int) DiscreteContactType.ContactNone)
             {
                 // Contacts whose group is the localized "NoneWord" are exempt from the duplicate
                 // check.

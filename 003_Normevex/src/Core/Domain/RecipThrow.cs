@@ -7,7 +7,6 @@ namespace Normevex.Core.Domain
     using Model;
     using Newtonsoft.Json;
     using ProtoBuf;
-    using Helpers;
     using Normevex.Core.Model.Meta;
     using Normevex.Core.Extensions;
     using Normevex.Core.Client;

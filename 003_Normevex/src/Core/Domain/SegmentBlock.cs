@@ -471,7 +471,7 @@ namespace Normevex.Core.Domain
         bool notOkVotesTrue = false;
         [System.Runtime.Serialization.DataMember]
         [ProtoMember(18)]
-        [MinimumFeatureRevision(4, 3, defaultValue: true)]
+        [MinimumFeatureRevision(4, 3, new_feature_value: true)]
         public bool NotOKVotesTrue
         {
             get { return notOkVotesTrue; }
@@ -481,7 +481,7 @@ namespace Normevex.Core.Domain
         bool bypassVotesTrue = false;
         [System.Runtime.Serialization.DataMember]
         [ProtoMember(19)]
-        [MinimumFeatureRevision(5, 1, defaultValue: true)]
+        [MinimumFeatureRevision(5, 1, new_feature_value: true)]
         public bool BypassVotesTrue
         {
             get { return bypassVotesTrue; }

@@ -35,6 +35,15 @@ namespace Normevex.Core.Extensions
         private static readonly Random Rand = new Random((int)DateTime.UtcNow.Ticks);
 
         /// <summary>
+        /// Every record of type T in the store.
+        /// </summary>
+        public static IEnumerable<T> All<T>(this IStoreQuery store) where T : Record, new() => store.All(new T());
+
+        public static Stream ToStream(this IEnumerable<Record> records) => Record.ToStream(records);
+
+        public static void ToStream(this IEnumerable<Record> records, Stream destination) => Record.ToStream(records, destination);
+
+        /// <summary>
         /// Returns the index of the first element whose key sorts after the item's key, which is
         /// where the item goes to keep an ascending collection ordered. Equal keys place it after
         /// them. An empty collection gives 0 and a null one gives -1.

@@ -21,6 +21,28 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// True when every bit of flag is set in a raw status word.
+        /// </summary>
+        public static bool HasFlag<T>(this uint value, T flag) where T : struct, Enum
+        {
+            var bits = ToBits(flag);
+            return (value & bits) == bits;
+        }
+
+        public static bool HasFlag<T>(this int value, T flag) where T : struct, Enum
+        {
+            return unchecked((uint)value).HasFlag(flag);
+        }
+
+        /// <summary>
+        /// True when any of the flags is set in a raw status word.
+        /// </summary>
+        public static bool HasAnyFlag<T>(this uint value, params T[] flags) where T : struct, Enum
+        {
+            return flags.Any(flag => value.HasFlag(flag));
+        }
+
+        /// <summary>
         /// True when any of the flags is set in value.
         /// </summary>
         public static bool HasAnyFlag<T>(this T value, params T[] flags) where T : struct, Enum

@@ -53,6 +53,8 @@ namespace Normevex.Core.Model
         private ConcurrentDictionary<string, object> resolved = new ConcurrentDictionary<string, object>();
 
         private string displayName;
+        private string displayPath;
+        private string designName;
         private string error = string.Empty;
 
         #endregion Fields
@@ -143,14 +145,16 @@ namespace Normevex.Core.Model
         [ProtoIgnore]
         public virtual string DisplayPath
         {
-            get { return Store?.GetPath(this, r => r.DisplayName) ?? DisplayName; }
+            get { return displayPath ?? Store?.GetPath(this, r => r.DisplayName) ?? DisplayName; }
+            set { Set(ref displayPath, value, "DisplayPath"); }
         }
 
         [IgnoreDataMember]
         [ProtoIgnore]
         public virtual string DesignName
         {
-            get { return GetType().Name + ": " + DisplayName; }
+            get { return designName ?? GetType().Name + ": " + DisplayName; }
+            set { Set(ref designName, value, "DesignName"); }
         }
 
         /// <summary>
@@ -336,6 +340,30 @@ namespace Normevex.Core.Model
 
                 var source = isStatic ? Metadata.Store : Store;
                 return source?.Single(new T { Id = relatedId });
+            }, key);
+        }
+
+        /// <summary>
+        /// Resolves a [Has] or [BelongsTo] property: the T records linked to this one by
+        /// Relationship records in this record's store, children for Has and parents for BelongsTo.
+        /// </summary>
+        protected IEnumerable<T> ResolveRelationship<T>(Expression<Func<IEnumerable<T>>> property, string key = null) where T : Record, new()
+        {
+            var member = ((MemberExpression)property.Body).Member;
+            key = key ?? member.Name;
+            var belongsTo = member.GetCustomAttributes(typeof(BelongsToAttribute), true).Any();
+            return Resolve(() =>
+            {
+                if (Store == null)
+                {
+                    return Enumerable.Empty<T>();
+                }
+
+                var links = Store.All(new Normevex.Core.Domain.Relationship());
+                var ids = new HashSet<Guid>(belongsTo
+                    ? links.Where(r => r.ChildId == Id).Select(r => r.ParentId)
+                    : links.Where(r => r.ParentId == Id).Select(r => r.ChildId));
+                return Store.All(new T()).Where(r => ids.Contains(r.Id)).ToList();
             }, key);
         }
 

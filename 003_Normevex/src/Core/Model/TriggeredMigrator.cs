@@ -5,7 +5,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using Setpoint.Core.Model.MigrationRules;
-using Setpoint.Core.Model.ReferenceRecords;
+using Normevex.Core.Client;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

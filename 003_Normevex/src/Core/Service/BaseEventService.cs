@@ -1,6 +1,5 @@
 namespace Normevex.Core.Service
 {
-    using global::Common.Extensions;
 
     using Normevex.Core.Client.Helpers;
     using Normevex.Core.Domain;

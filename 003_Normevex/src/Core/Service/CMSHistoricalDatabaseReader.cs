@@ -1055,5 +1055,13 @@ namespace Normevex.Core.Service
         {
             return CrashFileName.IsNotNullOrEmpty();
         }
+
+        /// <summary>
+        /// The reader reads one database, not a set of rack files, so there are no file intervals.
+        /// </summary>
+        public IList<Range<DateTime>> GetFileIntervals(in Guid<IAsset> rackId)
+        {
+            return new List<Range<DateTime>>();
+        }
     }
 }

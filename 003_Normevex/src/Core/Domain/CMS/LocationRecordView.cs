@@ -1,4 +1,3 @@
-using Normevex.Core.Attributes;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;

@@ -14,7 +14,7 @@ using ProtoBuf;
 namespace Setpoint.Core.Domain
 {
     [ProtoContract]
-    public class Machine : Record,IViewSelectable,Interfaces.IStateRecord
+    public class Machine : Record,IViewSelectable,IStateRecord
     {
 
         public const string MachineHasNameError = "MachineHasNameError";
@@ -72,7 +72,7 @@ namespace Setpoint.Core.Domain
         /// </summary>
         [DataMember]
         [ProtoMember(5)]
-        [Length(length:500)]
+        [Length(maximum: 500)]
         public string CMSNavigationPath
         {
             get { return cmsNavigationPath; }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 using Normevex.Core.Model;
-using Normevex.Core.Attributes;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Extensions;
 using Normevex.Core;

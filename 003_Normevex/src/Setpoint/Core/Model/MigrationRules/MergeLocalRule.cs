@@ -1,4 +1,3 @@
-using Normevex.Core.Modules;
 using System;
 using System.Collections.Generic;
 using System.IO;
