@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
+using Normevex.CoreDisplay.Controls;
 
 namespace Normevex.Client.CMS.Controls
 {

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Normevex.Core.Extensions;
+using Normevex.Core.Interfaces;
 
 namespace Normevex.Core.Threading
 {
@@ -38,12 +40,13 @@ namespace Normevex.Core.Threading
     /// <summary>
     /// Runs work added under an id in the way its ScheduleType says. Failures are logged.
     /// </summary>
-    public class SchedulerService
+    public class SchedulerService : ISchedulerService, IClientService
     {
         readonly object sync = new object();
         readonly LinkedList<Tuple<Guid, Action>> waiting = new LinkedList<Tuple<Guid, Action>>();
-        readonly HashSet<Guid> busy = new HashSet<Guid>();
+        readonly Dictionary<Guid, int> busy = new Dictionary<Guid, int>();
         readonly HashSet<Guid> seen = new HashSet<Guid>();
+        readonly HashSet<Guid> disabled = new HashSet<Guid>();
         readonly Dispatcher dispatcher;
         bool running;
 
@@ -54,37 +57,107 @@ namespace Normevex.Core.Threading
 
         public ScheduleType ScheduleType { get; set; } = ScheduleType.Queue;
 
+        /// <summary>
+        /// Nothing to start: work runs as it is added.
+        /// </summary>
+        public void Start()
+        {
+        }
+
         public void Add(Guid id, Action action)
         {
-            switch (ScheduleType)
+            Add(id, action, ScheduleType);
+        }
+
+        public void Add(Guid id, Task task, ScheduleType type)
+        {
+            Add(id, () => task.RunSynchronously(), type);
+        }
+
+        public void Remove(Guid id)
+        {
+            lock (sync)
+            {
+                var node = waiting.First;
+                while (node != null)
+                {
+                    var next = node.Next;
+                    if (node.Value.Item1 == id)
+                        waiting.Remove(node);
+                    node = next;
+                }
+
+                seen.Remove(id);
+            }
+        }
+
+        public void ContinueWith(Guid id, Action action, int delay)
+        {
+            Task.Delay(delay).ContinueWith(t => Add(id, action));
+        }
+
+        public Task Disable(Guid id)
+        {
+            lock (sync)
+            {
+                disabled.Add(id);
+            }
+
+            return Task.Factory.StartNew(() =>
+            {
+                lock (sync)
+                {
+                    while (busy.ContainsKey(id))
+                        Monitor.Wait(sync);
+                }
+            }, TaskCreationOptions.LongRunning);
+        }
+
+        public void Enable(Guid id)
+        {
+            lock (sync)
+            {
+                disabled.Remove(id);
+            }
+        }
+
+        void Add(Guid id, Action action, ScheduleType type)
+        {
+            lock (sync)
+            {
+                if (disabled.Contains(id))
+                    return;
+            }
+
+            switch (type)
             {
                 case ScheduleType.Default:
                 case ScheduleType.Concurrent:
                 case ScheduleType.Background:
-                    Task.Factory.StartNew(() => Run(action));
+                    Task.Factory.StartNew(() => Run(id, action));
                     return;
                 case ScheduleType.Ui:
                     var uiDispatcher = dispatcher ?? Application.Current?.Dispatcher;
                     if (uiDispatcher.IsNull())
                     {
-                        Run(action);
+                        Run(id, action);
                     }
                     else
                     {
-                        uiDispatcher.BeginInvoke(new Action(() => Run(action)));
+                        uiDispatcher.BeginInvoke(new Action(() => Run(id, action)));
                     }
                     return;
             }
 
             lock (sync)
             {
-                switch (ScheduleType)
+                switch (type)
                 {
                     case ScheduleType.Single:
                         waiting.Clear();
                         break;
                     case ScheduleType.Drop:
-                        if (busy.Contains(id) || waiting.Any(w => w.Item1 == id))
+                        if (busy.ContainsKey(id) || waiting.Any(w => w.Item1 == id))
                             return;
                         break;
                     case ScheduleType.FirstTime:
@@ -118,20 +191,22 @@ namespace Normevex.Core.Threading
 
                     next = waiting.First.Value;
                     waiting.RemoveFirst();
-                    busy.Add(next.Item1);
+                    if (disabled.Contains(next.Item1))
+                        continue;
                 }
 
-                Run(next.Item2);
-
-                lock (sync)
-                {
-                    busy.Remove(next.Item1);
-                }
+                Run(next.Item1, next.Item2);
             }
         }
 
-        static void Run(Action action)
+        void Run(Guid id, Action action)
         {
+            lock (sync)
+            {
+                busy.TryGetValue(id, out var count);
+                busy[id] = count + 1;
+            }
+
             try
             {
                 action();
@@ -139,6 +214,17 @@ namespace Normevex.Core.Threading
             catch (Exception ex)
             {
                 ex.Log("Scheduled work failed");
+            }
+            finally
+            {
+                lock (sync)
+                {
+                    if (busy[id] == 1)
+                        busy.Remove(id);
+                    else
+                        busy[id]--;
+                    Monitor.PulseAll(sync);
+                }
             }
         }
     }

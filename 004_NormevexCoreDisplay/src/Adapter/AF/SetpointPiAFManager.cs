@@ -1,7 +1,6 @@
 using Normevex.CoreDisplay.Services;
 using Normevex.Core.Domain;
 using Normevex.Core;
-using Normevex.Core.Business;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.DataTranslator;
@@ -11,7 +10,6 @@ using Normevex.Core.Domain.Service;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.CoreDisplay.Adapter.AF.ClientExtensions.Extensions;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.CoreDisplay.Interfaces;
 using OSIsoft.AF;
