@@ -63,7 +63,7 @@ namespace Normevex.CoreDisplay.DataExporters
                                 times.Item2.Start.ToUniversalTime(),
                                 times.Item2.End.ToUniversalTime(),
                                 this.MaxEventsToQuery,
-                                DataRetrievalAlgorithm.DataSummary,
+                                DataRetrievalAlgorithm.Recorded,
                                 cancellationToken));
                     }
                 });

@@ -108,7 +108,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     startEndTime.Item2.Start.ToUniversalTime(),
                     startEndTime.Item2.End.ToUniversalTime(),
                     int.MaxValue,
-                    DataRetrievalAlgorithm.RawData,
+                    DataRetrievalAlgorithm.Recorded,
                     new CancellationTokenSource()))
                 {
                     result.Add(record);

@@ -93,7 +93,7 @@ namespace Normevex.CoreDisplay.DataExporters
                                 Log.AtDebug(string.Format("Exporter::Exporting data for {0} ({1})", Provider.GetPath(cacheId.Id), cacheId.Id));
                                 // Each id is fetched on its own call, so the header row is written
                                 // once per id for each interval.
-                                ExportInternal(textFile, new List<CacheId> {cacheId}, new List<ITimeService> {timeService}, DataRetrievalAlgorithm.Recorder, progress);
+                                ExportInternal(textFile, new List<CacheId> {cacheId}, new List<ITimeService> {timeService}, DataRetrievalAlgorithm.Recorded, progress);
                             }
              
                     }

@@ -59,7 +59,7 @@ namespace Normevex.CoreDisplay.DataExporters
                                                    timeData.Item2.Start.ToUniversalTime(),
                                                    timeData.Item2.End.ToUniversalTime(),
                                                    Int32.MaxValue,
-                                                   DataRetrievalAlgorithm.Recorder,
+                                                   DataRetrievalAlgorithm.Recorded,
                                                    cancellationToken);
 
                 var retrievals = 0;

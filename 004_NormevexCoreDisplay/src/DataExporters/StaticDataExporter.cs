@@ -98,7 +98,7 @@ namespace Normevex.CoreDisplay.DataExporters
 
                     //Query the db to get a list of range values
                     success &= ExportInternal
-                    (idRangeList, new List<ITimeService>() { tempTimeService }, DataRetrievalAlgorithm.Interpolate, isSingleGrouping);
+                    (idRangeList, new List<ITimeService>() { tempTimeService }, DataRetrievalAlgorithm.Interpolation, isSingleGrouping);
 
                     // Flushing after every interval keeps the buffer from holding the whole span
                     // at once.
@@ -134,7 +134,7 @@ namespace Normevex.CoreDisplay.DataExporters
 
                     //Query the db to get a list of single values
                     success &= ExportInternal(idSingleList, new List<ITimeService> { tempTimeService }, 
-                        DataRetrievalAlgorithm.Context, isSingleGrouping);
+                        DataRetrievalAlgorithm.Interpolation, isSingleGrouping);
 
                     progressCounter();
                 }

@@ -122,7 +122,7 @@ namespace Normevex.CoreDisplay.DataExporters
                                 iterationService.SetTimeAndMode(iterationStartTime, Range<DateTime>.Create(iterationStartTime, iterationEndTime), TimeSeriesMode.Absolute);
                                 // int.MaxValue lets a batch return every raw value inside its
                                 // window.
-                                result &= GetAndBufferWaveformData(new List<CacheId> { wfId }, new List<ITimeService> { iterationService }, DataRetrievalAlgorithm.RawData, false, int.MaxValue);
+                                result &= GetAndBufferWaveformData(new List<CacheId> { wfId }, new List<ITimeService> { iterationService }, DataRetrievalAlgorithm.Recorded, false, int.MaxValue);
                             }
 
                             // Flushing after each batch keeps only one batch of this waveform
@@ -154,7 +154,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 if (sds.IsActive())
                 {
                     var totalTime = iterationTimeService.GetTime(CacheId.Empty);
-                    foreach (var ts in sds.GetValues(CrashFileTypes.Static, new List<CacheId> { wfTimestampId }, totalTime.Item2.Start.ToUniversalTime(), totalTime.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.RawData))
+                    foreach (var ts in sds.GetValues(CrashFileTypes.Static, new List<CacheId> { wfTimestampId }, totalTime.Item2.Start.ToUniversalTime(), totalTime.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Recorded))
                         timestamps.Append(ts.Points.Where(p => p.IsNotNull()));
                 }
             });
@@ -223,7 +223,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     // single point.
                     tempTimeService.SetTimeAndMode(timestamp, Range<DateTime>.Create(timestamp, timestamp), TimeSeriesMode.Absolute);
                     Log.AtDebug($"Exporter::Exporting data for {Provider.GetName(waveformId.Id)} ({waveformId.Id})");
-                    result &= GetAndBufferWaveformData(new List<CacheId> { waveformId }, new List<ITimeService> { tempTimeService }, DataRetrievalAlgorithm.RawData, false, 1);
+                    result &= GetAndBufferWaveformData(new List<CacheId> { waveformId }, new List<ITimeService> { tempTimeService }, DataRetrievalAlgorithm.Recorded, false, 1);
                 });
             }
 

@@ -81,7 +81,7 @@ namespace Normevex.CoreDisplay.DataSources{
                 // Requests at most one raw value per id, with a new token source that nobody
                 // cancels.
                 var res = staticDataSource.GetData(idList, new List<ITimeService> {timeService},
-                    DataRetrievalAlgorithm.RawDataTranslation, 1, new CancellationTokenSource());
+                    DataRetrievalAlgorithm.Recorded, 1, new CancellationTokenSource());
                 foreach (var list in res)
                 {
                     foreach (var tsd in list)
@@ -96,7 +96,7 @@ namespace Normevex.CoreDisplay.DataSources{
             else if (fileType == CrashFileTypes.WaveForm)
             {
                 var res = wfDataSource.GetData(idList, new List<ITimeService> {timeService},
-                    DataRetrievalAlgorithm.RawDataTranslation, 1, new CancellationTokenSource());
+                    DataRetrievalAlgorithm.Recorded, 1, new CancellationTokenSource());
                 foreach (var list in res)
                 {
                     foreach (var tsd in list)
@@ -123,7 +123,7 @@ namespace Normevex.CoreDisplay.DataSources{
                 var dataRetrievalAlgorithm = algorithm;
                 if (fileType == CrashFileTypes.ThreeMinuteAv)
                 {
-                    dataRetrievalAlgorithm = DataRetrievalAlgorithm.Saturation;
+                    dataRetrievalAlgorithm = DataRetrievalAlgorithm.Recorded;
                 }
 
                 var res = staticDataSource.GetData(idList, new List<ITimeService> {timeService},

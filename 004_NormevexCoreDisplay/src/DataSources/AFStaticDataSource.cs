@@ -146,7 +146,7 @@ namespace Normevex.CoreDisplay.DataSources
             var timeRange = new AFTimeRange(new AFTime(range.Start.ToUniversalTime()), new AFTime(range.End.ToUniversalTime()));
             try
             {
-                var values = (algorithm == DataRetrievalAlgorithm.PlotData || algorithm == DataRetrievalAlgorithm.Interpolate) && sampleCount > 0
+                var values = (algorithm == DataRetrievalAlgorithm.PlotValues || algorithm == DataRetrievalAlgorithm.Interpolation) && sampleCount > 0
                     ? afBase.PIWrapper.PlotValues(attribute, timeRange, sampleCount, null)
                     : afBase.PIWrapper.RecordedValues(attribute, timeRange, AFBoundaryType.Inside, null, null, false, 0);
                 var statusAttribute = afBase.GetStatusAttribute(attribute, provider);
@@ -286,7 +286,7 @@ namespace Normevex.CoreDisplay.DataSources
                         continue;
                     }
                     var lastTimestamp = GetCurrentSubscriptionData(subscriber, subscriptionTimeSources.ToList(), lastQueryTime, 5,
-                        subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.PlotData);
+                        subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.PlotValues);
                     if (lastTimestamp > lastQueryTime)
                     {
                         subscriptionLastQueryTime[subscriber.Id] = lastTimestamp;

@@ -87,10 +87,10 @@ namespace Normevex.CoreDisplay.DataSources
 						isPlaybackMode = ts.Item1.GetTime(CacheId.Empty).Item3 != TimeSeriesMode.Live;
 					}
 
-					var algorithm = DataRetrievalAlgorithm.Interpolate;
+					var algorithm = DataRetrievalAlgorithm.Interpolation;
 					if (subscriber.Elements.Select(x => x.RelationshipTypeId).Any(DataReference.IsCompressorMapData))
 					{
-						algorithm = DataRetrievalAlgorithm.Compressor;
+						algorithm = DataRetrievalAlgorithm.Recorded;
 					}
 
 					SubscriberData(timeSources, subscriber, sampleCountMap, timeSeriesDataGroups, algorithm,
@@ -416,7 +416,7 @@ namespace Normevex.CoreDisplay.DataSources
 							!DataReference.IsTransient(e.RelationshipTypeId) &&
 							e.RelationshipTypeId != DataReference.HasManySpeeds).ToList();
 				GetSubscriberData(timeSources, normalMeasurementCacheIds, subscribers, sampleCountMap, timeSeriesData,
-					DataRetrievalAlgorithm.Interpolate, false);
+					DataRetrievalAlgorithm.Interpolation, false);
 				transientSuccess = true;
 			}
 			catch (OperationCanceledException oce)
@@ -530,7 +530,7 @@ namespace Normevex.CoreDisplay.DataSources
 				timeSeriesDatas.Append(cachedData);
 			}
 			foreach (var speedTsdList in UpdateElementsRange(nonCachedSpeedCacheIdList, timeSources, subscribers, sampleCountMap,
-				false, DataRetrievalAlgorithm.Interpolate, true).ToList())
+				false, DataRetrievalAlgorithm.Interpolation, true).ToList())
 			{
 				foreach (var speedTsd in speedTsdList)
 				{
@@ -590,7 +590,7 @@ namespace Normevex.CoreDisplay.DataSources
 					{
 						Tuple.Create<ITimeService, TimeChanges>(ttime, TimeChanges.TimeRangeHasChanged)
 					},
-						transientSubscriber, sampleCountMap, false, DataRetrievalAlgorithm.Interpolate, false);
+						transientSubscriber, sampleCountMap, false, DataRetrievalAlgorithm.Interpolation, false);
 
 					var rangeDictionary = transientRangeValues[transientRange.Item2];
 					lock (rangeDictionary)

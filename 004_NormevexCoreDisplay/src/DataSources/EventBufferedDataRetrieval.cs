@@ -106,7 +106,7 @@ namespace Normevex.CoreDisplay.DataSources
             {
                 // This work based on the assumption that the n number of Ids are grouped by n number of timsSeriesData.
                 var records = eventDataService
-                    .GetEventData(idList.Select(cid => Guid<IAsset>.FromRaw(cid.Id)).ToList(), startTimeUtc, endTimeUtc, false, algorithm == DataRetrievalAlgorithm.SampleAndHold)
+                    .GetEventData(idList.Select(cid => Guid<IAsset>.FromRaw(cid.Id)).ToList(), startTimeUtc, endTimeUtc, false, algorithm == DataRetrievalAlgorithm.Interpolation)
                         .Reverse()
                         .ToList()
                         .ConvertAll(ev => (Record)ev);

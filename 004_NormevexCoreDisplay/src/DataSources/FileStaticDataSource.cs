@@ -521,7 +521,7 @@ namespace Normevex.CoreDisplay.DataSources
 
       // The Best algorithm asks for all samples; other algorithms ask for the chunk's sample
       // share, truncated to an integer.
-      IList<TimeSeriesData> tsdList = dataSource.GetValues(CrashFileTypes.None, idList, iterationStartTime.ToUniversalTime(), iterationEndTime.ToUniversalTime(), algorithm == DataRetrievalAlgorithm.Best ? int.MaxValue : (int)ratioOfSamplesToOverallQuery, algorithm, cancelToken);
+      IList<TimeSeriesData> tsdList = dataSource.GetValues(CrashFileTypes.None, idList, iterationStartTime.ToUniversalTime(), iterationEndTime.ToUniversalTime(), algorithm == DataRetrievalAlgorithm.Recorded ? int.MaxValue : (int)ratioOfSamplesToOverallQuery, algorithm, cancelToken);
 
       // If no series has any point, the whole result is empty, not a set of empty series.
       if (tsdList.Any(tsd => tsd.Points.Count > 0))

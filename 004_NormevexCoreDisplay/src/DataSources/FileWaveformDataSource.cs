@@ -92,7 +92,7 @@ namespace Normevex.CoreDisplay.DataSources {
       foreach (var dataSource in BufferedDataSources) {
         if (dataSource.IsActive()) {
           var tsdList = dataSource.GetValues(CrashFileTypes.None, lCacheIds, queryTimeRange.Start.ToUniversalTime(),
-            queryTimeRange.End.ToUniversalTime(), maxCount, DataRetrievalAlgorithm.OriginalValues, cancelToken);
+            queryTimeRange.End.ToUniversalTime(), maxCount, DataRetrievalAlgorithm.Recorded, cancelToken);
           if (tsdList != null && tsdList.Count > 0) {
             var data = tsdList.FirstOrDefault();
             if (data != null && data.Points.Count > 0) {
@@ -123,7 +123,7 @@ namespace Normevex.CoreDisplay.DataSources {
       var time = timeSource.GetTime(id);
       foreach (var dataSource in BufferedDataSources.Where(ds => ds.IsActive())) {
         var tsd = dataSource.GetValues(CrashFileTypes.None, new List<CacheId> { id }, time.Item2.Start.ToUniversalTime(),
-          time.Item2.End.ToUniversalTime(), Int32.MaxValue, DataRetrievalAlgorithm.OriginalValues, cancelToken).FirstOrDefault();
+          time.Item2.End.ToUniversalTime(), Int32.MaxValue, DataRetrievalAlgorithm.Recorded, cancelToken).FirstOrDefault();
         if (tsd != null)
           rval += tsd.Points.Count;
       }
@@ -145,7 +145,7 @@ namespace Normevex.CoreDisplay.DataSources {
           timeSources);
 
       if (subInfo.Elements.Count > 0) {
-        yield return SubscriberData(timeSourceList, subInfo, null, algorithm == DataRetrievalAlgorithm.OriginalValues);
+        yield return SubscriberData(timeSourceList, subInfo, null, algorithm == DataRetrievalAlgorithm.Recorded);
       }
     }
 
@@ -400,7 +400,7 @@ namespace Normevex.CoreDisplay.DataSources {
       //If we request data on the edges, we need to add another waveform to the numberOfWaveformsToQuery to get the proper size
       numberOfWaveformsToQuery = Math.Max(2, numberOfWaveformsToQuery);
       var outvals = dataSource.GetValues(CrashFileTypes.CrashRecorderData, wfIds, queryStart.ToUniversalTime(), queryEnd.ToUniversalTime(),
-        numberOfWaveformsToQuery, DataRetrievalAlgorithm.OriginalValues, helpers[0].CancelToken);
+        numberOfWaveformsToQuery, DataRetrievalAlgorithm.Recorded, helpers[0].CancelToken);
       outvals.Append(
         GetDataValueProvider(associatedSingleValueCacheIds, new Tuple<DateTime, Range<DateTime>, TimeSeriesMode>(queryStart.ToUniversalTime(),
           new Range<DateTime>(queryStart.ToUniversalTime(), queryEnd.ToUniversalTime()), TimeSeriesMode.Exact), true, true, dataSource));
@@ -414,7 +414,7 @@ namespace Normevex.CoreDisplay.DataSources {
       wfIds.Append(helper.AssociatedIds);
       var associatedSingleValueCacheIds = wfIds.Where(id => IsValueAttribute(Guid<IAsset>.FromRaw(id.Id), id.Attribute)).ToList();
       var outvals = dataSource.GetValues(CrashFileTypes.CrashRecorderData, wfIds, queryStart.ToUniversalTime(), queryEnd.ToUniversalTime(),
-        numberOfWaveformsToQuery, DataRetrievalAlgorithm.OriginalValues, helper.CancelToken);
+        numberOfWaveformsToQuery, DataRetrievalAlgorithm.Recorded, helper.CancelToken);
       outvals.Append(
         GetDataValueProvider(associatedSingleValueCacheIds, new Tuple<DateTime, Range<DateTime>, TimeSeriesMode>(queryStart.ToUniversalTime(),
           new Range<DateTime>(queryStart.ToUniversalTime(), queryEnd.ToUniversalTime()), TimeSeriesMode.Exact), true, true, dataSource));

@@ -88,7 +88,7 @@ namespace Normevex.CoreDisplay.DataSources
                 var timeSeriesDatas = dataRetrieval.GetValues(CrashFileTypes.Unknown,
                     cacheIds,
                     backOffStartTimeUtc, backOffEndTimeUtc, recordsPerQuery,
-                    DataRetrievalAlgorithm.PeakHold, new System.Threading.CancellationTokenSource());
+                    DataRetrievalAlgorithm.Recorded, new System.Threading.CancellationTokenSource());
 
                 if (timeSeriesDatas.IsNullOrEmpty())
                 {
@@ -178,7 +178,7 @@ namespace Normevex.CoreDisplay.DataSources
             };
             IEnumerable<TimeSeriesData> timeSeriesDatasLoop = dataRetrieval.GetValues(CrashFileTypes.Unknown, cacheIds,
                 fromTimeUtc, toTimeUtc, recordsPerQuery,
-                DataRetrievalAlgorithm.PeakHold, new System.Threading.CancellationTokenSource());
+                DataRetrievalAlgorithm.Recorded, new System.Threading.CancellationTokenSource());
 
             foreach (TimeSeriesData timeSeriesData in timeSeriesDatasLoop)
             {

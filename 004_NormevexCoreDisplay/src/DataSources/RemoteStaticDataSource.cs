@@ -336,7 +336,7 @@ namespace Normevex.CoreDisplay.DataSources
                             // The window in seconds is the poll rate in ms divided by 1000, plus
                             // 1; for example 2500 ms gives 2 + 1 = 3.
                             DateTime lastTimestamp = GetCurrentSubscriptionData(subscriber, subscriptionTimeSources,
-                                staticSubscriptionLastQueryTime[subscriber.Id], 5, subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.PlotData);
+                                staticSubscriptionLastQueryTime[subscriber.Id], 5, subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.PlotValues);
 
                             // if we are still the newest data on static, update last timestamp
                             if (!staticSubscriptionLastQueryTime.TryGetValue(subscriber.Id, out DateTime currentTs))
@@ -358,7 +358,7 @@ namespace Normevex.CoreDisplay.DataSources
                             // Dynamic polling asks for 20 samples with CompareData, against 5 with
                             // PlotData for static, and stores whatever timestamp comes back.
                             dynamicSubscriptionLastQueryTime[subscriber.Id] = GetCurrentSubscriptionData(subscriber, subscriptionTimeSources,
-                                dynamicSubscriptionLastQueryTime[subscriber.Id], 20, subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.CompareData);
+                                dynamicSubscriptionLastQueryTime[subscriber.Id], 20, subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.Recorded);
                         });
                 }
             }

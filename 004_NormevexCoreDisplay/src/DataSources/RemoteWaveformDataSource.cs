@@ -144,7 +144,7 @@ namespace Normevex.CoreDisplay.DataSources
                         // argument is 5000 / 1000 + 1 = 6; integer division means 999 ms gives 1.
                         // This throws if the subscriber has no entry in the dictionary, and the
                         // catch below logs it.
-                        this.subscriptionLastQueryTime[subscriber.Id] = this.GetCurrentSubscriptionData(subscriber, this.subscriptionTimeSources, this.subscriptionLastQueryTime[subscriber.Id], 20, (this.subscriptionPoller.PollRate / 1000) + 1, DataRetrievalAlgorithm.AllData);
+                        this.subscriptionLastQueryTime[subscriber.Id] = this.GetCurrentSubscriptionData(subscriber, this.subscriptionTimeSources, this.subscriptionLastQueryTime[subscriber.Id], 20, (this.subscriptionPoller.PollRate / 1000) + 1, DataRetrievalAlgorithm.Recorded);
                     });
                 }
             }
@@ -248,7 +248,7 @@ namespace Normevex.CoreDisplay.DataSources
             var ids = new List<CacheId> { id };
             // The range is converted to UTC before the call, and the result is limited to maxCount
             // points.
-            var values = this.remoteConnector.DataProxy.GetValues(CrashFileTypes.CEV, ids, queryTimeRange.Start.ToUniversalTime(), queryTimeRange.End.ToUniversalTime(), maxCount, DataRetrievalAlgorithm.FFTMinMax, cancelToken);
+            var values = this.remoteConnector.DataProxy.GetValues(CrashFileTypes.CEV, ids, queryTimeRange.Start.ToUniversalTime(), queryTimeRange.End.ToUniversalTime(), maxCount, DataRetrievalAlgorithm.PlotValues, cancelToken);
             // Only the first series is used, because exactly one id was requested.
             if (values != null && values.Count > 0)
             {
@@ -279,7 +279,7 @@ namespace Normevex.CoreDisplay.DataSources
                 var times = timeSource.GetTime(id);
 
                 // int.MaxValue lifts the cap, so every point in the time-source range is counted.
-                var timeSeriesData = this.remoteConnector.DataProxy.GetValues(CrashFileTypes.CEV, new List<CacheId> { id }, times.Item2.Start.ToUniversalTime(), times.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.FFTMinMax, cancelToken).FirstOrDefault();
+                var timeSeriesData = this.remoteConnector.DataProxy.GetValues(CrashFileTypes.CEV, new List<CacheId> { id }, times.Item2.Start.ToUniversalTime(), times.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.PlotValues, cancelToken).FirstOrDefault();
                 if (timeSeriesData != null)
                 {
                     count += timeSeriesData.Points.Count;

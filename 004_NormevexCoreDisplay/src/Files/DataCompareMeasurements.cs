@@ -68,7 +68,7 @@ namespace Normevex.CoreDisplay.Files
             var cms_samples = new List<NormevexValue>();
             Log.It("Connected Source Static Data Retrieval", () =>
             {
-                foreach (var block in data_store.GetData(Guid.NewGuid(), new[] { new SubscriberPreferences(cms_asset_id, "", "", Guid.Empty, DataReference.HasManyValues) }, new[] { request }, int.MaxValue, int.MaxValue, DataRetrievalAlgorithm.Interval))
+                foreach (var block in data_store.GetData(Guid.NewGuid(), new[] { new SubscriberPreferences(cms_asset_id, "", "", Guid.Empty, DataReference.HasManyValues) }, new[] { request }, int.MaxValue, int.MaxValue, DataRetrievalAlgorithm.Interpolation))
                 {
                     foreach (var item in block.ToList())
                         cms_samples.Append(item.Points);
@@ -225,7 +225,7 @@ namespace Normevex.CoreDisplay.Files
         {
             // The query uses UTC, but the returned point times are converted to local time in
             // place.
-            var file_series = cms_file.GetValues(type, new List<CacheId> { new CacheId(asset_id) }, start.ToUniversalTime(), end.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Interval, new System.Threading.CancellationTokenSource());
+            var file_series = cms_file.GetValues(type, new List<CacheId> { new CacheId(asset_id) }, start.ToUniversalTime(), end.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Interpolation, new System.Threading.CancellationTokenSource());
             file_series.First().Points.Each((x) => { x.TimeValue = x.TimeValue.ToLocalTime(); });
             // The distinct check only logs. The returned series still contains any duplicates.
             var values = file_series.First().Points.Distinct(NormevexValueComparer.Compare).ToList();

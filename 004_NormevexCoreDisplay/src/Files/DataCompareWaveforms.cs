@@ -66,7 +66,7 @@ void WaveformSampleCountsAreTheSame(DateTime start,DateTime end, Waveform wavefo
       foreach(var source in data_store.GetData(Guid.NewGuid(),new List<SubscriberPreferences>()
       {
           new SubscriberPreferences(cms_asset_id,"","",Guid.Empty,Guid.Empty,Guid.Empty,0,"")
-      },new List<ITimeService>(){time_range},int.MaxValue,int.MaxValue,DataRetrievalAlgorithm.Range))
+      },new List<ITimeService>(){time_range},int.MaxValue,int.MaxValue,DataRetrievalAlgorithm.Recorded))
       {
           
           foreach (var data in source)
@@ -168,7 +168,7 @@ void WaveformSampleCountsAreTheSame(DateTime start,DateTime end, Waveform wavefo
             {
                 new CacheId(asset_id, Guid.Empty),
 
-            }, start.ToUniversalTime(), end.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Range,
+            }, start.ToUniversalTime(), end.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Recorded,
                 new CancellationTokenSource());
             // File points are shifted to local time here because the live source is queried over a
             // local range. Without this, equal samples would show as mismatches in the walk below.

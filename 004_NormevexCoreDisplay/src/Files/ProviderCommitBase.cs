@@ -272,7 +272,7 @@ namespace Normevex.CoreDisplay.Files
                 IList<Record> records = new List<Record>();
 
                 //Get references and states
-                var cmsEvents = dataRetrievalService.GetValues(CrashFileTypes.UserGenerated, new List<CacheId>() { CacheId.Empty }, DateTime.MinValue, DateTime.MaxValue, int.MaxValue, DataRetrievalAlgorithm.RawData, new System.Threading.CancellationTokenSource());
+                var cmsEvents = dataRetrievalService.GetValues(CrashFileTypes.UserGenerated, new List<CacheId>() { CacheId.Empty }, DateTime.MinValue, DateTime.MaxValue, int.MaxValue, DataRetrievalAlgorithm.Recorded, new System.Threading.CancellationTokenSource());
 
                 uint referenceFlagBanks = 0U;
 

@@ -894,7 +894,7 @@ namespace Normevex.CoreDisplay.Services
                     NormevexValue error = null;
                     var pointsFromFile = ifdatastore.GetRange(wfQueryRange.Start, 
                                 wfQueryRange.End,
-                                DataRetrievalAlgorithm.NoFilter, ref error, Int32.MaxValue);
+                                DataRetrievalAlgorithm.Recorded, ref error, Int32.MaxValue);
 
                     var tsdata = new TimeSeriesData(new CacheId(idToUse, DataReference.HasInterestingness), wfQueryRange, wfQueryRange.Start)
                     {
@@ -1106,7 +1106,7 @@ namespace Normevex.CoreDisplay.Services
                                     NormevexValue error = null;
                                     var pointsFromFile = ifdatastore.GetRange(curRange.Start, 
                                         curRange.End, 
-                                        DataRetrievalAlgorithm.NoFilter,
+                                        DataRetrievalAlgorithm.Recorded,
                                         ref error, Int32.MaxValue);
 
                                     var tsid = new TimeSeriesData(new CacheId(ifdatastore.Id, DataReference.HasData),

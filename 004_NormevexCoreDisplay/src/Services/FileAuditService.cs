@@ -285,7 +285,7 @@ namespace Normevex.CoreDisplay.Services
 			var timeInfo = source.GetTime(CacheId.Empty);
 
 			var ds = dataSources.First(ds2 => ds2.IsActive());
-			var tsdItems = ds.GetValues(CrashFileTypes.StaticCrashData, cacheIdList, timeInfo.Item2.Start.ToUniversalTime(), timeInfo.Item2.End.ToUniversalTime(), MaxEventsToQuery, DataRetrievalAlgorithm.Interpolated, new System.Threading.CancellationTokenSource());
+			var tsdItems = ds.GetValues(CrashFileTypes.StaticCrashData, cacheIdList, timeInfo.Item2.Start.ToUniversalTime(), timeInfo.Item2.End.ToUniversalTime(), MaxEventsToQuery, DataRetrievalAlgorithm.Interpolation, new System.Threading.CancellationTokenSource());
 
 			var i = 0;
 			foreach (var tsd in tsdItems) 

@@ -200,7 +200,7 @@ namespace Normevex.CoreDisplay.Services
                 {
                     // For trend data, MinMaxPlot asks the server for plot-reduced values. Every
                     // other algorithm asks for recorded values.
-                    if (algorithm == DataRetrievalAlgorithm.MinMaxPlot)
+                    if (algorithm == DataRetrievalAlgorithm.PlotValues)
                         remoteFunc = request => remoteDataServer.Get().PlotValues(request);
                     else
                         remoteFunc = request => remoteDataServer.Get().RecordedValues(request);
@@ -355,7 +355,7 @@ namespace Normevex.CoreDisplay.Services
 
             // Counts samples by fetching all of them with no limit, so the cost grows with the
             // size of the range.
-            var allData = GetValues(fileType, idList, startTimeUtc, endTimeUtc, Int32.MaxValue, DataRetrievalAlgorithm.AllSamples, new System.Threading.CancellationTokenSource());
+            var allData = GetValues(fileType, idList, startTimeUtc, endTimeUtc, Int32.MaxValue, DataRetrievalAlgorithm.Recorded, new System.Threading.CancellationTokenSource());
 
             allData.Each(tsd =>
             {

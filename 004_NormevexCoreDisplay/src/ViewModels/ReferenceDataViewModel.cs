@@ -278,7 +278,7 @@ namespace Normevex.CoreDisplay.ViewModels
                             DataReference.HasValue,
                             Guid.Empty, TimeSources.Dynamic, string.Empty)
                     },
-                    new List<ITimeService> { packagingTimeModeService }, 1, 1, DataRetrievalAlgorithm.Buffered);
+                    new List<ITimeService> { packagingTimeModeService }, 1, 1, DataRetrievalAlgorithm.Recorded);
             }
 
             if (data.IsNotNull())

@@ -23,7 +23,9 @@ namespace Normevex.Core.Interfaces
         PlotValues = 2,
         OnlyRecorded =3,
         Interpolation = 4,
-        Expand = 5
+        Expand = 5,
+        NearestValue = 6,
+        NonApplicable = 7
     }
 
     /// <summary>

@@ -41,7 +41,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             {
                 AdapterDeviceRecordView adapterRecord = record as AdapterDeviceRecordView;
 
-                if (adapterRecord != null && adapterRecord.Device.DeviceTypeEnum == DeviceType.OsiPiAf)
+                if (adapterRecord != null && adapterRecord.Device.DeviceTypeEnum == DeviceType.PiSystem)
                 {
                     //Make sure only one of each AF Server+DB to validate
                     string afServerDbStr = adapterRecord["AFServerName"]?.ToString() + ":" + adapterRecord["AFDatabaseName"]?.ToString();

@@ -47,7 +47,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             foreach (var record in recordList)
             {
                 var view = record as AdapterDeviceRecordView;
-                if ((view != null) && view.Device.DeviceTypeEnum == DeviceType.AF)
+                if ((view != null) && view.Device.DeviceTypeEnum == DeviceType.PiSystem)
                 {
                     // The key joins server and database names, so each pair is checked once
                     // however many devices point at it. A missing field becomes an empty part, so
