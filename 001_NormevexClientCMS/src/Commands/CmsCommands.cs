@@ -12,15 +12,15 @@ namespace Normevex.Client.CMS.Commands
         /// In every entry the text and the name are the same string. Both are fixed when the type
         /// is first used and cannot be changed later.
         /// </summary>
-        public static readonly RoutedUICommand ClearTrackingElements = new RoutedUICommand("ClearTrackingElements", "ClearTrackingElements", typeof(CmsCommands));
-        public static readonly RoutedUICommand NavigateBookmarkTime = new RoutedUICommand("NavigateBookmarkTime", "NavigateBookmarkTime", typeof(CmsCommands));
+        public static readonly RoutedUICommand ClearTrackingElements = Normevex.Core.Client.NormevexCommands.ClearTrackingElements;
+        public static readonly RoutedUICommand NavigateBookmarkTime = Normevex.Core.Client.NormevexCommands.NavigateBookmarkTime;
         /// <summary>
         /// The name string here differs from the field name, so any lookup by name must use
         /// ClearNavigationSelectedItems.
         /// </summary>
-        public static readonly RoutedUICommand ClearNavigationItems = new RoutedUICommand("ClearNavigationSelectedItems", "ClearNavigationSelectedItems", typeof(CmsCommands));
+        public static readonly RoutedUICommand ClearNavigationItems = Normevex.Core.Client.NormevexCommands.ClearNavigationItems;
         public static readonly RoutedUICommand RootLocationChanged = new RoutedUICommand("RootLocationChanged", "RootLocationChanged", typeof(CmsCommands));
-        public static readonly RoutedUICommand SelectAfDatabase = new RoutedUICommand("SelectAfDatabase", "SelectAfDatabase", typeof(CmsCommands));
+        public static readonly RoutedUICommand SelectAfDatabase = Normevex.Core.Client.NormevexCommands.SelectAfDatabase;
         public static readonly RoutedUICommand SetGlobalDatabaseInfo = new RoutedUICommand("SetGlobalDatabaseInfo", "SetGlobalDatabaseInfo", typeof(CmsCommands));
         public static readonly RoutedUICommand ConnectToDatabase = new RoutedUICommand("ConnectToDatabase", "ConnectToDatabase", typeof(CmsCommands));
         public static readonly RoutedUICommand RemoveDatabase = new RoutedUICommand("RemoveDatabase", "RemoveDatabase", typeof(CmsCommands));
@@ -28,15 +28,15 @@ namespace Normevex.Client.CMS.Commands
         public static readonly RoutedUICommand LoadTestRunAndSetTimeline = new RoutedUICommand("LoadTestRunAndSetTimeline", "LoadTestRunAndSetTimeline", typeof(CmsCommands));
         public static readonly RoutedUICommand ExportPlots = new RoutedUICommand("ExportPlots", "ExportPlots", typeof(CmsCommands));
         public static readonly RoutedUICommand UpdatePlots = new RoutedUICommand("UpdatePlots", "UpdatePlots", typeof(CmsCommands));
-        public static readonly RoutedUICommand FreezePlot = new RoutedUICommand("FreezePlot", "FreezePlot", typeof(CmsCommands));
-        public static readonly RoutedUICommand CheckPinPlot = new RoutedUICommand("CheckPinPlot", "CheckPinPlot", typeof(CmsCommands));
+        public static readonly RoutedUICommand FreezePlot = Normevex.Core.Client.NormevexCommands.FreezePlot;
+        public static readonly RoutedUICommand CheckPinPlot = Normevex.Core.Client.NormevexCommands.CheckPinPlot;
         public static readonly RoutedUICommand NewSpectralBand = new RoutedUICommand("NewSpectralBand", "NewSpectralBand", typeof(CmsCommands));
-        public static readonly RoutedUICommand DeleteLocationContext = new RoutedUICommand("DeleteLocationContext", "DeleteLocationContext", typeof(CmsCommands));
+        public static readonly RoutedUICommand DeleteLocationContext = Normevex.Core.Client.NormevexCommands.DeleteLocationContext;
         public static readonly RoutedUICommand RenameBookmark = new RoutedUICommand("RenameBookmark", "RenameBookmark", typeof(CmsCommands));
         public static readonly RoutedUICommand OpenQuickView = new RoutedUICommand("OpenQuickView", "OpenQuickView", typeof(CmsCommands));
         public static readonly RoutedUICommand RenameQuickView = new RoutedUICommand("RenameQuickView", "RenameQuickView", typeof(CmsCommands));
         public static readonly RoutedUICommand DeleteQuickView = new RoutedUICommand("DeleteQuickView", "DeleteQuickView", typeof(CmsCommands));
-        public static readonly RoutedUICommand Configure = new RoutedUICommand("Configure", "Configure", typeof(CmsCommands));
+        public static readonly RoutedUICommand Configure = Normevex.Core.Client.NormevexCommands.Configure;
         public static readonly RoutedUICommand ExportPlotData = new RoutedUICommand("ExportPlotData", "ExportPlotData", typeof(CmsCommands));
         public static readonly RoutedUICommand ZoomIn3D = new RoutedUICommand("ZoomIn3D", "ZoomIn3D", typeof(CmsCommands));
         public static readonly RoutedUICommand ZoomOut3D = new RoutedUICommand("ZoomOut3D", "ZoomOut3D", typeof(CmsCommands));

@@ -31,6 +31,11 @@ namespace Normevex.Core.Client
 
         private static bool blockNext;
 
+        /// <summary>
+        /// Set once CurrentGrid and CurrentGridItem follow the grids' change commands.
+        /// </summary>
+        private static bool gridTracked;
+
         #endregion
 
         #region Events
@@ -67,6 +72,12 @@ namespace Normevex.Core.Client
                 {
                     Attach(value.Dispatcher);
                     value.Loaded += (sender, e) => MainWindowLoaded?.Invoke();
+                    if (!gridTracked)
+                    {
+                        gridTracked = true;
+                        AddApplicationCommandBinding(NormevexCommands.CurrentGridChanged, (id, grid) => CurrentGrid = grid as DataGrid);
+                        AddApplicationCommandBinding(NormevexCommands.CurrentCellItemChanged, (id, item) => SetGridItem(item as Record));
+                    }
                 }
             }
         }

@@ -46,7 +46,7 @@ namespace Normevex.Core.Collection
 
                 if (dataList.Any())
                 {
-                    Diagnostics.Set(Diagnostics.ADAPTERSTATUSES, dataList, force: false, sendMethod: SENDMETHOD.FRONTPANEL_ONLY);    
+                    Diagnostics.Set(Diagnostics.ADAPTERSTATUSES, dataList, forceSend: false, sendMethod: SENDMETHOD.FRONTPANEL_ONLY);    
                 }
             }
             catch(Exception ex)
@@ -100,7 +100,7 @@ namespace Normevex.Core.Collection
                     // are not forced and go only to the front panel.
                     Diagnostics.Set(Diagnostics.RACKTOADAPTERSTATUSES, 
                         new List<Data> { linkStatus }, 
-                        force: true, 
+                        forceSend: true, 
                         sendMethod: SENDMETHOD.ALL);
                 }
             }
