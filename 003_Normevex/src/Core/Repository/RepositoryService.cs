@@ -8,7 +8,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
-using Normevex.Core.CacheStore;
 using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
@@ -901,7 +900,7 @@ namespace Normevex.Core.Repository
         private static IDataProvider GetDataProvider(string database, string path)
         {
             // The result is a SQLite file named like Store3.db inside the given directory.
-            return ProviderFactory.GetProvider(string.Format(@"Data Source={0}\" + database + DatabaseSuffix, path), "System.Data.SQLite");
+            return ProviderFactory.GetProvider("Data Source=" + Path.Combine(path, database + DatabaseSuffix), "System.Data.SQLite");
         }
         private const string DatabaseSuffix = ".db";
         /// <summary>
