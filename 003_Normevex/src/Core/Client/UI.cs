@@ -104,7 +104,7 @@ namespace Normevex.Core.Client
         /// </summary>
         public static Guid CommandOwnerId { get; private set; }
 
-        public static readonly MessageBoxService MessageBox = new MessageBoxService();
+        public static MessageBoxService MessageBox => Shell.MessageBox;
 
         #endregion
 
@@ -141,7 +141,7 @@ namespace Normevex.Core.Client
             }
             else
             {
-                uiDispatcher.Invoke(run, priority);
+                uiDispatcher.Invoke(priority, run);
             }
         }
 
@@ -158,7 +158,7 @@ namespace Normevex.Core.Client
             }
             else
             {
-                d.BeginInvoke(run, priority);
+                d.BeginInvoke(priority, run);
             }
         }
 
@@ -170,7 +170,7 @@ namespace Normevex.Core.Client
             var d = uiDispatcher;
             if (d != null && !d.HasShutdownStarted)
             {
-                d.Invoke(new Action(() => { }), DispatcherPriority.Background);
+                d.Invoke(DispatcherPriority.Background, new Action(() => { }));
             }
         }
 
@@ -861,6 +861,8 @@ namespace Normevex.Core.Client
             public static readonly HashSet<Window> ModalDialogs = new HashSet<Window>();
 
             public static readonly CommandOwner Commands = new CommandOwner();
+
+            public static readonly MessageBoxService MessageBox = new MessageBoxService();
         }
 
         #endregion
