@@ -23,8 +23,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
     using System.Linq;
     using System.Text;
     using System.Threading;
-    using PIMan = global::PiTagManager;
-    using SetpointPiManager = global::SetpointPiAFManager;
+    using PIMan = Normevex.CoreDisplay.Adapter.AF.PiTagManager;
+    using SetpointPiManager = Normevex.CoreDisplay.Adapter.AF.SetpointPiAFManager;
     using Normevex.Core.Service.Adapter;
     [KnownAssembly("Normevex.CoreDisplay.Adapter.AF.AFDestinationValidator")]
     public class AFDestinationValidator : IValidate
