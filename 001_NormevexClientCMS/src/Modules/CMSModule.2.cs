@@ -8,6 +8,7 @@ using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.ViewModels;
 using Normevex.CoreDisplay.ViewModels;
 using Normevex.Client.CMS.ViewModels.Connectors;
+using Normevex.Client.CMS.ViewModels.Export;
 using Normevex.Client.CMS.Windows;
 using Normevex.Client.ViewModels;
 using Normevex.Core;
@@ -553,7 +554,7 @@ namespace Normevex.Client.CMS.Modules
             { NameId = "AnalyzeViewModel" })
                 .SingleInstance();
 
-            builder.Register(c => new ExportPlotDataViewModel())
+            builder.Register(c => new ExportPlotDataViewModel(c.Resolve<CSVFileExporterViewModel>()))
                 .As<ExportPlotDataViewModel>()
                 .As<ViewModel>()
                 .SingleInstance();

@@ -10,11 +10,9 @@ using Normevex.Client.ViewModels;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Repository;
-using Normevex.Core.Configuration;
 using Normevex.Core.Extensions;
 using Normevex.Client.CMS.ViewModels.Connectors;
 using Normevex.CoreDisplay.ViewModels.Trial;
-using Tordator.CoreDisplay.Configuration;
 using Normevex.CoreDisplay;
 using Normevex.CoreDisplay.ViewModels;
 

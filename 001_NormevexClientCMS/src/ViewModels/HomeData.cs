@@ -1,27 +1,18 @@
 using Microsoft.VisualBasic.FileIO;
 using System.Windows.Media;
-using Normevex.Core.Diagnostics;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Extensions;
-using Normevex.Core.Domain.Trend;
-using Normevex.Core.Pi.Import;
-using Normevex.Core.Onix;
-using Normevex.Core.Jobs;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Client.DataService;
-using Normevex.Core.Import;
 using System.ServiceModel;
 using Normevex.Core.Model;
 using System.Windows.Threading;
 using Normevex.Core.Client.Translations;
-using Normevex.Core.Primitives;
 using Normevex.Client.CMS;
 using Normevex.CoreDisplay.ViewModels;
 using Normevex.Client.CMS.ViewModels;
 using Normevex.Client.CMS.ViewModels.Connectors;
-using Normevex.Core.Client.Chart;
 
 namespace Normevex.Client.CMS.ViewModels
 {

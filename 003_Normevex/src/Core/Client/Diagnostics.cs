@@ -2,16 +2,22 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Normevex.Core.Domain;
+using Normevex.Core.Extensions;
+using Normevex.Core.Interfaces;
 using static Normevex.Core.Client.DiagnosticHelpers;
 
 namespace Normevex.Core.Client
 {
     /// <summary>
     /// The process-wide diagnostic counters, kept by name in three maps: set values (the last
-    /// value wins), reset counters (incremented) and min/max/average series (appended).
+    /// value wins), reset counters (incremented) and min/max/average series (appended). Started
+    /// as a client service, an instance logs every counter each logRate milliseconds while
+    /// LogDiagnostics is set.
     /// </summary>
-    public static class Diagnostics
+    public class Diagnostics : IClientService
     {
         #region Names
 
@@ -35,6 +41,64 @@ namespace Normevex.Core.Client
         private static readonly ConcurrentDictionary<string, double> resetMap = new ConcurrentDictionary<string, double>();
 
         private static readonly ConcurrentDictionary<string, Series> averageMap = new ConcurrentDictionary<string, Series>();
+
+        private readonly int logRate;
+
+        private readonly bool resetCounters;
+
+        #endregion
+
+        #region Logging service
+
+        /// <summary>
+        /// Logs the counters every <paramref name="logRate"/> milliseconds; with
+        /// <paramref name="resetCounters"/> the reset counters and series are cleared after each
+        /// log, so each log shows one interval.
+        /// </summary>
+        public Diagnostics(int logRate, bool resetCounters = false)
+        {
+            this.logRate = logRate;
+            this.resetCounters = resetCounters;
+        }
+
+        public bool LogDiagnostics { get; set; }
+
+        public void Start()
+        {
+            Task.Factory.StartLongRunning(LogCounters);
+        }
+
+        private void LogCounters()
+        {
+            while (true)
+            {
+                Thread.Sleep(logRate);
+                if (!LogDiagnostics)
+                {
+                    continue;
+                }
+
+                try
+                {
+                    GetDiagnosticSetCounters().Each(n => Log.AtInfo("Diagnostics: " + n + " = " + setMap[n].Value));
+                    GetDiagnosticResetCounters().Each(n => Log.AtInfo("Diagnostics: " + n + " = " + GetResetMapCounterValue(n)));
+                    GetDiagnosticAverageCounters().Each(n =>
+                    {
+                        var minMaxAverage = GetMinMaxAverage(n);
+                        Log.AtInfo("Diagnostics: " + n + " min " + minMaxAverage.Item1 + " max " + minMaxAverage.Item2 + " average " + minMaxAverage.Item3);
+                    });
+                    if (resetCounters)
+                    {
+                        resetMap.Clear();
+                        averageMap.Clear();
+                    }
+                }
+                catch (Exception e)
+                {
+                    e.Log("Diagnostics logging failed");
+                }
+            }
+        }
 
         #endregion
 

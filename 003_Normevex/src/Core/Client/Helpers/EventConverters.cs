@@ -56,22 +56,21 @@ namespace Normevex.Core.Client.Helpers
                switch ((EventSeverity)value)
                {
                   case EventSeverity.Danger:
-                     // These resources are cast to Color and wrapped in a new brush, so each key
-                     // must hold a Color; a missing key throws and is logged.
-                     result = new SolidColorBrush((Color)Normevex.Core.Client.UI.TryFindResource("dangerColorBrush"));
+                     // Each key holds a brush (see the theme dictionaries), returned as found.
+                     result = Normevex.Core.Client.UI.TryFindResource("dangerColorBrush");
                      break;
                   case EventSeverity.Alert:
-                     result = new SolidColorBrush((Color)Normevex.Core.Client.UI.TryFindResource("alertColorBrush"));
+                     result = Normevex.Core.Client.UI.TryFindResource("alertColorBrush");
                      break;
                   case EventSeverity.Information:
-                     result = new SolidColorBrush((Color)Normevex.Core.Client.UI.TryFindResource("selectedBarBrush"));
+                     result = Normevex.Core.Client.UI.TryFindResource("selectedBarBrush");
                      break;
                   case EventSeverity.NotOk:
-                     result = new SolidColorBrush((Color)Normevex.Core.Client.UI.TryFindResource("instrumentationFaultColorBrush"));
+                     result = Normevex.Core.Client.UI.TryFindResource("instrumentationFaultColorBrush");
                      break;
                   // Any severity not listed, including normal, uses the clear colour.
                   default:// normal
-                     result = new SolidColorBrush((Color)Normevex.Core.Client.UI.TryFindResource("clearColorBrush"));
+                     result = Normevex.Core.Client.UI.TryFindResource("clearColorBrush");
                      break;
                }
             }
