@@ -17,8 +17,8 @@ namespace Normevex.Core.Modules
 
         protected override void Load(ContainerBuilder builder)
         {
-            // Diagnostics are logged with the flags passed as shown.
-            builder.Register(c => new Diagnostics(MemoryUsageLogRate, false, true, false, null, null, false) {LogDiagnostics = true }).As<IClientService>().SingleInstance();
+            // Diagnostics are always logged here, and the counters are kept between logs.
+            builder.Register(c => new Diagnostics(MemoryUsageLogRate, false) {LogDiagnostics = true }).As<IClientService>().SingleInstance();
             builder.Register(c => new MemoryUsage(MemoryUsageLogRate)).As<IClientService>().SingleInstance();
         }
     }
