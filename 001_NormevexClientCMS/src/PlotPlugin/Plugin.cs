@@ -434,7 +434,7 @@ namespace Normevex.Client.CMS.PlotPlugin
                         var allReferences = RefDataStore.All(new ReferenceData()).ToList();
                         var activeEditReference =
                             allReferences.FirstOrDefault(
-                                rd => rd.Flags.HasFlag(TimeSources.Reference) && rd.ParentId == Guid.Empty);
+                                rd => rd.Flags.HasFlag(TimeSources.ReferenceData) && rd.ParentId == Guid.Empty);
                         if (activeEditReference != null)
                         {
                             var rd = allReferences.FirstOrDefault(

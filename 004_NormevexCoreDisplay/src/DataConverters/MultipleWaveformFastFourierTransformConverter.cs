@@ -48,8 +48,8 @@ namespace Normevex.CoreDisplay.DataConverters
 
             IList<TimeSeriesData> relatedFactoryTimeSeriesData = DataConverterHelpers.GetRelationedSeries(trace, timeSeriesData);
 
-            var haSeries = DataConverterHelpers.GetSpecificSeries(relatedFactoryTimeSeriesData, DataReference.HasSpectralWaveformA, TimeSources.Reference);
-            var hbSeries = DataConverterHelpers.GetSpecificSeries(relatedFactoryTimeSeriesData, DataReference.HasSpectralWaveformB, TimeSources.Reference);
+            var haSeries = DataConverterHelpers.GetSpecificSeries(relatedFactoryTimeSeriesData, DataReference.HasSpectralWaveformA, TimeSources.ReferenceData);
+            var hbSeries = DataConverterHelpers.GetSpecificSeries(relatedFactoryTimeSeriesData, DataReference.HasSpectralWaveformB, TimeSources.ReferenceData);
             var hasSpeedSeries = DataConverterHelpers.GetSpecificSeries(timeSeriesData, DataReference.HasAssociatedSpeed, TimeSources.Raw);
             TimeSeriesData triSeries = null;
 
@@ -72,7 +72,7 @@ namespace Normevex.CoreDisplay.DataConverters
             {
                 // Single-channel captures are stored under the plain reference, so it stands in
                 // when no A reference exists.
-                haSeries = DataConverterHelpers.GetSpecificSeries(relatedFactoryTimeSeriesData, DataReference.HasSpectralWaveform, TimeSources.Reference);
+                haSeries = DataConverterHelpers.GetSpecificSeries(relatedFactoryTimeSeriesData, DataReference.HasSpectralWaveform, TimeSources.ReferenceData);
             }
 
             var hawSeries = DataConverterHelpers.GetSpecificSeries(relatedFactoryTimeSeriesData, DataReference.HasManyWaveformsA, TimeSources.Raw);

@@ -49,8 +49,8 @@ namespace Normevex.CoreDisplay.DataConverters
 
             var mainVectorData = new VectorTimeSeriesData(mainAmplitudeData, mainPhaseData);
 
-            var refAmplitudeData = DataConverterHelpers.GetSpecificSeries(series, DataReference.HasAmplitude, TimeSources.Reference);
-            var refPhaseData = DataConverterHelpers.GetSpecificSeries(series, DataReference.HasPhase, TimeSources.Reference);
+            var refAmplitudeData = DataConverterHelpers.GetSpecificSeries(series, DataReference.HasAmplitude, TimeSources.ReferenceData);
+            var refPhaseData = DataConverterHelpers.GetSpecificSeries(series, DataReference.HasPhase, TimeSources.ReferenceData);
             var refVectorData = new VectorTimeSeriesData(refAmplitudeData, refPhaseData);
 
             Action<DataSample> mod = d => { };

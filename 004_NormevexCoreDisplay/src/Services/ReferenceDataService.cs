@@ -127,7 +127,7 @@ namespace Normevex.CoreDisplay.Services
                         if (sdResult)
                         {
                             var referenceData = refData as ReferenceData;
-                            ApplyReferenceData(referenceData, TimeSources.GapService);
+                            ApplyReferenceData(referenceData, TimeSources.GapReference);
                         }
                     },
                      (id, t, args) => args.CanExecute = CanManageReferenceData()
@@ -140,7 +140,7 @@ namespace Normevex.CoreDisplay.Services
                         if (sdResult)
                         {
                             var referenceData = refData as ReferenceData;
-                            ApplyReferenceData(referenceData, TimeSources.InstantaneousOverlayService);
+                            ApplyReferenceData(referenceData, TimeSources.IsInstantaneousOverlay);
                         }
                     },
                      (id, t, args) => args.CanExecute = CanManageReferenceData()

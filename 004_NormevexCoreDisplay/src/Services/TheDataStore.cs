@@ -244,12 +244,12 @@ namespace Normevex.CoreDisplay.Services
             {
                 // Time changes are acted on only for the edit and user sources. Mode changes are
                 // acted on only when the user source reports them, after the time update.
-                if (id == TimeSources.TimeSourceEdit || id == TimeSources.TimeSourceUser)
+                if (id == TimeSources.EditReferenceData || id == TimeSources.User)
                 {
                     UpdateSubscriber_TimeChange(id, wasTimestamp, isTimestamp, wasTimeRange, isTimeRange, wasMode, isMode);
                 }
 
-                if (wasMode != isMode && id == TimeSources.TimeSourceUser)
+                if (wasMode != isMode && id == TimeSources.User)
                 {
                     UpdateSubscriber_ModeChange(wasMode, isMode);
                 }
@@ -268,7 +268,7 @@ namespace Normevex.CoreDisplay.Services
             var timestampUpdated = (isMode != TimeSeriesMode.RealTime) && ((!wasTimeRange.Equals(isTimeRange)) || (wasTimestamp != isTimestamp));
 
             // If nothing has really changed, exit
-            if (!(timerangeUpdated || realtimeBatchUpdated || timestampUpdated || timeId == TimeSources.TimeSourceEdit))
+            if (!(timerangeUpdated || realtimeBatchUpdated || timestampUpdated || timeId == TimeSources.EditReferenceData))
             {
                 return;
             }
@@ -291,12 +291,12 @@ namespace Normevex.CoreDisplay.Services
             foreach (var timeSource in timeSources.ToList())
             {
                 var specificTimeChanges = TimeChanges.None;
-                if (timeSource.TimeSourceId == TimeSources.TimeSourceEdit)
+                if (timeSource.TimeSourceId == TimeSources.EditReferenceData)
                 {
                     UpdateEditReferenceDataSubscriber(localSubscribers, timeSource);
                     specificTimeChanges = TimeChanges.TimestampHasChanged;
                 }
-                else if (timeSource.TimeSourceId == TimeSources.TimeSourceUser)
+                else if (timeSource.TimeSourceId == TimeSources.User)
                 {
                     UpdateUserDataSubscriber(localSubscribers, timeSource);
                 }
@@ -543,7 +543,7 @@ namespace Normevex.CoreDisplay.Services
             // Hold on to the user timeSource for time lookup later
             if (timeSources != null)
             {
-                userTimeSource = timeSources.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.TimeSourceUser);
+                userTimeSource = timeSources.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.User);
             }
 
             if (prefStore != null)
@@ -796,7 +796,7 @@ namespace Normevex.CoreDisplay.Services
         {
             // First throws when no user time source is registered, so this handler depends on one
             // existing.
-            var userSource = timeSources.First(ts => ts.TimeSourceId == TimeSources.TimeSourceUser);
+            var userSource = timeSources.First(ts => ts.TimeSourceId == TimeSources.User);
             var times = userSource.GetTime(CacheId.Empty);
             // A deletion always refreshes the event charts. An update refreshes them only when
             // some event's local time lies inside the user range, ends included.
@@ -809,7 +809,7 @@ namespace Normevex.CoreDisplay.Services
 
         private void EventDataUpdated(IList<CmsEventRecordView> eventList)
         {
-            var userSource = timeSources.First(ts => ts.TimeSourceId == TimeSources.TimeSourceUser);
+            var userSource = timeSources.First(ts => ts.TimeSourceId == TimeSources.User);
             var times = userSource.GetTime(CacheId.Empty);
             if (eventList.Any(ev => ((ev.Event.LocalTime >= times.Item2.Start) && (ev.Event.LocalTime <= times.Item2.End))))
             {

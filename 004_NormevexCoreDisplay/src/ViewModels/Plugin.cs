@@ -277,7 +277,7 @@ namespace Normevex.CoreDisplay.ViewModels
                             {
                                 var refs = RefDataStore.All(new ReferenceData()).ToList();
                                 var activeEditReference = refs.FirstOrDefault(rd =>
-                                    rd.Flags.HasFlag(TimeSources.ManualEdit) && rd.ParentId == Guid.Empty);
+                                    rd.Flags.HasFlag(TimeSources.EditReferenceData) && rd.ParentId == Guid.Empty);
                                 if (activeEditReference.IsNotNull())
                                 {
                                     var validDataRef = refs.FirstOrDefault(rd =>

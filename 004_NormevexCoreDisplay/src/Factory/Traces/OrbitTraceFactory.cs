@@ -239,7 +239,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
                 relationships.Add(Relationship.Create(id, refType, TimeSources.None, dataType));
                 // For waveforms, compensation pairs the live waveform with one from the Reference
                 // time source instead.
-                if (plotTypes.HasFlag(PlotTypes.Compensated)) relationships.Add(Relationship.Create(id, refType, TimeSources.Reference, dataType));
+                if (plotTypes.HasFlag(PlotTypes.Compensated)) relationships.Add(Relationship.Create(id, refType, TimeSources.ReferenceData, dataType));
                 return Tuple.Create(id, relationships);
             }
         }
