@@ -519,7 +519,7 @@ namespace Normevex.CoreDisplay.DataSources
       if (cancelToken.IsCancellationRequested)
         return result;
 
-      // The Best algorithm asks for all samples; other algorithms ask for the chunk's sample
+      // The Recorded algorithm asks for all samples; other algorithms ask for the chunk's sample
       // share, truncated to an integer.
       IList<TimeSeriesData> tsdList = dataSource.GetValues(CrashFileTypes.None, idList, iterationStartTime.ToUniversalTime(), iterationEndTime.ToUniversalTime(), algorithm == DataRetrievalAlgorithm.Recorded ? int.MaxValue : (int)ratioOfSamplesToOverallQuery, algorithm, cancelToken);
 

@@ -355,8 +355,8 @@ namespace Normevex.CoreDisplay.DataSources
                     dynamicDataRequestSchedulerService.Add(subscriber.Id,
                         () =>
                         {
-                            // Dynamic polling asks for 20 samples with CompareData, against 5 with
-                            // PlotData for static, and stores whatever timestamp comes back.
+                            // Dynamic polling asks for 20 samples with Recorded, against 5 with
+                            // PlotValues for static, and stores whatever timestamp comes back.
                             dynamicSubscriptionLastQueryTime[subscriber.Id] = GetCurrentSubscriptionData(subscriber, subscriptionTimeSources,
                                 dynamicSubscriptionLastQueryTime[subscriber.Id], 20, subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.Recorded);
                         });

@@ -198,7 +198,7 @@ namespace Normevex.CoreDisplay.Services
 
                 if (fileType == CrashFileTypes.FastTrend)
                 {
-                    // For trend data, MinMaxPlot asks the server for plot-reduced values. Every
+                    // For trend data, PlotValues asks the server for plot-reduced values. Every
                     // other algorithm asks for recorded values.
                     if (algorithm == DataRetrievalAlgorithm.PlotValues)
                         remoteFunc = request => remoteDataServer.Get().PlotValues(request);
