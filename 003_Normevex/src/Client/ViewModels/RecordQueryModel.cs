@@ -155,7 +155,7 @@ namespace Normevex.Client.ViewModels
             this.Records.Add("All");
             // The list is "All", then every record type name in order, then an empty entry that
             // acts as the reset option in LoadDataImplementation.
-            Helpers.AllRecords.All
+            Normevex.Core.Client.Helpers.AllRecords.All
               .OrderBy(r => r.GetType().Name)
               .Each(r => this.Records.Add(r.GetType().Name));
             this.Records.Add(string.Empty);
@@ -339,7 +339,7 @@ namespace Normevex.Client.ViewModels
         private void OnAdd(string add)
         {
             // Uses the backup because SelectedRecord is set to null after every load.
-            var record = Helpers.AllRecords.All.FirstOrDefault(r => r.GetType().Name == this.SelectedRecordBackup);
+            var record = Normevex.Core.Client.Helpers.AllRecords.All.FirstOrDefault(r => r.GetType().Name == this.SelectedRecordBackup);
             if (record != null)
             {
                 var clone = record.Clone<Record>();
@@ -1052,7 +1052,7 @@ namespace Normevex.Client.ViewModels
             Record record = null;
             if (recordType != "All")
             {
-                record = Helpers.AllRecords.All.FirstOrDefault(r => r.GetType().Name == recordType);
+                record = Normevex.Core.Client.Helpers.AllRecords.All.FirstOrDefault(r => r.GetType().Name == recordType);
             }
 
             // With a specific type only that type is queried from the first store; with "All" the

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Normevex.Core.Domain;
+using Normevex.Core.Extensions;
 
 namespace Normevex.Core.CommunicationDevice
 {

@@ -3,11 +3,20 @@ using Normevex.Core.Model;
 namespace Normevex.Core.Domain
 {
     /// <summary>
-    /// Whether a status applies to a channel or to a measurement.
+    /// Which status flags a status display takes into account.
     /// </summary>
     public enum ActiveStatusType
     {
         ChannelStatus,
-        MeasurementStatus
+        MeasurementStatus,
+        ActiveStatus,
+        Active,
+        Inactive,
+        Status,
+        Event,
+        ExceedanceLevel,
+        FilterAndChannel,
+        TimedActive,
+        Timeline
     }
 }

@@ -185,7 +185,7 @@ namespace Normevex.Core.Domain
             channelRecordView.Transducer = repo.All<Transducer>().FirstOrDefault(t => channel.TransducerId == t.Id);
             channelRecordView.Module = repo.All<Module>().FirstOrDefault(m => channel.ModuleId == m.Id);
             channelRecordView.Train = tags.Where(t => t.TagTypeId == (Int32) TagType.Train && t.SourceId == channel.Id).FirstOrDefault();
-            channelRecordView.Case = tags.Where(t => t.TagTypeId == (Int32)TagType.ToolRuntime && t.SourceId == channel.Id).FirstOrDefault();
+            channelRecordView.Case = tags.Where(t => t.TagTypeId == (Int32)TagType.MachineCase && t.SourceId == channel.Id).FirstOrDefault();
             
             // The process variable is matched through the transducer id rather than the channel
             // id, so channels that share a transducer resolve to the same process variable.

@@ -36,6 +36,12 @@ namespace Normevex.Core.Domain
             return new CustomRecordQuery<ChannelTemplateRecord>(this, typeof(Channel), All,
                 view => new List<Record>() { view.Channel }, ConvertFrom);
         }
+        private static IEnumerable<ChannelTemplateRecord> All(IRepository repo)
+        {
+            // Only channels made from a template have one to show.
+            return repo.All<Channel>().Where(c => c.TemplateId != System.Guid.Empty).ToList().ConvertAll(c => ConvertFrom(repo, c));
+        }
+
         private static ChannelTemplateRecord ConvertFrom(IRepository repo, Record rec)
         {
             // Only Channel records are expected here; any other record makes channel null and the

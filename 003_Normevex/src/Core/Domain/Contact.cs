@@ -352,7 +352,7 @@ namespace Normevex.Core.Domain
 
             // An empty message means the check passed. The advisory is still returned every time
             // so that an earlier failure under the same check id can clear.
-            return new Advisory(this.Id, nameof(Name), message, ChannelContactAssociatedWithGroupCheck, typeof(Contact));
+            return new Advisory(this.Id, nameof(ContactGroupName), message, ChannelContactAssociatedWithGroupCheck, typeof(Contact));
         }
         
         /// <summary>
@@ -393,7 +393,7 @@ namespace Normevex.Core.Domain
                 }
             }
 
-            return new Advisory(this.Id, nameof(Name), message, RelatedChannelsFWVersionCheck, typeof(Contact));
+            return new Advisory(this.Id, nameof(ContactGroupName), message, RelatedChannelsFWVersionCheck, typeof(Contact));
         }
 
         
@@ -419,7 +419,7 @@ namespace Normevex.Core.Domain
                 }
             }
 
-            return new Advisory(this.Id, nameof(Name), message, SAMFWVersionCheck, typeof(Contact));
+            return new Advisory(this.Id, nameof(ContactGroupName), message, SAMFWVersionCheck, typeof(Contact));
         }
 
         /// <summary>
@@ -472,7 +472,7 @@ namespace Normevex.Core.Domain
                 }
             }
 
-            return new Advisory(Id, nameof(Name), message, SameMasksAndGroupsCheck, typeof(Contact));
+            return new Advisory(Id, nameof(ContactGroupName), message, SameMasksAndGroupsCheck, typeof(Contact));
         }
 
         [IgnoreDataMember]

@@ -152,6 +152,16 @@ namespace Normevex.Core.Domain
         MeasurementStatusDanger  = 134217728, // Aggregate of All channels Danger status bit
         TurboWaveformData = 536870912, //Aggregate of TurboArt waveform data. 
         ForcedWaveform = 1073741824,
+        /// <summary>
+        /// Link states of a rack connection, written as combinations of the bits above: no bit
+        /// set is Normal, a disconnected link is a data link fault, a rack processing its
+        /// configuration is valid and being updated, and a backlog being overwritten is valid but
+        /// not OK.
+        /// </summary>
+        Normal = NoData,
+        Disconnected = DataLinkFault,
+        Processing = Valid | Inactive,
+        Overwriting = Valid | NotOK,
     }
 
     public enum DataStatusTwo
@@ -1177,4 +1187,19 @@ namespace Normevex.Core.Domain
 		Swapped,
 		NotSwapped
 	}
+
+    /// <summary>
+    /// Index of each measurement on the system status channel, in the order of that channel's
+    /// measurements.
+    /// </summary>
+    public enum SystemStatusCollectionMeasurementIndex
+    {
+        RackInUse,
+        ANetOn,
+        DiskOK,
+        DummyResourceDetected,
+        SdOn,
+        HdOn,
+        ModbusOn,
+    }
 }

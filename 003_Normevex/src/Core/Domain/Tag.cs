@@ -65,6 +65,15 @@ namespace Normevex.Core.Domain
 		}
 		#endregion
 
+		/// <summary>
+		/// The TagTypeId values of the group kinds, as the int TagTypeId holds them.
+		/// </summary>
+		public static class KnownType
+		{
+			public const int Train = (int) TagType.Train;
+			public const int CaseNumber = (int) TagType.MachineCase;
+		}
+
 		#region Utilities
 
 		/// <summary>

@@ -86,7 +86,7 @@ namespace Normevex.Core.Domain
       /// <summary>
       /// Each queried record brings its Measurement along as a dependent record.
       /// </summary>
-      protected override IQueryableRecord GetQuery() => new CustomRecordQuery<TagMeasurement>(this, All, b => new List<Record> {b.Measurement});
+      protected override IQueryableRecord GetQuery() => new CustomRecordQuery<TagMeasurement>(this, TheRack, b => new List<Record> {b.Measurement});
       IEnumerable<TagMeasurement> TheRack(IRepository repo)
       {
          // A Guid.Empty ChannelTypeId or ModuleId acts as a wildcard, so an empty filter lists

@@ -473,7 +473,7 @@ namespace Normevex.Core.Domain {
 						var scaleId = (Guid) tup.Item2.GetValue(tup.Item1, null);
 						// Single is called on the templates store, so a scaleId with no template
 						// or several templates throws and is logged per record.
-						var unit = Helpers.All.AllStores[Stores.Templates].Single<Unit>(scaleId);
+						var unit = Client.Helpers.All.AllStores[Stores.Templates].Single<Unit>(scaleId);
 						// Integrated units keep their original scale id. Only non-integrated ones
 						// are replaced by the resolved scale's unit.
 						if(unit.IsNotNull() && !unit.IsIntegrated) {

@@ -173,7 +173,7 @@ namespace Normevex.Core.Model
 				// A case entry is kept only while some current train/case pair produces the same
 				// UID. Renaming a train or a case therefore drops the old entry, and a new one is
 				// added later.
-				if (trainCasePairs.FirstOrDefault(tcp => tcp.CreateUID() == caseOrder.UID).IsNull())
+				if (trainCasePairs.FirstOrDefault(tcp => TagOrder.CreateUID(tcp) == caseOrder.UID).IsNull())
 				{
 					deletables.Append(caseOrder);
 				}
@@ -324,7 +324,7 @@ namespace Normevex.Core.Model
 					TagType = TagType.Train,
 					Train = pair.Item1,
 					TrainId = pair.Item1.Id,
-					UID = pair.CreateUID()
+					UID = TagOrder.CreateUID(pair)
 				});
 			}
 
@@ -339,7 +339,7 @@ namespace Normevex.Core.Model
 				TagType = TagType.MachineCase,
 				TrainId = pair.Item1.Id,
 				Train = pair.Item1,
-				UID = pair.CreateUID()
+				UID = TagOrder.CreateUID(pair)
 			}).Where(item => item.TagName.IsNotNullOrEmpty()).ToList();
 
 			var toAddTagOrdersTrains = tagOrdersTrains

@@ -260,9 +260,9 @@ namespace Normevex.Core.Client.Display
         {
             // These checks happen after callers have already used Data and Measurement, so they
             // only report a null Unit on paths that reach this point.
-            Throws<InvalidOperationException>(Data.IsNull(), "Data was not configured");
-            Throws<InvalidOperationException>(Measurement.IsNull(), "Measurement was not configured");
-            Throws<InvalidOperationException>(Measurement.Unit.IsNull(), "Unit was not configured");
+            Data.IsNull().Throws<InvalidOperationException>("Data was not configured");
+            Measurement.IsNull().Throws<InvalidOperationException>("Measurement was not configured");
+            Measurement.Unit.IsNull().Throws<InvalidOperationException>("Unit was not configured");
 
             string formattedValue;
 
@@ -329,9 +329,9 @@ namespace Normevex.Core.Client.Display
                 }
                 else
                 {
-                    Throws<InvalidOperationException>(Data.IsNull(), "Data was not configured");
-                    Throws<InvalidOperationException>(Measurement.IsNull(), "Measurement was not configured");
-                    Throws<InvalidOperationException>(Measurement.Unit.IsNull(), "Unit was not configured");
+                    Data.IsNull().Throws<InvalidOperationException>("Data was not configured");
+                    Measurement.IsNull().Throws<InvalidOperationException>("Measurement was not configured");
+                    Measurement.Unit.IsNull().Throws<InvalidOperationException>("Unit was not configured");
 
                     return $"{Measurement.Unit.DisplayName}";
                 }
@@ -344,11 +344,11 @@ namespace Normevex.Core.Client.Display
             // The reading is matched exactly against the measurement's Minimum and Maximum. Any
             // other value leaves the text empty. The two polarities map Minimum and Maximum to
             // opposite on and off states.
-            if (correspondingContact.SafeContactPolarity == DiscreteContactPolarity.ActiveLowLogicLow && valueNumber == measurement.Minimum)
+            if (correspondingContact.SafeContactPolarity == DiscreteContactPolarity.ActiveClosedLogicLow && valueNumber == measurement.Minimum)
             {
                 contactDisplay = "ContactPolarityOn".Translate();
             }
-            else if (correspondingContact.SafeContactPolarity == DiscreteContactPolarity.ActiveLowLogicLow && valueNumber == measurement.Maximum)
+            else if (correspondingContact.SafeContactPolarity == DiscreteContactPolarity.ActiveClosedLogicLow && valueNumber == measurement.Maximum)
             {
                 contactDisplay = "ContactPolarityOff".Translate();
             }
@@ -370,9 +370,9 @@ namespace Normevex.Core.Client.Display
         {
             get
             {
-                Throws<InvalidOperationException>(Data.IsNull(), "Data was not configured");
-                Throws<InvalidOperationException>(Measurement.IsNull(), "Measurement was not configured");
-                Throws<InvalidOperationException>(Measurement.Unit.IsNull(), "Unit was not configured");
+                Data.IsNull().Throws<InvalidOperationException>("Data was not configured");
+                Measurement.IsNull().Throws<InvalidOperationException>("Measurement was not configured");
+                Measurement.Unit.IsNull().Throws<InvalidOperationException>("Unit was not configured");
 
                 return $"{Measurement.SubUnit.Name().Translate()}";
             }

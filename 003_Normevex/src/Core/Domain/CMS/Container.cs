@@ -1187,6 +1187,15 @@ namespace Normevex.Core.Domain.CMS
         }
 
         /// <summary>
+        /// Equivalent means the same kind of container for the same asset under the same name,
+        /// whatever the Ids are.
+        /// </summary>
+        public bool IsEquivalent(Container other)
+        {
+            return other != null && other.Type == this.Type && other.AssetId == this.AssetId && other.NameId == this.NameId;
+        }
+
+        /// <summary>
         /// The copy keeps the Id and persisted settings but has empty traces, no overrides, no
         /// aggregates and no labels.
         /// </summary>

@@ -1420,6 +1420,16 @@ namespace Normevex.Core.Domain.CMS
             Description = updatedTrace.Description;
         }
 
+        /// <summary>
+        /// Equivalent means the same point shown by the same converter under the same name,
+        /// whatever the Ids are.
+        /// </summary>
+        public bool IsEquivalent(Trace other)
+        {
+            return other != null && other.PointId == this.PointId && other.ConverterTypeId == this.ConverterTypeId
+                   && other.NameId == this.NameId;
+        }
+
         [DataMember, ProtoMember(30)]
         public bool IsHydro { get; set; }
 

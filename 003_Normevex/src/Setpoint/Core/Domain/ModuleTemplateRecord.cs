@@ -70,6 +70,12 @@ namespace Setpoint.Core.Domain
             return new CustomRecordQuery<ModuleTemplateRecord>(this, typeof(Module), All, (view) => new List<Record>() { view.Module }, ConvertFrom);
         }
 
+        static IEnumerable<ModuleTemplateRecord> All(IRepository repo)
+        {
+            // Only modules made from a template have one to show.
+            return repo.All<Module>().Where(m => m.TemplateId != Guid.Empty).ToList().ConvertAll(m => ConvertFrom(repo, m));
+        }
+
         static ModuleTemplateRecord ConvertFrom(IRepository repo, Record rec)
         {
             Module module = rec as Module;
