@@ -44,7 +44,7 @@ namespace Normevex.Core
                 {
                     // If we are connected to a device via ethernet, passwords are required
                     // This is particularly the case for the front panel MPS
-                    if ( ignoreConnectionType || DeviceSelector.Selector.ActiveDevice.ConnectionType != ConnectionEnum.Standard )
+                    if ( ignoreConnectionType || DeviceSelector.Selector.ActiveDevice.ConnectionType != ConnectionType.Rack )
                     {
                         FetchPasswords();
                     }

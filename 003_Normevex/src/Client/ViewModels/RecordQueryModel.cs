@@ -1584,7 +1584,7 @@ namespace Normevex.Client.ViewModels
                       var validEditableRecords = records.Where(rec => SupportedEditRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
                       var validTestRecords = records.Where(rec => SupportedTestStoreRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
                       var validTemplateRecords = records.Where(rec => Metadata.SupportedTemplateRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
-                      var validPreferenceRecords = records.Where(rec => Setpoint.Core.Modules.PreferenceModule.SupportedPreferenceRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
+                      var validPreferenceRecords = records.Where(rec => PreferenceModule.SupportedPreferenceRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
             
                       // When Ids collide, the first list checked wins: editable records first,
                       // then test, template and preference records.

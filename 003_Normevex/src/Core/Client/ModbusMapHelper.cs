@@ -63,14 +63,14 @@ namespace Normevex.Core.Client
             // Input status (1x) and coil (0x) blocks hold single bits. In those blocks, any width
             // other than 1, or a plain Read type, is rejected with an exception. This method never
             // returns true.
-            if (modbusRegister.ModbusBlock == (int) ModbusBlock.InputStatus
-                || modbusRegister.ModbusBlock == (int) ModbusBlock.Coil)
+            if (modbusRegister.ModbusBlock == (int) ModbusBlock.DiscreteInput
+                || modbusRegister.ModbusBlock == (int) ModbusBlock.Coils)
             {
                 if (modbusRegister.RegisterWidth != 1 || modbusRegister.RegisterType == (int) ModbusRegisterType.Read)
                 {
-                    var dataTypeAssignment = modbusRegister.ModbusBlock == (int) ModbusBlock.InputStatus
+                    var dataTypeAssignment = modbusRegister.ModbusBlock == (int) ModbusBlock.DiscreteInput
                         ? "1x"
-                        : modbusRegister.ModbusBlock == (int) ModbusBlock.Coil
+                        : modbusRegister.ModbusBlock == (int) ModbusBlock.Coils
                             ? "0x"
                             : "";
 
@@ -240,7 +240,7 @@ namespace Normevex.Core.Client
         public static bool IsRelayRegister(ModbusRegister modbusCsvRecord)
         {
             if (modbusCsvRecord.GroupLevel == (int) ModbusGroupLevel.Channel
-                && modbusCsvRecord.RegisterWidth == (int) RegisterWidth.Single
+                && modbusCsvRecord.RegisterWidth == (int) RegisterWidth.One
                 && (modbusCsvRecord.RegisterType == (int) ModbusRegisterType.CoilRead
                     || modbusCsvRecord.RegisterType == (int) ModbusRegisterType.CoilReadWrite)
                 && modbusCsvRecord.StatusMask == (int) DataStatus.Normal)

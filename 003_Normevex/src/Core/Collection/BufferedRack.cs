@@ -304,9 +304,9 @@ namespace Normevex.Core.Collection
                 if (pairedChannel.IsNotNull())
                 {
                     Measurement waveformMeas =
-                        channel.GetWaveformMeasurement(configRecords, true);
+                        CoreConfigurationHelper.GetWaveformMeasurement(channel, configRecords, true);
                     Measurement pairedWaveformMeas =
-                        pairedChannel.GetWaveformMeasurement(configRecords, true);
+                        CoreConfigurationHelper.GetWaveformMeasurement(pairedChannel, configRecords, true);
 
                     if (waveformMeas.IsNotNull() && pairedWaveformMeas.IsNotNull())
                     {

@@ -37,6 +37,14 @@ namespace Normevex.Core.CommunicationDevice
 
         public static bool PCFrontPanel { get; set; }
 
+        /// <summary>
+        /// True while the device selector is connected to a device.
+        /// </summary>
+        public static bool IsLiveConnection()
+        {
+            return DeviceSelector.Selector != null && DeviceSelector.Selector.IsConnected;
+        }
+
         protected override IQueryableRecord GetQuery()
         {
             return new RecordQuery<Device>(this);

@@ -202,7 +202,7 @@ namespace Normevex.Core.CommunicationDevice
 
         private void BeforeSend()
         {
-            Log.It("Before Send", () => editStore.RaiseCallback("Send"), BlockState.Start);
+            Log.It("Before Send", () => editStore.RaiseCallback("Send"));
             cache.Clear();
         }
 

@@ -425,7 +425,7 @@ namespace Normevex.Core.Config
             {
                 channel.UseActiveRecord = true;
                 // Assumes Meta is set. An unset Meta throws here.
-                if (channel.Meta.UseZeroPosition)
+                if (((ChannelType)channel.Meta).UseZeroPosition)
                 {
                     var newPosition = new Position
                     {
@@ -445,7 +445,7 @@ namespace Normevex.Core.Config
                     }
                 }
 
-                if (channel.Meta.HasPhaseTriggerAssociation)
+                if (((ChannelType)channel.Meta).HasPhaseTriggerAssociation)
                 {
                     const string SPEEDNAME = "Speed";
                     // The check uses the snapshot taken at the start, so a speed measurement is

@@ -436,9 +436,9 @@ namespace Normevex.Core.DataTranslator
                     float measurementMin = minimumValue.IsNotNull() ? Convert.ToSingle(minimumValue) : 0;
 
                     var setpointMethodValue = provider.GetAttributeValue(loc.AssetId, "Danger Method", provider.GetServerTime());
-                    // A missing Danger Method counts as Disabled, so the measurement range is
+                    // A missing Danger Method counts as AlwaysOff, so the measurement range is
                     // kept.
-                    var setpointMethod = (SetpointMethod)(setpointMethodValue.IsNotNull() ? (int)setpointMethodValue : (int)SetpointMethod.Disabled);
+                    var setpointMethod = (SetpointMethod)(setpointMethodValue.IsNotNull() ? (int)setpointMethodValue : (int)SetpointMethod.AlwaysOff);
 
                     object dangerHighValue = provider.GetAttributeValue(loc.AssetId, "Danger Over", provider.GetServerTime());
                     var dangerHigh = dangerHighValue.IsNotNull() ? Convert.ToSingle(dangerHighValue) : 0.0f;

@@ -30,6 +30,7 @@ namespace Normevex.Core.Domain
 		ChannelInput,
 		SetInput,
 		OperatorInput,
+		VisionInput,
 	}
 
 	public enum BlockOperator
@@ -520,7 +521,8 @@ namespace Normevex.Core.Domain
 	{
 		DiscreteInput,
 		RPMSpeedRange,
-		RPMDirection
+		RPMDirection,
+		ProcessVariable,
 	}
 
 	public enum MeasurementTypes
@@ -657,7 +659,8 @@ namespace Normevex.Core.Domain
 	public enum ModbusRegisterType
 	{
 		/// <summary>
-		/// The values run 0 to 10 with no gaps.
+		/// The values run 0 to 13 with no gaps; Read, CoilRead and CoilReadWrite are the types of
+		/// the one-bit coil and input status blocks.
 		/// </summary>
 		ModbusRegisterTypeValue = 0x00,
 		ModbusRegisterTypeScaledValue = 0x01,
@@ -670,6 +673,9 @@ namespace Normevex.Core.Domain
         ModbusRegisterTypeSetpointOverScaled = 8,
         ModbusRegisterTypeSetpointUnderScaled = 9,
 		ModbusRegisterTypeUnsignedValue = 10,
+		Read = 11,
+		CoilRead = 12,
+		CoilReadWrite = 13,
 	}
 
 	public enum ModuleDescriptions
@@ -882,12 +888,17 @@ namespace Normevex.Core.Domain
 		One = 1,
 		Two = 2,
 		Four = 4,
+		/// <summary>
+		/// No register is this wide; a register marked with it is invalid.
+		/// </summary>
+		Reserved = 3,
 	}
 
 	public enum RelationshipTypes
 	{
 		Other,
 		Other2,
+		HasA,
 		Template = 5,
 		Type,
 		Association,

@@ -925,7 +925,7 @@ namespace Normevex.Core.Domain
                 {
                     // The firmware check only applies while a device is connected, because
                     // otherwise the module information may not reflect a live device.
-                    if (channel.TypeId.Equals(Channel.AirGapChannelType) && DeviceSelector.Selector.IsConnected)
+                    if (channel.TypeId.Equals(Channel.AirGapChannelType) && CommunicationDevice.DeviceSelector.Selector.IsConnected)
                     {
                         var parentModule = channel.Parent;
                         // Only the major revision is compared, so any 7.x firmware warns and any

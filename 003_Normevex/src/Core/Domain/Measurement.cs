@@ -484,7 +484,7 @@ namespace Normevex.Core.Domain
         private Advisory ValidateTransducersMinimumSpan(IStore store)
         {
             var message = string.Empty;
-            if (Parent.IsNotNull() && ((MeasurementType)Meta).RangeCheck != RangeChecks.None && !IsIntegrated)
+            if (Parent.IsNotNull() && ((MeasurementType)Meta).RangeCheck != RangeChecks.NoRangeCheck && !IsIntegrated)
             {
                 var transducer = store.Single<Transducer>(Parent.TransducerId);
                 // The span is checked only when the transducer unit and the measurement unit share

@@ -795,7 +795,7 @@ namespace Normevex.Core.Domain
         {
             // Rod-drop-only throws are counted as used when their parent id points to a rod-drop
             // channel.
-            return this.RecipThrowType == (int)RecipThrowClass.RodDropOnly && store.All<Channel>(new Channel()).Any(ch => ch.Id == this.ParentId && ch.TypeId == Channel.RodDropChannelType);
+            return this.RecipThrowType == (int)RecipThrowClass.RecipInstrumentBased && store.All<Channel>(new Channel()).Any(ch => ch.Id == this.ParentId && ch.TypeId == Channel.RodDropChannelType);
         }
 
         Advisory CheckRecipChannelsOnSameUMM(IStore store)
@@ -892,7 +892,7 @@ namespace Normevex.Core.Domain
         {
             // Throws with no parent, or of the Full class, get their stored total weight
             // recomputed before sending and are saved in one batch.
-            var recipToUpdate = this.Store.All<RecipThrow>(this).Where(t => t.ParentId == Guid.Empty || t.RecipThrowType == (int)RecipThrowClass.Full);
+            var recipToUpdate = this.Store.All<RecipThrow>(this).Where(t => t.ParentId == Guid.Empty || t.RecipThrowType == (int)RecipThrowClass.RecipAssetBased);
             foreach (var recip in recipToUpdate)
             {
                 recip.RecipPartsWeight = recip.CalculateRecipPartsWeight();

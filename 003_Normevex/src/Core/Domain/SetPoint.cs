@@ -163,6 +163,24 @@ namespace Normevex.Core.Domain
         }
 
         /// <summary>
+        /// The machine state the setpoint is shown in (0 when the machine has no states); its
+        /// limits there are GetSetpointValue(CurrentState).
+        /// </summary>
+        [IgnoreDataMember]
+        [SubSonicIgnore]
+        [ProtoIgnore]
+        public int CurrentState { get; private set; }
+
+        /// <summary>
+        /// Switches the setpoint to the machine state the measurement is in.
+        /// </summary>
+        public void SetCurrentState(int stateNumber)
+        {
+            CurrentState = stateNumber;
+            Notify(nameof(CurrentState));
+        }
+
+        /// <summary>
         /// The limits for one machine state; a state without its own entry is disabled.
         /// </summary>
         public SetpointValue GetSetpointValue(int stateNumber)

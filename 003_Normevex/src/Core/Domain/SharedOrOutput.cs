@@ -1238,7 +1238,7 @@ namespace Normevex.Core.Domain
             var severity = AdvisoryType.Error;
             // Hardware limits are errors while a device is connected and only warnings offline.
             // The raise to Error further down never changes a connected result.
-            if (Selector.IsConnected.Not())
+            if (CommunicationDevice.DeviceSelector.Selector.IsConnected.Not())
             {
                 severity = AdvisoryType.Warning;
             }
@@ -1276,7 +1276,7 @@ namespace Normevex.Core.Domain
         {
             var message = string.Empty;
             var severity = AdvisoryType.Error;
-            if (Selector.IsConnected.Not())
+            if (CommunicationDevice.DeviceSelector.Selector.IsConnected.Not())
             {
                 severity = AdvisoryType.Warning;
             }

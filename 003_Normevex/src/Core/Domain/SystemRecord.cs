@@ -232,7 +232,7 @@ namespace Normevex.Core.Domain
         public Advisory VirtualChannelCompatibilityAdvisory(IStore store)
         {
             string result = string.Empty;
-            var psamModule = store.All(new Module()).FirstOrDefault(m => m.IsModuleOfTypePrimarySAM() && m.Id == ModuleId);
+            var psamModule = store.All(new Module()).FirstOrDefault(m => ConfigurationRetrieve.IsModuleOfTypePrimarySAM(m) && m.Id == ModuleId);
             if (psamModule != null)
             {
                 var modInfoList = All.AllStores[Stores.InMemory].All(new ModuleInformation()).ToList();

@@ -66,6 +66,11 @@ namespace Normevex.Core.Domain
 		#endregion
 
 		/// <summary>
+		/// The name of the pseudo group that stands for the whole rack.
+		/// </summary>
+		public const string TheRack = "TheRack";
+
+		/// <summary>
 		/// The TagTypeId values of the group kinds, as the int TagTypeId holds them.
 		/// </summary>
 		public static class KnownType

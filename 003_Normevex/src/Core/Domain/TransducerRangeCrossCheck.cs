@@ -214,7 +214,7 @@ namespace Normevex.Core.Domain
          // The sign flips to -1 only when thrust direction and voltage change oppose each other,
          // so the range is mirrored about zero.
          return ((direction == NormalThrustDirection.AwayFromProbe && transducerChange == TowardsTransducerVoltageChange.Positive) ||
-                 (direction == NormalThrustDirection.TowardsProbe && transducerChange == TowardsTransducerVoltageChange.Negative))
+                 (direction == NormalThrustDirection.TowardProbe && transducerChange == TowardsTransducerVoltageChange.Negative))
                    ? -1 : 1;
       }
 

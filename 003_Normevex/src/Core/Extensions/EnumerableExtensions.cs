@@ -143,6 +143,26 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// The items grouped by key, each group in the items' order.
+        /// </summary>
+        public static Dictionary<TKey, List<T>> CountBy<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key)
+        {
+            var groups = new Dictionary<TKey, List<T>>();
+            foreach (var item in items)
+            {
+                var k = key(item);
+                if (!groups.TryGetValue(k, out var group))
+                {
+                    groups[k] = group = new List<T>();
+                }
+
+                group.Add(item);
+            }
+
+            return groups;
+        }
+
+        /// <summary>
         /// Items whose keys repeat are left out after the first one.
         /// </summary>
         public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key)

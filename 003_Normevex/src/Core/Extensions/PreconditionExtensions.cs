@@ -46,6 +46,14 @@ namespace Normevex.Core.Extensions
             }
         }
 
+        /// <summary>
+        /// Throws a new T when the object is null.
+        /// </summary>
+        public static void NotNull<T>(this object obj) where T : Exception
+        {
+            obj.IsNull().Throws<T>("Value must not be null");
+        }
+
         public static bool Not(this bool condition)
         {
             return !condition;

@@ -51,6 +51,40 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// Queues the action behind the background tasks queued before it, so service work such
+        /// as store changes runs one at a time in the order it was asked for.
+        /// </summary>
+        public static Task StartService(this TaskFactory factory, Action action)
+        {
+            return factory.QueueBackgroundTask(action, "Service");
+        }
+
+        /// <summary>
+        /// Once the task has run to completion, runs the action on the UI thread; a fault of the
+        /// task is passed on to the returned task and the action does not run.
+        /// </summary>
+        public static Task UIUpdate(this Task task, Action action)
+        {
+            return task.ContinueWith(t =>
+            {
+                t.GetAwaiter().GetResult();
+                Client.UI.Update(action);
+            });
+        }
+
+        /// <summary>
+        /// Runs the action when the task fails; the failure is logged.
+        /// </summary>
+        public static Task OnException(this Task task, Action action)
+        {
+            return task.ContinueWith(t =>
+            {
+                t.Exception.Log("Task failed");
+                action();
+            }, TaskContinuationOptions.OnlyOnFaulted);
+        }
+
+        /// <summary>
         /// Waits for the task and throws the exception it failed with, rather than the
         /// AggregateException around it, so callers can tell the fault by its type.
         /// </summary>

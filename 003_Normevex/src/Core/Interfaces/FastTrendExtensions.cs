@@ -1,4 +1,5 @@
 using System;
+using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
 
 namespace Normevex.Core.Interfaces

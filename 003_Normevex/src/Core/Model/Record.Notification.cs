@@ -3,7 +3,11 @@ namespace Normevex.Core.Model
     #region Usings
 
     using System;
+    using System.Collections.Generic;
     using System.ComponentModel;
+    using System.Linq;
+    using System.Reflection;
+    using Normevex.Core.Interfaces;
 
     #endregion Usings
 
@@ -41,5 +45,33 @@ namespace Normevex.Core.Model
         }
 
         #endregion Change forwarding
+
+        #region Sequences
+
+        /// <summary>
+        /// Sets the property of the record to one more than the largest value it holds on the other
+        /// stored records of the record's type (1 when there are none).
+        /// </summary>
+        protected static void SetNextRecordValue(Record record, IStore store, PropertyInfo property)
+        {
+            var last = store.All(record).Where(r => r.Id != record.Id)
+                .Select(r => Convert.ToInt64(property.GetValue(r, null))).DefaultIfEmpty(0).Max();
+            property.SetValue(record, Convert.ChangeType(last + 1, property.PropertyType), null);
+        }
+
+        #endregion Sequences
+
+        #region Ids
+
+        /// <summary>
+        /// Points the Guid properties of the records that hold an old Id of the map at its new Id;
+        /// the records' own Ids are remapped as well only when includeIds is true.
+        /// </summary>
+        public static void ReassignRelatedIds(IEnumerable<Record> records, bool includeIds, IDictionary<Guid, Guid> map)
+        {
+            RemapIds(records, map, includeIds ? null : new List<string> { nameof(Id) });
+        }
+
+        #endregion Ids
     }
 }

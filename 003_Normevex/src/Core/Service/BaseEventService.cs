@@ -588,7 +588,7 @@ namespace Normevex.Core.Service
                        // The event is dropped only when it has a source id that matches no
                        // requested id, no asset found for a requested id, and no selected
                        // location. Events without a source id are kept.
-                       if (!topLevelElementId.Any(s => s == evSourceId || this.Provider.FindAsset(s)?.AssetId == evSourceId) &&
+                       if (!topLevelElementId.Any(s => s == evSourceId || ReferenceDataService.FindAsset(s, this.Provider)?.AssetId == evSourceId) &&
                            !eventSourceList.Any(p => p.AssetId == evSourceId) &&
                            evSourceId != Guid.Empty)
                        {
@@ -924,14 +924,14 @@ namespace Normevex.Core.Service
                 var results = selectedAssets.DistinctBy(e => e.AssetId).Select(e =>
                     {
                         if (assetCache == null)
-                            return provider.FindAsset(e.AssetId);
+                            return ReferenceDataService.FindAsset(e.AssetId, provider);
 
                         Location loc;
                         if (assetCache.TryGetValue(e.AssetId, out loc))
                         {
                             return loc;
                         }
-                        loc = provider.FindAsset(e.AssetId);
+                        loc = ReferenceDataService.FindAsset(e.AssetId, provider);
                         assetCache[e.AssetId] = loc;
                         return loc;
                     })

@@ -807,6 +807,22 @@ namespace Normevex.Core.Service
 		}
 
 		/// <summary>
+		/// The same bearing: the same name over the same pair of channels.
+		/// </summary>
+		private static bool IsMatchingBearing(Bearing bearing, Bearing other)
+		{
+			return bearing.Name == other.Name && bearing.FirstChannelId == other.FirstChannelId && bearing.SecondChannelId == other.SecondChannelId;
+		}
+
+		/// <summary>
+		/// The same attribute: the same key on the same asset.
+		/// </summary>
+		private static bool IsMatchingAttribute(AssetAttribute attribute, AssetAttribute other)
+		{
+			return attribute.ParentId == other.ParentId && attribute.Key == other.Key;
+		}
+
+		/// <summary>
 		/// Keeps stored location AssetIds stable across rack config rewrites. When CMS-bound
 		/// relationships exist, only the bound locations are matched, by bearing identity, by root
 		/// type, or by type plus NameAndPath. Otherwise all Root, Bearing and Diagram locations are

@@ -563,7 +563,7 @@ namespace Normevex.Core.Client.Display
             SetStatusFlags(status, barColorsHierarchy.Keys,
                 (statusKey, value) =>
                 {
-                    If(barColorsHierarchy.ContainsKey(statusKey), () => { barColorsHierarchy[statusKey].FlagSet = value; });
+                    barColorsHierarchy.ContainsKey(statusKey).If(() => { barColorsHierarchy[statusKey].FlagSet = value; });
                 });
         }
     }

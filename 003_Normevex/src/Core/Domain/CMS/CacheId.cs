@@ -14,13 +14,13 @@ namespace Normevex.Core.Domain.CMS
     public static readonly string ConfigurationParameter_Delimiter = "#";
     
     public static readonly string ConfigurationParameter_DynamicTime =
-      ConfigurationParameter_Delimiter + "Time." + nameof(DataReference.DynamicTime) + "=";
+      ConfigurationParameter_Delimiter + "Time." + nameof(Location.DynamicTime) + "=";
 
     public static readonly string ConfigurationParameter_StartTime =
-      ConfigurationParameter_Delimiter + "Time." + nameof(DataReference.StartRange) + "=";
+      ConfigurationParameter_Delimiter + "Time." + nameof(TimeAndModeSetting.StartRange) + "=";
 
     public static readonly string ConfigurationParameter_EndTime =
-      ConfigurationParameter_Delimiter + "Time." + nameof(DataReference.EndRange) + "=";
+      ConfigurationParameter_Delimiter + "Time." + nameof(TimeAndModeSetting.EndRange) + "=";
 
     public static CacheId Empty = new CacheId(Guid.Empty, Guid.Empty, string.Empty, string.Empty, Guid.Empty, 0);
 

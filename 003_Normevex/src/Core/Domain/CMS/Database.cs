@@ -216,7 +216,7 @@ namespace Normevex.Core.Domain.CMS
                         // extension counts as CmsDb even when its connection string is a pipe or
                         // TCP address. The test ignores case and needs a leading dot, e.g.
                         // "plant.<ext>".
-                        if (DatabaseName?.EndsWith($".{DataTranslator.CMSDBExtension}", StringComparison.OrdinalIgnoreCase) == true)
+                        if (DatabaseName?.EndsWith($".{DataTranslator.MediaBase.CMSDBExtension}", StringComparison.OrdinalIgnoreCase) == true)
                         {
                             return DataSourceType.CmsDb;
                         }

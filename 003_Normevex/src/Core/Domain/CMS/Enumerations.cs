@@ -17,7 +17,9 @@ namespace Normevex.Core.Domain.CMS
 		NoAutoScales = 0,
 		AutoX = 1,
 		AutoY = 2,
-		AutoZ = 4
+		AutoZ = 4,
+		AutoXYInputScale = 8,
+		AutoXYDataScale = 16
 	}
 
 	public enum ConnectionType 

@@ -979,7 +979,7 @@ namespace Normevex.Core.Domain.CMS
             get
             {
                 var traces =
-                    Traces.Where(x => x.IsLine && x.Relationships.All(rel => rel.Order != (int) TimeOrder.Current))
+                    Traces.Where(x => x.IsLine && x.Relationships.All(rel => rel.Order != (int) TimeSources.User))
                         .ToList();
                 var resolution = 0;
                 if (traces.Any())

@@ -152,7 +152,7 @@ namespace Normevex.Core.Domain.CMS
         {
             get
             {
-                if (SubUnit != Domain.CMS.SubUnits.None)
+                if (SubUnit != Domain.SubUnits.None)
                 {
                     return SubUnit.Name().Translate();
                 }

@@ -31,7 +31,7 @@ namespace Normevex.Core.Client.Helpers.FunctionalSafety
 			string message = string.Empty;
 
 			// Check for functional safety modules
-			if (CheckForFunctionalSafetyModules() && contact.IsNotNull() && contact.SafeContactMask != Normevex.Core.Domain.SafeContactMask.DiscreteInput0)
+			if (CheckForFunctionalSafetyModules() && contact.IsNotNull() && contact.SafeContactMask != Normevex.Core.Domain.DiscreteContactType.ContactNone)
 			{
 				message = DiscreteContactStateNotAllowed.Translate();
 			}
