@@ -23,6 +23,7 @@ namespace Normevex.Client.ViewModels
     using Normevex.Core.Model.Meta;
     using Microsoft.Win32;
     using MachineInput = Setpoint.Core.Domain.MachineInput;
+    using Machine = Setpoint.Core.Domain.Machine;
 
     /// <summary>
     /// ViewModel used for querying Record types from two stores and showing the Difference between them and providing a view for entering new Record types.
@@ -1199,7 +1200,7 @@ namespace Normevex.Client.ViewModels
                     {
                         Id = Guid.NewGuid(), 
                         ChildId = record.Id, 
-                        Child = new RecordDiffView(record, null)
+                        Child = new RecordDiffView(record, null, this.UsePath)
                     };
 
                     records.Add(container);
@@ -1209,7 +1210,7 @@ namespace Normevex.Client.ViewModels
                 }
                 else
                 {
-                    objectContainer.Child = new RecordDiffView(record, null);
+                    objectContainer.Child = new RecordDiffView(record, null, this.UsePath);
                     records.Add(objectContainer);
                 }
 

@@ -1616,7 +1616,7 @@ namespace Normevex.Core.DataTranslator
         /// caller therefore cannot tell an unmapped name from one whose localized name happens to
         /// equal the internal one.
         /// </summary>
-        public string GetMappedPath(string path, int version)
+        public string GetMappedPath(string path, int version = 0)
         {
             // Returning before the key is built avoids hashing a null Property in
             // QueryFields.GetHashCode.

@@ -8,12 +8,13 @@ namespace Normevex.Core.DataTranslator
     /// </summary>
     public sealed class QueryValue : IEquatable<QueryValue>
     {
-        public QueryValue(string databaseString, string databaseKey, bool isEditable, bool isTrendable = true)
+        public QueryValue(string databaseString, string databaseKey, bool isEditable = false, bool isTrendable = true, bool isGettable = false)
         {
             LocalDatabaseString = databaseString;
             LocalDatabaseKey = databaseKey;
             IsEditable = isEditable;
             IsTrendable = isTrendable;
+            IsGettable = isGettable;
         }
 
         public string LocalDatabaseString { get; }
@@ -23,6 +24,8 @@ namespace Normevex.Core.DataTranslator
         public bool IsEditable { get; }
 
         public bool IsTrendable { get; }
+
+        public bool IsGettable { get; }
 
         public override int GetHashCode()
         {

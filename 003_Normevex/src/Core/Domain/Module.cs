@@ -371,7 +371,7 @@ namespace Normevex.Core.Domain
 
             }
 
-            repository.All<Machine>().Where(c => c.ModuleId == Id).Each(mach =>
+            repository.All<Setpoint.Core.Domain.Machine>().Where(c => c.ModuleId == Id).Each(mach =>
             {
                 IList<Record> machineBranch = mach.GetBranch(repository);
                 toDelete.Append(machineBranch);
@@ -1112,7 +1112,7 @@ namespace Normevex.Core.Domain
 
             if (ConfigurationRetrieve.CanModuleTypeSupportStates(TypeId) || ConfigurationRetrieve.IsModuleOfTypeSAM(TypeId))
             {
-                var allMachines = store.All<Machine>(new Machine()).Where(m => m.Id.Equals(m.MasterId)).ToList();
+                var allMachines = store.All<Setpoint.Core.Domain.Machine>(new Setpoint.Core.Domain.Machine()).Where(m => m.Id.Equals(m.MasterId)).ToList();
                 var hasAnyMachine = allMachines.Any(); // At least one machine exists
 
                 if (ConfigurationRetrieve.CanModuleTypeSupportStates(TypeId))
@@ -1349,7 +1349,7 @@ namespace Normevex.Core.Domain
         /// <summary>
         /// True when the machine belongs to either SAM. A missing SAM simply never matches.
         /// </summary>
-        private bool IsMachineOnSAM(Machine machineRecord, Module primarySAMModule, Module secondarySAMModule)
+        private bool IsMachineOnSAM(Setpoint.Core.Domain.Machine machineRecord, Module primarySAMModule, Module secondarySAMModule)
         {
             return machineRecord.IsNotNull() && ((primarySAMModule.IsNotNull() && machineRecord.ModuleId == primarySAMModule.Id)
                                 || secondarySAMModule.IsNotNull() && machineRecord.ModuleId == secondarySAMModule.Id);
@@ -1376,11 +1376,11 @@ namespace Normevex.Core.Domain
             {
                 var secondarySAMModule = allModules.FirstOrDefault(module => ConfigurationRetrieve.IsModuleOfTypeNonPrimarySAM(module));
                 var masterMachines =
-                    Store.All<Machine>(new Machine()).
+                    Store.All<Setpoint.Core.Domain.Machine>(new Setpoint.Core.Domain.Machine()).
                         Where(machine => machine.ModuleId == primarySAMModule.Id).ToList();
 
-                foreach (Machine unAssociatedMachine in
-                    (from machine in Store.All(new Machine())
+                foreach (Setpoint.Core.Domain.Machine unAssociatedMachine in
+                    (from machine in Store.All(new Setpoint.Core.Domain.Machine())
                      where !masterMachines.Any(mm => mm.MachineAsset == machine.MachineAsset)
                      select machine).ToList())
                 {
@@ -1427,7 +1427,7 @@ namespace Normevex.Core.Domain
                     // These are the copies of this master on modules other than the two SAMs. They
                     // are told apart by MasterId, not by asset name.
                     var ummMachines =
-                        Store.All(new Machine()).Where(
+                        Store.All(new Setpoint.Core.Domain.Machine()).Where(
                             mach =>
                                 masterMachine.Id == mach.MasterId &&
                                 !IsMachineOnSAM(mach, primarySAMModule, secondarySAMModule)).ToList();
@@ -1471,7 +1471,7 @@ namespace Normevex.Core.Domain
             }
         }
 
-        public void CloneOverallChannel(Module primarySAMModule, Module secondarySAMModule, Machine machine)
+        public void CloneOverallChannel(Module primarySAMModule, Module secondarySAMModule, Setpoint.Core.Domain.Machine machine)
         {
             // The primary SAM's overall channel is keyed by the master machine's id, and the
             // secondary SAM's channel by the copy's own id. With no copy, one is cloned. With more
@@ -1506,7 +1506,7 @@ namespace Normevex.Core.Domain
             }
         }
 
-        public void CloneOverallChannelBranchToSecondarySAM(Channel channelToClone, Module moduleToCloneTo, Machine machine)
+        public void CloneOverallChannelBranchToSecondarySAM(Channel channelToClone, Module moduleToCloneTo, Setpoint.Core.Domain.Machine machine)
         {
             var clonedChannel = Store.RetrieveBranch(channelToClone).Clone();
             Record.ReassignIds(clonedChannel);
@@ -1530,7 +1530,7 @@ namespace Normevex.Core.Domain
         /// need it loses the branch. The non-primary SAM always gets a branch plus a copy of the
         /// overall channel.
         /// </summary>
-        public void CreateAndCloneMachineBranches(IEnumerable<Module> allModules, Machine masterMachine)
+        public void CreateAndCloneMachineBranches(IEnumerable<Module> allModules, Setpoint.Core.Domain.Machine masterMachine)
         {
             //get primary SAM to use as master for branch.
             var primarySAMModule = allModules.FirstOrDefault(module => ConfigurationRetrieve.IsModuleOfTypePrimarySAM(module));
@@ -1549,7 +1549,7 @@ namespace Normevex.Core.Domain
                             currModuleMachineBranch = currModule.CreateMachineBranch(masterMachineBranch);
                         }
 
-                        var newMachineRecord = currModuleMachineBranch.FirstOrDefault(rec => rec is Machine) as Machine;
+                        var newMachineRecord = currModuleMachineBranch.FirstOrDefault(rec => rec is Setpoint.Core.Domain.Machine) as Setpoint.Core.Domain.Machine;
 
                         if (newMachineRecord.IsNotNull())
                         {
@@ -1570,7 +1570,7 @@ namespace Normevex.Core.Domain
                         currModule.DeleteMachineBranch(masterMachine.MachineAsset, true);
                         currModuleMachineBranch = currModule.CreateMachineBranch(masterMachineBranch);
                     }
-                    var newMachineRecord = currModuleMachineBranch.FirstOrDefault(rec => rec is Machine) as Machine;
+                    var newMachineRecord = currModuleMachineBranch.FirstOrDefault(rec => rec is Setpoint.Core.Domain.Machine) as Setpoint.Core.Domain.Machine;
                     if (newMachineRecord.IsNotNull())
                     {
                         CloneOverallChannel(primarySAMModule, currModule, newMachineRecord);
@@ -1613,7 +1613,7 @@ namespace Normevex.Core.Domain
                         {
                             foreach (var primaryChannel in channels)
                             {
-                                var machine = Store.All(new Machine()).FirstOrDefault(mach =>
+                                var machine = Store.All(new Setpoint.Core.Domain.Machine()).FirstOrDefault(mach =>
                                 copiedChannel.MachineId == mach.Id);
                                 if (machine.IsNotNull() && machine.MasterId == primaryChannel.MachineId)
                                 {
@@ -1733,7 +1733,7 @@ namespace Normevex.Core.Domain
             return needsBranch;
         }
 
-        private void DisassociateChannelsFromMachines(IList<Machine> machines)
+        private void DisassociateChannelsFromMachines(IList<Setpoint.Core.Domain.Machine> machines)
         {
             var chansWithMach = Store.All(new Channel()).Where(ch => ch.MachineId != Guid.Empty && !ch.IsVirtual).ToList();
 
@@ -1755,7 +1755,7 @@ namespace Normevex.Core.Domain
             }
         }
 
-        private bool AssociateChannelsToMachine(Machine machine)
+        private bool AssociateChannelsToMachine(Setpoint.Core.Domain.Machine machine)
         {
             if (machine.MachineAsset.IsNotNullOrEmpty())
             {
@@ -1810,11 +1810,11 @@ namespace Normevex.Core.Domain
                 nameof(MachineInput.MasterId),
                 nameof(MachineInput.ChannelSourceId),
                 nameof(MachineInput.SourceId),
-                nameof(Machine.GroupLineId),
+                nameof(MachineInput.GroupLineId),
             }
             );
 
-            foreach (Machine machine in newMachineBranch.Where(item => item is Machine).Cast<Machine>())
+            foreach (Setpoint.Core.Domain.Machine machine in newMachineBranch.Where(item => item is Setpoint.Core.Domain.Machine).Cast<Setpoint.Core.Domain.Machine>())
             {
                 machine.ModuleId = Id;
             }
@@ -1883,7 +1883,7 @@ namespace Normevex.Core.Domain
         /// missing or switched from write to read. The input's GroupLineId and SourceId then both
         /// point at that line.
         /// </summary>
-        public static void UpdateMachineInputGrouplineRecords(MachineInput machineInput, Machine machine, IStore store)
+        public static void UpdateMachineInputGrouplineRecords(MachineInput machineInput, Setpoint.Core.Domain.Machine machine, IStore store)
         {
 
             var sourceChannel = store.All(new Channel()).FirstOrDefault(ch => ch.Id == machineInput.ChannelSourceId);
@@ -1971,7 +1971,7 @@ namespace Normevex.Core.Domain
         /// that, it reuses a measurement whose speed record is on line 0 and moves it to that line.
         /// Failing that, it fabricates a measurement and a speed record.
         /// </summary>
-        private void UpdateMachineInputSpeedRecords(MachineInput machineInput, Machine machine)
+        private void UpdateMachineInputSpeedRecords(MachineInput machineInput, Setpoint.Core.Domain.Machine machine)
         {
 
             var ptSource = Store.All(new Measurement()).FirstOrDefault(m => m.ChannelId == machineInput.ChannelSourceId && m.IsPrimary);
@@ -2117,7 +2117,7 @@ namespace Normevex.Core.Domain
         private void DeleteMachineBranch(string machineName, bool isSecondarySAM)
         {
             var myMachine =
-                Store.All<Machine>(new Machine()).FirstOrDefault(m => m.MachineAsset == machineName && m.ModuleId.Equals(Id));
+                Store.All<Setpoint.Core.Domain.Machine>(new Setpoint.Core.Domain.Machine()).FirstOrDefault(m => m.MachineAsset == machineName && m.ModuleId.Equals(Id));
 
             if (myMachine.IsNotNull())
             {
@@ -2177,7 +2177,7 @@ namespace Normevex.Core.Domain
         {
             List<IStateRecord> machineBranch = new List<IStateRecord>();
 
-            var myMachine = Store.All(new Machine()).SingleOrDefault(m => m.MachineAsset == machineName && m.ModuleId == this.Id);
+            var myMachine = Store.All(new Setpoint.Core.Domain.Machine()).SingleOrDefault(m => m.MachineAsset == machineName && m.ModuleId == this.Id);
 
             if (myMachine.IsNotNull())
             {
@@ -2213,16 +2213,16 @@ namespace Normevex.Core.Domain
         private bool MachineBranchIsDifferent(IList<IStateRecord> ummMachineBranch, IList<IStateRecord> masterMachineBranch, bool isSecondarySAM)
         {
 
-            var ummMachines = ummMachineBranch.OfType<Machine>().ToList();
-            var masterMachines = masterMachineBranch.OfType<Machine>().ToList();
+            var ummMachines = ummMachineBranch.OfType<Setpoint.Core.Domain.Machine>().ToList();
+            var masterMachines = masterMachineBranch.OfType<Setpoint.Core.Domain.Machine>().ToList();
 
             if (ummMachines.Count != 1 || masterMachines.Count != 1)
             {
                 return true;
             }
 
-            List<string> ignoreMachineProperties = new List<string>() { nameof(Machine.ModuleId),
-                nameof(Machine.Id)
+            List<string> ignoreMachineProperties = new List<string>() { nameof(Setpoint.Core.Domain.Machine.ModuleId),
+                nameof(Setpoint.Core.Domain.Machine.Id)
             };
 
             if (!ummMachines.First().AllPropertiesAreSame(masterMachines.First(), ignoreMachineProperties))

@@ -186,7 +186,7 @@ namespace Normevex.Core.Domain
 
                 if (transducer.IsNotNull())
                 {
-                    var pv = transducer.Store.GetSome(Descriptor.Children<ProcessVariable>(transducer)).FirstOrDefault();
+                    var pv = transducer.Store.GetSome<ProcessVariable>(Descriptor.Children<ProcessVariable>(transducer)).FirstOrDefault();
                     if (pv.IsNotNull())
                     {
                         pv.Update(transducer);

@@ -547,7 +547,7 @@ namespace Normevex.Core.Domain
     public IEnumerable<OperatorBlock> OperatorBlocks
     {
       get { return this.ResolveRelationship(() => OperatorBlocks); }
-      set { Cache(value, () => OperatorBlocks); }
+      set { Cache(value, nameof(OperatorBlocks)); }
     }
 
     [Has]
@@ -555,7 +555,7 @@ namespace Normevex.Core.Domain
     public IEnumerable<OperatorBlock> OutputBlocks
     {
       get { return this.ResolveRelationship(() => OutputBlocks); }
-      set { Cache(value, () => OutputBlocks); }
+      set { Cache(value, nameof(OutputBlocks)); }
     }
 
     [BelongsTo]
@@ -563,7 +563,7 @@ namespace Normevex.Core.Domain
     public IEnumerable<SharedOrOutput> SharedOrOutputBlocks
     {
       get { return this.ResolveRelationship(() => SharedOrOutputBlocks); }
-      set { Cache(value, () => SharedOrOutputBlocks); }
+      set { Cache(value, nameof(SharedOrOutputBlocks)); }
     }
 
     [Has]
@@ -571,7 +571,7 @@ namespace Normevex.Core.Domain
     public IEnumerable<Relay> Relays
     {
       get { return this.ResolveRelationship(() => Relays); }
-      set { Cache(value, () => Relays); }
+      set { Cache(value, nameof(Relays)); }
     }
 
     [Has(Cardinality = Cardinality.OneOrMore)]

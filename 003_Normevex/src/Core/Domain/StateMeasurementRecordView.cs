@@ -349,7 +349,7 @@ namespace Normevex.Core.Domain
         /// MachineAsset matches the view's train or case tag name. A view needs both tags set;
         /// otherwise its state slots are left untouched.
         /// </summary>
-        private static void AssignStates(List<MachineState> allStates, List<Machine> allMachines, List<StateMeasurementRecordView> stateMeasurementRecordViews)
+        private static void AssignStates(List<MachineState> allStates, List<Setpoint.Core.Domain.Machine> allMachines, List<StateMeasurementRecordView> stateMeasurementRecordViews)
         {
             foreach (StateMeasurementRecordView measurementRecordView in stateMeasurementRecordViews)
             {
@@ -550,7 +550,7 @@ namespace Normevex.Core.Domain
             }
             // Only master rows are used, where Id equals MasterId, for both states and machines.
             var allStates = repo.All<MachineState>().Where(st => st.Id == st.MasterId).ToList();
-            var allMachines = repo.All<Machine>().ToList().Where(mach => mach.Id == mach.MasterId).ToList();
+            var allMachines = repo.All<Setpoint.Core.Domain.Machine>().ToList().Where(mach => mach.Id == mach.MasterId).ToList();
             AssignStates(allStates, allMachines, results.Values.ToList());
 
             // Sorting by slot, channel and name is applied only when the first row has a module.
@@ -613,7 +613,7 @@ namespace Normevex.Core.Domain
             // States are assigned here even though Train and Case are not set in this path.
             // AssignStates skips a view without both tags, so no states are filled.
             var allStates = repo.All<MachineState>().Where(st => st.Id == st.MasterId).ToList();
-            var allMachines = repo.All<Machine>().ToList().Where(mach => mach.Id == mach.MasterId).ToList();
+            var allMachines = repo.All<Setpoint.Core.Domain.Machine>().ToList().Where(mach => mach.Id == mach.MasterId).ToList();
             AssignStates(allStates, allMachines, new List<StateMeasurementRecordView> { view });
             return view;
         }

@@ -6,6 +6,6 @@ namespace Normevex.Core.Interfaces
         /// <summary>
         /// isLatest chooses whether the latest or the earliest time of the record is returned.
         /// </summary>
-        DateTime GetRecordTime(bool isLatest);
+        DateTime GetRecordTime(bool isLatest = false);
     }
 }

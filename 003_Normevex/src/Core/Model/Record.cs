@@ -216,7 +216,7 @@ namespace Normevex.Core.Model
         /// <summary>
         /// Drops the resolved value kept under the name and raises PropertyChanged for it.
         /// </summary>
-        public void Change(string propertyName)
+        public void Change([CallerMemberName] string propertyName = null)
         {
             Resolved.TryRemove(propertyName, out _);
             Notify(propertyName);
@@ -340,6 +340,20 @@ namespace Normevex.Core.Model
 
                 var source = isStatic ? Metadata.Store : Store;
                 return source?.Single(new T { Id = relatedId });
+            }, key);
+        }
+
+        /// <summary>
+        /// Resolves the record whose Id is held by the property named in the ValueAttribute of the
+        /// given property, looked up in the given store.
+        /// </summary>
+        protected T ResolveFromAttribute<T>(Expression<Func<T>> property, IStore store, string key = null) where T : Record, new()
+        {
+            key = key ?? ((MemberExpression)property.Body).Member.Name;
+            return Resolve(() =>
+            {
+                var relatedId = ValueAttribute.Resolve(property, this, out _);
+                return relatedId == Guid.Empty ? null : store?.Single(new T { Id = relatedId });
             }, key);
         }
 

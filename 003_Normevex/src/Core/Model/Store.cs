@@ -19,6 +19,7 @@ namespace Normevex.Core.Model
     using System.Threading;
     using System.Threading.Tasks;
     using ValueTuple = global::System.ValueTuple;
+    using Module = Normevex.Core.Domain.Module;
 
     #endregion Usings
 
