@@ -31,6 +31,11 @@ namespace Normevex.Core.Client
 
         private static bool blockNext;
 
+        /// <summary>
+        /// Set once CurrentGrid and CurrentGridItem follow the grids' change commands.
+        /// </summary>
+        private static bool gridTracked;
+
         #endregion
 
         #region Events
@@ -67,6 +72,12 @@ namespace Normevex.Core.Client
                 {
                     Attach(value.Dispatcher);
                     value.Loaded += (sender, e) => MainWindowLoaded?.Invoke();
+                    if (!gridTracked)
+                    {
+                        gridTracked = true;
+                        AddApplicationCommandBinding(NormevexCommands.CurrentGridChanged, (id, grid) => CurrentGrid = grid as DataGrid);
+                        AddApplicationCommandBinding(NormevexCommands.CurrentCellItemChanged, (id, item) => SetGridItem(item as Record));
+                    }
                 }
             }
         }
@@ -93,7 +104,7 @@ namespace Normevex.Core.Client
         /// </summary>
         public static Guid CommandOwnerId { get; private set; }
 
-        public static readonly MessageBoxService MessageBox = new MessageBoxService();
+        public static MessageBoxService MessageBox => Shell.MessageBox;
 
         #endregion
 
@@ -130,7 +141,7 @@ namespace Normevex.Core.Client
             }
             else
             {
-                uiDispatcher.Invoke(run, priority);
+                uiDispatcher.Invoke(priority, run);
             }
         }
 
@@ -147,7 +158,7 @@ namespace Normevex.Core.Client
             }
             else
             {
-                d.BeginInvoke(run, priority);
+                d.BeginInvoke(priority, run);
             }
         }
 
@@ -159,7 +170,7 @@ namespace Normevex.Core.Client
             var d = uiDispatcher;
             if (d != null && !d.HasShutdownStarted)
             {
-                d.Invoke(new Action(() => { }), DispatcherPriority.Background);
+                d.Invoke(DispatcherPriority.Background, new Action(() => { }));
             }
         }
 
@@ -850,6 +861,8 @@ namespace Normevex.Core.Client
             public static readonly HashSet<Window> ModalDialogs = new HashSet<Window>();
 
             public static readonly CommandOwner Commands = new CommandOwner();
+
+            public static readonly MessageBoxService MessageBox = new MessageBoxService();
         }
 
         #endregion
