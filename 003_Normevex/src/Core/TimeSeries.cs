@@ -8,6 +8,7 @@ namespace Normevex.Core
         Historical,
         Running,
         HistoricalPlayback,
+        All,
     }
 
     public enum TimeSeriesType

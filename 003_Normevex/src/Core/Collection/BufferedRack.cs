@@ -232,7 +232,7 @@ namespace Normevex.Core.Collection
 
                     this.RackBuffer.SetConfiguration(configurationRecords, this, this);
                     
-                    if (this is BufferedRackAdapter)
+                    if (this is Setpoint.Core.Service.BufferedRackGeneric)
                     {
                         this.SetDataLinkStatusMeasurement(configurationRecords);
                     }

@@ -3,6 +3,7 @@ using System.IO;
 using Autofac;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.Reports;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;

@@ -18,7 +18,7 @@ using System.Windows.Threading;
 
 namespace Normevex.Core.Service
 {
-    public class ReferenceDataService : IReferenceDataService, IEditReferenceData, IClientService, IReferenceDataServiceEvents, IClientEvents
+    public class ReferenceDataService : BaseClientServiceEvents, IReferenceDataService, IEditReferenceData, IClientService, IReferenceDataServiceEvents, IClientEvents
     {
 
         private IProvider provider;
@@ -552,7 +552,7 @@ namespace Normevex.Core.Service
         /// <param name="elementId"></param>
         /// <param name="timeSource"></param>
         /// <returns></returns>
-        public bool IsReferenceDataApplied(Guid<IAsset> elementId, TimeSources timeSource)
+        public bool IsReferenceDataApplied(in Guid<IAsset> elementId, TimeSources timeSource)
         {
             bool result = false;
             try
@@ -573,7 +573,7 @@ namespace Normevex.Core.Service
         /// allows overriding computed reference data with user inputted value
         /// </summary>
         /// <param name="elementId"></param>
-        public void SetManualReferenceData(Guid<IAsset> elementId, double value, Guid unitId)
+        public void SetManualReferenceData(in Guid<IAsset> elementId, double value, Guid unitId)
         {
             try
             {
@@ -581,7 +581,8 @@ namespace Normevex.Core.Service
                 if (referenceData.IsNotNull())
                 {
                     IList<ReferenceData> childRefDataList = GetReferenceDataChildren(referenceData.Id);
-                    ReferenceData childRefData = childRefDataList.FirstOrDefault(r => r.AssetId == elementId);
+                    var elementAssetId = elementId;
+                    ReferenceData childRefData = childRefDataList.FirstOrDefault(r => r.AssetId == elementAssetId);
 
                     if (childRefData.IsNotNull())
                     {
@@ -639,7 +640,7 @@ namespace Normevex.Core.Service
         /// </summary>
         /// <param name="elementId"></param>
         /// <param name="timeSource"></param>
-        public void RevertManualReferenceData(Guid<IAsset> elementId, TimeSources timeSource)
+        public void RevertManualReferenceData(in Guid<IAsset> elementId, TimeSources timeSource)
         {
             try
             {
@@ -647,7 +648,8 @@ namespace Normevex.Core.Service
                 if (refData.IsNotNull())
                 {
                     IList<ReferenceData> childRefDataList = GetReferenceDataChildren(refData.Id);
-                    ReferenceData childRefData = childRefDataList.FirstOrDefault(r => r.AssetId == elementId);
+                    var elementAssetId = elementId;
+                    ReferenceData childRefData = childRefDataList.FirstOrDefault(r => r.AssetId == elementAssetId);
                     if (childRefData.IsNotNull())
                     {
                         // Reverting removes the child record entirely, so the channel falls back
@@ -673,7 +675,7 @@ namespace Normevex.Core.Service
         /// <param name="elementId"></param>
         /// <param name="timeSource"></param>
         /// <returns></returns>
-        public bool IsManualReferenceData(Guid<IAsset> elementId, TimeSources timeSource)
+        public bool IsManualReferenceData(in Guid<IAsset> elementId, TimeSources timeSource)
         {
             bool result = false;
             try
@@ -682,7 +684,8 @@ namespace Normevex.Core.Service
                 if (referenceData.IsNotNull())
                 {
                     IList<ReferenceData> childRefDataList = GetReferenceDataChildren(referenceData.Id);
-                    ReferenceData childRefData = childRefDataList.FirstOrDefault(r => r.AssetId == elementId);
+                    var elementAssetId = elementId;
+                    ReferenceData childRefData = childRefDataList.FirstOrDefault(r => r.AssetId == elementAssetId);
                     if (childRefData.IsNotNull())
                     {
                         result = childRefData.IsManual;
@@ -844,7 +847,7 @@ namespace Normevex.Core.Service
         /// <param name="elementId"></param>
         /// <param name="ref_time"></param>
         /// <returns></returns>
-        public ReferenceData CreateReferenceData(Guid<IAsset> elementId, Tuple<DateTime, Range<DateTime>> ref_time, int flags)
+        public ReferenceData CreateReferenceData(in Guid<IAsset> elementId, Tuple<DateTime, Range<DateTime>> ref_time, int flags)
         {
             ReferenceData refData = null;
             try
@@ -936,7 +939,7 @@ namespace Normevex.Core.Service
         /// </summary>
         /// <param name="assetId"></param>
         /// <returns></returns>
-        public ReferenceData GetReferenceDataRecord(Guid<IAsset> assetId, TimeSources timeSource)
+        public ReferenceData GetReferenceDataRecord(in Guid<IAsset> assetId, TimeSources timeSource)
         {
             ReferenceData referenceData = null;
             try
@@ -945,7 +948,8 @@ namespace Normevex.Core.Service
                 if (refDataParent.IsNotNull())
                 {
                     IList<ReferenceData> childRefDataList = GetReferenceDataChildren(refDataParent.Id);
-                    referenceData = childRefDataList.FirstOrDefault(rd => rd.AssetId == assetId);
+                    var recordAssetId = assetId;
+                    referenceData = childRefDataList.FirstOrDefault(rd => rd.AssetId == recordAssetId);
                 }
             }
             catch (Exception ex)
@@ -961,7 +965,7 @@ namespace Normevex.Core.Service
         /// </summary>
         /// <param name="asset_id">an empty guid means all reference data in map</param>
         /// <returns></returns>
-        public IList<ReferenceData> GetReferenceData(Guid<IAsset> asset_id)
+        public IList<ReferenceData> GetReferenceData(in Guid<IAsset> asset_id)
         {
             List<ReferenceData> referenceData = new List<ReferenceData>();
             try
@@ -1033,7 +1037,7 @@ namespace Normevex.Core.Service
         /// <param name="elementId"></param>
         /// <param name="timeSource"></param>
         /// <returns></returns>
-        public ReferenceData GetActiveReferenceData(Guid<IAsset> elementId, TimeSources timeSource)
+        public ReferenceData GetActiveReferenceData(in Guid<IAsset> elementId, TimeSources timeSource)
         {
             ReferenceData referenceData = null;
             try

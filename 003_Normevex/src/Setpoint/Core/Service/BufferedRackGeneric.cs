@@ -22,7 +22,7 @@ namespace Setpoint.Core.Service
     public class BufferedRackGeneric : BufferedRack
     {
         protected ulong SnapshotSequenceNumber;
-        private readonly Interfaces.HalfDomeProtocols protocols;
+        private readonly Normevex.Core.Interfaces.HalfDomeProtocols protocols;
         private IPiAdapterClient Client => protocols?.PiAdapterClient;
 	    private ILicenseClient LicenseClient => protocols?.LicenseClient;
 	    private ISetupClient SetupClient => protocols?.SetupClient;
@@ -31,7 +31,7 @@ namespace Setpoint.Core.Service
 
         private DateTime deviceRecheck = DateTime.UtcNow.AddMinutes(-1);
 
-		public BufferedRackGeneric(Guid rackId, Interfaces.HalfDomeProtocols protocols, ISetpointRackBuffer setpointRackBuffer,
+		public BufferedRackGeneric(Guid rackId, Normevex.Core.Interfaces.HalfDomeProtocols protocols, ISetpointRackBuffer setpointRackBuffer,
                                     RackConfigurationState initialState, IPoller rackStatePoller)
 			: base(rackId, setpointRackBuffer,
                     initialState, rackStatePoller)
