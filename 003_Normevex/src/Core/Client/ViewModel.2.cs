@@ -86,7 +86,7 @@ namespace Normevex.Core.Client
 		public ViewModel(
 			string nameId,
 			IStore store,
-			bool showBusyOnViewLoad,
+			bool showBusyOnViewLoad = false,
 			bool validateOnLoad = false,
 			IValidationEngine engine = null,
 			Func<T, string, bool> @where = null) : this(nameId, null, store, showBusyOnViewLoad, engine, @where, false)

@@ -252,7 +252,7 @@ namespace Normevex.Core.CommunicationDevice
 
             // Old module info is replaced, not merged, so each refresh leaves only the current
             // set.
-            var existingModuleInfo = from r in d.GetBranch(cache) where r is ModuleInformation select r;
+            var existingModuleInfo = from r in cache.RetrieveBranch(d) where r is ModuleInformation select r;
             if (existingModuleInfo.Count() > 0)
             {
                 Log.AtWarning("Deleting existing module info");

@@ -1466,7 +1466,7 @@ namespace Normevex.Core.DataTranslator
         {
             // The starting values are sentinels so that the first file that parses always replaces
             // them. When no file qualifies, the result is null.
-            var result = isOldest ? CrashFileTimeId.Create(Int32.MaxValue, Int32.MaxValue) :
+            IFileTimeId result = isOldest ? CrashFileTimeId.Create(Int32.MaxValue, Int32.MaxValue) :
                 CrashFileTimeId.Create(Int32.MinValue, Int32.MinValue);
             FileInfo returnFile = null;
             var returnDescription = string.Empty;

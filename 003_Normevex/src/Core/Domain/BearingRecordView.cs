@@ -69,11 +69,11 @@ namespace Normevex.Core.Domain
         protected override IQueryableRecord GetQuery()
         {
             return new CustomRecordQuery<BearingRecordView>(
-                partialRecord: this,
-                lookupType: typeof(Bearing),
-                getAllFunc: this.All,
-                getChildrenFunc: _ => new List<Record> { _.Bearing },
-                convertFromFunc: ConvertFrom);
+                this,
+                typeof(Bearing),
+                this.All,
+                _ => new List<Record> { _.Bearing },
+                ConvertFrom);
         }
 
         /// <summary>

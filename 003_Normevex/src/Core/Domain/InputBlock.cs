@@ -961,7 +961,7 @@ namespace Normevex.Core.Domain
 
                 if (UseActiveRecord && InputType == BlockInput.VisionInput)
                 {
-                    IList<MeasurementRecordView> views = Store.All(new MeasurementRecordView());
+                    IList<MeasurementRecordView> views = Store.All(new MeasurementRecordView()).ToList();
 
                     foreach (MeasurementRecordView view in views)
                     {

@@ -573,7 +573,7 @@ namespace Normevex.Core.Domain
                 {
                     // Each label is the spectrum span for that sample rate, paired with the rate
                     // itself.
-                    return this.AvailableWaveformSampleRates.Select(t => new Tuple<string, int>(Normevex.Core.Domain.DataRecords.Waveform.GetSpectrumSpan(t.Item2), t.Item2)).ToList();
+                    return this.AvailableWaveformSampleRates.Select(t => new Tuple<string, int>(this.Waveform.GetSpectrumSpan(t.Item2), t.Item2)).ToList();
                 }
                 else
                 {
@@ -595,7 +595,7 @@ namespace Normevex.Core.Domain
                     // get the fixed async rates.
                     if (((MeasurementType)this.Measurement.Meta).IsSynchronous)
                     {
-                        this.availableWaveformSampleRates = Normevex.Core.Domain.DataRecords.Waveform.AvailableWaveformSampleRate.ToList();
+                        this.availableWaveformSampleRates = this.Waveform.AvailableWaveformSampleRate.ToList();
                     }
                     else
                     {
@@ -644,7 +644,7 @@ namespace Normevex.Core.Domain
                         {
                             // A recip rate is removed only if the shared synchronous list does not
                             // already offer it, so rates native to that list stay.
-                            if (this.availableWaveformSampleRates.Contains(sampleRate) && !Normevex.Core.Domain.DataRecords.Waveform.AvailableWaveformSampleRate.ToList().Contains(sampleRate))
+                            if (this.availableWaveformSampleRates.Contains(sampleRate) && !this.Waveform.AvailableWaveformSampleRate.ToList().Contains(sampleRate))
                             {
                                 this.availableWaveformSampleRates.Remove(sampleRate);
                             }

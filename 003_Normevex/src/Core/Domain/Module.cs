@@ -422,7 +422,7 @@ namespace Normevex.Core.Domain
         {
             get
             {
-                var templates = this.Resolve(() => ModuleTemplateToModuleType
+                IEnumerable<ModuleTemplateRecord> templates = this.Resolve(() => ModuleTemplateToModuleType
                     .Aggregate((IList<ModuleTemplateRecord>)new List<ModuleTemplateRecord>(), (l, pair) =>
                          l.AppendIf(pair.Key.IsUserTemplate &&
                             SlotNumber >= pair.Value.MinimumSlotPosition &&

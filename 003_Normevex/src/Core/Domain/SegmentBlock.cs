@@ -511,7 +511,7 @@ namespace Normevex.Core.Domain
         public IEnumerable<SharedOrOutput> SharedOrOutputs
         {
             get { return this.ResolveRelationship<SharedOrOutput>(() => SharedOrOutputs); }
-            set { this.Cache<SharedOrOutput>(value); }
+            set { this.Cache(value); }
         }
 
         [Has(Cardinality = Cardinality.OneOrMore)]

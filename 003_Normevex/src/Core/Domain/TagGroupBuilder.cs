@@ -15,7 +15,7 @@ namespace Normevex.Core.Domain
 	/// Keeps association relationships of one type in step with tags: each relevant group is linked
 	/// to the source of every tag sharing its TagName, and stale links are removed.
 	/// </summary>
-	public class TagGroupBuilder<T> where T : Record, ITagGroup
+	public class TagGroupBuilder<T> where T : Record, ITagGroup, new()
 	{
 
 		private readonly IStore store;

@@ -91,7 +91,7 @@ namespace Normevex.Core.Domain
          // Inactive channels are never checked and yield an empty Error advisory.
          if (channel.IsActive)
          {
-            Transducer transducer = channel.TransducerId.Single<Transducer>(store);
+            Transducer transducer = store.Single<Transducer>(channel.TransducerId);
             if (transducer != null)
             {
                // Get the needed measurements

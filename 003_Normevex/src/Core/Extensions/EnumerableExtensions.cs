@@ -28,6 +28,22 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// Runs the action for every item in order with its index, from 0. A null sequence does
+        /// nothing.
+        /// </summary>
+        public static void Each<T>(this IEnumerable<T> items, Action<int, T> action)
+        {
+            if (items.IsNull())
+                return;
+
+            var index = 0;
+            foreach (var item in items)
+            {
+                action(index++, item);
+            }
+        }
+
+        /// <summary>
         /// Runs the action for every item, in parallel unless parallel is false; returns when all
         /// have run.
         /// </summary>

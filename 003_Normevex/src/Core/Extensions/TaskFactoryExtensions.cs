@@ -15,10 +15,10 @@ namespace Normevex.Core.Extensions
         static readonly Lazy<WorkQueue> BackgroundQueue = new Lazy<WorkQueue>(() => new WorkQueue("Background Tasks"));
 
         /// <summary>
-        /// Starts the action on the thread pool; an exception it throws is logged, as nothing
-        /// observes the task.
+        /// Starts the action on the thread pool; an exception it throws is logged under the name,
+        /// as nothing observes the task.
         /// </summary>
-        public static Task StartAction(this TaskFactory factory, Action action)
+        public static Task StartAction(this TaskFactory factory, Action action, string name = "")
         {
             return factory.StartNew(() =>
             {
@@ -28,7 +28,7 @@ namespace Normevex.Core.Extensions
                 }
                 catch (Exception ex)
                 {
-                    ex.Log("StartAction failed");
+                    ex.Log("StartAction failed " + name);
                 }
             });
         }

@@ -189,7 +189,7 @@ namespace Normevex.Core.Model
 			{
 				if (caseOrder.Train.IsNull() || caseOrder.Train.TagName.Trim() == string.Empty || caseOrder.TagName.Trim() == string.Empty)
 				{
-					var info = caseOrder.TrainCase();
+					var info = TagOrder.TrainCase(caseOrder);
 
 					foreach (var tcPair in trainCasePairs)
 					{

@@ -358,12 +358,12 @@ namespace Normevex.Core.Client.Helpers
             int indexOfAbbrevEnding = unitName.String.IsNotNullOrEmpty() ? unitName.String.IndexOf(unitAbbrevEnding, StringComparison.CurrentCulture) : 0;
             if ( indexOfAbbrevEnding > 0 )
             {
-                unitName = unitName.String.Substring(0, indexOfAbbrevEnding).Trim();
+                unitName = (Setpoint.Core.Domain.TranslatedText)unitName.String.Substring(0, indexOfAbbrevEnding).Trim();
             }
 
             if ( indexOfUnitEnding > 0 )
             {
-                 unitDescription = unitDescription.String.Substring(0, indexOfUnitEnding).Trim();
+                 unitDescription = (Setpoint.Core.Domain.TranslatedText)unitDescription.String.Substring(0, indexOfUnitEnding).Trim();
             }
             
             return store.All(new Unit()).FirstOrDefault(unit => IsMatchingUnit(unit, unitName, unitDescription));

@@ -817,7 +817,7 @@ namespace Normevex.Core.Domain.CMS
                         // Manual speed range comes from the first stored speed-unit (CPM or RPM)
                         // scale preference whose plot types overlap this container's type.
                         var mrPrefResult = ((IStoreQuery)All.AllStores[Stores.Preferences]).All(new ScaleType())
-                            .Where(s => speedUnitIds.Contains(s.Unit.Id()))
+                            .Where(s => speedUnitIds.Contains((Guid<Unit>)s.Unit.Id))
                             .FirstOrDefault(x => Type.HasFlag(x.PlotTypes));
 
                         if ( mrPrefResult != null )
