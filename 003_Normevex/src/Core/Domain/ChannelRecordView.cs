@@ -171,6 +171,12 @@ namespace Normevex.Core.Domain
                 ConvertFrom);
         }
 
+        private static IEnumerable<ChannelRecordView> All(SubSonic.Repository.IRepository repo)
+        {
+            // One view per stored channel.
+            return repo.All<Channel>().ToList().ConvertAll(c => ConvertFrom(repo, c));
+        }
+
         private static ChannelRecordView ConvertFrom(SubSonic.Repository.IRepository repo, Record rec)
         {
             // The query is built on typeof(Channel), so every record reaching here is expected to
