@@ -63,6 +63,20 @@ namespace Normevex.Core.Domain
 			get { return sourceId; }
 			set { Set (ref sourceId, value, "SourceId"); }
 		}
+
+		Guid tagOrderId = Guid.Empty;
+
+		/// <summary>
+		/// The TagOrder that places this tag's group; empty when the tag was found in the data
+		/// rather than configured.
+		/// </summary>
+		[DataMember]
+		[ProtoMember(4)]
+		public Guid TagOrderId
+		{
+			get { return tagOrderId; }
+			set { Set (ref tagOrderId, value, "TagOrderId"); }
+		}
 		#endregion
 
 		/// <summary>
