@@ -23,6 +23,7 @@ namespace Normevex.Client.ViewModels
     using Normevex.Core.Model.Meta;
     using Microsoft.Win32;
     using MachineInput = Setpoint.Core.Domain.MachineInput;
+    using Machine = Setpoint.Core.Domain.Machine;
 
     /// <summary>
     /// ViewModel used for querying Record types from two stores and showing the Difference between them and providing a view for entering new Record types.
@@ -155,7 +156,7 @@ namespace Normevex.Client.ViewModels
             this.Records.Add("All");
             // The list is "All", then every record type name in order, then an empty entry that
             // acts as the reset option in LoadDataImplementation.
-            Helpers.AllRecords.All
+            Normevex.Core.Client.Helpers.AllRecords.All
               .OrderBy(r => r.GetType().Name)
               .Each(r => this.Records.Add(r.GetType().Name));
             this.Records.Add(string.Empty);
@@ -339,7 +340,7 @@ namespace Normevex.Client.ViewModels
         private void OnAdd(string add)
         {
             // Uses the backup because SelectedRecord is set to null after every load.
-            var record = Helpers.AllRecords.All.FirstOrDefault(r => r.GetType().Name == this.SelectedRecordBackup);
+            var record = Normevex.Core.Client.Helpers.AllRecords.All.FirstOrDefault(r => r.GetType().Name == this.SelectedRecordBackup);
             if (record != null)
             {
                 var clone = record.Clone<Record>();
@@ -1052,7 +1053,7 @@ namespace Normevex.Client.ViewModels
             Record record = null;
             if (recordType != "All")
             {
-                record = Helpers.AllRecords.All.FirstOrDefault(r => r.GetType().Name == recordType);
+                record = Normevex.Core.Client.Helpers.AllRecords.All.FirstOrDefault(r => r.GetType().Name == recordType);
             }
 
             // With a specific type only that type is queried from the first store; with "All" the
@@ -1199,7 +1200,7 @@ namespace Normevex.Client.ViewModels
                     {
                         Id = Guid.NewGuid(), 
                         ChildId = record.Id, 
-                        Child = new RecordDiffView(record, null)
+                        Child = new RecordDiffView(record, null, this.UsePath)
                     };
 
                     records.Add(container);
@@ -1209,7 +1210,7 @@ namespace Normevex.Client.ViewModels
                 }
                 else
                 {
-                    objectContainer.Child = new RecordDiffView(record, null);
+                    objectContainer.Child = new RecordDiffView(record, null, this.UsePath);
                     records.Add(objectContainer);
                 }
 
@@ -1584,7 +1585,7 @@ namespace Normevex.Client.ViewModels
                       var validEditableRecords = records.Where(rec => SupportedEditRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
                       var validTestRecords = records.Where(rec => SupportedTestStoreRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
                       var validTemplateRecords = records.Where(rec => Metadata.SupportedTemplateRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
-                      var validPreferenceRecords = records.Where(rec => Setpoint.Core.Modules.PreferenceModule.SupportedPreferenceRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
+                      var validPreferenceRecords = records.Where(rec => PreferenceModule.SupportedPreferenceRecordTypes.Any(sr => sr.GetType().Name == rec.GetType().Name));
             
                       // When Ids collide, the first list checked wins: editable records first,
                       // then test, template and preference records.

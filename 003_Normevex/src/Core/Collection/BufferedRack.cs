@@ -232,7 +232,7 @@ namespace Normevex.Core.Collection
 
                     this.RackBuffer.SetConfiguration(configurationRecords, this, this);
                     
-                    if (this is BufferedRackAdapter)
+                    if (this is Setpoint.Core.Service.BufferedRackGeneric)
                     {
                         this.SetDataLinkStatusMeasurement(configurationRecords);
                     }
@@ -304,9 +304,9 @@ namespace Normevex.Core.Collection
                 if (pairedChannel.IsNotNull())
                 {
                     Measurement waveformMeas =
-                        channel.GetWaveformMeasurement(configRecords, true);
+                        CoreConfigurationHelper.GetWaveformMeasurement(channel, configRecords, true);
                     Measurement pairedWaveformMeas =
-                        pairedChannel.GetWaveformMeasurement(configRecords, true);
+                        CoreConfigurationHelper.GetWaveformMeasurement(pairedChannel, configRecords, true);
 
                     if (waveformMeas.IsNotNull() && pairedWaveformMeas.IsNotNull())
                     {

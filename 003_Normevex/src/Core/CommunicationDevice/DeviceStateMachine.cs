@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Normevex.Core.Domain;
+using Normevex.Core.Extensions;
 
 namespace Normevex.Core.CommunicationDevice
 {
@@ -250,7 +252,7 @@ namespace Normevex.Core.CommunicationDevice
 
             // Old module info is replaced, not merged, so each refresh leaves only the current
             // set.
-            var existingModuleInfo = from r in d.GetBranch(cache) where r is ModuleInformation select r;
+            var existingModuleInfo = from r in cache.RetrieveBranch(d) where r is ModuleInformation select r;
             if (existingModuleInfo.Count() > 0)
             {
                 Log.AtWarning("Deleting existing module info");

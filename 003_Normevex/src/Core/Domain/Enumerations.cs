@@ -30,6 +30,7 @@ namespace Normevex.Core.Domain
 		ChannelInput,
 		SetInput,
 		OperatorInput,
+		VisionInput,
 	}
 
 	public enum BlockOperator
@@ -152,6 +153,16 @@ namespace Normevex.Core.Domain
         MeasurementStatusDanger  = 134217728, // Aggregate of All channels Danger status bit
         TurboWaveformData = 536870912, //Aggregate of TurboArt waveform data. 
         ForcedWaveform = 1073741824,
+        /// <summary>
+        /// Link states of a rack connection, written as combinations of the bits above: no bit
+        /// set is Normal, a disconnected link is a data link fault, a rack processing its
+        /// configuration is valid and being updated, and a backlog being overwritten is valid but
+        /// not OK.
+        /// </summary>
+        Normal = NoData,
+        Disconnected = DataLinkFault,
+        Processing = Valid | Inactive,
+        Overwriting = Valid | NotOK,
     }
 
     public enum DataStatusTwo
@@ -510,7 +521,8 @@ namespace Normevex.Core.Domain
 	{
 		DiscreteInput,
 		RPMSpeedRange,
-		RPMDirection
+		RPMDirection,
+		ProcessVariable,
 	}
 
 	public enum MeasurementTypes
@@ -647,7 +659,8 @@ namespace Normevex.Core.Domain
 	public enum ModbusRegisterType
 	{
 		/// <summary>
-		/// The values run 0 to 10 with no gaps.
+		/// The values run 0 to 13 with no gaps; Read, CoilRead and CoilReadWrite are the types of
+		/// the one-bit coil and input status blocks.
 		/// </summary>
 		ModbusRegisterTypeValue = 0x00,
 		ModbusRegisterTypeScaledValue = 0x01,
@@ -660,6 +673,9 @@ namespace Normevex.Core.Domain
         ModbusRegisterTypeSetpointOverScaled = 8,
         ModbusRegisterTypeSetpointUnderScaled = 9,
 		ModbusRegisterTypeUnsignedValue = 10,
+		Read = 11,
+		CoilRead = 12,
+		CoilReadWrite = 13,
 	}
 
 	public enum ModuleDescriptions
@@ -872,12 +888,17 @@ namespace Normevex.Core.Domain
 		One = 1,
 		Two = 2,
 		Four = 4,
+		/// <summary>
+		/// No register is this wide; a register marked with it is invalid.
+		/// </summary>
+		Reserved = 3,
 	}
 
 	public enum RelationshipTypes
 	{
 		Other,
 		Other2,
+		HasA,
 		Template = 5,
 		Type,
 		Association,
@@ -1177,4 +1198,19 @@ namespace Normevex.Core.Domain
 		Swapped,
 		NotSwapped
 	}
+
+    /// <summary>
+    /// Index of each measurement on the system status channel, in the order of that channel's
+    /// measurements.
+    /// </summary>
+    public enum SystemStatusCollectionMeasurementIndex
+    {
+        RackInUse,
+        ANetOn,
+        DiskOK,
+        DummyResourceDetected,
+        SdOn,
+        HdOn,
+        ModbusOn,
+    }
 }

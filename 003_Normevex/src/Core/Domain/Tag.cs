@@ -63,7 +63,35 @@ namespace Normevex.Core.Domain
 			get { return sourceId; }
 			set { Set (ref sourceId, value, "SourceId"); }
 		}
+
+		Guid tagOrderId = Guid.Empty;
+
+		/// <summary>
+		/// The TagOrder that places this tag's group; empty when the tag was found in the data
+		/// rather than configured.
+		/// </summary>
+		[DataMember]
+		[ProtoMember(4)]
+		public Guid TagOrderId
+		{
+			get { return tagOrderId; }
+			set { Set (ref tagOrderId, value, "TagOrderId"); }
+		}
 		#endregion
+
+		/// <summary>
+		/// The name of the pseudo group that stands for the whole rack.
+		/// </summary>
+		public const string TheRack = "TheRack";
+
+		/// <summary>
+		/// The TagTypeId values of the group kinds, as the int TagTypeId holds them.
+		/// </summary>
+		public static class KnownType
+		{
+			public const int Train = (int) TagType.Train;
+			public const int CaseNumber = (int) TagType.MachineCase;
+		}
 
 		#region Utilities
 

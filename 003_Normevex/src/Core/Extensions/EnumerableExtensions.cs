@@ -28,6 +28,22 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// Runs the action for every item in order with its index, from 0. A null sequence does
+        /// nothing.
+        /// </summary>
+        public static void Each<T>(this IEnumerable<T> items, Action<int, T> action)
+        {
+            if (items.IsNull())
+                return;
+
+            var index = 0;
+            foreach (var item in items)
+            {
+                action(index++, item);
+            }
+        }
+
+        /// <summary>
         /// Runs the action for every item, in parallel unless parallel is false; returns when all
         /// have run.
         /// </summary>
@@ -140,6 +156,26 @@ namespace Normevex.Core.Extensions
                 found = true;
             }
             return found ? new Interval(minimum, maximum) : Interval.Empty;
+        }
+
+        /// <summary>
+        /// The items grouped by key, each group in the items' order.
+        /// </summary>
+        public static Dictionary<TKey, List<T>> CountBy<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key)
+        {
+            var groups = new Dictionary<TKey, List<T>>();
+            foreach (var item in items)
+            {
+                var k = key(item);
+                if (!groups.TryGetValue(k, out var group))
+                {
+                    groups[k] = group = new List<T>();
+                }
+
+                group.Add(item);
+            }
+
+            return groups;
         }
 
         /// <summary>

@@ -15,10 +15,10 @@ namespace Normevex.Core.Extensions
         static readonly Lazy<WorkQueue> BackgroundQueue = new Lazy<WorkQueue>(() => new WorkQueue("Background Tasks"));
 
         /// <summary>
-        /// Starts the action on the thread pool; an exception it throws is logged, as nothing
-        /// observes the task.
+        /// Starts the action on the thread pool; an exception it throws is logged under the name,
+        /// as nothing observes the task.
         /// </summary>
-        public static Task StartAction(this TaskFactory factory, Action action)
+        public static Task StartAction(this TaskFactory factory, Action action, string name = "")
         {
             return factory.StartNew(() =>
             {
@@ -28,7 +28,7 @@ namespace Normevex.Core.Extensions
                 }
                 catch (Exception ex)
                 {
-                    ex.Log("StartAction failed");
+                    ex.Log("StartAction failed " + name);
                 }
             });
         }
@@ -48,6 +48,40 @@ namespace Normevex.Core.Extensions
         public static Task QueueBackgroundTask(this TaskFactory factory, Action action, string name = "")
         {
             return BackgroundQueue.Value.Add(action, name);
+        }
+
+        /// <summary>
+        /// Queues the action behind the background tasks queued before it, so service work such
+        /// as store changes runs one at a time in the order it was asked for.
+        /// </summary>
+        public static Task StartService(this TaskFactory factory, Action action)
+        {
+            return factory.QueueBackgroundTask(action, "Service");
+        }
+
+        /// <summary>
+        /// Once the task has run to completion, runs the action on the UI thread; a fault of the
+        /// task is passed on to the returned task and the action does not run.
+        /// </summary>
+        public static Task UIUpdate(this Task task, Action action)
+        {
+            return task.ContinueWith(t =>
+            {
+                t.GetAwaiter().GetResult();
+                Client.UI.Update(action);
+            });
+        }
+
+        /// <summary>
+        /// Runs the action when the task fails; the failure is logged.
+        /// </summary>
+        public static Task OnException(this Task task, Action action)
+        {
+            return task.ContinueWith(t =>
+            {
+                t.Exception.Log("Task failed");
+                action();
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>

@@ -264,7 +264,7 @@ namespace Normevex.Core.Service
 
                     // Callers get clones, so changes they make cannot reach the cached or buffered
                     // objects.
-                    results = eventData.Select(ev => ev.Clone()).ToList();
+                    results = eventData.Select(ev => ev.Clone<CmsEventRecordView>()).ToList();
                 }
                 return results;
             }
@@ -326,7 +326,7 @@ namespace Normevex.Core.Service
 
                     // Only events related to at least one running view are returned, each once by
                     // event id. These are what EventDataAdded passes to listeners.
-                    result = addEvents.Select(ev => ev.Clone()).ToList();
+                    result = addEvents.Select(ev => ev.Clone<CmsEventRecordView>()).ToList();
                 }
                 return result;
             }
@@ -588,7 +588,7 @@ namespace Normevex.Core.Service
                        // The event is dropped only when it has a source id that matches no
                        // requested id, no asset found for a requested id, and no selected
                        // location. Events without a source id are kept.
-                       if (!topLevelElementId.Any(s => s == evSourceId || this.Provider.FindAsset(s)?.AssetId == evSourceId) &&
+                       if (!topLevelElementId.Any(s => s == evSourceId || ReferenceDataService.FindAsset(s, this.Provider)?.AssetId == evSourceId) &&
                            !eventSourceList.Any(p => p.AssetId == evSourceId) &&
                            evSourceId != Guid.Empty)
                        {
@@ -655,7 +655,7 @@ namespace Normevex.Core.Service
                              // UserDefinedState for this match.
                              if (att.IsNotNull()) evType = (EventType)att.IntValue;
                              return evType == kind;
-                         }).Select(ev => ev.Clone()).ToList();
+                         }).Select(ev => ev.Clone<CmsEventRecordView>()).ToList();
                 }
             }
 
@@ -924,14 +924,14 @@ namespace Normevex.Core.Service
                 var results = selectedAssets.DistinctBy(e => e.AssetId).Select(e =>
                     {
                         if (assetCache == null)
-                            return provider.FindAsset(e.AssetId);
+                            return ReferenceDataService.FindAsset(e.AssetId, provider);
 
                         Location loc;
                         if (assetCache.TryGetValue(e.AssetId, out loc))
                         {
                             return loc;
                         }
-                        loc = provider.FindAsset(e.AssetId);
+                        loc = ReferenceDataService.FindAsset(e.AssetId, provider);
                         assetCache[e.AssetId] = loc;
                         return loc;
                     })
@@ -954,7 +954,7 @@ namespace Normevex.Core.Service
 
                 // Goes straight to the source with no asset filter and no cap, and bypasses the
                 // buffer.
-                return this.GetEventsFromDataSource(fromTime.ToUniversalTime(), toTime.ToUniversalTime(), int.MaxValue, new List<Location>()).Select(ev => ev.Clone()).ToList();
+                return this.GetEventsFromDataSource(fromTime.ToUniversalTime(), toTime.ToUniversalTime(), int.MaxValue, new List<Location>()).Select(ev => ev.Clone<CmsEventRecordView>()).ToList();
             }
 
             public Range<DateTime> GetEventRange()

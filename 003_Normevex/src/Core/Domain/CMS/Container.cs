@@ -817,7 +817,7 @@ namespace Normevex.Core.Domain.CMS
                         // Manual speed range comes from the first stored speed-unit (CPM or RPM)
                         // scale preference whose plot types overlap this container's type.
                         var mrPrefResult = ((IStoreQuery)All.AllStores[Stores.Preferences]).All(new ScaleType())
-                            .Where(s => speedUnitIds.Contains(s.Unit.Id()))
+                            .Where(s => speedUnitIds.Contains((Guid<Unit>)s.Unit.Id))
                             .FirstOrDefault(x => Type.HasFlag(x.PlotTypes));
 
                         if ( mrPrefResult != null )
@@ -1184,6 +1184,15 @@ namespace Normevex.Core.Domain.CMS
             Change("AmplitudeMaximum");
             Change("AmplitudeMinimum");
             Change("MaximumSpeed");
+        }
+
+        /// <summary>
+        /// Equivalent means the same kind of container for the same asset under the same name,
+        /// whatever the Ids are.
+        /// </summary>
+        public bool IsEquivalent(Container other)
+        {
+            return other != null && other.Type == this.Type && other.AssetId == this.AssetId && other.NameId == this.NameId;
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace Normevex.Core.Domain.CMS
         {
             get
             {
-                if (SubUnit != Domain.CMS.SubUnits.None)
+                if (SubUnit != Domain.SubUnits.None)
                 {
                     return SubUnit.Name().Translate();
                 }
@@ -1418,6 +1418,16 @@ namespace Normevex.Core.Domain.CMS
             AssetPath = updatedTrace.AssetPath;
             MachineName = updatedTrace.MachineName;
             Description = updatedTrace.Description;
+        }
+
+        /// <summary>
+        /// Equivalent means the same point shown by the same converter under the same name,
+        /// whatever the Ids are.
+        /// </summary>
+        public bool IsEquivalent(Trace other)
+        {
+            return other != null && other.PointId == this.PointId && other.ConverterTypeId == this.ConverterTypeId
+                   && other.NameId == this.NameId;
         }
 
         [DataMember, ProtoMember(30)]
