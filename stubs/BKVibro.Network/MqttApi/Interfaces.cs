@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BKVibro.Common.Interfaces;
+using BKVibro.Network.Clients.Mqtt;
 using SetpointConnector.Data.DeviceConfig;
 
 namespace BKVibro.Network.MqttApi
@@ -17,6 +18,8 @@ namespace BKVibro.Network.MqttApi
         /// Raised when the connector's virtual device setup changes.
         /// </summary>
         event EventHandler VirtualDeviceSetupChanged;
+
+        MqttNetworkClientWrapper NetworkClient { get; }
 
         bool IsConnected();
 
@@ -40,6 +43,8 @@ namespace BKVibro.Network.MqttApi
     public interface ILicenseClient
     {
         IJsonSerializer JsonSerializer { get; }
+
+        MqttNetworkClientWrapper NetworkClient { get; }
 
         bool IsConnected();
 

@@ -67,6 +67,22 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// The status word with the bits of flag added.
+        /// </summary>
+        public static int SetFlag<T>(this int value, T flag) where T : struct, Enum
+        {
+            return value | (int)ToBits(flag);
+        }
+
+        /// <summary>
+        /// The status word with the bits of flag cleared.
+        /// </summary>
+        public static int RemoveFlag<T>(this int value, T flag) where T : struct, Enum
+        {
+            return value & ~(int)ToBits(flag);
+        }
+
+        /// <summary>
         /// The value with the bits of flag cleared.
         /// </summary>
         public static T RemoveFlag<T>(this T value, T flag) where T : struct, Enum

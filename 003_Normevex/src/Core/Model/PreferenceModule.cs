@@ -85,7 +85,7 @@ namespace Normevex.Core.Model
             builder.Register(c => new RevisionMigratorCMS(c.ResolveKeyed<IStore>(Stores.Preferences),
                 Path.Combine(RepositoryService.ApplicationDataPath, "backup.met"),
                 RepositoryService.CommonApplicationDataPath + "backup.met",
-                major, minor, 3000)).As<RevisionMigrator>().SingleInstance().As<IRevisionMigrator>();
+                c.Resolve<IEnumerable<Setpoint.Core.Model.MigrationRules.MigrationRule>>(), major, minor, 3000)).As<RevisionMigrator>().SingleInstance().As<IRevisionMigrator>();
         }
     }
 }

@@ -40,6 +40,14 @@ namespace BKVibro.Network.Clients.Mqtt
         {
             return Task.FromResult(false);
         }
+
+        /// <summary>
+        /// Nothing is connected, so there is nothing to close.
+        /// </summary>
+        public Task Disconnect()
+        {
+            return Task.FromResult(true);
+        }
     }
 
     /// <summary>
