@@ -60,6 +60,15 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// Queues the function as StartService queues an action; the task completes when it has
+        /// run and its result is not kept.
+        /// </summary>
+        public static Task StartService<T>(this TaskFactory factory, Func<T> func)
+        {
+            return factory.QueueBackgroundTask(() => func(), "Service");
+        }
+
+        /// <summary>
         /// Once the task has run to completion, runs the action on the UI thread; a fault of the
         /// task is passed on to the returned task and the action does not run.
         /// </summary>

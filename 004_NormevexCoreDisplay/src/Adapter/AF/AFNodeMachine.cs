@@ -9,6 +9,7 @@ using Normevex.CoreDisplay.Services;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.PI;
 using Setpoint.Core.Domain;
+using Machine = Setpoint.Core.Domain.Machine;
 using Record = Normevex.Core.Model.Record;
 
 namespace Normevex.CoreDisplay.Adapter.AF

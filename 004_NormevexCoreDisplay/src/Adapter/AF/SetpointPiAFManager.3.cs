@@ -26,6 +26,7 @@ using Normevex.Core;
 using Normevex.Core.Extensions;
 using Setpoint.Core.Calculation;
 using Setpoint.Core.Domain;
+using Machine = Setpoint.Core.Domain.Machine;
 using Normevex.Core.Client.Helpers;
 using Normevex.CoreDisplay.Adapter.Common;
 using Normevex.Core.Services;

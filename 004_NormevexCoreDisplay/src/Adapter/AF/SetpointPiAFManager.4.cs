@@ -18,6 +18,7 @@ using IO=System.IO;
 using Normevex.CoreDisplay.Adapter;
 using Normevex.CoreDisplay.Adapter.AF;
 using Setpoint.Core.Domain;
+using Machine = Setpoint.Core.Domain.Machine;
 using Setpoint.Core.Service.Adapter;
 using static Normevex.Core.Log;
 

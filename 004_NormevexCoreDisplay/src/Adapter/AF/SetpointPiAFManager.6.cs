@@ -2,6 +2,7 @@ using OSIsoft.AF;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.PI;
 using Setpoint.Core.Domain;
+using Machine = Setpoint.Core.Domain.Machine;
 using Normevex.Core;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.DataTranslator;
