@@ -21,6 +21,13 @@ namespace Normevex.Core.Client
             this.execute = execute;
         }
 
+        /// <summary>
+        /// A command that can always execute.
+        /// </summary>
+        public DelegateCommand(Action<T> execute) : this(_ => true, execute)
+        {
+        }
+
         public string Extension { get; set; }
 
         /// <summary>

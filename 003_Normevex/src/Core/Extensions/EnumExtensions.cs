@@ -43,6 +43,22 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// The flags of the list that are set in a raw status word, in list order.
+        /// </summary>
+        public static IList<T> GetMatchingFlags<T>(this uint value, IEnumerable<T> flags) where T : struct, Enum
+        {
+            return flags.Where(flag => value.HasFlag(flag)).ToList();
+        }
+
+        /// <summary>
+        /// The raw status word with the bits of flag added.
+        /// </summary>
+        public static uint SetFlag<T>(this uint value, T flag) where T : struct, Enum
+        {
+            return value | (uint)ToBits(flag);
+        }
+
+        /// <summary>
         /// True when any of the flags is set in value.
         /// </summary>
         public static bool HasAnyFlag<T>(this T value, params T[] flags) where T : struct, Enum

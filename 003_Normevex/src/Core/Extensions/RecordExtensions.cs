@@ -45,6 +45,14 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// A copy of the record by Record.Clone, typed as the record is.
+        /// </summary>
+        public static T Clone<T>(this T record) where T : Record
+        {
+            return record.Clone<T>();
+        }
+
+        /// <summary>
         /// The records together with the records that make each of them up (Record.GetItems).
         /// </summary>
         public static IEnumerable<Record> GetComponents(this IEnumerable<Record> records)

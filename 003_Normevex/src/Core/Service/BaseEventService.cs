@@ -264,7 +264,7 @@ namespace Normevex.Core.Service
 
                     // Callers get clones, so changes they make cannot reach the cached or buffered
                     // objects.
-                    results = eventData.Select(ev => ev.Clone<CmsEventRecordView>()).ToList();
+                    results = eventData.Select(ev => ev.Clone()).ToList();
                 }
                 return results;
             }
@@ -326,7 +326,7 @@ namespace Normevex.Core.Service
 
                     // Only events related to at least one running view are returned, each once by
                     // event id. These are what EventDataAdded passes to listeners.
-                    result = addEvents.Select(ev => ev.Clone<CmsEventRecordView>()).ToList();
+                    result = addEvents.Select(ev => ev.Clone()).ToList();
                 }
                 return result;
             }
@@ -655,7 +655,7 @@ namespace Normevex.Core.Service
                              // UserDefinedState for this match.
                              if (att.IsNotNull()) evType = (EventType)att.IntValue;
                              return evType == kind;
-                         }).Select(ev => ev.Clone<CmsEventRecordView>()).ToList();
+                         }).Select(ev => ev.Clone()).ToList();
                 }
             }
 
@@ -954,7 +954,7 @@ namespace Normevex.Core.Service
 
                 // Goes straight to the source with no asset filter and no cap, and bypasses the
                 // buffer.
-                return this.GetEventsFromDataSource(fromTime.ToUniversalTime(), toTime.ToUniversalTime(), int.MaxValue, new List<Location>()).Select(ev => ev.Clone<CmsEventRecordView>()).ToList();
+                return this.GetEventsFromDataSource(fromTime.ToUniversalTime(), toTime.ToUniversalTime(), int.MaxValue, new List<Location>()).Select(ev => ev.Clone()).ToList();
             }
 
             public Range<DateTime> GetEventRange()

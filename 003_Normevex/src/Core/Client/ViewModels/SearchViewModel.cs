@@ -157,7 +157,7 @@ namespace Normevex.Core.Client.ViewModels
             {
                 Log.AtDebug(string.Format("Setting Search Text {0}, last{1}", value, last_search));
 
-                Set(ref search, value, () => Search);
+                Set(ref search, value, nameof(Search));
 
                 // Typing the text already searched does not restart the idle timer.
                 if (search != last_search)
@@ -187,7 +187,7 @@ namespace Normevex.Core.Client.ViewModels
             get { return dropDownOpen; }
             set
             {
-                if (Set(ref dropDownOpen, value, () => DropDownOpen))
+                if (Set(ref dropDownOpen, value, nameof(DropDownOpen)))
                 {
                     //if the dropdown is open
                     if (dropDownOpen)
