@@ -1,44 +1,27 @@
 using Normevex.CoreDisplay.Services;
-using Normevex.CoreDisplay.Settings;
 using OSIsoft.AF;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.PI;
 using OSIsoft.AF.Search;
 using Normevex.Core.Client;
-using Setpoint.Core.Models.Machine;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Normevex.Core.Domain;
-using Normevex.Core.Logging;
-using Normevex.Core.Domain.PI;
-using Normevex.CoreDisplay.Structure;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.Core.Model;
-using Setpoint.Core.Models;
 using Setpoint.Core;
-using Setpoint.Core.Helpers;
 using Setpoint.Core.Domain.PIPointTypes;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core;
 using Normevex.Core.Extensions;
-using Setpoint.Core.Calculation;
 using Setpoint.Core.Domain;
 using Machine = Setpoint.Core.Domain.Machine;
 using Normevex.Core.Client.Helpers;
-using Normevex.CoreDisplay.Adapter.Common;
 using Normevex.Core.Services;
-using Normevex.Core.Client.Services;
-using Normevex.CoreDisplay.Domain;
-using Setpoint.Core.Workflows;
 using System.ServiceModel;
-using Setpoint.Core.Synchronization;
-using Normevex.Core.Synchronization;
-using Setpoint.Core.Reporting;
-using Normevex.CoreDisplay.Adapter.Calculation;
-using Normevex.CoreDisplay.Calculation;
 
 namespace Normevex.CoreDisplay.Adapter.AF
 {
