@@ -18,6 +18,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core;
 using Normevex.Core.Extensions;
 using Setpoint.Core.Domain;
+using Machine = Setpoint.Core.Domain.Machine;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Services;
 using System.ServiceModel;
