@@ -705,7 +705,7 @@ namespace Normevex.Core.Model
                     knownTypes = AppDomain.CurrentDomain.GetAssemblies()
                         .Where(a => a == typeof(Record).Assembly || a.GetReferencedAssemblies().Any(n => n.Name == typeof(Record).Assembly.GetName().Name))
                         .SelectMany(LoadableTypes)
-                        .Where(t => t.IsClass && !t.IsGenericTypeDefinition && t != typeof(Record) && typeof(Record).IsAssignableFrom(t))
+                        .Where(IsRecordType)
                         .OrderBy(t => t.FullName, StringComparer.Ordinal)
                         .ToList();
                 }
@@ -746,7 +746,14 @@ namespace Normevex.Core.Model
                     field++;
                 }
 
-                model[baseType].AddSubType(field, type);
+                try
+                {
+                    model[baseType].AddSubType(field, type);
+                }
+                catch (System.IO.FileNotFoundException)
+                {
+                    // Its members name an assembly that is not there (WPF under Mono): see IsRecordType.
+                }
             }
         }
 
@@ -759,6 +766,26 @@ namespace Normevex.Core.Model
             }
 
             return hash;
+        }
+
+        /// <summary>
+        /// A record type whose members name an assembly that is not there (the WPF assemblies
+        /// under Mono) cannot be loaded, so it cannot be sent or stored either: it is not known.
+        /// </summary>
+        private static bool IsRecordType(Type t)
+        {
+            try
+            {
+                return t.IsClass && !t.IsGenericTypeDefinition && t != typeof(Record) && typeof(Record).IsAssignableFrom(t);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                return false;
+            }
         }
 
         private static IEnumerable<Type> LoadableTypes(Assembly assembly)
