@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Normevex.Core.DataTranslator;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.DataRecords;
+using Setpoint.Core.Service;
+using Xunit;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.Core
+{
+    /// <summary>
+    /// Exception deviation service: a collector's record list comes back with the other records
+    /// first, then each fast trend filtered by its measurement's setting; trends without a setting
+    /// pass unchanged and trends filtered down to nothing are dropped.
+    /// </summary>
+    public class ExceptionDeviationServiceTests
+    {
+        private static readonly DateTime Start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+
+        private static FastTrendData Trend(Guid id, int firstSecond, params double[] values)
+        {
+            return new FastTrendData(id, values.Select((v, i) => new NormevexValue(Start.AddSeconds(firstSecond + i), v, (uint)DataStatus.Valid)).ToList());
+        }
+
+        [Fact]
+        public void RecordListIsFilteredPerMeasurementAndEmptiedTrendsAreDropped()
+        {
+            var pump = Guid.NewGuid();
+            var fan = Guid.NewGuid();
+            var service = new ExceptionDeviationService(null, null, null, null, "test") { IsActive = true };
+            service.Initialize(new List<Record>(), false);
+            service.SetMeasurementException(pump, new RackExceptionDeviationSetting(1f));
+
+            var header = new ProtoFileHeader();
+            var result = service.ProcessAllData(new List<Record>
+            {
+                Trend(pump, 0, 10.0, 10.2, 10.4, 12.0),
+                header,
+                Trend(fan, 0, 1.0, 1.1),
+                Trend(pump, 4, 12.1, 12.2),
+            });
+
+            Assert.Equal(3, result.Count);
+            Assert.Same(header, result[0]);
+            var pumpOut = (FastTrendData)result[1];
+            Assert.Equal(pump, pumpOut.Id);
+            Assert.Equal(new[] { 10.0, 10.4, 12.0 }, pumpOut.GetAll().Select(v => Math.Round(v.DataValue, 3)));
+            var fanOut = (FastTrendData)result[2];
+            Assert.Equal(fan, fanOut.Id);
+            Assert.Equal(new[] { 1.0, 1.1 }, fanOut.GetAll().Select(v => Math.Round(v.DataValue, 3)));
+        }
+
+        [Fact]
+        public void UninitializedServiceRefusesAndInactiveServicePassesTheListThrough()
+        {
+            var service = new ExceptionDeviationService(null, null, null, null, "test");
+            var data = new List<Record> { Trend(Guid.NewGuid(), 0, 10.0, 10.1) };
+
+            Assert.Throws<InvalidOperationException>(() => service.ProcessAllData(data));
+
+            service.Initialize(new List<Record>(), false);
+            Assert.Same(data, service.ProcessAllData(data));
+        }
+    }
+}
