@@ -2,13 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
 using Normevex.Core.Service.Adapter.File;
+using Normevex.Core.Threading;
 using Xunit;
 using Record = Normevex.Core.Model.Record;
 
@@ -34,6 +38,35 @@ namespace Normevex.Tests.Core
         private static FastTrendData Trend(Guid id, int firstSecond, params double[] values)
         {
             return new FastTrendData(id, values.Select((v, i) => new NormevexValue(Start.AddSeconds(firstSecond + i), v, (uint)DataStatus.Valid)).ToList());
+        }
+
+        private string NewFile(DateTime timestamp, params Record[] snapshot)
+        {
+            var fileName = CMSDatabaseReaderWriter.CreateCompressedFile(Path.Combine(folder, "site.db"), CrashFileTypes.FastTrend,
+                FileInterpretationType.IndexedCompressed, timestamp, "rack1", 64 * 1024, new MediaFileTimeIdAdapter());
+            CMSDatabaseReaderWriter.AppendFile(fileName, snapshot, new Range<DateTime>(timestamp, timestamp.AddMinutes(1)), null);
+            return fileName;
+        }
+
+        [Fact]
+        public void FastTrendQueryJoinsAMeasurementAcrossFilesInTimeOrderWithinTheRange()
+        {
+            var pump = Guid.NewGuid();
+            var fan = Guid.NewGuid();
+            var later = NewFile(Start.AddSeconds(3), Trend(pump, 3, 4.0, 5.0, 6.0, 7.0, 8.0));
+            var earlier = NewFile(Start, Trend(pump, 0, 1.0, 2.0, 3.0, 4.0, 5.0), Trend(fan, 0, 9.0));
+
+            using (var pool = new Pool<IArchiveReader>(file => new ArchiveReaderCreator().Create(file), 10, false))
+            {
+                var query = new FastTrendFileQuery(pool, new List<Tuple<CacheId, float>> { Tuple.Create(new CacheId(pump, DataReference.HasValue), 0f) },
+                    Start.AddSeconds(1), Start.AddSeconds(6), new CancellationTokenSource(), DataRetrievalAlgorithm.OnlyRecorded, 1000);
+                var result = query.MapReduce(new List<string> { later, earlier });
+
+                var series = Assert.Single(result);
+                Assert.Equal(pump, series.Id);
+                Assert.Equal(new[] { 2.0, 3.0, 4.0, 5.0, 6.0, 7.0 }, series.Points.Select(v => v.DataValue));
+                Assert.Equal(Enumerable.Range(1, 6).Select(s => Start.AddSeconds(s)), series.Points.Select(v => v.TimeValue));
+            }
         }
 
         [Fact]
