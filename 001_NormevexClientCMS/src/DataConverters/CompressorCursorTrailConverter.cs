@@ -4,6 +4,7 @@ using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.CoreDisplay.DataConverters;
+using Normevex.Core.Domain;
 
 namespace Normevex.Client.CMS.DataConverters
 {

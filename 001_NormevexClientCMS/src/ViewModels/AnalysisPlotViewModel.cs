@@ -16,6 +16,7 @@ using Normevex.Core.Model;
 using Normevex.CoreDisplay.Services;
 using Setpoint.Core;
 using Normevex.CoreDisplay.ViewModels;
+using Trace = Normevex.Core.Domain.CMS.Trace;
 
 namespace Normevex.Client.CMS.ViewModels
 {

@@ -15,6 +15,7 @@ using System.Windows.Data;
 using System;
 using Normevex.CoreDisplay.Controls.Automation;
 using Normevex.Core;
+using Trace = Normevex.Core.Domain.CMS.Trace;
 
 
 namespace Normevex.CoreDisplay.Controls

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Domain.CMS;
 using Setpoint.Core.Client.Helpers;
+using System.Windows;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

@@ -14,6 +14,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Client.CMS.DataConverters;
+using System.Windows;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

@@ -7,6 +7,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
+using Normevex.Core;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

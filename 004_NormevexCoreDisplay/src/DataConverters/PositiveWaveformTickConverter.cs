@@ -7,6 +7,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Client.CMS.DataConverters;
+using Normevex.Core;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

@@ -4,6 +4,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using System;
 using Normevex.Client.CMS.DataConverters;
+using System.Windows;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

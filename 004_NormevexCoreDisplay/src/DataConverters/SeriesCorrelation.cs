@@ -4,6 +4,7 @@ using System.Linq;
 
 using Normevex.Core;
 using Normevex.Core.Client.Helpers;
+using Normevex.Core.Domain;
 
 namespace Normevex.CoreDisplay.DataConverters
 {

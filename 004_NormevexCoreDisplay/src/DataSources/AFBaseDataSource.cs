@@ -12,6 +12,7 @@ using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
 using Normevex.CoreDisplay.Extensions;
+using Normevex.Core.Domain;
 
 namespace Normevex.CoreDisplay.DataSources
 {

@@ -9,6 +9,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
+using Normevex.Core.Domain;
 
 namespace Normevex.CoreDisplay.DataSources
 {

@@ -6,6 +6,7 @@ using Normevex.Core;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
+using Normevex.Core.Domain;
 
 namespace Normevex.CoreDisplay.DataSources   
 {

@@ -5,6 +5,7 @@ using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Services;
+using Normevex.Core;
 
 namespace Normevex.CoreDisplay.Interfaces
 {

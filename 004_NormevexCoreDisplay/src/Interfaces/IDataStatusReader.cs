@@ -4,6 +4,7 @@ using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Core.Domain;
 
 namespace Normevex.CoreDisplay.Interfaces
 {

@@ -9,6 +9,7 @@ namespace Normevex.CoreDisplay.Services
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
     using Normevex.Core.Model;
+using Normevex.Core.Domain;
 
     /// <summary>
     /// Keeps, per rack, the UTC time ranges in which data was collected. Every read and write of

@@ -16,6 +16,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Types;
 using Normevex.Core.Utilities.Extensions;
+using CMS = Normevex.Core.Domain.CMS;
 
 namespace Normevex.CoreDisplay.Services
 {

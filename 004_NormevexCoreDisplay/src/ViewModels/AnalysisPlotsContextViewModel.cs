@@ -11,6 +11,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Container = Normevex.Core.Domain.CMS.Container;
 
 namespace Normevex.CoreDisplay.ViewModels
 {
