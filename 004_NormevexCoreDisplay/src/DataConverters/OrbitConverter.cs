@@ -97,7 +97,7 @@ namespace Normevex.CoreDisplay.DataConverters
 			{
 				// Speed is taken from the series linked to the phase trigger when one exists,
 				// otherwise from the unlinked speed series.
-				var relationshipOrder = phaseTriggerExists ? (int)TimeSources.PhaseTriggerWaveformLink : (int)TimeSources.Unused;
+				var relationshipOrder = phaseTriggerExists ? (int)TimeSources.PhaseTriggerWaveformLink : (int)TimeSources.None;
 				var speedLookup = new List<Guid>() { DataReference.HasFilteredSpeed, DataReference.HasSpeed };
 				var speedSeries = DataConverterHelpers.GetSeriesWithTypeIds(ordered, speedLookup);
 				var speedData = speedSeries.FirstOrDefault(series => series.RelationshipOrder == relationshipOrder);

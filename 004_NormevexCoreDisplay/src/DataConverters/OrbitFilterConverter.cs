@@ -34,7 +34,7 @@ namespace Normevex.CoreDisplay.DataConverters
             // When a secondary-timebase series is present, the filtered vectors are read from that
             // source; the slow-roll vectors always come from OnceSpeed.
             bool hasSecondaryTimebase = relevantTimeSeries.Any(series => series.RelationshipOrder == 32);
-            var source = hasSecondaryTimebase ? TimeSources.SecondaryTimebase : TimeSources.Unknown;
+            var source = hasSecondaryTimebase ? TimeSources.SecondaryTimebase : TimeSources.None;
 
             var aAmpAndPhaseSt = GetDataSet(relevantTimeSeries, source, true);
             var bAmpAndPhaseSt = GetDataSet(relevantTimeSeries, source, false);

@@ -555,7 +555,7 @@ namespace Normevex.CoreDisplay.Factory
 
         private static IEnumerable<Relationship> GetSpeeds(IEnumerable<Guid> a)
         {
-            return GetSpeedReferenceRelationships(a, true, false, false, TimeSources.Unknown);
+            return GetSpeedReferenceRelationships(a, true, false, false, TimeSources.None);
         }
 
         IList<Relationship> GetAmpPhase(IList<Guid> a, Predicate<Guid> whereIsAmplitude, Predicate<Guid> whereIsPhase)

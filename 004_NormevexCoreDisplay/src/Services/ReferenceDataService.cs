@@ -67,7 +67,7 @@ namespace Normevex.CoreDisplay.Services
                       {
                           var refData = data as ReferenceData;
                           if (refData.IsNotNull())
-                              SetActiveReferenceData(refData, TimeSources.UserTimeService, true);
+                              SetActiveReferenceData(refData, TimeSources.User, true);
                       });
 
 
@@ -85,7 +85,7 @@ namespace Normevex.CoreDisplay.Services
             {
                 // The rename target is whichever stored record carries the UserTimeService flag,
                 // not the argument. The argument only supplies the new name, through ToString().
-                var userService = this.referenceStore.All(new ReferenceData()).FirstOrDefault(rd => rd.Flags.HasFlag(TimeSources.UserTimeService));
+                var userService = this.referenceStore.All(new ReferenceData()).FirstOrDefault(rd => rd.Flags.HasFlag(TimeSources.User));
                 if (userService.IsNotNull() && editRefDataName.IsNotNull())
                 {
                     this.RenameReferenceData(userService, editRefDataName.ToString());
@@ -158,9 +158,9 @@ namespace Normevex.CoreDisplay.Services
                         // after that is the chosen reference made active. The order matters: once
                         // ApplyReferenceData runs, the active reference has changed and the old
                         // one's drift would not be captured.
-                        var userTimeActiveRefData = GetActiveReferenceData(Guid.Empty, TimeSources.UserTimeService);
+                        var userTimeActiveRefData = GetActiveReferenceData(Guid.Empty, TimeSources.User);
                         CheckChildReferenceData(userTimeActiveRefData);
-                        ApplyReferenceData(refToEdit, TimeSources.UserTimeService);
+                        ApplyReferenceData(refToEdit, TimeSources.User);
                         UI.RaiseCommandHandlers(DisplayCommands.OpenEditReference,refToEdit);
                     }
                 },
@@ -195,7 +195,7 @@ namespace Normevex.CoreDisplay.Services
                     {
                         // The unboxing cast throws if the command argument is not a boxed Guid.
                         var referenceDataId = (Guid)refDataId;
-                        RevertManualReferenceData(referenceDataId, TimeSources.UserTimeService);
+                        RevertManualReferenceData(referenceDataId, TimeSources.User);
                     }
             );
         }
@@ -424,7 +424,7 @@ namespace Normevex.CoreDisplay.Services
             var toDelete = new List<ReferenceData>();
             var toAdd = new List<ReferenceData>();
 
-            var savedActiveRefData = GetActiveReferenceData(Guid.Empty, TimeSources.UserTimeService);
+            var savedActiveRefData = GetActiveReferenceData(Guid.Empty, TimeSources.User);
             if (activeRefData.IsNotNull() && savedActiveRefData.IsNotNull() &&
                 activeRefData.Id == savedActiveRefData.Id)
             {
@@ -461,7 +461,7 @@ namespace Normevex.CoreDisplay.Services
                     if (sources.IsNotNull())
                     {
                         var service =
-                            this.timeServices.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.UserTimeService);
+                            this.timeServices.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.User);
                         if (service.IsNotNull())
                         {
                             var refKids =
@@ -606,7 +606,7 @@ namespace Normevex.CoreDisplay.Services
         {
             try
             {
-                ReferenceData activeRefData = GetActiveReferenceData(elementId, TimeSources.UserTimeService);
+                ReferenceData activeRefData = GetActiveReferenceData(elementId, TimeSources.User);
                 if (activeRefData.IsNotNull())
                 {
                     var refDataChildren = GetReferenceDataChildren(activeRefData.Id);
@@ -726,7 +726,7 @@ namespace Normevex.CoreDisplay.Services
                             // This local hides the userTimeService field. Custom times for the
                             // user service are cleared on every activation, whatever the time
                             // source.
-                            var userTimeService = timeServices.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.UserTimeService);
+                            var userTimeService = timeServices.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.User);
                             if (userTimeService.IsNotNull())
                                 userTimeService.ClearCustomTimes();
 

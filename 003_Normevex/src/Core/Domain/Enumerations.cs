@@ -1053,6 +1053,28 @@ namespace Normevex.Core.Domain
 		None = 0, // no particular time source (no flags set)
 		Oem = 64, // the maker's (OEM) reference
 		SampleInterval = 128, // the sample interval of a trend or event query
+		Absolute = 256, // time service id
+		BestFitMaintenance = 512, // time service id
+		CurrentTime = 1024, // time service id
+		Data = 2048, // time service id
+		DataCollection = 4096, // time service id
+		Default = 8192, // time service id
+		Dynamic = 16384, // time service id
+		EPGServerUtcTime = 32768, // time service id
+		Global = 65536, // time service id
+		ManualSource = 131072, // time service id
+		Overall = 262144, // time service id
+		Playback = 524288, // time service id
+		Process = 1048576, // time service id
+		ProductionTime = 2097152, // time service id
+		RequestedTime = 4194304, // time service id
+		Server = 8388608, // time service id
+		Static = 16777216, // time service id
+		System = 33554432, // time service id
+		TimeStamp = 67108864, // time service id
+		hiFrequ = 134217728, // time service id
+		TrendService = 268435456, // time service id
+		WaveformService = 536870912, // time service id
 	}
 	
 	public enum TowardsTransducerVoltageChange
