@@ -1,6 +1,5 @@
 using Normevex.Core;
 using Normevex.Core.Client.Helpers.CMS;
-using Normevex.Core.Client.UiInterfaces;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;

@@ -10,15 +10,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Normevex.Charting.DataVisualization;
-using Normevex.Charting.DataVisualization.Charting;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Display;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
-using Normevex.Core.Framework;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Controls;
 using Normevex.CoreDisplay.Controls.Cursors;
@@ -26,7 +23,6 @@ using Normevex.Client.CMS.Controls.Cursors;
 using System.Collections;
 using System.Threading;
 using Mindscape.WpfElements.Charting;
-using Setpoint.ProductFramework;
 using Container = Normevex.Core.Domain.CMS.Container;
 
 namespace Normevex.CoreDisplay.Controls

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using Mindscape.WpfElements.Charting;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Configuration;
 using Normevex.Core.Extensions;
 using Normevex.Core.Client;
 using System.Windows.Controls;

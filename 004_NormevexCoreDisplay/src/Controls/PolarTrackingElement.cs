@@ -5,8 +5,6 @@ namespace Normevex.CoreDisplay.Controls
     using System.Windows;
     using System.Windows.Controls;
     using Normevex.Client.CMS.Controls.Cursors;
-    using Normevex.CoreDisplay.Controls.EventSelectionAdorner;
-    using Normevex.CoreDisplay.Controls.Strategies;
     using Normevex.Core;
     using Normevex.Core.Domain.CMS;
     using Mindscape.WpfElements.Charting;

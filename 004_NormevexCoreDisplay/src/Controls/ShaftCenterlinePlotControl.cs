@@ -4,7 +4,6 @@ using System.ComponentModel;
 using Mindscape.WpfElements.Charting;
 
 using Normevex.CoreDisplay.ViewModels;
-using Normevex.CoreDisplay.Utilities;
 
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;

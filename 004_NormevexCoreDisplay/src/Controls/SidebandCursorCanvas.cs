@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Windows;
-using Normevex.CoreDisplay.Controls.Adorners;
 using Normevex.Core;
 using Normevex.Core.Extensions;
 
@@ -11,7 +10,6 @@ namespace Normevex.CoreDisplay.Controls
     using System.Windows.Controls;
     using System.Windows.Input;
     using Cursors;
-    using Normevex.Core.Adorners;
     using Mindscape.WpfElements.Charting;
 
     public class SidebandCursorCanvas : CursorDragCanvas

@@ -9,7 +9,6 @@ namespace Normevex.CoreDisplay.Controls
     using Mindscape.WpfElements.Charting;
     using Adorners;
     using Cursors;
-    using Normevex.Core.Adorners;
 
     public class SingleCursorCanvas : CursorDragCanvas
     {

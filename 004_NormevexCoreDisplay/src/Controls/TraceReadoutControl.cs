@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using Normevex.Core;
 using Normevex.Core.Domain.CMS;
-using Setpoint.Core.Wpf.Annotations;
 
 namespace Normevex.CoreDisplay.Controls
 {

@@ -7,7 +7,6 @@ namespace Normevex.CoreDisplay.Controls
     using System.Windows.Controls;
     using System.Windows.Input;
     using Cursors;
-    using Normevex.CoreDisplay.Controls.EventSelectionAdorner;
     using Normevex.Core;
     using Normevex.Core.Domain.CMS;
     using Mindscape.WpfElements.Charting;

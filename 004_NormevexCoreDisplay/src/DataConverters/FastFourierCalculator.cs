@@ -1,6 +1,5 @@
 using Exocortex.DSP;
 using Normevex.Core;
-using Normevex.Core.Client.Apis.Instances;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;

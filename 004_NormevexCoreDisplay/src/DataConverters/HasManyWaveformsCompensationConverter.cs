@@ -1,7 +1,6 @@
 using Normevex.Core;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Domain.Spectral;
 using Normevex.Core.Extensions;
 using System;
 using System.Collections.Generic;

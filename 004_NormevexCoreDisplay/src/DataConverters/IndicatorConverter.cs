@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.Client.Interfaces;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;

@@ -5,7 +5,6 @@ namespace Normevex.CoreDisplay.DataConverters
 	using System.Linq;
 
 	using Normevex.Core;
-	using Normevex.Core.Client.Measurements;
 	using Normevex.Core.Client.Helpers;
 	using Normevex.Core.Domain;
 	using Normevex.Core.Domain.CMS;

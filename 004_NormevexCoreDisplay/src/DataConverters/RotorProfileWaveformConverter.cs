@@ -4,11 +4,9 @@ namespace Normevex.CoreDisplay.DataConverters
     using System.Collections.Generic;
     using System.Linq;
     using Normevex.Core;
-    using Normevex.Core.Client.API;
     using Normevex.Core.Domain;
     using Normevex.Core.Domain.CMS;
     using Normevex.Core.Extensions;
-    using Normevex.Core.Helpers;
     using Normevex.Core.Interfaces;
     using Normevex.CoreDisplay.Interfaces;
 

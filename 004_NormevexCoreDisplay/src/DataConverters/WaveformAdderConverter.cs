@@ -5,7 +5,6 @@ using System.Windows.Media;
 using Normevex.Core;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
-using Normevex.Core.Domain.AssetMap;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;

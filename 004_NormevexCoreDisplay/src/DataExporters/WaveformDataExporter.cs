@@ -13,7 +13,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
 using Normevex.CoreDisplay.Interfaces;
-using Normevex.MAFConnector;
 
 namespace Normevex.CoreDisplay.DataExporters
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using OSIsoft.AF.Asset;
-using Normevex.Core.DataSources;
 using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 

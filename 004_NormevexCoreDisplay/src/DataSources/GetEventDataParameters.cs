@@ -1,6 +1,5 @@
 using System;
 using Normevex.Core.Model;
-using Normevex.Subscriber.Infrastructure;
 
 namespace Normevex.CoreDisplay.DataSources;
 /// <summary>

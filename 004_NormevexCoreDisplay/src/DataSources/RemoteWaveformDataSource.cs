@@ -9,11 +9,8 @@ namespace Normevex.CoreDisplay.DataSources
     using Normevex.Core.DataTranslator;
     using Normevex.Core.Domain;
     using Normevex.Core.Domain.CMS;
-    using Normevex.Core.DomainModels;
-    using Normevex.Core.DSP;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
-    using Normevex.Core.Logging;
     using Normevex.Core.Threading;
     using Normevex.CoreDisplay.Services;
 

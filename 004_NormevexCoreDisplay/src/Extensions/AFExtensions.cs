@@ -4,7 +4,6 @@ namespace Normevex.CoreDisplay.Extensions
   using System.Collections.Generic;
   using System.Linq;
   using Normevex.Core.Client.Helpers;
-  using Normevex.Core.Client.Services;
   using Normevex.Core.Domain;
   using Normevex.Core.Domain.DataRecords;
   using Normevex.Core.Extensions;

@@ -5,7 +5,6 @@ using Normevex.Core;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
-using Normevex.Core.Graph;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Extensions;

@@ -7,13 +7,11 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.DataConverters;
 using Normevex.Client.CMS.DataConverters;
-using Normevex.CoreDisplay.Helpers.Generators;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Plots;
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using Normevex.CoreDisplay.Helpers;
 using Normevex.Client.CMS.PlotFactory;
 
 namespace Normevex.CoreDisplay.Factory

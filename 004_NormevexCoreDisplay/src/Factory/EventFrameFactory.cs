@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Normevex.Core.Constants;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;

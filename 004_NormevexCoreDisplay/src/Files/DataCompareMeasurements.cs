@@ -23,7 +23,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.Persistence.EntityFramework;
 
 
 namespace Normevex.CoreDisplay.Files

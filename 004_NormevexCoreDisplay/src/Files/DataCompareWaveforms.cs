@@ -10,23 +10,16 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Domain.Components;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
-using Normevex.Core.Formula.Validation;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
 using NCalc;
-using Normevex.Core.Formula;
-using Normevex.CoreDisplay.Algorithms;
-using Normevex.CoreDisplay.Configuration;
 using Normevex.CoreDisplay.Controls;
-using Normevex.CoreDisplay.DataVisualization.Interactions;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Reports;
-using Normevex.CoreDisplay.Visualizations;
 
 namespace Normevex.CoreDisplay.Files
 {

@@ -3,11 +3,8 @@ using System.IO;
 using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
-using Normevex.Core.Files;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Extensions;
-using Normevex.DataAcquisition;
-using Normevex.DB;
 
 namespace Normevex.CoreDisplay.Files
 {

@@ -19,7 +19,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
-using Normevex.CoreDisplay.Controls.Plots;
 using Normevex.CoreDisplay.Interfaces;
 
 namespace Normevex.CoreDisplay.Reports

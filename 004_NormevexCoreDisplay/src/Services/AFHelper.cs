@@ -14,7 +14,6 @@ using OSIsoft.AF.Time;
 using OSIsoft.AF.Search;
 using Setpoint.Core.Domain;
 using Normevex.CoreDisplay.Adapter.AF;
-using Normevex.CoreDisplay.Constants;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core;

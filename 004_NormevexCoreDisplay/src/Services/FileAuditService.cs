@@ -1,4 +1,3 @@
-using Normevex.Core.Providers.Collector;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;

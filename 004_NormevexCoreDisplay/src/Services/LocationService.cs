@@ -1,13 +1,11 @@
 using System;
 using System.Windows;
 using Normevex.Core;
-using Normevex.Core.Domain.Aggregate;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Client;
-using Normevex.Core.Structures;
 using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Client.Helpers;

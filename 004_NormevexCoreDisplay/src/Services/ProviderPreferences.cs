@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CsvHelper.Configuration.Attributes;
-using Setpoint.CMS.Contracts.Enumerations;
 using Setpoint.Core.Domain;
-using Setpoint.Core.Enumerations;
 using Setpoint.Core.Service.Adapter;
 using Normevex.Core;
 using Normevex.Core.Client.Helpers;
@@ -14,8 +12,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.Types;
-using Normevex.Core.Utilities.Extensions;
 using CMS = Normevex.Core.Domain.CMS;
 
 namespace Normevex.CoreDisplay.Services

@@ -3,7 +3,6 @@ using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
-using Normevex.Core.ServiceManagement;
 using Normevex.Core.Interfaces;
 
 namespace Normevex.CoreDisplay.Services

@@ -3,21 +3,16 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Normevex.Core.Client;
-using Normevex.Core.Client.SPC;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Import;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.SPC;
 
 namespace Normevex.CoreDisplay.ViewModels
 {
     using Core;
-    using Core.Common;
     using Core.Domain.CMS;
     using Core.Extensions;
-    using Core.Scripting;
 
     /// <summary>
     /// Exposes an asset's attributes for editing and mirrors each selected attribute as a Location

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Normevex.Core;
 using Normevex.Core.Client;
-using Normevex.Core.Client.Attribute_Mapping;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;

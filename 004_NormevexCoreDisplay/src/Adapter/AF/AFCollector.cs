@@ -12,7 +12,6 @@ using Normevex.Core.Service;
 using Normevex.Core.Service.Adapter;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
-using Normevex.CoreDisplay.Utilities;
 using Setpoint.Core.Service;
 using System;
 using System.Collections.Concurrent;

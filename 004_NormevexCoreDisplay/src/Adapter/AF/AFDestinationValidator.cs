@@ -9,12 +9,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
     using Normevex.Core.Domain.CMS;
     using Normevex.Core.Domain.DataRecords;
     using Normevex.Core.Domain.Service;
-    using Normevex.Core.Domain.Setpoint;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
-    using Normevex.Core.Interfaces.CMS;
     using Normevex.Core.Model;
-    using Normevex.Core.View.Adapter;
     using Normevex.Core.Wcf;
     using Normevex.CoreDisplay.Services;
     using System;

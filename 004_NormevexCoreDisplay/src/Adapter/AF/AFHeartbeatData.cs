@@ -5,7 +5,6 @@ using System.Linq;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.Client.Interfaces;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;

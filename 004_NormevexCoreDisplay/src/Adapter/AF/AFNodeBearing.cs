@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Normevex.CoreDisplay.Services;
-using Normevex.Foundation.Metering.UOM;
 using OSIsoft.AF;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.PI;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Normevex.CoreDisplay.Services;
-using Normevex.Foundation.Metering.UOM;
 using OSIsoft.AF;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.PI;
@@ -12,7 +11,6 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Live;
 using Normevex.Core.Model;
 using Normevex.Core.Client.Helpers;
 

@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Normevex.CoreDisplay.Services;
-using Normevex.Helpers;
-using Normevex.Foundation.Metering.UOM;
 using OSIsoft.AF;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.PI;
-using Normevex.Core.Client.Csv.Helpers;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Live;
 using Normevex.Core.Model;
 using Normevex.Core.Domain.CMS;
 

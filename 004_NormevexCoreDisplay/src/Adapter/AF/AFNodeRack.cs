@@ -2,7 +2,6 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Domain.RetrievalCriteria;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Services;

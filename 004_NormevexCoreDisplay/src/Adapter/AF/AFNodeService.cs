@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
 using Normevex.CoreDisplay.Services;
-using Normevex.Helpers;
-using Normevex.Foundation.Metering.UOM;
 using OSIsoft.AF;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.PI;

@@ -8,8 +8,6 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.CoreDisplay.ViewModels;
-using Normevex.CoreDisplay.Controls.Markers;
-using Normevex.CoreDisplay.Controls.Freq;
 using Normevex.Client.CMS.Controls.Cursors;
 
 namespace Normevex.CoreDisplay.Controls.Cursors

@@ -6,7 +6,6 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
     using Normevex.Core;
     using Normevex.Core.Client;
     using Normevex.Core.Client.Helpers;
-    using Normevex.Core.Client.Module.Data;
     using Normevex.Core.Domain;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;

@@ -7,7 +7,6 @@ using Normevex.CoreDisplay.Plots;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Service;
-using Normevex.Core.TimeConfigurations;
 using Normevex.Core.Extensions;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Normevex.Core.ViewModels;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Extensions;
 using Normevex.CoreDisplay.Interfaces;

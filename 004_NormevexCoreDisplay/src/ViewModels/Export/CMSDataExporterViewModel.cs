@@ -10,7 +10,6 @@ using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
-using Normevex.UI.Controls.ProgressLog;
 using Normevex.Core.Service;
 
 namespace Normevex.CoreDisplay.ViewModels.Export

@@ -6,9 +6,7 @@ using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Messaging;
 using Normevex.Core.Model;
-using Setpoint.Core.Messaging;
 using Setpoint.Core.Model;
 using System.Collections.Generic;
 
