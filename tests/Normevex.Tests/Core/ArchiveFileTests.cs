@@ -94,5 +94,51 @@ namespace Normevex.Tests.Core
                 Assert.Equal(Start.AddSeconds(62), reader.FileContentRange.End);
             }
         }
+
+        [Fact]
+        public void EmptySetNeighbourSnapshotsCorruptSnapshotAndBadHeaderRules()
+        {
+            var pump = Guid.NewGuid();
+            var fileName = NewFile(Start, Trend(pump, 0, 1.0, 2.0));
+
+            // An empty record set appends no snapshot.
+            CMSDatabaseReaderWriter.AppendFile(fileName, new List<Record>(), new Range<DateTime>(Start, Start), null);
+            Assert.Equal(1, CMSDatabaseReaderWriter.GetNumberOfSnapshotsInFile(fileName));
+
+            CMSDatabaseReaderWriter.AppendFile(fileName, new List<Record> { Trend(pump, 600, 3.0) }, new Range<DateTime>(Start.AddSeconds(600), Start.AddSeconds(600)), null);
+            CMSDatabaseReaderWriter.AppendFile(fileName, new List<Record> { Trend(pump, 1200, 4.0) }, new Range<DateTime>(Start.AddSeconds(1200), Start.AddSeconds(1200)), null);
+
+            long lastBody;
+            using (var reader = new ArchiveReader(fileName, null, "test"))
+            {
+                // A range between snapshots finds nothing, unless the neighbours either side are asked for.
+                var between = new List<Guid> { pump };
+                Assert.Empty(reader.GetRecords(between, Start.AddSeconds(100), Start.AddSeconds(200)).SelectMany(r => r));
+                var neighbours = reader.GetRecords(between, Start.AddSeconds(100), Start.AddSeconds(200), true).SelectMany(r => r).Cast<FastTrendData>();
+                Assert.Equal(new[] { 1.0, 2.0, 3.0 }, neighbours.SelectMany(ft => ft.GetAll()).Select(v => v.DataValue).Take(3));
+                lastBody = reader.Snapshots[2].DataPosition;
+            }
+
+            // A snapshot whose bytes no longer match its CRC is skipped by the reader and ends the range scan.
+            using (var stream = File.Open(fileName, FileMode.Open, FileAccess.ReadWrite))
+            {
+                stream.Position = lastBody + 1;
+                var b = stream.ReadByte();
+                stream.Position = lastBody + 1;
+                stream.WriteByte((byte)(b ^ 0xFF));
+            }
+            Assert.Equal(Start.AddSeconds(600), CMSDatabaseReaderWriter.GetDataRangeOfFile(fileName).End);
+            using (var reader = new ArchiveReader(fileName, null, "test"))
+            {
+                var all = reader.GetRecords(new List<Guid> { pump }, Start, Start.AddHours(1)).SelectMany(r => r).Cast<FastTrendData>();
+                Assert.Equal(new[] { 1.0, 2.0, 3.0 }, all.SelectMany(ft => ft.GetAll()).Select(v => v.DataValue));
+            }
+
+            // Appending to a file that is not an archive is reported as file corruption.
+            var notArchive = Path.Combine(folder, "notes.txt");
+            File.WriteAllText(notArchive, "\u00ff\u00ff\u00ff not an archive");
+            Assert.Throws<FileCorruptionException>(() => CMSDatabaseReaderWriter.AppendFile(notArchive, new List<Record> { Trend(pump, 0, 1.0) },
+                new Range<DateTime>(Start, Start), null));
+        }
     }
 }
