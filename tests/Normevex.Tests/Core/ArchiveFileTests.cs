@@ -25,6 +25,8 @@ namespace Normevex.Tests.Core
     public class ArchiveFileTests : IDisposable
     {
         private static readonly DateTime Start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        /// <summary>File names carry their time to the minute, as the modules register it.</summary>
+        private static readonly MediaFileTimeIdAdapter FileNameTime = new MediaFileTimeIdAdapter { MinutesPerInterval = 1 };
         private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-archive-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
@@ -43,7 +45,7 @@ namespace Normevex.Tests.Core
         private string NewFile(DateTime timestamp, params Record[] snapshot)
         {
             var fileName = CMSDatabaseReaderWriter.CreateCompressedFile(Path.Combine(folder, "site.db"), CrashFileTypes.FastTrend,
-                FileInterpretationType.IndexedCompressed, timestamp, "rack1", 64 * 1024, new MediaFileTimeIdAdapter());
+                FileInterpretationType.IndexedCompressed, timestamp, string.Empty, 64 * 1024, FileNameTime);
             CMSDatabaseReaderWriter.AppendFile(fileName, snapshot, new Range<DateTime>(timestamp, timestamp.AddMinutes(1)), null);
             return fileName;
         }
@@ -75,7 +77,7 @@ namespace Normevex.Tests.Core
             var pump = Guid.NewGuid();
             var fan = Guid.NewGuid();
             var fileName = CMSDatabaseReaderWriter.CreateCompressedFile(Path.Combine(folder, "site.db"), CrashFileTypes.FastTrend,
-                FileInterpretationType.IndexedCompressed, Start, "rack1", 64 * 1024, new MediaFileTimeIdAdapter());
+                FileInterpretationType.IndexedCompressed, Start, string.Empty, 64 * 1024, FileNameTime);
 
             CMSDatabaseReaderWriter.AppendFile(fileName, new List<Record> { Trend(pump, 0, 1.0, 2.0), Trend(fan, 0, 7.0) },
                 new Range<DateTime>(Start, Start.AddSeconds(1)), null);
@@ -139,6 +141,22 @@ namespace Normevex.Tests.Core
             File.WriteAllText(notArchive, "\u00ff\u00ff\u00ff not an archive");
             Assert.Throws<FileCorruptionException>(() => CMSDatabaseReaderWriter.AppendFile(notArchive, new List<Record> { Trend(pump, 0, 1.0) },
                 new Range<DateTime>(Start, Start), null));
+        }
+
+        [Fact]
+        public void DatabaseFolderCategorizationPicksTheFilesCoveringATimeRangeOldestFirst()
+        {
+            var pump = Guid.NewGuid();
+            var files = new[] { 0, 4, 8 }.Select(h => NewFile(Start.AddHours(h), Trend(pump, h * 3600, h)).ToLowerInvariant()).ToList();
+            var categories = new CategorizeDatabase("test");
+
+            Assert.True(categories.Initialize(Path.Combine(folder, "site"), "rack1"));
+            var fastTrendFiles = categories.GetFileList(CrashFileTypes.FastTrend);
+
+            // Files before the range give the one leading into it; files after it are not taken.
+            Assert.Equal(new[] { files[1] }, categories.GetFileListInRange(fastTrendFiles, Guid.Empty, Start.AddHours(4).AddMinutes(10), Start.AddHours(4).AddMinutes(20)));
+            Assert.Equal(files, categories.GetFileListInRange(fastTrendFiles, Guid.Empty, Start.AddHours(3), Start.AddHours(9)));
+            Assert.Equal(new[] { files[0] }, categories.GetFileListInRange(fastTrendFiles, Guid.Empty, Start.AddHours(-1), Start.AddMinutes(30)));
         }
     }
 }
