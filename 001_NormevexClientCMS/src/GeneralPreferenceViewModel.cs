@@ -2,7 +2,6 @@ using System.Linq;
 using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
-using Startup = Normevex.Core.Client.Startup;
 
 namespace
  Normevex.Client.CMS.ViewModels

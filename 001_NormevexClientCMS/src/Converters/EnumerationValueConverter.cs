@@ -7,7 +7,6 @@ using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
-using Normevex.Core.Tools;
 
 namespace Normevex.Client.CMS.Converters;
 

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
-using Normevex.Core.Client.UI;
+using static Normevex.Core.Client.UI;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
 

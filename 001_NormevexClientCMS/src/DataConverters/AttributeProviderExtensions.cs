@@ -6,7 +6,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using System;
 using Normevex.Core.Domain.DataRecords;
-using Normevex.Core.Enums;
 
 namespace Normevex.Client.CMS.DataConverters
 {

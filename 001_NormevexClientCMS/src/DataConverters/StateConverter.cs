@@ -34,12 +34,12 @@ namespace Normevex.Client.CMS.DataConverters
                 eventSeries = timeSeriesData.Where(tsd => DataReference.IsManyEventReference(tsd.RelationshipTypeID) && tsd.Id == stateRelationship.ChildId).ToList();
             }
 
-            IList<Normevex.Core.NormevexValue> traceStates = StateConverterHelpers.GetOrderedTraceStates(trace, eventSeries);
+            IList<Normevex.Core.Domain.NormevexValue> traceStates = StateConverterHelpers.GetOrderedTraceStates(trace, eventSeries);
             UpdateSampleStates(A, traceStates);
             UpdateSampleStates(B, traceStates);
         }
 
-        private void UpdateSampleStates(IList<DataSample> samples, IList<Normevex.Core.NormevexValue> stateEventData)
+        private void UpdateSampleStates(IList<DataSample> samples, IList<Normevex.Core.Domain.NormevexValue> stateEventData)
         {
             if (samples.IsNullOrEmpty()) { return; }
 

@@ -13,7 +13,7 @@ using System.Collections.Generic;
 
 namespace Normevex.Client.CMS.Modules
 {
-    public class CrashDataModule : Module
+    public class CrashDataModule : Autofac.Module
     {
         public int TransientRegionCountMax { get; set; }
         public int SampleCountMaxTransientSamples { get; set; }

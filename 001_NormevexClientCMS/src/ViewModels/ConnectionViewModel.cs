@@ -6,7 +6,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using System.Linq;
 using System.Windows.Threading;
-using Normevex.Client.CMS.Resources;
 using Normevex.Client.CMS.Services;
 using Normevex.Core.Extensions;
 using Normevex.CoreDisplay.Interfaces;

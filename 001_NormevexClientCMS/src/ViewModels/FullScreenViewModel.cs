@@ -5,7 +5,6 @@ using System.Windows.Input;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Expressions;
 using Normevex.Core.Model;
 using Normevex.Core.Domain.CMS;
 
