@@ -46,7 +46,7 @@ public class EventColorConverter : IValueConverter
                     result = MainControl.FindResource("selectedBarBrush");
                         
                     break;
-                case EventSeverity.InstrumentationFault:
+                case EventSeverity.NotOk:
                     result = MainControl.FindResource("instrumentationFaultColorBrush");
                         
                     break;

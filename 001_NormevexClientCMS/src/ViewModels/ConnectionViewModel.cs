@@ -36,10 +36,10 @@ namespace Normevex.Client.CMS.ViewModels
             set
             {
                 // The data source type and title follow only a real change; setting null gives
-                // Unknown and an empty title.
+                // None and an empty title.
                 if (Set(ref currentConnection, value))
                 {
-                    DataSourceType = currentConnection?.DataSourceType ?? DataSourceType.Unknown;
+                    DataSourceType = currentConnection?.DataSourceType ?? DataSourceType.None;
                     SetApplicationTitle(value);
                 }
             }
@@ -135,15 +135,15 @@ namespace Normevex.Client.CMS.ViewModels
                 {
                     switch (dbInfo.GetConnectionType())
                     {
-                        case ConnectionType.PiServer:
+                        case ConnectionType.OSIPI:
                             connectionState = ConnectionUIState.PISystem;
                             break;
 
-                        case ConnectionType.Remote:
+                        case ConnectionType.REMOTE:
                             connectionState = ConnectionUIState.Remote;
                             break;
 
-                        case ConnectionType.File:
+                        case ConnectionType.CMSFILE:
                             connectionState = ConnectionUIState.File;
                             break;
 
@@ -202,19 +202,19 @@ namespace Normevex.Client.CMS.ViewModels
 
             switch (databaseInfo.DataSourceType)
             {
-                case DataSourceType.EDIS:
+                case DataSourceType.Pi:
                     return Setpoint.Core.Strings.PiConnection + " (" + serverName + @"\" + databaseName + ")";
 
-                case DataSourceType.XC:
+                case DataSourceType.Xc:
                     return Setpoint.Core.Strings.XcConnection + " (" + databaseName + ")";
 
-                case DataSourceType.HD2:
+                case DataSourceType.Hd:
                     return Setpoint.Core.Strings.HdConnection + " (" + Setpoint.Core.Strings.Rack + ": " + databaseName + ")";
 
-                case DataSourceType.PortableNormevexPi:
+                case DataSourceType.CmsDb:
                     return Setpoint.Core.Strings.CmsdbConnection + " (" + name + ")";
 
-                case DataSourceType.CMSFile:
+                case DataSourceType.CmsFile:
                     // The disconnect placeholder file gets no title text and falls through to the
                     // empty string.
                     if(!databaseName.Contains(DisconnectDatabaseName))

@@ -335,6 +335,7 @@ namespace Normevex.Core.Domain
 		NotOk,
 		Alert,
 		Danger,
+		Warning,
 	}
 
 	public enum EventType
