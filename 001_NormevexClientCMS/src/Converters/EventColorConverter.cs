@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
-using Normevex.Core.Client.UI;
+using static Normevex.Core.Client.UI;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
 
@@ -46,7 +46,7 @@ public class EventColorConverter : IValueConverter
                     result = MainControl.FindResource("selectedBarBrush");
                         
                     break;
-                case EventSeverity.InstrumentationFault:
+                case EventSeverity.NotOk:
                     result = MainControl.FindResource("instrumentationFaultColorBrush");
                         
                     break;
