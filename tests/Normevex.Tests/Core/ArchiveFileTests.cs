@@ -158,5 +158,36 @@ namespace Normevex.Tests.Core
             Assert.Equal(files, categories.GetFileListInRange(fastTrendFiles, Guid.Empty, Start.AddHours(3), Start.AddHours(9)));
             Assert.Equal(new[] { files[0] }, categories.GetFileListInRange(fastTrendFiles, Guid.Empty, Start.AddHours(-1), Start.AddMinutes(30)));
         }
+
+        [Fact]
+        public void DataReplayedAfterARestartIsAppendedOnlyWhereItIsNewerThanTheStoredData()
+        {
+            var pump = Guid.NewGuid();
+            var database = Path.Combine(folder, "site.db");
+            var writer = new CMSHistoricalDatabaseWriter(FileNameTime, false, "test");
+            writer.Initialize(database);
+            var written = writer.AppendData(database, CrashFileTypes.FastTrend, new List<Record> { Trend(pump, 0, 1.0, 2.0, 3.0) },
+                new Range<DateTime>(Start, Start.AddSeconds(2)), string.Empty);
+            writer.CloseWriter();
+
+            // After a restart the collector sends again what it still holds, plus newer data.
+            var restarted = new CMSHistoricalDatabaseWriter(FileNameTime, false, "test");
+            restarted.Initialize(database);
+            var replay = new FastTrendData(pump, new List<NormevexValue>
+            {
+                new NormevexValue(Start.AddSeconds(1), 2.0, (uint)DataStatus.Valid),
+                new NormevexValue(Start.AddSeconds(5), 6.0, (uint)DataStatus.Valid),
+            });
+            var appended = restarted.AppendData(database, CrashFileTypes.FastTrend, new List<Record> { Trend(pump, 0, 1.0, 2.0), replay },
+                new Range<DateTime>(Start, Start.AddSeconds(5)), string.Empty);
+            restarted.CloseWriter();
+
+            Assert.Equal(written, appended);
+            using (var reader = new ArchiveReader(appended, null, "test"))
+            {
+                var stored = reader.GetRecords(new List<Guid> { pump }, Start, Start.AddMinutes(1)).SelectMany(r => r).Cast<FastTrendData>();
+                Assert.Equal(new[] { 1.0, 2.0, 3.0, 6.0 }, stored.SelectMany(ft => ft.GetAll()).Select(v => v.DataValue));
+            }
+        }
     }
 }
