@@ -4,10 +4,9 @@ namespace Normevex.Core.Events {
   using System.Linq;
   using CommunicationDevice;
   using Domain;
-  using ServiceModel.Description;
-  using Description;
+  using System.ServiceModel.Description;
   using Cache;
-  using ServiceModel;
+  using System.ServiceModel;
   using Model;
   using TimeZone;
   using System.Threading;
@@ -15,7 +14,6 @@ namespace Normevex.Core.Events {
   using Extensions;
   using Interfaces;
   using Timer = System.Timers.Timer;
-  using ServiceBehavior = System.ServiceModel.ServiceBehaviorAttribute;
   using System.Diagnostics.CodeAnalysis;
   using Wcf;
 

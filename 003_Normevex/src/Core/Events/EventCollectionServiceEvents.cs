@@ -52,5 +52,10 @@ namespace Normevex.Core.Events
                 }
             });
         }
+
+        public void HeartBeat()
+        {
+            throw new NotSupportedException();
+        }
     }
 }

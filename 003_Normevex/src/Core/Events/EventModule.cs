@@ -3,6 +3,7 @@ using Autofac;
 using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Threading;
 using Normevex.Core.TimeZone;
 using Normevex.Core.Wcf;
 

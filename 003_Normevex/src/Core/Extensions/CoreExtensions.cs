@@ -115,6 +115,11 @@ namespace Normevex.Core.Extensions
             return predicate;
         }
 
+        public static bool NotEqual(this bool value, bool other)
+        {
+            return value != other;
+        }
+
         public static bool Unless(this bool predicate, Action actionUnless)
         {
             if (!predicate) {

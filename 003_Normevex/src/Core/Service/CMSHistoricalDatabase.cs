@@ -87,6 +87,7 @@ namespace Normevex.Core.Service
             get { return crashFileName; }
         }
         public string RackName { get { return rackName; } }
+        public string Error { get; private set; }
         
         public CategorizeDatabase FileMap { get { return database_categories; } }
         #endregion
@@ -1316,7 +1317,7 @@ namespace Normevex.Core.Service
         }
 
         // Get the supported IntervalTime for this rack
-        public virtual IList<Range<DateTime>> GetFileIntervals(Guid rackId)
+        public virtual IList<Range<DateTime>> GetFileIntervals(in Guid<IAsset> rackId)
         {
             // Guid.Empty asks for intervals regardless of rack; any other id must match the system
             // record in this database's configuration, or an empty list is returned.

@@ -1059,7 +1059,7 @@ namespace Normevex.Core.Service
         /// <summary>
         /// The reader reads one database, not a set of rack files, so there are no file intervals.
         /// </summary>
-        public IList<Range<DateTime>> GetFileIntervals(in Guid<IAsset> rackId)
+        public virtual IList<Range<DateTime>> GetFileIntervals(in Guid<IAsset> rackId)
         {
             return new List<Range<DateTime>>();
         }

@@ -3,6 +3,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Service.Adapter;
 using Normevex.Core.Cache;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Threading;
 using Normevex.Core.Wcf;
 
 using System;
@@ -237,7 +238,7 @@ namespace Normevex.Core.Service
                 remotingItems = new RemotingItems();
                 // The heartbeat poller is created with 6000 and started before the channel factory
                 // exists.
-                remotingItems.heartbeatPoller = new Poller(6000, "Remote Heartbeat");
+                remotingItems.heartbeatPoller = new DisposablePoller(6000, "Remote Heartbeat");
                 System.ServiceModel.Channels.Binding binding = GetBinding(isAdapter, remoteConnectionString);
                 EndpointAddress remoteAddress = new EndpointAddress(remoteConnectionString);
 

@@ -242,5 +242,15 @@ namespace Normevex.Core.Service
             }
             return cmsDownloadFileInfo;
         }
+
+        public void RegisterEvents(IService serviceEvents)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void HeartBeat()
+        {
+            throw new NotSupportedException();
+        }
     }
 }

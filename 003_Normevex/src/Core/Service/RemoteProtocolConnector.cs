@@ -4,6 +4,7 @@ using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Extensions;
 using Normevex.Core.Service.Adapter;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Threading;
 using Normevex.Core.Wcf;
 
 using System;
@@ -99,7 +100,7 @@ namespace Normevex.Core.Service
                 lock (_lock)
                 {
                     remotingProtocolItems = new RemotingProtocolItems();
-                    remotingProtocolItems.heartbeatPoller = new Poller(6000, "Remote Protocol Heartbeat");
+                    remotingProtocolItems.heartbeatPoller = new DisposablePoller(6000, "Remote Protocol Heartbeat");
                     System.ServiceModel.Channels.Binding binding = GetBinding(isAdapter, remoteConnectionString);
                     EndpointAddress remoteAddress = new EndpointAddress(remoteConnectionString);
 

@@ -117,6 +117,26 @@ namespace Normevex.Core.Service
       #region IProtocol
 
       /// <summary>
+      /// A remote device is not played back from a file
+      /// </summary>
+      public bool Activate(string fileName)
+      {
+         throw new NotSupportedException();
+      }
+
+      public void Deactivate()
+      {
+      }
+
+      public void Start()
+      {
+      }
+
+      public void Stop()
+      {
+      }
+
+      /// <summary>
       /// Ask the remote CDA whether the protocol is active
       /// </summary>
       public bool IsActive
@@ -354,7 +374,7 @@ namespace Normevex.Core.Service
                }
                catch (Exception ex)
                {
-                  ex.Log(description: "Has Disconnected: " + instanceId);
+                  ex.Log("Has Disconnected: " + instanceId);
                }
             });
       }
@@ -455,6 +475,20 @@ namespace Normevex.Core.Service
          // Send in dummy set values to make it go
          SetInner(null, 0, resource, Guid.Empty);
       }
+      #endregion
+
+      #region IClientEvents
+
+      public void RegisterEvents(IService serviceEvents)
+      {
+         throw new NotSupportedException();
+      }
+
+      public void HeartBeat()
+      {
+         throw new NotSupportedException();
+      }
+
       #endregion
    }
 }

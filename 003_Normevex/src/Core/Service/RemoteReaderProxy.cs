@@ -38,6 +38,7 @@ namespace Normevex.Core.Service
 		}
 
         public string RackName { get { return rackName; } }
+        public string Error { get; private set; }
         /// <summary>
         /// Fetched lazily from the server on first read and cached. An empty name is fetched again
         /// on every read.
@@ -135,14 +136,14 @@ namespace Normevex.Core.Service
 
 		public IList<TimeSeriesData> GetValue(CrashFileTypes fileType, IList<CacheId> idList, DateTime sampleTimeUtc)
 		{
-			var output = new List<TimeSeriesData>();
+			IList<TimeSeriesData> output = new List<TimeSeriesData>();
 			var sequenceNumber = GetNextSequenceNumber();
 
 			try
 			{
 				Func<RemoteDataRequest, RemoteDataResponse> function = null;
 
-				if (fileType == CrashFileTypes.ITrend)
+				if (fileType == CrashFileTypes.FastTrend)
 					function = request => remoteDataServer.Get().GetValue(request);
 				if (fileType == CrashFileTypes.Waveform)
 					function = request => remoteDataServer.Get().GetWaveform(request);
@@ -184,14 +185,14 @@ namespace Normevex.Core.Service
 
 		public IList<TimeSeriesData> GetValues(CrashFileTypes fileType, IList<CacheId> idList, DateTime startTimeUtc, DateTime endTimeUtc, int maxValues, DataRetrievalAlgorithm algorithm, CancellationTokenSource cancelToken)
 		{
-			var output = new List<TimeSeriesData>();
+			IList<TimeSeriesData> output = new List<TimeSeriesData>();
 			var sequenceNumber = GetNextSequenceNumber();
 
 			try
 			{
 				Func<RemoteDataRequest, RemoteDataResponse> function = null;
 
-				if (fileType == CrashFileTypes.ITrend)
+				if (fileType == CrashFileTypes.FastTrend)
 				{
                     if (algorithm == DataRetrievalAlgorithm.PlotValues)
 					    function = request => remoteDataServer.Get().PlotValues(request);
@@ -291,7 +292,7 @@ namespace Normevex.Core.Service
 					var recordsForIds = records.Where(rec => rec.Id == id.Id).ToList();// YES it's supposed to be a list - must materialize the loop
                     // An empty id takes every record in the reply, not only those matching it.
                     if (id.Id == Guid.Empty)
-                        recordsForIds = records;
+                        recordsForIds = records.ToList();
 
 
                     var values = new List<NormevexValue>();
@@ -382,7 +383,7 @@ namespace Normevex.Core.Service
 
 		#region IRemoteQuery Implementation
 
-		public IList<Range> GetFileIntervals(Guid<IAsset> rackId)
+		public IList<Range> GetFileIntervals(in Guid<IAsset> rackId)
 		{
 			IList<Range> output = new List<Range>();
 
@@ -457,6 +458,20 @@ namespace Normevex.Core.Service
                     }
                 });
         }
+
+		#endregion
+
+		#region IClientEvents Implementation
+
+		public void RegisterEvents(IService serviceEvents)
+		{
+			throw new NotSupportedException();
+		}
+
+		public void HeartBeat()
+		{
+			throw new NotSupportedException();
+		}
 
 		#endregion
 

@@ -31,6 +31,8 @@ namespace Normevex.Core.Service
             instanceId = instance;
         }
 
+        public string Error { get; private set; }
+
         public string DatabaseName
         {
             get
@@ -89,11 +91,10 @@ namespace Normevex.Core.Service
         }
 
         /// <summary>
-        /// The databaseName argument is not used; the name passed to Initialize decides whether
-        /// anything is sent. Always returns an empty string, and failures are logged with the
+        /// The name passed to Initialize decides whether anything is sent. Always returns an empty string, and failures are logged with the
         /// instance id, not thrown.
         /// </summary>
-        public string WriteConfiguration(string databaseName, IList<Record> configRecords, DateTime timestamp, bool fromCms)
+        public string WriteConfiguration(IList<Record> configRecords, DateTime timestamp, bool fromCms)
         {
             try
             {

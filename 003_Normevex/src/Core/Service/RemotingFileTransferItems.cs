@@ -63,5 +63,10 @@ namespace Normevex.Core.Service
         {
             serviceEvents.Register();
         }
+
+        public void HeartBeat()
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace Normevex.Core.Service
         /// <summary>
         /// Every member is null until the connector fills it in; Dispose checks each before use.
         /// </summary>
-        public IPoller heartbeatPoller { get; set; }
+        public IDisposablePoller heartbeatPoller { get; set; }
         public string? currentConnection { get; set; }
         public IFactory<IRemoteDataServer> remoteFactory { get; set; }
         public DuplexChannelFactory<IRemoteDataServer> channelFactory { get; set; }

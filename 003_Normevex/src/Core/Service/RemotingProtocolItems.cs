@@ -25,7 +25,7 @@ namespace Normevex.Core.Service
       /// <summary>
       /// Poller to query for connectivity health
       /// </summary>
-      public IPoller heartbeatPoller { get; set; }
+      public IDisposablePoller heartbeatPoller { get; set; }
 
       /// <summary>
       /// Remote connection provider type
@@ -86,7 +86,7 @@ namespace Normevex.Core.Service
          }
          catch (Exception ex)
          {
-            ex.Log(description: "Failed to dispose of remote protocol items");
+            ex.Log("Failed to dispose of remote protocol items");
          }
       }
    }

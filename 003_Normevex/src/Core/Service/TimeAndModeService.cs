@@ -363,7 +363,7 @@ namespace Normevex.Core.Service
             if (editStore.IsNotNull())
             {
                 // Only traces react to changes of IsLocked. Other records are ignored.
-                editStore.RegisterPropertyChangedNotification("IsLocked", (rec, propValue, propName) => 
+                editStore.RegisterPropertyChangedNotification("IsLocked", (rec, propValue, propName, oldPropValue) => 
                 {
                      var trace = rec as Trace;
                      if (trace.IsNotNull())
@@ -641,5 +641,17 @@ namespace Normevex.Core.Service
             // The text shows only the short type name and the time source.
             return base.ToString().Split('.').Last() + " (" + timeSourceId + ") ";
         }
+
+        #region IClientEvents Implementation
+
+        public void RegisterEvents(IService serviceEvents)
+        {
+        }
+
+        public void HeartBeat()
+        {
+        }
+
+        #endregion
     }
 }

@@ -4,6 +4,7 @@ using System.ServiceModel;
 using Normevex.Core.Client.Controls;
 using Normevex.Core.Collection;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Threading;
 using Normevex.Core.Wcf;
 
 namespace Normevex.Core.Service.Adapter
@@ -11,10 +12,10 @@ namespace Normevex.Core.Service.Adapter
     public class DeviceFactorySetpoint : IDeviceFactory, IDisposable
     {
         /// <summary>
-        /// Not read in this class; Create always takes its port from the caller.
+        /// Not read in this class; CreateVc8k always takes its port from the caller.
         /// </summary>
         public static int DefaultPort = 8001;
-        protected IPoller heartbeatPoller;
+        protected IDisposablePoller heartbeatPoller;
 
         protected IDictionary<Guid, DeviceProtocols> protocolMap;
 
@@ -22,13 +23,13 @@ namespace Normevex.Core.Service.Adapter
         /// The poller starts here and is shared by every channel wrapper this factory creates.
         /// </summary>
         public DeviceFactorySetpoint( int heartbeatRate ) {
-            heartbeatPoller = new Poller( heartbeatRate, "Factory Heartbeat" );
+            heartbeatPoller = new DisposablePoller( heartbeatRate, "Factory Heartbeat" );
             heartbeatPoller.Start();
 
             protocolMap = new Dictionary<Guid, DeviceProtocols>();
         }
 
-        public DeviceProtocols Create( Guid rackId, String ipAddress, Int32 port ) {
+        public DeviceProtocols CreateVc8k( Guid rackId, String ipAddress, Int32 port ) {
             // Assume everytime that if the Create is called that the object has been destroyed
             DeviceProtocols protocol = new DeviceProtocols();
             // "tcpBinding" names a binding in the application configuration, and the constructor
@@ -59,6 +60,13 @@ namespace Normevex.Core.Service.Adapter
             protocolMap[rackId] = protocol;
 
             return protocol;
+        }
+
+        /// <summary>
+        /// This factory makes Setpoint racks only.
+        /// </summary>
+        public HalfDomeProtocols CreateHalfDome( Guid rackId, String ipAddress ) {
+            throw new NotSupportedException();
         }
 
         public String Description() {

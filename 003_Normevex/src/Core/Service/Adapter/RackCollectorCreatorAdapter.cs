@@ -118,7 +118,7 @@ namespace Normevex.Core.Service.Adapter
 			}
 		}
 
-		public IDeviceCollector Create(Guid serviceId, AdapterDeviceRecordView device)
+		public IDeviceCollector Create(AdapterDeviceRecordView device)
 		{
 			IDeviceCollector newRc = null;
 			if (hostMap.ContainsKey(device.Id) == true)

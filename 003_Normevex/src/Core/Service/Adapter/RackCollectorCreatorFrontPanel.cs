@@ -92,7 +92,7 @@ namespace Normevex.Core.Service.Adapter
 		/// <summary>
 		/// Returns null when the id is already known, so callers must check the result.
 		/// </summary>
-		public IDeviceCollector Create(Guid serviceId, AdapterDeviceRecordView deviceConfig)
+		public IDeviceCollector Create(AdapterDeviceRecordView deviceConfig)
 		{
 			IDeviceCollectorOnline newRc = null;
 

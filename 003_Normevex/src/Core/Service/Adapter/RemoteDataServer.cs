@@ -222,7 +222,7 @@ namespace Normevex.Core.Service.Adapter
                 lock (_lock)
                 {
                     var records = configResponse.Data.ToObjects();
-                    dataWriterService.WriteConfiguration(records, configResponse.LastTime, overwrite: true);
+                    dataWriterService.WriteConfiguration(records, configResponse.LastTime, fromCms: true);
                     rackEvents_NewConfigurationEvent();
                 }
             }
@@ -244,7 +244,7 @@ namespace Normevex.Core.Service.Adapter
                     // event view. The whole batch is written, including records of other types.
                     if (IsWriteableReference(dataRecords))
                     {
-                        dataWriterService.WriteData(dataWriterService.DatabaseName, CrashFileTypes.Reference, dataRecords, dataResponse.LastTime, dataResponse.LastTime);
+                        dataWriterService.WriteData(dataWriterService.DatabaseName, CrashFileTypes.Reference, dataRecords, dataResponse.LastTime, dataResponse.LastTime, string.Empty);
                     }
                 }
             }
@@ -716,7 +716,7 @@ namespace Normevex.Core.Service.Adapter
                         {
                             var meas = configCache.OfType<Measurement>().FirstOrDefault(m => wfConfig.MeasurementId == m.Id);
                             var sampleRate = wfConfig.SampleRate;
-                            var isSync = meas.IsSynchronous();
+                            var isSync = ((MeasurementType)meas.Meta).IsSynchronous;
                             var wfData = dataTranslation.NormevexValuesToWaveforms(tsd.Id, sampleRate, isSync, tsd.Points);
 
                             // Append adds the translated records to newData. Each time series may

@@ -34,7 +34,7 @@ namespace Setpoint.Core.Extensions
         /// </summary>
         /// <param name="second">The second of two DateTime values to compare.</param>
         /// <param name="first">The first of two DateTime values to compare.</param>
-        public static DateTime Max(DateTime first, DateTime second)
+        public static DateTime Max(this DateTime first, DateTime second)
         {
             // When the values are equal, the second is returned.
             return (first <= second) ? second : first;
@@ -45,7 +45,7 @@ namespace Setpoint.Core.Extensions
         /// </summary>
         /// <param name="second">The second of two DateTime values to compare.</param>
         /// <param name="first">The first of two DateTime values to compare.</param>
-        public static DateTime Min(DateTime first, DateTime second)
+        public static DateTime Min(this DateTime first, DateTime second)
         {
             // When the values are equal, the second is returned.
             return (first >= second) ? second : first;
