@@ -302,7 +302,7 @@ namespace Normevex.Core.Client
 		/// </summary>
 		private bool SetSuccess(ModuleInformation info, IProgress progress)
 		{
-            if (selector.ActiveDevice.ConnectionType == ConnectionType.USB && SAMUpdateExists)
+            if (selector.ActiveDevice.ConnectionType == ConnectionType.Rack && SAMUpdateExists)
 			{
 				UI.Update(() =>
 				{
@@ -409,7 +409,7 @@ namespace Normevex.Core.Client
 			{
                 // Over USB with a SAM in the list the device cannot be read back, so the user
                 // confirms manually.
-                if (selector.ActiveDevice.ConnectionType == ConnectionType.USB && SAMUpdateExists)
+                if (selector.ActiveDevice.ConnectionType == ConnectionType.Rack && SAMUpdateExists)
 				{
 					info.Error = "Manual Firmware Confirmation Required";					
 					return true;

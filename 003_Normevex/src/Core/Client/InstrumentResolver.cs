@@ -47,11 +47,12 @@ namespace Normevex.Core.Client
         /// <summary>
         /// Same pattern, but the caller supplies channel, module and type, and the indicator is
         /// added directly after the index with no dot; a null measurement leaves slot, channel and
-        /// index empty.
+        /// index empty. The second string puts the module's measuring point in place of the slot.
         /// </summary>
-        public string GetTag(string rackName, Measurement meas, string measType, Channel chan, Module mod, string instrumentTagIndicator )
+        public System.Tuple<string, string> GetTag(string rackName, Measurement meas, string measType, Channel chan, Module mod, string instrumentTagIndicator )
         {
             string slotNumberUI = string.Empty;
+            string instrumentDescription = string.Empty;
             string channelNumberUI = string.Empty;
             string measurementIndex = string.Empty;
 
@@ -62,6 +63,7 @@ namespace Normevex.Core.Client
                     if (mod.IsNotNull())
                     {
                         slotNumberUI = mod.SlotNumberUI.ToString();
+                        instrumentDescription = mod.MeasuringPointId;
                     }
 
                     channelNumberUI = chan.ChannelNumberUI.ToString();
@@ -70,7 +72,10 @@ namespace Normevex.Core.Client
                 measurementIndex = meas.Index.ToString();
             }
 
-            return rackName + "." + slotNumberUI + "." + channelNumberUI + "." + measType + "." + measurementIndex + instrumentTagIndicator;
+            string tag = string.IsNullOrEmpty(instrumentDescription) ? slotNumberUI : instrumentDescription;
+            return System.Tuple.Create(
+                rackName + "." + slotNumberUI + "." + channelNumberUI + "." + measType + "." + measurementIndex + instrumentTagIndicator,
+                rackName + "." + tag + "." + channelNumberUI + "." + measType + "." + measurementIndex + instrumentTagIndicator);
         }
     }
 }

@@ -4,9 +4,8 @@ namespace Normevex.Core.Client
     using System.Collections.Generic;
     using System.Linq;
     using Core.Client.Helpers;
-    using Core.Common;
     using Core.CommunicationDevice;
-    using Core.CommunicationDevice.DeviceSelector;
+    using static Core.CommunicationDevice.DeviceSelector;
     using Core.Domain;
     using Core.Domain.DataRecords;
     using Core.Extensions;

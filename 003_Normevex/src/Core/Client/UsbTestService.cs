@@ -1,4 +1,5 @@
 using Normevex.Core.CommunicationDevice;
+using static Normevex.Core.CommunicationDevice.DeviceSelector;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;

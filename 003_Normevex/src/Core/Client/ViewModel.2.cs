@@ -101,6 +101,15 @@ namespace Normevex.Core.Client
 			NameId = nameId;
 		}
 
+		/// <summary>
+		/// The form most view models call: the engine before a filter that looks at the record
+		/// only, not at the user name.
+		/// </summary>
+		public ViewModel(string nameId, IStore store, bool showBusyOnViewLoad, IValidationEngine engine, Func<T, bool> @where)
+			: this(nameId, store, showBusyOnViewLoad, false, engine, @where == null ? null : (Func<T, string, bool>)((r, s) => @where(r)))
+		{
+		}
+
 
 		public override ObservableCollection<Record> Items
 		{

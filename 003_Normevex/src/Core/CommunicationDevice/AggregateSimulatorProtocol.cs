@@ -20,7 +20,7 @@ namespace Normevex.Core.CommunicationDevice {
 
             // NullProtocol must stay last, or it would take precedence over real surrogates in
             // First(p => p.IsActive).
-            this.protocols = protocols.Concat(new NullProtocol(device)).ToList();
+            this.protocols = protocols.ConcatUnlessNull<ISurrogateProtocol>(new NullProtocol(device)).ToList();
         }
 
         public bool Activate(string fileName)  {

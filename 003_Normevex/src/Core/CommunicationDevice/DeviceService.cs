@@ -122,6 +122,11 @@ namespace Normevex.Core.CommunicationDevice
             return result;
         }
 
+        public Stream GetSlotStream(Guid deviceId, Resource resource, int slot)
+        {
+            return GetStreamArgs(deviceId, resource, null, slot);
+        }
+
         public void Set(Guid deviceId, Resource resource)
         {
             try
@@ -364,6 +369,15 @@ namespace Normevex.Core.CommunicationDevice
             
             var storage = All.AllStores[store];
             storage.Send(received);
+        }
+
+        /// <summary>
+        /// The reverse of Retrieve: the records of the given store are written to the device's
+        /// main configuration.
+        /// </summary>
+        public void Send(Guid deviceId, Stores store)
+        {
+            SetStream(new Set { DeviceId = deviceId, MessageId = Guid.NewGuid(), Resource = Resource.MainConfig, Body = All.AllStores[store].Retrieve() });
         }
 
         public void HeartBeat()

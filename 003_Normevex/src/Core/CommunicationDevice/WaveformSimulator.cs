@@ -96,7 +96,7 @@ namespace Normevex.Core.CommunicationDevice
             {
                 WaveformSamples = samples.Take(sample_count).ToList(),
                 InterestingNess = DateTime.UtcNow.Second,
-                WaveformType = is_sync ? WaveformType.Synchronous : WaveformType.Asynchronous,
+                WaveformType = is_sync ? 2 : 1,
                 Id = id,
                 Status = 2
             };
@@ -105,7 +105,7 @@ namespace Normevex.Core.CommunicationDevice
             {
                 WaveformSamples = samples.Skip(offset).ToList(),
                 InterestingNess = DateTime.UtcNow.Second,
-                WaveformType = is_sync ? WaveformType.Synchronous : WaveformType.Asynchronous,
+                WaveformType = is_sync ? 2 : 1,
                 Id = id2,
                 Status = 2
             };
@@ -146,7 +146,7 @@ namespace Normevex.Core.CommunicationDevice
             sample_count.Times(i => { samples.Add(GetSample(i)); });
             waveform.WaveformSamples = samples;
             waveform.InterestingNess = DateTime.UtcNow.Second;
-            waveform.WaveformType = isSynchronous ? WaveformType.Synchronous : WaveformType.Asynchronous;
+            waveform.WaveformType = isSynchronous ? 2 : 1;
             if(isSynchronous)
             {
                 FillSyncWaveform(sample_count, waveform, DateTime.UtcNow.Ticks);

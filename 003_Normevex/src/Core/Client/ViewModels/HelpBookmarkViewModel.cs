@@ -72,7 +72,7 @@ namespace Normevex.Core.Client.ViewModels
         private void LoadXPSAndGetBookmarks(string xpsFilePath)
         {            
             XPSBookmarks xpsBookmarks = XPSBookmarks.GetBookmarks(xpsFilePath);
-            IEnumerable<HelpBookmark> existing_bookmarks = store.All<HelpBookmark>(new HelpBookmark());
+            IEnumerable<HelpBookmark> existing_bookmarks = Store.All<HelpBookmark>(new HelpBookmark());
 
             IList<HelpBookmark> new_bms = new List<HelpBookmark>();
             IList<HelpBookmark> old_bms = new List<HelpBookmark>();
@@ -119,15 +119,15 @@ namespace Normevex.Core.Client.ViewModels
             // empty.
             if (new_bms.Count() > 0)
             {
-                store.AddMany(new_bms);
+                Store.AddMany(new_bms);
             }
             if (exist_bms.Count() > 0)
             {
-                store.UpdateMany(exist_bms);
+                Store.UpdateMany(exist_bms);
             }
             if (old_bms.Count() > 0)
             {
-                store.DeleteMany(old_bms);
+                Store.DeleteMany(old_bms);
             }
             // The counts reported come from the lists built above, not from the store's results.
             MessageBox.Show(string.Format("{0} new bookmarks;\n{1} bookmarks updated;\n{2} bookmarks deleted", new_bms.Count(), exist_bms.Count(), old_bms.Count()));

@@ -43,7 +43,7 @@ namespace Normevex.Core.Client.ViewModels
         /// </summary>
         private void ExecuteAddNewHelpTopic(string nothing)
         {
-            store.Add(new HelpKeyword() { Id = Guid.NewGuid() });
+            Store.Add(new HelpKeyword() { Id = Guid.NewGuid() });
         }
         #endregion ExecuteAddNewHelpTopic
     }

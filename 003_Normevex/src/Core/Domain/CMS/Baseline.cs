@@ -1,5 +1,6 @@
 using System.Security;
 using System.Security.Permissions;
+using Normevex.Core.Annotations;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Extensions;
 using Normevex.Core.Domain.Service;

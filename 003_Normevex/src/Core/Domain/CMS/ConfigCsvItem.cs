@@ -16,9 +16,9 @@ namespace Normevex.Core.Domain.CMS
     /// Binds CSV columns by header name, so column order in the file does not matter but headers
     /// must match exactly.
     /// </summary>
-    public class ConfigCsvItemReadMap : CsvClassMap<ConfigCsvItem>
+    public class ConfigCsvItemReadMap : ClassMap<ConfigCsvItem>
     {
-        public override void CreateMap()
+        public ConfigCsvItemReadMap()
         {
             Map(m => m.Name).Name("Name");
             Map(m => m.FullNameAndPath).Name("FullNameAndPath");

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Security;
 using System.Security.Permissions;
+using Normevex.Core.Annotations;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;

@@ -9,9 +9,9 @@ namespace Normevex.Core.Domain.CMS
     /// mix fixed and translated text, so a re-import must use the same language for the translated
     /// headers.
     /// </summary>
-    public class SetpointTagInformationWriteMap : CsvClassMap<SetpointTagInformation>
+    public class SetpointTagInformationWriteMap : ClassMap<SetpointTagInformation>
     {
-        public override void CreateMap()
+        public SetpointTagInformationWriteMap()
         {
             this.Map(m => m.Selected).Name("Selected(x)");
             // The channel path and channel type headers are translated, so their text follows the

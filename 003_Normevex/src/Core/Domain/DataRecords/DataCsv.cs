@@ -27,25 +27,25 @@ namespace Normevex.Core.Domain.DataRecords
     /// Reads data rows by translated header name; SampleType falls back to zero when its field is
     /// missing or empty.
     /// </summary>
-    public class DataCsvReadMap : CsvClassMap<DataCsv>
+    public class DataCsvReadMap : ClassMap<DataCsv>
     {
-        public override void CreateMap()
+        public DataCsvReadMap()
         {
             this.Map(m => m.Timestamp).Name("DataHeader_Timestamp".TranslateGeneratedString());
             this.Map(m => m.Value).Name("DataHeader_Value".TranslateGeneratedString());
             this.Map(m => m.SampleType).Name("DataHeader_SampleType".TranslateGeneratedString()).Default(0);
             // RowNumber is not a column but the reader's current row, kept so parse errors can
             // point at the offending line.
-            this.Map(m => m.RowNumber).ConvertUsing<int>(row => row.Row);
+            this.Map(m => m.RowNumber).ConvertUsing(row => row.Context.Row);
         }
     }
 
     /// <summary>
     /// Writes only timestamp, value and sample type; RowNumber is never exported.
     /// </summary>
-    public class DataCsvWriteMap : CsvClassMap<DataCsv>
+    public class DataCsvWriteMap : ClassMap<DataCsv>
     {
-        public override void CreateMap()
+        public DataCsvWriteMap()
         {
             this.Map(m => m.Timestamp).Name("DataHeader_Timestamp".TranslateGeneratedString());
             this.Map(m => m.Value).Name("DataHeader_Value".TranslateGeneratedString());

@@ -9,9 +9,9 @@ namespace Normevex.Core.Domain.DataRecords
     /// Reads the current register layout, which includes a bit column; RowNumber again comes from
     /// the reader's row counter.
     /// </summary>
-    public class ModbusCsvRegisterReadMap : CsvClassMap<ModbusCsvRegister>
+    public class ModbusCsvRegisterReadMap : ClassMap<ModbusCsvRegister>
     {
-        public override void CreateMap()
+        public ModbusCsvRegisterReadMap()
         {
             this.Map(m => m.SlaveId).Name("ModbusHeader_SlaveId".TranslateGeneratedString());
             this.Map(m => m.AddressUI).Name("ModbusHeader_Address".TranslateGeneratedString());
@@ -22,7 +22,7 @@ namespace Normevex.Core.Domain.DataRecords
             this.Map(m => m.ChannelUI).Name("ModbusHeader_Channel".TranslateGeneratedString());
             this.Map(m => m.MeasurementName).Name("ModbusHeader_MeasurementName".TranslateGeneratedString());
             this.Map(m => m.Asset1).Name("ModbusHeader_Asset1".TranslateGeneratedString());
-            this.Map(m => m.RowNumber).ConvertUsing<int>(row => row.Row);
+            this.Map(m => m.RowNumber).ConvertUsing(row => row.Context.Row);
         }
     }
 
@@ -30,9 +30,9 @@ namespace Normevex.Core.Domain.DataRecords
     /// Same as the current read map but without the bit column, for files written before bit
     /// addressing existed in the layout; BitUI stays unset on such rows.
     /// </summary>
-    public class ModbusOldCsvRegisterReadMap : CsvClassMap<ModbusCsvRegister>
+    public class ModbusOldCsvRegisterReadMap : ClassMap<ModbusCsvRegister>
     {
-        public override void CreateMap()
+        public ModbusOldCsvRegisterReadMap()
         {
             this.Map(m => m.SlaveId).Name("ModbusHeader_SlaveId".TranslateGeneratedString());
             this.Map(m => m.AddressUI).Name("ModbusHeader_Address".TranslateGeneratedString());
@@ -42,7 +42,7 @@ namespace Normevex.Core.Domain.DataRecords
             this.Map(m => m.ChannelUI).Name("ModbusHeader_Channel".TranslateGeneratedString());
             this.Map(m => m.MeasurementName).Name("ModbusHeader_MeasurementName".TranslateGeneratedString());
             this.Map(m => m.Asset1).Name("ModbusHeader_Asset1".TranslateGeneratedString());
-            this.Map(m => m.RowNumber).ConvertUsing<int>(row => row.Row);
+            this.Map(m => m.RowNumber).ConvertUsing(row => row.Context.Row);
         }
     }
 
@@ -50,9 +50,9 @@ namespace Normevex.Core.Domain.DataRecords
     /// The write map adds channel name, second asset level, data format, unit, sub-units and
     /// limits, which neither read map takes back in, so those columns are lost on a round trip.
     /// </summary>
-    public class ModbusCsvRegisterWriteMap : CsvClassMap<ModbusCsvRegister>
+    public class ModbusCsvRegisterWriteMap : ClassMap<ModbusCsvRegister>
     {
-        public override void CreateMap()
+        public ModbusCsvRegisterWriteMap()
         {
             this.Map(m => m.SlaveId).Name("ModbusHeader_SlaveId".TranslateGeneratedString());
             this.Map(m => m.AddressUI).Name("ModbusHeader_Address".TranslateGeneratedString());

@@ -9,9 +9,9 @@ namespace Setpoint.Core.Client.Commands
     /// Maps CSV headers to bearing fields: the headers must match these names exactly, e.g. IRBP,
     /// ORBP, Cage and BSF for the frequencies.
     /// </summary>
-    public class RollingElementBearingMap : CsvClassMap<RollingElementBearing>
+    public class RollingElementBearingMap : ClassMap<RollingElementBearing>
     {
-        public override void CreateMap()
+        public RollingElementBearingMap()
         {
             Map(m => m.Manufacturer).Name("Manufacturer");
             Map(m => m.Type).Name("Type");

@@ -151,7 +151,7 @@ using Normevex.Core.Service.Adapter;
 }
 }
 
-                    private static IEnumerable<ValidationStatus> GetPiAdapterServiceAvailable(Interfaces.HalfDomeProtocols protocols, Guid deviceId, string ip, out string connectorVersion, out bool connected)
+                    private static IEnumerable<ValidationStatus> GetPiAdapterServiceAvailable(HalfDomeProtocols protocols, Guid deviceId, string ip, out string connectorVersion, out bool connected)
 {
                         List<ValidationStatus> statusList = new List<ValidationStatus>();
 
@@ -387,7 +387,7 @@ using Normevex.Core.Service.Adapter;
                         return ret;
 }
 
-                    private IEnumerable<ValidationStatus> GetLicenseServiceAvailable(Interfaces.HalfDomeProtocols protocols, Guid deviceId, string componentName)
+                    private IEnumerable<ValidationStatus> GetLicenseServiceAvailable(HalfDomeProtocols protocols, Guid deviceId, string componentName)
 {
                         List<ValidationStatus> statusList = new List<ValidationStatus>();
 

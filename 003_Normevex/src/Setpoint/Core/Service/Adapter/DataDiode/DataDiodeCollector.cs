@@ -8,7 +8,6 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
     using System.Runtime.CompilerServices;
     using Core.Model;
     using Core.Service.Adapter;
-    using Core.Service.RecordParsers;
     using Normevex.Core.Client;
     using Normevex.Core.Client.Helpers;
     using Normevex.Core.DataTranslator;
