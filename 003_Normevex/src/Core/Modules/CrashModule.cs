@@ -4,6 +4,7 @@ using Autofac;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.Reports;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
@@ -144,7 +145,7 @@ namespace Normevex.Core.Modules
             Log.AtInfo("Creating CMS Database Writer (AF)");
             // The writer uses only the one-minute naming, so its output follows the "FileNameTime"
             // layout.
-            builder.Register(c => new CMSHistoricalDatabaseWriter(c.ResolveNamed<IFileTimeHelper>("FileNameTime"), GetDiagnosticInfo: true, processSource: "ProtoBuf CMS Media Writer")).Named<IBufferedDataWriter>("Folder Writer").As<IClientService>().SingleInstance();
+            builder.Register(c => new CMSHistoricalDatabaseWriter(c.ResolveNamed<IFileTimeHelper>("FileNameTime"), isCms: true, nameId: "ProtoBuf CMS Media Writer")).Named<IBufferedDataWriter>("Folder Writer").As<IClientService>().SingleInstance();
         }
     }
 }

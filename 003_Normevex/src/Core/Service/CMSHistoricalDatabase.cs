@@ -78,13 +78,13 @@ namespace Normevex.Core.Service
         #region Public Properties
         public string NameId
         {
-            get { return nameId + " CMSHistoricalDatabase: " + DatabaseName; }
+            get { return cbh + " CMSHistoricalDatabase: " + DatabaseName; }
         }
         public int NumberOfWeeksToCache { get; set; }
 
         public string DatabaseName
         {
-            get { return crashFileName; }
+            get { return CrashFileName; }
         }
         public string RackName { get { return rackName; } }
         public string Error { get; private set; }
@@ -99,12 +99,12 @@ namespace Normevex.Core.Service
             {
                 // Re-initializing with the same name, compared case-insensitively, is a no-op, so
                 // cached config records and open readers survive repeated calls.
-                if (string.Compare(crashFileName, databaseName, true) != 0)
+                if (string.Compare(CrashFileName, databaseName, true) != 0)
                 {
-                    Log.AtInfo("Initializing CMS Reader (" + NameId + ").  Was: " + crashFileName + " Is: " + databaseName);
+                    Log.AtInfo("Initializing CMS Reader (" + NameId + ").  Was: " + CrashFileName + " Is: " + databaseName);
                     CloseInner();
                     this.rackName = rackName;
-                    SetFileReference(databaseName);
+                    SetFileReference(databaseName, true);
                     // Config records are cleared so GetConfiguration reloads them from the new
                     // folder on next use.
                     rackConfigRecords.Clear();
@@ -117,7 +117,7 @@ namespace Normevex.Core.Service
         {
             lock (_lock)
             {
-                Log.AtInfo("Closing CMS Reader: " + crashFileName);
+                Log.AtInfo("Closing CMS Reader: " + CrashFileName);
                 excDevCache.Clear();
                 Close();
             }
@@ -157,22 +157,22 @@ namespace Normevex.Core.Service
 
         protected override void CreateInitialMediaMapFromFile()
         {
-            Log.It("Initial Categorization Complete for: " + crashFileName
+            Log.It("Initial Categorization Complete for: " + CrashFileName
                 , () =>
                 {
-                    string baseFolder = GetBaseFolder(crashFileName);
+                    string baseFolder = GetBaseFolder(CrashFileName);
                     if (!Directory.Exists(baseFolder))
                     {
                         Directory.CreateDirectory(baseFolder);
                     }
-                    // The closing flag is checked before and after categorization so a close
+                    // The Closing flag is checked before and after categorization so a close
                     // during the slow folder scan skips both the scan and the loaded notification.
-                    if (!closing)
+                    if (!Closing)
                     {
                         Log.AtInfo("Initializing files in: " + baseFolder + " instance: " + NameId);
                         database_categories.Initialize(baseFolder, rackName);
                     }
-                    if (!closing)
+                    if (!Closing)
                     {
                         DataLoaded();
                     }
@@ -184,16 +184,16 @@ namespace Normevex.Core.Service
         /// </summary>
         protected void RemoveFiles(IEnumerable<string> fileEntries)
         {
-            if (crashFileName.IsNotNullOrEmpty())
+            if (CrashFileName.IsNotNullOrEmpty())
             {
                 lock (_lock)
                 {
-                    string lowerFolderKey = GetBaseFolder(crashFileName).ToLower();
+                    string lowerFolderKey = GetBaseFolder(CrashFileName).ToLower();
                     var removeFileList = fileEntries
                         .Where(f => f.ToLower().StartsWith(lowerFolderKey)).ToList()
                         .ConvertAll(f => f.ToLower());
 
-                    removeFileList.Each(file => crashFileEntryKeys.Remove(file));
+                    removeFileList.Each(file => CrashFileEntryKeys.Remove(file));
                     database_categories.RemoveFiles(removeFileList);
                 }
             }
@@ -208,7 +208,7 @@ namespace Normevex.Core.Service
 
             try
             {
-                if (crashFileName.IsNotNullOrEmpty())
+                if (CrashFileName.IsNotNullOrEmpty())
                 {
                     // The count is checked outside the lock, so two threads may both load; the
                     // later assignment simply replaces the earlier list.
@@ -216,8 +216,8 @@ namespace Normevex.Core.Service
                     {
                         lock (_lock)
                         {
-                            var rackConfigPath = Path.Combine(GetBaseFolder(crashFileName), ConfigFolderIndicator);
-                            rackConfigRecords = CMSDatabaseReaderWriter.GetConfigRecords(rackConfigPath);
+                            var rackConfigPath = Path.Combine(GetBaseFolder(CrashFileName), ConfigFolderIndicator);
+                            rackConfigRecords = CMSDatabaseReaderWriter.GetConfigRecords(rackConfigPath, RackConfigFileIndicator);
                         }
                     }
 
@@ -225,8 +225,8 @@ namespace Normevex.Core.Service
                     {
                         lock (_lock)
                         {
-                            var cmsConfigPath = Path.Combine(GetBaseFolder(crashFileName), ConfigFolderIndicator, CMSConfigFolderIndicator);
-                            cmsConfigRecords = CMSDatabaseReaderWriter.GetConfigRecords(cmsConfigPath);
+                            var cmsConfigPath = Path.Combine(GetBaseFolder(CrashFileName), ConfigFolderIndicator, CMSConfigFolderIndicator);
+                            cmsConfigRecords = CMSDatabaseReaderWriter.GetConfigRecords(cmsConfigPath, CMSConfigFileIndicator);
                             // Rack records whose Id also appears among CMS config records are
                             // dropped, so each Id is returned once, with the CMS version winning.
                             // This runs only when CMS records are reloaded.
@@ -625,7 +625,7 @@ namespace Normevex.Core.Service
 
         private bool ShouldStopProcessing(CancellationTokenSource cancelToken)
         {
-            return closing || cancelToken.IsCancellationRequested;
+            return Closing || cancelToken.IsCancellationRequested;
         }
 
         private IList<TimeSeriesData> GetFastTrendValues(IList<string> fileList, IList<Tuple<CacheId, float>> idListWithExcDev,
@@ -742,7 +742,7 @@ namespace Normevex.Core.Service
                     break;
             }
 
-            // A cancelled or closing query returns an empty list rather than partial events.
+            // A cancelled or Closing query returns an empty list rather than partial events.
             if (!ShouldStopProcessing(cancelToken))
                 eventList = GetRangeEvents(idList, startTime, endTime, recList);
 
@@ -1194,7 +1194,7 @@ namespace Normevex.Core.Service
             DateTime minTimeUtc = startTimeRangeUtc;
             try
             {
-                var startRangeId = dataTimeIdHelper.GetFileTime(startTimeRangeUtc);
+                var startRangeId = DataTimeIdHelper.GetFileTime(startTimeRangeUtc);
 
                 string fileTypeNameId = string.Empty;
                 if (idList.Count > 0)
@@ -1211,7 +1211,7 @@ namespace Normevex.Core.Service
                                             ft.BaseTime > startRangeId.BaseTime);
                 if (inRangeFileTime.IsNotNull())
                 {
-                    minTimeUtc = dataTimeIdHelper.GetMinTimeForInterval(inRangeFileTime);
+                    minTimeUtc = DataTimeIdHelper.GetMinTimeForInterval(inRangeFileTime);
                 }
             }
             catch (Exception ex)
@@ -1232,7 +1232,7 @@ namespace Normevex.Core.Service
             {
                 lock (_lock)
                 {
-                    items = crashFileEntryKeys.ToList().Append(MPSRackConfigurationFile);
+                    items = CrashFileEntryKeys.ToList().Append(MPSRackConfigurationFile);
                 }
             }
             catch (Exception ex)
@@ -1279,7 +1279,7 @@ namespace Normevex.Core.Service
                 }
                 else
                 {
-                    var baseFolder = GetBaseFolder(crashFileName);
+                    var baseFolder = GetBaseFolder(CrashFileName);
                     var dataFile = Path.Combine(baseFolder, itemName);
                     // The requested name is joined to the data folder and served only if the full
                     // path stays under that folder and exists; otherwise an empty stream is
@@ -1323,7 +1323,7 @@ namespace Normevex.Core.Service
             // record in this database's configuration, or an empty list is returned.
             if (rackId == Guid.Empty || IsMyRack(rackId))
             {
-                return database_categories.GetFileIntervals(rackId);
+                return database_categories.GetFileIntervals();
             }
             return new List<Range<DateTime>>();
         }
@@ -1469,7 +1469,7 @@ namespace Normevex.Core.Service
         /// </summary>
         public bool IsActive()
         {
-            return crashFileName.IsNotNullOrEmpty();
+            return CrashFileName.IsNotNullOrEmpty();
         }
     }
 

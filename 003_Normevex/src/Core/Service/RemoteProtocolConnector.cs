@@ -19,7 +19,7 @@ namespace Normevex.Core.Service
     public class RemoteProtocolConnector : IDisposable, IRemoteProtocolConnector
     {
         //Protecteds
-        protected IProtocol protoProxy;
+        protected RemoteProtocolProxy protoProxy;
         protected RemotingProtocolItems remotingProtocolItems;
         protected long connectionInstance;
 

@@ -366,9 +366,8 @@ namespace Normevex.Core.Service {
             }
             else
             {
-                // force: true is passed so the helper returns a pair for this channel when it can.
                 // A null pair means no bearing.
-                var bearingChannel = Normevex.Core.Client.Helpers.ChannelPairHelper.GetPairForThisChannel(channel, configRecords, force: true);
+                var bearingChannel = Normevex.Core.Client.Helpers.ChannelPairHelper.GetPairForThisChannel(channel, configRecords, oneWayPairing: true);
 
                 if (bearingChannel.IsNull() || channelLoc.IsNull() ||
                     channelParent.IsNull()) {

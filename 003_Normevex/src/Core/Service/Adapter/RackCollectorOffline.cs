@@ -1,6 +1,7 @@
 namespace Normevex.Core.Service.Adapter
 {
     using Domain.Service;
+    using Extensions;
     using Interfaces;
 
     using System;
