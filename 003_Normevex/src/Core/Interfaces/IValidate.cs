@@ -12,6 +12,8 @@ namespace Normevex.Core.Interfaces
     /// </summary>
     public interface IValidate
     {
+        string Id { get; }
+        int GetValidationCount(IList<Record> recordList);
         void Validate(IList<Record> recordList, Action<IList<ValidationStatus>> setValidationFunc, CancellationTokenSource cancelToken);
     }
 }

@@ -75,7 +75,7 @@ namespace Normevex.Core.Service
                 if (writer.Writer.IsNotNull() && writer.Reader.IsNotNull())
                 {
                     // The rack name is the reader's RackName with directory and extension removed.
-                    // It is matched against Location.NormevexName, so a rack named "Rack1.db" is
+                    // It is matched against Location.Name, so a rack named "Rack1.db" is
                     // found under the name "Rack1".
                     var rackName = Path.GetFileNameWithoutExtension(writer.Reader.RackName);
                     var subset = GetConfigRecords(configRecords, xcRoot, rackName);
@@ -92,7 +92,7 @@ namespace Normevex.Core.Service
             IList<Record> retVal = new List<Record>();
             // If no Location has this rack's name, the rack gets an empty list rather than the
             // full configuration.
-            var mcParent = configRecords.OfType<Location>().FirstOrDefault(loc => loc.NormevexName == rackName);
+            var mcParent = configRecords.OfType<Location>().FirstOrDefault(loc => loc.Name == rackName);
             if (mcParent.IsNotNull())
             {
                 // This changes the shared Location object in place. Its rack node is made the root
@@ -116,19 +116,19 @@ namespace Normevex.Core.Service
                 {
                     // Attributes are matched by AssetId. Bearings and cylinders are matched by
                     // their own Id, because they share the id of the Location they belong to.
-                    if (hierarchy.Any(loc => loc.AssetId.Value == assetAttribute.AssetId))
+                    if (hierarchy.Any(loc => loc.AssetId == assetAttribute.AssetId))
                         return true;
                 }
                 var bearing = rec as Bearing;
                 if (bearing != null)
                 {
-                    if (hierarchy.Any(loc => loc.AssetId.Value == bearing.Id))
+                    if (hierarchy.Any(loc => loc.AssetId == bearing.Id))
                         return true;
                 }
                 var cylinder = rec as RecipCylinder;
                 if (cylinder != null)
                 {
-                    if (hierarchy.Any(loc => loc.AssetId.Value == cylinder.Id))
+                    if (hierarchy.Any(loc => loc.AssetId == cylinder.Id))
                         return true;
                 }
 
@@ -140,9 +140,7 @@ namespace Normevex.Core.Service
         private IList<Location> GetMyHierarchy(IList<Record> configRecords, Location parent)
         {
             IList<Location> retVal = new List<Location>();
-            // Every Location in the list must have Parent set, and the parent must have AssetId
-            // set. Reading .Value on an empty one throws.
-            IList<Location> children = configRecords.OfType<Location>().Where(loc => loc.Parent.Value == parent.AssetId.Value).ToList();
+            IList<Location> children = configRecords.OfType<Location>().Where(loc => loc.ParentId == parent.AssetId).ToList();
             retVal.Add(parent);
             // Children of a Diagram node are not walked. A diagram closes its branch even when
             // child Locations point to it.
@@ -198,7 +196,7 @@ namespace Normevex.Core.Service
             var referenceData = dataRecord as ReferenceData;
             if (referenceData != null)
             {
-                retVal = locationRecords.Any(loc => loc.AssetId.Value == referenceData.BearingId);
+                retVal = locationRecords.Any(loc => loc.AssetId == referenceData.AssetId);
             }
             else
             {
@@ -213,7 +211,7 @@ namespace Normevex.Core.Service
                         // The Guid constructor throws FormatException if the attribute text is not
                         // a valid Guid.
                         var sourceId = new Guid(sourceAttribute.StringValue);
-                        retVal = locationRecords.Any(loc => loc.AssetId.Value == sourceId);
+                        retVal = locationRecords.Any(loc => loc.AssetId == sourceId);
                     }
                 }
             }

@@ -226,7 +226,7 @@ namespace Normevex.Core.Service.Adapter
 			};
 			
 			Log.AtInfo("Creating rack: " + ipAddress + " Id: " + device.Id);
-			rackItems.rackCollector = new RackCollectorOnline(device.Id, collectorCreatorList, rackItems.bufferedRack, rackConfigStore, statusService, statusEvents, rackItems.collectionPoller, rackItems.rackBuffer, rackItems.rackBuffer, rackItems.rackBuffer, rackItems.remoteCMSDatabase, rackItems.remoteCMSDatabaseWriter, device);
+			rackItems.rackCollector = new RackCollectorOnline(device.Id, collectorCreatorList, rackItems.bufferedRack, rackConfigStore, statusService, statusEvents, rackItems.collectionPoller, rackItems.rackBuffer, rackItems.rackBuffer, rackItems.remoteCMSDatabase, rackItems.remoteCMSDatabaseWriter, device);
 			// When collection is disabled, the buffered rack and the collector are built but not
 			// started.
 			if (collectionEnabled)

@@ -121,7 +121,7 @@ namespace Normevex.Core.Service.Adapter
                 // The status service and status events are passed as null here.
                 newRc = new RackCollectorOnline(deviceConfig.Id, collectorCreatorList, 
                     bufferedRack, rackConfigStore, null, null, poller,
-                    rackBuffer, rackBufferEvents, dataTime,
+                    rackBufferEvents, dataTime,
                     hdbReader, hdbWriter, deviceConfig) { IsAllowedToRemote = this.IsAllowedToRemote, IsAllowedToRemoteConfig = this.IsAllowedToRemoteConfig };
                                 
 				// Applies the device record once at creation.
