@@ -114,9 +114,9 @@ namespace Normevex.Core.Service
                 var assetAttribute = rec as AssetAttribute;
                 if (assetAttribute != null)
                 {
-                    // Attributes are matched by AssetId. Bearings and cylinders are matched by
+                    // Attributes are matched by their parent asset. Bearings and cylinders are matched by
                     // their own Id, because they share the id of the Location they belong to.
-                    if (hierarchy.Any(loc => loc.AssetId == assetAttribute.AssetId))
+                    if (hierarchy.Any(loc => loc.AssetId == assetAttribute.ParentId))
                         return true;
                 }
                 var bearing = rec as Bearing;
