@@ -1,45 +1,60 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Normevex.Core.Client.Controls;
 
 namespace Normevex.Core.Client
 {
-    /// <summary>
-    /// Class-level Paste for every DataGrid: clipboard text (rows by line, cells by tab) is pasted
-    /// from the current cell rightwards and downwards, through each column's own paste handling.
-    /// </summary>
     public class DataGridPaster
     {
         public static void TurnOn()
         {
+            // This is a class-level binding for Paste on every DataGrid in the application.
             CommandManager.RegisterClassCommandBinding(typeof(DataGrid), new CommandBinding(ApplicationCommands.Paste, OnExecutedPaste, OnCanExecutePaste));
         }
 
         private static void OnExecutedPaste(object sender, ExecutedRoutedEventArgs e)
         {
             var dataGrid = sender as DataGrid;
-            if (dataGrid == null || dataGrid.IsReadOnly || dataGrid.CurrentCell.Column == null)
+            if (dataGrid == null || dataGrid.CurrentCell.Column == null || !Clipboard.ContainsText())
             {
                 return;
             }
 
+            // Clipboard text is rows split by new lines and cells split by tabs, laid out from the
+            // current cell to the right and down.
             var rows = Clipboard.GetText().Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
             var firstRow = dataGrid.Items.IndexOf(dataGrid.CurrentCell.Item);
             var firstColumn = dataGrid.CurrentCell.Column.DisplayIndex;
 
-            for (int r = 0; r < rows.Length && firstRow >= 0 && firstRow + r < dataGrid.Items.Count; r++)
+            Action paste = () =>
             {
-                var item = dataGrid.Items[firstRow + r];
-                var cells = rows[r].Split('\t');
-                for (int c = 0; c < cells.Length && firstColumn + c < dataGrid.Columns.Count; c++)
+                for (var r = 0; r < rows.Length && firstRow + r < dataGrid.Items.Count; r++)
                 {
-                    var column = dataGrid.ColumnFromDisplayIndex(firstColumn + c);
-                    if (!column.IsReadOnly)
+                    var item = dataGrid.Items[firstRow + r];
+                    var cells = rows[r].Split('\t');
+                    for (var c = 0; c < cells.Length && firstColumn + c < dataGrid.Columns.Count; c++)
                     {
-                        column.OnPastingCellClipboardContent(item, cells[c]);
+                        var column = dataGrid.ColumnFromDisplayIndex(firstColumn + c);
+                        if (!column.IsReadOnly && (column as PasteEnabledDataGridTextColumn)?.EnablePaste != false)
+                        {
+                            column.OnPastingCellClipboardContent(item, cells[c]);
+                        }
                     }
                 }
+            };
+
+            var viewModel = dataGrid.DataContext as ViewModel;
+            if (viewModel != null)
+            {
+                viewModel.PasteTransaction(paste);
             }
+            else
+            {
+                paste();
+            }
+
             e.Handled = true;
         }
 
