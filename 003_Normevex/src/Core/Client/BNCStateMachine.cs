@@ -50,7 +50,7 @@ namespace Normevex.Core.Client
 
             this.displayConfiguration = displayConfiguration;
 
-            data.IsNotNull().If(() => data.Subscribe<IEnumerable<Data>>(SetActiveBNCs, defaultGuid));
+            data.IsNotNull().If(() => data.Subscribe(SetActiveBNCs, defaultGuid));
         }
 
         /// <summary>

@@ -97,7 +97,7 @@ namespace Normevex.Core.Client
                     var record = rowItem as MeasurementRecordView;
                     if (record.IsNotNull())
                     {
-                        status = !currentGrid.IsNull() && !currentGrid.SelectedCells.IsNull() && currentGrid.SelectedCells.Count > 0 && (record.Measurement.Meta as IsAddable).IsAddable;
+                        status = !currentGrid.IsNull() && !currentGrid.SelectedCells.IsNull() && currentGrid.SelectedCells.Count > 0 && (record.Measurement.Meta as MeasurementType).IsAddable;
                     }
                 }
 

@@ -134,7 +134,7 @@ namespace Normevex.Core.Client {
                     csvWriter.Configuration.RegisterClassMap<ModbusCsvRegisterWriteMap>();
                     csvWriter.Configuration.HasHeaderRecord = true;
                     csvWriter.Configuration.Delimiter = "\t";
-                    csvWriter.Configuration.QuoteNoFields = true;
+                    csvWriter.Configuration.ShouldQuote = (field, context) => false;
                     csvWriter.WriteRecords<ModbusCsvRegister>(RegisterMap.Values);
                 }
             } catch (Exception ex) {

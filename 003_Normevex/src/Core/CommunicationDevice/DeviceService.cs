@@ -61,7 +61,7 @@ namespace Normevex.Core.CommunicationDevice
             // callbacks have a thread to run them.
             deQueueingTask = Task.Factory.StartNew(DeQueueingLoop);
             discovery.Start(this);          
-            configRetrieve = new ConfigurationRetrieve(cache, templateStore);
+            configRetrieve = new ConfigurationRetrieve(cache);
         }
 	   
         #endregion

@@ -1,3 +1,4 @@
+using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using System;
 using System.Threading.Tasks;

@@ -277,7 +277,7 @@ namespace Normevex.Core.DataTranslator
             {
                 // If the map lacks the type, recordMap stays null and BufferData returns without
                 // storing anything.
-                dataBufferMap.TryGetValue((isSingleGrouping ? CrashFileTypes.Synchronous : CrashFileTypes.FastTrend), out recordMap);
+                dataBufferMap.TryGetValue((isSingleGrouping ? CrashFileTypes.FastTrendGroup : CrashFileTypes.FastTrend), out recordMap);
 
                 BufferData(fastTrendData, recordMap, allowDuplicates);
             }

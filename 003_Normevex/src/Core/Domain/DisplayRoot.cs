@@ -354,7 +354,7 @@ namespace Normevex.Core.Domain
             // ModuleInformation with CmsLicense false; a missing store or record counts as
             // licensed.
             var isModuleInfoCmsLicensed = true;
-            var store = Helpers.All.AllStores[Stores.InMemory];
+            var store = Client.Helpers.All.AllStores[Stores.InMemory];
             if (store.IsNotNull())
             {
                 var moduleInformation = ((IStoreQuery)store).All(new ModuleInformation()).FirstOrDefault(mi => mi.Id == moduleId);

@@ -74,7 +74,7 @@ namespace Normevex.Core.Domain
             });
 
             Measurement meas = new Measurement() { Id = Guid.NewGuid(), ChannelId = RecordPair.Item1.Id, TemplateId = EncapsulatedRecord.Id };
-            var records = editStore.AddFrom<Measurement>(meas, templates);
+            var records = editStore.AddFrom(meas, templates);
 
             UI.Update(() =>
             {

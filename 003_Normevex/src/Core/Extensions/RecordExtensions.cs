@@ -165,9 +165,17 @@ namespace Normevex.Core.Extensions
         public static MemoryStream ToStreamWithLength<T>(this IEnumerable<T> records) where T : Record
         {
             var stream = new MemoryStream();
-            Serializer.SerializeWithLengthPrefix(stream, new RecordSet { Records = records.Cast<Record>().ToList() }, PrefixStyle.Base128);
+            records.ToStreamWithLength(stream);
             stream.Position = 0;
             return stream;
+        }
+
+        /// <summary>
+        /// Writes the records as one length-prefixed RecordSet at the stream's position.
+        /// </summary>
+        public static void ToStreamWithLength<T>(this IEnumerable<T> records, Stream stream) where T : Record
+        {
+            Serializer.SerializeWithLengthPrefix(stream, new RecordSet { Records = records.Cast<Record>().ToList() }, PrefixStyle.Base128);
         }
 
         #endregion Streams

@@ -208,6 +208,14 @@ namespace Normevex.Core.Model
             return true;
         }
 
+        /// <summary>
+        /// Set with the property named by an expression, e.g. () => Name.
+        /// </summary>
+        protected bool Set<T>(ref T field, T value, Expression<Func<T>> property)
+        {
+            return Set(ref field, value, ((MemberExpression)property.Body).Member.Name);
+        }
+
         public void Notify(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));

@@ -217,7 +217,7 @@ namespace Normevex.Core.Client.Helpers
                     double frontPanelModuleHeight = System.Convert.ToDouble(values[0]);
                     // A quarter of the module height less 2 pixels; e.g. 120 gives 28.
                     height = frontPanelModuleHeight * 0.25;     // This works as long as the bar is 5 pixels tall.
-                    height = height.Minus(2);
+                    height = height - 2;
 
                     returnValue = (double)height;
                 }

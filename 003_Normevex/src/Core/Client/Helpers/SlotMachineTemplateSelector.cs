@@ -60,7 +60,7 @@ namespace Normevex.Core.Client.Helpers
                         }
                         else
                         {
-                            templateName = module.Meta.Name;
+                            templateName = ((ModuleType)module.Meta).Name;
                         }
 
                         DataTemplate typeTemplate = (DataTemplate)control.TryFindResource(templateName);

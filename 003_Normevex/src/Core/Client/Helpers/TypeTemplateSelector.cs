@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 
 namespace Normevex.Core.Client.Helpers

@@ -104,7 +104,7 @@ namespace Normevex.Core.Client.Helpers
                 // For example, with parameter flag value 4 and value 6 the result is True.
                 if (value is uint uintVal && parameter is Enum)
                 {
-                    result = uintVal.HasFlag((int)parameter)
+                    result = (uintVal & (uint)(int)parameter) == (uint)(int)parameter
                         ? (Not ? False : True)
                         : (Not ? True : False);
                 }

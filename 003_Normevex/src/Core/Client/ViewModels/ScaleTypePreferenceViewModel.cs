@@ -211,7 +211,7 @@ namespace Normevex.Core.Client.ViewModels
             {
                 // Items with no plot type and deprecated displaced-volume types are hidden;
                 // non-ScaleType items keep the default acceptance.
-                e.Accepted = item.PlotTypes != PlotTypes.None && !IsDeprecatedScaleType(Guid<ScaleType>.FromRaw(item.Id));
+                e.Accepted = item.PlotTypes != PlotTypes.NoPlot && !IsDeprecatedScaleType(Guid<ScaleType>.FromRaw(item.Id));
             }
         }
 
@@ -277,7 +277,7 @@ namespace Normevex.Core.Client.ViewModels
 
                                     // Air-gap Position has its own range key, so its range stays
                                     // separate from the other Position scales.
-                                    if (x.PlotTypes == PlotTypes.AirGap && x.Name == nameof(AirGapData.Position)) name = $"{x.Name}_AirGap";
+                                    if (x.PlotTypes == PlotTypes.AirGap && x.Name == "Position") name = $"{x.Name}_AirGap";
 
                                     if (!newRanges.TryGetValue(name, out var scaleRange))
                                     {

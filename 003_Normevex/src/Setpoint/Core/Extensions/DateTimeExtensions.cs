@@ -5,6 +5,22 @@ namespace Setpoint.Core.Extensions
     public static class DateTimeExtensions
     {
         /// <summary>
+        /// The earlier of the two times.
+        /// </summary>
+        public static DateTime Min(this DateTime dateTime, DateTime other)
+        {
+            return dateTime < other ? dateTime : other;
+        }
+
+        /// <summary>
+        /// The later of the two times.
+        /// </summary>
+        public static DateTime Max(this DateTime dateTime, DateTime other)
+        {
+            return dateTime > other ? dateTime : other;
+        }
+
+        /// <summary>
         /// A DateTime subtraction that protects against overflow bugs. The standard framework
         /// subtraction throws an exception when the result is above DateTime.MaxValue or below
         /// DateTime.MinValue. In these case we set the result to DateTime.MaxValue or

@@ -91,7 +91,7 @@ namespace Setpoint.Core.Client.Commands
                         cw.Configuration.RegisterClassMap<RollingElementBearingMap>();
                         cw.Configuration.HasHeaderRecord = true;
                         cw.Configuration.Delimiter = "\t";
-                        cw.Configuration.QuoteNoFields = true;
+                        cw.Configuration.ShouldQuote = (field, context) => false;
                         cw.WriteRecords(store.All(new RollingElementBearing()));
                     }
                 }
@@ -130,8 +130,8 @@ namespace Setpoint.Core.Client.Commands
                 cr.Configuration.HasHeaderRecord = true;
                 cr.Configuration.Delimiter = delimiter;
                 // Trimming lets hand-edited files with spaces around values or headers still map.
-                cr.Configuration.TrimFields = true;
-                cr.Configuration.TrimHeaders = true;
+                cr.Configuration.TrimOptions = TrimOptions.Trim;
+                cr.Configuration.PrepareHeaderForMatch = (header, index) => header.Trim();
                 records = cr.GetRecords<RollingElementBearing>().ToList();
             }
 

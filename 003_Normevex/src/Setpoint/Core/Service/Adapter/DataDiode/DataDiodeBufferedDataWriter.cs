@@ -11,6 +11,8 @@ using Setpoint.Core.Model;
 
 namespace Setpoint.Core.Service.Adapter.DataDiode
 {
+    using File = System.IO.File;
+
     public class DataDiodeBufferedDataWriter : ISnapshotWriter
     {
         public static string FileExtension = "record";
