@@ -14,6 +14,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Client.CMS.DataConverters;
+using System.Windows;
 
 namespace Normevex.CoreDisplay.DataConverters
 {
@@ -96,7 +97,7 @@ namespace Normevex.CoreDisplay.DataConverters
 			{
 				// Speed is taken from the series linked to the phase trigger when one exists,
 				// otherwise from the unlinked speed series.
-				var relationshipOrder = phaseTriggerExists ? (int)TimeSources.PhaseTriggerWaveformLink : (int)TimeSources.Unused;
+				var relationshipOrder = phaseTriggerExists ? (int)TimeSources.PhaseTriggerWaveformLink : (int)TimeSources.None;
 				var speedLookup = new List<Guid>() { DataReference.HasFilteredSpeed, DataReference.HasSpeed };
 				var speedSeries = DataConverterHelpers.GetSeriesWithTypeIds(ordered, speedLookup);
 				var speedData = speedSeries.FirstOrDefault(series => series.RelationshipOrder == relationshipOrder);
