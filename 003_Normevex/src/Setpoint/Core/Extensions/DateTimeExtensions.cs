@@ -5,22 +5,6 @@ namespace Setpoint.Core.Extensions
     public static class DateTimeExtensions
     {
         /// <summary>
-        /// The earlier of the two times.
-        /// </summary>
-        public static DateTime Min(this DateTime dateTime, DateTime other)
-        {
-            return dateTime < other ? dateTime : other;
-        }
-
-        /// <summary>
-        /// The later of the two times.
-        /// </summary>
-        public static DateTime Max(this DateTime dateTime, DateTime other)
-        {
-            return dateTime > other ? dateTime : other;
-        }
-
-        /// <summary>
         /// A DateTime subtraction that protects against overflow bugs. The standard framework
         /// subtraction throws an exception when the result is above DateTime.MaxValue or below
         /// DateTime.MinValue. In these case we set the result to DateTime.MaxValue or
@@ -50,7 +34,7 @@ namespace Setpoint.Core.Extensions
         /// </summary>
         /// <param name="second">The second of two DateTime values to compare.</param>
         /// <param name="first">The first of two DateTime values to compare.</param>
-        public static DateTime Max(DateTime first, DateTime second)
+        public static DateTime Max(this DateTime first, DateTime second)
         {
             // When the values are equal, the second is returned.
             return (first <= second) ? second : first;
@@ -61,7 +45,7 @@ namespace Setpoint.Core.Extensions
         /// </summary>
         /// <param name="second">The second of two DateTime values to compare.</param>
         /// <param name="first">The first of two DateTime values to compare.</param>
-        public static DateTime Min(DateTime first, DateTime second)
+        public static DateTime Min(this DateTime first, DateTime second)
         {
             // When the values are equal, the second is returned.
             return (first >= second) ? second : first;
