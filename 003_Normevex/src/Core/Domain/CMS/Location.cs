@@ -581,6 +581,26 @@ namespace Normevex.Core.Domain.CMS {
         }
         #endregion
 
+        #region ExampleLocation
+        /// <summary>
+        /// For a diagram, the asset id of the location it is drawn for.
+        /// </summary>
+        [DataMember, ProtoMember(113)]
+        public Guid ExampleLocationRaw
+        {
+            get { return exampleLocation.RawGuid; }
+            set { exampleLocation = new Guid<IAsset>(value); }
+        }
+
+        Guid<IAsset> exampleLocation = Guid<IAsset>.Empty;
+
+        [IgnoreDataMember, SubSonicIgnore, ProtoIgnore]
+        public Guid<IAsset> ExampleLocation {
+            get { return exampleLocation; }
+            set { Set(ref exampleLocation, value); }
+        }
+        #endregion
+
         #region IsRoot
         [SubSonicIgnore, ProtoIgnore, IgnoreDataMember]
         public bool IsRoot {
