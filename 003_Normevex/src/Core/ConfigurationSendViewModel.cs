@@ -17,6 +17,7 @@ namespace Normevex.Core
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
     using Normevex.Core.Model;
+    using Normevex.Core.Threading;
     using Normevex.Core.Wcf;
 
     public class ConfigurationSendViewModel

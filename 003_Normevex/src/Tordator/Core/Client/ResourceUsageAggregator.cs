@@ -11,6 +11,7 @@ namespace Tordator.Core.Client
     using Normevex.Core;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
+    using Normevex.Core.Threading;
     using Normevex.Core.Updates;
 
     public class ResourceUsageAggregator

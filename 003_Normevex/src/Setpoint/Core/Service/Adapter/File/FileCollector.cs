@@ -478,7 +478,7 @@ namespace Setpoint.Core.Service.Adapter.File
                 if (GetCrashFolderPlaceholderFile().IsNotNullOrEmpty())
                 {
                     DateTime lastTime = GetDataTime();
-                    dataWriter.WriteConfiguration(config, lastTime);
+                    dataWriter.WriteConfiguration(config, lastTime, false);
                 }
             }
         }

@@ -102,7 +102,7 @@ namespace Setpoint.Core.Service.Adapter.File
 
 			if ((sysRecord != null) && sysRecord.IsHDEnabled)
 			{
-				if (!remoteFileTransferConnector.Connect(GetFileTransferConnectionString())
+				if (!remoteFileTransferConnector.Connect(GetFileTransferConnectionString(), null, null, null)
 					|| remoteFileTransferConnector.FileTransferProxy == null)
 					throw new TargetException("Could not connect to " + GetFileTransferConnectionString());
 
