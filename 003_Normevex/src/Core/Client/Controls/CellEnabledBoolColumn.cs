@@ -61,8 +61,8 @@ namespace Normevex.Core.Client.Controls
             var editingStyle = new Style(typeof(CheckBox));
 
             // One-way binding, so the enabled state only flows from the row item to the checkbox.
-            elementStyle.Setters.Add(new Setter(IsEnabledProperty, new Binding(c.Enable) { Mode = BindingMode.OneWay }));
-            editingStyle.Setters.Add(new Setter(IsEnabledProperty, new Binding(c.Enable) { Mode = BindingMode.OneWay }));
+            elementStyle.Setters.Add(new Setter(UIElement.IsEnabledProperty, new Binding(c.Enable) { Mode = BindingMode.OneWay }));
+            editingStyle.Setters.Add(new Setter(UIElement.IsEnabledProperty, new Binding(c.Enable) { Mode = BindingMode.OneWay }));
 
             // Each style sets IsChecked from the column's Binding, so the checkbox is still bound
             // to the row value once the styles are replaced.
