@@ -92,7 +92,7 @@ namespace Normevex.Core.Service.Adapter
 		/// <summary>
 		/// Returns null when the id is already known, so callers must check the result.
 		/// </summary>
-		public IDeviceCollector Create(Guid serviceId, AdapterDeviceRecordView deviceConfig)
+		public IDeviceCollector Create(AdapterDeviceRecordView deviceConfig)
 		{
 			IDeviceCollectorOnline newRc = null;
 
@@ -121,7 +121,7 @@ namespace Normevex.Core.Service.Adapter
                 // The status service and status events are passed as null here.
                 newRc = new RackCollectorOnline(deviceConfig.Id, collectorCreatorList, 
                     bufferedRack, rackConfigStore, null, null, poller,
-                    rackBuffer, rackBufferEvents, dataTime,
+                    rackBufferEvents, dataTime,
                     hdbReader, hdbWriter, deviceConfig) { IsAllowedToRemote = this.IsAllowedToRemote, IsAllowedToRemoteConfig = this.IsAllowedToRemoteConfig };
                                 
 				// Applies the device record once at creation.
