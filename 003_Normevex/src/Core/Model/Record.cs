@@ -758,7 +758,7 @@ namespace Normevex.Core.Model
                 {
                     model[baseType].AddSubType(field, type);
                 }
-                catch (System.IO.FileNotFoundException)
+                catch (Exception ex) when (ex is System.IO.FileNotFoundException || ex is TypeLoadException)
                 {
                     // Its members name an assembly that is not there (WPF under Mono): see IsRecordType.
                 }
