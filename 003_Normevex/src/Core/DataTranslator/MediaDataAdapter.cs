@@ -259,7 +259,7 @@ namespace Normevex.Core.DataTranslator {
         /// </summary>
         public IList<Record> GetConfiguration() {
             IList<Record> result = new List<Record>();
-            Log.It(LogAt.Debug, nameof(CrashDataHandler) + "::GetConfiguration", () =>
+            Log.It(LogAt.Debug, nameof(MediaDataAdapter) + "::GetConfiguration", () =>
             {
                 try {
                     using (var configFileStream = crashMedia.GetConfigStream()) {

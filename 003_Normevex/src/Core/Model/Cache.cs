@@ -18,7 +18,11 @@ namespace Normevex.Core.Model
         public static readonly TimeSpan Lifetime = TimeSpan.FromSeconds(30);
 
         readonly Func<TInput, string, TKey> keyOf;
-        readonly int size;
+        /// <summary>
+        /// At most this many values are kept; a lower number takes effect at the next store.
+        /// </summary>
+        public int MaximumSize { get; set; }
+
         readonly bool neverExpire;
         readonly object sync = new object();
         readonly Dictionary<TKey, Tuple<TValue, DateTime>> values = new Dictionary<TKey, Tuple<TValue, DateTime>>();
@@ -27,7 +31,7 @@ namespace Normevex.Core.Model
         public Cache(Func<TInput, string, TKey> keyOf, int size = int.MaxValue, bool neverExpire = true)
         {
             this.keyOf = keyOf;
-            this.size = size;
+            MaximumSize = size;
             this.neverExpire = neverExpire;
         }
 
@@ -85,7 +89,7 @@ namespace Normevex.Core.Model
                 values[key] = Tuple.Create(value, DateTime.UtcNow);
                 order.AddLast(key);
 
-                while (values.Count > size)
+                while (values.Count > MaximumSize)
                 {
                     values.Remove(order.First.Value);
                     order.RemoveFirst();

@@ -324,7 +324,7 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
                 // 09:00 to 10:00 for a closeTime of 10:00.
                 var openTime = closeTime.Subtract(TimeSpan.FromHours(1));
 
-                var staticConfig = MyConfigRecords.CreateLocations(openTime, closeTime, true);
+                var staticConfig = CoreConfigurationHelper.CreateLocations(MyConfigRecords, openTime, closeTime, true);
                 var path = this.GetCrashFolderPlaceholderFile();
 
                 if (path.IsNotNullOrEmpty())
