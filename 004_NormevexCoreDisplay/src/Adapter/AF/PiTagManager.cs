@@ -4,13 +4,11 @@ using System.Linq;
 using Normevex.Core.Model;
 using Normevex.Core.Client;
 using OSIsoft.AF.PI;
-using Normevex.Core.Moniker;
 using OSIsoft.AF;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Extensions;
 using System.Globalization;
-using Normevex.Core.Domain.CMS.AttributeTemplates;
 
 namespace Normevex.CoreDisplay.Adapter.AF
 {

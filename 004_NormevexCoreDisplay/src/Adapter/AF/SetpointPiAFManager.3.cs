@@ -13,7 +13,6 @@ using Normevex.Core.Domain;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.Core.Model;
 using Setpoint.Core;
-using Setpoint.Core.Domain.PIPointTypes;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core;
 using Normevex.Core.Extensions;

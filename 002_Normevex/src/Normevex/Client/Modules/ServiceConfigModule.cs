@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.ServiceModel;
 using Autofac;
+using Module = Autofac.Module;
 using Normevex.Collector.Service.Modules;
 using Normevex.Core;
 using Normevex.Core.Client;

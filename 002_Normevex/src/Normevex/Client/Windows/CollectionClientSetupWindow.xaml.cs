@@ -1,8 +1,4 @@
 using Normevex.Core.Client;
-using Normevex.Core.Client.EntityFramework;
-using Normevex.Core.Client.EntityFramework.Converters;
-using Normevex.Core.Client.Hierarchy;
-using Normevex.Core.Client.ViewModels.Hierarchy;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
 using System;

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Normevex.Core.Entry;
 using Normevex.Core;
 using Normevex.Core.Extensions;
 using Normevex.CoreDisplay.Controls;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Normevex.Core.Entry;
 using Normevex.Core.Extensions;
 using Normevex.Client;
 using Normevex.Core;
