@@ -17,6 +17,7 @@ namespace Normevex.Core.Collection
     using Normevex.Core.Model;
     using Normevex.Core.Repository;
     using Normevex.Core.Wcf;
+    using Normevex.CoreDisplay.ViewModels;
     using System;
     using System.Collections.Generic;
     using System.ServiceModel;

@@ -7,6 +7,7 @@ using Normevex.CoreDisplay.Adapter.AF;
 using Normevex.CoreDisplay.DataSources;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
+using Normevex.CoreDisplay.ViewModels;
 using AFCollectorCreator = Normevex.CoreDisplay.Adapter.AF.AFCollectorCreator;
 
 namespace Normevex.Collector.Service.Modules
