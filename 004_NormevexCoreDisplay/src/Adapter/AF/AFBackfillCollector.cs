@@ -379,14 +379,14 @@ namespace Normevex.CoreDisplay.Adapter.AF
         protected string GetConnectionString()
         {
             var ipAddress = RackConfiguration.IPAddress.Replace(" ", "").Trim();
-            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointDataSource", ipAddress, DeviceFactorySetpoint.DefaultPort);
+            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointDataSource", ipAddress, DeviceFactory.DefaultPort);
             return connectionString;
         }
 
         protected string GetFileTransferConnectionString()
         {
             var ipAddress = RackConfiguration.IPAddress.Replace(" ", "").Trim();
-            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointFileDataSource", ipAddress, DeviceFactorySetpoint.DefaultPort);
+            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointFileDataSource", ipAddress, DeviceFactory.DefaultPort);
             return connectionString;
         }
 

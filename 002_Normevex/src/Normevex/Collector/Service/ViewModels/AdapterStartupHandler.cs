@@ -333,7 +333,7 @@ namespace Normevex.Collector.Service.ViewModels
                     IsJobAware = false,
                     RackRootName = string.Empty,
                     IPAddress = ipAddress.Replace(" ", ""),
-                    Port = DeviceFactorySetpoint.DefaultPort,
+                    Port = DeviceFactory.DefaultPort,
                     PIServerName = string.Empty,
                     DeviceType = "SETPOINT",
                 },
@@ -372,7 +372,7 @@ namespace Normevex.Collector.Service.ViewModels
                         RackRootName = string.Empty,
                         IPAddress = ipAddress.Replace(" ", "").Trim(),
                         DeviceType = "EXPORT",
-                        Port = DeviceFactorySetpoint.DefaultPort,
+                        Port = DeviceFactory.DefaultPort,
                         IsOfflineRack = true,
                         IsReadFromHDEnabled = true,
                         XCDatabaseName = string.Empty

@@ -128,7 +128,7 @@ namespace Normevex.Collector.Service.ViewModels
 							  RackRootName = string.Empty,
 							  IPAddress = "DefaultIPAddress".Translate(),
 							  DeviceType = "EXPORT",
-							  Port = Normevex.Core.Service.Adapter.DeviceFactorySetpoint.DefaultPort,
+							  Port = Normevex.Core.Service.Adapter.DeviceFactory.DefaultPort,
 							  IsOfflineRack = true,
 							  IsReadFromHDEnabled = true,
 						  },
