@@ -29,7 +29,7 @@ namespace Setpoint.Core.Service.Adapter.Iness
         /// </summary>
         public const string Definition = "INESS";
         
-		protected override bool IsSupportedInner(Guid rackId, AdapterDeviceRecordView deviceConfig)
+		protected override bool IsSupportedInner(AdapterDeviceRecordView deviceConfig)
 		{
 			return deviceConfig.Device.DeviceType == "SETPOINT";
 		}
