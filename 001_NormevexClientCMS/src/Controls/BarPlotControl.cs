@@ -9,10 +9,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Normevex.Core.Client.ViewModel;
 using Normevex.Core.Client.Helpers;
 using System;
-using Normevex.Core.ViewModel;
 using Normevex.CoreDisplay.Controls;
 using LineStyle = Normevex.Core.Domain.CMS.LineStyle;
 

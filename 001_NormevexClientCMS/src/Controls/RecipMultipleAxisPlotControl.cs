@@ -10,7 +10,6 @@ using System.Linq;
 using System.Windows;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.Client.CMS.PlotFactory.Traces;
-using Normevex.Client.CMS.Properties;
 using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
@@ -161,7 +160,7 @@ namespace Normevex.Client.CMS.Controls
             }
         }
 
-        private void UpdateLabel(Container container, Trace adiabaticTrace)
+        private void UpdateLabel(Normevex.Core.Domain.CMS.Container container, Trace adiabaticTrace)
         {
             var list = container.Label;
             foreach (var data in list)

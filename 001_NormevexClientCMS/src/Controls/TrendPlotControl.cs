@@ -7,7 +7,6 @@ using System.Windows;
 using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
-using Normevex.Core.Protocols;
 using Normevex.Client.CMS.Commands;
 using Normevex.Core.Domain;
 using Normevex.CoreDisplay.Controls;

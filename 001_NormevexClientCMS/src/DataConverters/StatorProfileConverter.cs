@@ -4,7 +4,6 @@ using System.Linq;
 using Normevex.Core;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Domain.SensorAirGap;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;

@@ -7,7 +7,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.CoreDisplay.Domain;
 using Normevex.CoreDisplay.Services;
 using System;
 using System.Collections.Generic;

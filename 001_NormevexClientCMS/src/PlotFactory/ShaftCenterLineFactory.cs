@@ -5,7 +5,6 @@ using Normevex.Client.CMS.Converters;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Domain.TimeStampQuery;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;

@@ -3,7 +3,6 @@ using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
-using Normevex.Core.Geometry;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Services;

@@ -7,7 +7,6 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Interfaces.Factory;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Plots;
 

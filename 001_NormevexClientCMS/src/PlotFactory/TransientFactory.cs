@@ -1,6 +1,5 @@
 using Autofac;
 using Normevex.Client.CMS.DataConverters;
-using Normevex.Client.CMS.Measurements;
 using Normevex.Core;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;

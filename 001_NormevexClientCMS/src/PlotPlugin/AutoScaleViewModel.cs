@@ -7,14 +7,10 @@ namespace Normevex.Client.CMS.PlotPlugin
 	using System.Windows.Threading;
 	using Normevex.Core;
 	using Normevex.Core.Client;
-	using Normevex.Core.Client.Lookups;
 	using Normevex.Core.Domain.CMS;
-	using Normevex.Core.ElementEditing;
 	using Normevex.Core.Interfaces;
 	using Normevex.Core.Model;
-	using Normevex.Core.Search;
 	using Setpoint.Core;
-	using Setpoint.Core.Collections;
 	using Normevex.CoreDisplay.ViewModels;
 
 	public class AutoScaleViewModel : ViewModel<GeneralPreference>, IPlotContext, INameId

@@ -3,7 +3,6 @@ using Normevex.Client.CMS.PlotPlugin;
 using Normevex.Client.CMS.Services;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.ViewModels;
-using Normevex.Client.CMS.Widgets.Plot;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Commands;

@@ -7,9 +7,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 	using Core.Client;
 	using Core.Domain.CMS;
 	using Core.Model;
-	using Core.Search;
 	using Commands;
-	using Plugins;
 
 	/// <summary>
 	/// Follows one reference record, raising a rename command when its name changes, and on

@@ -4,7 +4,6 @@ using Normevex.CoreDisplay.ViewModels;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.Client.Widgets;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using System;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Interfaces;
 
 namespace Normevex.Client.CMS.Services
 {

@@ -13,7 +13,6 @@ using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
 
-using static Normevex.CoreDisplay.Services.TimeService;
 
 namespace Normevex.Client.CMS.Services
 {

@@ -4,7 +4,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.PropertyChangeEvents;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Normevex.Client.CMS.Helpers;
 using Normevex.Client.CMS.PlotPlugin;
 using Normevex.Core;
 using Normevex.Core.Domain.CMS;

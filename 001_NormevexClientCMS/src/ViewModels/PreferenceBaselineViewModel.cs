@@ -1,9 +1,6 @@
 using Normevex.Core;
 using Normevex.Core.Client;
-using Normevex.Core.Clinical;
-using Normevex.Core.Expressions;
 using Normevex.Core.Extensions;
-using Normevex.Core.Forms;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Domain.CMS;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Normevex.Client.CMS.ValidationRules;
 using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
@@ -18,7 +17,7 @@ namespace Normevex.Client.CMS.ViewModels
 	/// assuming at least one element is available, defaulting to the alphabetically closest to the top
 	/// if none was originally selected
 	/// </summary>
-	public class SelectableTimelineViewModel : SelectedAssetNavigatorViewModel, IPlotContext, Tordator.Core.Interfaces.INameId
+	public class SelectableTimelineViewModel : SelectedAssetNavigatorViewModel, IPlotContext, Normevex.Core.Interfaces.INameId
 	{
 		public SelectableTimelineViewModel(IStore locationStore, TreeHierarchyViewModel treeView) : base( 
 			locationStore, treeView)

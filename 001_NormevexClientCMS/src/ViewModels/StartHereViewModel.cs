@@ -2,6 +2,7 @@ using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.Windows;
 using Normevex.Core.Client;
 using Normevex.Core.Client.ViewModels;
+using Normevex.Core.Domain;
 using Setpoint.Core;
 using Setpoint.Core.Domain;
 using System;

@@ -2,8 +2,6 @@ using System.Linq;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Extensions;
-using Normevex.Core.OSUtility;
-using Normevex.Core.Plot.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using Fluent;

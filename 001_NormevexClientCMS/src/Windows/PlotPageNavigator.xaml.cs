@@ -1,11 +1,9 @@
 using System.Collections.ObjectModel;
 using Normevex.CoreDisplay.Interfaces;
-using Normevex.Core.Client.Utilities;
 using System.Windows;
 using System.Windows.Controls;
 using Normevex.Core;
 using Normevex.Core.Client;
-using Normevex.Core.Plot.ViewModels;
 
 namespace Normevex.Client.CMS.Windows
 {

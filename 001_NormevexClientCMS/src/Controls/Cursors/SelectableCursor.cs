@@ -21,7 +21,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
             IsActive = isActiveByDefault;
         }
 
-        protected override List<Tuple<Point, DataSample, Trace>> FilterListToOnePerTrace(IList<Intercept> closest)
+        protected override List<Tuple<Point, DataSample, Trace>> FilterListToOnePerTrace(Point point, IList<Intercept> closest)
         {
             closest = SelectOnePerTrace(closest);
             return closest.Select(c => Tuple.Create(c.Point, c.Sample, c.Trace)).ToList();

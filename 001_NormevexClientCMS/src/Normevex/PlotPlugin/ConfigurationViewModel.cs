@@ -8,10 +8,8 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Forms;
 using Normevex.CoreDisplay.ViewModels;
 using Normevex.Client.CMS.PlotPlugin;
-using Normevex.Core.Client.ToolPanes;
 
 namespace Normevex.PlotPlugin
 {

@@ -8,7 +8,6 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.Core.Model;
-using Normevex.Core.Domain.Controls;
 using Normevex.Core.Client.Helpers;
 using Normevex.CoreDisplay.Factory.Traces;
 

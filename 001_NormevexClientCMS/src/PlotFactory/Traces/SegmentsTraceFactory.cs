@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Normevex.Core.Devices;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;

@@ -5,17 +5,14 @@ namespace Normevex.Client.CMS.ViewModels.Audit
     using System.Linq;
     using System.Windows;
     using System.Windows.Input;
-    using Normevex.Client.WpfFramework;
     using Normevex.Core;
     using Normevex.Core.Client;
-    using Normevex.Core.Client.UI;
     using Normevex.Core.Domain;
     using Normevex.Core.Domain.CMS;
     using Normevex.Core.Domain.DataRecords;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
     using Normevex.Core.Model;
-    using Normevex.CusterWpfFramework;
     using System.IO;
 
     using Visibility = System.Windows.Visibility;

@@ -1,6 +1,5 @@
 using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.Domain.Trend;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
