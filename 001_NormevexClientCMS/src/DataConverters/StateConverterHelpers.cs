@@ -18,9 +18,9 @@ namespace Normevex.Client.CMS.DataConverters
         /// of its path segments, is empty, or equals the machine name. They are sorted by time so
         /// the forward scan in GetStateInformation works.
         /// </summary>
-        public static IList<Normevex.Core.NormevexValue> GetOrderedTraceStates(Trace trace, IList<TimeSeriesData> eventSeries)
+        public static IList<Normevex.Core.Domain.NormevexValue> GetOrderedTraceStates(Trace trace, IList<TimeSeriesData> eventSeries)
         {
-            if (eventSeries.IsNullOrEmpty()) { return new List<Normevex.Core.NormevexValue>(); }
+            if (eventSeries.IsNullOrEmpty()) { return new List<Normevex.Core.Domain.NormevexValue>(); }
             var assets = trace.AssetPath.Split('\\');
             return eventSeries.Where(e => !(e.Points.IsNullOrEmpty()))
                               .SelectMany(e => e.Points)
@@ -77,7 +77,7 @@ namespace Normevex.Client.CMS.DataConverters
         /// <param name="userState">Normevex value containing state information.</param>
         /// <param name="stateIndex">The 0-based index of the state event (-1 for the state before the trace begin)</param>
         /// <returns>Tuple D1 --> State object D2 --> Event Timestamp (State starts here)</returns>
-        public static Tuple<State, DateTime> GetStateInformation(Normevex.Core.NormevexValue userState, int stateIndex = -1)
+        public static Tuple<State, DateTime> GetStateInformation(Normevex.Core.Domain.NormevexValue userState, int stateIndex = -1)
         {
             Tuple<State, DateTime> retVal = Tuple.Create(State.GetEmpty(stateIndex), DateTime.UtcNow);
             if (userState.Description is CmsEventRecordView lEvent)
@@ -101,7 +101,7 @@ namespace Normevex.Client.CMS.DataConverters
         /// <param name="timestamp">The timestamp of the state we want to retrieve the information from.</param>
         /// <param name="lastUserStateIndex">The index of the last known state event (-1 if no known index yet)</param>
         /// <returns>Tuple D1 --> State object D2 --> Event Timestamp (State starts here)</returns>
-        public static Tuple<State, DateTime> GetStateInformation(IList<Normevex.Core.NormevexValue> traceStates, DateTime timestamp, int lastUserStateIndex = -1)
+        public static Tuple<State, DateTime> GetStateInformation(IList<Normevex.Core.Domain.NormevexValue> traceStates, DateTime timestamp, int lastUserStateIndex = -1)
         {
             Tuple<State, DateTime> retVal = Tuple.Create(State.GetEmpty(lastUserStateIndex), DateTime.UtcNow);
 

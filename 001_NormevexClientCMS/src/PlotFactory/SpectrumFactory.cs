@@ -339,7 +339,7 @@ namespace Normevex.Client.CMS.PlotFactory
             return rotationDirection;
         }
 
-        private Trace MakeFullSpectrumTrace(Location point1, Location point2, PlotTypes types, Location bearing, bool wantSync, TimeSources source, string name, ViewModels.Palette palette)
+        private Trace MakeFullSpectrumTrace(Location point1, Location point2, PlotTypes types, Location bearing, bool wantSync, TimeSources source, string name, Normevex.CoreDisplay.ViewModels.Palette palette)
         {
             var now = AssetProvider.GetServerTime();
             var orr1 = (float)AssetProvider.GetAttributeValue(point1.AssetId, "Orientation", now);
