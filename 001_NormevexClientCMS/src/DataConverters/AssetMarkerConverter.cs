@@ -5,7 +5,6 @@ using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
-using Normevex.Core.Enums;
 using Normevex.Core.Interfaces;
 using System;
 using System.Collections.Generic;

@@ -18,7 +18,7 @@ namespace Normevex.Client.CMS.DataConverters
         /// </summary>
         public CompressorCursorTrailConverter() : base(true) { }
 
-        public override void PopulateTrace(Trace trace, IList<TimeSeriesData> series, IList<NormevexValue> speedSeries, IList<NormevexValue> statePoints)
+        public override void PopulateTrace(Trace trace, IList<TimeSeriesData> series, IList<NormevexValue> speedSeries, IList<NormevexValue> statePoints, Container container)
         {
             trace.ClearErrors();
             var newSeries = DataConverterHelpers.GetRelationedSeries(trace, series);

@@ -4,12 +4,10 @@ using System.Configuration;
 using System.Linq;
 using Normevex.Core;
 using Normevex.Core.Domain;
-using Normevex.Core.Domain.Common;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core.Domain.CMS;
-using Normevex.Core.ExceptionHandling;
 using Normevex.CoreDisplay.DataConverters;
 
 namespace Normevex.Client.CMS.DataConverters

@@ -24,13 +24,13 @@ namespace Normevex.Client.CMS.DataConverters
 
         public SingleSampleConverter() : base(available: true, users: false) { }
 
-        public override void PopulateTrace(Trace trace, IList<TimeSeriesData> series, IList<Normevex.Core.NormevexValue> piSpeedTracePoints, IList<Normevex.Core.NormevexValue> statePoints)
+        public override void PopulateTrace(Trace trace, IList<TimeSeriesData> series, IList<Normevex.Core.Domain.NormevexValue> piSpeedTracePoints, IList<Normevex.Core.Domain.NormevexValue> statePoints, Container container)
         {
             TimeSeriesData points = series.FirstOrDefault();
             // With no series at all the trace is left untouched, whereas a series with no usable
             // point clears the samples below.
             if (points == null) { return; }
-            Normevex.Core.NormevexValue lastSample = points.Points.LastOrDefault(p => p != null);
+            Normevex.Core.Domain.NormevexValue lastSample = points.Points.LastOrDefault(p => p != null);
             if (lastSample == null)
             {
                 trace.NextSamples = new List<DataSample>();
@@ -43,7 +43,7 @@ namespace Normevex.Client.CMS.DataConverters
             FastTrendList compressedSpeedTrend = new FastTrendList(speedTrend.Compress(timeIdHelper));
             // The speed lookup is anchored at the value's own timestamp with a window of 3600, so
             // a speed far from that time yields no sample and Speed falls back to 0.
-            Normevex.Core.NormevexValue speedSample = compressedSpeedTrend.FindSample(lastSample.TimeValue, 3600);
+            Normevex.Core.Domain.NormevexValue speedSample = compressedSpeedTrend.FindSample(lastSample.TimeValue, 3600);
 
             //make sample
             DataSample mostRecentSample = new DataSample(lastSample.TimeValue, lastSample.DataValue)

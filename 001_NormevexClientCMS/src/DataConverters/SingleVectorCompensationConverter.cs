@@ -55,7 +55,7 @@ namespace Normevex.Client.CMS.DataConverters
             }
         }
 
-        public void PopulateTrace(Trace trace, IList<TimeSeriesData> series, IList<Normevex.Core.NormevexValue> speedPoints)
+        public void PopulateTrace(Trace trace, IList<TimeSeriesData> series, IList<Normevex.Core.Domain.NormevexValue> speedPoints)
         {
             // The first series whose order is not the compensation channel sets the time source
             // for picking the X and Y series, so compensation data never acts as the measurement
@@ -75,8 +75,8 @@ namespace Normevex.Client.CMS.DataConverters
             if (seriesX == null || seriesY == null) { return; }
             // Only the first point of each series is used; a series with null or no points leads
             // to an empty sample list.
-            Normevex.Core.NormevexValue xSample = seriesX.Points?.Any() == true ? seriesX.Points[0] : null;
-            Normevex.Core.NormevexValue ySample = seriesY.Points?.Any() == true ? seriesY.Points[0] : null;
+            Normevex.Core.Domain.NormevexValue xSample = seriesX.Points?.Any() == true ? seriesX.Points[0] : null;
+            Normevex.Core.Domain.NormevexValue ySample = seriesY.Points?.Any() == true ? seriesY.Points[0] : null;
 
             if (xSample == null || ySample == null)
             {
@@ -88,7 +88,7 @@ namespace Normevex.Client.CMS.DataConverters
             Normevex.Core.Interfaces.IFileTimeHelper timeIdHelper = new Normevex.Core.DataTranslator.MediaFileTimeIdAdapter();
             FastTrendList speedTrend = new FastTrendList(new List<Normevex.Core.Interfaces.IFastTrend>() { FastTrendData.Create(Guid.Empty, speedPoints) });
             FastTrendList compressedSpeedTrend = new FastTrendList(speedTrend.Compress(timeIdHelper));
-            Normevex.Core.NormevexValue speedSample = compressedSpeedTrend.FindSample(xSample.TimeValue, 3600);
+            Normevex.Core.Domain.NormevexValue speedSample = compressedSpeedTrend.FindSample(xSample.TimeValue, 3600);
 
             //make sample
             DataSample mostRecentSample = new DataSample(xSample.TimeValue, xSample.DataValue)
@@ -153,8 +153,8 @@ namespace Normevex.Client.CMS.DataConverters
                 return false;
             }
 
-            Normevex.Core.NormevexValue uSample = uSeries.Points[0];
-            Normevex.Core.NormevexValue vSample = vSeries.Points[0];
+            Normevex.Core.Domain.NormevexValue uSample = uSeries.Points[0];
+            Normevex.Core.Domain.NormevexValue vSample = vSeries.Points[0];
             if (uSample == null || vSample == null
                 || uSample.Status == 0 || vSample.Status == 0)
             {

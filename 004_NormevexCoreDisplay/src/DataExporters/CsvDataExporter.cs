@@ -8,6 +8,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.DataTranslator;
 using Normevex.Core.Service;
 using Normevex.CoreDisplay.Interfaces;
 using System.Linq;

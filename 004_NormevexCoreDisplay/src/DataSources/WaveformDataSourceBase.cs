@@ -15,7 +15,7 @@ using Normevex.CoreDisplay.Services;
 
 namespace Normevex.CoreDisplay.DataSources
 {
-	public partial class WaveformDataSourceBase : DataSourceBase
+	public abstract partial class WaveformDataSourceBase : DataSourceBase
 	{
 		private const int WaveformIntervalThreshold = 5;
 
@@ -1242,5 +1242,19 @@ namespace Normevex.CoreDisplay.DataSources
 				})?.AssetId ?? Guid<IAsset>.Empty;
 			});
 		}
+
+		protected abstract DataSourceSubscriptionInfo GetWaveformSubscriptionInfo(DataSourceSubscriptionInfo subscriber, bool all, IList<Tuple<ITimeService, TimeChanges>> timeSources);
+
+		protected abstract Unit GetWaveformUnit(WaveformDataHelper wfHelper);
+
+		protected abstract IDictionary<CacheId, object> GetWaveformInfo(CacheId waveformId, DataSourceSubscriptionInfo subscriber);
+
+		protected abstract IList<NormevexValue> GetWaveformTimestampsByCount(CacheId id, DateTime queryTimestamp, int count, System.Threading.CancellationTokenSource cancelToken);
+
+		protected abstract IList<NormevexValue> GetWaveformTimestamps(CacheId id, IList<Range<DateTime>> timeRanges, System.Threading.CancellationTokenSource cancelToken);
+
+		protected abstract IList<TimeSeriesData> GetPairedWaveformSamples(IList<WaveformDataHelper> helpers, DateTime queryTime, DateTime endTime, bool isForward, bool isForwardOnly);
+
+		protected abstract IList<TimeSeriesData> GetWaveformSamples(WaveformDataHelper helper, DateTime queryTime, DateTime endTime, int maxSamples, bool isForward, bool isForwardOnly);
 	}
 }

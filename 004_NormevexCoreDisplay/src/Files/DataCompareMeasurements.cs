@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 
 
-using NormevexValue = Normevex.Core.NormevexValue;
+using NormevexValue = Normevex.Core.Domain.NormevexValue;
 using TimeSeriesData = Normevex.Core.TimeSeriesData;
 using ITimeService = Normevex.Core.Interfaces.ITimeService;
 using IEnumerableSeries = System.Collections.Generic.IList<Normevex.Core.TimeSeriesData>;
 using DataRetrievalAlgorithm = Normevex.Core.Interfaces.DataRetrievalAlgorithm;
-using SubscriberPreferences = Normevex.Core.Service.SubscriberPreferences;
+using SubscriberPreferences = Normevex.CoreDisplay.Services.SubscriberPreferences;
 using DataReference = Normevex.Core.Domain.CMS.DataReference;
 using CrashFileTypes = Normevex.Core.DataTranslator.CrashFileTypes;
 using Normevex.Core.Extensions;

@@ -10,6 +10,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
+using Normevex.CoreDisplay.Services;
 
 namespace Normevex.CoreDisplay.Interfaces
 {

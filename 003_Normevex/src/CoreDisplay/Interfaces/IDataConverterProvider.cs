@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Normevex.Core.Model;
 
 namespace Normevex.CoreDisplay.Interfaces
 {
@@ -8,6 +9,6 @@ namespace Normevex.CoreDisplay.Interfaces
     /// </summary>
     public interface IDataConverterProvider
     {
-        IList<IDataConverter> GetDataConverters(Guid converterTypeId);
+        IList<IDataConverter> GetDataConverters(in Guid<IDataConverter> converterTypeId);
     }
 }
