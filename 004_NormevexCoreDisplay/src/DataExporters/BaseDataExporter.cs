@@ -187,7 +187,7 @@ namespace Normevex.CoreDisplay.DataExporters
             return false;
         }
         
-        protected CacheId GetCacheId(Guid id, Guid associatedId, string attribute, Guid dataReferenceType, int dataTimeSource)
+        protected CacheId GetCacheId(Guid id, Guid associatedId, string attribute, Guid dataReferenceType, int dataTimeSource = 0)
         {
             var result = new CacheId(
                 id, 
