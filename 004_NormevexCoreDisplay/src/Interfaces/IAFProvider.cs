@@ -21,16 +21,16 @@ namespace Normevex.CoreDisplay.Interfaces
         /// Item1 is the server and Item2 is the database that the provider currently uses.
         /// </summary>
         Tuple<object, object> GetServerAndDatabase();
-        AFElementTemplate GetATemplate(NormevexAFElementType element);
-        AFElementTemplate GetATemplate(string templateName);
-        AFCategory GetACategory(NormevexAFElementType element);
+        object GetATemplate(NormevexAFElementType element);
+        object GetATemplate(string templateName);
+        object GetACategory(NormevexAFElementType element);
 
         /// <summary>
         /// The asset id is passed with the in modifier, so it is read-only inside the
         /// implementation.
         /// </summary>
         AFElement GetAFElement(in Guid<IAsset> assetId);
-        IList<AFElement> GetAFElements(in Guid<IAsset> rootAssetId, NormevexAFElementType elementType);
+        IList<object> GetAFElements(in Guid<IAsset> rootAssetId, NormevexAFElementType elementType);
         bool ReInitialize();
 
         Unit GetUnitFromUOM(UOM uom);

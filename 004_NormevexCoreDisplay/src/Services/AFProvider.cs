@@ -19,7 +19,6 @@ using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.Client.UI;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
@@ -747,6 +746,14 @@ namespace Normevex.CoreDisplay.Services
             }
 
             return path;
+        }
+
+        public string GetPath(in Guid<IAsset> ancestorAssetId, in Guid<IAsset> leafAssetId)
+        {
+            var leafElement = GetAFElement(leafAssetId);
+            if (leafElement == null) return string.Empty;
+            var ancestorElement = GetAFElement(ancestorAssetId);
+            return ancestorElement == null ? leafElement.GetPath() : leafElement.GetPath(ancestorElement);
         }
 
         public string GetName(in Guid<IAsset> assetId)

@@ -120,6 +120,23 @@ using Normevex.Core.Domain;
             }
         }
 
+        public virtual void Reset(in Guid<IAsset> rackId)
+        {
+            lock (_lock)
+            {
+                ValidRackDataRanges.Remove(rackId);
+            }
+        }
+
+        public void RegisterEvents(IService serviceEvents)
+        {
+            serviceEvents.Register();
+        }
+
+        public void HeartBeat()
+        {
+        }
+
         public virtual void CheckValidRange(in Guid<IAsset> rackId)
         { }
 

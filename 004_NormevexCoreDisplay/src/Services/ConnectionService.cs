@@ -222,6 +222,25 @@ namespace Normevex.CoreDisplay.Services
     public event Action DatabaseClosedEvent;
     public event Action<Guid> AttributeUpdatedEvent; //Fired for AttributeUpdate or AttributeValueUpdate and contains the ElementId
 
+    public void DatabaseInitialized()
+    {
+      DatabaseInitializedEvent?.Invoke();
+    }
+
+    public void DatabaseClosed()
+    {
+      DatabaseClosedEvent?.Invoke();
+    }
+
+    public void RegisterEvents(IService serviceEvents)
+    {
+      serviceEvents.Register();
+    }
+
+    public void HeartBeat()
+    {
+    }
+
     private void DatabaseInitializedEventHandler()
     {
       DatabaseInitializedEvent?.Invoke();
@@ -471,6 +490,21 @@ namespace Normevex.CoreDisplay.Services
     {
       // Each provider receives the attribute; if one throws, later providers are not called.
       Providers.Each(pro => { pro.SetAttribute(attribute); });
+    }
+
+    public Guid CreateAttribute(in Guid<IAsset> assetId, string attributeName, Guid unitId, string category = "")
+    {
+      return afProviders.Count > 0 ? afProviders.First().CreateAttribute(in assetId, attributeName, unitId, category) : Guid.Empty;
+    }
+
+    public void CreateSubAttribute(in Guid<IAsset> assetId, Guid attributeId, string subAttributeName, object attributeValue, object typeQualifier = null, string category = "")
+    {
+      if (afProviders.Count > 0) afProviders.First().CreateSubAttribute(in assetId, attributeId, subAttributeName, attributeValue, typeQualifier, category);
+    }
+
+    public void CheckIn(in Guid<IAsset> assetId)
+    {
+      if (afProviders.Count > 0) afProviders.First().CheckIn(in assetId);
     }
 
     #endregion
