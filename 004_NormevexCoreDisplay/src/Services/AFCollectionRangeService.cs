@@ -86,7 +86,7 @@ namespace Normevex.CoreDisplay.Services
                 if (!Provider.IsActive() || !initialRangesCompleted)
                     return;
 
-                var rackElements = Provider.GetGuids(ref Guid<IAsset>.Empty, NormevexAFElementType.Rack).ToList();
+                var rackElements = Provider.GetGuids(in Guid<IAsset>.Empty, NormevexAFElementType.Rack).ToList();
                 rackElements.Each(UpdateCollectionRangesForRack);
             }
             catch (PIConnectionException e)
@@ -138,7 +138,7 @@ namespace Normevex.CoreDisplay.Services
         {
             try
             {
-                var rackElements = Provider.GetGuids(ref Guid<IAsset>.Empty, NormevexAFElementType.Rack);
+                var rackElements = Provider.GetGuids(in Guid<IAsset>.Empty, NormevexAFElementType.Rack);
                 rackElements.Each(rackElement =>
                 {
                     UpdateRackValidRanges(currentTimeRangeUtc, rackElement);
@@ -178,7 +178,7 @@ namespace Normevex.CoreDisplay.Services
         [CanBeNull]
         private AFValue GetIsStale(in Guid<IAsset> rackElementId, [NotNull] AFValue lastKnownValue)
         {
-            var rack = Provider.GetAFElement(rackElementId);
+            var rack = ((IAFProvider)Provider).GetAFElement(rackElementId);
             if (rack == null)
                 return null;
 
@@ -251,7 +251,7 @@ namespace Normevex.CoreDisplay.Services
                     }
                 }
                 
-                var rack = Provider.GetAFElement(rackElement);
+                var rack = ((IAFProvider)Provider).GetAFElement(rackElement);
                 if (rack == null)
                 {
                     return;

@@ -147,7 +147,7 @@ using Normevex.Core.Domain;
             {
                 IList<Range<DateTime>> rangeList;
                 // Unknown racks and racks with an empty list both give false.
-                if (ValidRackDataRanges.TryGetValue(rackId.Value, out rangeList))
+                if (ValidRackDataRanges.TryGetValue(rackId, out rangeList))
                 {
                     retVal = rangeList.Any();
                 }
@@ -171,7 +171,7 @@ using Normevex.Core.Domain;
             lock (_lock)
             {
                 IList<Range<DateTime>> rList;
-                if (ValidRackDataRanges.TryGetValue(rackId.Value, out rList))
+                if (ValidRackDataRanges.TryGetValue(rackId, out rList))
                 {
                     // Keeps any stored range that overlaps the query, including ranges that only
                     // touch an endpoint, and returns it unclipped. For a query of 10:00–12:00,
@@ -219,7 +219,7 @@ using Normevex.Core.Domain;
                 IList<Range<DateTime>> rList;
                 // Assumes the list is in time order, taking the start from the first entry and the
                 // end from the last. An unknown or empty rack gives MinValue–MaxValue.
-                if (ValidRackDataRanges.TryGetValue(rackId.Value, out rList) && rList.Count > 0)
+                if (ValidRackDataRanges.TryGetValue(rackId, out rList) && rList.Count > 0)
                 {
                     DateTime start = rList[0].Start;
                     DateTime end = rList[rList.Count - 1].End;
@@ -252,7 +252,7 @@ using Normevex.Core.Domain;
         {
             Core.Log.AtDebug("DatabaseClosed - CollectionRangeServiceBase", string.Empty);
 
-            Core.Log.It(LogAt.Status, "DatabaseClosed - CollectionRangeServiceBase",
+            Core.Log.It(LogAt.Info, "DatabaseClosed - CollectionRangeServiceBase",
                 () =>
                 {
                     lock (_lock)
@@ -295,7 +295,7 @@ using Normevex.Core.Domain;
         {
             Core.Log.AtDebug("DatabaseInitialized - CollectionRangeServiceBase", string.Empty);
 
-            Core.Log.It(LogAt.Status, "DatabaseInitialized - CollectionRangeServiceBase",
+            Core.Log.It(LogAt.Info, "DatabaseInitialized - CollectionRangeServiceBase",
                 () =>
                 {
                     // An open without a preceding close unloads the old ranges before reloading.

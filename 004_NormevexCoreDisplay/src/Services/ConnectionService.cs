@@ -340,7 +340,7 @@ namespace Normevex.CoreDisplay.Services
       var localAssetId = assetId;
       // The first non-empty id wins; if every provider returns empty, default(Guid<IAsset>) is
       // returned.
-      return Providers.Select(p => p.GetParent(in localAssetId)).FirstOrDefault(id => !Guid<IAsset>.Empty.Equals(in id));
+      return Providers.Select(p => p.GetParent(in localAssetId)).FirstOrDefault(id => !Guid<IAsset>.Empty.Equals(id));
     }
     
     public string GetPath(in Guid<IAsset> assetId, bool withoutDatabaseName = false)
@@ -383,7 +383,7 @@ namespace Normevex.CoreDisplay.Services
 
     public Guid<IAsset> GetId(object element)
     {
-      return Providers.Select(p => p.GetId(element)).FirstOrDefault(id => !Guid<IAsset>.Empty.Equals(in id));
+      return Providers.Select(p => p.GetId(element)).FirstOrDefault(id => !Guid<IAsset>.Empty.Equals(id));
     }
 
     public bool IsActive()
@@ -527,10 +527,10 @@ namespace Normevex.CoreDisplay.Services
     { 
       get 
       {
-        // Before the first Connect call there is no connection info, so NONE_CONN is reported.
+        // Before the first Connect call there is no connection info, so NONE is reported.
         if(connectionInfo == null)
         {
-					return ConnectionType.NONE_CONN;
+					return ConnectionType.NONE;
         }
 
         return connectionInfo.GetConnectionType(); 
