@@ -24,7 +24,7 @@ namespace Normevex.CoreDisplay.Interfaces
         /// <summary>
         /// maxCount limits how many values are returned when the time range holds more.
         /// </summary>
-        IList<AFValue> RecordedValues(AFAttribute att, AFTimeRange timeRange, AFBoundaryType boundaryType, UOM uom, string filterExpression, bool includeFilteredValues, int maxCount);
+        IList<AFValue> RecordedValues(AFAttribute att, AFTimeRange timeRange, AFBoundaryType boundaryType = AFBoundaryType.Inside, UOM uom = null, string filterExpression = null, bool includeFilteredValues = false, int maxCount = 0);
         /// <summary>
         /// The same subscriber and attribute list must be passed to Unsubscribe to detach the
         /// subscription.

@@ -50,7 +50,8 @@ namespace Normevex.Core.Domain.CMS
 		REMOTE,
 		MAPPING, 
 		PISERVER,
-		REMOTE_CONFIG
+		REMOTE_CONFIG,
+		Undefined
 	}
 
 	public enum Default3DViews
