@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using Normevex.Core;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Extensions;
 
 namespace Normevex.CoreDisplay.Controls
 {

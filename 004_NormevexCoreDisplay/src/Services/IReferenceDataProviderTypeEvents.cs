@@ -1,3 +1,5 @@
+using Normevex.Core.Interfaces;
+
 namespace Normevex.CoreDisplay.Services
 {
     /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using Normevex.Core;
 using Normevex.Core.Client;
+using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 
