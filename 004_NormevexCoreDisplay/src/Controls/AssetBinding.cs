@@ -11,6 +11,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using Setpoint.Core.Domain.CMS;
 
 namespace Normevex.CoreDisplay.Controls
 {
