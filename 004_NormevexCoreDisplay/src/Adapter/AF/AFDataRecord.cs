@@ -7,6 +7,7 @@ using Normevex.Core.Model;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain.DataRecords;
+using Normevex.CoreDisplay.Interfaces;
 
 namespace Normevex.CoreDisplay.Adapter.AF
 {
