@@ -222,6 +222,25 @@ namespace Normevex.CoreDisplay.Services
     public event Action DatabaseClosedEvent;
     public event Action<Guid> AttributeUpdatedEvent; //Fired for AttributeUpdate or AttributeValueUpdate and contains the ElementId
 
+    public void DatabaseInitialized()
+    {
+      DatabaseInitializedEvent?.Invoke();
+    }
+
+    public void DatabaseClosed()
+    {
+      DatabaseClosedEvent?.Invoke();
+    }
+
+    public void RegisterEvents(IService serviceEvents)
+    {
+      serviceEvents.Register();
+    }
+
+    public void HeartBeat()
+    {
+    }
+
     private void DatabaseInitializedEventHandler()
     {
       DatabaseInitializedEvent?.Invoke();
@@ -321,7 +340,7 @@ namespace Normevex.CoreDisplay.Services
       var localAssetId = assetId;
       // The first non-empty id wins; if every provider returns empty, default(Guid<IAsset>) is
       // returned.
-      return Providers.Select(p => p.GetParent(in localAssetId)).FirstOrDefault(id => !Guid<IAsset>.Empty.Equals(in id));
+      return Providers.Select(p => p.GetParent(in localAssetId)).FirstOrDefault(id => !Guid<IAsset>.Empty.Equals(id));
     }
     
     public string GetPath(in Guid<IAsset> assetId, bool withoutDatabaseName = false)
@@ -364,7 +383,7 @@ namespace Normevex.CoreDisplay.Services
 
     public Guid<IAsset> GetId(object element)
     {
-      return Providers.Select(p => p.GetId(element)).FirstOrDefault(id => !Guid<IAsset>.Empty.Equals(in id));
+      return Providers.Select(p => p.GetId(element)).FirstOrDefault(id => !Guid<IAsset>.Empty.Equals(id));
     }
 
     public bool IsActive()
@@ -473,6 +492,21 @@ namespace Normevex.CoreDisplay.Services
       Providers.Each(pro => { pro.SetAttribute(attribute); });
     }
 
+    public Guid CreateAttribute(in Guid<IAsset> assetId, string attributeName, Guid unitId, string category = "")
+    {
+      return afProviders.Count > 0 ? afProviders.First().CreateAttribute(in assetId, attributeName, unitId, category) : Guid.Empty;
+    }
+
+    public void CreateSubAttribute(in Guid<IAsset> assetId, Guid attributeId, string subAttributeName, object attributeValue, object typeQualifier = null, string category = "")
+    {
+      if (afProviders.Count > 0) afProviders.First().CreateSubAttribute(in assetId, attributeId, subAttributeName, attributeValue, typeQualifier, category);
+    }
+
+    public void CheckIn(in Guid<IAsset> assetId)
+    {
+      if (afProviders.Count > 0) afProviders.First().CheckIn(in assetId);
+    }
+
     #endregion
 
     #region DatabaseServices
@@ -493,10 +527,10 @@ namespace Normevex.CoreDisplay.Services
     { 
       get 
       {
-        // Before the first Connect call there is no connection info, so NONE_CONN is reported.
+        // Before the first Connect call there is no connection info, so NONE is reported.
         if(connectionInfo == null)
         {
-					return ConnectionType.NONE_CONN;
+					return ConnectionType.NONE;
         }
 
         return connectionInfo.GetConnectionType(); 
