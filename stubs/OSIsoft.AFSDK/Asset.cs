@@ -1188,34 +1188,7 @@ namespace OSIsoft.AF.Asset
         }
 
         /// <summary>Finds by name, or by a relative path "A|B" (a leading "|" is allowed).</summary>
-        public new AFAttribute this[string name]
-        {
-            get
-            {
-                if (name == null)
-                {
-                    return null;
-                }
-
-                lock (InMemoryServer.Lock)
-                {
-                    var direct = base[name];
-                    if (direct != null || !name.Contains("|"))
-                    {
-                        return direct;
-                    }
-
-                    var parts = name.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-                    AFAttribute current = parts.Length == 0 ? null : base[parts[0]];
-                    foreach (var part in parts.Skip(1))
-                    {
-                        current = current?.Attributes[part];
-                    }
-
-                    return current;
-                }
-            }
-        }
+        public new AFAttribute this[string name] => FindByPath(name, a => a.Attributes);
 
         public new bool Contains(string name) => this[name] != null;
 
@@ -1332,34 +1305,8 @@ namespace OSIsoft.AF.Asset
             this.parent = parent;
         }
 
-        public new AFAttributeTemplate this[string name]
-        {
-            get
-            {
-                if (name == null)
-                {
-                    return null;
-                }
-
-                lock (InMemoryServer.Lock)
-                {
-                    var direct = base[name];
-                    if (direct != null || !name.Contains("|"))
-                    {
-                        return direct;
-                    }
-
-                    var parts = name.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-                    var current = parts.Length == 0 ? null : base[parts[0]];
-                    foreach (var part in parts.Skip(1))
-                    {
-                        current = current?.AttributeTemplates[part];
-                    }
-
-                    return current;
-                }
-            }
-        }
+        /// <summary>Finds by name, or by a relative path "A|B" (a leading "|" is allowed).</summary>
+        public new AFAttributeTemplate this[string name] => FindByPath(name, a => a.AttributeTemplates);
 
         public new bool Contains(string name) => this[name] != null;
 

@@ -415,6 +415,36 @@ namespace OSIsoft.AF
             }
         }
 
+        /// <summary>
+        /// Finds by name, or by a relative path "A|B" (a leading "|" is allowed), each later part
+        /// looked up among the children that <paramref name="children"/> gives.
+        /// </summary>
+        protected T FindByPath(string name, Func<T, AFCollection<T>> children)
+        {
+            if (name == null)
+            {
+                return null;
+            }
+
+            lock (InMemoryServer.Lock)
+            {
+                var direct = this[name];
+                if (direct != null || !name.Contains("|"))
+                {
+                    return direct;
+                }
+
+                var parts = name.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                var current = parts.Length == 0 ? null : this[parts[0]];
+                foreach (var part in parts.Skip(1))
+                {
+                    current = current == null ? null : children(current)[part];
+                }
+
+                return current;
+            }
+        }
+
         public T this[Guid id]
         {
             get
