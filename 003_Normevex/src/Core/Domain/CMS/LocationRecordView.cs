@@ -15,7 +15,8 @@ namespace Normevex.Core.Domain.CMS
 {
     /// <summary>
     /// Display wrapper around a Location. Only Location is serialized; the brush, visibility and
-    /// bookmark fields are UI state.
+    /// bookmark fields are UI state, held as object (a Brush or a Visibility) so the record, which
+    /// the repository service creates, also loads where WPF is absent.
     /// </summary>
     [ProtoContract]
     public class LocationRecordView : Record
@@ -47,19 +48,19 @@ namespace Normevex.Core.Domain.CMS
         public int bookmarkItem3 { get; set; }
 
         [IgnoreDataMember]
-        public System.Windows.Media.Brush MTD { get; set; }
+        public object MTD { get; set; }
 
         [IgnoreDataMember]
-        public System.Windows.Media.Brush bookmarkItem4 { get; set; }
+        public object bookmarkItem4 { get; set; }
 
         [IgnoreDataMember]
-        public System.Windows.Media.Brush bookmarkItem5 { get; set; }
+        public object bookmarkItem5 { get; set; }
 
         [IgnoreDataMember]
-        public System.Windows.Media.Brush bookmarkItem6 { get; set; }
+        public object bookmarkItem6 { get; set; }
 
         [IgnoreDataMember]
-        public Visibility bookmarkItem7 { get; set; }
+        public object bookmarkItem7 { get; set; }
 
         /// <summary>
         /// Returns the query's items followed by this view itself.
