@@ -27,7 +27,7 @@ namespace Normevex.Core.Domain.CMS
         /// Sets the display defaults. The parameterless constructor and the factories below leave
         /// those fields at their type defaults.
         /// </summary>
-        public LocationRecordView(Location location, System.Windows.Media.Brush mtd)
+        public LocationRecordView(Location location, object mtd)
         {
             Id = location.Id;
             Location = location;

@@ -182,7 +182,7 @@ namespace Setpoint.Core.Domain
         [IgnoreDataMember]
         [SubSonicIgnore]
         [ProtoIgnore]
-        public Color BrushColor
+        public object BrushColor
         {
             get
             {
