@@ -60,8 +60,11 @@ namespace Normevex.Core.Client.Helpers
             defaultStore = Stores.Templates;
         }
 
+        /// <summary>
+        /// An IValueConverter, held as object so the store map above also loads where WPF is absent.
+        /// </summary>
         [field: NonSerialized]
-        public System.Windows.Data.IValueConverter ItemsConverter { get; set; }
+        public object ItemsConverter { get; set; }
 
         public Stores DefaultStore
         {
@@ -126,7 +129,7 @@ namespace Normevex.Core.Client.Helpers
                     recList = FilterRecordsByProperty(FilterRecordsByType(recList));
                     // The converter output must be an IEnumerable<Record>; any other result
                     // becomes null through the as cast.
-                    recList = ItemsConverter.Convert(recList, null, ItemsConverterParameter, null) as IEnumerable<Record>;
+                    recList = ((System.Windows.Data.IValueConverter)ItemsConverter).Convert(recList, null, ItemsConverterParameter, null) as IEnumerable<Record>;
                 }
                 else
                 {
