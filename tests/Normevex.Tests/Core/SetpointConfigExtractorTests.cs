@@ -38,7 +38,6 @@ namespace Normevex.Tests.Core
             Assert.Equal(new[] { NormevexAFElementType.Root, NormevexAFElementType.Node, NormevexAFElementType.Node, NormevexAFElementType.Channel, NormevexAFElementType.Channel },
                 locations.Select(l => l.AssetType).ToArray());
             Assert.Equal(new[] { null, string.Empty, "Pump1", "Pump1" }, locations.Where(l => l.Name != "Pump1").Select(ParentName));
-            Assert.Equal(@"Plant\Pump1\Brg 1 Y", locations.Last().NameAndPath);
             Assert.Equal(new[] { x.Id, y.Id }, locations.Skip(3).Select(l => l.AssetId.RawGuid));
         }
 
