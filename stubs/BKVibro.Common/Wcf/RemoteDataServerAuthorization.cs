@@ -20,5 +20,11 @@ namespace BKVibro.Common.Wcf
         /// Which variant this is, as given to the constructor.
         /// </summary>
         protected bool IsFrontPanel { get; }
+
+        /// <summary>
+        /// Set by the host at start: true when users come from the program's own principal
+        /// manager rather than from Windows accounts.
+        /// </summary>
+        public static bool UseSelfContainedSecurityPrincipalManager { get; set; }
     }
 }

@@ -145,12 +145,16 @@ namespace Normevex.Core.Domain
         StateBit2 = 8388608,
         StateBit3 = 16777216,
         ClientBypass = 33554432,									// Individual Channel global bypass (client initiated).
-		/// <summary>
-		/// Bit 27 (268435456) is unassigned, and bit 31 would be negative in a signed int; new
-		/// flags need a free power of two.
-		/// </summary>
 		MeasurementStatusAlert  = 67108864, // Aggregate of All channels Alert status bit
         MeasurementStatusDanger  = 134217728, // Aggregate of All channels Danger status bit
+        /// <summary>
+        /// The one free bit (268435456) marks a value that is not a fresh sample: an old value
+        /// carried forward (LastValue), or data that has expired. Callers test Old | Expired as
+        /// one flag, so the names share the bit. Bit 31 would be negative in a signed int.
+        /// </summary>
+        Old = 268435456,
+        Expired = Old,
+        LastValue = Old,
         TurboWaveformData = 536870912, //Aggregate of TurboArt waveform data. 
         ForcedWaveform = 1073741824,
         /// <summary>
@@ -160,6 +164,7 @@ namespace Normevex.Core.Domain
         /// not OK.
         /// </summary>
         Normal = NoData,
+        NotCollected = NoData,
         Disconnected = DataLinkFault,
         Processing = Valid | Inactive,
         Overwriting = Valid | NotOK,

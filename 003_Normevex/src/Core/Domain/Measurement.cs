@@ -134,6 +134,12 @@ namespace Normevex.Core.Domain
 
         public static readonly Guid AsyncMagFluxWaveformTypeId = new Guid("90931274-3477-4841-b59e-3cbadb59458c");
 
+        /// <summary>
+        /// Type of the indicator region measurements whose value IndicatorDataService computes
+        /// from the spectrum of their synchronous waveforms.
+        /// </summary>
+        public static readonly Guid IndicatorSynchronousSpectrumRegionId = new Guid("73764655-751f-4d3d-baff-4ce983fe2d69");
+
         #region NonIntegrated AverageMaxXY Measurements
         public static readonly Guid MaxXyRadialVibrationTypeId = new Guid("81a03991-e203-4b6f-bfb5-4032a8796620");
 

@@ -7,6 +7,7 @@ using Normevex.Core.Service;
 using Normevex.Core.Service.Adapter.File;
 using Normevex.Core.Client.Helpers;
 using Autofac.Integration.Wcf;
+using BKVibro.Common.Wcf;
 using Normevex.Core.Service.Adapter;
 using Setpoint.Core.Client.Helpers;
 using Setpoint.Core.Service.Adapter.File;

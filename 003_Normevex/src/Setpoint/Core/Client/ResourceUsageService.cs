@@ -218,7 +218,7 @@ namespace Setpoint.Core.Client
 
             // Days are only computed when the range status has been collected and the drive size
             // is known and nonzero. Otherwise both day figures are published as 0 with NoData.
-            if (daysRemainingForHDStatus.IsNotNull() && freeSpaceinMBForHD.IsNotNull() && totalDriveSizeinMBForHD.IsNotNull() && totalDriveSizeinMBForHD.Value != 0 && daysRemainingForHDStatus.Status != DataStatus.NotCollected)
+            if (daysRemainingForHDStatus.IsNotNull() && freeSpaceinMBForHD.IsNotNull() && totalDriveSizeinMBForHD.IsNotNull() && totalDriveSizeinMBForHD.Value != 0 && daysRemainingForHDStatus.Status != (uint)DataStatus.NotCollected)
             {
                 var daysRemaining = GetDaysReamining(freeSpaceinMBForHD.Value.ToInt(), diskWrittenRateForHD.Value);
                 var daysCapacityTotal = GetTotalDaysCapacity(totalDriveSizeinMBForHD.Value.ToInt(), diskWrittenRateForHD.Value);
@@ -240,7 +240,7 @@ namespace Setpoint.Core.Client
             var totalDriveSizeinMBForHD = Diagnostics.GetMapValue<Data>(DiagnosticsDataType.SDDiskTotalSize.Name());
             var diskWrittenRateForHD = Diagnostics.GetMapValue<Data>(DiagnosticsDataType.DiskWrittenRateSD.Name());
 
-            if (daysRemainingForHDStatus.IsNotNull() && freeSpaceinMBForHD.IsNotNull() && totalDriveSizeinMBForHD.IsNotNull() && totalDriveSizeinMBForHD.Value != 0 && daysRemainingForHDStatus.Status != DataStatus.NotCollected)
+            if (daysRemainingForHDStatus.IsNotNull() && freeSpaceinMBForHD.IsNotNull() && totalDriveSizeinMBForHD.IsNotNull() && totalDriveSizeinMBForHD.Value != 0 && daysRemainingForHDStatus.Status != (uint)DataStatus.NotCollected)
             {
                 var daysRemaining = GetDaysReamining(freeSpaceinMBForHD.Value.ToInt(), diskWrittenRateForHD.Value);
                 var daysCapacityTotal = GetTotalDaysCapacity(totalDriveSizeinMBForHD.Value.ToInt(), diskWrittenRateForHD.Value);

@@ -14,7 +14,7 @@ namespace Setpoint.Core.Service {
                 dependencies = value;
                 // TransducerInfo is rebuilt only here, index-aligned with Dependencies; mutating
                 // the list in place leaves it stale, and a null assignment throws here.
-                TransducerInfo = dependencies.Select(d => Tuple.Create(d.Parent.Transducer.Orientation, d.Parent.Transducer.Direction)).ToList();
+                TransducerInfo = dependencies.Select(d => Tuple.Create(d.Parent.Transducer.Orientation, (OrientationDirection)d.Parent.Transducer.Direction)).ToList();
             }
         }
         public List<Tuple<float, OrientationDirection>> TransducerInfo { get; private set; }

@@ -19,7 +19,7 @@ namespace Setpoint.Core.Service.Adapter.Iness
         /// initialState arrives as a uint and is cast back to RackConfigurationState.
         /// </summary>
         public InessCollector(Guid rackId, ISetpointRackRecord rackService, ISetpointRackRecordEvents rackServiceEvents, int collectionPollRate, AdaptiveInessService inessService, uint initialState) :
-			base(rackId, rackService, rackServiceEvents, StringExtensions.Translate("InessCollector"), InessCollector.Definition, (RackConfigurationState)initialState, collectionPollRate)
+			base(rackId, rackService, rackServiceEvents, Normevex.Core.Extensions.StringExtensions.Translate("InessCollector"), InessCollector.Definition, (RackConfigurationState)initialState, StatusDisplayOrder.Initial, collectionPollRate)
 		{
 			myInessService = inessService;
 		}

@@ -5,6 +5,7 @@ using Normevex.Core.Collection;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Service;
+using Normevex.Core.Threading;
 
 namespace Setpoint.Core.Service.Adapter.Iness
 {
