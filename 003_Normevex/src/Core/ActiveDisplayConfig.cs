@@ -402,12 +402,12 @@ namespace Normevex.Core
             // Input and operator blocks start with a NoData status until data arrives for them.
             configurationStore.All<InputBlock>(new InputBlock()).Each(i =>
             {
-                cache[i.Id] = new Data { Id = i.Id, Status = (uint)StatusType.NoData };
+                cache[i.Id] = new Data { Id = i.Id, Status = (uint)DataStatus.NoData };
             });
 
             configurationStore.All<OperatorBlock>(new OperatorBlock()).Each(i =>
             {
-                cache[i.Id] = new Data { Id = i.Id, Status = (uint)StatusType.NoData };
+                cache[i.Id] = new Data { Id = i.Id, Status = (uint)DataStatus.NoData };
             });
         }
 
@@ -430,7 +430,7 @@ namespace Normevex.Core
             {
                 // The record takes the measurement's id, so incoming data for that measurement
                 // updates it.
-                result = new Data() { Id = adapter_overall.Id, Status = (uint)StatusType.NoData };
+                result = new Data() { Id = adapter_overall.Id, Status = (uint)DataStatus.NoData };
             }
             return result;
         }

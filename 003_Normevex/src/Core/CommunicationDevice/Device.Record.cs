@@ -38,6 +38,11 @@ namespace Normevex.Core.CommunicationDevice
         public static bool PCFrontPanel { get; set; }
 
         /// <summary>
+        /// Set on the front panel when the system record asks for the enlarged mouse cursor.
+        /// </summary>
+        public static bool ExternalMouse { get; set; }
+
+        /// <summary>
         /// True while the device selector is connected to a device.
         /// </summary>
         public static bool IsLiveConnection()

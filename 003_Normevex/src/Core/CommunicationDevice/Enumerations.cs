@@ -46,6 +46,7 @@ namespace Normevex.Core.CommunicationDevice
         CurrentWaveformData = 27,
         SafeConfigSend = 28,
         SafeConfigCommit = 29,
+        NULL = 30,
         FastTrendData = 31,
         CMNET_TEST_DATA = 33,
         PNET_TEST_DATA = 34,

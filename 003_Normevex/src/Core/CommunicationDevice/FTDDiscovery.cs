@@ -131,19 +131,19 @@ namespace Normevex.Core.CommunicationDevice
                                     ftStatus = usb.SetBaudRate(FTD_BaudRate);
                                     // Any configuration step that fails throws, which aborts the
                                     // whole scan rather than skipping just this device.
-                                    Throws<InvalidOperationException>(!(ftStatus == FTDI.FT_STATUS.FT_OK), "baud rate not set");
+                                    PreconditionExtensions.Throws<InvalidOperationException>(!(ftStatus == FTDI.FT_STATUS.FT_OK), "baud rate not set");
 
                                     ftStatus = usb.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
-                                    Throws<InvalidOperationException>(!(ftStatus == FTDI.FT_STATUS.FT_OK), "Characteristics not set");
+                                    PreconditionExtensions.Throws<InvalidOperationException>(!(ftStatus == FTDI.FT_STATUS.FT_OK), "Characteristics not set");
 
                                     // RTS/CTS hardware flow control; 0x11 and 0x13 are the XON and
                                     // XOFF characters passed along with it.
                                     ftStatus = usb.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_RTS_CTS, 0x11, 0x13);
-                                    Throws<InvalidOperationException>(!(ftStatus == FTDI.FT_STATUS.FT_OK), "Flow Control Not Set");
+                                    PreconditionExtensions.Throws<InvalidOperationException>(!(ftStatus == FTDI.FT_STATUS.FT_OK), "Flow Control Not Set");
 
                                     // Read and write timeouts both set to 5000 ms.
                                     ftStatus = usb.SetTimeouts(MaxCommunicationTimeout, MaxCommunicationTimeout);
-                                    Throws<InvalidOperationException>(!(ftStatus == FTDI.FT_STATUS.FT_OK), "Timeout Not set");
+                                    PreconditionExtensions.Throws<InvalidOperationException>(!(ftStatus == FTDI.FT_STATUS.FT_OK), "Timeout Not set");
 
                                     var id = Guid.NewGuid();
 

@@ -379,6 +379,19 @@ namespace Normevex.Core.Extensions
             }
         }
 
+        /// <summary>
+        /// Runs <paramref name="action"/> for every item on the UI thread, <paramref name="batchSize"/>
+        /// items per UI update, so the UI thread stays responsive between batches.
+        /// </summary>
+        public static void BatchUI<T>(this IList<T> items, int batchSize, Action<T> action)
+        {
+            for (int start = 0; start < items.Count; start += batchSize)
+            {
+                var batch = items.Skip(start).Take(batchSize).ToList();
+                UI.Update(() => batch.Each(action));
+            }
+        }
+
         public static T Single<T>(this IStore store, in Guid<T> id) where T : Record, new()
         {
             // Looks the record up through a template that carries only the Id.

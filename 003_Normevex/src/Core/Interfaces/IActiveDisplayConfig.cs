@@ -14,7 +14,6 @@ namespace Normevex.Core.Interfaces
     /// </summary>
     public interface IActiveDisplayConfig
     {
-        string GetAssetPath(Event evnt);
         string GetAssetPath(Guid sourceId);
         /// <summary>
         /// Raised once a configuration has been loaded; IsConfigurationLoaded lets late subscribers
@@ -28,15 +27,7 @@ namespace Normevex.Core.Interfaces
         ObservableCollection<Measurement> Measurements { get; set; }
         ObservableCollection<Module> Modules { get; set; }
         ObservableCollection<Relay> Relays { get; set; }
-        /// <summary>
-        /// Views, ActiveChannels and the machine lists are read-only properties and are derived
-        /// from the loaded configuration rather than assigned.
-        /// </summary>
-        ObservableCollection<Record> Views { get; }
         bool IsConfigurationLoaded { get; set; }
-        ObservableCollection<Channel> ActiveChannels { get; }
-        List<Setpoint.Core.Domain.Machine> ActiveMasterMachines { get; }
-        List<Setpoint.Core.Domain.Machine> NonActiveMachines { get; }
         Channel GetCorrespondingChannel(Guid source);
         Record GetRecord(Guid id);
         /// <summary>
