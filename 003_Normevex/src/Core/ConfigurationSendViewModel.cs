@@ -19,6 +19,7 @@ namespace Normevex.Core
     using Normevex.Core.Model;
     using Normevex.Core.Threading;
     using Normevex.Core.Wcf;
+    using Setpoint.Core.Config;
 
     public class ConfigurationSendViewModel
     {
@@ -53,6 +54,8 @@ namespace Normevex.Core
         private IEnumerable<Module> Updates;
 
         private IValidationEngine validationEngine;
+
+        private FunctionalSafetyLocker functionalSafetyLocker;
 
         static ConfigurationSendViewModel()
         {
@@ -208,7 +211,8 @@ namespace Normevex.Core
             {
                 validationEngine.UnsubscribeForChanges();
 
-                command = new SendCommand(editStore, inMemoryStore, onlineStore);
+                functionalSafetyLocker = new FunctionalSafetyLocker(editStore, onlineStore);
+                command = new SendCommand(editStore, inMemoryStore, onlineStore, false, functionalSafetyLocker);
 
                 List<Module> filteredUpdates = FilterUpdatedModules();
 
@@ -453,7 +457,7 @@ namespace Normevex.Core
             // shows the fraction done as current over start, e.g. 40 left of 100 gives 0.4.
             float totalValidations = validationEngine.ValidationReferenceCounter;
 
-            using (var poller = new Poller(() =>
+            using (var poller = new DisposablePoller(() =>
             {
                 UI.Update(
                     () =>
@@ -499,28 +503,22 @@ namespace Normevex.Core
 
 
         /// <summary>
-        /// Runs the lock check against the edit-store modules, but with the device's SAM in place
-        /// of the edited one. A rejected lock file or any answer but yes cancels the send through
-        /// the dialog's cancel command.
+        /// Runs the rack lock gate of the functional safety locker with this dialog's prompts: the
+        /// user is asked for the lock file, which the locker verifies against the device's lock
+        /// ids. A rejected lock file or any answer but yes cancels the send through the dialog's
+        /// cancel command; otherwise the lock id is stamped on the modules that need it.
         /// </summary>
         private void FunctionalSafetyLockRack()
         {
-            var onlineModules = onlineStore.All(new Module()).ToList();
-            var offlineModules = editStore.All(new Module()).ToList();
-            var modifiedModules = new List<Module>();
             var userChoice = ContinueResult.ContinueYesOption;
             bool samRejected = false;
 
-            var onlineSam = onlineModules.Where(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == SAM2).FirstOrDefault();
-
-            var offlineSam = offlineModules.Where(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == SAM2).FirstOrDefault();
-            // If either store has no SAM, a null is removed or added here.
-            offlineModules.Remove(offlineSam);
-            offlineModules.Add(onlineSam);
-
-            ModuleType.FunctionalSafetyLockRack(
-                offlineModules,
-                modifiedModules,
+            functionalSafetyLocker.FunctionalSafetyLockRackGate(
+                () =>
+                {
+                    FunctionalSafetyLockFileFailedVerificationOptions();
+                    samRejected = true;
+                },
                 () =>
                 {
                     Module lockModule = null;
@@ -530,19 +528,15 @@ namespace Normevex.Core
                         lockModule = GetLockModuleFromLockFile();
                     }
                     return lockModule;
-                },
-                () =>
-                {
-                    FunctionalSafetyLockFileFailedVerificationOptions();
-                    samRejected = true;
                 });
 
             if (samRejected || userChoice == ContinueResult.CancelOption || userChoice == ContinueResult.ContinueNoOption)
             {
                 progress.Cancel.Execute(string.Empty);
+                return;
             }
 
-            editStore.UpdateMany(modifiedModules);
+            functionalSafetyLocker.FunctionalSafetyLockRackCommit(() => { });
         }
 
         private Module GetLockModuleFromLockFile()
@@ -692,7 +686,7 @@ namespace Normevex.Core
 
                         try
                         {
-                            ServiceMessage message = state.Item2;
+                            ServiceMessage message = state.Item2();
                             currentMessage = message;
                             // The handler is attached to each message and never removed; it only
                             // pushes the step percentage to the dialog.

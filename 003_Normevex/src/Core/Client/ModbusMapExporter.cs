@@ -475,7 +475,7 @@ namespace Normevex.Core.Client {
         /// Maps a group level, register type, severity and mask to the value label shown in the
         /// file. Any combination that is not handled returns Modbus_Undefined.
         /// </summary>
-        private ModbusImportValue GetModbusValueFromRegisterType(ModbusGroupLevel modbusGroupLevel, ModbusRegisterType modbusRegisterType, RegisterSeverity severity, int statusMask, int slotNumberUI) {
+        internal static ModbusImportValue GetModbusValueFromRegisterType(ModbusGroupLevel modbusGroupLevel, ModbusRegisterType modbusRegisterType, RegisterSeverity severity, int statusMask, int slotNumberUI) {
             ModbusImportValue value = ModbusImportValue.Modbus_Undefined;
             // The mask is reinterpreted as unsigned for the flag tests, so a negative template
             // mask keeps its bit pattern.

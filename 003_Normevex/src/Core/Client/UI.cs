@@ -195,11 +195,12 @@ namespace Normevex.Core.Client
         }
 
         /// <summary>
-        /// Runs <paramref name="action"/> under the wait cursor.
+        /// Runs <paramref name="action"/> under the wait cursor; <paramref name="wait"/> as in
+        /// Busy(bool).
         /// </summary>
-        public static void Busy(Action action)
+        public static void Busy(Action action, bool wait = false)
         {
-            var level = Busy();
+            var level = Busy(wait);
             try
             {
                 action();

@@ -1,3 +1,4 @@
+using System;
 using Normevex.Core.Interfaces;
 
 namespace Normevex.Core.Threading
@@ -9,6 +10,11 @@ namespace Normevex.Core.Threading
     {
         public DisposablePoller(int pollRate, string description)
             : base(pollRate, description)
+        {
+        }
+
+        public DisposablePoller(Action action, int pollRate, string description)
+            : base(action, pollRate, description)
         {
         }
 

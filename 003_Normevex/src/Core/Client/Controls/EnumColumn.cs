@@ -70,7 +70,7 @@ namespace Normevex.Core.Client.Controls
                     true,
                     OnEnumChanged));
         
-        private static readonly IValueConverter EventConverter = new EventConverter();
+        private static readonly IValueConverter EventConverter = new EventConverters();
 
         public EnumColumn()
         {
