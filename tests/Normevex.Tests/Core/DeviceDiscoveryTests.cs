@@ -31,6 +31,15 @@ namespace Normevex.Tests.Core
 
         public DeviceDiscoveryTests()
         {
+            container = BuildDeviceContainer(folder);
+        }
+
+        /// <summary>
+        /// DeviceModule with the stores and the "Middle" poller it resolves, started as
+        /// ApplicationModule starts them: stores first, then the pollers.
+        /// </summary>
+        internal static IContainer BuildDeviceContainer(string folder)
+        {
             Directory.CreateDirectory(folder);
             var builder = new ContainerBuilder();
             builder.Register(c => new RepositoryServiceEvents()).As<IRepositoryServiceEvents>().SingleInstance();
@@ -44,11 +53,24 @@ namespace Normevex.Tests.Core
 
             builder.Register(c => new Poller(100, "Middle")).Named<IPoller>("Middle").As<IPoller>().SingleInstance();
             builder.RegisterModule(new DeviceModule(false, false));
-            container = builder.Build();
-
-            // As ApplicationModule starts the services: stores first, then the pollers.
+            var container = builder.Build();
             container.Resolve<IEnumerable<IStore>>().Each(s => ((Store)s).Start());
             container.Resolve<IEnumerable<IPoller>>().Each(p => p.Start());
+            return container;
+        }
+
+        /// <summary>
+        /// A rack configuration file (.set) holding the records.
+        /// </summary>
+        internal static string WriteRackFile(string folder, params Record[] records)
+        {
+            var file = Path.Combine(folder, "rack.set");
+            using (var stream = File.Create(file))
+            {
+                new MetFile(MetFileType.Default).ToStream(stream, records.ToList().ToStream(), false);
+            }
+
+            return file;
         }
 
         public void Dispose()
@@ -57,7 +79,7 @@ namespace Normevex.Tests.Core
             Directory.Delete(folder, true);
         }
 
-        private static T WaitFor<T>(Func<T> probe) where T : class
+        internal static T WaitFor<T>(Func<T> probe) where T : class
         {
             for (int i = 0; i < 100; i++)
             {
@@ -88,11 +110,7 @@ namespace Normevex.Tests.Core
             var sam = new ModuleInformation { Id = Guid.NewGuid(), Number = 1, SerialNumber = "SN-1" };
             var monitor = new ModuleInformation { Id = Guid.NewGuid(), Number = 2, SerialNumber = "SN-2" };
             var configured = new Module { Id = Guid.NewGuid(), Name = "Monitor", SlotNumber = 2 };
-            var file = Path.Combine(folder, "rack.set");
-            using (var stream = File.Create(file))
-            {
-                new MetFile(MetFileType.Default).ToStream(stream, new List<Record> { sam, monitor, configured }.ToStream(), false);
-            }
+            var file = WriteRackFile(folder, sam, monitor, configured);
 
             // Before activation the aggregate answers with nothing.
             Assert.Equal(0, service.GetStream(simulator.Id, Resource.MainConfig).Length);
