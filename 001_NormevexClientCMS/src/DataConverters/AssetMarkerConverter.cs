@@ -103,7 +103,7 @@ namespace Normevex.Client.CMS.DataConverters
 
             statusConverter.SetDataStatus(dataSample);
 
-            statusConverter.SetChannelStatus(dataSample);
+            statusConverter.SetChannelStatus(dataSample, null);
 
             // Divides by speed only when speed is nonzero; a Hertz marker speed is first divided
             // by 60, e.g. a 50 value with speed 1500 gives 50 / 25 = 2.

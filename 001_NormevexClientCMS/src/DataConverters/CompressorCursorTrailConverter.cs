@@ -16,7 +16,7 @@ namespace Normevex.Client.CMS.DataConverters
         /// <summary>
         /// The flag passed to the base constructor is handled by TrendAdderConverter.
         /// </summary>
-        public CompressorCursorTrailConverter() : base(true) { }
+        public CompressorCursorTrailConverter() : base(null, false, true) { }
 
         public override void PopulateTrace(Trace trace, IList<TimeSeriesData> series, IList<NormevexValue> speedSeries, IList<NormevexValue> statePoints, Container container)
         {
@@ -76,7 +76,7 @@ namespace Normevex.Client.CMS.DataConverters
 
             // Each correlated entry holds an x value followed by a y value matched in time. Either
             // can be null, and such entries are skipped.
-            foreach (var correlatedList in new TimeSeriesCorrelation(new List<TimeSearch> { new TimeSearch(xValues), new TimeSearch(yValues) }))
+            foreach (var correlatedList in new TimeSeriesCorrelation(new List<TimeSearch> { new TimeSearch(xValues, null), new TimeSearch(yValues, null) }))
             {
                 prevXValue = correlatedList.First();
                 prevYValue = correlatedList.Skip(1).First();

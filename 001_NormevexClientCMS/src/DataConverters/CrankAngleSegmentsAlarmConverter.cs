@@ -1,4 +1,5 @@
 using Normevex.Core;
+using Normevex.Core.Domain.Reports;
 using Normevex.Core.Extensions;
 using Normevex.Core.Domain;
 using Normevex.Core.Client.Helpers;

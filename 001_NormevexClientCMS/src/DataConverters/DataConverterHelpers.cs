@@ -1,4 +1,5 @@
 using System;
+using System.Windows;
 using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Domain;
@@ -191,12 +192,17 @@ namespace Normevex.Client.CMS.DataConverters
             return series.Where(ts => ts != null && ts.RelationshipTypeID == type).ToList();
         }
 
-        public static IList<TimeSeriesData> GetSeriesWithTypeIds(IList<TimeSeriesData> series, params Guid[] idList)
+        public static IList<TimeSeriesData> GetSeriesWithTypeIds(this IList<TimeSeriesData> series, params Guid[] idList)
+        {
+            return series.GetSeriesWithTypeIds((IEnumerable<Guid>)idList);
+        }
+
+        public static IList<TimeSeriesData> GetSeriesWithTypeIds(this IList<TimeSeriesData> series, IEnumerable<Guid> idList)
         {
             return series.Where(ts => ts != null && idList != null && idList.Contains(ts.RelationshipTypeID)).ToList();
         }
 
-        public static IList<TimeSeriesData> GetSeriesWithWhereTypeIsTrue(IList<TimeSeriesData> series, Func<Guid, bool> where)
+        public static IList<TimeSeriesData> GetSeriesWithWhereTypeIsTrue(this IList<TimeSeriesData> series, Func<Guid, bool> where)
         {
             return series.Where(ts => ts != null && where(ts.RelationshipTypeID)).ToList();
         }
@@ -226,7 +232,7 @@ namespace Normevex.Client.CMS.DataConverters
         /// <summary>
         /// Find the specified series based on its relationship type and time source.
         /// </summary>
-        public static TimeSeriesData GetSpecificSeries(IList<TimeSeriesData> series, Guid type, TimeSources source)
+        public static TimeSeriesData GetSpecificSeries(this IList<TimeSeriesData> series, Guid type, TimeSources source = TimeSources.None)
         {
             // The time source is matched by its integer value against RelationshipOrder; null when
             // nothing matches.
@@ -328,7 +334,7 @@ namespace Normevex.Client.CMS.DataConverters
 
         public static double CalcHorizontalSample(double horizontalGap, double sample, OrientationDirection orientation)
         {
-            if (orientation != OrientationDirection.Cw)
+            if (orientation != OrientationDirection.Clockwise)
             {
                 return sample - horizontalGap;
             }

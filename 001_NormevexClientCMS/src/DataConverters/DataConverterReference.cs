@@ -140,7 +140,7 @@ namespace Normevex.Client.CMS.DataConverters
             trendConverters = new List<IDataConverter>
             {
                 new ExistingDataPointsRemoverConverter(),
-                new TrendAdderConverter(true, false),
+                new TrendAdderConverter(null, false, true),
                 new PhaseTrendConverter(),
                 new MultiStateEnrichmentConverter(),
                 new StateFilterConverter(),
@@ -154,7 +154,7 @@ namespace Normevex.Client.CMS.DataConverters
             directVSpeedConverters = new List<IDataConverter>
             {
                 new ExistingDataPointsRemoverConverter(),
-                new TrendAdderConverter(true, true),
+                new TrendAdderConverter(null, false, true),
                 new PhaseTrendConverter(),
                 new ScaleConverter(),
                 new StatusEventConverter(ActiveStatusType.Inactive, true, "ValidBrush"),
@@ -182,7 +182,7 @@ namespace Normevex.Client.CMS.DataConverters
             {
                 new ExistingDataPointsRemoverConverter(),
                 new MultiplyConverter(),
-                new TrendAdderConverter(true, false),
+                new TrendAdderConverter(null, false, true),
                 new ScaleConverter(),
                 new StatusEventConverter(ActiveStatusType.Active, true, "ValidBrush")
             };
@@ -325,7 +325,7 @@ namespace Normevex.Client.CMS.DataConverters
             referenceConverters = new List<IDataConverter>()
             {
                 new ExistingDataPointsRemoverConverter(),
-                new TrendAdderConverter(true, false)
+                new TrendAdderConverter(null, false, true)
             };
 
             // This chain and the compensated multi-spectrum chain below list identical steps; they

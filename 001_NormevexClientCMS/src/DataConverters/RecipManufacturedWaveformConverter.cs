@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core;
+using Normevex.Core.Domain.Reports;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
@@ -485,7 +486,7 @@ namespace Normevex.Client.CMS.DataConverters
                     
                     // FrameTypeProperty is cast without a null check, so a missing value throws
                     // and is caught below, giving an empty waveform.
-                    if ((RecipThrowFrameType)frameOrientation == RecipThrowFrameType.VertIn)
+                    if ((RecipThrowFrameType)frameOrientation == RecipThrowFrameType.RecipThrowVertical)
                     {
                         // If rod is in vertical plane, then we assume that gravity is pushing or pulling around it, 
                         // i.e. only pressure on the cap or casing end balances out the weight. 

@@ -122,7 +122,7 @@ namespace Normevex.Client.CMS.DataConverters
                 return false;
             }
 
-            isPoleLabelsIncrementing = (PoleCountDirectionType)poleCountDirObj == PoleCountDirectionType.Increment;
+            isPoleLabelsIncrementing = (PoleCountDirectionType)poleCountDirObj == PoleCountDirectionType.PoleCountIncreasing;
 
             return true;
         }

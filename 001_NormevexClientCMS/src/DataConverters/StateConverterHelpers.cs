@@ -26,7 +26,7 @@ namespace Normevex.Client.CMS.DataConverters
                               .SelectMany(e => e.Points)
                               .Where(ev => {
                                   if (ev.Description is CmsEventRecordView lEvent &&
-                                  lEvent.Attributes.Any(att => att.Key == "EventType" && att.IntValue == (int)EventType.State) &&
+                                  lEvent.Attributes.Any(att => att.Key == "EventType" && att.IntValue == (int)EventType.UserDefinedState) &&
                                   (assets.Contains(lEvent.AssetPath) || string.IsNullOrEmpty(lEvent.AssetPath) || trace.MachineName == lEvent.AssetPath))
                                   { return true; }
                                   return false;

@@ -6,6 +6,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core;
+using Setpoint.Core;
 using StringExtensions = Normevex.Core.Extensions.StringExtensions;
 
 namespace Normevex.Client.CMS.DataConverters

@@ -9,6 +9,13 @@ namespace Normevex.Core
         Running,
         HistoricalPlayback,
         All,
+        TenMinute,
+        Exact,
+        Static,
+        ScatterPlot,
+        Poll,
+        Frozen,
+        Trend,
     }
 
     public enum TimeSeriesType
@@ -16,5 +23,12 @@ namespace Normevex.Core
         Default,
         Element,
         EventFrame,
+        WholeLine,
+        Spectrum,
+        Waveform,
+        Forward,
+        Range,
+        Event,
+        NonTimeSeries,
     }
 }

@@ -81,7 +81,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 phaseTriggerIdGuid, "Direction Of Rotation",
                 DateTime.MinValue);
 
-            if (dirOfRot == DirectionOfRotation.CCW)
+            if (dirOfRot == DirectionOfRotation.CounterClockwise)
             {
                 // Counter-clockwise angles are mirrored. For example, 90 becomes 270 and 0 becomes
                 // 360 rather than 0.

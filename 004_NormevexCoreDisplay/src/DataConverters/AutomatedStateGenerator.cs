@@ -55,7 +55,7 @@ namespace Normevex.CoreDisplay.DataConverters
 				Attributes = assetAttributes,
 				AssetPath = description,
 				Source = assetId,
-				EventDirection = Direction.None,
+				EventDirection = Direction.NotApplicableDirection,
 				Severity = EventSeverity.Valid,
 				Event = automatedEvent
 			};
@@ -126,7 +126,7 @@ namespace Normevex.CoreDisplay.DataConverters
 				{
 					Id = Guid.NewGuid(),
 					Key = "EventDirection",
-					IntValue = (int) Direction.None,
+					IntValue = (int) Direction.NotApplicableDirection,
 					DataType = DataType.Int,
 					Name = mapping.GetMappedPath("EventDirection", 0)
 				},

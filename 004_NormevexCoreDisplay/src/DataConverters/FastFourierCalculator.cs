@@ -236,7 +236,7 @@ namespace Normevex.CoreDisplay.DataConverters
 			}
 
 			//do peak convertion if needed
-			if (subUnits == SubUnits.Zero_To_Peak)
+			if (subUnits == SubUnits.Peak)
 			{
 				foreach (var sample in finalSamples)
 				{
@@ -245,7 +245,7 @@ namespace Normevex.CoreDisplay.DataConverters
 					sample.Double = sample.Double / 2.0;
 				}
 			}
-			else if (subUnits == SubUnits.Zero_To_RMS)
+			else if (subUnits == SubUnits.RMS)
 			{
 				foreach (var sample in finalSamples)
 				{
@@ -284,7 +284,7 @@ namespace Normevex.CoreDisplay.DataConverters
 				case WindowingType.BlackmanHarris:
 					multipliers = new[] {0.42659, -0.49656, 0.076849};
 					break;
-				case WindowingType.Rectangular:
+				case WindowingType.None:
 					multipliers = new[] {1d};
 					break;
 				default:

@@ -130,7 +130,7 @@ namespace Normevex.CoreDisplay.DataConverters
             bool computeDateTime= true)
         {
             var lines = 200;
-            var window_type = WindowingType.Rectangular;
+            var window_type = WindowingType.None;
 
             // Without a stored preference the spectrum uses 200 lines and a rectangular window.
             // Otherwise the preferred line count is capped at 12800.
@@ -449,14 +449,14 @@ namespace Normevex.CoreDisplay.DataConverters
 
             // Sub-unit scaling is applied after the FFT. An amplitude of 2.0 becomes 1.0 for Sub1x
             // and 0.707 for Sub0707.
-            if (subUnits == SubUnits.AmplitudeSub1x)
+            if (subUnits == SubUnits.Peak)
             {
                 foreach (var ds in resultList)
                 {
                     ds.Double = ds.Double / 2f;
                 }
             }
-            else if (subUnits == SubUnits.AmplitudeSub0707)
+            else if (subUnits == SubUnits.RMS)
             {
                 foreach (var ds in resultList)
                 {
@@ -526,7 +526,7 @@ namespace Normevex.CoreDisplay.DataConverters
             
             switch (windowType)
             {
-                case WindowingType.Hann:
+                case WindowingType.Hanning:
                     coefficients.Add(0.5);
                     coefficients.Add(-0.5);
                     break;
@@ -539,7 +539,7 @@ namespace Normevex.CoreDisplay.DataConverters
                     coefficients.Add(-.49656);
                     coefficients.Add(-.076849);
                     break;
-                case WindowingType.Rectangular:
+                case WindowingType.None:
                 default:
                     coefficients.Add(1);
                     break;
@@ -570,7 +570,7 @@ namespace Normevex.CoreDisplay.DataConverters
             
             switch (windowType)
             {
-                case WindowingType.Hann:
+                case WindowingType.Hanning:
                     windowScale = 2;
                     break;
                 case WindowingType.Hamming:
@@ -621,7 +621,7 @@ namespace Normevex.CoreDisplay.DataConverters
             var yProbe = new Probe{Angle = angleB, Direction = directionB};
             probePair = ProbePair.FromProbes(yProbe, xProbe);
             // Returns true when probe A is the preceding probe of the pair.
-            return xProbe.Angle == probePair.Preceeding.Angle && xProbe.Direction == probePair.Preceeding.Direction;
+            return xProbe.Angle == probePair.Preceding.Angle && xProbe.Direction == probePair.Preceding.Direction;
         }
 
         private void AdjustWaveformValues(
@@ -693,7 +693,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 3600,
                 xUnit,
                 xSamples.DataRate,
-                WindowingType.Rectangular,
+                WindowingType.None,
                 400,
                 false,
                 subUnits,

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Normevex.Core;
+using Normevex.Core.Domain.Reports;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
@@ -144,9 +145,9 @@ namespace Normevex.CoreDisplay.DataConverters
 			// State colour is taken at the earlier of the two probes' first sample times, so the
 			// state covers the whole plotted span.
 			DateTime firstiStateTime = probePair.Following.Points.First().TimeValue;
-			if (probePair.Preceeding.Points.First().TimeValue < firstiStateTime)
+			if (probePair.Preceding.Points.First().TimeValue < firstiStateTime)
 			{
-				firstiStateTime = probePair.Preceeding.Points.First().TimeValue;
+				firstiStateTime = probePair.Preceding.Points.First().TimeValue;
 			}
 			var color = PolarCoordinateConverter.GetSampleColorFromState(orderedUserStates, firstiStateTime);
 			iStateAsFolderId = (color.Item1 != 0) ? color.Item1 : iStateAsFolderId;
@@ -158,7 +159,7 @@ namespace Normevex.CoreDisplay.DataConverters
 			// The trace brush is read on the UI thread because it belongs to WPF.
 			UI.Update(() => { defaultColor = trace.Brush; }, string.Empty, DispatcherPriority.Normal);
 			
-			var diff = probePair.Following.Points.First().TimeValue - probePair.Preceeding.Points.First().TimeValue;
+			var diff = probePair.Following.Points.First().TimeValue - probePair.Preceding.Points.First().TimeValue;
 
 			// If the two waveforms start more than 1 ms apart they are not from the same capture,
 			// so the plot is cleared instead of pairing mismatched points.
@@ -170,10 +171,10 @@ namespace Normevex.CoreDisplay.DataConverters
 			{
 				// Stops at the shorter waveform, and once the phase trigger count goes past the
 				// revolution setting; with 2 revolutions, the third trigger ends the loop.
-				for (var sampleCount=0; sampleCount < probePair.Following.Points.Count && sampleCount < probePair.Preceeding.Points.Count && revolutions >= phaseTriggers; sampleCount++)
+				for (var sampleCount=0; sampleCount < probePair.Following.Points.Count && sampleCount < probePair.Preceding.Points.Count && revolutions >= phaseTriggers; sampleCount++)
 				{
 					var mx = probePair.Following.Points[sampleCount];
-					var y = probePair.Preceeding.Points[sampleCount];
+					var y = probePair.Preceding.Points[sampleCount];
 
 					if (mx != null && y != null && !mx.IsWaveformEnd && !mx.IsWaveformStart && !y.IsWaveformStart && !y.IsWaveformEnd)
 					{
@@ -216,7 +217,7 @@ namespace Normevex.CoreDisplay.DataConverters
 				{
 					// Blanks are inserted after the state colours are set so the inserted points
 					// do not go through the state update.
-					samples = blankBright.InsertBlanks(samples, probePair.Following.DataRange, probePair.Preceeding.DataRange, 1024d);
+					samples = blankBright.InsertBlanks(samples, probePair.Following.DataRange, probePair.Preceding.DataRange, 1024d);
 				}
 
 				if (DoPhaseShift)
@@ -234,7 +235,7 @@ namespace Normevex.CoreDisplay.DataConverters
 			// angle; otherwise x comes from the orthogonalized probe pair and y is the raw
 			// preceding value.
 			var x = OffsetByGap ? DataConverterHelpers.CalcHorizontalSample(center.X, xValue.DataValue, probePair.Following.Direction) : probePair.GetOrthogonalizedVector(new Vector(xValue.DataValue, yValue.DataValue)).X;
-			var y = OffsetByGap ? DataConverterHelpers.CalcVerticalSample(center.Y, yValue.DataValue, probePair.Preceeding.Angle) : yValue.DataValue;
+			var y = OffsetByGap ? DataConverterHelpers.CalcVerticalSample(center.Y, yValue.DataValue, probePair.Preceding.Angle) : yValue.DataValue;
 
 			// Points that start a revolution, up to one past the revolution count, get the 9
 			// marker, and only when blanking is on.

@@ -72,7 +72,7 @@ namespace Normevex.CoreDisplay.DataConverters
 				case SubUnits.PeakToPeak:
 					scale = .5;
 					break;
-				case SubUnits.Rms:
+				case SubUnits.RMS:
 					scale = 1.414;
 					break;
 			}

@@ -83,7 +83,7 @@ namespace Normevex.CoreDisplay.DataConverters
                     if (added)
                     {
                         sample.Double = sample.Y;
-                        if (!sample.Status.HasFlag(DataStatus.Ok))
+                        if (!sample.Status.HasFlag(DataStatus.Valid))
                         {
                             sample.IsBlankDot = true;
                             previousWasInvalid = true;

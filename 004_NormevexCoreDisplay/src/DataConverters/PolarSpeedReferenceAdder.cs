@@ -50,7 +50,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 DataSample curSample = samples[i];
                 if (prevSample != null && curSample != null)
                 {
-                    if (prevSample.Status.HasFlag(DataStatus.Speed) && curSample.Status.HasFlag(DataStatus.Speed))
+                    if (prevSample.Status.HasFlag(DataStatus.Valid) && curSample.Status.HasFlag(DataStatus.Valid))
                     {
                         // Speeds are truncated to whole RPM bands; a change of band between
                         // neighbours triggers interpolation.

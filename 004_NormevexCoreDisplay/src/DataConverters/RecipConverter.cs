@@ -433,7 +433,7 @@ namespace Normevex.CoreDisplay.DataConverters
 
                     var recipFrameTypeId = config.TryGetAFProperty("Throw", "FrameTypeProperty", false, Guid.Empty);
 
-                    if (RecipThrowFrameType.Vertical == (RecipThrowFrameType)recipFrameTypeId)
+                    if (RecipThrowFrameType.RecipThrowVertical == (RecipThrowFrameType)recipFrameTypeId)
                     {
                         // Only vertical frames add the weight of the reciprocating parts, as a
                         // constant negative force.

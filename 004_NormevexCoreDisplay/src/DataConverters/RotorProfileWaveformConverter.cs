@@ -135,7 +135,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 return false;
             }
 
-            IsPoleLabelsIncrementing = ((PoleCountDirectionType)poleLabelsDir == PoleCountDirectionType.IncreasingForward);
+            IsPoleLabelsIncrementing = ((PoleCountDirectionType)poleLabelsDir == PoleCountDirectionType.PoleCountIncreasing);
 
             return true;
         }

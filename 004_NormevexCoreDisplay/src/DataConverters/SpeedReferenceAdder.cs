@@ -70,7 +70,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 {
                     continue;
                 }
-                if(current.Status.HasFlag(DataStatus.RealData) && previous.Status.HasFlag(DataStatus.RealData))
+                if(current.Status.HasFlag(DataStatus.Valid) && previous.Status.HasFlag(DataStatus.Valid))
                 {
                     // Truncation to long puts each speed into a bucket of RPMInterval width.
                     // Example: 1234.7 becomes 1234, which is step 123 when the interval is 10.

@@ -24,7 +24,7 @@ namespace Normevex.CoreDisplay.DataConverters
         /// </summary>
         public static bool IsNotOK(IList<TimeSeriesData> series, Trace trace)
         {
-            return series.Where(t => t.AssociatedId == trace.Id).Where(t => !DataReference.IsSpeedReference(t.RelationshipTypeID)).Any(t => ContainsState(t, DataStatus.NotOk));
+            return series.Where(t => t.AssociatedId == trace.Id).Where(t => !DataReference.IsSpeedReference(t.RelationshipTypeID)).Any(t => ContainsState(t, DataStatus.NotOK));
         }
 
         public static bool ContainsState(TimeSeriesData tsd, DataStatus errorState)

@@ -342,7 +342,7 @@ namespace Normevex.CoreDisplay.DataConverters
         {
             // Any status without the Good flag, including 0 from Cleanse, zeroes the value when
             // enabled.
-            if (!sample.Status.HasFlag(DataStatus.Good) && zero_invalid_data)
+            if (!sample.Status.HasFlag(DataStatus.Valid) && zero_invalid_data)
             {
                 sample.Double = 0;
             }

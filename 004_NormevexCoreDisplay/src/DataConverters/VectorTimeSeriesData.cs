@@ -50,7 +50,7 @@ namespace Normevex.CoreDisplay.DataConverters
             {
                 // Valid means each series has at least one OK point, not that the two OK points
                 // fall at the same time.
-                return HasVectorData && AmplitudeData.Points.Any(p => p.IsNotNull() && p.Status.HasFlag(DataStatus.Ok)) && PhaseData.Points.Any(p => p.IsNotNull() && p.Status.HasFlag(DataStatus.Ok));
+                return HasVectorData && AmplitudeData.Points.Any(p => p.IsNotNull() && p.Status.HasFlag(DataStatus.Valid)) && PhaseData.Points.Any(p => p.IsNotNull() && p.Status.HasFlag(DataStatus.Valid));
             }
         }
     }

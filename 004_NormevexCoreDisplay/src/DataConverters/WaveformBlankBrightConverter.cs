@@ -96,7 +96,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 timeSerStates = timeSeriesData.FirstOrDefault(tsd => !(DataReference.IsManyEventReference(tsd.RelationshipTypeID) == false || tsd.Id != stateRelationship.ChildId));
             }
             var eventColorUpdates = timeSerStates?.Points ?? new List<NormevexValue>();
-            var stateEvents = eventColorUpdates.Where(ev => ev.Description is CmsEventRecordView cmcErv && cmcErv.EventType == EventType.StateChange).OrderBy(mv => mv.TimeValue).ToList();
+            var stateEvents = eventColorUpdates.Where(ev => ev.Description is CmsEventRecordView cmcErv && cmcErv.EventType == EventType.UserDefinedState).OrderBy(mv => mv.TimeValue).ToList();
 
             SolidColorBrush defaultColor = null;
             long state_id = 0;

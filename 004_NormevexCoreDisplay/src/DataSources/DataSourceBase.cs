@@ -280,7 +280,7 @@ namespace Normevex.CoreDisplay.DataSources
 				{
 					var index = results.IndexOf(targetNormevexValue);
 					results.Insert(index, null);
-					if (targetNormevexValue.Status == Status.Null)
+					if (targetNormevexValue.Status == (uint)DataStatus.NoData)
 					{
 						// A trailing Null-status point ends the series: everything after the
 						// inserted gap marker at index is dropped, leaving the values up to and
@@ -435,21 +435,21 @@ namespace Normevex.CoreDisplay.DataSources
 			if (attributeValue is IList attributeValueAsList)
 			{
 				foreach (var value in attributeValueAsList.Cast<object>().ToList())
-					attributeValues.Add(new NormevexValue(startRange, Convert.ToDouble(value), GoodBadStatus.Good));
+					attributeValues.Add(new NormevexValue(startRange, Convert.ToDouble(value), (uint)DataStatus.Valid));
 			}
 			else if (attributeValue != null && attributeValue.IsNumeric())
 			{
 				var val = Convert.ToDouble(attributeValue);
-				attributeValues.Add(new NormevexValue(startRange, val, GoodBadStatus.Good));
+				attributeValues.Add(new NormevexValue(startRange, val, (uint)DataStatus.Valid));
 				if (useRange)
 				{
 					// With a range, the constant value is repeated every 30 minutes and then once
 					// at endRange; for example 10:00 to 11:10 gives points at 10:00, 10:30, 11:00
 					// and 11:10.
 					for (var attributeRangeIndex = startRange.AddMinutes(30); attributeRangeIndex < endRange; attributeRangeIndex = attributeRangeIndex.AddMinutes(30))
-						attributeValues.Add(new NormevexValue(attributeRangeIndex, val, GoodBadStatus.Good));
+						attributeValues.Add(new NormevexValue(attributeRangeIndex, val, (uint)DataStatus.Valid));
 
-					attributeValues.Add(new NormevexValue(endRange, val, GoodBadStatus.Good));
+					attributeValues.Add(new NormevexValue(endRange, val, (uint)DataStatus.Valid));
 				}
 			}
 			return attributeValues;
@@ -462,8 +462,8 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				// When there is no state data the first limit applies over the whole span.
 				var limit = limits[0]; // UOS value.
-				attributeValues.Add(new NormevexValue(startRange, limit, GoodBadStatus.Good));
-				attributeValues.Add(new NormevexValue(endRange, limit, GoodBadStatus.Good));
+				attributeValues.Add(new NormevexValue(startRange, limit, (uint)DataStatus.Valid));
+				attributeValues.Add(new NormevexValue(endRange, limit, (uint)DataStatus.Valid));
 				return attributeValues;
 			}
 
@@ -477,7 +477,7 @@ namespace Normevex.CoreDisplay.DataSources
 				// has to lie between 0 and limits.Count - 1.
 				var overallState = Convert.ToInt16(val.DataValue);
 				lastLimit = limits[overallState];
-				var newValue = new NormevexValue(val.TimeValue, lastLimit, GoodBadStatus.Good);
+				var newValue = new NormevexValue(val.TimeValue, lastLimit, (uint)DataStatus.Valid);
 				if (lastValue != null)
 				{
 					// One record for the state (the time we start recording this limit)
@@ -502,7 +502,7 @@ namespace Normevex.CoreDisplay.DataSources
 
 			// The final limit is carried on to endRange so the last state reaches the end of the
 			// window.
-			attributeValues.Add(new NormevexValue(endRange, lastLimit, GoodBadStatus.Good));
+			attributeValues.Add(new NormevexValue(endRange, lastLimit, (uint)DataStatus.Valid));
 			return attributeValues;
 		}
 
@@ -528,14 +528,14 @@ namespace Normevex.CoreDisplay.DataSources
 				// share a conversion unit; otherwise it is used as stored.
 				var value = referenceValueUnit.ConversionUnitId == measurementRefernceDataValueUnit.ConversionUnitId ?
 					referenceValueUnit.ConvertBack(measurementRefernceDataValueUnit.Convert(measurementReferenceData.ManualReferenceValue)) : measurementReferenceData.ManualReferenceValue;
-				normevexValues.Add(new NormevexValue(DateTime.Now, value));
+				normevexValues.Add(new NormevexValue(DateTime.Now, value, (uint)DataStatus.Valid));
 			}
 			else if (!ReferenceDataService.IsReferenceDataApplied(ref assetId, timeSource))
 			{
 				// When reference data is not applied the series becomes one Bad point of 0, which
 				// marks it invalid.
 				normevexValues.Clear();
-				normevexValues.Add(new NormevexValue(DateTime.Now, 0, GoodBadStatus.Bad));
+				normevexValues.Add(new NormevexValue(DateTime.Now, 0, (uint)DataStatus.NotOK));
 			}
 		}
 
@@ -603,7 +603,7 @@ namespace Normevex.CoreDisplay.DataSources
 					if (forceInvalid)
 					{
 						mv.DataValue = 0;
-						mv.Status = GoodBadStatus.Bad;
+						mv.Status = (uint)DataStatus.NotOK;
 					}
 				}
 			}

@@ -84,7 +84,7 @@ namespace Normevex.CoreDisplay.DataSources
 					if (ts?.Item1 != null)
 					{
 						// If the sample-interval source is absent, playback mode is assumed.
-						isPlaybackMode = ts.Item1.GetTime(CacheId.Empty).Item3 != TimeSeriesMode.Live;
+						isPlaybackMode = ts.Item1.GetTime(CacheId.Empty).Item3 != TimeSeriesMode.Running;
 					}
 
 					var algorithm = DataRetrievalAlgorithm.Interpolation;
@@ -181,7 +181,7 @@ namespace Normevex.CoreDisplay.DataSources
 				// Event data is added only when something was collected and the request is not
 				// cancelled. Local time conversion runs after the callback, so subscribers receive
 				// the series before conversion.
-				allItemsList.Append(GetEventData(subscribers, timeService));
+				allItemsList.Append(GetEventData(subscribers, timeService, false));
 				EnqueueCallback(subscribers, allItemsList);
 
 				lock (SubscribersLock)
@@ -307,7 +307,7 @@ namespace Normevex.CoreDisplay.DataSources
 
 				if (tsdToUse != null)
 				{
-					transientRanges = transientDetection.GetTransientRanges(tsdToUse.Points);
+					transientRanges = transientDetection.GetTransientRanges(tsdToUse.Points, 0);
 				}
 				if (transientRanges.Count > 0)
 				{
@@ -582,7 +582,7 @@ namespace Normevex.CoreDisplay.DataSources
 					new TimeAndModeService(timeSource, Provider, ProviderEvents, null, null, null,
 						"TempUserTimeService"))
 			{
-				ttime.SetTimeAndMode(transientRange.Item2, Range<DateTime>.Create(transientRange.Item2, transientRange.Item3));
+				ttime.SetTimeAndMode(transientRange.Item2, Range<DateTime>.Create(transientRange.Item2, transientRange.Item3), TimeSeriesMode.Historical);
 				transientSubscriber.SampleCount = transientRange.Item1 ? inTransientSampleCount : outTransientSampleCount;
 				try
 				{

@@ -280,7 +280,7 @@ namespace Normevex.CoreDisplay.DataSources
 
       var times = timeSource.GetTime(topElement);
       // Only here does the fourth argument vary, set to true in Historic mode.
-      var eventData = EventDataService.GetEventData(eventSubscriber.Elements.Select(e => Guid<IAsset>.FromRaw(e.Id)).ToList(), times.Item2.Start, times.Item2.End, times.Item3 == TimeSeriesMode.Historic, false).Reverse();
+      var eventData = EventDataService.GetEventData(eventSubscriber.Elements.Select(e => Guid<IAsset>.FromRaw(e.Id)).ToList(), times.Item2.Start, times.Item2.End, times.Item3 == TimeSeriesMode.Historical, false).Reverse();
 
       var convertedMeasuredValues = new List<NormevexValue>();
       foreach (var ev in eventData)

@@ -322,7 +322,7 @@ namespace Normevex.CoreDisplay.DataSources
 
                 // Leaving live mode queues every subscriber for removal; because removal is
                 // deferred, the polls below can still run on this same tick.
-                if (tsd != null && tsd.GetTime(CacheId.Empty).Item3 != TimeSeriesMode.Live)
+                if (tsd != null && tsd.GetTime(CacheId.Empty).Item3 != TimeSeriesMode.Running)
                 {
                     subscriberList.Each(UnsubscribeForData);
                     dynamicSubscriberList.Each(UnsubscribeForData);

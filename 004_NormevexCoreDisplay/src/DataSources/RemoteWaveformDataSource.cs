@@ -122,7 +122,7 @@ namespace Normevex.CoreDisplay.DataSources
                     // Outside live mode, such as playback, every subscriber is queued for
                     // unsubscribe, but the request loop below still runs this pass over the list
                     // as it stands.
-                    if (timestampTuple.Item3 != TimeSeriesMode.Live)
+                    if (timestampTuple.Item3 != TimeSeriesMode.Running)
                     {
                         // UnsubscribeForData only queues work on the sequential scheduler, so the
                         // list is not changed during this enumeration.

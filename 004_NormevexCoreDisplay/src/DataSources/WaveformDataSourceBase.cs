@@ -184,7 +184,7 @@ namespace Normevex.CoreDisplay.DataSources
 					List<WaveformDataHelper> waveformHelperList;
 					// Outside live mode, or with a reference, query sizes are clipped to the
 					// stored data length.
-					WaveformRegion region = GetWaveformRegionInformation(range, timeStamp, absoluteSubscriber, forceTimestamps, isRawWaveform, hasReference || time.Item3 != TimeSeriesMode.Live, out waveformHelperList);
+					WaveformRegion region = GetWaveformRegionInformation(range, timeStamp, absoluteSubscriber, forceTimestamps, isRawWaveform, hasReference || time.Item3 != TimeSeriesMode.Running, out waveformHelperList);
 					absoluteEnumerators.Append(GetDataEnumeration(timeStamp, range, waveformHelperList, region, absoluteSubscriber, isRawWaveform).GetEnumerator());
 					int finishedCount = 0;
 					// Absolute batches are interleaved across regions. Each relative enumerator is
@@ -232,7 +232,7 @@ namespace Normevex.CoreDisplay.DataSources
 					currentResults.Append(relativeEnumerator.Current);
 				}
 				DateTime timestamp = absoluteTimeService.GetTime(CacheId.Empty).Item1;
-				currentResults.Append(GetDataValueProvider(subscriber.AssociatedElements, Tuple.Create(timestamp, new Range<DateTime>(timestamp, timestamp), TimeSeriesMode.Live)));
+				currentResults.Append(GetDataValueProvider(subscriber.AssociatedElements, Tuple.Create(timestamp, new Range<DateTime>(timestamp, timestamp), TimeSeriesMode.Running)));
 				EnqueueCallback(subscriber, currentResults);
 			}
 		}

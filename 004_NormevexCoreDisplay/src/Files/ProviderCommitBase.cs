@@ -235,7 +235,7 @@ namespace Normevex.CoreDisplay.Files
                         // Only user-state events are written back. Other event types in the store
                         // are not saved by this path.
                         var events = eventStore.All(new CmsEventRecordView())
-                            .Where(ev => ev.EventType == EventType.UserState)
+                            .Where(ev => ev.EventType == EventType.UserDefinedState)
                             .ToList()
                             .ConvertAll(rd => (Record)rd);
 

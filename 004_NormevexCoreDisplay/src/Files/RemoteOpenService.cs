@@ -178,7 +178,7 @@ namespace Normevex.CoreDisplay.Files
 
                         // Events and reference data are written together in one Events block at
                         // the fixed base time.
-                        writerPeoxy.WriteData(database, CrashFileTypes.Events, outputRecords, FastTrendData.BaseTime, FastTrendData.BaseTime, string.Empty);
+                        writerPeoxy.WriteData(database, CrashFileTypes.Event, outputRecords, FastTrendData.BaseTime, FastTrendData.BaseTime, string.Empty);
 
                         userEventAndReferenceStore.IsDirty = false;
                     }

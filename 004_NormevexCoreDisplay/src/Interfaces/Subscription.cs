@@ -129,8 +129,8 @@ namespace Normevex.CoreDisplay.Interfaces
                 .Where(x => x.TypeId != DataReference.HasAsset)
                 .Select(rel => Task.Run(() =>
                                               {
-                                                  var scaleType = provider.GetPreferred<ScaleType>(rel.ChildId, rel.ChildSource, PreferenceType.Standard)
-                                                                          .FirstOrDefault();
+                                                  var scaleType = (provider.GetPreferred(Guid<IAsset>.FromRaw(rel.ChildId), rel.ChildSource, PreferenceType.Standard) as IList<ScaleType>)
+                                                                          ?.FirstOrDefault();
 
                                                   var unitId = scaleType == null
                                                                    ? ""

@@ -1,6 +1,7 @@
 using Normevex.CoreDisplay.DataSources;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core;
+using Normevex.Core.Domain.Reports;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
@@ -264,8 +265,8 @@ namespace Normevex.CoreDisplay.Services
         {
             // Checks to see if the time base has actually changed enough to need updated
             var timerangeUpdated = (wasTimeRange.Start != isTimeRange.Start) && (wasTimeRange.End != isTimeRange.End);
-            var realtimeBatchUpdated = (wasMode == isMode) && (isMode == TimeSeriesMode.RealTime) && (wasTimeRange.Start != isTimeRange.Start);
-            var timestampUpdated = (isMode != TimeSeriesMode.RealTime) && ((!wasTimeRange.Equals(isTimeRange)) || (wasTimestamp != isTimestamp));
+            var realtimeBatchUpdated = (wasMode == isMode) && (isMode == TimeSeriesMode.Running) && (wasTimeRange.Start != isTimeRange.Start);
+            var timestampUpdated = (isMode != TimeSeriesMode.Running) && ((!wasTimeRange.Equals(isTimeRange)) || (wasTimestamp != isTimestamp));
 
             // If nothing has really changed, exit
             if (!(timerangeUpdated || realtimeBatchUpdated || timestampUpdated || timeId == TimeSources.EditReferenceData))
@@ -277,13 +278,13 @@ namespace Normevex.CoreDisplay.Services
             // Example: in RealTime, a start moving from 10:00 to 10:05 with the same end gives
             // TimeRangeHasChanged. In Batch or TenMinute, a move of either the start or the end is
             // enough.
-            var timebaseChange = (isMode == TimeSeriesMode.RealTime && wasTimeRange.Start != isTimeRange.Start) ||
-                (isMode != TimeSeriesMode.RealTime &&
+            var timebaseChange = (isMode == TimeSeriesMode.Running && wasTimeRange.Start != isTimeRange.Start) ||
+                (isMode != TimeSeriesMode.Running &&
                 (wasTimeRange.Start != isTimeRange.Start || wasTimeRange.End != isTimeRange.End)) ? TimeChanges.TimeRangeHasChanged : TimeChanges.None;
             // The timestamp flag is set only when the mode changed, or when the mode is not
             // RealTime and the timestamp differs. Example: Batch to Batch with 12:00 becoming
             // 12:30 gives TimestampHasChanged; RealTime to RealTime never does.
-            var whichChanged = timebaseChange | ((isMode == TimeSeriesMode.RealTime || wasTimestamp == isTimestamp) && isMode == wasMode ? TimeChanges.None : TimeChanges.TimestampHasChanged); // Default: Nothing is marked changed
+            var whichChanged = timebaseChange | ((isMode == TimeSeriesMode.Running || wasTimestamp == isTimestamp) && isMode == wasMode ? TimeChanges.None : TimeChanges.TimestampHasChanged); // Default: Nothing is marked changed
 
             var dataTimeSources = new List<Tuple<ITimeService, TimeChanges>>();
             // The edit and user passes may remove or replace entries in localSubscribers. That
@@ -385,11 +386,11 @@ namespace Normevex.CoreDisplay.Services
             var wasRealTime = false;
             switch (wasMode)
             {
-                case TimeSeriesMode.RealTime:
+                case TimeSeriesMode.Running:
                     wasRealTime = true;
                     UnsubscribeFromUpdates();
                     break;
-                case TimeSeriesMode.Batch:
+                case TimeSeriesMode.Historical:
                     break;
                 case TimeSeriesMode.TenMinute:
                     break;
@@ -398,7 +399,7 @@ namespace Normevex.CoreDisplay.Services
             }
             switch (isMode)
             {
-                case TimeSeriesMode.RealTime:
+                case TimeSeriesMode.Running:
                     var timeChanges = new List<Tuple<ITimeService, TimeChanges>>();
                     foreach (var timeSource in timeSources.ToList())
                     {
@@ -406,7 +407,7 @@ namespace Normevex.CoreDisplay.Services
                     }
                     SubscribeToUpdates(timeChanges);
                     break;
-                case TimeSeriesMode.Batch:
+                case TimeSeriesMode.Historical:
                     if (wasRealTime)
                     {
                         GetSubscriberCopy().Each(s => UpdateSubscriber(s, TimeChanges.TimestampHasChanged | TimeChanges.TimeRangeHasChanged, true));
@@ -911,7 +912,7 @@ namespace Normevex.CoreDisplay.Services
 
             // Fallback when there is no user time source: MinValue for the timestamp and both
             // range ends, in Batch mode.
-            return Tuple.Create(DateTime.MinValue, new Range<DateTime>(DateTime.MinValue, DateTime.MinValue), TimeSeriesMode.Batch);
+            return Tuple.Create(DateTime.MinValue, new Range<DateTime>(DateTime.MinValue, DateTime.MinValue), TimeSeriesMode.Historical);
         }
 
         private void PopulateSubscriberWithElements(IList<SubscriberPreferences> elementSubscriptions, DataSourceSubscriptionInfo subscriber)
@@ -989,7 +990,7 @@ namespace Normevex.CoreDisplay.Services
 
             // In RealTime the subscriber is subscribed for live updates and also receives a
             // history fetch. Other modes get the history fetch only.
-            if (TimeSeriesMode.RealTime == userTimes.Item3)
+            if (TimeSeriesMode.Running == userTimes.Item3)
             {
                 // Subscribe for realtime updates from most recent sample, up to max count
                 SubscribeForDataForOne(subscriber, dataTimeSources);

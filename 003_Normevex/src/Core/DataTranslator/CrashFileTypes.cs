@@ -12,5 +12,11 @@ namespace Normevex.Core.DataTranslator
         FastTrendGroup,
         Folder,
         WaveformFastTrend,
+        None,
+        Launch,
+        CrashRecorderData,
+        Unknown,
+        CEV,
+        UserGenerated,
     }
 }

@@ -163,6 +163,7 @@ namespace Normevex.Core.Domain
         Disconnected = DataLinkFault,
         Processing = Valid | Inactive,
         Overwriting = Valid | NotOK,
+        Nocomp = 268435456,
     }
 
     public enum DataStatusTwo
@@ -473,7 +474,10 @@ namespace Normevex.Core.Domain
 		Global_512_ByteBufferPoolAlmostEmpty  = 2007, 
 		Global_1KB_BufferPoolAlmostEmpty  = 2008, 
 		Global_8KB_BufferPoolAlmostEmpty  = 2009, 
-		Global_128KB_BufferPoolAlmostEmpty = 2010 
+		Global_128KB_BufferPoolAlmostEmpty = 2010,
+		CmsUserEvent,
+		CmsEvent,
+		UserEvent,
 	}
 
 	public enum FaultModes
@@ -716,6 +720,8 @@ namespace Normevex.Core.Domain
 	{
 		Left,
 		Right,
+		Clockwise,
+		Counterclockwise,
 	}
 
 	public enum PPPeakAndRMS
@@ -904,6 +910,9 @@ namespace Normevex.Core.Domain
 		Type,
 		Association,
 		StrongAssociation,
+		Speed,
+		Asset,
+		DocumentFile,
 	}
 
 	public enum RelayDataStatus
@@ -986,6 +995,7 @@ namespace Normevex.Core.Domain
         InBand,
         AlwaysOff,
         UserOff,
+        NotApplicable,
     }
 
     /// <summary>
@@ -1017,7 +1027,8 @@ namespace Normevex.Core.Domain
         PeakToPeak, 
         Peak,
         RMS, 
-        None
+        None,
+        LowSpeedRecip,
     }
 
 	public enum TagType
@@ -1075,7 +1086,28 @@ namespace Normevex.Core.Domain
 		TimeStamp = 67108864, // time service id
 		hiFrequ = 134217728, // time service id
 		TrendService = 268435456, // time service id
-		WaveformService = 536870912, // time service id
+		WaveformService = 536870912, // time service id,
+		A,
+		B,
+		Ext,
+		CompensationChannel,
+		Automatic,
+		Raw,
+		PhaseTriggerWaveformLink,
+		SecondaryTimebase,
+		OnceSpeed,
+		Current,
+		BackEnd,
+		FrontEnd,
+		Stored,
+		Target,
+		Launch,
+		RootCauseAnalysis,
+		SetPoint,
+		ReferenceData1,
+		ReferenceData2,
+		TaggedShotStartTimeItem,
+		TaggedShotEndTimeItem,
 	}
 	
 	public enum TowardsTransducerVoltageChange

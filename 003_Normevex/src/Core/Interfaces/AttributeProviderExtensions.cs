@@ -19,7 +19,7 @@ namespace Normevex.Core.Interfaces
         /// <param name="getRaw"></param>
         /// <param name="dataSource"></param>
         /// <returns></returns>
-        public static T GetAttributeValueOrDefault<T>(this IAttributeProvider provider, in Model.Guid<IAsset> assetId, string attributeString, DateTime timestamp, T defaultValue = default(T),
+        public static T GetAttributeValueOrDefault<T>(this IAttributeProvider provider, in Model.Guid<IAsset> assetId, string attributeString, DateTime timestamp = default, T defaultValue = default(T),
             object uom = null, bool getRaw = false, IBufferedDataRetrieval dataSource = null)
         {
             // The value comes back as an object and is not converted.

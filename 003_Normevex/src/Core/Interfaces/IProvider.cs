@@ -31,8 +31,8 @@ namespace Normevex.Core.Interfaces
         /// Units and a raw value are optional; a data source can be given to read values at the
         /// timestamp.
         /// </summary>
-        object GetAttributeValue(in Guid<IAsset> assetId, string attributeString, DateTime timestamp, object uom = null, bool getRaw = false, IBufferedDataRetrieval dataSource = null);
-        object ResolvePath(IParent owner, string path, string desiredUOM);
+        object GetAttributeValue(in Guid<IAsset> assetId, string attributeString, DateTime timestamp = default, object uom = null, bool getRaw = false, IBufferedDataRetrieval dataSource = null);
+        object ResolvePath(IParent owner, string path, string desiredUOM = null);
         /// <summary>
         /// Returns the path from an ancestor asset to a leaf asset.
         /// </summary>

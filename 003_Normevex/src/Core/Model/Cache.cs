@@ -64,6 +64,14 @@ namespace Normevex.Core.Model
             Store(keyOf(input, name), (TValue)(object)input);
         }
 
+        /// <summary>
+        /// Keeps the value got from the input under the name, replacing any kept one.
+        /// </summary>
+        public void Add(string name, TInput input, Func<TInput, TValue> getter)
+        {
+            Store(keyOf(input, name), getter(input));
+        }
+
         public void Clear()
         {
             lock (sync)

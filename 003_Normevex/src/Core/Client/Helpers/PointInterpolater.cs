@@ -1,5 +1,6 @@
 using System;
 using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
 
 namespace Normevex.Core.Client.Helpers
 {
@@ -29,6 +30,41 @@ namespace Normevex.Core.Client.Helpers
         {
             double span = x2 - x1;
             return span == 0 ? y1 : y1 + (y2 - y1) * (x - x1) / span;
+        }
+
+        /// <summary>
+        /// A copy of previous moved along the line to next by where target lies between
+        /// previousPosition and nextPosition (0 gives previous, 1 gives next); the time, value, Y,
+        /// offset, speed and frequency are interpolated, the rest is previous's.
+        /// </summary>
+        public static DataSample InterpolateSampleByRatio(DataSample previous, DataSample next, double previousPosition, double nextPosition, double target)
+        {
+            double span = nextPosition - previousPosition;
+            return InterpolateSample(previous, next, span == 0 ? 0 : (target - previousPosition) / span);
+        }
+
+        /// <summary>
+        /// The sample at time on the line from previous to next; equal times give previous.
+        /// </summary>
+        public static DataSample InterpolateBaseOnTime(DataSample previous, DataSample next, DateTime time)
+        {
+            double span = (next.DateTime - previous.DateTime).Ticks;
+            return InterpolateSample(previous, next, span == 0 ? 0 : (time - previous.DateTime).Ticks / span);
+        }
+
+        private static DataSample InterpolateSample(DataSample previous, DataSample next, double fraction)
+        {
+            double Along(double a, double b) => a + (b - a) * fraction;
+            var sample = previous.Clone();
+            sample.DateTime = previous.DateTime.AddTicks((long)((next.DateTime - previous.DateTime).Ticks * fraction));
+            sample.Double = Along(previous.Double, next.Double);
+            sample.RawDouble = Along(previous.RawDouble, next.RawDouble);
+            sample.Y = Along(previous.Y, next.Y);
+            sample.RawY = Along(previous.RawY, next.RawY);
+            sample.TimeOffset = Along(previous.TimeOffset, next.TimeOffset);
+            sample.Speed = Along(previous.Speed, next.Speed);
+            sample.Frequency = Along(previous.Frequency, next.Frequency);
+            return sample;
         }
     }
 }

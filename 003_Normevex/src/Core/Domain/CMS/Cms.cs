@@ -16,7 +16,8 @@ namespace Normevex.Core.Domain.CMS
         None,
         Hanning,
         Hamming,
-        Blackman
+        Blackman,
+        BlackmanHarris,
     };
 
     public enum ThreeDCursorTypes
