@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.CoreDisplay.ViewModels;
-using Normevex.CoreDisplay.Asset;
 using Normevex.CoreDisplay.DataConverters;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;

@@ -1,8 +1,5 @@
 using Arction.WPF.LightningChartUltimate;
 using Normevex.Client.CMS.Commands;
-using Normevex.Client.CMS.PlotPlugin;
-using Normevex.Client.CMS.Services;
-using Normevex.Client.CMS.Windows;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;

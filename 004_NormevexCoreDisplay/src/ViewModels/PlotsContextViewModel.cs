@@ -9,7 +9,6 @@ using Normevex.Core.Extensions;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using Normevex.Client.CMS.PlotPlugin;
 
 namespace Normevex.CoreDisplay.ViewModels
 {

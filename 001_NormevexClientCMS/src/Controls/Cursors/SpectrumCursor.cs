@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Normevex.Client.CMS.Controls.Charts;
 using Normevex.Core.Domain.CMS;
 
 namespace Normevex.Client.CMS.Controls.Cursors

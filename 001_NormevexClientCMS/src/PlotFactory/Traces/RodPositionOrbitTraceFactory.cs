@@ -1,5 +1,4 @@
 using Normevex.Client.CMS.DataConverters;
-using Normevex.Client.CMS.Plotting;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
@@ -7,7 +6,6 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Factory.Traces;
 using Scale = Normevex.Core.Domain.CMS.Scale;
-using TraceTypes = Normevex.Core.Domain.CMS.TraceTypes;
 
 namespace Normevex.Client.CMS.PlotFactory.Traces
 {

@@ -1,6 +1,5 @@
 using System;
 using Normevex.Client.CMS.DataConverters;
-using Normevex.Client.CMS.Plotting;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
