@@ -103,6 +103,8 @@ namespace Normevex.Core.Client
 			return false;
 		}
 
+		protected bool Set<T>(ref T variable, T value, System.Linq.Expressions.Expression<Func<T>> property) => Set(ref variable, value, PropertyExtractor.GetPropertyName(property));
+
 		protected bool Set(ref int variable, int value, [CallerMemberName] string propertyName = "")
 		{
 			if (variable != value)

@@ -9,6 +9,7 @@ using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Collection;
 using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;

@@ -38,7 +38,7 @@ namespace Normevex.Core.Collection
             // wrapper.
             builder.Register<ChannelWrapper<IRepositoryService>>(delegate (IComponentContext c)
             {
-                return new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents")), "Repository"), c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents"), c.ResolveNamed<IPoller>("Slow"), "");
+                return new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents")), "Repository"), (IClientEvents)c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents"), c.ResolveNamed<IPoller>("Slow"), "");
             }).Named<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper").As<IChannelWrapper>().SingleInstance();
             builder.Register<RepositoryServiceEvents>(context => new RepositoryServiceEvents()).Named<IRepositoryServiceEvents>("RepositoryEvents").SingleInstance();
             // Each collector creator name is resolved optionally, so a name with no registration
@@ -66,7 +66,7 @@ namespace Normevex.Core.Collection
             Log.AtInfo("CollectionClientModule::Load.  IsServer=False");
             // Migrator reads the backup.met file under the common application data path; the
             // trailing 1, 0 and 3000 are passed through unchanged.
-            builder.Register<RevisionMigratorAdapter>(c => new RevisionMigratorAdapter(c.ResolveKeyed<IStore>(Stores.Present), RepositoryService.CommonApplicationDataPath + @"backup.met", 1, 0, 3000)).As<RevisionMigrator>().SingleInstance();
+            builder.Register<RevisionMigratorAdapter>(c => new RevisionMigratorAdapter(c.ResolveKeyed<IStore>(Stores.Present), RepositoryService.CommonApplicationDataPath + @"backup.met", c.Resolve<IEnumerable<Setpoint.Core.Model.MigrationRules.MigrationRule>>(), 1, 0, 3000)).As<RevisionMigrator>().SingleInstance();
             Log.AtInfo("CollectionClientModule Made");
             base.Load(builder);
             Log.AtInfo("CollectionClientModule::Load.  End");

@@ -16,6 +16,7 @@ namespace Normevex.Core.Collection
     using Normevex.Core.Interfaces;
     using Normevex.Core.Model;
     using Normevex.Core.Repository;
+    using Normevex.Core.Threading;
     using Normevex.Core.Wcf;
     using Normevex.CoreDisplay.ViewModels;
     using System;
@@ -69,7 +70,7 @@ namespace Normevex.Core.Collection
             this.LoadClientServices(builder);
             builder.Register<ChannelWrapper<IRepositoryService>>(delegate (IComponentContext c)
             {
-                return new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents")), "Repository"), c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents"), c.ResolveNamed<IPoller>("Slow"), "");
+                return new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents")), "Repository"), (IClientEvents)c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents"), c.ResolveNamed<IPoller>("Slow"), "");
             }).Named<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper").As<IChannelWrapper>().SingleInstance();
             builder.Register<RepositoryServiceEvents>(context => new RepositoryServiceEvents()).Named<IRepositoryServiceEvents>("RepositoryEvents").SingleInstance();
             builder.Register<ValidationService>(context => new ValidationService(context.ResolveKeyed<IStore>(Stores.Present), ValidationIn.RootDomain)).As<IClientService>().As<IValidationEngine>().SingleInstance();

@@ -51,7 +51,19 @@ namespace Normevex.Core.Domain.CMS
 		MAPPING, 
 		PISERVER,
 		REMOTE_CONFIG,
-		Undefined
+		Undefined,
+
+		// Names the collector's setup screens use for the same destinations.
+		AF = OSIPI,
+		PIImport = OSIPI,
+		XC = CMSFILE,
+		XCView = CMSFILE,
+		File = CMSFILE,
+		Remote = REMOTE,
+		Mapping = MAPPING,
+		NormevexSoft = MAPPING,
+		PI = PISERVER,
+		PITag = PISERVER
 	}
 
 	public enum Default3DViews

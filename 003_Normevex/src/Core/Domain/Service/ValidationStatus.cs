@@ -26,5 +26,12 @@ namespace Normevex.Core.Domain.Service
 
         [DataMember]
         public ValidationResultType ValidationResult { get; set; }
+
+        public bool IsFail => ValidationResult == ValidationResultType.Fail;
+
+        /// <summary>
+        /// A failure of the component as a whole, not of one record.
+        /// </summary>
+        public bool IsComponentFail => IsFail && AssociatedRecordId == Guid.Empty;
     }
 }

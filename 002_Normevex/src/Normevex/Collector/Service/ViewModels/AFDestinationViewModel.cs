@@ -279,7 +279,7 @@ namespace Normevex.Collector.Service.ViewModels
 					records.Add(rackEntry.RackConfig);
 					records.Add(rackEntry.CollectionInfo);
 					records.Add(rackEntry.Destination);
-					store.AddMany(records);
+					Store.AddMany(records);
 				}
 				else
 				{
@@ -316,8 +316,8 @@ namespace Normevex.Collector.Service.ViewModels
 		private RackBackfillConfigurationView CreateDefaultRecord()
 		{
 			Guid newId = Guid.NewGuid();
-			AdapterDatabase afDest = this.store.All(new AdapterDatabase()).FirstOrDefault(dest => dest.DatabaseType == DatabaseType.PIImport);
-			AdapterDatabase piDest = this.store.All(new AdapterDatabase()).FirstOrDefault(dest => dest.DatabaseType == DatabaseType.PITag);
+			AdapterDatabase afDest = this.Store.All(new AdapterDatabase()).FirstOrDefault(dest => dest.DatabaseType == DatabaseType.PIImport);
+			AdapterDatabase piDest = this.Store.All(new AdapterDatabase()).FirstOrDefault(dest => dest.DatabaseType == DatabaseType.PITag);
 			RackBackfillConfigurationView rackEntry
 				= new RackBackfillConfigurationView
 					  {
@@ -381,7 +381,7 @@ namespace Normevex.Collector.Service.ViewModels
 						// PI system, so the dialog opens without a preselected database.
 						afDatabase = piSystem.Databases[afDestination.DatabaseName];
 					}
-					IWin32Window windowForm = UI.MainControl;
+					IWin32Window windowForm = UI.MainControl as IWin32Window;
 					AFDatabase selectedDatabase = null;
 					// The dialog runs through UI.Update with the main window as owner, so it shows
 					// on the UI thread.

@@ -102,7 +102,7 @@ namespace Normevex.Collector.Service.ViewModels
 			records.Add(rackEntry.RackConfig);
 			records.Add(rackEntry.CollectionInfo);
 			records.Add(rackEntry.Destination);
-			store.AddMany(records);
+			Store.AddMany(records);
 		}
 		#endregion
 
@@ -118,7 +118,7 @@ namespace Normevex.Collector.Service.ViewModels
 			Guid newId = Guid.NewGuid();
 			// If no destination of type XCView exists, fileDest1 is null and reading its Id
 			// throws; the caller catches and logs it.
-			AdapterDatabase fileDest1 = this.store.All(new AdapterDatabase()).FirstOrDefault(dest => dest.DatabaseType == DatabaseType.XCView);
+			AdapterDatabase fileDest1 = this.Store.All(new AdapterDatabase()).FirstOrDefault(dest => dest.DatabaseType == DatabaseType.XCView);
 			RackBackfillConfigurationView rackEntry
 				= new RackBackfillConfigurationView
 					  {
