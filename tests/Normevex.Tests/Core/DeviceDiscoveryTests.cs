@@ -125,5 +125,23 @@ namespace Normevex.Tests.Core
             Assert.True(Math.Abs((DateTime.UtcNow - time.TimeStamp).TotalMinutes) < 1);
             Assert.Throws<System.ServiceModel.FaultException<InvalidOperationException>>(() => service.GetStream(Guid.NewGuid(), Resource.Time));
         }
+
+        [Fact]
+        public void OnlyConfigurationFilesActivateTheSimulatorAndDeactivatingSilencesIt()
+        {
+            var service = container.Resolve<IDeviceService>();
+            var devices = container.ResolveKeyed<IStore>(Stores.InMemory);
+            var simulator = WaitFor(() => devices.All(new Device()).FirstOrDefault(d => d.ConnectionType == ConnectionType.Simulator));
+            var file = WriteRackFile(folder, new ModuleInformation { Id = Guid.NewGuid(), Number = 1, SerialNumber = "SN-1" });
+
+            // A recording (.cms) needs playback, which this module was built without.
+            Assert.Throws<InvalidOperationException>(() => service.ActivateSimulator(Path.Combine(folder, "site.cms")));
+            Assert.Throws<NotSupportedException>(() => service.ActivateSimulator(Path.Combine(folder, "rack.txt")));
+
+            Assert.True(service.ActivateSimulator(file));
+            Assert.Single(service.GetStream(simulator.Id, Resource.ManufacturingInformation).ToObjects<ModuleInformation>());
+            service.DeactivateSimulator();
+            Assert.Equal(0, service.GetStream(simulator.Id, Resource.ManufacturingInformation).Length);
+        }
     }
 }
