@@ -74,13 +74,13 @@ namespace Normevex.Core.Client {
                             // Relay registers are matched by slot and relay number only.
                             // Measurement registers also need the measurement index and type to
                             // match.
-                            if (ModbusMapImporter.IsRelayRegister(modbusRegisterRaw)) {
+                            if (ModbusMapHelper.IsRelayRegister(modbusRegisterRaw)) {
                                 // FirstOrDefault returns null when no active relay sits at this
                                 // slot and number. The null view is still passed to the converter.
                                 RelayRecordView relayView = relays.FirstOrDefault(rv =>
                                     rv.Module.SlotNumber == modbusRegisterRaw.Slot &&
                                     rv.Relay.Number == modbusRegisterRaw.Channel);
-                                csvRegister = ModbusMapImporter.ConvertModbusRegisterToCsv(modbusRegisterRaw, relayView);
+                                csvRegister = ModbusMapHelper.ConvertModbusRegisterToCsv(modbusRegisterRaw, relayView);
                             } else {
                                 // Inactive and virtual-channel measurements were filtered out
                                 // above, so a register that points at one gets a null view here.
@@ -89,10 +89,10 @@ namespace Normevex.Core.Client {
                                     mv.Channel.Number == modbusRegisterRaw.Channel &&
                                     mv.Measurement.Index == modbusRegisterRaw.MeasurementIndex &&
                                     mv.Measurement.TypeId == modbusRegisterRaw.MeasurementTypeId);
-                                csvRegister = ModbusMapImporter.ConvertModbusRegisterToCsv(modbusRegisterRaw, measurementView);
+                                csvRegister = ModbusMapHelper.ConvertModbusRegisterToCsv(modbusRegisterRaw, measurementView);
                             }
                             DebugModbusRegister(csvRegister);
-                            RegisterMap.Add(new Tuple<int, int>(ModbusMapImporter.GetModbusSlaveAndAddress(modbusRegisterRaw), modbusRegisterRaw.Bit), csvRegister);
+                            RegisterMap.Add(new Tuple<int, int>(ModbusMapHelper.GetModbusSlaveAndAddress(modbusRegisterRaw), modbusRegisterRaw.Bit), csvRegister);
                         }
                     } catch (Exception ex) {
                         success = false;

@@ -378,5 +378,80 @@ namespace Normevex.Core.Client
         }
 
         #endregion
+
+        #region Csv rows
+
+        /// <summary>
+        /// The row of a relay register; a null view (no active relay there) leaves the slot,
+        /// relay and name blank.
+        /// </summary>
+        public static ModbusCsvRegister ConvertModbusRegisterToCsv(ModbusRegister register, RelayRecordView relayView)
+        {
+            var row = NewRow(register, RegisterDataFormat.Modbus_RelayActive);
+            row.Value = StringTable.Get(ModbusImportValue.Channel_RelayActive.Name());
+            if (relayView.IsNotNull())
+            {
+                row.SlotUI = relayView.Module.SlotNumberUI.ToString();
+                row.ChannelUI = relayView.Relay.NumberUI.ToString();
+                row.MeasurementName = relayView.Relay.Name;
+            }
+            return row;
+        }
+
+        /// <summary>
+        /// The row of a measurement register; value registers carry the unit and limits of the
+        /// measurement (scaled values as 16-bit integers). A null view (no active measurement
+        /// there) leaves those blank.
+        /// </summary>
+        public static ModbusCsvRegister ConvertModbusRegisterToCsv(ModbusRegister register, MeasurementRecordView measurementView)
+        {
+            var isStatus = register.RegisterType == (int)ModbusRegisterType.ModbusRegisterTypeStatus;
+            var isScaled = register.RegisterType == (int)ModbusRegisterType.ModbusRegisterTypeScaledValue || register.RegisterType == (int)ModbusRegisterType.ModbusRegisterTypeCustomScaleValue;
+            var row = NewRow(register, isStatus ? RegisterDataFormat.Modbus_DataValid : isScaled ? RegisterDataFormat.Modbus_UInt16 : RegisterDataFormat.Modbus_Float32);
+            if (measurementView.IsNotNull())
+            {
+                row.SlotUI = measurementView.Module.SlotNumberUI.ToString();
+                row.ChannelUI = measurementView.Channel.ChannelNumberUI.ToString();
+                row.MeasurementName = measurementView.Measurement.Name;
+                row.ChannelName = measurementView.Channel.Name;
+                row.Asset1 = measurementView.Train.IsNotNull() ? measurementView.Train.TagName : string.Empty;
+                row.Asset2 = measurementView.Case.IsNotNull() ? measurementView.Case.TagName : string.Empty;
+                if (!isStatus)
+                {
+                    row.Unit = measurementView.Measurement.Unit.DisplayName;
+                    row.SubUnits = StringTable.Get(measurementView.Measurement.SubUnit.ToString());
+                    row.Minimum = measurementView.Measurement.Minimum.ToString();
+                    row.Maximum = measurementView.Measurement.Maximum.ToString();
+                }
+            }
+            return row;
+        }
+
+        private static ModbusCsvRegister NewRow(ModbusRegister register, RegisterDataFormat format)
+        {
+            var level = (ModbusGroupLevel)register.GroupLevel;
+            var value = ModbusMapExporter.GetModbusValueFromRegisterType(level, (ModbusRegisterType)register.RegisterType, (RegisterSeverity)register.RegisterSeverity, register.StatusMask, register.Slot);
+            return new ModbusCsvRegister
+            {
+                SlaveId = register.SlaveId.ToString(),
+                AddressUI = GetModbusAddress(register).ToString(),
+                BitUI = register.Bit.ToString(),
+                Group = StringTable.Get(level.Name()),
+                Value = StringTable.Get(value.Name()),
+                SlotUI = string.Empty,
+                ChannelUI = string.Empty,
+                MeasurementName = string.Empty,
+                ChannelName = string.Empty,
+                Asset1 = string.Empty,
+                Asset2 = string.Empty,
+                DataFormat = StringTable.Get(format.Name()),
+                Unit = string.Empty,
+                SubUnits = string.Empty,
+                Minimum = string.Empty,
+                Maximum = string.Empty
+            };
+        }
+
+        #endregion
     }
 }
