@@ -124,6 +124,14 @@ namespace Normevex.Tests.Core
             var time = service.GetStream(simulator.Id, Resource.Time).ToObjects<Normevex.Core.Domain.DataRecords.Data>().Single();
             Assert.True(Math.Abs((DateTime.UtcNow - time.TimeStamp).TotalMinutes) < 1);
             Assert.Throws<System.ServiceModel.FaultException<InvalidOperationException>>(() => service.GetStream(Guid.NewGuid(), Resource.Time));
+
+            // A configuration sent to one slot updates and adds that module's records.
+            var renamed = new Module { Id = configured.Id, Name = "Bearing monitor", SlotNumber = 2 };
+            var added = new Module { Id = Guid.NewGuid(), Name = "Speed", SlotNumber = 3 };
+            service.SetStream(new Set { DeviceId = simulator.Id, MessageId = Guid.NewGuid(), Resource = Resource.MainConfig, Slot = 2, Body = new List<Record> { renamed, added }.ToStream() });
+            config = service.GetStream(simulator.Id, Resource.MainConfig).ToObjects();
+            Assert.Equal(new[] { "Bearing monitor", "Speed" }, config.OfType<Module>().Select(m => m.Name).OrderBy(n => n));
+            Assert.Equal(2, config.OfType<ModuleInformation>().Count());
         }
 
         [Fact]

@@ -75,12 +75,21 @@ namespace Normevex.Core.CommunicationDevice
 
         public void Set(Stream stream, Set message, Action<float> progress = null)
         {
-            // A configuration sent to the rack replaces the simulated one; other resources are
-            // taken and dropped.
+            // A configuration sent to the whole rack replaces the simulated one; one sent to a slot
+            // adds and updates that module's records. Other resources are taken and dropped.
             if (message.Resource == Resource.MainConfig || message.Resource == Resource.SafeConfigSend)
             {
                 stream.Position = 0;
-                store.Send(stream);
+                if (message.Slot == 0)
+                {
+                    store.Send(stream);
+                }
+                else
+                {
+                    var records = stream.ToObjects<Record>();
+                    var known = new HashSet<Guid>(store.Retrieve().ToObjects().Select(r => r.Id));
+                    store.Transaction(records.Where(r => !known.Contains(r.Id)).ToList(), records.Where(r => known.Contains(r.Id)).ToList(), new List<Record>());
+                }
             }
 
             progress?.Invoke(100f);
