@@ -71,7 +71,7 @@ namespace Normevex.Core.CommunicationDevice
             }
 
             store.Send(configuration.ToStream());
-            recordingStart = retrieval.GetMinDataTime(CrashFileTypes.FastTrend, new List<CacheId>(), DateTime.MinValue, DateTime.MaxValue);
+            recordingStart = retrieval.GetMinDataTime(CrashFileTypes.FastTrend, MeasurementIds(), DateTime.MinValue, DateTime.MaxValue);
             IsActive = true;
             return true;
         }
@@ -178,14 +178,18 @@ namespace Normevex.Core.CommunicationDevice
             }
 
             var playTime = recordingStart + TimeSpan.FromTicks((now - clockStart).Ticks * Math.Max(1, Speed));
-            var ids = store.All(new Measurement()).Select(m => new CacheId(m.Id, DataReference.HasValue)).ToList();
-            var values = retrieval.GetValue(CrashFileTypes.FastTrend, ids, playTime).Where(v => v.Points.Any()).ToList();
+            var values = retrieval.GetValue(CrashFileTypes.FastTrend, MeasurementIds(), playTime).Where(v => v.Points.Any()).ToList();
             if (values.Count == 0)
             {
                 pauseUntil = now.AddMinutes(pauseTimeMinutes);
             }
 
             return values.Select(v => new Data { Id = v.Id, Value = (float)v.Points.Last().DataValue, Status = v.Points.Last().Status, TimeStamp = now }).ToStream();
+        }
+
+        private List<CacheId> MeasurementIds()
+        {
+            return store.All(new Measurement()).Select(m => new CacheId(m.Id, DataReference.HasValue)).ToList<CacheId>();
         }
 
         #endregion
