@@ -121,6 +121,11 @@ namespace Normevex.Core.Threading
             }
         }
 
+        /// <summary>
+        /// Kept apart from Add, so Add compiles where WPF's Application is absent (Mono).
+        /// </summary>
+        static Dispatcher ApplicationDispatcher() => Application.Current?.Dispatcher;
+
         void Add(Guid id, Action action, ScheduleType type)
         {
             lock (sync)
@@ -137,7 +142,7 @@ namespace Normevex.Core.Threading
                     Task.Factory.StartNew(() => Run(id, action));
                     return;
                 case ScheduleType.Ui:
-                    var uiDispatcher = dispatcher ?? Application.Current?.Dispatcher;
+                    var uiDispatcher = dispatcher ?? ApplicationDispatcher();
                     if (uiDispatcher.IsNull())
                     {
                         Run(id, action);

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Normevex.Core.Client;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.Service;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.Core.Service.Adapter;
+using Setpoint.Core;
+using Normevex.Core.Client.Helpers;
+using Xunit;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.Core
+{
+    /// <summary>
+    /// Rack config validation: the validation service runs the rack validator over the rack
+    /// devices asked for and reports each rack's statuses to its registered client: a rack whose
+    /// address is reached by nobody fails its connection check, an address that is not an IP
+    /// address fails too, and devices other than racks are not counted.
+    /// </summary>
+    public class RackConfigValidationTests
+    {
+        private const string Binding = "<bindings><netTcpBinding><binding name=\"tcpBinding\" openTimeout=\"00:00:05\"><security mode=\"None\"/></binding></netTcpBinding></bindings>";
+
+        private static AssetAttribute Setting(Guid device, string key, object value)
+        {
+            var attribute = new AssetAttribute { Id = Guid.NewGuid(), ParentId = (Guid<IAsset>)device, Key = key };
+            attribute.SetValue(value);
+            return attribute;
+        }
+
+        private static AdapterDeviceRecordView Device(DeviceType type, string address, int port)
+        {
+            var id = Guid.NewGuid();
+            return new AdapterDeviceRecordView
+            {
+                Id = id,
+                Device = new AdapterDevice { Id = id, DeviceTypeEnum = type },
+                DeviceAttributes = new List<AssetAttribute>
+                {
+                    Setting(id, "DeviceIPAddress", address), Setting(id, "DevicePort", port), Setting(id, "IsRemoteDataSupported", true),
+                    Setting(id, "AFActive", false), Setting(id, "XCFileActive", false), Setting(id, "PIAlias", "Rack"), Setting(id, "XCFileDatabaseName", "Rack"),
+                },
+            };
+        }
+
+        private static void ValidateRacks()
+        {
+            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Strings));
+            var port = (int)AppDomain.CurrentDomain.GetData("port");
+            var events = new ServiceValidationEvents();
+            var statuses = new List<string>();
+            var done = new ManualResetEventSlim();
+            events.ValidationChangedEvent += list => { lock (statuses) { statuses.AddRange(list.Select(s => s.ComponentName + "|" + s.ValidationResult + "|" + s.ValidationText)); } };
+            events.ValidationCompletedEvent += done.Set;
+            var rack = new RackConfigValidator();
+            var service = new ServiceValidationService(() => events, new IValidate[] { rack, null }, null);
+            service.Register();
+
+            var count = service.ValidateSpecific(new List<string> { rack.Id }, new List<Record>
+            {
+                Device(DeviceType.Vc8000, "127.0.0.1", port), Device(DeviceType.Vc8000, "rack-7", port), Device(DeviceType.Export, "127.0.0.1", port),
+            });
+
+            var completed = done.Wait(TimeSpan.FromSeconds(60));
+            Thread.Sleep(500);
+            lock (statuses)
+            {
+                AppDomain.CurrentDomain.SetData("result", new[] { count.ToString(), completed.ToString() }.Concat(statuses.OrderBy(s => s)).ToArray());
+            }
+        }
+
+        [Fact]
+        public void RacksThatCannotBeReachedOrHaveNoIpAddressFailTheirChecks()
+        {
+            var port = WcfDomain.FreePort();
+
+            var result = (string[])WcfDomain.Run(Binding, ValidateRacks, ("port", port));
+
+            Assert.Equal(new[]
+            {
+                "3", "True",
+                "ValidationRackConfigDeviceTypeNameVc8000 [127.0.0.1 Rack Rack]|Failure|ValidationRackConnected",
+                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Failure|InvalidIPAddress",
+                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Failure|ValidationRackConnected",
+            }, result);
+        }
+    }
+}
