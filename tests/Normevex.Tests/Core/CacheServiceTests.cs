@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.Threading;
+using Autofac;
+using Normevex.Core.Cache;
+using Normevex.Core.Threading;
+using Normevex.Core.Wcf;
+using Xunit;
+
+namespace Normevex.Tests.Core
+{
+    /// <summary>
+    /// Cache service: the cache module hosts the shared cache at its configured endpoint; clients
+    /// set and read values through it and registered clients hear of new and changed values (not
+    /// of equal ones, nor of new ones set without notification).
+    /// </summary>
+    public class CacheServiceTests
+    {
+        private static string Configuration(string address)
+        {
+            return "<bindings><netTcpBinding><binding name=\"Collector\"><security mode=\"None\"/></binding></netTcpBinding></bindings>"
+                + "<behaviors><serviceBehaviors><behavior name=\"\"/></serviceBehaviors></behaviors>"
+                + $"<services><service name=\"Normevex.Core.Cache.CacheService\"><endpoint address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"Collector\" contract=\"Normevex.Core.Cache.ICacheService\"/></service></services>"
+                + $"<client><endpoint name=\"Cache\" address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"Collector\" contract=\"Normevex.Core.Cache.ICacheService\"/></client>";
+        }
+
+        private static void HostCacheAndUseIt()
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new CacheModule());
+            using (var container = builder.Build())
+            {
+                SelfHostingWcfService.Container = container;
+                var host = (SelfHostingWcfService<ICacheService, CacheService>)container.Resolve<IHostedService>();
+                var events = new CacheServiceEvents();
+                var heard = new List<string>();
+                events.CacheChangedEvent += (id, value) => { lock (heard) { heard.Add(id + "=" + value); } };
+                var channel = new ChannelWrapper<ICacheService>(new DuplexChannelFactory<ICacheService>(new InstanceContext(events), "Cache"),
+                    events, new Poller(60000, "Cache heartbeat"));
+                try
+                {
+                    var cache = channel.Get();
+                    cache.Set("Speed", 1500);
+                    cache.Set("Speed", 1500);
+                    cache.Set("Speed", 1800);
+                    cache.SetNotify("Load", 0.5, false);
+                    cache.Set("Mode", "Run");
+                    cache.Remove("Mode");
+                    var read = new[] { cache.Get("Speed"), cache.Get("Load"), cache.Get("Mode") };
+                    Thread.Sleep(1000);
+                    lock (heard)
+                    {
+                        heard.Sort(StringComparer.Ordinal);
+                        AppDomain.CurrentDomain.SetData("result", new[] { host.IsRunning.ToString(), string.Join(",", read), string.Join(",", heard) });
+                    }
+                }
+                finally
+                {
+                    // Under Mono a duplex session channel's Close waits out the full timeout.
+                    ((ICommunicationObject)channel.Get()).Abort();
+                    channel.Release();
+                    host.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void ClientsShareTheHostedCacheAndHearOfNewAndChangedValues()
+        {
+            var address = $"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/Collector/Cache";
+
+            var result = (string[])WcfDomain.Run(Configuration(address), HostCacheAndUseIt);
+
+            Assert.Equal(new[] { "True", "1800,0.5,", "Mode=Run,Speed=1500,Speed=1800" }, result);
+        }
+    }
+}
