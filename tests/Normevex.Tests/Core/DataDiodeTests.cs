@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Setpoint.Core.Model;
+using Setpoint.Core.Service.Adapter.DataDiode;
+using Xunit;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.Core
+{
+    /// <summary>
+    /// Data diode: the sending side writes the rack configuration and batches of rack snapshots
+    /// into a folder per rack; the receiving side reads that folder as if it were the rack: the
+    /// configuration, then the snapshots in sequence order, each batch file once.
+    /// </summary>
+    public class DataDiodeTests : IDisposable
+    {
+        private static readonly DateTime Start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-diode-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        private static SnapshotRecord Snapshot(ulong sequence, Guid pump, double value)
+        {
+            var time = Start.AddSeconds(sequence);
+            return new SnapshotRecord
+            {
+                Id = Guid.NewGuid(), SequenceId = sequence, SnapshotTime = time,
+                SnapshotRecords = new List<Record> { new FastTrendData(pump, new List<NormevexValue> { new NormevexValue(time, value, (uint)DataStatus.Valid) }) },
+            };
+        }
+
+        [Fact]
+        public void TheReceivingSideReadsTheConfigurationAndSnapshotsTheSendingSideWrote()
+        {
+            var root = Path.Combine(folder, "Diode");
+            var pump = Guid.NewGuid();
+            var writer = new DataDiodeBufferedDataWriter(root, "127.0.0.1");
+            writer.Initialize("rack1");
+            writer.WriteConfiguration("rack1", new List<Record> { new Transducer { Id = Guid.NewGuid(), Name = "Probe 8mm", ScaleFactor = 200f } }, Start);
+            writer.WriteData("rack1", new List<SnapshotRecord> { Snapshot(10, pump, 3.0) }, "10");
+            writer.WriteData("rack1", new List<SnapshotRecord> { Snapshot(2, pump, 1.0), Snapshot(3, pump, 2.0) }, "2-3");
+
+            var rack = new DataDiodeFileStreamReader(root, "127.0.0.1", DataDiodeBufferedDataWriter.ConfigurationFileName,
+                DataDiodeBufferedDataWriter.FileExtension, DataDiodeBufferedDataWriter.SnapshotsDirectoryName);
+
+            Assert.Equal("Probe 8mm", Assert.IsType<Transducer>(Assert.Single(rack.GetConfig())).Name);
+            // An empty queue starts reading the folder in the background; the count shows later.
+            Assert.Equal(0, rack.GetBufferedDataCount(Start));
+            Thread.Sleep(2000);
+            Assert.Equal(3, rack.GetBufferedDataCount(Start));
+            var snapshots = rack.GetBufferedData(Start, Start.AddHours(1), 1);
+            Assert.Equal(new ulong[] { 2, 3, 10 }, snapshots.Select(s => s.SequenceId));
+            Assert.Equal(new[] { 1.0, 2.0, 3.0 }, snapshots.SelectMany(s => s.SnapshotRecords).Cast<FastTrendData>().SelectMany(f => f.GetAll()).Select(v => v.DataValue));
+            Assert.Empty(Directory.GetFiles(writer.SnapshotsPath));
+            Assert.Empty(rack.GetBufferedData(Start, Start.AddHours(1), 10));
+        }
+    }
+}
