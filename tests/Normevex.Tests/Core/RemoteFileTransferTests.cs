@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Linq;
+using Normevex.Core.Service;
+using Normevex.Core.Service.Adapter;
+using Normevex.Core.Service.Adapter.File;
+using Xunit;
+
+namespace Normevex.Tests.Core
+{
+    /// <summary>
+    /// Remote file transfer: the remote data server creator opens the data and file-transfer
+    /// hosts for a rack at their configured endpoints; a remote file connector reaches the file
+    /// host there, lists the rack's database files under a folder and fetches a file's content.
+    /// </summary>
+    public class RemoteFileTransferTests
+    {
+        /// <summary>Mono's net.tcp hosts do not share a port, so each host gets its own.</summary>
+        private static string Configuration(int port)
+        {
+            var services = new[]
+            {
+                ("RemoteDataServerProxy", "IRemoteDataServer", "SetpointDataSource"),
+                ("RemoteDataServerProxyForAdapter", "IRemoteDataServer", "SetpointDataSourceAdapter"),
+                ("RemoteFileTransferServerProxy", "IRemoteFileTransfer", "SetpointFileDataSource"),
+                ("RemoteFileTransferServerProxyForAdapter", "IRemoteFileTransfer", "SetpointFileDataSourceAdapter"),
+            };
+            return "<bindings><netTcpBinding><binding name=\"tcpBinding\" maxReceivedMessageSize=\"2147483647\" closeTimeout=\"00:00:01\"><security mode=\"None\"/></binding>"
+                + "<binding name=\"adptLargeMsgBinding\" maxReceivedMessageSize=\"2147483647\" closeTimeout=\"00:00:01\"><security mode=\"None\"/></binding></netTcpBinding></bindings>"
+                + "<behaviors><serviceBehaviors><behavior name=\"\"/></serviceBehaviors></behaviors><services>"
+                + string.Concat(services.Select(s => $"<service name=\"Normevex.Core.Service.Adapter.{s.Item1}\"><endpoint address=\"net.tcp://127.0.0.1:{(s.Item3 == "SetpointFileDataSource" ? port : WcfDomain.FreePort())}/{s.Item3}\" binding=\"netTcpBinding\" bindingConfiguration=\"tcpBinding\" contract=\"Normevex.Core.Interfaces.{s.Item2}\"/></service>"))
+                + "</services>";
+        }
+
+        private static void ServeRackFiles()
+        {
+            var database = (string)AppDomain.CurrentDomain.GetData("database");
+            var port = (int)AppDomain.CurrentDomain.GetData("port");
+            var files = new CategorizeDatabase("remote test");
+            files.Initialize(database, "rack1");
+            var categorization = new RemoteAggregateDatabaseFileCategorization();
+            categorization.AddOrUpdateItem(Guid.NewGuid(), files);
+            // The aggregate parts as the remote data server module wires them (an adapter: no computer name).
+            var reader = new RemoteAggregateReader(string.Empty);
+            var creator = new RemoteDataServerCreator(reader, new RemoteAggregateWriter(), new RemoteAggregateRackEvents(), new RemoteAggregateBufferEvents(),
+                new RemoteAggregateDataTime(), categorization, string.Empty);
+            creator.Create(reader, "Rack1", database);
+            var connector = new RemoteFileConnector();
+            try
+            {
+                var connected = connector.Connect($"net.tcp://127.0.0.1:{port}/SetpointFileDataSource", null, null, null, true);
+                var listed = connector.FileTransferProxy.GetFileList("rack1\\ev").ToList();
+                var content = new StreamReader(connector.FileTransferProxy.GetFile("rack1\\notes.txt").FileContent).ReadToEnd();
+                AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), string.Join(",", listed), content });
+            }
+            finally
+            {
+                // Under Mono a duplex session channel's Close waits out the full timeout.
+                ((System.ServiceModel.ICommunicationObject)connector.ConnectionInterface.Get()).Abort();
+                connector.Disconnect();
+                creator.Destroy("rack1");
+            }
+        }
+
+        [Fact]
+        public void AConnectorListsAndFetchesTheRackFilesTheCreatedHostServes()
+        {
+            var database = Path.Combine(Path.GetTempPath(), "nvx-remote-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(database, "ev"));
+            File.WriteAllText(Path.Combine(database, "ev", "00001.evt"), "event");
+            File.WriteAllText(Path.Combine(database, "ev", "00002.evt"), "event");
+            File.WriteAllText(Path.Combine(database, "notes.txt"), "rack one");
+            try
+            {
+                var port = WcfDomain.FreePort();
+                var result = (string[])WcfDomain.Run(Configuration(port), ServeRackFiles, ("database", database), ("port", port));
+
+                Assert.Equal(new[] { "True", "rack1/ev/00001.evt,rack1/ev/00002.evt", "rack one" }, result);
+            }
+            finally
+            {
+                Directory.Delete(database, true);
+            }
+        }
+    }
+}
