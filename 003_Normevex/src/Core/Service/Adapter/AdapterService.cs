@@ -66,8 +66,9 @@ namespace Normevex.Core.Service.Adapter
 
         #region IClientService
         /// <summary>
-        /// Creates the collectors of the stored devices, follows the store's device changes, opens
-        /// the remote servers under the aggregate's name and starts the stale-rack check.
+        /// Creates the collectors of the stored devices (once the store is open), follows the
+        /// store's device changes, opens the remote servers under the aggregate's name and starts
+        /// the stale-rack check.
         /// </summary>
         public void Start()
         {
@@ -79,7 +80,10 @@ namespace Normevex.Core.Service.Adapter
             {
                 serviceEvents.StopEvent += Stop;
             }
-            LoadDevices();
+            if (store.IsOpen)
+            {
+                LoadDevices();
+            }
 
             remoteIdentifier = remoteAggregate.GetName() ?? string.Empty;
             remoteDataServerCreator.Create(remoteAggregate, remoteIdentifier, remoteAggregate.GetStoragePath());
