@@ -11,7 +11,7 @@ namespace Normevex.Core.Interfaces
     /// </summary>
     [ServiceContract(CallbackContract = typeof(IServiceComponentStatusEvents))]
     [KnownAssembly("Normevex.Core.Interfaces.IServiceComponentStatusService")]
-    public interface IServiceComponentStatusService : IService
+    public interface IServiceComponentStatusService : IService, IDeviceStatus
     {
         /// <summary>
         /// Seeds the full status list for one rack; SetStatus then updates entries.

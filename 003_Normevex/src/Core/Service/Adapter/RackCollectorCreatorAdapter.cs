@@ -10,6 +10,7 @@ using Normevex.CoreDisplay.Adapter;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Threading;
 
 namespace Normevex.Core.Service.Adapter
 {
@@ -132,14 +133,14 @@ namespace Normevex.Core.Service.Adapter
 				bool deviceNeedsProtocols = Convert.ToBoolean(device["DeviceNeedsConnectionProtocols"]);
 				if (deviceNeedsProtocols)
 				{
-					// Device types are matched to factory descriptions ignoring case. If no
-					// factory matches, df is null and the Create call below throws.
-					IDeviceFactory df = this.deviceFactoryList.FirstOrDefault(new Func<IDeviceFactory, bool>(factory => { return 0 == string.Compare(factory.Description(), device.Device.DeviceType, true); }));
+					// The device factory makes the rack's channels; without one the Create call
+					// below throws.
+					IDeviceFactory df = this.deviceFactoryList.FirstOrDefault();
 
 					DeviceProtocols protocols = null;
 					string ipAddress = device["DeviceIPAddress"].ToString();
 					int port = Convert.ToInt32(device["DevicePort"]);
-					protocols = df.Create(device.Id, ipAddress, port);
+					protocols = df.CreateVc8k(device.Id, ipAddress, port);
 
 					// A factory that returns no protocols makes the whole Create call throw.
 					if (protocols.IsNull())
@@ -192,8 +193,8 @@ namespace Normevex.Core.Service.Adapter
 
 
 			rackItems.ipAddress = IPAddressTextBox.FormatIPAddress(ipAddress);
-			rackItems.dataCollectionPoller = new Poller(collectionRate, "DataCollection: " + rackItems.ipAddress);
-			rackItems.collectionPoller = new Poller(collectionRate, "Rack: " + rackItems.ipAddress);
+			rackItems.dataCollectionPoller = new DisposablePoller(collectionRate, "DataCollection: " + rackItems.ipAddress);
+			rackItems.collectionPoller = new DisposablePoller(collectionRate, "Rack: " + rackItems.ipAddress);
 			rackItems.collectionPoller.Start();
 			rackItems.dataCollectionPoller.Start();
 
@@ -252,9 +253,9 @@ namespace Normevex.Core.Service.Adapter
 	{
 		public DeviceProtocols deviceProtocols { get; set; }
 
-		public IPoller collectionPoller { get; set; }
+		public IDisposablePoller collectionPoller { get; set; }
 
-		public IPoller dataCollectionPoller { get; set; }
+		public IDisposablePoller dataCollectionPoller { get; set; }
 
 		public string ipAddress { get; set; }
 
