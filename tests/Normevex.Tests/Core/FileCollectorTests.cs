@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autofac;
+using Normevex.Core;
+using Normevex.Core.Collection;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.Service;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Modules;
+using Normevex.Core.Client.Helpers;
+using Setpoint.Core.Model;
+using Xunit;
+using Module = Normevex.Core.Domain.Module;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.Core
+{
+    /// <summary>
+    /// File collection: the "File" creator of the collector's modules builds a collector for each
+    /// active drive of a rack. The hard-disk collector keeps its licence check: a rack whose
+    /// module information grants no licence gets no database on the drive.
+    /// </summary>
+    public class FileCollectorTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-file-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void UnlicensedRackIsConfiguredButNothingIsWrittenToItsDrive()
+        {
+            Directory.CreateDirectory(folder);
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new RackCollectionModule(folder, "Normevex Collector", true));
+            builder.RegisterModule(new RemoteDataServerModule("NVX-TEST"));
+            builder.RegisterModule(new CollectorFileModule(true) { UseSelfContainedSecurityPrincipalManager = true });
+            using (var container = builder.Build())
+            {
+                Assert.IsType<SelfContainedSecurityPrincipalManager>(container.Resolve<ISecurityPrincipalManager>());
+                var creator = container.ResolveNamed<IServiceCollectorCreator>("File");
+                var rack = new ConfiguredRack();
+
+                var collector = Assert.Single(creator.Create(Device(), rack, null, null, null, null));
+                Assert.Equal("HD", collector.Type);
+
+                collector.Configure();
+                Assert.Equal(RackConfigurationState.Configured, ((IComponentStatus)collector).GetStatus().State);
+                Assert.Empty(Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories));
+                collector.Dispose();
+            }
+        }
+
+        private AdapterDeviceRecordView Device()
+        {
+            var settings = new Dictionary<string, object>
+            {
+                { "DeviceIPAddress", "127.0.0.1" },
+                { "HDFileType", "CMS" },
+                { "HDFileActive", true },
+                { "HDCollectionEnabled", true },
+                { "HDFileFolder", folder },
+                { "HDFileDatabaseName", "Rack1" },
+                { "AdaptiveCompressionEnabled", false }
+            };
+            var device = new AdapterDeviceRecordView
+            {
+                Id = Guid.NewGuid(),
+                Device = new AdapterDevice { DeviceTypeEnum = DeviceType.Vc8000 },
+                DeviceAttributes = settings.Keys.Select(key => new AssetAttribute { Key = key }).ToList()
+            };
+            foreach (var setting in settings)
+            {
+                device[setting.Key] = setting.Value;
+            }
+            return device;
+        }
+
+        /// <summary>
+        /// A rack with one channel and a SAM module whose system record enables the hard disk; its
+        /// module information carries no licence.
+        /// </summary>
+        private class ConfiguredRack : ISetpointRackRecord
+        {
+            private readonly List<Record> config;
+
+            public ConfiguredRack()
+            {
+                var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
+                config = new List<Record>
+                {
+                    sam,
+                    new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "Rack1", IsHDEnabled = true },
+                    new ModuleInformation { Id = Guid.NewGuid(), Number = 1 },
+                    new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, IsActive = true, AssetPath = "Rack1/Channel 1" }
+                };
+            }
+
+            public string RackVersion => "1";
+            public IList<EventView> GetEvents() => new List<EventView>();
+            public IList<Record> GetConfig() => config.ToList();
+            public IList<SnapshotRecord> GetBufferedData(DateTime fromTime, DateTime toTime, int maxCount) => new List<SnapshotRecord>();
+            public int GetBufferedDataCount(DateTime fromTime) => 0;
+            public void SetSnapshot(IList<Record> dataRecords) { }
+            public void SetStatus(IList<Record> statusRecords) { }
+            public void FlushBuffer(DateTime upToTime) { }
+            public void Register() { }
+            public void HeartBeat() { }
+        }
+    }
+}
