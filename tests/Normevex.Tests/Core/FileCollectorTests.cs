@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Autofac;
 using Normevex.Core;
 using Normevex.Core.Collection;
@@ -51,8 +52,14 @@ namespace Normevex.Tests.Core
                 var collector = Assert.Single(creator.Create(Device(), rack, null, null, null, null));
                 Assert.Equal("HD", collector.Type);
 
-                collector.Configure();
-                Assert.Equal(RackConfigurationState.Configured, ((IComponentStatus)collector).GetStatus().State);
+                // The collector's own state machine configures it from the rack's configuration.
+                var status = (IComponentStatus)collector;
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                while (status.GetStatus().State != RackConfigurationState.Configured && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.Equal(RackConfigurationState.Configured, status.GetStatus().State);
                 Assert.Empty(Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories));
                 collector.Dispose();
             }
