@@ -140,7 +140,7 @@ namespace Normevex.CoreDisplay.DataSources
                     ClearData(staticSubscriptionInfo, timeSources);
 
                     var serverTimeSource = timeSources.FirstOrDefault(ts => ts.Item1.TimeSourceId == TimeSources.EPGServerUtcTime);
-                    DateTime serverTime = provider.GetServerTime();
+                    DateTime serverTime = Provider.GetServerTime();
                     // Without a server time service the query uses a zero-width range at the
                     // provider's server time.
                     Tuple<DateTime, Range<DateTime>, TimeSeriesMode> serverTimeRange = Tuple.Create(serverTime, new Range<DateTime>(serverTime, serverTime), TimeSeriesMode.Poll);
@@ -156,7 +156,7 @@ namespace Normevex.CoreDisplay.DataSources
                     timeSeriesData.Each(tsd => result.Append(tsd));
                     if (result.Count > 0)
                     {
-                        EnqueueCallback(subscriptionInfo, result, false, "CsvDataSource::GetDataForSubscriber");
+                        EnqueueCallback(subscriptionInfo, result);
                     }
                 }
             }
@@ -176,7 +176,7 @@ namespace Normevex.CoreDisplay.DataSources
         public override IEnumerable<IList<TimeSeriesData>> GetData(IList<CacheId> idList, IList<ITimeService> timeSourceList, DataRetrievalAlgorithm algorithm, int maxSamples, CancellationTokenSource cancelToken)
         {
             var timeSource = timeSourceList.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.EPGServerUtcTime);
-            DateTime serverTime = provider.GetServerTime();
+            DateTime serverTime = Provider.GetServerTime();
             Tuple<DateTime, Range<DateTime>, TimeSeriesMode> serverTimeRange = Tuple.Create(serverTime, new Range<DateTime>(serverTime, serverTime), TimeSeriesMode.Poll);
             if (timeSource.IsNotNull())
             {
@@ -225,16 +225,16 @@ namespace Normevex.CoreDisplay.DataSources
 
         private void GetInfo()
         {
-            if (provider.IsNotNull())
+            if (Provider.IsNotNull())
             {
-                foreach (Guid m in provider.GetGuids(Guid.Empty, NormevexAFElementType.Measurement))
+                foreach (Guid m in Provider.GetGuids(Normevex.Core.Model.Guid<IAsset>.Empty, NormevexAFElementType.Measurement))
                 {
-                    string path = provider.GetPath(m, false);
+                    string path = Provider.GetPath(Normevex.Core.Model.Guid<IAsset>.FromRaw(m), false);
                     Normevex.Core.Log.AtDebug("CSV Measurement: " + path + "::" + m);
                 }
-                foreach (Guid w in provider.GetGuids(Guid.Empty, NormevexAFElementType.Waveform))
+                foreach (Guid w in Provider.GetGuids(Normevex.Core.Model.Guid<IAsset>.Empty, NormevexAFElementType.Waveform))
                 {
-                    string path = provider.GetPath(w, false);
+                    string path = Provider.GetPath(Normevex.Core.Model.Guid<IAsset>.FromRaw(w), false);
                     Normevex.Core.Log.AtDebug("CSV Waveform: " + path + "::" + w);
                 }
             }
@@ -271,8 +271,7 @@ namespace Normevex.CoreDisplay.DataSources
                         csv.Configuration.RegisterClassMap<DataCsvReadMap>();
                         csv.Configuration.HasHeaderRecord = true;
                         csv.Configuration.Delimiter = delimiter;
-                        csv.Configuration.TrimFields = true;
-                        csv.Configuration.TrimHeaders = true;
+                        csv.Configuration.TrimOptions = CsvHelper.Configuration.TrimOptions.Trim;
                                                                             
                         try
                         {
@@ -306,7 +305,7 @@ namespace Normevex.CoreDisplay.DataSources
                             // and file name, so the message shown to the user points at the
                             // offending line. Nothing is stored in the buffer for this id in that
                             // case.
-                            throw new DataCsvException_ParsingFailure(csv.Row, file, e);
+                            throw new DataCsvException_ParsingFailure(csv.Context.Row, file, e);
                         }
                     }
                 }

@@ -229,10 +229,10 @@ namespace Normevex.CoreDisplay.DataSources
 
       // When given an attribute, read RackId from its parent element. A null value yields
       // Guid.Empty.
-      if (Provider.IsTypeOf(Provider.GetElement(ref elementId), NormevexAFElementType.Attribute))
-        curElementId = Provider.GetParent(ref elementId);
+      if (Provider.IsTypeOf(Provider.GetElement(in elementId), NormevexAFElementType.Attribute))
+        curElementId = Provider.GetParent(in elementId);
 
-      object value = GetAttributeValue(in curElementId, "RackId", DateTime.Now, null);
+      object value = Provider.GetAttributeValue(in curElementId, "RackId", DateTime.Now, null);
 
       if (value != null)
         rackId = new Guid<IAsset>((Guid)value);
@@ -410,7 +410,7 @@ namespace Normevex.CoreDisplay.DataSources
       // asset id itself.
       if (attributeName != string.Empty && !UseAssetId(attributeName))
       {
-        AssetAttribute attribute = GetAttribute(in assetId, attributeName);
+        AssetAttribute attribute = Provider.GetAttribute(in assetId, attributeName);
         if (attribute != null)
           dataId = attribute.Id;
       }
@@ -451,7 +451,7 @@ namespace Normevex.CoreDisplay.DataSources
         return false;
 
       AssetAttribute attribute = provider.GetAttribute(in assetId, attributeName);
-      return (attribute != null && attribute.Config == AssetAttribute.AFConfig.Default);
+      return (attribute != null && attribute.Config == AssetAttribute.AFConfig.None);
     }
 
     /// <summary>
@@ -512,7 +512,7 @@ namespace Normevex.CoreDisplay.DataSources
       IList<TimeSeriesData> result = new List<TimeSeriesData>();
       // Query with the relationship fields cleared and duplicates removed so each underlying id is
       // fetched once; results are fanned back out to every matching requested id.
-      var idList = applicableIdList.Select((cid) => { return new CacheId(cid.Id, Guid.Empty, cid.Attribute, cid.UnitName, DataReference.HasManyValues); })
+      var idList = applicableIdList.Select((cid) => { return new CacheId(cid.Id, Guid.Empty, cid.Attribute, cid.UnitName, DataReference.HasManyValues, 0); })
         .Distinct()
         .ToList();
 

@@ -486,14 +486,14 @@ namespace Normevex.CoreDisplay.DataSources {
       if (attributeName != string.Empty) {
         var att = provider.GetAttribute(assetId, attributeName);
         if (att != null)
-          return att.Config == AssetAttribute.AFConfig.DVFormula;
+          return att.Config == AssetAttribute.AFConfig.Formula;
       }
 
       return false;
     }
 
     protected int GetQueryHours(in Guid<IAsset> assetId) {
-      var value = Provider.GetAttributeValue(assetId, AtrString.CollectionRate);
+      var value = Provider.GetAttributeValue(assetId, PropertyMap.WaveformPropertyMinimumCollectionRate);
       int rval = 1;
       if (value != null) {
         // Window length is twice the collection rate divided by 60, truncated, with a minimum of

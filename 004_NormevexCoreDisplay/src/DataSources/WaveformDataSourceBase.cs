@@ -232,7 +232,7 @@ namespace Normevex.CoreDisplay.DataSources
 					currentResults.Append(relativeEnumerator.Current);
 				}
 				DateTime timestamp = absoluteTimeService.GetTime(CacheId.Empty).Item1;
-				currentResults.Append(GetDataValueProvider(subscriber.AssociatedElements, Tuple.Create(timestamp, new Range<DateTime>(timestamp, timestamp), TimeSeriesMode.Running)));
+				currentResults.Append(GetDataValueProvider(subscriber.AssociatedElements, Tuple.Create(timestamp, new Range<DateTime>(timestamp, timestamp), TimeSeriesMode.Running), false, true));
 				EnqueueCallback(subscriber, currentResults);
 			}
 		}
@@ -763,7 +763,7 @@ namespace Normevex.CoreDisplay.DataSources
 				queries.Add(new WaveformQuery(waveformHelper, this, queryTimeRange, queryTimestamp, region.Timestamps[region.Timestamps.Count - 1].TimeValue, region.EndTime, isRawWaveform, isDcCoupled));
 				waveformHelper.SentWaveformCount++;
 			}
-			List<TimeSeriesData> queryResults = ((IEnumerable<WaveformQuery>)queries).RunForEach((Func<WaveformQuery, IEnumerable<TimeSeriesData>>)((WaveformQuery q) => q.Get()), false, new ParallelOptions
+			List<TimeSeriesData> queryResults = ((IEnumerable<WaveformQuery>)queries).RunForEach((Func<WaveformQuery, IEnumerable<TimeSeriesData>>)((WaveformQuery q) => q.Get()), new ParallelOptions
 			{
 				MaxDegreeOfParallelism = 2
 			}).ToList();
@@ -945,7 +945,7 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				return new List<TimeSeriesData> { EmptyTimeSeriesData(queryTimeRange, queryTimestamp, waveformHelper.Id) };
 			}
-			waveformHelper.PerformOverlap(contiguousSamples, waveformHelper.PercentOverlap, waveformHelper.WaveformQuerySize, isDcCoupled, isRawWaveform);
+			waveformHelper.PerformOverlap(contiguousSamples, waveformHelper.PercentOverlap, waveformHelper.WaveformQuerySize, isDcCoupled, isRawWaveform, true, waveformHelper.MaxWaveforms);
 			IList<TimeSeriesData> bestWaveform = GetBestWaveform(queryTimeRange, queryTimestamp, dataTimestamp, waveformHelper);
 			if (bestWaveform != null && bestWaveform.Count > 0)
 			{

@@ -465,6 +465,23 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// Drops nulls and keeps a value only when its time or value differs from the one kept
+        /// before it, so a point repeated where two windows meet is kept once.
+        /// </summary>
+        public static IEnumerable<NormevexValue> SequentiallyDistinct(this IEnumerable<NormevexValue> source)
+        {
+            NormevexValue last = null;
+            foreach (var value in source.Where(v => v != null))
+            {
+                if (last == null || last.TimeValue != value.TimeValue || last.DataValue != value.DataValue)
+                {
+                    last = value;
+                    yield return value;
+                }
+            }
+        }
+
+        /// <summary>
         /// The provider is giving back a waveform dynamically out of the BEAST.
         /// REASON: We have to translate the server time values to Client time for the range of the waveform because UI display 
         /// is done in the Client time zone.

@@ -622,7 +622,7 @@ namespace Normevex.CoreDisplay.DataSources
                 var wfStatus = (uint)WaveformSampleStatus.Unreliable;
 
                 // note: add defaulted waveform values as this might be a single block waveform
-                waveformSamples.Each(wfSample => wfStatus.SetFlag(wfSample.Status));
+                waveformSamples.Each(wfSample => wfStatus |= wfSample.Status);
                 var fakeWaveform = waveformSamples.Select(wf => new NormevexValue(wf.TimeValue, wf.DataValue, wfStatus)).ToList();
 
                 waveforms.Add(fakeWaveform);

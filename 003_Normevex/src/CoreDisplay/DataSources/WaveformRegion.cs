@@ -1,6 +1,7 @@
 using Normevex.Core;
 using System;
 using System.Collections.Generic;
+using Normevex.Core.Domain;
 
 namespace Normevex.CoreDisplay.DataSources
 {

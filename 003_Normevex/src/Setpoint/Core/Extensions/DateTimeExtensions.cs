@@ -41,6 +41,14 @@ namespace Setpoint.Core.Extensions
         }
 
         /// <summary>
+        /// Returns the longer of the two specified spans.
+        /// </summary>
+        public static TimeSpan Max(this TimeSpan first, TimeSpan second)
+        {
+            return (first <= second) ? second : first;
+        }
+
+        /// <summary>
         /// Returns the earlier of the two specified values.
         /// </summary>
         /// <param name="second">The second of two DateTime values to compare.</param>
