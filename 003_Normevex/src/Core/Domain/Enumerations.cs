@@ -168,7 +168,10 @@ namespace Normevex.Core.Domain
         Disconnected = DataLinkFault,
         Processing = Valid | Inactive,
         Overwriting = Valid | NotOK,
-        Nocomp = 268435456,
+        /// <summary>
+        /// No compensation could be applied to the value; bit 31, the last free one.
+        /// </summary>
+        Nocomp = int.MinValue,
     }
 
     public enum DataStatusTwo
