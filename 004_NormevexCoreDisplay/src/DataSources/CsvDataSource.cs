@@ -240,6 +240,16 @@ namespace Normevex.CoreDisplay.DataSources
             }
         }
 
+        /// <summary>
+        /// Shows a load failure to the user; kept apart so that loading itself never needs the
+        /// WPF message box type.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShowError(string errorMessage)
+        {
+            System.Windows.MessageBox.Show(errorMessage);
+        }
+
         private void LoadData(Guid id, string filePath)
         {
             try
@@ -315,13 +325,13 @@ namespace Normevex.CoreDisplay.DataSources
                 var errorMessage = e.Message;
                 // Parse errors reach the user as a message box and are not rethrown, so the caller
                 // simply sees no data for this id.
-                System.Windows.MessageBox.Show(errorMessage);
+                ShowError(errorMessage);
             }
             catch(Exception e)
             {
                 var errorMessage = e.Message;
                 e.Log("Unknown exception in CsvDataSource::LoadData");
-                System.Windows.MessageBox.Show(errorMessage);
+                ShowError(errorMessage);
             }
         }
     }

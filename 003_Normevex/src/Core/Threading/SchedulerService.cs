@@ -137,7 +137,7 @@ namespace Normevex.Core.Threading
                     Task.Factory.StartNew(() => Run(id, action));
                     return;
                 case ScheduleType.Ui:
-                    var uiDispatcher = dispatcher ?? Application.Current?.Dispatcher;
+                    var uiDispatcher = dispatcher ?? ApplicationDispatcher();
                     if (uiDispatcher.IsNull())
                     {
                         Run(id, action);
@@ -174,6 +174,16 @@ namespace Normevex.Core.Threading
             }
 
             Task.Factory.StartNew(RunWaiting);
+        }
+
+        /// <summary>
+        /// The running application's dispatcher, looked up apart so that schedules other than Ui
+        /// never load the WPF application type.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static Dispatcher ApplicationDispatcher()
+        {
+            return Application.Current?.Dispatcher;
         }
 
         void RunWaiting()
