@@ -148,9 +148,9 @@ namespace Normevex.Core.Domain
 		MeasurementStatusAlert  = 67108864, // Aggregate of All channels Alert status bit
         MeasurementStatusDanger  = 134217728, // Aggregate of All channels Danger status bit
         /// <summary>
-        /// Bit 28 (268435456) marks a value that is not a fresh sample: an old value
+        /// The one free bit (268435456) marks a value that is not a fresh sample: an old value
         /// carried forward (LastValue), or data that has expired. Callers test Old | Expired as
-        /// one flag, so the names share the bit.
+        /// one flag, so the names share the bit. Bit 31 would be negative in a signed int.
         /// </summary>
         Old = 268435456,
         Expired = Old,
@@ -168,7 +168,10 @@ namespace Normevex.Core.Domain
         Disconnected = DataLinkFault,
         Processing = Valid | Inactive,
         Overwriting = Valid | NotOK,
-        Nocomp = int.MinValue, // bit 31: no compensation sample
+        /// <summary>
+        /// No compensation could be applied to the value; bit 31, the last free one.
+        /// </summary>
+        Nocomp = int.MinValue,
     }
 
     public enum DataStatusTwo
