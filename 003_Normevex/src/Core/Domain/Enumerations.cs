@@ -148,9 +148,9 @@ namespace Normevex.Core.Domain
 		MeasurementStatusAlert  = 67108864, // Aggregate of All channels Alert status bit
         MeasurementStatusDanger  = 134217728, // Aggregate of All channels Danger status bit
         /// <summary>
-        /// The one free bit (268435456) marks a value that is not a fresh sample: an old value
+        /// Bit 28 (268435456) marks a value that is not a fresh sample: an old value
         /// carried forward (LastValue), or data that has expired. Callers test Old | Expired as
-        /// one flag, so the names share the bit. Bit 31 would be negative in a signed int.
+        /// one flag, so the names share the bit.
         /// </summary>
         Old = 268435456,
         Expired = Old,
