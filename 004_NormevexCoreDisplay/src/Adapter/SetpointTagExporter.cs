@@ -204,12 +204,13 @@ namespace Normevex.CoreDisplay.Adapter
 
                 // Quoting is switched off, so a tab or newline inside a field would shift columns;
                 // fields are separated only by tabs.
-                CsvConfiguration config =
-                    new CsvConfiguration(CultureInfo.CurrentCulture)
+                var config =
+                    new CsvHelper.Configuration.Configuration
                     {
+                        CultureInfo = CultureInfo.CurrentCulture,
                         HasHeaderRecord = hasHeader,
                         Delimiter = "\t",
-                        ShouldQuote = (args) => false
+                        ShouldQuote = (field, context) => false
                     };
 
                 // Encoding.Unicode writes a UTF-16 LE byte order mark when the file is created.
@@ -221,9 +222,9 @@ namespace Normevex.CoreDisplay.Adapter
                 {
                     // Passing false for leaveOpen lets the CsvWriter close the StreamWriter, which
                     // the using block also disposes.
-                    var csvWriter = new CsvWriter(tagWriter, config, false);
+                    var csvWriter = new CsvWriter(tagWriter, config);
 
-                    csvWriter.Context.RegisterClassMap<SetpointTagInformationWriteMap>();
+                    csvWriter.Configuration.RegisterClassMap<SetpointTagInformationWriteMap>();
                     csvWriter.WriteRecords(exportInformation);
                 }
             }

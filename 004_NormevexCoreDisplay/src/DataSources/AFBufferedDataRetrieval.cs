@@ -74,9 +74,9 @@ namespace Normevex.CoreDisplay.DataSources{
             // request instant is used both as the current time and as a zero-width range.
             ITimeService timeService = new TimeAndModeService(TimeSources.System, afProvider, null, null, null, null, "Temp", null);
             timeService.SetTimeAndMode(sampleTimeUtc, new Range<DateTime>(sampleTimeUtc, sampleTimeUtc),
-                TimeSeriesMode.Raw);
-            // Only Normal and WaveForm are read here; any other file type returns an empty list.
-            if (fileType == CrashFileTypes.Normal)
+                TimeSeriesMode.Historical);
+            // Only FastTrend and Waveform are read here; any other file type returns an empty list.
+            if (fileType == CrashFileTypes.FastTrend)
             {
                 // Requests at most one raw value per id, with a new token source that nobody
                 // cancels.
@@ -93,7 +93,7 @@ namespace Normevex.CoreDisplay.DataSources{
                     }
                 }
             }
-            else if (fileType == CrashFileTypes.WaveForm)
+            else if (fileType == CrashFileTypes.Waveform)
             {
                 var res = wfDataSource.GetData(idList, new List<ITimeService> {timeService},
                     DataRetrievalAlgorithm.Recorded, 1, new CancellationTokenSource());
@@ -115,10 +115,10 @@ namespace Normevex.CoreDisplay.DataSources{
             IList<TimeSeriesData> ret = new List<TimeSeriesData>();
 
             ITimeService timeService = new TimeAndModeService(TimeSources.System, afProvider, null, null, null, null, "Temp", null);
-            timeService.SetTimeAndMode(startTimeUtc, new Range<DateTime>(startTimeUtc, endTimeUtc), TimeSeriesMode.Raw);
+            timeService.SetTimeAndMode(startTimeUtc, new Range<DateTime>(startTimeUtc, endTimeUtc), TimeSeriesMode.Historical);
             // ThreeMinuteAv reads the static source but ignores the caller's algorithm and forces
             // Saturation.
-            if (fileType == CrashFileTypes.Normal || fileType == CrashFileTypes.ThreeMinuteAv)
+            if (fileType == CrashFileTypes.FastTrend || fileType == CrashFileTypes.ThreeMinuteAv)
             {
                 var dataRetrievalAlgorithm = algorithm;
                 if (fileType == CrashFileTypes.ThreeMinuteAv)
@@ -137,7 +137,7 @@ namespace Normevex.CoreDisplay.DataSources{
                     }
                 }
             }
-            else if (fileType == CrashFileTypes.WaveForm)
+            else if (fileType == CrashFileTypes.Waveform)
             {
                 var res = wfDataSource.GetData(idList, new List<ITimeService>() { timeService },
                     algorithm, maxValues, cancelToken);
@@ -158,15 +158,15 @@ namespace Normevex.CoreDisplay.DataSources{
         {
             int ret = 0;
             ITimeService timeService = new TimeAndModeService(TimeSources.System, afProvider, null, null, null, null, "Temp", null);
-            timeService.SetTimeAndMode(startTimeUtc, new Range<DateTime>(startTimeUtc, endTimeUtc), TimeSeriesMode.Raw);
+            timeService.SetTimeAndMode(startTimeUtc, new Range<DateTime>(startTimeUtc, endTimeUtc), TimeSeriesMode.Historical);
 
-            // Any file type other than Normal or WaveForm, ThreeMinuteAv included, gives a count
+            // Any file type other than FastTrend or Waveform, ThreeMinuteAv included, gives a count
             // of zero.
-            if (fileType == CrashFileTypes.Normal)
+            if (fileType == CrashFileTypes.FastTrend)
             {
                 ret = staticDataSource.GetDataCount(id, timeService, new CancellationTokenSource());
             }
-            else if (fileType == CrashFileTypes.WaveForm)
+            else if (fileType == CrashFileTypes.Waveform)
             {
                 ret = wfDataSource.GetDataCount(id, timeService, new CancellationTokenSource());
             }

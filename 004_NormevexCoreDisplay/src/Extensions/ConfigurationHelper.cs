@@ -15,7 +15,7 @@ namespace Normevex.CoreDisplay.Extensions
     /// A measurement is simulated only when its channel exists and has a phase trigger flagged as
     /// simulated; otherwise it returns false.
     /// </summary>
-    public static bool IsSimulated(Measurement meas, IList<Record> configRecords)
+    public static bool IsSimulated(this Measurement meas, IList<Record> configRecords)
     {
       var isSimulated = false;
       var myChannel = configRecords.OfType<Channel>().FirstOrDefault(cr => cr.Id == meas.ChannelId);
@@ -35,7 +35,7 @@ namespace Normevex.CoreDisplay.Extensions
     /// Returns 0 when the channel or its phase trigger is missing, so 0 cannot be told apart from a
     /// real speed of zero.
     /// </summary>
-    public static float GetSimulatedSpeedValue(Measurement meas, IList<Record> configRecords)
+    public static float GetSimulatedSpeedValue(this Measurement meas, IList<Record> configRecords)
     {
       float retVal = 0f;
 
@@ -60,7 +60,7 @@ namespace Normevex.CoreDisplay.Extensions
     /// <summary>
     /// The configRecords argument is not used; only the measurement's unit is checked.
     /// </summary>
-    public static bool IsVoltageMeasurement(Measurement meas, IList<Record> configRecords)
+    public static bool IsVoltageMeasurement(this Measurement meas, IList<Record> configRecords)
     {
       return meas != null && meas.UnitId == Unit.VoltageId;
     }
@@ -105,14 +105,14 @@ namespace Normevex.CoreDisplay.Extensions
       return null;
     }
 
-    public static Measurement GetSpeedReferenceMeasurement(PhaseTrigger ptChannel, IList<Record> configRecords)
+    public static Measurement GetSpeedReferenceMeasurement(this PhaseTrigger ptChannel, IList<Record> configRecords)
     {
       // Only the primary measurement on the trigger's channel counts as the speed reference. A
       // null trigger throws.
       return configRecords.OfType<Measurement>().FirstOrDefault(m => m.ChannelId == ptChannel.ChannelId && m.IsPrimary);
     }
 
-    public static PhaseTrigger GetIsPhaseTrigger(Channel channel, IList<Record> configRecords)
+    public static PhaseTrigger GetIsPhaseTrigger(this Channel channel, IList<Record> configRecords)
     {
       PhaseTrigger retVal = null;
       if (channel != null)
@@ -127,7 +127,7 @@ namespace Normevex.CoreDisplay.Extensions
     /// The lookup uses the measurement's ChannelId, so any measurement on a triggered channel finds
     /// that trigger.
     /// </summary>
-    public static PhaseTrigger GetPhaseTrigger(Measurement speedReferenceMeasurement, IList<Record> configRecords)
+    public static PhaseTrigger GetPhaseTrigger(this Measurement speedReferenceMeasurement, IList<Record> configRecords)
     {
       PhaseTrigger retVal = null;
       if (speedReferenceMeasurement != null)

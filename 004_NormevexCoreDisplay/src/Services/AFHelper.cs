@@ -473,7 +473,7 @@ namespace Normevex.CoreDisplay.Services
                 if (!TemplateIsCompatible(afDatabase, afe.Template, template))
                 {
                     var message = string.Format(RackErrorStatus_SetpointTemplateMismatch.Translate(), afe.Name, afe.Template.Name, template.Name);
-                    ServiceAdapterLogger.ServiceLog("AFHierarchyBuilder", "Check Template", LogAt.Warn, message);
+                    ServiceAdapterLogger.ServiceLog("AFHierarchyBuilder", "Check Template", LogAt.Warning, message);
                     throw new Exception(message);
                 }
             }

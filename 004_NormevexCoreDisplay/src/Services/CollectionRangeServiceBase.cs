@@ -330,6 +330,7 @@ using Normevex.Core.Domain;
 
         public event Action<Guid<IAsset>, Range<DateTime>> CollectionRangeIntervalChangedEvent;
         public event Action<Guid<IAsset>> InitializedEvent;
+        public event Action<Guid<IAsset>, bool> IsCollectingChangedEvent;
 
         public void CollectionRangeIntervalChanged(Guid<IAsset> rackId, Range<DateTime> collectionRange)
         {

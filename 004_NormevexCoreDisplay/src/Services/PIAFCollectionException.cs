@@ -149,7 +149,7 @@ namespace Normevex.CoreDisplay.Services
         /// <summary>
         /// No inner exception is passed, so callers only get the message and status code.
         /// </summary>
-        public SetpointPiConnectionException(PIServer piServer, string message, int statusCode) : base(piServer, message, statusCode, null)
+        public SetpointPiConnectionException(PIServer piServer, string message, int statusCode = 0) : base(piServer, message, statusCode, null)
         {
         }
     }
@@ -160,7 +160,7 @@ namespace Normevex.CoreDisplay.Services
         /// The inner exception is always null here as well, so the cause must be described in
         /// message.
         /// </summary>
-        public SetpointPiException(PIServer piServer, string message, int statusCode) : base(piServer, message, statusCode, null)
+        public SetpointPiException(PIServer piServer, string message, int statusCode = 0) : base(piServer, message, statusCode, null)
         {
         }
     }

@@ -1,3 +1,4 @@
+using Normevex.Core.Domain;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,7 +84,7 @@ namespace Normevex.CoreDisplay.Services
                                 Id = Guid.NewGuid(),
                                 TimeStamp = startData.Timestamp.ToLocalTime(),
                                 Value = (float)startData.ToDouble(),
-                                Status = (uint)PervasiveDataStatus.Good
+                                Status = (uint)DataStatus.Valid
                             };
                         }
                         catch (Exception e)
@@ -101,7 +102,7 @@ namespace Normevex.CoreDisplay.Services
                                 Id = Guid.NewGuid(),
                                 TimeStamp = endData.Timestamp.ToLocalTime(),
                                 Value = (float)endData.ToDouble(),
-                                Status = (uint)PervasiveDataStatus.Good
+                                Status = (uint)DataStatus.Valid
                             };
                         }
                         catch (Exception e)
@@ -119,7 +120,7 @@ namespace Normevex.CoreDisplay.Services
                                 Id = Guid.NewGuid(),
                                 TimeStamp = snapshot.Timestamp.ToLocalTime(),
                                 Value = (float)snapshot.ToDouble(),
-                                Status = (uint)PervasiveDataStatus.Good
+                                Status = (uint)DataStatus.Valid
                             };
                         }
                         catch (Exception e)
@@ -150,7 +151,7 @@ namespace Normevex.CoreDisplay.Services
             return result;
         }
 
-        public bool GetRecordedValues(IList<Tuple<Guid, string, string>> tagList, DateTime startTime, DateTime endTime, IList<AuditDataRecordedItem> recordedData, Action<int, int> progress)
+        public bool GetRecordedValues(IList<Tuple<Normevex.Core.Model.Guid<IAsset>, string, string>> tagList, DateTime startTime, DateTime endTime, IList<AuditDataRecordedItem> recordedData, Action<int, int> progress)
         {
             bool result = false;
             var piPointIdList = new List<Tuple<Guid, PIPoint>>();
@@ -344,7 +345,7 @@ namespace Normevex.CoreDisplay.Services
                                         Id = Guid.NewGuid(),
                                         TimeStamp = value.Timestamp.ToLocalTime(),
                                         Value = (float)value.ToDouble(),
-                                        Status = (uint)PervasiveDataStatus.Good
+                                        Status = (uint)DataStatus.Valid
                                     });
                                 }
                                 catch (Exception e)

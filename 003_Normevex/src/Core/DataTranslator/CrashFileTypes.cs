@@ -12,5 +12,8 @@ namespace Normevex.Core.DataTranslator
         FastTrendGroup,
         Folder,
         WaveformFastTrend,
+        Static,
+        ThreeMinuteAv,
+        ConfigurationData,
     }
 }

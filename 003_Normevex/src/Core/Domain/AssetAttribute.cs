@@ -86,7 +86,8 @@ namespace Normevex.Core.Domain
 			None = 0,
 			PIPoint = 1,
 			Formula = 2,
-			PIPointArray = 3
+			PIPointArray = 3,
+			Runuponce = 4
 		}
 
 		public void SetConfig(string configAsString)

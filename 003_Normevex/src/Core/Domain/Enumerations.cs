@@ -93,7 +93,9 @@ namespace Normevex.Core.Domain
 		Vcm3,
 		Vc6k,
 		Vi6080,
-		BkvCollect
+		BkvCollect,
+		Wireless,
+		Unknown
 	}
 
 	public enum DataLinkStatusType

@@ -53,6 +53,7 @@ namespace Normevex.Core.Interfaces
     {
         event Action<Guid<IAsset>, Range<DateTime>> CollectionRangeIntervalChangedEvent;
         event Action<Guid<IAsset>> InitializedEvent;
+        event Action<Guid<IAsset>, bool> IsCollectingChangedEvent;
     }
     /// <summary>
     /// Lists and deletes events by time range.

@@ -1,3 +1,4 @@
+using Normevex.Core.Threading;
 using Exocortex.DSP;
 using Normevex.Core;
 using Normevex.Core.Client;
@@ -79,7 +80,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
         protected int RetryWaitTimeInMs = 3000; //three seconds
 
         public AFBackFillCollector(Guid rackConfigId, RackConfigurationState initialState, SetpointPiAFManager piAfManager, int pollRate, string name, IBufferedDataRetrieval afDataRetrieval, IAFPIWrapper piWrapper, ICollectionRangeService afCollectionRange, ISetpointRackRecord rackService, ISetpointRackRecordEvents rackEvents, IExceptionDeviationHelper excDevHelper, ITransientDetection transientDetector, ITagResolver resolver = null) :
-            base(rackConfigId, rackService, rackEvents, null, excDevHelper, transientDetector: transientDetector, initialState: initialState, piAfManager: piAfManager, pollRate: pollRate, resolver: resolver, name: name, collectorDisplayName: Strings.AFBackfillCollector)
+            base(rackConfigId, rackService, rackEvents, null, excDevHelper, transHelper: transientDetector, snapshotBufferCount: 0, initialState: initialState, piAfManager: piAfManager, pollRate: pollRate, resolver: resolver, name: name, type: Strings.AFBackfillCollector)
         {
             AFDataConnector = afDataRetrieval;
             AFPiWrapper = piWrapper;
@@ -111,7 +112,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
             if (BackFillPoller.IsNotNull())
             {
-                BackFillPoller.Dispose();
+                BackFillPoller.EndLoop(BackFillStateMachine);
             }
             base.DisposeInner();
         }
@@ -123,7 +124,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 Log.AtInfo("Getting back fill ranges: " + (DataRetrieval.IsNotNull()), Name);
                 if (DataRetrieval.IsNotNull())
                 {
-                    var sourceDataRanges = DataRetrieval.GetFileIntervals(rackId);
+                    var sourceDataRanges = DataRetrieval.GetFileIntervals((Guid<IAsset>)rackId);
                     var sourceUtcRanges = new SortedList<DateTime, Range<DateTime>>();
 
                     sourceDataRanges.Each(rng => 
@@ -135,7 +136,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     );
 
                     //Get the ids of the child components (assets) that exist in this master pi system at the path the rack config is set to monitor
-                    var afServerUuids = Provider.GetGuids(Guid.Empty, NormevexAFElementType.RackAssetType);
+                    var afServerUuids = Provider.GetGuids(Guid<IAsset>.Empty, NormevexAFElementType.RackAssetType);
 
                     // The rack asset is matched on its ConfiguredName attribute, ignoring case. If
                     // nothing matches, Guid.Empty is used.
@@ -153,9 +154,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         });
 
                     //Reset the collection ranges to make sure it is going to query the backfill pi system correctly
-                    AFCollectionRangeService.Reset(AFRackId);
+                    AFCollectionRangeService.Reset((Guid<IAsset>)AFRackId);
 
-                    var destDataRange = AFDataConnector.GetFileIntervals(AFRackId);
+                    var destDataRange = AFDataConnector.GetFileIntervals((Guid<IAsset>)AFRackId);
 
                     var destUtcRanges = new SortedList<DateTime, Range<DateTime>>();
                     destDataRange.Each(rng =>
@@ -220,7 +221,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             }
         }
 
-        protected void RecheckCollectionRange(Guid rackId)
+        protected void RecheckCollectionRange(Guid<IAsset> rackId)
         {
             // Skipped when the connection or the collector has failed, because those states
             // already lead to a restart and a reset here would race it.
@@ -637,14 +638,14 @@ namespace Normevex.CoreDisplay.Adapter.AF
             var hasHeartbeatCacheId = new CacheId(rackRecord.Id, Normevex.Core.Domain.CMS.DataReference.HasHeartbeat);
             var dynTsd = new TimeSeriesData(hasHeartbeatCacheId, curRange.Item1, curRange.Item1.Start) { Points = new List<NormevexValue>() };
 
-            dynTsd.Points.Add(new NormevexValue(curRange.Item1.Start, 1, (uint)NormevexQuality.Online));
-            dynTsd.Points.Add(new NormevexValue(curRange.Item1.End, 1, (uint)NormevexQuality.Online));
+            dynTsd.Points.Add(new NormevexValue(curRange.Item1.Start, 1, (uint)DataStatus.Valid));
+            dynTsd.Points.Add(new NormevexValue(curRange.Item1.End, 1, (uint)DataStatus.Valid));
 
             if (curRange.Item2) //False means this is the last piece of the range
             {//Just to let the pi system know there is no gap in the data
                 // A -1 point 2 ms after the end closes the marker when more data follows, so the
                 // historian does not draw the range on into later times.
-                dynTsd.Points.Add(new NormevexValue(curRange.Item1.End.AddMilliseconds(2), -1, (uint)NormevexQuality.Online));
+                dynTsd.Points.Add(new NormevexValue(curRange.Item1.End.AddMilliseconds(2), -1, (uint)DataStatus.Valid));
             }
 
             var successfulWrite = WriteBackFillData(curRange.Item1, new List<TimeSeriesData>() { dynTsd }, "range data", true);

@@ -29,7 +29,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
         #region Constructors
 
         public AFCollector(Guid rackConfigId, ISetpointRackRecord rackService, ISetpointRackRecordEvents rackServiceEvents, BlockingCollection<Task> collectionQueue, IExceptionDeviationHelper excDevHelper, ITransientDetection transHelper, int snapshotBufferCount, RackConfigurationState initialState, SetpointPiAFManager piAfManager, int pollRate, ITagResolver resolver, string name, string type)
-            : base(rackConfigId, rackService, rackServiceEvents, name, type, initialState, pollRate, excDevHelper, transHelper, false)
+            : base(rackConfigId, rackService, rackServiceEvents, name, type, initialState, StatusDisplayOrder.AF, pollRate, excDevHelper, transHelper, false)
         {
             this.collectionQueue = collectionQueue;
             this.snapshotBufferCount = snapshotBufferCount;
@@ -111,6 +111,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
         public IStore TemplateStore { get; set; }
 
+        public RackCollectionConfiguration RackConfiguration { get; set; }
+
         public IList<Guid> StatusList { get; set; }
 
         public int MaxNumberOfRackSnapshotsToRetrieveAtATime { get; set; }
@@ -124,7 +126,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
         #region Overrides
 
-        protected override bool IsSupportedInner(Guid rackId, AdapterDatabase destination,
+        protected virtual bool IsSupportedInner(Guid rackId, AdapterDatabase destination,
             IList<AdapterDatabase> matchingDestinations)
         {
             return destination.DatabaseType == DatabaseType.AF;
@@ -333,11 +335,11 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 {
                     new TimeSeriesData(new CacheId(RackId, DataReference.ResetValue) {Attribute="Alarm Event Sequence Number"}, Range<DateTime>.Create(now, now), now)
                     {
-                        Points = new List<NormevexValue>() {new NormevexValue(now, 0, (uint)Quality.Good)}
+                        Points = new List<NormevexValue>() {new NormevexValue(now, 0, (uint)DataStatus.Valid)}
                     },
                     new TimeSeriesData(new CacheId(RackId, DataReference.ResetValue) {Attribute="System Event Sequence Number"}, Range<DateTime>.Create(now, now), now)
                     {
-                        Points = new List<NormevexValue>() {new NormevexValue(now, 0, (uint)Quality.Good)}
+                        Points = new List<NormevexValue>() {new NormevexValue(now, 0, (uint)DataStatus.Valid)}
                     }
                 };
                 WriteData(values, true);
@@ -431,7 +433,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             CollectData();
         }
 
-        protected override bool UpdateInner(IList<AdapterDatabase> destinations,
+        protected virtual bool UpdateInner(IList<AdapterDatabase> destinations,
                                             RackCollectionConfiguration rackConfig,
                                             RackJobConfiguration rackCollectionInfo)
         {
@@ -550,7 +552,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         var newTicks = new DateTime(latestSampleInfo.Item2.Ticks + TimeSpan.TicksPerMillisecond, DateTimeKind.Utc);
                         adjustedSamples.Add(new TimeSeriesData(new CacheId(id, DataReference.HasStatus), Range<DateTime>.Create(newTicks, newTicks), newTicks)
                         {
-                            Points = new List<NormevexValue>() { new NormevexValue(newTicks, statusValue, (uint)Quality.Good) }
+                            Points = new List<NormevexValue>() { new NormevexValue(newTicks, statusValue, (uint)DataStatus.Valid) }
                         });
                     }
                 }
@@ -793,7 +795,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // time. Locals are used because ref parameters cannot be captured by a lambda.
             DataProcessors.Each(dp =>
             {
-                var resultRange = dp.ProcessData(currentTime, dataToProcess, compressedValues, uncompressedValues, DisplayName);
+                var resultRange = dp.ProcessData(dataToProcess, compressedValues, uncompressedValues, DisplayName, false);
                 if (resultRange.Start < minTime)
                     minTime = resultRange.Start;
 

@@ -1,3 +1,4 @@
+using Normevex.Core.Domain;
 using System;
 using System.Collections.Generic;
 using System.Linq;

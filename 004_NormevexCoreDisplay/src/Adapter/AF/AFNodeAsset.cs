@@ -38,7 +38,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 // returns null for any type other than ASSET.
                 string assetName = string.Format("{0} - {1}", "Asset".Translate(), assetElement.Name).Trim();
                 bool created = false;
-                asset = AFHelper.CreateAFElement(database, parent, assetName, assetName, template, ref created);
+                asset = AFHelper.CreateAFElement(database, parent, assetName, assetName, template, out created);
             }
 
             return asset;
@@ -98,7 +98,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     }).ToList<OSIsoft.AF.Asset.AFElement>();
 
                 // create PropertyMap in advance, so it is only initialized once and not in the ProcessDiagramElement loop
-                PropertyMap_AF propertyMap = new PropertyMap_AF(cultureInfo);
+                var propertyMap = new Normevex.Core.DataTranslator.PropertyMap(cultureInfo);
 
                 // Update with asset reference element
                 if (18 <= version)

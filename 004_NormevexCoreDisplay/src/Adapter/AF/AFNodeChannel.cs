@@ -294,11 +294,11 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     if (dataStatusElement.Attributes[dataStatusPath].DataReference == null)
                     {
                         AFHelper.SetDataReferenceType(element.Attributes[statusPath], String.Empty, String.Empty, String.Empty);
-                        if (Convert.ToUInt32(DataStatus.DS_UNSET) != Convert.ToUInt32(element.Attributes[statusPath].GetValue().Value))
+                        if (Convert.ToUInt32(DataStatus.NoData) != Convert.ToUInt32(element.Attributes[statusPath].GetValue().Value))
                         {
                             afValues.Add(new AFValue
                             {
-                                Value = Convert.ToUInt32(DataStatus.DS_UNSET),
+                                Value = Convert.ToUInt32(DataStatus.NoData),
                                 Attribute = element.Attributes[statusPath],
                             });
                         }
@@ -393,13 +393,13 @@ namespace Normevex.CoreDisplay.Adapter.AF
             switch (channel.DeviceType)
             {
                 case "Vcm3":
-                    connectorDeviceType = ConnectorDeviceType.VCM3;
+                    connectorDeviceType = ConnectorDeviceType.Vcm3;
                     break;
                 case "Vc6k":
-                    connectorDeviceType = ConnectorDeviceType.VC6K;
+                    connectorDeviceType = ConnectorDeviceType.Vc6k;
                     break;
                 case "Vi6080":
-                    connectorDeviceType = ConnectorDeviceType.VI6080;
+                    connectorDeviceType = ConnectorDeviceType.Vi6080;
                     break;
                 case "Wireless":
                     connectorDeviceType = ConnectorDeviceType.Wireless;

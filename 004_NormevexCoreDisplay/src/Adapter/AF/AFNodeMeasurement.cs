@@ -157,7 +157,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         var alertUnderPath = propertyMap.GetMappedPath("Alert Under", 0);
                         var alertMethodPath = propertyMap.GetMappedPath("Alert Method", 0);
 
-                        if (setpoint.Severity == Severity.Danger)
+                        if (setpoint.Severity == Severity.DangerSeverity)
                         {
                             alertOverPath = propertyMap.GetMappedPath("Danger Over", 0);
                             alertUnderPath = propertyMap.GetMappedPath("Danger Under", 0);
@@ -192,10 +192,10 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         // severities produce an empty path and are skipped.
                         switch (setpoint.Severity)
                         {
-                            case Severity.Danger:
+                            case Severity.DangerSeverity:
                                 path = propertyMap.GetMappedPath("Danger", 0);
                                 break;
-                            case Severity.Alert:
+                            case Severity.AlertSeverity:
                                 path = propertyMap.GetMappedPath("Alert", 0);
                                 break;
                             default:

@@ -1,3 +1,4 @@
+using Normevex.Core.Interfaces;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;

@@ -52,7 +52,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 			{
 				try
 				{
-					Diagnostics.AppendMinMaxAverage(dataType + " Processing Time (s)", Log.It(Msg.Top, dataType + " Overall Snapshot", () =>
+					Diagnostics.AppendMinMaxAverage(dataType + " Processing Time (s)", Log.It(LogAt.Info, dataType + " Overall Snapshot", () =>
 							{
 								// Tasks are created unstarted by the producer and run here on the
 								// consumer thread, so one slow write delays everything behind it.

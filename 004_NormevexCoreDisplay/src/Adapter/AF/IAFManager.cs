@@ -22,7 +22,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
         /// implementation. The spectral band option is off unless requested.
         /// </summary>
         Tuple<Guid<IAsset>, string> Configure(string serverName, string databaseName,
-            AdapterDeviceRecordView deviceConfig,
+            RackCollectionConfiguration deviceConfig,
             IList<Record> configRecordsIn,
             string piServerName,
             string rootPath,
@@ -31,7 +31,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             bool isSpectralBandEnabled = false
             );
         
-        bool IsInitialized(string serverName, string databaseName, string path, AdapterDeviceRecordView deviceConfig);
+        bool IsInitialized(string serverName, string databaseName, string path, RackCollectionConfiguration deviceConfig);
         void SetJobStatus(bool isJobAware, string rackRootName);
         /// <summary>
         /// forceStop defaults to false, so a job is only stopped unconditionally when a caller asks

@@ -167,12 +167,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
 					// The comparison is against the running maximum, so points must arrive in
 					// ascending sequence order; an event that comes after a higher number of its
 					// type is skipped.
-					if (eventRecord.EventType == Resource.Alarms && eventRecord.SequenceNumberLong > networkAlarmEventSequenceNumber)
+					if (eventRecord.EventType == Resource.AlarmEvents && eventRecord.SequenceNumberLong > networkAlarmEventSequenceNumber)
 					{
 						events.Add(eventRecord);
 						networkAlarmEventSequenceNumber = eventRecord.SequenceNumberLong;
 					}
-					else if (eventRecord.EventType == Resource.System && eventRecord.SequenceNumberLong > networkSystemEventSequenceNumber)
+					else if (eventRecord.EventType == Resource.SystemEvents && eventRecord.SequenceNumberLong > networkSystemEventSequenceNumber)
 					{
 						events.Add(eventRecord);
 						networkSystemEventSequenceNumber = eventRecord.SequenceNumberLong;
@@ -212,8 +212,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
 						{
 							// Events of unknown codes are dropped silently; only unmapped sources
 							// are logged.
-							if ((eventRecord.EventType == Resource.Alarms && BaseEventService.IsValidAlarmEventType((int)eventRecord.Event)) ||
-							    (eventRecord.EventType == Resource.System && BaseEventService.IsValidSystemEventType((int)eventRecord.Event)))
+							if ((eventRecord.EventType == Resource.AlarmEvents && BaseEventService.IsValidAlarmEventType((int)eventRecord.Event)) ||
+							    (eventRecord.EventType == Resource.SystemEvents && BaseEventService.IsValidSystemEventType((int)eventRecord.Event)))
 							{
 								var sourceName = "Source Not Found";
 								var uidExists  = false;
@@ -425,7 +425,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 			var piData = dataList.Where(IsPiData).ToList();
 			var afData = dataList.Where(IsAfData).ToList();
 
-			Log.It(Msg.Top, "Write to Pi Server (" + owner + "): " + piData.Sum(tsd => tsd.Points.Count) + " Compressed: " + isDataCompressed + " Replaced: " + toBeReplaced,
+			Log.It(LogAt.Info, "Write to Pi Server (" + owner + "): " + piData.Sum(tsd => tsd.Points.Count) + " Compressed: " + isDataCompressed + " Replaced: " + toBeReplaced,
 				() => { WriteToPiServer(piData, isDataCompressed, toBeReplaced); });
 
 			if (afData.Any())
@@ -440,7 +440,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 					try
 					{
 						piConnectionException = null;
-						Log.It(Msg.Top, "Write to Af Server (" + owner + "): " + afData.Sum(tsd => tsd.Points.Count), () => { WriteToAfDatabase(afData); });
+						Log.It(LogAt.Info, "Write to Af Server (" + owner + "): " + afData.Sum(tsd => tsd.Points.Count), () => { WriteToAfDatabase(afData); });
 					}
 					catch (SetpointPiConnectionException pe)
 					{
@@ -503,7 +503,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 						{
 							retVal.Points = new List <NormevexValue>
 							{
-								new NormevexValue(snapshotValue.Timestamp.ToUniversalTime(), snapshotValue.ToDouble(), (uint)SqlType.Double)
+								new NormevexValue(snapshotValue.Timestamp.ToUniversalTime(), snapshotValue.ToDouble(), (uint)DataStatus.Valid)
 							};
 						}
 						catch (Exception er)
@@ -515,7 +515,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 					{
 						// A value of -1 marks a heartbeat whose snapshot is missing or not good.
 						// If the id or its scalar tag is not mapped, Points are left unset.
-						retVal.Points = new List <NormevexValue> { new NormevexValue(DateTime.UtcNow, -1.0, (uint)SqlType.Double) };
+						retVal.Points = new List <NormevexValue> { new NormevexValue(DateTime.UtcNow, -1.0, (uint)DataStatus.Valid) };
 					}
 				}
 			}

@@ -19,7 +19,7 @@ using Normevex.Core.Extensions;
 using Setpoint.Core.Domain;
 using Machine = Setpoint.Core.Domain.Machine;
 using Normevex.Core.Client.Helpers;
-using Normevex.Core.Services;
+using Normevex.Core.Service;
 using System.ServiceModel;
 
 namespace Normevex.CoreDisplay.Adapter.AF

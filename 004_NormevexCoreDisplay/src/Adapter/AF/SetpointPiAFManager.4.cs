@@ -38,7 +38,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             return e;
         }
 
-        public bool IsInitialized(string serverName, string databaseName, string path, AdapterDeviceRecordView deviceConfig)
+        public bool IsInitialized(string serverName, string databaseName, string path, RackCollectionConfiguration deviceConfig)
         {
             lock (AFLock)
             {

@@ -119,7 +119,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
     }
 
     public Tuple<Guid<IAsset>, string> Configure(string serverName,
-      string databaseName, AdapterDeviceRecordView deviceConfig,
+      string databaseName, RackCollectionConfiguration deviceConfig,
       IList<Record> configRecordsIn, string piServerName, string rootPath,
       string instrumentRootPath, string rackVersion, string rackAlias, bool isSpectralBandEnabled = false)
     {

@@ -47,7 +47,7 @@ namespace Normevex.Core.Client.Helpers
             return pair;
         }
 
-        public static Channel GetPairForThisChannel(Channel channel, IList<Record> configRecords, bool oneWayPairing = true)
+        public static Channel GetPairForThisChannel(this Channel channel, IList<Record> configRecords, bool oneWayPairing = true)
         {
             if (ShouldCheckChannelPairsImplicitly(channel, configRecords))
             {

@@ -68,7 +68,7 @@ namespace Normevex.Core.Client.Helpers
             return waveMeasurement;
         }
 
-        public static Channel GetChannelForMeasurement(Measurement meas, IList<Record> configRecords)
+        public static Channel GetChannelForMeasurement(this Measurement meas, IList<Record> configRecords)
         {
             Channel chan = null;
             if (meas.IsNotNull())
@@ -175,7 +175,7 @@ namespace Normevex.Core.Client.Helpers
             return configRecords.OfType<SystemRecord>().FirstOrDefault(r => r.ModuleId == id);
         }
 
-        public static Measurement GetSpeedReferenceMeasurement(Channel channel, IList<Record> configRecords)
+        public static Measurement GetSpeedReferenceMeasurement(this Channel channel, IList<Record> configRecords)
         {
             Measurement result = null;
             if (channel.IsNotNull())
@@ -232,7 +232,7 @@ namespace Normevex.Core.Client.Helpers
             return pVariable;
         }
 
-        public static Transducer GetTransducer(Channel channel, IList<Record> configRecords)
+        public static Transducer GetTransducer(this Channel channel, IList<Record> configRecords)
         {
             Transducer transducer = null;
             if (channel.IsNotNull())
@@ -286,7 +286,7 @@ namespace Normevex.Core.Client.Helpers
             return null;
         }
 
-        public static MeasurementType GetMeasurementType(Measurement meas)
+        public static MeasurementType GetMeasurementType(this Measurement meas)
         {
             MeasurementType measType = null;
             if (meas.IsNotNull())
@@ -296,7 +296,7 @@ namespace Normevex.Core.Client.Helpers
             return measType;
         }
 
-        public static bool IsSynchronous(Measurement meas)
+        public static bool IsSynchronous(this Measurement meas)
         {
             bool result = false;
             if (meas.IsNotNull())
@@ -1055,7 +1055,7 @@ namespace Normevex.Core.Client.Helpers
             }
         }
 
-        public static bool IsSupportedVirtualChannel(Channel rec)
+        public static bool IsSupportedVirtualChannel(this Channel rec)
         {
             return rec.TypeId == Channel.SimulatedDataChannelType || rec.TypeId == Channel.AdaptedDataChannelType || rec.TypeId == Channel.GenericSimulatedDataChannelType;
         }

@@ -38,6 +38,22 @@ namespace Normevex.Core.Domain.CMS
         Value,
         Status,
         Interestingness,
+        Data,
+        DataStatus,
+        Snapshot,
+        Measurement,
+        MeasurementStatus,
+        Level,
+        CurrentState,
+        RackServiceStatus,
+        ExceptionDeviation,
+        Quality,
+        /// <summary>
+        /// The PI point kinds of PiDataWriter: the scalar value, its status and interestingness.
+        /// </summary>
+        PiScalar = Value,
+        PiStatus = Status,
+        PiInterestingness = Interestingness,
     }
 
 }

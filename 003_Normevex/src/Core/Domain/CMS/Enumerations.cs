@@ -51,7 +51,12 @@ namespace Normevex.Core.Domain.CMS
 		MAPPING, 
 		PISERVER,
 		REMOTE_CONFIG,
-		Undefined
+		Undefined,
+		AF,
+		PI,
+		ArchiveFolder,
+		ArchiveBackFillFileFolder,
+		HDFeatureService
 	}
 
 	public enum Default3DViews

@@ -45,7 +45,12 @@ namespace Normevex.Core.Domain.Service
         Warning = 3,
         NotApplicable = NA,
         Success = Pass,
-        Failure = Fail
+        Failure = Fail,
+        // The names the AF validators use.
+        NotValidated = NA,
+        Valid = Pass,
+        Invalid = Fail,
+        Info = 4
     }
 
 }
@@ -66,6 +71,24 @@ namespace Normevex.Core.Domain.Service
         InError = 16,
         Processing = 32,
         Complete = 64,
-        Partial = 128
+        Partial = 128,
+        // The states the AF collectors report. Collecting, Online, BackFilling and Running are the
+        // data-moving states of the poll loop; OnlineOffline starts a rack that is not collecting
+        // as stopped; the error names are InError.
+        Online = Configured,
+        Collecting = Configured,
+        BackFilling = Partial,
+        Running = Complete,
+        OnlineOffline = Stopped,
+        Error = InError,
+        CollectorError = InError,
+        Removing = 256,
+        Suspended = 512,
+        Suspending = 1024,
+        Unconfigured = 2048,
+        Initializing = 4096,
+        NotConfigured = 8192,
+        ReConfiguring = 16384,
+        DestinationConnectionFailed = 32768
     }
 }

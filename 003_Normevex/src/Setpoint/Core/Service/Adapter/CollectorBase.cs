@@ -18,7 +18,7 @@ namespace Setpoint.Core.Service.Adapter
     /// poll thread applies it, then handles errors, configuring or data processing depending on the
     /// current state.
     /// </summary>
-    public class CollectorBase : IComponentStatus, ICollector
+    public class CollectorBase : IComponentStatus, ICollector, ICollectorEvents
     {
         /// <summary>
         /// Minimum time spent in InError before InnerErrorIsResolved is tried again.
