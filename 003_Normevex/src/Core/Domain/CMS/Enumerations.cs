@@ -52,11 +52,21 @@ namespace Normevex.Core.Domain.CMS
 		PISERVER,
 		REMOTE_CONFIG,
 		Undefined,
-		AF,
-		PI,
 		ArchiveFolder,
 		ArchiveBackFillFileFolder,
-		HDFeatureService
+		HDFeatureService,
+
+		// Names the collector's setup screens use for the same destinations.
+		AF = OSIPI,
+		PIImport = OSIPI,
+		XC = CMSFILE,
+		XCView = CMSFILE,
+		File = CMSFILE,
+		Remote = REMOTE,
+		Mapping = MAPPING,
+		NormevexSoft = MAPPING,
+		PI = PISERVER,
+		PITag = PISERVER
 	}
 
 	public enum Default3DViews
