@@ -7,15 +7,12 @@ namespace Normevex.Client.CMS.Services
     using Normevex.Core;
     using Normevex.Core.Client;
     using Normevex.Core.Client.Helpers;
-    using Normevex.Core.Client.ViewModel;
     using Normevex.Core.DataTranslator;
     using Normevex.Core.Domain;
     using Normevex.Core.Domain.CMS;
-    using Normevex.Core.Domain.Events.External;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
     using Normevex.Core.Model;
-    using Normevex.Core.Profiles;
     using Normevex.CoreDisplay;
     using Normevex.CoreDisplay.Services;
     using NCalc;

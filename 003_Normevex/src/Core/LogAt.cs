@@ -9,5 +9,6 @@ namespace Normevex.Core
         Info,
         Warning,
         Error,
+        None,
     }
 }

@@ -1,3 +1,5 @@
+using Normevex.Core.Domain;
+using Normevex.Core.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -119,12 +121,12 @@ namespace Normevex.CoreDisplay.DataExporters
             // empty list.
             if (exportType != ExportType.AuditData || !isRange) return result;
 
-            IList<Guid> waveformIds = new List<Guid>();
-            IList<Guid> measurementIds = new List<Guid>();
-            IList<Guid> rackIds = new List<Guid>();
+            var waveformIds = new List<Guid<IAsset>>();
+            var measurementIds = new List<Guid<IAsset>>();
+            var rackIds = new List<Guid<IAsset>>();
             // Asset ids are taken from the whole hierarchy under Guid.Empty, not limited to the
             // chosen roots.
-            rackIds.Append(this.Provider.GetGuids(Guid.Empty, NormevexAFElementType.Asset));
+            rackIds.Append(this.Provider.GetGuids(Guid<IAsset>.Empty, NormevexAFElementType.Asset));
 
             rootList.Each(root =>
             {

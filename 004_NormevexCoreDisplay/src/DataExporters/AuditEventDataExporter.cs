@@ -52,7 +52,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     var result = ts.GetTime(CacheId.Empty);
                     // The range is sent as UTC, and at most MaxEventsToQuery values are requested
                     // per id.
-                    var tsdList = ds.GetValues(CrashFileTypes.IEEECOMTRADEAlarm, new List<CacheId> { id }, result.Item2.Start.ToUniversalTime(), result.Item2.End.ToUniversalTime(), this.MaxEventsToQuery, DataRetrievalAlgorithm.Recorded, cancellationToken);
+                    var tsdList = ds.GetValues(CrashFileTypes.Event, new List<CacheId> { id }, result.Item2.Start.ToUniversalTime(), result.Item2.End.ToUniversalTime(), this.MaxEventsToQuery, DataRetrievalAlgorithm.Recorded, cancellationToken);
 
                     foreach (var item in tsdList)
                     {

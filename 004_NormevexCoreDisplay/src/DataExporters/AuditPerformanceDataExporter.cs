@@ -1,3 +1,5 @@
+using Normevex.Core.Domain;
+using Normevex.Core.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using Normevex.Core.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -61,9 +62,9 @@ namespace Normevex.CoreDisplay.DataExporters
             }
 
             var timeService = timeSourceList.FirstOrDefault(
-                ts => ts.TimeSourceId == TimeSources.Time);
+                ts => ts.TimeSourceId == TimeSources.RequestedTime);
 
-            // Without the Time source there is no audit window, so no summary is written.
+            // Without the RequestedTime source there is no audit window, so no summary is written.
             if (timeService.IsNull())
             {
                 return true;
@@ -103,7 +104,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 dbVersion = Provider.GetVersion();
                 // The first node found is taken as the head node. If no node exists, the lookup
                 // uses Guid.Empty.
-                var headNodeId = Provider.GetGuids(Guid.Empty, NormevexAFElementType.Node).FirstOrDefault();
+                var headNodeId = Provider.GetGuids(Guid<IAsset>.Empty, NormevexAFElementType.Node).FirstOrDefault();
                 var adapterVersionObject = Provider.GetAttributeValue(headNodeId, "Version", Provider.GetServerTime());
                 if (adapterVersionObject.IsNotNull())
                 {
@@ -114,7 +115,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 if (12 <= dbVersion)
                 {
                     // handle multiple racks
-                    var allRackIds = Provider.GetGuids(Guid.Empty, NormevexAFElementType.Rack);
+                    var allRackIds = Provider.GetGuids(Guid<IAsset>.Empty, NormevexAFElementType.Rack);
                     foreach (var rackDbId in allRackIds)
                     {
                         // Reset for each rack so that a rack without a version does not inherit

@@ -1,9 +1,12 @@
+using Normevex.Core.Domain;
+using Normevex.Core.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Normevex.Core;
 using Normevex.Core.Client.Helpers;
+using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
@@ -58,7 +61,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     {
                         tsdList.Append(
                             ds.GetValues(
-                                CrashFileTypes.Unknown,
+                                CrashFileTypes.FastTrend,
                                 idRangeList,
                                 times.Item2.Start.ToUniversalTime(),
                                 times.Item2.End.ToUniversalTime(),
@@ -92,7 +95,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     auditTransientItemList.Add(new AuditDataTransientItem
                         {
                             Id = Guid.NewGuid(),
-                            Path = this.Provider.GetPath(tsd.Id, false),
+                            Path = this.Provider.GetPath(Guid<IAsset>.FromRaw(tsd.Id), false),
                             SpeedValues = dataList,
                             TransientDetectionSpeedFastPercent = this.transientService.TransientDetectionSpeedFastPercent,
                                                                 TransientDetectionSpeedMediumLimit = this.transientService.TransientDetectionSpeedMediumLimit,
@@ -128,7 +131,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 return result;
             }
 
-            IList<Guid> waveformIds = new List<Guid>();
+            var waveformIds = new List<Guid<IAsset>>();
 
             rootList.Each(root => waveformIds.Append(this.Provider.GetGuids(root.AssetId, NormevexAFElementType.Waveform)));
 

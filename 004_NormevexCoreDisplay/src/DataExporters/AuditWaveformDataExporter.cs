@@ -1,3 +1,4 @@
+using Normevex.Core.Model;
 using Normevex.CoreDisplay.Adapter.AF;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.Core.Domain;
@@ -22,7 +23,7 @@ using System;
         public float EventsPerMB { get; set; }
 
         public AuditWaveformDataExporter(IProvider provider, IProviderEvents providerEvents, IStore auditStore, IAuditService auditService)
-            : base(provider, providerEvents)
+            : base(provider, providerEvents, null, null, null)
         {
             this.auditStore = auditStore;
             this.auditService = auditService;
@@ -59,7 +60,7 @@ using System;
                 var factoryGatewayChannels = new List<Tuple<Guid, string, string>>();
                 foreach (CacheId cacheId in idRangeList)
                 {
-                    var element = Provider.GetElement(cacheId.Id);
+                    var element = Provider.GetElement(Guid<IAsset>.FromRaw(cacheId.Id));
                     if (element.IsNull())
                         continue;
 
@@ -71,7 +72,7 @@ using System;
                         var rackId = Provider.GetAttributeValue(unit.AssetId, "RackId", Provider.GetServerTime(), null, false, null);
                         if (rackId.IsNotNull())
                         {
-                            var id = (Guid)rackId;
+                            var id = Guid<IAsset>.FromRaw((Guid)rackId);
                             var unitLabelValue = Provider.GetAttributeValue(id, "PI Server Name", Provider.GetServerTime(), null, false, null);
                             if (unitLabelValue.IsNotNull())
                             {
@@ -149,7 +150,7 @@ using System;
                     var waveformValueList = new List<AuditDataRecordedItem>();
                     var idTupleList = new List<Tuple<Guid, string, string>>
                     {
-                        Tuple.Create(element.AssetId, serverUnitName, interestingnessPiPointName)
+                        Tuple.Create((Guid)element.AssetId, serverUnitName, interestingnessPiPointName)
                     };
                     if (this.auditService.GetRecordedValues(idTupleList, start, end, waveformValueList, progress)
                         && waveformValueList.Count == 1)
@@ -173,7 +174,7 @@ using System;
 
                     if (interestingnessPiPointName.IsNotNullOrEmpty())
                     {
-                        factoryGatewayChannels.Add(Tuple.Create(serverId, serverUnitName, interestingnessPiPointName));
+                        factoryGatewayChannels.Add(Tuple.Create((Guid)serverId, serverUnitName, interestingnessPiPointName));
                         Normevex.Core.Log.AtDebug($"Audit Channel: {serverId}, Interestingness: {serverUnitName}\\{interestingnessPiPointName}");
                     }
                     else
@@ -194,7 +195,7 @@ using System;
             {
                 if (isRange)
                 {
-                    IList<Guid> waveformIds = new List<Guid>();
+                    var waveformIds = new List<Guid<IAsset>>();
                     rootList.Each(root =>
                     {
                         // Waveform ids are gathered from every root and then de-duplicated, so a

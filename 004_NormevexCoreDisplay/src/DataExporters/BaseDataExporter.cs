@@ -233,13 +233,13 @@ namespace Normevex.CoreDisplay.DataExporters
         protected virtual IList<string> GetServerNames()
         {
             var result = new List<string>();
-            var servers = Provider.GetElements(Guid.Empty, NormevexAFElementType.PIServer);
+            var servers = Provider.GetElements(Guid<IAsset>.Empty, NormevexAFElementType.PIServer);
             foreach (var server in servers)
             {
                 var name = Provider.GetAttributeValue(server.AssetId, "PI Server Name", Provider.GetServerTime(), null);
                 if (name.IsNotNull())
                     result.Add(name.ToString());
-                else if (server.DBType == DatabaseType.CMSFile)
+                else if (server.DBType == DatabaseType.CMSFILE)
                     result.Add("CMSFile:" + server.Name);
             }
 

@@ -50,7 +50,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     }
 
                     Log.AtDebug(string.Format("Exporter::Exporting config for {0} ({1})",
-                        Provider.GetPath(item.Id), item.Id));
+                        Provider.GetPath(Guid<IAsset>.FromRaw(item.Id)), item.Id));
 
                     // These defaults stay in the record when an attribute is missing, so a missing
                     // value shows up as 0 or an empty string.
@@ -63,7 +63,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     var transducer = string.Empty;
 
                     // Get attributes
-                    var chanNumObject = Provider.GetAttributeValue(item.Id, "Channel Number", 
+                    var chanNumObject = Provider.GetAttributeValue(Guid<IAsset>.FromRaw(item.Id), "Channel Number", 
                         Provider.GetServerTime());
 
                     // Convert.ToInt32 accepts any convertible value. A value that cannot be
@@ -73,7 +73,7 @@ namespace Normevex.CoreDisplay.DataExporters
                         number = Convert.ToInt32(chanNumObject);
                     }
 
-                    var slotNumObject = Provider.GetAttributeValue(item.Id, "Slot Number", 
+                    var slotNumObject = Provider.GetAttributeValue(Guid<IAsset>.FromRaw(item.Id), "Slot Number", 
                         Provider.GetServerTime());
 
                     if (slotNumObject.IsNotNull())
@@ -82,7 +82,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     }
 
                     // Channel Type may be stored as an id or as a name
-                    var channelTypeObject = Provider.GetAttributeValue(item.Id, "Channel Type", 
+                    var channelTypeObject = Provider.GetAttributeValue(Guid<IAsset>.FromRaw(item.Id), "Channel Type", 
                         Provider.GetServerTime());
 
                     if (channelTypeObject.IsNotNull())
@@ -109,7 +109,7 @@ namespace Normevex.CoreDisplay.DataExporters
                         }
                     }
 
-                    var transducerObject = Provider.GetAttributeValue(item.Id, "Transducer", 
+                    var transducerObject = Provider.GetAttributeValue(Guid<IAsset>.FromRaw(item.Id), "Transducer", 
                         Provider.GetServerTime());
 
                     if (transducerObject.IsNotNull())
@@ -118,7 +118,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     }
                     
                     // Get parent element of channel to read attributes about cycle and trigger
-                    var parentObject = Provider.GetElements(item.Id, NormevexAFElementType.Group).FirstOrDefault();
+                    var parentObject = Provider.GetElements(Guid<IAsset>.FromRaw(item.Id), NormevexAFElementType.Group).FirstOrDefault();
 
                     // Without a group, the three group values keep their defaults of 0, 0 and
                     // empty.
@@ -157,8 +157,8 @@ namespace Normevex.CoreDisplay.DataExporters
                     {
                         Id = Guid.NewGuid(),
                         Active = true,
-                        AssetPath = Provider.GetPath(item.Id),
-                        ChannelName = Provider.GetName(item.Id),
+                        AssetPath = Provider.GetPath(Guid<IAsset>.FromRaw(item.Id)),
+                        ChannelName = Provider.GetName(Guid<IAsset>.FromRaw(item.Id)),
                         ChannelNumber = number,
                         ChannelType = channelType,
                         ConfiguredMinimumMinutesForWaveform = minimumRate,

@@ -8,6 +8,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Service;
 using Normevex.CoreDisplay.Interfaces;
@@ -81,7 +82,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     {
                         timeService.SetTimeAndMode(iterationTimes[i],
                                                    Range<DateTime>.Create(iterationTimes[i], iterationTimes[i + 1]),
-                                                   TimeSeriesMode.Current);
+                                                   TimeSeriesMode.Historical);
                         
                             foreach (var cacheId in idRangeList)
                             {
@@ -91,7 +92,7 @@ namespace Normevex.CoreDisplay.DataExporters
                                     // the partial file is never handed to the writer.
                                     return false;
                                 }
-                                Log.AtDebug(string.Format("Exporter::Exporting data for {0} ({1})", Provider.GetPath(cacheId.Id), cacheId.Id));
+                                Log.AtDebug(string.Format("Exporter::Exporting data for {0} ({1})", Provider.GetPath(Guid<IAsset>.FromRaw(cacheId.Id)), cacheId.Id));
                                 // Each id is fetched on its own call, so the header row is written
                                 // once per id for each interval.
                                 ExportInternal(textFile, new List<CacheId> {cacheId}, new List<ITimeService> {timeService}, DataRetrievalAlgorithm.Recorded, progress);
@@ -132,8 +133,8 @@ namespace Normevex.CoreDisplay.DataExporters
             {
                 return result;
             }
-            IList<Guid> measurementIds = new List<Guid>();
-            IList<Guid> waveformIds = new List<Guid>();
+            var measurementIds = new List<Guid<IAsset>>();
+            var waveformIds = new List<Guid<IAsset>>();
             rootList.Each(root =>
             {
                 measurementIds.Append(Provider.GetGuids(root.AssetId, NormevexAFElementType.Measurement));
@@ -175,7 +176,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 var timeSource = timeSourceList.First(ts => ts.TimeSourceId == TimeSources.ProductionTime);
                 var timeData = timeSource.GetTime(CacheId.Empty);
                 // Get the data from the data source
-                var results = dataSource.GetValues(CrashFileTypes.TrendXmlFile, 
+                var results = dataSource.GetValues(CrashFileTypes.FastTrend, 
                                                    cacheIdList, 
                                                    timeData.Item2.Start.ToUniversalTime(), 
                                                    timeData.Item2.End.ToUniversalTime(), 
@@ -190,8 +191,8 @@ namespace Normevex.CoreDisplay.DataExporters
                     {
                         if (first)
                         {
-                            var name = Provider.GetName(d.Id);
-                            var path = Provider.GetPath(d.Id);
+                            var name = Provider.GetName(Guid<IAsset>.FromRaw(d.Id));
+                            var path = Provider.GetPath(Guid<IAsset>.FromRaw(d.Id));
                             // Only the first non-null result set gets a header with id, name and
                             // path.
                             textFile.WriteLine(String.Format("{0}, {1}, {2}", d.Id, name, path));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Normevex.Core;
+using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
@@ -54,7 +55,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 var timeSource = timeSourceList.First(ts => ts.TimeSourceId == TimeSources.ProductionTime);
                 var timeData = timeSource.GetTime(CacheId.Empty);
                 // Get the data from the data source
-                var results = dataSource.GetValues(CrashFileTypes.MpsXmlEvents,
+                var results = dataSource.GetValues(CrashFileTypes.Event,
                                                    idRangeList,
                                                    timeData.Item2.Start.ToUniversalTime(),
                                                    timeData.Item2.End.ToUniversalTime(),

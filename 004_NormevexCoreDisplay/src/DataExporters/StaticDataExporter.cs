@@ -185,11 +185,11 @@ namespace Normevex.CoreDisplay.DataExporters
                     IList<TimeSeriesData> trendData;
                     if (tupDefault.Item2.Start == tupDefault.Item2.End)
                     {
-                        trendData = ds.GetValue(CrashFileTypes.NONE, subsetCachdIdList, tupDefault.Item2.Start.ToUniversalTime());
+                        trendData = ds.GetValue(CrashFileTypes.FastTrend, subsetCachdIdList, tupDefault.Item2.Start.ToUniversalTime());
                     }
                     else
                     {
-                        trendData = ds.GetValues(CrashFileTypes.NONE, subsetCachdIdList,
+                        trendData = ds.GetValues(CrashFileTypes.FastTrend, subsetCachdIdList,
                         tupDefault.Item2.Start.ToUniversalTime(), tupDefault.Item2.End.ToUniversalTime(),
                         Int32.MaxValue, algorithm, new CancellationTokenSource());
                     }
@@ -219,7 +219,7 @@ namespace Normevex.CoreDisplay.DataExporters
         }
 
         /// <summary>
-        /// Collects the Boolean, numeric and DateTime attributes that currently have a value, for
+        /// Collects the Boolean and numeric attributes that currently have a value, for
         /// this node and all its descendants, but only for asset types the property map does not
         /// map.
         /// </summary>
@@ -237,8 +237,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 {
                     foreach (var property in nodeList)
                     {
-                        if (property.DataType == DataType.Boolean || property.DataType == DataType.Numeric
-                            || property.DataType == DataType.DateTime)
+                        if (property.DataType == DataType.Bool || property.IsNumeric)
                         {
                             // Server time is read per property, so each value check uses the
                             // server's current time.
@@ -278,8 +277,8 @@ namespace Normevex.CoreDisplay.DataExporters
                 attributes.Append(GetAttributes(root));
             }
             
-            IList<Guid> waveformIds = new List<Guid>();
-            IList<Guid> measurementIds = new List<Guid>();
+            var waveformIds = new List<Guid<IAsset>>();
+            var measurementIds = new List<Guid<IAsset>>();
 
             rootList.Each(root =>
             {

@@ -5,6 +5,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using Normevex.Core.Service;
 using Normevex.Core.Client;
 using System.Threading;
@@ -35,10 +36,10 @@ namespace Normevex.CoreDisplay.DataExporters
                 return result;
             }
 
-            IList<Guid> rackIds = new List<Guid>();
+            var rackIds = new List<Guid<IAsset>>();
 
             //Get the GUIDs of all the rack elements
-            rackIds.Append(Provider.GetGuids(Guid.Empty, NormevexAFElementType.Rack));
+            rackIds.Append(Provider.GetGuids(Guid<IAsset>.Empty, NormevexAFElementType.Rack));
             rackIds = rackIds.Distinct().ToList();
 
             // Rack status is only exported as ranges, so the single-value list is always empty and

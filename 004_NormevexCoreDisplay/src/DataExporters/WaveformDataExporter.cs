@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Normevex.Core;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
@@ -118,7 +119,7 @@ namespace Normevex.CoreDisplay.DataExporters
                             startTime = iterationEndTime;
                             using (var iterationService = new TimeAndModeService(TimeSources.Playback, Provider, ProviderEvents, null, null, null, "TempTimeService"))
                             {
-                                iterationService.SetTimeAndMode(iterationStartTime, Range<DateTime>.Create(iterationStartTime, iterationEndTime), TimeSeriesMode.Absolute);
+                                iterationService.SetTimeAndMode(iterationStartTime, Range<DateTime>.Create(iterationStartTime, iterationEndTime), TimeSeriesMode.Historical);
                                 // int.MaxValue lets a batch return every raw value inside its
                                 // window.
                                 result &= GetAndBufferWaveformData(new List<CacheId> { wfId }, new List<ITimeService> { iterationService }, DataRetrievalAlgorithm.Recorded, false, int.MaxValue);
@@ -153,7 +154,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 if (sds.IsActive())
                 {
                     var totalTime = iterationTimeService.GetTime(CacheId.Empty);
-                    foreach (var ts in sds.GetValues(CrashFileTypes.Static, new List<CacheId> { wfTimestampId }, totalTime.Item2.Start.ToUniversalTime(), totalTime.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Recorded))
+                    foreach (var ts in sds.GetValues(CrashFileTypes.FastTrend, new List<CacheId> { wfTimestampId }, totalTime.Item2.Start.ToUniversalTime(), totalTime.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Recorded, new CancellationTokenSource()))
                         timestamps.Append(ts.Points.Where(p => p.IsNotNull()));
                 }
             });
@@ -189,7 +190,7 @@ namespace Normevex.CoreDisplay.DataExporters
             // Other export types yield an empty list.
             if (exportType.Equals(ExportType.WaveformData))
             {
-                IList<Guid> waveformIds = new List<Guid>();
+                var waveformIds = new List<Guid<IAsset>>();
                 rootIds.Each(root => waveformIds.Append(this.Provider.GetGuids(root.AssetId, NormevexAFElementType.Waveform)));
                 // Roots can share waveforms, so ids are made distinct to avoid exporting the same
                 // waveform twice.
@@ -220,8 +221,8 @@ namespace Normevex.CoreDisplay.DataExporters
                 {
                     // A zero-length window at the timestamp, with a max of 1, yields the closest
                     // single point.
-                    tempTimeService.SetTimeAndMode(timestamp, Range<DateTime>.Create(timestamp, timestamp), TimeSeriesMode.Absolute);
-                    Log.AtDebug($"Exporter::Exporting data for {Provider.GetName(waveformId.Id)} ({waveformId.Id})");
+                    tempTimeService.SetTimeAndMode(timestamp, Range<DateTime>.Create(timestamp, timestamp), TimeSeriesMode.Historical);
+                    Log.AtDebug($"Exporter::Exporting data for {Provider.GetName(Guid<IAsset>.FromRaw(waveformId.Id))} ({waveformId.Id})");
                     result &= GetAndBufferWaveformData(new List<CacheId> { waveformId }, new List<ITimeService> { tempTimeService }, DataRetrievalAlgorithm.Recorded, false, 1);
                 });
             }
@@ -245,11 +246,11 @@ namespace Normevex.CoreDisplay.DataExporters
                 // returns false.
                 var timeService = timeSourceList.First(ts => ts.TimeSourceId == TimeSources.Playback);
                 var totalTime = timeService.GetTime(CacheId.Empty);
-                var timeSeriesData = dataSource.GetValues(CrashFileTypes.Waveform, cacheIdList, totalTime.Item2.Start.ToUniversalTime(), totalTime.Item2.End.ToUniversalTime(), maxValues, algorithm);
+                var timeSeriesData = dataSource.GetValues(CrashFileTypes.Waveform, cacheIdList, totalTime.Item2.Start.ToUniversalTime(), totalTime.Item2.End.ToUniversalTime(), maxValues, algorithm, new CancellationTokenSource());
                 foreach (var dataSeries in timeSeriesData)
                 {
                     if (dataSeries.IsNull() || dataSeries.Points.IsNull()) continue;
-                    var element = Provider.GetElement(dataSeries.Id);
+                    var element = Provider.GetElement(Guid<IAsset>.FromRaw(dataSeries.Id));
                     if (element.IsNull()) continue;
                     // Waveform elements are converted with the element's current "Data Rate" and
                     // "Is Synchronous" attributes; static series are never buffered as waveforms.

@@ -128,7 +128,7 @@ namespace Normevex.CoreDisplay.Extensions
       AxisZ3D zAxis = chart.lightningChart.View3D.ZAxisPrimary3D;
       // Only the amplitude-over-time waterfall uses time on Z; every other plot type uses the
       // sample's speed.
-      return chart.PlotType == PlotTypes.Wf_Amp_Time_3 ? zAxis.DateTimeToAxisValue(spectrumSamples.DateTime) : spectrumSamples.Speed;
+      return chart.PlotType == PlotTypes.Waterfall ? zAxis.DateTimeToAxisValue(spectrumSamples.DateTime) : spectrumSamples.Speed;
     }
 
     /// <summary>
@@ -207,7 +207,7 @@ namespace Normevex.CoreDisplay.Extensions
     public static bool Is3DPlot(this PlotTypes type)
     {
       // These two plot types are the waterfall (3D) ones that the Z-row helpers above serve.
-      return type == PlotTypes.Wf_Amp_Freq_4 || type == PlotTypes.Wf_Amp_Time_3;
+      return type == PlotTypes.Cascade || type == PlotTypes.Waterfall;
     }
   }
 }

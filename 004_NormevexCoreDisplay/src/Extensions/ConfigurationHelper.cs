@@ -6,6 +6,7 @@ namespace Normevex.CoreDisplay.Extensions
   using Normevex.Core.Client.Helpers;
   using Normevex.Core.Domain;
   using Normevex.Core.Domain.DataRecords;
+  using Normevex.Core.Extensions;
   using Normevex.Core.Model;
 
   /// <summary>Helper class for things related to configuration</summary>

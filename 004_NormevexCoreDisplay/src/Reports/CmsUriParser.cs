@@ -34,7 +34,7 @@ namespace Normevex.CoreDisplay.Reports
             // arguments.
             if (target != null && portions.Length > 1)
             {
-                target.Types = PlotTypes.None;
+                target.Types = (int)PlotTypes.NoPlot;
                 ParseArguments(target, portions[1]);
             }
             return target;
@@ -156,7 +156,7 @@ namespace Normevex.CoreDisplay.Reports
                 string[] components = value.Split('=');
                 if (components[0] == "type")
                 {
-                    PlotTypes theType = PlotTypes.Timetrend;
+                    PlotTypes theType = PlotTypes.Trend;
                     // Unparsable type names are skipped, leaving the flags unchanged.
                     if (Enum.TryParse(components[1], out theType))
                         location.Types = location.Types.SetFlag(theType);

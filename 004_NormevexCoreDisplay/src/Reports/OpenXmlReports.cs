@@ -116,9 +116,9 @@ namespace Normevex.CoreDisplay.Reports
             }
             InitializeDocument();
         }
-        public string Write(string uri, Stream image, long width = 400, long height = 400)
+        public string Write(string uri, Stream image, bool isOnePlotPerPage, long width = 400, long height = 400)
         {
-            return new ReportImage(doc).Write(uri, image, width, height);
+            return new ReportImage(doc).Write(uri, image, isOnePlotPerPage, width, height);
         }
         public ReportTable WriteTable(string header = "Measurement,Value")
         {

@@ -6,6 +6,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using System;
 using Normevex.Core.Extensions;
 using Normevex.Core.DataTranslator;
@@ -284,7 +285,7 @@ namespace Normevex.CoreDisplay.Services
 			var timeInfo = source.GetTime(CacheId.Empty);
 
 			var ds = dataSources.First(ds2 => ds2.IsActive());
-			var tsdItems = ds.GetValues(CrashFileTypes.StaticCrashData, cacheIdList, timeInfo.Item2.Start.ToUniversalTime(), timeInfo.Item2.End.ToUniversalTime(), MaxEventsToQuery, DataRetrievalAlgorithm.Interpolation, new System.Threading.CancellationTokenSource());
+			var tsdItems = ds.GetValues(CrashFileTypes.FastTrend, cacheIdList, timeInfo.Item2.Start.ToUniversalTime(), timeInfo.Item2.End.ToUniversalTime(), MaxEventsToQuery, DataRetrievalAlgorithm.Interpolation, new System.Threading.CancellationTokenSource());
 
 			var i = 0;
 			foreach (var tsd in tsdItems) 
@@ -343,7 +344,7 @@ namespace Normevex.CoreDisplay.Services
 			var retVal = new List<AuditDataItem>();
 
 			foreach (var idItem in idList) {
-				var item = provider.GetElement(idItem.Id);
+				var item = provider.GetElement(Guid<IAsset>.FromRaw(idItem.Id));
 				if (item.IsNotNull())
 				{
 					if (item.AssetType == NormevexAFElementType.Event || item.AssetType == NormevexAFElementType.Setpoint)
@@ -388,7 +389,7 @@ namespace Normevex.CoreDisplay.Services
 						{
 							// The event count uses the requested window, converted to UTC to match
 							// the historian.
-							eventCount = importer.GetValueCount(CrashFileTypes.StaticCrashData, idItem, startTime.ToUniversalTime(), endTime.ToUniversalTime());
+							eventCount = importer.GetValueCount(CrashFileTypes.FastTrend, idItem, startTime.ToUniversalTime(), endTime.ToUniversalTime());
 						}
 
 						var auditItem = new AuditDataItem

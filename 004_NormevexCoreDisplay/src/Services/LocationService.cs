@@ -64,13 +64,13 @@ namespace Normevex.CoreDisplay.Services
             // location store.
             assetProviderEvents.DatabaseInitializedEvent += () => InitializeDatabase();
             assetProviderEvents.DatabaseClosedEvent += () => ClosedDatabase();
-            locStore.RegisterPropertyChangedNotification("IsSelected", (rec, propValue, propName) =>
+            locStore.RegisterPropertyChangedNotification("IsSelected", (rec, propValue, propName, oldPropValue) =>
             {
                 // A change of IsSelected on one location is pushed down to its descendants.
                 UpdateLocationSelectedState(new List<Record>() { rec });
             }, false);
 
-            crashStore.RegisterPropertyChangedNotification("Name", (rec, propValue, propName) =>
+            crashStore.RegisterPropertyChangedNotification("Name", (rec, propValue, propName, oldPropValue) =>
             {
                 // A renamed Area in the crash store is copied onto the matching Area in the
                 // location store; any other renamed Location has its name and paths refreshed in
@@ -296,7 +296,7 @@ namespace Normevex.CoreDisplay.Services
             // The old hierarchy is removed first so records from a previous database never mix
             // with the new one.
             locStore.Transaction(s => s.DeleteMany(s.All(new Location())));
-            var templateElements = this.assetProvider.GetGuids(Guid.Empty, NormevexAFElementType.Database);
+            var templateElements = this.assetProvider.GetGuids(Guid<IAsset>.Empty, NormevexAFElementType.Database);
             if (templateElements.Count > 0)
             {
                 var loc = this.assetProvider.GetElement(templateElements.First());
@@ -368,7 +368,7 @@ namespace Normevex.CoreDisplay.Services
             return foundLocations;
         }
 
-        private IList<Location> GetLocationsUnderRoot(Guid root, DatabaseType dbType)
+        private IList<Location> GetLocationsUnderRoot(Guid<IAsset> root, DatabaseType dbType)
         {
             IList<Location> childFound = new List<Location>();
             foreach (NormevexAFElementType locType in locationTypesToRetrieve)

@@ -8,6 +8,7 @@ using Normevex.Core.Client.Display;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.Reports;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;

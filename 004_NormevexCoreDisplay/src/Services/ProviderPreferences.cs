@@ -9,6 +9,7 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.Reports;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
@@ -149,7 +150,7 @@ namespace Normevex.CoreDisplay.Services
                 return null;
             }
             string uomAbbr = GetUomAbbreviationForAssetAttribute(assetId, attribute);
-            Unit retVal = CoreConfigurationHelper.GetSetpointUnit(uom, uomAbbr, this.templateStore);
+            Unit retVal = CoreConfigurationHelper.GetSetpointUnit((TranslatedText)uom, (TranslatedText)uomAbbr, this.templateStore);
 
             if (retVal == null)
             {
@@ -256,7 +257,7 @@ namespace Normevex.CoreDisplay.Services
 
             // Scale unit names and descriptions are translated before being matched against the
             // template units.
-            return CoreConfigurationHelper.GetSetpointUnit(preferenceScaleType.Unit.Name.TranslateGeneratedString(), preferenceScaleType.Unit.Description.TranslateGeneratedString(), this.templateStore);
+            return CoreConfigurationHelper.GetSetpointUnit((TranslatedText)preferenceScaleType.Unit.Name.TranslateGeneratedString(), (TranslatedText)preferenceScaleType.Unit.Description.TranslateGeneratedString(), this.templateStore);
         }
 
         /// <summary>
@@ -307,7 +308,7 @@ namespace Normevex.CoreDisplay.Services
                     Description = unit.Description
                 },
                 SpectrumSubUnit = scaleType?.SpectrumSubUnit ?? default(SubUnits),
-                PlotTypes = scaleType?.PlotTypes ?? PlotTypes.None,
+                PlotTypes = scaleType?.PlotTypes ?? PlotTypes.NoPlot,
                 UnitSetId = scaleType?.UnitSetId ?? Guid.Empty
             }).ToList();
 
@@ -328,7 +329,7 @@ namespace Normevex.CoreDisplay.Services
                         Description = unit.Description
                     },
                     SpectrumSubUnit = default(SubUnits),
-                    PlotTypes = PlotTypes.None
+                    PlotTypes = PlotTypes.NoPlot
                 });
             }
 
@@ -776,11 +777,11 @@ namespace Normevex.CoreDisplay.Services
             IList<QueryValue> result = new List<QueryValue>(mappedAttributes);
 
             // Alert Method
-            SetpointMethod alertAttributeSetpointMethod = SetpointMethod.Percentage;
-            SetpointMethod dangerAttributeSetpointMethod = SetpointMethod.Percentage;
+            SetpointMethod alertAttributeSetpointMethod = SetpointMethod.AlwaysOff;
+            SetpointMethod dangerAttributeSetpointMethod = SetpointMethod.AlwaysOff;
             double zeroPosition = 0;
 
-            // Absent method attributes leave Percentage in place, which removes both the over and
+            // Absent method attributes leave AlwaysOff in place, which removes both the over and
             // under mappings.
             object oAlert = provider.GetAttributeValue(loc.AssetId, "Alert Method", provider.GetServerTime());
             if (oAlert != null)
@@ -801,19 +802,19 @@ namespace Normevex.CoreDisplay.Services
             }
 
             IList<QueryValue> toRemove = new List<QueryValue>();
-            // Percentage and Actual drop both "Alert Over" and "Alert Under". GreaterThan drops
-            // only "Alert Over", and LessThan drops only "Alert Under". Other methods keep both.
+            // AlwaysOff and UserOff drop both "Alert Over" and "Alert Under". Under drops
+            // only "Alert Over", and Over drops only "Alert Under". Other methods keep both.
             switch (alertAttributeSetpointMethod)
             {
-                case SetpointMethod.Percentage:
-                case SetpointMethod.Actual:
+                case SetpointMethod.AlwaysOff:
+                case SetpointMethod.UserOff:
                     toRemove.Add(mappedAttributes.FirstOrDefault(mappedAtt => mappedAtt.LocalDatabaseKey == "Alert Over"));
                     toRemove.Add(mappedAttributes.FirstOrDefault(mappedAtt => mappedAtt.LocalDatabaseKey == "Alert Under"));
                     break;
-                case SetpointMethod.GreaterThan:
+                case SetpointMethod.Under:
                     toRemove.Add(mappedAttributes.FirstOrDefault(mappedAtt => mappedAtt.LocalDatabaseKey == "Alert Over"));
                     break;
-                case SetpointMethod.LessThan:
+                case SetpointMethod.Over:
                     toRemove.Add(mappedAttributes.FirstOrDefault(mappedAtt => mappedAtt.LocalDatabaseKey == "Alert Under"));
                     break;
             }
@@ -821,15 +822,15 @@ namespace Normevex.CoreDisplay.Services
             // The danger limits follow the same rules as the alert limits.
             switch (dangerAttributeSetpointMethod)
             {
-                case SetpointMethod.Percentage:
-                case SetpointMethod.Actual:
+                case SetpointMethod.AlwaysOff:
+                case SetpointMethod.UserOff:
                     toRemove.Add(mappedAttributes.FirstOrDefault(mappedAtt => mappedAtt.LocalDatabaseKey == "Danger Over"));
                     toRemove.Add(mappedAttributes.FirstOrDefault(mappedAtt => mappedAtt.LocalDatabaseKey == "Danger Under"));
                     break;
-                case SetpointMethod.GreaterThan:
+                case SetpointMethod.Under:
                     toRemove.Add(mappedAttributes.FirstOrDefault(mappedAtt => mappedAtt.LocalDatabaseKey == "Danger Over"));
                     break;
-                case SetpointMethod.LessThan:
+                case SetpointMethod.Over:
                     toRemove.Add(mappedAttributes.FirstOrDefault(mappedAtt => mappedAtt.LocalDatabaseKey == "Danger Under"));
                     break;
             }

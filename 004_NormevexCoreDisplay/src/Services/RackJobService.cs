@@ -68,13 +68,13 @@ namespace Normevex.CoreDisplay.Services
                     // A repeated or updated run appends another range to its asset; existing
                     // ranges are never replaced, so the same run seen twice yields two identical
                     // ranges.
-                    if (this.jobRanges.TryGetValue(testRun.TestRunAssetId, out ranges))
+                    if (this.JobRanges.TryGetValue(testRun.TestRunAssetId, out ranges))
                     {
                         ranges.Add(Range<DateTime>.Create(testRun.StartTime.ToUniversalTime(), testRun.EndTime.ToUniversalTime()));
                     }
                     else
                     {
-                        this.jobRanges.Add(testRun.TestRunAssetId, new List<Range<DateTime>> { Range<DateTime>.Create(testRun.StartTime.ToUniversalTime(), testRun.EndTime.ToUniversalTime()) });
+                        this.JobRanges.Add(testRun.TestRunAssetId, new List<Range<DateTime>> { Range<DateTime>.Create(testRun.StartTime.ToUniversalTime(), testRun.EndTime.ToUniversalTime()) });
                         // Children are attached only the first time an asset gets a range, so
                         // later runs for the same asset do not add them again.
                         this.AddChildrenToJob(testRun.TestRunAssetId, testRun.TestRunAssetId);
@@ -86,7 +86,7 @@ namespace Normevex.CoreDisplay.Services
                 if (testRuns.Count > 0)
                 {
                     // Listeners get the TestRun ids of this batch, not the asset ids used as keys
-                    // in jobRanges.
+                    // in JobRanges.
                     IList<Guid> updatedTestRunIds = new List<Guid>();
 
                     testRuns.Each(tr =>

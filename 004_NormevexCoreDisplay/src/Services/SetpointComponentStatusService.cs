@@ -90,7 +90,7 @@ namespace Normevex.CoreDisplay.Services {
 						rackStatuses.Add(status.Clone<RackComponentStatus>());
 						changedStatusList.Add(status);
 					} else if (result.Status != status.Status || result.State != status.State || result.Name != status.Name ||
-					           ((int)result.State == (int)AdapterStateFlags.Error && string.Compare(result.ErrorString, status.ErrorString) != 0)) {
+					           ((int)result.State == (int)RackConfigurationState.InError && string.Compare(result.ErrorString, status.ErrorString) != 0)) {
 						Log.AtInfo("Updating component: " + status.Name + " from status: " + result.Status + " to status: " + status.Status + " from state: " +
 						           result.State + " to state: " +
 						           status.State);

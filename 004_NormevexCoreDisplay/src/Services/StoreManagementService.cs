@@ -1,4 +1,5 @@
 using Normevex.Core.Client;
+using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using System;
 

@@ -18,7 +18,7 @@ namespace Normevex.Core.Interfaces
         /// Results are added to the recordedValues list the caller passes in. The bool return shows
         /// success.
         /// </summary>
-        bool GetRecordedValues ( IList<Tuple<Guid<IAsset>, string, string>> tagList, DateTime startTime, DateTime endTime, IList<AuditDataRecordedItem> recordedValues, Action<int, int> progress );
+        bool GetRecordedValues ( IList<Tuple<Guid, string, string>> tagList, DateTime startTime, DateTime endTime, IList<AuditDataRecordedItem> recordedValues, Action<int, int> progress );
         bool GetPerformance( string serverName, DateTime startTime, DateTime endTime, IList<AuditDataPerformanceItem> performanceList, Action< int, int > progress );
 
         /// <summary>

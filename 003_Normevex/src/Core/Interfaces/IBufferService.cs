@@ -13,13 +13,13 @@ namespace Normevex.Core.Interfaces
     public interface IBufferService
     {
         void SetConfig(Stream configStream);
-        void BufferData(IList<Record> records, bool allowDuplicates, bool isSingleGrouping, bool includeIness);
+        void BufferData(IList<Record> records, bool allowDuplicates = false, bool isSingleGrouping = false, bool includeIness = false);
         bool Flush(IList<IBufferedDataWriter> writers);
         bool Flush(Guid id, IList<IBufferedDataWriter> writers);
         /// <summary>
         /// Writes only data up to maxTime and reports progress through the given view model.
         /// </summary>
-        bool Flush(DateTime maxTime, IList<IBufferedDataWriter> writers, Progress progressViewModel);
+        bool Flush(DateTime maxTime, IList<IBufferedDataWriter> writers, Progress progressViewModel = null);
         /// <summary>
         /// Flushes one crash-file type; FlushConfig writes the configuration only.
         /// </summary>

@@ -9,6 +9,13 @@ namespace Normevex.Core.Interfaces
     /// </summary>
     public interface ITransientDetection
     {
+        int TransientWindowInSeconds { get; set; }
+        float TransientDetectionSpeedSlowLimit { get; set; }
+        float TransientDetectionSpeedSlow { get; set; }
+        float TransientDetectionSpeedMediumLimit { get; set; }
+        float TransientDetectionSpeedMediumPercent { get; set; }
+        float TransientDetectionSpeedFastPercent { get; set; }
+
         IList<Tuple<bool, DateTime, DateTime>> GetTransientRanges(IList<NormevexValue> values, float limitOverride);
 
         bool IsTransient(IList<NormevexValue> values, DateTime startTime, DateTime endTime, float limitOverride, out NormevexValue minValueInWindow, out NormevexValue maxValueInWindow);
