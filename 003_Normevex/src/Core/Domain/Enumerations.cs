@@ -145,12 +145,16 @@ namespace Normevex.Core.Domain
         StateBit2 = 8388608,
         StateBit3 = 16777216,
         ClientBypass = 33554432,									// Individual Channel global bypass (client initiated).
-		/// <summary>
-		/// Bit 27 (268435456) is unassigned, and bit 31 would be negative in a signed int; new
-		/// flags need a free power of two.
-		/// </summary>
 		MeasurementStatusAlert  = 67108864, // Aggregate of All channels Alert status bit
         MeasurementStatusDanger  = 134217728, // Aggregate of All channels Danger status bit
+        /// <summary>
+        /// The one free bit (268435456) marks a value that is not a fresh sample: an old value
+        /// carried forward (LastValue), or data that has expired. Callers test Old | Expired as
+        /// one flag, so the names share the bit. Bit 31 would be negative in a signed int.
+        /// </summary>
+        Old = 268435456,
+        Expired = Old,
+        LastValue = Old,
         TurboWaveformData = 536870912, //Aggregate of TurboArt waveform data. 
         ForcedWaveform = 1073741824,
         /// <summary>
@@ -160,9 +164,11 @@ namespace Normevex.Core.Domain
         /// not OK.
         /// </summary>
         Normal = NoData,
+        NotCollected = NoData,
         Disconnected = DataLinkFault,
         Processing = Valid | Inactive,
         Overwriting = Valid | NotOK,
+        Nocomp = 268435456,
     }
 
     public enum DataStatusTwo
@@ -473,7 +479,10 @@ namespace Normevex.Core.Domain
 		Global_512_ByteBufferPoolAlmostEmpty  = 2007, 
 		Global_1KB_BufferPoolAlmostEmpty  = 2008, 
 		Global_8KB_BufferPoolAlmostEmpty  = 2009, 
-		Global_128KB_BufferPoolAlmostEmpty = 2010 
+		Global_128KB_BufferPoolAlmostEmpty = 2010,
+		CmsUserEvent,
+		CmsEvent,
+		UserEvent,
 	}
 
 	public enum FaultModes
@@ -716,6 +725,8 @@ namespace Normevex.Core.Domain
 	{
 		Left,
 		Right,
+		Clockwise,
+		Counterclockwise,
 	}
 
 	public enum PPPeakAndRMS
@@ -904,6 +915,9 @@ namespace Normevex.Core.Domain
 		Type,
 		Association,
 		StrongAssociation,
+		Speed,
+		Asset,
+		DocumentFile,
 	}
 
 	public enum RelayDataStatus
@@ -986,6 +1000,7 @@ namespace Normevex.Core.Domain
         InBand,
         AlwaysOff,
         UserOff,
+        NotApplicable,
     }
 
     /// <summary>
@@ -1017,7 +1032,8 @@ namespace Normevex.Core.Domain
         PeakToPeak, 
         Peak,
         RMS, 
-        None
+        None,
+        LowSpeedRecip,
     }
 
 	public enum TagType
@@ -1075,7 +1091,28 @@ namespace Normevex.Core.Domain
 		TimeStamp = 67108864, // time service id
 		hiFrequ = 134217728, // time service id
 		TrendService = 268435456, // time service id
-		WaveformService = 536870912, // time service id
+		WaveformService = 536870912, // time service id,
+		A,
+		B,
+		Ext,
+		CompensationChannel,
+		Automatic,
+		Raw,
+		PhaseTriggerWaveformLink,
+		SecondaryTimebase,
+		OnceSpeed,
+		Current,
+		BackEnd,
+		FrontEnd,
+		Stored,
+		Target,
+		Launch,
+		RootCauseAnalysis,
+		SetPoint,
+		ReferenceData1,
+		ReferenceData2,
+		TaggedShotStartTimeItem,
+		TaggedShotEndTimeItem,
 	}
 	
 	public enum TowardsTransducerVoltageChange
