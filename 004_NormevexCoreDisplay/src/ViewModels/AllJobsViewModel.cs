@@ -72,8 +72,8 @@ namespace Normevex.CoreDisplay.ViewModels {
                             Database = provider.GetDatabaseName(),
                             DBType = provider.GetSupportedType(),
                             Id = Guid.NewGuid(),
-                            AssetId = item.Item1,
-                            Path = provider.GetPath(item.Item1, true),
+                            AssetId = (Guid<IAsset>)item.Item1,
+                            Path = provider.GetPath((Guid<IAsset>)item.Item1, true),
                             IsBookmarkLocation = true,
                             Name = JobListingViewModel.GetJobName(Range<DateTime>.Create(item.Item2, item.Item3)),
                             Arguments =

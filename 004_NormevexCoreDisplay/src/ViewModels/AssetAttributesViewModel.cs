@@ -40,7 +40,7 @@ namespace Normevex.CoreDisplay.ViewModels
         {
             var attributes = new List<AssetAttribute>();
             // Attributes are sorted by display name so the editor lists them in a stable order.
-            var val = attributeProvider.GetAttributes(asset_id).OrderBy(a => a.DisplayName);
+            var val = attributeProvider.GetAttributes((Guid<IAsset>)asset_id).OrderBy(a => a.DisplayName);
             if (!val.IsNull())
             {
                 foreach (var attribute in val)

@@ -10,6 +10,7 @@ namespace Normevex.CoreDisplay.ViewModels
     using Normevex.Core.Domain.CMS;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
+    using Normevex.Core.Model;
     using Normevex.CoreDisplay.Interfaces;
 
     /// <summary>
@@ -187,7 +188,7 @@ namespace Normevex.CoreDisplay.ViewModels
             {
                 Id = this.jobsId,
                 Name = "Jobs".Translate(),
-                AssetId = this.jobsId,
+                AssetId = (Guid<IAsset>)this.jobsId,
                 Command = new DelegateCommand<Location>(s => canExecute, s =>
                 {
                 }),

@@ -101,15 +101,15 @@ namespace Normevex.CoreDisplay.ViewModels
             if (location.IsNotNull())
             {
                 // The location itself is deleted and the view restarted before its branch is read.
-                this.store.Delete(location);
+                Store.Delete(location);
                 this.Restart();
 
-                var records = this.store.RetrieveBranch(location).ToList();
+                var records = Store.RetrieveBranch(location).ToList();
                 if (records.IsNotNull() && records.Any())
                 {
                     // Location records are left out here, so this pass removes only the
                     // non-location data under the location.
-                    this.store.BeginTransaction(s => s.DeleteMany(records.Where(r => !(r is Location))));
+                    Store.BeginTransaction(s => s.DeleteMany(records.Where(r => !(r is Location))));
                 }
                 else
                 {

@@ -103,6 +103,14 @@ namespace Normevex.Core.Client
 			return false;
 		}
 
+		/// <summary>
+		/// Set with the property named by an expression, e.g. () => Name.
+		/// </summary>
+		protected bool Set<T>(ref T variable, T value, System.Linq.Expressions.Expression<Func<T>> property)
+		{
+			return Set(ref variable, value, ((System.Linq.Expressions.MemberExpression)property.Body).Member.Name);
+		}
+
 		protected bool Set(ref int variable, int value, [CallerMemberName] string propertyName = "")
 		{
 			if (variable != value)
