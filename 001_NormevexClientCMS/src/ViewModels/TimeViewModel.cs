@@ -259,12 +259,12 @@ namespace Normevex.Client.CMS.ViewModels {
 
         public bool IsPlayback {
             get {
-                return mode == TimeSeriesMode.Playback;
+                return mode == TimeSeriesMode.HistoricalPlayback;
             }
             set {
                 if (value) {
                     playbackService.StartPlayback();
-                    SetMode(TimeSeriesMode.Playback);
+                    SetMode(TimeSeriesMode.HistoricalPlayback);
                     UpdateStore();
                 }
             }
@@ -330,7 +330,7 @@ namespace Normevex.Client.CMS.ViewModels {
 
         private void GoNow() {
             // AF connections end on now; all others center on now.
-            if (Provider.ConnectionType == ConnectionType.AF) {
+            if (Provider.ConnectionType == ConnectionType.OSIPI) {
                 EndOnNow();
             } else {
                 CenterOnNow();
@@ -350,7 +350,7 @@ namespace Normevex.Client.CMS.ViewModels {
             IDataStore dataStore,
             string nameId = null) :base(
                 plugin, 
-                new List<PlotTypes>() { PlotTypes.TimeInfoText}, //plot requirements
+                new List<PlotTypes>() { PlotTypes.Time}, //plot requirements
                 store, 
                 null, 
                 provider,
@@ -654,7 +654,7 @@ namespace Normevex.Client.CMS.ViewModels {
             IEnumerable<Trace> culprits;
 
             try {
-                culprits = Page.Plots.FirstOrDefault(p => p.Type == PlotTypes.TimeInfoText)?.Traces;
+                culprits = Page.Plots.FirstOrDefault(p => p.Type == PlotTypes.Time)?.Traces;
                 if (culprits != null && culprits.Any()) {
                     UiClient.Update(()=> {
 
@@ -1038,7 +1038,7 @@ namespace Normevex.Client.CMS.ViewModels {
         private void SetMode(TimeSeriesMode isMode) {
             // Leaving playback resets the interval to paused, which also tells the playback
             // service to skip with that interval.
-            if (isMode != TimeSeriesMode.Playback && mode == TimeSeriesMode.Playback) {
+            if (isMode != TimeSeriesMode.HistoricalPlayback && mode == TimeSeriesMode.HistoricalPlayback) {
                 PlaybackInterval = PlaybackIntervals.PausedPlayback;
             }
             mode = isMode;
