@@ -3,6 +3,7 @@ using System.Text;
 using Autofac;
 using Normevex.Core.Client;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Threading;
 using Normevex.CoreDisplay.Adapter.AF;
 using Normevex.CoreDisplay.DataSources;
 using Normevex.CoreDisplay.Interfaces;
@@ -187,7 +188,7 @@ namespace Normevex.Collector.Service.Modules
                 .As<IClientService>()
                 .SingleInstance();
 
-            builder.Register(c => new AFBaseDataSource(c.ResolveNamed<IAFProvider>("AF"), c.ResolveNamed<IProviderEvents>("AF"), c.ResolveNamed<IAFPIWrapper>("AF"), "AFBaseDataSource"))
+            builder.Register(c => new AFBaseDataSource(c.ResolveNamed<IAFProvider>("AF"), c.ResolveNamed<IAFPIWrapper>("AF"), "AFBaseDataSource"))
                 .Named<AFBaseDataSource>("AF")
                 .As<IClientService>()
                 .SingleInstance();
