@@ -52,6 +52,9 @@ namespace Normevex.Core.Domain.CMS
 		PISERVER,
 		REMOTE_CONFIG,
 		Undefined,
+		ArchiveFolder,
+		ArchiveBackFillFileFolder,
+		HDFeatureService,
 
 		// Names the collector's setup screens use for the same destinations.
 		AF = OSIPI,
