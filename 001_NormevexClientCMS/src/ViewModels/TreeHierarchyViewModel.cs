@@ -460,7 +460,7 @@ namespace Normevex.Client.CMS.ViewModels
 					}
 
 					// Bandpass setpoint attributes stored as Boolean are shown as Double.
-					if (att.CategoryStrings.Contains("Setpoint.Category.Attribute.Bandpass") && att.DataType == DataType.Boolean)
+					if (att.CategoryStrings.Contains("Setpoint.Category.Attribute.Bandpass") && att.DataType == DataType.Bool)
 					{
 						att.DataType = DataType.Double;
 					}
@@ -502,7 +502,7 @@ namespace Normevex.Client.CMS.ViewModels
 			// saveChangeImmediately is true and UpdateDirections is None, so each node changes
 			// alone without cascading to its parents or children. The flags are cleared again
 			// after raising the event so that none carry over.
-			this.allTreeItems.Each(item => item.SetTreeSelection(false, updateDirection: TreeLocation.UpdateDirections.None, saveChangeImmediately: true));
+			this.allTreeItems.Each(item => item.SetTreeSelection(false, updateDirection: TreeLocation.UpdateDirections.None, updateWrappedLocation: true));
 			this.InvokeUpdateManyOneTime();
 			this.allTreeItems.Each(x => { x.WrappedLocationNeedUpdate = false; });
 		}
@@ -620,7 +620,7 @@ namespace Normevex.Client.CMS.ViewModels
 
 			// A null TreeSelection counts as not selected, so toggling sets it to true. The change
 			// is not saved right away.
-			this.SelectedItem.SetTreeSelection(this.SelectedItem.TreeSelection == false, saveChangeImmediately: false);
+			this.SelectedItem.SetTreeSelection(this.SelectedItem.TreeSelection == false, updateWrappedLocation: false);
 		}
 
 		public void UnselectTreeItems(List<Location> deletedItems)
