@@ -17,12 +17,15 @@ namespace Normevex.Tests.Core
     /// </summary>
     public class CacheServiceTests
     {
+        /// <summary>
+        /// The client is given its binding and address: Mono finds a configured client endpoint's
+        /// contract by scanning every loaded assembly, which fails once one holds WPF types.
+        /// </summary>
         private static string Configuration(string address)
         {
             return "<bindings><netTcpBinding><binding name=\"Collector\"><security mode=\"None\"/></binding></netTcpBinding></bindings>"
                 + "<behaviors><serviceBehaviors><behavior name=\"\"/></serviceBehaviors></behaviors>"
-                + $"<services><service name=\"Normevex.Core.Cache.CacheService\"><endpoint address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"Collector\" contract=\"Normevex.Core.Cache.ICacheService\"/></service></services>"
-                + $"<client><endpoint name=\"Cache\" address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"Collector\" contract=\"Normevex.Core.Cache.ICacheService\"/></client>";
+                + $"<services><service name=\"Normevex.Core.Cache.CacheService\"><endpoint address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"Collector\" contract=\"Normevex.Core.Cache.ICacheService\"/></service></services>";
         }
 
         private static void HostCacheAndUseIt()
@@ -36,7 +39,7 @@ namespace Normevex.Tests.Core
                 var events = new CacheServiceEvents();
                 var heard = new List<string>();
                 events.CacheChangedEvent += (id, value) => { lock (heard) { heard.Add(id + "=" + value); } };
-                var channel = new ChannelWrapper<ICacheService>(new DuplexChannelFactory<ICacheService>(new InstanceContext(events), "Cache"),
+                var channel = new ChannelWrapper<ICacheService>(new DuplexChannelFactory<ICacheService>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None), (string)AppDomain.CurrentDomain.GetData("address")),
                     events, new Poller(60000, "Cache heartbeat"));
                 try
                 {
@@ -70,7 +73,7 @@ namespace Normevex.Tests.Core
         {
             var address = $"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/Collector/Cache";
 
-            var result = (string[])WcfDomain.Run(Configuration(address), HostCacheAndUseIt);
+            var result = (string[])WcfDomain.Run(Configuration(address), HostCacheAndUseIt, ("address", address));
 
             Assert.Equal(new[] { "True", "1800,0.5,", "Mode=Run,Speed=1500,Speed=1800" }, result);
         }

@@ -47,6 +47,12 @@ namespace Normevex.Tests.Core
             };
         }
 
+        /// <summary>The result types have several names per value, so ToString may give any of them.</summary>
+        private static string Result(ValidationResultType result)
+        {
+            return result == ValidationResultType.Pass ? "Pass" : result == ValidationResultType.Fail ? "Fail" : result == ValidationResultType.Warning ? "Warning" : "NA";
+        }
+
         private static void ValidateRacks()
         {
             StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Strings));
@@ -54,7 +60,7 @@ namespace Normevex.Tests.Core
             var events = new ServiceValidationEvents();
             var statuses = new List<string>();
             var done = new ManualResetEventSlim();
-            events.ValidationChangedEvent += list => { lock (statuses) { statuses.AddRange(list.Select(s => s.ComponentName + "|" + s.ValidationResult + "|" + s.ValidationText)); } };
+            events.ValidationChangedEvent += list => { lock (statuses) { statuses.AddRange(list.Select(s => s.ComponentName + "|" + Result(s.ValidationResult) + "|" + s.ValidationText)); } };
             events.ValidationCompletedEvent += done.Set;
             var rack = new RackConfigValidator();
             var service = new ServiceValidationService(() => events, new IValidate[] { rack, null }, null);
@@ -83,9 +89,9 @@ namespace Normevex.Tests.Core
             Assert.Equal(new[]
             {
                 "3", "True",
-                "ValidationRackConfigDeviceTypeNameVc8000 [127.0.0.1 Rack Rack]|Failure|ValidationRackConnected",
-                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Failure|InvalidIPAddress",
-                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Failure|ValidationRackConnected",
+                "ValidationRackConfigDeviceTypeNameVc8000 [127.0.0.1 Rack Rack]|Fail|ValidationRackConnected",
+                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Fail|InvalidIPAddress",
+                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Fail|ValidationRackConnected",
             }, result);
         }
     }

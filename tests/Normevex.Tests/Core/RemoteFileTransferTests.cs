@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using Normevex.Core.Client;
 using Normevex.Core.Service;
 using Normevex.Core.Service.Adapter;
 using Normevex.Core.Service.Adapter.File;
+using Setpoint.Core;
 using Xunit;
 
 namespace Normevex.Tests.Core
@@ -11,7 +13,8 @@ namespace Normevex.Tests.Core
     /// <summary>
     /// Remote file transfer: the remote data server creator opens the data and file-transfer
     /// hosts for a rack at their configured endpoints; a remote file connector reaches the file
-    /// host there, lists the rack's database files under a folder and fetches a file's content.
+    /// host there, lists the rack's database files under a folder and fetches a file's content; it
+    /// counts as connected only to the address it dialled, and dialling where no host listens fails.
     /// </summary>
     public class RemoteFileTransferTests
     {
@@ -34,6 +37,7 @@ namespace Normevex.Tests.Core
 
         private static void ServeRackFiles()
         {
+            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Strings));
             var database = (string)AppDomain.CurrentDomain.GetData("database");
             var port = (int)AppDomain.CurrentDomain.GetData("port");
             var files = new CategorizeDatabase("remote test");
@@ -51,7 +55,12 @@ namespace Normevex.Tests.Core
                 var connected = connector.Connect($"net.tcp://127.0.0.1:{port}/SetpointFileDataSource", null, null, null, true);
                 var listed = connector.FileTransferProxy.GetFileList("rack1\\ev").ToList();
                 var content = new StreamReader(connector.FileTransferProxy.GetFile("rack1\\notes.txt").FileContent).ReadToEnd();
-                AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), string.Join(",", listed), content });
+                var same = connector.IsConnected($"NET.TCP://127.0.0.1:{port}/SetpointFileDataSource");
+                var other = connector.IsConnected($"net.tcp://127.0.0.1:{port}/SetpointFileDataSourceAdapter");
+                var nobody = new RemoteFileConnector();
+                var reached = nobody.Connect($"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/SetpointFileDataSource", null, null, null, true);
+                AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), string.Join(",", listed), content, same.ToString(), other.ToString(),
+                    reached.ToString(), nobody.ConnectionUserError.Split('\n')[0] });
             }
             finally
             {
@@ -75,7 +84,8 @@ namespace Normevex.Tests.Core
                 var port = WcfDomain.FreePort();
                 var result = (string[])WcfDomain.Run(Configuration(port), ServeRackFiles, ("database", database), ("port", port));
 
-                Assert.Equal(new[] { "True", "rack1/ev/00001.evt,rack1/ev/00002.evt", "rack one" }, result);
+                Assert.Equal(new[] { "True", "rack1/ev/00001.evt,rack1/ev/00002.evt", "rack one", "True", "False", "False", "ConnectionFailed" },
+                    result.Select(r => r.TrimEnd('\r')));
             }
             finally
             {

@@ -24,11 +24,15 @@ namespace Normevex.Tests.Core
         private const string Binding = "<bindings><netTcpBinding><binding name=\"Collector\" maxReceivedMessageSize=\"2147483647\" closeTimeout=\"00:00:01\"><security mode=\"None\"/></binding></netTcpBinding></bindings>"
             + "<behaviors><serviceBehaviors><behavior name=\"\"/></serviceBehaviors></behaviors>";
 
+        /// <summary>
+        /// The client is given its binding and address: Mono finds a configured client endpoint's
+        /// contract by scanning every loaded assembly, which fails once one holds WPF types.
+        /// </summary>
         private static string Configuration(string address)
         {
             return Binding
                 + $"<services><service name=\"Normevex.Core.Repository.RepositoryService\"><endpoint address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"Collector\" contract=\"Normevex.Core.Repository.IRepositoryService\"/></service></services>"
-                + $"<client><endpoint name=\"Repository\" address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"Collector\" contract=\"Normevex.Core.Repository.IRepositoryService\"/></client>";
+                ;
         }
 
         private static void HostRepositoryAndCallIt()
@@ -42,7 +46,8 @@ namespace Normevex.Tests.Core
                 SelfHostingWcfService.Container = container;
                 var host = (SelfHostingWcfService<IRepositoryService, RepositoryService>)container.Resolve<IHostedService>();
                 var events = new RepositoryServiceEvents();
-                var channel = new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(events), "Repository"),
+                var channel = new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(events),
+                    new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue }, (string)AppDomain.CurrentDomain.GetData("address")),
                     events, new Poller(60000, "Repository heartbeat"), "Test");
                 try
                 {
@@ -83,7 +88,7 @@ namespace Normevex.Tests.Core
             var address = $"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/Collector/Repository";
             try
             {
-                var result = (string[])WcfDomain.Run(Configuration(address), HostRepositoryAndCallIt, ("folder", folder));
+                var result = (string[])WcfDomain.Run(Configuration(address), HostRepositoryAndCallIt, ("folder", folder), ("address", address));
 
                 Assert.Equal(new[] { "True", "Brg 1 X=200,Brg 1 Y=7.87", "2", "Must open a database before getting it" }, result);
             }
