@@ -64,5 +64,26 @@ namespace Normevex.Tests.Core
             Assert.Empty(Directory.GetFiles(writer.SnapshotsPath));
             Assert.Empty(rack.GetBufferedData(Start, Start.AddHours(1), 10));
         }
+
+        [Fact]
+        public void AMissingConfigurationIsEmptyAnUnreadableBatchIsDroppedAndAnEmptyBatchIsRefused()
+        {
+            var root = Path.Combine(folder, "Diode");
+            var pump = Guid.NewGuid();
+            var writer = new DataDiodeBufferedDataWriter(root, "127.0.0.1");
+            writer.Initialize("rack1");
+            writer.WriteData("rack1", new List<SnapshotRecord> { Snapshot(5, pump, 5.0) }, "5");
+            File.WriteAllBytes(Path.Combine(writer.SnapshotsPath, "4_4." + DataDiodeBufferedDataWriter.FileExtension), new byte[] { 0xFF, 0xFF, 0x07, 0x01 });
+
+            var rack = new DataDiodeFileStreamReader(root, "127.0.0.1", DataDiodeBufferedDataWriter.ConfigurationFileName,
+                DataDiodeBufferedDataWriter.FileExtension, DataDiodeBufferedDataWriter.SnapshotsDirectoryName);
+
+            Assert.Empty(rack.GetConfig());
+            rack.GetBufferedDataCount(Start);
+            Thread.Sleep(2000);
+            Assert.Equal(new ulong[] { 5 }, rack.GetBufferedData(Start, Start, 10).Select(s => s.SequenceId));
+            Assert.Empty(Directory.GetFiles(writer.SnapshotsPath));
+            Assert.Throws<InvalidOperationException>(() => writer.WriteData("rack1", new List<SnapshotRecord>(), "none"));
+        }
     }
 }
