@@ -17,17 +17,6 @@ namespace Normevex.Tests.Core
     /// </summary>
     public class CacheServiceTests
     {
-        /// <summary>
-        /// The client is given its binding and address: Mono finds a configured client endpoint's
-        /// contract by scanning every loaded assembly, which fails once one holds WPF types.
-        /// </summary>
-        private static string Configuration(string address)
-        {
-            return "<bindings><netTcpBinding><binding name=\"Collector\"><security mode=\"None\"/></binding></netTcpBinding></bindings>"
-                + "<behaviors><serviceBehaviors><behavior name=\"\"/></serviceBehaviors></behaviors>"
-                + $"<services><service name=\"Normevex.Core.Cache.CacheService\"><endpoint address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"Collector\" contract=\"Normevex.Core.Cache.ICacheService\"/></service></services>";
-        }
-
         private static void HostCacheAndUseIt()
         {
             var builder = new ContainerBuilder();
@@ -39,7 +28,10 @@ namespace Normevex.Tests.Core
                 var events = new CacheServiceEvents();
                 var heard = new List<string>();
                 events.CacheChangedEvent += (id, value) => { lock (heard) { heard.Add(id + "=" + value); } };
-                var channel = new ChannelWrapper<ICacheService>(new DuplexChannelFactory<ICacheService>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None), (string)AppDomain.CurrentDomain.GetData("address")),
+                // The client is given its binding and address: Mono finds a configured client
+                // endpoint's contract by scanning every loaded assembly, which fails once one holds
+                // WPF types.
+                var channel = new ChannelWrapper<ICacheService>(new DuplexChannelFactory<ICacheService>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None), WcfDomain.CacheAddress),
                     events, new Poller(60000, "Cache heartbeat"));
                 try
                 {
@@ -51,7 +43,8 @@ namespace Normevex.Tests.Core
                     cache.Set("Mode", "Run");
                     cache.Remove("Mode");
                     var read = new[] { cache.Get("Speed"), cache.Get("Load"), cache.Get("Mode") };
-                    Thread.Sleep(1000);
+                    SpinWait.SpinUntil(() => { lock (heard) { return heard.Count >= 3; } }, TimeSpan.FromSeconds(10));
+                    Thread.Sleep(200);
                     lock (heard)
                     {
                         heard.Sort(StringComparer.Ordinal);
@@ -71,9 +64,7 @@ namespace Normevex.Tests.Core
         [Fact]
         public void ClientsShareTheHostedCacheAndHearOfNewAndChangedValues()
         {
-            var address = $"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/Collector/Cache";
-
-            var result = (string[])WcfDomain.Run(Configuration(address), HostCacheAndUseIt, ("address", address));
+            var result = (string[])WcfDomain.Run(HostCacheAndUseIt);
 
             Assert.Equal(new[] { "True", "1800,0.5,", "Mode=Run,Speed=1500,Speed=1800" }, result);
         }

@@ -54,14 +54,14 @@ namespace Normevex.Tests.Core
                 DataDiodeBufferedDataWriter.FileExtension, DataDiodeBufferedDataWriter.SnapshotsDirectoryName);
 
             Assert.Equal("Probe 8mm", Assert.IsType<Transducer>(Assert.Single(rack.GetConfig())).Name);
-            // An empty queue starts reading the folder in the background; the count shows later.
+            // An empty queue starts reading the folder in the background; each batch file read is
+            // deleted, and the count shows once the folder is empty.
             Assert.Equal(0, rack.GetBufferedDataCount(Start));
-            Thread.Sleep(2000);
+            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(writer.SnapshotsPath).Length == 0, TimeSpan.FromSeconds(20)));
             Assert.Equal(3, rack.GetBufferedDataCount(Start));
             var snapshots = rack.GetBufferedData(Start, Start.AddHours(1), 1);
             Assert.Equal(new ulong[] { 2, 3, 10 }, snapshots.Select(s => s.SequenceId));
             Assert.Equal(new[] { 1.0, 2.0, 3.0 }, snapshots.SelectMany(s => s.SnapshotRecords).Cast<FastTrendData>().SelectMany(f => f.GetAll()).Select(v => v.DataValue));
-            Assert.Empty(Directory.GetFiles(writer.SnapshotsPath));
             Assert.Empty(rack.GetBufferedData(Start, Start.AddHours(1), 10));
         }
 
@@ -80,9 +80,8 @@ namespace Normevex.Tests.Core
 
             Assert.Empty(rack.GetConfig());
             rack.GetBufferedDataCount(Start);
-            Thread.Sleep(2000);
+            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(writer.SnapshotsPath).Length == 0, TimeSpan.FromSeconds(20)));
             Assert.Equal(new ulong[] { 5 }, rack.GetBufferedData(Start, Start, 10).Select(s => s.SequenceId));
-            Assert.Empty(Directory.GetFiles(writer.SnapshotsPath));
             Assert.Throws<InvalidOperationException>(() => writer.WriteData("rack1", new List<SnapshotRecord>(), "none"));
         }
     }

@@ -23,8 +23,6 @@ namespace Normevex.Tests.Core
     /// </summary>
     public class RackConfigValidationTests
     {
-        private const string Binding = "<bindings><netTcpBinding><binding name=\"tcpBinding\" openTimeout=\"00:00:05\"><security mode=\"None\"/></binding></netTcpBinding></bindings>";
-
         private static AssetAttribute Setting(Guid device, string key, object value)
         {
             var attribute = new AssetAttribute { Id = Guid.NewGuid(), ParentId = (Guid<IAsset>)device, Key = key };
@@ -82,9 +80,7 @@ namespace Normevex.Tests.Core
         [Fact]
         public void RacksThatCannotBeReachedOrHaveNoIpAddressFailTheirChecks()
         {
-            var port = WcfDomain.FreePort();
-
-            var result = (string[])WcfDomain.Run(Binding, ValidateRacks, ("port", port));
+            var result = (string[])WcfDomain.Run(ValidateRacks, ("port", WcfDomain.FreePort()));
 
             Assert.Equal(new[]
             {

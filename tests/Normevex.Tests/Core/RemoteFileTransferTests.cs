@@ -18,28 +18,10 @@ namespace Normevex.Tests.Core
     /// </summary>
     public class RemoteFileTransferTests
     {
-        /// <summary>Mono's net.tcp hosts do not share a port, so each host gets its own.</summary>
-        private static string Configuration(int port)
-        {
-            var services = new[]
-            {
-                ("RemoteDataServerProxy", "IRemoteDataServer", "SetpointDataSource"),
-                ("RemoteDataServerProxyForAdapter", "IRemoteDataServer", "SetpointDataSourceAdapter"),
-                ("RemoteFileTransferServerProxy", "IRemoteFileTransfer", "SetpointFileDataSource"),
-                ("RemoteFileTransferServerProxyForAdapter", "IRemoteFileTransfer", "SetpointFileDataSourceAdapter"),
-            };
-            return "<bindings><netTcpBinding><binding name=\"tcpBinding\" maxReceivedMessageSize=\"2147483647\" closeTimeout=\"00:00:01\"><security mode=\"None\"/></binding>"
-                + "<binding name=\"adptLargeMsgBinding\" maxReceivedMessageSize=\"2147483647\" closeTimeout=\"00:00:01\"><security mode=\"None\"/></binding></netTcpBinding></bindings>"
-                + "<behaviors><serviceBehaviors><behavior name=\"\"/></serviceBehaviors></behaviors><services>"
-                + string.Concat(services.Select(s => $"<service name=\"Normevex.Core.Service.Adapter.{s.Item1}\"><endpoint address=\"net.tcp://127.0.0.1:{(s.Item3 == "SetpointFileDataSource" ? port : WcfDomain.FreePort())}/{s.Item3}\" binding=\"netTcpBinding\" bindingConfiguration=\"tcpBinding\" contract=\"Normevex.Core.Interfaces.{s.Item2}\"/></service>"))
-                + "</services>";
-        }
-
         private static void ServeRackFiles()
         {
             StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Strings));
             var database = (string)AppDomain.CurrentDomain.GetData("database");
-            var port = (int)AppDomain.CurrentDomain.GetData("port");
             var files = new CategorizeDatabase("remote test");
             files.Initialize(database, "rack1");
             var categorization = new RemoteAggregateDatabaseFileCategorization();
@@ -52,11 +34,11 @@ namespace Normevex.Tests.Core
             var connector = new RemoteFileConnector();
             try
             {
-                var connected = connector.Connect($"net.tcp://127.0.0.1:{port}/SetpointFileDataSource", null, null, null, true);
+                var connected = connector.Connect(WcfDomain.FileTransferAddress, null, null, null, true);
                 var listed = connector.FileTransferProxy.GetFileList("rack1\\ev").ToList();
                 var content = new StreamReader(connector.FileTransferProxy.GetFile("rack1\\notes.txt").FileContent).ReadToEnd();
-                var same = connector.IsConnected($"NET.TCP://127.0.0.1:{port}/SetpointFileDataSource");
-                var other = connector.IsConnected($"net.tcp://127.0.0.1:{port}/SetpointFileDataSourceAdapter");
+                var same = connector.IsConnected(WcfDomain.FileTransferAddress.ToUpperInvariant());
+                var other = connector.IsConnected(WcfDomain.FileTransferAddress + "Adapter");
                 var nobody = new RemoteFileConnector();
                 var reached = nobody.Connect($"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/SetpointFileDataSource", null, null, null, true);
                 AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), string.Join(",", listed), content, same.ToString(), other.ToString(),
@@ -81,8 +63,7 @@ namespace Normevex.Tests.Core
             File.WriteAllText(Path.Combine(database, "notes.txt"), "rack one");
             try
             {
-                var port = WcfDomain.FreePort();
-                var result = (string[])WcfDomain.Run(Configuration(port), ServeRackFiles, ("database", database), ("port", port));
+                var result = (string[])WcfDomain.Run(ServeRackFiles, ("database", database));
 
                 Assert.Equal(new[] { "True", "rack1/ev/00001.evt,rack1/ev/00002.evt", "rack one", "True", "False", "False", "ConnectionFailed" },
                     result.Select(r => r.TrimEnd('\r')));

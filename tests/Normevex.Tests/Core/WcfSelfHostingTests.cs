@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using Autofac;
 using Normevex.Core.Domain;
@@ -21,20 +23,6 @@ namespace Normevex.Tests.Core
     /// </summary>
     public class WcfSelfHostingTests
     {
-        private const string Binding = "<bindings><netTcpBinding><binding name=\"Collector\" maxReceivedMessageSize=\"2147483647\" closeTimeout=\"00:00:01\"><security mode=\"None\"/></binding></netTcpBinding></bindings>"
-            + "<behaviors><serviceBehaviors><behavior name=\"\"/></serviceBehaviors></behaviors>";
-
-        /// <summary>
-        /// The client is given its binding and address: Mono finds a configured client endpoint's
-        /// contract by scanning every loaded assembly, which fails once one holds WPF types.
-        /// </summary>
-        private static string Configuration(string address)
-        {
-            return Binding
-                + $"<services><service name=\"Normevex.Core.Repository.RepositoryService\"><endpoint address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"Collector\" contract=\"Normevex.Core.Repository.IRepositoryService\"/></service></services>"
-                ;
-        }
-
         private static void HostRepositoryAndCallIt()
         {
             var folder = (string)AppDomain.CurrentDomain.GetData("folder");
@@ -46,8 +34,11 @@ namespace Normevex.Tests.Core
                 SelfHostingWcfService.Container = container;
                 var host = (SelfHostingWcfService<IRepositoryService, RepositoryService>)container.Resolve<IHostedService>();
                 var events = new RepositoryServiceEvents();
+                // The client is given its binding and address: Mono finds a configured client
+                // endpoint's contract by scanning every loaded assembly, which fails once one holds
+                // WPF types.
                 var channel = new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(events),
-                    new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue }, (string)AppDomain.CurrentDomain.GetData("address")),
+                    new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue }, WcfDomain.RepositoryAddress),
                     events, new Poller(60000, "Repository heartbeat"), "Test");
                 try
                 {
@@ -85,10 +76,9 @@ namespace Normevex.Tests.Core
         public void TheHostedRepositoryServesClientCallsAtItsConfiguredEndpoint()
         {
             var folder = Path.Combine(Path.GetTempPath(), "nvx-wcf-" + Guid.NewGuid().ToString("N"));
-            var address = $"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/Collector/Repository";
             try
             {
-                var result = (string[])WcfDomain.Run(Configuration(address), HostRepositoryAndCallIt, ("folder", folder), ("address", address));
+                var result = (string[])WcfDomain.Run(HostRepositoryAndCallIt, ("folder", folder));
 
                 Assert.Equal(new[] { "True", "Brg 1 X=200,Brg 1 Y=7.87", "2", "Must open a database before getting it" }, result);
             }
@@ -98,24 +88,25 @@ namespace Normevex.Tests.Core
             }
         }
 
-        private static void HostTwiceOnOneEndpoint()
+        private static void HostWhereThePortIsTaken()
         {
             var builder = new ContainerBuilder();
             builder.RegisterModule(new RepositoryServiceModule());
             SelfHostingWcfService.Container = builder.Build();
-            var first = new SelfHostingWcfService<IRepositoryService, RepositoryService>();
-            var second = new SelfHostingWcfService<IRepositoryService, RepositoryService>();
-            AppDomain.CurrentDomain.SetData("result", new[] { first.IsRunning, second.IsRunning });
-            first.Dispose();
-            second.Dispose();
+            var taken = new TcpListener(IPAddress.Loopback, new Uri(WcfDomain.RepositoryAddress).Port);
+            taken.Start();
+            var blocked = new SelfHostingWcfService<IRepositoryService, RepositoryService>();
+            taken.Stop();
+            var free = new SelfHostingWcfService<IRepositoryService, RepositoryService>();
+            AppDomain.CurrentDomain.SetData("result", new[] { blocked.IsRunning, free.IsRunning });
+            blocked.Dispose();
+            free.Dispose();
         }
 
         [Fact]
         public void AHostThatCannotOpenItsEndpointReportsItselfNotRunning()
         {
-            var address = $"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/Collector/Repository";
-
-            Assert.Equal(new[] { true, false }, (bool[])WcfDomain.Run(Configuration(address), HostTwiceOnOneEndpoint));
+            Assert.Equal(new[] { false, true }, (bool[])WcfDomain.Run(HostWhereThePortIsTaken));
         }
     }
 }
