@@ -57,7 +57,8 @@ namespace Normevex.Tests.Core
             }
             finally
             {
-                AppDomain.Unload(domain);
+                // The domain is not unloaded: Mono may crash when it unloads a domain whose WCF
+                // listener threads are still winding down.
                 File.Delete(config);
             }
         }
