@@ -54,7 +54,7 @@ namespace Normevex.Tests.Core
             var events = new ServiceValidationEvents();
             var statuses = new List<string>();
             var done = new ManualResetEventSlim();
-            events.ValidationChangedEvent += list => { lock (statuses) { statuses.AddRange(list.Select(s => s.ComponentName + "|" + s.ValidationResult + "|" + s.ValidationText)); } };
+            events.ValidationChangedEvent += list => { lock (statuses) { statuses.AddRange(list.Select(s => s.ComponentName + "|" + (s.ValidationResult == ValidationResultType.Failure ? "Failure" : s.ValidationResult.ToString()) + "|" + s.ValidationText)); } };
             events.ValidationCompletedEvent += done.Set;
             var rack = new RackConfigValidator();
             var service = new ServiceValidationService(() => events, new IValidate[] { rack, null }, null);

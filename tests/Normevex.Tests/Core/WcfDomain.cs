@@ -50,6 +50,9 @@ namespace Normevex.Tests.Core
         {
             public void Run(string type, string method)
             {
+                // WCF finds a configured contract by its bare name; where Type.GetType misses it,
+                // Mono scans every loaded assembly and stops at one with WPF types. Core names it.
+                AppDomain.CurrentDomain.TypeResolve += (sender, args) => typeof(Normevex.Core.Model.Record).Assembly.GetType(args.Name) != null ? typeof(Normevex.Core.Model.Record).Assembly : null;
                 try
                 {
                     Type.GetType(type).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, null);
