@@ -50,9 +50,9 @@ namespace Normevex.Client.CMS.Converters
 						return DangerBrush;
 					case EventSeverity.Alert:
 						return AlertBrush;
-					case EventSeverity.Fault:
+					case EventSeverity.NotOk:
 						return NotOkBrush;
-					// Any severity other than Danger, Alert or Fault gets the default status
+					// Any severity other than Danger, Alert or NotOk gets the default status
 					// brush.
 					default:
 						return DefaultBrush;

@@ -6,6 +6,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
+using Setpoint.Core.Extensions;
 
 namespace Normevex.Client.CMS.Converters;
 

@@ -16,7 +16,7 @@ namespace Normevex.Client.CMS.Converters
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
             var radialOffset = 0.0f;
-            var rotationDirection = OrientationDirection.ClockWise;
+            var rotationDirection = OrientationDirection.Clockwise;
 
             if (values != null)
             {
@@ -33,7 +33,7 @@ namespace Normevex.Client.CMS.Converters
 
             // Example: an offset of 30 with a counter-clockwise direction gives -30.0, boxed as a
             // double and not a float.
-            return (rotationDirection == OrientationDirection.ClockWise ? 1.0 : -1.0) * radialOffset;
+            return (rotationDirection == OrientationDirection.Clockwise ? 1.0 : -1.0) * radialOffset;
         }
 
         /// <summary>

@@ -104,7 +104,7 @@ namespace Normevex.Client.CMS.Modules
             // this one at resolve time. Because both are SingleInstance, it shares the one plot
             // time instance everyone else uses.
             builder.Register(c => new TimeAndModeService(
-                    TimeSources.SlowRollDataEdit,
+                    TimeSources.EditReferenceData,
                     c.Resolve<IProvider>(),
                     c.Resolve<IProviderEvents>(),
                     null,
@@ -119,7 +119,7 @@ namespace Normevex.Client.CMS.Modules
             // This shares the "Overall" poller with "Overall Time", so both are fed by the same
             // poller.
             builder.Register(c => new TimeAndModeService(
-                    TimeSources.Instantaneous,
+                    TimeSources.IsInstantaneousOverlay,
                     c.Resolve<IProvider>(),
                     c.Resolve<IProviderEvents>(),
                     c.ResolveNamed<IPoller>("Overall"),

@@ -17,7 +17,7 @@ namespace Normevex.Client.CMS.Services
 {
     /// <summary>
     /// Replays historic time by moving the plot cursor one frame per poll tick while IsPlaying is
-    /// set, and drops back to Live mode at the start of the range once the next frame leaves the
+    /// set, and drops back to Running mode at the start of the range once the next frame leaves the
     /// time range.
     /// </summary>
     public  sealed class PlaybackService : IPlaybackService, IClientService
@@ -48,19 +48,19 @@ namespace Normevex.Client.CMS.Services
                 playbackPoller.Start();
                 playbackPoller.Loop(PlaybackUpdate);
                 // Playback only starts on its own when the "Plot Time" setting is already
-                // Historic; Live mode leaves the poller looping with IsPlaying false.
-                if (GetPlaybackTimeMode() == TimeSeriesMode.Historic) StartPlayback();
+                // Historical; Running mode leaves the poller looping with IsPlaying false.
+                if (GetPlaybackTimeMode() == TimeSeriesMode.Historical) StartPlayback();
             }
         }
 
 
         /// <summary>
-        /// Falls back to Live when there is no edit store, no "Plot Time" entry (matched ignoring
+        /// Falls back to Running when there is no edit store, no "Plot Time" entry (matched ignoring
         /// case) or the store query throws.
         /// </summary>
         private TimeSeriesMode GetPlaybackTimeMode()
         {
-            var result = TimeSeriesMode.Live;
+            var result = TimeSeriesMode.Running;
             try
             {
                 if (editStore != null)
@@ -128,7 +128,7 @@ namespace Normevex.Client.CMS.Services
                 else
                 {
                     IsPlaying = false;
-                    timeService.SetTimeAndMode(time.Item2.Start, time.Item2, TimeSeriesMode.Live);
+                    timeService.SetTimeAndMode(time.Item2.Start, time.Item2, TimeSeriesMode.Running);
                     UI.Update(() => UI.RaiseCommandHandlersSync(CmsCommands.SetCursor, time.Item2.Start));
                 }
 

@@ -55,12 +55,12 @@ namespace Normevex.Client.CMS.Services
         #endregion
         public void RunQueryTest()
         {
-            (DateTime cache, Range<DateTime> orgViewRange, TimeSeriesMode mode) = timeService.GetTime();
+            (DateTime cache, Range<DateTime> orgViewRange, TimeSeriesMode mode) = timeService.GetTime(CacheId.Empty);
 
             // The view is narrowed to the last TotalDays before the current view end, then read
             // back for the range the time service actually applied.
-            timeService.SetTimeAndMode(cache, new Range<DateTime>(orgViewRange.End.Subtract(TimeSpan.FromDays(TotalDays)), orgViewRange.End));
-            var viewRange = timeService.GetTime().Item2;
+            timeService.SetTimeAndMode(cache, new Range<DateTime>(orgViewRange.End.Subtract(TimeSpan.FromDays(TotalDays)), orgViewRange.End), mode);
+            var viewRange = timeService.GetTime(CacheId.Empty).Item2;
 
             DateTime start = viewRange.Start;
             DateTime end = start.AddMinutes(MinuteInterval);
@@ -72,7 +72,7 @@ namespace Normevex.Client.CMS.Services
             while (end <= viewRange.End.Add(TimeSpan.FromMinutes(MinuteInterval)))
             {
                 // Each window is set as the view range before the query.
-                timeService.SetTimeAndMode(cache, new Range<DateTime>(start.ToUniversalTime(), end.ToUniversalTime()));
+                timeService.SetTimeAndMode(cache, new Range<DateTime>(start.ToUniversalTime(), end.ToUniversalTime()), mode);
                 IEnumerable<IList<TimeSeriesData>> results = null;
                 // Only the query is timed; ToList forces it to run inside the timed block.
                 Log.It("Query Time", () => results = dataStore.GetData(Guid.Empty, queries, 1024, 3000).ToList());
@@ -84,7 +84,7 @@ namespace Normevex.Client.CMS.Services
             }
 
             // The view range from before the test is put back.
-            timeService.SetTimeAndMode(cache, orgViewRange); 
+            timeService.SetTimeAndMode(cache, orgViewRange, mode);
 
             Log.AtDebug("Query Test Complete");
         }

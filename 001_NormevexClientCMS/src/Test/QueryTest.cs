@@ -5,6 +5,7 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Service;
+using Normevex.CoreDisplay.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;

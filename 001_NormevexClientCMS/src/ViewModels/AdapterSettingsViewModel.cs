@@ -681,7 +681,7 @@ namespace Normevex.Client.CMS.ViewModels
         {
             // Called with the empty asset id and the Asset element type. The result is listed as
             // it is, with no filtering.
-            var assets = provider.GetElements(ref Guid<IAsset>.Empty, NormevexAFElementType.Asset);
+            var assets = provider.GetElements(Guid<IAsset>.Empty, NormevexAFElementType.Asset);
 
             var sb = new StringBuilder();
             if (assets.Any())

@@ -4,6 +4,7 @@ using System.Windows.Input;
 
 using Normevex.Core;
 using Normevex.Core.Client;
+using Normevex.Core.Client.Display;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Domain.CMS;

@@ -71,7 +71,7 @@ namespace Normevex.Client.CMS.Windows
                 return primaryScreen;
             }
 
-            var otherScreens = System.Windows.Forms.Screen.AllScreens.Except(cmsScreen).ToList();
+            var otherScreens = System.Windows.Forms.Screen.AllScreens.Except(cmsScreen.ToEnumerable()).ToList();
 
             // first choice: the other presentation windows to open on the primary monitor if applicable
             var result = otherScreens.FirstOrDefault(s => s.Primary);

@@ -16,6 +16,7 @@ namespace Normevex.Core
         Poll,
         Frozen,
         Trend,
+        EventList,
     }
 
     public enum TimeSeriesType

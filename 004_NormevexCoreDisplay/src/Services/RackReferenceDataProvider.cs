@@ -232,7 +232,7 @@ namespace Normevex.CoreDisplay.Services
 
         private void AssignReferenceDataToNearestAsset(IList<ReferenceData> referenceDataList)
         {
-            Location parentAssetLocation = this.provider.GetElements(Guid.Empty, NormevexAFElementType.Location).FirstOrDefault();
+            Location parentAssetLocation = this.provider.GetElements(Guid<IAsset>.Empty, NormevexAFElementType.Location).FirstOrDefault();
             IList<ReferenceData> updateReferenceData = new List<ReferenceData>();
             // Only top-level items, those with an empty ParentId, are moved; children keep their
             // AssetId.
@@ -299,6 +299,14 @@ namespace Normevex.CoreDisplay.Services
         }
 
         #endregion
+
+        public void RegisterEvents(IService serviceEvents)
+        {
+        }
+
+        public void HeartBeat()
+        {
+        }
 
         public ReferenceData Get(TimeSources kind)
         {

@@ -1115,6 +1115,7 @@ namespace Normevex.Core.Domain
 		ReferenceData2,
 		TaggedShotStartTimeItem,
 		TaggedShotEndTimeItem,
+		Plot, // the plots' time service id ("Plot Time")
 	}
 	
 	public enum TowardsTransducerVoltageChange

@@ -1,3 +1,4 @@
+using Normevex.Client.CMS.ViewModels;
 using Normevex.Core.Client;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
