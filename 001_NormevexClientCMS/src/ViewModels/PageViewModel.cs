@@ -49,7 +49,7 @@ namespace Normevex.Client.CMS.ViewModels {
             OnePlotCommand = new ParameterlessDelegateCommand(() => ExecutePageLayout(PageLayout.OnePlot));
             TwoPlotHorizontalCommand = new ParameterlessDelegateCommand(() => ExecutePageLayout(PageLayout.TwoPlotsHorizontal));
             TwoPlotVerticalCommand = new ParameterlessDelegateCommand(() => ExecutePageLayout(PageLayout.TwoPlotsVertical));
-            FourPlotCommand = new ParameterlessDelegateCommand(() => ExecutePageLayout(PageLayout.FourPlots));
+            FourPlotCommand = new ParameterlessDelegateCommand(() => ExecutePageLayout(PageLayout.FourPlot));
             UI.AddApplicationCommandBinding(CmsCommands.Activate, (_, o) => ExecuteActivatePage(o), null);
             LoadSubscriptionData = false;
             // Property changes on these record types are ignored here. Relayout is driven only by
@@ -380,7 +380,7 @@ namespace Normevex.Client.CMS.ViewModels {
                     PageLayout.OnePlot => 1,
                     PageLayout.TwoPlotsHorizontal => 2,
                     PageLayout.TwoPlotsVertical => 2,
-                    PageLayout.FourPlots => 4,
+                    PageLayout.FourPlot => 4,
                     _ => 1
                 };
                 // Spots are counted in half-plot units, so a page has twice as many spots as
@@ -550,14 +550,14 @@ namespace Normevex.Client.CMS.ViewModels {
             IsOnePlotChecked = pageLayout == PageLayout.OnePlot;
             AreTwoPlotsHorizontalChecked = pageLayout == PageLayout.TwoPlotsHorizontal;
             AreTwoPlotsVerticalChecked = pageLayout == PageLayout.TwoPlotsVertical;
-            AreFourPlotsChecked = pageLayout == PageLayout.FourPlots;
+            AreFourPlotsChecked = pageLayout == PageLayout.FourPlot;
 
             var (rowCount, columnCount) = pageLayout switch
             {
                 PageLayout.OnePlot => (1, 1),
                 PageLayout.TwoPlotsHorizontal => (1, 2),
                 PageLayout.TwoPlotsVertical => (2, 1),
-                PageLayout.FourPlots => (2, 2),
+                PageLayout.FourPlot => (2, 2),
                 _ => (1, 1)
             };
 

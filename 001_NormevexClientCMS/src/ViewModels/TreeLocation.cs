@@ -1,6 +1,7 @@
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core;
+using Setpoint.Core;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

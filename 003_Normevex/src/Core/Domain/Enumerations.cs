@@ -170,7 +170,10 @@ namespace Normevex.Core.Domain
         Disconnected = DataLinkFault,
         Processing = Valid | Inactive,
         Overwriting = Valid | NotOK,
-        Nocomp = int.MinValue, // bit 31: no compensation sample
+        /// <summary>
+        /// No compensation could be applied to the value; bit 31, the last free one.
+        /// </summary>
+        Nocomp = int.MinValue,
     }
 
     public enum DataStatusTwo
