@@ -110,6 +110,8 @@ namespace Normevex.Client.CMS.Commands
             }
         }
 
+        public string Name { get; set; }
+
         public string IconKey { get; set; }
 
         public string IsCheckedPropertyPath { get; set; }

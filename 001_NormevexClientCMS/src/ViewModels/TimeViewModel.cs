@@ -1,5 +1,6 @@
 using Arction.WPF.LightningChartUltimate;
 using Normevex.Client.CMS.Commands;
+using Normevex.Client.CMS.PlotPlugin;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;

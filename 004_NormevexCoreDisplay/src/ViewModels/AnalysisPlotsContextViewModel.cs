@@ -44,14 +44,14 @@ namespace Normevex.CoreDisplay.ViewModels
                                          {
                                              var allContainers
 
-                                                 = store.All(new Container()).Where(
+                                                 = Store.All(new Container()).Where(
                                                      c =>
                                                      !(alreadyUpdatedContainerIds.Contains(c.Id)))
                                                     .ToList();
 
                                              allContainers.Each(c => c.ResetPeakHold());
 
-                                             store.UpdateMany(allContainers);
+                                             Store.UpdateMany(allContainers);
                                          });
         }
 
@@ -69,12 +69,12 @@ namespace Normevex.CoreDisplay.ViewModels
                 case "AmplitudeMinimum":
                     // A change to the amplitude limits saves the container's Scale record, not the
                     // container itself.
-                    store.BeginTransaction(s => s.Update(container.Scale));
+                    Store.BeginTransaction(s => s.Update(container.Scale));
                     break;
                 case "PeakAmplitudeMaximum":
                 case "PeakAmplitudeMinimum":
                 case "PeakMaximumSpeed":
-                    store.BeginTransaction(s => s.Update(container));
+                    Store.BeginTransaction(s => s.Update(container));
                     break;
                 // An indexer change ("Item[]") recomputes all three aggregates for this
                 // container's linked group.
@@ -117,7 +117,7 @@ namespace Normevex.CoreDisplay.ViewModels
             // Shared ranges exist only under the auto-scale-to-all-on-screen-plots preference. In
             // any other mode each container keeps its own range.
             var behavior = GeneralPreference.GetGlobalPreference().AutoScaleBehavior;
-            if (behavior != AutoScaleBehaviors.AutoScaleToAllOnScreenPlots)
+            if (behavior != AutoScaleBehaviors.AutoAll)
             {
                 return;
             }
@@ -144,7 +144,7 @@ namespace Normevex.CoreDisplay.ViewModels
         {
             var behavior = GeneralPreference.GetGlobalPreference().AutoScaleBehavior;
 
-            if (behavior != AutoScaleBehaviors.AutoScaleToAllOnScreenPlots ||
+            if (behavior != AutoScaleBehaviors.AutoAll ||
                 container == null ||
                 !container.IsAutoScalingY())
             {
@@ -211,7 +211,7 @@ namespace Normevex.CoreDisplay.ViewModels
 
                 (updatedContainer.IsAutoScalingY()) &&
 
-                (behavior == AutoScaleBehaviors.AutoScaleToAllOnScreenPlots);
+                (behavior == AutoScaleBehaviors.AutoAll);
 
             if (!shouldAggregatePlots)
             {
@@ -266,7 +266,7 @@ namespace Normevex.CoreDisplay.ViewModels
             // transaction.
             if (arg.PropertyName == "Flag")
             {
-                store.BeginTransaction(s =>
+                Store.BeginTransaction(s =>
                                            {
                                                Log.AtDebug("updating pin/unpin for plot");
                                                s.Update(plot);
@@ -278,7 +278,7 @@ namespace Normevex.CoreDisplay.ViewModels
                      arg.PropertyName == "CompressorMapScanTime")
             {
                 // This is the only branch that returns false. Every other path returns true.
-                store.BeginTransaction(s => { s.Update(plot); });
+                Store.BeginTransaction(s => { s.Update(plot); });
 
                 return false;
             }
@@ -305,7 +305,7 @@ namespace Normevex.CoreDisplay.ViewModels
             // These are stored containers that are on screen neither before nor after the switch.
             // They take the carried-over peaks as well, so after a switch every container of a
             // matching plot type and scale type holds the same peaks.
-            var otherContainers = store.All(new Container())
+            var otherContainers = Store.All(new Container())
                                        .Where(
                                            c => oldOnScreenContainers.All(
                                                cOld => cOld.Id != c.Id))
@@ -360,7 +360,7 @@ namespace Normevex.CoreDisplay.ViewModels
 
             // Everything is saved in a single UpdateMany call. An empty list comes about when no
             // old group had an auto-scaling container.
-            store.UpdateMany(containersToUpdate);
+            Store.UpdateMany(containersToUpdate);
         }
 
         public Plot AttachedPlot

@@ -10,6 +10,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Client.CMS.ViewModels;
+using Setpoint.Core.Domain.CMS;
 
 namespace Normevex.CoreDisplay.ViewModels
 {

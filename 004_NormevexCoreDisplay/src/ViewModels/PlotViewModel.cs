@@ -40,7 +40,7 @@ namespace Normevex.CoreDisplay.ViewModels
                 if (Set(ref plotUi, value, () => PlotUi) && value != null)
                 {
                     InitializeContextMenuCommands();
-                    Change(() => ContextMenuCommands);
+                    Change(nameof(ContextMenuCommands));
                 }
             }
         }

@@ -9,6 +9,7 @@ using Normevex.Core.Extensions;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using Normevex.Client.CMS.PlotPlugin;
 
 namespace Normevex.CoreDisplay.ViewModels
 {
@@ -41,7 +42,7 @@ namespace Normevex.CoreDisplay.ViewModels
         public void Start(Plugin commands)
         {
             preferenceStore.Updated += OnScalePreferenceStoreUpdated;
-            store.Updated += OnScaleUpdatedInStore;
+            Store.Updated += OnScaleUpdatedInStore;
             Active = true;
         }
 

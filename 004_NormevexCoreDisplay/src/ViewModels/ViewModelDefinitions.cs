@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using Normevex.Core.Domain.CMS;
+using Normevex.Client.CMS.PlotPlugin;
 
 namespace Normevex.CoreDisplay.ViewModels
 {

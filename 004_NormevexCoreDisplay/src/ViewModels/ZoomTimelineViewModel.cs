@@ -24,7 +24,7 @@ namespace Normevex.CoreDisplay.ViewModels
         {
             if (eventService.CanManageEvents())
             {
-                yield return new Setpoint.Core.Client.ContextMenuCommand<Plot>(DisplayCommands.AddCustomEvent, true)
+                yield return new Normevex.Client.CMS.Commands.ContextMenuCommand<Plot>(DisplayCommands.AddCustomEvent, true)
                 {
                     Name = StringTable.Get("CreateMarker"),
                     IconKey = "CreateMarker16",

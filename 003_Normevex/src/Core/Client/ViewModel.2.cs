@@ -48,7 +48,7 @@ namespace Normevex.Core.Client
 		private readonly Dictionary<Type, Func<Record, PropertyChangedEventArgs, bool>> changeHandlers = new Dictionary<Type, Func<Record, PropertyChangedEventArgs, bool>>();
 		private readonly List<Tuple<Record, PropertyChangedEventArgs>> transactionUpdates = new List<Tuple<Record, PropertyChangedEventArgs>>();
 
-		public ViewModel(string nameId, Record defaultRecord, IStore store, bool showBusyOnViewLoad, IValidationEngine engine, Func<T, string, bool> @where, bool validateOnLoad = false)
+		public ViewModel(string nameId, Record defaultRecord, IStore store, bool showBusyOnViewLoad = false, IValidationEngine engine = null, Func<T, string, bool> @where = null, bool validateOnLoad = false)
 		{
 			CurrentPage = 0;
 			PageSize = 0;
