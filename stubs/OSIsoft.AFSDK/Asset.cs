@@ -899,6 +899,14 @@ namespace OSIsoft.AF.Asset
             Categories = new AFCategories(null);
         }
 
+        /// <summary>A stand-alone attribute that reads the given PI point (PI Point data reference).</summary>
+        public AFAttribute(PIPoint point)
+            : this(point.Name, null, null)
+        {
+            DataReferencePlugIn = new AFPlugIn("PI Point");
+            DataReference.ConfigString = "\\\\" + point.Server.Name + "\\" + point.Name;
+        }
+
         public AFBaseElement Element { get; }
 
         public AFAttribute Parent { get; }

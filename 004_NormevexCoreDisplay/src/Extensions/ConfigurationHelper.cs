@@ -1,6 +1,7 @@
 namespace Normevex.CoreDisplay.Extensions
 {
-  using System;
+  using Normevex.Core.Extensions;
+using System;
   using System.Collections.Generic;
   using System.Linq;
   using Normevex.Core.Client.Helpers;

@@ -1072,7 +1072,7 @@ namespace Normevex.CoreDisplay.Services
                 if (afTemplate != null)
                 {
                     var name = $"{sourceName} {Enum.GetName(typeof(Direction), eventInfo.EventDirection).Translate()} {Enum.GetName(typeof(EventType), eventInfo.Event).Translate()}";
-                    var afCategory = afDatabase.ElementCategories.FirstOrDefault(c => c.Name == (eventInfo.EventType == Resource.Adapter ? "Setpoint.Category.EventFrame.System" : "Setpoint.Category.EventFrame.Alarm"));
+                    var afCategory = afDatabase.ElementCategories.FirstOrDefault(c => c.Name == (eventInfo.EventType == Resource.SystemEvents ? "Setpoint.Category.EventFrame.System" : "Setpoint.Category.EventFrame.Alarm"));
                     afEventFrame = new AFEventFrame(afDatabase, name, afTemplate);
                     afEventFrame.Categories.Add(afCategory);
                     afEventFrame.SetStartTime(eventInfo.TimeStamp);

@@ -1,3 +1,4 @@
+using Normevex.Core.Client.Display;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -218,7 +219,7 @@ namespace Normevex.CoreDisplay.Services
                     Log.AtInfo("can not find AF service element with property " + "Spectral Band Enabled");
 
                 var afDb = dbInfo.Item2 as AFDatabase;
-                var hasPermissions = AFHelper.CanCreateAttributes(afDb);
+                var hasPermissions = AFHelper.CanCreateAttributes(afDb, showErrorLog);
                 if(!hasPermissions)
                     Log.AtInfo("current user has insufficient privileges to create AF attributes");
 
@@ -235,6 +236,11 @@ namespace Normevex.CoreDisplay.Services
             }
 
             return DateTime.UtcNow;
+        }
+
+        public DateTime GetServerTime()
+        {
+            return GetServerTimeUniversal().ToLocalTime();
         }
 
         public bool IsActive()
@@ -278,7 +284,7 @@ namespace Normevex.CoreDisplay.Services
         public bool Connect(Database connectionInfo)
         {
             this.connectionInfo = connectionInfo;
-            if (connectionInfo.Type == DatabaseType.OSISoftPI)
+            if (connectionInfo.Type == DatabaseType.OSIPI)
             {
                 Log.AtDebug(db != null ? "Previous pi connection name: " + db.PISystem.Name + @"\" + db.Name : "No Previous connection");
 
@@ -303,7 +309,7 @@ namespace Normevex.CoreDisplay.Services
 
         public DatabaseType GetSupportedType()
         {
-            return DatabaseType.OSISoftPI;
+            return DatabaseType.OSIPI;
         }
 
         public Tuple<object, object> GetServerAndDatabase()
@@ -1085,9 +1091,9 @@ namespace Normevex.CoreDisplay.Services
         private Unit GetUnit(string unitNameOrAbbreviation)
         {
             return All.AllStores[Stores.Units].All(new Unit()).FirstOrDefault(u =>
-                string.Equals(u.Name.TranslateGeneratedString(GetCulture(), "Gen_", true),
+                string.Equals(u.Name.TranslateGeneratedString(GetCulture(), true),
                     unitNameOrAbbreviation, StringComparison.InvariantCultureIgnoreCase) ||
-                string.Equals(u.Description.TranslateGeneratedString(GetCulture(), "Gen_", true),
+                string.Equals(u.Description.TranslateGeneratedString(GetCulture(), true),
                     unitNameOrAbbreviation, StringComparison.InvariantCultureIgnoreCase));
         }
 
@@ -1391,7 +1397,7 @@ namespace Normevex.CoreDisplay.Services
                     ParentId = Guid<IAsset>.NewGuid(),
                     Database = GetDatabaseName(),
                     Server = GetServerName(),
-                    DBType = DatabaseType.OSISoftPI,
+                    DBType = DatabaseType.OSIPI,
                 };
             }
 
@@ -1410,7 +1416,7 @@ namespace Normevex.CoreDisplay.Services
                 Name = GetName(assetId),
                 Server = GetServerName(),
                 Database = GetDatabaseName(),
-                DBType = DatabaseType.OSISoftPI,
+                DBType = DatabaseType.OSIPI,
                 AssetType = assetItem != null ? GetAssetType(assetItem) : NormevexAFElementType.Generic,
                 Template = assetItem.Coalesce((e) => e.Template.Coalesce((t) => t.Name, ""), ""),
                 CategoryStrings = assetItem != null ? assetItem.CategoriesString : string.Empty
@@ -1765,7 +1771,7 @@ namespace Normevex.CoreDisplay.Services
                         var config = "[" + valStr.ToString("0.##", new CultureInfo("en-US")) + "]";
                         SetDataReferenceType(elementToUpdate, attributeToUpdate, "Formula", config, uom);
                     }
-                    else if (dataReferenceType == AttributeDataReferenceType.PiPoint)
+                    else if (dataReferenceType == AttributeDataReferenceType.PIPoint)
                     {
                         var config = attributeValue.ToString();
                         SetDataReferenceType(elementToUpdate, attributeToUpdate, "PI Point", config, uom);
@@ -1916,6 +1922,16 @@ namespace Normevex.CoreDisplay.Services
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// The AF unit of the preferred unit for the element's attribute, or null when there is no
+        /// preference or AF has no such unit.
+        /// </summary>
+        private UOM GetAttributePreferredUom(in Guid<IAsset> assetId, Location element, string attribute)
+        {
+            var unit = GetPreferredUnitOfMeasure(assetId, attribute);
+            return unit == null ? null : GetUnitOfMeasurement(unit.Name, unit.Description) as UOM;
         }
 
         private static string GetUomCacheKey(string unitName, string unitDescription)
@@ -2794,7 +2810,7 @@ namespace Normevex.CoreDisplay.Services
         {
             get
             {
-                var result = ConnectionType.CORE_RTQUERY_ONLY;
+                var result = ConnectionType.NONE;
                 if (null != connectionInfo)
                 {
                     result = connectionInfo.GetConnectionType();

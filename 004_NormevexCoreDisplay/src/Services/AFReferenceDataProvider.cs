@@ -1,3 +1,4 @@
+using Normevex.Core.Service;
 using Normevex.Core;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
@@ -675,7 +676,7 @@ namespace Normevex.CoreDisplay.Services
 
                     if (assetProperties != null)
                     {
-                        var rdAsset = afProvider.FindAsset(assetProperties.AssetId);
+                        var rdAsset = ReferenceDataService.FindAsset(assetProperties.AssetId, afProvider);
 
                         // A marker is re-homed only when the asset resolved for its referenced
                         // element differs from that element. A new parent frame is then created on

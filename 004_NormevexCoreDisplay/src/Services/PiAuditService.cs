@@ -307,7 +307,7 @@ namespace Normevex.CoreDisplay.Services
         IList<AuditDataRecordedItem> GetRecordedInformation(IList<Tuple<Guid, PIPoint>> points, DateTime startTime, DateTime endTime, Action<int, int> progress)
         {
             var result = new List<AuditDataRecordedItem>();
-            var afBase = new AFBaseDataSource(afProvider, null, piWrapper, "TempBase");
+            var afBase = new AFBaseDataSource(afProvider, piWrapper, "TempBase");
             points.RunForEach(new ParallelOptions { MaxDegreeOfParallelism = 8 }, pointId =>
                 {
                     var guid = pointId.Item1;
@@ -321,7 +321,7 @@ namespace Normevex.CoreDisplay.Services
                         // Attempt to generate the filter expression based on the location column mapping
                         var afAttribute = new AFAttribute(piPoint);
 
-                        var filterExpression = afBase.GetFilterExpression(guid, afAttribute.Name);
+                        var filterExpression = afBase.GetFilterExpression((Normevex.Core.Model.Guid<IAsset>)guid, afAttribute.Name);
 
                         try
                         {
@@ -558,7 +558,7 @@ namespace Normevex.CoreDisplay.Services
             {
                 try
                 {
-                    var elementInfo = afProvider.GetElement(id.Id);
+                    var elementInfo = afProvider.GetElement((Normevex.Core.Model.Guid<IAsset>)id.Id);
                     if (elementInfo.IsNotNull())
                     {
                         var parentElementInfo = afProvider.GetElement(afProvider.GetParent(elementInfo.AssetId));

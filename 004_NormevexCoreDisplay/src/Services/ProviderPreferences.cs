@@ -1,3 +1,4 @@
+using Normevex.Core.Domain.Reports;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -149,7 +150,7 @@ namespace Normevex.CoreDisplay.Services
                 return null;
             }
             string uomAbbr = GetUomAbbreviationForAssetAttribute(assetId, attribute);
-            Unit retVal = CoreConfigurationHelper.GetSetpointUnit(uom, uomAbbr, this.templateStore);
+            Unit retVal = CoreConfigurationHelper.GetSetpointUnit((TranslatedText)uom, (TranslatedText)uomAbbr, this.templateStore);
 
             if (retVal == null)
             {
@@ -256,7 +257,7 @@ namespace Normevex.CoreDisplay.Services
 
             // Scale unit names and descriptions are translated before being matched against the
             // template units.
-            return CoreConfigurationHelper.GetSetpointUnit(preferenceScaleType.Unit.Name.TranslateGeneratedString(), preferenceScaleType.Unit.Description.TranslateGeneratedString(), this.templateStore);
+            return CoreConfigurationHelper.GetSetpointUnit((TranslatedText)preferenceScaleType.Unit.Name.TranslateGeneratedString(), (TranslatedText)preferenceScaleType.Unit.Description.TranslateGeneratedString(), this.templateStore);
         }
 
         /// <summary>
@@ -307,7 +308,7 @@ namespace Normevex.CoreDisplay.Services
                     Description = unit.Description
                 },
                 SpectrumSubUnit = scaleType?.SpectrumSubUnit ?? default(SubUnits),
-                PlotTypes = scaleType?.PlotTypes ?? PlotTypes.None,
+                PlotTypes = scaleType?.PlotTypes ?? PlotTypes.NoPlot,
                 UnitSetId = scaleType?.UnitSetId ?? Guid.Empty
             }).ToList();
 
@@ -328,7 +329,7 @@ namespace Normevex.CoreDisplay.Services
                         Description = unit.Description
                     },
                     SpectrumSubUnit = default(SubUnits),
-                    PlotTypes = PlotTypes.None
+                    PlotTypes = PlotTypes.NoPlot
                 });
             }
 

@@ -212,7 +212,9 @@ namespace Normevex.Core.Domain
         Double,
         Guid,
         Long,
-        Element
+        Element,
+        StringM,
+        Reference
     }
 
 	public enum DatabaseConnectionStatus
@@ -1003,6 +1005,11 @@ namespace Normevex.Core.Domain
         AlwaysOff,
         UserOff,
         NotApplicable,
+        // How the provider preferences read a limit: in percent or as a value, above or below.
+        Percentage,
+        Actual,
+        GreaterThan,
+        LessThan,
     }
 
     /// <summary>
@@ -1036,6 +1043,7 @@ namespace Normevex.Core.Domain
         RMS, 
         None,
         LowSpeedRecip,
+        Unknown,
     }
 
 	public enum TagType

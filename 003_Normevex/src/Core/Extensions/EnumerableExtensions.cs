@@ -59,9 +59,16 @@ namespace Normevex.Core.Extensions
             }
         }
 
-        public static void RunForEach<T>(this IEnumerable<T> items, ParallelOptions options, Action<T> action)
+        public static void RunForEach<T>(this IEnumerable<T> items, ParallelOptions options, Action<T> action, bool parallel = true)
         {
-            Parallel.ForEach(items, options, action);
+            if (parallel)
+            {
+                Parallel.ForEach(items, options, action);
+            }
+            else
+            {
+                items.Each(action);
+            }
         }
 
         /// <summary>

@@ -17,7 +17,8 @@ namespace Normevex.Core.Interfaces
     {
         None=0,
         Formula,
-        PIPoint
+        PIPoint,
+        Attribute
     };
 
     public interface IAttributeProvider

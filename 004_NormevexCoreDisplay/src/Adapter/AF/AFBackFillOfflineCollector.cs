@@ -204,7 +204,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             //Grab the name of the attribute used to hold the RackName;
             string configuredAttributeName = ((AFProvider)Provider).GetPropertyMap().GetMappedPath("ConfiguredName");
 
-            IList<object> racks = ((AFProvider)Provider).GetAFElements(Guid.Empty, NormevexAFElementType.Rack);
+            IList<object> racks = ((AFProvider)Provider).GetAFElements(Guid<IAsset>.Empty, NormevexAFElementType.Rack);
 
             AFElement rackElement =
                 (AFElement)racks.FirstOrDefault(rack => string.Compare((string)((AFElement)rack).Attributes[configuredAttributeName]

@@ -206,7 +206,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 {
                     // With no source connector there is nothing to compare, so the collector is
                     // restarted from Initializing instead.
-                    RecheckCollectionRange(RackId);
+                    RecheckCollectionRange((Guid<IAsset>)RackId);
                 }
                 
                 LastCheckDataRangeTime = DateTime.Now;

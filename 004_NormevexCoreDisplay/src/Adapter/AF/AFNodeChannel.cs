@@ -212,11 +212,11 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 {
                     // Direction is compared as an AF enumeration value resolved through the
                     // database and the mapped culture.
-                    if (AFHelper.GetAFOrientationDirection(database, transducer.Direction, propertyMap.CultureInfo) != (AFEnumerationValue)element.Attributes[directionPath].GetValue().Value)
+                    if (AFHelper.GetAFOrientationDirection(database, (OrientationDirection)(int)transducer.Direction, propertyMap.CultureInfo) != (AFEnumerationValue)element.Attributes[directionPath].GetValue().Value)
                     {
                         afValues.Add(new AFValue
                         {
-                            Value = AFHelper.GetAFOrientationDirection(database, transducer.Direction, propertyMap.CultureInfo),
+                            Value = AFHelper.GetAFOrientationDirection(database, (OrientationDirection)(int)transducer.Direction, propertyMap.CultureInfo),
                             Attribute = element.Attributes[directionPath],
                         });
                     }

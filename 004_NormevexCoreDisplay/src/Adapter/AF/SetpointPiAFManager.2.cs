@@ -186,7 +186,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             {
                 // find the bearings first
                 IList<AFElement> deletableElements = databaseManager.GetElementsWithProperties(TestDatabase,
-                    this.GetRackIdProperty(), new List<Guid>() { rackRecord.Id }, int.MaxValue);
+                    GetRackIdProperty(), new List<Guid>() { rackRecord.Id }, int.MaxValue);
 
                 // clear the pre-existing elements to re-populate by expected instead of reusing
                 // AF elements that no longer match configuration records (most of this is

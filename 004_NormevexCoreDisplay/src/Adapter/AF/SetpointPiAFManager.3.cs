@@ -237,7 +237,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
         private IList<AFValue> ConfigureAFChannelsAsync(IList<Record> configRecords, SystemRecord rackRecord, PIServer piServer,
                                                         string rootPath, IDictionary<Guid, AFElement> afElementMap,
                                                         IDictionary<Guid, IDictionary<SetpointTagType, PIPoint>> piTagMap, IList<AFElement> assetNodes,
-                                                        List<Channel> channels)
+                                                        IList<Channel> channels)
         {
             var result = new List<AFValue>();
             var validatedRackElement = GetElement(rackRecord.Id, afElementMap);
@@ -295,6 +295,37 @@ namespace Normevex.CoreDisplay.Adapter.AF
             Core.Log.AtInfo("ConfigureAFChannels completed ");
             return result;
         }
+        /// <summary>
+        /// Configures one group of channels that share an asset path. Elements are looked up in
+        /// afElementMap and in the group's own new elements; the new ones are handed back in
+        /// mappings, so afElementMap is only read while the groups run side by side.
+        /// </summary>
+        private void GetAssetValues(IList<Channel> channels, PIServer piServer, string rootPath, IDictionary<Guid, AFElement> mappings,
+                                    IList<AFElement> assetNodes, IList<Record> configRecords, SystemRecord rackRecord, AFElement rackElement,
+                                    IDictionary<Guid, AFElement> afElementMap, IDictionary<Guid, IDictionary<SetpointTagType, PIPoint>> piTagMap,
+                                    out List<AFValue> values)
+        {
+            values = new List<AFValue>();
+            var groupMap = new Dictionary<Guid, AFElement>(afElementMap);
+            foreach (var channel in channels)
+            {
+                AFElement speedEl = null;
+                var speedMeasurement = channel.GetSpeedReferenceMeasurement(configRecords);
+                if (speedMeasurement != null)
+                {
+                    speedEl = GetElement(speedMeasurement.Id, groupMap);
+                }
+
+                values.Append(ConfigureChannel(channel, rackRecord, configRecords, GetElement(channel.Id, groupMap), rackElement, speedEl,
+                    rootPath, piServer, assetNodes, groupMap, piTagMap));
+            }
+
+            foreach (var kvp in groupMap.Where(kvp => !afElementMap.TryGetValue(kvp.Key, out var known) || known != kvp.Value))
+            {
+                mappings[kvp.Key] = kvp.Value;
+            }
+        }
+
         private static string GetOverallChannelAssetPath(string root, string service, string rack)
         {
             return root + "\\" + service + "\\" + rack;

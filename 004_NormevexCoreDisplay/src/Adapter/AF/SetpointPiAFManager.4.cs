@@ -150,7 +150,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                                     // Queued times are local (DateTime.Now) and converted to UTC
                                     // only here, when the job service is called.
                                     var success = jobService.StartJob(rootPath, timestamp.ToUniversalTime());
-                                    Client.Diagnostics.IncrementResetMapBy(jobRootName + " TestRunStarted");
+                                    Core.Client.Diagnostics.IncrementResetMapBy(jobRootName + " TestRunStarted");
                                     AtInfo("Job " + rootPath + " " + (success ? "successfully started" : "failed to start"));
                                 }
                                 else
@@ -161,7 +161,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                             // Removal happens whether or not the start succeeded, so a failed
                             // start is not retried.
                             jobQueue.Remove(jobData);
-                            Client.Diagnostics.IncrementResetMapBy(jobRootName + " TestRunRemoved");
+                            Core.Client.Diagnostics.IncrementResetMapBy(jobRootName + " TestRunRemoved");
                         }
                         else
                         {
@@ -177,13 +177,13 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         if (isJobAware)
                         {
                             var success = jobService.StopJob(rootPath, timestamp.ToUniversalTime());
-                            Client.Diagnostics.IncrementResetMapBy(jobRootName + " TestRunStopped");
+                            Core.Client.Diagnostics.IncrementResetMapBy(jobRootName + " TestRunStopped");
                             AtInfo("Job " + rootPath + " " + (success ? "successfully stopped" : "failed to stop"));
                         }
                         // Stops never wait for canStart; when not job aware they are simply
                         // discarded.
                         jobQueue.Remove(jobData);
-                        Client.Diagnostics.IncrementResetMapBy(jobRootName + " TestRunRemoved");
+                        Core.Client.Diagnostics.IncrementResetMapBy(jobRootName + " TestRunRemoved");
                     }
                 }
         }

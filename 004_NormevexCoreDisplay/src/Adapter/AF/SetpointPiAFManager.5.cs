@@ -278,13 +278,10 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 ChannelId = channelId,
                 UnitId = unitId,
                 TypeId = measTypeId,
-                DisplayName = SetpointSchema.MeasurementType.GetRecord(measTypeId).Name,
+                DisplayName = CalculatedDescriptor.GetMeasurementType(measTypeId).Name,
                 IsActive = true,
                 IsPrimary = measTypeId == CalculatedDescriptor.AverageAirGapTypeId,
-                IsHidden = measTypeId != CalculatedDescriptor.AverageAirGapTypeId,
-                IsLatched = false,
-                MaximumAlertValue = double.NaN,
-                MinimumAlertValue = double.NaN
+                Index = measTypeId != CalculatedDescriptor.AverageAirGapTypeId ? Measurement.HiddenMeasurement : 0
             }).ToList();
 
             return calculatedMeasurements;
@@ -445,7 +442,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // The throw element is supplied as the cylinder's only parent, alongside the rack id
             // and record id as extended properties.
             return afNodeRecipCyl.Validate(element, recipCylinder, recipCylinder.DisplayName, configRecords, new List<AFElement> { recipThrowElement },
-                                        myPropertyMap, TestDatabase, GetVersion(), null, afElementMap, extPropsToAdd);
+                                        myPropertyMap, TestDatabase, GetVersion(), null, afElementMap, extPropsToAdd, null);
 
         }
         private IList<AFValue> ValidateRecipThrow(RecipThrow recipThrow, SystemRecord rackRecord, IList<Record> configRecords,
@@ -461,7 +458,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // A throw is validated with no parent list and no element map, only the rack id and
             // record id properties.
             return afNodeRecipThrow.Validate(element, recipThrow, recipThrow.DisplayName, configRecords, null,
-                                        myPropertyMap, TestDatabase, GetVersion(), null, null, extPropsToAdd);
+                                        myPropertyMap, TestDatabase, GetVersion(), null, null, extPropsToAdd, null);
         }
     }
 }

@@ -112,7 +112,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // The channel node receives it positionally, so keep the order.
             var parentElements = new List<AFElement>() { rackElement, speedReferenceElement, primaryMeasurementElement, relatedThrowElement };
             return channelNode.Validate(element, channel, channel.DisplayName, configRecords, parentElements, myPropertyMap,
-                TestDatabase, GetVersion(), null, afElementMap, extendedProperties);
+                TestDatabase, GetVersion(), null, afElementMap, extendedProperties, null);
         }
 
         private IList<AFValue> ValidateBearing(
@@ -136,7 +136,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             };
 
             return bearingNode.Validate(bearingElement, null, "", null, new List<AFElement>() { chan1Element, chan2Element }, myPropertyMap,
-                TestDatabase, GetVersion(), null, null, extendedProperties);
+                TestDatabase, GetVersion(), null, null, extendedProperties, null);
         }
 
         private IList<AFValue> ValidateMachine(

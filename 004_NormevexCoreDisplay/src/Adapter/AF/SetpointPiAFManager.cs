@@ -143,13 +143,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
           return result;
         }
 
-        // First throws if there is no service-element SystemRecord. The records cannot be empty,
-        // because of the early return at the top.
+        // First throws if there is no rack SystemRecord (the one with a rack name). The records
+        // cannot be empty, because of the early return at the top.
         var rackRecord =
           (SystemRecord) configRecordsIn.First(
             item => item is SystemRecord &&
-                    ((SystemRecord) item).AmsType ==
-                    AmsType.ServiceElement);
+                    ((SystemRecord) item).RackName.IsNotNullOrEmpty());
         Guid<IAsset> rackId = rackRecord.AssetId();
         var piServers = new PIServers();
         piServers.Refresh();
@@ -418,7 +417,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             var currentValue = point.CurrentValue();
             // Newly created points can hold a bad current value. These values are collected and
             // removed together below so the tag does not start with an error state.
-            if (currentValue != null && currentValue.IsBad())
+            if (currentValue != null && AFHelper.IsBad(currentValue))
             {
               errorValues.Add(currentValue);
             }
@@ -437,7 +436,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
       if (errorValues.Any())
       {
-        errorValues.WritePiValues(piServer,
+        AFHelper.WritePiValues(errorValues, piServer,
           AFUpdateOption.Remove,
           errorValues.Count);
       }
