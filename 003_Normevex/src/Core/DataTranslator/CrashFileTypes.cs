@@ -18,5 +18,8 @@ namespace Normevex.Core.DataTranslator
         Unknown,
         CEV,
         UserGenerated,
+        Static,
+        ThreeMinuteAv,
+        ConfigurationData,
     }
 }
