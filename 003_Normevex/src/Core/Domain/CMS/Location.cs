@@ -311,6 +311,12 @@ namespace Normevex.Core.Domain.CMS {
 
         #region IsAutoScaled
         bool isAutoScaled;
+
+        [DataMember, ProtoMember(8)]
+        public bool IsAutoScaled {
+            get { return isAutoScaled; }
+            set { isAutoScaled = value; }
+        }
         #endregion
 
         #region IsDeletable
