@@ -99,7 +99,7 @@ public class CrankAngleSegmentsAlarmConverter : RecipXAxisConverter
 
     private static List<Tuple<int, Core.Model.Guid<Core.Interfaces.IAsset>>> GetSegmentedMeasurements(Core.Model.Guid<Core.Interfaces.IAsset> channelId)
     {
-        var measurementIds = Container.Provider.GetGuids(ref channelId, Core.Interfaces.NormevexAFElementType.Measurement);
+        var measurementIds = ((Core.Interfaces.IProvider)Container.Provider).GetGuids(channelId, Core.Interfaces.NormevexAFElementType.Measurement);
         var y = measurementIds.Where(measId => ((string)(Container.Provider.GetAttributeValue(ref measId, "Measurement Type", DateTime.MaxValue) ?? string.Empty)).Contains(SegmentPrefix)).ToList();
         return y.Select(measId => Tuple.Create((int)(Container.Provider.GetAttributeValue(ref measId, "Measurement Index", DateTime.MaxValue) ?? 0), measId)).ToList();
     }

@@ -177,7 +177,7 @@ namespace Normevex.Client.CMS.DataConverters
         /// <returns>List of channel id and measurement id pair for the segmented measurements of a channel.</returns>
         private static List<Tuple<int, Guid<IAsset>>> GetSegmentedMeasurements(Guid<IAsset> channelId)
         {
-            var measurementIds = Container.Provider.GetGuids(ref channelId, NormevexAFElementType.Trend);
+            var measurementIds = ((IProvider)Container.Provider).GetGuids(channelId, NormevexAFElementType.Trend);
 
             // A missing Measurement Type is treated as an empty string, so that measurement is
             // excluded.

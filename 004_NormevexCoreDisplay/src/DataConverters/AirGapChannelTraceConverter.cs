@@ -46,7 +46,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 DataSample phaseTrigger = new DataSample(default(System.DateTime), angle) { Description = trace.AssetName };
                 // The brush is set through the UI dispatcher helper because the brushes belong to
                 // the WPF thread.
-                Client.UI.Update(() => { phaseTrigger.DotColor = System.Windows.Media.Brushes.Gray; });
+                Core.Client.UI.Update(() => { phaseTrigger.DotColor = System.Windows.Media.Brushes.Gray; });
 
                 samples.Add(phaseTrigger);
 
@@ -60,7 +60,7 @@ namespace Normevex.CoreDisplay.DataConverters
                     value = Compensate(Container.Provider, trace.PointId, value);
 
                     DataSample sensor = new DataSample(default(System.DateTime), value) { Description = dataTrace.AssetName };
-                    Client.UI.Update(() => { sensor.DotColor = dataTrace.Brush; });
+                    Core.Client.UI.Update(() => { sensor.DotColor = dataTrace.Brush; });
                     samples.Add(sensor);
                 }
 
@@ -74,11 +74,11 @@ namespace Normevex.CoreDisplay.DataConverters
             trace.NextSamples = samples;
         }
 
-        private static float Compensate(Core.Interfaces.IAttributeProvider provider, Guid phaseTriggerIdGuid, float angle)
+        internal static float Compensate(Core.Interfaces.IAttributeProvider provider, Guid phaseTriggerIdGuid, float angle)
         {
             // The cast assumes the attribute holds a value of this enum type.
             DirectionOfRotation dirOfRot = (DirectionOfRotation)provider.GetAttributeValue(
-                phaseTriggerIdGuid, "Direction Of Rotation",
+                Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(phaseTriggerIdGuid), "Direction Of Rotation",
                 DateTime.MinValue);
 
             if (dirOfRot == DirectionOfRotation.CounterClockwise)

@@ -20,7 +20,7 @@ namespace Normevex.CoreDisplay.DataConverters
         {
             try
             {
-                var result = (float)provider.GetAttributeValue(id, attributeName, DateTime.MinValue);
+                var result = (float)provider.GetAttributeValue(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(id), attributeName, DateTime.MinValue);
                 return result;
             }
             catch (Exception e)

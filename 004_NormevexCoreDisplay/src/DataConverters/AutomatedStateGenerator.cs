@@ -56,7 +56,7 @@ namespace Normevex.CoreDisplay.DataConverters
 				AssetPath = description,
 				Source = assetId,
 				EventDirection = Direction.NotApplicableDirection,
-				Severity = EventSeverity.Valid,
+				Severity = EventSeverity.Information,
 				Event = automatedEvent
 			};
 
@@ -134,7 +134,7 @@ namespace Normevex.CoreDisplay.DataConverters
 				{
 					Id = Guid.NewGuid(),
 					Key = "EventSeverity",
-					IntValue = (int) EventSeverity.Valid,
+					IntValue = (int) EventSeverity.Information,
 					DataType = DataType.Int,
 					Name = mapping.GetMappedPath("EventSeverity", 0)
 				}

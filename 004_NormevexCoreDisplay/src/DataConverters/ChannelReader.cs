@@ -23,8 +23,8 @@ namespace Normevex.CoreDisplay.DataConverters
         {
             try
             {
-                var x = (float)this.provider.GetAttributeValue(chanId, "Orientation", DateTime.MinValue);
-                var d = (OrientationDirection)this.provider.GetAttributeValue(chanId, "Direction", DateTime.MinValue);
+                var x = (float)this.provider.GetAttributeValue(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(chanId), "Orientation", DateTime.MinValue);
+                var d = (OrientationDirection)this.provider.GetAttributeValue(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(chanId), "Direction", DateTime.MinValue);
 
                 var y = d == OrientationDirection.Clockwise ? (360 - x) % 360 : x;
 

@@ -213,18 +213,18 @@ namespace Normevex.CoreDisplay.DataConverters
 						// Synthetic timestamps only keep samples unique and ordered: positive bins
 						// 1 ms apart after this date, negative bins before it.
 						var arbitraryDate = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Local);
-						finalSamples.Add(new DataSample(arbitraryDate.Add(new TimeSpan(TimeSpan.TicksPerMillisecond * (bin + 1))), amp) {Frequency = frequency, Speed = speed, Status = (int) WaveformStatus.IsNotTriggered});
+						finalSamples.Add(new DataSample(arbitraryDate.Add(new TimeSpan(TimeSpan.TicksPerMillisecond * (bin + 1))), amp) {Frequency = frequency, Speed = speed, Status = (int) DataSources.WaveformSampleStatus.IsNotTriggered});
 						if (isFullSpectrum && bin != 0)
 						{
-							finalSamples.Add(new DataSample(arbitraryDate.Subtract(new TimeSpan(TimeSpan.TicksPerMillisecond * (bin + 1))), amp1) { Frequency = frequency1, Speed = speed, Status = (int)WaveformStatus.IsNotTriggered });
+							finalSamples.Add(new DataSample(arbitraryDate.Subtract(new TimeSpan(TimeSpan.TicksPerMillisecond * (bin + 1))), amp1) { Frequency = frequency1, Speed = speed, Status = (int)DataSources.WaveformSampleStatus.IsNotTriggered });
 						}
 					}
 					else
 					{
-						finalSamples.Add(new DataSample(samples.First().DateTime, amp) { Frequency = frequency, Speed = speed, Status = (int)WaveformStatus.IsNotTriggered });
+						finalSamples.Add(new DataSample(samples.First().DateTime, amp) { Frequency = frequency, Speed = speed, Status = (int)DataSources.WaveformSampleStatus.IsNotTriggered });
 						if (isFullSpectrum && bin != 0)
 						{
-							finalSamples.Add(new DataSample(samples.First().DateTime, amp1) { Frequency = frequency1, Speed = speed, Status = (int)WaveformStatus.IsNotTriggered });
+							finalSamples.Add(new DataSample(samples.First().DateTime, amp1) { Frequency = frequency1, Speed = speed, Status = (int)DataSources.WaveformSampleStatus.IsNotTriggered });
 						}
 					}
 				}

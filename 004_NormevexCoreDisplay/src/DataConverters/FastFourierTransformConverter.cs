@@ -177,8 +177,8 @@ namespace Normevex.CoreDisplay.DataConverters
                     stateSample.DotColor = defaultColor;
                 }
 
-                PolarCoordinateConverter.UpdateSamplesState(result, (SolidColorBrush)stateSample.DotColor, stateSample.State);
-                trace.TraceState = stateSample.State;
+                PolarCoordinateConverter.UpdateSamplesState(result, (SolidColorBrush)stateSample.DotColor, stateSample.State.Name);
+                trace.TraceState = stateSample.State.Name;
                 trace.StateColor = stateSample.DataDotColor;
             }
 
@@ -404,7 +404,7 @@ namespace Normevex.CoreDisplay.DataConverters
                         {
                             Frequency = xPoint,
                             Speed = speed,
-                            Status = (uint)QualityCode.Good
+                            Status = (uint)DataStatus.Valid
                         });
                         if (isFullSpectrum && i != 0)
                         {
@@ -412,7 +412,7 @@ namespace Normevex.CoreDisplay.DataConverters
                             {
                                 Frequency = negativeXPoint,
                                 Speed = speed,
-                                Status = (uint)QualityCode.Good
+                                Status = (uint)DataStatus.Valid
                             });
                         }
                     }
@@ -424,7 +424,7 @@ namespace Normevex.CoreDisplay.DataConverters
                         {
                             Frequency = xPoint,
                             Speed = speed,
-                            Status = (uint)QualityCode.Good
+                            Status = (uint)DataStatus.Valid
                         });
                         if (isFullSpectrum && i != 0)
                         {
@@ -432,7 +432,7 @@ namespace Normevex.CoreDisplay.DataConverters
                             {
                                 Frequency = negativeXPoint,
                                 Speed = speed,
-                                Status = (uint)QualityCode.Good
+                                Status = (uint)DataStatus.Valid
                             });
                         }
                     }
@@ -599,8 +599,8 @@ namespace Normevex.CoreDisplay.DataConverters
                 return false;
             }
 
-            var xProbeId = provider.GetParent(xSeries.Id);
-            var yProbeId = provider.GetParent(ySeries.Id);
+            var xProbeId = provider.GetParent(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(xSeries.Id));
+            var yProbeId = provider.GetParent(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(ySeries.Id));
 
             var attributes = (IAttributeProvider)provider;
 

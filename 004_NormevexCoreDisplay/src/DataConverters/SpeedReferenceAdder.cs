@@ -49,7 +49,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 // With auto-scaling the spacing comes from the largest X value in the batch,
                 // otherwise from the fixed scale maximum; 0.1 is used when neither is available.
                 // Example: a maximum of 70 with RangeDivisor 7 gives a minimum spacing of 10.
-                var minimum_double = container.AutoScalingX ? (samples.Any(x => x != null) ? samples.Where(x => x != null).Max(x => x.Double) : 0.1) : (trace.Scale == null) ? 0.1 : trace.Scale.Scale.Maximum;
+                var minimum_double = container.AutoScalingX ? (samples.Any(x => x != null) ? samples.Where(x => x != null).Max(x => x.Double) : 0.1) : (trace.Scale == null) ? 0.1 : trace.Scale.Maximum;
                 AddReferences(samples, minimum_double / RangeDivisor);
             }
         }

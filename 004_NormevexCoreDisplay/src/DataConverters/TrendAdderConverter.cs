@@ -212,7 +212,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 List<NormevexValue> stateChangeEvents = eventPoints != null ? eventPoints.Where(ev =>
                 {
                     var detail = ev.Description as CmsEventRecordView;
-                    return detail.IsNotNull() && detail.Attributes.Any(att => att.Key == "EventType" && att.IntValue == (int)StateEventType.Change);
+                    return detail.IsNotNull() && detail.Attributes.Any(att => att.Key == "EventType" && att.IntValue == (int)Normevex.Core.Domain.EventType.UserDefinedState);
                 }).OrderBy(mv => mv.TimeValue).ToList() : new List<NormevexValue>();
 
                 if (stateChangeEvents.Any())
@@ -227,7 +227,7 @@ namespace Normevex.CoreDisplay.DataConverters
 
                     foreach (var stateEvent in stateChangeEvents)
                     {
-                        var currentSample = PolarCoordinateConverter.GetStateInformation(stateEvent);
+                        var currentSample = PolarCoordinateConverter.GetStateInformation(stateEvent, 0);
 
                         // Keeps track of the selected sample until the next state change
                         DataSample firstSample = active_samples.LastOrDefault(sample => sample.DateTime <= currentSample.Item4);

@@ -101,7 +101,7 @@ namespace Normevex.CoreDisplay.DataConverters
                     ev.Description is CmsEventRecordView view && view.Attributes.Any(att => att.Name == "EventType" && att.IntValue == 100))
                     .OrderBy(mv => mv.TimeValue).ToList() : new List<NormevexValue>();
 
-            var sampleEventState = PolarCoordinateConverter.GetSampleColorFromState(bookMarks.ToList(), firstSampleDate);
+            var sampleEventState = PolarCoordinateConverter.GetSampleColorFromState(bookMarks.ToList(), firstSampleDate, 0);
 
             //set Y Value
             foreach (var mv in samples)

@@ -72,7 +72,7 @@ namespace Normevex.CoreDisplay.DataConverters
                     var speedList = DataConverterHelpers.FindSpeed(trace, relatedSeries);
                     var speedTrendList = new FastTrendList(new List<IFastTrend> { FastTrendData.Create(Guid.Empty, speedList) });
                     var fastTrendsList = new FastTrendList(speedTrendList.Compress(work));
-                    var speedFastTrend = fastTrendsList.FindSample(timeSerEvent.Points[timeSerEvent.Points.Count - 1].TimeValue);
+                    var speedFastTrend = fastTrendsList.FindSample(timeSerEvent.Points[timeSerEvent.Points.Count - 1].TimeValue, 3600);
                     // The speed is the trend value found for the last point's time, and every
                     // sample gets it; 0 is used when no speed is found.
                     samples = ToSamples(timeSerEvent.Points, speedFastTrend?.DataValue ?? 0);
@@ -111,7 +111,7 @@ namespace Normevex.CoreDisplay.DataConverters
 
             // Only the state at the first sample is looked up. A result with a zero id leaves the
             // default id 0 and an empty name.
-            var sample_color = PolarCoordinateConverter.GetSampleColorFromState(stateEvents, samples[0].DateTime);
+            var sample_color = PolarCoordinateConverter.GetSampleColorFromState(stateEvents, samples[0].DateTime, 0);
             state_id = sample_color.Item1 != 0 ? sample_color.Item1 : state_id;
             state_name = sample_color.Item1 != 0 ? sample_color.Item3 : state_name;
 

@@ -31,14 +31,18 @@ namespace Normevex.Tests.CoreDisplay
 
         private readonly Guid measurementId = Guid.NewGuid();
 
+        private readonly Guid secondId = Guid.NewGuid();
+
+        private readonly Guid thirdId = Guid.NewGuid();
+
         private readonly TheDataStore store;
 
         public DataStoreTests()
         {
             Directory.CreateDirectory(folder);
-            var rows = new[] { 1.5, 2.5, 4.0 }.Select((v, i) => Start.AddSeconds(i).ToString("o") + "," + v.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",0");
-            File.WriteAllLines(Path.Combine(folder, measurementId + ".csv"),
-                new[] { "DataHeader_Timestamp".TranslateGeneratedString() + "," + "DataHeader_Value".TranslateGeneratedString() + "," + "DataHeader_SampleType".TranslateGeneratedString() }.Concat(rows));
+            WriteCsv(measurementId, 1.5, 2.5, 4.0);
+            WriteCsv(secondId, 7);
+            WriteCsv(thirdId, 9);
 
             // As the client's data module does: one scheduler for requests, one for callbacks.
             TheDataStore.Request = new SchedulerService();
@@ -53,9 +57,21 @@ namespace Normevex.Tests.CoreDisplay
             Directory.Delete(folder, true);
         }
 
+        private void WriteCsv(Guid id, params double[] values)
+        {
+            var rows = values.Select((v, i) => Start.AddSeconds(i).ToString("o") + "," + v.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",0");
+            File.WriteAllLines(Path.Combine(folder, id + ".csv"),
+                new[] { "DataHeader_Timestamp".TranslateGeneratedString() + "," + "DataHeader_Value".TranslateGeneratedString() + "," + "DataHeader_SampleType".TranslateGeneratedString() }.Concat(rows));
+        }
+
+        private static SubscriberPreferences Preference(Guid id, Guid traceId)
+        {
+            return new SubscriberPreferences(id, "", "", Guid.NewGuid(), DataReference.HasTestWaveformA, traceId, 0, "A");
+        }
+
         private IList<SubscriberPreferences> Preferences()
         {
-            return new List<SubscriberPreferences> { new SubscriberPreferences(measurementId, "", "", Guid.NewGuid(), DataReference.HasTestWaveformA, Guid.Empty, 0, "A") };
+            return new List<SubscriberPreferences> { Preference(measurementId, Guid.Empty) };
         }
 
         [Fact]
@@ -83,6 +99,29 @@ namespace Normevex.Tests.CoreDisplay
             // The values read for the subscriber are kept, and one-off reads are served from them.
             var again = Assert.Single(store.GetData(Guid.NewGuid(), Preferences(), 100, 100).SelectMany(d => d));
             Assert.Equal(new[] { 1.5, 2.5, 4.0 }, again.Points.Select(p => p.DataValue));
+
+            store.Unsubscribe(subscriptionId);
+        }
+
+        [Fact]
+        public void AddedItemsFetchOnlyTheTracesTheyChange()
+        {
+            var received = new BlockingCollection<IList<TimeSeriesData>>();
+            var subscriptionId = Guid.NewGuid();
+            var traceX = Guid.NewGuid();
+            store.Subscribe(subscriptionId, received.Add, new List<SubscriberPreferences> { Preference(measurementId, traceX) }, 100, 100, TimeSeriesType.Element);
+            Assert.True(received.TryTake(out _, 10000));
+
+            // An item on a new trace is fetched alone.
+            store.AddItems(subscriptionId, new List<SubscriberPreferences> { Preference(secondId, Guid.NewGuid()) });
+            Assert.True(received.TryTake(out var newTrace, 10000));
+            Assert.Equal(new[] { secondId }, newTrace.Select(s => s.Id));
+
+            // An item on a trace already shown refetches that whole trace.
+            store.AddItems(subscriptionId, new List<SubscriberPreferences> { Preference(thirdId, traceX) });
+            Assert.True(received.TryTake(out var sameTrace, 10000));
+            Assert.Equal(new[] { measurementId, thirdId }, sameTrace.Select(s => s.Id).OrderBy(i => i == thirdId));
+            Assert.Equal(new[] { 9.0 }, sameTrace.Single(s => s.Id == thirdId).Points.Select(p => p.DataValue));
 
             store.Unsubscribe(subscriptionId);
         }

@@ -874,6 +874,25 @@ namespace Normevex.Core.Extensions
             return val * (Math.PI/180);
         }
 
+        /// <summary>
+        /// The largest power of two not above the value (1024 for 1500, 1024 for 1024); 0 below 1.
+        /// </summary>
+        public static int RoundDownToPowerOf2(this int value)
+        {
+            if (value < 1)
+            {
+                return 0;
+            }
+
+            var power = 1;
+            while (power <= value / 2)
+            {
+                power *= 2;
+            }
+
+            return power;
+        }
+
         public static double ToRadians(this double val)
         {
             return val * (Math.PI/180);

@@ -29,6 +29,14 @@ namespace Normevex.Core.Extensions
             return (value & bits) == bits;
         }
 
+        /// <summary>
+        /// True when every bit of a raw mask is set in a raw status word.
+        /// </summary>
+        public static bool HasFlag(this uint value, uint flag)
+        {
+            return (value & flag) == flag;
+        }
+
         public static bool HasFlag<T>(this int value, T flag) where T : struct, Enum
         {
             return unchecked((uint)value).HasFlag(flag);

@@ -1,11 +1,13 @@
 namespace Normevex.CoreDisplay.DataSources
 {
     /// <summary>
-    /// Status of the start and end markers and the whole-block waveforms that WaveformDataHelper
-    /// makes: the NotOK bit of DataStatus, as their values are not measured.
+    /// Status of samples made from waveforms rather than measured: the start and end markers and
+    /// whole-block waveforms that WaveformDataHelper makes carry the NotOK bit of DataStatus, the
+    /// lines of a computed spectrum the Valid bit alone (no phase trigger).
     /// </summary>
     public enum WaveformSampleStatus : uint
     {
         Unreliable = 64,
+        IsNotTriggered = 2,
     }
 }
