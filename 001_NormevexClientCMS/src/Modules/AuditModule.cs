@@ -41,7 +41,7 @@ namespace Normevex.Client.CMS.Modules
         {
             builder.Register<AuditDataViewModelPerformanceTagItem>(c => new AuditDataViewModelPerformanceTagItem(c.ResolveKeyed<IStore>(Stores.Persistant), "AuditDataPerformance")).Named<Normevex.Core.Client.ViewModel>("Audit").SingleInstance();
 
-            builder.Register<AuditDataViewModelTagItem>(c => new AuditDataViewModelTagItem(c.ResolveKeyed<IStore>(Stores.Persistant), "AuditDataTag", (AuditDataItem r, string s) =>
+            builder.Register<AuditDataViewModelTagItem>(c => new AuditDataViewModelTagItem(c.ResolveKeyed<IStore>(Stores.Persistant), "AuditDataTag", (AuditDataItem r) =>
                     {
                         return true;
                     }
@@ -83,7 +83,7 @@ namespace Normevex.Client.CMS.Modules
         {
             builder.Register<AuditDataViewModelPerformanceTagItem>(c => new AuditDataViewModelPerformanceTagItem(c.ResolveKeyed<IStore>(Stores.Persistant), "AuditDataPerformance")).Named<Normevex.Core.Client.ViewModel>("FileAudit").SingleInstance();
 
-            builder.Register<AuditDataViewModelTagItem>(c => new AuditDataViewModelTagItem(c.ResolveKeyed<IStore>(Stores.Persistant), "AuditDataTag", (AuditDataItem r, string s) =>
+            builder.Register<AuditDataViewModelTagItem>(c => new AuditDataViewModelTagItem(c.ResolveKeyed<IStore>(Stores.Persistant), "AuditDataTag", (AuditDataItem r) =>
                     {
                         return true;
                     }

@@ -121,11 +121,6 @@ namespace Normevex.Core.Threading
             }
         }
 
-        /// <summary>
-        /// Kept apart from Add, so Add compiles where WPF's Application is absent (Mono).
-        /// </summary>
-        static Dispatcher ApplicationDispatcher() => Application.Current?.Dispatcher;
-
         void Add(Guid id, Action action, ScheduleType type)
         {
             lock (sync)
