@@ -1,5 +1,4 @@
 using Normevex.Client.CMS.PlotPlugin;
-using Normevex.Core.Client.Collections.Specialized;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
