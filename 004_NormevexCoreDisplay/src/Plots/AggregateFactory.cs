@@ -47,7 +47,7 @@ namespace Normevex.CoreDisplay.Plots
 				Log.AtWarning("Root location not found");
 				// The fallback root gets fresh ids on every call, so factories still receive a
 				// non-null root, but it never matches a stored location.
-				root = new Location() { Id = Guid.NewGuid(), AssetId = Guid.NewGuid() };
+				root = new Location() { Id = Guid.NewGuid(), AssetId = (Guid<IAsset>)Guid.NewGuid() };
 			}
 			return root;
 		}
@@ -118,7 +118,7 @@ namespace Normevex.CoreDisplay.Plots
 		{
 			// A missing attribute becomes Guid.Empty, which matches no channel, so the result is
 			// null.
-			Guid id = (Guid)(Container.Provider.GetAttributeValue(asset, property,
+			Guid id = (Guid)(Container.Provider.GetAttributeValue((Guid<IAsset>)asset, property,
 				DateTime.MaxValue) ?? Guid.Empty);
 			var channel = selected.FirstOrDefault(s => s.AssetId == id && s.AssetType == NormevexAFElementType.Channel);
 			if (channel != null)

@@ -54,7 +54,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                                                        {
                                                            if (waveformItem.SyncInterestingnessValues.Count > 0)
                                                            {
-                                                               var targetInfo = this.auditService.FindTarget(waveformItem.SyncInterestingnessValues, waveformItem.TargetWaveformPerHour, waveformItem.WaveformPercentChangeThreshold);
+                                                               var targetInfo = this.auditService.FindTarget(waveformItem.SyncInterestingnessValues, waveformItem.TargetWaveformPerHour, waveformItem.WaveformPercentChangeThreshold, true);
                                                                // When no target is found, the previous
                                                                // recommendation and index stay on the item.
                                                                if (targetInfo.TargetFound)

@@ -8,6 +8,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Service;
 using Normevex.Core.Extensions;
+using Normevex.Core.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -508,7 +509,7 @@ namespace Normevex.CoreDisplay.ViewModels.Export
                         // location bound to ExportCommand.
                         Id=Guid.NewGuid(),
                         Name=this.GetMenuItemText(),
-                        AssetId=Guid.NewGuid(),
+                        AssetId=(Guid<IAsset>)Guid.NewGuid(),
                         Command = this.ExportCommand,
                         Tooltip = this.GetMenuItemToolTipText()
                     }

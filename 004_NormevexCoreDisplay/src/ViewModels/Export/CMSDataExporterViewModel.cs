@@ -112,7 +112,7 @@ namespace Normevex.CoreDisplay.ViewModels.Export
         // only once.
         rootAssetIds.Distinct().Each(assId =>
         {
-          var assRefData = referenceDataService.GetReferenceData(assId);
+          var assRefData = referenceDataService.GetReferenceData((Normevex.Core.Model.Guid<IAsset>)assId);
           refDataList.Append(assRefData);
           assRefData.Each(rd => refDataList.Append(referenceDataService.GetReferenceDataChildren(rd.Id)));
         });

@@ -224,7 +224,7 @@ namespace Normevex.CoreDisplay.ViewModels.Export
         /// <summary>The GetExportRoots.</summary>
         protected virtual IList<Location> GetExportRoots()
         {
-            var factoryLocations = AggregateFactory.GetSelectedLocationsDescendants(this.store, this.provider, false);
+            var factoryLocations = AggregateFactory.GetSelectedLocationsDescendants(this.Store, this.provider, false);
             return factoryLocations.PlotLocations.Clone<Location>().Cast<Location>().ToList();
         }
 
@@ -241,7 +241,7 @@ namespace Normevex.CoreDisplay.ViewModels.Export
             ConnectionType type = this.provider.ConnectionType;
             // Export is only enabled for remote connections that have a file transfer proxy. Local
             // databases leave the commands disabled.
-            if (type == ConnectionType.Remote && this.fileTransferConnector.FileTransferProxy != null)
+            if (type == ConnectionType.REMOTE && this.fileTransferConnector.FileTransferProxy != null)
             {
                 this.isClosed = false;
                 this.canExecute = true;

@@ -84,11 +84,11 @@ namespace Normevex.Client.CMS.ViewModels.Connectors
 			var dbType = provider.GetSupportedType();
 			var assetsToAdd = new List<Location>();
 			var assetsToUpdate = new List<Location>();
-			var source_diagrams = provider.GetElements(Guid.Empty, NormevexAFElementType.CMS_DIAGRAM);
+			var source_diagrams = provider.GetElements(Guid<IAsset>.Empty, NormevexAFElementType.CMS_DIAGRAM);
 			// Only diagrams with an empty Path count as top level; the root's children are
 			// compared against these names.
 			var firstLevelSources = source_diagrams.Where( diagram => diagram.Path == string.Empty ).ToList();
-			var roots = provider.GetElements( Guid.Empty, NormevexAFElementType.CMS_INDEX );
+			var roots = provider.GetElements( Guid<IAsset>.Empty, NormevexAFElementType.CMS_INDEX );
 			// Null when the source has no index element, which skips the child pass below.
 			var root = roots.Coalesce( r => r.FirstOrDefault(), null );
 
