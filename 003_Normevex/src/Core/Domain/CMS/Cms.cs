@@ -39,20 +39,22 @@ namespace Normevex.Core.Domain.CMS
         Value,
         Status,
         Interestingness,
-        Data,
-        DataStatus,
-        Snapshot,
-        Measurement,
-        MeasurementStatus,
-        Level,
-        CurrentState,
-        RackServiceStatus,
         ExceptionDeviation,
-        Quality,
         /// <summary>
-        /// The PI point kinds of PiDataWriter: the scalar value, its status and interestingness.
+        /// The names the AF nodes, the PI data writer and the tag exporter give the same three
+        /// point kinds: the value point (of a measurement, the rack's status, the service, a
+        /// machine's state), its status (quality) point and the interestingness point.
         /// </summary>
+        Data = Value,
+        Measurement = Value,
+        Snapshot = Value,
+        Level = Value,
+        CurrentState = Value,
+        RackServiceStatus = Value,
         PiScalar = Value,
+        DataStatus = Status,
+        MeasurementStatus = Status,
+        Quality = Status,
         PiStatus = Status,
         PiInterestingness = Interestingness,
     }

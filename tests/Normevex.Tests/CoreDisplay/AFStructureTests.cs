@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Normevex.Core;
+using Normevex.Core.Client;
+using Normevex.Core.Client.Helpers;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.Service;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.Core.Repository;
+using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.Adapter.AF;
+using Normevex.CoreDisplay.ViewModels;
+using OSIsoft.AF.PI;
+using Setpoint.Core.Repository;
+using Xunit;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.CoreDisplay
+{
+    /// <summary>
+    /// AF structure and data write: the AF manager readies a new AF database from the Setpoint
+    /// library beside the program, builds the instrument root, service and rack elements with the
+    /// rack's PI points, and a value it writes for the rack reads back through the rack element.
+    /// (Channels and measurements are not configured here: their tag names go through the WPF-bound
+    /// record helpers, which do not load under Mono.)
+    /// </summary>
+    public class AFStructureTests
+    {
+        [Fact]
+        public void RackIsBuiltInAFAndAWrittenValueReadsBackThroughItsElement()
+        {
+            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Setpoint.Core.Strings));
+            var folder = Path.Combine(Path.GetTempPath(), "nvx-af-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var events = new RepositoryServiceEvents();
+                var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), events), events, Stores.Templates, folder, new List<Record> { new Unit() });
+                store.Start();
+                var server = "af-" + Guid.NewGuid().ToString("N");
+                var manager = new SetpointPiAFManager(new CultureInfo("en"), Encoding.Default.CodePage, store, store, new InstrumentResolver(), null, new DataQueue("AF", 10));
+                var rackConfig = new RackCollectionConfiguration { Id = Guid.NewGuid(), RackName = "RACK1", PIServerName = server };
+                var rack = new SystemRecord { Id = Guid.NewGuid(), RackName = "RACK1" };
+
+                var result = manager.Configure(server, "Setpoint", rackConfig, new List<Record> { rack }, server, "", "", "1.0", "");
+
+                Assert.Equal("RACK1", result.Item2);
+                var root = manager.TestDatabase.Elements["InstrumentRoot"];
+                var rackElement = root.Elements.Single().Elements["RACK1"];
+                Assert.Equal("Rack Configuration", rackElement.Template.Name);
+                Assert.Equal(server, rackElement.Attributes["PI Server Name"].GetValue().Value);
+                var statusPoint = rackElement.Attributes["Status"].PIPoint;
+                Assert.Equal("RACK1.Instrument.Status.0", statusPoint.Name);
+
+                var time = DateTime.UtcNow.AddMinutes(-1);
+                var data = new TimeSeriesData(new CacheId(rack.Id, DataReference.HasData), new Range<DateTime>(time, time), time);
+                data.Points.Add(new NormevexValue(time, 42, 0));
+                manager.WriteData(result.Item1, new List<TimeSeriesData> { data }, false, false, "test");
+
+                Assert.Equal(42.0, Convert.ToDouble(rackElement.Attributes["Status"].GetValue().Value));
+                Assert.Equal(42.0, Convert.ToDouble(PIPoint.FindPIPoint(PIServer.FindPIServer(server), "RACK1.Instrument.Status.0").CurrentValue().Value));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
