@@ -48,8 +48,7 @@ namespace Normevex.Tests.CoreDisplay
             var stored = Run(1, 3);
             store.Setup(s => s.All(It.IsAny<TestRun>())).Returns(new[] { stored });
             var updated = new List<Guid>();
-            var signal = new System.Threading.ManualResetEventSlim();
-            jobs.JobsUpdatedEvent += (ids, args) => { updated.AddRange(ids); signal.Set(); };
+            jobs.JobsUpdatedEvent += (ids, args) => { lock (updated) { updated.AddRange(ids); } };
 
             providerEvents.Raise(p => p.DatabaseInitializedEvent += null);
             var added = Run(2, 5);
@@ -60,8 +59,7 @@ namespace Normevex.Tests.CoreDisplay
                 Ranges(4, 7.5).Select(r => (r.Start, r.End)));
             Assert.Empty(Ranges(10, 12));
             Assert.Null(jobs.GetJobRanges(Guid.NewGuid(), Range<DateTime>.Create(Day, Day.AddHours(1))));
-            Assert.True(signal.Wait(TimeSpan.FromSeconds(10)));
-            Assert.Contains(added.Id, updated);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { lock (updated) { return updated.Contains(added.Id) && updated.Contains(stored.Id); } }, TimeSpan.FromSeconds(10)));
         }
 
         [Fact]

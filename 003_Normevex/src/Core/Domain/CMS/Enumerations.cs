@@ -56,7 +56,8 @@ namespace Normevex.Core.Domain.CMS
 		ArchiveBackFillFileFolder,
 		HDFeatureService,
 
-		// Names the collector's setup screens use for the same destinations.
+		// Names the collector's setup screens and the AF collectors use for the same destinations
+		// (new values go above these, which take the values of the ones they name).
 		AF = OSIPI,
 		PIImport = OSIPI,
 		XC = CMSFILE,
