@@ -20,6 +20,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
 using Normevex.CoreDisplay.Interfaces;
+using Normevex.CoreDisplay.Services;
 
 namespace Normevex.CoreDisplay.Reports
 {
@@ -128,7 +129,7 @@ namespace Normevex.CoreDisplay.Reports
                         }
                         else if (uri.Contains("attribute=Name"))
                         {
-                            value = provider.GetName(asset);
+                            value = provider.GetName(Guid<IAsset>.FromRaw(asset));
                         }
                         else if (uri.Contains("attribute=Unit"))
                         {
@@ -157,7 +158,7 @@ namespace Normevex.CoreDisplay.Reports
         private string GetUnit(Guid asset)
         {
             string unitName = string.Empty;
-            var preferredScaleType = provider.GetPreferred(asset, string.Empty, PreferenceType.Scale) as IList<ScaleType>;
+            var preferredScaleType = provider.GetPreferred(Guid<IAsset>.FromRaw(asset), string.Empty, PreferenceType.Scale) as IList<ScaleType>;
             var preferredScale = preferredScaleType?.FirstOrDefault();
             if (preferredScale.IsNotNull())
             {
@@ -199,15 +200,15 @@ namespace Normevex.CoreDisplay.Reports
         /// </summary>
         private string GetHierarchyStatus(uint status)
         {
-            if (status.HasFlag(DataStatus.MephDanger))
+            if (status.HasFlag(DataStatus.MeasurementStatusDanger))
             {
                 return "Danger".Translate();
             }
-            if (status.HasFlag(DataStatus.MephAlert))
+            if (status.HasFlag(DataStatus.MeasurementStatusAlert))
             {
                 return "Alert".Translate();
             }
-            if (status.HasFlag(DataStatus.Amplitude))
+            if (status.HasFlag(DataStatus.BelowMinimumAmplitude))
             {
                 return "BelowMinimumAmplitude".Translate();
             }
