@@ -100,6 +100,7 @@ namespace Normevex.CoreDisplay.Services
 
         protected override void InitializeForDatabase()
         {
+            base.InitializeForDatabase();
             // Set before processing, because ProcessTestRuns ignores everything while this flag is
             // false.
             this.isInitialized = true;
