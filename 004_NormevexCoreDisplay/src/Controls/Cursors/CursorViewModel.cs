@@ -69,7 +69,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
         public CursorViewModel(IStore store, ITimeService time_service)
             : base("Cursors", store)
         {
-            where = (cp) => cp.Name == "ShowCursors";
+            where = (cp, s) => cp.Name == "ShowCursors";
             this.time_service = time_service;
             // The latest instance replaces any earlier one as the SyncTime source.
             host = this;
