@@ -46,9 +46,10 @@ namespace Collector.Service
             catch (Exception ex)
             {
                 ex.Log("Failed to get running service name");
+                // Where there is no Win32_Service (Mono's service host) the name it runs under is
+                // the one the service was created with; an empty name is no service name.
+                runningServiceName = ServiceName;
             }
-            // This entry is written even when the lookup failed, in which case it ends with an
-            // empty name.
             collectorEventLog.WriteEntry("Starting service: " + runningServiceName);
             serviceModule = new ServiceConfigModule(runningServiceName) { Args = args, UseServices = true };
             // The status polling runs on its own task so OnStart can return; the service manager

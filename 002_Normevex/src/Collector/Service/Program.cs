@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Normevex.Core;
 using Normevex.Core.Extensions;
 using Normevex.Core.Client;
@@ -23,6 +24,10 @@ namespace Collector.Service
                 // Must run first, since every Translate call below, including those in the error
                 // handlers, reads this table.
                 StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Strings));
+                // Mono's WCF looks a configured contract up by name with Type.GetType and then
+                // through the types of every loaded assembly, which fails on this program's WPF
+                // types where WPF is missing; the loaded assemblies answer the name here first.
+                AppDomain.CurrentDomain.TypeResolve += (sender, e) => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetType(e.Name) != null);
                 var delay = 100;
                 var delayAfterServiceInstallOperation = 20000;
                 System.Threading.Thread.Sleep(delay);
@@ -74,7 +79,7 @@ namespace Collector.Service
                                     errorMessage.AppendLine(string.Format("ServiceDidNotStartError2".Translate(), serviceName));
                                     errorMessage.AppendLine("ContactNormevexService".Translate());
                                     errorMessage.AppendLine();
-                                    System.Windows.MessageBox.Show(errorMessage.ToString(), string.Format("ServiceFailToStart".Translate(), serviceName));
+                                    ShowMessage(errorMessage.ToString(), string.Format("ServiceFailToStart".Translate(), serviceName));
                                     return;
                                 }
                             }
@@ -96,7 +101,7 @@ namespace Collector.Service
                             errorMessage.AppendLine();
                             errorMessage.AppendLine(e.Message);
                             Log.AtError(errorMessage + " " + e.StackTrace);
-                            System.Windows.MessageBox.Show(errorMessage.ToString(), string.Format("ServiceSetupException".Translate(), serviceName));
+                            ShowMessage(errorMessage.ToString(), string.Format("ServiceSetupException".Translate(), serviceName));
                         }
                     }
                 }
@@ -128,8 +133,17 @@ namespace Collector.Service
                 // table or the installer.
                 var message = "ApplicationCrash".Translate() + " " + "ContactNormevexService".Translate() + " " + e.Message;
                 Log.AtError(message + " " + e.StackTrace);
-                System.Windows.MessageBox.Show(message);
+                ShowMessage(message);
             }
+        }
+
+        /// <summary>
+        /// Outside Main, which is compiled as a whole, so that the service (no window) also starts
+        /// where WPF is missing.
+        /// </summary>
+        private static void ShowMessage(string message, string caption = "")
+        {
+            System.Windows.MessageBox.Show(message, caption);
         }
     }
 }

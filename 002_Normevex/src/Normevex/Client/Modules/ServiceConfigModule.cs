@@ -107,6 +107,8 @@ namespace Normevex.Client.Modules
         private List<Module> LoadCollectionModules(ContainerBuilder builder)
         {
             string databasePath = RepositoryService.CommonApplicationDataPath;
+            // The service's repository keeps its databases with the collection settings.
+            RepositoryService.ApplicationDataPath = databasePath;
 
             builder.Register(c => new ServiceComponentStatusEvents()).As<IServiceComponentStatusEvents>().SingleInstance();
             builder.Register(c => new SetpointComponentStatusService(() => OperationContext.Current.GetCallbackChannel<IServiceComponentStatusEvents>()))

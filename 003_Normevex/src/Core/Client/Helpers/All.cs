@@ -60,8 +60,11 @@ namespace Normevex.Core.Client.Helpers
             defaultStore = Stores.Templates;
         }
 
-        [field: NonSerialized]
-        public System.Windows.Data.IValueConverter ItemsConverter { get; set; }
+        // Held as a plain object so the stores above are reachable where WPF is missing (the
+        // collector under Mono).
+        [NonSerialized] private object itemsConverter;
+
+        public System.Windows.Data.IValueConverter ItemsConverter { get => (System.Windows.Data.IValueConverter)itemsConverter; set => itemsConverter = value; }
 
         public Stores DefaultStore
         {

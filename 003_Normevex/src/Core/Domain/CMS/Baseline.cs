@@ -14,10 +14,10 @@ using ProtoBuf;
 namespace Normevex.Core.Domain.CMS
 {
     /// <summary>
-    /// IsReference lets shared or cyclic references survive serialization. SkipConstructor means
-    /// protobuf-net does not run the constructor on deserialize, so no setup may live there.
+    /// SkipConstructor means protobuf-net does not run the constructor on deserialize, so no setup
+    /// may live there. A data contract keeps the IsReference setting of its base (Record).
     /// </summary>
-    [DataContract(IsReference = true)]
+    [DataContract]
     [ProtoContract(UseProtoMembersOnly=true, SkipConstructor=true)]
     public class Baseline:Record
     {	
