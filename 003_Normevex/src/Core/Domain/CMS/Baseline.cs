@@ -14,8 +14,8 @@ using ProtoBuf;
 namespace Normevex.Core.Domain.CMS
 {
     /// <summary>
-    /// SkipConstructor means protobuf-net does not run the constructor on deserialize, so no setup
-    /// may live there. A data contract keeps the IsReference setting of its base (Record).
+    /// SkipConstructor means protobuf-net does not run the constructor on deserialize, so no
+    /// setup may live there.
     /// </summary>
     [DataContract]
     [ProtoContract(UseProtoMembersOnly=true, SkipConstructor=true)]
