@@ -215,7 +215,9 @@ namespace Normevex.Core.Domain
         Double,
         Guid,
         Long,
-        Element
+        Element,
+        StringM,
+        Reference
     }
 
 	public enum DatabaseConnectionStatus
@@ -1006,6 +1008,11 @@ namespace Normevex.Core.Domain
         AlwaysOff,
         UserOff,
         NotApplicable,
+        // How the provider preferences read a limit: in percent or as a value, above or below.
+        Percentage,
+        Actual,
+        GreaterThan,
+        LessThan,
     }
 
     /// <summary>
@@ -1039,6 +1046,7 @@ namespace Normevex.Core.Domain
         RMS, 
         None,
         LowSpeedRecip,
+        Unknown,
     }
 
 	public enum TagType
