@@ -154,7 +154,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 if (sds.IsActive())
                 {
                     var totalTime = iterationTimeService.GetTime(CacheId.Empty);
-                    foreach (var ts in sds.GetValues(CrashFileTypes.FastTrend, new List<CacheId> { wfTimestampId }, totalTime.Item2.Start.ToUniversalTime(), totalTime.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Recorded, new CancellationTokenSource()))
+                    foreach (var ts in sds.GetValues(CrashFileTypes.Static, new List<CacheId> { wfTimestampId }, totalTime.Item2.Start.ToUniversalTime(), totalTime.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Recorded, new CancellationTokenSource()))
                         timestamps.Append(ts.Points.Where(p => p.IsNotNull()));
                 }
             });

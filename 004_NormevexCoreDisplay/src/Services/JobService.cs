@@ -206,6 +206,7 @@ namespace Normevex.CoreDisplay.Services
 
         protected override void InitializeForDatabase()
         {
+            base.InitializeForDatabase();
             // Clearing hasLoaded before Initialize makes the background load read jobs again for
             // the newly opened database.
             this.hasLoaded = false;
