@@ -180,6 +180,7 @@ namespace Normevex.Core.Threading
 
             Task.Factory.StartNew(RunWaiting);
         }
+
         void RunWaiting()
         {
             while (true)

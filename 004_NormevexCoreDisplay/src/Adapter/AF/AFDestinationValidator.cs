@@ -26,7 +26,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
     [KnownAssembly("Normevex.CoreDisplay.Adapter.AF.AFDestinationValidator")]
     public class AFDestinationValidator : IValidate
     {
-        public string Id { get; } = "AF".Translate();
+        public static readonly string afComponentName = "AF".Translate();
+
+        public string Id { get; } = afComponentName;
 
         public bool CanAccessPiUserTable { get; set; }
 

@@ -116,7 +116,7 @@ namespace Normevex.Collector.Service.Modules
 
             // AFCulture is turned into a CultureInfo at resolve time, so an unknown culture name
             // fails on first resolve, not during Load.
-            builder.Register(c => new SetpointPiAFManager(new CultureInfo(AFCulture), CodePage, c.ResolveKeyed<IStore>(Stores.Normevex), c.Resolve<InstrumentResolver>(), c.Resolve<IJobService>()) { IsBackFillSupported = IsBackfillSupported })
+            builder.Register(c => new SetpointPiAFManager(new CultureInfo(AFCulture), CodePage, c.ResolveKeyed<IStore>(Stores.Normevex), c.ResolveKeyed<IStore>(Stores.CollectionMetadata), c.Resolve<InstrumentResolver>(), c.Resolve<IJobService>(), new DataQueue("AF", MaxProcessingSnapshotsInQueue)) { IsBackFillSupported = IsBackfillSupported })
                 .As<SetpointPiAFManager>()
                 .SingleInstance();
             // The value 1000 is passed positionally; its meaning is defined by AFCollectorCreator.
