@@ -176,6 +176,16 @@ namespace Normevex.Core.Threading
             Task.Factory.StartNew(RunWaiting);
         }
 
+        /// <summary>
+        /// The running application's dispatcher, looked up apart so that schedules other than Ui
+        /// never load the WPF application type.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static Dispatcher ApplicationDispatcher()
+        {
+            return Application.Current?.Dispatcher;
+        }
+
         void RunWaiting()
         {
             while (true)
