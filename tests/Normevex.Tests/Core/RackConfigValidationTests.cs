@@ -23,8 +23,6 @@ namespace Normevex.Tests.Core
     /// </summary>
     public class RackConfigValidationTests
     {
-        private const string Binding = "<bindings><netTcpBinding><binding name=\"tcpBinding\" openTimeout=\"00:00:05\"><security mode=\"None\"/></binding></netTcpBinding></bindings>";
-
         private static AssetAttribute Setting(Guid device, string key, object value)
         {
             var attribute = new AssetAttribute { Id = Guid.NewGuid(), ParentId = (Guid<IAsset>)device, Key = key };
@@ -47,6 +45,12 @@ namespace Normevex.Tests.Core
             };
         }
 
+        /// <summary>The result types have several names per value, so ToString may give any of them.</summary>
+        private static string Result(ValidationResultType result)
+        {
+            return result == ValidationResultType.Pass ? "Pass" : result == ValidationResultType.Fail ? "Fail" : result == ValidationResultType.Warning ? "Warning" : "NA";
+        }
+
         private static void ValidateRacks()
         {
             StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Strings));
@@ -54,7 +58,7 @@ namespace Normevex.Tests.Core
             var events = new ServiceValidationEvents();
             var statuses = new List<string>();
             var done = new ManualResetEventSlim();
-            events.ValidationChangedEvent += list => { lock (statuses) { statuses.AddRange(list.Select(s => s.ComponentName + "|" + (s.ValidationResult == ValidationResultType.Failure ? "Failure" : s.ValidationResult.ToString()) + "|" + s.ValidationText)); } };
+            events.ValidationChangedEvent += list => { lock (statuses) { statuses.AddRange(list.Select(s => s.ComponentName + "|" + Result(s.ValidationResult) + "|" + s.ValidationText)); } };
             events.ValidationCompletedEvent += done.Set;
             var rack = new RackConfigValidator();
             var service = new ServiceValidationService(() => events, new IValidate[] { rack, null }, null);
@@ -76,16 +80,14 @@ namespace Normevex.Tests.Core
         [Fact]
         public void RacksThatCannotBeReachedOrHaveNoIpAddressFailTheirChecks()
         {
-            var port = WcfDomain.FreePort();
-
-            var result = (string[])WcfDomain.Run(Binding, ValidateRacks, ("port", port));
+            var result = (string[])WcfDomain.Run(ValidateRacks, ("port", WcfDomain.FreePort()));
 
             Assert.Equal(new[]
             {
                 "3", "True",
-                "ValidationRackConfigDeviceTypeNameVc8000 [127.0.0.1 Rack Rack]|Failure|ValidationRackConnected",
-                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Failure|InvalidIPAddress",
-                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Failure|ValidationRackConnected",
+                "ValidationRackConfigDeviceTypeNameVc8000 [127.0.0.1 Rack Rack]|Fail|ValidationRackConnected",
+                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Fail|InvalidIPAddress",
+                "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Fail|ValidationRackConnected",
             }, result);
         }
     }
