@@ -35,8 +35,7 @@ namespace Normevex.Core.Domain
         private ICommand openBlockHelpCommand;
 
         Severity severity;
-        // Held as a plain object so the record loads where WPF is missing (the collector under Mono).
-        object severityVisibility;
+        Visibility severityVisibility;
         string source = string.Empty;
         Guid channelType = Guid.Empty;
         AllChannelNumbers number;
@@ -170,11 +169,11 @@ namespace Normevex.Core.Domain
                 if (Operation == InputOperator.AnyXYPairAlertAndDanger3oo4)
                 {
                     severityVisibility = Visibility.Collapsed;
-                    return (Visibility)severityVisibility;
+                    return severityVisibility;
                 }
 
                 severityVisibility = Visibility.Visible;
-                return (Visibility)severityVisibility;
+                return severityVisibility;
             }
         }
 
