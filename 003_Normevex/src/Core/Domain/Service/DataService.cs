@@ -46,10 +46,6 @@ namespace Normevex.Core.Domain.Service
         NotApplicable = NA,
         Success = Pass,
         Failure = Fail,
-        // The names the AF validators use.
-        NotValidated = NA,
-        Valid = Pass,
-        Invalid = Fail,
         Info = 4
     }
 
