@@ -30,5 +30,6 @@ namespace Normevex.Core
         Range,
         Event,
         NonTimeSeries,
+        Query,
     }
 }

@@ -6,6 +6,7 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
 using OSIsoft.AF;
 using OSIsoft.AF.Asset;
@@ -40,7 +41,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 try
                 {
                     // get all channels
-                    var channels = Provider.GetElements(rootId.Id, NormevexAFElementType.BroadbandChannel);
+                    var channels = Provider.GetElements((Guid<IAsset>)rootId.Id, NormevexAFElementType.BroadbandChannel);
 
                     // get rack id of each channel if not empty
                     channels.Each(chanObject =>
@@ -71,7 +72,7 @@ namespace Normevex.CoreDisplay.DataExporters
                 try
                 {
                     // find AFFiles and export
-                    var isRackConfigAttribute = Provider.GetAttributeValue(rackDbId, "Rack Config",
+                    var isRackConfigAttribute = Provider.GetAttributeValue((Guid<IAsset>)rackDbId, "Rack Config",
                         Provider.GetServerTime());
 
                     if (isRackConfigAttribute.IsNotNull())
@@ -82,7 +83,7 @@ namespace Normevex.CoreDisplay.DataExporters
 
                     // The tag config is read whether or not a rack config was found; each file is
                     // optional on its own.
-                    var isTagConfigAttribute = Provider.GetAttributeValue(rackDbId, "Rack Tag Config",
+                    var isTagConfigAttribute = Provider.GetAttributeValue((Guid<IAsset>)rackDbId, "Rack Tag Config",
                         Provider.GetServerTime());
 
                     if (isTagConfigAttribute.IsNotNull())

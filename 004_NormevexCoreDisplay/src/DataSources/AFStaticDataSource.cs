@@ -274,7 +274,7 @@ namespace Normevex.CoreDisplay.DataSources
                     subscribers = subscriberList.ToList();
                 }
                 var tsd = subscriptionTimeSources.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.Static);
-                if (tsd != null && tsd.GetTime(CacheId.Empty).Item3 != TimeSeriesMode.Live)
+                if (tsd != null && tsd.GetTime(CacheId.Empty).Item3 != TimeSeriesMode.Running)
                 {
                     subscribers.Each(UnsubscribeForData);
                     return;

@@ -153,7 +153,7 @@ namespace Normevex.CoreDisplay.DataSources
                     {
                         var valueTimes = GetCommonEventTimestamps(waveformConstantsInEvent);
                         suppressUpdate = valueTimes.Item1;
-                        eventTimeService.SetTimeAndMode(valueTimes.Item2, valueTimes.Item3, TimeSeriesMode.History);
+                        eventTimeService.SetTimeAndMode(valueTimes.Item2, valueTimes.Item3, TimeSeriesMode.Historical);
                         eventTimestamp = valueTimes.Item2;
                         timeRange = valueTimes.Item3;
                     }
@@ -858,7 +858,7 @@ namespace Normevex.CoreDisplay.DataSources
                         if (waveformInfo != null)
                         {
                             var afInfo = (AFAttribute)waveformInfo;
-                            var assocData = afBase.PIWrapper.PlotValues(afInfo, timeRange);
+                            var assocData = afBase.PIWrapper.PlotValues(afInfo, timeRange, waveformSamples.Count, null);
                             if (assocData != null && assocData.Count > 0)
                             {
                                 var assocPointStatus = afBase.GetStatusAttribute(afInfo, provider);

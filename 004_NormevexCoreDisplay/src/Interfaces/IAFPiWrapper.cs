@@ -19,7 +19,7 @@ namespace Normevex.CoreDisplay.Interfaces
         /// Reads a fixed count of values starting at startTime, going forward or backward depending
         /// on the forward flag.
         /// </summary>
-        IList<AFValue> RecordedValuesByCount(AFAttribute att, AFTime startTime, int count, bool forward, AFBoundaryType boundaryType, UOM uom, string filterExpression, bool includedFilteredValues);
+        IList<AFValue> RecordedValuesByCount(AFAttribute att, AFTime startTime, int count, bool forward, AFBoundaryType boundaryType, UOM uom, string filterExpression, bool includedFilteredValues = false);
         IList<AFValue> InterpolatedValues(AFAttribute att, AFTimeRange timeRange, AFTimeSpan interval, UOM uom, string filterExpression, bool includeFilteredValues);
         /// <summary>
         /// maxCount limits how many values are returned when the time range holds more.

@@ -151,7 +151,7 @@ namespace Normevex.CoreDisplay.Services
             return result;
         }
 
-        public bool GetRecordedValues(IList<Tuple<Normevex.Core.Model.Guid<IAsset>, string, string>> tagList, DateTime startTime, DateTime endTime, IList<AuditDataRecordedItem> recordedData, Action<int, int> progress)
+        public bool GetRecordedValues(IList<Tuple<Guid, string, string>> tagList, DateTime startTime, DateTime endTime, IList<AuditDataRecordedItem> recordedData, Action<int, int> progress)
         {
             bool result = false;
             var piPointIdList = new List<Tuple<Guid, PIPoint>>();
