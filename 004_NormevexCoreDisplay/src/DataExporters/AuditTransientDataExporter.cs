@@ -61,7 +61,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     {
                         tsdList.Append(
                             ds.GetValues(
-                                CrashFileTypes.FastTrend,
+                                CrashFileTypes.Unknown,
                                 idRangeList,
                                 times.Item2.Start.ToUniversalTime(),
                                 times.Item2.End.ToUniversalTime(),
