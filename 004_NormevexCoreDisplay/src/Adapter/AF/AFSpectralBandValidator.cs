@@ -122,7 +122,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                             Id = Guid.NewGuid(),
                             AssociatedRecordId = recordToValidate.Id,
                             ComponentName = componentName,
-                            ValidationResult = isMinumumVersion ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                            ValidationResult = isMinumumVersion ? ValidationResultType.Pass : ValidationResultType.Fail,
                             ValidationText = string.Format("ValidationAFSDK".Translate(), "ValidationAFSDKReasonSpectralBandCalculation".Translate(), MinimumAFSDKNeeded, AFSDKVersion)
                         });
                               
@@ -138,7 +138,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                             Id = Guid.NewGuid(),
                             AssociatedRecordId = recordToValidate.Id,
                             ComponentName = componentName,
-                            ValidationResult = ValidationResultType.NotValidated,
+                            ValidationResult = ValidationResultType.NA,
                             ValidationText = "CollectionDisabled".Translate()
                         });
                     }
@@ -158,7 +158,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         Id = Guid.NewGuid(),
                         AssociatedRecordId = recordToValidate.Id,
                         ComponentName = componentName,
-                        ValidationResult = ValidationResultType.Invalid,
+                        ValidationResult = ValidationResultType.Fail,
                         ValidationText = "Validation Exception: " + ex.Message
                     }});
                 }
@@ -218,7 +218,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         Id = Guid.NewGuid(),
                         AssociatedRecordId = recordToValidate.Id,
                         ComponentName = componentName,
-                        ValidationResult = piServerList.Count > 0 ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                        ValidationResult = piServerList.Count > 0 ? ValidationResultType.Pass : ValidationResultType.Fail,
                         ValidationText = string.Format("ValidationAFDatabaseHasExistingPIServers".Translate(), database.Name, piServerList.Count)
                     });
 
@@ -237,7 +237,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     Id = Guid.NewGuid(),
                     AssociatedRecordId = recordToValidate.Id,
                     ComponentName = componentName,
-                    ValidationResult = ValidationResultType.NotValidated,
+                    ValidationResult = ValidationResultType.NA,
                     ValidationText = string.Format("ValidationAFServerVersion".Translate(), afServerName, afServer.ServerVersion)
                 });
             }
@@ -248,7 +248,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 Id = Guid.NewGuid(),
                 AssociatedRecordId = recordToValidate.Id,
                 ComponentName = componentName,
-                ValidationResult = afServer != null ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                ValidationResult = afServer != null ? ValidationResultType.Pass : ValidationResultType.Fail,
                 ValidationText = string.Format("ValidationAFServerFound".Translate(), afServerName)
             });
 
@@ -257,7 +257,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 Id = Guid.NewGuid(),
                 AssociatedRecordId = recordToValidate.Id,
                 ComponentName = componentName,
-                ValidationResult = serverExists ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                ValidationResult = serverExists ? ValidationResultType.Pass : ValidationResultType.Fail,
                 ValidationText = string.Format("ValidationAFServerConnected".Translate(), afServerName, connectedUser)
             });
 
@@ -266,7 +266,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 Id = Guid.NewGuid(),
                 AssociatedRecordId = recordToValidate.Id,
                 ComponentName = componentName,
-                ValidationResult = databaseExists ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                ValidationResult = databaseExists ? ValidationResultType.Pass : ValidationResultType.Fail,
                 ValidationText = string.Format("ValidationAFDatabaseAlreadyCreated".Translate(), afDatabaseName)
             });
 
@@ -275,7 +275,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 Id = Guid.NewGuid(),
                 AssociatedRecordId = recordToValidate.Id,
                 ComponentName = componentName,
-                ValidationResult = hasCategoryPermission ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                ValidationResult = hasCategoryPermission ? ValidationResultType.Pass : ValidationResultType.Fail,
                 ValidationText = string.Format("ValidationAFDatabasePermissionsValidated".Translate(), afDatabaseName)
             });
 
@@ -284,7 +284,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 Id = Guid.NewGuid(),
                 AssociatedRecordId = recordToValidate.Id,
                 ComponentName = componentName,
-                ValidationResult = canConnect ? ValidationResultType.Valid : ValidationResultType.NotValidated,
+                ValidationResult = canConnect ? ValidationResultType.Pass : ValidationResultType.NA,
                 ValidationText = string.Format("ValidationAFDatabaseCanCmsConfigureSpectralBands".Translate(), afDatabaseName)
             });
 
@@ -458,7 +458,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         Id = Guid.NewGuid(),
                         AssociatedRecordId = componentId,
                         ComponentName = componentName,
-                        ValidationResult = ValidationResultType.NotValidated,
+                        ValidationResult = ValidationResultType.NA,
                         ValidationText = string.Format("ValidationPIServerVersion".Translate(), piServerName, piServer.ServerVersion)
                     });
                 }
@@ -475,7 +475,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     Id = Guid.NewGuid(),
                     AssociatedRecordId = componentId,
                     ComponentName = componentName,
-                    ValidationResult = piServer != null ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                    ValidationResult = piServer != null ? ValidationResultType.Pass : ValidationResultType.Fail,
                     ValidationText = string.Format("ValidationPIServerFound".Translate(), piServerName)
                 });
 
@@ -484,7 +484,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     Id = Guid.NewGuid(),
                     AssociatedRecordId = componentId,
                     ComponentName = componentName,
-                    ValidationResult = hasConnection ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                    ValidationResult = hasConnection ? ValidationResultType.Pass : ValidationResultType.Fail,
                     ValidationText = string.Format("ValidationPIServerConnected".Translate(), piServerName, currentUser)
                 });
 
@@ -493,7 +493,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     Id = Guid.NewGuid(),
                     AssociatedRecordId = componentId,
                     ComponentName = componentName,
-                    ValidationResult = canCreatePIPoints ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                    ValidationResult = canCreatePIPoints ? ValidationResultType.Pass : ValidationResultType.Fail,
                     ValidationText = string.Format("ValidationPIServerPermissions".Translate(), piServerName)
                 });
 
@@ -502,7 +502,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     Id = Guid.NewGuid(),
                     AssociatedRecordId = componentId,
                     ComponentName = componentName,
-                    ValidationResult = hasPIReadIdentities ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                    ValidationResult = hasPIReadIdentities ? ValidationResultType.Pass : ValidationResultType.Fail,
                     ValidationText = string.Format("ValidationPIServerReadIdentitiesPermissions".Translate(), piServerName)
                 });
 
@@ -512,7 +512,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 Id = Guid.NewGuid(),
                 AssociatedRecordId = componentId,
                 ComponentName = componentName,
-                ValidationResult = meetsFeatureSet ? ValidationResultType.Valid : ValidationResultType.Invalid,
+                ValidationResult = meetsFeatureSet ? ValidationResultType.Pass : ValidationResultType.Fail,
                 ValidationText = string.Format("ValidationPIServerMeetsMinimumFeatureSet".Translate(), piServerName, meetsFeatureSet)
             });
 
