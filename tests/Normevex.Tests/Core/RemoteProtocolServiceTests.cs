@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Normevex.Core;
+using Normevex.Core.CommunicationDevice;
+using Normevex.Core.Domain;
+using Normevex.Core.Extensions;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.Core.Repository;
+using Normevex.Core.Service;
+using Normevex.Core.Service.Adapter;
+using Normevex.Core.Wcf;
+using Setpoint.Core.Repository;
+using Xunit;
+using Module = Normevex.Core.Domain.Module;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.Core
+{
+    /// <summary>
+    /// Remote protocol: the creator hosts the remote protocol service its WCF configuration names,
+    /// and a remote client connected through the remote protocol connector writes a rack
+    /// configuration and reads it back from the online store.
+    /// </summary>
+    public class RemoteProtocolServiceTests
+    {
+        [Fact]
+        public void ARemoteClientSendsTheConfigurationAndReadsItBack()
+        {
+            var address = $"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/Collector/RemoteProtocol";
+            var serviceModel = "<bindings><netTcpBinding><binding name=\"secureTcpBinding\"><security mode=\"None\" /></binding></netTcpBinding></bindings><behaviors><serviceBehaviors><behavior name=\"Remote\" /></serviceBehaviors></behaviors>"
+                + "<services><service name=\"Normevex.Core.Service.Adapter.RemoteProtocolServiceProxy\" behaviorConfiguration=\"Remote\">"
+                + $"<endpoint address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"secureTcpBinding\" contract=\"Normevex.Core.CommunicationDevice.IRemoteProtocol\" /></service></services>";
+
+            var result = (string[])WcfDomain.Run(serviceModel, HostAndSendConfiguration, ("address", address));
+
+            Assert.Equal(new[] { "True", "Monitor", "7" }, result);
+        }
+
+        private static void HostAndSendConfiguration()
+        {
+            var address = (string)AppDomain.CurrentDomain.GetData("address");
+            var events = new RepositoryServiceEvents();
+            var repository = new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events));
+            var types = new List<Record> { new Module(), new SystemRecord(), new ModuleInformation() };
+            var memory = new Store(repository, events, Stores.InMemory, string.Empty, types);
+            var online = new Store(repository, events, Stores.Online, string.Empty, types);
+            memory.Start();
+            online.Start();
+
+            var creator = new RemoteProtocolServiceCreator(null, null, memory, online, null, new SecurityManager(online, memory));
+            creator.Create("NVX-TEST");
+
+            var connector = new RemoteProtocolConnector();
+            var connected = connector.Connect(address, string.Empty, string.Empty, string.Empty, false, false);
+            var config = new List<Record> { new SystemRecord { Id = Guid.NewGuid(), SequenceNumber = 7 }, new Module { Id = Guid.NewGuid(), Name = "Monitor", SlotNumber = 2 } };
+            connector.ProtocolProxy.Set(config.ToStream(), new Set { MessageId = Guid.NewGuid(), Resource = Resource.MainConfig });
+            var read = connector.ProtocolProxy.Get(Resource.MainConfig).ToObjects();
+
+            AppDomain.CurrentDomain.SetData("result", new[]
+            {
+                connected.ToString(),
+                string.Join(",", read.OfType<Module>().Select(m => m.Name)),
+                read.OfType<SystemRecord>().Single().SequenceNumber.ToString()
+            });
+            // The connector is not disposed: under Mono, closing its duplex session waits out the
+            // one minute close timeout. The domain stays loaded anyway.
+            creator.Destroy("NVX-TEST");
+        }
+    }
+}
