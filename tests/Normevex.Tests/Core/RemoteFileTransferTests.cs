@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Linq;
+using Normevex.Core.Client;
+using Normevex.Core.Service;
+using Normevex.Core.Service.Adapter;
+using Normevex.Core.Service.Adapter.File;
+using Setpoint.Core;
+using Xunit;
+
+namespace Normevex.Tests.Core
+{
+    /// <summary>
+    /// Remote file transfer: the remote data server creator opens the data and file-transfer
+    /// hosts for a rack at their configured endpoints; a remote file connector reaches the file
+    /// host there, lists the rack's database files under a folder and fetches a file's content; it
+    /// counts as connected only to the address it dialled, and dialling where no host listens fails.
+    /// </summary>
+    public class RemoteFileTransferTests
+    {
+        private static void ServeRackFiles()
+        {
+            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Strings));
+            var database = (string)AppDomain.CurrentDomain.GetData("database");
+            var files = new CategorizeDatabase("remote test");
+            files.Initialize(database, "rack1");
+            var categorization = new RemoteAggregateDatabaseFileCategorization();
+            categorization.AddOrUpdateItem(Guid.NewGuid(), files);
+            // The aggregate parts as the remote data server module wires them (an adapter: no computer name).
+            var reader = new RemoteAggregateReader(string.Empty);
+            var creator = new RemoteDataServerCreator(reader, new RemoteAggregateWriter(), new RemoteAggregateRackEvents(), new RemoteAggregateBufferEvents(),
+                new RemoteAggregateDataTime(), categorization, string.Empty);
+            creator.Create(reader, "Rack1", database);
+            var connector = new RemoteFileConnector();
+            try
+            {
+                var connected = connector.Connect(WcfDomain.FileTransferAddress, null, null, null, true);
+                var listed = connector.FileTransferProxy.GetFileList("rack1\\ev").ToList();
+                var content = new StreamReader(connector.FileTransferProxy.GetFile("rack1\\notes.txt").FileContent).ReadToEnd();
+                var same = connector.IsConnected(WcfDomain.FileTransferAddress.ToUpperInvariant());
+                var other = connector.IsConnected(WcfDomain.FileTransferAddress + "Adapter");
+                var nobody = new RemoteFileConnector();
+                var reached = nobody.Connect($"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/SetpointFileDataSource", null, null, null, true);
+                AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), string.Join(",", listed), content, same.ToString(), other.ToString(),
+                    reached.ToString(), nobody.ConnectionUserError.Split('\n')[0] });
+            }
+            finally
+            {
+                // Under Mono a duplex session channel's Close waits out the full timeout.
+                ((System.ServiceModel.ICommunicationObject)connector.ConnectionInterface.Get()).Abort();
+                connector.Disconnect();
+                creator.Destroy("rack1");
+            }
+        }
+
+        [Fact]
+        public void AConnectorListsAndFetchesTheRackFilesTheCreatedHostServes()
+        {
+            var database = Path.Combine(Path.GetTempPath(), "nvx-remote-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(database, "ev"));
+            File.WriteAllText(Path.Combine(database, "ev", "00001.evt"), "event");
+            File.WriteAllText(Path.Combine(database, "ev", "00002.evt"), "event");
+            File.WriteAllText(Path.Combine(database, "notes.txt"), "rack one");
+            try
+            {
+                var result = (string[])WcfDomain.Run(ServeRackFiles, ("database", database));
+
+                Assert.Equal(new[] { "True", "rack1/ev/00001.evt,rack1/ev/00002.evt", "rack one", "True", "False", "False", "ConnectionFailed" },
+                    result.Select(r => r.TrimEnd('\r')));
+            }
+            finally
+            {
+                Directory.Delete(database, true);
+            }
+        }
+    }
+}
