@@ -29,19 +29,13 @@ namespace Normevex.Tests.Core
         [Fact]
         public void ARemoteClientSendsTheConfigurationAndReadsItBack()
         {
-            var address = $"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/Collector/RemoteProtocol";
-            var serviceModel = "<bindings><netTcpBinding><binding name=\"secureTcpBinding\"><security mode=\"None\" /></binding></netTcpBinding></bindings><behaviors><serviceBehaviors><behavior name=\"Remote\" /></serviceBehaviors></behaviors>"
-                + "<services><service name=\"Normevex.Core.Service.Adapter.RemoteProtocolServiceProxy\" behaviorConfiguration=\"Remote\">"
-                + $"<endpoint address=\"{address}\" binding=\"netTcpBinding\" bindingConfiguration=\"secureTcpBinding\" contract=\"Normevex.Core.CommunicationDevice.IRemoteProtocol\" /></service></services>";
-
-            var result = (string[])WcfDomain.Run(serviceModel, HostAndSendConfiguration, ("address", address));
+            var result = (string[])WcfDomain.Run(HostAndSendConfiguration);
 
             Assert.Equal(new[] { "True", "Monitor", "7" }, result);
         }
 
         private static void HostAndSendConfiguration()
         {
-            var address = (string)AppDomain.CurrentDomain.GetData("address");
             var events = new RepositoryServiceEvents();
             var repository = new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events));
             var types = new List<Record> { new Module(), new SystemRecord(), new ModuleInformation() };
@@ -54,7 +48,7 @@ namespace Normevex.Tests.Core
             creator.Create("NVX-TEST");
 
             var connector = new RemoteProtocolConnector();
-            var connected = connector.Connect(address, string.Empty, string.Empty, string.Empty, false, false);
+            var connected = connector.Connect(WcfDomain.RemoteProtocolAddress, string.Empty, string.Empty, string.Empty, false, false);
             var config = new List<Record> { new SystemRecord { Id = Guid.NewGuid(), SequenceNumber = 7 }, new Module { Id = Guid.NewGuid(), Name = "Monitor", SlotNumber = 2 } };
             connector.ProtocolProxy.Set(config.ToStream(), new Set { MessageId = Guid.NewGuid(), Resource = Resource.MainConfig });
             var read = connector.ProtocolProxy.Get(Resource.MainConfig).ToObjects();
@@ -65,8 +59,8 @@ namespace Normevex.Tests.Core
                 string.Join(",", read.OfType<Module>().Select(m => m.Name)),
                 read.OfType<SystemRecord>().Single().SequenceNumber.ToString()
             });
-            // The connector is not disposed: under Mono, closing its duplex session waits out the
-            // one minute close timeout. The domain stays loaded anyway.
+            // The connector is not disposed: under Mono its disconnect waits a minute for the
+            // duplex session. The domain stays loaded anyway.
             creator.Destroy("NVX-TEST");
         }
     }

@@ -24,6 +24,7 @@ namespace Normevex.Tests.Core
             ("Normevex.Core.Service.Adapter.RemoteDataServerProxyForAdapter", "Normevex.Core.Interfaces.IRemoteDataServer", Address("SetpointDataSourceAdapter")),
             ("Normevex.Core.Service.Adapter.RemoteFileTransferServerProxy", "Normevex.Core.Interfaces.IRemoteFileTransfer", Address("SetpointFileDataSource")),
             ("Normevex.Core.Service.Adapter.RemoteFileTransferServerProxyForAdapter", "Normevex.Core.Interfaces.IRemoteFileTransfer", Address("SetpointFileDataSourceAdapter")),
+            ("Normevex.Core.Service.Adapter.RemoteProtocolServiceProxy", "Normevex.Core.CommunicationDevice.IRemoteProtocol", Address("RemoteProtocol")),
         };
 
         /// <summary>The addresses are drawn in the test's domain and handed to the WCF domain.</summary>
@@ -32,6 +33,8 @@ namespace Normevex.Tests.Core
         public static string CacheAddress => Shared(1);
 
         public static string FileTransferAddress => Shared(4);
+
+        public static string RemoteProtocolAddress => Shared(6);
 
         private static string Shared(int service)
         {
@@ -63,7 +66,7 @@ namespace Normevex.Tests.Core
         {
             var config = Path.Combine(Path.GetTempPath(), "nvx-wcf-" + Guid.NewGuid().ToString("N") + ".config");
             File.WriteAllText(config, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><system.serviceModel>"
-                + "<bindings><netTcpBinding>" + Binding("Collector") + Binding("tcpBinding") + Binding("adptLargeMsgBinding") + "</netTcpBinding></bindings>"
+                + "<bindings><netTcpBinding>" + Binding("Collector") + Binding("tcpBinding") + Binding("adptLargeMsgBinding") + Binding("secureTcpBinding") + "</netTcpBinding></bindings>"
                 + "<behaviors><serviceBehaviors><behavior name=\"\"/></serviceBehaviors></behaviors><services>"
                 + string.Concat(Services.Select(s => $"<service name=\"{s.Service}\"><endpoint address=\"{s.Address}\" binding=\"netTcpBinding\" bindingConfiguration=\"{(s.Service.Contains("Adapter.") ? "tcpBinding" : "Collector")}\" contract=\"{s.Contract}\"/></service>"))
                 + "</services></system.serviceModel></configuration>");
