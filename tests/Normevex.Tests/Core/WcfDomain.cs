@@ -66,7 +66,7 @@ namespace Normevex.Tests.Core
         {
             var config = Path.Combine(Path.GetTempPath(), "nvx-wcf-" + Guid.NewGuid().ToString("N") + ".config");
             File.WriteAllText(config, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><system.serviceModel>"
-                + "<bindings><netTcpBinding>" + Binding("Collector") + Binding("tcpBinding") + Binding("adptLargeMsgBinding") + Binding("secureTcpBinding") + "</netTcpBinding></bindings>"
+                + "<bindings><netTcpBinding>" + Binding("Collector") + Binding("tcpBinding") + Binding("adptLargeMsgBinding") + Binding("secureTcpBinding") + Binding("cmsLargeMsgBinding") + "</netTcpBinding></bindings>"
                 + "<behaviors><serviceBehaviors><behavior name=\"\"/></serviceBehaviors></behaviors><services>"
                 + string.Concat(Services.Select(s => $"<service name=\"{s.Service}\"><endpoint address=\"{s.Address}\" binding=\"netTcpBinding\" bindingConfiguration=\"{(s.Service.Contains("Adapter.") ? "tcpBinding" : "Collector")}\" contract=\"{s.Contract}\"/></service>"))
                 + "</services></system.serviceModel></configuration>");

@@ -77,7 +77,7 @@ namespace Normevex.Core.Service
             foreach (var categorization in fileMaps.Values)
             {
                 var rackName = categorization.RackName;
-                var firstRackSubDirectory = relativeSubDirectory.Split('\\').First();
+                var firstRackSubDirectory = relativeSubDirectory.Split('\\', '/').First();
                 if (string.Compare(rackName, firstRackSubDirectory, true) == 0)
                 {
                     var relativeSubDirectoryNoRack = relativeSubDirectory.Remove(0, firstRackSubDirectory.Length + 1);
@@ -94,7 +94,7 @@ namespace Normevex.Core.Service
             foreach (var categorization in fileMaps.Values)
             {
                 var rackName = categorization.RackName;
-                var firstRackSubDirectory = relativeSubDirectory.Split('\\').First();
+                var firstRackSubDirectory = relativeSubDirectory.Split('\\', '/').First();
                 if (relativeSubDirectory.IsNullOrEmpty() || string.Compare(rackName, firstRackSubDirectory, true) == 0)
                 {
                     var relativeSubDirectoryNoRack = string.Empty;
@@ -124,7 +124,7 @@ namespace Normevex.Core.Service
             foreach (var categorization in fileMaps.Values)
             {
                 var rackName = categorization.RackName;
-                var firstRackSubDirectory = relativeFileName.Split('\\').First();
+                var firstRackSubDirectory = relativeFileName.Split('\\', '/').First();
                 if (string.Compare(rackName, firstRackSubDirectory, true) == 0)
                 {
                     var relativeSubDirectoryNoRack = relativeFileName.Remove(0, firstRackSubDirectory.Length + 1);
