@@ -13,7 +13,7 @@ namespace Normevex.Core.TimeZone
     /// Holds the time zone id taken from the primary system record, refreshed whenever the config
     /// store loads, adds or updates one.
     /// </summary>
-    public class TimeZoneService : ITimeZoneService
+    public class TimeZoneService : ITimeZoneService, IClientService
     {
         #region private member
 
