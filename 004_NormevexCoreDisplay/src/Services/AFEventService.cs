@@ -23,6 +23,7 @@ namespace Normevex.CoreDisplay.Services
     using System.Diagnostics;
     using System.Linq;
     using System.Threading;
+    using EventCategory = Normevex.Core.CommunicationDevice.Resource;
 
     /// <summary>
     /// Service for Setpoint interaction with Event Frames within an AFDatabase  on a PI System.
@@ -304,7 +305,7 @@ int cacheCapacity)
         {
             // State events are read for every StateMachine element. The given top-level ids are
             // not used here.
-            IList<Location> stateMachineAtts = this.Provider.GetElements(ref Guid<IAsset>.Empty, NormevexAFElementType.StateMachine);
+            IList<Location> stateMachineAtts = this.Provider.GetElements(in Guid<IAsset>.Empty, NormevexAFElementType.StateMachine);
 
             return this.GetCmsEventsFromMachineAsset(new AFTime(fromTime), new AFTime(toTime), 1000, stateMachineAtts);
         }
@@ -354,7 +355,7 @@ int cacheCapacity)
 
                         var sourceIdAttribute = this.Provider.GetPropertyMap().GetMappedPath("EventSourceId", 0);
 
-                        var allAssets = this.Provider.GetElements(ref Guid<IAsset>.Empty, NormevexAFElementType.Asset);
+                        var allAssets = this.Provider.GetElements(in Guid<IAsset>.Empty, NormevexAFElementType.Asset);
 
                         // Only locations that also appear among the Asset elements are kept, and
                         // each is kept once. Their ids are then matched as GUID values against the
@@ -517,10 +518,10 @@ int cacheCapacity)
 
             // Automated-state frames keep their stored name. All other frames take the translated
             // event type name.
-            var nameValue = eventType == EventType.AutomatedState_MachineRunning ||
-                            eventType == EventType.AutomatedState_Unknown ? eventFrame.Name : eventType.Name().Translate();
+            var nameValue = eventType == EventType.Rule ||
+                            eventType == EventType.UserDefinedState ? eventFrame.Name : eventType.Name().Translate();
 
-            if (eventType == EventType.AutomatedState_MachineRunning)
+            if (eventType == EventType.Rule)
             {
                 // Cuts the name at the first digit from 1 to 9, so "Running3" becomes "Running". A
                 // digit at index 0 leaves the name whole, and '0' is never a cut point because it
@@ -596,7 +597,7 @@ int cacheCapacity)
                     Id = Guid.NewGuid(),
                     ParentId = cmsEvent.AssetId(),
                     Key = "EventSeverity", 
-                    DataType = DataType.Enumeration,
+                    DataType = DataType.Enum,
                     IntValue = AFHelper.GetAFEnumerationValue(eventFrame.Attributes[severityKey]),
                     Name = propertyMap.GetMappedPath("EventSeverity", 0)
                 },
@@ -605,7 +606,7 @@ int cacheCapacity)
                     Id = Guid.NewGuid(),
                     ParentId = cmsEvent.AssetId(),
                     Key = "EventDirection",
-                    DataType = DataType.Enumeration,
+                    DataType = DataType.Enum,
                     IntValue = AFHelper.GetAFEnumerationValue(eventFrame.Attributes[directionKey]),
                     Name = propertyMap.GetMappedPath("EventDirection", 0)
                 },
@@ -614,7 +615,7 @@ int cacheCapacity)
                     Id = Guid.NewGuid(),
                     ParentId = cmsEvent.AssetId(),
                     Key = "EventType",
-                    DataType = DataType.Enumeration,
+                    DataType = DataType.Enum,
                     IntValue = AFHelper.GetAFEnumerationValue(eventFrame.Attributes[eventTypeKey]),
                     Name = propertyMap.GetMappedPath("EventType", 0)
                 },
@@ -647,8 +648,8 @@ int cacheCapacity)
                     Id = Guid.NewGuid(),
                     ParentId = cmsEvent.AssetId(),
                     Key = "EventCategory",
-                    DataType = DataType.Enumeration,
-                    IntValue = (int)EventCategory.Alarm,
+                    DataType = DataType.Enum,
+                    IntValue = (int)EventCategory.AlarmEvents,
                     Name = propertyMap.GetMappedPath("EventCategory", 0)
                 });
             }
@@ -660,8 +661,8 @@ int cacheCapacity)
                     Id = Guid.NewGuid(),
                     ParentId = cmsEvent.AssetId(),
                     Key = "EventCategory",
-                    DataType = DataType.Enumeration,
-                    IntValue = (int)EventCategory.System,
+                    DataType = DataType.Enum,
+                    IntValue = (int)EventCategory.SystemEvents,
                     Name = propertyMap.GetMappedPath("EventCategory", 0)
                 });
             }
