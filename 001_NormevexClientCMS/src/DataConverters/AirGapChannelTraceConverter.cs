@@ -90,7 +90,7 @@ namespace Normevex.Client.CMS.DataConverters
             DirectionOfRotation DOR_Value = provider.GetAttributeValueOrDefault<DirectionOfRotation>(
                 ref phaseTriggerIdGuid,
                 "Direction Of Rotation");
-            if ((int)DOR_Value == (int)DirectionOfRotation.Counterclockwise)
+            if ((int)DOR_Value == (int)DirectionOfRotation.CounterClockwise)
             {
                 angle = angle == 0 ? angle : 360 - angle;
             }

@@ -22,7 +22,7 @@ namespace Normevex.Client.CMS.DataConverters
             try
             {
                 var assetId = id;
-                var value = provider.GetAttributeValueOrDefault<float>(ref assetId, attributeName, unit: unit);
+                var value = provider.GetAttributeValueOrDefault<float>(ref assetId, attributeName, uom: unit);
                 return value;
             }
             catch(Exception e)

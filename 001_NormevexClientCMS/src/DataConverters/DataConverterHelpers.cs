@@ -9,6 +9,7 @@ using Normevex.CoreDisplay.DataConverters;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Core.Service;
 using Setpoint.Core;
 
 namespace Normevex.Client.CMS.DataConverters

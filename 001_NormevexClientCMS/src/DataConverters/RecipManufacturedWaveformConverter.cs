@@ -290,7 +290,7 @@ namespace Normevex.Client.CMS.DataConverters
             {
                 // Used in place of the absent side's pressure when only one pressure series
                 // exists.
-                var constPressure = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "ConstantPressureValueProperty", false, All.AllStores[Stores.CMS].Single(ref ScaleType.GaugePressureId).UnitId);
+                var constPressure = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "ConstantPressureValueProperty", false, All.AllStores[Stores.CMS].Single(in ScaleType.GaugePressureId).UnitId);
                 var headDiameter = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "HeadRodDiameterProperty", false, Unit.InchId);
                 var CrankDiameter = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "CrankRodDiameterProperty", false, Unit.InchId);
                 var BoreDiameter = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "BoreDiameterProperty", false, Unit.InchId);
@@ -477,7 +477,7 @@ namespace Normevex.Client.CMS.DataConverters
                 {
                     // Converts newtons into the display force unit; the ratio is applied to every
                     // sample.
-                    var unitGain = All.AllStores[Stores.Config].Single(ref Unit.NewtonId).Gain;
+                    var unitGain = All.AllStores[Stores.Config].Single(in Unit.NewtonId).Gain;
                     var forceGain = GetForceGain();
                     var forceScale = unitGain / forceGain;
 

@@ -190,9 +190,9 @@ namespace Normevex.Client.CMS.DataConverters
             if (newSamples.Count > 1)
             {
                 // The source samples we need to reference
-                var target = newSamples[^1];
+                var target = newSamples[newSamples.Count - 1];
                 // At least two samples are needed to interpolate toward the revolution boundary.
-                var prev = newSamples[^2];
+                var prev = newSamples[newSamples.Count - 2];
 
                 // Number of full revolutions reached by the target sample
                 var samplesDeletedCount = Math.DivRem((long)target.TimeOffset, 360, out var _);

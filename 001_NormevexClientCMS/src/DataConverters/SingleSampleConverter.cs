@@ -22,7 +22,7 @@ namespace Normevex.Client.CMS.DataConverters
 
         private readonly StatusEventConverter statusConverter = new StatusEventConverter(ActiveStatusType.FilterAndChannel, true, "validColorBrush");
 
-        public SingleSampleConverter() : base(available: true, users: false) { }
+        public SingleSampleConverter() : base(null, false, true) { }
 
         public override void PopulateTrace(Trace trace, IList<TimeSeriesData> series, IList<Normevex.Core.Domain.NormevexValue> piSpeedTracePoints, IList<Normevex.Core.Domain.NormevexValue> statePoints, Container container)
         {

@@ -17,6 +17,28 @@ namespace Normevex.CoreDisplay.DataConverters
 
 		private static readonly IList<Guid<Unit>> SupportedFrequencyUnits = new List<Guid<Unit>> {Unit.HertzId, Unit.CPMId, Unit.OrdersId};
 
+		/// <summary>
+		/// Divides each spectral line by its angular frequency (Hz, CPM, or orders of the line's
+		/// speed in RPM). Zero-frequency lines and waveform markers are left unchanged; lines at a
+		/// negative frequency, or orders at or below 1/8, become zero.
+		/// </summary>
+		public void IntegrateSamplesRaw(IList<DataSample> samples, Unit frequencyUnit)
+		{
+			if (!SupportedFrequencyUnits.Contains((Guid<Unit>)frequencyUnit.Id))
+				throw new ArgumentException("Cannot integrate a spectrum over unit '{0}'".FormatWith(frequencyUnit));
+
+			foreach (var sample in samples.Where(s => s.Frequency != 0 && !s.IsWaveformEnd && !s.IsWaveformStart))
+			{
+				var frequency = sample.Frequency * 2 * Math.PI;
+				if (frequencyUnit.Id == Unit.CPMId)
+					frequency /= 60;
+				else if (frequencyUnit.Id == Unit.OrdersId)
+					frequency = sample.Frequency <= .125 ? 0 : frequency * sample.Speed / 60;
+
+				sample.Double = frequency > 0 ? sample.Double / frequency : 0;
+			}
+		}
+
 		public void ConvertSamples(IList<DataSample> samples, Unit samplesUnit, Unit integratedUnit)
 		{
 			// Throws for units without an integrated counterpart, before any sample changes.

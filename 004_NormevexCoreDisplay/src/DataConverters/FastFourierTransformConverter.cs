@@ -11,6 +11,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using Setpoint.Core.Service;
 using Normevex.Client.CMS.DataConverters;
 
@@ -177,8 +178,8 @@ namespace Normevex.CoreDisplay.DataConverters
                     stateSample.DotColor = defaultColor;
                 }
 
-                PolarCoordinateConverter.UpdateSamplesState(result, (SolidColorBrush)stateSample.DotColor, stateSample.State);
-                trace.TraceState = stateSample.State;
+                PolarCoordinateConverter.UpdateSamplesState(result, (SolidColorBrush)stateSample.DotColor, stateSample.State.Name);
+                trace.TraceState = stateSample.State.Name;
                 trace.StateColor = stateSample.DataDotColor;
             }
 
@@ -599,8 +600,8 @@ namespace Normevex.CoreDisplay.DataConverters
                 return false;
             }
 
-            var xProbeId = provider.GetParent(xSeries.Id);
-            var yProbeId = provider.GetParent(ySeries.Id);
+            var xProbeId = provider.GetParent((Guid<IAsset>)xSeries.Id);
+            var yProbeId = provider.GetParent((Guid<IAsset>)ySeries.Id);
 
             var attributes = (IAttributeProvider)provider;
 

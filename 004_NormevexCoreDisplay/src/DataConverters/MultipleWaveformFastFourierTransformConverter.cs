@@ -21,11 +21,11 @@ namespace Normevex.CoreDisplay.DataConverters
         {
             trace.ClearErrors();
 
-            var timeIntervalSpectrumPreference = Client.Helpers.All.AllStores[Stores.Cms].All<SpectrumPreference>(new SpectrumPreference()).FirstOrDefault();
+            var timeIntervalSpectrumPreference = Core.Client.Helpers.All.AllStores[Stores.Cms].All<SpectrumPreference>(new SpectrumPreference()).FirstOrDefault();
 
             // When the trace already holds at least the preference's display limit, no spectra are
             // added; with no preference stored there is no limit.
-            if (timeIntervalSpectrumPreference.IsNotNull() && trace.Count >= timeIntervalSpectrumPreference.DisplayLimit)
+            if (timeIntervalSpectrumPreference.IsNotNull() && trace.Count >= (int)timeIntervalSpectrumPreference.DisplayLimit)
                 return;
 
 
@@ -122,7 +122,7 @@ namespace Normevex.CoreDisplay.DataConverters
             SolidColorBrush defaultColor = null;
             // The brush is read through the UI helper, so the default colour is taken on the UI
             // thread before parsing starts.
-            Client.UI.Update(() =>
+            Core.Client.UI.Update(() =>
             {
                 defaultColor = trace.Brush;
             });
@@ -187,8 +187,8 @@ namespace Normevex.CoreDisplay.DataConverters
 
                     // A single Nocomp sample in either channel drops the whole waveform or pair
                     // from the output.
-                    var horizontalHasNoComp = horizontalCompensationList == null || horizontalCompensationList.Any(s => s.Status == (uint)DataStatus.Nocomp);
-                    var verticalHasNoComp = verticalCompensationList == null || verticalCompensationList.Any(s => s.Status == (uint)DataStatus.Nocomp);
+                    var horizontalHasNoComp = horizontalCompensationList == null || horizontalCompensationList.Any(s => s.Status == unchecked((uint)DataStatus.Nocomp));
+                    var verticalHasNoComp = verticalCompensationList == null || verticalCompensationList.Any(s => s.Status == unchecked((uint)DataStatus.Nocomp));
 
                     if (!horizontalHasNoComp && (!hasMultipleWaveforms || !verticalHasNoComp))
                     {

@@ -83,12 +83,12 @@ namespace Normevex.CoreDisplay.DataConverters
 
 			// Get the State events
 			var userStates = userStatesSeries.IsNotNull() ? userStatesSeries.Points : new List<NormevexValue>();
-			var eventTypes = new List<int>(){ (int)EventTypeEnum.State };
+			var eventTypes = new List<int>(){ (int)EventType.UserDefinedState };
 			var orderedUserStates = userStates.Where(ev => {
 				var evRecord = ev.Description as CmsEventRecordView;
 				if (evRecord.IsNotNull())
 				{
-					return evRecord.Attributes.Any(att => att.Name == "EventType" && att.IntValue == (int)EventTypeEnum.State);
+					return evRecord.Attributes.Any(att => att.Name == "EventType" && att.IntValue == (int)EventType.UserDefinedState);
 				}
 				return false;
 			 }).OrderBy(mv => mv.TimeValue).ToList();
@@ -346,7 +346,7 @@ namespace Normevex.CoreDisplay.DataConverters
 			var globalPreference = RecipPreference.GetGlobalPreference();
 			// One more than the preference, so the last revolution's closing trigger is still
 			// read.
-			return globalPreference.NumRevolutions + 1;
+			return globalPreference.NumberOfRecipRevolutions + 1;
 		}
 	}
 }

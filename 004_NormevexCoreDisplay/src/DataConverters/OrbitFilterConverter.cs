@@ -145,7 +145,7 @@ namespace Normevex.CoreDisplay.DataConverters
 	        var holderA = AmpAndPhase.AmplitudeData.Points.First().Status;
 	        var holderB = AmpAndPhase.HasPhaseData
 	            ? AmpAndPhase.PhaseData.Points.First().Status
-	            : (uint)NormevexValue.MVEditAspect.MvEaValid;
+	            : (uint)DataStatus.Valid;
 	        // Status bits from every point used are ORed together, so any flag on one input
 	        // carries to every sample.
 	        var status = holderB | holderA;

@@ -33,7 +33,7 @@ namespace Normevex.CoreDisplay.DataConverters
         private readonly PhaseRolloverConverter phaseConverter = new PhaseRolloverConverter();
 
         public PolarCoordinateConverter()
-            : base(null, requireEngineeringUnitCompatiblity: false, excludeFaults: true)
+            : base(null, false, true)
         {
         }
 
@@ -127,7 +127,7 @@ namespace Normevex.CoreDisplay.DataConverters
 
             if (value.RawDouble < SoftwareBelowMinAmpThreshold)
             {
-                value.Status |= (uint)NormevexValue.NormevexFlag.PostProcessBeforeAlarm;
+                value.Status |= (uint)DataStatus.BelowMinimumAmplitude;
                 value.IsBlankDot = true;
             }
         }
@@ -289,7 +289,7 @@ namespace Normevex.CoreDisplay.DataConverters
             else
             {
                 sample.IsBlankDot = true;
-                sample.Status |= (uint)NormevexValue.NormevexFlag.PostProcessBeforeAlarm;
+                sample.Status |= (uint)DataStatus.BelowMinimumAmplitude;
                 result = Tuple.Create<DataSample, bool>(null, true);
             }
 
@@ -303,7 +303,7 @@ namespace Normevex.CoreDisplay.DataConverters
         /// whose start is at or before the timestamp; otherwise the index is returned unchanged
         /// with colour 0.
         /// </summary>
-        public static Tuple<long, int, string, DateTime> GetSampleColorFromState(List<NormevexValue> orderedUserStates, DateTime timestamp, int lastUserStateIndex)
+        public static Tuple<long, int, string, DateTime> GetSampleColorFromState(List<NormevexValue> orderedUserStates, DateTime timestamp, int lastUserStateIndex = -1)
         {
             var result = Tuple.Create<long, int, string, DateTime>(0, lastUserStateIndex, string.Empty, DateTime.Now);
             int index = lastUserStateIndex;
@@ -329,7 +329,7 @@ namespace Normevex.CoreDisplay.DataConverters
             return result;
         }
 
-        public static Tuple<long, int, string, DateTime> GetStateInformation(NormevexValue userState, int stateIndex)
+        public static Tuple<long, int, string, DateTime> GetStateInformation(NormevexValue userState, int stateIndex = -1)
         {
             var result = Tuple.Create<long, int, string, DateTime>(0, stateIndex, string.Empty, DateTime.Now);
             CmsEventRecordView description = userState.Description as CmsEventRecordView;
@@ -369,7 +369,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 {
                     sample.DotColor = sampleColor;
                     sample.DataDotColor = dataDotColor;
-                    sample.State = state;
+                    sample.State = new State(sample.State.SequenceNumber, state, color);
                 }
             });
         }
@@ -383,7 +383,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 {
                     sample.DotColor = sampleColor;
                     sample.DataDotColor = dataDotColor;
-                    sample.State = state;
+                    sample.State = new State(sample.State.SequenceNumber, state, sample.State.Color);
                 }
             });
         }

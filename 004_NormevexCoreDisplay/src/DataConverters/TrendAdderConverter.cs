@@ -212,7 +212,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 List<NormevexValue> stateChangeEvents = eventPoints != null ? eventPoints.Where(ev =>
                 {
                     var detail = ev.Description as CmsEventRecordView;
-                    return detail.IsNotNull() && detail.Attributes.Any(att => att.Key == "EventType" && att.IntValue == (int)StateEventType.Change);
+                    return detail.IsNotNull() && detail.Attributes.Any(att => att.Key == "EventType" && att.IntValue == (int)EventType.UserDefinedState);
                 }).OrderBy(mv => mv.TimeValue).ToList() : new List<NormevexValue>();
 
                 if (stateChangeEvents.Any())

@@ -72,7 +72,7 @@ namespace Normevex.CoreDisplay.DataConverters
                     var speedList = DataConverterHelpers.FindSpeed(trace, relatedSeries);
                     var speedTrendList = new FastTrendList(new List<IFastTrend> { FastTrendData.Create(Guid.Empty, speedList) });
                     var fastTrendsList = new FastTrendList(speedTrendList.Compress(work));
-                    var speedFastTrend = fastTrendsList.FindSample(timeSerEvent.Points[timeSerEvent.Points.Count - 1].TimeValue);
+                    var speedFastTrend = fastTrendsList.FindSample(timeSerEvent.Points[timeSerEvent.Points.Count - 1].TimeValue, 3600);
                     // The speed is the trend value found for the last point's time, and every
                     // sample gets it; 0 is used when no speed is found.
                     samples = ToSamples(timeSerEvent.Points, speedFastTrend?.DataValue ?? 0);

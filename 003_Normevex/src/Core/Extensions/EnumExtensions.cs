@@ -35,6 +35,14 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// True when every bit of a raw flag word is set in a raw status word.
+        /// </summary>
+        public static bool HasFlag(this uint value, uint flag)
+        {
+            return (value & flag) == flag;
+        }
+
+        /// <summary>
         /// True when any of the flags is set in a raw status word.
         /// </summary>
         public static bool HasAnyFlag<T>(this uint value, params T[] flags) where T : struct, Enum

@@ -41,13 +41,6 @@ namespace Normevex.Core.Interfaces
         Location GetElement(string path);
 
         /// <summary>
-        /// Retrieve guids of the provided type from the root element
-        /// </summary>
-        /// <param name="rootAssetId">Asset to start at</param>
-        /// <param name="elementType">Type to look for</param>
-        IList<Guid<IAsset>> GetGuids(in Guid<IAsset> rootAssetId, NormevexAFElementType elementType);
-
-        /// <summary>
         /// Retrieve a specific element from the database.
         /// </summary>
         /// <param name="assetId">asset id </param>

@@ -34,6 +34,12 @@ namespace Normevex.Core.Interfaces
         object GetAttributeValue(in Guid<IAsset> assetId, string attributeString, DateTime timestamp = default, object uom = null, bool getRaw = false, IBufferedDataRetrieval dataSource = null);
         object ResolvePath(IParent owner, string path, string desiredUOM = null);
         /// <summary>
+        /// Retrieve guids of the provided type from the root element
+        /// </summary>
+        /// <param name="rootAssetId">Asset to start at</param>
+        /// <param name="elementType">Type to look for</param>
+        IList<Guid<IAsset>> GetGuids(in Guid<IAsset> rootAssetId, NormevexAFElementType elementType);
+        /// <summary>
         /// Returns the path from an ancestor asset to a leaf asset.
         /// </summary>
         String GetPath(in Guid<IAsset> ancestorAssetId, in Guid<IAsset> leafAssetId);

@@ -1367,6 +1367,15 @@ namespace Normevex.Core.Service
         }
 
         /// <summary>
+        /// The top-level record in the shared reference data store that is active for the time
+        /// source (as GetActiveReferenceData with an empty asset id); null when none is.
+        /// </summary>
+        public static ReferenceData FindReferenceData(TimeSources timeSource)
+        {
+            return All.AllStores[Stores.ReferenceData].All(new ReferenceData()).FirstOrDefault(rd => rd.ParentId == Guid.Empty && rd.Flags.HasFlag(timeSource));
+        }
+
+        /// <summary>
         /// método de instância para busca de um ativo validado pelo provedor num contexto 
         /// essa foi a forma 'homologada' que identificamos para conseguir um nome correto no 
         /// exibidor 'additional context'

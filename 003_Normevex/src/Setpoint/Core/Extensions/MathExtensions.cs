@@ -5,7 +5,7 @@ namespace Setpoint.Core.Extensions
         /// <summary>
         /// Round an integer down to the next power of 2. From http://stackoverflow.com/questions/115426/algorithm-to-find-largest-power-of-two-thats-smaller-or-equal-to-a-number.
         /// </summary>
-        public static int RoundDownToPowerOf2(int x)
+        public static int RoundDownToPowerOf2(this int x)
         {
             // Each OR copies the highest set bit into all lower bits; subtracting the value
             // shifted right by one then leaves only that bit. For example, 100 gives 127, then 64.
