@@ -462,6 +462,26 @@ namespace Normevex.CoreDisplay.DataConverters
         }
 
         /// <summary>
+        /// As above for samples that carry their state: adds the dot at the transition time and
+        /// gives the previous state to every sample from lastStateIndex on; returns a copy of the
+        /// dot to start the next state's run.
+        /// </summary>
+        public DataSample ExpandStateData(Func<DataSample, DataSample, bool, bool> phaseConverter, uint phaseStatus, bool wasInvalid, DataSample previous, DataSample sample,
+                                          List<DataSample> samples, State previousState, DateTime stateTransitionTime, int lastStateIndex)
+        {
+            if (previous == null || sample == null || previous.DateTime > stateTransitionTime)
+            {
+                return previous;
+            }
+
+            var stateDot = PointInterpolater.InterpolateBaseOnTime(previous, sample, stateTransitionTime);
+            ProcessPhaseData(phaseConverter, samples, phaseStatus, previous, wasInvalid, stateDot);
+            var nextSample = stateDot.Clone();
+            samples.Skip(lastStateIndex).Each(s => s.State = previousState);
+            return nextSample;
+        }
+
+        /// <summary>
         /// Unwraps a phase pair across 0/360 by adding a full circle to the lower value when the
         /// two are more than 180 degrees apart. For example, (350, 10) becomes (350, 370).
         /// </summary>

@@ -83,7 +83,7 @@ namespace Normevex.CoreDisplay.Files
 
         protected void OpenFile(string file_name)
         {
-            cms_file = new BufferedCMSMediaSource(Guid.Empty, null, new ZipFileMedia(false, "yo", new MediaFileTimeIdAdapter()), "yoyo");
+            cms_file = new BufferedCMSMediaSource(Guid.Empty, new ZipFileMedia(false, "yo", new MediaFileTimeIdAdapter()), "yoyo");
             cms_file.Initialize(file_name);
             records = cms_file.GetConfiguration().ToList();
             waveforms = records.Where(x => x is Waveform).Select(x => x as Waveform).ToList();

@@ -38,7 +38,7 @@ namespace Normevex.CoreDisplay.Files
             var r = GetRange();
 
             var measurement = measurements.FirstOrDefault(x => x.Name.ToLower().Contains("speed"));
-            var speed_series = GetFileValues(CrashFileTypes.Training, r.Start, r.End, measurement.Id);
+            var speed_series = GetFileValues(CrashFileTypes.FastTrend, r.Start, r.End, measurement.Id);
 
             foreach (var measure in measurements)
             {
@@ -57,7 +57,7 @@ namespace Normevex.CoreDisplay.Files
             var path = GetPath(measurement.Id, records);
             var cms_asset_id = LookupAssetId(path);
 
-            var file_series = GetFileValues(CrashFileTypes.Training, file_time_range.Start, file_time_range.End, measurement.Id);
+            var file_series = GetFileValues(CrashFileTypes.FastTrend, file_time_range.Start, file_time_range.End, measurement.Id);
             var request = Normevex.Core.Service.TimeAndModeService.CreateTemporary(provider, file_time_range.Start.ToLocalTime(), file_time_range.End.ToLocalTime());
 
             // Measurements whose path ends in "phase" have both values folded into the 0–360 range
@@ -67,7 +67,7 @@ namespace Normevex.CoreDisplay.Files
             var cms_samples = new List<NormevexValue>();
             Log.It("Connected Source Static Data Retrieval", () =>
             {
-                foreach (var block in data_store.GetData(Guid.NewGuid(), new[] { new SubscriberPreferences(cms_asset_id, "", "", Guid.Empty, DataReference.HasManyValues) }, new[] { request }, int.MaxValue, int.MaxValue, DataRetrievalAlgorithm.Interpolation))
+                foreach (var block in data_store.GetData(Guid.NewGuid(), new[] { new SubscriberPreferences(cms_asset_id, "", "", Guid.Empty, DataReference.HasManyValues, Guid.Empty, 0, "") }, new[] { request }, int.MaxValue, int.MaxValue, DataRetrievalAlgorithm.Interpolation))
                 {
                     foreach (var item in block.ToList())
                         cms_samples.Append(item.Points);
@@ -76,7 +76,7 @@ namespace Normevex.CoreDisplay.Files
             // Keeps only CMS samples inside the file's time span, with both ends included, before
             // collapsing repeated timestamps.
             var cms_series = RemoveDuplicates(cms_samples.Where(x => x.TimeValue >= file_time_range.Start && x.TimeValue <= file_time_range.End).ToList());
-            var deviation = new ExceptionDeviationHelper().CreateExceptionDeviation(new Location { AssetId = cms_asset_id, AssetType = NormevexAFElementType.Measurement }, provider);
+            var deviation = new ExceptionDeviationHelper().CreateExceptionDeviation(new Location { AssetId = (Guid<IAsset>)cms_asset_id, AssetType = NormevexAFElementType.Measurement }, provider);
 
             Write("");
             Write("Measurement: (" + measurement.Id + ") " + path + "(cms: " + cms_series.Count + ") (file: " + file_series.Points.Count + ") ED:  " + deviation.ExceptionDeviation);
@@ -224,7 +224,7 @@ namespace Normevex.CoreDisplay.Files
         {
             // The query uses UTC, but the returned point times are converted to local time in
             // place.
-            var file_series = cms_file.GetValues(type, new List<CacheId> { new CacheId(asset_id) }, start.ToUniversalTime(), end.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Interpolation, new System.Threading.CancellationTokenSource());
+            var file_series = cms_file.GetValues(type, new List<CacheId> { new CacheId(asset_id, Guid.Empty) }, start.ToUniversalTime(), end.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.Interpolation, new System.Threading.CancellationTokenSource());
             file_series.First().Points.Each((x) => { x.TimeValue = x.TimeValue.ToLocalTime(); });
             // The distinct check only logs. The returned series still contains any duplicates.
             var values = file_series.First().Points.Distinct(NormevexValueComparer.Compare).ToList();

@@ -15,6 +15,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
+using Normevex.CoreDisplay.Services;
 using NCalc;
 using Normevex.CoreDisplay.Controls;
 using Normevex.CoreDisplay.Extensions;
@@ -52,7 +53,7 @@ void WaveformSampleCountsAreTheSame(DateTime start,DateTime end, Waveform wavefo
   var cms_asset_id = LookupAssetId(path);
   var values = GetFileValues(CrashFileTypes.Waveform, start, end, waveform.Id);
   var time_range = new TimeAndModeService(TimeSources.System, provider, null, null, null, null, "yo_temp", null);
-  time_range.SetTimeAndMode(DateTime.MinValue, new Range<DateTime>(start.ToLocalTime(), end.ToLocalTime()), TimeSeriesMode.Raw);
+  time_range.SetTimeAndMode(DateTime.MinValue, new Range<DateTime>(start.ToLocalTime(), end.ToLocalTime()), TimeSeriesMode.Historical);
   var time_samples = new List<DateTime>();
   Core.Log.It("Connected Source Data Retrieval", () =>
   {
