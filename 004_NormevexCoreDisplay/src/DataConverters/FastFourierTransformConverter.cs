@@ -11,7 +11,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
-using Normevex.Core.Model;
 using Setpoint.Core.Service;
 using Normevex.Client.CMS.DataConverters;
 
@@ -405,7 +404,7 @@ namespace Normevex.CoreDisplay.DataConverters
                         {
                             Frequency = xPoint,
                             Speed = speed,
-                            Status = (uint)QualityCode.Good
+                            Status = (uint)DataStatus.Valid
                         });
                         if (isFullSpectrum && i != 0)
                         {
@@ -413,7 +412,7 @@ namespace Normevex.CoreDisplay.DataConverters
                             {
                                 Frequency = negativeXPoint,
                                 Speed = speed,
-                                Status = (uint)QualityCode.Good
+                                Status = (uint)DataStatus.Valid
                             });
                         }
                     }
@@ -425,7 +424,7 @@ namespace Normevex.CoreDisplay.DataConverters
                         {
                             Frequency = xPoint,
                             Speed = speed,
-                            Status = (uint)QualityCode.Good
+                            Status = (uint)DataStatus.Valid
                         });
                         if (isFullSpectrum && i != 0)
                         {
@@ -433,7 +432,7 @@ namespace Normevex.CoreDisplay.DataConverters
                             {
                                 Frequency = negativeXPoint,
                                 Speed = speed,
-                                Status = (uint)QualityCode.Good
+                                Status = (uint)DataStatus.Valid
                             });
                         }
                     }
@@ -600,8 +599,8 @@ namespace Normevex.CoreDisplay.DataConverters
                 return false;
             }
 
-            var xProbeId = provider.GetParent((Guid<IAsset>)xSeries.Id);
-            var yProbeId = provider.GetParent((Guid<IAsset>)ySeries.Id);
+            var xProbeId = provider.GetParent(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(xSeries.Id));
+            var yProbeId = provider.GetParent(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(ySeries.Id));
 
             var attributes = (IAttributeProvider)provider;
 

@@ -25,7 +25,7 @@ namespace Normevex.CoreDisplay.DataConverters
 
             // When the trace already holds at least the preference's display limit, no spectra are
             // added; with no preference stored there is no limit.
-            if (timeIntervalSpectrumPreference.IsNotNull() && trace.Count >= (int)timeIntervalSpectrumPreference.DisplayLimit)
+            if (timeIntervalSpectrumPreference.IsNotNull() && trace.Count >= timeIntervalSpectrumPreference.DisplayLimitId)
                 return;
 
 

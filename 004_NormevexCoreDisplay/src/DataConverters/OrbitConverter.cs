@@ -83,12 +83,12 @@ namespace Normevex.CoreDisplay.DataConverters
 
 			// Get the State events
 			var userStates = userStatesSeries.IsNotNull() ? userStatesSeries.Points : new List<NormevexValue>();
-			var eventTypes = new List<int>(){ (int)EventType.UserDefinedState };
+			var eventTypes = new List<int>(){ (int)Normevex.Core.Domain.EventType.UserDefinedState };
 			var orderedUserStates = userStates.Where(ev => {
 				var evRecord = ev.Description as CmsEventRecordView;
 				if (evRecord.IsNotNull())
 				{
-					return evRecord.Attributes.Any(att => att.Name == "EventType" && att.IntValue == (int)EventType.UserDefinedState);
+					return evRecord.Attributes.Any(att => att.Name == "EventType" && att.IntValue == (int)Normevex.Core.Domain.EventType.UserDefinedState);
 				}
 				return false;
 			 }).OrderBy(mv => mv.TimeValue).ToList();
@@ -149,7 +149,7 @@ namespace Normevex.CoreDisplay.DataConverters
 			{
 				firstiStateTime = probePair.Preceding.Points.First().TimeValue;
 			}
-			var color = PolarCoordinateConverter.GetSampleColorFromState(orderedUserStates, firstiStateTime);
+			var color = PolarCoordinateConverter.GetSampleColorFromState(orderedUserStates, firstiStateTime, 0);
 			iStateAsFolderId = (color.Item1 != 0) ? color.Item1 : iStateAsFolderId;
 			stateText = (color.Item1 != 0) ? color.Item3 : stateText;
 

@@ -111,7 +111,7 @@ namespace Normevex.CoreDisplay.DataConverters
 
             // Only the state at the first sample is looked up. A result with a zero id leaves the
             // default id 0 and an empty name.
-            var sample_color = PolarCoordinateConverter.GetSampleColorFromState(stateEvents, samples[0].DateTime);
+            var sample_color = PolarCoordinateConverter.GetSampleColorFromState(stateEvents, samples[0].DateTime, 0);
             state_id = sample_color.Item1 != 0 ? sample_color.Item1 : state_id;
             state_name = sample_color.Item1 != 0 ? sample_color.Item3 : state_name;
 
