@@ -295,7 +295,7 @@ namespace Normevex.Client.CMS.ViewModels.Audit
                             WriteDataMap(textWriter, normevexValues);
                         }
                     }
-                    else if (header.InterpretationType == FileInterpretationType.Text)
+                    else if (header.InterpretationType == FileInterpretationType.RecordSet)
                     {
                         var records = fs.ToObjects();
 
@@ -311,7 +311,7 @@ namespace Normevex.Client.CMS.ViewModels.Audit
                             }
                         }
                     }
-                    else if (header.InterpretationType == FileInterpretationType.Snapshot)
+                    else if (header.InterpretationType == FileInterpretationType.IndexedCompressed)
                     {
                         // write snapshot data to multiple csv files
 

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
@@ -23,6 +26,29 @@ namespace Normevex.Core.Extensions
             }
 
             return element;
+        }
+
+        /// <summary>
+        /// Every machine element in the provider's asset tree.
+        /// </summary>
+        public static IList<Location> GetMachineLocations(this IProvider provider)
+        {
+            return provider.GetElements(Guid<IAsset>.Empty, NormevexAFElementType.Machine);
+        }
+
+        /// <summary>
+        /// The machine's state names, read from its ';'-separated "AllStateNames" attribute (for
+        /// example "Off;Run;Fault"). Empty when the machine has no such attribute.
+        /// </summary>
+        public static IEnumerable<string> GetStateNamesForMachine(this IProvider provider, Location machine)
+        {
+            if (provider.GetAttribute(machine.AssetId, "AllStateNames") is null)
+            {
+                return Enumerable.Empty<string>();
+            }
+
+            var names = provider.GetAttributeValue(machine.AssetId, "AllStateNames", DateTime.UtcNow)?.ToString();
+            return names?.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries) ?? Enumerable.Empty<string>();
         }
     }
 }
