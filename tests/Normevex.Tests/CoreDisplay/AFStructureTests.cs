@@ -32,36 +32,47 @@ namespace Normevex.Tests.CoreDisplay
     /// </summary>
     public class AFStructureTests
     {
+        /// <summary>
+        /// A rack configured by the AF manager on a new AF server (the template store in folder).
+        /// </summary>
+        internal static SetpointPiAFManager ConfigureRack(string folder, string server, SystemRecord rack, out Tuple<Guid<IAsset>, string> result)
+        {
+            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Setpoint.Core.Strings));
+            Directory.CreateDirectory(folder);
+            var events = new RepositoryServiceEvents();
+            var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), events), events, Stores.Templates, folder, new List<Record> { new Unit() });
+            store.Start();
+            var manager = new SetpointPiAFManager(new CultureInfo("en"), Encoding.Default.CodePage, store, store, new InstrumentResolver(), null, new DataQueue("AF", 10));
+            var rackConfig = new RackCollectionConfiguration { Id = Guid.NewGuid(), RackName = rack.RackName, PIServerName = server };
+            result = manager.Configure(server, "Setpoint", rackConfig, new List<Record> { rack }, server, "", "", "1.0", "");
+            return manager;
+        }
+
+        internal static TimeSeriesData RackValue(SystemRecord rack, DateTime time, double value)
+        {
+            var data = new TimeSeriesData(new CacheId(rack.Id, DataReference.HasData), new Range<DateTime>(time, time), time);
+            data.Points.Add(new NormevexValue(time, value, 0));
+            return data;
+        }
+
         [Fact]
         public void RackIsBuiltInAFAndAWrittenValueReadsBackThroughItsElement()
         {
-            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Setpoint.Core.Strings));
             var folder = Path.Combine(Path.GetTempPath(), "nvx-af-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            var server = "af-" + Guid.NewGuid().ToString("N");
+            var rack = new SystemRecord { Id = Guid.NewGuid(), RackName = "RACK1" };
             try
             {
-                var events = new RepositoryServiceEvents();
-                var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), events), events, Stores.Templates, folder, new List<Record> { new Unit() });
-                store.Start();
-                var server = "af-" + Guid.NewGuid().ToString("N");
-                var manager = new SetpointPiAFManager(new CultureInfo("en"), Encoding.Default.CodePage, store, store, new InstrumentResolver(), null, new DataQueue("AF", 10));
-                var rackConfig = new RackCollectionConfiguration { Id = Guid.NewGuid(), RackName = "RACK1", PIServerName = server };
-                var rack = new SystemRecord { Id = Guid.NewGuid(), RackName = "RACK1" };
-
-                var result = manager.Configure(server, "Setpoint", rackConfig, new List<Record> { rack }, server, "", "", "1.0", "");
+                var manager = ConfigureRack(folder, server, rack, out var result);
 
                 Assert.Equal("RACK1", result.Item2);
                 var root = manager.TestDatabase.Elements["InstrumentRoot"];
                 var rackElement = root.Elements.Single().Elements["RACK1"];
                 Assert.Equal("Rack Configuration", rackElement.Template.Name);
                 Assert.Equal(server, rackElement.Attributes["PI Server Name"].GetValue().Value);
-                var statusPoint = rackElement.Attributes["Status"].PIPoint;
-                Assert.Equal("RACK1.Instrument.Status.0", statusPoint.Name);
+                Assert.Equal("RACK1.Instrument.Status.0", rackElement.Attributes["Status"].PIPoint.Name);
 
-                var time = DateTime.UtcNow.AddMinutes(-1);
-                var data = new TimeSeriesData(new CacheId(rack.Id, DataReference.HasData), new Range<DateTime>(time, time), time);
-                data.Points.Add(new NormevexValue(time, 42, 0));
-                manager.WriteData(result.Item1, new List<TimeSeriesData> { data }, false, false, "test");
+                manager.WriteData(result.Item1, new List<TimeSeriesData> { RackValue(rack, DateTime.UtcNow.AddMinutes(-1), 42) }, false, false, "test");
 
                 Assert.Equal(42.0, Convert.ToDouble(rackElement.Attributes["Status"].GetValue().Value));
                 Assert.Equal(42.0, Convert.ToDouble(PIPoint.FindPIPoint(PIServer.FindPIServer(server), "RACK1.Instrument.Status.0").CurrentValue().Value));
