@@ -127,6 +127,25 @@ namespace Normevex.Client.CMS.ViewModels
             set => Set(ref plot, value);
         }
 
+        private void ExecuteConfigureCommand(Guid id, object parameter)
+        {
+            // Plots without an asset id are ignored because their attributes cannot be loaded.
+            if (!(parameter is Plot configuredPlot) || configuredPlot.AssetId == Guid<IAsset>.Empty)
+                return;
+
+            SetPlotSpecificVisuals(configuredPlot);
+            Plot = configuredPlot;
+            // If the plot's scan time is unmatched, SelectedIndex keeps its previous value.
+            var index = Array.IndexOf(ScanTimeValues, Plot.CompressorMapScanTime);
+            if (index >= 0)
+                SelectedIndex = index;
+
+            // Attributes of a previously configured asset are cleared before loading.
+            Attributes.Clear();
+            LoadAttributes(configuredPlot.AssetId);
+            UI.ShowDialog<IAssetConfigWindow>(this, true);
+        }
+
         private void SetPlotSpecificVisuals(Plot currentPlotContext)
         {
             // Template options apply only to compressor maps and are collapsed for all other plot
@@ -136,7 +155,7 @@ namespace Normevex.Client.CMS.ViewModels
 
         private void LoadAttributes(Guid<IAsset> assetId)
         {
-            var attributes = attributesViewModel.GetAssetAttributes(in assetId);
+            var attributes = attributesViewModel.GetAssetAttributes(assetId);
             // Only attributes that are plot settings for the current plot type are subscribed, so
             // hidden attributes never reach OnChange.
             var attributesToShow = attributes.Where(IsPlotSetting).ToArray();

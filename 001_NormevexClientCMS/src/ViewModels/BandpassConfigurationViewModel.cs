@@ -252,7 +252,7 @@ namespace Normevex.Client.CMS.ViewModels
                 // Returning false keeps the dialog open so the user can correct the values or
                 // cancel.
                 MessageBox.Show(e.Message);
-                Log.It(LogAt.Level3, e.Message);
+                Log.It(LogAt.Error, e.Message);
                 return false;
             }
         }
@@ -264,7 +264,7 @@ namespace Normevex.Client.CMS.ViewModels
         private WaveformTypes FindWaveformType(AFElement waveform, bool isSync)
         {
             // Default to 0 = async bandpass, 1 = sync
-            WaveformTypes waveformSyncType = isSync ? WaveformTypes.Sync : WaveformTypes.Async;
+            WaveformTypes waveformSyncType = isSync ? WaveformTypes.SyncWaveform : WaveformTypes.AsyncWaveform;
             string measurementTypePropertyName = propertyMap.GetMappedPath("Measurement Type Id", 0);
             if (!waveform.Attributes.Contains(measurementTypePropertyName))
                 return waveformSyncType;
@@ -280,7 +280,7 @@ namespace Normevex.Client.CMS.ViewModels
             ||  measurementTypeId == Measurement.PressureAsyncWaveformTypeId
             ||  measurementTypeId == Measurement.VoltsAsyncWaveformTypeId)
             {
-                return WaveformTypes.Async;
+                return WaveformTypes.AsyncWaveform;
             }
      
             // Sync
@@ -292,23 +292,23 @@ namespace Normevex.Client.CMS.ViewModels
             ||  measurementTypeId == Measurement.PressureSyncWaveformTypeId
             ||  measurementTypeId == Measurement.VoltsSyncWaveformTypeId)
             {
-                return WaveformTypes.Sync;
+                return WaveformTypes.SyncWaveform;
             }
 
 
             if (measurementTypeId == Measurement.DemodWaveformTypeId)
             {
-                return WaveformTypes.EnvelopeDemodulation;
+                return WaveformTypes.DemodWaveform;
             }
 
             if (measurementTypeId == Measurement.SyncAirGapWaveformTypeId)
             {
-                return WaveformTypes.AirGap;
+                return WaveformTypes.SyncAirGapWaveform;
             }
 
             if (measurementTypeId == Measurement.SyncMagFluxWaveformTypeId)
             {
-                return WaveformTypes.MagneticFlux;
+                return WaveformTypes.SyncMagFluxWaveform;
             }
 
             return waveformSyncType;
