@@ -107,13 +107,13 @@ namespace Normevex.Client.CMS.PlotFactory
             // propertyType, ignoring case; a null attribute value becomes an empty string and
             // never matches.
             var measIds = assetProvider.GetGuids(in measurementId, NormevexAFElementType.Measurement).Where(meas => (assetProvider.GetAttributeValue(in meas, "Measurement Type", time).Coalesce(a => a.ToString(), String.Empty)).Equals(propertyType, StringComparison.InvariantCultureIgnoreCase));
-            // One_N and Valve match a measurement whose N value, formatted invariantly, equals the
-            // filter's string form; Nx takes the first measurement whose N is neither 1 nor 2; any
+            // Filter1X and Filter2X match a measurement whose N value, formatted invariantly, equals the
+            // filter's string form; FilterNX takes the first measurement whose N is neither 1 nor 2; any
             // other filter yields Guid<IAsset>.Empty.
             return nxFilter switch
             {
-                NXFilters.One_N or NXFilters.Valve => measIds.FirstOrDefault(meas => GetNx(assetProvider, in meas).ToString(CultureInfo.InvariantCulture).Equals(nxFilter.ConvertToString(), StringComparison.InvariantCultureIgnoreCase)),
-                NXFilters.Nx => measIds.FirstOrDefault(meas =>
+                NXFilters.Filter1X or NXFilters.Filter2X => measIds.FirstOrDefault(meas => GetNx(assetProvider, in meas).ToString(CultureInfo.InvariantCulture).Equals(nxFilter.ConvertToString(), StringComparison.InvariantCultureIgnoreCase)),
+                NXFilters.FilterNX => measIds.FirstOrDefault(meas =>
                 {
                     var nxVal = GetNx(assetProvider, in meas);
                     return nxVal != 1f && nxVal != 2f;
@@ -146,7 +146,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 // Scales are deduplicated by IsEquivalent rather than by reference, so each group
                 // of equivalent scales collapses to the first one met, container scales taking
                 // priority over trace scales.
-                var uniqueScales = cscales.Concat(tscales).Distinct((s1, s2) => s1.IsEquivalent(s2)).ToList();
+                var uniqueScales = cscales.Concat(tscales).DistinctBy(s => s.TypeId).ToList();
                 foreach (var container in containers)
                 {
                     // SingleOrDefault is safe here because uniqueScales holds at most one member
@@ -226,8 +226,8 @@ namespace Normevex.Client.CMS.PlotFactory
             }
 
             //Get the reference data object that has the same assetId as the current one;
-            //assume reference System is Probe Start if none are available
-            var overlayReference = References.Get(TimeSources.ProbeStart);
+            //assume the reference data if none are available
+            var overlayReference = References.Get(TimeSources.ReferenceData);
             if (References is IReferenceDataProvider refData)
             {
                 var assetId = AssetProvider.GetElement(original.PointId).ParentId;
@@ -249,9 +249,9 @@ namespace Normevex.Client.CMS.PlotFactory
 
             var relationships = original.Relationships.Clone().ToList();
 
-            // Relationships still at order 0 are moved to the probe start source so the overlay
+            // Relationships still at order 0 are moved to the reference data source so the overlay
             // reads the same data on that time base; relationships with another order keep it.
-            relationships.Where(clone => clone.Order == 0).Each(rel => rel.Order = (int)TimeSources.ProbeStart);
+            relationships.Where(clone => clone.Order == 0).Each(rel => rel.Order = (int)TimeSources.ReferenceData);
             nt.Relationships = relationships;
 
             // The clone and its relationship copies get new ids so they do not collide with the
@@ -456,11 +456,46 @@ namespace Normevex.Client.CMS.PlotFactory
             return trace;
         }
 
+        /// <summary>
+        /// The element's stored subunit; when it has none, or preferences are asked for, the
+        /// first preferred scale type of the attribute decides (None if there is none).
+        /// </summary>
+        protected SubUnits GetElementSubUnit(in Guid<IAsset> guid, string attribute, bool usePreferred = false)
+        {
+            // Unknown stands when reading the element fails.
+            var result = SubUnits.Unknown;
+            try
+            {
+                var subunit = AssetProvider.GetAttributeValue(in guid, "Subunit", AssetProvider.GetServerTime());
+                if (subunit != null)
+                {
+                    result = (SubUnits)subunit;
+                }
+
+                if (usePreferred || subunit == null)
+                {
+                    result = SubUnits.None;
+                    var prefs = AssetProvider.GetPreferred(in guid, attribute, PreferenceType.ScaleType) as IEnumerable<ScaleType>;
+                    var pref = prefs?.FirstOrDefault();
+                    if (pref != null)
+                    {
+                        result = pref.SpectrumSubUnit;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ex.Log("Failed to get subunit");
+            }
+
+            return result;
+        }
+
         private static ScaleType SelectScaleTypeOf(IProvider provider, in Guid<IAsset> id, string attribute, PlotTypes pt)
         {
             // Null entries are dropped, and a missing result gives an empty list, so every branch
             // below can run safely.
-            var scaleTypes = provider.GetPreferred(in id, attribute)?.Where(x => x != null).ToList().ToList() ??
+            var scaleTypes = (provider.GetPreferred(in id, attribute, PreferenceType.ScaleType) as IEnumerable<ScaleType>)?.Where(x => x != null).ToList().ToList() ??
                              new List<ScaleType>();
             // Spectrum plots take the first preferred scale type whatever its plot type.
             if (pt == PlotTypes.Spectrum)
@@ -569,7 +604,7 @@ namespace Normevex.Client.CMS.PlotFactory
 
             speedReferenceRelations.Each(s =>
             {
-                s.RelationshipType = RelationshipTypes.DataAnnotation;
+                s.RelationshipType = RelationshipTypes.Speed;
                 s.ParentId = trace.Id;
                 s.Order = (int)source;
             });
@@ -604,7 +639,7 @@ namespace Normevex.Client.CMS.PlotFactory
                     {
                         Id = Guid.NewGuid(),
                         ChildId = (Guid)speedId,
-                        RelationshipType = RelationshipTypes.DataAnnotation,
+                        RelationshipType = RelationshipTypes.Speed,
                         Order = (int)source,
                         TypeId = hasMany
                         ? isDynamic

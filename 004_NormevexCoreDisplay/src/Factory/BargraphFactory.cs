@@ -35,7 +35,7 @@ namespace Normevex.CoreDisplay.Factory
             RelevantFlags = (uint)PlotTypes.Bargraph;
         }
 
-        public override IList<Plot> CreatePlots(uint plot_flags, Location rootLocation, Location currentContext, FactoryLocations locations, IList<Plot> origPlots)
+        protected override IList<Plot> RetrievePlots(uint plot_flags, Location rootLocation, Location currentContext, FactoryLocations locations, IList<Plot> origPlots)
         {
             var plots = new List<Plot>();
 

@@ -76,38 +76,38 @@ namespace Normevex.CoreDisplay.Factory
                             () =>
                                 {
                                     Log.Start("Points");
-                                    pointElements = provider.GetGuids(this.context, NormevexAFElementType.Point).Cast<Guid>().ToList();
-                                    Log.Lap("Points", "AF Point Load time", apply_lap_index: true);
+                                    pointElements = provider.GetGuids((Guid<IAsset>)this.context, NormevexAFElementType.Point).Select(g => (Guid)g).ToList();
+                                    Log.Lap("Points", "AF Point Load time", true);
                                 },
                             () =>
                                 {
                                     Log.Start("Bearing");
-                                    bearingElements = provider.GetGuids(this.context, NormevexAFElementType.Bearing).Cast<Guid>();
-                                    Log.Lap("Bearing", "AF Bearing Load Time", apply_lap_index: true);
+                                    bearingElements = provider.GetGuids((Guid<IAsset>)this.context, NormevexAFElementType.Bearing).Select(g => (Guid)g);
+                                    Log.Lap("Bearing", "AF Bearing Load Time", true);
                                 },
                             () =>
                                 {
                                     Log.Start("AF Measurement");
-                                    measurements = provider.GetGuids(this.context, NormevexAFElementType.Measurement).Cast<Guid>();
-                                    Log.Lap("AF Measurement", "AF Measurement Load Time", apply_lap_index: true);
+                                    measurements = provider.GetGuids((Guid<IAsset>)this.context, NormevexAFElementType.Measurement).Select(g => (Guid)g);
+                                    Log.Lap("AF Measurement", "AF Measurement Load Time", true);
                                 },
                             () =>
                                 {
                                     Log.Start("AF Waveform");
-                                    waveforms = provider.GetGuids(this.context, NormevexAFElementType.Waveform).Cast<Guid>();
-                                    Log.Lap("AF Waveform", "AF Waveform Load Time", apply_lap_index: true);
+                                    waveforms = provider.GetGuids((Guid<IAsset>)this.context, NormevexAFElementType.Waveform).Select(g => (Guid)g);
+                                    Log.Lap("AF Waveform", "AF Waveform Load Time", true);
                                 },
                             () =>
                                 {
                                     Log.Start("AF Throw");
-                                    throws = provider.GetGuids(this.context, NormevexAFElementType.Throws).Cast<Guid>();
-                                    Log.Lap("AF Throw", "AF Throw Load Time", apply_lap_index: true);
+                                    throws = provider.GetGuids((Guid<IAsset>)this.context, NormevexAFElementType.Throws).Select(g => (Guid)g);
+                                    Log.Lap("AF Throw", "AF Throw Load Time", true);
                                 },
                             () =>
                                 {
                                     Log.Start("AF Cylinder");
-                                    cylinders = provider.GetGuids(this.context, NormevexAFElementType.Cylinders).Cast<Guid>();
-                                    Log.Lap("AF Cylinder", "AF Cylinder Load Time", apply_lap_index: true);
+                                    cylinders = provider.GetGuids((Guid<IAsset>)this.context, NormevexAFElementType.Cylinders).Select(g => (Guid)g);
+                                    Log.Lap("AF Cylinder", "AF Cylinder Load Time", true);
                                 }
                         };
 
@@ -161,12 +161,12 @@ namespace Normevex.CoreDisplay.Factory
                 // attributes. Later versions use named attributes. The first and second ids are
                 // read crosswise.
                 if (version <= 2) {
-                    secondBearing = (Guid)provider.GetAttributeValue(bearing, "Y", provider.GetServerTime());
-                    firstBearing = (Guid)provider.GetAttributeValue(bearing, "X", provider.GetServerTime());
+                    secondBearing = (Guid)provider.GetAttributeValue((Guid<IAsset>)bearing, "Y", provider.GetServerTime());
+                    firstBearing = (Guid)provider.GetAttributeValue((Guid<IAsset>)bearing, "X", provider.GetServerTime());
                 }
                 else {
-                    secondBearing = (Guid)provider.GetAttributeValue(bearing, "BearingFirstId", provider.GetServerTime());
-                    firstBearing = (Guid)provider.GetAttributeValue(bearing, "BearingSecondId", provider.GetServerTime());
+                    secondBearing = (Guid)provider.GetAttributeValue((Guid<IAsset>)bearing, "BearingFirstId", provider.GetServerTime());
+                    firstBearing = (Guid)provider.GetAttributeValue((Guid<IAsset>)bearing, "BearingSecondId", provider.GetServerTime());
                 }
 
 
@@ -180,14 +180,14 @@ namespace Normevex.CoreDisplay.Factory
                 else {
                     // The result of Append is discarded, so these measurements are not added to
                     // the returned list.
-                    additional_measurements.Append(provider.GetGuids(firstBearing, NormevexAFElementType.Measurement).Select(m => m)); 
+                    additional_measurements.Append(provider.GetGuids((Guid<IAsset>)firstBearing, NormevexAFElementType.Measurement).Select(m => (Guid)m)); 
                     fb_loc = GetLocation(contextElement, firstBearing, NormevexAFElementType.Point);
                 }
 
                 if(sb_loc != null)
                     asset_nodes.Remove(sb_loc);
                 else {
-                    additional_measurements.Append(provider.GetGuids(secondBearing, NormevexAFElementType.Measurement).Select(m => m));
+                    additional_measurements.Append(provider.GetGuids((Guid<IAsset>)secondBearing, NormevexAFElementType.Measurement).Select(m => (Guid)m));
                     sb_loc = GetLocation(contextElement, secondBearing, NormevexAFElementType.Point);
                 }
 
@@ -250,7 +250,7 @@ namespace Normevex.CoreDisplay.Factory
             {
                 // Measurements and waveforms are grouped by their immediate parent, which is the
                 // key used by GetMeasurements and GetWaveforms.
-                var parent = this.provider.GetParent(elt);
+                var parent = this.provider.GetParent((Guid<IAsset>)elt);
 
                 if (!measurement_cache.ContainsKey(parent))
                 {
@@ -264,7 +264,7 @@ namespace Normevex.CoreDisplay.Factory
 
             foreach (var elt in waveforms)
             {
-                var parent = this.provider.GetParent(elt);
+                var parent = this.provider.GetParent((Guid<IAsset>)elt);
 
                 if (!waveform_cache.ContainsKey(parent))
                 {
@@ -292,15 +292,15 @@ namespace Normevex.CoreDisplay.Factory
         /// <param name="leaf">The element for which to generate a Location object.</param>
         private Location GetLocation(Guid ancestor, Guid leaf, NormevexAFElementType type)
         {
-            var path = provider.GetPath(ancestor, leaf);
-            var name = provider.GetName(leaf);
+            var path = provider.GetPath((Guid<IAsset>)ancestor, (Guid<IAsset>)leaf);
+            var name = provider.GetName((Guid<IAsset>)leaf);
 
             // Id is a new random Guid on every call. Two Locations for the same element therefore
             // differ in Id and share only AssetId.
             Location locationNode = new Location()
             {
                 Id = Guid.NewGuid(),
-                AssetId = leaf,
+                AssetId = (Guid<IAsset>)leaf,
                 Name = name,
                 Path = path,
                 IsSelected = true,

@@ -42,7 +42,7 @@ namespace Normevex.Client.CMS.PlotFactory.Traces {
       CompensateConverter = DataConverterReference.OrbitCompType;
     }
 
-    public virtual Trace Create(PlotTypes plotTypes, Location asset, Location point1, Location point2, Func<IEnumerable<Relationship>> getUserEventRelationships = null, TimeSources source = TimeSources.Run, bool useSyncWaveform = true, ScaleType scaleType = null) {
+    public virtual Trace Create(PlotTypes plotTypes, Location asset, Location point1, Location point2, Func<IEnumerable<Relationship>> getUserEventRelationships = null, TimeSources source = TimeSources.None, bool useSyncWaveform = true, ScaleType scaleType = null) {
       var newGuid = System.Guid.NewGuid();
 
       // point1/point2 order from the caller does not matter; GetYX decides which is X and which is
@@ -178,7 +178,7 @@ getUserEventRelationships, useSyncWaveform);
       return new List<Relationship>();
     }
 
-    private IEnumerable<Relationship> AddSpeedReferenceForDynamicPlots(in Guid<IAsset> measId, bool isFiltered = false, TimeSources source = TimeSources.Run) {
+    private IEnumerable<Relationship> AddSpeedReferenceForDynamicPlots(in Guid<IAsset> measId, bool isFiltered = false, TimeSources source = TimeSources.None) {
       var collection = BaseFactory.GetSpeedReferenceRelationships(new List<Guid<IAsset>> {measId}, false, isFiltered, true, source);
       // Speed relationships are forced to Timebase regardless of what the lookup returned.
       collection.Each(s => s.RelationshipType = RelationshipTypes.Timebase);

@@ -925,6 +925,7 @@ namespace Normevex.Core.Domain
 		Speed,
 		Asset,
 		DocumentFile,
+		UserDefinedData, // a user event (state) series on a trace
 	}
 
 	public enum RelayDataStatus

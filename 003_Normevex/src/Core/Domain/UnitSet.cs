@@ -43,6 +43,22 @@ namespace Normevex.Core.Domain
         public static readonly Guid<UnitSet> WeightSetId = new Guid<UnitSet>("f4a1fe99-3a8b-4a52-88ff-eb0224e79243");
         public static readonly Guid<UnitSet> LengthSetId = new Guid<UnitSet>("1b50952e-dbc6-441a-bafd-be6c71fe32bf");
 
+        /// <summary>
+        /// True for the acceleration unit sets (measured, enveloped and rotor included).
+        /// </summary>
+        public static bool IsAcceleration(in Guid<UnitSet> unitSetId)
+        {
+            return unitSetId == AccelerationSetId || unitSetId == AccelerationMeasurementsSetId || unitSetId == EnvelopedAccelerationSetId || unitSetId == RotorAccelerationSetId;
+        }
+
+        /// <summary>
+        /// True for the velocity unit sets (measured and hydro included).
+        /// </summary>
+        public static bool IsVelocity(in Guid<UnitSet> unitSetId)
+        {
+            return unitSetId == VelocitySetId || unitSetId == VelocityMeasurementsSetId || unitSetId == HydroVelocitySetId;
+        }
+
         protected override IQueryableRecord GetQuery()
         {
             return new RecordQuery<UnitSet>(this);

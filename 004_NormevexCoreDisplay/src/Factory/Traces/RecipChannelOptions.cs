@@ -8,6 +8,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
         Head,
         Crank,
         GenericRecip,
-        Other
+        Other,
+        Cylinder
     }
 }

@@ -5,6 +5,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 
 namespace Normevex.CoreDisplay.Factory.Traces
 {
@@ -189,7 +190,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
         private static Relationship GetSpeedReferenceRelationships(Guid channel)
         {
             //recip channel has speed attribute id.
-            var temp = Container.Provider.GetAttributeValue(channel, "Speed Reference ID", DateTime.MaxValue);
+            var temp = Container.Provider.GetAttributeValue((Guid<IAsset>)channel, "Speed Reference ID", DateTime.MaxValue);
             // An attribute that is absent or set to an empty id means no speed link.
             if (temp == null || temp.Equals(Guid.Empty))
                 return null;
@@ -198,7 +199,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
             {
                 Id = Guid.NewGuid(),
                 ChildId = (Guid) temp,
-                RelationshipType = RelationshipTypes.Unknown,
+                RelationshipType = RelationshipTypes.Speed,
                 Order = 0,
                 TypeId = DataReference.HasAssociatedSpeed,
                 Name = "Speed"
@@ -260,7 +261,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
         private static Guid GetSyncWaveform(Guid id)
         {
             var ccc = Container.Provider as IProvider;
-            var elements = ccc.GetGuids(id, NormevexAFElementType.Waveform);
+            var elements = ccc.GetGuids((Guid<IAsset>)id, NormevexAFElementType.Waveform);
 
             //retrieve the first sync waveform
             var f = elements.FirstOrDefault(wf => Convert.ToBoolean(Container.Provider.GetAttributeValue(wf, "Is Synchronous", DateTime.MaxValue)));
