@@ -31,5 +31,6 @@ namespace Normevex.Core
         Range,
         Event,
         NonTimeSeries,
+        Query,
     }
 }
