@@ -263,7 +263,7 @@ namespace Normevex.Client.CMS.PlotFactory
             plot.PlotComponents.Append(relationships);
         }
 
-        protected static Plot GetPlot(IList<Plot> originalPlots, PlotTypes type, in Guid<IAsset> assetId, string description)
+        protected static Plot GetPlot(IList<Plot> originalPlots, PlotTypes type, in Guid<IAsset> assetId, string description = "")
         {
             var localAssetId = assetId;
             var plot = originalPlots.FirstOrDefault(p =>
@@ -623,8 +623,8 @@ namespace Normevex.Client.CMS.PlotFactory
         /// But if provided, a non-live source could also have been used. (i.e. sensor vs dynamic 60)
         /// </summary>
         /// <param name="source">Where the speed originated from</param>
-        public static IList<Relationship> GetSpeedReferenceRelationships(IEnumerable<Guid<IAsset>> guids, bool hasMany,
-            bool isFiltered, bool isDynamic, TimeSources source = default)
+        public static IList<Relationship> GetSpeedReferenceRelationships(IEnumerable<Guid<IAsset>> guids, bool hasMany = false,
+            bool isFiltered = false, bool isDynamic = false, TimeSources source = default)
         {
             IList<Relationship> relationships = new List<Relationship>();
             foreach (var guid in guids)

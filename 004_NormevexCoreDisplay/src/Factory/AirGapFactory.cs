@@ -238,7 +238,7 @@ namespace Normevex.CoreDisplay.Factory {
                 trace.SupportsNoData = false;
                 trace.XPath = "Frequency";
                 trace.ConverterTypeId = converterTypeId;
-                trace.SubUnitId = (int) GetElementSubUnit(waveform.AssetId);
+                trace.SubUnitId = (int) GetElementSubUnit(waveform.AssetId, string.Empty);
                 AddSpeedReferenceForDynamicPlots(waveform.AssetId, trace, false, ChartExtensions.Is3DPlot(plotType));
                 plot.IsCompensated = isCompensated;
                 plot.IsIntegrated = false;
