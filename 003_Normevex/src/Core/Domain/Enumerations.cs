@@ -1008,11 +1008,6 @@ namespace Normevex.Core.Domain
         AlwaysOff,
         UserOff,
         NotApplicable,
-        // How the provider preferences read a limit: in percent or as a value, above or below.
-        Percentage,
-        Actual,
-        GreaterThan,
-        LessThan,
     }
 
     /// <summary>
