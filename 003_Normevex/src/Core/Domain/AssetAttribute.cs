@@ -87,7 +87,8 @@ namespace Normevex.Core.Domain
 			PIPoint = 1,
 			Formula = 2,
 			PIPointArray = 3,
-			Runuponce = 4
+			Runuponce = 4,
+			Renamed = 5
 		}
 
 		public void SetConfig(string configAsString)
