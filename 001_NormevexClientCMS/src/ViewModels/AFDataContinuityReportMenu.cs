@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Normevex.Core.Client;
+using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
@@ -17,6 +18,7 @@ using OSIsoft.AF.Data;
 using OSIsoft.AF.Time;
 using CsvHelper;
 using CsvHelper.Configuration;
+using CsvConfiguration = CsvHelper.Configuration.Configuration;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.PI;
 
@@ -286,7 +288,7 @@ namespace Normevex.Client.CMS.ViewModels
 
             // The output is tab-delimited with no quoting and values trimmed. Numbers use the
             // current culture, and the files below are written as UTF-16.
-            var config = new CsvConfiguration(System.Globalization.CultureInfo.CurrentCulture) { Delimiter = "\t", ShouldQuote = _ => false, TrimOptions = TrimOptions.Trim };
+            var config = new CsvConfiguration(System.Globalization.CultureInfo.CurrentCulture) { Delimiter = "\t", ShouldQuote = (_, __) => false, TrimOptions = TrimOptions.Trim };
             
             // export the summary file
             using (StreamWriter streamWriter = new StreamWriter(exportFile, false, Encoding.Unicode))
