@@ -180,8 +180,8 @@ getUserEventRelationships, useSyncWaveform);
 
     private IEnumerable<Relationship> AddSpeedReferenceForDynamicPlots(in Guid<IAsset> measId, bool isFiltered = false, TimeSources source = TimeSources.None) {
       var collection = BaseFactory.GetSpeedReferenceRelationships(new List<Guid<IAsset>> {measId}, false, isFiltered, true, source);
-      // Speed relationships are forced to Timebase regardless of what the lookup returned.
-      collection.Each(s => s.RelationshipType = RelationshipTypes.Timebase);
+      // Speed relationships are forced to Speed regardless of what the lookup returned.
+      collection.Each(s => s.RelationshipType = RelationshipTypes.Speed);
       return collection;
     }
 
@@ -199,16 +199,16 @@ getUserEventRelationships, useSyncWaveform);
         var nxPhasId = BaseFactory.GetNxPhaseElementId(assetProvider, assetId, nxFilter);
         var nxPhasReference = isX ? DataReference.HasPhaseA : DataReference.HasPhaseB;
         var nxPhasName = isX ? "phaseA" : "phaseB";
-        relationships.Add(Relationship.Create(nxAmplId, nxAmplReference, TimeSources.Run, nxAmplName));
-        // Compensate adds a second copy of the same reference on the RawTimeBase source, alongside
-        // the Run one.
+        relationships.Add(Relationship.Create(nxAmplId, nxAmplReference, TimeSources.None, nxAmplName));
+        // Compensate adds a second copy of the same reference on the ReferenceData source, alongside
+        // the current one.
         if (plotTypes.HasFlag(PlotTypes.Compensate)) {
-          relationships.Add(Relationship.Create(nxAmplId, nxAmplReference, TimeSources.RawTimeBase, nxAmplName));
+          relationships.Add(Relationship.Create(nxAmplId, nxAmplReference, TimeSources.ReferenceData, nxAmplName));
         }
         if (nxPhasId != Guid<IAsset>.Empty) {
-          relationships.Add(Relationship.Create(nxPhasId, nxPhasReference, TimeSources.Run, nxPhasName));
+          relationships.Add(Relationship.Create(nxPhasId, nxPhasReference, TimeSources.None, nxPhasName));
           if (plotTypes.HasFlag(PlotTypes.Compensate)) {
-            relationships.Add(Relationship.Create(nxPhasId, nxPhasReference, TimeSources.RawTimeBase, nxPhasName));
+            relationships.Add(Relationship.Create(nxPhasId, nxPhasReference, TimeSources.ReferenceData, nxPhasName));
           }
         }
         return Tuple.Create(nxAmplId, relationships);
@@ -225,9 +225,9 @@ getUserEventRelationships, useSyncWaveform);
         var twfref = plotTypes.HasFlag(PlotTypes.OrbitPhaseTrigger) ?
           (isX ? DataReference.HasRawTimebaseWaveformA : DataReference.HasRawTimebaseWaveformB) :
           (isX ? DataReference.HasTimebaseWaveformA : DataReference.HasTimebaseWaveformB);
-        relationships.Add(Relationship.Create(wfId, twfref, TimeSources.Run, name));
+        relationships.Add(Relationship.Create(wfId, twfref, TimeSources.None, name));
         if (plotTypes.HasFlag(PlotTypes.Compensate)) {
-          relationships.Add(Relationship.Create(wfId, twfref, TimeSources.RawTimeBase, name));
+          relationships.Add(Relationship.Create(wfId, twfref, TimeSources.ReferenceData, name));
         }
 
         return Tuple.Create(wfId, relationships);
