@@ -226,7 +226,7 @@ namespace Normevex.CoreDisplay.Services
             // Enumeration attributes named like the limit state definitions are removed. The
             // float-array copies built in GenerateMeasurementAttributes replace them, and those
             // copies have the FloatArray type, so they survive this filter.
-            var stateAttributesToTidyUp = result.OfType<AssetAttribute>().Where(x => x.DataType == DataType.AFEnumeration && limitNamesMap.Values.Contains(x.Name))
+            var stateAttributesToTidyUp = result.OfType<AssetAttribute>().Where(x => x.DataType == DataType.Enum && limitNamesMap.Values.Contains(x.Name))
                 .ToList();
 
             if (stateAttributesToTidyUp.Any())
@@ -506,6 +506,21 @@ namespace Normevex.CoreDisplay.Services
             }
         }
 
+        private void ExtractBearingForPoint(IList<Location> hierarchy, Location pointLoc)
+        {
+            // A bearing names its two sensor points in BearingFirstId and BearingSecondId; every
+            // bearing that names this point is added with its ancestors.
+            foreach (var bearing in provider.GetElements(Guid<IAsset>.Empty, NormevexAFElementType.Bearing))
+            {
+                var first = provider.GetAttributeValue(bearing.AssetId, "BearingFirstId", DateTime.Now);
+                var second = provider.GetAttributeValue(bearing.AssetId, "BearingSecondId", DateTime.Now);
+                if ((first is Guid firstId && pointLoc.AssetId == firstId) || (second is Guid secondId && pointLoc.AssetId == secondId))
+                {
+                    AddGeneology(hierarchy, bearing);
+                }
+            }
+        }
+
         private void ExtractSpeedReferenceForPoint(IList<Location> hierarchy, Location pointLoc)
         {
             var speedReferenceId = provider.GetAttributeValue(pointLoc.AssetId, "Speed Reference ID", DateTime.Now);
@@ -538,6 +553,18 @@ namespace Normevex.CoreDisplay.Services
                 // walked again.
                 if (!hierarchy.Any(x => x.AssetId == frequencyLoc.AssetId))
                     AddGeneology(hierarchy, frequencyLoc);
+            }
+        }
+
+        private void ExtractAssociatedHydroChannelForPoint(IList<Location> hierarchy, Location pointLoc)
+        {
+            // The hydro generator channel of a hydro point stands beside it, under the point's
+            // parent, like the rule elements above.
+            var parent = provider.GetParent(pointLoc.AssetId);
+            foreach (var hydroLoc in provider.GetElements(parent, NormevexAFElementType.HydroGenerator))
+            {
+                if (!hierarchy.Any(x => x.AssetId == hydroLoc.AssetId))
+                    AddGeneology(hierarchy, hydroLoc);
             }
         }
     }
