@@ -39,7 +39,7 @@ namespace Normevex.CoreDisplay.Services
     /// Provider for an AF database. It keeps the connection, template and category maps, and caches
     /// for elements, guid lists and units; ClearCache empties them on every reconnect.
     /// </summary>
-    public class AFProvider : ProviderPreferences, IAFProviderType, IAFProvider
+    public class AFProvider : ProviderPreferences, IAFProviderType, IAFProvider, IProviderEvents, IProviderEventsType
     {
         private bool showErrorLog;
         public const float AfSDKVersion2017 = 2.09f;
@@ -150,6 +150,15 @@ namespace Normevex.CoreDisplay.Services
         public void DatabaseClosed()
         {
             DatabaseClosedEvent?.Invoke();
+        }
+
+        public void RegisterEvents(IService serviceEvents)
+        {
+            serviceEvents.Register();
+        }
+
+        public void HeartBeat()
+        {
         }
 
         public void AttributeUpdated(Guid assetId)

@@ -35,7 +35,8 @@ namespace Normevex.Core.Domain
         private ICommand openBlockHelpCommand;
 
         Severity severity;
-        Visibility severityVisibility;
+        // Held as a plain object so the record loads where WPF is missing (the collector under Mono).
+        object severityVisibility;
         string source = string.Empty;
         Guid channelType = Guid.Empty;
         AllChannelNumbers number;
@@ -169,11 +170,11 @@ namespace Normevex.Core.Domain
                 if (Operation == InputOperator.AnyXYPairAlertAndDanger3oo4)
                 {
                     severityVisibility = Visibility.Collapsed;
-                    return severityVisibility;
+                    return (Visibility)severityVisibility;
                 }
 
                 severityVisibility = Visibility.Visible;
-                return severityVisibility;
+                return (Visibility)severityVisibility;
             }
         }
 

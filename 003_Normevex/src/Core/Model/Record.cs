@@ -784,7 +784,10 @@ namespace Normevex.Core.Model
         {
             try
             {
-                return t.IsClass && !t.IsGenericTypeDefinition && t != typeof(Record) && typeof(Record).IsAssignableFrom(t);
+                // A data contract reads the signature of every method: one that names a missing
+                // assembly (a WPF property under Mono) leaves the type out as well.
+                return t.IsClass && !t.IsGenericTypeDefinition && t != typeof(Record) && typeof(Record).IsAssignableFrom(t)
+                    && t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).All(m => m.GetParameters() != null);
             }
             catch (TypeLoadException)
             {
