@@ -51,8 +51,8 @@ namespace Normevex.CoreDisplay.DataExporters
                     {
                         return false;
                     }
-                    Log.AtDebug(String.Format("Ref Data Exporter::Exporting data via ref data service for {0} ({1})", Provider.GetPath(cacheId.Id), cacheId.Id));
-                    var refs = referenceDataService.GetReferenceData(cacheId.Id);
+                    Log.AtDebug(String.Format("Ref Data Exporter::Exporting data via ref data service for {0} ({1})", Provider.GetPath(Guid<IAsset>.FromRaw(cacheId.Id)), cacheId.Id));
+                    var refs = referenceDataService.GetReferenceData(Guid<IAsset>.FromRaw(cacheId.Id));
                     var refDataChildren = new List<ReferenceData>();
                     // Children are looked up one level down only, for each reference returned for
                     // the asset.
@@ -62,7 +62,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     // Each asset reports progress as (1, total) rather than a running count.
                     progress(1, idRangeList.Count);
                 }
-                var cacheIds = idRangeList.ToList().ConvertAll(cid => cid.Id).Distinct().ToList();
+                var cacheIds = idRangeList.ToList().ConvertAll(cid => Guid<IAsset>.FromRaw(cid.Id)).Distinct().ToList();
                 var timeSource = timeSourceList.First(ts => ts.TimeSourceId == TimeSources.ProductionTime);
                 var timeData = timeSource.GetTime(CacheId.Empty);
                 // Without an event data service the export still buffers reference data, using an

@@ -222,7 +222,7 @@ namespace Normevex.CoreDisplay.Modules
             // registration in BuildAfDataExporters or BuildAfAuditDataExporters, or resolving this
             // view model throws. The first list holds plain data exporters and the second audit
             // exporters; moving a name between them changes which group it runs in.
-            builder.Register(c => new CmsAuditExporterViewModel(c.ResolveKeyed<IStore>(Stores.Setpoint),
+            builder.Register(c => new CMSAuditExporterViewModel(c.ResolveKeyed<IStore>(Stores.Setpoint),
                 c.ResolveNamed<IAFProvider>("AF"),
                 c.ResolveNamed<IProviderEvents>("AF"),
                 c.ResolveNamed<IBufferService>(mediaType),
@@ -267,7 +267,7 @@ namespace Normevex.CoreDisplay.Modules
                 MaxExportDataDays = MaxExportDataDays,
             })
                 .As<IDataExport>()
-                .Named<CmsAuditExporterViewModel>("AF")
+                .Named<CMSAuditExporterViewModel>("AF")
                 .SingleInstance();
                 
 

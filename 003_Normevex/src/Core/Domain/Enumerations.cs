@@ -490,6 +490,7 @@ namespace Normevex.Core.Domain
 		CmsUserEvent,
 		CmsEvent,
 		UserEvent,
+		Reference,
 	}
 
 	public enum FaultModes

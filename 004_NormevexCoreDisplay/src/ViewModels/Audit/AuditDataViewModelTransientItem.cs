@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core;
 using Normevex.Core.Client;
+using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Extensions;
@@ -72,7 +73,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                                                         }
                                                         // Each tuple marks a range; only ranges whose first
                                                         // element is true are counted as transients.
-                                                        IList<System.Tuple<bool, DateTime, DateTime>> tranRanges = transientService.GetTransientRanges(speedVals);
+                                                        IList<System.Tuple<bool, DateTime, DateTime>> tranRanges = transientService.GetTransientRanges(speedVals, 0);
                                                         transientItem.TransientCount = tranRanges.Count(tr => tr.Item1);
 
                                                         // restore settings

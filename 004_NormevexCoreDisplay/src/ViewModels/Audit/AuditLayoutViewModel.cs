@@ -90,7 +90,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                     // turned off.
                     using (var writerDataIncId = new StreamWriter(Path.Combine(path,string.Format("{0}_Tags{1}",baseFileName,extension)), false, System.Text.Encoding.Unicode))
                     {
-                        var csvWriterDataIncId = new CsvWriter(writerDataIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                        var csvWriterDataIncId = new CsvWriter(writerDataIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                         csvWriterDataIncId.WriteRecords<AuditDataItemCSV>(csvItems);
                     }
                 }
@@ -105,7 +105,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                 {
                     using (var writerDataPerformanceIncId = new StreamWriter(Path.Combine(path, string.Format("{0}_PerformanceTags{1}", baseFileName, extension)), false, System.Text.Encoding.Unicode))
                     {
-                        var csvWriterDataPerfIncId = new CsvWriter(writerDataPerformanceIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                        var csvWriterDataPerfIncId = new CsvWriter(writerDataPerformanceIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                         csvWriterDataPerfIncId.WriteRecords<AuditDataPerformanceItemCSV>(csvPerformanceItems);
                     }
                 }
@@ -128,7 +128,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                 {
                     using (var writerDataIncId = new StreamWriter(Path.Combine(path, string.Format("{0}_Summary{1}", baseFileName, extension)), false, System.Text.Encoding.Unicode))
                     {
-                        var csvWriterDataIncId = new CsvWriter(writerDataIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                        var csvWriterDataIncId = new CsvWriter(writerDataIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                         csvWriterDataIncId.WriteRecords<AuditDataSummaryItemCSV>(csvSummaryItems);
                     }
                 }
@@ -136,7 +136,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                 {
                     using (var writerDataIncId = new StreamWriter(Path.Combine(path, string.Format("{0}_Versions{1}", baseFileName, extension)), false, System.Text.Encoding.Unicode))
                     {
-                        var csvWriterDataIncId = new CsvWriter(writerDataIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                        var csvWriterDataIncId = new CsvWriter(writerDataIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                         csvWriterDataIncId.WriteRecords<AuditVersionItemCSV>(csvVersionItems);
                     }
                 }
@@ -152,7 +152,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                 {
                     using (var writerDataIncId = new StreamWriter(Path.Combine(path, string.Format("{0}_ChannelConfig{1}", baseFileName, extension)), false, System.Text.Encoding.Unicode))
                     {
-                        var csvWriterDataIncId = new CsvWriter(writerDataIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                        var csvWriterDataIncId = new CsvWriter(writerDataIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                         csvWriterDataIncId.WriteRecords<AuditDynamicChannelConfigItemCSV>(csvChannelConfig);
                     }
                 }
@@ -203,7 +203,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                 {
                     using (var writerDataWaveFormIncId = new StreamWriter(Path.Combine(path, string.Format("{0}_Waveforms{1}", baseFileName,extension)), false, System.Text.Encoding.Unicode))
                     {
-                        var csvWriterDataWaveFormIncId = new CsvWriter(writerDataWaveFormIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                        var csvWriterDataWaveFormIncId = new CsvWriter(writerDataWaveFormIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                         csvWriterDataWaveFormIncId.WriteRecords<AuditDataWaveformItemCSV>(csvWaveformItems);
                     }
                 }
@@ -217,7 +217,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                     {
                         using (var writerDataSyncWaveFormIncId = new StreamWriter(Path.Combine(path, string.Format("{0}_Waveforms.{1}.Sync{2}",baseFileName, key,extension)), false, System.Text.Encoding.Unicode))
                         {
-                            var csvWriterDataSyncWaveFormIncId = new CsvWriter(writerDataSyncWaveFormIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                            var csvWriterDataSyncWaveFormIncId = new CsvWriter(writerDataSyncWaveFormIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                             csvWriterDataSyncWaveFormIncId.WriteRecords<AuditDataValueItemCSV>(item.Value);
                         }
                     }
@@ -229,7 +229,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                     {
                         using (var writerDataAsyncWaveFormIncId = new StreamWriter(Path.Combine(path, string.Format("{0}_Waveforms.{1}.Async{2}", baseFileName, key,extension)), false, System.Text.Encoding.Unicode))
                         {
-                            var csvWriterDataAsyncWaveFormIncId = new CsvWriter(writerDataAsyncWaveFormIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                            var csvWriterDataAsyncWaveFormIncId = new CsvWriter(writerDataAsyncWaveFormIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                             csvWriterDataAsyncWaveFormIncId.WriteRecords<AuditDataValueItemCSV>(item.Value);
                         }
                     }
@@ -264,7 +264,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                 {
                     using (var writerDataTransientWaveFormIncId = new StreamWriter(Path.Combine(path, string.Format("{0}_Transients{1}", baseFileName, extension)), false, System.Text.Encoding.Unicode))
                     {
-                        var csvWriterDataTransientWaveFormIncId = new CsvWriter(writerDataTransientWaveFormIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                        var csvWriterDataTransientWaveFormIncId = new CsvWriter(writerDataTransientWaveFormIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                         csvWriterDataTransientWaveFormIncId.WriteRecords<AuditDataTransientItemCSV>(csvTransientItems);
                     }
                 }
@@ -276,7 +276,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                     {
                         using (var writerDataTransientSpeedWaveFormIncId = new StreamWriter(Path.Combine(path, string.Format("{0}_Transients.{1}.Speed{2}", baseFileName, key, extension)), false, System.Text.Encoding.Unicode))
                         {
-                            var csvWriterDataTransientSpeedWaveFormIncId = new CsvWriter(writerDataTransientSpeedWaveFormIncId) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                            var csvWriterDataTransientSpeedWaveFormIncId = new CsvWriter(writerDataTransientSpeedWaveFormIncId) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                             csvWriterDataTransientSpeedWaveFormIncId.WriteRecords<AuditDataValueItemCSV>(item.Value);
                         }
                     }
@@ -293,7 +293,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                 {
                     using (var writerEvents = new StreamWriter(Path.Combine(path, string.Format("{0}_Events{1}", baseFileName, extension)), false, System.Text.Encoding.Unicode))
                     {
-                        var csvWriterEvents = new CsvWriter(writerEvents) { Configuration = { Delimiter = "\t", QuoteNoFields = true } };
+                        var csvWriterEvents = new CsvWriter(writerEvents) { Configuration = { Delimiter = "\t", ShouldQuote = (field, context) => false } };
                         csvWriterEvents.WriteRecords<EventViewCSV>(csvEventItems);
                     }
                 }
@@ -350,7 +350,7 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
                 
                     new Location {Id = Guid.NewGuid(),
                         Name = "View Audit",
-                        AssetId= Guid.NewGuid(),
+                        AssetId= Normevex.Core.Model.Guid<IAsset>.NewGuid(),
                         Command = new DelegateCommand<object>(d=> true, d => ViewAudit()),
                         Tooltip = "Display PI/AF audit information"
                     }
