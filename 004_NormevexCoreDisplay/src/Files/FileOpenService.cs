@@ -90,7 +90,7 @@ namespace Normevex.CoreDisplay.Files
 
                                 // Local record files carry no time window, so the whole possible
                                 // range is loaded.
-                                InitializeDataStore(source, records, DatabaseType.HistoricalAppend, new Range<DateTime>(DateTime.MinValue, DateTime.MaxValue));
+                                InitializeDataStore(source, records, DatabaseType.File, new Range<DateTime>(DateTime.MinValue, DateTime.MaxValue));
                                 success = true;
                             }
                             break;

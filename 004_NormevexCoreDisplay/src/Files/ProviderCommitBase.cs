@@ -307,14 +307,14 @@ namespace Normevex.CoreDisplay.Files
                                     // this reference has 0b0110, it is left with 0b0100.
                                     if ((reference.Flags & referenceFlagBanks) > 0)
                                     {
-                                        reference.Flags = reference.Flags.RemoveFlag(referenceFlagBanks);
+                                        reference.Flags &= ~(int)referenceFlagBanks;
                                     }
 
                                     // Banks build up in file order, so earlier top-level
                                     // references keep their bits and later ones lose them.
                                     // Reordering the input changes which reference keeps a shared
                                     // bit.
-                                    referenceFlagBanks |= reference.Flags;
+                                    referenceFlagBanks |= (uint)reference.Flags;
                                 }
 
                                 records.Add(reference);
@@ -439,7 +439,7 @@ namespace Normevex.CoreDisplay.Files
                 {
                     Range<DateTime> fileOpenRange = new Range<DateTime>(DateTime.MinValue, DateTime.MaxValue);
 
-                    var intervals = fileDataService.GetFileIntervals(Guid.Empty);
+                    var intervals = fileDataService.GetFileIntervals(Guid<IAsset>.Empty);
                     if (intervals.Any())
                     {
                         DateTime end = intervals.Last().End;

@@ -114,7 +114,7 @@ namespace Normevex.CoreDisplay.Files
 
                     Log.It("File Open Init Data Store: " + inputRecords.Count, () =>
                     {
-                        root = InitializeDataStore(source, inputRecords, DatabaseType.HistoricalAppend, fileOpenRange);
+                        root = InitializeDataStore(source, inputRecords, DatabaseType.Remote, fileOpenRange);
                     });
 
                     // Needs the root returned from the data store, so it must follow
@@ -159,7 +159,7 @@ namespace Normevex.CoreDisplay.Files
                         var assetAttRecs = cmsRecs.Where(rec => rec is AssetAttribute && (rec as AssetAttribute).IsDirty).ToList();
                         var appendLocAttRecs = cmsRecs.Where(rec => !(rec is AssetAttribute)).ToList().Append(assetAttRecs); 
 
-                        writerPeoxy.WriteConfiguration(database, appendLocAttRecs,DateTime.UtcNow, overwriteAttributes: true);
+                        writerPeoxy.WriteConfiguration(appendLocAttRecs,DateTime.UtcNow, true);
                         // Cleared only after the write returns; if it throws, the store stays
                         // dirty and the change is retried on the next update.
                         dataStore.IsDirty = false;
