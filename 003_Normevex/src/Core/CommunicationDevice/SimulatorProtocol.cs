@@ -79,17 +79,7 @@ namespace Normevex.Core.CommunicationDevice
             // adds and updates that module's records. Other resources are taken and dropped.
             if (message.Resource == Resource.MainConfig || message.Resource == Resource.SafeConfigSend)
             {
-                stream.Position = 0;
-                if (message.Slot == 0)
-                {
-                    store.Send(stream);
-                }
-                else
-                {
-                    var records = stream.ToObjects<Record>();
-                    var known = new HashSet<Guid>(store.Retrieve().ToObjects().Select(r => r.Id));
-                    store.Transaction(records.Where(r => !known.Contains(r.Id)).ToList(), records.Where(r => known.Contains(r.Id)).ToList(), new List<Record>());
-                }
+                store.StoreSentConfiguration(stream, message.Slot);
             }
 
             progress?.Invoke(100f);

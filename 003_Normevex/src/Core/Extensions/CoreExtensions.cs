@@ -403,6 +403,24 @@ namespace Normevex.Core.Extensions
             return store.Single(new T {Id = id});
         }
 
+        /// <summary>
+        /// A configuration sent to the whole rack (slot 0) replaces the stored one; one sent to a
+        /// slot adds and updates that module's records.
+        /// </summary>
+        public static void StoreSentConfiguration(this IStore store, Stream stream, int slot)
+        {
+            stream.Position = 0;
+            if (slot == 0)
+            {
+                store.Send(stream);
+                return;
+            }
+
+            var records = stream.ToObjects<Record>();
+            var known = new HashSet<Guid>(store.Retrieve().ToObjects().Select(r => r.Id));
+            store.Transaction(records.Where(r => !known.Contains(r.Id)).ToList(), records.Where(r => known.Contains(r.Id)).ToList(), new List<Record>());
+        }
+
         public static object TryGetProperty(this object subject, string propertyName) {
             var type = subject.GetType();
             var prop = type.GetProperty(propertyName);

@@ -130,17 +130,7 @@ namespace Normevex.Core.Service.Adapter
             {
                 var stream = new MemoryStream();
                 protocolRequest.Stream.CopyTo(stream);
-                stream.Position = 0;
-                if (protocolRequest.Slot == 0)
-                {
-                    onlineStore.Send(stream);
-                }
-                else
-                {
-                    var records = stream.ToObjects<Record>();
-                    var known = new HashSet<Guid>(onlineStore.Retrieve().ToObjects().Select(r => r.Id));
-                    onlineStore.Transaction(records.Where(r => !known.Contains(r.Id)).ToList(), records.Where(r => known.Contains(r.Id)).ToList(), new List<Record>());
-                }
+                onlineStore.StoreSentConfiguration(stream, protocolRequest.Slot);
             }
 
             SendProgress(protocolRequest.MessageId, 100f);
