@@ -42,21 +42,29 @@ namespace Normevex.Tests.Core
         {
             Directory.CreateDirectory(folder);
             var builder = new ContainerBuilder();
-            builder.Register(c => new RepositoryServiceEvents()).As<IRepositoryServiceEvents>().SingleInstance();
-            builder.Register(c => new MemoryRepositoryService(() => c.Resolve<IRepositoryServiceEvents>())).As<IRepositoryService>().SingleInstance();
-            foreach (var store in DeviceStores)
-            {
-                builder.Register(c => new Store(new SimpleFactory<IRepositoryService>(c.Resolve<IRepositoryService>(), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()),
-                        c.Resolve<IRepositoryServiceEvents>(), store, folder, new List<Record> { new Device(), new ModuleInformation(), new Module() }))
-                    .Keyed<IStore>(store).As<IStore>().SingleInstance();
-            }
-
+            RegisterStores(builder, folder, DeviceStores);
             builder.Register(c => new Poller(100, "Middle")).Named<IPoller>("Middle").As<IPoller>().SingleInstance();
             builder.RegisterModule(new DeviceModule(false, false));
             var container = builder.Build();
             container.Resolve<IEnumerable<IStore>>().Each(s => ((Store)s).Start());
             container.Resolve<IEnumerable<IPoller>>().Each(p => p.Start());
             return container;
+        }
+
+        /// <summary>
+        /// The stores on an in-memory repository service, keyed by name, holding the device records
+        /// and the other record types given.
+        /// </summary>
+        internal static void RegisterStores(ContainerBuilder builder, string folder, IEnumerable<Stores> stores, params Record[] otherTypes)
+        {
+            builder.Register(c => new RepositoryServiceEvents()).As<IRepositoryServiceEvents>().SingleInstance();
+            builder.Register(c => new MemoryRepositoryService(() => c.Resolve<IRepositoryServiceEvents>())).As<IRepositoryService>().SingleInstance();
+            foreach (var store in stores)
+            {
+                builder.Register(c => new Store(new SimpleFactory<IRepositoryService>(c.Resolve<IRepositoryService>(), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()),
+                        c.Resolve<IRepositoryServiceEvents>(), store, folder, new List<Record> { new Device(), new ModuleInformation(), new Module() }.Concat(otherTypes).ToList()))
+                    .Keyed<IStore>(store).As<IStore>().SingleInstance();
+            }
         }
 
         /// <summary>

@@ -76,14 +76,7 @@ namespace Normevex.Tests.Core
         {
             Directory.CreateDirectory(folder);
             var builder = new ContainerBuilder();
-            builder.Register(c => new RepositoryServiceEvents()).As<IRepositoryServiceEvents>().SingleInstance();
-            builder.Register(c => new MemoryRepositoryService(() => c.Resolve<IRepositoryServiceEvents>())).As<IRepositoryService>().SingleInstance();
-            foreach (var store in DeviceStores)
-            {
-                builder.Register(c => new Store(new SimpleFactory<IRepositoryService>(c.Resolve<IRepositoryService>(), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()),
-                        c.Resolve<IRepositoryServiceEvents>(), store, folder, new List<Record> { new Device(), new ModuleInformation(), new Module(), new EventView() }))
-                    .Keyed<IStore>(store).As<IStore>().SingleInstance();
-            }
+            DeviceDiscoveryTests.RegisterStores(builder, folder, DeviceStores, new EventView());
             var selector = new ConnectedSelector();
             builder.RegisterInstance<IDeviceSelector>(selector);
             builder.RegisterInstance<IActiveDisplayConfig>(new LoadedConfig());
