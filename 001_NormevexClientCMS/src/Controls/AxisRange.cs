@@ -50,7 +50,7 @@ namespace Normevex.Client.CMS.Controls
             set
             {
                 container = value;
-                ChangeScale();
+                UpdateRanges();
             }
         }
 
@@ -86,7 +86,7 @@ namespace Normevex.Client.CMS.Controls
             set
             {
                 if (Set(ref alwaysAutoScale, value, nameof(AlwaysAutoScale)))
-                    ChangeScale();
+                    UpdateRanges();
             }
         }
 
@@ -111,7 +111,7 @@ namespace Normevex.Client.CMS.Controls
             set
             {
                 if (Set(ref padAxisScales, value, nameof(PadAxisScales)))
-                    ChangeScale();
+                    UpdateRanges();
             }
         }
 
@@ -124,7 +124,7 @@ namespace Normevex.Client.CMS.Controls
             set
             {
                 if (Set(ref capXScaleAtDataRangeMinMax, value, nameof(CapXScaleAtDataRangeMinMax)))
-                    ChangeScale();
+                    UpdateRanges();
             }
         }
 
@@ -137,7 +137,7 @@ namespace Normevex.Client.CMS.Controls
             set
             {
                 if (Set(ref divisor, value, nameof(Divisor)))
-                    ChangeScale();
+                    UpdateRanges();
             }
         }
 
@@ -264,7 +264,7 @@ namespace Normevex.Client.CMS.Controls
             if (e.PropertyName == nameof(Trace.AmplitudeMinimum) || e.PropertyName == nameof(Trace.AmplitudeMaximum) ||
                 e.PropertyName == nameof(Trace.Scale) || string.IsNullOrEmpty(e.PropertyName))
             {
-                ChangeScale();
+                UpdateRanges();
             }
         }
 
@@ -273,10 +273,13 @@ namespace Normevex.Client.CMS.Controls
             OnPropertyChanged(nameof(NoTraces));
             OnPropertyChanged(nameof(ScaleType));
             OnPropertyChanged(nameof(Unit));
-            ChangeScale();
+            UpdateRanges();
         }
 
-        private void ChangeScale()
+        /// <summary>
+        ///     Tells the bound axes that the scale may have changed.
+        /// </summary>
+        public void UpdateRanges()
         {
             OnPropertyChanged(nameof(IsManualScaled));
             OnPropertyChanged(nameof(Minimum));

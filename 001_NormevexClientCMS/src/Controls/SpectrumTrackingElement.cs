@@ -4,8 +4,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Mindscape.WpfElements.Charting;
+using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 using Normevex.Client.CMS.Controls.Cursors;
+using Normevex.CoreDisplay.Controls;
 using Normevex.CoreDisplay.Controls.Cursors;
 
 namespace Normevex.Client.CMS.Controls
@@ -56,7 +58,7 @@ namespace Normevex.Client.CMS.Controls
             Log.AtDebug("called");
         }
 
-        public override bool IsFullSpectrum
+        public bool IsFullSpectrum
         {
             get { return (bool)GetValue(IsFullSpectrumProperty); }
             set { SetValue(IsFullSpectrumProperty, value); }

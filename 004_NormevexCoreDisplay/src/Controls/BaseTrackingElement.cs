@@ -17,6 +17,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
+using Normevex.Core.Threading;
 using Normevex.CoreDisplay.Controls;
 using Normevex.CoreDisplay.Controls.Cursors;
 using Normevex.Client.CMS.Controls.Cursors;
@@ -58,7 +59,7 @@ namespace Normevex.CoreDisplay.Controls
         private int moveCount;
         private bool zoomProcessing;
         private Point? trackingMouseMove;
-        private Poller poller;
+        private DisposablePoller poller;
         private bool disposed;
         private bool labelsNeedLoading;
         private Tuple<Point, DataSample, Trace> focus;
@@ -365,7 +366,7 @@ namespace Normevex.CoreDisplay.Controls
             Loaded += OnLoaded;
             Unloaded += TrackingElement_Unloaded;
             // The poller drives ProcessKeyboardInput every 250 ms once OnLoaded starts it.
-            poller = new Poller(250, "Keyboard");
+            poller = new DisposablePoller(250, "Keyboard");
         }
 
         public void SetCursorContext(Guid ownerId, object time)
@@ -1037,7 +1038,7 @@ namespace Normevex.CoreDisplay.Controls
                 if (container.Label != null)
                 {
                     container.Label.Update(aux.OrderBy(v => v.Trace.SortKey));
-                    container.UpdateAuxLabel();
+                    container.UpdateAuxInfo();
                 }
                 else
                 {
@@ -1125,6 +1126,37 @@ namespace Normevex.CoreDisplay.Controls
         {
             return ToPhysicalPoint(trace, SamplesLogicalPoint(trace, sample));
         }
+
+        public Point ToScreenCoordinates(Trace trace, DataSample sample, Control seriesControl)
+        {
+            var logical = SamplesLogicalPoint(trace, sample);
+            return ToScreenCoordinates(seriesControl, logical.X, logical.Y);
+        }
+
+        /// <summary>
+        /// The series control's DataContext is its trace (see GetConfig).
+        /// </summary>
+        public Point ToScreenCoordinates(Control seriesControl, double x, double y)
+        {
+            var trace = seriesControl == null ? null : seriesControl.DataContext as Trace;
+            return trace == null ? new Point() : ToPhysicalPoint(trace, new Point(x, y));
+        }
+
+        public Control GetSeriesControl(Trace trace)
+        {
+            Control control;
+            return trace != null && LineSeries != null && LineSeries.TryGetValue(trace.Id, out control) ? control : null;
+        }
+
+        public List<DataSeries> GetSeries()
+        {
+            return LineSeries == null ? new List<DataSeries>() : LineSeries.Values.OfType<DataSeries>().ToList();
+        }
+
+        /// <summary>
+        /// A sample the cursors are pinned to; null lets them follow the pointer.
+        /// </summary>
+        public DataSample SetCursorSample { get; set; }
 
         private void UpdateXValue()
         {

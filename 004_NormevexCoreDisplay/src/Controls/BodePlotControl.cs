@@ -42,7 +42,7 @@ namespace Normevex.CoreDisplay.Controls
         {
             var series = new LineSeries
                              {
-                                 SeriesBrush = color, Title = trace.TraceTitle, LineStyle = GetLineStyle(trace)
+                                 SeriesBrush = color, Title = trace.TraceTitle, LineStyle = GetLineStyle(trace.NameId)
                              };
     
             HackToSetupTimeline(trace, series);

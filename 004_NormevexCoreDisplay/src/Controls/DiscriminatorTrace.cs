@@ -94,7 +94,7 @@ namespace Normevex.CoreDisplay.Controls
             while (idxSample < samples.Count)
             {
                 String lastDataDotColor = samples[idxSample].DataDotColor;
-                string lastState = samples[idxSample].State;
+                State lastState = samples[idxSample].State;
                 var currentSegment =
                     new ManualObservableCollection<DataSample>(
                         samples.Skip(idxSample).TakeWhile(ds => ds.IsNull() || ds.State == lastState));

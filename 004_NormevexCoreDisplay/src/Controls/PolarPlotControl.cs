@@ -143,7 +143,7 @@ namespace Normevex.CoreDisplay.Controls
               // Every series whose DataContext trace has a matching Id is removed, which covers
               // both the line series and the dot series of one trace.
               var oldSeries = Order(Series
-                .Where(s=>s.DataContext.as_a<Trace>().Id == trace.Id))
+                .Where(s=>(s.DataContext as Trace).Id == trace.Id))
                 .ToList();
             // The matches are copied to a list first because Series is changed while they are
             // removed.
@@ -154,7 +154,7 @@ namespace Normevex.CoreDisplay.Controls
         }
         static IEnumerable<PolarSeries> Order(IEnumerable<PolarSeries> series)
         {
-            return series.OrderByDescending(s=>s.DataContext.as_a<Trace>().LineStyle);
+            return series.OrderByDescending(s=>(s.DataContext as Trace).LineStyle);
         }
         /// <summary>
         /// Line series are added before the dot series, so within a trace the dots follow the lines

@@ -143,12 +143,12 @@ namespace Normevex.CoreDisplay.Controls
                 var axis = AddAlternateYAxes(trace);
                 if (axis.IsNotNull())
                 {
-                    series = new LineSeries {SeriesBrush = color, YAxisTitle = axis.Title, LineStyle=GetLineStyle(trace)};
+                    series = new LineSeries {SeriesBrush = color, YAxisTitle = axis.Title, LineStyle=GetLineStyle(trace.NameId)};
                 }
             }
             else
             {
-                series = new LineSeries { SeriesBrush = color, Title = trace.TraceTitle, LineStyle = GetLineStyle(trace) };
+                series = new LineSeries { SeriesBrush = color, Title = trace.TraceTitle, LineStyle = GetLineStyle(trace.NameId) };
             }
 
             if (series.IsNotNull())

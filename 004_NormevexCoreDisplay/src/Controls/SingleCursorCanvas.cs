@@ -7,7 +7,6 @@ namespace Normevex.CoreDisplay.Controls
     using Normevex.Core.Extensions;
     using Normevex.Core.Model;
     using Mindscape.WpfElements.Charting;
-    using Adorners;
     using Cursors;
 
     public class SingleCursorCanvas : CursorDragCanvas

@@ -23,7 +23,7 @@ namespace Normevex.CoreDisplay.Controls
 			}
 
 			// Only traces drawn as states get a series
-			if (trace.LineStyle != LineStyle.States)
+			if (trace.LineStyle != (int)LineStyle.State)
 			{
 				return new List<DataSeries>();
 			}

@@ -35,6 +35,12 @@ namespace Mindscape.WpfElements.Charting
         public static readonly DependencyProperty LabelStepProperty = DependencyProperty.Register(
             "LabelStep", typeof(int), typeof(ChartAxis), new PropertyMetadata(0));
 
+        public static readonly DependencyProperty MinimumRangeProperty = DependencyProperty.Register(
+            "MinimumRange", typeof(double), typeof(ChartAxis), new PropertyMetadata(0.0));
+
+        public static readonly DependencyProperty MinorTickMarkCountProperty = DependencyProperty.Register(
+            "MinorTickMarkCount", typeof(int), typeof(ChartAxis), new PropertyMetadata(0));
+
         public static readonly DependencyProperty MajorTickSpacingProperty = DependencyProperty.Register(
             "MajorTickSpacing", typeof(double), typeof(ChartAxis), new PropertyMetadata(double.NaN));
 
@@ -103,6 +109,24 @@ namespace Mindscape.WpfElements.Charting
         {
             get { return (int)GetValue(LabelStepProperty); }
             set { SetValue(LabelStepProperty, value); }
+        }
+
+        /// <summary>
+        /// The smallest span the axis is zoomed to.
+        /// </summary>
+        public double MinimumRange
+        {
+            get { return (double)GetValue(MinimumRangeProperty); }
+            set { SetValue(MinimumRangeProperty, value); }
+        }
+
+        /// <summary>
+        /// How many minor ticks lie between two major ticks.
+        /// </summary>
+        public int MinorTickMarkCount
+        {
+            get { return (int)GetValue(MinorTickMarkCountProperty); }
+            set { SetValue(MinorTickMarkCountProperty, value); }
         }
 
         public double MajorTickSpacing

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using Normevex.Core;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Extensions;
 
 namespace Normevex.Client.CMS.Controls.Cursors
 {

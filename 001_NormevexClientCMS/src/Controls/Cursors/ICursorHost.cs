@@ -22,7 +22,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
         /// as one tuple.
         /// </summary>
         Tuple<Point, DataSample, Trace> Focus { get; set; }
-        ChartValueDisplay GetLabel(Trace trace, string cursorName, Guid type, int order);
+        ChartValueDisplay GetLabel(Trace trace, string cursorName, Guid type, int order = 0);
         IEnumerable<Trace> GetConfig();
         Control GetSeriesControl(Trace trace);
 

@@ -9,6 +9,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Model;
 using System.Windows;
 using Normevex.Client.CMS.Controls.Cursors;
+using Normevex.CoreDisplay.Controls;
 using Normevex.CoreDisplay.Controls.Cursors;
 
 namespace Normevex.Client.CMS.Controls.Cursors
@@ -24,7 +25,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
         /// <summary>
         /// Speed is the x value when matching across traces; a null sample reads as 0.
         /// </summary>
-        protected static double GetValue(DataSample sample)
+        protected virtual double GetValue(DataSample sample)
         {
             return sample?.Speed ?? 0;
         }

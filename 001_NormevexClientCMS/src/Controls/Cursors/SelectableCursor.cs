@@ -23,7 +23,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
 
         protected override List<Tuple<Point, DataSample, Trace>> FilterListToOnePerTrace(Point point, IList<Intercept> closest)
         {
-            closest = SelectOnePerTrace(closest);
+            closest = SelectOnePerTrace(point, closest);
             return closest.Select(c => Tuple.Create(c.Point, c.Sample, c.Trace)).ToList();
         }
 

@@ -301,6 +301,7 @@ namespace Normevex.Core.Domain
 		/// Pinned to 3, leaving 2 unused.
 		/// </summary>
 		NotApplicableDirection = 3,
+		Forward,
 	}
 
 	public enum DirectionOfRotation
@@ -349,6 +350,8 @@ namespace Normevex.Core.Domain
 		Alert,
 		Danger,
 		Warning,
+		High,
+		Low,
 	}
 
 	public enum EventType
@@ -491,6 +494,8 @@ namespace Normevex.Core.Domain
 		CmsEvent,
 		UserEvent,
 		Reference,
+		RawEvent,
+		SimpleRange,
 	}
 
 	public enum FaultModes

@@ -38,6 +38,20 @@ namespace Normevex.Core.Model
         public bool IsReadOnly { get; set; }
 
         /// <summary>
+        /// The values kept, oldest first.
+        /// </summary>
+        public IList<TValue> Items
+        {
+            get
+            {
+                lock (sync)
+                {
+                    return order.Select(key => values[key].Item1).ToList();
+                }
+            }
+        }
+
+        /// <summary>
         /// The value kept for the input under the name, got from the getter when none is kept.
         /// </summary>
         public TValue Check(string name, TInput input, Func<TInput, TValue> getter)

@@ -7,6 +7,7 @@ using Normevex.Core.Client.Display;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core;
 using Normevex.Core.Interfaces;
+using Setpoint.Core.Domain.CMS;
 using Normevex.Client.CMS.Controls;
 using Normevex.Client.CMS.Controls.Cursors;
 

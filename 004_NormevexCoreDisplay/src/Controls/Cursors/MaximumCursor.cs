@@ -31,7 +31,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
         protected override List<ChartValueDisplay> GetLabels(List<Tuple<Point, DataSample, Trace>> intercepts, Int32 order = 0)
         {
             List<ChartValueDisplay> chartValues = new List<ChartValueDisplay>();
-            foreach (Trace trace in host.GetConfig())
+            foreach (Trace trace in Host.GetConfig())
             {
                 Int32 counter = 0;
                 List<DataSample> peaks = new List<DataSample>();
@@ -52,7 +52,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
                 // Labels the highest Count peaks of each trace, numbered from 0 per trace.
                 foreach (DataSample peak in peaks.OrderByDescending(x => x.Double).Take(Count))
                 {
-                    chartValues.Append(base.GetLabels(new List<Tuple<Point, DataSample, Trace>>() { Tuple.Create(host.ToScreenCoordinates(trace, peak), peak, trace) }, counter++));
+                    chartValues.Append(base.GetLabels(new List<Tuple<Point, DataSample, Trace>>() { Tuple.Create(Host.ToScreenCoordinates(trace, peak), peak, trace) }, counter++));
                 }
             }
 

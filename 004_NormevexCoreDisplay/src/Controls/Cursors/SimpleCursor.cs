@@ -7,6 +7,7 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
+using Setpoint.Core.Domain.CMS;
 using Normevex.CoreDisplay.ViewModels;
 using Normevex.Client.CMS.Controls.Cursors;
 
@@ -63,7 +64,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             return labels;
         }
 
-        public IEnumerable<ChartValueDisplay> PressKey(ICursorHost host, int keys)
+        public virtual IEnumerable<ChartValueDisplay> PressKey(ICursorHost host, int keys)
         {
             Host = host;
 
@@ -131,7 +132,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             {
                 // Marker-style traces get no value label, but they can still place the vertical
                 // line above.
-                if ((intercept.Item3.LineStyle == (int)FrequencyLineType.Marker)) continue;
+                if ((intercept.Item3.LineStyle == (int)LineStyle.FreqMarker)) continue;
 
                 var label = Host.GetLabel(intercept.Item3, Name, CursorTypeId, order);
                 label.Sample = intercept.Item2;
@@ -155,8 +156,8 @@ namespace Normevex.CoreDisplay.Controls.Cursors
 
         protected static bool ShouldBeVisible(DataSample sample)
         {
-            // A sample shows only if it exists and carries the Visible status flag.
-            return sample != null && sample.Status.HasFlag(DataStatus.Visible);
+            // A sample shows only if it exists and carries the Valid status flag.
+            return sample != null && sample.Status.HasFlag(DataStatus.Valid);
         }
 
         protected virtual int GetKeys(int keys)
@@ -164,7 +165,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             return keys;
         }
 
-        private IList<Trace> GetTraces()
+        protected IList<Trace> GetTraces()
         {
             // Frequency-marker traces never take part in cursor searches or labels.
             return Host.GetConfig().Where(x => !x.IsFreqMarker).ToList();
@@ -373,7 +374,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             return add;
         }
 
-        private IEnumerable<ChartValueDisplay> LoadDefaults()
+        protected IEnumerable<ChartValueDisplay> LoadDefaults()
         {
 
             var traces = GetTraces();

@@ -424,9 +424,9 @@ namespace Normevex.CoreDisplay.Controls.ThreeD
 			return host.GetRowTime(this.currentRow);
 		}
 
-		protected virtual string GetState()
+		protected virtual State GetState()
 		{
-			return host.GetRowState(this.currentRow);
+			return new State(State.Empty.SequenceNumber, host.GetRowState(this.currentRow), 0L);
 		}
 
 		protected virtual string GetColor()

@@ -33,6 +33,14 @@ namespace Normevex.Core.Client.Helpers
         }
 
         /// <summary>
+        /// The point at x on the line through previous and next.
+        /// </summary>
+        public static System.Windows.Point InterpolatedPoint(System.Windows.Point previous, System.Windows.Point next, double x)
+        {
+            return new System.Windows.Point(x, Interpolate(previous.X, previous.Y, next.X, next.Y, x));
+        }
+
+        /// <summary>
         /// A copy of previous moved along the line to next by where target lies between
         /// previousPosition and nextPosition (0 gives previous, 1 gives next); the time, value, Y,
         /// offset, speed and frequency are interpolated, the rest is previous's.

@@ -218,6 +218,15 @@ namespace Normevex.Core.Domain.CMS
             }
         }
 
+        /// <summary>
+        /// The X value at path, boxed: a DateTime for "DateTime", a double otherwise.
+        /// </summary>
+        public object GetValue(string path)
+        {
+            var value = GetXValue(path);
+            return value.IsDateTime ? (object)value.DateTimeValue : value.DoubleValue;
+        }
+
         public double GetXValueAsDouble(string path)
         {
             switch (path)

@@ -99,6 +99,16 @@ namespace Normevex.Core.Domain.CMS
 		ChannelMarker,
 		DangerLimit,
 		AlertLimit,
+		/// <summary>
+		/// A compressor map's operating point trace (the templated factory gives "Operating"
+		/// traces style 7).
+		/// </summary>
+		OperatingPoint = CompressorMap,
+		Referance = 11,
+		Samples,
+		Actual,
+		WindowedSamples,
+		None,
 	}
 
 	public enum NXFilters
