@@ -82,7 +82,7 @@ namespace Normevex.Client.CMS.Controls
 		{
 			return new List<DataSeries>()
 			{
-				CreateSingleMindscapeSeries(trace, trace.LineStyle)
+				CreateSingleMindscapeSeries(trace, (LineStyle)trace.LineStyle)
 			};
 		}
 

@@ -145,6 +145,11 @@ namespace Normevex.CoreDisplay.Controls
             get { return this.chart != null ? this.chart.ActualHeight : 0; }
         }
 
+        public Chart Chart
+        {
+            get { return this.chart; }
+        }
+
         public double ChartXAxisActualMinimum
         {
             get { return this.chart.XAxis.ActualMinimum != null ? (double) this.chart.XAxis.ActualMinimum : (double)this.chart.XAxis.Minimum; }

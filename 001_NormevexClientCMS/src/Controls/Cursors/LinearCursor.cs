@@ -16,7 +16,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
     public class LinearCursor : SimpleCursor
     {
         /// <inheritdoc />
-        protected override List<Tuple<System.Windows.Point, DataSample, Trace>> FilterListToOnePerTrace(IList<Intercept> closest)
+        protected override List<Tuple<System.Windows.Point, DataSample, Trace>> FilterListToOnePerTrace(System.Windows.Point point, IList<Intercept> closest)
         {
             // After keeping one intercept per trace, labels are ordered nearest to the pointer
             // first.

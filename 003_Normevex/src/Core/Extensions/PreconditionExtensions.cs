@@ -21,6 +21,14 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// The evaluator's result for the value, or failureValue when the value is null.
+        /// </summary>
+        public static TResult Return<TInput, TResult>(this TInput value, Func<TInput, TResult> evaluator, TResult failureValue)
+        {
+            return value == null ? failureValue : evaluator(value);
+        }
+
+        /// <summary>
         /// Throws an ArgumentException when the id is Guid.Empty.
         /// </summary>
         public static void NotEmpty(this Guid id)
