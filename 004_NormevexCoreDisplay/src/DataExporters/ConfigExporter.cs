@@ -137,21 +137,21 @@ namespace Normevex.CoreDisplay.DataExporters
             Location root = new Location()
             {
                 Id = Guid.NewGuid(),
-                AssetId = Guid.NewGuid(),
+                AssetId = Guid<IAsset>.NewGuid(),
                 AssetType = NormevexAFElementType.NormevexEnterprise
             };
 
             Location message = new Location()
             {
                 Id = Guid.NewGuid(),
-                AssetId = Guid.NewGuid(),
+                AssetId = Guid<IAsset>.NewGuid(),
                 ParentId = root.AssetId,
                 Name = "ExportBackwardsCompatibilityMessage".Translate()
             };
 
             records.Add(root);
             records.Add(message);
-            MetFile metFile = new MetFile(Core.Model.MetFileType.Binary);
+            MetFile metFile = new MetFile(MetFileType.Binary);
 
             metFile.ToStream(stream, records.ToStream());
             writer.WriteInformation(stream, configFilename);
@@ -159,7 +159,7 @@ namespace Normevex.CoreDisplay.DataExporters
 
         protected IList<Record> GetRecords(IList<Location> roots, IList<ITimeService> timeSourceList, string fileType)
         {
-            IList<Record> records = configExtractor.ExtractConfigForNode(roots, fileType);
+            IList<Record> records = configExtractor.ExtractConfigForNode(roots);
 
             ITimeService timeSource = timeSourceList.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.Data);
             if (timeSource.IsNotNull())

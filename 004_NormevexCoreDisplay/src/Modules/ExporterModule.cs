@@ -286,7 +286,8 @@ namespace Normevex.CoreDisplay.Modules
                         {c.ResolveNamed<ITimeService>("Reference Data Time"),
                             c.ResolveNamed<ITimeService>("Slow Roll Data Time"),
                             c.ResolveNamed<ITimeService>("Gap Reference Data Time"),
-                            c.ResolveNamed<ITimeService>("Plot Time")})
+                            c.ResolveNamed<ITimeService>("Plot Time")},
+                    c.ResolveNamed<IDataExporter>("AFToCsvData"))
                 {
                     // Only the validation flag is passed on; the waveform and day limits apply to
                     // the audit exporter view model alone.

@@ -71,7 +71,7 @@ namespace Normevex.CoreDisplay.ViewModels
 			editStore.Added += UpdateContext;
 			editStore.Updated += UpdateContext;
 			preferencesStore.Updated += PreferencesStore_Updated;
-			locationStore.RegisterPropertyChangedNotification("NameAndPath", (rec, propValue, propName) =>
+			locationStore.RegisterPropertyChangedNotification("NameAndPath", (rec, propValue, propName, oldPropValue) =>
 			{
 				var loc = rec as Location;
 				if(loc.IsNotNull())
@@ -95,7 +95,7 @@ namespace Normevex.CoreDisplay.ViewModels
 			});
 		}
 
-		bool WhereIsChildOrDescendentOfContext(Location location)
+		bool WhereIsChildOrDescendentOfContext(Location location, string alias)
 		{
 			if (Context != null && location.Name.IsNotNullOrEmpty())
 			{
@@ -222,7 +222,7 @@ namespace Normevex.CoreDisplay.ViewModels
 			{
 				// Each attribute takes its selection from the matching location in the store, if
 				// there is one. Change notification is attached either way.
-				var loc = store.All(new Location()).FirstOrDefault(item => attributesViewModel.DoesAssetMatchLocation(att, item as Location));
+				var loc = Store.All(new Location()).FirstOrDefault(item => attributesViewModel.DoesAssetMatchLocation(att, item as Location));
 				if (loc.IsNotNull())
 				{
 					att.IsSelected = loc.IsSelected;
@@ -247,14 +247,14 @@ namespace Normevex.CoreDisplay.ViewModels
 
 			var collections = attributeProvider.GetElements(context.AssetId, NormevexAFElementType.Collection).ToList();
 
-			IList<Guid> instrumentRootList = null;
+			IList<Guid<IAsset>> instrumentRootList = null;
 			if (UseDebug == false)
 			{
-				instrumentRootList = attributeProvider.GetGuids(Guid.Empty, NormevexAFElementType.Instrument);
+				instrumentRootList = attributeProvider.GetGuids(Guid<IAsset>.Empty, NormevexAFElementType.Instrument);
 			}
 			// With UseDebug on, no instrument roots are fetched, so the empty list excludes
 			// nothing.
-			instrumentRootList = instrumentRootList ?? new List<Guid>();
+			instrumentRootList = instrumentRootList ?? new List<Guid<IAsset>>();
 			var functionLocations = attributeProvider.GetElements(context.AssetId, NormevexAFElementType.ModelGroup).Where(location => !(from b in collections
 																																	where context.AssetId != b.AssetId
 																																		&& b.AssetId == location.ParentId
@@ -262,9 +262,9 @@ namespace Normevex.CoreDisplay.ViewModels
 			return functionLocations;
 		}
 
-		private bool IsChildOfInstrumentRoot(IList<Guid> instrumentRootList, Location loc)
+		private bool IsChildOfInstrumentRoot(IList<Guid<IAsset>> instrumentRootList, Location loc)
 		{
-			foreach (Guid rootGuid in instrumentRootList)
+			foreach (Guid<IAsset> rootGuid in instrumentRootList)
 			{
 				// A non-empty path means the location lies below that root. This costs one
 				// provider call per root, per model group.

@@ -14,6 +14,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
 using Normevex.CoreDisplay.Interfaces;
+using Normevex.CoreDisplay.Services;
 
 namespace Normevex.CoreDisplay.ViewModels
 {
@@ -188,7 +189,7 @@ namespace Normevex.CoreDisplay.ViewModels
         }
 
         //Returns true if the refData is the parent and belongs to one of the context assets
-        private bool WhereIsParentReferenceData(ReferenceDataRecordView refDataView)
+        private bool WhereIsParentReferenceData(ReferenceDataRecordView refDataView, string alias)
         {
             // Only top-level records are kept, meaning ParentId is empty, and only those whose
             // AssetId is among the selected context assets.
@@ -265,7 +266,7 @@ namespace Normevex.CoreDisplay.ViewModels
                 TimeSources.Dynamic, provider, null, null, null, null, "TempTimeService", null))
             {
                 // create time range for data request
-                packagingTimeModeService.SetTimeAndMode(refData.DynamicTimestamp, Range<DateTime>.Create(refData.DynamicTimestamp, refData.DynamicTimestamp), TimeSeriesMode.Actual);
+                packagingTimeModeService.SetTimeAndMode(refData.DynamicTimestamp, Range<DateTime>.Create(refData.DynamicTimestamp, refData.DynamicTimestamp), TimeSeriesMode.Exact);
 
                 data = dataStore.GetData(
                     Guid.NewGuid(),
@@ -276,7 +277,7 @@ namespace Normevex.CoreDisplay.ViewModels
                             "",
                             Guid.Empty,
                             DataReference.HasValue,
-                            Guid.Empty, TimeSources.Dynamic, string.Empty)
+                            Guid.Empty, (int)TimeSources.Dynamic, string.Empty)
                     },
                     new List<ITimeService> { packagingTimeModeService }, 1, 1, DataRetrievalAlgorithm.Recorded);
             }

@@ -23,7 +23,7 @@ namespace Normevex.Client.CMS.ViewModels.Export
     /// through the CsvDataExporter. Each static source is paired with the waveform source in the
     /// same slot and read as one buffered source; slots with a missing source are skipped.
     /// </summary>
-    public class CSVFileExporterViewModel : BaseExporterViewModel
+    public class CSVFileExporterViewModel : AFCsvExporterViewModel
     {
         private readonly IList<IBufferedDataRetrieval> dataSources;
         private readonly IProviderCommit providerCommit;
@@ -32,7 +32,7 @@ namespace Normevex.Client.CMS.ViewModels.Export
         public CSVFileExporterViewModel(IStore store, IProvider provider, IProviderEvents providerEvents,
             IList<IDataSource> staticDataSources, IList<IDataSource> waveformDataSources,
             IEnumerable<ITimeService> timeServiceList, IProviderCommit providerCommit)
-            : base(store, provider, providerEvents, null, new CsvFileWriter(), store, timeServiceList, "CSV File Exporter")
+            : base(store, provider, providerEvents, null, new CsvFileWriter(), store, timeServiceList, null, "CSV File Exporter")
         {
             this.providerCommit = providerCommit;
             dataSources = staticDataSources.Zip(waveformDataSources, (s, w) => new { s, w })
@@ -71,29 +71,9 @@ namespace Normevex.Client.CMS.ViewModels.Export
             return plotRoots ?? base.GetExportRoots();
         }
 
-        protected override bool ExportAll(IList<Location> roots, IList<ITimeService> timeSourceList, CancellationTokenSource cancelToken)
+        protected override IDataExporter GetCsvExporter()
         {
-            var exporter = new CsvDataExporter(provider, dataSources, writer);
-            return ExportTask(new List<IDataExporter> { exporter }, roots, Strings.ToCsv, ExportType.ToCsv,
-                new List<DateTime>(), timeSourceList, cancelToken);
-        }
-
-        /// <summary>
-        /// The base steps plus the one ToCsv task in ExportAll.
-        /// </summary>
-        protected override int GetStepCount()
-        {
-            return base.GetStepCount() + 1;
-        }
-
-        protected override string GetExportDialogTitle()
-        {
-            return Strings.SaveExportCsvFileTitle;
-        }
-
-        protected override string GetExportTypeFileFormat()
-        {
-            return Strings.csv_fileDescription + @" (*.csv)|*.csv";
+            return new CsvDataExporter(provider, dataSources, writer);
         }
 
         /// <summary>
