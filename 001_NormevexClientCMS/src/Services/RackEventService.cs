@@ -117,7 +117,7 @@ namespace Normevex.Client.CMS.Services
             // Events at CacheId.Empty come from the recorded-data source itself and are not tied
             // to an asset. The cancellation source is never cancelled here, so the read always
             // runs to completion.
-            var crashFileValues = activeDataRetrieval.GetValues(CrashFileTypes.Events, new List<CacheId> { CacheId.Empty }, fromTimeUtc, toTimeUtc, maxCount, DataRetrievalAlgorithm.MinMax, new CancellationTokenSource());
+            var crashFileValues = activeDataRetrieval.GetValues(CrashFileTypes.Event, new List<CacheId> { CacheId.Empty }, fromTimeUtc, toTimeUtc, maxCount, DataRetrievalAlgorithm.PlotValues, new CancellationTokenSource());
             if (crashFileValues.Any())
             {
                 ParseEvents(result, crashFileValues);
@@ -125,7 +125,7 @@ namespace Normevex.Client.CMS.Services
             foreach (var asset in assetList)
             {
                 // For each asset, only the value at fromTimeUtc is read, not the whole range.
-                var dataCollectorValues = activeDataRetrieval.GetValue(CrashFileTypes.Events, new List<CacheId> { new CacheId(asset.AssetId, DataReference.HasData) }, fromTimeUtc);
+                var dataCollectorValues = activeDataRetrieval.GetValue(CrashFileTypes.Event, new List<CacheId> { new CacheId(asset.AssetId, DataReference.HasData) }, fromTimeUtc);
                 ParseEvents(result, dataCollectorValues);
              }
             var eventStoreValues = UserEventAndReferenceStore.All(new CmsEventRecordView()).OrderByDescending(ev => ev.Event.CursorTime).ToList();
@@ -285,9 +285,9 @@ namespace Normevex.Client.CMS.Services
                 IList<CmsEventRecordView> events = new List<CmsEventRecordView>();
                 // This requests one point across the full time span, which is taken as the
                 // earliest event. The read at DateTime.MaxValue below is taken as the latest.
-                var firstEvent = dataRetrieval.GetValues(CrashFileTypes.Events, new List<CacheId> { CacheId.Empty }, DateTime.MinValue, DateTime.MaxValue, 1, DataRetrievalAlgorithm.MinMax, new CancellationTokenSource());
+                var firstEvent = dataRetrieval.GetValues(CrashFileTypes.Event, new List<CacheId> { CacheId.Empty }, DateTime.MinValue, DateTime.MaxValue, 1, DataRetrievalAlgorithm.PlotValues, new CancellationTokenSource());
                 ParseEvents(events, firstEvent);
-                var lastEvent = dataRetrieval.GetValue(CrashFileTypes.Events, new List<CacheId> { CacheId.Empty }, DateTime.MaxValue);
+                var lastEvent = dataRetrieval.GetValue(CrashFileTypes.Event, new List<CacheId> { CacheId.Empty }, DateTime.MaxValue);
                 ParseEvents(events, lastEvent);
                 // Range start and end come from the first and last parsed events. With no events,
                 // the range stays MinValue to MinValue.

@@ -23,7 +23,7 @@ namespace Normevex.Client.CMS.Services
     {
         private readonly IRemoteConnector remoteConnector;
 
-        public RemoteCollectionRangeService(IProvider rackProvider, IProviderEvents rackProviderEvents, IDataRetrievalEvents dataRetrievalEvents, IRemoteConnector remoteConnector) : base(rackProvider, rackProviderEvents, dataRetrievalEvents)
+        public RemoteCollectionRangeService(IProvider rackProvider, IProviderEvents rackProviderEvents, IDataRetrievalEvents dataRetrievalEvents, IRemoteConnector remoteConnector) : base(rackProvider, rackProviderEvents, dataRetrievalEvents, null)
         {
             this.remoteConnector = remoteConnector ?? throw new ArgumentNullException(nameof(remoteConnector), "Did not provide remote connector");
         }

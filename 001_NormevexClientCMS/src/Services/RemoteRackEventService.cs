@@ -40,7 +40,7 @@ namespace Normevex.Client.CMS.Services
         /// <summary>
         /// Active only on a remote connection with a live data proxy.
         /// </summary>
-        public override bool IsActive() => Provider.ConnectionType.Equals(ConnectionType.Remote) && remoteConnector.DataProxy is not null;
+        public override bool IsActive() => Provider.ConnectionType.Equals(ConnectionType.REMOTE) && remoteConnector.DataProxy is not null;
 
 
         private void RemoteEventsHasNewEvents(RemoteDataResponse newEventResponse)

@@ -6,6 +6,7 @@ namespace Normevex.Client.CMS.Services
     using Autofac;
     using Normevex.Core;
     using Normevex.Core.Client;
+    using Normevex.Core.Client.Display;
     using Normevex.Core.Client.Helpers;
     using Normevex.Core.DataTranslator;
     using Normevex.Core.Domain;
@@ -17,6 +18,7 @@ namespace Normevex.Client.CMS.Services
     using Normevex.CoreDisplay.Services;
     using NCalc;
     using Setpoint.Core;
+    using Setpoint.Core.Domain;
 
     /// <summary>
     /// The store provider class
@@ -239,7 +241,7 @@ namespace Normevex.Client.CMS.Services
             var localRootAssetId = rootAssetId;
 
             Log.It(
-                LogAt.Change,
+                LogAt.Debug,
                 $"RackProvider::GetGuids - {elementType}, Root: {rootAssetId}",
                 () =>
                 {
@@ -291,6 +293,17 @@ namespace Normevex.Client.CMS.Services
                 });
 
             return result;
+        }
+
+        /// <summary>
+        /// Picks the asset ids that are the parent asset or lie below it.
+        /// </summary>
+        /// <param name="parentId">The parent asset identifier.</param>
+        /// <param name="assetIds">The asset ids to pick from.</param>
+        /// <returns>the asset ids under the parent.</returns>
+        private IList<Guid<IAsset>> PickChildren(Guid<IAsset> parentId, IList<Guid<IAsset>> assetIds)
+        {
+            return assetIds.Where(id => this.GetAncestors(this.GetLocation(id)).Any(loc => loc.AssetId == parentId)).ToList();
         }
 
         /// <summary>
@@ -391,7 +404,7 @@ namespace Normevex.Client.CMS.Services
         /// <param name="unitDescription">The unit description.</param>
         /// <returns>The UnitOfMeasurement.</returns>
         public object GetUnitOfMeasurement(string unitName, string unitDescription) =>
-             CoreConfigurationHelper.GetSetpointUnit(unitName.TranslateGeneratedString(), unitDescription.TranslateGeneratedString(), this.templateStore);
+             CoreConfigurationHelper.GetSetpointUnit((TranslatedText)unitName.TranslateGeneratedString(), (TranslatedText)unitDescription.TranslateGeneratedString(), this.templateStore);
 
         /// <summary>Is the element and the UnitOfMeasurement in the same class (e.g. Both Velocity). </summary>
         /// <param name="unitName">Name of the unit.</param>
@@ -482,7 +495,7 @@ namespace Normevex.Client.CMS.Services
         {
             try
             {
-                if (this.ConnectionType == ConnectionType.File)
+                if (this.ConnectionType == ConnectionType.CMSFILE)
                 {
                     // For a file, "server time" is the root location's EndTime. This keeps
                     // time-relative queries inside the recorded data. When there is no root or the
@@ -864,11 +877,11 @@ namespace Normevex.Client.CMS.Services
         {
             foreach (var dependency in dependencies)
             {
-                if (dependency.Item2.Config == AssetAttribute.AFConfig.PiPoint)
+                if (dependency.Item2.Config == AssetAttribute.AFConfig.PIPoint)
                 {
                     var timeSeries = ((IEnumerable<Core.TimeSeriesData>)dataSource.GetValue(
                         CrashFileTypes.Unknown,
-                        new List<CacheId> { new CacheId(dependency.Item2.Id) },
+                        new List<CacheId> { new CacheId(dependency.Item2.Id, DataReference.HasData) },
                         timeStamp.ToUniversalTime())).FirstOrDefault();
                     var defaultTs = new NormevexValue() { DataValue = double.NaN };
 
@@ -876,7 +889,7 @@ namespace Normevex.Client.CMS.Services
                     {
                         // A sample is used only if every point in the series has a Good status. A
                         // single non-good point, or an empty series, leaves the value at NaN.
-                        var onlyStatusGood = timeSeries.Points.All(item => item.Status.HasFlag(DataStatus.Good));
+                        var onlyStatusGood = timeSeries.Points.All(item => item.Status.HasFlag(DataStatus.Valid));
 
                         // A non-short-circuit '&' is used here, so both sides are evaluated. The
                         // result is the same as '&&' for these bool operands.
@@ -1219,6 +1232,33 @@ namespace Normevex.Client.CMS.Services
         }
 
         /// <summary>
+        /// Gets the path of the leaf asset below the ancestor asset.
+        /// </summary>
+        /// <param name="ancestorAssetId">The ancestor asset identifier.</param>
+        /// <param name="leafAssetId">The leaf asset identifier.</param>
+        /// <returns>the path from the ancestor to the leaf, or the full path when the leaf is not below it.</returns>
+        public string GetPath(in Guid<IAsset> ancestorAssetId, in Guid<IAsset> leafAssetId)
+        {
+            var leafPath = this.GetPath(leafAssetId);
+            var ancestorPath = this.GetPath(ancestorAssetId);
+
+            return ancestorPath.IsNotNullOrEmpty() && leafPath.StartsWith(ancestorPath, StringComparison.OrdinalIgnoreCase)
+                ? leafPath.Substring(ancestorPath.Length).TrimStart('\\')
+                : leafPath;
+        }
+
+        /// <summary>
+        /// Gets the elements of a type under the root asset.
+        /// </summary>
+        /// <param name="rootAssetId">The root asset identifier.</param>
+        /// <param name="elementType">Type of the element.</param>
+        /// <returns>The list of elements.</returns>
+        public IList<Location> GetElements(in Guid<IAsset> rootAssetId, NormevexAFElementType elementType)
+        {
+            return this.GetGuids(rootAssetId, elementType).Select(id => this.GetElement(id)).Where(loc => loc != null).ToList();
+        }
+
+        /// <summary>
         /// Gets the elements based on the category element type.
         /// </summary>
         /// <param name="rootAssetId">The category parent asset id (e.g. machine, bearing, channel).</param>
@@ -1331,7 +1371,7 @@ namespace Normevex.Client.CMS.Services
                 }
                 else if (element is IAsset asset)
                 {
-                    id = asset.AssetId();
+                    id = Guid<IAsset>.FromRaw(asset.Id);
                 }
             }
 
@@ -1829,7 +1869,7 @@ namespace Normevex.Client.CMS.Services
                         speedReference.SetValue(speedReferenceLocation.Path);
                     }
 
-                    speedReference.DataType = DataType.Picklist;
+                    speedReference.DataType = DataType.Reference;
                     speedReference.IsHidden = isPhaseTrigger;
                 }
             }
@@ -1856,7 +1896,7 @@ namespace Normevex.Client.CMS.Services
         /// <returns>is a crash file.</returns>
         private bool IsCmsFile()
         {
-            if (this.ConnectionType == ConnectionType.File)
+            if (this.ConnectionType == ConnectionType.CMSFILE)
             {
                 // Only a file whose name ends in the crash file extension counts as a CMS file.
                 // Any other file connection makes all synthetic attributes read-only.
@@ -1911,7 +1951,7 @@ namespace Normevex.Client.CMS.Services
                 value = this.GetConvertedBearingClearanceValue(attribute);
             }
 
-            bool isValueUpdated = this.SetAttributeValue(attribute.ParentId, attribute.Key, value, AttributeDataReferenceType.Key, attribute.UOM);
+            bool isValueUpdated = this.SetAttributeValue(attribute.ParentId, attribute.Key, value, AttributeDataReferenceType.Attribute, attribute.UOM);
             if (isValueUpdated)
             {
                 // The update notification is raised only when the write succeeded. No notification
@@ -1974,7 +2014,7 @@ namespace Normevex.Client.CMS.Services
         /// <value>
         /// The type of the connection connection.
         /// </value>
-        public ConnectionType ConnectionType => this.connectionInfo?.GetConnectionType() ?? ConnectionType.None;
+        public ConnectionType ConnectionType => this.connectionInfo?.GetConnectionType() ?? ConnectionType.NONE;
 
         /// <summary>
         /// Gets the asset ids.
@@ -1982,7 +2022,7 @@ namespace Normevex.Client.CMS.Services
         /// <param name="rootAssetId">The root asset identifier.</param>
         /// <param name="elementType">Type of the element.</param>
         /// <returns>the sql filter results.</returns>
-        IList<Guid<IAsset>> IProvider.GetGuids(in Guid<IAsset> rootAssetId, NormevexAFElementType elementType) => this.GetGuids(rootAssetId, elementType);
+        IList<Guid<IAsset>> IAttributeProvider.GetGuids(in Guid<IAsset> rootAssetId, NormevexAFElementType elementType) => this.GetGuids(rootAssetId, elementType);
 
         /// <summary>
         /// Gets the element.

@@ -72,46 +72,32 @@ namespace Normevex.CoreDisplay.Services
 
 		protected override void LoadAllRanges()
 		{
-			var rackObjects = Provider.GetElements(type: NormevexAFElementType.Rack, guid: Guid<IAsset>.Empty);
+			var rackObjects = Provider.GetElements(Guid<IAsset>.Empty, NormevexAFElementType.Rack);
 			if (rackObjects != null && rackObjects.Any())
 			{
 				rackObjects.Each(rackObject =>
 				{
 					Log.It(LogAt.Debug, "Collection Range Retrieval", () =>
 					{
-						var queryParameter = new QueryByTypeNameParameter(type: NormevexAFElementType.SecurityRole);
-						var securityRolesCollection = queryParameter.IssueQuery(RackProvider);
-
-						var defaultSecurityRole = securityRolesCollection.FirstOrNull(item => item.Name.Equals(rackObject.SecurityRole));
-
-						// Racks whose security role does not grant permission are skipped and get
-						// no range broadcast.
-						if (!RackProvider.HasSecurityPermission(item: rackObject, sr: defaultSecurityRole)) return;
-
-						var regions = GetRegions(rackId: rackObject.ID);
+						var regions = GetRegions(rackId: rackObject.AssetId);
 						if (regions != null && regions.Any())
 						{
-							var guid = Guid<IRack>.Create(rackObject.ID);
-							var collectionRange = GetCollectionRange(collectionId: guid);
-							// A broadcast is sent only when there is no range yet or its intervals
+							var rackId = rackObject.AssetId;
+							IList<Range<DateTime>> collectionRange;
+							lock (_lock)
+							{
+								ValidRackDataRanges.TryGetValue(rackId, out collectionRange);
+							}
+							// An update is made only when there is no range yet or its intervals
 							// differ, which avoids repeat updates for unchanged data.
-							if (collectionRange == null || (collectionRange != null && !collectionRange.Intervals.SequenceEqual(second: regions)))
+							if (collectionRange == null || !collectionRange.SequenceEqual(second: regions))
 							{
 								var rangeToUpdate = collectionRange == null
-									? new CollectionRange(
-										ranges: regions,
-										gapSize: RackCollectionGapToleranceInMinutes,
-										rackName: rackObject.Name,
-										rackId: guid
-										)
-									: new CollectionRange(
-										collectionRange: collectionRange,
-										updateRanges: regions,
-										gapSize: RackCollectionGapToleranceInMinutes,
-										rackName: rackObject.Name,
-										rackId: guid
-										);
-								BroadcastRangeUpdate(rangeCollection: rangeToUpdate);
+									? regions
+									: GetValidRegions(collectionRange.Concat(regions).ToList());
+								SetCollectionRanges(rackId, rangeToUpdate);
+								CollectionRangeIntervalChanged(rackId, Range<DateTime>.Create(rangeToUpdate.First().Start, rangeToUpdate.Last().End));
+								Initialized(rackId);
 							}
 						}
 					});
@@ -176,7 +162,7 @@ namespace Normevex.CoreDisplay.Services
 				}
 				else
 				{
-					var bookmark = Provider.GetElements(type: NormevexAFElementType.BookmarkCollection, guid: Guid<IAsset>.Empty).FirstOrDefault(bm => bm != null && bm.IsBookmarkLocation);					
+					var bookmark = Provider.GetElements(Guid<IAsset>.Empty, NormevexAFElementType.BookmarkCollection).FirstOrDefault(bm => bm != null && bm.IsBookmarkLocation);					
 
 					mergedRegions = GetRegionForCMSFile(bookmark);
 				}

@@ -26,7 +26,7 @@ namespace Normevex.CoreDisplay.Services
         /// <summary>
         /// Initializes a new instance of the <see cref="RackProvider"/> class.
         /// </summary>
-        public RackProvider(IStore onlineStore, IStore locationStore, IStore preferencesStore, IStore templateStore, IEnumerable<IProviderCommit> openServiceList) : base(onlineStore, preferencesStore, templateStore)
+        public RackProvider(IStore onlineStore, IStore preferencesStore, IStore templateStore, IEnumerable<IProviderCommit> openServiceList) : base(onlineStore, preferencesStore, templateStore)
         {
             // Null entries are dropped. A null list leaves the empty list from the field
             // initializer in place.

@@ -24,7 +24,7 @@ namespace Normevex.Core.Domain.CMS
 
 	public enum ConnectionType 
 	{
-		OSIPI, CMSFILE, REMOTE, NONE
+		OSIPI, CMSFILE, REMOTE, NONE, XMLSDKFull
 	}
 
 	[Flags]
