@@ -26,7 +26,8 @@ namespace Normevex.Tests.CoreDisplay
     /// <summary>
     /// File collection ranges: once a rack file is opened, the range service reads the intervals of
     /// the archive files in the database folder and keeps, per rack of the rack provider, the
-    /// collected ranges with gaps shorter than the tolerance closed.
+    /// collected ranges with gaps shorter than the tolerance closed; on a remote connection the
+    /// intervals come from the remote data proxy.
     /// </summary>
     public class FileCollectionRangeTests : IDisposable
     {
@@ -113,6 +114,33 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Equal(new[] { Start, Start.AddHours(1) }, ranges.Select(r => r.Start));
             Assert.Equal(new[] { Start.AddMinutes(7), Start.AddHours(1).AddMinutes(1) }, ranges.Select(r => r.End));
             Assert.Empty(service.GetCollectionRanges(rack.AssetId, rack.AssetId, new Range<DateTime>(Start.AddMinutes(20), Start.AddMinutes(30))));
+        }
+
+        [Fact]
+        public void RemoteRackRangesComeFromTheDataProxyAndTheirLastEndFollowsIt()
+        {
+            Directory.CreateDirectory(folder);
+            var root = Place(NormevexAFElementType.Database, "site");
+            var rack = Place(NormevexAFElementType.Rack, "rack1", root);
+            var proxy = new Mock<IBufferedDataRetrieval>();
+            proxy.Setup(p => p.DatabaseName).Returns("rack1");
+            var intervals = new List<Range<DateTime>> { Range<DateTime>.Create(Start, Start.AddMinutes(3)), Range<DateTime>.Create(Start.AddMinutes(5), Start.AddMinutes(7)) };
+            proxy.Setup(p => p.GetFileIntervals(It.Ref<Guid<IAsset>>.IsAny)).Returns(() => intervals);
+            var connector = new Mock<IRemoteConnector>();
+            connector.Setup(c => c.DataProxy).Returns(proxy.Object);
+            var provider = NewRackProvider(folder, root, rack);
+            var service = new Normevex.Client.CMS.Services.RemoteCollectionRangeService(provider, provider, null, connector.Object);
+            var loaded = new ManualResetEventSlim();
+            service.InitializedEvent += id => loaded.Set();
+            service.Start();
+            Assert.True(provider.Connect(RackFile(Path.Combine(folder, "rack1"))));
+            Assert.True(loaded.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(Range<DateTime>.Create(Start, Start.AddMinutes(7)), service.GetDataRange(rack.AssetId));
+
+            intervals.Add(Range<DateTime>.Create(Start.AddMinutes(8), Start.AddMinutes(20)));
+            service.CheckValidRange(rack.AssetId);
+
+            Assert.Equal(Range<DateTime>.Create(Start, Start.AddMinutes(20)), service.GetDataRange(rack.AssetId));
         }
     }
 }
