@@ -26,8 +26,8 @@ namespace Normevex.Tests.CoreDisplay
     /// <summary>
     /// File collection ranges: once a rack file is opened, the range service reads the intervals of
     /// the archive files in the database folder and keeps, per rack of the rack provider, the
-    /// collected ranges with gaps shorter than the tolerance closed; on a remote connection the
-    /// intervals come from the remote data proxy.
+    /// collected ranges with gaps shorter than the tolerance closed; a single file's range is the
+    /// time of its bookmark, and on a remote connection the intervals come from the remote data proxy.
     /// </summary>
     public class FileCollectionRangeTests : IDisposable
     {
@@ -114,6 +114,29 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Equal(new[] { Start, Start.AddHours(1) }, ranges.Select(r => r.Start));
             Assert.Equal(new[] { Start.AddMinutes(7), Start.AddHours(1).AddMinutes(1) }, ranges.Select(r => r.End));
             Assert.Empty(service.GetCollectionRanges(rack.AssetId, rack.AssetId, new Range<DateTime>(Start.AddMinutes(20), Start.AddMinutes(30))));
+        }
+
+        [Fact]
+        public void ASingleFilesRangeIsTheTimeOfItsBookmark()
+        {
+            Directory.CreateDirectory(folder);
+            var root = Place(NormevexAFElementType.Database, "site");
+            var rack = Place(NormevexAFElementType.Rack, "rack1", root);
+            var bookmark = Place(NormevexAFElementType.BookmarkCollection, "view", root);
+            bookmark.IsBookmarkLocation = true;
+            bookmark.Arguments = $"view#Time.StartRange={Start.Ticks}#Time.EndRange={Start.AddHours(2).Ticks}";
+            var file = new Mock<IBufferedDataRetrieval>();
+            file.Setup(f => f.IsActive()).Returns(true);
+            file.Setup(f => f.DatabaseName).Returns(Path.Combine(folder, "site." + MediaBase.CrashFileExtension));
+            var provider = NewRackProvider(folder, root, rack, bookmark);
+            var service = new FileCollectionRangeService(provider, provider, null, new[] { file.Object });
+            var loaded = new ManualResetEventSlim();
+            service.InitializedEvent += id => loaded.Set();
+            service.Start();
+            Assert.True(provider.Connect(RackFile(file.Object.DatabaseName)));
+            Assert.True(loaded.Wait(TimeSpan.FromSeconds(20)));
+
+            Assert.Equal(Range<DateTime>.Create(Start, Start.AddHours(2)), service.GetDataRange(rack.AssetId));
         }
 
         [Fact]
