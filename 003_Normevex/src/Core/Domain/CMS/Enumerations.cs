@@ -198,6 +198,7 @@ namespace Normevex.Core.Domain.CMS
 
 		// Names the factories, screens and pages use for the kinds above take the value of the kind
 		// they name (new values go above these).
+		None = NoPlot,
 		Timebase = Time,
 		TimeDomain = Time,
 		RawSignalLines = Time,
