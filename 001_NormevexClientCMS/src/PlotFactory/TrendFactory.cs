@@ -10,6 +10,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Core.Service;
 using Normevex.CoreDisplay.Interfaces;
 using Setpoint.Core;
 using Setpoint.Core.Extensions;
@@ -156,7 +157,7 @@ namespace Normevex.Client.CMS.PlotFactory
             // This yields one pair per machine, or per asset when the point has no machine. Points
             // whose asset cannot be found are dropped.
             var locations =
-                points.Select(point => new Tuple<Normevex.Core.Domain.CMS.Location, Normevex.Core.Domain.CMS.Location>(AssetProvider.FindMachine(point.AssetId), AssetProvider.FindAsset(point.AssetId)))
+                points.Select(point => new Tuple<Normevex.Core.Domain.CMS.Location, Normevex.Core.Domain.CMS.Location>(AssetProvider.FindMachine(point.AssetId), ReferenceDataService.FindAsset(point.AssetId, AssetProvider)))
                     .Where(x => x.Item2 != null)
                     .DistinctBy(x => x.Item1?.AssetId ?? x.Item2.AssetId)
                     .ToList();
@@ -166,7 +167,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 .Take(2);
 
             var traces = pair
-                .Select(p => CreateStateEventTrace(p.Item1, p.Item2, "StatesBarTrace"))
+                .Select(p => CreateStateEventTrace(p.Item1 ?? p.Item2, "StatesBarTrace"))
                 .ToList();
 
             var containerNames = new[]
@@ -229,8 +230,45 @@ namespace Normevex.Client.CMS.PlotFactory
             var localAssetId = assetId;
             return LocationStore
                 .All(new Normevex.Core.Domain.CMS.Location())
-                .Where(x => x.AssetId == localAssetId)
+                .Where(x => (x.AssetType == NormevexAFElementType.Measurement || x.AssetType == NormevexAFElementType.Waveform) && x.ParentId == localAssetId)
                 .ToList();
+        }
+
+        private IList<Trace> BuildPointTraces(in Guid<IDataConverter> converterTypeId, Normevex.Core.Domain.CMS.Location point, Func<IList<Guid<IAsset>>, IList<Relationship>> getRelationships)
+        {
+            var traces = new List<Trace>();
+            var measurements = GetMeasurements(point.AssetId);
+            // The point's speed measurement is trended with its own measurements, even when it
+            // hangs under another asset.
+            var speedMeasurement = GetAssociatedSpeedMeasurement(point.AssetId);
+            if (speedMeasurement != null)
+            {
+                measurements.Add(speedMeasurement);
+            }
+
+            foreach (var measurement in measurements)
+            {
+                if (measurement.AssetType == NormevexAFElementType.Waveform)
+                {
+                    if (IsPreferred("Waveform"))
+                    {
+                        traces.Add(CreateInterestingnessTrace(measurement));
+                    }
+                }
+                else if (PreferredMeasurement(measurement.AssetId, AssetProvider))
+                {
+                    // A measurement under another asset is attributed to that asset, and dropped
+                    // when the asset cannot be found.
+                    var source = measurement.ParentId == point.AssetId ? point : AssetProvider.GetElement(measurement.ParentId);
+                    if (source != null)
+                    {
+                        traces.Add(CreateSingleTrace(converterTypeId, getRelationships, source, measurement.AssetId));
+                    }
+                }
+            }
+
+            // An interestingness trace whose waveform has no parent asset is null.
+            return traces.Where(t => t != null).ToList();
         }
 
 
@@ -352,7 +390,7 @@ namespace Normevex.Client.CMS.PlotFactory
 
             trace.SubUnitId = 3;
             trace.TraceTitle = waveform.Name;
-            trace.LineStyle = (int)LineStyles.Dashed;
+            trace.LineStyle = (int)LineStyle.Dashed;
             // The "Async" test here must agree with the one in GetInterestingnessRelationship.
             // Together they pick the converter and the relationship type.
             trace.ConverterTypeId = waveform.Name.Contains("Async") ? DataConverterReference.AsyncInterestingnessType : DataConverterReference.SyncInterestingnessType;
@@ -509,7 +547,7 @@ namespace Normevex.Client.CMS.PlotFactory
         private Trace CreateStateEventTrace(Normevex.Core.Domain.CMS.Location asset, string traceTitle)
         {
             // State bars are drawn as steps on a 0 to 1 state scale.
-            const LineStyles lineStyle = LineStyles.Step;
+            const LineStyle lineStyle = LineStyle.Step;
             var scaleType = new ScaleType
                 {
                     Id = ScaleType.UserEventId,
@@ -554,7 +592,7 @@ namespace Normevex.Client.CMS.PlotFactory
             // trace.
             foreach (var point in points)
             {
-                var asset = AssetProvider.FindAsset(point.AssetId);
+                var asset = ReferenceDataService.FindAsset(point.AssetId, AssetProvider);
                 if (asset != null && !traceAssets.Any(x => x.Id == asset.Id))
                 {
                     traces.Add(CreateStateEventTrace(asset, "UserDefinedPolesTrace"));

@@ -8,6 +8,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Extensions;
+using Normevex.CoreDisplay.Interfaces;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.CoreDisplay.Plots;
 using Normevex.CoreDisplay.ViewModels;
@@ -179,7 +180,7 @@ namespace Normevex.CoreDisplay.Factory {
                     RelationshipType = RelationshipTypes.Measurement,
                     Name = "AirGapChannel"
                 });
-                relationships.Append(GetUserEventRelationship(new[] {x.AssetId}));
+                relationships.Append(GetUserEventRelationship(x.AssetId));
             }
             var machineOrder = AssetProvider.GetMachineOrder(hydroAsset.AssetId);
             // An existing plot with the same type, asset and machine order is reused, so a rebuild
@@ -231,7 +232,7 @@ namespace Normevex.CoreDisplay.Factory {
                                             x =>
                                             x.ChildId == waveform.AssetId ||
                                             x.ChildId == waveform.ParentId).ToList(),
-                                        yscale, isContinuousUpdate: true);
+                                        yscale);
                 trace.LineStyle = 0;
                 trace.ChildId = waveform.AssetId;
                 trace.TraceTitle = waveform.Name;
@@ -258,7 +259,7 @@ namespace Normevex.CoreDisplay.Factory {
             var speedAsset = AssetProvider.GetElement(assocSpeedMeas.ParentId);          
 
             var channelTrace=CreateTrace(speedAsset.AssetId, container.Id,speedAsset, null,
-                "ChannelTrace",new List<Relationship>(), yscale, isContinuousUpdate: true);
+                "ChannelTrace",new List<Relationship>(), yscale);
             channelTrace.TraceTitle = "Channel Trace";
             channelTrace.SupportsNoData = false;
             channelTrace.XPath = "Double";
@@ -288,7 +289,7 @@ namespace Normevex.CoreDisplay.Factory {
             return plot;
         }
 
-      private bool AddLimitTrace(Plot plot, Container container, Guid hydroChannelId, Guid converterTypeId, Scale yScale, string setpointMethodName)
+      private bool AddLimitTrace(Plot plot, Container container, Guid<IAsset> hydroChannelId, Guid<IDataConverter> converterTypeId, Scale yScale, string setpointMethodName)
         {
             var serverTime = AssetProvider.GetServerTime();
             var measurements = AssetProvider.GetElements(hydroChannelId, NormevexAFElementType.Input).ToList();
@@ -309,7 +310,7 @@ namespace Normevex.CoreDisplay.Factory {
             // An example trace name is "Gap1_Danger Under", built from the measurement display
             // name and the limit name.
             var traceName = string.Format("{0}_{1}", minAirGapMeas.DisplayName, limitName);
-            var trace = CreateTrace(minAirGapMeas.Id, container.Id, minAirGapMeas, null, traceName, new List<Relationship>(),yScale, true);
+            var trace = CreateTrace(minAirGapMeas.AssetId, container.Id, minAirGapMeas, null, traceName, new List<Relationship>(),yScale, true);
             trace.ChildId = minAirGapMeas.AssetId;
             trace.TraceTitle = limitName;
             trace.SupportsNoData = false;
@@ -333,13 +334,13 @@ namespace Normevex.CoreDisplay.Factory {
             return id;
         }
 
-        private Location GetAssociatedSpeedMeasurement(Guid assetId) {
+        private Location GetAssociatedSpeedMeasurement(Guid<IAsset> assetId) {
             Location assocMeasurement = null;
             var assocMeasurementId = AssetProvider.GetAttributeValue(assetId, "Speed Reference ID",AssetProvider.GetServerTime());
             // A missing attribute value or an empty guid means no speed reference is configured,
             // and null is returned.
             if (assocMeasurementId != null && !assocMeasurementId.Equals(Guid.Empty)) {
-                assocMeasurement = AssetProvider.GetElement((Guid) assocMeasurementId);
+                assocMeasurement = AssetProvider.GetElement((Guid<IAsset>)(Guid) assocMeasurementId);
             }
             return assocMeasurement;
         }

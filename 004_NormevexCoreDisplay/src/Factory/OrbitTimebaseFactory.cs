@@ -6,6 +6,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using Normevex.CoreDisplay.Factory.Traces;
 using Normevex.Client.CMS.PlotFactory.Traces;
 using Normevex.Client.CMS.DataConverters;
@@ -125,7 +126,7 @@ namespace Normevex.CoreDisplay.Factory
 
 			// User events are looked up for the first probe only, and the lookup is deferred until
 			// a trace factory calls it.
-			Func<IEnumerable<Relationship>> relFunc = () => GetUserEventRelationship(new List<Guid> {assetId});
+			Func<IEnumerable<Relationship>> relFunc = () => GetUserEventRelationship(assetId);
 
 			Trace xTrace = XTraceFactory.Create(plotFlags, bearing, point1, point2, relFunc);
 			Trace yTrace = YTraceFactory.Create(plotFlags, bearing, point1, point2, relFunc);
@@ -315,7 +316,7 @@ namespace Normevex.CoreDisplay.Factory
 				// IsYChannel decides from both probes' orientation and direction which probe is Y.
 				// When it says point1 is Y, the refs are swapped so that, for the caller, point1
 				// always names the X probe and point2 the Y probe.
-				if (DataConverters.DataConverterHelpers.IsYChannel(orientation, (OrientationDirection)channelDirection, point2Orientation, (OrientationDirection)point2Direction))
+				if (DataConverterHelpers.IsYChannel(orientation, (OrientationDirection)channelDirection, point2Orientation, (OrientationDirection)point2Direction))
 				{
 					yContainer = point1First;
 					xContainer = point2First;
@@ -406,11 +407,11 @@ namespace Normevex.CoreDisplay.Factory
 			plots.Append(list.Where(c => c != null));
 		}
 
-		public Plot BuildTime(List<Plot> originalPlots, Guid wf, bool useAnyWaveforms, Location point, PlotTypes plotTypes, NXFilters nxFilter,
+		public Plot BuildTime(List<Plot> originalPlots, Guid<IAsset> wf, bool useAnyWaveforms, Location point, PlotTypes plotTypes, NXFilters nxFilter,
 			bool isRecipTimebase = false)
 		{
 			var isWfSync = Convert.ToBoolean(AssetProvider.GetAttributeValue(wf, "Is Synchronous", AssetProvider.GetServerTime()));
-			var relationships = new Tuple<Guid, List<Relationship>>(wf, new List<Relationship>
+			var relationships = new Tuple<Guid<IAsset>, List<Relationship>>(wf, new List<Relationship>
 			{
 				new Relationship
 				{
@@ -446,17 +447,17 @@ namespace Normevex.CoreDisplay.Factory
 					{
 						if (plotTypes.HasFlag(PlotTypes.Filtered))
 						{
-							timeType = DataConverterReference.TimeFitlerType;
+							timeType = DataConverterReference.TimeFilterType;
 							if (plotTypes.HasFlag(PlotTypes.IsCompensated))
 							{
-								timeType = DataConverterReference.TimeFilterCompFilter;
+								timeType = DataConverterReference.TimeFilterCompFilterType;
 								isCompensated = true;
 							}
 							isFiltered = true;
 						}
 						else if (plotTypes.HasFlag(PlotTypes.IsCompensated))
 						{
-							timeType = DataConverterReference.TimeCompFilter;
+							timeType = DataConverterReference.TimeCompFilterType;
 							isCompensated = true;
 						}
 					}
@@ -472,7 +473,7 @@ namespace Normevex.CoreDisplay.Factory
 
 				if (relationships != null)
 				{
-					relationships.Item2.Append(GetUserEventRelationship(new List<Guid> {wf}));
+					relationships.Item2.Append(GetUserEventRelationship(wf));
 					const PlotTypes type = PlotTypes.Time;
 					var description = GetDescriptionDiscriminator(isWfSync, wf);
 					var measurement = AssetProvider.GetElement(wf);
@@ -552,7 +553,7 @@ namespace Normevex.CoreDisplay.Factory
 			return chan.CategoryStrings.Contains(hydroChannel);
 		}
 
-		private string GetDescriptionDiscriminator(bool isWfSync, Guid assetId)
+		private string GetDescriptionDiscriminator(bool isWfSync, Guid<IAsset> assetId)
 		{
 			var mcOrder = AssetProvider.GetMachineOrder(assetId);
 			// The machine order plus " Sync" or " Async" tells the synchronous and asynchronous
@@ -563,62 +564,62 @@ namespace Normevex.CoreDisplay.Factory
 		public static int GetFillHeaderSubunit(ScaleType scaleType)
 		{
 			// Returns 1 for acceleration or velocity units and 0 otherwise.
-			var isAccOrVelocity = UnitSet.IsAcceleration(scaleType.UnitSetId) || UnitSet.IsVelocity(scaleType.UnitSetId);
+			var isAccOrVelocity = UnitSet.IsAcceleration(Guid<UnitSet>.FromRaw(scaleType.UnitSetId)) || UnitSet.IsVelocity(Guid<UnitSet>.FromRaw(scaleType.UnitSetId));
 			return isAccOrVelocity ? 1 : 0;
 		}
 
-		private bool HasAmplitudeForFilter(Guid assetId, NXFilters nxFilter)
+		private bool HasAmplitudeForFilter(Guid<IAsset> assetId, NXFilters nxFilter)
 		{
 			return GetNxAmplitudeElementId(AssetProvider, assetId, nxFilter) != Guid.Empty;
 		}
 
-		public static Guid GetNxAmplitudeElementId(IProvider assetProvider, Guid measurementId, NXFilters nxFilter)
+		public static Guid<IAsset> GetNxAmplitudeElementId(IProvider assetProvider, Guid<IAsset> measurementId, NXFilters nxFilter)
 		{
 			return GetNxElementId(assetProvider, measurementId, "nXAmplitude", nxFilter);
 		}
 
-		public static Guid GetNxPhaseElementId(IProvider assetProvider, Guid measurementId, NXFilters nxFilter)
+		public static Guid<IAsset> GetNxPhaseElementId(IProvider assetProvider, Guid<IAsset> measurementId, NXFilters nxFilter)
 		{
 			return GetNxElementId(assetProvider, measurementId, "nXPhase", nxFilter);
 		}
 
-		private static Guid GetNxElementId(IProvider assetProvider, Guid measurementId, string propertyType, NXFilters nxFilter)
+		private static Guid<IAsset> GetNxElementId(IProvider assetProvider, Guid<IAsset> measurementId, string propertyType, NXFilters nxFilter)
 		{
 			var time = assetProvider.GetServerTime();
 			//Get all attributes for point
 			var attributes = assetProvider.GetGuids(measurementId, NormevexAFElementType.Attribute)
 				.Where(meas => assetProvider.GetAttributeValue(meas, "Measurement Type", time).Coalesce(a => a.ToString(), string.Empty)
 					.Equals(propertyType, StringComparison.InvariantCultureIgnoreCase));
-			Guid guid;
+			Guid<IAsset> guid;
 
 			switch (nxFilter)
 			{
-				case NXFilters.TimeBase:
-				case NXFilters.OneX:
+				case NXFilters.Filter1X:
+				case NXFilters.Filter2X:
 					// For TimeBase and OneX, the attribute's nX is matched as invariant text
 					// against the filter's string form.
 					guid = attributes.FirstOrDefault(meas => (BaseFactory.GetNx(assetProvider, meas)).ToString(CultureInfo.InvariantCulture).Equals(nxFilter.ConvertToString(), StringComparison.InvariantCultureIgnoreCase));
 					break;
-				case NXFilters.isRotor:
+				case NXFilters.FilterNX:
 					// For isRotor, the first attribute whose nX is neither 1 nor 2 is taken. Any
 					// other filter yields Guid.Empty, meaning none was found.
 					guid = attributes.FirstOrDefault(meas => !BaseFactory.GetNx(assetProvider, meas).Equals(1)
 					                                         && !BaseFactory.GetNx(assetProvider, meas).Equals(2));
 					break;
 				default:
-					guid = Guid.Empty;
+					guid = Guid<IAsset>.Empty;
 					break;
 			}
 
 			return guid;
 		}
 
-		protected IEnumerable<Relationship> AddSpeedReferenceForDynamicPlots(Guid measurementId, Trace trace, bool isFiltered = false, bool hasMany = false)
+		protected IEnumerable<Relationship> AddSpeedReferenceForDynamicPlots(Guid<IAsset> measurementId, Trace trace, bool isFiltered = false, bool hasMany = false)
 		{
 			// Each speed reference becomes a constant relationship owned by the trace. A new list
 			// is assigned so that the trace's earlier relationship collection is not modified in
 			// place.
-			var speedRefs = GetSpeedReferenceRelationships(new List<Guid> { measurementId }, hasMany, isFiltered).ToList();
+			var speedRefs = GetSpeedReferenceRelationships(new List<Guid<IAsset>> { measurementId }, hasMany, isFiltered).ToList();
 			speedRefs.Each(s =>
 			{
 				s.RelationshipType = RelationshipTypes.Const;

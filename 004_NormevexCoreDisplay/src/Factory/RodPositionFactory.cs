@@ -2,6 +2,7 @@ using Autofac;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using Normevex.CoreDisplay.Plots;
 using System;
 using System.Collections.Generic;
@@ -95,8 +96,8 @@ namespace Normevex.CoreDisplay.Factory
             // If either id is Guid.Empty, this returns null, and the caller drops the null.
             if (horizontalChannelId != Guid.Empty && verticalChannelId != Guid.Empty)
             {
-                Location horizontalDirectionChannel = AssetProvider.GetElement(horizontalChannelId);
-                Location verticalDirectionChannel = AssetProvider.GetElement(verticalChannelId);
+                Location horizontalDirectionChannel = AssetProvider.GetElement((Guid<IAsset>)horizontalChannelId);
+                Location verticalDirectionChannel = AssetProvider.GetElement((Guid<IAsset>)verticalChannelId);
                 // Reuses an existing rod position plot for this cylinder from originalPlots where
                 // GetPlot finds one, so the display keeps its plot across refreshes.
                 Plot orbitPlot = GetPlot(originalPlots, PlotTypes.RodPosition, recipCylinder.AssetId, "");

@@ -5,6 +5,7 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.CoreDisplay.Plots;
 using Normevex.CoreDisplay.ViewModels;
@@ -66,7 +67,7 @@ namespace Normevex.CoreDisplay.Factory
             // The unboxing cast assumes the attribute holds a Guid. Any other stored type throws
             // InvalidCastException.
             var speedRefId = (Guid)speedReferenceAttr;
-            var speedRefLoc = AssetProvider.GetElement(speedRefId);
+            var speedRefLoc = AssetProvider.GetElement((Guid<IAsset>)speedRefId);
             if (speedRefLoc == null)
             {
                 return;
@@ -102,7 +103,7 @@ namespace Normevex.CoreDisplay.Factory
                 if (speedReferenceAttr.IsNotNull() && !speedReferenceAttr.Equals(Guid.Empty))
                 {
                     var speedRefId = (Guid) speedReferenceAttr;
-                    var speedRefLoc = AssetProvider.GetElement(speedRefId);
+                    var speedRefLoc = AssetProvider.GetElement((Guid<IAsset>)speedRefId);
                     if (speedRefLoc.IsNotNull())
                     {
                         primaryAndSpeedChannels.Add(speedRefLoc);

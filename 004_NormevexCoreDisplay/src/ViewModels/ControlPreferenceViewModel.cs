@@ -96,7 +96,7 @@ namespace Normevex.CoreDisplay.ViewModels
          EnableEditsAndUpdates = true;
          category = preferenceType;
 
-         where = WhereIsOfPreferenceType;
+         where = (controlPref, userNameId) => WhereIsOfPreferenceType(controlPref);
          Add = new DelegateCommand<string>(
             s => true, 
             s => {
@@ -108,7 +108,7 @@ namespace Normevex.CoreDisplay.ViewModels
 
                // Each press adds a new "TraceColor" preference under a fresh Guid, so repeated
                // presses add more entries and replace none.
-               store.Add(
+               Store.Add(
                   new ControlPreference {
                      Id = System.Guid.NewGuid(),
                      Name = "TraceColor",

@@ -927,6 +927,21 @@ namespace Normevex.Core.Domain
 		Asset,
 		DocumentFile,
 		UserDefinedData, // a user event (state) series on a trace
+		// The plot factories' relationships: a trace's own values (propagated from an asynchronous
+		// waveform), the measurement, computed source, channel, data or system a trace reads.
+		Descendent,
+		Propagation,
+		Measurement,
+		Computed,
+		XChannel,
+		YChannel,
+		ShaftCenterlineRelationship,
+		Nx,
+		Data,
+		System,
+		ReferencedBy,
+		TemplatedTraceAllCoordinates,
+		Const = Speed, // a dynamic plot's speed reference, as BaseFactory marks it
 	}
 
 	public enum RelayDataStatus
@@ -1010,6 +1025,7 @@ namespace Normevex.Core.Domain
         AlwaysOff,
         UserOff,
         NotApplicable,
+        LimitValuesFromAlertDanger, // an air gap limit drawn from the alert and danger values
     }
 
     /// <summary>
@@ -1044,6 +1060,12 @@ namespace Normevex.Core.Domain
         None,
         LowSpeedRecip,
         Unknown,
+        // The recip trace factories' subunits: a waveform over one crank cycle, a rod position in
+        // percent, a force trended from the waveforms, a value read from an asset attribute.
+        Cyclic,
+        Percent,
+        Trending,
+        AssetAttribute,
     }
 
 	public enum TagType

@@ -7,6 +7,8 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.CoreDisplay.Interfaces;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.Client.CMS.PlotFactory.Traces;
 
@@ -31,7 +33,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
             plotType = pt;
         }
 
-        public Guid DataConverter { get; set; }
+        public Guid<IDataConverter> DataConverter { get; set; }
         public bool ShowWhenConstantPressure { get; set; }
         public string TitlePostfixTextId { get; set; }
         public bool CylinderOnly { get; set; }
@@ -75,7 +77,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
             return ts;
         }
 
-        private Trace GetTrace(Location recipThrow, Tuple<Location, Guid, int, RecipChannelOptions> channelWaveformOrderHead,
+        private Trace GetTrace(Location recipThrow, Tuple<Location, Guid<IAsset>, int, RecipChannelOptions> channelWaveformOrderHead,
             ScaleType xScaleType)
         {
             // A null channel comes from a missing cylinder channel and stands for a
@@ -111,7 +113,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
                 {
                     //NOTE: all recip preferences are in the recip engineering unit, so trace the gauge pressure in accordance to the user's specified engineering unit
                     var scaleTypes =
-                        Container.Provider.GetPreferred(channelWaveformOrderHead.Item2) as IList<ScaleType>;
+                        Container.Provider.GetPreferred(channelWaveformOrderHead.Item2, "", PreferenceType.ScaleType) as IList<ScaleType>;
                     // The preferred scales come from the channel's synchronous waveform (Item2),
                     // and the first one for this plot type is used.
                     var userScaleType = scaleTypes.FirstOrDefault(x =>
@@ -125,8 +127,8 @@ namespace Normevex.CoreDisplay.Factory.Traces
                     }
                     // The asset attribute sub-unit and the recip converter replace the engineering
                     // unit default that CreateTrace sets.
-                    var trace = CreateTrace(channelWaveformOrderHead.Item1.AssetId, Guid.Empty,
-                        channelWaveformOrderHead.Item1, name, trs, userScaleType.UnitId, xScaleType);
+                    var trace = CreateTrace(recipThrow, channelWaveformOrderHead.Item1, Guid.Empty,
+                        name, trs, userScaleType.UnitId, xScaleType);
                     trace.SubUnit = SubUnits.AssetAttribute;
                     trace.Scale = Scale.CreateFromScaleType(userScaleType);
                     trace.ConverterTypeId = DataConverter;

@@ -22,9 +22,9 @@ namespace Normevex.CoreDisplay.Factory.Traces
         /// <param name="recipThrow">The recip throw.</param>
         /// <param name="includeMissingChannels">if set to <c>true</c> [include missing channels].</param>
         /// <returns></returns>
-        public static List<Tuple<Location, Guid, int, RecipChannelOptions>> GetWaveforms(this Location recipThrow, bool includeMissingChannels = false, bool cylinderOnly = false)
+        public static List<Tuple<Location, Guid<IAsset>, int, RecipChannelOptions>> GetWaveforms(this Location recipThrow, bool includeMissingChannels = false, bool cylinderOnly = false)
         {
-            var waveforms = new List<Tuple<Location, Guid, int, RecipChannelOptions>>();
+            var waveforms = new List<Tuple<Location, Guid<IAsset>, int, RecipChannelOptions>>();
             // Cylinders contribute their channel children; other children of the throw are heads
             // or cranks hung directly on it.
             foreach (var cylinderOrCrankOrHead in recipThrow.ChildLocations)
@@ -51,7 +51,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
             return waveforms;
         }
 
-        private static void AddWaveform(Location channel, int order,List<Tuple<Location, Guid, int, RecipChannelOptions>> waveforms, bool includeMissingChannels, bool isCylinder=true)
+        private static void AddWaveform(Location channel, int order,List<Tuple<Location, Guid<IAsset>, int, RecipChannelOptions>> waveforms, bool includeMissingChannels, bool isCylinder=true)
         {
             if (channel != null)
             {
@@ -59,7 +59,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
                 var recipOption = channel.Template.Contains("Head")
                     ? RecipChannelOptions.Head
                     : channel.Template.Contains("Crank") ? RecipChannelOptions.Crank : isCylinder ? RecipChannelOptions.Cylinder : RecipChannelOptions.GenericRecip;
-                Guid syncWaveForm = GetSyncWaveform(channel.AssetId);
+                var syncWaveForm = GetSyncWaveform(channel.AssetId);
                 // Channels with no synchronous waveform are left out entirely.
                 if (syncWaveForm == Guid.Empty)
                     return;
@@ -69,12 +69,12 @@ namespace Normevex.CoreDisplay.Factory.Traces
             {
                 // The placeholder has no channel or waveform, keeps the cylinder order and is
                 // marked as a head.
-                waveforms.Add(new Tuple<Location, Guid, int, RecipChannelOptions>(null, Guid.Empty, order, RecipChannelOptions.Head));
+                waveforms.Add(new Tuple<Location, Guid<IAsset>, int, RecipChannelOptions>(null, Guid<IAsset>.Empty, order, RecipChannelOptions.Head));
             }
         }
 
         public static List<Relationship> AppendWaveform(this List<Relationship> that,
-            Tuple<Location, Guid, int, RecipChannelOptions> channelWaveformOrder)
+            Tuple<Location, Guid<IAsset>, int, RecipChannelOptions> channelWaveformOrder)
         {
             // Head and crank channels link their raw waveform by order and side; others link the
             // timebase waveform only when selected.
@@ -258,7 +258,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
             return t;
         }
 
-        private static Guid GetSyncWaveform(Guid id)
+        public static Guid<IAsset> GetSyncWaveform(Guid id)
         {
             var ccc = Container.Provider as IProvider;
             var elements = ccc.GetGuids((Guid<IAsset>)id, NormevexAFElementType.Waveform);

@@ -99,6 +99,11 @@ namespace Normevex.Core.Domain.CMS
 		ChannelMarker,
 		DangerLimit,
 		AlertLimit,
+		// The factories' names, at the values their other copies write: an event frame drawn as
+		// points, a state bar, an interestingness trend.
+		NoLine = Scatter,
+		Step = State,
+		Dashed = Bar,
 	}
 
 	public enum NXFilters
