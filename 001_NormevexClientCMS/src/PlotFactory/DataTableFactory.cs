@@ -284,13 +284,13 @@ namespace Normevex.Client.CMS.PlotFactory
                     // number.
                     NXFilters filterPeriod = nMeasurementTypeInt switch
                                              {
-                                                 1f => NXFilters.NX,
-                                                 2f => NXFilters.NXX,
-                                                 _ => NXFilters.N
+                                                 1f => NXFilters.Filter1X,
+                                                 2f => NXFilters.Filter2X,
+                                                 _ => NXFilters.FilterNX
                                              };
                     // For N = 1 or 2 the trace name is the number itself, "1" or "2"; an nxphase
                     // measurement then gets "1Phase" or "2Phase".
-                    string filterPeriodName = filterPeriod == NXFilters.N ? "N" : nMeasurementTypeInt.ToString();
+                    string filterPeriodName = filterPeriod == NXFilters.FilterNX ? "N" : nMeasurementTypeInt.ToString();
 
                     // measurementType comes from an attribute cast to string and has no null
                     // check, so a measurement with N set but no "Measurement Type" throws here.
@@ -305,7 +305,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 else
                 {
                     var devicetype = dualBridgeTypeValue?.ToString();
-                    bool isDualBridgeNetModule = devicetype == Strings.MqttLicenseDeviceTypeBkvCollect;
+                    bool isDualBridgeNetModule = devicetype == "MqttLicenseDeviceTypeBkvCollect".Translate();
 
                     // Gap and bias measurements are only primary on a device whose type equals
                     // Strings.MqttLicenseDeviceTypeBkvCollect, and only if already flagged
@@ -344,7 +344,7 @@ namespace Normevex.Client.CMS.PlotFactory
                     // The trace just added is found by its asset id. Only the NX and scalar
                     // branches add traces, so with no trace for this element nothing is locked or
                     // linked to speed.
-                    Trace mainTrace = components.OfType<Trace>().FirstOrDefault(t => t.AssetId == elementId);
+                    Trace mainTrace = components.OfType<Trace>().FirstOrDefault(t => t.PointId == elementId);
 
                     if (mainTrace != null)
                     {
@@ -461,6 +461,23 @@ namespace Normevex.Client.CMS.PlotFactory
                                     });
             relationships.AddRange(relationshipsNormal);
             return relationships;
+        }
+
+        /// <summary>
+        /// An nX trace reads its measurement; on a compensated table it reads the point's nX
+        /// amplitude and phase for the filter instead, live and at slow roll.
+        /// </summary>
+        private void CreateNxTrace(PlotTypes plotType, uint plotFlags, Location location, List<Record> components, Container channel,
+                                   in Guid<IAsset> elementId, NXFilters filter, string name, int order)
+        {
+            var relationships = GetSimpleRelation(elementId, order, string.Empty);
+            if (plotFlags.HasFlag(PlotTypes.Filter) && plotType == PlotTypes.DataTable)
+            {
+                relationships = GetNxCompensationRelationships(GetNxAmplitudeElementId(AssetProvider, location.AssetId, filter),
+                                                               GetNxPhaseElementId(AssetProvider, location.AssetId, filter));
+            }
+
+            CreateTrace(plotType, name, elementId, location, components, channel, relationships);
         }
 
         private void

@@ -128,7 +128,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 result.Item2.Append(GetUserEventRelationship(in wf, true));
                 // Asynchronous events have already returned, so this is always Synchronous at this
                 // point and the discriminator never gets the " Async" suffix.
-                var m_WaveformType = isSyncWaveform == false ? WaveformSyncType.Old : WaveformSyncType.Synchronous;
+                var m_WaveformType = isSyncWaveform == false ? WaveformSyncType.Asynchronous : WaveformSyncType.Synchronous;
                 string discriminator = GetDescriptionDiscriminator(m_WaveformType, point.AssetId);
                 var datavalue = AssetProvider.GetElement(in wf);
 

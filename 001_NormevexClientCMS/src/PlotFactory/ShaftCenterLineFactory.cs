@@ -28,13 +28,13 @@ namespace Normevex.Client.CMS.PlotFactory
         public ShaftCenterLineFactory(IProvider assetProvider, IStore preferencesConfig, IStore locationStore, IActiveReferenceData references) 
             : base(preferencesConfig, assetProvider, locationStore, references)
         {
-            RelevantFlags = PlotFlags.ShaftCenterlinePlots;
+            RelevantFlags = (uint)PlotTypes.ShaftCenterline;
         }
 
         protected override IList<Plot> RetrievePlots(uint plotFlags, Location rootLocation, Location currentContext, FactoryLocations locations, IList<Plot> originalPlots)
         {
             // Always uses the shaft centerline flag itself rather than masking with plotFlags.
-            return GetOrCreateOrUpdate(PlotFlags.ShaftCenterlinePlots, _ => GetShaftCenterlinePlots(locations.Bearings.ToList(), locations.Points.ToList(), currentContext, originalPlots), originalPlots);
+            return GetOrCreateOrUpdate((uint)PlotTypes.ShaftCenterline, _ => GetShaftCenterlinePlots(locations.Bearings.ToList(), locations.Points.ToList(), currentContext, originalPlots), originalPlots);
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 TypeId = DataReference.HasManyValuesA,
                 RelationshipType = RelationshipTypes.XChannel,
                 Name = "oner",
-                ChildSource = ChannelSourceTypes.ScaledData
+                ChildSource = DataReference.ChildSourceScaledData
             };
             var timingTWO = new Relationship
             {
@@ -122,7 +122,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 TypeId = DataReference.HasManyValuesB,
                 RelationshipType = RelationshipTypes.YChannel,
                 Name = "twor",
-                ChildSource = ChannelSourceTypes.ScaledData,
+                ChildSource = DataReference.ChildSourceScaledData,
             };
 
             var reference = new Relationship
@@ -132,7 +132,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 TypeId = DataReference.HasAmplitudeA,
                 RelationshipType = RelationshipTypes.XChannel,
                 Name = "GapReferenceA",
-                ChildSource = ChannelSourceTypes.ScaledData,
+                ChildSource = DataReference.ChildSourceScaledData,
                 Order = 4
             };
             var reference2 = new Relationship
@@ -142,7 +142,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 TypeId = DataReference.HasAmplitudeB,
                 RelationshipType = RelationshipTypes.YChannel,
                 Name = "GapReferenceB",
-                ChildSource = ChannelSourceTypes.ScaledData,
+                ChildSource = DataReference.ChildSourceScaledData,
                 Order = 4
             };
 

@@ -10,6 +10,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.Client.CMS.Extensions;
+using Normevex.CoreDisplay.Extensions;
 using Normevex.Client.CMS.Services;
 using System.Collections.ObjectModel;
 using Normevex.CoreDisplay.Interfaces;
@@ -214,7 +215,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 wantSync,
                 TimeSources.Raw,
                 "SpectrumTrace",
-                new ViewModels.Palette());
+                new Normevex.CoreDisplay.ViewModels.Palette());
 
             newTrace.ContainerId = newContainer.Id;
             newContainer.Traces.Add(newTrace);
@@ -410,7 +411,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 yCatPath.XScaleUnitId = xScaleType.UnitId;
             }
 
-            AddSpeedReferenceForDynamicPlots(wf1, yCatPath, false, is3D: containerType.Is3DPlot(), source);
+            AddSpeedReferenceForDynamicPlots(wf1, yCatPath, false, containerType.Is3DPlot(), source);
 
             return yCatPath;
         }
@@ -454,7 +455,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 return !types.HasFlag(PlotTypes.AsynchronousSpectral);
             }
 
-            var pref = All.AllStores[Stores.Preference].All(new SpectrumPreference()).FirstOrDefaultRecord();
+            var pref = All.AllStores[Stores.Preference].All(new SpectrumPreference()).FirstOrDefault() ?? new SpectrumPreference();
 
             return pref.OrderOfRunningSpeed;
         }
@@ -664,7 +665,7 @@ namespace Normevex.Client.CMS.PlotFactory
             // plotType does not pick the converter family.
             var converterTypeId = FindConverterType(containerType, isCompensated, isWaveformIntegrated);
 
-            var yCatPath = CreateTrace(point.AssetId, container.Id, point, new ViewModels.Palette(), "SpectrumTrace", references, scale, true);
+            var yCatPath = CreateTrace(point.AssetId, container.Id, point, new Normevex.CoreDisplay.ViewModels.Palette(), "SpectrumTrace", references, scale, true);
             yCatPath.TraceTitle = catPath.Name;
             yCatPath.SupportsNoData = false;
             yCatPath.XPath = "Frequency";
@@ -677,7 +678,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 yCatPath.XScaleUnitId = xScaleType.UnitId;
             }
 
-            var speedReference = AddSpeedReferenceForDynamicPlots(wf, yCatPath, false, is3D: plotType.Is3DPlot());
+            var speedReference = AddSpeedReferenceForDynamicPlots(wf, yCatPath, false, plotType.Is3DPlot());
 
             // A cascade spectrum without a speed reference cannot be laid out, so no plot is
             // returned.

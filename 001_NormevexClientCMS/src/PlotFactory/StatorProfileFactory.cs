@@ -182,7 +182,7 @@ namespace Normevex.Client.CMS.PlotFactory
             trace.ConverterTypeId = DataConverterReference.StatorProfileType;
             trace.SubUnitId = GetFillHeaderSubunit(scType);
             // No connecting line is drawn; the profile is shown by the converter's rendering only.
-            trace.LineStyle = (int)ESLineStyle.None;
+            trace.LineStyle = (int)LineStyle.NoLine;
             plot.PlotComponents.Add(container);
             plot.Containers.Add(container);
             plot.PlotComponents.Add(trace);

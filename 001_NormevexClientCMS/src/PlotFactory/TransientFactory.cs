@@ -33,7 +33,7 @@ namespace Normevex.Client.CMS.PlotFactory
         }
 
         public TransientFactory(IProvider assetProvider, IStore preferenceStore, IStore locationStore, IActiveReferenceData references)
-            : base(preferenceStore: preferenceStore, assetProvider: assetProvider, locationStore: locationStore, references: references)
+            : base(preferenceStore: preferenceStore, provider: assetProvider, locationStore: locationStore, references: references)
         {
             // Defaults to 50.
             MaximumPoints = 50;

@@ -83,8 +83,8 @@ namespace Normevex.Client.CMS.PlotFactory.Traces
                 // exponent. A missing exponent becomes 0, so the note reads "0.00".
                 var isentropicExponent = aChannel.Name == Container.Provider.GetAttribute(new Guid<IAsset>(throwRel.ChildId), "CrankChannelProperty").StringValue
                     || aChannel.AssetId.ToString() == Container.Provider.GetAttribute(new Guid<IAsset>(throwRel.ChildId), "CrankChannelProperty").StringValue
-                     ? (float)(Container.Provider.GetAttributeValue<float?>(new Guid<IAsset>(throwRel.ChildId), "CrankIsentropicExponentProperty") ?? 0f)
-                     : (float)(Container.Provider.GetAttributeValue<float?>(new Guid<IAsset>(throwRel.ChildId), "HeadIsentropicExponentProperty") ?? 0f);
+                     ? (float)(Container.Provider.GetAttributeValueOrDefault<float?>(new Guid<IAsset>(throwRel.ChildId), "CrankIsentropicExponentProperty") ?? 0f)
+                     : (float)(Container.Provider.GetAttributeValueOrDefault<float?>(new Guid<IAsset>(throwRel.ChildId), "HeadIsentropicExponentProperty") ?? 0f);
                 // This uses two decimals, so 1.2345 shows as "1.23".
                 retval.Note = isentropicExponent.ToString(IsentropicStringFormat);
             }

@@ -7,6 +7,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Model;
 using Normevex.Core.Interfaces;
 using Normevex.Client.CMS.DataConverters;
+using Normevex.CoreDisplay.Factory.Traces;
 
 namespace Normevex.Client.CMS.PlotFactory.Traces
 {

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain;
 using Normevex.Core.Extensions;
+using Normevex.CoreDisplay.Factory.Traces;
 
 namespace Normevex.Client.CMS.PlotFactory.Traces
 {

@@ -1066,6 +1066,7 @@ namespace Normevex.Core.Domain
         Percent,
         Trending,
         AssetAttribute,
+        Hertz, // a frequency marker
     }
 
 	public enum TagType
@@ -1146,6 +1147,7 @@ namespace Normevex.Core.Domain
 		TaggedShotStartTimeItem,
 		TaggedShotEndTimeItem,
 		Plot, // the plots' time service id ("Plot Time")
+		Computed = SlowRoll, // the computed compensation reference, at the slow-roll order the data table's compensation uses
 	}
 	
 	public enum TowardsTransducerVoltageChange

@@ -29,6 +29,30 @@ namespace Normevex.Core.Extensions
         }
 
         /// <summary>
+        /// Every element below the asset, depth first; the asset itself is not among them.
+        /// </summary>
+        public static IList<Location> GetElements(this IProvider provider, in Guid<IAsset> rootAssetId)
+        {
+            var result = new List<Location>();
+            var root = provider.GetElement(rootAssetId);
+            if (root != null)
+            {
+                AddDescendants(provider, root, result);
+            }
+
+            return result;
+        }
+
+        private static void AddDescendants(IProvider provider, Location parent, IList<Location> result)
+        {
+            foreach (var child in provider.GetChildren(parent) ?? new List<Location>())
+            {
+                result.Add(child);
+                AddDescendants(provider, child, result);
+            }
+        }
+
+        /// <summary>
         /// Every machine element in the provider's asset tree.
         /// </summary>
         public static IList<Location> GetMachineLocations(this IProvider provider)

@@ -24,7 +24,8 @@ namespace Normevex.Core.Domain.CMS
 
 	public enum ConnectionType 
 	{
-		OSIPI, CMSFILE, REMOTE, NONE
+		OSIPI, CMSFILE, REMOTE, NONE,
+		HistorianCPM, // a historian whose spectra read in CPM
 	}
 
 	[Flags]
