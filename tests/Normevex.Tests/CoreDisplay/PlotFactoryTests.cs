@@ -152,6 +152,16 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void SpectrumXScaleIsTheCascadeBeforeTheWaterfallInOrdersWhenSynchronous()
+        {
+            // The kinds the module registers its three spectrum factories under.
+            Assert.Equal(ScaleType.SpectrumOrdersId, SpectrumFactory.GetXScaleTypeId(true, PlotTypes.Frequency_Spectrum | PlotTypes.Compensated));
+            Assert.Equal(ScaleType.SpectrumFrequencyId, SpectrumFactory.GetXScaleTypeId(false, PlotTypes.Frequency_Spectrum));
+            Assert.Equal(ScaleType.WaterfallFrequencyId, SpectrumFactory.GetXScaleTypeId(false, PlotTypes.Frequency_Waterfall | PlotTypes.Integrated));
+            Assert.Equal(ScaleType.CascadeOrdersId, SpectrumFactory.GetXScaleTypeId(true, PlotTypes.Frequency_Surface | PlotTypes.Frequency_Waterfall));
+        }
+
+        [Fact]
         public void PlotsAreOrderedByContainerKindThenDescriptionAndPlacedInTwoUnitCells()
         {
             // The plot kinds share their values with the page containers: a data table sorts as a
