@@ -32,7 +32,7 @@ namespace Normevex.CoreDisplay.Factory
 
         public BargraphFactory(IStore locationStore, IProvider provider, IStore preferences) : base(preferences, provider, locationStore, null)
         {
-            RelevantFlags = (uint)PlotTypes.Bargraph;
+            RelevantFlags = unchecked((uint)PlotTypes.Bargraph);
         }
 
         protected override IList<Plot> RetrievePlots(uint plot_flags, Location rootLocation, Location currentContext, FactoryLocations locations, IList<Plot> origPlots)
@@ -51,15 +51,15 @@ namespace Normevex.CoreDisplay.Factory
         
         private void BuildBargraphs(uint plot_flags, Location context, IList<Plot> plots)
         {
-            var assets = asset_provider.GetGuids(context.AssetId, NormevexAFElementType.Measurement);
+            var assets = AssetProvider.GetGuids(context.AssetId, NormevexAFElementType.Measurement);
             // Each measurement under the asset becomes its own plot, in the order
             // SortedMeasurements returns.
-            var sorted_guids = SortedMeasurements(assets.Cast<Guid>().ToList());
+            var sorted_guids = SortedMeasurements(assets.ToList());
             foreach (var measurement in sorted_guids)
             {
                 // The container takes the measurement's Name attribute at server time. The trace
                 // title comes from GetName instead.
-                var name = Convert.ToString(asset_provider.GetAttributeValue(measurement, "Name", asset_provider.GetServerTime()));
+                var name = Convert.ToString(AssetProvider.GetAttributeValue(measurement, "Name", AssetProvider.GetServerTime()));
 
                 Plot bar_plot = new Plot(PlotTypes.Bargraph)
                 {
@@ -82,7 +82,7 @@ namespace Normevex.CoreDisplay.Factory
             }
         }
 
-        private IList<Record> CreateMeasurement(Guid measurement, uint types, Container meas_container)
+        private IList<Record> CreateMeasurement(Guid<IAsset> measurement, uint types, Container meas_container)
         {
             var components = new List<Record>();
 
@@ -95,7 +95,7 @@ namespace Normevex.CoreDisplay.Factory
             return components;
         }
 
-        private void CreateTraces(Guid meas_id, List<Record> components, Container meas_container, uint types, string name, int order = 0, string child_source = "")
+        private void CreateTraces(Guid<IAsset> meas_id, List<Record> components, Container meas_container, uint types, string name, int order = 0, string child_source = "")
         {
             List<Relationship> relationships = new List<Relationship>
             {
@@ -124,7 +124,7 @@ namespace Normevex.CoreDisplay.Factory
             // graphs.
             trace.SupportsNoData = false;
             trace.Active = true;
-            trace.Converters = list;
+            trace.ConverterTypeId = DataConverterReference.TraceType;
 
             // The setpoint traces are added before the measurement trace, so the measurement trace
             // comes last in Traces.
@@ -133,30 +133,68 @@ namespace Normevex.CoreDisplay.Factory
             components.Append(trace).Append(relationships);
         }
 
-        private void SetBargraphProperties(Container meas_container, Trace trace, Guid meas_id)
+        /// <summary>
+        /// The primary measurement first, then the others by name.
+        /// </summary>
+        private IList<Guid<IAsset>> SortedMeasurements(List<Guid<IAsset>> measurements)
+        {
+            var now = AssetProvider.GetServerTime();
+            return measurements.OrderByDescending(m => Convert.ToBoolean(AssetProvider.GetAttributeValue(m, "Is Primary", now)))
+                               .ThenBy(m => AssetProvider.GetName(m))
+                               .ToList();
+        }
+
+        /// <summary>
+        /// One limit line for each alert and danger setpoint the measurement has, read from that
+        /// setpoint attribute.
+        /// </summary>
+        private IEnumerable<Trace> CreateSetpointTraces(Guid<IAsset> meas_id, Container meas_container, List<Relationship> relationships)
+        {
+            var scale = GetScale(relationships.First());
+            foreach (var setpoint in new[] { "Alert Over", "Alert Under", "Danger Over", "Danger Under" })
+            {
+                if (AssetProvider.GetAttributeValue(meas_id, setpoint, AssetProvider.GetServerTime()) == null)
+                {
+                    continue;
+                }
+
+                var relationship = relationships.First().Clone();
+                relationship.Id = Guid.NewGuid();
+                relationship.Name = setpoint;
+                relationship.ChildSource = setpoint;
+                var trace = CreateTrace(meas_id, meas_container.Id, setpoint, new List<Relationship> { relationship }, scale.Item2, scale.Item1);
+                trace.LineStyle = (int)(setpoint.StartsWith("Alert") ? LineStyle.AlertLimit : LineStyle.DangerLimit);
+                trace.SupportsNoData = false;
+                trace.ConverterTypeId = DataConverterReference.TraceType;
+                yield return trace;
+            }
+        }
+
+        private void SetBargraphProperties(Container meas_container, Trace trace, Guid<IAsset> meas_id)
         {
             SetFullScale(trace, meas_id);
             // set bar graph min max values
         }
 
-        private void SetFullScale(Trace trace, Guid meas_id)
+        private void SetFullScale(Trace trace, Guid<IAsset> meas_id)
         {
             // A missing attribute falls back to 0. The cast requires the stored value to be a
             // boxed float.
-            trace.AmplitudeMaximum = (float)(asset_provider.GetAttributeValue(meas_id, "Maximum", asset_provider.GetServerTime()) ?? 0.0f);
-            trace.AmplitudeMinimum = (float)(asset_provider.GetAttributeValue(meas_id, "Minimum", asset_provider.GetServerTime()) ?? 0.0f);
+            trace.AmplitudeMaximum = (float)(AssetProvider.GetAttributeValue(meas_id, "Maximum", AssetProvider.GetServerTime()) ?? 0.0f);
+            trace.AmplitudeMinimum = (float)(AssetProvider.GetAttributeValue(meas_id, "Minimum", AssetProvider.GetServerTime()) ?? 0.0f);
         }
 
         protected Tuple<Guid, SubUnits> GetScale(Relationship relationship)
         {
             // Both attributes are cast without checks, so a missing or differently typed value
             // throws here.
-            var unit = (Unit)asset_provider.GetAttributeValue(relationship.ChildId, "Unit", asset_provider.GetServerTime());
-            SubUnits subUnits = (SubUnits)asset_provider.GetAttributeValue(relationship.ChildId, "Subunit", asset_provider.GetServerTime());
+            var childId = Guid<IAsset>.FromRaw(relationship.ChildId);
+            var unit = (Unit)AssetProvider.GetAttributeValue(childId, "Unit", AssetProvider.GetServerTime());
+            SubUnits subUnits = (SubUnits)AssetProvider.GetAttributeValue(childId, "Subunit", AssetProvider.GetServerTime());
             return Tuple.Create(unit.Id, subUnits);
         }
 
-        public Trace CreateTrace(Guid meas_id, Guid container_id, string nameId, List<Relationship> relationships, SubUnits subunit, Guid unit)
+        public Trace CreateTrace(Guid<IAsset> meas_id, Guid container_id, string nameId, List<Relationship> relationships, SubUnits subunit, Guid unit)
         {
             var trace_id = Guid.NewGuid();
 
@@ -167,8 +205,8 @@ namespace Normevex.CoreDisplay.Factory
             {
                 Id = trace_id,
                 ContainerId = container_id,
-                TraceTitle = asset_provider.GetName(meas_id),
-                Description = asset_provider.GetDescription(meas_id),
+                TraceTitle = AssetProvider.GetName(meas_id),
+                Description = GetDescription(meas_id),
                 XPath = "DateTime",
                 PointId = meas_id,
                 NameId = nameId,
@@ -178,8 +216,7 @@ namespace Normevex.CoreDisplay.Factory
                 UnitId = unit,
                 YPath = "Double",
                 SupportsNoData = true,
-                IsReversed = false,
-                UseVirtualMemory = false
+                IsReversed = false
             };
 
             return trace;
