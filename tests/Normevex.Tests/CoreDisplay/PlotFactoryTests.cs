@@ -152,6 +152,18 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void ATraceColourIsAddedUnderTheFirstCategoryOfThePlotPreferences()
+        {
+            var preferences = new ControlPreferenceViewModel(stores[Stores.ControlPreference], ControlPreferenceViewModel.Plots, "Plot | Trend");
+            preferences.Add.Execute(null);
+            preferences.Add.Execute(null);
+
+            var added = stores[Stores.ControlPreference].All(new ControlPreference()).ToList();
+            Assert.Equal(2, added.Select(p => p.Id).Distinct().Count());
+            Assert.All(added, p => Assert.Equal(("TraceColor", "Plot"), (p.Name, p.PreferenceType)));
+        }
+
+        [Fact]
         public void SpectrumXScaleIsTheCascadeBeforeTheWaterfallInOrdersWhenSynchronous()
         {
             // The kinds the module registers its three spectrum factories under.
