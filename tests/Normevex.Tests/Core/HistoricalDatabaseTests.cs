@@ -53,6 +53,12 @@ namespace Normevex.Tests.Core
             return new FastTrendData(id, values.Select((v, i) => new NormevexValue(Start.AddSeconds(firstSecond + i * step), v, (uint)DataStatus.Valid)).ToList());
         }
 
+        /// <summary>
+        /// Writes two minutes of trend data and opens a reader on them. The reader's file map holds
+        /// the lower-cased paths of the files it finds (the program runs on Windows, whose file
+        /// system ignores case), so each written file is also given its lower-cased path, as such a
+        /// file system would resolve it.
+        /// </summary>
         private IBufferedDataRetrieval Written(string database)
         {
             var writer = NewWriter();
@@ -63,12 +69,22 @@ namespace Normevex.Tests.Core
                 new Range<DateTime>(Start.AddSeconds(60), Start.AddSeconds(100)), string.Empty);
             ((CMSHistoricalDatabaseWriter)writer).CloseWriter();
 
+            foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+            {
+                var lowerCased = file.ToLower();
+                Directory.CreateDirectory(Path.GetDirectoryName(lowerCased));
+                if (!File.Exists(lowerCased))
+                {
+                    File.Copy(file, lowerCased);
+                }
+            }
+
             var reader = NewReader();
             reader.Initialize(database, "rack1");
             return reader;
         }
 
-        [Fact(Skip = "Does not run on a case-sensitive file system: the reader's file map (CategorizeDatabase) holds the lower-cased paths of the files the writer names in upper case (FTC), and Mono 6.8 no longer maps cases (MONO_IOMAP), so the reader opens no file and returns nothing.")]
+        [Fact]
         public void TrendDataWrittenToTheDatabaseIsReadBackForTheAskedIdAndRange()
         {
             var reader = Written(Path.Combine(folder, "site.db"));
