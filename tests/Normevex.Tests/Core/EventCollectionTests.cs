@@ -25,9 +25,9 @@ namespace Normevex.Tests.Core
 {
     /// <summary>
     /// Event collection as DeviceModule wires it (the rack connection gets the event collection
-    /// service of EventModule): against the simulator, which answers no system, alarm or
-    /// acknowledgement requests, a collection cycle stores no event and reports the unacknowledged
-    /// counts recounted from the events already in the store.
+    /// service of EventModule): the simulator, with the module's random events on, keeps a
+    /// measurement going into and out of danger as alarm events, and a collection cycle stores
+    /// them and recounts the unacknowledged ones.
     /// </summary>
     public class EventCollectionTests : IDisposable
     {
@@ -67,23 +67,30 @@ namespace Normevex.Tests.Core
             public ObservableCollection<Relay> Relays { get; set; }
             public bool IsConfigurationLoaded { get => true; set { } }
             public Channel GetCorrespondingChannel(Guid source) => null;
-            public Record GetRecord(Guid id) => null;
+            public Record Known { get; set; }
+            public Record GetRecord(Guid id) => Known?.Id == id ? Known : null;
             public void UpdateData(IEnumerable<Data> data_set) { }
         }
 
+        /// <summary>
+        /// Connecting (SetActiveDevice) stores the rack's configuration through a WPF markup
+        /// extension that does not load under Mono, so the simulator is started as the rack
+        /// connection starts it on connect.
+        /// </summary>
         [Fact]
-        public void TheSimulatorOffersNoEventsSoOnlyTheStoredOnesAreCounted()
+        public void DangerValuesOfTheSimulatorAreCollectedAsAlarmEvents()
         {
             Directory.CreateDirectory(folder);
             var builder = new ContainerBuilder();
-            DeviceDiscoveryTests.RegisterStores(builder, folder, DeviceStores, new EventView());
+            DeviceDiscoveryTests.RegisterStores(builder, folder, DeviceStores, new EventView(), new Measurement());
             var selector = new ConnectedSelector();
+            var config = new LoadedConfig();
             builder.RegisterInstance<IDeviceSelector>(selector);
-            builder.RegisterInstance<IActiveDisplayConfig>(new LoadedConfig());
+            builder.RegisterInstance<IActiveDisplayConfig>(config);
             builder.Register(c => new CacheService(() => null)).As<ICacheService>().SingleInstance();
             builder.Register(c => new Poller(100, "Middle")).Named<IPoller>("Middle").As<IPoller>().SingleInstance();
             builder.RegisterModule(new EventModule());
-            builder.RegisterModule(new DeviceModule(true, false));
+            builder.RegisterModule(new DeviceModule(true, false) { SimulateRandomEvents = true });
             using (var container = builder.Build())
             {
                 container.Resolve<IEnumerable<IStore>>().Each(s => ((Store)s).Start());
@@ -92,31 +99,41 @@ namespace Normevex.Tests.Core
 
                 var devices = container.ResolveKeyed<IStore>(Stores.InMemory);
                 var simulator = DeviceDiscoveryTests.WaitFor(() => devices.All(new Device()).FirstOrDefault(d => d.ConnectionType == ConnectionType.Simulator));
-                var sam = new Module { Id = Guid.NewGuid(), Name = "SAM", SlotNumber = 1 };
-                Assert.True(service.ActivateSimulator(DeviceDiscoveryTests.WriteRackFile(folder, sam)));
+                var speed = new Measurement { Id = Guid.NewGuid(), Name = "Speed", Minimum = 0, Maximum = 10 };
+                config.Known = speed;
+                Assert.True(service.ActivateSimulator(DeviceDiscoveryTests.WriteRackFile(folder, speed)));
+                container.Resolve<SimulatorProtocol>().Start();
                 simulator.Service = service;
                 simulator.Status = CommunicationStatus.Connected;
                 selector.ActiveDevice = simulator;
                 DeviceSelector.Selector = selector;
-
-                // One unacknowledged alarm was collected earlier; the cache still shows other counts.
-                var events = container.ResolveKeyed<IStore>(Stores.Event);
-                events.AddMany(new[] { new EventView { Id = Guid.NewGuid(), SequenceNumber = 7, EventType = Resource.AlarmEvents, Source = sam.Id } });
                 var cache = container.Resolve<ICacheService>();
                 cache.Set(EventCollectionService.UnacknowledgedAlarmEvents, 5);
-                cache.Set(EventCollectionService.UnacknowledgedSystemEvents, 5);
+
+                // The values are read until one goes into danger and a later one comes out of it.
+                Func<bool> danger = () => (((Data)simulator.Get(Resource.CurrentData).Single()).Status & (uint)DataStatus.DataStatusChannelDanger) != 0;
+                for (var polls = 0; polls < 5000 && !danger(); polls++)
+                {
+                }
+                for (var polls = 0; polls < 100 && danger(); polls++)
+                {
+                }
 
                 // The event poller runs every 7 s.
+                var events = container.ResolveKeyed<IStore>(Stores.Event);
                 var deadline = DateTime.UtcNow.AddSeconds(20);
-                while ((int)cache.Get(EventCollectionService.UnacknowledgedSystemEvents) != 0 && DateTime.UtcNow < deadline)
+                while ((int)cache.Get(EventCollectionService.UnacknowledgedAlarmEvents) != 2 && DateTime.UtcNow < deadline)
                 {
                     Thread.Sleep(100);
                 }
 
-                Assert.Empty(simulator.Get(Resource.AlarmEvents, new List<Record> { EventCollectionService.RequestEvent(EventCollectionService.REQUEST_LATEST_SEQUENCE) }));
-                Assert.Equal(1, cache.Get(EventCollectionService.UnacknowledgedAlarmEvents));
+                var stored = events.All(new EventView()).OrderBy(e => e.SequenceNumber).ToList();
+                Assert.Equal(new uint[] { 1, 2 }, stored.Select(e => e.SequenceNumber));
+                Assert.All(stored, e => Assert.Equal((EventType.Danger, speed.Id, Resource.AlarmEvents, false), (e.Event, e.Source, e.EventType, e.Acknowledged)));
+                Assert.Equal(new[] { (Direction.In, EventSeverity.Danger), (Direction.Out, EventSeverity.Information) }, stored.Select(e => (e.EventDirection, e.Severity)));
                 Assert.Equal(0, cache.Get(EventCollectionService.UnacknowledgedSystemEvents));
-                Assert.Equal(new uint[] { 7 }, events.All(new EventView()).Select(e => e.SequenceNumber));
+                var latest = simulator.Get(Resource.AlarmEvents, new List<Record> { EventCollectionService.RequestEvent(EventCollectionService.REQUEST_LATEST_SEQUENCE) });
+                Assert.Equal(2u, ((Event)latest.Single()).SequenceNumber);
             }
         }
     }

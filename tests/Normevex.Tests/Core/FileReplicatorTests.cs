@@ -122,11 +122,8 @@ namespace Normevex.Tests.Core
         }
 
         /// <summary>
-        /// The replicator dials the fixed device port: where something else holds it the test
-        /// cannot stand in for the rack and is skipped. It is also skipped in the whole suite: it
-        /// passes alone and with the Core tests, but after the Client or Collector tests in the same
-        /// process the replicator stays in Configuring (cause not found yet); run it with
-        /// --filter FullyQualifiedName~FileReplicatorTests and NVX_REPLICATOR=1.
+        /// The replicator dials the fixed device port (no setting names it): where something else
+        /// holds it the test cannot stand in for the rack and is skipped.
         /// </summary>
         private sealed class DevicePortFreeFactAttribute : FactAttribute
         {
@@ -141,10 +138,6 @@ namespace Normevex.Tests.Core
                 catch (SocketException)
                 {
                     Skip = "127.0.0.1:" + DeviceFactory.DefaultPort + " (the fixed device port) is in use";
-                }
-                if (Environment.GetEnvironmentVariable("NVX_REPLICATOR") != "1")
-                {
-                    Skip = "Hangs in Configuring after the Client or Collector tests in one process; set NVX_REPLICATOR=1 to run it";
                 }
             }
         }

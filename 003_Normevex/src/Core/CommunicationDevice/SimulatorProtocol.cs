@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Events;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
@@ -13,7 +14,8 @@ namespace Normevex.Core.CommunicationDevice
     /// <summary>
     /// Stands in for a rack: a configuration file (.set or .config) is loaded into the simulator
     /// store, and requests are answered from it. Between Start and Stop the measurements get
-    /// simulated values and the channels simulated waveforms.
+    /// simulated values and the channels simulated waveforms; a measurement going into or out of
+    /// danger is kept as an alarm event, which the event collection asks for.
     /// </summary>
     public class SimulatorProtocol : ISurrogateProtocol
     {
@@ -21,6 +23,8 @@ namespace Normevex.Core.CommunicationDevice
         private readonly IStore store;
         private bool running;
         private DateTime lastWaveforms = DateTime.MinValue;
+        private readonly List<Event> alarmEvents = new List<Event>();
+        private readonly HashSet<Guid> inDanger = new HashSet<Guid>();
 
         public SimulatorProtocol(IStore store, Device device)
         {
@@ -38,7 +42,7 @@ namespace Normevex.Core.CommunicationDevice
 
         /// <summary>
         /// Now and then a simulated value goes above its measurement's maximum with the danger
-        /// status.
+        /// status, which raises an alarm event.
         /// </summary>
         public bool DoRandomEvents { get; set; }
 
@@ -110,6 +114,8 @@ namespace Normevex.Core.CommunicationDevice
                     return running ? CurrentData() : new MemoryStream();
                 case Resource.CurrentWaveformData:
                     return running ? CurrentWaveforms() : new MemoryStream();
+                case Resource.AlarmEvents:
+                    return AlarmEvents((record?.FirstOrDefault() as Event)?.SequenceNumber ?? 0);
                 default:
                     return new MemoryStream();
             }
@@ -167,8 +173,37 @@ namespace Normevex.Core.CommunicationDevice
                     data.Status |= (uint)DataStatus.DataStatusChannelDanger;
                 }
 
+                AlarmEvent(m.Id, now, (data.Status & (uint)DataStatus.DataStatusChannelDanger) != 0);
                 return data;
             }).ToStream();
+        }
+
+        /// <summary>
+        /// A measurement going into danger, or back out of it, is kept as an alarm event with the
+        /// next sequence number.
+        /// </summary>
+        private void AlarmEvent(Guid source, DateTime time, bool danger)
+        {
+            lock (alarmEvents)
+            {
+                if (danger ? inDanger.Add(source) : inDanger.Remove(source))
+                {
+                    alarmEvents.Add(new Event { Id = Guid.NewGuid(), SequenceNumber = (uint)alarmEvents.Count + 1, TimeStamp = time, EventType = EventType.Danger, EventDirection = danger ? Direction.In : Direction.Out, Source = source });
+                }
+            }
+        }
+
+        /// <summary>
+        /// The alarm events from the asked sequence number on, or only the newest one when the
+        /// latest is asked for.
+        /// </summary>
+        private Stream AlarmEvents(uint from)
+        {
+            lock (alarmEvents)
+            {
+                var events = from == EventCollectionService.REQUEST_LATEST_SEQUENCE ? alarmEvents.Skip(alarmEvents.Count - 1) : alarmEvents.Where(e => e.SequenceNumber >= from);
+                return events.ToList<Record>().ToStream();
+            }
         }
 
         /// <summary>
