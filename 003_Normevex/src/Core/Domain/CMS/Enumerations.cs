@@ -24,7 +24,7 @@ namespace Normevex.Core.Domain.CMS
 
 	public enum ConnectionType 
 	{
-		OSIPI, CMSFILE, REMOTE, NONE
+		OSIPI, CMSFILE, REMOTE, NONE, XMLSDKFull
 	}
 
 	[Flags]
@@ -187,5 +187,103 @@ namespace Normevex.Core.Domain.CMS
 		CompressorMap    = 536870912,
 		RotorProfile = 1048576,
 		StatorProfile =  1073741824,
+		// Bit 0 and bit 31 were free: the overlay flag and the bar graph take them.
+		Overlay = 1,
+		Bargraph = int.MinValue,
+		/// <summary>
+		/// The state-data flags take no bit: clearing them (BaseFactory) leaves the plot kinds alone.
+		/// </summary>
+		StickyStateData = NoPlot,
+		FixedStateData = NoPlot,
+
+		// Names the factories, screens and pages use for the kinds above take the value of the kind
+		// they name (new values go above these).
+		Timebase = Time,
+		TimeDomain = Time,
+		RawSignalLines = Time,
+		RodPositionScalar = Time,
+		Graph = Trend,
+		LineGraph = Trend,
+		TorsionalTrend = Trend,
+		OrbitTimebase = OrbitTimeBase,
+		Airgap = AirGap,
+		Compensate = Compensated,
+		IsCompensated = Compensated,
+		Filter = Filtered,
+		NXProcessedData = Filtered,
+		Integrate = Integrated,
+		Zoom = Magnified,
+		ZoomTimeline = Magnified,
+		ValueData = Timeline,
+		ValueAndDurationInIntervals = Timeline,
+		Table = DataTable,
+		SummaryPlot = DataTable,
+		DataTableAsset = ReferenceDataTable,
+		FullSpectrum = Full,
+		FullTimeBase = Full,
+		OrbitPhaseTrigger = Full,
+		Frequency_Spectrum = Spectrum,
+		CascadeSpectral = Cascade,
+		CascadeContainer = Cascade,
+		Frequency_Surface = Cascade,
+		WaterfallSpectral = Waterfall,
+		WaterfallContainer = Waterfall,
+		Frequency_Waterfall = Waterfall,
+		AsynchronousSpectral = Asynchronous,
+		Vector = Polar,
+		PolarGraph = Polar,
+		CartesianPolarGraph = Bode,
+		Gauge = Bargraph,
+		XyPlot = CompressorMap,
+		XYPlot = CompressorMap,
+		XyGraph = CompressorMap,
+		ReferenceSpectrums = References,
+		EventFrame = AlarmEvents,
+		EventFrameWithSpeed = SystemEvents,
+		MotorDataComparison = Interestingness,
+		Recip = RecipCrankAngle,
+		CrankAngle = RecipCrankAngle,
+		RBVA = RecipCrankAngle,
+		Recip_Waveform = RecipCrankAngle,
+		Recip_Integrity_Waveform = RecipCrankAngle,
+		RecipThrowWaveform = RecipCrankAngle,
+		DisplacedVolume = RecipDisplacedVolume,
+		RecipThrowWaveformPv = RecipDisplacedVolume,
+		Adiabatic = RecipDisplacedVolume,
+		RodPosition = RecipRodPosition,
+		RodPositionOrbit = RecipRodPosition,
+		Rod_Reversal = RecipRodPosition,
+		Piston = RecipRodPosition,
+		// Kinds named for a combination take the combination.
+		ForceAndGasLoadAndPressure = RecipCrankAngle | RecipDisplacedVolume,
+		ForceAndGasLoadAndPressure_NoText = ForceAndGasLoadAndPressure | Overlay,
+		ForceAndGasLoadAndPressure_XT = ForceAndGasLoadAndPressure | Time,
+		Span = Timeline | Overlay,
+
+		// Page containers, at the values the paginator's order map gives them.
+		TrendContainer = 2,
+		FeaturedContainer = 4,
+		PerformanceContainer = 8,
+		Popup = 16,
+		BottomContainer = 32,
+		GalleryContainer = 64,
+		TopContainer = 128,
+		StreamingContainer = 256,
+		TimelineContainer = 512,
+		InsightContainer = 2048,
+		RankContainer = 4096,
+		JournalContainer = 8192,
+		ClipboardContainer = 16384,
+		TOPView = 131072,
+		TOPNotification = 262144,
+		ListContainer = 524288,
+		Labeled = 2097152,
+		Imported = 4194304,
+		PreferenceContainer = 8388608,
+		LibraryContainer = 33554432,
+		SchedulerContainer = 134217728,
+		Administration = 268435456,
+		Logger = 536870912,
+		TopmostContainer = 0x40000000,
     }
 }
