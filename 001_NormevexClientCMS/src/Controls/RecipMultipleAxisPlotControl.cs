@@ -14,6 +14,7 @@ using Normevex.Core;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.CoreDisplay.Interfaces;
+using Container = Normevex.Core.Domain.CMS.Container;
 
 namespace Normevex.Client.CMS.Controls
 {
