@@ -43,10 +43,10 @@ namespace Normevex.Tests.CoreDisplay
         public void GeneratorConfigurationAndDataWindowAreWrittenToTheFile()
         {
             var root = Place(NormevexAFElementType.Database, "Plant.cms");
-            var machine = Place(NormevexAFElementType.Pregen, "Generator 1", root);
-            var point = Place(NormevexAFElementType.OverallMeasurement, "Brg 1 X", machine);
+            var generator = Place(NormevexAFElementType.Pregen, "Generator 1", root);
+            var point = Place(NormevexAFElementType.OverallMeasurement, "Brg 1 X", generator);
             var other = Place(NormevexAFElementType.Machine, "Fan", root);
-            var provider = NewRackProvider(folder, root, machine, point, other);
+            var provider = NewRackProvider(folder, root, generator, point, other);
             provider.Connect(RackFile("Plant.cms"));
             var start = new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Local);
             var data = new TimeAndModeService(TimeSources.Data, null, null, null, null, null, "Plot Time");
@@ -61,7 +61,7 @@ namespace Normevex.Tests.CoreDisplay
                 var exporter = new ConfigExporter(new ConfigExtractor(provider), NewStore(folder, Stores.Setpoint, new Location(), new TestRun(), new AssetAttribute()),
                     media.ResolveNamed<IBufferService>("Export"), writer, new List<ITimeService> { data }, null);
                 writer.Initialize(file);
-                Assert.True(exporter.Export(new List<Location> { machine }, (p, s) => { }, new CancellationTokenSource()));
+                Assert.True(exporter.Export(new List<Location> { generator }, (p, s) => { }, new CancellationTokenSource()));
                 writer.CloseWriter();
             }
 
@@ -74,7 +74,7 @@ namespace Normevex.Tests.CoreDisplay
                 var config = source.GetConfiguration();
                 Assert.Equal(new[] { "Brg 1 X", "Generator 1", "Plant.cms" }, config.OfType<Location>().Select(l => l.Name).OrderBy(n => n));
                 var run = Assert.Single(config.OfType<TestRun>());
-                Assert.Equal(machine.AssetId, run.TestRunAssetId);
+                Assert.Equal(generator.AssetId, run.TestRunAssetId);
                 Assert.Equal(start.ToUniversalTime(), run.StartTime);
                 Assert.Equal(start.AddHours(2).ToUniversalTime(), run.EndTime);
                 Assert.Contains(source.GetInformationItems(), name => name.Contains("NeedToUpdateCmsVersion"));

@@ -13,7 +13,8 @@ namespace Normevex.Tests.CoreDisplay
     /// <summary>
     /// Navigation: when the rack provider opens the file the user last had open, the location
     /// service brings the navigation tree it kept in step with the file: places the file now holds
-    /// are added, renamed ones take their new name, and places the file no longer holds are removed.
+    /// are added, renamed ones take their new name, and places the file no longer holds are removed;
+    /// selecting a place then selects the places under it.
     /// </summary>
     public class LocationServiceTests : IDisposable
     {
@@ -30,7 +31,7 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
-        public void ReopenedFileSyncsTheNavigationTree()
+        public void ReopenedFileSyncsTheNavigationTreeAndSelectionReachesThePlacesBelow()
         {
             var root = Place(NormevexAFElementType.Database, "Plant.cms");
             root.Database = "Plant.cms";
@@ -58,6 +59,16 @@ namespace Normevex.Tests.CoreDisplay
             var tree = locations.All(new Location()).ToList();
             Assert.Equal(new[] { "Hall", "Motor", "Plant.cms", "Pump" }, tree.Select(l => l.Name).OrderBy(n => n));
             Assert.Equal(oldPump.Id, tree.Single(l => l.Name == "Pump").Id);
+
+            // Selecting the hall selects the places under it.
+            var selected = tree.Single(l => l.Name == "Hall");
+            selected.IsSelected = true;
+            locations.Update(selected);
+            for (var i = 0; i < 50 && !locations.All(new Location()).Single(l => l.Name == "Motor").IsSelected; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.Equal(new[] { "Hall", "Motor", "Pump" }, locations.All(new Location()).Where(l => l.IsSelected).Select(l => l.Name).OrderBy(n => n));
         }
     }
 }
