@@ -12,6 +12,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.Plots;
 using Normevex.CoreDisplay.ViewModels;
 using Setpoint.Core.Repository;
 using Setpoint.Core.Service.Adapter;
@@ -21,11 +22,13 @@ using Record = Normevex.Core.Model.Record;
 namespace Normevex.Tests.CoreDisplay
 {
     /// <summary>
-    /// The rules the plot factories rest on: which element a trend trace is filed under and
-    /// whether it is shown, which nX element and waveform an orbit or time trace reads for the
-    /// requested plot kinds, and where the paginator puts the plots. The factories themselves
-    /// (BaseFactory's constructor loads DataConverterReference, which sets Trace's converter
-    /// provider) and every Trace they build hold WPF brushes and do not load under Mono.
+    /// Plots from the factories: the report's plot factory over the registered factories, and the
+    /// rules the factories rest on (which element a trend trace is filed under and whether it is
+    /// shown, which nX element and waveform an orbit or time trace reads for the requested plot
+    /// kinds, the spectrum's x scale, where the paginator puts the plots). The factories
+    /// themselves do not load under Mono: BaseFactory's constructor loads DataConverterReference,
+    /// which sets Trace's converter provider, and Trace (and Container, which holds traces) carry
+    /// WPF brushes.
     /// </summary>
     public class PlotFactoryTests : IDisposable
     {
@@ -41,7 +44,7 @@ namespace Normevex.Tests.CoreDisplay
             Directory.CreateDirectory(folder);
             var events = new RepositoryServiceEvents();
             var repository = new MemoryRepositoryService(() => events);
-            foreach (var (key, template) in new (Stores, Record)[] { (Stores.MeasurementType, new MeasurementType()), (Stores.ControlPreference, new ControlPreference()) })
+            foreach (var (key, template) in new (Stores, Record)[] { (Stores.MeasurementType, new MeasurementType()), (Stores.ControlPreference, new ControlPreference()), (Stores.Application, new Location()), (Stores.Intermediate, new Location()) })
             {
                 stores[key] = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, key, folder, new List<Record> { template });
                 stores[key].Start();
@@ -149,6 +152,57 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Equal(DataReference.HasTimebaseWaveformB, direct.Single().TypeId);
             Assert.Equal(async, OrbitTraceFactory.RelationshipBuilder(provider.Object, PlotTypes.Time, point, NXFilters.Filter1X, true, false).Item1);
             Assert.Equal(DataReference.HasRawTimebaseWaveformB, OrbitTraceFactory.RelationshipBuilder(provider.Object, PlotTypes.OrbitPhaseTrigger, point, NXFilters.Filter1X, false).Item2.Single().TypeId);
+        }
+
+        [Fact]
+        public void AReportPathGivesTheFirstPlotTheFactoriesBuildForItsLocationKindsAndFilters()
+        {
+            // The report's plot factory over the registered factories (stand-ins here: the real
+            // ones build traces): the path is resolved below the current location, its type
+            // arguments replace the location's plot kinds and its filter and order arguments
+            // become the trend filters.
+            var train = new Location { Id = Guid.NewGuid(), AssetId = new Guid<IAsset>(Guid.NewGuid()), AssetType = NormevexAFElementType.Train, Name = "Train", Types = (int)PlotTypes.Trend };
+            var pump = new Location { Id = Guid.NewGuid(), AssetId = new Guid<IAsset>(Guid.NewGuid()), ParentId = train.AssetId, AssetType = NormevexAFElementType.Train, Name = "Pump", IsAutoScaled = true };
+            stores[Stores.Application].Add(train);
+            stores[Stores.Intermediate].Add(train);
+            stores[Stores.Intermediate].Add(pump);
+            provider.Setup(p => p.GetPath(It.Ref<Guid<IAsset>>.IsAny, false)).Returns(@"Plant\Train");
+            provider.Setup(p => p.GetElement(@"Plant\Train\Pump")).Returns(pump);
+            string[] filters = null;
+            var built = new List<(uint, Location, IList<Location>)>();
+            var factory = new Mock<IPlotFactory>();
+            factory.Setup(f => f.CreatePlots(It.IsAny<uint>(), It.IsAny<Location>(), It.IsAny<Location>(), It.IsAny<FactoryLocations>(), It.IsAny<IList<Plot>>()))
+                .Returns((uint types, Location root, Location context, FactoryLocations locations, IList<Plot> plots) =>
+                {
+                    filters = BaseFactory.TrendFilters;
+                    built.Add((types, root, locations.PlotLocations));
+                    var relationship = new Relationship { Id = Guid.NewGuid() };
+                    return new List<Plot> { new Plot(PlotTypes.Spectrum) { Title = "first", PlotComponents = { relationship } }, new Plot(PlotTypes.Cascade) };
+                });
+            var reports = new Normevex.CoreDisplay.Reports.PlotFactory(new[] { factory.Object }, stores[Stores.Application], stores[Stores.Intermediate], provider.Object);
+
+            var plot = reports.Get("rel#!#/Pump?type=Spectrum&type=Cascade&filter=1X&order=2");
+            Assert.Equal("first", plot.Title);
+            Assert.True(plot.AutoScale && plot.UseActiveRecord && plot.PlotComponents.All(c => c.UseActiveRecord));
+            var (kinds, location, plotLocations) = built.Single();
+            Assert.Equal((uint)(PlotTypes.Spectrum | PlotTypes.Cascade), kinds);
+            Assert.Equal(pump.AssetId, location.AssetId);
+            Assert.Equal(new[] { pump.Id }, plotLocations.Select(l => l.Id));
+            Assert.Equal(new[] { "1X", "2" }, filters);
+            Assert.Equal(pump.AssetId, (Guid<IAsset>)reports.GetLocation("rel#!#/Pump"));
+
+            // Without a path or arguments: the current location with its own kinds, the trend
+            // showing the direct values.
+            reports.Get("rel#!#");
+            Assert.Equal((uint)PlotTypes.Trend, built.Last().Item1);
+            Assert.Equal(new[] { "Direct" }, filters);
+
+            // Every factory runs; the failures are thrown together.
+            var failing = new Mock<IPlotFactory>();
+            failing.Setup(f => f.CreatePlots(It.IsAny<uint>(), It.IsAny<Location>(), It.IsAny<Location>(), It.IsAny<FactoryLocations>(), It.IsAny<IList<Plot>>())).Throws(new InvalidOperationException());
+            var withFailure = new Normevex.CoreDisplay.Reports.PlotFactory(new[] { failing.Object, factory.Object }, stores[Stores.Application], stores[Stores.Intermediate], provider.Object);
+            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => withFailure.Get("rel#!#/Pump")).InnerExceptions.Single());
+            Assert.Equal(3, built.Count);
         }
 
         [Fact]
