@@ -96,7 +96,7 @@ namespace Normevex.CoreDisplay.ViewModels
          EnableEditsAndUpdates = true;
          category = preferenceType;
 
-         where = (controlPref, userNameId) => WhereIsOfPreferenceType(controlPref);
+         where = WhereIsOfPreferenceType;
          Add = new DelegateCommand<string>(
             s => true, 
             s => {
@@ -151,7 +151,7 @@ namespace Normevex.CoreDisplay.ViewModels
       }
 
       protected virtual bool WhereIsOfPreferenceType(
-         ControlPreference controlPref
+         ControlPreference controlPref, string alias
       )
       {
          // Each piece is trimmed before comparison, so "Plot | Trend" matches "Plot" and "Trend";
