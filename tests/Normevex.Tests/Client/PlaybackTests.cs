@@ -42,7 +42,8 @@ namespace Normevex.Tests.Client
             // One-second frames: the next frame, 10:00:01, lies past the 150 ms range.
             playback.Skip(PlaybackIntervals.FastPlayback);
             var watch = Stopwatch.StartNew();
-            while (playback.IsPlaying && watch.ElapsedMilliseconds < 5000)
+            // The poller clears IsPlaying just before it sets the mode back to Running.
+            while ((playback.IsPlaying || plotTime.GetTime(CacheId.Empty).Item3 != TimeSeriesMode.Running) && watch.ElapsedMilliseconds < 5000)
                 Thread.Sleep(20);
 
             Assert.False(playback.IsPlaying);
