@@ -95,6 +95,34 @@ namespace Normevex.Client.CMS.ViewModels
 
         protected override void ClearData() {/*no-op*/}
 
+        /// <summary>
+        /// The writable asset attributes that are plot settings, with the plot types each one
+        /// changes.
+        /// </summary>
+        private static IDictionary<string, PlotTypes[]> GetPlotSettingsAsDefinedInUserManual()
+        {
+            var probe = new[] { PlotTypes.Orbit, PlotTypes.OrbitTimeBase, PlotTypes.ShaftCenterline, PlotTypes.Spectrum };
+            var rotation = new[] { PlotTypes.Orbit, PlotTypes.OrbitTimeBase, PlotTypes.Polar, PlotTypes.Spectrum, PlotTypes.AirGap, PlotTypes.RotorProfile, PlotTypes.StatorProfile };
+            var cylinder = new[] { PlotTypes.RecipCrankAngle, PlotTypes.RecipDisplacedVolume };
+            var cylinderAlarm = new[] { PlotTypes.RecipCrankAngle, PlotTypes.RecipRodPosition };
+            var bearing = new[] { PlotTypes.ShaftCenterline };
+            return new Dictionary<string, PlotTypes[]>
+            {
+                { "Direction", probe },
+                { "Orientation", probe },
+                { "Direction Of Rotation", rotation },
+                { "ClearanceProperty", cylinder },
+                { "CrankIsentropicExponentProperty", cylinder },
+                { "HeadIsentropicExponentProperty", cylinder },
+                { "CylinderAlertProperty", cylinderAlarm },
+                { "CylinderDangerProperty", cylinderAlarm },
+                { "Horizontal Bearing Clearance", bearing },
+                { "Vertical Bearing Clearance", bearing },
+                { "Shaft Reference Location", bearing },
+                { "Machine Orientation", bearing }
+            };
+        }
+
         #endregion
 
         #region Properties

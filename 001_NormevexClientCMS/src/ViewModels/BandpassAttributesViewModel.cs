@@ -39,6 +39,11 @@ namespace Normevex.Client.CMS.ViewModels
         };
 
         public const string BandpassDisplayNaming = "{0} ({1} {2} - {3} {4})";
+
+        /// <summary>
+        /// Property map key of the default bandpass name: the spectral band its parent holds.
+        /// </summary>
+        public const string BandpassParentsName = PropertyMap.SpectralBandProperty;
         public BandpassAttributesViewModel(IProvider attributeProvider)
         {
             NameId = AttributesVMName;

@@ -3,6 +3,7 @@ using Normevex.Client.CMS.Windows;
 using Normevex.Core.Client;
 using Normevex.Core.Client.ViewModels;
 using Normevex.Core.Domain;
+using Normevex.Core.Extensions;
 using Setpoint.Core;
 using Setpoint.Core.Domain;
 using System;
@@ -30,6 +31,19 @@ namespace Normevex.Client.CMS.ViewModels
         #endregion Fields
 
         #region Constructors
+
+        public StartHereViewModel(string nameId, string culture, IAlertUser alertUser, ScaleTypePreferenceViewModel scaleTypeViewModel)
+        {
+            NameId = nameId;
+            this.alertUser = alertUser;
+            this.scaleTypeViewModel = scaleTypeViewModel;
+            // The field is set directly: the starting culture is neither saved nor announced.
+            culture.TryParseLanguage(out language);
+            ShowWindow = new DelegateCommand<object>(_ => ExecuteShowWindow());
+            UseMetricUnits = new DelegateCommand<object>(_ => ExecuteUseStandardUnits());
+            UseEnglishUnits = new DelegateCommand<object>(_ => ExecuteUseEnglishUnits());
+            CloseWindow = new DelegateCommand<object>(_ => ExecuteCloseWindow());
+        }
 
         /// <summary>
         /// English unit keys are literal quantity names. The range maps are keyed by the Unit group

@@ -1044,6 +1044,7 @@ namespace Normevex.Core.Domain
         None,
         LowSpeedRecip,
         Unknown,
+        DynamicCPM,
     }
 
 	public enum TagType

@@ -205,6 +205,51 @@ namespace Normevex.Core.Domain {
 		public static readonly Guid<Unit> MegabyteId = new Guid<Unit>("252fcf11-86f1-4c3b-973e-a9c6eb254380");
 
 		/// <summary>
+		/// A quantity the start page sets defaults for: its name and its English and standard
+		/// (metric) units.
+		/// </summary>
+		public sealed class Quantity {
+			public Quantity(string name, Guid englishUnit = default(Guid), Guid standardUnit = default(Guid)) {
+				Name = name;
+				EnglishUnit = englishUnit;
+				StandardUnit = standardUnit;
+			}
+
+			public string Name { get; }
+			public Guid EnglishUnit { get; }
+			public Guid StandardUnit { get; }
+		}
+
+		/// <summary>
+		/// Unit groups with their English and standard units; Stress is also a quantity name.
+		/// </summary>
+		public static readonly Quantity WFTime = new Quantity(nameof(WFTime), MinuteId, MinuteId);
+		public static readonly Quantity OrDisp = new Quantity(nameof(OrDisp), MilId, MillimeterId);
+		public static readonly Quantity OrVel = new Quantity(nameof(OrVel), InchPerSecondId, MilliMeterPerSecondId);
+		public static readonly Quantity VibDisp = new Quantity(nameof(VibDisp), MilId, MillimeterId);
+		public static readonly Quantity VibVel = new Quantity(nameof(VibVel), InchPerSecondId, MilliMeterPerSecondId);
+		public static readonly Quantity VibAcc = new Quantity(nameof(VibAcc), GravityId, MeterPerSecondSquaredId);
+		public static readonly Quantity HtMsr = new Quantity(nameof(HtMsr), MilId, MillimeterId);
+		public static readonly Quantity Velocity = new Quantity(nameof(Velocity), InchPerSecondId, MilliMeterPerSecondId);
+		public static readonly Quantity BearTemp = new Quantity(nameof(BearTemp), FahrenheitId, CelciusId);
+		public static readonly Quantity PrTmSpeed = new Quantity(nameof(PrTmSpeed), RPMId, RPMId);
+		public static readonly Quantity Stress = new Quantity(nameof(Stress), PSIId, KiloPascalGaugeId);
+
+		/// <summary>
+		/// Quantity names, the keys of the standard units.
+		/// </summary>
+		public static readonly Quantity Time = new Quantity(nameof(Time));
+		public static readonly Quantity OrbitDisplacement = new Quantity(nameof(OrbitDisplacement));
+		public static readonly Quantity OrbitVelocity = new Quantity(nameof(OrbitVelocity));
+		public static readonly Quantity MainVibration = new Quantity(nameof(MainVibration));
+		public static readonly Quantity RadialVibration = new Quantity(nameof(RadialVibration));
+		public static readonly Quantity AxialVibration = new Quantity(nameof(AxialVibration));
+		public static readonly Quantity RadialBearingLoad = new Quantity(nameof(RadialBearingLoad));
+		public static readonly Quantity AxialPosition = new Quantity(nameof(AxialPosition));
+		public static readonly Quantity ProcessData = new Quantity(nameof(ProcessData));
+		public static readonly Quantity TachometerFrequency = new Quantity(nameof(TachometerFrequency));
+
+		/// <summary>
 		/// Scale factor between volts and millivolts.
 		/// </summary>
 		public const float MilliVoltPerVolt = 1000.0F;

@@ -64,6 +64,7 @@ namespace Normevex.Core.Domain.CMS
 		XCView = CMSFILE,
 		File = CMSFILE,
 		Remote = REMOTE,
+		Network = REMOTE,
 		Mapping = MAPPING,
 		NormevexSoft = MAPPING,
 		PI = PISERVER,
