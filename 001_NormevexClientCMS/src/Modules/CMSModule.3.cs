@@ -175,8 +175,8 @@ namespace Normevex.Client.CMS.Modules
             // Either audit exporter may be null here when its store isn't registered.
             builder.Register(c => new CMSFileExporter(new List<BaseExporterViewModel>
             {
-                c.ResolveOptionalNamed<CmsAuditExporterViewModel>(Stores.AF.ToString()),
-                c.ResolveOptionalNamed<CmsAuditExporterViewModel>(Stores.File.ToString())
+                c.ResolveOptionalNamed<CMSAuditExporterViewModel>(Stores.AF.ToString()),
+                c.ResolveOptionalNamed<CMSAuditExporterViewModel>(Stores.File.ToString())
             }))
                 .As<CMSFileExporter>().SingleInstance();
 

@@ -6,6 +6,7 @@ using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.ViewModels.Audit;
 using Normevex.CoreDisplay.ViewModels.Audit;
 using Normevex.Client.CMS.ViewModels.Export;
+using Normevex.CoreDisplay.ViewModels.Export;
 using Normevex.Core.Client;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Interfaces;
@@ -137,7 +138,7 @@ public class CommonDataModule(string mediaType) : Module
     {
         builder.Register(c =>
         {
-            // The four time services are passed in a fixed order. CmsAuditExporterViewModel builds
+            // The four time services are passed in a fixed order. CMSAuditExporterViewModel builds
             // a list with the same four names in the same order.
             return new ConfigExporter(
                 c.ResolveNamed<IConfigExtractor>("Rack"), // IConfigExtractor
@@ -410,10 +411,10 @@ public class CommonDataModule(string mediaType) : Module
     private void BuildExporters(ContainerBuilder builder, String mediaType)
     {
         // One registration exposes two services: IDataExport and the name "File" as
-        // CmsAuditExporterViewModel. Both resolve to the same single instance.
-        builder.Register<CmsAuditExporterViewModel>(c =>
+        // CMSAuditExporterViewModel. Both resolve to the same single instance.
+        builder.Register<CMSAuditExporterViewModel>(c =>
         {
-            var e = new CmsAuditExporterViewModel(
+            var e = new CMSAuditExporterViewModel(
 
                 c.ResolveKeyed<IStore>(Stores.SourceSetpointStore), // IStore
                 c.ResolveNamed<IProvider>("Rack"),  // IProvider
@@ -447,6 +448,9 @@ public class CommonDataModule(string mediaType) : Module
                     c.ResolveNamed<IDataExporter>("FileAuditWaveformData"),
                     c.ResolveNamed<IDataExporter>("FileChannelConfig"),
                 },
+                c.ResolveOptionalNamed<IAuditService>("File"),
+                c.Resolve<IEventDataService>(),
+                c.Resolve<ITransientDetection>(),
                 c.Resolve<IReferenceDataService>(), // IReferenceDataService
                 "FileCMSDataExporter"
             );
@@ -458,7 +462,7 @@ public class CommonDataModule(string mediaType) : Module
             e.MaxExportDataDays = MaxExportDataDays;
             return e;
        
-        }).As<IDataExport>().Named<CmsAuditExporterViewModel>("File").SingleInstance();
+        }).As<IDataExport>().Named<CMSAuditExporterViewModel>("File").SingleInstance();
     }
 
     private void BuildAuditItems(ContainerBuilder builder, string mediaType)
