@@ -74,7 +74,7 @@ namespace Normevex.Client.CMS.Modules
             // holds; it is a singleton that can be reached by the Stores.CMS key as well as by
             // IStore.
             builder.Register( c => new Store(
-                new SimpleFactory<IRepositoryService>( c.ResolveNamed<IRepositoryService>( "Memory" ), c.Resolve<IRepositoryServiceEvents>() ),
+                new SimpleFactory<IRepositoryService>( c.ResolveNamed<IRepositoryService>( "Memory" ), (IClientEvents)c.Resolve<IRepositoryServiceEvents>() ),
                 c.Resolve<IRepositoryServiceEvents>(),
                 Stores.CMS,
                 RepositoryService.ApplicationDataPath,

@@ -5,6 +5,7 @@ using Normevex.Client.CMS.Services;
 using Normevex.CoreDisplay.Files;
 using Normevex.Client.CMS.ViewModels.Connectors;
 using Normevex.Client.CMS.ViewModels.Export;
+using Normevex.CoreDisplay.ViewModels.Export;
 using Normevex.Client.CMS.Windows;
 using Normevex.Core;
 using Normevex.Core.Client;
@@ -82,9 +83,13 @@ namespace Normevex.Client.CMS.Modules
             // The four named time services must all be registered elsewhere under these exact
             // names, or resolving the exporter fails.
             builder.Register(c => new CMSSDAuditExporterViewModel(
-                    c.ResolveKeyed<IStore>(Stores.SettingsManager)
+                    c.ResolveKeyed<IStore>(Stores.SourceSetpointStore)
+                    , c.ResolveKeyed<IStore>(Stores.SettingsManager)
                     , c.ResolveNamed<IProvider>("Rack")
                     , c.ResolveNamed<IProviderEvents>("Rack")
+                    , c.ResolveOptionalNamed<IAuditService>("File")
+                    , c.Resolve<IEventDataService>()
+                    , c.Resolve<ITransientDetection>()
                     , c.Resolve<IRemoteFileTransferConnector>()
                     , c.Resolve<IRemoteConnector>()
                     , new List<ITimeService>()
