@@ -32,6 +32,8 @@ namespace Normevex.Tests.Core
 
         public static string CacheAddress => Shared(1);
 
+        public static string DataSourceAddress => Shared(2);
+
         public static string FileTransferAddress => Shared(4);
 
         public static string RemoteProtocolAddress => Shared(6);
