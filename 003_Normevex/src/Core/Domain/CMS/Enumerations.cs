@@ -254,6 +254,11 @@ namespace Normevex.Core.Domain.CMS
 		RodPositionOrbit = RecipRodPosition,
 		Rod_Reversal = RecipRodPosition,
 		Piston = RecipRodPosition,
+		// Kinds the pagination leaves out: a scatter plot is the XY plot; user and text-editor plots
+		// are no plot kind of this build.
+		ScatterPlot = XyPlot,
+		User = NoPlot,
+		TextEditor = NoPlot,
 		// Kinds named for a combination take the combination.
 		ForceAndGasLoadAndPressure = RecipCrankAngle | RecipDisplacedVolume,
 		ForceAndGasLoadAndPressure_NoText = ForceAndGasLoadAndPressure | Overlay,
