@@ -48,7 +48,7 @@ namespace Normevex.Client.CMS.Commands
         /// determining if the command is to be enabled / disabled, the
         /// default behavior IS to allow the call to be performed.
         /// </summary>
-        public ContextMenuCommand(ICommand proxyCommand, bool routedCommand)
+        public ContextMenuCommand(ICommand proxyCommand, bool routedCommand = true)
             : this(val => routedCommand || proxyCommand.CanExecute(val), val => proxyCommand.Execute(val) )
         {
             this.proxyCommand = proxyCommand;

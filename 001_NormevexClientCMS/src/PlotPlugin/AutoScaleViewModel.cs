@@ -36,7 +36,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 			UpdatePlots();
 		}
 
-		public void Start()
+		public void Start(Plugin plugin)
 		{
 			Active = true;
 		}

@@ -63,17 +63,17 @@ namespace Normevex.Client.CMS.PlotPlugin
 		private void Paginate(PageLayout pageLayout)
 		{
 			// User, scatter and text-editor plots take no part in pagination.
-			var containedPlots = currentContexts.Where((Plot tp) => tp.Type != PlotType.User && tp.Type != PlotType.ScatterPlot && tp.Type != PlotType.TextEditor);
+			var containedPlots = currentContexts.Where((Plot tp) => tp.Type != PlotTypes.User && tp.Type != PlotTypes.ScatterPlot && tp.Type != PlotTypes.TextEditor);
 			List<Plot> list = Paginator.Sort(containedPlots);
 			// Fewer than two charts always use one chart per page, and fewer than three turn a
 			// two-by-two layout into one-by-two, so a page is never left mostly empty.
-			pageLayout = ((list.Count < 2) ? PageLayout.OneByOneChartsPerPage : ((list.Count < 3 && pageLayout == PageLayout.TwoByTwo) ? PageLayout.OneByTwoChartsPerPage : pageLayout));
+			pageLayout = ((list.Count < 2) ? PageLayout.OnePlot : ((list.Count < 3 && pageLayout == PageLayout.FourPlot) ? PageLayout.TwoPlotsVertical : pageLayout));
 			(int, int, int) tuple = pageLayout switch
 			{
-				PageLayout.OneByOneChartsPerPage => (1, 1, 1), 
-				PageLayout.OneByTwoChartsPerPage => (1, 2, 2), 
-				PageLayout.TwoByOne => (2, 1, 2), 
-				PageLayout.TwoByTwo => (2, 2, 4), 
+				PageLayout.OnePlot => (1, 1, 1), 
+				PageLayout.TwoPlotsVertical => (1, 2, 2), 
+				PageLayout.TwoPlotsHorizontal => (2, 1, 2), 
+				PageLayout.FourPlot => (2, 2, 4), 
 				_ => (1, 1, 1), 
 			};
 			(int columnsPerRow, int rowsPerPage, int chartsPerPage) = tuple;
@@ -111,7 +111,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 			});
 		}
 
-		public void Start()
+		public void Start(Plugin plugin)
 		{
 			Active = true;
 		}

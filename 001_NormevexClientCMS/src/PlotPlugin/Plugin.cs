@@ -268,7 +268,7 @@ namespace Normevex.Client.CMS.PlotPlugin
                 Log.Start("UI Update Time" + context.NameId);
                 UI.Update(context.UpdatingUI, "ui update " + context.NameId, DispatcherPriority.Background);
                 PluginClients.Each(pc => pc.DataUpdateComplete());
-                var elapsed = Log.Lap("UI Update Time" + context.NameId);
+                var elapsed = Log.Lap("UI Update Time" + context.NameId, "UI Update Time");
                 totalElapsed += elapsed;
                 Diagnostics.AppendMinMaxAverage(context.NameId + " UI (ms): ", elapsed);
             }
@@ -411,7 +411,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 
         public void Start()
         {
-            PluginClients.Each(pc => pc.Start());
+            PluginClients.Each(pc => pc.Start(this));
         }
 
         private void CanRemoveReference(Guid id, object t, CanExecuteRoutedEventArgs args)

@@ -180,7 +180,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 			return hasValues;
 		}
 
-		public void Start()
+		public void Start(Plugin plugin)
 		{
 			UI.AddApplicationCommandBinding(CmsCommands.SetTimelineInfo, delegate(Guid ownerId, object data)
 			{

@@ -93,7 +93,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 			{
 				// In live mode the toggle is forced, so the command is sent only once the end has
 				// moved backwards.
-				if (Mode == TimeSeriesMode.Live)
+				if (Mode == TimeSeriesMode.Running)
 				{
 					isZoomInteractionInProgress = stopLive;
 				}
@@ -125,7 +125,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 		{
 		}
 
-		public void Start()
+		public void Start(Plugin plugin)
 		{
 			UI.AddApplicationCommandBinding(CmsCommands.TimeMode, OnTimeModeChanged);
 		}

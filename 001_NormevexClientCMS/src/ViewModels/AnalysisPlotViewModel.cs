@@ -17,6 +17,7 @@ using Normevex.CoreDisplay.Services;
 using Setpoint.Core;
 using Normevex.CoreDisplay.ViewModels;
 using Trace = Normevex.Core.Domain.CMS.Trace;
+using Container = Normevex.Core.Domain.CMS.Container;
 
 namespace Normevex.Client.CMS.ViewModels
 {
@@ -72,7 +73,7 @@ namespace Normevex.Client.CMS.ViewModels
                     // Pinning is never switched on while the plot is full screen; in that state
                     // this always yields false.
                     plot.IsPinned = !plot.IsPinned && !plot.IsFullScreen;
-                    CmsCommands.CheckPinPlot.Execute(plot);
+                    CmsCommands.CheckPinPlot.Execute(plot, UI.MainControl);
                 }
             ) { Name = Strings.PinPlot, Parameter = plot, IconKey = "PinIcon16", IsCheckedPropertyPath = nameof(plot.IsPinned) };
 
@@ -87,7 +88,7 @@ namespace Normevex.Client.CMS.ViewModels
                 FreezeCommand = new ContextMenuCommand<Plot>(a => !plot.IsPinned && !plot.IsFullScreen, a =>
                     {
                         plot.IsFrozen = !plot.IsFrozen;
-                        CmsCommands.FreezePlot.Execute(plot);
+                        CmsCommands.FreezePlot.Execute(plot, UI.MainControl);
                     }
                 ) { Name = Strings.LockPlot, Parameter = plot, IconKey = "TimeLockIcon16", IsCheckedPropertyPath = nameof(plot.IsFrozen) };
 

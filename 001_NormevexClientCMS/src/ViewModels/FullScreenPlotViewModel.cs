@@ -104,7 +104,7 @@ namespace Normevex.Client.CMS.ViewModels
             clonedPlot.IsFullScreen = true;
             // A frozen plot is cloned unpinned, and any other plot is cloned pinned.
             clonedPlot.IsPinned = !clonedPlot.IsFrozen;
-            var newPlotRecords = clonedPlot.PlotComponents.Concat(clonedPlot);
+            var newPlotRecords = clonedPlot.PlotComponents.ConcatUnlessNull(clonedPlot);
 
             // Any full-screen plots left over are deleted in the same transaction that adds the
             // clone, so at most one clone stays stored.
@@ -216,7 +216,7 @@ namespace Normevex.Client.CMS.ViewModels
             // Single throws unless the branch holds exactly one Plot.
             var clonedPlot = recordsToClone.OfType<Plot>().Single();
             clonedPlot.Containers = new ObservableCollection<Container>(recordsToClone.OfType<Container>());
-            clonedPlot.PlotComponents = new ObservableCollection<Record>(recordsToClone.Except(clonedPlot));
+            clonedPlot.PlotComponents = new ObservableCollection<Record>(recordsToClone.Except(clonedPlot.ToEnumerable()));
             foreach (var container in clonedPlot.ContainerPlotComponents)
             {
                 container.Traces = new ManualObservableCollection<Trace>(clonedPlot.Traces.Where(t => t.ParentId == container.Id));

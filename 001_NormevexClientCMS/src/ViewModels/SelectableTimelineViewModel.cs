@@ -100,7 +100,7 @@ namespace Normevex.Client.CMS.ViewModels
 				return null;	// Nothing available to select
 
 			// Deselect everything
-			locations.Except(mainLocation).Each(x => x.IsOnTimeline = false);
+			locations.Except(mainLocation.ToEnumerable()).Each(x => x.IsOnTimeline = false);
 			mainLocation.IsOnTimeline = true;
 
 			return mainLocation;
@@ -148,7 +148,7 @@ namespace Normevex.Client.CMS.ViewModels
 		{
 		}
 
-		public void Start()
+		public void Start(PlotPlugin.Plugin plugin)
 		{
 		}
 
