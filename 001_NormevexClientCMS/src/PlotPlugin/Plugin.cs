@@ -268,7 +268,7 @@ namespace Normevex.Client.CMS.PlotPlugin
                 Log.Start("UI Update Time" + context.NameId);
                 UI.Update(context.UpdatingUI, "ui update " + context.NameId, DispatcherPriority.Background);
                 PluginClients.Each(pc => pc.DataUpdateComplete());
-                var elapsed = Log.Lap("UI Update Time" + context.NameId, "UI Update Time");
+                var elapsed = Log.Lap("UI Update Time" + context.NameId, "ui update " + context.NameId);
                 totalElapsed += elapsed;
                 Diagnostics.AppendMinMaxAverage(context.NameId + " UI (ms): ", elapsed);
             }
