@@ -96,7 +96,7 @@ namespace Normevex.CoreDisplay.ViewModels
          EnableEditsAndUpdates = true;
          category = preferenceType;
 
-         where = WhereIsOfPreferenceType;
+         where = (controlPref, userNameId) => WhereIsOfPreferenceType(controlPref);
          Add = new DelegateCommand<string>(
             s => true, 
             s => {

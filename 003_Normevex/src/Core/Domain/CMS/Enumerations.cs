@@ -99,6 +99,11 @@ namespace Normevex.Core.Domain.CMS
 		ChannelMarker,
 		DangerLimit,
 		AlertLimit,
+		// The factories' names, at the values their other copies write: an event frame drawn as
+		// points, a state bar, an interestingness trend.
+		NoLine = Scatter,
+		Step = State,
+		Dashed = Bar,
 	}
 
 	public enum NXFilters
@@ -198,6 +203,7 @@ namespace Normevex.Core.Domain.CMS
 
 		// Names the factories, screens and pages use for the kinds above take the value of the kind
 		// they name (new values go above these).
+		None = NoPlot,
 		Timebase = Time,
 		TimeDomain = Time,
 		RawSignalLines = Time,
