@@ -1066,6 +1066,7 @@ namespace Normevex.Core.Domain
         Percent,
         Trending,
         AssetAttribute,
+        DynamicCPM,
     }
 
 	public enum TagType

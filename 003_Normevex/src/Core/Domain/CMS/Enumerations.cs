@@ -24,7 +24,7 @@ namespace Normevex.Core.Domain.CMS
 
 	public enum ConnectionType 
 	{
-		OSIPI, CMSFILE, REMOTE, NONE
+		OSIPI, CMSFILE, REMOTE, NONE, XMLSDKFull
 	}
 
 	[Flags]
@@ -64,6 +64,7 @@ namespace Normevex.Core.Domain.CMS
 		XCView = CMSFILE,
 		File = CMSFILE,
 		Remote = REMOTE,
+		Network = REMOTE,
 		Mapping = MAPPING,
 		NormevexSoft = MAPPING,
 		PI = PISERVER,
