@@ -100,6 +100,21 @@ namespace Normevex.Core.Domain.CMS
 		ChannelMarker,
 		DangerLimit,
 		AlertLimit,
+		// The factories' names, at the values their other copies write: an event frame drawn as
+		// points, a state bar, an interestingness trend.
+		NoLine = Scatter,
+		Step = State,
+		Dashed = Bar,
+		/// <summary>
+		/// A compressor map's operating point trace (the templated factory gives "Operating"
+		/// traces style 7).
+		/// </summary>
+		OperatingPoint = CompressorMap,
+		Referance = 11,
+		Samples,
+		Actual,
+		WindowedSamples,
+		None,
 	}
 
 	public enum NXFilters
@@ -199,6 +214,7 @@ namespace Normevex.Core.Domain.CMS
 
 		// Names the factories, screens and pages use for the kinds above take the value of the kind
 		// they name (new values go above these).
+		None = NoPlot,
 		Timebase = Time,
 		TimeDomain = Time,
 		RawSignalLines = Time,
@@ -255,6 +271,11 @@ namespace Normevex.Core.Domain.CMS
 		RodPositionOrbit = RecipRodPosition,
 		Rod_Reversal = RecipRodPosition,
 		Piston = RecipRodPosition,
+		// Kinds the pagination leaves out: a scatter plot is the XY plot; user and text-editor plots
+		// are no plot kind of this build.
+		ScatterPlot = XyPlot,
+		User = NoPlot,
+		TextEditor = NoPlot,
 		// Kinds named for a combination take the combination.
 		ForceAndGasLoadAndPressure = RecipCrankAngle | RecipDisplacedVolume,
 		ForceAndGasLoadAndPressure_NoText = ForceAndGasLoadAndPressure | Overlay,
