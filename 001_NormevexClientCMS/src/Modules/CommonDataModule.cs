@@ -6,6 +6,7 @@ using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.ViewModels.Audit;
 using Normevex.CoreDisplay.ViewModels.Audit;
 using Normevex.Client.CMS.ViewModels.Export;
+using Normevex.CoreDisplay.ViewModels;
 using Normevex.CoreDisplay.ViewModels.Export;
 using Normevex.Core.Client;
 using Normevex.Core.DataTranslator;
@@ -152,7 +153,8 @@ public class CommonDataModule(string mediaType) : Module
                     c.ResolveNamed<ITimeService>("Slow Roll Data Time"), // ITimeService
                     c.ResolveNamed<ITimeService>("Gap Reference Data Time"), // ITimeService
                     c.ResolveNamed<ITimeService>("Plot Time")
-                }
+                },
+                c.Resolve<BookmarkViewModel>()
             );
         }).Named<IConfigExporter>("FileConfig").SingleInstance();
     }

@@ -1,3 +1,5 @@
+using Normevex.CoreDisplay.ViewModels;
+using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
@@ -11,6 +13,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using Setpoint.Core.Extensions;
 
 namespace Normevex.Client.CMS.ViewModels
 {

@@ -1,3 +1,4 @@
+using Normevex.CoreDisplay.ViewModels;
 using Fluent;
 using Normevex.Core.Client;
 using System.Windows.Controls;

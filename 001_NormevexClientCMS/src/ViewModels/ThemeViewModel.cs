@@ -1,3 +1,4 @@
+using Normevex.CoreDisplay.ViewModels;
 using System.Collections.Generic;
 using System.Linq;
 using Normevex.Core.Domain;

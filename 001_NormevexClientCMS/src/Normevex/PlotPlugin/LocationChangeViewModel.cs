@@ -17,6 +17,7 @@ namespace Normevex.PlotPlugin
 	using Core.Model;
 	using CoreDisplay.Interfaces;
 	using CoreDisplay.ViewModels;
+	using Client.CMS.PlotPlugin;
 
 	#endregion
 
