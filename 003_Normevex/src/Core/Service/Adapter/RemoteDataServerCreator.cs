@@ -76,6 +76,10 @@ namespace Normevex.Core.Service.Adapter
                             {
                                 serviceHost.WCFServiceHost.Close();
                             }
+                            if (!serviceHost.WCFServiceHostForAdapter.IsNull())
+                            {
+                                serviceHost.WCFServiceHostForAdapter.Close();
+                            }
                             if (!serviceHost.WCFFileServiceHost.IsNull())
                             {
                                 serviceHost.WCFFileServiceHost.Close();
