@@ -1071,6 +1071,7 @@ namespace Normevex.Core.Domain
         Percent,
         Trending,
         AssetAttribute,
+        Hertz, // a frequency marker
         DynamicCPM,
     }
 
@@ -1152,6 +1153,7 @@ namespace Normevex.Core.Domain
 		TaggedShotStartTimeItem,
 		TaggedShotEndTimeItem,
 		Plot, // the plots' time service id ("Plot Time")
+		Computed = SlowRoll, // the computed compensation reference, at the slow-roll order the data table's compensation uses
 	}
 	
 	public enum TowardsTransducerVoltageChange
