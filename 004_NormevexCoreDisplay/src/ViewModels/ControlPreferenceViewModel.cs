@@ -96,7 +96,7 @@ namespace Normevex.CoreDisplay.ViewModels
          EnableEditsAndUpdates = true;
          category = preferenceType;
 
-         where = (controlPref, userNameId) => WhereIsOfPreferenceType(controlPref);
+         where = WhereIsOfPreferenceType;
          Add = new DelegateCommand<string>(
             s => true, 
             s => {
