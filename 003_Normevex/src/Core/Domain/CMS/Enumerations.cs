@@ -68,7 +68,11 @@ namespace Normevex.Core.Domain.CMS
 		Mapping = MAPPING,
 		NormevexSoft = MAPPING,
 		PI = PISERVER,
-		PITag = PISERVER
+		PITag = PISERVER,
+		// The CMS client's names: a test database is a CMS data file (the navigator opens .cms files
+		// and its empty DISCONNECTED.cms as one); a database reached by a connection string is remote.
+		Test = CMSFILE,
+		SQL = REMOTE
 	}
 
 	public enum Default3DViews
