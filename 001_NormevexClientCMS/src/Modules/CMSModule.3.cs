@@ -2,7 +2,6 @@ using Autofac;
 using Fluent;
 using Normevex.Client.CMS.Commands;
 using Normevex.Client.CMS.Reports;
-using Normevex.CoreDisplay.Reports;
 using Normevex.Client.CMS.Services;
 using Normevex.CoreDisplay.Files;
 using Normevex.Client.CMS.ViewModels;

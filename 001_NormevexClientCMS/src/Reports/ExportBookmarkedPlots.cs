@@ -12,7 +12,6 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Extensions;
 using Normevex.Core.Model;
-using Normevex.CoreDisplay.Reports;
 namespace Normevex.Client.CMS.Reports
 {
     public class ExportBookmarkedPlots : ExportPlotsCommand

@@ -146,8 +146,8 @@ namespace Normevex.Client.CMS.Reports
                 {
                     foreach (var c in m.Converters)
                     {
-                        c.Convert(plotData, m, container);
-                        c.Convert(plotData, p, container);
+                        c.Convert(plotData, m, container, container.Parent);
+                        c.Convert(plotData, p, container, container.Parent);
                     }
 
                     // This assumes every converter has queued at least one sample on both traces;

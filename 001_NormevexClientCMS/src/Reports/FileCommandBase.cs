@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Normevex.CoreDisplay.Reports;
 
 #endregion
 
@@ -302,7 +301,7 @@ namespace Normevex.Client.CMS.Reports
 
                 UI.Update(() =>
                 {
-                    viewer = UI.Show<Windows.IReportViewer>(this);
+                    viewer = (Window)UI.Show<Windows.IReportViewer>(this);
                     Progress.Message = "";
                     Progress.Percent = 0;
                 });

@@ -7,6 +7,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
+using Setpoint.Core;
 
 
 using System;
@@ -95,7 +96,7 @@ public class ResourceService(IDataStore dataStore, IStore preferencesStore, IPro
             Guid.NewGuid(),
             new List<SubscriberPreferences>
             {
-                new SubscriberPreferences(asset, "", "", asset, DataReference.HasValue, Guid.Empty)
+                new SubscriberPreferences(asset, "", "", asset, DataReference.HasValue, Guid.Empty, 0, string.Empty)
             },
             1, 1);
         return data.First().First().Points.First();
@@ -108,19 +109,19 @@ public class ResourceService(IDataStore dataStore, IStore preferencesStore, IPro
     private static string GetHierarchyStatus(uint status)
     {
         string resultingStatus;
-        if (status.HasFlag(DataStatus.AlarmDanger))
+        if (status.HasFlag(DataStatus.MeasurementStatusDanger))
         {
             resultingStatus = Strings.Danger;
         }
-        else if (status.HasFlag(DataStatus.AlarmAlert))
+        else if (status.HasFlag(DataStatus.MeasurementStatusAlert))
         {
             resultingStatus = Strings.Alert;
         }
-        else if (status.HasFlag(DataStatus.OutOfSpec))
+        else if (status.HasFlag(DataStatus.BelowMinimumAmplitude))
         {
             resultingStatus = Strings.BelowMinimumAmplitude;
         }
-        else if (!status.HasFlag(DataStatus.Good))
+        else if (!status.HasFlag(DataStatus.Valid))
         {
             resultingStatus = Strings.Invalid;
         }

@@ -15,6 +15,7 @@ namespace Normevex.Client.CMS.Services
     using Normevex.Core;
     using Normevex.Core.Client;
     using Normevex.Core.Client.Helpers;
+    using Normevex.Core.Domain;
     using Normevex.Core.Domain.CMS;
     using Normevex.Core.Extensions;
     using Normevex.Core.Interfaces;
@@ -216,7 +217,7 @@ namespace Normevex.Client.CMS.Services
                                     else
                                         rawGuid = (Guid) incoming;
 
-                                    var l = provider.GetElement(new Model.Guid<IAsset>(rawGuid));
+                                    var l = provider.GetElement(new Guid<IAsset>(rawGuid));
                                     Context = l.Clone();
                                 }
                             }
@@ -433,7 +434,7 @@ namespace Normevex.Client.CMS.Services
                     e.Log("Failed to connect to empty database");
                 }
             }
-            else if (connection.ConnectionStatus == DatabaseConnectionStatus.Reconnect)
+            else if (connection.ConnectionStatus == DatabaseConnectionStatus.ReAuthenticated)
             {
                 //Try the new connection
                 connection = connector.TryConnectToDatabase(
@@ -493,7 +494,7 @@ namespace Normevex.Client.CMS.Services
         /// </summary>
         private Location SetContextToRootsFirstAsset()
         {
-            var asset = provider.GetElements(Model.Guid<IAsset>.Empty, NormevexAFElementType.DisplayPIVisionReport).FirstOrDefault();
+            var asset = provider.GetElements(Guid<IAsset>.Empty, NormevexAFElementType.DisplayPIVisionReport).FirstOrDefault();
             SetApplicationDataRange(asset);
 
             // Paragraph elements are skipped because they cannot be navigated to; with no other
@@ -546,12 +547,48 @@ namespace Normevex.Client.CMS.Services
                 return;
             }
 
-            timeVm.SetApplicationDataRange(initialCursorTime.ToLocalTime(), new Range<DateTime>(initialStartTime.ToLocalTime(), initialEndTime.ToLocalTime()), TimeSeriesMode.Plot);
+            timeVm.SetApplicationDataRange(initialCursorTime.ToLocalTime(), new Range<DateTime>(initialStartTime.ToLocalTime(), initialEndTime.ToLocalTime()), TimeSeriesMode.Historical);
         }
 
         private void UpdateLocationContext()
         {
             TreeViewModel.SetNewLocation(Context);
+        }
+
+        /// <summary>
+        /// A location or database names a new connection when its server or database differs from
+        /// the current context's; an element id stays on the current connection.
+        /// </summary>
+        private bool IsNewConnection(object incoming)
+        {
+            switch (incoming)
+            {
+                case Location location:
+                    return Context == null || location.Server != Context.Server || location.Database != Context.Database;
+                case Database database:
+                    return Context == null || database.ServerName != Context.Server || database.DatabaseName != Context.Database;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// Gives the context the asset id the connected source has for its path when the source no
+        /// longer knows its stored id. Returns whether there is a context to look up in the stores.
+        /// </summary>
+        private bool ReconcileLocationAssetIds(bool isNewConnection)
+        {
+            if (Context == null)
+                return false;
+
+            if (isNewConnection && Context.NameAndPath.IsNotNullOrEmpty() && provider.GetElement(Context.AssetId) == null)
+            {
+                var element = provider.GetElement(Context.NameAndPath);
+                if (element != null)
+                    Context.AssetId = element.AssetId;
+            }
+
+            return true;
         }
 
         private bool HasNavigableArgs(Tuple<ArgumentType, List<string>> arguments)

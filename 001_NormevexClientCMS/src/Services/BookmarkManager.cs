@@ -205,6 +205,22 @@ namespace Normevex.Client.CMS.Services
             }
         }
 
+        /// <summary>
+        /// The plots saved with the bookmark, put into the application store under the given root
+        /// (as ProcessBookmark does) and read back as views; none for a missing bookmark.
+        /// </summary>
+        public List<PlotRecordView> RetrieveViews(Location bookmarkLoc, Location root)
+        {
+            if (bookmarkLoc == null)
+            {
+                return new List<PlotRecordView>();
+            }
+
+            ProcessBookmark(root, bookmarkLoc);
+            var plotIds = GetBookmarkRecords(bookmarkLoc).OfType<Plot>().Select(p => p.Id).ToList();
+            return applicationStore.All(new PlotRecordView()).Where(v => v.Plot != null && plotIds.Contains(v.Plot.Id)).ToList();
+        }
+
         public bool CanPublishBookmarks()
         {
             return afBookmarks.IsNull() || afBookmarks.CanPublishBookmarks();

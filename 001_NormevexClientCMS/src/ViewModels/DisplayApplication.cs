@@ -15,6 +15,7 @@ using Normevex.Client.CMS.ViewModels.Connectors;
 using Normevex.CoreDisplay.ViewModels.Trial;
 using Normevex.CoreDisplay;
 using Normevex.CoreDisplay.ViewModels;
+using Setpoint.Core;
 
 namespace Normevex.Client.CMS.ViewModels
 {

@@ -614,6 +614,23 @@ namespace Normevex.Core.Domain.CMS {
         }
         #endregion
 
+        #region IsCmsLocation
+        /// <summary>
+        /// A location of the CMS hierarchy: the root, a bearing or a diagram.
+        /// </summary>
+        [SubSonicIgnore, ProtoIgnore, IgnoreDataMember]
+        public bool IsCmsLocation {
+            get { return Normevex.Core.Service.CMSHistoricalDatabaseWriter.IsCmsLocationType(this); }
+        }
+
+        /// <summary>
+        /// The same element of the hierarchy: the same asset id.
+        /// </summary>
+        public bool SameLocation(Location other) {
+            return other != null && other.AssetId == AssetId;
+        }
+        #endregion
+
         public bool CanPublish { get; set; }
 
         public bool CanRename { get; set; }
