@@ -38,6 +38,8 @@ using Normevex.Client.CMS.Commands;
 using Normevex.Client.CMS.Controls.Cursors;
 using Normevex.Core.Client;
 using Normevex.CoreDisplay.Modules;
+using Normevex.Core.Domain.Reports;
+using EventFrameViewModel = Normevex.Client.CMS.ViewModels.EventFrameViewModel;
 
 namespace Normevex.Client.CMS.Modules
 {
@@ -77,7 +79,7 @@ namespace Normevex.Client.CMS.Modules
 
             // The preference module is given the major and minor revision read by
             // GetSoftwareVersion. That call must therefore stay before this line.
-            builder.RegisterModule(new Setpoint.Core.Modules.PreferenceModule(softwareVersion.MajorRevision, softwareVersion.MinorRevision));
+            builder.RegisterModule(new PreferenceModule(softwareVersion.MajorRevision, softwareVersion.MinorRevision));
 
             //Checks to ensure you have the right version of AF installed and if true will load it
             CanUseAF = CanUseAF && IsAFInstalled("2.5.0.5038");
@@ -251,7 +253,7 @@ namespace Normevex.Client.CMS.Modules
 
             // The plot service has no SingleInstance either, so each resolve of PlotService builds
             // a new service and a new AggregateFactory.
-            builder.Register(c => new PlotService(new AggregateFactory(c.ResolveKeyed<IStore>(Stores.Application), c.ResolveKeyed<IStore>(Stores.Intermediate), c.Resolve<IProvider>(), c.Resolve<IEnumerable<IPlotFactory>>().ToList()), c.ResolveKeyed<IStore>(Stores.Application), c.ResolveKeyed<IStore>(Stores.Configuration), c.ResolveKeyed<IStore>(Stores.Intermediate), c.Resolve<IProviderEvents>(), c.Resolve<IResetTaskFactory>(), c.Resolve<IBookmarkManager>()))
+            builder.Register(c => new PlotService(new AggregateFactory(c.ResolveKeyed<IStore>(Stores.Application), c.ResolveKeyed<IStore>(Stores.Intermediate), c.Resolve<IProvider>(), c.Resolve<IEnumerable<IPlotFactory>>().ToList()), c.ResolveKeyed<IStore>(Stores.Application), c.ResolveKeyed<IStore>(Stores.Configuration), c.ResolveKeyed<IStore>(Stores.Intermediate), c.Resolve<IProviderEvents>(), c.Resolve<IResetTaskFactory>()))
                 .As<PlotService>()
                 .As<IClientService>();
 
@@ -273,7 +275,7 @@ namespace Normevex.Client.CMS.Modules
 
             // The location service spans all four keyed stores, Application, Intermediate,
             // Configuration and Processed, so it can reach location data in any of them.
-            builder.Register(c => new LocationService(c.ResolveKeyed<IStore>(Stores.Application), c.ResolveKeyed<IStore>(Stores.Intermediate), c.ResolveKeyed<IStore>(Stores.Configuration), c.ResolveKeyed<IStore>(Stores.Processed), c.Resolve<IProvider>(), c.Resolve<IProviderEvents>()) { UseDebug = UseDebug })
+            builder.Register(c => new LocationService(c.ResolveKeyed<IStore>(Stores.Application), c.ResolveKeyed<IStore>(Stores.Intermediate), c.ResolveKeyed<IStore>(Stores.Configuration), c.ResolveKeyed<IStore>(Stores.Processed), c.Resolve<IProvider>(), c.Resolve<IProviderEvents>(), c.ResolveNamed<ITimeService>("Plot Time")) { UseDebug = UseDebug })
                 .As<IClientService>()
                 .SingleInstance();
 
@@ -282,17 +284,17 @@ namespace Normevex.Client.CMS.Modules
             builder.RegisterInstance(new MergeLocalCms()).As<MigrationRule>();
 
             // Migrates the Intermediate store and keeps a backup of it in locationBackup.met. The
-            // current version is passed as the previous revision, and the minor multiple is 3000.
+            // current version is passed as the software revision, and the idle write time is 3000.
             builder.Register(
                 c =>
                 new RevisionMigratorCMS(
                     c.ResolveKeyed<IStore>(Stores.Intermediate),
                     Path.Combine(RepositoryService.ApplicationDataPath, "locationBackup.met"),
                     string.Empty,
-                    rules: c.Resolve<IEnumerable<MigrationRule>>(),
-                    previousMajorRevision: softwareVersion.MajorRevision,
-                    previousMinorRevision: softwareVersion.MinorRevision,
-                    minorMultiple: 3000))
+                    migrationRules: c.Resolve<IEnumerable<MigrationRule>>(),
+                    softwareMajor: softwareVersion.MajorRevision,
+                    softwareMinor: softwareVersion.MinorRevision,
+                    idleWriteTime: 3000))
                 .As<RevisionMigrator>()
                 .SingleInstance();
 
@@ -304,10 +306,10 @@ namespace Normevex.Client.CMS.Modules
                     c.ResolveKeyed<IStore>(Stores.Application),
                     Path.Combine(RepositoryService.ApplicationDataPath, "plotsBackup.met"),
                     string.Empty,
-                    rules: c.Resolve<IEnumerable<MigrationRule>>(),
-                    previousMajorRevision: softwareVersion.MajorRevision,
-                    previousMinorRevision: softwareVersion.MinorRevision,
-                    minorMultiple: 3000))
+                    migrationRules: c.Resolve<IEnumerable<MigrationRule>>(),
+                    softwareMajor: softwareVersion.MajorRevision,
+                    softwareMinor: softwareVersion.MinorRevision,
+                    idleWriteTime: 3000))
                 .As<RevisionMigrator>()
                 .SingleInstance();
 
@@ -412,7 +414,7 @@ namespace Normevex.Client.CMS.Modules
                 .SingleInstance();
 
             // Only preferences that are not hidden appear in the list.
-            builder.Register(c => new ScaleTypePreferenceViewModel("ScalePreference", c.ResolveKeyed<IStore>(Stores.Configuration), filtered: false, filter: (p, s) => !p.IsHidden))
+            builder.Register(c => new ScaleTypePreferenceViewModel("ScalePreference", c.ResolveKeyed<IStore>(Stores.Configuration), false, where: (p, s) => !p.IsHidden))
                 .As<ViewModel>()
                 .As<ScaleTypePreferenceViewModel>()
                 .SingleInstance();
@@ -470,7 +472,7 @@ namespace Normevex.Client.CMS.Modules
             // Recent files show only export databases whose names do not contain "DISCONNECTED" in
             // any letter case, ordered by name. A null DatabaseName would throw inside this
             // filter.
-            builder.Register(c => new ViewModel<Database>("RecentFiles", c.ResolveKeyed<IStore>(Stores.Configuration), filter: (db, s) => db.IsExportData && !db.DatabaseName.ToUpper().Contains("DISCONNECTED")) { OrderBy = r => ((Database)r).DatabaseName })
+            builder.Register(c => new ViewModel<Database>("RecentFiles", c.ResolveKeyed<IStore>(Stores.Configuration), where: (db, s) => db.IsExportData && !db.DatabaseName.ToUpper().Contains("DISCONNECTED")) { OrderBy = r => ((Database)r).DatabaseName })
                 .As<ViewModel>()
                 .SingleInstance();
 
@@ -484,7 +486,7 @@ namespace Normevex.Client.CMS.Modules
                 .Named<BandpassAttributesViewModel>("BandpassAttributes")
                 .SingleInstance();
 
-            builder.Register(c => new TemplateOptionsViewModel(c.ResolveKeyed<IStore>(Stores.Configuration)))
+            builder.Register(c => new TemplateOptionsViewModel(c.ResolveKeyed<IStore>(Stores.Configuration), null))
                 .As<TemplateOptionsViewModel>()
                 .As<ViewModel>()
                 .SingleInstance();
@@ -612,7 +614,7 @@ namespace Normevex.Client.CMS.Modules
                 .As<ViewModel>()
                 .SingleInstance();
 
-            builder.Register(c => new RemoteDataViewModel(c.Resolve<IRemoteConnector>()))
+            builder.Register(c => new ViewModels.RemoteDataViewModel(c.Resolve<IRemoteConnector>()))
                 .As<ViewModel>()
                 .SingleInstance();
 

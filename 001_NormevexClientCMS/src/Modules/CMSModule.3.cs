@@ -19,6 +19,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Input;
 using StringTable = Normevex.Core.Client.StringTable;
+using SaveCommand = Normevex.Client.CMS.Commands.SaveCommand;
+using Normevex.Core.Domain.Reports;
+using Normevex.CoreDisplay.ViewModels;
 
 namespace Normevex.Client.CMS.Modules
 {

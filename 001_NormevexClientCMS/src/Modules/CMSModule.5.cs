@@ -16,6 +16,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Threading;
 using Normevex.CoreDisplay.Services;
+using EventFrameViewModel = Normevex.Client.CMS.PlotPlugin.EventFrameViewModel;
 
 namespace Normevex.Client.CMS.Modules
 {

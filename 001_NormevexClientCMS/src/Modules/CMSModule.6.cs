@@ -116,7 +116,7 @@ namespace Normevex.Client.CMS.Modules
 			// user's hosted repository.
 			builder.Register(c =>
 				new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.Resolve<IRepositoryServiceEvents>()), "MemoryRepository"),
-					c.Resolve<IRepositoryServiceEvents>(), c.Resolve<IPoller>(), "CMS" + Environment.UserName)).Named<ChannelWrapper<IRepositoryService>>("Memory").
+					(IClientEvents)c.Resolve<IRepositoryServiceEvents>(), c.Resolve<IPoller>(), "CMS" + Environment.UserName)).Named<ChannelWrapper<IRepositoryService>>("Memory").
                 As<IChannelWrapper>().
                 SingleInstance();
 
@@ -142,7 +142,7 @@ namespace Normevex.Client.CMS.Modules
             // instead of through the WCF channel wrapper that the location, UI and configuration
             // stores use.
             builder.Register(c =>
-                new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.Audit,
+                new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.Audit,
                     applicationDataPath,
                     SupportedAuditRecordTypes.Append(Metadata.SupportedTemplateRecordTypes).Append(SupportedPlotRecords).Append(CrashModule.SupportedCrashFileTypes))
                 { UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
@@ -166,13 +166,13 @@ namespace Normevex.Client.CMS.Modules
 				Keyed<IStore>(Stores.UiCommonCached).SingleInstance().As<IStore>();
 
 			builder.Register(c =>
-				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.UiCommonApplicationDataPath,
+				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.UiCommonApplicationDataPath,
 				applicationDataPath,
 				Metadata.SupportedTemplateRecordTypes)).
 				Keyed<IStore>(Stores.UiCommonApplicationDataPath).SingleInstance().As<IStore>();
 
 			builder.Register(c =>
-				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.AssetClassificationAttribute,
+				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.AssetClassificationAttribute,
 				applicationDataPath,
 				SupportedLocationRecords)
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
@@ -200,7 +200,7 @@ namespace Normevex.Client.CMS.Modules
 		{
 			builder.Register(c =>
 				new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.Resolve<IRepositoryServiceEvents>()), "Repository"),
-					c.Resolve<IRepositoryServiceEvents>(), c.ResolveNamed<IPoller>("Overall"), "CMS" + Environment.UserName)).
+					(IClientEvents)c.Resolve<IRepositoryServiceEvents>(), c.ResolveNamed<IPoller>("Overall"), "CMS" + Environment.UserName)).
                 Named<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper").
                 As<IChannelWrapper>().
                 SingleInstance();
@@ -273,7 +273,7 @@ namespace Normevex.Client.CMS.Modules
 		private LocationService CreateLocationService(IComponentContext c)
 		{
 			return new LocationService(c.ResolveKeyed<IStore>(Stores.Location), c.ResolveKeyed<IStore>(Stores.AssetClassificationAttribute), c.ResolveKeyed<IStore>(Stores.LayoutUi), c.ResolveKeyed<IStore>(Stores.LayoutUiCommon), c.Resolve<IProvider>(),
-                c.Resolve<IProviderEvents>()) { UseDebug = UseDebug };
+                c.Resolve<IProviderEvents>(), c.ResolveNamed<ITimeService>("Plot Time")) { UseDebug = UseDebug };
 		}
 
 		private RevisionMigratorCMS CreateRevisionMigrator(IComponentContext c)

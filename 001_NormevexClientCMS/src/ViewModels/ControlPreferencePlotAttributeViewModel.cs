@@ -2,6 +2,7 @@ using Fluent;
 using Normevex.Core.Client;
 using System.Windows.Controls;
 using Normevex.Core.Interfaces;
+using Normevex.CoreDisplay.ViewModels;
 
 namespace Normevex.Client.CMS.ViewModels
 {

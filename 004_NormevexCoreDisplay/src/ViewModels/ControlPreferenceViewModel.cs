@@ -124,7 +124,7 @@ namespace Normevex.CoreDisplay.ViewModels
       /// Looks up a preference by name without regard to case and returns the first match, or null
       /// when none matches; a null key throws.
       /// </summary>
-      public object this[string key]
+      public ControlPreference this[string key]
       {
          get {
             var entry = Items
