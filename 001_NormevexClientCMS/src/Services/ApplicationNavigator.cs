@@ -58,7 +58,7 @@ namespace Normevex.Client.CMS.Services
         private bool isLoaded;
         private bool isLoading = true;
         private readonly object contextLock = new object();
-        private DisplayApplication app;
+        private object app;
         public TreeHierarchyViewModel TreeViewModel;
         private readonly IStore editStore;
         private readonly IProvider provider;
