@@ -1072,6 +1072,7 @@ namespace Normevex.Core.Domain
         Trending,
         AssetAttribute,
         DynamicCPM,
+        Hertz, // a frequency marker
     }
 
 	public enum TagType
@@ -1152,6 +1153,7 @@ namespace Normevex.Core.Domain
 		TaggedShotStartTimeItem,
 		TaggedShotEndTimeItem,
 		Plot, // the plots' time service id ("Plot Time")
+		Computed = SlowRoll, // the computed compensation reference, at the slow-roll order the data table's compensation uses
 	}
 	
 	public enum TowardsTransducerVoltageChange
