@@ -120,6 +120,9 @@ namespace Normevex.Client.CMS.Modules
                 As<IChannelWrapper>().
                 SingleInstance();
 
+			// The stores are named (Store type, the key of All.AllStores) as the code that reads
+			// All.AllStores names them: the reference data store ReferenceData, the templates store
+			// Templates (ApplicationModule starts it first as the metadata store).
 			// The other pieces of this module name these stores by other keys (Application, Trend and
 			// Edit for the plots; Configuration, Settings and Preference for the preferences;
 			// Transient and Measurement for the reference data; Intermediate, Demo and File for the
@@ -149,21 +152,21 @@ namespace Normevex.Client.CMS.Modules
                 Keyed<IStore>(Stores.Audit).SingleInstance().As<IStore>();
 
 			builder.Register(c =>
-				new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("Memory"), c.Resolve<IRepositoryServiceEvents>(), Stores.Configuration,
+				new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("Memory"), c.Resolve<IRepositoryServiceEvents>(), Stores.ReferenceData,
 				applicationDataPath,
 				new List<Record> { new ReferenceData(), new ReferenceDataRecordView() })
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
-				Keyed<IStore>(Stores.Transient).Keyed<IStore>(Stores.Measurement).SingleInstance().As<IStore>();
+				Keyed<IStore>(Stores.ReferenceData).Keyed<IStore>(Stores.Transient).Keyed<IStore>(Stores.Measurement).SingleInstance().As<IStore>();
 
 			// This store is the only one reading from the "RepositoryChannelWrapper" channel and
 			// the common application data path, so it needs RegisterRepositoryWrapper to have run
 			// on the same builder before it is resolved.
 			builder.Register(c =>
-				new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper"), c.Resolve<IRepositoryServiceEvents>(), Stores.UiCommonCached,
+				new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper"), c.Resolve<IRepositoryServiceEvents>(), Stores.Templates,
 				RepositoryService.CommonApplicationDataPath,
 				Metadata.SupportedTemplateRecordTypes, string.Empty, true, new List<ITemplateStrategy> { new SingleTemplateStrategy() })
 				{ UseWorkQueueTransactions = false, GetDiagnosticInfo = false }).
-				Keyed<IStore>(Stores.UiCommonCached).SingleInstance().As<IStore>();
+				Keyed<IStore>(Stores.Templates).Keyed<IStore>(Stores.UiCommonCached).SingleInstance().As<IStore>();
 
 			builder.Register(c =>
 				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.UiCommonApplicationDataPath,

@@ -39,7 +39,7 @@ namespace Normevex.Client.CMS.Reports
             var plotRecordViews = GetPlots();
 
             var isAutoScaled = GeneralPreference.GetGlobalPreference().IsAutoScaled;
-            var rootLocation = ((IStoreQuery)All.AllStores[Stores.Local]).All(new Location()).First();
+            var rootLocation = ((IStoreQuery)All.AllStores[Stores.AssetClassificationAttribute]).All(new Location()).First();
 
             // Prepare runs and the global auto-scale setting is applied before sorting, so every
             // exported image uses the same scaling choice.
@@ -209,9 +209,9 @@ namespace Normevex.Client.CMS.Reports
 
         private int GetPlotPerPageIndexPreferences()
         {
-            var store = All.AllStores[Stores.Configuration];
+            var store = All.AllStores[Stores.Preferences];
             // The plots-per-page setting is looked up by the name "PlotsPerPage" in the
-            // configuration store.
+            // preferences store.
             var controlPreference = store.All(new ControlPreference()).FirstOrDefault(x => x.Name == "PlotsPerPage");
 
             if (controlPreference != null)
