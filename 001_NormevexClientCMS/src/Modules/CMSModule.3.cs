@@ -2,7 +2,6 @@ using Autofac;
 using Fluent;
 using Normevex.Client.CMS.Commands;
 using Normevex.Client.CMS.Reports;
-using Normevex.CoreDisplay.Reports;
 using Normevex.Client.CMS.Services;
 using Normevex.CoreDisplay.Files;
 using Normevex.Client.CMS.ViewModels;
@@ -20,6 +19,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Input;
 using StringTable = Normevex.Core.Client.StringTable;
+using SaveCommand = Normevex.Client.CMS.Commands.SaveCommand;
+using Normevex.Core.Domain.Reports;
+using Normevex.CoreDisplay.ViewModels;
 
 namespace Normevex.Client.CMS.Modules
 {
