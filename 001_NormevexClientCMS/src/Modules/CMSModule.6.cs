@@ -116,10 +116,13 @@ namespace Normevex.Client.CMS.Modules
 			// user's hosted repository.
 			builder.Register(c =>
 				new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.Resolve<IRepositoryServiceEvents>()), "MemoryRepository"),
-					c.Resolve<IRepositoryServiceEvents>(), c.Resolve<IPoller>(), "CMS" + Environment.UserName)).Named<ChannelWrapper<IRepositoryService>>("Memory").
+					(IClientEvents)c.Resolve<IRepositoryServiceEvents>(), c.Resolve<IPoller>(), "CMS" + Environment.UserName)).Named<ChannelWrapper<IRepositoryService>>("Memory").
                 As<IChannelWrapper>().
                 SingleInstance();
 
+			// The stores are named (Store type, the key of All.AllStores) as the code that reads
+			// All.AllStores names them: the reference data store ReferenceData, the templates store
+			// Templates (ApplicationModule starts it first as the metadata store).
 			// The other pieces of this module name these stores by other keys (Application, Trend and
 			// Edit for the plots; Configuration, Settings and Preference for the preferences;
 			// Transient and Measurement for the reference data; Intermediate, Demo and File for the
@@ -142,37 +145,37 @@ namespace Normevex.Client.CMS.Modules
             // instead of through the WCF channel wrapper that the location, UI and configuration
             // stores use.
             builder.Register(c =>
-                new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.Audit,
+                new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.Audit,
                     applicationDataPath,
                     SupportedAuditRecordTypes.Append(Metadata.SupportedTemplateRecordTypes).Append(SupportedPlotRecords).Append(CrashModule.SupportedCrashFileTypes))
                 { UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
                 Keyed<IStore>(Stores.Audit).SingleInstance().As<IStore>();
 
 			builder.Register(c =>
-				new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("Memory"), c.Resolve<IRepositoryServiceEvents>(), Stores.Configuration,
+				new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("Memory"), c.Resolve<IRepositoryServiceEvents>(), Stores.ReferenceData,
 				applicationDataPath,
 				new List<Record> { new ReferenceData(), new ReferenceDataRecordView() })
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
-				Keyed<IStore>(Stores.Transient).Keyed<IStore>(Stores.Measurement).SingleInstance().As<IStore>();
+				Keyed<IStore>(Stores.ReferenceData).Keyed<IStore>(Stores.Transient).Keyed<IStore>(Stores.Measurement).SingleInstance().As<IStore>();
 
 			// This store is the only one reading from the "RepositoryChannelWrapper" channel and
 			// the common application data path, so it needs RegisterRepositoryWrapper to have run
 			// on the same builder before it is resolved.
 			builder.Register(c =>
-				new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper"), c.Resolve<IRepositoryServiceEvents>(), Stores.UiCommonCached,
+				new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper"), c.Resolve<IRepositoryServiceEvents>(), Stores.Templates,
 				RepositoryService.CommonApplicationDataPath,
 				Metadata.SupportedTemplateRecordTypes, string.Empty, true, new List<ITemplateStrategy> { new SingleTemplateStrategy() })
 				{ UseWorkQueueTransactions = false, GetDiagnosticInfo = false }).
-				Keyed<IStore>(Stores.UiCommonCached).SingleInstance().As<IStore>();
+				Keyed<IStore>(Stores.Templates).Keyed<IStore>(Stores.UiCommonCached).SingleInstance().As<IStore>();
 
 			builder.Register(c =>
-				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.UiCommonApplicationDataPath,
+				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.UiCommonApplicationDataPath,
 				applicationDataPath,
 				Metadata.SupportedTemplateRecordTypes)).
 				Keyed<IStore>(Stores.UiCommonApplicationDataPath).SingleInstance().As<IStore>();
 
 			builder.Register(c =>
-				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.AssetClassificationAttribute,
+				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.AssetClassificationAttribute,
 				applicationDataPath,
 				SupportedLocationRecords)
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
@@ -200,7 +203,7 @@ namespace Normevex.Client.CMS.Modules
 		{
 			builder.Register(c =>
 				new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.Resolve<IRepositoryServiceEvents>()), "Repository"),
-					c.Resolve<IRepositoryServiceEvents>(), c.ResolveNamed<IPoller>("Overall"), "CMS" + Environment.UserName)).
+					(IClientEvents)c.Resolve<IRepositoryServiceEvents>(), c.ResolveNamed<IPoller>("Overall"), "CMS" + Environment.UserName)).
                 Named<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper").
                 As<IChannelWrapper>().
                 SingleInstance();
@@ -273,7 +276,7 @@ namespace Normevex.Client.CMS.Modules
 		private LocationService CreateLocationService(IComponentContext c)
 		{
 			return new LocationService(c.ResolveKeyed<IStore>(Stores.Location), c.ResolveKeyed<IStore>(Stores.AssetClassificationAttribute), c.ResolveKeyed<IStore>(Stores.LayoutUi), c.ResolveKeyed<IStore>(Stores.LayoutUiCommon), c.Resolve<IProvider>(),
-                c.Resolve<IProviderEvents>()) { UseDebug = UseDebug };
+                c.Resolve<IProviderEvents>(), c.ResolveNamed<ITimeService>("Plot Time")) { UseDebug = UseDebug };
 		}
 
 		private RevisionMigratorCMS CreateRevisionMigrator(IComponentContext c)

@@ -1,7 +1,9 @@
+using Normevex.CoreDisplay.ViewModels;
 using Fluent;
 using Normevex.Core.Client;
 using System.Windows.Controls;
 using Normevex.Core.Interfaces;
+using Normevex.CoreDisplay.ViewModels;
 
 namespace Normevex.Client.CMS.ViewModels
 {

@@ -1072,6 +1072,7 @@ namespace Normevex.Core.Domain
         Trending,
         AssetAttribute,
         Hertz, // a frequency marker
+        DynamicCPM,
     }
 
 	public enum TagType

@@ -65,10 +65,15 @@ namespace Normevex.Core.Domain.CMS
 		XCView = CMSFILE,
 		File = CMSFILE,
 		Remote = REMOTE,
+		Network = REMOTE,
 		Mapping = MAPPING,
 		NormevexSoft = MAPPING,
 		PI = PISERVER,
-		PITag = PISERVER
+		PITag = PISERVER,
+		// The CMS client's names: a test database is a CMS data file (the navigator opens .cms files
+		// and its empty DISCONNECTED.cms as one); a database reached by a connection string is remote.
+		Test = CMSFILE,
+		SQL = REMOTE
 	}
 
 	public enum Default3DViews
@@ -271,6 +276,11 @@ namespace Normevex.Core.Domain.CMS
 		RodPositionOrbit = RecipRodPosition,
 		Rod_Reversal = RecipRodPosition,
 		Piston = RecipRodPosition,
+		// Kinds the pagination leaves out: a scatter plot is the XY plot; user and text-editor plots
+		// are no plot kind of this build.
+		ScatterPlot = XyPlot,
+		User = NoPlot,
+		TextEditor = NoPlot,
 		// Kinds named for a combination take the combination.
 		ForceAndGasLoadAndPressure = RecipCrankAngle | RecipDisplacedVolume,
 		ForceAndGasLoadAndPressure_NoText = ForceAndGasLoadAndPressure | Overlay,
