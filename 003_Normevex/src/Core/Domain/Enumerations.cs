@@ -1071,8 +1071,8 @@ namespace Normevex.Core.Domain
         Percent,
         Trending,
         AssetAttribute,
-        DynamicCPM,
         Hertz, // a frequency marker
+        DynamicCPM,
     }
 
 	public enum TagType
