@@ -30,10 +30,10 @@ namespace Normevex.Core.Domain.CMS
             };
 
         /// <summary>
-        /// Serialization skips this field, so a deserialized sample has no brush here until one is
-        /// set, not Transparent.
+        /// Serialization skips this field. Held as a plain object (Transparent until set) so the
+        /// sample loads where WPF is missing (the converters under Mono).
         /// </summary>
-        [NonSerialized] private Brush dotColor = Brushes.Transparent;
+        [NonSerialized] private object dotColor;
 
         public override string ToString () => $"{DateTime}, {Double}, {Speed}, {Y}";
 
@@ -100,7 +100,7 @@ namespace Normevex.Core.Domain.CMS
 
         public object Description { get; set; }
         public uint Status { get; set; }
-        public Brush DotColor { get => dotColor; set => dotColor = value; }
+        public Brush DotColor { get => (Brush)(dotColor ?? Brushes.Transparent); set => dotColor = value; }
         public string DataDotColor { get; set; }
         public ActiveStatusType ActiveStatusType { get; set; }
         public State State { get; set; }

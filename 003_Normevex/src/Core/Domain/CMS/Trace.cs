@@ -328,8 +328,9 @@ namespace Normevex.Core.Domain.CMS
             }
         }
 
+        // Held as a plain object so the trace loads where WPF is missing (the converters under Mono).
         [NonSerialized]
-        private SolidColorBrush brush = null;
+        private object brush = null;
 
         [ProtoIgnore, IgnoreDataMember, SubSonicIgnore]
         public SolidColorBrush Brush
@@ -338,7 +339,7 @@ namespace Normevex.Core.Domain.CMS
             {
                 // Created lazily so the brush reflects LineColor at full opacity.
                 brush = brush ?? GetColor();
-                return brush;
+                return (SolidColorBrush)brush;
             }
             set { Set(ref brush, value, "Brush"); }
         }

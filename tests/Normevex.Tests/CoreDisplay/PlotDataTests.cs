@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Moq;
+using Normevex.Client.CMS.DataConverters;
+using Normevex.Core;
+using Normevex.Core.Client.Helpers;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.Core.Repository;
+using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.Interfaces;
+using Setpoint.Core;
+using Setpoint.Core.Repository;
+using Xunit;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.CoreDisplay
+{
+    /// <summary>
+    /// Plot data: a trace's converters, as the data converter reference hands them out for its
+    /// chart type, turn the series a plot receives into the samples it draws.
+    /// </summary>
+    public class PlotDataTests : IDisposable
+    {
+        private static readonly DateTime Start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-plotdata-" + Guid.NewGuid().ToString("N"));
+
+        private readonly Trace trace = new Trace { NameId = "Trace", Relationships = new List<Relationship>() };
+
+        public void Dispose()
+        {
+            All.AllStores = null;
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private static T Converter<T>(Guid<IDataConverter> chartType)
+        {
+            return new DataConverterReference().GetDataConverters(chartType).OfType<T>().Single();
+        }
+
+        /// <summary>
+        /// A series the trace is related to, one point a second from Start plus firstSecond.
+        /// </summary>
+        private TimeSeriesData Series(Guid typeId, TimeSources source, double firstSecond, params double[] values)
+        {
+            var relationship = new Relationship { ChildId = Guid.NewGuid(), ParentId = trace.Id, TypeId = typeId, Order = (int)source };
+            trace.Relationships.Add(relationship);
+            var series = new TimeSeriesData(relationship, new Range<DateTime>(Start, Start.AddMinutes(1)), Start.AddSeconds(firstSecond)) { ClearData = true };
+            for (var i = 0; i < values.Length; i++)
+            {
+                series.Points.Add(new NormevexValue(Start.AddSeconds(firstSecond + i), values[i], (uint)DataStatus.Valid));
+            }
+            return series;
+        }
+
+        #region Shaft centreline
+
+        /// <summary>
+        /// The plot's settings for the two probes ("one" reads the A values, "two" the B values).
+        /// </summary>
+        private static IObjectIndexer Probes(float angleOne, float angleTwo)
+        {
+            var config = new Mock<IObjectIndexer>();
+            config.Setup(c => c["PlotComponents[NameId->one].Orientation"]).Returns(angleOne);
+            config.Setup(c => c["PlotComponents[NameId->two].Orientation"]).Returns(angleTwo);
+            config.Setup(c => c[It.Is<string>(k => k.EndsWith(".Direction"))]).Returns(OrientationDirection.Clockwise);
+            return config.Object;
+        }
+
+        private List<DataSample> ShaftCenterline(IObjectIndexer probes, double[] a, double[] b)
+        {
+            // The B probe reads half a second after the A probe: each reading is paired with the
+            // other probe's value interpolated at its time.
+            var data = new List<TimeSeriesData> { Series(DataReference.HasManyValuesA, TimeSources.None, 0, a), Series(DataReference.HasManyValuesB, TimeSources.None, 0.5, b) };
+            Converter<ShaftCenterlineConverter>(DataConverterReference.ShaftCenterlineType).Convert(data, trace, new Container(), probes);
+            return trace.NextSamples;
+        }
+
+        [Fact]
+        public void ShaftCenterlineIsTheGapChangeOfBothProbesFromTheFirstPosition()
+        {
+            // Probe A at 0 degrees, B at 90: the shaft moves 1 a second towards A and 0.5 towards B.
+            var samples = ShaftCenterline(Probes(0, 90), new[] { 5.0, 6, 7, 8 }, new[] { 10.25, 10.75, 11.25, 11.75 });
+
+            Assert.Equal(new[] { 0.5, 1, 1.5, 2, 2.5, 3 }, samples.Select(s => (s.DateTime - Start).TotalSeconds));
+            Assert.Equal(new[] { 0.0, 0.5, 1, 1.5, 2, 2.5 }, samples.Select(s => Math.Round(s.Y, 4)));
+            Assert.Equal(new[] { 0.0, 0.25, 0.5, 0.75, 1, 1.25 }, samples.Select(s => Math.Round(s.Double, 4)));
+            Assert.Equal("", trace.TraceError);
+        }
+
+        [Fact]
+        public void ShaftCenterlineTurnsToTheFirstProbesAngleAndReportsNonOrthogonalProbes()
+        {
+            // Probes at 45 and 135 degrees: a move of 1.5 towards A alone lies at 45 degrees.
+            var turned = ShaftCenterline(Probes(45, 135), new[] { 5.0, 6, 7 }, new[] { 10.0, 10, 10 }).Last();
+            Assert.Equal(1.5 * Math.Sin(Math.PI / 4), turned.Double, 4);
+            Assert.Equal(1.5 * Math.Cos(Math.PI / 4), turned.Y, 4);
+            Assert.Equal("", trace.TraceError);
+
+            ShaftCenterline(Probes(0, 60), new[] { 5.0, 6 }, new[] { 10.0, 10 });
+            Assert.Contains(Strings.NotOrthogonalProbePlacements, trace.TraceError);
+        }
+
+        #endregion
+
+        #region Compensation
+
+        /// <summary>
+        /// A reference active for time source A: its waveforms are taken off the B waveforms.
+        /// </summary>
+        private static ReferenceData ActiveReference()
+        {
+            return new ReferenceData { Id = Guid.NewGuid(), Name = "Slow roll", Flags = (int)TimeSources.A };
+        }
+
+        private Store ReferenceStore(params ReferenceData[] references)
+        {
+            Directory.CreateDirectory(folder);
+            var events = new RepositoryServiceEvents();
+            var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), (IClientEvents)events), events, Stores.ReferenceData, folder, new List<Record> { new ReferenceData() });
+            store.Start();
+            All.AllStores = new Dictionary<Stores, IStore> { [Stores.ReferenceData] = store };
+            store.AddMany(references.ToList());
+            return store;
+        }
+
+        private List<DataSample> Compensate(double[] reference, double[] user)
+        {
+            var data = new List<TimeSeriesData> { Series(DataReference.HasTimebaseWaveform, TimeSources.A, 0, reference), Series(DataReference.HasTimebaseWaveform, TimeSources.B, 600, user) };
+            Converter<CompensationConverter>(DataConverterReference.WaveformCompType).Convert(data, trace, new Container(), null);
+            return trace.NextSamples;
+        }
+
+        [Fact]
+        public void CompensatedWaveformIsTheUserWaveformLessTheReferenceSampleBySample()
+        {
+            ReferenceStore(ActiveReference());
+
+            var samples = Compensate(new[] { 1.0, 2, 4, 8 }, new[] { 11.0, 12, 14, 18, 21, 22, 24, 28 });
+
+            // A user waveform twice the reference's length is compensated a reference length at a time.
+            Assert.Equal(new[] { 10.0, 10, 10, 10, 20, 20, 20, 20 }, samples.Select(s => s.Double));
+            Assert.Equal(new[] { 600.0, 607 }, new[] { samples.First(), samples.Last() }.Select(s => (s.DateTime - Start).TotalSeconds));
+            Assert.Equal("", trace.TraceError);
+        }
+
+        [Fact]
+        public void WithoutAWholeNumberOfReferenceLengthsOrAnActiveReferenceNothingIsCompensated()
+        {
+            var store = ReferenceStore(new ReferenceData { Id = Guid.NewGuid(), Name = "Run-up", Flags = (int)TimeSources.SlowRoll });
+            Assert.Null(Compensate(new[] { 1.0, 2 }, new[] { 11.0, 12 }));
+            Assert.Contains(Strings.NoCompensation + " Trace", trace.TraceError);
+
+            store.AddMany(new List<ReferenceData> { ActiveReference() });
+            trace.Relationships.Clear();
+            Assert.Null(Compensate(new[] { 1.0, 2, 4, 8 }, new[] { 11.0, 12, 14, 18, 21, 22 }));
+            Assert.Contains(Strings.UnequalWaveformLength, trace.TraceError);
+        }
+
+        #endregion
+    }
+}
