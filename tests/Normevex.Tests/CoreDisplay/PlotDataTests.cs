@@ -32,9 +32,12 @@ namespace Normevex.Tests.CoreDisplay
 
         private readonly Trace trace = new Trace { NameId = "Trace", Relationships = new List<Relationship>() };
 
+        private delegate object ValueLookup(in Guid<IAsset> assetId, string name, DateTime timestamp, object uom, bool getRaw, IBufferedDataRetrieval dataSource);
+
         public void Dispose()
         {
             All.AllStores = null;
+            Container.Provider = null;
             if (Directory.Exists(folder))
             {
                 Directory.Delete(folder, true);
@@ -59,6 +62,17 @@ namespace Normevex.Tests.CoreDisplay
                 series.Points.Add(new NormevexValue(Start.AddSeconds(firstSecond + i), values[i], (uint)DataStatus.Valid));
             }
             return series;
+        }
+
+        /// <summary>
+        /// The asset attributes the converters read through the plots' attribute provider.
+        /// </summary>
+        private static void Attributes(IDictionary<string, object> values)
+        {
+            var provider = new Mock<IAttributeProvider>();
+            provider.Setup(p => p.GetAttributeValue(It.Ref<Guid<IAsset>>.IsAny, It.IsAny<string>(), It.IsAny<DateTime>(), It.IsAny<object>(), It.IsAny<bool>(), It.IsAny<IBufferedDataRetrieval>()))
+                .Returns(new ValueLookup((in Guid<IAsset> id, string name, DateTime t, object u, bool r, IBufferedDataRetrieval d) => values.TryGetValue(name, out var value) ? value : null));
+            Container.Provider = provider.Object;
         }
 
         #region Shaft centreline
@@ -163,6 +177,89 @@ namespace Normevex.Tests.CoreDisplay
             trace.Relationships.Clear();
             Assert.Null(Compensate(new[] { 1.0, 2, 4, 8 }, new[] { 11.0, 12, 14, 18, 21, 22 }));
             Assert.Contains(Strings.UnequalWaveformLength, trace.TraceError);
+        }
+
+        #endregion
+
+        #region Recip
+
+        /// <summary>
+        /// One waveform sample a degree (400 of them, value = sample index) on a throw with its
+        /// piston at 30 degrees, 0.2 m stroke and 0.5 m rod, through the recip time chain's x axis.
+        /// </summary>
+        private List<DataSample> Recip(Guid<ScaleType> xScale)
+        {
+            Attributes(new Dictionary<string, object> { ["Stroke"] = 0.2f, ["ConnectingRodLength"] = 0.5f, ["PistonAngle"] = 30f });
+            trace.Relationships.Add(new Relationship { ChildId = Guid.NewGuid(), Name = "Throw", TypeId = DataReference.HasAsset });
+            trace.Relationships.Add(new Relationship { ChildId = Guid.NewGuid(), TypeId = DataReference.HasRecipTimebaseWaveform });
+            trace.XScaleTypeId = xScale;
+            trace.NextSamples = Enumerable.Range(0, 400).Select(i => new DataSample(Start.AddMilliseconds(i), i)).ToList();
+            var config = new Mock<IObjectIndexer>();
+            config.Setup(c => c.GetObject("Data Rate", It.IsAny<object>())).Returns(360);
+
+            Converter<RecipXAxisConverter>(DataConverterReference.RecipTimeType).Convert(new List<TimeSeriesData>(), trace, new Container(), config.Object);
+            return trace.NextSamples;
+        }
+
+        [Fact]
+        public void RecipWaveformIsMappedToOneRevolutionOfCrankAngleFromThePiston()
+        {
+            var samples = Recip(ScaleType.RecipCrankAngleId);
+
+            // Samples before the piston angle are dropped; the revolution ends 1 degree short of 360.
+            Assert.Equal(Enumerable.Range(0, 360).Select(i => (double)i), samples.Select(s => Math.Round(s.TimeOffset, 9)));
+            Assert.Equal(Enumerable.Range(30, 360).Select(i => (double)i), samples.Select(s => s.Double));
+        }
+
+        [Fact]
+        public void OnAVolumeAxisEachCrankAngleGivesThePercentOfTheDisplacedVolume()
+        {
+            var samples = Recip(Guid<ScaleType>.Empty);
+
+            // Top dead centre 0 %, bottom dead centre 100 %; at 90 degrees 0.2 - sqrt(0.25 - 0.01) + 0.4 of 0.2 m.
+            Assert.Equal(0, samples[0].TimeOffset, 4);
+            Assert.Equal(55.051, samples[90].TimeOffset, 3);
+            Assert.Equal(100, samples[180].TimeOffset, 4);
+            Assert.Equal(90, samples[90].Y);
+        }
+
+        #endregion
+
+        #region Air gap
+
+        [Fact]
+        public void AirGapOfEachPoleIsItsSmallestGapOverTheRevolutionsClockwiseFromTheSensor()
+        {
+            Attributes(new Dictionary<string, object>
+            {
+                ["Name"] = "Rotor", ["Direction Of Rotation"] = DirectionOfRotation.Clockwise, ["Hydro Pole Count"] = 4, ["Hydro Leading Pole"] = 1,
+                ["Hydro Pole Count Direction"] = PoleCountDirectionType.PoleCountIncreasing, ["Orientation"] = 0f, ["Direction"] = OrientationDirection.Clockwise
+            });
+            trace.Relationships.Add(new Relationship { ChildId = Guid.NewGuid(), TypeId = DataReference.HasAsset });
+            // Two revolutions, each opened by a phase trigger, of four poles two samples long.
+            var waveform = Series(DataReference.HasTimebaseWaveform, TimeSources.None, 0, double.NaN, 5, 5, 6, 6, 7, 7, 8, 8, double.NaN, 4, 4, 9, 9, 7, 7, 8, 9);
+            waveform.Points[0].IsPhaseTrigger = waveform.Points[9].IsPhaseTrigger = true;
+
+            Converter<RotorProfileWaveformConverter>(DataConverterReference.AirGapType).Convert(new List<TimeSeriesData> { waveform }, trace, new Container(), null);
+
+            Assert.Equal(new[] { 0.0, 90, 180, 270 }, trace.NextSamples.Select(s => s.Frequency));
+            Assert.Equal(new object[] { 1, 4, 3, 2 }, trace.NextSamples.Select(s => s.Description));
+            Assert.Equal(new[] { 4.0, 8, 7, 6 }, trace.NextSamples.Select(s => s.Double));
+        }
+
+        [Fact]
+        public void AirGapLimitLinesAreTheChannelsDangerAndAlertUnderValues()
+        {
+            Attributes(new Dictionary<string, object> { ["Danger Under"] = 3.5f, ["Alert Under"] = 4.5f });
+            var limit = Converter<AirGapLimitConverter>(DataConverterReference.AirGapType);
+
+            trace.LineStyle = 9;
+            limit.Convert(new List<TimeSeriesData>(), trace, new Container(), null);
+            Assert.Equal(3.5, Assert.Single(trace.NextSamples).Double);
+
+            trace.LineStyle = 10;
+            limit.Convert(new List<TimeSeriesData>(), trace, new Container(), null);
+            Assert.Equal(4.5, Assert.Single(trace.NextSamples).Double);
         }
 
         #endregion
