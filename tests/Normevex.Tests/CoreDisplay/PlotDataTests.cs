@@ -8,13 +8,16 @@ using Normevex.Core;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.DataConverters;
 using Normevex.CoreDisplay.Interfaces;
 using Setpoint.Core;
 using Setpoint.Core.Repository;
+using Setpoint.Core.Service;
 using Xunit;
 using Record = Normevex.Core.Model.Record;
 
@@ -74,6 +77,88 @@ namespace Normevex.Tests.CoreDisplay
                 .Returns(new ValueLookup((in Guid<IAsset> id, string name, DateTime t, object u, bool r, IBufferedDataRetrieval d) => values.TryGetValue(name, out var value) ? value : null));
             Container.Provider = provider.Object;
         }
+
+        #region Spectrum
+
+        /// <summary>
+        /// The spectrum chain's FFT: its Convert reads the trace's WPF brush, which does not load
+        /// under Mono, so the transform is run through its other entry (the same computation
+        /// without the trace colours).
+        /// </summary>
+        private static IList<DataSample> Spectrum(SubUnits subUnits, Guid<Unit> xUnit, double hertz, int count, float rate)
+        {
+            var sine = new WaveformData
+            {
+                Id = Guid.NewGuid(), DataRate = rate, TimeStamps = new List<long> { 0 },
+                WaveformSamples = Enumerable.Range(0, count).Select(i => (float)(2 * Math.Sin(2 * Math.PI * hertz * i / rate))).ToList()
+            };
+            IFastFourier fft = Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType);
+            return fft.Process(new List<WaveformData> { sine }, new List<Tuple<float, OrientationDirection>>(), 400, WindowingType.None, subUnits, xUnit);
+        }
+
+        [Fact]
+        public void SpectrumOfASinePeaksAtItsFrequencyWithItsAmplitude()
+        {
+            // 1024 samples a second for a second: 400 lines 1 Hz apart.
+            var lines = Spectrum(SubUnits.Peak, Unit.HertzId, 100, 1024, 1024);
+
+            Assert.Equal(Enumerable.Range(0, 401).Select(i => (double)i), lines.Select(l => l.Frequency));
+            var peak = lines.OrderByDescending(l => l.Double).First();
+            Assert.Equal(100, peak.Frequency);
+            Assert.Equal(2, peak.Double, 3);
+            Assert.All(lines.Where(l => l != peak), l => Assert.True(l.Double < 0.001));
+        }
+
+        [Fact]
+        public void SpectrumLinesFollowTheSubUnitTheAxisUnitAndTheLargestPowerOfTwoSamples()
+        {
+            Assert.Equal(4, Spectrum(SubUnits.PeakToPeak, Unit.HertzId, 100, 1024, 1024).Max(l => l.Double), 3);
+            Assert.Equal(2 * 0.707, Spectrum(SubUnits.RMS, Unit.HertzId, 100, 1024, 1024).Max(l => l.Double), 3);
+
+            // On a CPM axis the lines are 60 CPM apart.
+            var cpm = Spectrum(SubUnits.Peak, Unit.CPMId, 100, 1024, 1024);
+            Assert.Equal(6000, cpm.OrderByDescending(l => l.Double).First().Frequency);
+
+            // 1000 samples: the first 512 are transformed, 200 lines 1000 / 512 Hz apart.
+            var short512 = Spectrum(SubUnits.Peak, Unit.HertzId, 125, 1000, 1000);
+            Assert.Equal(201, short512.Count);
+            Assert.Equal(1000 / 512.0, short512[1].Frequency, 9);
+            Assert.Equal(125, short512.OrderByDescending(l => l.Double).First().Frequency, 9);
+            Assert.Equal(2, short512.Max(l => l.Double), 3);
+
+            Assert.Empty(Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType).Process(new List<WaveformData>(), null, 400, WindowingType.None, SubUnits.Peak, Unit.HertzId));
+        }
+
+        [Fact]
+        public void HanningWindowRisesFromZeroAtTheEndsToOneInTheMiddle()
+        {
+            var fft = Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType);
+
+            var hanning = fft.GetGenericWindow(WindowingType.Hanning, 5);
+            Assert.Equal(new[] { 0, 0.5, 1, 0.5, 0 }, hanning.Select(w => Math.Round(w, 6)));
+            Assert.Equal(new[] { 1f, 1, 1, 1, 1 }, fft.GetGenericWindow(WindowingType.None, 5));
+        }
+
+        #endregion
+
+        #region Trend
+
+        [Fact]
+        public void TrendSamplesAreTheValuesAtTheirTimesEachWithTheSpeedAtItsTime()
+        {
+            var values = Series(DataReference.HasValue, TimeSources.None, 0, 1.5, 2.5, 4.0).Points;
+            // A value repeated at the same time is dropped.
+            values.Insert(1, new NormevexValue(Start, 9, (uint)DataStatus.Valid));
+            var speeds = Series(DataReference.HasSpeed, TimeSources.None, 0, 1000, 1200, 1400).Points;
+
+            var samples = TrendAdderConverter.GetDataSamples(speeds, values);
+
+            Assert.Equal(new[] { 1.5, 2.5, 4.0 }, samples.Select(s => s.Double));
+            Assert.Equal(new[] { 0.0, 1, 2 }, samples.Select(s => (s.DateTime - Start).TotalSeconds));
+            Assert.Equal(new[] { 1000.0, 1200, 1400 }, samples.Select(s => s.Speed));
+        }
+
+        #endregion
 
         #region Shaft centreline
 
