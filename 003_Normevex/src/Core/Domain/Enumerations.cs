@@ -301,6 +301,7 @@ namespace Normevex.Core.Domain
 		/// Pinned to 3, leaving 2 unused.
 		/// </summary>
 		NotApplicableDirection = 3,
+		Forward,
 	}
 
 	public enum DirectionOfRotation
@@ -349,6 +350,8 @@ namespace Normevex.Core.Domain
 		Alert,
 		Danger,
 		Warning,
+		High,
+		Low,
 	}
 
 	public enum EventType
@@ -491,6 +494,8 @@ namespace Normevex.Core.Domain
 		CmsEvent,
 		UserEvent,
 		Reference,
+		RawEvent,
+		SimpleRange,
 	}
 
 	public enum FaultModes
@@ -927,6 +932,21 @@ namespace Normevex.Core.Domain
 		Asset,
 		DocumentFile,
 		UserDefinedData, // a user event (state) series on a trace
+		// The plot factories' relationships: a trace's own values (propagated from an asynchronous
+		// waveform), the measurement, computed source, channel, data or system a trace reads.
+		Descendent,
+		Propagation,
+		Measurement,
+		Computed,
+		XChannel,
+		YChannel,
+		ShaftCenterlineRelationship,
+		Nx,
+		Data,
+		System,
+		ReferencedBy,
+		TemplatedTraceAllCoordinates,
+		Const = Speed, // a dynamic plot's speed reference, as BaseFactory marks it
 	}
 
 	public enum RelayDataStatus
@@ -1010,6 +1030,7 @@ namespace Normevex.Core.Domain
         AlwaysOff,
         UserOff,
         NotApplicable,
+        LimitValuesFromAlertDanger, // an air gap limit drawn from the alert and danger values
     }
 
     /// <summary>
@@ -1044,6 +1065,13 @@ namespace Normevex.Core.Domain
         None,
         LowSpeedRecip,
         Unknown,
+        // The recip trace factories' subunits: a waveform over one crank cycle, a rod position in
+        // percent, a force trended from the waveforms, a value read from an asset attribute.
+        Cyclic,
+        Percent,
+        Trending,
+        AssetAttribute,
+        Hertz, // a frequency marker
     }
 
 	public enum TagType
@@ -1124,6 +1152,7 @@ namespace Normevex.Core.Domain
 		TaggedShotStartTimeItem,
 		TaggedShotEndTimeItem,
 		Plot, // the plots' time service id ("Plot Time")
+		Computed = SlowRoll, // the computed compensation reference, at the slow-roll order the data table's compensation uses
 	}
 	
 	public enum TowardsTransducerVoltageChange

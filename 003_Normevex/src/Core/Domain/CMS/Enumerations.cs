@@ -24,7 +24,8 @@ namespace Normevex.Core.Domain.CMS
 
 	public enum ConnectionType 
 	{
-		OSIPI, CMSFILE, REMOTE, NONE, XMLSDKFull
+		OSIPI, CMSFILE, REMOTE, NONE, XMLSDKFull,
+		HistorianCPM, // a historian whose spectra read in CPM
 	}
 
 	[Flags]
@@ -99,6 +100,21 @@ namespace Normevex.Core.Domain.CMS
 		ChannelMarker,
 		DangerLimit,
 		AlertLimit,
+		// The factories' names, at the values their other copies write: an event frame drawn as
+		// points, a state bar, an interestingness trend.
+		NoLine = Scatter,
+		Step = State,
+		Dashed = Bar,
+		/// <summary>
+		/// A compressor map's operating point trace (the templated factory gives "Operating"
+		/// traces style 7).
+		/// </summary>
+		OperatingPoint = CompressorMap,
+		Referance = 11,
+		Samples,
+		Actual,
+		WindowedSamples,
+		None,
 	}
 
 	public enum NXFilters
@@ -198,6 +214,7 @@ namespace Normevex.Core.Domain.CMS
 
 		// Names the factories, screens and pages use for the kinds above take the value of the kind
 		// they name (new values go above these).
+		None = NoPlot,
 		Timebase = Time,
 		TimeDomain = Time,
 		RawSignalLines = Time,
