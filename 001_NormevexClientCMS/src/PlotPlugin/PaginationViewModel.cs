@@ -67,12 +67,12 @@ namespace Normevex.Client.CMS.PlotPlugin
 			List<Plot> list = Paginator.Sort(containedPlots);
 			// Fewer than two charts always use one chart per page, and fewer than three turn a
 			// two-by-two layout into one-by-two, so a page is never left mostly empty.
-			pageLayout = ((list.Count < 2) ? PageLayout.OnePlot : ((list.Count < 3 && pageLayout == PageLayout.FourPlot) ? PageLayout.TwoPlotsVertical : pageLayout));
+			pageLayout = ((list.Count < 2) ? PageLayout.OnePlot : ((list.Count < 3 && pageLayout == PageLayout.FourPlot) ? PageLayout.TwoPlotsHorizontal : pageLayout));
 			(int, int, int) tuple = pageLayout switch
 			{
 				PageLayout.OnePlot => (1, 1, 1), 
-				PageLayout.TwoPlotsVertical => (1, 2, 2), 
-				PageLayout.TwoPlotsHorizontal => (2, 1, 2), 
+				PageLayout.TwoPlotsHorizontal => (1, 2, 2), 
+				PageLayout.TwoPlotsVertical => (2, 1, 2), 
 				PageLayout.FourPlot => (2, 2, 4), 
 				_ => (1, 1, 1), 
 			};
