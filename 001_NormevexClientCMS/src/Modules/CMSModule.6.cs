@@ -123,8 +123,8 @@ namespace Normevex.Client.CMS.Modules
 			// The stores are named (Store type, the key of All.AllStores) as the code that reads
 			// All.AllStores names them: the reference data store ReferenceData, the templates store
 			// Templates (ApplicationModule starts it first as the metadata store).
-			// The other pieces of this module name these stores by other keys (Application, Trend and
-			// Edit for the plots; Configuration, Settings and Preference for the preferences;
+			// The other pieces of this module name these stores by other keys (Trend and Edit for the
+			// plots; Configuration and Settings for the UI store;
 			// Transient and Measurement for the reference data; Intermediate, Demo and File for the
 			// locations), so each store is keyed under each of its names.
             builder.Register(c =>
@@ -132,14 +132,14 @@ namespace Normevex.Client.CMS.Modules
 					applicationDataPath,
 					SupportedPlotRecords)
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
-				Keyed<IStore>(Stores.Location).Keyed<IStore>(Stores.Application).Keyed<IStore>(Stores.Trend).Keyed<IStore>(Stores.Edit).SingleInstance().As<IStore>();
+				Keyed<IStore>(Stores.Location).Keyed<IStore>(Stores.Trend).Keyed<IStore>(Stores.Edit).SingleInstance().As<IStore>();
 
             builder.Register(c =>
                 new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("Memory"), c.Resolve<IRepositoryServiceEvents>(), Stores.Ui,
                     applicationDataPath,
                     GetDistinctRecordTypes(Metadata.SupportedTemplateRecordTypes, SupportedPlotRecords, PreferenceModule.SupportedPreferenceRecordTypes, CrashModule.SupportedCrashFileTypes, new List<Record> { new TestRecordObject(), new ModuleInformation(), new AdapterDevice(), new AssetAttribute() }))
                 { UseWorkQueueTransactions = true, GetDiagnosticInfo = true }).
-                Keyed<IStore>(Stores.Ui).Keyed<IStore>(Stores.LayoutUi).Keyed<IStore>(Stores.Configuration).Keyed<IStore>(Stores.Settings).Keyed<IStore>(Stores.Preference).SingleInstance().As<IStore>();
+                Keyed<IStore>(Stores.Ui).Keyed<IStore>(Stores.LayoutUi).Keyed<IStore>(Stores.Configuration).Keyed<IStore>(Stores.Settings).SingleInstance().As<IStore>();
 
             // The audit store resolves the "Memory" repository directly through a SimpleFactory
             // instead of through the WCF channel wrapper that the location, UI and configuration
