@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.ServiceModel;
 using Autofac;
+using Normevex.Client.Modules;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
@@ -10,6 +13,7 @@ using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
+using Normevex.Core.Threading;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
 using Setpoint.Core;
@@ -72,6 +76,43 @@ namespace Normevex.Tests.Core
                 program.Stop();
                 All.AllStores = null;
                 Metadata.Store = metadata;
+            }
+        }
+
+        [Fact]
+        public void TheStoresTheCollectorReadsAreTheOnesItsModulesFill()
+        {
+            // The service keeps its databases in the common data folder.
+            var common = RepositoryService.CommonApplicationDataPath;
+            RepositoryService.CommonApplicationDataPath = Path.Combine(Path.GetTempPath(), "nvx-stores-" + Guid.NewGuid().ToString("N"));
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new ServiceConfigModule("Normevex Collector") { UseServices = true });
+            // The repository channel as its module makes it, given its binding and address
+            // (Mono cannot look a configured endpoint up here); nothing connects.
+            builder.Register(c => new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents")),
+                    new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:8004/Collector/Repository"), (IClientEvents)c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents"), c.ResolveNamed<IPoller>("Slow")))
+                .Named<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper");
+            try
+            {
+                using (var container = builder.Build())
+                {
+                    // All.AllStores holds the stores by their store type, as the application module
+                    // fills it; the collector reads the templates (the metadata store and the domain
+                    // records) and the units (the AF provider) from it.
+                    var filled = container.Resolve<IEnumerable<IStore>>().Select(s => s.StoreType).ToList();
+                    Assert.Subset(new HashSet<Stores>(filled), new HashSet<Stores> { Stores.Templates, Stores.Units });
+
+                    // The names its modules resolve stores by.
+                    foreach (var name in new[] { Stores.CollectionMetadata, Stores.Present, Stores.ProcessData, Stores.Normevex, Stores.Templates })
+                    {
+                        Assert.Contains(container.ResolveKeyed<IStore>(name).StoreType, filled);
+                    }
+                }
+            }
+            finally
+            {
+                Directory.Delete(RepositoryService.CommonApplicationDataPath, true);
+                RepositoryService.CommonApplicationDataPath = common;
             }
         }
     }
