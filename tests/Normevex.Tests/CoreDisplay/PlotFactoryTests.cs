@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Moq;
+using Normevex.Client.CMS.DataConverters;
 using Normevex.Client.CMS.PlotFactory;
 using Normevex.Client.CMS.PlotFactory.Traces;
 using Normevex.Core.Client.Helpers;
@@ -10,8 +11,11 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Core.Model.Meta;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.Factory;
+using Normevex.CoreDisplay.Factory.Traces;
 using Normevex.CoreDisplay.Plots;
 using Normevex.CoreDisplay.ViewModels;
 using Setpoint.Core.Repository;
@@ -22,13 +26,11 @@ using Record = Normevex.Core.Model.Record;
 namespace Normevex.Tests.CoreDisplay
 {
     /// <summary>
-    /// Plots from the factories: the report's plot factory over the registered factories, and the
-    /// rules the factories rest on (which element a trend trace is filed under and whether it is
-    /// shown, which nX element and waveform an orbit or time trace reads for the requested plot
-    /// kinds, the spectrum's x scale, where the paginator puts the plots). The factories
-    /// themselves do not load under Mono: BaseFactory's constructor loads DataConverterReference,
-    /// which sets Trace's converter provider, and Trace (and Container, which holds traces) carry
-    /// WPF brushes.
+    /// Plots from the factories: the factories CMSModule registers (LoadFactories) building the
+    /// plots of a machine from the asset tree, and the rules they rest on (the flags each counts as
+    /// relevant, the spectrum kinds, which element a trend trace is filed under and whether it is
+    /// shown, which nX element and waveform an orbit or time trace reads, the spectrum's x scale,
+    /// the report path, where the paginator puts the plots).
     /// </summary>
     public class PlotFactoryTests : IDisposable
     {
@@ -36,29 +38,156 @@ namespace Normevex.Tests.CoreDisplay
         private readonly Dictionary<Stores, Store> stores = new Dictionary<Stores, Store>();
         private readonly Mock<IProvider> provider = new Mock<IProvider>();
         private readonly Dictionary<(Guid, string), object> attributes = new Dictionary<(Guid, string), object>();
+        private readonly List<Location> elements = new List<Location>();
 
         private delegate object ValueLookup(in Guid<IAsset> assetId, string name, DateTime timestamp, object uom, bool getRaw, IBufferedDataRetrieval dataSource);
+        private delegate Location ElementLookup(in Guid<IAsset> assetId);
+        private delegate IList<Guid<IAsset>> GuidsLookup(in Guid<IAsset> rootId, NormevexAFElementType type);
+        private delegate IList<Location> ElementsLookup(in Guid<IAsset> rootId, NormevexAFElementType type);
+        private delegate Guid<IAsset> ParentLookup(in Guid<IAsset> assetId);
+        private delegate string NameLookup(in Guid<IAsset> assetId);
+
+        // The factories ask for a point's waveforms as Wave, WaveformSettings, WideWaveform or
+        // Measurement elements: the asset tree here answers each with the point's waveforms.
+        private static readonly NormevexAFElementType[] WaveformKinds = { NormevexAFElementType.Waveform, NormevexAFElementType.Wave, NormevexAFElementType.WaveformSettings, NormevexAFElementType.WideWaveform, NormevexAFElementType.Measurement };
 
         public PlotFactoryTests()
         {
             Directory.CreateDirectory(folder);
             var events = new RepositoryServiceEvents();
             var repository = new MemoryRepositoryService(() => events);
-            foreach (var (key, template) in new (Stores, Record)[] { (Stores.MeasurementType, new MeasurementType()), (Stores.ControlPreference, new ControlPreference()), (Stores.Application, new Location()), (Stores.Intermediate, new Location()) })
+            Store NewStore(Stores key, params Record[] templates)
             {
-                stores[key] = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, key, folder, new List<Record> { template });
-                stores[key].Start();
+                var store = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, key, folder, templates.ToList());
+                store.Start();
+                return store;
+            }
+
+            // One preference store under the keys the factories and records read, as the module
+            // keys one store several ways; the locations of the current view and the factories'.
+            var preferences = NewStore(Stores.Preferences, new MeasurementType(), new ControlPreference(), new ScaleType(), new SpectrumPreference(), new GeneralPreference(), new Unit(), new ReferenceData());
+            foreach (var key in new[] { Stores.Preferences, Stores.Preference, Stores.Trend, Stores.MeasurementType, Stores.ControlPreference, Stores.ReferenceData })
+            {
+                stores[key] = preferences;
+            }
+
+            Metadata.Store = preferences;
+            foreach (var key in new[] { Stores.Application, Stores.Demo })
+            {
+                stores[key] = NewStore(key, new Location());
             }
 
             All.AllStores = stores.ToDictionary(s => s.Key, s => (IStore)s.Value);
             provider.Setup(p => p.GetAttributeValue(It.Ref<Guid<IAsset>>.IsAny, It.IsAny<string>(), It.IsAny<DateTime>(), It.IsAny<object>(), It.IsAny<bool>(), It.IsAny<IBufferedDataRetrieval>()))
                 .Returns(new ValueLookup((in Guid<IAsset> id, string name, DateTime t, object u, bool r, IBufferedDataRetrieval d) =>
                     attributes.TryGetValue((id, name), out var value) ? value : null));
+            provider.Setup(p => p.GetElement(It.Ref<Guid<IAsset>>.IsAny)).Returns(new ElementLookup((in Guid<IAsset> id) => Find(id)));
+            provider.Setup(p => p.GetParent(It.Ref<Guid<IAsset>>.IsAny)).Returns(new ParentLookup((in Guid<IAsset> id) => Find(id)?.ParentId ?? Guid<IAsset>.Empty));
+            provider.Setup(p => p.GetName(It.Ref<Guid<IAsset>>.IsAny)).Returns(new NameLookup((in Guid<IAsset> id) => Find(id)?.Name));
+            provider.Setup(p => p.GetMachineOrder(It.Ref<Guid<IAsset>>.IsAny)).Returns(new NameLookup((in Guid<IAsset> id) => Find(id)?.Name));
+            provider.Setup(p => p.IsTypeOf(It.IsAny<Location>(), It.IsAny<NormevexAFElementType>())).Returns((Location l, NormevexAFElementType t) => l?.AssetType == t);
+            provider.Setup(p => p.GetElements(It.Ref<Guid<IAsset>>.IsAny, It.IsAny<NormevexAFElementType>()))
+                .Returns(new ElementsLookup((in Guid<IAsset> id, NormevexAFElementType t) => Below(id).Where(e => e.AssetType == t).ToList()));
+            provider.Setup(p => p.GetGuids(It.Ref<Guid<IAsset>>.IsAny, It.IsAny<NormevexAFElementType>()))
+                .Returns(new GuidsLookup((in Guid<IAsset> id, NormevexAFElementType t) =>
+                    Below(id).Where(e => e.AssetType == t || (e.AssetType == NormevexAFElementType.Waveform && WaveformKinds.Contains(t))).Select(e => e.AssetId).ToList()));
+            Container.Provider = provider.Object;
+        }
+
+        private Location Find(Guid<IAsset> id)
+        {
+            return elements.FirstOrDefault(e => e.AssetId == id);
+        }
+
+        private IEnumerable<Location> Below(Guid<IAsset> id)
+        {
+            return id == Guid<IAsset>.Empty ? elements : elements.Where(e => e.ParentId == id).SelectMany(e => new[] { e }.Concat(Below(e.AssetId)));
+        }
+
+        /// <summary>An element of the asset tree, with its attributes, in the factories' location store.</summary>
+        private Location Element(string name, NormevexAFElementType type, Location parent, params (string, object)[] values)
+        {
+            var location = new Location { Id = Guid.NewGuid(), AssetId = new Guid<IAsset>(Guid.NewGuid()), ParentId = parent?.AssetId ?? Guid<IAsset>.Empty, Name = name, AssetType = type };
+            elements.Add(location);
+            stores[Stores.Demo].Add(location);
+            foreach (var (key, value) in values)
+            {
+                attributes[(location.AssetId, key)] = value;
+            }
+
+            return location;
+        }
+
+        /// <summary>The plot factories as CMSModule.LoadFactories registers them (events on).</summary>
+        private List<IPlotFactory> Factories()
+        {
+            var (p, trend, demo, references) = (provider.Object, stores[Stores.Trend], stores[Stores.Demo], new Mock<IActiveReferenceData>().Object);
+            return new List<IPlotFactory>
+            {
+                new TrendFactory(trend, p, demo),
+                new TrendFactory(trend, p, demo) { TheType = PlotTypes.RawSignalLines },
+                new TimelineFactory(p, trend, demo),
+                new TransientFactory(p, trend, demo, references) { MaximumPoints = 50, RelevantFlags = 1280u },
+                new TransientFactory(p, trend, demo, references) { MaximumPoints = 50, RelevantFlags = 3072u },
+                new ShaftCenterLineFactory(p, trend, demo, references),
+                new TemplatedPlotFactory(p, trend, demo),
+                new SpectrumFactory(p, trend, demo, PlotTypes.Frequency_Spectrum, references),
+                new SpectrumFactory(p, trend, demo, PlotTypes.Frequency_Waterfall, references) { OverlayApplies = false },
+                new SpectrumFactory(p, trend, demo, PlotTypes.Frequency_Surface, references) { OverlayApplies = false },
+                new AirGapFactory(p, trend, demo, references),
+                new RotorProfileFactory(p, trend, demo, references),
+                new StatorProfileFactory(p, trend, demo, references),
+                new OrbitTimebaseFactory(p, trend, demo, references),
+                new DataTableFactory(p, trend, demo, null),
+                new EventFrameFactory(p, trend, demo) { RelevantFlags = 786432u },
+                new EventFrameFactory(p, trend, demo) { RelevantFlags = 131072u },
+                new RodPositionFactory(p, trend, demo, references),
+                new RecipFactory(p, trend, demo, new List<ITraceFactory> { new GasForceTraceFactory(), new InertialLoadTraceFactory(), new RodLoadTraceFactory(), new RecipWaveformTraceFactory(PlotTypes.Recip_Waveform), new SegmentsTraceFactory(PlotTypes.Recip_Waveform) }, references, PlotTypes.Recip_Waveform),
+                new RecipFactory(p, trend, demo, new List<ITraceFactory> { new RecipWaveformTraceFactory(PlotTypes.Recip_Integrity_Waveform), new AdiabaticPressureTraceFactory() }, references, PlotTypes.Recip_Integrity_Waveform),
+            };
+        }
+
+        /// <summary>
+        /// A machine with a bearing (an X/Y probe pair, a synchronous waveform each) and a point
+        /// with an overall and a speed measurement and a synchronous waveform; the orders and the
+        /// orbit displacement scale the plots resolve are among the preferences.
+        /// </summary>
+        private (Location, Location, Location, Location, Location, Location, Location, Location) Machine()
+        {
+            foreach (var id in new[] { ScaleType.SpectrumOrdersId, ScaleType.WaterfallOrdersId, ScaleType.CascadeOrdersId, ScaleType.OrbitDisplacementId })
+            {
+                stores[Stores.Preferences].Add(new ScaleType { Id = id });
+            }
+
+            stores[Stores.ControlPreference].Add(new ControlPreference { Id = Guid.NewGuid(), Name = "Bandpass", IsSelected = true });
+            stores[Stores.ControlPreference].Add(new ControlPreference { Id = Guid.NewGuid(), Name = "Speed", IsSelected = true });
+            var machine = Element("Compressor", NormevexAFElementType.Machine, null);
+            var bearing = Element("Bearing 1", NormevexAFElementType.Bearing, machine);
+            var x = Element("1X", NormevexAFElementType.Train, bearing, ("Orientation", 45f), ("Direction", OrientationDirection.Left));
+            var y = Element("1Y", NormevexAFElementType.Train, bearing, ("Orientation", 135f), ("Direction", OrientationDirection.Left));
+            attributes[(bearing.AssetId, "BearingFirstId")] = x.AssetId.RawGuid;
+            attributes[(bearing.AssetId, "BearingSecondId")] = y.AssetId.RawGuid;
+            Element("1X Sync", NormevexAFElementType.Waveform, x, ("Is Synchronous", true));
+            Element("1Y Sync", NormevexAFElementType.Waveform, y, ("Is Synchronous", true));
+            var point = Element("Motor DE", NormevexAFElementType.Train, machine);
+            var overall = Element("Overall", NormevexAFElementType.Measurement, point, ("Measurement Type Id", Type("Overall", UnitSet.VelocitySetId, MeasurementGroup.BandpassGroupId)));
+            var speed = Element("Speed", NormevexAFElementType.Measurement, point, ("Measurement Type Id", Type("Speed", UnitSet.SpeedSetId)));
+            var waveform = Element("DE Sync", NormevexAFElementType.Waveform, point, ("Is Synchronous", true));
+            return (machine, bearing, x, y, point, overall, speed, waveform);
+        }
+
+        /// <summary>The plots the factories build for a location, as the report's plot factory asks them.</summary>
+        private IList<Plot> CreatePlots(IEnumerable<IPlotFactory> factories, PlotTypes types, Location location)
+        {
+            var locations = FactoryLocations.GetLocations(location, stores[Stores.Demo]);
+            return factories.SelectMany(f => f.CreatePlots((uint)types, location, location, locations, new List<Plot>())).ToList();
         }
 
         public void Dispose()
         {
             All.AllStores = null;
+            Container.Provider = null;
+            Metadata.Store = null;
             BaseFactory.IgnorePreferenceSetting = false;
             BaseFactory.TrendFilters = null;
             Directory.Delete(folder, true);
@@ -80,6 +209,94 @@ namespace Normevex.Tests.CoreDisplay
             var type = new MeasurementType { Id = Guid.NewGuid(), Name = name, Description = name, UnitSetId = unitSet, MeasurementGroupId = group };
             stores[Stores.MeasurementType].Add(type);
             return type.Id;
+        }
+
+        [Fact]
+        public void TheRegisteredFactoriesBuildAMachinesTrendSpectraOrbitAndTimebase()
+        {
+            var (machine, bearing, x, y, point, overall, speed, waveform) = Machine();
+
+            var plots = CreatePlots(Factories(), PlotTypes.Trend | PlotTypes.Spectrum | PlotTypes.OrbitTimebase, machine);
+
+            // A trend of the point's shown measurements and the machine's state trace, with the
+            // two state bars.
+            var trend = plots.Single(p => p.Type == PlotTypes.Trend);
+            Assert.Equal(new[] { "Trend", "FirstStatesBar", "SecondStatesBar" }, trend.ContainerPlotComponents.Select(c => c.NameId));
+            var trendTraces = trend.ContainerPlotComponents[0].Traces;
+            Assert.Equal(new[] { ("AutomatedPolesTrace", DataConverterReference.UserEventType), ("Overall", DataConverterReference.TraceType), ("Speed", DataConverterReference.TraceType) },
+                trendTraces.Select(t => (t.TraceTitle, t.ConverterTypeId)).OrderBy(t => t.TraceTitle));
+            Assert.Equal((overall.AssetId.RawGuid, DataReference.HasManyValues), trendTraces.Where(t => t.TraceTitle == "Overall").Select(t => (t.Relationships[0].ChildId, t.Relationships[0].TypeId)).Single());
+
+            // A spectrum per waveform, in orders (the waveforms are synchronous).
+            var spectra = plots.Where(p => p.Type == PlotTypes.Spectrum).ToList();
+            Assert.Equal(elements.Where(e => e.AssetType == NormevexAFElementType.Waveform).Select(e => e.AssetId).OrderBy(g => g), spectra.Select(p => p.AssetId).OrderBy(g => g));
+            Assert.All(spectra, p =>
+            {
+                var trace = p.Traces.Single();
+                Assert.Equal((DataConverterReference.SpectrumType, ScaleType.SpectrumOrdersId.RawGuid, DataReference.HasSpectralWaveform, p.AssetId.RawGuid),
+                    (trace.ConverterTypeId, trace.XScaleTypeId, trace.Relationships[0].TypeId, trace.Relationships[0].ChildId));
+            });
+
+            // The probe pair's orbit with a timebase per probe; the other point's waveform a time plot.
+            var orbit = plots.Single(p => p.Type == PlotTypes.OrbitTimebase);
+            Assert.Equal(bearing.AssetId, orbit.AssetId);
+            Assert.Equal(new[] { ("X Point", x.AssetId, DataConverterReference.WaveformType), ("Y Point", y.AssetId, DataConverterReference.WaveformType), ("Orbit", bearing.AssetId, DataConverterReference.OrbitType) },
+                orbit.ContainerPlotComponents.Select(c => (c.NameId, c.ChildId, c.Traces.Single().ConverterTypeId)));
+            var time = plots.Single(p => p.Type == PlotTypes.Time);
+            Assert.Equal((waveform.AssetId, point.AssetId), (time.AssetId, time.ContainerPlotComponents.Single().ChildId));
+            Assert.Equal((DataConverterReference.TimeType, DataReference.HasTimebaseWaveform), time.Traces.Select(t => (t.ConverterTypeId, t.Relationships[0].TypeId)).Single());
+            Assert.Equal(6, plots.Count);
+        }
+
+        [Fact]
+        public void EachFactoryCountsItsOwnKindsRelevantWithoutTheOverlayAndKeepsFlaggedPlotsWhenNotAsked()
+        {
+            var factories = Factories();
+            ((BaseFactory)factories[3]).RelevantFlags |= (uint)PlotTypes.Overlay;
+
+            Assert.Equal(new[]
+            {
+                PlotTypes.Trend, PlotTypes.Time, PlotTypes.Timeline, PlotTypes.Bode | PlotTypes.Compensated, PlotTypes.Polar | PlotTypes.Compensated, PlotTypes.ShaftCenterline, PlotTypes.CompressorMap,
+                PlotTypes.Spectrum | PlotTypes.Compensated | PlotTypes.Full | PlotTypes.Integrated | PlotTypes.Asynchronous,
+                PlotTypes.Waterfall | PlotTypes.Compensated | PlotTypes.Full | PlotTypes.Integrated,
+                PlotTypes.Cascade | PlotTypes.Compensated | PlotTypes.Full | PlotTypes.Integrated,
+                PlotTypes.AirGap, PlotTypes.RotorProfile, PlotTypes.StatorProfile,
+                PlotTypes.Orbit | PlotTypes.Time | PlotTypes.OrbitTimeBase | PlotTypes.Compensated | PlotTypes.Filtered | PlotTypes.Full,
+                PlotTypes.DataTable | PlotTypes.ReferenceDataTable | PlotTypes.Filtered, PlotTypes.AlarmEvents | PlotTypes.SystemEvents, PlotTypes.References,
+                PlotTypes.RecipRodPosition, PlotTypes.RecipCrankAngle, PlotTypes.RecipCrankAngle,
+            }.Select(t => (int)t), factories.Select(f => (int)f.GetRelevantPlotTypes()));
+
+            // Not asked for its kinds, a factory returns only the flagged (cloned) plots of its kinds.
+            var flagged = new Plot(PlotTypes.Waterfall) { Id = Guid.NewGuid(), Flag = PlotFlags.Pinned };
+            var stored = new List<Plot> { flagged, new Plot(PlotTypes.Waterfall) { Id = Guid.NewGuid() }, new Plot(PlotTypes.Trend) { Id = Guid.NewGuid(), Flag = PlotFlags.Pinned } };
+            Assert.Equal(new[] { flagged }, factories[8].CreatePlots((uint)PlotTypes.Trend, null, null, new FactoryLocations(), stored));
+        }
+
+        [Fact]
+        public void WaterfallAndCascadeSpectraStackTheWaveformsAndACascadeNeedsASpeedReference()
+        {
+            var (machine, _, _, _, _, _, speed, waveform) = Machine();
+            var factories = Factories();
+            var (waterfallFactory, cascadeFactory) = (factories[8], factories[9]);
+
+            // A waterfall per waveform: many waveforms through the multi-spectrum converter, in
+            // waterfall orders.
+            var waterfalls = CreatePlots(new[] { waterfallFactory }, PlotTypes.Waterfall, machine);
+            Assert.Equal(3, waterfalls.Count);
+            Assert.All(waterfalls, p =>
+            {
+                var trace = p.Traces.Single();
+                Assert.Equal((PlotTypes.Waterfall, DataConverterReference.MultiSpectrumType, ScaleType.WaterfallOrdersId.RawGuid, DataReference.HasManyWaveforms),
+                    (p.Type, trace.ConverterTypeId, trace.XScaleTypeId, trace.Relationships[0].TypeId));
+            });
+
+            // A cascade is laid out on speed: only the waveform with a speed reference gets one.
+            Assert.Empty(CreatePlots(new[] { cascadeFactory }, PlotTypes.Cascade, machine));
+            attributes[(waveform.AssetId, "Speed Reference ID")] = speed.AssetId.RawGuid;
+            var cascade = CreatePlots(new[] { cascadeFactory }, PlotTypes.Cascade, machine).Single();
+            Assert.Equal((PlotTypes.Cascade, waveform.AssetId), (cascade.Type, cascade.AssetId));
+            Assert.Equal(ScaleType.CascadeOrdersId.RawGuid, cascade.Traces.Single().XScaleTypeId);
+            Assert.Contains(cascade.Traces.Single().Relationships, r => r.ChildId == speed.AssetId.RawGuid && r.TypeId == DataReference.HasAssociatedSpeed);
         }
 
         [Fact]
@@ -155,54 +372,32 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
-        public void AReportPathGivesTheFirstPlotTheFactoriesBuildForItsLocationKindsAndFilters()
+        public void AReportPathGivesTheFirstPlotTheFactoriesBuildForTheLocationKindsAndFiltersItNames()
         {
-            // The report's plot factory over the registered factories (stand-ins here: the real
-            // ones build traces): the path is resolved below the current location, its type
-            // arguments replace the location's plot kinds and its filter and order arguments
-            // become the trend filters.
-            var train = new Location { Id = Guid.NewGuid(), AssetId = new Guid<IAsset>(Guid.NewGuid()), AssetType = NormevexAFElementType.Train, Name = "Train", Types = (int)PlotTypes.Trend };
-            var pump = new Location { Id = Guid.NewGuid(), AssetId = new Guid<IAsset>(Guid.NewGuid()), ParentId = train.AssetId, AssetType = NormevexAFElementType.Train, Name = "Pump", IsAutoScaled = true };
-            stores[Stores.Application].Add(train);
-            stores[Stores.Intermediate].Add(train);
-            stores[Stores.Intermediate].Add(pump);
-            provider.Setup(p => p.GetPath(It.Ref<Guid<IAsset>>.IsAny, false)).Returns(@"Plant\Train");
-            provider.Setup(p => p.GetElement(@"Plant\Train\Pump")).Returns(pump);
-            string[] filters = null;
-            var built = new List<(uint, Location, IList<Location>)>();
-            var factory = new Mock<IPlotFactory>();
-            factory.Setup(f => f.CreatePlots(It.IsAny<uint>(), It.IsAny<Location>(), It.IsAny<Location>(), It.IsAny<FactoryLocations>(), It.IsAny<IList<Plot>>()))
-                .Returns((uint types, Location root, Location context, FactoryLocations locations, IList<Plot> plots) =>
-                {
-                    filters = BaseFactory.TrendFilters;
-                    built.Add((types, root, locations.PlotLocations));
-                    var relationship = new Relationship { Id = Guid.NewGuid() };
-                    return new List<Plot> { new Plot(PlotTypes.Spectrum) { Title = "first", PlotComponents = { relationship } }, new Plot(PlotTypes.Cascade) };
-                });
-            var reports = new Normevex.CoreDisplay.Reports.PlotFactory(new[] { factory.Object }, stores[Stores.Application], stores[Stores.Intermediate], provider.Object);
+            // The report's plot factory over the registered factories, with the preferences
+            // ignored as the report command runs it: the path is resolved below the current
+            // location, its type arguments replace the location's plot kinds and its filter
+            // arguments pick the trend's measurements.
+            var (machine, _, _, _, _, _, _, _) = Machine();
+            machine.IsAutoScaled = true;
+            stores[Stores.Application].Add(new Location { Id = Guid.NewGuid(), AssetId = new Guid<IAsset>(Guid.NewGuid()), Name = "Plant" });
+            provider.Setup(p => p.GetPath(It.Ref<Guid<IAsset>>.IsAny, false)).Returns("Plant");
+            provider.Setup(p => p.GetElement(@"Plant\Compressor")).Returns(machine);
+            BaseFactory.IgnorePreferenceSetting = true;
+            var reports = new Normevex.CoreDisplay.Reports.PlotFactory(Factories(), stores[Stores.Application], stores[Stores.Demo], provider.Object);
 
-            var plot = reports.Get("rel#!#/Pump?type=Spectrum&type=Cascade&filter=1X&order=2");
-            Assert.Equal("first", plot.Title);
-            Assert.True(plot.AutoScale && plot.UseActiveRecord && plot.PlotComponents.All(c => c.UseActiveRecord));
-            var (kinds, location, plotLocations) = built.Single();
-            Assert.Equal((uint)(PlotTypes.Spectrum | PlotTypes.Cascade), kinds);
-            Assert.Equal(pump.AssetId, location.AssetId);
-            Assert.Equal(new[] { pump.Id }, plotLocations.Select(l => l.Id));
-            Assert.Equal(new[] { "1X", "2" }, filters);
-            Assert.Equal(pump.AssetId, (Guid<IAsset>)reports.GetLocation("rel#!#/Pump"));
-
-            // Without a path or arguments: the current location with its own kinds, the trend
-            // showing the direct values.
-            reports.Get("rel#!#");
-            Assert.Equal((uint)PlotTypes.Trend, built.Last().Item1);
-            Assert.Equal(new[] { "Direct" }, filters);
+            var trend = reports.Get("rel#!#/Compressor?type=Trend&filter=Speed");
+            Assert.Equal(PlotTypes.Trend, trend.Type);
+            Assert.Equal(new[] { "AutomatedPolesTrace", "Speed" }, trend.ContainerPlotComponents[0].Traces.Select(t => t.TraceTitle).OrderBy(t => t));
+            Assert.True(trend.AutoScale && trend.UseActiveRecord && trend.PlotComponents.All(c => c.UseActiveRecord));
+            Assert.Equal(PlotTypes.Spectrum, reports.Get("rel#!#/Compressor?type=Spectrum&type=Cascade").Type);
+            Assert.Equal(machine.AssetId, (Guid<IAsset>)reports.GetLocation("rel#!#/Compressor"));
 
             // Every factory runs; the failures are thrown together.
             var failing = new Mock<IPlotFactory>();
             failing.Setup(f => f.CreatePlots(It.IsAny<uint>(), It.IsAny<Location>(), It.IsAny<Location>(), It.IsAny<FactoryLocations>(), It.IsAny<IList<Plot>>())).Throws(new InvalidOperationException());
-            var withFailure = new Normevex.CoreDisplay.Reports.PlotFactory(new[] { failing.Object, factory.Object }, stores[Stores.Application], stores[Stores.Intermediate], provider.Object);
-            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => withFailure.Get("rel#!#/Pump")).InnerExceptions.Single());
-            Assert.Equal(3, built.Count);
+            var withFailure = new Normevex.CoreDisplay.Reports.PlotFactory(Factories().Prepend(failing.Object), stores[Stores.Application], stores[Stores.Demo], provider.Object);
+            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => withFailure.Get("rel#!#/Compressor?type=Trend")).InnerExceptions.Single());
         }
 
         [Fact]
