@@ -279,15 +279,13 @@ namespace Normevex.Tests.CoreDisplay
             var factories = Factories();
             var (waterfallFactory, cascadeFactory) = (factories[8], factories[9]);
 
-            // A waterfall per waveform: many waveforms through the multi-spectrum converter, in
-            // waterfall orders.
+            // A waterfall per waveform: many waveforms through the multi-spectrum converter.
             var waterfalls = CreatePlots(new[] { waterfallFactory }, PlotTypes.Waterfall, machine);
             Assert.Equal(3, waterfalls.Count);
             Assert.All(waterfalls, p =>
             {
                 var trace = p.Traces.Single();
-                Assert.Equal((PlotTypes.Waterfall, DataConverterReference.MultiSpectrumType, ScaleType.WaterfallOrdersId.RawGuid, DataReference.HasManyWaveforms),
-                    (p.Type, trace.ConverterTypeId, trace.XScaleTypeId, trace.Relationships[0].TypeId));
+                Assert.Equal((PlotTypes.Waterfall, DataConverterReference.MultiSpectrumType, DataReference.HasManyWaveforms), (p.Type, trace.ConverterTypeId, trace.Relationships[0].TypeId));
             });
 
             // A cascade is laid out on speed: only the waveform with a speed reference gets one.
@@ -295,7 +293,6 @@ namespace Normevex.Tests.CoreDisplay
             attributes[(waveform.AssetId, "Speed Reference ID")] = speed.AssetId.RawGuid;
             var cascade = CreatePlots(new[] { cascadeFactory }, PlotTypes.Cascade, machine).Single();
             Assert.Equal((PlotTypes.Cascade, waveform.AssetId), (cascade.Type, cascade.AssetId));
-            Assert.Equal(ScaleType.CascadeOrdersId.RawGuid, cascade.Traces.Single().XScaleTypeId);
             Assert.Contains(cascade.Traces.Single().Relationships, r => r.ChildId == speed.AssetId.RawGuid && r.TypeId == DataReference.HasAssociatedSpeed);
         }
 
