@@ -19,8 +19,6 @@ namespace Normevex.Core.Interfaces
         Settings,
         Intermediate,
         Database,
-        Setpoint,
-        SourceSetpointStore,
         ReferenceData,
         Present,
         Location,
@@ -47,7 +45,6 @@ namespace Normevex.Core.Interfaces
         Primary,
         Logical,
         Locations,
-        Customer,
         Csv,
         Bookmarks,
         Audit,
@@ -56,8 +53,6 @@ namespace Normevex.Core.Interfaces
         SpecimenStore,
         SignalR,
         Remote,
-        RackDataSource,
-        PMUMetadataStore,
         Memory,
         MeasurementFilterStore,
         Local,
@@ -98,12 +93,19 @@ namespace Normevex.Core.Interfaces
         RackData = Templates,
         // The audit store: passed as the audit store (auditStore) or to the audit view models.
         Persistant = Audit,
+        SourceSetpointStore = Audit,
+        Setpoint = Audit,
         Knowledge = Audit,
         MeasDevices = Audit,
         // The CMS client's locations store (its plot locations): passed as the locations store.
         AUDIT = AssetClassificationAttribute,
         Assets = AssetClassificationAttribute,
         SettingsManager = AssetClassificationAttribute,
+        Customer = AssetClassificationAttribute,
+        PMUMetadataStore = AssetClassificationAttribute,
+        // The store the file open services fill (FileOpenService's first store, which the client
+        // also keys File).
+        RackDataSource = AssetClassificationAttribute,
         // The CMS client's plots store, which it also edits.
         Application = Location,
         JOB = Location,
