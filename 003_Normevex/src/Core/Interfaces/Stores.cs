@@ -36,7 +36,6 @@ namespace Normevex.Core.Interfaces
         UiCommonApplicationDataPath,
         Ui,
         Transient,
-        TordaTor,
         Test,
         Snapshot,
         Simulator,
@@ -50,7 +49,6 @@ namespace Normevex.Core.Interfaces
         Audit,
         AFReferenceData,
         AF,
-        SpecimenStore,
         SignalR,
         Remote,
         Memory,
@@ -81,8 +79,8 @@ namespace Normevex.Core.Interfaces
         CONNECTOR = Preferences,
         Connectors = Preferences,
         RackKnowledge = Preferences,
-        // The templates store: these names read units, measurement and channel types, or are passed
-        // as the template store.
+        // The templates store: these names read template records (units, measurement and channel
+        // types, the string table's records) or are passed as the template store.
         Units = Templates,
         Config = Templates,
         Domain = Templates,
@@ -91,6 +89,8 @@ namespace Normevex.Core.Interfaces
         NormevexCmsTime = Templates,
         LIVE = Templates,
         RackData = Templates,
+        TordaTor = Templates,
+        SpecimenStore = Templates,
         // The audit store: passed as the audit store (auditStore) or to the audit view models.
         Persistant = Audit,
         SourceSetpointStore = Audit,
