@@ -45,7 +45,7 @@ namespace Normevex.Client.CMS.DataConverters
 
             // Takes the first recip preference, so each revolution window below is sampleRate
             // samples long and there are numRevs of them.
-            var numRevs = ((IStoreQuery)All.AllStores[Stores.CMS]).All(new RecipPreference()).First().NumberOfRecipRevolutions;
+            var numRevs = ((IStoreQuery)All.AllStores[Stores.Preferences]).All(new RecipPreference()).First().NumberOfRecipRevolutions;
             // The data rate is read from the first relationship that is a raw waveform reference;
             // First throws if the trace has none.
             var revRateObj = config.GetObject("Data Rate", trace.Relationships.First(r => DataReference.IsRecipRawWaveformReference(r.TypeId)));
@@ -290,7 +290,7 @@ namespace Normevex.Client.CMS.DataConverters
             {
                 // Used in place of the absent side's pressure when only one pressure series
                 // exists.
-                var constPressure = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "ConstantPressureValueProperty", false, All.AllStores[Stores.CMS].Single(ScaleType.GaugePressureId).UnitId);
+                var constPressure = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "ConstantPressureValueProperty", false, All.AllStores[Stores.Preferences].Single(ScaleType.GaugePressureId).UnitId);
                 var headDiameter = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "HeadRodDiameterProperty", false, Unit.InchId);
                 var CrankDiameter = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "CrankRodDiameterProperty", false, Unit.InchId);
                 var BoreDiameter = (float)DataConverterHelpers.TryGetAFProperty(config, cylinder, "BoreDiameterProperty", false, Unit.InchId);
