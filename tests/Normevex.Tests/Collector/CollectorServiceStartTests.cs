@@ -9,9 +9,11 @@ using Xunit;
 namespace Normevex.Tests.Collector
 {
     /// <summary>
-    /// The collector as the README starts it: the built exe under Mono's service host. OnStart
-    /// builds the container and hosts the repository and remote data services on 127.0.0.1 (the
-    /// ports of its App.config); SIGTERM calls OnStop, which disposes the container.
+    /// The collector as the README starts it: the built exe under Mono's service host, with the
+    /// shipped adapter.set in the common application data folder. OnStart builds the container
+    /// and hosts the repository and remote data services on 127.0.0.1 (the ports of its
+    /// App.config) and the simulator rack; the service collects from that rack into its archive
+    /// folder; SIGTERM calls OnStop, which disposes the container.
     /// </summary>
     public class CollectorServiceStartTests
     {
@@ -25,6 +27,11 @@ namespace Normevex.Tests.Collector
             }
             var exe = Path.Combine(dir.FullName, "002_Normevex", "bin", "Debug", "net48", "Normevex.Collector.Service.exe");
             var lockFile = Path.Combine(Path.GetTempPath(), "nvx-collector-" + Guid.NewGuid().ToString("N") + ".lock");
+            var settingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Setpoint", "Software");
+            var settings = Path.Combine(settingsFolder, "adapter.set");
+            var placedSettings = !File.Exists(settings);
+            Directory.CreateDirectory(settingsFolder);
+            File.Copy(Path.Combine(Path.GetDirectoryName(exe), "adapter.set"), settings, true);
 
             var info = new ProcessStartInfo("mono-service", $"--no-daemon -l:{lockFile} \"{exe}\"")
             {
@@ -60,6 +67,15 @@ namespace Normevex.Tests.Collector
                         }
                     }
 
+                    // The simulator rack is collected into the archive folder of adapter.set; the
+                    // first write comes a minute after the collector is configured.
+                    while (!Log(output).Contains(CollectionLine) && DateTime.UtcNow - started < TimeSpan.FromSeconds(240) && !service.HasExited)
+                    {
+                        Thread.Sleep(1000);
+                    }
+                    Assert.Contains("Simulator rack on: net.tcp://127.0.0.1:8010", Log(output));
+                    Assert.Contains(CollectionLine, Log(output));
+
                     Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                     Assert.True(service.WaitForExit(150000), "the service did not stop on SIGTERM");
                     Assert.Contains("Stopping Services", Log(output));
@@ -71,9 +87,19 @@ namespace Normevex.Tests.Collector
                         service.Kill();
                     }
                     File.Delete(lockFile);
+                    if (placedSettings)
+                    {
+                        File.Delete(settings);
+                    }
                 }
             }
         }
+
+        /// <summary>
+        /// The archive collector writes what it collected from the rack (the XC archive needs no
+        /// licence).
+        /// </summary>
+        private const string CollectionLine = "FileCollector::XC::127.0.0.1 Writing data";
 
         private static string Log(StringBuilder output)
         {

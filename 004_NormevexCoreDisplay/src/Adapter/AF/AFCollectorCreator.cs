@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Normevex.Core;
 using Normevex.Core.Client;
-using Normevex.Core.Client.Controls;
 using Normevex.Core.Collection;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.Service;
@@ -120,7 +119,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 {
                     var collector = new AFCollector(rackConfiguration.Id, dataRecordService, dataRecordEvents, collectionQueue, exceptionDevHelper, transientDetHelper, SnapshotBufferCount,
                         rackCollectionInfo.IsCollecting ? RackConfigurationState.Online : RackConfigurationState.OnlineOffline, afManager, collectionRate,
-                        tagResolver, IPAddressTextBox.FormatIPAddress(rackConfiguration.IPAddress), "AF")
+                        tagResolver, rackConfiguration.IPAddress.FormatIpAddress(), "AF")
                     {
                         IsAdaptiveCompression = rackCollectionInfo.IsAdaptiveCompression,
                         AdaptiveRecalculationRateInMinutes = AdaptiveRecalculationRateInMinutes,
@@ -149,7 +148,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         // event source. It can therefore coordinate with it, and it must be
                         // created after that collector.
                         var backFiller = new AFBackFillOnlineCollector(rackConfiguration.Id, rackCollectionInfo.IsCollecting ? RackConfigurationState.Online : RackConfigurationState.OnlineOffline,
-                            afManager, collectionRate, IPAddressTextBox.FormatIPAddress(rackConfiguration.IPAddress), onlineConnector, remoteFileProvider, afDataRetrieval, afPiWrapper, afCollectionRangeService,
+                            afManager, collectionRate, rackConfiguration.IPAddress.FormatIpAddress(), onlineConnector, remoteFileProvider, afDataRetrieval, afPiWrapper, afCollectionRangeService,
                             afCollectionRangeServiceEvents, dataRecordService, dataRecordEvents, exceptionDevHelper, transientDetHelper, tagResolver, new List<ICollector> { collector },
                             new List<ICollectorEvents> { collector })
                         {

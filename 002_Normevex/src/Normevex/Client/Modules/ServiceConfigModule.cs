@@ -66,6 +66,12 @@ namespace Normevex.Client.Modules
 
         public int SlowPollRate { get; set; }
 
+        /// <summary>
+        /// The rack configuration file (beside the program unless a full path) of a simulator the
+        /// service hosts as a rack; empty hosts none.
+        /// </summary>
+        public string SimulatorRack { get; set; }
+
         public ServiceConfigModule(string serviceName) : base("Setpoint.Core.Strings", typeof(Strings))
         {
             this.serviceName = serviceName;
@@ -138,6 +144,11 @@ namespace Normevex.Client.Modules
                 new CollectorInessModule(),
                 new CollectionClientModule(UseExceptionDeviation)
             };
+
+            if (!string.IsNullOrEmpty(SimulatorRack))
+            {
+                modules.Add(new SimulatorRackModule(databasePath, Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), SimulatorRack)));
+            }
 
             if (IncludeAF)
             {

@@ -35,9 +35,18 @@ namespace Normevex.Core.Domain.Service
                 .ToList();
         }
 
+        /// <summary>
+        /// No stored device gives no view (the repository asks for an empty Id when it builds the
+        /// store's tables).
+        /// </summary>
         static AdapterDeviceRecordView ConvertFrom(SubSonic.Repository.IRepository repo, Record rec)
         {
             var device = rec as AdapterDevice;
+            if (device == null)
+            {
+                return null;
+            }
+
             var attributes = repo.All<AssetAttribute>().ToList().Where(a => a.ParentId.RawGuid == device.Id).ToList();
             return new AdapterDeviceRecordView { Id = device.Id, Device = device, DeviceAttributes = attributes };
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Normevex.Core.Client;
-using Normevex.Core.Client.Controls;
 using Normevex.Core.Collection;
 using Normevex.Core.Domain.CMS;
 using Normevex.CoreDisplay.Adapter;
@@ -192,7 +191,7 @@ namespace Normevex.Core.Service.Adapter
 			bool setTimeEnabled = Convert.ToBoolean(device["SetTimeEnabled"]);
 
 
-			rackItems.ipAddress = IPAddressTextBox.FormatIPAddress(ipAddress);
+			rackItems.ipAddress = ipAddress.FormatIpAddress();
 			rackItems.dataCollectionPoller = new DisposablePoller(collectionRate, "DataCollection: " + rackItems.ipAddress);
 			rackItems.collectionPoller = new DisposablePoller(collectionRate, "Rack: " + rackItems.ipAddress);
 			rackItems.collectionPoller.Start();

@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using Autofac;
+using Normevex.Core;
+using Normevex.Core.Collection;
+using Normevex.Core.CommunicationDevice;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Extensions;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.Core.Repository;
+using Normevex.Core.Service.Adapter;
+using Normevex.Core.Threading;
+using Normevex.Core.Wcf;
+using Setpoint.Core.Repository;
+using Module = Autofac.Module;
+
+namespace Normevex.Collector.Service.Modules
+{
+    /// <summary>
+    /// Hosts the project's simulator as a rack: the simulator answers from a rack configuration
+    /// file, its values are buffered as the rack's numbered snapshots, and the rack service serves
+    /// them on the SetpointRack endpoint of App.config, where the collector reaches its racks.
+    /// </summary>
+    public class SimulatorRackModule : Module
+    {
+        private readonly string databasePath;
+        private readonly string rackFile;
+
+        /// <param name="rackFile">The rack configuration (.set) the simulator answers from.</param>
+        public SimulatorRackModule(string databasePath, string rackFile)
+        {
+            this.databasePath = databasePath;
+            this.rackFile = rackFile;
+            SnapshotRateMs = 1000;
+            Address = "net.tcp://127.0.0.1:" + DeviceFactory.DefaultPort;
+        }
+
+        /// <summary>
+        /// Where the rack's services are reached (the rack address and port of adapter.set).
+        /// </summary>
+        public string Address { get; set; }
+
+        /// <summary>
+        /// How often the simulated values are taken as a snapshot.
+        /// </summary>
+        public int SnapshotRateMs { get; set; }
+
+        protected override void Load(ContainerBuilder builder)
+        {
+            // The rack keeps its configuration and events in memory, as a rack does, apart from
+            // the service's repository.
+            builder.Register(c => new RepositoryServiceEvents()).Named<IRepositoryServiceEvents>("Simulator").SingleInstance();
+            builder.Register(c => new MemoryRepositoryService(() => c.ResolveNamed<IRepositoryServiceEvents>("Simulator")))
+                .Named<IRepositoryService>("Simulator").SingleInstance();
+            RegisterStore(builder, Stores.Simulator, CollectionClientSetupModule.SupportedConfigFileTypes.Concat(new Record[] { new ModuleInformation() }).ToList());
+            RegisterStore(builder, Stores.Event, new List<Record> { new EventView() });
+
+            builder.Register(c => new SimulatorProtocol(c.ResolveKeyed<IStore>(Stores.Simulator),
+                    new Device { Id = Guid.NewGuid(), Name = "Simulator", SlotNumber = 4, ConnectionType = ConnectionType.Simulator })
+                { SecondsBetweenWaveforms = 30 }).SingleInstance();
+
+            builder.Register(c => new RackBuffer(new Poller(60000, "Simulator Rack Data Time"), c.ResolveNamed<IFileTimeHelper>("Default"),
+                    c.ResolveNamed<IExceptionDeviationHelper>("Collection"), c.ResolveNamed<ITransientDetection>("Collection")))
+                .Named<RackBuffer>("Simulator").SingleInstance();
+
+            builder.Register(c => new RackService(c.ResolveKeyed<IStore>(Stores.Simulator), null, c.ResolveKeyed<IStore>(Stores.Event),
+                    () => OperationContext.Current.GetCallbackChannel<IRackEvents>(), c.ResolveNamed<RackBuffer>("Simulator"), "1.0.0"))
+                .SingleInstance();
+            builder.Register(c => new SetpointRackService(c.Resolve<RackService>(), new RackServiceEvents(),
+                    () => OperationContext.Current.GetCallbackChannel<ISetpointRackEvents>(), c.ResolveNamed<RackBuffer>("Simulator")))
+                .SingleInstance();
+            builder.Register(c => new SimulatorRackHost(c.Resolve<RackService>(), c.Resolve<SetpointRackService>(), c.Resolve<SimulatorProtocol>()))
+                .As<IRack>().As<ISetpointRack>().As<IRackTime>().SingleInstance();
+
+            builder.Register(c => new SimulatorRack(rackFile, Address, c.Resolve<SimulatorProtocol>(), c.ResolveNamed<RackBuffer>("Simulator"),
+                    c.Resolve<RackService>(), c.Resolve<SetpointRackService>(), c.Resolve<IRack>(), new DisposablePoller(SnapshotRateMs, "Simulator Rack")))
+                .As<IClientService>().As<IHostedService>().SingleInstance();
+        }
+
+        private void RegisterStore(ContainerBuilder builder, Stores store, IList<Record> recordTypes)
+        {
+            builder.Register(c => new Store(
+                    new SimpleFactory<IRepositoryService>(c.ResolveNamed<IRepositoryService>("Simulator"), (IClientEvents)c.ResolveNamed<IRepositoryServiceEvents>("Simulator")),
+                    c.ResolveNamed<IRepositoryServiceEvents>("Simulator"), store, databasePath, recordTypes))
+                .Keyed<IStore>(store).As<IStore>().SingleInstance();
+        }
+
+        /// <summary>
+        /// Activates the simulator with the rack file once the stores are open, starts the rack
+        /// service, moves the simulated values into the rack buffer and opens the rack's services
+        /// (Rack, SetpointRack and RackTime, where DeviceFactory reaches a rack). One binding
+        /// serves the three, so that Mono's net.tcp listens on the port once. As a hosted service it
+        /// is made with the other hosts, before the collectors, so it is disposed after them and
+        /// their channels to the rack close while it still answers.
+        /// </summary>
+        private sealed class SimulatorRack : IClientService, IHostedService, IDisposable
+        {
+            private readonly string rackFile;
+            private readonly SimulatorProtocol simulator;
+            private readonly RackBuffer rackBuffer;
+            private readonly RackService rackService;
+            private readonly SetpointRackService setpointRackService;
+            private readonly IDisposablePoller poller;
+            private readonly string address;
+            private readonly ServiceHost host;
+
+            public SimulatorRack(string rackFile, string address, SimulatorProtocol simulator, RackBuffer rackBuffer, RackService rackService,
+                SetpointRackService setpointRackService, IRack rackHost, IDisposablePoller poller)
+            {
+                this.rackFile = rackFile;
+                this.address = address;
+                host = new ServiceHost(rackHost);
+                this.simulator = simulator;
+                this.rackBuffer = rackBuffer;
+                this.rackService = rackService;
+                this.setpointRackService = setpointRackService;
+                this.poller = poller;
+            }
+
+            public bool IsRunning { get; set; }
+
+            public void Start()
+            {
+                try
+                {
+                    Log.AtInfo("Simulator rack from: " + rackFile);
+                    simulator.Activate(rackFile);
+                    simulator.Start();
+                    rackService.Start();
+                    setpointRackService.Start();
+                    rackBuffer.Start();
+                    poller.Loop(TakeSnapshot);
+                    poller.Start();
+
+                    var binding = new NetTcpBinding("tcpBinding");
+                    host.AddServiceEndpoint(typeof(IRack), binding, address + "/Rack");
+                    host.AddServiceEndpoint(typeof(ISetpointRack), binding, address + "/SetpointRack");
+                    host.AddServiceEndpoint(typeof(IRackTime), binding, address + "/RackTime");
+                    host.Open();
+                    IsRunning = true;
+                    Log.AtInfo("Simulator rack on: " + address);
+                }
+                catch (Exception e)
+                {
+                    e.Log("Simulator rack failed to start");
+                }
+            }
+
+            /// <summary>
+            /// The simulated values as the rack's fast trends, with its waveforms.
+            /// </summary>
+            private void TakeSnapshot()
+            {
+                var values = simulator.Get(Resource.CurrentData).ToObjects<Data>()
+                    .Select(d => (Record)FastTrendData.Create(d.Id, new List<NormevexValue> { new NormevexValue(d.TimeStamp, d.Value, d.Status) }));
+                rackBuffer.AddSnapshot(values.Concat(simulator.Get(Resource.CurrentWaveformData).ToObjects()).ToList());
+            }
+
+            public void Dispose()
+            {
+                host.Abort();
+                poller.Dispose();
+                simulator.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The simulator rack's services in one host: the Rack and SetpointRack calls go to the rack
+    /// services; the rack's clock is the simulator's, which runs on this computer's clock and is
+    /// not set.
+    /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true, MaxItemsInObjectGraph = int.MaxValue)]
+    public class SimulatorRackHost : IRack, ISetpointRack, IRackTime
+    {
+        private readonly RackService rackService;
+        private readonly SetpointRackService setpointRackService;
+        private readonly SimulatorProtocol simulator;
+
+        public SimulatorRackHost(RackService rackService, SetpointRackService setpointRackService, SimulatorProtocol simulator)
+        {
+            this.rackService = rackService;
+            this.setpointRackService = setpointRackService;
+            this.simulator = simulator;
+        }
+
+        public int RackVersion => rackService.RackVersion;
+
+        public Stream GetEvents() => rackService.GetEvents();
+
+        public Stream GetConfig() => rackService.GetConfig();
+
+        Stream IRack.GetSnapshot() => rackService.GetSnapshot();
+
+        public Snapshot GetSnapshot(SnapshotId sequenceId) => setpointRackService.GetSnapshot(sequenceId);
+
+        public DateTime GetTime() => simulator.Get(Resource.Time).ToObjects<Data>().Single().TimeStamp;
+
+        public void SetTime(DateTime time)
+        {
+        }
+
+        /// <summary>
+        /// Each channel registers its callback with the service of its contract.
+        /// </summary>
+        public void Register()
+        {
+            switch (OperationContext.Current.EndpointDispatcher.ContractName)
+            {
+                case nameof(IRack):
+                    rackService.Register();
+                    break;
+                case nameof(ISetpointRack):
+                    setpointRackService.Register();
+                    break;
+            }
+        }
+
+        public void HeartBeat()
+        {
+        }
+    }
+}
