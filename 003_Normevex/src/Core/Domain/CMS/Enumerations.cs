@@ -24,7 +24,8 @@ namespace Normevex.Core.Domain.CMS
 
 	public enum ConnectionType 
 	{
-		OSIPI, CMSFILE, REMOTE, NONE, XMLSDKFull
+		OSIPI, CMSFILE, REMOTE, NONE, XMLSDKFull,
+		HistorianCPM, // a historian whose spectra read in CPM
 	}
 
 	[Flags]
@@ -64,10 +65,15 @@ namespace Normevex.Core.Domain.CMS
 		XCView = CMSFILE,
 		File = CMSFILE,
 		Remote = REMOTE,
+		Network = REMOTE,
 		Mapping = MAPPING,
 		NormevexSoft = MAPPING,
 		PI = PISERVER,
-		PITag = PISERVER
+		PITag = PISERVER,
+		// The CMS client's names: a test database is a CMS data file (the navigator opens .cms files
+		// and its empty DISCONNECTED.cms as one); a database reached by a connection string is remote.
+		Test = CMSFILE,
+		SQL = REMOTE
 	}
 
 	public enum Default3DViews
@@ -99,6 +105,21 @@ namespace Normevex.Core.Domain.CMS
 		ChannelMarker,
 		DangerLimit,
 		AlertLimit,
+		// The factories' names, at the values their other copies write: an event frame drawn as
+		// points, a state bar, an interestingness trend.
+		NoLine = Scatter,
+		Step = State,
+		Dashed = Bar,
+		/// <summary>
+		/// A compressor map's operating point trace (the templated factory gives "Operating"
+		/// traces style 7).
+		/// </summary>
+		OperatingPoint = CompressorMap,
+		Referance = 11,
+		Samples,
+		Actual,
+		WindowedSamples,
+		None,
 	}
 
 	public enum NXFilters
@@ -198,6 +219,7 @@ namespace Normevex.Core.Domain.CMS
 
 		// Names the factories, screens and pages use for the kinds above take the value of the kind
 		// they name (new values go above these).
+		None = NoPlot,
 		Timebase = Time,
 		TimeDomain = Time,
 		RawSignalLines = Time,
@@ -254,6 +276,11 @@ namespace Normevex.Core.Domain.CMS
 		RodPositionOrbit = RecipRodPosition,
 		Rod_Reversal = RecipRodPosition,
 		Piston = RecipRodPosition,
+		// Kinds the pagination leaves out: a scatter plot is the XY plot; user and text-editor plots
+		// are no plot kind of this build.
+		ScatterPlot = XyPlot,
+		User = NoPlot,
+		TextEditor = NoPlot,
 		// Kinds named for a combination take the combination.
 		ForceAndGasLoadAndPressure = RecipCrankAngle | RecipDisplacedVolume,
 		ForceAndGasLoadAndPressure_NoText = ForceAndGasLoadAndPressure | Overlay,

@@ -1,0 +1,352 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Moq;
+using Normevex.Client.CMS.DataConverters;
+using Normevex.Core;
+using Normevex.Core.Client.Helpers;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.Core.Repository;
+using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.DataConverters;
+using Normevex.CoreDisplay.Interfaces;
+using Setpoint.Core;
+using Setpoint.Core.Repository;
+using Setpoint.Core.Service;
+using Xunit;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.CoreDisplay
+{
+    /// <summary>
+    /// Plot data: a trace's converters, as the data converter reference hands them out for its
+    /// chart type, turn the series a plot receives into the samples it draws.
+    /// </summary>
+    public class PlotDataTests : IDisposable
+    {
+        private static readonly DateTime Start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-plotdata-" + Guid.NewGuid().ToString("N"));
+
+        private readonly Trace trace = new Trace { NameId = "Trace", Relationships = new List<Relationship>() };
+
+        private delegate object ValueLookup(in Guid<IAsset> assetId, string name, DateTime timestamp, object uom, bool getRaw, IBufferedDataRetrieval dataSource);
+
+        public void Dispose()
+        {
+            All.AllStores = null;
+            Container.Provider = null;
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private static T Converter<T>(Guid<IDataConverter> chartType)
+        {
+            return new DataConverterReference().GetDataConverters(chartType).OfType<T>().Single();
+        }
+
+        /// <summary>
+        /// A series the trace is related to, one point a second from Start plus firstSecond.
+        /// </summary>
+        private TimeSeriesData Series(Guid typeId, TimeSources source, double firstSecond, params double[] values)
+        {
+            var relationship = new Relationship { ChildId = Guid.NewGuid(), ParentId = trace.Id, TypeId = typeId, Order = (int)source };
+            trace.Relationships.Add(relationship);
+            var series = new TimeSeriesData(relationship, new Range<DateTime>(Start, Start.AddMinutes(1)), Start.AddSeconds(firstSecond)) { ClearData = true };
+            for (var i = 0; i < values.Length; i++)
+            {
+                series.Points.Add(new NormevexValue(Start.AddSeconds(firstSecond + i), values[i], (uint)DataStatus.Valid));
+            }
+            return series;
+        }
+
+        /// <summary>
+        /// The asset attributes the converters read through the plots' attribute provider.
+        /// </summary>
+        private static void Attributes(IDictionary<string, object> values)
+        {
+            var provider = new Mock<IAttributeProvider>();
+            provider.Setup(p => p.GetAttributeValue(It.Ref<Guid<IAsset>>.IsAny, It.IsAny<string>(), It.IsAny<DateTime>(), It.IsAny<object>(), It.IsAny<bool>(), It.IsAny<IBufferedDataRetrieval>()))
+                .Returns(new ValueLookup((in Guid<IAsset> id, string name, DateTime t, object u, bool r, IBufferedDataRetrieval d) => values.TryGetValue(name, out var value) ? value : null));
+            Container.Provider = provider.Object;
+        }
+
+        #region Spectrum
+
+        /// <summary>
+        /// The spectrum chain's FFT: its Convert reads the trace's WPF brush, which does not load
+        /// under Mono, so the transform is run through its other entry (the same computation
+        /// without the trace colours).
+        /// </summary>
+        private static IList<DataSample> Spectrum(SubUnits subUnits, Guid<Unit> xUnit, double hertz, int count, float rate)
+        {
+            var sine = new WaveformData
+            {
+                Id = Guid.NewGuid(), DataRate = rate, TimeStamps = new List<long> { 0 },
+                WaveformSamples = Enumerable.Range(0, count).Select(i => (float)(2 * Math.Sin(2 * Math.PI * hertz * i / rate))).ToList()
+            };
+            IFastFourier fft = Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType);
+            return fft.Process(new List<WaveformData> { sine }, new List<Tuple<float, OrientationDirection>>(), 400, WindowingType.None, subUnits, xUnit);
+        }
+
+        [Fact]
+        public void SpectrumOfASinePeaksAtItsFrequencyWithItsAmplitude()
+        {
+            // 1024 samples a second for a second: 400 lines 1 Hz apart.
+            var lines = Spectrum(SubUnits.Peak, Unit.HertzId, 100, 1024, 1024);
+
+            Assert.Equal(Enumerable.Range(0, 401).Select(i => (double)i), lines.Select(l => l.Frequency));
+            var peak = lines.OrderByDescending(l => l.Double).First();
+            Assert.Equal(100, peak.Frequency);
+            Assert.Equal(2, peak.Double, 3);
+            Assert.All(lines.Where(l => l != peak), l => Assert.True(l.Double < 0.001));
+        }
+
+        [Fact]
+        public void SpectrumLinesFollowTheSubUnitTheAxisUnitAndTheLargestPowerOfTwoSamples()
+        {
+            Assert.Equal(4, Spectrum(SubUnits.PeakToPeak, Unit.HertzId, 100, 1024, 1024).Max(l => l.Double), 3);
+            Assert.Equal(2 * 0.707, Spectrum(SubUnits.RMS, Unit.HertzId, 100, 1024, 1024).Max(l => l.Double), 3);
+
+            // On a CPM axis the lines are 60 CPM apart.
+            var cpm = Spectrum(SubUnits.Peak, Unit.CPMId, 100, 1024, 1024);
+            Assert.Equal(6000, cpm.OrderByDescending(l => l.Double).First().Frequency);
+
+            // 1000 samples: the first 512 are transformed, 200 lines 1000 / 512 Hz apart.
+            var short512 = Spectrum(SubUnits.Peak, Unit.HertzId, 125, 1000, 1000);
+            Assert.Equal(201, short512.Count);
+            Assert.Equal(1000 / 512.0, short512[1].Frequency, 9);
+            Assert.Equal(125, short512.OrderByDescending(l => l.Double).First().Frequency, 9);
+            Assert.Equal(2, short512.Max(l => l.Double), 3);
+
+            Assert.Empty(Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType).Process(new List<WaveformData>(), null, 400, WindowingType.None, SubUnits.Peak, Unit.HertzId));
+        }
+
+        [Fact]
+        public void HanningWindowRisesFromZeroAtTheEndsToOneInTheMiddle()
+        {
+            var fft = Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType);
+
+            var hanning = fft.GetGenericWindow(WindowingType.Hanning, 5);
+            Assert.Equal(new[] { 0, 0.5, 1, 0.5, 0 }, hanning.Select(w => Math.Round(w, 6)));
+            Assert.Equal(new[] { 1f, 1, 1, 1, 1 }, fft.GetGenericWindow(WindowingType.None, 5));
+        }
+
+        #endregion
+
+        #region Trend
+
+        [Fact]
+        public void TrendSamplesAreTheValuesAtTheirTimesEachWithTheSpeedAtItsTime()
+        {
+            var values = Series(DataReference.HasValue, TimeSources.None, 0, 1.5, 2.5, 4.0).Points;
+            // A value repeated at the same time is dropped.
+            values.Insert(1, new NormevexValue(Start, 9, (uint)DataStatus.Valid));
+            var speeds = Series(DataReference.HasSpeed, TimeSources.None, 0, 1000, 1200, 1400).Points;
+
+            var samples = TrendAdderConverter.GetDataSamples(speeds, values);
+
+            Assert.Equal(new[] { 1.5, 2.5, 4.0 }, samples.Select(s => s.Double));
+            Assert.Equal(new[] { 0.0, 1, 2 }, samples.Select(s => (s.DateTime - Start).TotalSeconds));
+            Assert.Equal(new[] { 1000.0, 1200, 1400 }, samples.Select(s => s.Speed));
+        }
+
+        #endregion
+
+        #region Shaft centreline
+
+        /// <summary>
+        /// The plot's settings for the two probes ("one" reads the A values, "two" the B values).
+        /// </summary>
+        private static IObjectIndexer Probes(float angleOne, float angleTwo)
+        {
+            var config = new Mock<IObjectIndexer>();
+            config.Setup(c => c["PlotComponents[NameId->one].Orientation"]).Returns(angleOne);
+            config.Setup(c => c["PlotComponents[NameId->two].Orientation"]).Returns(angleTwo);
+            config.Setup(c => c[It.Is<string>(k => k.EndsWith(".Direction"))]).Returns(OrientationDirection.Clockwise);
+            return config.Object;
+        }
+
+        private List<DataSample> ShaftCenterline(IObjectIndexer probes, double[] a, double[] b)
+        {
+            // The B probe reads half a second after the A probe: each reading is paired with the
+            // other probe's value interpolated at its time.
+            var data = new List<TimeSeriesData> { Series(DataReference.HasManyValuesA, TimeSources.None, 0, a), Series(DataReference.HasManyValuesB, TimeSources.None, 0.5, b) };
+            Converter<ShaftCenterlineConverter>(DataConverterReference.ShaftCenterlineType).Convert(data, trace, new Container(), probes);
+            return trace.NextSamples;
+        }
+
+        [Fact]
+        public void ShaftCenterlineIsTheGapChangeOfBothProbesFromTheFirstPosition()
+        {
+            // Probe A at 0 degrees, B at 90: the shaft moves 1 a second towards A and 0.5 towards B.
+            var samples = ShaftCenterline(Probes(0, 90), new[] { 5.0, 6, 7, 8 }, new[] { 10.25, 10.75, 11.25, 11.75 });
+
+            Assert.Equal(new[] { 0.5, 1, 1.5, 2, 2.5, 3 }, samples.Select(s => (s.DateTime - Start).TotalSeconds));
+            Assert.Equal(new[] { 0.0, 0.5, 1, 1.5, 2, 2.5 }, samples.Select(s => Math.Round(s.Y, 4)));
+            Assert.Equal(new[] { 0.0, 0.25, 0.5, 0.75, 1, 1.25 }, samples.Select(s => Math.Round(s.Double, 4)));
+            Assert.Equal("", trace.TraceError);
+        }
+
+        [Fact]
+        public void ShaftCenterlineTurnsToTheFirstProbesAngleAndReportsNonOrthogonalProbes()
+        {
+            // Probes at 45 and 135 degrees: a move of 1.5 towards A alone lies at 45 degrees.
+            var turned = ShaftCenterline(Probes(45, 135), new[] { 5.0, 6, 7 }, new[] { 10.0, 10, 10 }).Last();
+            Assert.Equal(1.5 * Math.Sin(Math.PI / 4), turned.Double, 4);
+            Assert.Equal(1.5 * Math.Cos(Math.PI / 4), turned.Y, 4);
+            Assert.Equal("", trace.TraceError);
+
+            ShaftCenterline(Probes(0, 60), new[] { 5.0, 6 }, new[] { 10.0, 10 });
+            Assert.Contains(Strings.NotOrthogonalProbePlacements, trace.TraceError);
+        }
+
+        #endregion
+
+        #region Compensation
+
+        /// <summary>
+        /// A reference active for time source A: its waveforms are taken off the B waveforms.
+        /// </summary>
+        private static ReferenceData ActiveReference()
+        {
+            return new ReferenceData { Id = Guid.NewGuid(), Name = "Slow roll", Flags = (int)TimeSources.A };
+        }
+
+        private Store ReferenceStore(params ReferenceData[] references)
+        {
+            Directory.CreateDirectory(folder);
+            var events = new RepositoryServiceEvents();
+            var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), (IClientEvents)events), events, Stores.ReferenceData, folder, new List<Record> { new ReferenceData() });
+            store.Start();
+            All.AllStores = new Dictionary<Stores, IStore> { [Stores.ReferenceData] = store };
+            store.AddMany(references.ToList());
+            return store;
+        }
+
+        private List<DataSample> Compensate(double[] reference, double[] user)
+        {
+            var data = new List<TimeSeriesData> { Series(DataReference.HasTimebaseWaveform, TimeSources.A, 0, reference), Series(DataReference.HasTimebaseWaveform, TimeSources.B, 600, user) };
+            Converter<CompensationConverter>(DataConverterReference.WaveformCompType).Convert(data, trace, new Container(), null);
+            return trace.NextSamples;
+        }
+
+        [Fact]
+        public void CompensatedWaveformIsTheUserWaveformLessTheReferenceSampleBySample()
+        {
+            ReferenceStore(ActiveReference());
+
+            var samples = Compensate(new[] { 1.0, 2, 4, 8 }, new[] { 11.0, 12, 14, 18, 21, 22, 24, 28 });
+
+            // A user waveform twice the reference's length is compensated a reference length at a time.
+            Assert.Equal(new[] { 10.0, 10, 10, 10, 20, 20, 20, 20 }, samples.Select(s => s.Double));
+            Assert.Equal(new[] { 600.0, 607 }, new[] { samples.First(), samples.Last() }.Select(s => (s.DateTime - Start).TotalSeconds));
+            Assert.Equal("", trace.TraceError);
+        }
+
+        [Fact]
+        public void WithoutAWholeNumberOfReferenceLengthsOrAnActiveReferenceNothingIsCompensated()
+        {
+            var store = ReferenceStore(new ReferenceData { Id = Guid.NewGuid(), Name = "Run-up", Flags = (int)TimeSources.SlowRoll });
+            Assert.Null(Compensate(new[] { 1.0, 2 }, new[] { 11.0, 12 }));
+            Assert.Contains(Strings.NoCompensation + " Trace", trace.TraceError);
+
+            store.AddMany(new List<ReferenceData> { ActiveReference() });
+            trace.Relationships.Clear();
+            Assert.Null(Compensate(new[] { 1.0, 2, 4, 8 }, new[] { 11.0, 12, 14, 18, 21, 22 }));
+            Assert.Contains(Strings.UnequalWaveformLength, trace.TraceError);
+        }
+
+        #endregion
+
+        #region Recip
+
+        /// <summary>
+        /// One waveform sample a degree (400 of them, value = sample index) on a throw with its
+        /// piston at 30 degrees, 0.2 m stroke and 0.5 m rod, through the recip time chain's x axis.
+        /// </summary>
+        private List<DataSample> Recip(Guid<ScaleType> xScale)
+        {
+            Attributes(new Dictionary<string, object> { ["Stroke"] = 0.2f, ["ConnectingRodLength"] = 0.5f, ["PistonAngle"] = 30f });
+            trace.Relationships.Add(new Relationship { ChildId = Guid.NewGuid(), Name = "Throw", TypeId = DataReference.HasAsset });
+            trace.Relationships.Add(new Relationship { ChildId = Guid.NewGuid(), TypeId = DataReference.HasRecipTimebaseWaveform });
+            trace.XScaleTypeId = xScale;
+            trace.NextSamples = Enumerable.Range(0, 400).Select(i => new DataSample(Start.AddMilliseconds(i), i)).ToList();
+            var config = new Mock<IObjectIndexer>();
+            config.Setup(c => c.GetObject("Data Rate", It.IsAny<object>())).Returns(360);
+
+            Converter<RecipXAxisConverter>(DataConverterReference.RecipTimeType).Convert(new List<TimeSeriesData>(), trace, new Container(), config.Object);
+            return trace.NextSamples;
+        }
+
+        [Fact]
+        public void RecipWaveformIsMappedToOneRevolutionOfCrankAngleFromThePiston()
+        {
+            var samples = Recip(ScaleType.RecipCrankAngleId);
+
+            // Samples before the piston angle are dropped; the revolution ends 1 degree short of 360.
+            Assert.Equal(Enumerable.Range(0, 360).Select(i => (double)i), samples.Select(s => Math.Round(s.TimeOffset, 9)));
+            Assert.Equal(Enumerable.Range(30, 360).Select(i => (double)i), samples.Select(s => s.Double));
+        }
+
+        [Fact]
+        public void OnAVolumeAxisEachCrankAngleGivesThePercentOfTheDisplacedVolume()
+        {
+            var samples = Recip(Guid<ScaleType>.Empty);
+
+            // Top dead centre 0 %, bottom dead centre 100 %; at 90 degrees 0.2 - sqrt(0.25 - 0.01) + 0.4 of 0.2 m.
+            Assert.Equal(0, samples[0].TimeOffset, 4);
+            Assert.Equal(55.051, samples[90].TimeOffset, 3);
+            Assert.Equal(100, samples[180].TimeOffset, 4);
+            Assert.Equal(90, samples[90].Y);
+        }
+
+        #endregion
+
+        #region Air gap
+
+        [Fact]
+        public void AirGapOfEachPoleIsItsSmallestGapOverTheRevolutionsClockwiseFromTheSensor()
+        {
+            Attributes(new Dictionary<string, object>
+            {
+                ["Name"] = "Rotor", ["Direction Of Rotation"] = DirectionOfRotation.Clockwise, ["Hydro Pole Count"] = 4, ["Hydro Leading Pole"] = 1,
+                ["Hydro Pole Count Direction"] = PoleCountDirectionType.PoleCountIncreasing, ["Orientation"] = 0f, ["Direction"] = OrientationDirection.Clockwise
+            });
+            trace.Relationships.Add(new Relationship { ChildId = Guid.NewGuid(), TypeId = DataReference.HasAsset });
+            // Two revolutions, each opened by a phase trigger, of four poles two samples long.
+            var waveform = Series(DataReference.HasTimebaseWaveform, TimeSources.None, 0, double.NaN, 5, 5, 6, 6, 7, 7, 8, 8, double.NaN, 4, 4, 9, 9, 7, 7, 8, 9);
+            waveform.Points[0].IsPhaseTrigger = waveform.Points[9].IsPhaseTrigger = true;
+
+            Converter<RotorProfileWaveformConverter>(DataConverterReference.AirGapType).Convert(new List<TimeSeriesData> { waveform }, trace, new Container(), null);
+
+            Assert.Equal(new[] { 0.0, 90, 180, 270 }, trace.NextSamples.Select(s => s.Frequency));
+            Assert.Equal(new object[] { 1, 4, 3, 2 }, trace.NextSamples.Select(s => s.Description));
+            Assert.Equal(new[] { 4.0, 8, 7, 6 }, trace.NextSamples.Select(s => s.Double));
+        }
+
+        [Fact]
+        public void AirGapLimitLinesAreTheChannelsDangerAndAlertUnderValues()
+        {
+            Attributes(new Dictionary<string, object> { ["Danger Under"] = 3.5f, ["Alert Under"] = 4.5f });
+            var limit = Converter<AirGapLimitConverter>(DataConverterReference.AirGapType);
+
+            trace.LineStyle = 9;
+            limit.Convert(new List<TimeSeriesData>(), trace, new Container(), null);
+            Assert.Equal(3.5, Assert.Single(trace.NextSamples).Double);
+
+            trace.LineStyle = 10;
+            limit.Convert(new List<TimeSeriesData>(), trace, new Container(), null);
+            Assert.Equal(4.5, Assert.Single(trace.NextSamples).Double);
+        }
+
+        #endregion
+    }
+}
