@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -73,8 +74,7 @@ namespace Normevex.Tests.Collector
                     {
                         Thread.Sleep(1000);
                     }
-                    Assert.Contains("Simulator rack on: net.tcp://127.0.0.1:8010", Log(output));
-                    Assert.Contains(CollectionLine, Log(output));
+                    Assert.True(Log(output).Contains("Simulator rack on: net.tcp://127.0.0.1:8010") && Log(output).Contains(CollectionLine), Errors(output));
 
                     Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                     Assert.True(service.WaitForExit(150000), "the service did not stop on SIGTERM");
@@ -100,6 +100,14 @@ namespace Normevex.Tests.Collector
         /// licence).
         /// </summary>
         private const string CollectionLine = "FileCollector::XC::127.0.0.1 Writing data";
+
+        /// <summary>
+        /// The errors and state changes the service logged, for a failure message.
+        /// </summary>
+        private static string Errors(StringBuilder output)
+        {
+            return string.Join(Environment.NewLine, Log(output).Split('\n').Where(l => l.Contains(" ERROR  >>") || l.Contains("Changing state")).Take(40));
+        }
 
         private static string Log(StringBuilder output)
         {

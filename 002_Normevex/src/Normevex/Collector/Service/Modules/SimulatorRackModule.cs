@@ -23,8 +23,8 @@ namespace Normevex.Collector.Service.Modules
 {
     /// <summary>
     /// Hosts the project's simulator as a rack: the simulator answers from a rack configuration
-    /// file, its values are buffered as the rack's numbered snapshots, and the rack service serves
-    /// them on the SetpointRack endpoint of App.config, where the collector reaches its racks.
+    /// file, its values are buffered as the rack's numbered snapshots, and the rack's services
+    /// serve them at Address, where the collector reaches the rack of its settings.
     /// </summary>
     public class SimulatorRackModule : Module
     {
@@ -75,7 +75,7 @@ namespace Normevex.Collector.Service.Modules
                     () => OperationContext.Current.GetCallbackChannel<ISetpointRackEvents>(), c.ResolveNamed<RackBuffer>("Simulator")))
                 .SingleInstance();
             builder.Register(c => new SimulatorRackHost(c.Resolve<RackService>(), c.Resolve<SetpointRackService>(), c.Resolve<SimulatorProtocol>()))
-                .As<IRack>().As<ISetpointRack>().As<IRackTime>().SingleInstance();
+                .As<IRack>().SingleInstance();
 
             builder.Register(c => new SimulatorRack(rackFile, Address, c.Resolve<SimulatorProtocol>(), c.ResolveNamed<RackBuffer>("Simulator"),
                     c.Resolve<RackService>(), c.Resolve<SetpointRackService>(), c.Resolve<IRack>(), new DisposablePoller(SnapshotRateMs, "Simulator Rack")))
