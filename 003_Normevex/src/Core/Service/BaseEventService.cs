@@ -18,7 +18,7 @@ namespace Normevex.Core.Service
     /// plus one running cache per requested asset set. Derived classes supply the data source by
     /// overriding the protected virtual hooks. Shared state is read and written under Lock.
     /// </summary>
-    public abstract class BaseEventService : IEventDataService, IEventDataServiceEvents, IEventDataAuditService
+    public abstract class BaseEventService : IEventDataServiceType, IEventDataServiceEventsType, IEventDataAuditServiceType
         {
             private readonly IStore locationStore;
             protected readonly object Lock = new object();
