@@ -185,11 +185,11 @@ namespace Normevex.CoreDisplay.DataExporters
                     IList<TimeSeriesData> trendData;
                     if (tupDefault.Item2.Start == tupDefault.Item2.End)
                     {
-                        trendData = ds.GetValue(CrashFileTypes.None, subsetCachdIdList, tupDefault.Item2.Start.ToUniversalTime());
+                        trendData = ds.GetValue(CrashFileTypes.FastTrend, subsetCachdIdList, tupDefault.Item2.Start.ToUniversalTime());
                     }
                     else
                     {
-                        trendData = ds.GetValues(CrashFileTypes.None, subsetCachdIdList,
+                        trendData = ds.GetValues(CrashFileTypes.FastTrend, subsetCachdIdList,
                         tupDefault.Item2.Start.ToUniversalTime(), tupDefault.Item2.End.ToUniversalTime(),
                         Int32.MaxValue, algorithm, new CancellationTokenSource());
                     }

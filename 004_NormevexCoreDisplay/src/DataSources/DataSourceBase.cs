@@ -675,8 +675,8 @@ namespace Normevex.CoreDisplay.DataSources
 		protected static NormevexValue GetStaticValueInner(CacheId id, DateTime queryTimestamp, IBufferedDataRetrieval dataSource)
 		{
 			NormevexValue result = null;
-			// Static values are always read with the launch file type at the query time in UTC.
-			var value = dataSource.GetValue(CrashFileTypes.Launch, new List<CacheId>() {id}, queryTimestamp.ToUniversalTime());
+			// Static values are always read from the fast trend at the query time in UTC.
+			var value = dataSource.GetValue(CrashFileTypes.FastTrend, new List<CacheId>() {id}, queryTimestamp.ToUniversalTime());
 			if (value != null && value.Count > 0)
 			{
 				var data = value.FirstOrDefault();

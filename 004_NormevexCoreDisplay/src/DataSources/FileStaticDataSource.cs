@@ -183,7 +183,7 @@ namespace Normevex.CoreDisplay.DataSources
       List<CacheId> dataValueIdDistinctList = dataValueIdList.Distinct().ToList();
       IList<TimeSeriesData> tsdList = new List<TimeSeriesData>();
 
-      tsdList.Append(dataSource.GetValue(CrashFileTypes.None, dataValueIdDistinctList, dataTime.Item1.ToUniversalTime()));
+      tsdList.Append(dataSource.GetValue(CrashFileTypes.FastTrend, dataValueIdDistinctList, dataTime.Item1.ToUniversalTime()));
 
       dataValueIdList.Each((id) =>
       {
@@ -301,7 +301,7 @@ namespace Normevex.CoreDisplay.DataSources
           if (iterationDurationInHours < MinimumHoursPerQuery)
             iterationDurationInHours = MinimumHoursPerQuery;
 
-          DateTime dataMinimumStartTime = activeDataSource.GetMinDataTime(CrashFileTypes.None, new List<CacheId>(), startQueryTime.ToUniversalTime(), endQueryTime.ToUniversalTime());
+          DateTime dataMinimumStartTime = activeDataSource.GetMinDataTime(CrashFileTypes.FastTrend, new List<CacheId>(), startQueryTime.ToUniversalTime(), endQueryTime.ToUniversalTime());
           // Start at whichever is later, the requested start or the earliest data available, so
           // empty leading hours are not queried.
           DateTime iterationStartTime = startQueryTime.Max(dataMinimumStartTime);
@@ -521,7 +521,7 @@ namespace Normevex.CoreDisplay.DataSources
 
       // The Recorded algorithm asks for all samples; other algorithms ask for the chunk's sample
       // share, truncated to an integer.
-      IList<TimeSeriesData> tsdList = dataSource.GetValues(CrashFileTypes.None, idList, iterationStartTime.ToUniversalTime(), iterationEndTime.ToUniversalTime(), algorithm == DataRetrievalAlgorithm.Recorded ? int.MaxValue : (int)ratioOfSamplesToOverallQuery, algorithm, cancelToken);
+      IList<TimeSeriesData> tsdList = dataSource.GetValues(CrashFileTypes.FastTrend, idList, iterationStartTime.ToUniversalTime(), iterationEndTime.ToUniversalTime(), algorithm == DataRetrievalAlgorithm.Recorded ? int.MaxValue : (int)ratioOfSamplesToOverallQuery, algorithm, cancelToken);
 
       // If no series has any point, the whole result is empty, not a set of empty series.
       if (tsdList.Any(tsd => tsd.Points.Count > 0))
@@ -623,7 +623,7 @@ namespace Normevex.CoreDisplay.DataSources
 
         // Only the active source is counted; with no active source the count is 0.
         if (activeDataSource != null && activeDataSource.IsActive())
-          result += activeDataSource.GetValueCount(CrashFileTypes.None, id, dataTimestampValue.Item2.Start.ToUniversalTime(), dataTimestampValue.Item2.End.ToUniversalTime());
+          result += activeDataSource.GetValueCount(CrashFileTypes.FastTrend, id, dataTimestampValue.Item2.Start.ToUniversalTime(), dataTimestampValue.Item2.End.ToUniversalTime());
       }
       return result;
     }

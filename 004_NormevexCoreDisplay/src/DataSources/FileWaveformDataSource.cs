@@ -89,7 +89,7 @@ namespace Normevex.CoreDisplay.DataSources {
 
       foreach (var dataSource in BufferedDataSources) {
         if (dataSource.IsActive()) {
-          var tsdList = dataSource.GetValues(CrashFileTypes.None, lCacheIds, queryTimeRange.Start.ToUniversalTime(),
+          var tsdList = dataSource.GetValues(CrashFileTypes.FastTrend, lCacheIds, queryTimeRange.Start.ToUniversalTime(),
             queryTimeRange.End.ToUniversalTime(), maxCount, DataRetrievalAlgorithm.Recorded, cancelToken);
           if (tsdList != null && tsdList.Count > 0) {
             var data = tsdList.FirstOrDefault();
@@ -120,7 +120,7 @@ namespace Normevex.CoreDisplay.DataSources {
 
       var time = timeSource.GetTime(id);
       foreach (var dataSource in BufferedDataSources.Where(ds => ds.IsActive())) {
-        var tsd = dataSource.GetValues(CrashFileTypes.None, new List<CacheId> { id }, time.Item2.Start.ToUniversalTime(),
+        var tsd = dataSource.GetValues(CrashFileTypes.FastTrend, new List<CacheId> { id }, time.Item2.Start.ToUniversalTime(),
           time.Item2.End.ToUniversalTime(), Int32.MaxValue, DataRetrievalAlgorithm.Recorded, cancelToken).FirstOrDefault();
         if (tsd != null)
           rval += tsd.Points.Count;
@@ -397,7 +397,7 @@ namespace Normevex.CoreDisplay.DataSources {
       var associatedSingleValueCacheIds = wfIds.Where(id => IsValueAttribute(Guid<IAsset>.FromRaw(id.Id), id.Attribute)).ToList();
       //If we request data on the edges, we need to add another waveform to the numberOfWaveformsToQuery to get the proper size
       numberOfWaveformsToQuery = Math.Max(2, numberOfWaveformsToQuery);
-      var outvals = dataSource.GetValues(CrashFileTypes.CrashRecorderData, wfIds, queryStart.ToUniversalTime(), queryEnd.ToUniversalTime(),
+      var outvals = dataSource.GetValues(CrashFileTypes.Waveform, wfIds, queryStart.ToUniversalTime(), queryEnd.ToUniversalTime(),
         numberOfWaveformsToQuery, DataRetrievalAlgorithm.Recorded, helpers[0].CancelToken);
       outvals.Append(
         GetDataValueProvider(associatedSingleValueCacheIds, new Tuple<DateTime, Range<DateTime>, TimeSeriesMode>(queryStart.ToUniversalTime(),
@@ -411,7 +411,7 @@ namespace Normevex.CoreDisplay.DataSources {
       var wfIds = new List<CacheId>() { helper.Id };
       wfIds.Append(helper.AssociatedIds);
       var associatedSingleValueCacheIds = wfIds.Where(id => IsValueAttribute(Guid<IAsset>.FromRaw(id.Id), id.Attribute)).ToList();
-      var outvals = dataSource.GetValues(CrashFileTypes.CrashRecorderData, wfIds, queryStart.ToUniversalTime(), queryEnd.ToUniversalTime(),
+      var outvals = dataSource.GetValues(CrashFileTypes.Waveform, wfIds, queryStart.ToUniversalTime(), queryEnd.ToUniversalTime(),
         numberOfWaveformsToQuery, DataRetrievalAlgorithm.Recorded, helper.CancelToken);
       outvals.Append(
         GetDataValueProvider(associatedSingleValueCacheIds, new Tuple<DateTime, Range<DateTime>, TimeSeriesMode>(queryStart.ToUniversalTime(),
@@ -450,7 +450,7 @@ namespace Normevex.CoreDisplay.DataSources {
       // Waveform series are read at a single time. The single-value attributes are read separately
       // below and added after them.
       var waveformCacheIds = wfIds.Where(id => !IsValueAttribute(Guid<IAsset>.FromRaw(id.Id), id.Attribute)).ToList();
-      var outvals = dataSource.GetValue(CrashFileTypes.CrashRecorderData, waveformCacheIds, previousWaveformQueryTime.ToUniversalTime());
+      var outvals = dataSource.GetValue(CrashFileTypes.Waveform, waveformCacheIds, previousWaveformQueryTime.ToUniversalTime());
       outvals.Append(GetDataValueProvider(associatedSingleValueCacheIds, new Tuple<DateTime, Range<DateTime>, TimeSeriesMode>(previousWaveformQueryTime,
         new Range<DateTime>(previousWaveformQueryTime, previousWaveformQueryTime), TimeSeriesMode.Exact), false, false, dataSource));
       foreach (var tsd in outvals) {
@@ -466,7 +466,7 @@ namespace Normevex.CoreDisplay.DataSources {
       wfIds.Append(helper.AssociatedIds);
       var associatedSingleValueCacheIds = wfIds.Where(id => IsValueAttribute(Guid<IAsset>.FromRaw(id.Id), id.Attribute)).ToList();
       var waveformCacheIds = wfIds.Where(id => !IsValueAttribute(Guid<IAsset>.FromRaw(id.Id), id.Attribute)).ToList();
-      var outvals = dataSource.GetValue(CrashFileTypes.CrashRecorderData, waveformCacheIds, previousWaveformQueryTime.ToUniversalTime());
+      var outvals = dataSource.GetValue(CrashFileTypes.Waveform, waveformCacheIds, previousWaveformQueryTime.ToUniversalTime());
       outvals.Append(GetDataValueProvider(associatedSingleValueCacheIds, new Tuple<DateTime, Range<DateTime>, TimeSeriesMode>(previousWaveformQueryTime,
         new Range<DateTime>(previousWaveformQueryTime, previousWaveformQueryTime), TimeSeriesMode.Exact), false, false, dataSource));
       foreach (var tsd in outvals) {

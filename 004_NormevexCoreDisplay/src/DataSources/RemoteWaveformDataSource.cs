@@ -245,7 +245,7 @@ namespace Normevex.CoreDisplay.DataSources
             var ids = new List<CacheId> { id };
             // The range is converted to UTC before the call, and the result is limited to maxCount
             // points.
-            var values = this.remoteConnector.DataProxy.GetValues(CrashFileTypes.CEV, ids, queryTimeRange.Start.ToUniversalTime(), queryTimeRange.End.ToUniversalTime(), maxCount, DataRetrievalAlgorithm.PlotValues, cancelToken);
+            var values = this.remoteConnector.DataProxy.GetValues(CrashFileTypes.FastTrend, ids, queryTimeRange.Start.ToUniversalTime(), queryTimeRange.End.ToUniversalTime(), maxCount, DataRetrievalAlgorithm.PlotValues, cancelToken);
             // Only the first series is used, because exactly one id was requested.
             if (values != null && values.Count > 0)
             {
@@ -276,7 +276,7 @@ namespace Normevex.CoreDisplay.DataSources
                 var times = timeSource.GetTime(id);
 
                 // int.MaxValue lifts the cap, so every point in the time-source range is counted.
-                var timeSeriesData = this.remoteConnector.DataProxy.GetValues(CrashFileTypes.CEV, new List<CacheId> { id }, times.Item2.Start.ToUniversalTime(), times.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.PlotValues, cancelToken).FirstOrDefault();
+                var timeSeriesData = this.remoteConnector.DataProxy.GetValues(CrashFileTypes.FastTrend, new List<CacheId> { id }, times.Item2.Start.ToUniversalTime(), times.Item2.End.ToUniversalTime(), int.MaxValue, DataRetrievalAlgorithm.PlotValues, cancelToken).FirstOrDefault();
                 if (timeSeriesData != null)
                 {
                     count += timeSeriesData.Points.Count;
