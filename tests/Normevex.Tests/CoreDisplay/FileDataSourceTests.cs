@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Moq;
+using Normevex.Core;
+using Normevex.Core.Client.Helpers;
+using Normevex.Core.DataTranslator;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Service;
+using Normevex.Core.Service.Adapter.File;
+using Normevex.CoreDisplay.DataSources;
+using Xunit;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.CoreDisplay
+{
+    /// <summary>
+    /// File data source: trend data written to a CMS folder database is read back through the file
+    /// static data source over the folder reader, both built as the crash modules register them
+    /// (the modules themselves resolve the rack provider and its stores, so a connected provider
+    /// stands in for it).
+    /// </summary>
+    public class FileDataSourceTests : IDisposable
+    {
+        private static readonly DateTime Start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        private static readonly MediaFileTimeIdAdapter FileNameTime = new MediaFileTimeIdAdapter { MinutesPerInterval = 1 };
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-fileds-" + Guid.NewGuid().ToString("N"));
+        private readonly Guid pump = Guid.NewGuid();
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void TrendValuesWrittenToTheFolderReadBackThroughTheFileStaticDataSource()
+        {
+            var database = Path.Combine(folder, "site.db");
+            var writer = new CMSHistoricalDatabaseWriter(FileNameTime, isCms: true, nameId: "ProtoBuf CMS Media Writer");
+            writer.Initialize(database);
+            var trend = new FastTrendData(pump, new[] { 1.0, 2.0, 3.0 }.Select((v, i) => new NormevexValue(Start.AddSeconds(20 * i), v, (uint)DataStatus.Valid)).ToList());
+            writer.AppendData(database, CrashFileTypes.FastTrend, new List<Record> { trend }, new Range<DateTime>(Start, Start.AddSeconds(40)), string.Empty);
+            writer.CloseWriter();
+            // The reader's file map holds lower-cased paths (the program runs on Windows, whose file
+            // system ignores case), so the written files are given those paths too.
+            foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => f != f.ToLower()))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file.ToLower()));
+                File.Copy(file, file.ToLower(), true);
+            }
+
+            var reader = new CMSHistoricalDatabaseReader(FileNameTime, FileNameTime, new ArchiveReaderCreator(), "Protobuf Folder Reader");
+            reader.Initialize(database, "rack1");
+            var provider = new Mock<IProvider>();
+            provider.Setup(p => p.IsActive()).Returns(true);
+            var source = new FileStaticDataSource(provider.Object, new List<IBufferedDataRetrieval> { reader }, null, null, null, null, "File Static Data Source")
+            {
+                MinimumHoursPerQuery = 6,
+                MaximumIterationsPerQuery = 10,
+            };
+            var window = TimeAndModeService.CreateTemporary(null, Start.AddMinutes(-1).ToLocalTime(), Start.AddMinutes(1).ToLocalTime());
+            var id = new CacheId(pump, Guid.Empty, string.Empty, string.Empty, DataReference.HasManyValues, (int)window.TimeSourceId);
+
+            var series = Assert.Single(source.GetData(new List<CacheId> { id }, new List<ITimeService> { window }, DataRetrievalAlgorithm.Recorded, 100, new CancellationTokenSource()).SelectMany(d => d));
+
+            Assert.Equal(pump, series.Id);
+            Assert.Equal(new[] { 1.0, 2.0, 3.0 }, series.Points.Select(p => p.DataValue));
+            Assert.Equal(new[] { 0.0, 20, 40 }, series.Points.Select(p => (p.TimeValue.ToUniversalTime() - Start).TotalSeconds));
+        }
+    }
+}
