@@ -27,8 +27,8 @@ namespace Normevex.Tests.CoreDisplay
     /// </summary>
     public class FileDataSourceTests : IDisposable
     {
-        private static readonly DateTime Start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
-        private static readonly MediaFileTimeIdAdapter FileNameTime = new MediaFileTimeIdAdapter { MinutesPerInterval = 1 };
+        internal static readonly DateTime Start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        internal static readonly MediaFileTimeIdAdapter FileNameTime = new MediaFileTimeIdAdapter { MinutesPerInterval = 1 };
         private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-fileds-" + Guid.NewGuid().ToString("N"));
         private readonly Guid pump = Guid.NewGuid();
 
@@ -37,13 +37,16 @@ namespace Normevex.Tests.CoreDisplay
             Directory.Delete(folder, true);
         }
 
-        [Fact]
-        public void TrendValuesWrittenToTheFolderReadBackThroughTheFileStaticDataSource()
+        /// <summary>
+        /// Writes three trend values of the id, 20 s apart from Start, to a CMS folder database as
+        /// the crash module's folder writer does, and returns the database's path.
+        /// </summary>
+        internal static string WriteTrend(string folder, Guid id)
         {
             var database = Path.Combine(folder, "site.db");
             var writer = new CMSHistoricalDatabaseWriter(FileNameTime, isCms: true, nameId: "ProtoBuf CMS Media Writer");
             writer.Initialize(database);
-            var trend = new FastTrendData(pump, new[] { 1.0, 2.0, 3.0 }.Select((v, i) => new NormevexValue(Start.AddSeconds(20 * i), v, (uint)DataStatus.Valid)).ToList());
+            var trend = new FastTrendData(id, new[] { 1.0, 2.0, 3.0 }.Select((v, i) => new NormevexValue(Start.AddSeconds(20 * i), v, (uint)DataStatus.Valid)).ToList());
             writer.AppendData(database, CrashFileTypes.FastTrend, new List<Record> { trend }, new Range<DateTime>(Start, Start.AddSeconds(40)), string.Empty);
             writer.CloseWriter();
             // The reader's file map holds lower-cased paths (the program runs on Windows, whose file
@@ -53,7 +56,24 @@ namespace Normevex.Tests.CoreDisplay
                 Directory.CreateDirectory(Path.GetDirectoryName(file.ToLower()));
                 File.Copy(file, file.ToLower(), true);
             }
+            return database;
+        }
 
+        /// <summary>A trend id asked for in the given window, as a plot asks for it.</summary>
+        internal static CacheId TrendId(Guid id, ITimeService window)
+        {
+            return new CacheId(id, Guid.Empty, string.Empty, string.Empty, DataReference.HasManyValues, (int)window.TimeSourceId);
+        }
+
+        internal static ITimeService Window()
+        {
+            return TimeAndModeService.CreateTemporary(null, Start.AddMinutes(-1).ToLocalTime(), Start.AddMinutes(1).ToLocalTime());
+        }
+
+        [Fact]
+        public void TrendValuesWrittenToTheFolderReadBackThroughTheFileStaticDataSource()
+        {
+            var database = WriteTrend(folder, pump);
             var reader = new CMSHistoricalDatabaseReader(FileNameTime, FileNameTime, new ArchiveReaderCreator(), "Protobuf Folder Reader");
             reader.Initialize(database, "rack1");
             var provider = new Mock<IProvider>();
@@ -63,10 +83,9 @@ namespace Normevex.Tests.CoreDisplay
                 MinimumHoursPerQuery = 6,
                 MaximumIterationsPerQuery = 10,
             };
-            var window = TimeAndModeService.CreateTemporary(null, Start.AddMinutes(-1).ToLocalTime(), Start.AddMinutes(1).ToLocalTime());
-            var id = new CacheId(pump, Guid.Empty, string.Empty, string.Empty, DataReference.HasManyValues, (int)window.TimeSourceId);
+            var window = Window();
 
-            var series = Assert.Single(source.GetData(new List<CacheId> { id }, new List<ITimeService> { window }, DataRetrievalAlgorithm.Recorded, 100, new CancellationTokenSource()).SelectMany(d => d));
+            var series = Assert.Single(source.GetData(new List<CacheId> { TrendId(pump, window) }, new List<ITimeService> { window }, DataRetrievalAlgorithm.Recorded, 100, new CancellationTokenSource()).SelectMany(d => d));
 
             Assert.Equal(pump, series.Id);
             Assert.Equal(new[] { 1.0, 2.0, 3.0 }, series.Points.Select(p => p.DataValue));
