@@ -70,19 +70,24 @@ namespace Normevex.Tests.CoreDisplay
             return TimeAndModeService.CreateTemporary(null, Start.AddMinutes(-1).ToLocalTime(), Start.AddMinutes(1).ToLocalTime());
         }
 
-        [Fact]
-        public void TrendValuesWrittenToTheFolderReadBackThroughTheFileStaticDataSource()
+        /// <summary>The file static data source over the folder reader of the written trend.</summary>
+        private FileStaticDataSource NewSource()
         {
-            var database = WriteTrend(folder, pump);
             var reader = new CMSHistoricalDatabaseReader(FileNameTime, FileNameTime, new ArchiveReaderCreator(), "Protobuf Folder Reader");
-            reader.Initialize(database, "rack1");
+            reader.Initialize(WriteTrend(folder, pump), "rack1");
             var provider = new Mock<IProvider>();
             provider.Setup(p => p.IsActive()).Returns(true);
-            var source = new FileStaticDataSource(provider.Object, new List<IBufferedDataRetrieval> { reader }, null, null, null, null, "File Static Data Source")
+            return new FileStaticDataSource(provider.Object, new List<IBufferedDataRetrieval> { reader }, null, null, null, null, "File Static Data Source")
             {
                 MinimumHoursPerQuery = 6,
                 MaximumIterationsPerQuery = 10,
             };
+        }
+
+        [Fact]
+        public void TrendValuesWrittenToTheFolderReadBackThroughTheFileStaticDataSource()
+        {
+            var source = NewSource();
             var window = Window();
 
             var series = Assert.Single(source.GetData(new List<CacheId> { TrendId(pump, window) }, new List<ITimeService> { window }, DataRetrievalAlgorithm.Recorded, 100, new CancellationTokenSource()).SelectMany(d => d));
@@ -90,6 +95,20 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Equal(pump, series.Id);
             Assert.Equal(new[] { 1.0, 2.0, 3.0 }, series.Points.Select(p => p.DataValue));
             Assert.Equal(new[] { 0.0, 20, 40 }, series.Points.Select(p => (p.TimeValue.ToUniversalTime() - Start).TotalSeconds));
+        }
+
+        [Fact]
+        public void TheValueAtTheCursorAndTheCountInTheWindowComeFromTheFolderTrend()
+        {
+            var source = NewSource();
+            var cursor = new TimeAndModeService(TimeSources.User, null, null, null, null, null, "cursor");
+            cursor.SetTimeAndMode(Start.AddSeconds(20).ToLocalTime(), new Range<DateTime>(Start.AddMinutes(-1).ToLocalTime(), Start.AddMinutes(1).ToLocalTime()), TimeSeriesMode.Historical);
+            var single = new CacheId(pump, Guid.Empty, string.Empty, string.Empty, DataReference.HasValue, (int)TimeSources.User);
+
+            var value = Assert.Single(Assert.Single(source.GetData(new List<CacheId> { single }, new List<ITimeService> { cursor }, DataRetrievalAlgorithm.Recorded, 1, new CancellationTokenSource()).SelectMany(d => d)).Points);
+
+            Assert.Equal(2.0, value.DataValue);
+            Assert.Equal(3, source.GetDataCount(TrendId(pump, cursor), cursor, new CancellationTokenSource()));
         }
     }
 }
