@@ -29,7 +29,8 @@ namespace Normevex.Tests.CoreDisplay
     /// <summary>
     /// AF data source: a measurement's value written to its PI point on the AF stand-in reads back
     /// through the AF static data source (built as the AF data module registers it) from the
-    /// measurement element's default attribute, with its status, at the asked time.
+    /// measurement element's default attribute, with its status, at the asked time; its trend over
+    /// the window reads the recorded values.
     /// </summary>
     public class AFDataSourceTests
     {
@@ -74,6 +75,10 @@ namespace Normevex.Tests.CoreDisplay
                 // Interpolated a fifth of the way from 7 to 9.
                 Assert.Equal(7.4, value.DataValue, 6);
                 Assert.Equal(1u, value.Status);
+
+                // A trend over the window reads the recorded values the same way.
+                var trend = Assert.Single(source.GetData(new List<CacheId> { new CacheId(id) { RelationshipTypeId = DataReference.HasManyValues } }, new List<ITimeService> { time }, DataRetrievalAlgorithm.Recorded, 100, new System.Threading.CancellationTokenSource()).SelectMany(d => d));
+                Assert.Equal(new[] { 7.0, 9.0 }, trend.Points.Select(p => p.DataValue));
             }
             finally
             {
