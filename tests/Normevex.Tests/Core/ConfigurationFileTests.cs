@@ -35,7 +35,7 @@ namespace Normevex.Tests.Core
             return new AssetAttribute { Id = Guid.NewGuid(), ParentId = (Guid<IAsset>)parent, Key = key, Name = name };
         }
 
-        [Fact(Skip = "Record-set files are padded with zero bytes to whole 512-byte units; protobuf-net 2.4.4 rejects the padding (\"Unconsumed data left in the buffer\"), so GetConfigRecords reads them back empty (and a CMS save loses the stored attributes).")]
+        [Fact]
         public void ConfigurationIsWrittenToItsFilesAndCmsAttributesAreMergedOnLaterSaves()
         {
             var writer = new CMSHistoricalDatabaseWriter(new MediaFileTimeIdAdapter { MinutesPerInterval = 1 }, false, "test");

@@ -8,6 +8,7 @@ using Normevex.Core.DataTranslator;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using ProtoBuf.Meta;
 
 namespace Normevex.Core.Service
 {
@@ -907,7 +908,10 @@ namespace Normevex.Core.Service
         /// <returns>records in indexed file</returns>
         protected static IList<Record> GetRecordsetFileRecords(Stream fileStream)
         {
-            return fileStream.ToObjects();
+            // The record set is followed by the zero padding to whole 512-byte units; read to the
+            // file's end as a fixed length, the first zero byte ends the record set.
+            RecordSet recordSet = (RecordSet)RuntimeTypeModel.Default.Deserialize(fileStream, null, typeof(RecordSet), fileStream.Length - fileStream.Position);
+            return recordSet?.Records ?? new Record[0];
         }
 
         /// <summary>
