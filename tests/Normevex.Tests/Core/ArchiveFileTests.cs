@@ -144,6 +144,21 @@ namespace Normevex.Tests.Core
         }
 
         [Fact]
+        public void ARecordSetFilePaddedToWholeUnitsIsReadBackWhole()
+        {
+            var fileName = Path.Combine(folder, "events.cmev");
+            Directory.CreateDirectory(folder);
+            var records = new List<Record> { new Transducer { Id = Guid.NewGuid(), Name = "Probe" }, new Channel { Id = Guid.NewGuid(), Name = "Brg 1 X" } };
+            CMSDatabaseReaderWriter.WriteFile(fileName, FileInterpretationType.RecordSet, records, null);
+
+            Assert.Equal(0, new FileInfo(fileName).Length % 512);
+            using (var reader = new ArchiveReader(fileName, null, "test"))
+            {
+                Assert.Equal(records.Select(r => r.Id), reader.GetAllRecords().SelectMany(r => r).Select(r => r.Id));
+            }
+        }
+
+        [Fact]
         public void DatabaseFolderCategorizationPicksTheFilesCoveringATimeRangeOldestFirst()
         {
             var pump = Guid.NewGuid();

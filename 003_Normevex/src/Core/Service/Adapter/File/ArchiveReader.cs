@@ -150,7 +150,7 @@ namespace Normevex.Core.Service.Adapter.File
                     using (var factory = this.filePool.Get(this.file, "ar"))
                     {
                         factory.Get().Position = this.dataStart;
-                        yield return factory.Get().ToObjects();
+                        yield return CMSDatabaseReaderWriter.GetRecordsetFileRecords(factory.Get());
                     }
                 }
                 else if (this.fileHeader.InterpretationType == FileInterpretationType.IndexedCompressed)
