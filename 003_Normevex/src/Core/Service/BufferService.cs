@@ -859,7 +859,7 @@ namespace Normevex.Core.Service
                 if (dataBuffer.TryGetValue(id.Id, out var subDict))
                 {
                     var retList = subDict.Where(r => r.Key >= startTime && r.Key <= endTime)
-                                         .ToList().ConvertAll(ft => ft.Value as IFastTrend);
+                                         .SelectMany(ft => ft.Value.OfType<IFastTrend>()).ToList();
 
                     IList<NormevexValue> ftPoints = new List<NormevexValue>();
 
