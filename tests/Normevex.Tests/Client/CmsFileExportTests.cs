@@ -109,7 +109,7 @@ namespace Normevex.Tests.Client
             Assert.True(Export(exporter, ExportType.StaticData));
             writer.CloseWriter();
 
-            // The module's exporter reads an hour (and five measurements) at a time.
+            // The module's exporter reads an hour at a time.
             Assert.Equal(new[] { (Start, Start.AddHours(1), 2), (Start.AddHours(1), Start.AddHours(2), 2) }, asked);
             var reader = new ContainerBuilder();
             reader.RegisterModule(new MediaDataModule(false, "CMSReader"));
