@@ -19,6 +19,7 @@ using Normevex.CoreDisplay.Files;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.ViewModels.Audit;
 using Xunit;
+using static Normevex.Tests.CoreDisplay.DataExportTests;
 using static Normevex.Tests.CoreDisplay.FileCollectionRangeTests;
 using Record = Normevex.Core.Model.Record;
 
@@ -58,13 +59,6 @@ namespace Normevex.Tests.Client
             Directory.Delete(folder, true);
         }
 
-        private static ITimeService Absolute()
-        {
-            var time = new TimeAndModeService(TimeSources.Absolute, null, null, null, null, null, "Absolute");
-            time.SetTimeAndMode(Start, Range<DateTime>.Create(Start, Start.AddDays(1)), TimeSeriesMode.Historical);
-            return time;
-        }
-
         /// <summary>
         /// Runs the file audit export into a new CMS file and returns the file.
         /// </summary>
@@ -102,7 +96,7 @@ namespace Normevex.Tests.Client
                 new AuditDataSummaryItem { Id = Guid.NewGuid(), AuditStartTime = Start, AuditEndTime = Start.AddDays(1), TimezoneInformation = "UTC" },
             });
 
-            var file = Export(new List<Location> { new Location { AssetId = Guid<IAsset>.NewGuid(), Name = "Plant" } }, Absolute());
+            var file = Export(new List<Location> { new Location { AssetId = Guid<IAsset>.NewGuid(), Name = "Plant" } }, Time(TimeSources.Absolute, Start, Start.AddDays(1)));
 
             var reader = container.ResolveNamed<IBufferedDataRetrieval>("CMSReader");
             reader.Initialize(file, string.Empty);
@@ -136,7 +130,7 @@ namespace Normevex.Tests.Client
         {
             var reader = container.ResolveNamed<IBufferedDataRetrieval>("CMSReader");
 
-            reader.Initialize(Export(new List<Location>(), Absolute()), string.Empty);
+            reader.Initialize(Export(new List<Location>(), Time(TimeSources.Absolute, Start, Start.AddDays(1))), string.Empty);
             Assert.Equal(new[] { "ExportMetadata" }, reader.GetInformationItems());
 
             reader.Initialize(Export(new List<Location> { new Location { AssetId = Guid<IAsset>.NewGuid() } }, new TimeAndModeService(TimeSources.Data, null, null, null, null, null, "Plot Time")), string.Empty);

@@ -17,6 +17,7 @@ using Normevex.Core.Modules;
 using Normevex.Core.Service;
 using Normevex.CoreDisplay.Interfaces;
 using Xunit;
+using static Normevex.Tests.CoreDisplay.DataExportTests;
 
 namespace Normevex.Tests.Client
 {
@@ -55,13 +56,6 @@ namespace Normevex.Tests.Client
             Directory.Delete(folder, true);
         }
 
-        private static ITimeService Absolute(DateTime start, DateTime end)
-        {
-            var time = new TimeAndModeService(TimeSources.Absolute, null, null, null, null, null, "Absolute");
-            time.SetTimeAndMode(start, Range<DateTime>.Create(start, end), TimeSeriesMode.Historical);
-            return time;
-        }
-
         /// <summary>
         /// The source's value of a measurement at a time: its number in the list of measurements.
         /// </summary>
@@ -88,7 +82,7 @@ namespace Normevex.Tests.Client
         private bool Export(IDataExporter exporter, ExportType type, CancellationTokenSource cancel = null)
         {
             return exporter.Export(new List<Location> { new Location { AssetId = Guid<IAsset>.NewGuid() } }, type, new List<DateTime>(),
-                new List<ITimeService> { Absolute(Start, Start.AddHours(2)) }, null, cancel ?? new CancellationTokenSource());
+                new List<ITimeService> { Time(TimeSources.Absolute, Start, Start.AddHours(2)) }, null, cancel ?? new CancellationTokenSource());
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace Normevex.Tests.CoreDisplay
         private readonly Mock<IProvider> provider = new Mock<IProvider>();
         private readonly Location root = new Location { Id = Guid.NewGuid(), AssetId = Guid<IAsset>.NewGuid(), Name = "Compressor" };
 
-        private static ITimeService Time(TimeSources source, DateTime start, DateTime end)
+        internal static ITimeService Time(TimeSources source, DateTime start, DateTime end)
         {
             var time = new TimeAndModeService(source, null, null, null, null, null, source.ToString());
             time.SetTimeAndMode(start, Range<DateTime>.Create(start, end), TimeSeriesMode.Historical);
