@@ -25,8 +25,9 @@ namespace Normevex.Tests.Client
     /// CMS-file export (the data exporters of the common data module behind Save / Export CMS
     /// Data): the static data exporter reads, for each measurement under the roots, the active
     /// source's values over each slice of the absolute period and the single values just before and
-    /// after it, and writes them as fast trends into the CMS file. (The export view models around
-    /// it run it behind the WPF progress dialog.)
+    /// after it, and writes them as fast trends into the CMS file; the event exporter writes the
+    /// events of the production period, which the export view model's final flush puts into the
+    /// file. (The export view models around them run behind the WPF progress dialog.)
     /// </summary>
     public class CmsFileExportTests : IDisposable
     {
@@ -45,7 +46,7 @@ namespace Normevex.Tests.Client
             builder.RegisterModule(new CommonDataModule("Export"));
             builder.RegisterInstance(provider.Object).Named<IProvider>("Rack");
             builder.RegisterInstance(new Mock<IProviderEvents>().Object).Named<IProviderEvents>("Rack");
-            builder.RegisterInstance(source.Object).Named<IBufferedDataRetrieval>("CMSReader");
+            builder.RegisterInstance(source.Object).Named<IBufferedDataRetrieval>("CMSReader").Named<IBufferedDataRetrieval>("Event");
             builder.RegisterInstance(new Mock<IBufferedDataRetrieval>().Object).Named<IBufferedDataRetrieval>("Folder Reader").Named<IBufferedDataRetrieval>("RemoteClient");
             container = builder.Build();
         }
@@ -136,6 +137,39 @@ namespace Normevex.Tests.Client
             cancelled.Cancel();
             Assert.True(Export(exporter, ExportType.StaticData, cancelled));
             Assert.Empty(asked);
+        }
+
+        [Fact]
+        public void EventsOfTheProductionPeriodAreWrittenToTheCmsFile()
+        {
+            source.Setup(s => s.IsActive()).Returns(true);
+            var root = Guid<IAsset>.NewGuid();
+            IList<CacheId> askedIds = null;
+            source.Setup(s => s.GetValues(CrashFileTypes.Event, It.IsAny<IList<CacheId>>(), Start, Start.AddHours(1), int.MaxValue, DataRetrievalAlgorithm.Recorded, It.IsAny<CancellationTokenSource>()))
+                .Returns((CrashFileTypes t, IList<CacheId> ids, DateTime from, DateTime to, int max, DataRetrievalAlgorithm a, CancellationTokenSource c) =>
+                {
+                    askedIds = ids;
+                    return new List<TimeSeriesData> { new TimeSeriesData { Id = root.RawGuid, Points = new[] { 5, 20 }.Select(m => new NormevexValue(Start.AddMinutes(m), 0, 0)
+                        { Description = new EventView { Id = Guid.NewGuid(), TimeStamp = Start.AddMinutes(m), AssetPath = @"Pump\Brg 1 X", Severity = EventSeverity.Alert } }).ToList() } };
+                });
+            var file = Path.Combine(folder, "events.cms");
+            var writer = container.ResolveNamed<IBufferedDataWriter>("Export");
+            writer.Initialize(file);
+
+            // A root reached twice is asked for once.
+            Assert.True(container.ResolveNamed<IDataExporter>("FileEventData").Export(new List<Location> { new Location { AssetId = root }, new Location { AssetId = root } }, ExportType.EventData,
+                new List<DateTime>(), new List<ITimeService> { Time(TimeSources.ProductionTime, Start, Start.AddHours(1)) }, null, new CancellationTokenSource()));
+            // The export view model ends every export by flushing the whole buffer into the file.
+            container.ResolveNamed<IBufferService>("Export").Flush(DateTime.MaxValue, new List<IBufferedDataWriter> { writer }, null);
+            writer.CloseWriter();
+
+            Assert.Equal(root.RawGuid, Assert.Single(askedIds).Id);
+            var media = new ZipFileMedia(false, "Events", new MediaFileTimeIdAdapter());
+            media.SetFileReference(file, true);
+            // The file holds them as CMS event records.
+            var events = new MediaDataAdapter(media).GetAllEventData(new CancellationTokenSource()).OfType<CmsEventRecordView>().ToList();
+            Assert.Equal(2, events.Count);
+            Assert.All(events, e => Assert.Equal((EventSeverity.Alert, @"Pump\Brg 1 X"), (e.Severity, e.AssetPath)));
         }
     }
 }
