@@ -69,13 +69,13 @@ namespace Normevex.Tests.Client
         {
             provider.Setup(p => p.GetGuids(It.Ref<Guid<IAsset>>.IsAny, NormevexAFElementType.Measurement)).Returns(measurements.ToList());
             provider.Setup(p => p.GetGuids(It.Ref<Guid<IAsset>>.IsAny, NormevexAFElementType.CrashFile)).Returns(new List<Guid<IAsset>>());
-            source.Setup(s => s.GetValues(CrashFileTypes.None, It.IsAny<IList<CacheId>>(), It.IsAny<DateTime>(), It.IsAny<DateTime>(), int.MaxValue, DataRetrievalAlgorithm.Interpolation, It.IsAny<CancellationTokenSource>()))
+            source.Setup(s => s.GetValues(CrashFileTypes.FastTrend, It.IsAny<IList<CacheId>>(), It.IsAny<DateTime>(), It.IsAny<DateTime>(), int.MaxValue, DataRetrievalAlgorithm.Interpolation, It.IsAny<CancellationTokenSource>()))
                 .Returns((CrashFileTypes t, IList<CacheId> ids, DateTime from, DateTime to, int max, DataRetrievalAlgorithm a, CancellationTokenSource c) =>
                 {
                     asked.Add((from, to, ids.Count));
                     return ids.Select(id => Series(id, from.AddMinutes(1), measurements)).ToList();
                 });
-            source.Setup(s => s.GetValue(CrashFileTypes.None, It.IsAny<IList<CacheId>>(), It.IsAny<DateTime>()))
+            source.Setup(s => s.GetValue(CrashFileTypes.FastTrend, It.IsAny<IList<CacheId>>(), It.IsAny<DateTime>()))
                 .Returns((CrashFileTypes t, IList<CacheId> ids, DateTime at) => ids.Select(id => Series(id, at, measurements)).ToList());
             return container.ResolveNamed<IDataExporter>("FileStaticData");
         }

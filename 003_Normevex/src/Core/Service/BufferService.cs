@@ -787,8 +787,8 @@ namespace Normevex.Core.Service
                         var prevRecord = subDict.LastOrDefault(r => r.Key.ToUniversalTime() <= sampleTime.ToUniversalTime());
                         var nextRecord = subDict.FirstOrDefault(r => r.Key.ToUniversalTime() >= sampleTime.ToUniversalTime());
 
-                        var prevFt = prevRecord.IsNotNull() ? prevRecord.Value as IFastTrend : null;
-                        var nextFt = nextRecord.IsNotNull() ? nextRecord.Value as IFastTrend : null;
+                        var prevFt = prevRecord.IsNotNull() ? prevRecord.Value?.OfType<IFastTrend>().FirstOrDefault() : null;
+                        var nextFt = nextRecord.IsNotNull() ? nextRecord.Value?.OfType<IFastTrend>().FirstOrDefault() : null;
 
                         timeSeriesData = new TimeSeriesData(id, Range<DateTime>.Create(sampleTime, sampleTime), sampleTime)
                         {
@@ -806,7 +806,7 @@ namespace Normevex.Core.Service
                     {
                         var prevRecord = subDict.LastOrDefault(r => r.Key.ToUniversalTime() <= sampleTime.ToUniversalTime());
                         
-                        var prevWF = prevRecord.IsNotNull() ? prevRecord.Value as WaveformData : null;
+                        var prevWF = prevRecord.IsNotNull() ? prevRecord.Value?.OfType<WaveformData>().FirstOrDefault() : null;
                        
                         timeSeriesData = new TimeSeriesData(id, Range<DateTime>.Create(sampleTime, sampleTime), sampleTime)
                         {
@@ -897,7 +897,7 @@ namespace Normevex.Core.Service
                 if (dataBuffer.TryGetValue(id.Id, out var subDict))
                 {
                     var retList = subDict.Where(r => r.Key >= startTime && r.Key <= endTime)
-                                         .ToList().ConvertAll(wf => wf.Value as WaveformData);
+                                         .SelectMany(wf => wf.Value.OfType<WaveformData>()).ToList();
 
                     result = new TimeSeriesData(id, Range<DateTime>.Create(startTime, endTime), startTime)
                     {
