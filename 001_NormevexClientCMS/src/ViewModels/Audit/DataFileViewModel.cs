@@ -297,7 +297,7 @@ namespace Normevex.Client.CMS.ViewModels.Audit
                     }
                     else if (header.InterpretationType == FileInterpretationType.RecordSet)
                     {
-                        var records = fs.ToObjects();
+                        var records = Normevex.Core.Service.CMSDatabaseReaderWriter.GetRecordsetFileRecords(fs);
 
                         using (var textWriter = new StreamWriter(destFilePath, false, System.Text.Encoding.Unicode))
                         {

@@ -906,7 +906,7 @@ namespace Normevex.Core.Service
         /// </summary>
         /// <param name="fileStream">given file content</param>
         /// <returns>records in indexed file</returns>
-        internal static IList<Record> GetRecordsetFileRecords(Stream fileStream)
+        public static IList<Record> GetRecordsetFileRecords(Stream fileStream)
         {
             // The record set is followed by the zero padding to whole 512-byte units; read to the
             // file's end as a fixed length, the first zero byte ends the record set.
