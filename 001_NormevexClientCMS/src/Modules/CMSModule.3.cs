@@ -125,7 +125,7 @@ namespace Normevex.Client.CMS.Modules
             builder.Register(c => new ResourceService(c.Resolve<IDataStore>(), c.ResolveKeyed<IStore>(Stores.Settings), c.Resolve<IProvider>()))
                 .As<ResourceService>();
 
-            builder.Register(c => new ExportPlotsCommand(c.ResolveKeyed<IStore>(Stores.CMS),
+            builder.Register(c => new ExportPlotsCommand(c.ResolveKeyed<IStore>(Stores.Application),
                     c.Resolve<ResourceService>(),
                     c.Resolve<TimeViewModel>(),
                     PrintFontSize))

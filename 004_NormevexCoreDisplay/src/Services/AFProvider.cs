@@ -39,7 +39,7 @@ namespace Normevex.CoreDisplay.Services
     /// Provider for an AF database. It keeps the connection, template and category maps, and caches
     /// for elements, guid lists and units; ClearCache empties them on every reconnect.
     /// </summary>
-    public class AFProvider : ProviderPreferences, IAFProviderType, IAFProvider, IProviderEvents, IProviderEventsType
+    public class AFProvider : ProviderPreferences, IAFProviderType, IAFProvider, IProviderType, IProviderEvents, IProviderEventsType
     {
         private bool showErrorLog;
         public const float AfSDKVersion2017 = 2.09f;

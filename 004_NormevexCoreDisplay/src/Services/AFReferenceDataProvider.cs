@@ -23,7 +23,7 @@ using OSIsoft.AF;
 
 namespace Normevex.CoreDisplay.Services
 {
-    public class AFReferenceDataProvider : IReferenceDataProviderType
+    public class AFReferenceDataProvider : IReferenceDataProviderType, IReferenceDataProviderTypeEvents
     {
         private readonly IAFProvider afProvider;
         private readonly IProviderEvents providerEvents;

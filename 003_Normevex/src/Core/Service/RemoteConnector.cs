@@ -18,7 +18,7 @@ namespace Normevex.Core.Service
     /// This class is responsible for connecting to and holding connections to remote servers.
     /// This class will also be used to unroll Remote connections in order to revert back to local data sources.
     /// </summary>
-    public class RemoteConnector : IDisposable, IRemoteConnector
+    public class RemoteConnector : IDisposable, IRemoteConnector, IRemoteEvents
     {
 
         //Protecteds

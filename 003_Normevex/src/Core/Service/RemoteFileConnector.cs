@@ -14,7 +14,7 @@ namespace Normevex.Core.Service;
 ///
 /// This include connection designed around WCF Duplex channels (where the Service is the Client).
 /// </summary>
-public sealed class RemoteFileConnector : IDisposable, IRemoteFileTransferConnector
+public sealed class RemoteFileConnector : IDisposable, IRemoteFileTransferConnector, IRemoteEvents
 {
     private long _connectionInstance;
     private RemotingFileTransferItems _remotingItems;
