@@ -473,6 +473,12 @@ namespace OSIsoft.AF
         private static object ParseValue(Context context, Type type, string qualifier, string text)
         {
             var invariant = CultureInfo.InvariantCulture;
+            // An empty value is the type's default (0, false, no element), as in AF.
+            if (text.Length == 0 && type != typeof(string) && type != typeof(object))
+            {
+                return type.IsValueType ? Activator.CreateInstance(type) : null;
+            }
+
             try
             {
                 if (type == typeof(double)) return double.Parse(text, NumberStyles.Float, invariant);

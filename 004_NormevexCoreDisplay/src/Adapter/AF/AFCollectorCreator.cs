@@ -19,8 +19,10 @@ namespace Normevex.CoreDisplay.Adapter.AF
     /// <summary>
     /// Builds the live AF collector for each online rack and AF destination. A second,
     /// history-reading backfill collector is added when reading from the rack's HD is enabled.
+    /// As the service's collector creator it reads the rack's destination and configuration from
+    /// the adapter device's AF settings.
     /// </summary>
-    public class AFCollectorCreator : ICollectorCreator
+    public class AFCollectorCreator : ICollectorCreator, IServiceCollectorCreator
     {
         #region Fields
 
@@ -176,6 +178,67 @@ namespace Normevex.CoreDisplay.Adapter.AF
             }
 
             return creators;
+        }
+
+        /// <summary>
+        /// A rack device whose AF destination is active.
+        /// </summary>
+        public bool IsSupported(Guid deviceId, AdapterDeviceRecordView device)
+        {
+            return device.Device.DeviceTypeEnum == DeviceType.Vc8000 && Convert.ToBoolean(device["AFActive"]);
+        }
+
+        /// <summary>
+        /// The device's settings as the AF destination, rack configuration and rack job that the
+        /// migration made them from.
+        /// </summary>
+        public IList<ICollector> Create(AdapterDeviceRecordView device, ISetpointRackRecord dataRecordService, ISetpointRackRecordEvents dataRecordEvents, IBufferedDataWriter onlineStorageDataWriter,
+            IBufferedDataRetrieval onlineStorageDataReader, ISetpointRackBufferEvents bufferEvents)
+        {
+            if (!IsSupported(device.Id, device))
+            {
+                return new List<ICollector>();
+            }
+
+            var destination = new AdapterDatabase { ServerName = Convert.ToString(device["AFServerName"]), DatabaseName = Convert.ToString(device["AFDatabaseName"]), DatabaseType = DatabaseType.ArchiveFolder, IsActive = true };
+            var rackConfiguration = new RackCollectionConfiguration
+            {
+                Id = device.Id,
+                RackName = Convert.ToString(device["DeviceName"]),
+                IPAddress = Convert.ToString(device["DeviceIPAddress"]),
+                Port = Convert.ToInt32(device["DevicePort"]),
+                XCDatabaseName = Convert.ToString(device["XCFileDatabaseName"]),
+                PIServerName = Convert.ToString(device["PIServerName"]),
+                AFRackAlias = Convert.ToString(device["PIAlias"]),
+                RackRootName = Convert.ToString(device["AFRootPath"]),
+                IsJobAware = Convert.ToBoolean(device["AFTestStandMode"]),
+                IsOfflineRack = !Convert.ToBoolean(device["DeviceNeedsConnectionProtocols"]),
+                IsReadFromHDEnabled = Convert.ToBoolean(device["IsRemoteDataSupported"])
+            };
+            var rackJob = new RackJobConfiguration
+            {
+                RackConfigurationId = device.Id,
+                IsCollecting = Convert.ToBoolean(device["CollectionEnabled"]),
+                IsAdaptiveCompression = Convert.ToBoolean(device["AdaptiveCompressionEnabled"]),
+                IsSetRackTimeSuppressed = !Convert.ToBoolean(device["SetTimeEnabled"])
+            };
+
+            return Create(destination, new List<AdapterDatabase> { destination }, rackConfiguration, rackJob, dataRecordService, dataRecordEvents, onlineStorageDataWriter, onlineStorageDataReader, bufferEvents);
+        }
+
+        /// <summary>
+        /// The types of the collectors Create makes for the device: the live one, and the backfill
+        /// one when reading from the rack's HD is enabled.
+        /// </summary>
+        public IList<string> GetSupportedCollectorIds(AdapterDeviceRecordView device)
+        {
+            var ids = new List<string> { "AF" };
+            if (Convert.ToBoolean(device["IsRemoteDataSupported"]))
+            {
+                ids.Add(Setpoint.Core.Strings.AFBackfillCollector);
+            }
+
+            return ids;
         }
 
         private void PushDataToPI()

@@ -96,6 +96,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
 				case NormevexAFElementType.Waveform:
 					templateName = "SetpointTemplateName_Element_Waveform".Translate(GetCulture());
 					break;
+				// A hardware channel is a point: its template holds the channel attributes.
+				case NormevexAFElementType.HardwareChannel:
 				case NormevexAFElementType.Point:
 					templateName = "SetpointTemplateName_Element_Point".Translate(GetCulture());
 					break;

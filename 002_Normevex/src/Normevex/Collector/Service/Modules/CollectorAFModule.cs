@@ -134,6 +134,7 @@ namespace Normevex.Collector.Service.Modules
                        IsAdministrator = IsAdministrator
                    })
                 .Named<ICollectorCreator>("AF")
+                .Named<IServiceCollectorCreator>("AF")
                 .SingleInstance();
             builder.Register(c => new AFDestinationValidator(c.ResolveKeyed<IStore>(Stores.Normevex), c.Resolve<InstrumentResolver>())
             {

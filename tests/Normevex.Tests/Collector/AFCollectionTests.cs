@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Autofac;
+using Normevex.Collector.Service.Modules;
+using Normevex.Core;
+using Normevex.Core.Collection;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Domain.Service;
+using Normevex.Core.Client;
+using Normevex.Core.Client.Helpers;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.Core.Modules;
+using Normevex.Core.Repository;
+using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.Extensions;
+using Normevex.CoreDisplay.Services;
+using OSIsoft.AF;
+using Setpoint.Core.Model;
+using Setpoint.Core.Repository;
+using Xunit;
+using Module = Normevex.Core.Domain.Module;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.Collector
+{
+    /// <summary>
+    /// Collection to PI AF: the "AF" collector creator of the AF collector module (the one the
+    /// collection client module hands to the rack collector creator) builds the AF collector of a
+    /// rack device whose AF destination is active; the collector configures the rack in the AF
+    /// stand-in and writes the rack's buffered records, which read back through the AF provider.
+    /// </summary>
+    public class AFCollectionTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-afc-" + Guid.NewGuid().ToString("N"));
+        private readonly string server = "afc-" + Guid.NewGuid().ToString("N");
+        private readonly IContainer container;
+
+        public AFCollectionTests()
+        {
+            Directory.CreateDirectory(folder);
+            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Setpoint.Core.Strings));
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new RackCollectionModule(folder, "Normevex Collector", true));
+            builder.RegisterModule(new CollectorAFModule { AFCulture = "en" });
+            // The service's stores (ServiceConfigModule), on an in-memory repository.
+            var events = new RepositoryServiceEvents();
+            var repository = new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), events);
+            builder.Register(c => new Store(repository, events, Stores.CollectionMetadata, folder, new List<Record> { new AdapterDevice() }))
+                .Keyed<IStore>(Stores.CollectionMetadata).Keyed<IStore>(Stores.Present).Keyed<IStore>(Stores.ProcessData).SingleInstance();
+            builder.Register(c => new Store(repository, events, Stores.Templates, folder, CollectionClientSetupModule.SupportedConfigFileTypes))
+                .Keyed<IStore>(Stores.Templates).Keyed<IStore>(Stores.Normevex).SingleInstance();
+            container = builder.Build();
+            // The stores the application module starts and publishes.
+            All.AllStores = new[] { Stores.CollectionMetadata, Stores.Templates }.ToDictionary(s => s, s => container.ResolveKeyed<IStore>(s));
+            All.AllStores.Values.Cast<Store>().ToList().ForEach(store => store.Start());
+        }
+
+        public void Dispose()
+        {
+            All.AllStores = null;
+            container.Dispose();
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void RackRecordsCollectedToAFReadBackThroughTheAFProvider()
+        {
+            var rack = new FilledRack();
+            var first = DateTime.UtcNow.AddMinutes(-10);
+            rack.Add(first);
+            rack.Add(first.AddMinutes(5));
+            // The collector reads the Setpoint AF library beside its assembly, where the test
+            // runner's shadow copy does not put it.
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setpoint_EN.xml"), Path.Combine(Path.GetDirectoryName(typeof(AFProvider).Assembly.Location), "Setpoint_EN.xml"), true);
+            var creator = container.ResolveNamed<IServiceCollectorCreator>("AF");
+            var device = Device(true);
+
+            Assert.Equal(new[] { "AF" }, creator.GetSupportedCollectorIds(device));
+            var collector = Assert.Single(creator.Create(device, rack, null, null, null, null));
+            Assert.Equal("AF", collector.Id);
+            collector.Start();
+
+            // The collector builds the rack in AF, then writes each record of the rack as the
+            // rack's heartbeat (0) at the record's time.
+            var provider = new AFProvider(null, null, null, null, null);
+            Func<DateTime, object> rackStatus = time => null;
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (rackStatus(first.AddMinutes(6)) == null && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(500);
+                var rackElement = new PISystems()[server].Databases["Setpoint"]?.Elements["InstrumentRoot"]?.Elements.FirstOrDefault()?.Elements["RACK5"];
+                if (rackElement != null && provider.Connect(new Database { ServerName = server, DatabaseName = "Setpoint", Type = DatabaseType.OSIPI }))
+                {
+                    rackStatus = time => provider.GetAttributeValue(rackElement.Id(), "RackStatus", time);
+                }
+            }
+            collector.Dispose();
+
+            Assert.Equal(0.0, Convert.ToDouble(rackStatus(first.AddMinutes(6))));
+            Assert.Equal(0.0, Convert.ToDouble(rackStatus(first.AddMinutes(1))));
+            Assert.Null(rackStatus(first.AddMinutes(-1)));
+        }
+
+        [Fact]
+        public void ARackWithoutAnActiveAFDestinationGetsNoAFCollector()
+        {
+            var creator = container.ResolveNamed<IServiceCollectorCreator>("AF");
+            var device = Device(false);
+
+            Assert.False(creator.IsSupported(device.Id, device));
+            Assert.Empty(creator.Create(device, new FilledRack(), null, null, null, null));
+        }
+
+        private AdapterDeviceRecordView Device(bool afActive)
+        {
+            var settings = new Dictionary<string, object>
+            {
+                { "DeviceName", "RACK5" },
+                { "DeviceIPAddress", "127.0.0.1" },
+                { "DevicePort", 8010 },
+                { "DeviceNeedsConnectionProtocols", true },
+                { "CollectionEnabled", true },
+                { "AFServerName", server },
+                { "AFDatabaseName", "Setpoint" },
+                { "AFActive", afActive },
+                { "PIServerName", server }
+            };
+            var device = new AdapterDeviceRecordView
+            {
+                Id = Guid.NewGuid(),
+                Device = new AdapterDevice { DeviceTypeEnum = DeviceType.Vc8000 },
+                DeviceAttributes = settings.Keys.Select(key => new AssetAttribute { Key = key }).ToList()
+            };
+            foreach (var setting in settings)
+            {
+                device[setting.Key] = setting.Value;
+            }
+            return device;
+        }
+
+        /// <summary>
+        /// A rack with a SAM module and one channel whose buffer holds the rack's status records.
+        /// </summary>
+        private class FilledRack : ISetpointRackRecord
+        {
+            private readonly List<Record> config;
+            private readonly List<SnapshotRecord> snapshots = new List<SnapshotRecord>();
+            private readonly SystemRecord system;
+
+            public FilledRack()
+            {
+                var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
+                system = new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "RACK5" };
+                var channel = new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, Name = "Channel 1", IsActive = true, AssetPath = "Plant/Machine" };
+                config = new List<Record> { sam, system, channel };
+            }
+
+            public void Add(DateTime time)
+            {
+                snapshots.Add(new SnapshotRecord
+                {
+                    SequenceId = (ulong)snapshots.Count + 1,
+                    SnapshotTime = time,
+                    SnapshotRecords = new List<Record> { new Data { Id = system.Id, TimeStamp = time, Status = (uint)DataStatus.Valid } }
+                });
+            }
+
+            public string RackVersion => "1";
+            public IList<EventView> GetEvents() => new List<EventView>();
+            public IList<Record> GetConfig() => config.ToList();
+            public IList<SnapshotRecord> GetBufferedData(DateTime fromTime, DateTime toTime, int maxCount) => snapshots.Where(s => s.SnapshotTime > fromTime && s.SnapshotTime <= toTime).Take(maxCount).ToList();
+            public int GetBufferedDataCount(DateTime fromTime) => snapshots.Count(s => s.SnapshotTime > fromTime);
+            public void SetSnapshot(IList<Record> dataRecords) { }
+            public void SetStatus(IList<Record> statusRecords) { }
+            public void FlushBuffer(DateTime upToTime) { }
+            public void Register() { }
+            public void HeartBeat() { }
+        }
+    }
+}
