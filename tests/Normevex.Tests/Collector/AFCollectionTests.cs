@@ -102,8 +102,12 @@ namespace Normevex.Tests.Collector
             }
             collector.Dispose();
 
-            Assert.Equal(0.0, Convert.ToDouble(rackStatus(first.AddMinutes(6))));
-            Assert.Equal(0.0, Convert.ToDouble(rackStatus(first.AddMinutes(1))));
+            foreach (var time in new[] { first.AddMinutes(6), first.AddMinutes(1) })
+            {
+                var heartbeat = rackStatus(time);
+                Assert.NotNull(heartbeat);
+                Assert.Equal(0.0, Convert.ToDouble(heartbeat));
+            }
             Assert.Null(rackStatus(first.AddMinutes(-1)));
         }
 

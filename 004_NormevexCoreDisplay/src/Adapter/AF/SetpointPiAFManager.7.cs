@@ -75,6 +75,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
 			switch (type)
 			{
+				// The element a measurement's or waveform's asset attributes are kept on.
+				case NormevexAFElementType.AFMeasurementAssetAttribute:
 				case NormevexAFElementType.Measurement:
 					templateName = "SetpointTemplateName_Element_Measurement".Translate(GetCulture());
 					break;
@@ -93,6 +95,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 				case NormevexAFElementType.Rack:
 					templateName = "SetpointTemplateName_Element_Rack".Translate(GetCulture());
 					break;
+				case NormevexAFElementType.AFWaveformAssetAttribute:
 				case NormevexAFElementType.Waveform:
 					templateName = "SetpointTemplateName_Element_Waveform".Translate(GetCulture());
 					break;
