@@ -75,6 +75,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
 			switch (type)
 			{
+				// The element a measurement's or waveform's asset attributes are kept on.
+				case NormevexAFElementType.AFMeasurementAssetAttribute:
 				case NormevexAFElementType.Measurement:
 					templateName = "SetpointTemplateName_Element_Measurement".Translate(GetCulture());
 					break;
@@ -93,9 +95,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
 				case NormevexAFElementType.Rack:
 					templateName = "SetpointTemplateName_Element_Rack".Translate(GetCulture());
 					break;
+				case NormevexAFElementType.AFWaveformAssetAttribute:
 				case NormevexAFElementType.Waveform:
 					templateName = "SetpointTemplateName_Element_Waveform".Translate(GetCulture());
 					break;
+				// A hardware channel is a point: its template holds the channel attributes.
+				case NormevexAFElementType.HardwareChannel:
 				case NormevexAFElementType.Point:
 					templateName = "SetpointTemplateName_Element_Point".Translate(GetCulture());
 					break;
