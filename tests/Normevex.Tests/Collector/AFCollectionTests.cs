@@ -87,7 +87,7 @@ namespace Normevex.Tests.Collector
             collector.Start();
 
             // The collector builds the rack in AF, then writes each record of the rack as the
-            // rack's heartbeat (0) at the record's time.
+            // rack's heartbeat (0) at the record's time, and each measurement record as its value.
             var provider = new AFProvider(null, null, null, null, null);
             Func<DateTime, object> rackStatus = time => null;
             var deadline = DateTime.UtcNow.AddSeconds(60);
@@ -109,6 +109,9 @@ namespace Normevex.Tests.Collector
                 Assert.Equal(0.0, Convert.ToDouble(heartbeat));
             }
             Assert.Null(rackStatus(first.AddMinutes(-1)));
+            // The measurement's record is written as the measurement's value.
+            var measurementElement = Assert.Single(OSIsoft.AF.Asset.AFElement.FindElements(new PISystems()[server].Databases["Setpoint"], null, "Direct", AFSearchField.Name, true, AFSortField.Name, AFSortOrder.Ascending, 10));
+            Assert.Equal(4.5, Convert.ToDouble(provider.GetAttributeValue(measurementElement.Id(), "Data", first.AddMinutes(6))));
         }
 
         [Fact]
@@ -156,13 +159,15 @@ namespace Normevex.Tests.Collector
             private readonly List<Record> config;
             private readonly List<SnapshotRecord> snapshots = new List<SnapshotRecord>();
             private readonly SystemRecord system;
+            private readonly Measurement measurement;
 
             public FilledRack()
             {
                 var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
                 system = new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "RACK5" };
                 var channel = new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, Name = "Channel 1", IsActive = true, AssetPath = "Plant/Machine" };
-                config = new List<Record> { sam, system, channel };
+                measurement = new Measurement { Id = Guid.NewGuid(), ChannelId = channel.Id, Name = "Direct", TypeId = Guid.Parse(Measurement.DirectVelocityTypeGUID), IsActive = true };
+                config = new List<Record> { sam, system, channel, measurement };
             }
 
             public void Add(DateTime time)
@@ -171,7 +176,7 @@ namespace Normevex.Tests.Collector
                 {
                     SequenceId = (ulong)snapshots.Count + 1,
                     SnapshotTime = time,
-                    SnapshotRecords = new List<Record> { new Data { Id = system.Id, TimeStamp = time, Status = (uint)DataStatus.Valid } }
+                    SnapshotRecords = new List<Record> { new Data { Id = system.Id, TimeStamp = time, Status = (uint)DataStatus.Valid }, new FastTrendData(measurement.Id, new List<NormevexValue> { new NormevexValue(time, 4.5, (uint)DataStatus.Valid) }) }
                 });
             }
 
