@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Autofac;
 using Moq;
 using Normevex.Client.CMS.ViewModels.Connectors;
 using Normevex.Core.Domain;
@@ -10,11 +9,7 @@ using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
-using Normevex.Core.Repository;
-using Normevex.Core.Wcf;
-using Setpoint.Core.Repository;
 using Xunit;
-using Record = Normevex.Core.Model.Record;
 
 namespace Normevex.Tests.Client
 {
@@ -25,27 +20,20 @@ namespace Normevex.Tests.Client
     public class DatabaseConnectTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-dbconnect-" + Guid.NewGuid().ToString("N"));
-        private readonly IContainer container;
         private readonly Mock<IProvider> provider = new Mock<IProvider>();
+        private readonly IStore store;
+        private readonly DatabaseConnector connector;
 
         public DatabaseConnectTests()
         {
             Directory.CreateDirectory(folder);
-            var builder = new ContainerBuilder();
-            builder.Register(c => new RepositoryServiceEvents()).As<IRepositoryServiceEvents>().SingleInstance();
-            builder.Register(c => new MemoryRepositoryService(() => c.Resolve<IRepositoryServiceEvents>())).As<IRepositoryService>().SingleInstance();
-            builder.Register(c => new Store(new SimpleFactory<IRepositoryService>(c.Resolve<IRepositoryService>(), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()),
-                    c.Resolve<IRepositoryServiceEvents>(), Stores.Configuration, folder, new List<Record> { new Database() }))
-                .Keyed<IStore>(Stores.Configuration).As<IStore>().SingleInstance();
-            builder.Register(c => provider.Object).As<IProvider>();
-            builder.Register(c => new DatabaseConnector(c.Resolve<IProvider>(), c.ResolveKeyed<IStore>(Stores.Configuration), c.Resolve<IEnumerable<IConnectorType>>()));
-            container = builder.Build();
-            container.Resolve<IEnumerable<IStore>>().Each(s => ((Store)s).Start());
+            store = Normevex.Tests.CoreDisplay.FileCollectionRangeTests.NewStore(folder, Stores.Configuration, new Database());
+            // As CMSModule registers it, with no connector type to prompt.
+            connector = new DatabaseConnector(provider.Object, store, new List<IConnectorType>());
         }
 
         public void Dispose()
         {
-            container.Dispose();
             Directory.Delete(folder, true);
         }
 
@@ -53,8 +41,6 @@ namespace Normevex.Tests.Client
         public void ADatabaseTheProviderOpensIsKeptAsTheOneActiveConnectionAndReusedWhenOpenedAgain()
         {
             provider.Setup(p => p.Connect(It.IsAny<Database>())).Returns(true);
-            var connector = container.Resolve<DatabaseConnector>();
-            var store = container.ResolveKeyed<IStore>(Stores.Configuration);
 
             var first = connector.TryConnectToDatabase("SERVER1", "Plant", "", "", "", DatabaseType.CMSFILE);
             var second = connector.TryConnectToDatabase("server2", "Other", "", "", "", DatabaseType.CMSFILE);
@@ -72,10 +58,9 @@ namespace Normevex.Tests.Client
         public void ADatabaseTheProviderRefusesAndNoConnectorTypePromptsForIsNotKept()
         {
             provider.Setup(p => p.Connect(It.IsAny<Database>())).Returns(false);
-            var connector = container.Resolve<DatabaseConnector>();
 
             Assert.Null(connector.TryConnectToDatabase("server1", "Plant", "", "", "", DatabaseType.CMSFILE));
-            Assert.Empty(container.ResolveKeyed<IStore>(Stores.Configuration).All(new Database()));
+            Assert.Empty(store.All(new Database()));
         }
     }
 }
