@@ -138,17 +138,7 @@ namespace Normevex.Tests.Collector
                 { "AFActive", afActive },
                 { "PIServerName", server }
             };
-            var device = new AdapterDeviceRecordView
-            {
-                Id = Guid.NewGuid(),
-                Device = new AdapterDevice { DeviceTypeEnum = DeviceType.Vc8000 },
-                DeviceAttributes = settings.Keys.Select(key => new AssetAttribute { Key = key }).ToList()
-            };
-            foreach (var setting in settings)
-            {
-                device[setting.Key] = setting.Value;
-            }
-            return device;
+            return Normevex.Tests.Core.FileCollectorTests.Vc8000Device(settings);
         }
 
         /// <summary>

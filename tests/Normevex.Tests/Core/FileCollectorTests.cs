@@ -77,6 +77,14 @@ namespace Normevex.Tests.Core
                 { "HDFileDatabaseName", "Rack1" },
                 { "AdaptiveCompressionEnabled", false }
             };
+            return Vc8000Device(settings);
+        }
+
+        /// <summary>
+        /// A Vc8000 device record whose attributes hold the settings given.
+        /// </summary>
+        internal static AdapterDeviceRecordView Vc8000Device(IDictionary<string, object> settings)
+        {
             var device = new AdapterDeviceRecordView
             {
                 Id = Guid.NewGuid(),
