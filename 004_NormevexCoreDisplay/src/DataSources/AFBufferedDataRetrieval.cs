@@ -117,7 +117,7 @@ namespace Normevex.CoreDisplay.DataSources{
             ITimeService timeService = new TimeAndModeService(TimeSources.System, afProvider, null, null, null, null, "Temp", null);
             timeService.SetTimeAndMode(startTimeUtc, new Range<DateTime>(startTimeUtc, endTimeUtc), TimeSeriesMode.Historical);
             // ThreeMinuteAv reads the static source but ignores the caller's algorithm and forces
-            // Saturation.
+            // Recorded.
             if (fileType == CrashFileTypes.FastTrend || fileType == CrashFileTypes.ThreeMinuteAv)
             {
                 var dataRetrievalAlgorithm = algorithm;

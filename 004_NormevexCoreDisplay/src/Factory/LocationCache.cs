@@ -178,8 +178,6 @@ namespace Normevex.CoreDisplay.Factory
                 if(fb_loc != null)
                     asset_nodes.Remove(fb_loc);
                 else {
-                    // The result of Append is discarded, so these measurements are not added to
-                    // the returned list.
                     additional_measurements.Append(provider.GetGuids((Guid<IAsset>)firstBearing, NormevexAFElementType.Measurement).Select(m => (Guid)m)); 
                     fb_loc = GetLocation(contextElement, firstBearing, NormevexAFElementType.Point);
                 }

@@ -275,15 +275,15 @@ namespace Normevex.CoreDisplay.Services
             }
 
             var localSubscribers = GetSubscriberCopy().ToList();
-            // Example: in RealTime, a start moving from 10:00 to 10:05 with the same end gives
-            // TimeRangeHasChanged. In Batch or TenMinute, a move of either the start or the end is
+            // Example: in Running, a start moving from 10:00 to 10:05 with the same end gives
+            // TimeRangeHasChanged. In Historical or TenMinute, a move of either the start or the end is
             // enough.
             var timebaseChange = (isMode == TimeSeriesMode.Running && wasTimeRange.Start != isTimeRange.Start) ||
                 (isMode != TimeSeriesMode.Running &&
                 (wasTimeRange.Start != isTimeRange.Start || wasTimeRange.End != isTimeRange.End)) ? TimeChanges.TimeRangeHasChanged : TimeChanges.None;
             // The timestamp flag is set only when the mode changed, or when the mode is not
-            // RealTime and the timestamp differs. Example: Batch to Batch with 12:00 becoming
-            // 12:30 gives TimestampHasChanged; RealTime to RealTime never does.
+            // Running and the timestamp differs. Example: Historical to Historical with 12:00 becoming
+            // 12:30 gives TimestampHasChanged; Running to Running never does.
             var whichChanged = timebaseChange | ((isMode == TimeSeriesMode.Running || wasTimestamp == isTimestamp) && isMode == wasMode ? TimeChanges.None : TimeChanges.TimestampHasChanged); // Default: Nothing is marked changed
 
             var dataTimeSources = new List<Tuple<ITimeService, TimeChanges>>();

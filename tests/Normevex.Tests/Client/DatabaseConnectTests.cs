@@ -14,7 +14,7 @@ using Xunit;
 namespace Normevex.Tests.Client
 {
     /// <summary>
-    /// Opening a database (job 1) through the DatabaseConnector as CMSModule registers it, over the
+    /// Opening a database through the DatabaseConnector as CMSModule registers it, over the
     /// configuration store: the provider's connection is kept as the one active database record.
     /// </summary>
     public class DatabaseConnectTests : IDisposable

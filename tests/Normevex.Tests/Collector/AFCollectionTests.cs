@@ -20,6 +20,7 @@ using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.CoreDisplay.Services;
+using Normevex.Tests.Core;
 using OSIsoft.AF;
 using Setpoint.Core.Model;
 using Setpoint.Core.Repository;
@@ -46,7 +47,7 @@ namespace Normevex.Tests.Collector
             Directory.CreateDirectory(folder);
             StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Setpoint.Core.Strings));
             var builder = new ContainerBuilder();
-            builder.RegisterModule(new RackCollectionModule(folder, "Normevex Collector", true));
+            builder.RegisterModule(new RackCollectionModule(folder, "Collector", true));
             builder.RegisterModule(new CollectorAFModule { AFCulture = "en" });
             // The service's stores (ServiceConfigModule), on an in-memory repository.
             var events = new RepositoryServiceEvents();
@@ -71,11 +72,15 @@ namespace Normevex.Tests.Collector
         [Fact]
         public void RackRecordsCollectedToAFReadBackThroughTheAFProvider()
         {
-            var rack = new FilledRack();
+            var rack = Rack();
+            var system = rack.Config.OfType<SystemRecord>().Single();
+            var measurement = rack.Config.OfType<Measurement>().Single();
             var first = DateTime.UtcNow.AddMinutes(-10);
-            rack.Add(first);
-            rack.Add(first.AddMinutes(5));
-            // The collector reads the Setpoint AF library beside its assembly, where the test
+            foreach (var time in new[] { first, first.AddMinutes(5) })
+            {
+                rack.AddShot(time, new Data { Id = system.Id, TimeStamp = time, Status = (uint)DataStatus.Valid }, new FastTrendData(measurement.Id, new List<NormevexValue> { new NormevexValue(time, 4.5, (uint)DataStatus.Valid) }));
+            }
+            // The collector reads the AF library beside its assembly, where the test
             // runner's shadow copy does not put it.
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setpoint_EN.xml"), Path.Combine(Path.GetDirectoryName(typeof(AFProvider).Assembly.Location), "Setpoint_EN.xml"), true);
             var creator = container.ResolveNamed<IServiceCollectorCreator>("AF");
@@ -121,7 +126,7 @@ namespace Normevex.Tests.Collector
             var device = Device(false);
 
             Assert.False(creator.IsSupported(device.Id, device));
-            Assert.Empty(creator.Create(device, new FilledRack(), null, null, null, null));
+            Assert.Empty(creator.Create(device, Rack(), null, null, null, null));
         }
 
         private AdapterDeviceRecordView Device(bool afActive)
@@ -138,48 +143,18 @@ namespace Normevex.Tests.Collector
                 { "AFActive", afActive },
                 { "PIServerName", server }
             };
-            return Normevex.Tests.Core.FileCollectorTests.Vc8000Device(settings);
+            return FileCollectorTests.Vc8000Device(settings);
         }
 
         /// <summary>
-        /// A rack with a SAM module and one channel whose buffer holds the rack's status records.
+        /// A rack with a SAM module and one channel with one measurement.
         /// </summary>
-        private class FilledRack : ISetpointRackRecord
+        private static TestRack Rack()
         {
-            private readonly List<Record> config;
-            private readonly List<SnapshotRecord> snapshots = new List<SnapshotRecord>();
-            private readonly SystemRecord system;
-            private readonly Measurement measurement;
-
-            public FilledRack()
-            {
-                var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
-                system = new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "RACK5" };
-                var channel = new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, Name = "Channel 1", IsActive = true, AssetPath = "Plant/Machine" };
-                measurement = new Measurement { Id = Guid.NewGuid(), ChannelId = channel.Id, Name = "Direct", TypeId = Guid.Parse(Measurement.DirectVelocityTypeGUID), IsActive = true };
-                config = new List<Record> { sam, system, channel, measurement };
-            }
-
-            public void Add(DateTime time)
-            {
-                snapshots.Add(new SnapshotRecord
-                {
-                    SequenceId = (ulong)snapshots.Count + 1,
-                    SnapshotTime = time,
-                    SnapshotRecords = new List<Record> { new Data { Id = system.Id, TimeStamp = time, Status = (uint)DataStatus.Valid }, new FastTrendData(measurement.Id, new List<NormevexValue> { new NormevexValue(time, 4.5, (uint)DataStatus.Valid) }) }
-                });
-            }
-
-            public string RackVersion => "1";
-            public IList<EventView> GetEvents() => new List<EventView>();
-            public IList<Record> GetConfig() => config.ToList();
-            public IList<SnapshotRecord> GetBufferedData(DateTime fromTime, DateTime toTime, int maxCount) => snapshots.Where(s => s.SnapshotTime > fromTime && s.SnapshotTime <= toTime).Take(maxCount).ToList();
-            public int GetBufferedDataCount(DateTime fromTime) => snapshots.Count(s => s.SnapshotTime > fromTime);
-            public void SetSnapshot(IList<Record> dataRecords) { }
-            public void SetStatus(IList<Record> statusRecords) { }
-            public void FlushBuffer(DateTime upToTime) { }
-            public void Register() { }
-            public void HeartBeat() { }
+            var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
+            var channel = new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, Name = "Channel 1", IsActive = true, AssetPath = "Plant/Machine" };
+            return new TestRack(sam, new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "RACK5" }, channel,
+                new Measurement { Id = Guid.NewGuid(), ChannelId = channel.Id, Name = "Direct", TypeId = Guid.Parse(Measurement.DirectVelocityTypeGUID), IsActive = true });
         }
     }
 }

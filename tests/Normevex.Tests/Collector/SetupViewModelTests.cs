@@ -99,11 +99,11 @@ namespace Normevex.Tests.Collector
             var destination = new AdapterDatabase { Id = Guid.NewGuid(), DatabaseType = DatabaseType.PI, ServerName = string.Empty, IsActive = true };
             store.AddMany(new List<Record> { destination });
 
-            new PiServerDestinationViewModel("PI", "Normevex Collector", store, d => d.DatabaseType == DatabaseType.PI) { Active = true };
+            new PiServerDestinationViewModel("PI", "Collector", store, d => d.DatabaseType == DatabaseType.PI) { Active = true };
             Thread.Sleep(500);
             Assert.Equal(string.Empty, store.All(new AdapterDatabase()).Single().ServerName);
 
-            new PiServerDestinationViewModel("PI", "Normevex Collector", store, d => d.DatabaseType == DatabaseType.PI) { IncludeAF = true, Active = true };
+            new PiServerDestinationViewModel("PI", "Collector", store, d => d.DatabaseType == DatabaseType.PI) { IncludeAF = true, Active = true };
             var defaultServer = new OSIsoft.AF.PI.PIServers().DefaultPIServer.Name;
             WaitFor(() => store.All(new AdapterDatabase()).Single().ServerName == defaultServer);
             Assert.Equal(defaultServer, store.All(new AdapterDatabase()).Single().ServerName);

@@ -33,7 +33,7 @@ namespace Normevex.Tests.Core
             using (var container = builder.Build())
             {
                 var creator = container.ResolveNamed<IServiceCollectorCreator>("Iness");
-                var rack = new FakeRack();
+                var rack = new TestRack();
 
                 var collectors = creator.Create(Device("SETPOINT", true), rack, null, null, null, null);
                 Assert.Equal(InessCollector.Definition, Assert.Single(collectors).Type);
@@ -47,7 +47,7 @@ namespace Normevex.Tests.Core
         [Fact]
         public void ThresholdRisesWithInterestingWaveformsAndIgnoresOldOnes()
         {
-            var rack = new FakeRack();
+            var rack = new TestRack();
             var measurementId = Guid.NewGuid();
             var channel = new Channel { Id = Guid.NewGuid(), ModuleId = Guid.NewGuid(), EnableAdaptiveIness = true, WaveformPercentChangeThreshold = 1f, WaveformCollectionRateSeconds = 1 };
             rack.Config.Add(new Module { Id = channel.ModuleId, SlotNumber = 3 });
@@ -60,11 +60,11 @@ namespace Normevex.Tests.Core
             Assert.Equal(1f, service.GetWaveformAdaptiveIness(measurementId));
 
             // An old (carried forward) waveform does not move the threshold.
-            rack.AddShot(10, new WaveformData { Id = measurementId, InterestingNess = 3f, Status = (uint)DataStatus.Old, TimeStamps = new List<long> { 10 * TimeSpan.TicksPerSecond } });
+            rack.AddShot(new DateTime(2026, 1, 1, 0, 0, 10), new WaveformData { Id = measurementId, InterestingNess = 3f, Status = (uint)DataStatus.Old, TimeStamps = new List<long> { 10 * TimeSpan.TicksPerSecond } });
             service.CollectRackData();
             Assert.Equal(1f, service.GetWaveformAdaptiveIness(measurementId));
 
-            rack.AddShot(20, new WaveformData { Id = measurementId, InterestingNess = 3f, Status = (uint)DataStatus.Valid, TimeStamps = new List<long> { 20 * TimeSpan.TicksPerSecond } });
+            rack.AddShot(new DateTime(2026, 1, 1, 0, 0, 20), new WaveformData { Id = measurementId, InterestingNess = 3f, Status = (uint)DataStatus.Valid, TimeStamps = new List<long> { 20 * TimeSpan.TicksPerSecond } });
             service.CollectRackData();
             Assert.Equal(1.1f, service.GetWaveformAdaptiveIness(measurementId), 3);
 
@@ -86,31 +86,6 @@ namespace Normevex.Tests.Core
             device["CollectionEnabled"] = true;
             device["AdaptiveCompressionEnabled"] = false;
             return device;
-        }
-
-        /// <summary>
-        /// The rack as the test makes it: a configuration and buffered snapshots.
-        /// </summary>
-        private class FakeRack : ISetpointRackRecord
-        {
-            public List<Record> Config { get; } = new List<Record>();
-            private readonly List<SnapshotRecord> shots = new List<SnapshotRecord>();
-
-            public void AddShot(int second, params Record[] records)
-            {
-                shots.Add(new SnapshotRecord { SequenceId = (ulong)shots.Count + 1, SnapshotTime = new DateTime(2026, 1, 1).AddSeconds(second), SnapshotRecords = records.ToList() });
-            }
-
-            public string RackVersion => "1";
-            public IList<EventView> GetEvents() => new List<EventView>();
-            public IList<Record> GetConfig() => Config.ToList();
-            public IList<SnapshotRecord> GetBufferedData(DateTime fromTime, DateTime toTime, int maxCount) => shots.Where(s => s.SnapshotTime > fromTime && s.SnapshotTime <= toTime).Take(maxCount).ToList();
-            public int GetBufferedDataCount(DateTime fromTime) => shots.Count(s => s.SnapshotTime > fromTime);
-            public void SetSnapshot(IList<Record> dataRecords) { }
-            public void SetStatus(IList<Record> statusRecords) { }
-            public void FlushBuffer(DateTime upToTime) { }
-            public void Register() { }
-            public void HeartBeat() { }
         }
     }
 }

@@ -12,8 +12,9 @@ namespace Normevex.Tests.Core
 {
     /// <summary>
     /// Exception deviation service: a collector's record list comes back with the other records
-    /// first, then each fast trend filtered by its measurement's setting; trends without a setting
-    /// pass unchanged and trends filtered down to nothing are dropped.
+    /// first, then each fast trend filtered by its measurement's setting (values inside the band are
+    /// held back, a value leaving it is kept with the last value held before it); trends without a
+    /// setting pass unchanged and trends filtered down to nothing are dropped.
     /// </summary>
     public class ExceptionDeviationServiceTests
     {
@@ -47,6 +48,7 @@ namespace Normevex.Tests.Core
             var pumpOut = (FastTrendData)result[1];
             Assert.Equal(pump, pumpOut.Id);
             Assert.Equal(new[] { 10.0, 10.4, 12.0 }, pumpOut.GetAll().Select(v => Math.Round(v.DataValue, 3)));
+            Assert.Equal(new[] { Start, Start.AddSeconds(2), Start.AddSeconds(3) }, pumpOut.GetAll().Select(v => v.TimeValue));
             var fanOut = (FastTrendData)result[2];
             Assert.Equal(fan, fanOut.Id);
             Assert.Equal(new[] { 1.0, 1.1 }, fanOut.GetAll().Select(v => Math.Round(v.DataValue, 3)));

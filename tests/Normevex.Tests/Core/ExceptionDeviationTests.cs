@@ -8,8 +8,8 @@ using Xunit;
 namespace Normevex.Tests.Core
 {
     /// <summary>
-    /// Exception deviation: fast trend values inside the band are held back, and a value leaving
-    /// the band is kept together with the last value held before it.
+    /// Exception deviation rules: a status change, a gap longer than the max span, the narrower
+    /// band outside steady state and a phase wrap (the band itself: ExceptionDeviationServiceTests).
     /// </summary>
     public class ExceptionDeviationTests
     {
@@ -24,15 +24,6 @@ namespace Normevex.Tests.Core
                 setting.EvaluateExceptionData(steady, kept, new NormevexValue(Start.AddSeconds(i), values[i], Valid));
             }
             return kept;
-        }
-
-        [Fact]
-        public void ValuesLeavingTheBandAreKeptWithTheLastHeldValue()
-        {
-            var kept = Filter(new RackExceptionDeviationSetting(1f), true, 10.0, 10.2, 10.4, 12.0, 12.1);
-
-            Assert.Equal(new[] { 10.0, 10.4, 12.0 }, kept.Select(v => v.DataValue));
-            Assert.Equal(new[] { Start, Start.AddSeconds(2), Start.AddSeconds(3) }, kept.Select(v => v.TimeValue));
         }
 
         [Fact]

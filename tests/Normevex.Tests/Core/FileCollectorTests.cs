@@ -40,14 +40,18 @@ namespace Normevex.Tests.Core
         {
             Directory.CreateDirectory(folder);
             var builder = new ContainerBuilder();
-            builder.RegisterModule(new RackCollectionModule(folder, "Normevex Collector", true));
+            builder.RegisterModule(new RackCollectionModule(folder, "Collector", true));
             builder.RegisterModule(new RemoteDataServerModule("NVX-TEST"));
             builder.RegisterModule(new CollectorFileModule(true) { UseSelfContainedSecurityPrincipalManager = true });
             using (var container = builder.Build())
             {
                 Assert.IsType<SelfContainedSecurityPrincipalManager>(container.Resolve<ISecurityPrincipalManager>());
                 var creator = container.ResolveNamed<IServiceCollectorCreator>("File");
-                var rack = new ConfiguredRack();
+                // A rack with one channel and a SAM module whose system record enables the hard
+                // disk; its module information carries no licence.
+                var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
+                var rack = new TestRack(sam, new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "Rack1", IsHDEnabled = true },
+                    new ModuleInformation { Id = Guid.NewGuid(), Number = 1 }, new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, IsActive = true, AssetPath = "Rack1/Channel 1" });
 
                 var collector = Assert.Single(creator.Create(Device(), rack, null, null, null, null));
                 Assert.Equal("HD", collector.Type);
@@ -96,38 +100,6 @@ namespace Normevex.Tests.Core
                 device[setting.Key] = setting.Value;
             }
             return device;
-        }
-
-        /// <summary>
-        /// A rack with one channel and a SAM module whose system record enables the hard disk; its
-        /// module information carries no licence.
-        /// </summary>
-        private class ConfiguredRack : ISetpointRackRecord
-        {
-            private readonly List<Record> config;
-
-            public ConfiguredRack()
-            {
-                var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
-                config = new List<Record>
-                {
-                    sam,
-                    new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "Rack1", IsHDEnabled = true },
-                    new ModuleInformation { Id = Guid.NewGuid(), Number = 1 },
-                    new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, IsActive = true, AssetPath = "Rack1/Channel 1" }
-                };
-            }
-
-            public string RackVersion => "1";
-            public IList<EventView> GetEvents() => new List<EventView>();
-            public IList<Record> GetConfig() => config.ToList();
-            public IList<SnapshotRecord> GetBufferedData(DateTime fromTime, DateTime toTime, int maxCount) => new List<SnapshotRecord>();
-            public int GetBufferedDataCount(DateTime fromTime) => 0;
-            public void SetSnapshot(IList<Record> dataRecords) { }
-            public void SetStatus(IList<Record> statusRecords) { }
-            public void FlushBuffer(DateTime upToTime) { }
-            public void Register() { }
-            public void HeartBeat() { }
         }
     }
 }

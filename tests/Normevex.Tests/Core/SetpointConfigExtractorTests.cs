@@ -13,7 +13,7 @@ using Record = Normevex.Core.Model.Record;
 namespace Normevex.Tests.Core
 {
     /// <summary>
-    /// Setpoint config extraction: the active channels of a rack configuration are placed in an
+    /// Rack config extraction: the active channels of a rack configuration are placed in an
     /// asset hierarchy: a root, one node per segment of their asset path (shared between channels)
     /// and the channel itself under the node of its last segment.
     /// </summary>

@@ -86,7 +86,7 @@ namespace Normevex.Tests.Core
             var common = RepositoryService.CommonApplicationDataPath;
             RepositoryService.CommonApplicationDataPath = Path.Combine(Path.GetTempPath(), "nvx-stores-" + Guid.NewGuid().ToString("N"));
             var builder = new ContainerBuilder();
-            builder.RegisterModule(new ServiceConfigModule("Normevex Collector") { UseServices = true });
+            builder.RegisterModule(new ServiceConfigModule("Collector") { UseServices = true });
             // The repository channel as its module makes it, given its binding and address
             // (Mono cannot look a configured endpoint up here); nothing connects.
             builder.Register(c => new ChannelWrapper<IRepositoryService>(new DuplexChannelFactory<IRepositoryService>(new InstanceContext(c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents")),

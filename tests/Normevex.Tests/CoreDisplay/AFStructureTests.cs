@@ -10,11 +10,14 @@ using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.Service;
+using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
 using Normevex.CoreDisplay.Adapter.AF;
+using Normevex.CoreDisplay.Extensions;
+using Normevex.CoreDisplay.Services;
 using Normevex.CoreDisplay.ViewModels;
 using OSIsoft.AF.PI;
 using Setpoint.Core.Repository;
@@ -24,9 +27,10 @@ using Record = Normevex.Core.Model.Record;
 namespace Normevex.Tests.CoreDisplay
 {
     /// <summary>
-    /// AF structure and data write: the AF manager readies a new AF database from the Setpoint
+    /// AF structure and data write: the AF manager readies a new AF database from the AF
     /// library beside the program, builds the instrument root, service and rack elements with the
-    /// rack's PI points, and a value it writes for the rack reads back through the rack element.
+    /// rack's PI points, and the values it writes for the rack read back through the rack element
+    /// and, at their times, through the AF provider.
     /// (Channels and measurements are not configured here: their tag names go through the WPF-bound
     /// record helpers, which do not load under Mono.)
     /// </summary>
@@ -72,10 +76,15 @@ namespace Normevex.Tests.CoreDisplay
                 Assert.Equal(server, rackElement.Attributes["PI Server Name"].GetValue().Value);
                 Assert.Equal("RACK1.Instrument.Status.0", rackElement.Attributes["Status"].PIPoint.Name);
 
-                manager.WriteData(result.Item1, new List<TimeSeriesData> { RackValue(rack, DateTime.UtcNow.AddMinutes(-1), 42) }, false, false, "test");
+                var first = DateTime.UtcNow.AddMinutes(-10);
+                manager.WriteData(result.Item1, new List<TimeSeriesData> { RackValue(rack, first, 7), RackValue(rack, first.AddMinutes(5), 42) }, false, false, "test");
 
                 Assert.Equal(42.0, Convert.ToDouble(rackElement.Attributes["Status"].GetValue().Value));
                 Assert.Equal(42.0, Convert.ToDouble(PIPoint.FindPIPoint(PIServer.FindPIServer(server), "RACK1.Instrument.Status.0").CurrentValue().Value));
+                var provider = new AFProvider(null, null, null, null, null);
+                Assert.True(provider.Connect(new Database { ServerName = server, DatabaseName = "Setpoint", Type = DatabaseType.OSIPI }));
+                Assert.Equal(7.0, Convert.ToDouble(provider.GetAttributeValue(rackElement.Id(), "RackStatus", first.AddMinutes(1))));
+                Assert.Equal(42.0, Convert.ToDouble(provider.GetAttributeValue(rackElement.Id(), "RackStatus", first.AddMinutes(6))));
             }
             finally
             {

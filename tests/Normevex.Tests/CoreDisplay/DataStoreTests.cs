@@ -27,7 +27,7 @@ namespace Normevex.Tests.CoreDisplay
     {
         private static readonly DateTime Start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
 
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "normevex-datastore-" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-datastore-" + Guid.NewGuid().ToString("N"));
 
         private readonly Guid measurementId = Guid.NewGuid();
 

@@ -6,7 +6,7 @@ using Normevex.Core;
 namespace Normevex.CoreDisplay.Adapter.AF
 {
     /// <summary>
-    /// The detail a Setpoint service sends back with a FaultException.
+    /// The detail a service of the rack system sends back with a FaultException.
     /// </summary>
     [DataContract]
     public class SetpointFaultDataContract
@@ -46,7 +46,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
     }
 
     /// <summary>
-    /// Records the faults the AF work gets back from Setpoint services, with where they happened.
+    /// Records the faults the AF work gets back from the services, with where they happened.
     /// </summary>
     public class AFManagedRuntimeService
     {
@@ -54,7 +54,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
         public void LogFault(string sessionToken, SetpointFaultDataContract fault, string tenantDatabaseName, string enclaveName, string afServerName)
         {
-            Log.AtError($"Setpoint fault: {fault?.Message} (session {sessionToken}, database {tenantDatabaseName}, enclave {enclaveName}, AF server {afServerName})");
+            Log.AtError($"Service fault: {fault?.Message} (session {sessionToken}, database {tenantDatabaseName}, enclave {enclaveName}, AF server {afServerName})");
         }
     }
 

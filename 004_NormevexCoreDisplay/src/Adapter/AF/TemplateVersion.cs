@@ -1,7 +1,7 @@
 namespace Normevex.CoreDisplay.Adapter.AF
 {
     /// <summary>
-    /// The version of the Setpoint AF library this program writes into a database's extended
+    /// The version of the AF library this program writes into a database's extended
     /// properties: the newest version the AF nodes know (AFNodeRack adds the last attributes at 19).
     /// </summary>
     public static class TemplateVersion

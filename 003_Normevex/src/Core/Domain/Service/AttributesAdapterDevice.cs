@@ -197,7 +197,7 @@ namespace Normevex.Core.Domain.Service
     }
 
     /// <summary>
-    /// The device connection group of a rack or other Setpoint device: name, type and collection
+    /// The device connection group of a rack or other device of the rack family: name, type and collection
     /// flag, with its address, port, whether it needs the connection protocols, and its rack set
     /// file. Address and port start empty and zero.
     /// </summary>

@@ -63,7 +63,7 @@ namespace Normevex.Core.Service.Adapter
         }
 
         /// <summary>
-        /// This factory makes Setpoint racks only.
+        /// This factory makes the racks only.
         /// </summary>
         public HalfDomeProtocols CreateHalfDome( Guid rackId, String ipAddress ) {
             throw new NotSupportedException();
