@@ -16,6 +16,8 @@ namespace Normevex.Client.ViewModels
 
         #endregion
 
+        public PiConfigurationViewModel(string nameId, IStore store) : base(nameId, store) { }
+
         #region Methods
 
         protected override void LoadData()
