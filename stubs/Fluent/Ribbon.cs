@@ -4,6 +4,7 @@ namespace Fluent
     using System.Collections.ObjectModel;
     using System.Windows;
     using System.Windows.Controls;
+    using System.Windows.Data;
     using System.Windows.Markup;
 
     /// <summary>
@@ -15,7 +16,8 @@ namespace Fluent
 
     /// <summary>
     /// The ribbon: a row of tabs (RibbonTabItem, its content) and an application menu (Menu, usually a
-    /// Backstage). The tabs are shown in a RibbonTabControl.
+    /// Backstage). The tabs are shown in a RibbonTabControl, the menu in a "File" expander at their
+    /// left, so the menu's controls are in the window's tree.
     /// </summary>
     [ContentProperty("Tabs")]
     public class Ribbon : ContentControl
@@ -27,7 +29,10 @@ namespace Fluent
 
         public Ribbon()
         {
-            Content = new RibbonTabControl { ItemsSource = tabs };
+            var menu = new Expander { Header = "File" };
+            menu.SetBinding(ContentControl.ContentProperty, new Binding(nameof(Menu)) { Source = this });
+            DockPanel.SetDock(menu, Dock.Left);
+            Content = new DockPanel { Children = { menu, new RibbonTabControl { ItemsSource = tabs } } };
         }
 
         public ObservableCollection<RibbonTabItem> Tabs

@@ -588,6 +588,7 @@ namespace Normevex.Client.CMS.Modules
                 Magnify = c.Resolve<ZoomTimelinePageViewModel>(),
                 Menu = c.Resolve<MenuViewModel>(),
                 Connection = c.ResolveNamed<ConnectionViewModel>("AllConnections"),
+                StartHere = c.Resolve<StartHereViewModel>(),
                 Jobs = c.Resolve<JobListingViewModel>()
             })
                 .As<DisplayApplication>()

@@ -36,6 +36,7 @@ namespace Normevex.Client.CMS.ViewModels
         public ViewModel Magnify { get; init; }
         public ViewModel Jobs { get; init; }
         public ConnectionViewModel Connection { get; init; }
+        public StartHereViewModel StartHere { get; init; }
         public AnalyzeViewModel AnalyzeViewModel { get; }
         public ICommand ShowHelpCommand { get; }
         public ICommand ShowRecordsEditorCommand { get; }

@@ -7,14 +7,13 @@ namespace Normevex.CoreDisplay.Controls
     public class CornerToggleButton : ToggleButton
     {
         /// <summary>
-        /// CornerRadius for templates to bind. The null default does not match the CornerRadius
-        /// struct type.
+        /// CornerRadius for templates to bind.
         /// </summary>
         public static readonly DependencyProperty CornerRadiusProperty =
           DependencyProperty.Register("CornerRadius",
                                       typeof(CornerRadius),
                                       typeof(CornerToggleButton),
-                                      new UIPropertyMetadata(null));
+                                      new UIPropertyMetadata(new CornerRadius()));
 
         public CornerRadius CornerRadius
         {
