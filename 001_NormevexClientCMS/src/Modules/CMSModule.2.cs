@@ -403,6 +403,10 @@ namespace Normevex.Client.CMS.Modules
                 .As<IClientService>()
                 .SingleInstance();
 
+            builder.Register(c => new HelpEditorCommand())
+                .As<IClientService>()
+                .SingleInstance();
+
             builder.Register(c => new AnalysisPlotPageViewModel(c.ResolveNamed<Plugin>("PlotPlugins"), c.ResolveKeyed<IStore>(Stores.Application), c.ResolveKeyed<IStore>(Stores.Configuration), c.Resolve<IProvider>(), c.Resolve<TreeHierarchyViewModel>(), c.Resolve<IDataStore>(), "Plots"))
                 .As<ViewModel>()
                 .As<AnalysisPlotPageViewModel>()

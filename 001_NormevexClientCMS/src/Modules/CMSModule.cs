@@ -88,6 +88,7 @@ namespace Normevex.Client.CMS.Modules
             UI.RegisterDialog<IBandpassConfigWindow, BandpassConfigWindowWindow>();
             UI.RegisterDialog<ICustomEventEditor, CustomEventEditor>();
             UI.RegisterDialog<IReferenceEditor, ReferenceEditor>();
+            UI.RegisterDialog<IHelpEditor, HelpEditor>();
             UI.RegisterDialog<IStartHereWindow, StartHereWindow>();
            
         }

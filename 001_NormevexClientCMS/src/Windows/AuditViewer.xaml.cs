@@ -10,7 +10,7 @@ namespace Normevex.Client.CMS.Windows
     public partial class AuditViewer : Window, IAuditViewer
     {
         /// <summary>
-        /// Window behind IAuditViewer; its Save button and lists have no handlers here.
+        /// Window behind IAuditViewer; its Save button and lists bind to the audit layout view model.
         /// </summary>
         public AuditViewer()
         {

@@ -38,6 +38,8 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
             this.CanViewAudit = false;
             SaveAudit = new DelegateCommand<string>(s => true, ExecuteSaveAudit);
             NameId = "AuditLayout";
+            // The window's audit button opens the viewer as the menu entry does, for a user who may view it.
+            UI.AddApplicationCommandBinding(DisplayCommands.OpenAudit, (a, b) => { if (CanViewAudit) { ViewAudit(); } });
             if (registerSaveAuditExternal)
             {
                 // The command argument is ignored by ExecuteSaveAudit, so an empty string is
