@@ -192,19 +192,10 @@ namespace Normevex.Core.Client.Translations
       var exeLocation = Assembly.GetExecutingAssembly().Location;
 
       mydocpath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-      // Paths are resolved by walking up from the executable, so this only works when run from the
-      // expected build output folder, as the messages below state.
-      applicationDirPath = exeLocation.UpOneDirectory().UpOneDirectory().UpOneDirectory().UpOneDirectory() + @"\Core\Client\Translations";
-
-      if (isCms)
-      {
-        applicationSourcesDirPath = exeLocation.UpOneDirectory().UpOneDirectory().UpOneDirectory().UpOneDirectory();
-        applicationSourcesDirPath = applicationSourcesDirPath + @"\Core";
-      }
-      else
-      {
-        applicationSourcesDirPath = exeLocation.UpOneDirectory().UpOneDirectory().UpOneDirectory();
-      }
+      // The worksheet's XSLT and the string table it exports ship beside the program: the Core
+      // project copies both to the build output folder.
+      applicationDirPath = exeLocation.UpOneDirectory();
+      applicationSourcesDirPath = applicationDirPath;
 
       var success = UI.ShowInputDialog("Enter the file name of the text file containing the key value translations.", "Provide Translations File Name", "RU_CORE_STRINGS_MASTER.txt", out var translationTable);
       if (!success)
