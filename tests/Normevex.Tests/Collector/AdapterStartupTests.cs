@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autofac;
+using Normevex.Client.Modules;
 using Normevex.Collector.Service.ViewModels;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Domain.Service;
@@ -47,9 +48,30 @@ namespace Normevex.Tests.Collector
             Directory.Delete(folder, true);
         }
 
+        /// <summary>
+        /// The setup screen's start: its arguments, after the service name, go to the startup handler
+        /// it resolves.
+        /// </summary>
         private void Run(params string[] args)
         {
-            new AdapterStartupHandler(store).ProcessArgs(new[] { "Normevex.Collector.Service.exe" }.Concat(args).ToList());
+            var builder = new ContainerBuilder();
+            builder.RegisterInstance(new AdapterStartupHandler(store));
+            using (var setup = builder.Build())
+            {
+                new SetupStart { Args = new[] { "Collector" }.Concat(args).ToArray() }.HandArguments(setup);
+            }
+        }
+
+        private class SetupStart : ServiceConfigModule
+        {
+            public SetupStart() : base("Collector")
+            {
+            }
+
+            public void HandArguments(IContainer setup)
+            {
+                BeforeRun(setup);
+            }
         }
 
         private AdapterDatabase Stored(AdapterDatabase destination)

@@ -5,6 +5,7 @@ using System.ServiceModel;
 using Autofac;
 using Module = Autofac.Module;
 using Normevex.Collector.Service.Modules;
+using Normevex.Collector.Service.ViewModels;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Collection;
@@ -104,6 +105,16 @@ namespace Normevex.Client.Modules
             {
                 builder.RegisterModule(module);
             }
+        }
+
+        /// <summary>
+        /// The setup screen hands its start arguments (key=value after the service name) to the
+        /// startup handler, as the CMS client hands its own to its navigator, before the window
+        /// runs.
+        /// </summary>
+        protected override void BeforeRun(IContainer container)
+        {
+            container.Resolve<AdapterStartupHandler>().ProcessArgs(Args);
         }
 
         /// <summary>

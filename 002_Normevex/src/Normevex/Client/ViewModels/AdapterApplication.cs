@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 
+using Normevex.Collector.Service.ViewModels;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
@@ -74,6 +76,14 @@ namespace Normevex.Client.ViewModels
         {
             get { return this.openLogFileFolder; }
             set { this.openLogFileFolder = value; }
+        }
+
+        /// <summary>
+        /// The list of every rack the window shows (the "Uploads" list holds the offline racks only).
+        /// </summary>
+        public RackConfigurationViewModel Racks
+        {
+            get { return ViewModels.OfType<RackConfigurationViewModel>().FirstOrDefault(v => v.NameId == "Racks"); }
         }
 
         #endregion
@@ -174,9 +184,14 @@ namespace Normevex.Client.ViewModels
             get { return this.GetType().Assembly.GetName().Version.ToString(); }
         }
 
+        /// <summary>
+        /// The view models load their records once the client runs, after the start arguments
+        /// have been stored.
+        /// </summary>
         void IClientService.Start()
         {
             base.Start();
+            ViewModels.Each(viewModel => viewModel.Active = true);
         }
 
         public string ApplicationType { get; set; }

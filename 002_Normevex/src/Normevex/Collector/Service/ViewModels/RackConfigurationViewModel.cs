@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Input;
 
+using Normevex.Collector.Service.Windows;
 using Normevex.Core;
 using Normevex.Core.Client;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Core.Service.Adapter;
 using Normevex.Core.Wcf;
 
 namespace Normevex.Collector.Service.ViewModels
@@ -33,6 +36,10 @@ namespace Normevex.Collector.Service.ViewModels
 			this.statusEvents.ComponentStatusChangedEvent += this.OnComponentStatusChanged;
 			this.validationEvents.ValidationCompletedEvent += this.RefreshStatuses;
 			this.statusPoller.Loop(this.RefreshStatuses);
+
+			AddRack = new DelegateCommand<object>(_ => EditSettings(NewRack(), true));
+			EditRack = new DelegateCommand<RackCollectionConfigurationView>(r => r != null, r => EditSettings(r, false));
+			ValidateRack = new DelegateCommand<RackCollectionConfigurationView>(r => r != null, ExecuteValidateRack);
 		}
 
 		#endregion
@@ -47,6 +54,21 @@ namespace Normevex.Collector.Service.ViewModels
 		protected bool isBackfillSupported;
 
 		public bool IsBackfillSupported { get { return isBackfillSupported; } set { Set(ref isBackfillSupported, value, () => IsBackfillSupported); } }
+
+		/// <summary>
+		/// Opens the rack editor on a new rack; the rack is added on OK.
+		/// </summary>
+		public ICommand AddRack { get; }
+
+		/// <summary>
+		/// Opens the rack editor on a copy of the given rack; the copy is stored on OK.
+		/// </summary>
+		public ICommand EditRack { get; }
+
+		/// <summary>
+		/// Validates the racks on the service and shows the given rack's component statuses.
+		/// </summary>
+		public ICommand ValidateRack { get; }
 
 		#endregion
 
@@ -87,6 +109,77 @@ namespace Normevex.Collector.Service.ViewModels
 					e.Log("RackConfigurationViewModel: status of rack " + rack.Id);
 				}
 			}
+		}
+
+		/// <summary>
+		/// The rack is edited as a copy, so Cancel leaves it as it was; on OK the rack and its job
+		/// are stored and the list is read again.
+		/// </summary>
+		private void EditSettings(RackCollectionConfigurationView rack, bool isNew)
+		{
+			var edited = isNew ? rack : new RackCollectionConfigurationView
+			{
+				Id = rack.Id,
+				RackConfiguration = rack.RackConfiguration.Clone<RackCollectionConfiguration>(),
+				RackJobConfiguration = rack.RackJobConfiguration.Clone<RackJobConfiguration>()
+			};
+
+			if (UI.ShowDialog<IRackEditor>(edited, false).OKed)
+			{
+				var records = new List<Record> { edited.RackConfiguration, edited.RackJobConfiguration };
+				if (isNew)
+				{
+					Store.AddMany(records);
+				}
+				else
+				{
+					Store.UpdateMany(records);
+				}
+
+				Restart();
+			}
+		}
+
+		private static RackCollectionConfigurationView NewRack()
+		{
+			Guid id = Guid.NewGuid();
+			return new RackCollectionConfigurationView
+			{
+				Id = id,
+				RackConfiguration = new RackCollectionConfiguration
+				{
+					Id = id,
+					RackRootName = string.Empty,
+					IPAddress = "DefaultIPAddress".Translate(),
+					Port = DeviceFactory.DefaultPort,
+					PIServerName = string.Empty,
+					DeviceType = "SETPOINT"
+				},
+				RackJobConfiguration = new RackJobConfiguration
+				{
+					Id = Guid.NewGuid(),
+					RackConfigurationId = id,
+					IsSetRackTimeSuppressed = true
+				}
+			};
+		}
+
+		/// <summary>
+		/// The statuses arrive when the service reports the validation complete; the window shows
+		/// them as they come.
+		/// </summary>
+		private void ExecuteValidateRack(RackCollectionConfigurationView rack)
+		{
+			try
+			{
+				validationFactory.Get().Validate();
+			}
+			catch (Exception e)
+			{
+				e.Log("RackConfigurationViewModel: validation failed");
+			}
+
+			UI.ShowDialog<IValidationWindow>(rack, false);
 		}
 
 		private void OnComponentStatusChanged(IList<RackComponentStatus> statusList)

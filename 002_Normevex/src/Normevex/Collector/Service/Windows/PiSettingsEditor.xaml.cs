@@ -17,10 +17,11 @@ namespace Normevex.Collector.Service.Windows
 		public System.Windows.Input.ICommand Okay { get; set; }
 		public PiSettingsEditor()
 		{
-			InitializeComponent();
 			// Both commands can always execute. Their string parameter is ignored.
 			Cancel = new Normevex.Core.Client.DelegateCommand<string>( s => true, OnCancel );
 			Okay = new Normevex.Core.Client.DelegateCommand<string>( s => true, OnOkay );
+			// Set before the page loads, so that its OK and Cancel buttons find them.
+			InitializeComponent();
 		}
 		void OnCancel(string nothing)
 		{
