@@ -45,7 +45,19 @@ namespace Normevex.Tests.Collector
         public void Dispose()
         {
             container.Dispose();
-            Directory.Delete(folder, true);
+            // the view models' last save may still be writing into the folder
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    Directory.Delete(folder, true);
+                    break;
+                }
+                catch (IOException) when (i < 20)
+                {
+                    Thread.Sleep(100);
+                }
+            }
         }
 
         private static void WaitFor(Func<bool> condition)
