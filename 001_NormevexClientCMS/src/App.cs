@@ -29,16 +29,14 @@ namespace Normevex.Client.CMS
         {
             try
             {
-                var alreadyRunning = Normevex.Core.Client.UI.BringToFront("", "Setpoint.Client.CMS", false);
+                // The running client holds its mutex under the module's application name.
+                var cmsModule = new CMSModule { Args = args };
+                var alreadyRunning = Normevex.Core.Client.UI.BringToFront("", cmsModule.Application, false);
                 if (!alreadyRunning || args.Length != 0)
                 {
                     ThreadPool.SetMinThreads(32, 32);
                     Culture = GetCulture().ToString();
-                    var cmsModule = new CMSModule
-                        {
-                            Args = args,
-                            IsAlreadyRunning = alreadyRunning,
-                        };
+                    cmsModule.IsAlreadyRunning = alreadyRunning;
 
                     TrialStateViewModelFactory = () => new TrialStateViewModel(ProductId, ProductVersion);
                     var isPublicRelease = GetIsPublicRelease(args);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Configuration;
 using System.Linq;
 using System.Windows;
 
@@ -49,8 +48,7 @@ namespace Normevex.Core.Client
 
         /// <summary>
         /// Reads an on/off setting given as "name=value" (or as the bare name, meaning on) on the
-        /// command line, else as the app.config key <paramref name="name"/>; off when neither is
-        /// given or the value is not a bool.
+        /// command line only; off when it is not given or the value is not a bool.
         /// </summary>
         public static bool DetermineToggleParameterValue(ICollection<string> args, string name)
         {
@@ -64,7 +62,6 @@ namespace Normevex.Core.Client
                 }
             }
 
-            value = value ?? ConfigurationManager.AppSettings[name];
             bool result;
             return bool.TryParse(value?.Trim(), out result) && result;
         }

@@ -19,7 +19,9 @@ namespace Normevex.Core.Client
     /// The one door from view models and services to the screens: dispatcher access, dialogs,
     /// message boxes, the busy cursor and the application-wide command bindings.
     /// Without a UI dispatcher (a service, or tests where no WPF application runs) updates run
-    /// directly on the calling thread and the screen-only work (cursor, commands) is skipped.
+    /// directly on the calling thread and the screen-only work (cursor, raising commands) is
+    /// skipped. Command bindings are kept whenever they are added: they are class bindings of
+    /// every window, so those added while the container builds the application reach it.
     /// </summary>
     public static class UI
     {
@@ -644,11 +646,6 @@ namespace Normevex.Core.Client
         /// </summary>
         public static void AddApplicationCommandBinding(RoutedUICommand command, Action<Guid, object> handler, Action<Guid, object, CanExecuteRoutedEventArgs> canExecute = null)
         {
-            if (uiDispatcher == null)
-            {
-                return;
-            }
-
             lock (Shell.Commands)
             {
                 NormevexCommandBinding binding;
@@ -667,11 +664,6 @@ namespace Normevex.Core.Client
 
         public static void RemoveApplicationCommandBinding(RoutedUICommand command, Action<Guid, object> handler)
         {
-            if (uiDispatcher == null)
-            {
-                return;
-            }
-
             lock (Shell.Commands)
             {
                 NormevexCommandBinding binding;
