@@ -41,9 +41,9 @@ namespace Normevex.Client.CMS.Commands
         public static readonly RoutedUICommand ZoomIn3D = new RoutedUICommand("ZoomIn3D", "ZoomIn3D", typeof(CmsCommands));
         public static readonly RoutedUICommand ZoomOut3D = new RoutedUICommand("ZoomOut3D", "ZoomOut3D", typeof(CmsCommands));
         public static readonly RoutedUICommand Reset3DView = new RoutedUICommand("Reset3DView", "Reset3DView", typeof(CmsCommands));
-        public static readonly RoutedUICommand AddCustomEvent = new RoutedUICommand("AddCustomEvent", "AddCustomEvent", typeof(CmsCommands));
-        public static readonly RoutedUICommand DeleteCustomEvent = new RoutedUICommand("DeleteCustomEvent", "DeleteCustomEvent", typeof(CmsCommands));
-        public static readonly RoutedUICommand UpdateCustomEvent = new RoutedUICommand("UpdateCustomEvent", "UpdateCustomEvent", typeof(CmsCommands));
+        public static readonly RoutedUICommand AddCustomEvent = Normevex.Core.Client.Display.DisplayCommands.AddCustomEvent;
+        public static readonly RoutedUICommand DeleteCustomEvent = Normevex.Core.Client.Display.DisplayCommands.DeleteCustomEvent;
+        public static readonly RoutedUICommand UpdateCustomEvent = Normevex.Core.Client.Display.DisplayCommands.UpdateCustomEvent;
         public static readonly RoutedUICommand SynchronizeZoomRanges = new RoutedUICommand("SynchronizeZoomRanges", "SynchronizeZoomRanges", typeof(CmsCommands));
         public static readonly RoutedUICommand SetTimelineInfo = new RoutedUICommand("SetTimelineInfo", "SetTimelineInfo", typeof(CmsCommands));
         public static readonly RoutedUICommand SetRange = new RoutedUICommand("SetRange", "SetRange", typeof(CmsCommands));
@@ -64,7 +64,7 @@ namespace Normevex.Client.CMS.Commands
         public static readonly RoutedUICommand SaveAuditData = new RoutedUICommand("SaveAuditData", "SaveAuditData", typeof(CmsCommands));
         public static readonly RoutedUICommand OpenAudit = new RoutedUICommand("OpenAudit", "OpenAudit", typeof(CmsCommands));
         public static readonly RoutedUICommand BulkExportFiles = new RoutedUICommand("BulkExportFiles", "BulkExportFiles", typeof(CmsCommands));
-        public static readonly RoutedUICommand SaveAuditDataToExcel = new RoutedUICommand("SaveAuditDataToExcel", "SaveAuditDataToExcel", typeof(CmsCommands));
+        public static readonly RoutedUICommand SaveAuditDataToExcel = Normevex.Core.Client.Display.DisplayCommands.SaveAuditDataToExcel;
         public static readonly RoutedUICommand GenerateReport = new RoutedUICommand("GenerateReport", "GenerateReport", typeof(CmsCommands));
         public static readonly RoutedUICommand CreateQuickView = new RoutedUICommand("CreateQuickView", "CreateQuickView", typeof(CmsCommands));
         public static readonly RoutedUICommand ExportQuickViews = new RoutedUICommand("ExportQuickViews", "ExportQuickViews", typeof(CmsCommands));
@@ -78,11 +78,11 @@ namespace Normevex.Client.CMS.Commands
         public static readonly RoutedUICommand CompareData = new RoutedUICommand("CompareData", "CompareData", typeof(CmsCommands));
         public static readonly RoutedUICommand AddReference = new RoutedUICommand("AddReference", "AddReference", typeof(CmsCommands));
         public static readonly RoutedUICommand EditReference = new RoutedUICommand("EditReference", "EditReference", typeof(CmsCommands));
-        public static readonly RoutedUICommand RenameReference = new RoutedUICommand("RenameReference", "RenameReference", typeof(CmsCommands));
+        public static readonly RoutedUICommand RenameReference = Normevex.Core.Client.Display.DisplayCommands.RenameReference;
         public static readonly RoutedUICommand DeleteReference = new RoutedUICommand("DeleteReference", "DeleteReference", typeof(CmsCommands));
         public static readonly RoutedUICommand RemoveReference = new RoutedUICommand("RemoveReference", "RemoveReference", typeof(CmsCommands));
-        public static readonly RoutedUICommand SetManualReferenceData = new RoutedUICommand("SetManualReferenceData", "SetManualReferenceData", typeof(CmsCommands));
-        public static readonly RoutedUICommand RevertManualReferenceData = new RoutedUICommand("RevertManualReferenceData", "RevertManualReferenceData", typeof(CmsCommands));
+        public static readonly RoutedUICommand SetManualReferenceData = Normevex.Core.Client.Display.DisplayCommands.SetManualReferenceData;
+        public static readonly RoutedUICommand RevertManualReferenceData = Normevex.Core.Client.Display.DisplayCommands.RevertManualReferenceData;
         public static readonly RoutedUICommand OpenEditReference = new RoutedUICommand("OpenEditReference", "OpenEditReference", typeof(CmsCommands));
         public static readonly RoutedUICommand CloseEditReference = new RoutedUICommand("CloseEditReference", "CloseEditReference", typeof(CmsCommands));
         public static readonly RoutedUICommand SetSlowRollReference = new RoutedUICommand("SetSlowRollReference", "SetSlowRollReference", typeof(CmsCommands));
