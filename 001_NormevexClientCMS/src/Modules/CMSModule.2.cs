@@ -447,6 +447,12 @@ namespace Normevex.Client.CMS.Modules
                 .As<ViewModel>()
                 .SingleInstance();
 
+            // Bookmarks made from the plots on screen go to the configuration store, where the
+            // bookmark manager keeps and lists them.
+            builder.Register(c => new BookmarkViewModel(c.Resolve<TimeViewModel>(), c.Resolve<AnalysisPlotPageViewModel>(), c.ResolveKeyed<IStore>(Stores.Edit), c.ResolveKeyed<IStore>(Stores.Configuration)))
+                .As<BookmarkViewModel>()
+                .SingleInstance();
+
             builder.Register(c => new LocationViewModel(c.ResolveKeyed<IStore>(Stores.Configuration), LocationViewModel.AssetsClause)
             {
                 NameId = "Assets"

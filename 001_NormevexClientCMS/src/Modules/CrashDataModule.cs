@@ -72,7 +72,8 @@ namespace Normevex.Client.CMS.Modules
         {
             // The CMS store wraps the repository named "Memory" and is given the record types it
             // holds; it is a singleton that can be reached by the Stores.CMS key as well as by
-            // IStore.
+            // IStore. The rack event service keeps the user's events in it, so it is also the
+            // SignalR store that the custom event view follows.
             builder.Register( c => new Store(
                 new SimpleFactory<IRepositoryService>( c.ResolveNamed<IRepositoryService>( "Memory" ), (IClientEvents)c.Resolve<IRepositoryServiceEvents>() ),
                 c.Resolve<IRepositoryServiceEvents>(),
@@ -90,6 +91,7 @@ namespace Normevex.Client.CMS.Modules
             )
             { GetDiagnosticInfo = false } )
                 .Keyed<IStore>( Stores.CMS )
+                .Keyed<IStore>( Stores.SignalR )
                 .SingleInstance()
                 .As<IStore>();
         }

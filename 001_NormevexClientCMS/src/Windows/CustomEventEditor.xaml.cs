@@ -32,6 +32,14 @@ namespace Normevex.Client.CMS.Windows
         }
 
         /// <summary>
+        /// Confirms the edit; Cancel (and closing the window) leaves it unconfirmed.
+        /// </summary>
+        private void OnOk(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
+
+        /// <summary>
         /// Sets the view model's Active flag to false when the window is closed.
         /// This way the dialog can be re-opened with the right values
         /// </summary>

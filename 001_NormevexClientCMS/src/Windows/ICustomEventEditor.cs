@@ -5,5 +5,9 @@ namespace Normevex.Client.CMS.Windows
     /// </summary>
     public interface ICustomEventEditor
     {
+        /// <summary>
+        /// True once the edit is confirmed.
+        /// </summary>
+        bool? DialogResult { get; }
     }
 }

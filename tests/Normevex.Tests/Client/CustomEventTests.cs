@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Autofac;
 using Moq;
+using Normevex.Client.CMS.Modules;
 using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.ViewModels;
 using Normevex.Core;
@@ -14,6 +16,8 @@ using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Core.Repository;
+using Setpoint.Core.Repository;
 using Normevex.Core.Service;
 using Normevex.CoreDisplay.Services;
 using Normevex.Tests.CoreDisplay;
@@ -26,7 +30,8 @@ namespace Normevex.Tests.Client
     /// gives it the event connection service and the plot time) holds, after each data update,
     /// the user-set states (state-category events) of the plotted machines within the plot time; alarms, other machines'
     /// events and events outside the window are left out. The events come from an opened rack
-    /// file's event service.
+    /// file's event service, as the crash data module registers it; a custom event added and
+    /// deleted through the view goes through that service to its store, the SignalR store.
     /// </summary>
     public class CustomEventTests : IDisposable
     {
@@ -51,14 +56,23 @@ namespace Normevex.Tests.Client
             reader.Setup(r => r.IsActive()).Returns(true);
             reader.Setup(r => r.GetValues(It.IsAny<CrashFileTypes>(), It.IsAny<IList<CacheId>>(), It.IsAny<DateTime>(), It.IsAny<DateTime>(), It.IsAny<int>(), It.IsAny<DataRetrievalAlgorithm>(), It.IsAny<CancellationTokenSource>()))
                 .Returns(new List<TimeSeriesData>());
-            var rackEvents = new RackEventService(provider, provider, new[] { reader.Object },
-                FileCollectionRangeTests.NewStore(folder, Stores.CMS, new CmsEventRecordView(), new CmsEvent(), new AssetAttribute(), new Category()),
-                FileCollectionRangeTests.NewStore(folder, Stores.Assets, new Location()));
-            var events = new EventDataConnectionService(new[] { rackEvents }, new IEventDataAuditService[0], new IEventDataServiceEvents[0]);
+            RepositoryService.ApplicationDataPath = folder;
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new CrashDataModule("CMSReader"));
+            builder.Register(c => new RepositoryServiceEvents()).As<IRepositoryServiceEvents>().SingleInstance();
+            builder.Register(c => new MemoryRepositoryService(() => c.Resolve<IRepositoryServiceEvents>())).Named<IRepositoryService>("Memory").SingleInstance();
+            builder.RegisterInstance(provider).Named<IProvider>("Rack").Named<IProviderEvents>("Rack");
+            builder.RegisterInstance(reader.Object).Named<IBufferedDataRetrieval>("CMSReader").Named<IBufferedDataRetrieval>("Folder Reader");
+            builder.RegisterInstance(FileCollectionRangeTests.NewStore(folder, Stores.Assets, new Location())).Keyed<IStore>(Stores.Assets);
+            using var container = builder.Build();
+            var signalR = container.ResolveKeyed<IStore>(Stores.SignalR);
+            ((Store)signalR).Start();
+            var rackEvents = Assert.Single(container.Resolve<IEnumerable<IEventDataServiceType>>());
+            var events = new EventDataConnectionService(container.Resolve<IEnumerable<IEventDataServiceType>>(), container.Resolve<IEnumerable<IEventDataAuditServiceType>>(), container.Resolve<IEnumerable<IEventDataServiceEventsType>>());
             var plotTime = new TimeAndModeService(TimeSources.Plot, null, null, null, null, null, "Plot Time");
             plotTime.SetTimeAndMode(Start.AddHours(1), new Range<DateTime>(Start, Start.AddHours(1)), TimeSeriesMode.Historical);
             var view = new CustomEventDataViewModel(FileCollectionRangeTests.NewStore(folder, Stores.Measurement, new CmsEventRecordView()),
-                FileCollectionRangeTests.NewStore(folder, Stores.SignalR, new CmsEventRecordView()), "CustomEventDataView", provider, events, plotTime);
+                signalR, "CustomEventDataView", provider, events, plotTime);
 
             // A machine state set by the user: a user-defined event in the state category.
             CmsEventRecordView Event(Location machine, EventType type, int minutes)
@@ -71,12 +85,20 @@ namespace Normevex.Tests.Client
             }
             var running = Event(pump, EventType.UserDefinedState, 20);
             var before = Event(pump, EventType.UserDefinedState, -30);
-            rackEvents.AddEventData(new List<CmsEventRecordView> { running, before, Event(pump, EventType.Danger, 25), Event(fan, EventType.UserDefinedState, 30), Event(pump, EventType.UserDefinedState, 90) });
+            rackEvents.AddEventData(new List<CmsEventRecordView> { before, Event(pump, EventType.Danger, 25), Event(fan, EventType.UserDefinedState, 30), Event(pump, EventType.UserDefinedState, 90) });
+            view.AddCustomEvent(running);
 
             view.SetContextIds(new List<Plot> { new Plot { AssetId = pump.AssetId } });
             view.DataUpdateComplete();
 
             Assert.Equal(running.Id, Assert.Single(view.CustomEvents).Id);
+            Assert.Contains(signalR.All(new CmsEventRecordView()), e => e.Id == running.Id);
+
+            view.DeleteCustomEvent(running);
+            view.DataUpdateComplete();
+
+            Assert.Empty(view.CustomEvents);
+            Assert.DoesNotContain(signalR.All(new CmsEventRecordView()), e => e.Id == running.Id);
         }
     }
 }
