@@ -214,14 +214,17 @@ namespace Normevex.Client.CMS.Controls
             // The handler is removed under the same IsCompressorMap check used when it was added
             // in Loaded. Changing IsCompressorMap while the control is loaded therefore leaves the
             // add and remove unbalanced.
-            if (IsCompressorMap) Core.Client.Helpers.All.AllStores[Stores.Edit].Updated -= OnUpdatedEditStore;
+            if (IsCompressorMap) Core.Client.Helpers.All.AllStores[Stores.Application].Updated -= OnUpdatedEditStore;
         }
 
         public bool IsCompressorMap { get; set; }
 
+        /// <summary>
+        /// The plots (and their scan times) are in the client's plots store, Application.
+        /// </summary>
         private void OnPlotControlLoaded(object sender, RoutedEventArgs e)
         {
-            if (IsCompressorMap) Core.Client.Helpers.All.AllStores[Stores.Edit].Updated += OnUpdatedEditStore;
+            if (IsCompressorMap) Core.Client.Helpers.All.AllStores[Stores.Application].Updated += OnUpdatedEditStore;
         }
 
         /// <summary>

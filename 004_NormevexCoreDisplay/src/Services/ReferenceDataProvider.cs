@@ -73,7 +73,8 @@ namespace Normevex.CoreDisplay.Services
             var list = this.providers.Aggregate((IList<ReferenceData>)new List<ReferenceData>(), (l, p) => l.Append(p.GetReferenceData()));
 
             // Because reference data provider does not any about what is assigned 
-            var assets = BaseEventService.FindAssetsForSelectedPoints(All.AllStores[Stores.Event], this.timeservice);
+            // (the selected points are in the locations store the event services read, Assets)
+            var assets = BaseEventService.FindAssetsForSelectedPoints(All.AllStores[Stores.Assets], this.timeservice);
             // With no selected points, the id list is empty and every record is filtered out.
             var idList = assets.Select(asset => asset.AssetId).ToList();
             // Records whose AssetId matches none of the selected points' assets are dropped, even
@@ -245,7 +246,7 @@ namespace Normevex.CoreDisplay.Services
 
             // The assets are looked up here a second time, because the name match needs the asset
             // objects and not just their ids.
-            var refdataAssets = BaseEventService.FindAssetsForSelectedPoints(All.AllStores[Stores.Event], this.timeservice);
+            var refdataAssets = BaseEventService.FindAssetsForSelectedPoints(All.AllStores[Stores.Assets], this.timeservice);
             foreach (var refdata in refdatalist)
             {
                 // First pass: a record counts only if its asset is among the selected points'
