@@ -181,6 +181,15 @@ namespace Normevex.Client.CMS.Modules
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
 				Keyed<IStore>(Stores.AssetClassificationAttribute).Keyed<IStore>(Stores.Intermediate).Keyed<IStore>(Stores.Demo).Keyed<IStore>(Stores.File).SingleInstance().As<IStore>();
 
+			// The help keywords and the bookmarks into the help document (HelpKeyword reads the
+			// bookmarks from All.AllStores under Help; the help commands and view models take it).
+			builder.Register(c =>
+				new Store(new SimpleFactory<Core.Repository.IRepositoryService>(c.ResolveNamed<Core.Repository.IRepositoryService>("Memory"), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()), c.Resolve<IRepositoryServiceEvents>(), Stores.Help,
+				applicationDataPath,
+				new List<Record> { new HelpKeyword(), new HelpBookmark() })
+				{ UseWorkQueueTransactions = true, GetDiagnosticInfo = true }).
+				Keyed<IStore>(Stores.Help).SingleInstance().As<IStore>();
+
 			builder.Register(c => new ApplicationNavigator(c.ResolveKeyed<IStore>(Stores.Location), c.ResolveKeyed<IStore>(Stores.LayoutUi), c.Resolve<IBookmarkManager>(), 
 				c.ResolveKeyed<IStore>(Stores.AssetClassificationAttribute), c.Resolve<IProvider>(), c.Resolve<ViewModelConfigurator>(), c.Resolve<IConnector>(), c.Resolve<TimeViewModel>(), new ShowMessage())).
                 As<ApplicationNavigator>().
