@@ -141,14 +141,12 @@ namespace Normevex.Core.Wcf
                     {
                         bool alreadyClosing = comm.State == CommunicationState.Closing || comm.State == CommunicationState.Closed;
 
-                        // Close only an open channel; a faulted one must be aborted, and one
-                        // already closing is left alone.
-                        if (comm.State != CommunicationState.Faulted && alreadyClosing == false)
-                        {
-                            Log.AtInfo("ReleaseChannel::comm.Close()");
-                            comm.Close();
-                        }
-                        else if (comm.State == CommunicationState.Faulted)
+                        // The channel is let go for good, so it is aborted; one already closing is
+                        // left alone. A close would wait out its whole timeout: a channel that never
+                        // opened (its host could not be reached) stays Opening under Mono, and an
+                        // open duplex channel's close there waits for its callback receiver to
+                        // report finishing, which it never does.
+                        if (alreadyClosing == false)
                         {
                             Log.AtInfo("ReleaseChannel::comm.Abort()");
                             comm.Abort();
