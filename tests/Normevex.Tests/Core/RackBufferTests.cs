@@ -13,8 +13,7 @@ namespace Normevex.Tests.Core
 {
     /// <summary>
     /// The adapter rack's buffer: snapshots the buffered rack hands it are numbered in order,
-    /// read back by time and sequence, announced to listeners, and dropped once archived or older
-    /// than the buffered minutes.
+    /// read back by time and sequence, announced to listeners, and kept until they are archived.
     /// </summary>
     public class RackBufferTests
     {
@@ -44,11 +43,11 @@ namespace Normevex.Tests.Core
             Assert.Equal(new[] { channelA, channelB }, announced[0].Item1);
             Assert.Equal(Start.AddSeconds(20), announced[1].Item2);
 
-            // Archived snapshots are dropped; so are those older than the buffered minute.
+            // Archived snapshots are dropped; one not yet archived stays, however old.
             rack.FlushBuffer(Start.AddSeconds(20));
             Assert.Equal(3ul, buffer.GetRecords(1).SequenceId);
-            rack.SetSnapshot(Values(110, channelA));
-            Assert.Equal(new[] { 4ul }, buffer.GetBufferedData(DateTime.MinValue, DateTime.MaxValue, int.MaxValue).Select(s => s.SequenceId));
+            rack.SetSnapshot(Values(400, channelA));
+            Assert.Equal(new[] { 3ul, 4ul }, buffer.GetBufferedData(DateTime.MinValue, DateTime.MaxValue, int.MaxValue).Select(s => s.SequenceId));
             Assert.Null(buffer.GetRecords(5));
         }
 

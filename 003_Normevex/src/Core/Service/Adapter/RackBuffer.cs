@@ -45,7 +45,7 @@ namespace Normevex.Core.Service.Adapter
 
         #region Properties
         /// <summary>
-        /// Minutes of snapshots kept before the oldest are dropped.
+        /// Minutes of buffered data kept for readers before the archived time.
         /// </summary>
         public int MaxMinutesToBuffer { get; set; }
 
@@ -157,7 +157,7 @@ namespace Normevex.Core.Service.Adapter
 
         /// <summary>
         /// Gives the records the next sequence number, timed by their newest record time (now when
-        /// none has one), and drops snapshots older than MaxMinutesToBuffer before it.
+        /// none has one). The snapshot is kept until FlushBuffer drops it as archived.
         /// </summary>
         public void AddSnapshot(IList<Record> records)
         {
@@ -170,11 +170,6 @@ namespace Normevex.Core.Service.Adapter
             lock (_lock)
             {
                 snapshots[++sequenceNumber] = new SnapshotRecord { SequenceId = sequenceNumber, SnapshotTime = snapshotTime, SnapshotRecords = records.ToList() };
-                var oldest = snapshotTime.AddMinutes(-MaxMinutesToBuffer);
-                while (snapshots.Count > 0 && snapshots.Values[0].SnapshotTime < oldest)
-                {
-                    snapshots.RemoveAt(0);
-                }
             }
             bufferedData.BufferData(records, false, false, true);
 
