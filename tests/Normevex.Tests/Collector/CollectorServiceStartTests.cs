@@ -10,11 +10,11 @@ using Xunit;
 namespace Normevex.Tests.Collector
 {
     /// <summary>
-    /// The collector as the README starts it: the built exe under Mono's service host, with the
-    /// shipped adapter.set in the common application data folder. OnStart builds the container
-    /// and hosts the repository and remote data services on 127.0.0.1 (the ports of its
-    /// App.config) and the simulator rack; the service collects from that rack into its archive
-    /// folder; SIGTERM calls OnStop, which disposes the container.
+    /// The collector as the README starts it: the stand-in rack's program, then the built exe
+    /// under Mono's service host, with the shipped adapter.set in the common application data
+    /// folder. OnStart builds the container and hosts the repository and remote data services on
+    /// 127.0.0.1 (the ports of its App.config); the service collects from the rack into its archive
+    /// folder; SIGTERM calls OnStop, which disposes the container within seconds.
     /// </summary>
     public class CollectorServiceStartTests
     {
@@ -34,6 +34,14 @@ namespace Normevex.Tests.Collector
             Directory.CreateDirectory(settingsFolder);
             File.Copy(Path.Combine(Path.GetDirectoryName(exe), "adapter.set"), settings, true);
 
+            var rack = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir.FullName, "stubs", "SimulatorRack", "bin", "Debug", "net48", "SimulatorRack.exe") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            rack.BeginOutputReadLine();
+            rack.BeginErrorReadLine();
             var info = new ProcessStartInfo("mono-service", $"--no-daemon -l:{lockFile} \"{exe}\"")
             {
                 UseShellExecute = false,
@@ -58,8 +66,8 @@ namespace Normevex.Tests.Collector
                     }
                     Assert.False(service.HasExited, Log(output));
 
-                    // The repository and the remote data server answer on the loopback address.
-                    foreach (var port in new[] { 8004, 8003 })
+                    // The repository, the remote data server and the rack answer on the loopback address.
+                    foreach (var port in new[] { 8004, 8003, 8010 })
                     {
                         using (var client = new TcpClient())
                         {
@@ -68,16 +76,16 @@ namespace Normevex.Tests.Collector
                         }
                     }
 
-                    // The simulator rack is collected into the archive folder of adapter.set; the
-                    // first write comes a minute after the collector is configured.
+                    // The rack is collected into the archive folder of adapter.set; the first write
+                    // comes a minute after the collector is configured.
                     while (!Log(output).Contains(CollectionLine) && DateTime.UtcNow - started < TimeSpan.FromSeconds(240) && !service.HasExited)
                     {
                         Thread.Sleep(1000);
                     }
-                    Assert.True(Log(output).Contains("Simulator rack on: net.tcp://127.0.0.1:8010") && Log(output).Contains(CollectionLine), Errors(output));
+                    Assert.True(Log(output).Contains(CollectionLine), Errors(output));
 
                     Process.Start("kill", "-TERM " + service.Id).WaitForExit();
-                    Assert.True(service.WaitForExit(150000), "the service did not stop on SIGTERM");
+                    Assert.True(service.WaitForExit(20000), "the service did not stop on SIGTERM");
                     Assert.Contains("Stopping Services", Log(output));
                 }
                 finally
@@ -86,6 +94,11 @@ namespace Normevex.Tests.Collector
                     {
                         service.Kill();
                     }
+                    if (!rack.HasExited)
+                    {
+                        rack.Kill();
+                    }
+                    rack.Dispose();
                     File.Delete(lockFile);
                     if (placedSettings)
                     {

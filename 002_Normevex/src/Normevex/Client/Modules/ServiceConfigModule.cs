@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.ServiceModel;
 using Autofac;
 using Module = Autofac.Module;
@@ -65,12 +64,6 @@ namespace Normevex.Client.Modules
         public int FastPollRate { get; set; }
 
         public int SlowPollRate { get; set; }
-
-        /// <summary>
-        /// The rack configuration file (beside the program unless a full path) of a simulator the
-        /// service hosts as a rack; empty hosts none.
-        /// </summary>
-        public string SimulatorRack { get; set; }
 
         public ServiceConfigModule(string serviceName) : base("Setpoint.Core.Strings", typeof(Strings))
         {
@@ -144,11 +137,6 @@ namespace Normevex.Client.Modules
                 new CollectorInessModule(),
                 new CollectionClientModule(UseExceptionDeviation)
             };
-
-            if (!string.IsNullOrEmpty(SimulatorRack))
-            {
-                modules.Add(new SimulatorRackModule(databasePath, Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), SimulatorRack)));
-            }
 
             if (IncludeAF)
             {

@@ -1,3 +1,6 @@
+// Stand-in for the rack (a device, reached by the collector service over net.tcp): the project's
+// simulator hosted as the rack of the service's adapter.set, in a program of its own that runs
+// beside the service. It keeps the snapshots until the collector has fetched them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +22,7 @@ using Normevex.Core.Wcf;
 using Setpoint.Core.Repository;
 using Module = Autofac.Module;
 
-namespace Normevex.Collector.Service.Modules
+namespace SimulatorRack
 {
     /// <summary>
     /// Hosts the project's simulator as a rack: the simulator answers from a rack configuration
@@ -71,15 +74,16 @@ namespace Normevex.Collector.Service.Modules
             builder.Register(c => new RackService(c.ResolveKeyed<IStore>(Stores.Simulator), null, c.ResolveKeyed<IStore>(Stores.Event),
                     () => OperationContext.Current.GetCallbackChannel<IRackEvents>(), c.ResolveNamed<RackBuffer>("Simulator"), "1.0.0"))
                 .SingleInstance();
-            builder.Register(c => new SetpointRackService(c.Resolve<RackService>(), new RackServiceEvents(),
-                    () => OperationContext.Current.GetCallbackChannel<ISetpointRackEvents>(), c.ResolveNamed<RackBuffer>("Simulator")))
-                .SingleInstance();
-            builder.Register(c => new SimulatorRackHost(c.Resolve<RackService>(), c.Resolve<SetpointRackService>(), c.Resolve<SimulatorProtocol>()))
+            builder.Register(c => new SetpointRackServiceWithStatus(c.ResolveKeyed<IStore>(Stores.Simulator), c.Resolve<RackService>(), new RackServiceEvents(),
+                    () => OperationContext.Current.GetCallbackChannel<ISetpointRackEvents>(), c.ResolveNamed<RackBuffer>("Simulator"), null))
+                .As<SetpointRackService>().SingleInstance();
+            builder.Register(c => new SimulatorRackHost(c.Resolve<RackService>(), (SetpointRackServiceWithStatus)c.Resolve<SetpointRackService>(), c.Resolve<SimulatorProtocol>(),
+                    c.ResolveNamed<RackBuffer>("Simulator")))
                 .As<IRack>().SingleInstance();
 
             builder.Register(c => new SimulatorRack(rackFile, Address, c.Resolve<SimulatorProtocol>(), c.ResolveNamed<RackBuffer>("Simulator"),
                     c.Resolve<RackService>(), c.Resolve<SetpointRackService>(), c.Resolve<IRack>(), new DisposablePoller(SnapshotRateMs, "Simulator Rack")))
-                .As<IClientService>().As<IHostedService>().SingleInstance();
+                .As<IClientService>().SingleInstance();
         }
 
         private void RegisterStore(ContainerBuilder builder, Stores store, IList<Record> recordTypes)
@@ -93,12 +97,10 @@ namespace Normevex.Collector.Service.Modules
         /// <summary>
         /// Activates the simulator with the rack file once the stores are open, starts the rack
         /// service, moves the simulated values into the rack buffer and opens the rack's services
-        /// (Rack, SetpointRack and RackTime, where DeviceFactory reaches a rack). One binding
-        /// serves the three, so that Mono's net.tcp listens on the port once. As a hosted service it
-        /// is made with the other hosts, before the collectors, so it is disposed after them and
-        /// their channels to the rack close while it still answers.
+        /// (Rack, SetpointRack, SetpointRackEx and RackTime, where DeviceFactory reaches a rack).
+        /// One binding serves the four, so that Mono's net.tcp listens on the port once.
         /// </summary>
-        private sealed class SimulatorRack : IClientService, IHostedService, IDisposable
+        private sealed class SimulatorRack : IClientService, IDisposable
         {
             private readonly string rackFile;
             private readonly SimulatorProtocol simulator;
@@ -140,6 +142,7 @@ namespace Normevex.Collector.Service.Modules
                     var binding = new NetTcpBinding("tcpBinding");
                     host.AddServiceEndpoint(typeof(IRack), binding, address + "/Rack");
                     host.AddServiceEndpoint(typeof(ISetpointRack), binding, address + "/SetpointRack");
+                    host.AddServiceEndpoint(typeof(ISetpointRackLinkStatus), binding, address + "/SetpointRackEx");
                     host.AddServiceEndpoint(typeof(IRackTime), binding, address + "/RackTime");
                     host.Open();
                     IsRunning = true;
@@ -171,22 +174,24 @@ namespace Normevex.Collector.Service.Modules
     }
 
     /// <summary>
-    /// The simulator rack's services in one host: the Rack and SetpointRack calls go to the rack
-    /// services; the rack's clock is the simulator's, which runs on this computer's clock and is
-    /// not set.
+    /// The simulator rack's services in one host: the Rack, SetpointRack and link status calls go
+    /// to the rack services; the rack's clock is the simulator's, which runs on this computer's
+    /// clock and is not set.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true, MaxItemsInObjectGraph = int.MaxValue)]
-    public class SimulatorRackHost : IRack, ISetpointRack, IRackTime
+    public class SimulatorRackHost : IRack, ISetpointRack, ISetpointRackLinkStatus, IRackTime
     {
         private readonly RackService rackService;
-        private readonly SetpointRackService setpointRackService;
+        private readonly SetpointRackServiceWithStatus setpointRackService;
         private readonly SimulatorProtocol simulator;
+        private readonly RackBuffer rackBuffer;
 
-        public SimulatorRackHost(RackService rackService, SetpointRackService setpointRackService, SimulatorProtocol simulator)
+        public SimulatorRackHost(RackService rackService, SetpointRackServiceWithStatus setpointRackService, SimulatorProtocol simulator, RackBuffer rackBuffer)
         {
             this.rackService = rackService;
             this.setpointRackService = setpointRackService;
             this.simulator = simulator;
+            this.rackBuffer = rackBuffer;
         }
 
         public int RackVersion => rackService.RackVersion;
@@ -197,7 +202,21 @@ namespace Normevex.Collector.Service.Modules
 
         Stream IRack.GetSnapshot() => rackService.GetSnapshot();
 
-        public Snapshot GetSnapshot(SnapshotId sequenceId) => setpointRackService.GetSnapshot(sequenceId);
+        /// <summary>
+        /// The collector asks for the snapshot after the last one it fetched, so the rack drops
+        /// those up to that one.
+        /// </summary>
+        public Snapshot GetSnapshot(SnapshotId sequenceId)
+        {
+            var fetched = sequenceId.SequenceId > 1 ? rackBuffer.GetRecords(sequenceId.SequenceId - 1) : null;
+            if (fetched != null && fetched.SequenceId == sequenceId.SequenceId - 1)
+            {
+                rackBuffer.FlushBuffer(fetched.SnapshotTime);
+            }
+            return setpointRackService.GetSnapshot(sequenceId);
+        }
+
+        public void SetStatus(Stream recordStream) => setpointRackService.SetStatus(recordStream);
 
         public DateTime GetTime() => simulator.Get(Resource.Time).ToObjects<Data>().Single().TimeStamp;
 
@@ -216,6 +235,7 @@ namespace Normevex.Collector.Service.Modules
                     rackService.Register();
                     break;
                 case nameof(ISetpointRack):
+                case nameof(ISetpointRackLinkStatus):
                     setpointRackService.Register();
                     break;
             }
