@@ -15,6 +15,10 @@ namespace Normevex.Core.Interfaces
         /// Unlike CreateVc8k, no port is passed here.
         /// </summary>
         Normevex.Core.Interfaces.HalfDomeProtocols CreateHalfDome(Guid rackId, string ipAddress);
+        /// <summary>
+        /// The device type this factory makes protocols for, as the device record names it.
+        /// </summary>
+        string Description();
     }
 
 }

@@ -178,6 +178,14 @@ namespace Normevex.Core.Service.Adapter
             return protocols;
         }
 
+        /// <summary>
+        /// This factory makes the racks' protocols.
+        /// </summary>
+        public string Description()
+        {
+            return nameof(Domain.Service.DeviceType.Vc8000);
+        }
+
         public void Dispose()
         {
             // The rack map is not cleared, unlike the half-dome map.

@@ -132,9 +132,9 @@ namespace Normevex.Core.Service.Adapter
 				bool deviceNeedsProtocols = Convert.ToBoolean(device["DeviceNeedsConnectionProtocols"]);
 				if (deviceNeedsProtocols)
 				{
-					// The device factory makes the rack's channels; without one the Create call
-					// below throws.
-					IDeviceFactory df = this.deviceFactoryList.FirstOrDefault();
+					// Device types are matched to factory descriptions ignoring case. If no
+					// factory matches, df is null and the Create call below throws.
+					IDeviceFactory df = this.deviceFactoryList.FirstOrDefault(new Func<IDeviceFactory, bool>(factory => { return 0 == string.Compare(factory.Description(), device.Device.DeviceTypeEnum.ToString(), true); }));
 
 					DeviceProtocols protocols = null;
 					string ipAddress = device["DeviceIPAddress"].ToString();
