@@ -19,7 +19,8 @@ namespace Normevex.Tests.Core
     /// Rack config validation: the validation service runs the rack validator over the rack
     /// devices asked for and reports each rack's statuses to its registered client: a rack whose
     /// address is reached by nobody fails its connection check, an address that is not an IP
-    /// address fails too, and devices other than racks are not counted.
+    /// address fails too, and devices other than racks are not counted. The remote sharing check
+    /// runs over the service's Windows account manager.
     /// </summary>
     public class RackConfigValidationTests
     {
@@ -89,6 +90,23 @@ namespace Normevex.Tests.Core
                 "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Fail|InvalidIPAddress",
                 "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Fail|ValidationRackConnected",
             }, result);
+        }
+
+        /// <summary>
+        /// The remote sharing check as the service registers it, over the Windows account manager:
+        /// sharing on passes, and the remote-user group, which this machine does not have, warns.
+        /// </summary>
+        [Fact]
+        public void RemoteSharingOnPassesAndAMissingRemoteUserGroupWarns()
+        {
+            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Strings));
+            var device = Device(DeviceType.Vc8000, "127.0.0.1", 8010);
+            device.DeviceAttributes.Add(Setting(device.Id, "IsRemoteDataSharingEnabled", true));
+            var statuses = new List<ValidationStatus>();
+
+            new RemoteDestinationValidator(new WindowsSecurityPrincipalManager()).Validate(new List<Record> { device }, statuses.AddRange, new CancellationTokenSource());
+
+            Assert.Equal(new[] { "Pass", "Warning" }, statuses.Select(s => Result(s.ValidationResult)));
         }
     }
 }
