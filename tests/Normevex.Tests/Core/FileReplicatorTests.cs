@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
+using System.Xml.Linq;
 using Autofac;
 using Normevex.Core.Client;
 using Normevex.Core.Collection;
@@ -26,10 +27,11 @@ namespace Normevex.Tests.Core
 {
     /// <summary>
     /// File replication: the "File OFFLINE" creator of the collector's file module builds a
-    /// replicator for an export device; it reads the rack's configuration and its file list at the
-    /// device port (fixed at 8001) and copies the files the rack offers into the local folder. The
-    /// rack is stood in for by one host at 127.0.0.1:8001 that answers the configuration and serves
-    /// its files through the project's file transfer server.
+    /// replicator for an export device; it reads the rack's configuration at the device port (fixed
+    /// at 8001) and the rack's file list from the file-transfer server at the address the service
+    /// hosts it on (its App.config), and copies the files offered into the local folder under the
+    /// names they have there. Hosts at 127.0.0.1 answer the configuration and serve the files, in
+    /// the folders as the service writes them, through the project's file transfer server.
     /// </summary>
     public class FileReplicatorTests
     {
@@ -66,13 +68,16 @@ namespace Normevex.Tests.Core
             var categorization = new RemoteAggregateDatabaseFileCategorization();
             categorization.AddOrUpdateItem(Guid.NewGuid(), database);
             var server = RemoteFileTransferServer.Instance("replicator", categorization, remote, () => OperationContext.Current.GetCallbackChannel<IRemoteEvents>());
-            var host = new ServiceHost(new Rack(server));
-            // Mono opens one listener per listen address, so both endpoints listen at the port itself.
+            var rack = new Rack(server);
+            var host = new ServiceHost(rack);
+            var files = new ServiceHost(rack);
             var binding = new NetTcpBinding("tcpBinding");
-            var port = new Uri("net.tcp://127.0.0.1:8001/");
-            host.AddServiceEndpoint(typeof(ISetpointRack), binding, "net.tcp://127.0.0.1:8001/SetpointRack", port);
-            host.AddServiceEndpoint(typeof(IRemoteFileTransfer), binding, "net.tcp://127.0.0.1:8001/SetpointFileDataSource", port);
+            var fileTransfer = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Normevex.Collector.Service.exe.config")).Descendants("endpoint")
+                .Select(endpoint => (string)endpoint.Attribute("address")).First(address => address.EndsWith("/SetpointFileDataSource"));
+            host.AddServiceEndpoint(typeof(ISetpointRack), binding, "net.tcp://127.0.0.1:8001/SetpointRack");
+            files.AddServiceEndpoint(typeof(IRemoteFileTransfer), binding, fileTransfer);
             host.Open();
+            files.Open();
             try
             {
                 var builder = new ContainerBuilder();
@@ -95,6 +100,7 @@ namespace Normevex.Tests.Core
             finally
             {
                 host.Abort();
+                files.Abort();
             }
         }
 
@@ -122,22 +128,25 @@ namespace Normevex.Tests.Core
         }
 
         /// <summary>
-        /// The replicator dials the fixed device port (no setting names it): where something else
-        /// holds it the test cannot stand in for the rack and is skipped.
+        /// The replicator dials the fixed device and file-transfer ports (no setting names them):
+        /// where something else holds one the test cannot stand in for them and is skipped.
         /// </summary>
         private sealed class DevicePortFreeFactAttribute : FactAttribute
         {
             public DevicePortFreeFactAttribute()
             {
-                try
+                foreach (var port in new[] { DeviceFactory.DefaultPort, RemoteFileTransferServer.DefaultPort })
                 {
-                    var listener = new TcpListener(IPAddress.Loopback, DeviceFactory.DefaultPort);
-                    listener.Start();
-                    listener.Stop();
-                }
-                catch (SocketException)
-                {
-                    Skip = "127.0.0.1:" + DeviceFactory.DefaultPort + " (the fixed device port) is in use";
+                    try
+                    {
+                        var listener = new TcpListener(IPAddress.Loopback, port);
+                        listener.Start();
+                        listener.Stop();
+                    }
+                    catch (SocketException)
+                    {
+                        Skip = "127.0.0.1:" + port + " (a fixed port) is in use";
+                    }
                 }
             }
         }
@@ -148,18 +157,18 @@ namespace Normevex.Tests.Core
             var root = Path.Combine(Path.GetTempPath(), "nvx-replicate-" + Guid.NewGuid().ToString("N"));
             var remote = Path.Combine(root, "remote");
             var local = Path.Combine(root, "local");
-            Directory.CreateDirectory(Path.Combine(remote, "ev"));
-            Directory.CreateDirectory(Path.Combine(remote, "configuration"));
-            File.WriteAllText(Path.Combine(remote, "ev", "00001.evt"), "event one");
-            File.WriteAllText(Path.Combine(remote, "configuration", "rack.cfg"), "config");
+            Directory.CreateDirectory(Path.Combine(remote, "EV"));
+            Directory.CreateDirectory(Path.Combine(remote, "Configuration"));
+            File.WriteAllText(Path.Combine(remote, "EV", "00001.evt"), "event one");
+            File.WriteAllText(Path.Combine(remote, "Configuration", "Rack.cfg"), "config");
             try
             {
                 var result = (string[])WcfDomain.Run(Replicate, ("remote", remote), ("local", local));
 
                 Assert.Equal(new[] { "Complete", "File Replication is complete" }, result);
                 var copied = Path.Combine(local, "Rack1");
-                Assert.Equal("event one", File.ReadAllText(Path.Combine(copied, "rack1", "ev", "00001.evt")));
-                Assert.Equal("config", File.ReadAllText(Path.Combine(copied, "rack1", "configuration", "rack.cfg")));
+                Assert.Equal("event one", File.ReadAllText(Path.Combine(copied, "rack1", "EV", "00001.evt")));
+                Assert.Equal("config", File.ReadAllText(Path.Combine(copied, "rack1", "Configuration", "Rack.cfg")));
             }
             finally
             {

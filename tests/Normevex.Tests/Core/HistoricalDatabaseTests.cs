@@ -54,10 +54,7 @@ namespace Normevex.Tests.Core
         }
 
         /// <summary>
-        /// Writes two minutes of trend data and opens a reader on them. The reader's file map holds
-        /// the lower-cased paths of the files it finds (the program runs on Windows, whose file
-        /// system ignores case), so each written file is also given its lower-cased path, as such a
-        /// file system would resolve it.
+        /// Writes two minutes of trend data and opens a reader on the folder as written.
         /// </summary>
         private IBufferedDataRetrieval Written(string database)
         {
@@ -68,16 +65,6 @@ namespace Normevex.Tests.Core
             writer.AppendData(database, CrashFileTypes.FastTrend, new List<Record> { Trend(pump, 60, 20, 4.0, 5.0, 6.0) },
                 new Range<DateTime>(Start.AddSeconds(60), Start.AddSeconds(100)), string.Empty);
             ((CMSHistoricalDatabaseWriter)writer).CloseWriter();
-
-            foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-            {
-                var lowerCased = file.ToLower();
-                Directory.CreateDirectory(Path.GetDirectoryName(lowerCased));
-                if (!File.Exists(lowerCased))
-                {
-                    File.Copy(file, lowerCased);
-                }
-            }
 
             var reader = NewReader();
             reader.Initialize(database, "rack1");

@@ -13,8 +13,10 @@ namespace Normevex.Tests.Core
     /// <summary>
     /// Remote file transfer: the remote data server creator opens the data and file-transfer
     /// hosts for a rack at their configured endpoints; a remote file connector reaches the file
-    /// host there, lists the rack's database files under a folder and fetches a file's content; it
-    /// counts as connected only to the address it dialled, and dialling where no host listens fails.
+    /// host there, lists the rack's database files under a folder (or the whole rack) and fetches a
+    /// file's content, whatever the case of the names asked for, by the names the files have in the
+    /// folder as the service writes it; it counts as connected only to the address it dialled, and
+    /// dialling where no host listens fails.
     /// </summary>
     public class RemoteFileTransferTests
     {
@@ -36,12 +38,13 @@ namespace Normevex.Tests.Core
             {
                 var connected = connector.Connect(WcfDomain.FileTransferAddress, null, null, null, true);
                 var listed = connector.FileTransferProxy.GetFileList("rack1\\ev").ToList();
+                var rackCount = connector.FileTransferProxy.GetBulkFileListCount("Rack1");
                 var content = new StreamReader(connector.FileTransferProxy.GetFile("rack1\\notes.txt").FileContent).ReadToEnd();
                 var same = connector.IsConnected(WcfDomain.FileTransferAddress.ToUpperInvariant());
                 var other = connector.IsConnected(WcfDomain.FileTransferAddress + "Adapter");
                 var nobody = new RemoteFileConnector();
                 var reached = nobody.Connect($"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/SetpointFileDataSource", null, null, null, true);
-                AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), string.Join(",", listed), content, same.ToString(), other.ToString(),
+                AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), string.Join(",", listed), rackCount.ToString(), content, same.ToString(), other.ToString(),
                     reached.ToString(), nobody.ConnectionUserError.Split('\n')[0] });
             }
             finally
@@ -57,21 +60,33 @@ namespace Normevex.Tests.Core
         public void AConnectorListsAndFetchesTheRackFilesTheCreatedHostServes()
         {
             var database = Path.Combine(Path.GetTempPath(), "nvx-remote-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(database, "ev"));
-            File.WriteAllText(Path.Combine(database, "ev", "00001.evt"), "event");
-            File.WriteAllText(Path.Combine(database, "ev", "00002.evt"), "event");
-            File.WriteAllText(Path.Combine(database, "notes.txt"), "rack one");
+            Directory.CreateDirectory(Path.Combine(database, "EV"));
+            File.WriteAllText(Path.Combine(database, "EV", "00001.evt"), "event");
+            File.WriteAllText(Path.Combine(database, "EV", "00002.evt"), "event");
+            File.WriteAllText(Path.Combine(database, "Notes.txt"), "rack one");
             try
             {
                 var result = (string[])WcfDomain.Run(ServeRackFiles, ("database", database));
 
-                Assert.Equal(new[] { "True", "rack1/ev/00001.evt,rack1/ev/00002.evt", "rack one", "True", "False", "False", "ConnectionFailed" },
+                Assert.Equal(new[] { "True", "rack1/EV/00001.evt,rack1/EV/00002.evt", "3", "rack one", "True", "False", "False", "ConnectionFailed" },
                     result.Select(r => r.TrimEnd('\r')));
             }
             finally
             {
                 Directory.Delete(database, true);
             }
+        }
+
+        [Fact]
+        public void TheRemoteFilesGiveAStoragePathWithNoDriveBelowItsRoot()
+        {
+            var reader = new RemoteAggregateReader("NVX-CMS");
+            reader.AddOrUpdateItem(Guid.NewGuid(), "/usr/share/Setpoint/Software");
+            var server = new RemoteDataServer(reader, reader, new RemoteAggregateWriter(), new RemoteAggregateRackEvents(), new RemoteAggregateBufferEvents(), new RemoteAggregateDataTime(), "NVX-CMS", "127.0.0.1", () => null);
+
+            var files = server.GetRemoteFiles();
+
+            Assert.Equal(new[] { string.Empty, "usr/share/Setpoint/Software" }, new[] { files.DriveLetter, files.StoragePath });
         }
     }
 }

@@ -49,13 +49,6 @@ namespace Normevex.Tests.CoreDisplay
             var trend = new FastTrendData(id, new[] { 1.0, 2.0, 3.0 }.Select((v, i) => new NormevexValue(Start.AddSeconds(20 * i), v, (uint)DataStatus.Valid)).ToList());
             writer.AppendData(database, CrashFileTypes.FastTrend, new List<Record> { trend }, new Range<DateTime>(Start, Start.AddSeconds(40)), string.Empty);
             writer.CloseWriter();
-            // The reader's file map holds lower-cased paths (the program runs on Windows, whose file
-            // system ignores case), so the written files are given those paths too.
-            foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => f != f.ToLower()))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(file.ToLower()));
-                File.Copy(file, file.ToLower(), true);
-            }
             return database;
         }
 

@@ -712,6 +712,24 @@ namespace Normevex.Core.Client
         }
 
         /// <summary>
+        /// Queues the NormevexCommands command of that name for its handlers, for callers that also
+        /// run where WPF does not load (the service): the command is looked up only when there is
+        /// a UI dispatcher.
+        /// </summary>
+        public static void RaiseNamedCommandHandlers(string commandName, object parameter)
+        {
+            if (uiDispatcher != null)
+            {
+                RaiseNamedCommand(commandName, parameter);
+            }
+        }
+
+        private static void RaiseNamedCommand(string commandName, object parameter)
+        {
+            RaiseCommandHandlers((RoutedUICommand)typeof(NormevexCommands).GetField(commandName).GetValue(null), parameter);
+        }
+
+        /// <summary>
         /// Runs the handlers of <paramref name="command"/> now, on the calling (UI) thread.
         /// </summary>
         public static void RaiseCommandHandlersSync(RoutedUICommand command, object parameter)

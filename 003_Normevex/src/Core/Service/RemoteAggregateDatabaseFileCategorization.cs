@@ -55,7 +55,7 @@ namespace Normevex.Core.Service
             {
                 var fileList = categorization.GetFileList(fileType);
                 var fileListInRange = categorization.GetFileListInRange(fileList, id, startTimeUtc, endTimeUtc);
-                foreach (var fileInRange in fileListInRange)
+                foreach (var fileInRange in fileListInRange.Select(CategorizeDatabase.PathOnDisk))
                 {
                     relativeFileList[fileInRange] = Path.Combine(Path.GetFileName(categorization.RackName),
                         fileInRange.Remove(0, categorization.DatabasePath.Length).TrimStart('\\', '/'));
@@ -80,7 +80,7 @@ namespace Normevex.Core.Service
                 var firstRackSubDirectory = relativeSubDirectory.Split('\\', '/').First();
                 if (string.Compare(rackName, firstRackSubDirectory, true) == 0)
                 {
-                    var relativeSubDirectoryNoRack = relativeSubDirectory.Remove(0, firstRackSubDirectory.Length + 1);
+                    var relativeSubDirectoryNoRack = relativeSubDirectory.Substring(firstRackSubDirectory.Length).TrimStart('\\', '/');
                     var rackFiles = categorization.GetFilesInDirectory(relativeSubDirectoryNoRack);
                     count += rackFiles.Count;
                 }
@@ -100,11 +100,11 @@ namespace Normevex.Core.Service
                     var relativeSubDirectoryNoRack = string.Empty;
                     if (relativeSubDirectory.IsNotNullOrEmpty())
                     {
-                        relativeSubDirectoryNoRack = relativeSubDirectory.Remove(0, firstRackSubDirectory.Length + 1);
+                        relativeSubDirectoryNoRack = relativeSubDirectory.Substring(firstRackSubDirectory.Length).TrimStart('\\', '/');
                     }
                     var rackFiles = categorization.GetFilesInDirectory(relativeSubDirectoryNoRack);
                     var preRelativeFileName = Path.GetFileName(categorization.RackName);
-                    foreach (var rackFile in rackFiles)
+                    foreach (var rackFile in rackFiles.Select(CategorizeDatabase.PathOnDisk))
                     {
                         relativeFileList[rackFile] = Path.Combine(preRelativeFileName,
                             rackFile.Remove(0, categorization.DatabasePath.Length).TrimStart('\\', '/'));
@@ -128,7 +128,7 @@ namespace Normevex.Core.Service
                 if (string.Compare(rackName, firstRackSubDirectory, true) == 0)
                 {
                     var relativeSubDirectoryNoRack = relativeFileName.Remove(0, firstRackSubDirectory.Length + 1);
-                    var localFileName = Path.Combine(categorization.DatabasePath, relativeSubDirectoryNoRack);
+                    var localFileName = CategorizeDatabase.PathOnDisk(Path.Combine(categorization.DatabasePath, relativeSubDirectoryNoRack));
                     if (File.Exists(localFileName))
                     {
                         fileContent.AbsoluteFileName = localFileName;

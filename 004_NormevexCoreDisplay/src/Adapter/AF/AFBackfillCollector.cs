@@ -380,14 +380,14 @@ namespace Normevex.CoreDisplay.Adapter.AF
         protected string GetConnectionString()
         {
             var ipAddress = RackConfiguration.IPAddress.Replace(" ", "").Trim();
-            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointDataSource", ipAddress, DeviceFactory.DefaultPort);
+            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointDataSource", ipAddress, RemoteDataServer.DefaultPort);
             return connectionString;
         }
 
         protected string GetFileTransferConnectionString()
         {
             var ipAddress = RackConfiguration.IPAddress.Replace(" ", "").Trim();
-            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointFileDataSource", ipAddress, DeviceFactory.DefaultPort);
+            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointFileDataSource", ipAddress, RemoteFileTransferServer.DefaultPort);
             return connectionString;
         }
 

@@ -21,6 +21,10 @@ namespace Normevex.Core.Service.Adapter
         #region fields
 
         public const string RemotingName = "Remote Data Server";
+        /// <summary>
+        /// The port the service hosts this server on (App.config) and its clients dial.
+        /// </summary>
+        public const int DefaultPort = 8003;
         public const string RemoteRoleGroupName = "Setpoint Remote Users";
         public const string RemoteUserName = "S3tp01ntR3m0t3Us3r";
         public static string RemoteGroupDescription = "RemoteGroupDescription".Translate();
@@ -464,12 +468,13 @@ namespace Normevex.Core.Service.Adapter
             {
                 var storagePath = remoteConnections.GetStoragePath();
                 result.DatabaseName = GetConnectionServer();
-                // Assumes a path that starts with a drive, such as "D:\x\y": the drive letter is
-                // "D" and the storage path is "x\y". A shorter path throws, and the error is
-                // logged.
-                result.DriveLetter = storagePath.Substring(0, 1);
+                // A path that starts with a drive, such as "D:\x\y", gives the drive letter "D" and
+                // the storage path "x\y"; one with no drive ("/x/y", or none) gives no drive letter
+                // and the path below its root.
+                var root = string.IsNullOrEmpty(storagePath) ? string.Empty : Path.GetPathRoot(storagePath);
+                result.DriveLetter = root.TrimEnd(':', '\\', '/');
                 result.MachineName = Environment.MachineName;
-                result.StoragePath = storagePath.Substring(3);
+                result.StoragePath = storagePath.Substring(root.Length);
 
                 foreach (var item in remoteConnections.Get())
                 {

@@ -18,6 +18,10 @@ namespace Normevex.Core.Service.Adapter
     /// </summary>
     public sealed class RemoteFileTransferServer : IRemoteFileTransfer, IService, IClientService, IDisposable
     {
+        /// <summary>
+        /// The port the service hosts this server on (App.config) and its clients dial.
+        /// </summary>
+        public const int DefaultPort = 8007;
         private static readonly object _lock = new object();
         private static readonly IList<RemoteFileTransferServer> InstanceList = new List<RemoteFileTransferServer>();
         private static readonly IList<RemoteFileTransferServer> InstanceListForAdapter = new List<RemoteFileTransferServer>();
@@ -158,7 +162,7 @@ namespace Normevex.Core.Service.Adapter
             if (((lastArchiveRequest.Start != fileRequest.StartTime) && (fileRequest.StartTime != DateTime.MinValue)) ||
                 ((lastArchiveRequest.End != fileRequest.EndTime) && (fileRequest.EndTime != DateTime.MinValue)))
             {
-                UI.RaiseCommandHandlers(NormevexCommands.CMSDatabaseArchived, new Range<DateTime>(fileRequest.StartTime, fileRequest.EndTime));
+                UI.RaiseNamedCommandHandlers(nameof(NormevexCommands.CMSDatabaseArchived), new Range<DateTime>(fileRequest.StartTime, fileRequest.EndTime));
                 lastArchiveRequest = new Range<DateTime>(fileRequest.StartTime, fileRequest.EndTime);
             }
         }

@@ -24,9 +24,10 @@ namespace Normevex.Core.Service.Adapter.File
         private readonly Task initializeCache;
         /// <summary>
         /// Read-only access with ReadWrite sharing, so the file can be opened while another process
-        /// is still writing to it.
+        /// is still writing to it. The file is opened by its path on disk (the database index
+        /// hands out lower-cased paths).
         /// </summary>
-        private readonly Func<string, Stream> defaultFactoryMethod = fileName => new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite, 4096, System.IO.FileOptions.RandomAccess);
+        private readonly Func<string, Stream> defaultFactoryMethod = fileName => new System.IO.FileStream(CategorizeDatabase.PathOnDisk(fileName), System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite, 4096, System.IO.FileOptions.RandomAccess);
         private ProtoFileHeader fileHeader;
         private readonly List<ProtoSnapshotHeader> snapshotHeaders = new List<ProtoSnapshotHeader>();
         private long dataStart;

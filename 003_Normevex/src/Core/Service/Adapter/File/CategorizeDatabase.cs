@@ -499,6 +499,25 @@ namespace Normevex.Core.Service.Adapter.File
         }
 
         /// <summary>
+        /// The path a file or folder has on disk, for a path as this index keeps it (lower-cased):
+        /// a path that exists as given is returned as is; otherwise each part is taken as its
+        /// parent folder names it, ignoring case, so the file opens where the file system is
+        /// case-sensitive. A part that no entry matches stays as given.
+        /// </summary>
+        public static string PathOnDisk(string path)
+        {
+            if (string.IsNullOrEmpty(path) || System.IO.File.Exists(path) || Directory.Exists(path) || string.IsNullOrEmpty(Path.GetDirectoryName(path)))
+            {
+                return path;
+            }
+
+            var parent = PathOnDisk(Path.GetDirectoryName(path));
+            var name = Path.GetFileName(path);
+            var onDisk = Directory.Exists(parent) ? Directory.EnumerateFileSystemEntries(parent).FirstOrDefault(entry => string.Equals(Path.GetFileName(entry), name, StringComparison.OrdinalIgnoreCase)) : null;
+            return onDisk ?? Path.Combine(parent, name);
+        }
+
+        /// <summary>
         /// Matches on a plain string prefix, so the results also include any sibling folder whose
         /// name starts with the same text. Reads allFiles without taking the lock.
         /// </summary>

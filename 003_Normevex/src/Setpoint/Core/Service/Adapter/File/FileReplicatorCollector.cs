@@ -278,8 +278,9 @@ namespace Setpoint.Core.Service.Adapter.File
 			{
 				// In delete mode every remote file is queued so the count reflects what is on the
 				// rack. Otherwise only files with no local path ending in the remote name are
-				// queued. Both lists are lowercased so the match ignores case.
-				if (DeleteDataInsteadOfExport || !localFiles.Any(locFile => locFile.EndsWith(partialFileName)))
+				// queued. The names are compared lowercased, so the match ignores case; a file is
+				// fetched and written by the name the rack lists.
+				if (DeleteDataInsteadOfExport || !localFiles.Any(locFile => locFile.EndsWith(partialFileName.ToLower())))
 					fileListQueue.Enqueue(partialFileName);
 			}
 			fileListCount = fileListQueue.Count;
@@ -319,7 +320,7 @@ namespace Setpoint.Core.Service.Adapter.File
 
 				foreach (var folder in folders)
 				{
-					results.Append(fileRetrieval.GetFileList(folder).ToList().ConvertAll(f => f.ToLower()));
+					results.Append(fileRetrieval.GetFileList(folder).ToList());
 				}
 			}
 			return results;
@@ -335,7 +336,7 @@ namespace Setpoint.Core.Service.Adapter.File
 		protected string GetFileTransferConnectionString()
 		{
 			string serverName = DeviceConfiguration["DeviceIPAddress"].ToString().Replace(" ", "").Trim();
-			int port = DeviceFactory.DefaultPort;
+			int port = RemoteFileTransferServer.DefaultPort;
 			return string.Format("net.tcp://{0}:{1}/SetpointFileDataSource", serverName, port);
 		}
 		#endregion

@@ -88,7 +88,7 @@ namespace Setpoint.Core.Service.Adapter.File
                 try
                 {
                     var remoteSetpointRackBinding = new NetTcpBinding("tcpBinding");
-                    var remoteSetpointRackAddress = new EndpointAddress(string.Format("net.tcp://{0}:{1}/SetpointDataSource", deviceIpAddressFormatted, DeviceFactory.DefaultPort));
+                    var remoteSetpointRackAddress = new EndpointAddress(string.Format("net.tcp://{0}:{1}/SetpointDataSource", deviceIpAddressFormatted, RemoteDataServer.DefaultPort));
                     var remoteSetpointRackEvents = new RemoteEvents();
                     var poller = new Poller(pollRate, "Factory Heartbeat");
                     poller.Start();
