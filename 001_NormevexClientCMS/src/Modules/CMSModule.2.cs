@@ -599,6 +599,8 @@ namespace Normevex.Client.CMS.Modules
                 Menu = c.Resolve<MenuViewModel>(),
                 Connection = c.ResolveNamed<ConnectionViewModel>("AllConnections"),
                 StartHere = c.Resolve<StartHereViewModel>(),
+                PlotPreferences = c.ResolveNamed<ControlPreferenceViewModel>("Plots"),
+                StateFilter = c.Resolve<StateFilterViewModel>(),
                 Jobs = c.Resolve<JobListingViewModel>()
             })
                 .As<DisplayApplication>()

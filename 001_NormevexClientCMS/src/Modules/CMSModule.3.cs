@@ -115,6 +115,7 @@ namespace Normevex.Client.CMS.Modules
                     c.Resolve<IProvider>(),
                     c.Resolve<IProviderEvents>()))
                 .As<ViewModel>()
+                .As<StateFilterViewModel>()
                 .SingleInstance();
         }
 

@@ -37,6 +37,8 @@ namespace Normevex.Client.CMS.ViewModels
         public ViewModel Jobs { get; init; }
         public ConnectionViewModel Connection { get; init; }
         public StartHereViewModel StartHere { get; init; }
+        public ControlPreferenceViewModel PlotPreferences { get; init; }
+        public StateFilterViewModel StateFilter { get; init; }
         public AnalyzeViewModel AnalyzeViewModel { get; }
         public ICommand ShowHelpCommand { get; }
         public ICommand ShowRecordsEditorCommand { get; }

@@ -72,7 +72,6 @@ namespace Normevex.Core.Interfaces
         CachedConfig = Preferences,
         Default = Preferences,
         Cms = Preferences,
-        Session = Preferences,
         SetpointGlobalStore = Preferences,
         Client = Preferences,
         ScaleType = Preferences,
@@ -112,6 +111,9 @@ namespace Normevex.Core.Interfaces
         // The events store (CrashDataModule): passed as the event store.
         ValueEvents = CMS,
         // The crash file store: passed as the crash store.
-        LayoutUiCommon = Processed
+        LayoutUiCommon = Processed,
+        // The UI store (keyed Configuration and Settings): the plot service reads the plot
+        // selections here, where the plot preference view model and the location service keep them.
+        Session = Ui
     }
 }
