@@ -134,10 +134,12 @@ namespace Normevex.Client.CMS.Modules
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
 				Keyed<IStore>(Stores.Location).Keyed<IStore>(Stores.Trend).Keyed<IStore>(Stores.Edit).SingleInstance().As<IStore>();
 
+            // The UI store holds the preference record types too and starts from the client's
+            // default preferences file (PreferenceModule's), as the preferences store does.
             builder.Register(c =>
                 new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("Memory"), c.Resolve<IRepositoryServiceEvents>(), Stores.Ui,
                     applicationDataPath,
-                    GetDistinctRecordTypes(Metadata.SupportedTemplateRecordTypes, SupportedPlotRecords, PreferenceModule.SupportedPreferenceRecordTypes, CrashModule.SupportedCrashFileTypes, new List<Record> { new TestRecordObject(), new ModuleInformation(), new AdapterDevice(), new AssetAttribute() }))
+                    GetDistinctRecordTypes(Metadata.SupportedTemplateRecordTypes, SupportedPlotRecords, PreferenceModule.SupportedPreferenceRecordTypes, CrashModule.SupportedCrashFileTypes, new List<Record> { new TestRecordObject(), new ModuleInformation(), new AdapterDevice(), new AssetAttribute() }), "preferences.met")
                 { UseWorkQueueTransactions = true, GetDiagnosticInfo = true }).
                 Keyed<IStore>(Stores.Ui).Keyed<IStore>(Stores.LayoutUi).Keyed<IStore>(Stores.Configuration).Keyed<IStore>(Stores.Settings).SingleInstance().As<IStore>();
 
