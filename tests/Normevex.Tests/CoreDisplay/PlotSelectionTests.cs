@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Moq;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
@@ -21,13 +22,11 @@ namespace Normevex.Tests.CoreDisplay
     /// </summary>
     public class PlotSelectionTests
     {
-        private sealed class Service : PlotService
+        // The service's own count of the selected plot types (what it hands the plot factory). A
+        // subclass in this assembly would drag the display library into the WCF tests' domain.
+        private static int Selected(PlotService service)
         {
-            public Service(IStore preferences) : base(null, null, preferences, null, null, new Mock<IResetTaskFactory>().Object)
-            {
-            }
-
-            public int Selected => GetSelectedPlots();
+            return (int)typeof(PlotService).GetMethod("GetSelectedPlots", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
         }
 
         [Fact]
@@ -43,12 +42,12 @@ namespace Normevex.Tests.CoreDisplay
                 store.Start();
                 All.AllStores = new Dictionary<Stores, IStore> { [Stores.Ui] = store };
                 var plots = new ControlPreferenceViewModel(store, "ControlPreferencePlot", "Plot") { Active = true };
-                var service = new Service(store);
-                Assert.Equal(0, service.Selected);
+                var service = new PlotService(null, null, store, null, null, new Mock<IResetTaskFactory>().Object);
+                Assert.Equal(0, Selected(service));
 
                 plots["Trend"].IsSelected = true;
 
-                Assert.Equal((int)PlotTypes.Trend, service.Selected);
+                Assert.Equal((int)PlotTypes.Trend, Selected(service));
             }
             finally
             {
