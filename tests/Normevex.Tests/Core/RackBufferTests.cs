@@ -12,8 +12,9 @@ using Record = Normevex.Core.Model.Record;
 namespace Normevex.Tests.Core
 {
     /// <summary>
-    /// The adapter rack's buffer: snapshots the buffered rack hands it are numbered in order,
-    /// read back by time and sequence, announced to listeners, and kept until they are archived.
+    /// The adapter rack's buffer: snapshots the buffered rack hands it are numbered and timed in
+    /// the order they come, read back by time and sequence, announced to listeners, and kept until
+    /// they are archived.
     /// </summary>
     public class RackBufferTests
     {
@@ -32,23 +33,29 @@ namespace Normevex.Tests.Core
 
             rack.SetSnapshot(Values(0, channelA, channelB));
             rack.SetSnapshot(Values(20, channelA));
+            Assert.Equal(Start.AddSeconds(20), buffer.GetTime());
+            // A collector's status, timed now, comes before the rack's next value, which is
+            // older: a collector that fetched up to the status still gets that value.
+            rack.SetStatus(new List<Record> { new Data { Id = Guid.NewGuid(), TimeStamp = DateTime.UtcNow } });
+            var status = buffer.GetRecords(3);
             rack.SetSnapshot(Values(40, channelB));
 
-            Assert.Equal(3ul, buffer.GetCurrentSequenceNumber());
-            Assert.Equal(new[] { 2ul, 3ul }, rack.GetBufferedData(Start, DateTime.MaxValue, int.MaxValue).Select(s => s.SequenceId));
-            Assert.Equal(new[] { 2ul }, rack.GetBufferedData(Start, DateTime.MaxValue, 1).Select(s => s.SequenceId));
-            Assert.Equal(2, rack.GetBufferedDataCount(Start));
+            Assert.Equal(4ul, buffer.GetCurrentSequenceNumber());
+            Assert.Equal(new[] { 4ul }, rack.GetBufferedData(status.SnapshotTime, DateTime.MaxValue, int.MaxValue).Select(s => s.SequenceId));
+            var first = buffer.GetRecords(1).SnapshotTime;
+            Assert.Equal(new[] { 2ul, 3ul, 4ul }, rack.GetBufferedData(first, DateTime.MaxValue, int.MaxValue).Select(s => s.SequenceId));
+            Assert.Equal(new[] { 2ul }, rack.GetBufferedData(first, DateTime.MaxValue, 1).Select(s => s.SequenceId));
+            Assert.Equal(3, rack.GetBufferedDataCount(first));
             Assert.Equal(2ul, buffer.GetRecords(2).SequenceId);
-            Assert.Equal(Start.AddSeconds(40), buffer.GetTime());
             Assert.Equal(new[] { channelA, channelB }, announced[0].Item1);
             Assert.Equal(Start.AddSeconds(20), announced[1].Item2);
 
             // Archived snapshots are dropped; one not yet archived stays, however old.
-            rack.FlushBuffer(Start.AddSeconds(20));
+            rack.FlushBuffer(buffer.GetRecords(2).SnapshotTime);
             Assert.Equal(3ul, buffer.GetRecords(1).SequenceId);
             rack.SetSnapshot(Values(400, channelA));
-            Assert.Equal(new[] { 3ul, 4ul }, buffer.GetBufferedData(DateTime.MinValue, DateTime.MaxValue, int.MaxValue).Select(s => s.SequenceId));
-            Assert.Null(buffer.GetRecords(5));
+            Assert.Equal(new[] { 3ul, 4ul, 5ul }, buffer.GetBufferedData(DateTime.MinValue, DateTime.MaxValue, int.MaxValue).Select(s => s.SequenceId));
+            Assert.Null(buffer.GetRecords(6));
         }
 
         private static IList<Record> Values(int second, params Guid[] ids)

@@ -29,6 +29,7 @@ namespace Normevex.Core.Service.Adapter
         private readonly IPoller dataTimePoller;
         private ulong sequenceNumber;
         private DateTime latestTime = DateTime.MinValue;
+        private DateTime lastBufferedTime = DateTime.MinValue;
         private DateTime latestTimeAtLastCheck = DateTime.MinValue;
         #endregion
 
@@ -105,7 +106,7 @@ namespace Normevex.Core.Service.Adapter
                     snapshots.Remove(key);
                 }
             }
-            bufferedData.Flush(timestamp.AddMinutes(-MaxMinutesToBuffer), new List<IBufferedDataWriter>(), null);
+            bufferedData.Flush(timestamp.ToUniversalTime().AddMinutes(-MaxMinutesToBuffer), new List<IBufferedDataWriter>(), null);
         }
 
         public ulong GetCurrentSequenceNumber()
@@ -156,8 +157,12 @@ namespace Normevex.Core.Service.Adapter
         }
 
         /// <summary>
-        /// Gives the records the next sequence number, timed by their newest record time (now when
-        /// none has one). The snapshot is kept until FlushBuffer drops it as archived.
+        /// Gives the records the next sequence number, timed when they are buffered by this
+        /// computer's clock (the clock the collectors count their writes by), each later than the
+        /// last: a collector asking for the snapshots after the last one it fetched then gets every
+        /// later one, although the rack's values come a second or two after their own time, behind
+        /// the collectors' status records timed now. The newest record time (now when none has
+        /// one) is the data time. The snapshot is kept until FlushBuffer drops it as archived.
         /// </summary>
         public void AddSnapshot(IList<Record> records)
         {
@@ -169,7 +174,9 @@ namespace Normevex.Core.Service.Adapter
             var snapshotTime = times.Any() ? times.Max() : DateTime.UtcNow;
             lock (_lock)
             {
-                snapshots[++sequenceNumber] = new SnapshotRecord { SequenceId = sequenceNumber, SnapshotTime = snapshotTime, SnapshotRecords = records.ToList() };
+                var now = DateTime.Now;
+                lastBufferedTime = now > lastBufferedTime ? now : lastBufferedTime.AddTicks(1);
+                snapshots[++sequenceNumber] = new SnapshotRecord { SequenceId = sequenceNumber, SnapshotTime = lastBufferedTime, SnapshotRecords = records.ToList() };
             }
             bufferedData.BufferData(records, false, false, true);
 
