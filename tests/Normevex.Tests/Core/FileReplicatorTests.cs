@@ -27,14 +27,19 @@ namespace Normevex.Tests.Core
 {
     /// <summary>
     /// File replication: the "File OFFLINE" creator of the collector's file module builds a
-    /// replicator for an export device; it reads the rack's configuration at the device port (fixed
-    /// at 8001) and the rack's file list from the file-transfer server at the address the service
+    /// replicator for an export device; it reads the rack's configuration at the device's address
+    /// and port and the rack's file list from the file-transfer server at the address the service
     /// hosts it on (its App.config), and copies the files offered into the local folder under the
     /// names they have there. Hosts at 127.0.0.1 answer the configuration and serve the files, in
     /// the folders as the service writes them, through the project's file transfer server.
     /// </summary>
     public class FileReplicatorTests
     {
+        /// <summary>
+        /// The rack's port, as the service's adapter.set names it, not the default one.
+        /// </summary>
+        private const int RackPort = 8010;
+
         [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
         private sealed class Rack : ISetpointRack, IRemoteFileTransfer
         {
@@ -74,7 +79,7 @@ namespace Normevex.Tests.Core
             var binding = new NetTcpBinding("tcpBinding");
             var fileTransfer = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Normevex.Collector.Service.exe.config")).Descendants("endpoint")
                 .Select(endpoint => (string)endpoint.Attribute("address")).First(address => address.EndsWith("/SetpointFileDataSource"));
-            host.AddServiceEndpoint(typeof(ISetpointRack), binding, "net.tcp://127.0.0.1:8001/SetpointRack");
+            host.AddServiceEndpoint(typeof(ISetpointRack), binding, "net.tcp://127.0.0.1:" + RackPort + "/SetpointRack");
             files.AddServiceEndpoint(typeof(IRemoteFileTransfer), binding, fileTransfer);
             host.Open();
             files.Open();
@@ -109,6 +114,7 @@ namespace Normevex.Tests.Core
             var settings = new Dictionary<string, object>
             {
                 { "DeviceIPAddress", "127.0.0.1" },
+                { "DevicePort", RackPort },
                 { "ExportEnabled", true },
                 { "ExportFileFolder", folder },
                 { "ExportFileDatabaseName", "Rack1" },
@@ -128,14 +134,14 @@ namespace Normevex.Tests.Core
         }
 
         /// <summary>
-        /// The replicator dials the fixed device and file-transfer ports (no setting names them):
-        /// where something else holds one the test cannot stand in for them and is skipped.
+        /// The test's rack and the fixed file-transfer port: where something else holds one the test
+        /// is skipped.
         /// </summary>
         private sealed class DevicePortFreeFactAttribute : FactAttribute
         {
             public DevicePortFreeFactAttribute()
             {
-                foreach (var port in new[] { DeviceFactory.DefaultPort, RemoteFileTransferServer.DefaultPort })
+                foreach (var port in new[] { RackPort, RemoteFileTransferServer.DefaultPort })
                 {
                     try
                     {

@@ -66,7 +66,7 @@ namespace Setpoint.Core.Service.Adapter.File
             try
             {
                 var rackBinding = new NetTcpBinding("tcpBinding");
-                var rackAddress = new EndpointAddress(string.Format("net.tcp://{0}:{1}/SetpointRack", deviceIpAddressFormatted, DeviceFactory.DefaultPort));
+                var rackAddress = new EndpointAddress(string.Format("net.tcp://{0}:{1}/SetpointRack", deviceIpAddressFormatted, Convert.ToInt32(device["DevicePort"])));
                 var rackEvents = new SetpointRackEvents();
                 // Each channel gets its own heartbeat poller, started before the wrapper exists.
                 // If the wrapper constructor throws, that poller keeps running.
