@@ -7,6 +7,8 @@ using Autofac;
 using Normevex.Core;
 using Normevex.Core.Collection;
 using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Modules;
@@ -53,32 +55,66 @@ namespace Normevex.Tests.Core
                 var rack = new TestRack(sam, new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "Rack1", IsHDEnabled = true },
                     new ModuleInformation { Id = Guid.NewGuid(), Number = 1 }, new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, IsActive = true, AssetPath = "Rack1/Channel 1" });
 
-                var collector = Assert.Single(creator.Create(Device(), rack, null, null, null, null));
+                var collector = Assert.Single(creator.Create(Device("HD"), rack, null, null, null, null));
                 Assert.Equal("HD", collector.Type);
 
                 // The collector's own state machine configures it from the rack's configuration.
-                var status = (IComponentStatus)collector;
-                var deadline = DateTime.UtcNow.AddSeconds(30);
-                while (status.GetStatus().State != RackConfigurationState.Configured && DateTime.UtcNow < deadline)
-                {
-                    Thread.Sleep(100);
-                }
-                Assert.Equal(RackConfigurationState.Configured, status.GetStatus().State);
+                AssertConfigured(collector);
                 Assert.Empty(Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories));
                 collector.Dispose();
             }
         }
 
-        private AdapterDeviceRecordView Device()
+        /// <summary>
+        /// A collector removed from its rack (Stop, then Dispose, as the service's stop does) writes
+        /// the snapshots it took since its last write, long before its five-minute interval.
+        /// </summary>
+        [Fact]
+        public void StoppedCollectorWritesWhatItCollectedBeforeItIsDisposed()
+        {
+            Directory.CreateDirectory(folder);
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new RackCollectionModule(folder, "Collector", true));
+            builder.RegisterModule(new RemoteDataServerModule("NVX-TEST"));
+            builder.RegisterModule(new CollectorFileModule(true) { UseSelfContainedSecurityPrincipalManager = true });
+            using (var container = builder.Build())
+            {
+                var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
+                var channel = new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, Name = "Channel 1", IsActive = true, AssetPath = "Rack1/Channel 1" };
+                var measurement = new Measurement { Id = Guid.NewGuid(), ChannelId = channel.Id, Name = "Direct", TypeId = Guid.Parse(Measurement.DirectVelocityTypeGUID), IsActive = true };
+                var rack = new TestRack(sam, new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "Rack1" }, channel, measurement);
+                var collector = Assert.Single(container.ResolveNamed<IServiceCollectorCreator>("File").Create(Device("XC"), rack, null, null, null, null));
+                AssertConfigured(collector);
+                var time = DateTime.UtcNow;
+                rack.AddShot(time, new FastTrendData(measurement.Id, new List<NormevexValue> { new NormevexValue(time, 4.5, (uint)DataStatus.Valid) }));
+
+                collector.Stop();
+                collector.Dispose();
+                Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Rack1", "FTC"), "*", SearchOption.AllDirectories));
+            }
+        }
+
+        private static void AssertConfigured(ICollector collector)
+        {
+            var status = (IComponentStatus)collector;
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (status.GetStatus().State != RackConfigurationState.Configured && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(RackConfigurationState.Configured, status.GetStatus().State);
+        }
+
+        private AdapterDeviceRecordView Device(string drive)
         {
             var settings = new Dictionary<string, object>
             {
                 { "DeviceIPAddress", "127.0.0.1" },
-                { "HDFileType", "CMS" },
-                { "HDFileActive", true },
-                { "HDCollectionEnabled", true },
-                { "HDFileFolder", folder },
-                { "HDFileDatabaseName", "Rack1" },
+                { drive + "FileType", drive == "HD" ? "CMS" : drive },
+                { drive + "FileActive", true },
+                { drive + "CollectionEnabled", true },
+                { drive + "FileFolder", folder },
+                { drive + "FileDatabaseName", "Rack1" },
                 { "AdaptiveCompressionEnabled", false }
             };
             return Vc8000Device(settings);

@@ -353,8 +353,9 @@ namespace Normevex.Core.Client
         }
 
         /// <summary>
-        /// Disposes the container built by RunAsync, which closes the WCF hosts and channels and
-        /// every other disposable service it started.
+        /// Raises the service's stop event, where one is registered (the collectors then write what
+        /// they hold), then disposes the container built by RunAsync, which closes the WCF hosts and
+        /// channels and every other disposable service it started.
         /// </summary>
         public void Stop()
         {
@@ -363,6 +364,7 @@ namespace Normevex.Core.Client
 
             if (container != null)
             {
+                container.ResolveOptional<Normevex.Core.Service.Adapter.ServiceEvents>()?.Stop();
                 Log.It(LogAt.Info, "Stopping Services", () => container.Dispose());
             }
         }

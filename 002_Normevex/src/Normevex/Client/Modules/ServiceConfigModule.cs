@@ -132,6 +132,8 @@ namespace Normevex.Client.Modules
                 .As<IHostedService>().SingleInstance();
 
             RegisterTemplateStore(builder, databasePath);
+            // Raised by Stop before the container goes, so the adapter service ends its collectors.
+            builder.RegisterType<ServiceEvents>().As<IServiceEvents>().AsSelf().SingleInstance();
 
             // The collection settings live in the collection metadata store, which the modules
             // below also know as the present store; the domain records live in the templates.

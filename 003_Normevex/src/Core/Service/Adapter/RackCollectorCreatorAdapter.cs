@@ -88,8 +88,10 @@ namespace Normevex.Core.Service.Adapter
 
 					// Later Dispose calls are skipped if an earlier one throws, because a single
 					// catch covers the whole block.
-					rackItems.deviceProtocols.Dispose();
+					// The collectors stop (and write) and the rack is stopped while its connections
+					// are still open; closed first, the rack's time request waits out its timeout.
 					rackItems.rackCollector.Dispose();
+					rackItems.deviceProtocols.Dispose();
 					rackItems.bufferedRack.Stop();
 					rackItems.dataCollectionPoller.Dispose();
 					rackItems.collectionPoller.Dispose();

@@ -572,7 +572,13 @@ namespace Setpoint.Core.Service.Adapter
         public void Dispose()
         {
             stateMachinePoller?.Dispose();
-            
+            // A stop requested just before (a collector is removed with Stop, then Dispose) is
+            // applied here, as the next tick would: StopInner writes what was collected.
+            if (stateChangeRequest && !isStartup)
+            {
+                ProcessCollector();
+            }
+
             if (SetpointRackEvents != null)
             {
                 SetpointRackEvents.NewConfigurationEvent -= SetpointRackEventsNewConfigurationEvent;
