@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using Moq;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
@@ -45,7 +46,18 @@ namespace Normevex.Tests.CoreDisplay
                 var service = new PlotService(null, null, store, null, null, new Mock<IResetTaskFactory>().Object);
                 Assert.Equal(0, Selected(service));
 
+                // the view model loads its items and saves a change on its own tasks
+                for (int i = 0; i < 100 && plots["Trend"] == null; i++)
+                {
+                    Thread.Sleep(50);
+                }
+
                 plots["Trend"].IsSelected = true;
+
+                for (int i = 0; i < 100 && Selected(service) == 0; i++)
+                {
+                    Thread.Sleep(50);
+                }
 
                 Assert.Equal((int)PlotTypes.Trend, Selected(service));
             }
