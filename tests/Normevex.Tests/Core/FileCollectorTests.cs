@@ -40,12 +40,7 @@ namespace Normevex.Tests.Core
         [Fact]
         public void UnlicensedRackIsConfiguredButNothingIsWrittenToItsDrive()
         {
-            Directory.CreateDirectory(folder);
-            var builder = new ContainerBuilder();
-            builder.RegisterModule(new RackCollectionModule(folder, "Collector", true));
-            builder.RegisterModule(new RemoteDataServerModule("NVX-TEST"));
-            builder.RegisterModule(new CollectorFileModule(true) { UseSelfContainedSecurityPrincipalManager = true });
-            using (var container = builder.Build())
+            using (var container = BuildContainer())
             {
                 Assert.IsType<SelfContainedSecurityPrincipalManager>(container.Resolve<ISecurityPrincipalManager>());
                 var creator = container.ResolveNamed<IServiceCollectorCreator>("File");
@@ -72,12 +67,7 @@ namespace Normevex.Tests.Core
         [Fact]
         public void StoppedCollectorWritesWhatItCollectedBeforeItIsDisposed()
         {
-            Directory.CreateDirectory(folder);
-            var builder = new ContainerBuilder();
-            builder.RegisterModule(new RackCollectionModule(folder, "Collector", true));
-            builder.RegisterModule(new RemoteDataServerModule("NVX-TEST"));
-            builder.RegisterModule(new CollectorFileModule(true) { UseSelfContainedSecurityPrincipalManager = true });
-            using (var container = builder.Build())
+            using (var container = BuildContainer())
             {
                 var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
                 var channel = new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, Name = "Channel 1", IsActive = true, AssetPath = "Rack1/Channel 1" };
@@ -92,6 +82,16 @@ namespace Normevex.Tests.Core
                 collector.Dispose();
                 Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Rack1", "FTC"), "*", SearchOption.AllDirectories));
             }
+        }
+
+        private IContainer BuildContainer()
+        {
+            Directory.CreateDirectory(folder);
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new RackCollectionModule(folder, "Collector", true));
+            builder.RegisterModule(new RemoteDataServerModule("NVX-TEST"));
+            builder.RegisterModule(new CollectorFileModule(true) { UseSelfContainedSecurityPrincipalManager = true });
+            return builder.Build();
         }
 
         private static void AssertConfigured(ICollector collector)
