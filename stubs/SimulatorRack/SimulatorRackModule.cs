@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using Autofac;
 using Normevex.Core;
 using Normevex.Core.Collection;
@@ -49,7 +51,8 @@ namespace SimulatorRack
         public string Address { get; set; }
 
         /// <summary>
-        /// How often the simulated values are taken as a snapshot.
+        /// How often the simulated values are taken as a snapshot, on whole multiples of it on the
+        /// clock (whole seconds, as a rack takes them).
         /// </summary>
         public int SnapshotRateMs { get; set; }
 
@@ -82,7 +85,7 @@ namespace SimulatorRack
                 .As<IRack>().SingleInstance();
 
             builder.Register(c => new SimulatorRack(rackFile, Address, c.Resolve<SimulatorProtocol>(), c.ResolveNamed<RackBuffer>("Simulator"),
-                    c.Resolve<RackService>(), c.Resolve<SetpointRackService>(), c.Resolve<IRack>(), new DisposablePoller(SnapshotRateMs, "Simulator Rack")))
+                    c.Resolve<RackService>(), c.Resolve<SetpointRackService>(), c.Resolve<IRack>(), SnapshotRateMs))
                 .As<IClientService>().SingleInstance();
         }
 
@@ -107,12 +110,13 @@ namespace SimulatorRack
             private readonly RackBuffer rackBuffer;
             private readonly RackService rackService;
             private readonly SetpointRackService setpointRackService;
-            private readonly IDisposablePoller poller;
+            private readonly long snapshotRate;
+            private readonly CancellationTokenSource stopping = new CancellationTokenSource();
             private readonly string address;
             private readonly ServiceHost host;
 
             public SimulatorRack(string rackFile, string address, SimulatorProtocol simulator, RackBuffer rackBuffer, RackService rackService,
-                SetpointRackService setpointRackService, IRack rackHost, IDisposablePoller poller)
+                SetpointRackService setpointRackService, IRack rackHost, int snapshotRateMs)
             {
                 this.rackFile = rackFile;
                 this.address = address;
@@ -121,7 +125,7 @@ namespace SimulatorRack
                 this.rackBuffer = rackBuffer;
                 this.rackService = rackService;
                 this.setpointRackService = setpointRackService;
-                this.poller = poller;
+                snapshotRate = TimeSpan.FromMilliseconds(snapshotRateMs).Ticks;
             }
 
             public bool IsRunning { get; set; }
@@ -136,8 +140,7 @@ namespace SimulatorRack
                     rackService.Start();
                     setpointRackService.Start();
                     rackBuffer.Start();
-                    poller.Loop(TakeSnapshot);
-                    poller.Start();
+                    Task.Factory.StartNew(TakeSnapshots, TaskCreationOptions.LongRunning);
 
                     var binding = new NetTcpBinding("tcpBinding");
                     host.AddServiceEndpoint(typeof(IRack), binding, address + "/Rack");
@@ -155,6 +158,33 @@ namespace SimulatorRack
             }
 
             /// <summary>
+            /// Takes a snapshot at each whole multiple of the rate on the clock; a wait that ends early
+            /// waits again, so each interval gets its snapshot.
+            /// </summary>
+            private void TakeSnapshots()
+            {
+                var next = (DateTime.UtcNow.Ticks / snapshotRate + 1) * snapshotRate;
+                while (!stopping.IsCancellationRequested)
+                {
+                    var wait = next - DateTime.UtcNow.Ticks;
+                    if (wait > 0)
+                    {
+                        stopping.Token.WaitHandle.WaitOne(TimeSpan.FromTicks(wait));
+                        continue;
+                    }
+                    try
+                    {
+                        TakeSnapshot();
+                    }
+                    catch (Exception e)
+                    {
+                        e.Log("Simulator rack snapshot failed");
+                    }
+                    next = (DateTime.UtcNow.Ticks / snapshotRate + 1) * snapshotRate;
+                }
+            }
+
+            /// <summary>
             /// The simulated values as the rack's fast trends, with its waveforms.
             /// </summary>
             private void TakeSnapshot()
@@ -167,7 +197,7 @@ namespace SimulatorRack
             public void Dispose()
             {
                 host.Abort();
-                poller.Dispose();
+                stopping.Cancel();
                 simulator.Dispose();
             }
         }
