@@ -148,7 +148,7 @@ namespace Normevex.Core.Service.Adapter
                         {
                             online.RemoteCMSDatabase.NumberOfWeeksToCache = NumberOfWeeksToCache;
                         }
-                        var parts = new object[] { online.RemoteCMSDatabase, online.RemoteCMSDatabaseReaderWriter, online.RemoteRackEvents, online.RemoteBufferEvents, online.RemoteDataTime };
+                        var parts = new object[] { online.RemoteCMSDatabase, online.RemoteCMSDatabaseReaderWriter, online.RemoteRackEvents, online.RemoteBufferEvents, online.RemoteDataTime, device["XCFileFolder"] ?? device["HDFileFolder"] };
                         foreach (var aggregator in remoteAggregators)
                         {
                             foreach (var part in parts.Where(p => p.IsNotNull()))
