@@ -13,7 +13,8 @@ namespace Normevex.Tests.Core
     /// <summary>
     /// Remote file transfer: the remote data server creator opens the data and file-transfer
     /// hosts for a rack at their configured endpoints; a remote file connector reaches the file
-    /// host there, lists the rack's database files under a folder (or the whole rack) and fetches a
+    /// host there, lists and counts the rack's database files under a folder (or the whole rack, or
+    /// every rack for no folder) and fetches a
     /// file's content, whatever the case of the names asked for, by the names the files have in the
     /// folder as the service writes it; it counts as connected only to the address it dialled, and
     /// dialling where no host listens fails.
@@ -39,12 +40,13 @@ namespace Normevex.Tests.Core
                 var connected = connector.Connect(WcfDomain.FileTransferAddress, null, null, null, true);
                 var listed = connector.FileTransferProxy.GetFileList("rack1\\ev").ToList();
                 var rackCount = connector.FileTransferProxy.GetBulkFileListCount("Rack1");
+                var everyRack = connector.FileTransferProxy.GetBulkFileListCount(string.Empty) + "/" + connector.FileTransferProxy.GetFileList(string.Empty).Count();
                 var content = new StreamReader(connector.FileTransferProxy.GetFile("rack1\\notes.txt").FileContent).ReadToEnd();
                 var same = connector.IsConnected(WcfDomain.FileTransferAddress.ToUpperInvariant());
                 var other = connector.IsConnected(WcfDomain.FileTransferAddress + "Adapter");
                 var nobody = new RemoteFileConnector();
                 var reached = nobody.Connect($"net.tcp://127.0.0.1:{WcfDomain.FreePort()}/SetpointFileDataSource", null, null, null, true);
-                AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), string.Join(",", listed), rackCount.ToString(), content, same.ToString(), other.ToString(),
+                AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), string.Join(",", listed), rackCount.ToString(), everyRack, content, same.ToString(), other.ToString(),
                     reached.ToString(), nobody.ConnectionUserError.Split('\n')[0] });
             }
             finally
@@ -68,7 +70,7 @@ namespace Normevex.Tests.Core
             {
                 var result = (string[])WcfDomain.Run(ServeRackFiles, ("database", database));
 
-                Assert.Equal(new[] { "True", "rack1/EV/00001.evt,rack1/EV/00002.evt", "3", "rack one", "True", "False", "False", "ConnectionFailed" },
+                Assert.Equal(new[] { "True", "rack1/EV/00001.evt,rack1/EV/00002.evt", "3", "3/3", "rack one", "True", "False", "False", "ConnectionFailed" },
                     result.Select(r => r.TrimEnd('\r')));
             }
             finally

@@ -78,7 +78,7 @@ namespace Normevex.Core.Service
             {
                 var rackName = categorization.RackName;
                 var firstRackSubDirectory = relativeSubDirectory.Split('\\', '/').First();
-                if (string.Compare(rackName, firstRackSubDirectory, true) == 0)
+                if (relativeSubDirectory.IsNullOrEmpty() || string.Compare(rackName, firstRackSubDirectory, true) == 0)
                 {
                     var relativeSubDirectoryNoRack = relativeSubDirectory.Substring(firstRackSubDirectory.Length).TrimStart('\\', '/');
                     var rackFiles = categorization.GetFilesInDirectory(relativeSubDirectoryNoRack);
