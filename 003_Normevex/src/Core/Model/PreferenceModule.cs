@@ -79,12 +79,11 @@ namespace Normevex.Core.Model
                                             SupportedPreferenceRecordTypes, PreferenceFile, false, null, false) { UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true}
                             ).Keyed<IStore>(Stores.Preferences).SingleInstance().As<IStore>();
 
-            // The user backup goes in the application data folder; the common one is the common
-            // data path with the name added straight on, with no separator inserted. 3000 is
-            // passed as given.
+            // The user backup goes in the application data folder, the common one in the common
+            // data folder. 3000 is passed as given.
             builder.Register(c => new RevisionMigratorCMS(c.ResolveKeyed<IStore>(Stores.Preferences),
                 Path.Combine(RepositoryService.ApplicationDataPath, "backup.met"),
-                RepositoryService.CommonApplicationDataPath + "backup.met",
+                Path.Combine(RepositoryService.CommonApplicationDataPath, "backup.met"),
                 c.Resolve<IEnumerable<Setpoint.Core.Model.MigrationRules.MigrationRule>>(), major, minor, 3000)).As<RevisionMigrator>().SingleInstance().As<IRevisionMigrator>();
         }
     }
