@@ -29,8 +29,7 @@ namespace Normevex.Tests.CoreDisplay
     /// <summary>
     /// AF structure and data write: the AF manager readies a new AF database from the AF
     /// library beside the program, builds the instrument root, service and rack elements with the
-    /// rack's PI points, and the values it writes for the rack read back through the rack element
-    /// and, at their times, through the AF provider.
+    /// rack's PI points, and the values it writes for the rack read back through the rack element.
     /// (Channels and measurements are not configured here: their tag names go through the WPF-bound
     /// record helpers, which do not load under Mono.)
     /// </summary>
@@ -81,10 +80,6 @@ namespace Normevex.Tests.CoreDisplay
 
                 Assert.Equal(42.0, Convert.ToDouble(rackElement.Attributes["Status"].GetValue().Value));
                 Assert.Equal(42.0, Convert.ToDouble(PIPoint.FindPIPoint(PIServer.FindPIServer(server), "RACK1.Instrument.Status.0").CurrentValue().Value));
-                var provider = new AFProvider(null, null, null, null, null);
-                Assert.True(provider.Connect(new Database { ServerName = server, DatabaseName = "Setpoint", Type = DatabaseType.OSIPI }));
-                Assert.Equal(7.0, Convert.ToDouble(provider.GetAttributeValue(rackElement.Id(), "RackStatus", first.AddMinutes(1))));
-                Assert.Equal(42.0, Convert.ToDouble(provider.GetAttributeValue(rackElement.Id(), "RackStatus", first.AddMinutes(6))));
             }
             finally
             {

@@ -329,7 +329,7 @@ namespace Setpoint.Core.Service.Adapter.File
 		protected string GetConnectionString()
 		{
 			string serverName = DeviceConfiguration["DeviceIPAddress"].ToString().Replace(" ", "").Trim();
-			int port = 8003;
+			int port = RemoteDataServer.DefaultPort;
 			return string.Format("net.tcp://{0}:{1}/SetpointDataSource", serverName, port);
 		}
 
