@@ -62,8 +62,9 @@ namespace Normevex.Tests.CoreDisplay
             writer.Setup(w => w.WriteInformation(It.IsAny<Stream>(), "ExportToCsv.csv")).Callback((Stream s, string n) => csv = new StreamReader(s).ReadToEnd());
             var exporter = new CsvDataExporter(provider.Object, new[] { source.Object, null }, writer.Object) { MaxHoursToExportAtOneTime = 2 };
 
+            // The client hands its exporters the plots' time service ("Plot Time").
             var done = exporter.Export(new List<Location> { root }, ExportType.ToCsv, new List<DateTime>(),
-                new List<ITimeService> { Time(TimeSources.Absolute, Start, Start.AddHours(3)) }, null, new CancellationTokenSource());
+                new List<ITimeService> { Time(TimeSources.Plot, Start, Start.AddHours(3)) }, null, new CancellationTokenSource());
 
             Assert.True(done);
             Assert.Equal(new[] { Tuple.Create(Start, Start.AddHours(2)), Tuple.Create(Start.AddHours(2), Start.AddHours(3)) }, asked);

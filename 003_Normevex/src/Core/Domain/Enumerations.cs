@@ -1152,7 +1152,7 @@ namespace Normevex.Core.Domain
 		ReferenceData2,
 		TaggedShotStartTimeItem,
 		TaggedShotEndTimeItem,
-		Plot, // the plots' time service id ("Plot Time")
+		Plot = Absolute, // the plots' time service ("Plot Time"): the absolute time that data sources and exporters read
 		Computed = SlowRoll, // the computed compensation reference, at the slow-roll order the data table's compensation uses
 	}
 	
