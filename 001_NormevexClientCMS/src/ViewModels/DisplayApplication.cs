@@ -157,6 +157,11 @@ namespace Normevex.Client.CMS.ViewModels
         {
             base.OnStartup(e);
             Connection.Active = true;
+            // The plots page, the time view model and the plot service load with the analyze view
+            // model; the plot-type toggles edit the preferences these load.
+            AnalyzeViewModel.Active = true;
+            Magnify.Active = true;
+            PlotPreferences.Active = true;
             // Set after base startup so the application ends when the main window closes, not when
             // other windows close.
             ShutdownMode = ShutdownMode.OnMainWindowClose;

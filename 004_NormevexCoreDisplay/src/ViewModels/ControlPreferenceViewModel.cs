@@ -53,7 +53,9 @@ namespace Normevex.CoreDisplay.ViewModels
             {PlotTypes.Filter, "Filtered"},
             {PlotTypes.Integrate, "Integrated"},
             {PlotTypes.Asynchronous, "Asynchronous"},
-            {PlotTypes.AirGap, "AirGap" }
+            {PlotTypes.AirGap, "AirGap" },
+            {PlotTypes.RotorProfile, "RotorProfile" },
+            {PlotTypes.StatorProfile, "StatorProfile" }
          };
 
 

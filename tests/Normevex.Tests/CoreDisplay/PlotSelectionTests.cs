@@ -1,25 +1,33 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Moq;
+using Normevex.Client.CMS.PlotFactory;
+using Normevex.Client.CMS.ViewModels;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
+using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.Plots;
 using Normevex.CoreDisplay.Services;
 using Normevex.CoreDisplay.ViewModels;
 using Setpoint.Core.Repository;
 using Xunit;
+using Record = Normevex.Core.Model.Record;
 
 namespace Normevex.Tests.CoreDisplay
 {
     /// <summary>
-    /// The plot-type toggles: the UI store starts from the shipped default preferences, the Plots
-    /// control preference view model selects a plot type there, and the plot service then plots it.
+    /// The plot-type toggles: the UI store starts from the shipped default preferences; once the
+    /// application's start has activated the analyze view model (which starts the plot service)
+    /// and the Plots control preference view model, a plot type selected there is plotted into the
+    /// plots store, which the plots page lists, when a machine is opened.
     /// </summary>
     public class PlotSelectionTests
     {
@@ -31,35 +39,56 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
-        public void APlotTypeSelectedInThePlotsViewModelIsPlotted()
+        public void APlotTypeSelectedAfterStartIsPlotted()
         {
             var common = RepositoryService.CommonApplicationDataPath;
             RepositoryService.CommonApplicationDataPath = AppDomain.CurrentDomain.BaseDirectory;
             var events = new RepositoryServiceEvents();
-            var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), events), events, Stores.Ui, string.Empty,
+            var repository = new MemoryRepositoryService(() => events);
+            var store = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, Stores.Ui, string.Empty,
                 PreferenceModule.SupportedPreferenceRecordTypes, "preferences.met");
+            // The plots store (Application, Edit) and the locations store (Intermediate).
+            var edit = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, Stores.Location, string.Empty,
+                new List<Record> { new Location(), new Plot(), new Container(), new Trace(), new Relationship(), Scale.CreateFromScaleType(ScaleType.Empty) });
+            var locations = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, Stores.Intermediate, string.Empty, new List<Record> { new Location() });
             try
             {
                 store.Start();
+                edit.Start();
+                locations.Start();
                 All.AllStores = new Dictionary<Stores, IStore> { [Stores.Ui] = store };
-                var plots = new ControlPreferenceViewModel(store, "ControlPreferencePlot", "Plot") { Active = true };
-                var service = new PlotService(null, null, store, null, null, new Mock<IResetTaskFactory>().Object);
+
+                // The plot factories stand in for the registered ones (PlotFactoryTests): a trend
+                // when trends are asked for.
+                var trend = new Plot(PlotTypes.Trend) { Id = Guid.NewGuid(), Title = "Trend" };
+                var factory = new Mock<IPlotFactory>();
+                factory.Setup(f => f.GetRelevantPlotTypes()).Returns(PlotTypes.Trend);
+                factory.Setup(f => f.CreatePlots(It.IsAny<uint>(), It.IsAny<Location>(), It.IsAny<Location>(), It.IsAny<FactoryLocations>(), It.IsAny<IList<Plot>>()))
+                    .Returns((uint types, Location root, Location context, FactoryLocations selected, IList<Plot> stored) =>
+                        ((PlotTypes)types).HasFlag(PlotTypes.Trend) ? new List<Plot> { trend } : new List<Plot>());
+
+                // As CMSModule creates them. The plots page, the job listing and the time view
+                // model, which the analyze view model also activates, and the plot service's
+                // command bindings (Start) are WPF commands, which Mono does not load.
+                var service = new PlotService(new AggregateFactory(edit, locations, new Mock<IProvider>().Object, new List<IPlotFactory> { factory.Object }), edit, store, locations,
+                    new Mock<IProviderEvents>().Object, new ResetTaskFactory());
+                var analyze = new AnalyzeViewModel(new List<ViewModel>(), service) { NameId = "AnalyzeViewModel" };
+                var plots = new ControlPreferenceViewModel(store, "ControlPreferencePlot", "Plot");
                 Assert.Equal(0, Selected(service));
 
+                // What DisplayApplication's start activates.
+                analyze.Active = true;
+                plots.Active = true;
+
                 // the view model loads its items and saves a change on its own tasks
-                for (int i = 0; i < 100 && plots["Trend"] == null; i++)
-                {
-                    Thread.Sleep(50);
-                }
-
+                Assert.True(SpinWait.SpinUntil(() => plots["Trend"] != null, TimeSpan.FromSeconds(5)));
                 plots["Trend"].IsSelected = true;
-
-                for (int i = 0; i < 100 && Selected(service) == 0; i++)
-                {
-                    Thread.Sleep(50);
-                }
-
+                Assert.True(SpinWait.SpinUntil(() => Selected(service) != 0, TimeSpan.FromSeconds(5)));
                 Assert.Equal((int)PlotTypes.Trend, Selected(service));
+
+                // A machine is opened: the trend is plotted, active, into the plots store.
+                edit.Add(new Location { Id = Guid.NewGuid(), AssetId = new Guid<IAsset>(Guid.NewGuid()), Name = "Compressor" });
+                Assert.True(SpinWait.SpinUntil(() => edit.All(new Plot()).Any(p => p.Id == trend.Id && p.Active), TimeSpan.FromSeconds(10)));
             }
             finally
             {
