@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Autofac;
@@ -158,10 +159,11 @@ namespace Normevex.Client.CMS.ViewModels
             base.OnStartup(e);
             Connection.Active = true;
             // The plots page, the time view model and the plot service load with the analyze view
-            // model; the plot-type toggles edit the preferences these load.
+            // model; the plot-type toggles and the State box edit the preferences these load.
             AnalyzeViewModel.Active = true;
             Magnify.Active = true;
             PlotPreferences.Active = true;
+            ViewModels.OfType<GeneralPreferenceViewModel>().Each(viewModel => viewModel.Active = true);
             // Set after base startup so the application ends when the main window closes, not when
             // other windows close.
             ShutdownMode = ShutdownMode.OnMainWindowClose;

@@ -35,10 +35,10 @@ namespace Normevex.Tests.Client
             var events = new RepositoryServiceEvents();
             var repository = new MemoryRepositoryService(() => events);
             edit = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, Stores.Edit, folder, new List<Record> { new Location() });
-            preferences = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, Stores.Preferences, folder, new List<Record> { new GeneralPreference() });
+            preferences = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, Stores.Ui, folder, new List<Record> { new GeneralPreference() });
             edit.Start();
             preferences.Start();
-            All.AllStores = new Dictionary<Stores, IStore> { [Stores.Preferences] = preferences };
+            All.AllStores = new Dictionary<Stores, IStore> { [Stores.Ui] = preferences };
         }
 
         public void Dispose()

@@ -1,19 +1,27 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Moq;
+using Normevex.Client.CMS.DataConverters;
 using Normevex.Client.CMS.ViewModels;
+using Normevex.Core;
+using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Core.Repository;
+using Normevex.Core.Wcf;
+using Setpoint.Core.Repository;
 using Xunit;
 
 namespace Normevex.Tests.Client
 {
     /// <summary>
     /// The machine-state filter: once a database is opened the options are the distinct state
-    /// names of every machine ("AllStateNames", ';'-separated), None first and the rest sorted.
+    /// names of every machine ("AllStateNames", ';'-separated), None first and the rest sorted; the
+    /// state chosen is the one the trace converters keep.
     /// </summary>
     public class StateFilterTests
     {
@@ -65,6 +73,48 @@ namespace Normevex.Tests.Client
 
             Assert.Equal(new[] { "" }, viewModel.AvailableStateFilters.Select(s => s.StateName));
             Assert.False(viewModel.IsFilteringPossible);
+        }
+
+        [Fact]
+        public void TheStateChosenIsTheOneTheStateFilterConverterKeeps()
+        {
+            // The UI store from the shipped preferences and the general preference view model over
+            // it, active as the application's start makes it; the State box over that view model.
+            var common = RepositoryService.CommonApplicationDataPath;
+            RepositoryService.CommonApplicationDataPath = AppDomain.CurrentDomain.BaseDirectory;
+            var events = new RepositoryServiceEvents();
+            var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), events), events, Stores.Ui, string.Empty,
+                PreferenceModule.SupportedPreferenceRecordTypes, "preferences.met");
+            try
+            {
+                store.Start();
+                All.AllStores = new Dictionary<Stores, IStore> { [Stores.Ui] = store };
+                var preferences = new GeneralPreferenceViewModel(store) { Active = true };
+                Assert.True(SpinWait.SpinUntil(() => preferences.Items.Any(), TimeSpan.FromSeconds(5)));
+                var viewModel = new StateFilterViewModel(preferences, Provider().Object, new Mock<IProviderEvents>().Object);
+
+                viewModel.SelectedStateFilterOption = new StateFilterOption { Id = Guid.NewGuid(), StateName = "Run" };
+
+                // The edit is saved on the store's own task.
+                Assert.True(SpinWait.SpinUntil(() => GeneralPreference.GetGlobalPreference().IsStateFilterActive, TimeSpan.FromSeconds(5)));
+                var relationship = new Relationship { Id = Guid.NewGuid(), ChildId = Guid.NewGuid(), TypeId = DataReference.HasManyValues };
+                var start = new DateTime(2026, 1, 1);
+                var trace = new Trace
+                {
+                    MachineName = "Compressor",
+                    Relationships = new List<Relationship> { relationship },
+                    ActiveConverterSamples = new[] { "Run", "Off", "Run" }.Select((name, i) => new DataSample(start.AddMinutes(i), i) { State = new State(i, name, 0) }).ToList()
+                };
+                new StateFilterConverter().Convert(new List<TimeSeriesData> { new TimeSeriesData(relationship, new Range<DateTime>(start, start.AddHours(1)), start) }, trace, null, null);
+
+                // The other state's sample gives way to a gap after the run before it.
+                Assert.Equal(new[] { "Run", "Run", null, "Run" }, trace.ActiveConverterSamples.Select(sample => sample?.State.Name));
+            }
+            finally
+            {
+                All.AllStores = null;
+                RepositoryService.CommonApplicationDataPath = common;
+            }
         }
     }
 }

@@ -327,15 +327,15 @@ namespace Normevex.Core.Domain.CMS
         }
 
         /// <summary>
-        /// Returns the single stored preference from the Preferences store when that store is
-        /// present and open; otherwise returns a fresh default instance, so callers never receive
-        /// null.
+        /// Returns the single stored preference from the UI store (where the general preference
+        /// view model, the page layout and the data store keep it) when that store is present and
+        /// open; otherwise returns a fresh default instance, so callers never receive null.
         /// </summary>
         public static GeneralPreference GetGlobalPreference()
         {
             GeneralPreference globalPreference = null;
             if (Client.Helpers.All.AllStores != null &&
-                Client.Helpers.All.AllStores.TryGetValue(Stores.Preferences, out IStore store) &&
+                Client.Helpers.All.AllStores.TryGetValue(Stores.Ui, out IStore store) &&
                 store.IsOpen)
             {
                 // Lets the debugger evaluate this query from a watch window even though the store
