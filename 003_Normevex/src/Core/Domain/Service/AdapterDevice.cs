@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
@@ -31,8 +32,25 @@ namespace Normevex.Core.Domain.Service
         public string DeviceType
         {
             get { return deviceType; }
-            set { Set(ref deviceType, value, nameof(DeviceType)); }
+            set
+            {
+                Set(ref deviceType, value, nameof(DeviceType));
+                // The collectors read the kind, which a device given only its older name (as the
+                // migration of older racks gives it) takes from that name.
+                if (deviceTypeEnum == Service.DeviceType.Unknown && value != null && Kinds.TryGetValue(value, out var kind))
+                {
+                    DeviceTypeEnum = kind;
+                }
+            }
         }
+
+        private static readonly Dictionary<string, DeviceType> Kinds = new Dictionary<string, DeviceType>
+        {
+            { "SETPOINT", Service.DeviceType.Vc8000 },
+            { "IMPORT", Service.DeviceType.Import },
+            { "EXPORT", Service.DeviceType.Export },
+            { "PISYSTEM", Service.DeviceType.PiSystem }
+        };
 
         [DataMember]
         [SubSonicIgnore]
