@@ -101,6 +101,10 @@ namespace Normevex.Tests.Core
                 // WCF finds a configured contract by its bare name; where Type.GetType misses it,
                 // Mono scans every loaded assembly and stops at one with WPF types. Core names it.
                 AppDomain.CurrentDomain.TypeResolve += (sender, args) => typeof(Normevex.Core.Model.Record).Assembly.GetType(args.Name) != null ? typeof(Normevex.Core.Model.Record).Assembly : null;
+                // The serializer's record types are gathered once, from the assemblies loaded when
+                // it first sends a record: here, before a body loads the client or display parts,
+                // whose WPF attributes the serializer cannot read.
+                Normevex.Core.Model.Record.GetKnownTypes();
                 try
                 {
                     Type.GetType(type).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, null);

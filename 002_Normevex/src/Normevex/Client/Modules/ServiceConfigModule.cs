@@ -30,21 +30,6 @@ namespace Normevex.Client.Modules
     /// </summary>
     public class ServiceConfigModule : ApplicationModule
     {
-        /// <summary>
-        /// The record types of the collection settings that the setup screen edits.
-        /// </summary>
-        public static List<Record> SupportedCollectionRecords = new List<Record>
-        {
-            new AdapterDevice(),
-            new AssetAttribute(),
-            new AdapterDeviceRecordView(),
-            new RackCollectionConfiguration(),
-            new RackCollectionConfigurationView(),
-            new RackJobConfiguration(),
-            new AdapterDatabase(),
-            new PIConfiguration()
-        };
-
         private readonly string serviceName;
 
         /// <summary>
@@ -164,8 +149,8 @@ namespace Normevex.Client.Modules
         }
 
         /// <summary>
-        /// The setup screen: WCF clients of the running service and the setup module with its
-        /// windows.
+        /// The setup screen: WCF clients of the running service, its collection metadata and the
+        /// setup module with its windows.
         /// </summary>
         private List<Module> LoadSetupModules(ContainerBuilder builder)
         {
@@ -185,24 +170,28 @@ namespace Normevex.Client.Modules
 
             RegisterTemplateStore(builder, databasePath);
 
-            builder.Register(c => new Store(
-                    c.ResolveNamed<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper"),
-                    c.ResolveNamed<IRepositoryServiceEvents>("RepositoryEvents"),
-                    Stores.Present,
-                    databasePath,
-                    SupportedCollectionRecords)
-                { UseWorkQueueTransactions = true })
-                .Keyed<IStore>(Stores.Present).As<IStore>().SingleInstance();
+            // The setup edits the service's collection metadata (the store the collection module
+            // registers for a client), which its view models know as the present store.
+            builder.Register(c => c.ResolveKeyed<IStore>(Stores.CollectionMetadata)).Keyed<IStore>(Stores.Present);
 
             return new List<Module>
             {
-                new CollectionClientSetupModule(serviceName)
-                {
-                    ApplicationType = ApplicationType,
-                    IsAdministrator = IsAdministrator,
-                    IncludeAF = IncludeAF,
-                    IncludeBackfill = IncludeBackfill
-                }
+                new RackCollectionModule(databasePath, serviceName),
+                LoadSetupScreen()
+            };
+        }
+
+        /// <summary>
+        /// The setup module with its windows.
+        /// </summary>
+        protected virtual Module LoadSetupScreen()
+        {
+            return new CollectionClientSetupModule(serviceName)
+            {
+                ApplicationType = ApplicationType,
+                IsAdministrator = IsAdministrator,
+                IncludeAF = IncludeAF,
+                IncludeBackfill = IncludeBackfill
             };
         }
 

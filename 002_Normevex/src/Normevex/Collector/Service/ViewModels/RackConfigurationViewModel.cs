@@ -112,8 +112,7 @@ namespace Normevex.Collector.Service.ViewModels
 		}
 
 		/// <summary>
-		/// The rack is edited as a copy, so Cancel leaves it as it was; on OK the rack and its job
-		/// are stored and the list is read again.
+		/// The rack is edited as a copy, so Cancel leaves it as it was; on OK it is saved.
 		/// </summary>
 		private void EditSettings(RackCollectionConfigurationView rack, bool isNew)
 		{
@@ -126,18 +125,26 @@ namespace Normevex.Collector.Service.ViewModels
 
 			if (UI.ShowDialog<IRackEditor>(edited, false).OKed)
 			{
-				var records = new List<Record> { edited.RackConfiguration, edited.RackJobConfiguration };
-				if (isNew)
-				{
-					Store.AddMany(records);
-				}
-				else
-				{
-					Store.UpdateMany(records);
-				}
-
-				Restart();
+				Save(edited, isNew);
 			}
+		}
+
+		/// <summary>
+		/// Stores the rack and its job (added when new, updated otherwise) and reads the list again.
+		/// </summary>
+		public void Save(RackCollectionConfigurationView rack, bool isNew)
+		{
+			var records = new List<Record> { rack.RackConfiguration, rack.RackJobConfiguration };
+			if (isNew)
+			{
+				Store.AddMany(records);
+			}
+			else
+			{
+				Store.UpdateMany(records);
+			}
+
+			Restart();
 		}
 
 		private static RackCollectionConfigurationView NewRack()
