@@ -40,6 +40,7 @@ namespace Normevex.Collector.Service.ViewModels
 			AddRack = new DelegateCommand<object>(_ => EditSettings(NewRack(), true));
 			EditRack = new DelegateCommand<RackCollectionConfigurationView>(r => r != null, r => EditSettings(r, false));
 			ValidateRack = new DelegateCommand<RackCollectionConfigurationView>(r => r != null, ExecuteValidateRack);
+			SyncServerTime = new DelegateCommand<object>(_ => ExecuteSyncServerTime());
 		}
 
 		#endregion
@@ -69,6 +70,12 @@ namespace Normevex.Collector.Service.ViewModels
 		/// Validates the racks on the service and shows the given rack's component statuses.
 		/// </summary>
 		public ICommand ValidateRack { get; }
+
+		/// <summary>
+		/// Asks the service, through the component status channel, to sync its racks to the
+		/// server's time.
+		/// </summary>
+		public ICommand SyncServerTime { get; }
 
 		#endregion
 
@@ -187,6 +194,18 @@ namespace Normevex.Collector.Service.ViewModels
 			}
 
 			UI.ShowDialog<IValidationWindow>(rack, false);
+		}
+
+		private void ExecuteSyncServerTime()
+		{
+			try
+			{
+				statusFactory.Get().SyncServerTime();
+			}
+			catch (Exception e)
+			{
+				e.Log("RackConfigurationViewModel: server time sync failed");
+			}
 		}
 
 		private void OnComponentStatusChanged(IList<RackComponentStatus> statusList)
