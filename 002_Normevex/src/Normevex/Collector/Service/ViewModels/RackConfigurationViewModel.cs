@@ -40,6 +40,7 @@ namespace Normevex.Collector.Service.ViewModels
 			AddRack = new DelegateCommand<object>(_ => EditSettings(NewRack(), true));
 			EditRack = new DelegateCommand<RackCollectionConfigurationView>(r => r != null, r => EditSettings(r, false));
 			ValidateRack = new DelegateCommand<RackCollectionConfigurationView>(r => r != null, ExecuteValidateRack);
+			SyncServerTime = new DelegateCommand<object>(_ => ExecuteSyncServerTime());
 		}
 
 		#endregion
@@ -69,6 +70,12 @@ namespace Normevex.Collector.Service.ViewModels
 		/// Validates the racks on the service and shows the given rack's component statuses.
 		/// </summary>
 		public ICommand ValidateRack { get; }
+
+		/// <summary>
+		/// Asks the service, through the component status channel, to sync its racks to the
+		/// server's time.
+		/// </summary>
+		public ICommand SyncServerTime { get; }
 
 		#endregion
 
@@ -112,8 +119,7 @@ namespace Normevex.Collector.Service.ViewModels
 		}
 
 		/// <summary>
-		/// The rack is edited as a copy, so Cancel leaves it as it was; on OK the rack and its job
-		/// are stored and the list is read again.
+		/// The rack is edited as a copy, so Cancel leaves it as it was; on OK it is saved.
 		/// </summary>
 		private void EditSettings(RackCollectionConfigurationView rack, bool isNew)
 		{
@@ -126,18 +132,26 @@ namespace Normevex.Collector.Service.ViewModels
 
 			if (UI.ShowDialog<IRackEditor>(edited, false).OKed)
 			{
-				var records = new List<Record> { edited.RackConfiguration, edited.RackJobConfiguration };
-				if (isNew)
-				{
-					Store.AddMany(records);
-				}
-				else
-				{
-					Store.UpdateMany(records);
-				}
-
-				Restart();
+				Save(edited, isNew);
 			}
+		}
+
+		/// <summary>
+		/// Stores the rack and its job (added when new, updated otherwise) and reads the list again.
+		/// </summary>
+		public void Save(RackCollectionConfigurationView rack, bool isNew)
+		{
+			var records = new List<Record> { rack.RackConfiguration, rack.RackJobConfiguration };
+			if (isNew)
+			{
+				Store.AddMany(records);
+			}
+			else
+			{
+				Store.UpdateMany(records);
+			}
+
+			Restart();
 		}
 
 		private static RackCollectionConfigurationView NewRack()
@@ -180,6 +194,18 @@ namespace Normevex.Collector.Service.ViewModels
 			}
 
 			UI.ShowDialog<IValidationWindow>(rack, false);
+		}
+
+		private void ExecuteSyncServerTime()
+		{
+			try
+			{
+				statusFactory.Get().SyncServerTime();
+			}
+			catch (Exception e)
+			{
+				e.Log("RackConfigurationViewModel: server time sync failed");
+			}
 		}
 
 		private void OnComponentStatusChanged(IList<RackComponentStatus> statusList)
