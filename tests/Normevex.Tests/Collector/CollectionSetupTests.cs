@@ -70,14 +70,6 @@ namespace Normevex.Tests.Collector
             }
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-        }
-
         private static RackCollectionConfigurationView Rack(string name)
         {
             var id = Guid.NewGuid();
@@ -132,7 +124,7 @@ namespace Normevex.Tests.Collector
                         var kept = Rack("Kept");
                         serviceStore.AddMany(new List<Record> { kept.RackConfiguration, kept.RackJobConfiguration });
                         var racks = new RackConfigurationViewModel(setupStore, null, null, new ServiceComponentStatusEvents(), new ServiceValidationEvents(), null, new Poller(60000, "Rack Status Poller"), null) { Active = true };
-                        WaitFor(() => racks.Items.Any(r => r.Id == kept.Id));
+                        SpinWait.SpinUntil(() => racks.Items.Any(r => r.Id == kept.Id), TimeSpan.FromSeconds(10));
                         results.Add(string.Join(",", racks.Items.OfType<RackCollectionConfigurationView>().Select(r => r.RackConfiguration.RackName)));
 
                         // A rack saved in the list reaches the service's collection metadata; the
@@ -140,10 +132,10 @@ namespace Normevex.Tests.Collector
                         var added = Rack("Added");
                         racks.Save(added, true);
                         Func<IEnumerable<string>> serviceRacks = () => serviceStore.All(new RackCollectionConfiguration()).Select(r => r.RackName).OrderBy(n => n);
-                        WaitFor(() => serviceRacks().Contains("Added") && racks.Items.Count(r => r.Id == added.Id || r.Id == kept.Id) == 2);
+                        SpinWait.SpinUntil(() => serviceRacks().Contains("Added") && racks.Items.Count(r => r.Id == added.Id || r.Id == kept.Id) == 2, TimeSpan.FromSeconds(10));
                         results.Add(string.Join(",", serviceRacks()));
                         racks.DeleteItem.Execute(racks.Items.Single(r => r.Id == kept.Id));
-                        WaitFor(() => !serviceRacks().Contains("Kept"));
+                        SpinWait.SpinUntil(() => !serviceRacks().Contains("Kept"), TimeSpan.FromSeconds(10));
                         results.Add(string.Join(",", serviceRacks()));
 
                         // The service's merge (on stop and start) turns the setup's rack into a
@@ -151,7 +143,7 @@ namespace Normevex.Tests.Collector
                         migrator.MergeBackupAndStore();
                         Func<IEnumerable<string>> devices = () => serviceStore.All(new AdapterDeviceRecordView())
                             .Select(d => d["DeviceName"] + "@" + d["DeviceIPAddress"] + ":" + d["DevicePort"] + " " + d.Device.DeviceTypeEnum + " collecting " + d["CollectionEnabled"]).OrderBy(n => n);
-                        WaitFor(() => devices().Count() == 2 && !serviceRacks().Any());
+                        SpinWait.SpinUntil(() => devices().Count() == 2 && !serviceRacks().Any(), TimeSpan.FromSeconds(10));
                         results.Add(string.Join(",", devices()));
                         results.Add(string.Join(",", serviceRacks()));
                         racks.Active = false;
