@@ -52,7 +52,9 @@ namespace Normevex.Client.CMS.Services
         #region IClientService Members
 
         /// <summary>
-        /// Passes on the AF bookmark events when AF is loaded.
+        /// Passes on the AF bookmark events when AF is loaded; otherwise announces the bookmark
+        /// locations added to the configuration store, where Add Bookmark (BookmarkViewModel)
+        /// writes its records itself.
         /// </summary>
         public void Start()
         {
@@ -60,6 +62,17 @@ namespace Normevex.Client.CMS.Services
             {
                 afBookmarkEvents.UpdatedEvent += Updated;
                 afBookmarkEvents.LocationSelectionChangedEvent += locations => LocationSelectionChangedEvent?.Invoke(locations);
+            }
+            else
+            {
+                configurationStore.Added += records =>
+                {
+                    var added = records.OfType<Location>().Where(loc => loc.IsBookmarkLocation).ToList();
+                    if (added.Any())
+                    {
+                        Updated(added);
+                    }
+                };
             }
         }
 

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Autofac;
 using Normevex.Client.CMS.Services;
+using Normevex.Client.CMS.ViewModels;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
@@ -19,8 +21,9 @@ namespace Normevex.Tests.Client
     /// <summary>
     /// Bookmarks without AF, through the BookmarkManager as CMSModule creates it over the
     /// configuration and application stores: saved bookmark locations are listed (all, by asset,
-    /// public or private), renamed, published and deleted. Creating one from the plots on screen
-    /// (Bookmark.Create) copies Trace records, which hold WPF brushes and do not load under Mono.
+    /// public or private), renamed, published and deleted, and listed by name for Select Bookmark.
+    /// Creating one from the plots on screen (Bookmark.Create) copies Trace records, which hold WPF
+    /// brushes and do not load under Mono.
     /// </summary>
     public class BookmarkTests : IDisposable
     {
@@ -75,6 +78,37 @@ namespace Normevex.Tests.Client
 
             Assert.True(manager.DeleteBookmark(published));
             Assert.Equal("Pump 2", Assert.Single(manager.GetBookmarks()).UserName);
+        }
+
+        /// <summary>
+        /// Select Bookmark's list (the active BookmarkManagerViewModel, as DisplayApplication
+        /// starts it over the started manager) holds the saved bookmarks, and one that Add Bookmark
+        /// writes while it is shown: BookmarkViewModel.CreateBookmark adds the records to the
+        /// configuration store itself.
+        /// </summary>
+        [Fact]
+        public void SelectBookmarkListsSavedAndAddedBookmarksByName()
+        {
+            var configuration = container.ResolveKeyed<IStore>(Stores.Configuration);
+            var manager = new BookmarkManager(null, null, configuration, container.ResolveKeyed<IStore>(Stores.Application), null, null, null);
+            manager.Start();
+            manager.CreateBookmark(new List<Record> { Named("Pump 2") });
+            var bookmarks = new BookmarkManagerViewModel(manager, manager);
+
+            bookmarks.Active = true;
+            Assert.True(SpinWait.SpinUntil(() => bookmarks.SortedBookmarkList.Any(), TimeSpan.FromSeconds(10)));
+            configuration.BeginTransaction(s => s.AddMany(new List<Record> { Named("Before overhaul") }));
+            Assert.True(SpinWait.SpinUntil(() => bookmarks.SortedBookmarkList.Count() == 2, TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { "Before overhaul", "Pump 2" }, bookmarks.SortedBookmarkList.Select(b => b.UserName));
+        }
+
+        /// <summary>
+        /// A bookmark location as Bookmark.Create makes it.
+        /// </summary>
+        private static Location Named(string name)
+        {
+            var id = Guid.NewGuid();
+            return new Location { Id = id, BookmarkId = id, UserName = name, NewBookmarkName = name, IsBookmarkLocation = true };
         }
     }
 }
