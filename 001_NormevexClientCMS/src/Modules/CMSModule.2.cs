@@ -449,6 +449,7 @@ namespace Normevex.Client.CMS.Modules
 
             builder.Register(c => new BookmarkManagerViewModel(c.Resolve<IBookmarkManager>(), c.Resolve<IBookmarkManagerEvents>()))
                 .As<ViewModel>()
+                .As<BookmarkManagerViewModel>()
                 .SingleInstance();
 
             // Bookmarks made from the plots on screen go to the configuration store, where the
@@ -601,7 +602,8 @@ namespace Normevex.Client.CMS.Modules
                 StartHere = c.Resolve<StartHereViewModel>(),
                 PlotPreferences = c.ResolveNamed<ControlPreferenceViewModel>("Plots"),
                 StateFilter = c.Resolve<StateFilterViewModel>(),
-                Jobs = c.Resolve<JobListingViewModel>()
+                Jobs = c.Resolve<JobListingViewModel>(),
+                BookmarkManagerViewModel = c.Resolve<BookmarkManagerViewModel>()
             })
                 .As<DisplayApplication>()
                 .As<Application>()

@@ -33,6 +33,7 @@ namespace Normevex.Client.CMS.ViewModels
         public MenuViewModel Menu { get; init; }
         public TreeHierarchyViewModel TreeViewModel { get; }
         public BookmarkManager Bookmarks { get; init; }
+        public BookmarkManagerViewModel BookmarkManagerViewModel { get; init; }
         public ViewModel EventFrames { get; init; }
         public ViewModel Magnify { get; init; }
         public ViewModel Jobs { get; init; }
@@ -164,6 +165,8 @@ namespace Normevex.Client.CMS.ViewModels
             Magnify.Active = true;
             PlotPreferences.Active = true;
             ViewModels.OfType<GeneralPreferenceViewModel>().Each(viewModel => viewModel.Active = true);
+            // The bookmarks that Select Bookmark lists load with their view model.
+            BookmarkManagerViewModel.Active = true;
             // Set after base startup so the application ends when the main window closes, not when
             // other windows close.
             ShutdownMode = ShutdownMode.OnMainWindowClose;
