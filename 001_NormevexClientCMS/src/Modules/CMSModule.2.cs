@@ -601,6 +601,7 @@ namespace Normevex.Client.CMS.Modules
                 StartHere = c.Resolve<StartHereViewModel>(),
                 PlotPreferences = c.ResolveNamed<ControlPreferenceViewModel>("Plots"),
                 StateFilter = c.Resolve<StateFilterViewModel>(),
+                GeneralPreferences = c.Resolve<IGeneralPreferenceViewModel>(),
                 Jobs = c.Resolve<JobListingViewModel>()
             })
                 .As<DisplayApplication>()

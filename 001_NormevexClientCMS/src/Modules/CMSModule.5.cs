@@ -59,8 +59,10 @@ namespace Normevex.Client.CMS.Modules
             c.ResolveKeyed<IStore>(Stores.Edit),
             c.Resolve<IPaginator>()),
           c.Resolve<AnalysisPlotsContextViewModel>(),
+          // The auto scale view models follow the general preference in the UI store, where the
+          // window's Auto Scale toggle sets it (GeneralPreference.GetGlobalPreference reads it there).
           new AutoScaleViewModel(
-            c.ResolveKeyed<IStore>(Stores.Preference)),
+            c.ResolveKeyed<IStore>(Stores.Configuration)),
         },
       }).Named<Plugin>("PlotPlugins").As<IClientService>().SingleInstance();
 
@@ -79,7 +81,7 @@ namespace Normevex.Client.CMS.Modules
         {
           new ZoomViewModel(),
           new AutoScaleViewModel(
-            c.ResolveKeyed<IStore>(Stores.Preference)),
+            c.ResolveKeyed<IStore>(Stores.Configuration)),
         },
       }).Named<Plugin>("FullScreenPlotPlugins").As<IClientService>().SingleInstance();
 
@@ -98,7 +100,7 @@ namespace Normevex.Client.CMS.Modules
         {
           new ZoomViewModel(),
           new AutoScaleViewModel(
-            c.ResolveKeyed<IStore>(Stores.Preference)),
+            c.ResolveKeyed<IStore>(Stores.Configuration)),
           new ZoomTimelineContextViewModel(
             c.ResolveKeyed<IStore>(Stores.Edit),
             c.ResolveKeyed<IStore>(Stores.Preference)),

@@ -40,6 +40,7 @@ namespace Normevex.Client.CMS.ViewModels
         public StartHereViewModel StartHere { get; init; }
         public ControlPreferenceViewModel PlotPreferences { get; init; }
         public StateFilterViewModel StateFilter { get; init; }
+        public IGeneralPreferenceViewModel GeneralPreferences { get; init; }
         public AnalyzeViewModel AnalyzeViewModel { get; }
         public ICommand ShowHelpCommand { get; }
         public ICommand ShowRecordsEditorCommand { get; }
