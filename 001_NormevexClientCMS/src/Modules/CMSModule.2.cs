@@ -602,6 +602,7 @@ namespace Normevex.Client.CMS.Modules
                 StartHere = c.Resolve<StartHereViewModel>(),
                 PlotPreferences = c.ResolveNamed<ControlPreferenceViewModel>("Plots"),
                 StateFilter = c.Resolve<StateFilterViewModel>(),
+                GeneralPreferences = c.Resolve<IGeneralPreferenceViewModel>(),
                 Jobs = c.Resolve<JobListingViewModel>(),
                 BookmarkManagerViewModel = c.Resolve<BookmarkManagerViewModel>()
             })
