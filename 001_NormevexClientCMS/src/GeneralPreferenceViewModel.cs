@@ -16,5 +16,14 @@ namespace
         /// receive null.
         /// </summary>
         public GeneralPreference GlobalPreference => Items?.OfType<GeneralPreference>().FirstOrDefault() ?? new GeneralPreference();
+
+        /// <summary>
+        /// The loaded record replaces the fallback, so bindings made before the load read it again.
+        /// </summary>
+        protected override void OnItemsLoaded()
+        {
+            base.OnItemsLoaded();
+            Notify(nameof(GlobalPreference));
+        }
     }
 }

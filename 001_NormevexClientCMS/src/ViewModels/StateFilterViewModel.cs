@@ -65,6 +65,12 @@ namespace Normevex.Client.CMS.ViewModels
             LoadData();
         }
 
+        /// <summary>
+        /// The general preference view model the State box writes; the State Based toggle binds to
+        /// its global preference.
+        /// </summary>
+        public IGeneralPreferenceViewModel GeneralPreferences => generalPreferenceViewModel;
+
         public bool IsFilteringPossible => Items.Any();
 
         /// <summary>

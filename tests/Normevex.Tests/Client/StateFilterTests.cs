@@ -21,7 +21,8 @@ namespace Normevex.Tests.Client
     /// <summary>
     /// The machine-state filter: once a database is opened the options are the distinct state
     /// names of every machine ("AllStateNames", ';'-separated), None first and the rest sorted; the
-    /// state chosen is the one the trace converters keep.
+    /// state chosen is the one the trace converters keep, and the State Based toggle's edit is the
+    /// one the state colouring reads.
     /// </summary>
     public class StateFilterTests
     {
@@ -79,7 +80,8 @@ namespace Normevex.Tests.Client
         public void TheStateChosenIsTheOneTheStateFilterConverterKeeps()
         {
             // The UI store from the shipped preferences and the general preference view model over
-            // it, active as the application's start makes it; the State box over that view model.
+            // it; the State box over that view model. The window binds the State Based toggle before
+            // the application's start activates the view model, and reads it again when notified.
             var common = RepositoryService.CommonApplicationDataPath;
             RepositoryService.CommonApplicationDataPath = AppDomain.CurrentDomain.BaseDirectory;
             var events = new RepositoryServiceEvents();
@@ -89,14 +91,18 @@ namespace Normevex.Tests.Client
             {
                 store.Start();
                 All.AllStores = new Dictionary<Stores, IStore> { [Stores.Ui] = store };
-                var preferences = new GeneralPreferenceViewModel(store) { Active = true };
-                Assert.True(SpinWait.SpinUntil(() => preferences.Items.Any(), TimeSpan.FromSeconds(5)));
+                var preferences = new GeneralPreferenceViewModel(store);
                 var viewModel = new StateFilterViewModel(preferences, Provider().Object, new Mock<IProviderEvents>().Object);
+                var stateBased = viewModel.GeneralPreferences.GlobalPreference;
+                preferences.PropertyChanged += (_, e) => stateBased = e.PropertyName == "GlobalPreference" ? viewModel.GeneralPreferences.GlobalPreference : stateBased;
+                preferences.Active = true;
+                Assert.True(SpinWait.SpinUntil(() => preferences.Items.Contains(stateBased), TimeSpan.FromSeconds(5)));
 
                 viewModel.SelectedStateFilterOption = new StateFilterOption { Id = Guid.NewGuid(), StateName = "Run" };
+                stateBased.IsStateBased = true;
 
-                // The edit is saved on the store's own task.
-                Assert.True(SpinWait.SpinUntil(() => GeneralPreference.GetGlobalPreference().IsStateFilterActive, TimeSpan.FromSeconds(5)));
+                // The edits are saved on the store's own task.
+                Assert.True(SpinWait.SpinUntil(() => GeneralPreference.GetGlobalPreference().IsStateFilterActive && GeneralPreference.GetGlobalPreference().IsStateBased, TimeSpan.FromSeconds(5)));
                 var relationship = new Relationship { Id = Guid.NewGuid(), ChildId = Guid.NewGuid(), TypeId = DataReference.HasManyValues };
                 var start = new DateTime(2026, 1, 1);
                 var trace = new Trace
