@@ -9,6 +9,7 @@ using Normevex.Client.CMS.PlotFactory.Traces;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
@@ -159,8 +160,6 @@ namespace Normevex.Tests.CoreDisplay
                 stores[Stores.Preferences].Add(new ScaleType { Id = id });
             }
 
-            stores[Stores.ControlPreference].Add(new ControlPreference { Id = Guid.NewGuid(), Name = "Bandpass", IsSelected = true });
-            stores[Stores.ControlPreference].Add(new ControlPreference { Id = Guid.NewGuid(), Name = "Speed", IsSelected = true });
             var machine = Element("Compressor", NormevexAFElementType.Machine, null);
             var bearing = Element("Bearing 1", NormevexAFElementType.Bearing, machine);
             var x = Element("1X", NormevexAFElementType.Train, bearing, ("Orientation", 45f), ("Direction", OrientationDirection.Left));
@@ -215,6 +214,12 @@ namespace Normevex.Tests.CoreDisplay
         public void TheRegisteredFactoriesBuildAMachinesTrendSpectraOrbitAndTimebase()
         {
             var (machine, bearing, x, y, point, overall, speed, waveform) = Machine();
+            // The measurement filters the trend reads are those the client ships (preferences.met,
+            // read as its stores read it).
+            using (var shipped = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "preferences.met")))
+            {
+                stores[Stores.ControlPreference].AddMany(new MetFile(MetFileType.Any).Validate(shipped, false).ToObjects().OfType<ControlPreference>());
+            }
 
             var plots = CreatePlots(Factories(), PlotTypes.Trend | PlotTypes.Spectrum | PlotTypes.OrbitTimebase, machine);
 
