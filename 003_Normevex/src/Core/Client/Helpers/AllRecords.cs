@@ -41,10 +41,11 @@ namespace Normevex.Core.Client.Helpers
                 {
                     allRecordTypes = new List<Record>();
                     // Every subclass of Record is instantiated, so each needs a public
-                    // parameterless constructor.
+                    // parameterless constructor; an open generic one (Selectable<T>) names no type
+                    // to create and is skipped.
                     foreach (Type t in Assembly.GetAssembly(typeof(Record)).GetTypes())
                     {
-                        if (t.IsSubclassOf(typeof(Record)))
+                        if (t.IsSubclassOf(typeof(Record)) && !t.ContainsGenericParameters)
                             allRecordTypes.Add((Record)Activator.CreateInstance(t));
                     }
                 }
