@@ -211,7 +211,7 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
-        public void TheRegisteredFactoriesBuildAMachinesTrendSpectraOrbitAndTimebase()
+        public void TheRegisteredFactoriesBuildAMachinesTrendSpectraOrbitTimebaseBodeAndPolar()
         {
             var (machine, bearing, x, y, point, overall, speed, waveform) = Machine();
             // The measurement filters the trend reads are those the client ships (preferences.met,
@@ -251,6 +251,14 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Equal((waveform.AssetId, point.AssetId), (time.AssetId, time.ContainerPlotComponents.Single().ChildId));
             Assert.Equal((DataConverterReference.TimeType, DataReference.HasTimebaseWaveform), time.Traces.Select(t => (t.ConverterTypeId, t.Relationships[0].TypeId)).Single());
             Assert.Equal(6, plots.Count);
+
+            // The point's 1X amplitude and phase (with a speed): a Bode plot and a 1X polar plot,
+            // through the Bode/Polar filters the client ships.
+            Element("1X", NormevexAFElementType.Measurement, point, ("Measurement Type", "nXAmplitude"), ("N", 1f), ("Speed Reference ID", speed.AssetId.RawGuid));
+            Element("1X Phase", NormevexAFElementType.Measurement, point, ("Measurement Type", "nXPhase"), ("N", 1f));
+            var vectors = CreatePlots(Factories(), PlotTypes.Bode | PlotTypes.Polar, machine);
+            Assert.Equal(new[] { (PlotTypes.Bode, "1X", DataConverterReference.BodeType), (PlotTypes.Polar, "1X", DataConverterReference.PolarType) },
+                vectors.Select(p => (p.Type, p.Traces.Single().TraceTitle, p.Traces.Single().ConverterTypeId)));
         }
 
         [Fact]
