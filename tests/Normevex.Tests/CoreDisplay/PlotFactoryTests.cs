@@ -148,17 +148,23 @@ namespace Normevex.Tests.CoreDisplay
             };
         }
 
+        /// <summary>The records the client ships (preferences.met), read as its stores read it.</summary>
+        private static IList<Record> Shipped()
+        {
+            using (var shipped = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "preferences.met")))
+            {
+                return new MetFile(MetFileType.Any).Validate(shipped, false).ToObjects();
+            }
+        }
+
         /// <summary>
         /// A machine with a bearing (an X/Y probe pair, a synchronous waveform each) and a point
-        /// with an overall and a speed measurement and a synchronous waveform; the orders and the
-        /// orbit displacement scale the plots resolve are among the preferences.
+        /// with an overall and a speed measurement and a synchronous waveform; the scale types the
+        /// plots resolve (the orders, the orbit displacement) are those the client ships.
         /// </summary>
         private (Location, Location, Location, Location, Location, Location, Location, Location) Machine()
         {
-            foreach (var id in new[] { ScaleType.SpectrumOrdersId, ScaleType.WaterfallOrdersId, ScaleType.CascadeOrdersId, ScaleType.OrbitDisplacementId })
-            {
-                stores[Stores.Preferences].Add(new ScaleType { Id = id });
-            }
+            stores[Stores.Preferences].AddMany(Shipped().OfType<ScaleType>());
 
             var machine = Element("Compressor", NormevexAFElementType.Machine, null);
             var bearing = Element("Bearing 1", NormevexAFElementType.Bearing, machine);
@@ -214,12 +220,8 @@ namespace Normevex.Tests.CoreDisplay
         public void TheRegisteredFactoriesBuildAMachinesTrendSpectraOrbitTimebaseBodeAndPolar()
         {
             var (machine, bearing, x, y, point, overall, speed, waveform) = Machine();
-            // The measurement filters the trend reads are those the client ships (preferences.met,
-            // read as its stores read it).
-            using (var shipped = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "preferences.met")))
-            {
-                stores[Stores.ControlPreference].AddMany(new MetFile(MetFileType.Any).Validate(shipped, false).ToObjects().OfType<ControlPreference>());
-            }
+            // The measurement filters the trend reads are those the client ships.
+            stores[Stores.ControlPreference].AddMany(Shipped().OfType<ControlPreference>());
 
             var plots = CreatePlots(Factories(), PlotTypes.Trend | PlotTypes.Spectrum | PlotTypes.OrbitTimebase, machine);
 
