@@ -123,8 +123,8 @@ namespace Normevex.Client.CMS.Modules
 			// The stores are named (Store type, the key of All.AllStores) as the code that reads
 			// All.AllStores names them: the reference data store ReferenceData, the templates store
 			// Templates (ApplicationModule starts it first as the metadata store).
-			// The other pieces of this module name these stores by other keys (Trend and Edit for the
-			// plots; Configuration and Settings for the UI store;
+			// The other pieces of this module name these stores by other keys (Edit for the plots;
+			// Configuration and Settings for the UI store;
 			// Transient and Measurement for the reference data; Intermediate, Demo and File for the
 			// locations), so each store is keyed under each of its names.
             builder.Register(c =>
@@ -132,7 +132,7 @@ namespace Normevex.Client.CMS.Modules
 					applicationDataPath,
 					SupportedPlotRecords)
 				{ UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true }).
-				Keyed<IStore>(Stores.Location).Keyed<IStore>(Stores.Trend).Keyed<IStore>(Stores.Edit).SingleInstance().As<IStore>();
+				Keyed<IStore>(Stores.Location).Keyed<IStore>(Stores.Edit).SingleInstance().As<IStore>();
 
             // The UI store holds the preference record types too and starts from the client's
             // default preferences file (PreferenceModule's), as the preferences store does.

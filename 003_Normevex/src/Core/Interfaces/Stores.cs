@@ -12,7 +12,6 @@ namespace Normevex.Core.Interfaces
         Templates,
         Preferences,
         Edit,
-        Trend,
         Online,
         Demo,
         Normevex,
@@ -63,7 +62,7 @@ namespace Normevex.Core.Interfaces
         // values of the ones they name).
         // The preferences store (PreferenceModule): these names read spectrum, control, recip
         // preferences and scale types, or are passed as the preferences store (prefStore,
-        // preferencesStore).
+        // preferencesStore, the plot factories' preferenceStore).
         Preference = Preferences,
         ControlPreference = Preferences,
         ControlPreferences = Preferences,
@@ -78,6 +77,7 @@ namespace Normevex.Core.Interfaces
         CONNECTOR = Preferences,
         Connectors = Preferences,
         RackKnowledge = Preferences,
+        Trend = Preferences,
         // The templates store: these names read template records (units, measurement and channel
         // types, the string table's records) or are passed as the template store.
         Units = Templates,
