@@ -12,6 +12,7 @@ namespace Normevex.Core.Interfaces
         Templates,
         Preferences,
         Edit,
+        Trend,
         Online,
         Demo,
         Normevex,
@@ -62,7 +63,7 @@ namespace Normevex.Core.Interfaces
         // values of the ones they name).
         // The preferences store (PreferenceModule): these names read spectrum, control, recip
         // preferences and scale types, or are passed as the preferences store (prefStore,
-        // preferencesStore, the plot factories' preferenceStore).
+        // preferencesStore).
         Preference = Preferences,
         ControlPreference = Preferences,
         ControlPreferences = Preferences,
@@ -77,7 +78,6 @@ namespace Normevex.Core.Interfaces
         CONNECTOR = Preferences,
         Connectors = Preferences,
         RackKnowledge = Preferences,
-        Trend = Preferences,
         // The templates store: these names read template records (units, measurement and channel
         // types, the string table's records) or are passed as the template store.
         Units = Templates,
