@@ -123,9 +123,18 @@ namespace Normevex.Tests.Collector
                         // list.
                         var kept = Rack("Kept");
                         serviceStore.AddMany(new List<Record> { kept.RackConfiguration, kept.RackJobConfiguration });
-                        var racks = new RackConfigurationViewModel(setupStore, null, null, new ServiceComponentStatusEvents(), new ServiceValidationEvents(), null, new Poller(60000, "Rack Status Poller"), null) { Active = true };
+                        var statusEvents = new ServiceComponentStatusEvents();
+                        var racks = new RackConfigurationViewModel(setupStore, null, null, statusEvents, new ServiceValidationEvents(), null, new Poller(60000, "Rack Status Poller"), null) { Active = true };
                         SpinWait.SpinUntil(() => racks.Items.Any(r => r.Id == kept.Id), TimeSpan.FromSeconds(10));
                         results.Add(string.Join(",", racks.Items.OfType<RackCollectionConfigurationView>().Select(r => r.RackConfiguration.RackName)));
+
+                        // A status refresh leaves the rack as renamed in the store; an edit made
+                        // through the list (after it, on the same queue) is saved.
+                        serviceStore.UpdateMany(new List<Record> { new RackCollectionConfiguration { Id = kept.Id, RackName = "Renamed", IPAddress = "127.0.0.1", Port = 8010, DeviceType = "SETPOINT" } });
+                        statusEvents.ComponentStatusChanged(new List<RackComponentStatus> { new RackComponentStatus { Id = Guid.NewGuid(), AdapterRackRecordId = kept.Id, State = RackConfigurationState.Configured, Type = "RACK" } });
+                        ((RackCollectionConfigurationView)racks.Items.Single(r => r.Id == kept.Id)).RackJobConfiguration.IsAdaptiveCompression = true;
+                        SpinWait.SpinUntil(() => serviceStore.All(new RackJobConfiguration()).Any(j => j.IsAdaptiveCompression), TimeSpan.FromSeconds(10));
+                        results.Add(string.Join(",", serviceStore.All(new RackCollectionConfiguration()).Select(r => r.RackName)) + " " + serviceStore.All(new RackJobConfiguration()).Single().IsAdaptiveCompression);
 
                         // A rack saved in the list reaches the service's collection metadata; the
                         // rack deleted from the list leaves it.
@@ -135,7 +144,7 @@ namespace Normevex.Tests.Collector
                         SpinWait.SpinUntil(() => serviceRacks().Contains("Added") && racks.Items.Count(r => r.Id == added.Id || r.Id == kept.Id) == 2, TimeSpan.FromSeconds(10));
                         results.Add(string.Join(",", serviceRacks()));
                         racks.DeleteItem.Execute(racks.Items.Single(r => r.Id == kept.Id));
-                        SpinWait.SpinUntil(() => !serviceRacks().Contains("Kept"), TimeSpan.FromSeconds(10));
+                        SpinWait.SpinUntil(() => !serviceRacks().Contains("Renamed"), TimeSpan.FromSeconds(10));
                         results.Add(string.Join(",", serviceRacks()));
 
                         // The service's merge (on stop and start) turns the setup's rack into a
@@ -169,7 +178,8 @@ namespace Normevex.Tests.Collector
                 Assert.Equal(new[]
                 {
                     "Kept",
-                    "Added,Kept",
+                    "Renamed True",
+                    "Added,Renamed",
                     "Added",
                     "Added@127.0.0.1:8010 Vc8000 collecting True,Simulator@127.0.0.1:8010 Vc8000 collecting True",
                     string.Empty

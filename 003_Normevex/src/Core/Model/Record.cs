@@ -199,7 +199,7 @@ namespace Normevex.Core.Model
             }
 
             field = value;
-            Notify(propertyName);
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
             if (UseActiveRecord && Store != null)
             {
                 Store.Notify(this, value, propertyName);
@@ -216,9 +216,13 @@ namespace Normevex.Core.Model
             return Set(ref field, value, ((MemberExpression)property.Body).Member.Name);
         }
 
+        /// <summary>
+        /// Raises PropertyChanged with NotifyPropertyChangedEventArgs (as ViewModel.Notify does),
+        /// so view models tell it from an edit and do not write the record back.
+        /// </summary>
         public void Notify(string propertyName)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new NotifyPropertyChangedEventArgs(propertyName));
         }
 
         /// <summary>
@@ -227,7 +231,7 @@ namespace Normevex.Core.Model
         public void Change([CallerMemberName] string propertyName = null)
         {
             Resolved.TryRemove(propertyName, out _);
-            Notify(propertyName);
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         /// <summary>
