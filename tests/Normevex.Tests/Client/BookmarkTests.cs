@@ -6,12 +6,14 @@ using System.Threading;
 using Autofac;
 using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.ViewModels;
+using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
+using Setpoint.Core.Domain.CMS;
 using Setpoint.Core.Repository;
 using Xunit;
 using Record = Normevex.Core.Model.Record;
@@ -23,7 +25,7 @@ namespace Normevex.Tests.Client
     /// configuration and application stores: saved bookmark locations are listed (all, by asset,
     /// public or private), renamed, published and deleted, and listed by name for Select Bookmark.
     /// Creating one from the plots on screen (Bookmark.Create) copies Trace records, which hold WPF
-    /// brushes and do not load under Mono.
+    /// brushes and do not load under Mono, so the one made here has no plot.
     /// </summary>
     public class BookmarkTests : IDisposable
     {
@@ -36,7 +38,7 @@ namespace Normevex.Tests.Client
             var builder = new ContainerBuilder();
             builder.Register(c => new RepositoryServiceEvents()).As<IRepositoryServiceEvents>().SingleInstance();
             builder.Register(c => new MemoryRepositoryService(() => c.Resolve<IRepositoryServiceEvents>())).As<IRepositoryService>().SingleInstance();
-            foreach (var store in new[] { Stores.Configuration, Stores.Application })
+            foreach (var store in new[] { Stores.Configuration, Stores.Application, Stores.AssetClassificationAttribute })
             {
                 builder.Register(c => new Store(new SimpleFactory<IRepositoryService>(c.Resolve<IRepositoryService>(), (IClientEvents)c.Resolve<IRepositoryServiceEvents>()),
                         c.Resolve<IRepositoryServiceEvents>(), store, folder, new List<Record> { new Location() }))
@@ -49,6 +51,7 @@ namespace Normevex.Tests.Client
 
         public void Dispose()
         {
+            All.AllStores = null;
             container.Dispose();
             Directory.Delete(folder, true);
         }
@@ -83,8 +86,10 @@ namespace Normevex.Tests.Client
         /// <summary>
         /// Select Bookmark's list (the active BookmarkManagerViewModel, as DisplayApplication
         /// starts it over the started manager) holds the saved bookmarks, and one that Add Bookmark
-        /// writes while it is shown: BookmarkViewModel.CreateBookmark adds the records to the
-        /// configuration store itself.
+        /// writes while it is shown: BookmarkViewModel.CreateBookmark adds the records that
+        /// Bookmark.Create makes of the edited location to the configuration store itself, with the
+        /// locations selected in the navigator's store (the client's locations store, with the
+        /// stores put into All.AllStores as the application module puts them).
         /// </summary>
         [Fact]
         public void SelectBookmarkListsSavedAndAddedBookmarksByName()
@@ -97,9 +102,15 @@ namespace Normevex.Tests.Client
 
             bookmarks.Active = true;
             Assert.True(SpinWait.SpinUntil(() => bookmarks.SortedBookmarkList.Any(), TimeSpan.FromSeconds(10)));
-            configuration.BeginTransaction(s => s.AddMany(new List<Record> { Named("Before overhaul") }));
+            All.AllStores = container.Resolve<IEnumerable<IStore>>().ToDictionary(s => s.StoreType);
+            container.ResolveKeyed<IStore>(Stores.AssetClassificationAttribute).Add(new Location { Id = Guid.NewGuid(), Name = "Motor DE", IsSelected = true });
+            var edit = container.ResolveKeyed<IStore>(Stores.Application);
+            edit.Add(new Location { Id = Guid.NewGuid(), Name = "Compressor" });
+            var records = new Bookmark(edit.All(new Location()).Single()).Create("Before overhaul", string.Empty);
+            configuration.BeginTransaction(s => s.AddMany(records));
             Assert.True(SpinWait.SpinUntil(() => bookmarks.SortedBookmarkList.Count() == 2, TimeSpan.FromSeconds(10)));
             Assert.Equal(new[] { "Before overhaul", "Pump 2" }, bookmarks.SortedBookmarkList.Select(b => b.UserName));
+            Assert.Equal("Motor DE", records.OfType<Location>().Single(l => !l.IsBookmarkLocation).Name);
         }
 
         /// <summary>

@@ -43,7 +43,6 @@ namespace Normevex.Core.Interfaces
         ProcessData,
         Primary,
         Logical,
-        Locations,
         Csv,
         Bookmarks,
         Audit,
@@ -96,7 +95,9 @@ namespace Normevex.Core.Interfaces
         Setpoint = Audit,
         Knowledge = Audit,
         MeasDevices = Audit,
-        // The CMS client's locations store (its plot locations): passed as the locations store.
+        // The CMS client's locations store (its plot locations): passed as the locations store;
+        // a new bookmark reads the locations selected in the navigator under Locations.
+        Locations = AssetClassificationAttribute,
         AUDIT = AssetClassificationAttribute,
         Assets = AssetClassificationAttribute,
         SettingsManager = AssetClassificationAttribute,

@@ -38,7 +38,7 @@ namespace Setpoint.Core.Domain.CMS
                 records.Append(edit_context.Store.RetrieveBranch(pin));
             }
             // Converting search results such that they are not automatically pinned
-            var searchInfos = Normevex.Core.Client.Helpers.All.AllStores[Stores.Location].All(new Location())
+            var searchInfos = Normevex.Core.Client.Helpers.All.AllStores[Stores.Locations].All(new Location())
                                                                                         .Where(loc => loc.IsSelected)
                                                                                         .ToList();
             foreach (var info in searchInfos)
