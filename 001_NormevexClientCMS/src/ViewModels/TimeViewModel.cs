@@ -351,7 +351,7 @@ namespace Normevex.Client.CMS.ViewModels {
             IDataStore dataStore,
             string nameId = null) :base(
                 plugin, 
-                new List<PlotTypes>() { PlotTypes.Time}, //plot requirements
+                new List<PlotTypes>() { PlotTypes.TimeInfoText}, //plot requirements
                 store, 
                 null, 
                 provider,
@@ -655,7 +655,7 @@ namespace Normevex.Client.CMS.ViewModels {
             IEnumerable<Trace> culprits;
 
             try {
-                culprits = Page.Plots.FirstOrDefault(p => p.Type == PlotTypes.Time)?.Traces;
+                culprits = Page.Plots.FirstOrDefault(p => p.Type == PlotTypes.TimeInfoText)?.Traces;
                 if (culprits != null && culprits.Any()) {
                     UiClient.Update(()=> {
 

@@ -278,8 +278,10 @@ namespace Normevex.Tests.CoreDisplay
                 PlotTypes.AirGap, PlotTypes.RotorProfile, PlotTypes.StatorProfile,
                 PlotTypes.Orbit | PlotTypes.Time | PlotTypes.OrbitTimeBase | PlotTypes.Compensated | PlotTypes.Filtered | PlotTypes.Full,
                 PlotTypes.DataTable | PlotTypes.ReferenceDataTable | PlotTypes.Filtered, PlotTypes.AlarmEvents | PlotTypes.SystemEvents, PlotTypes.References,
-                PlotTypes.RecipRodPosition, PlotTypes.RecipCrankAngle, PlotTypes.RecipCrankAngle,
+                PlotTypes.RecipRodPosition, PlotTypes.RecipCrankAngle, PlotTypes.RecipDisplacedVolume,
             }.Select(t => (int)t), factories.Select(f => (int)f.GetRelevantPlotTypes()));
+            // Displaced Volume reaches the integrity recip factory, not the crank-angle one.
+            Assert.Equal(new[] { factories[19] }, factories.Where(f => f.GetRelevantPlotTypes().HasFlag(PlotTypes.DisplacedVolume)));
 
             // Not asked for its kinds, a factory returns only the flagged (cloned) plots of its kinds.
             var flagged = new Plot(PlotTypes.Waterfall) { Id = Guid.NewGuid(), Flag = PlotFlags.Pinned };
