@@ -222,7 +222,7 @@ namespace Normevex.Core.Service
         {
             // The asset list is recomputed from the current point selection on each call, so a
             // command always acts on the live selection rather than a cached one.
-            assetList = BaseEventService.FindAssetsForSelectedPoints(Client.Helpers.All.AllStores[Normevex.Core.Interfaces.Stores.Location], provider);
+            assetList = BaseEventService.FindAssetsForSelectedPoints(Client.Helpers.All.AllStores[Normevex.Core.Interfaces.Stores.Locations], provider);
         }
         /// <summary>
         /// método que provê algumas diretivas básicas sobre o contexto de uso do próprio
