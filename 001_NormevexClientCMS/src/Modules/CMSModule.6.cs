@@ -135,13 +135,14 @@ namespace Normevex.Client.CMS.Modules
 				Keyed<IStore>(Stores.Location).Keyed<IStore>(Stores.Edit).SingleInstance().As<IStore>();
 
             // The UI store holds the preference record types too and starts from the client's
-            // default preferences file (PreferenceModule's), as the preferences store does.
+            // default preferences file (PreferenceModule's), as the preferences store does. The
+            // window's control preferences edit it, and the plot factories read theirs here (Trend).
             builder.Register(c =>
                 new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("Memory"), c.Resolve<IRepositoryServiceEvents>(), Stores.Ui,
                     applicationDataPath,
                     GetDistinctRecordTypes(Metadata.SupportedTemplateRecordTypes, SupportedPlotRecords, PreferenceModule.SupportedPreferenceRecordTypes, CrashModule.SupportedCrashFileTypes, new List<Record> { new TestRecordObject(), new ModuleInformation(), new AdapterDevice(), new AssetAttribute() }), "preferences.met")
                 { UseWorkQueueTransactions = true, GetDiagnosticInfo = true }).
-                Keyed<IStore>(Stores.Ui).Keyed<IStore>(Stores.LayoutUi).Keyed<IStore>(Stores.Configuration).Keyed<IStore>(Stores.Settings).SingleInstance().As<IStore>();
+                Keyed<IStore>(Stores.Ui).Keyed<IStore>(Stores.LayoutUi).Keyed<IStore>(Stores.Configuration).Keyed<IStore>(Stores.Settings).Keyed<IStore>(Stores.Trend).SingleInstance().As<IStore>();
 
             // The audit store resolves the "Memory" repository directly through a SimpleFactory
             // instead of through the WCF channel wrapper that the location, UI and configuration

@@ -783,7 +783,7 @@ namespace Normevex.Client.CMS.PlotFactory
 
         private static bool IsPreferred(string measFilterName)
         {
-            var cp = All.AllStores[Stores.ControlPreference].All(new ControlPreference()).FirstOrDefault(mf => mf.Name.Equals(measFilterName, StringComparison.InvariantCultureIgnoreCase));
+            var cp = All.AllStores[Stores.Session].All(new ControlPreference()).FirstOrDefault(mf => mf.Name.Equals(measFilterName, StringComparison.InvariantCultureIgnoreCase));
 
             // Normally the stored ControlPreference selection decides. When
             // IgnorePreferenceSetting is set, the name must appear in TrendFilters instead. Both

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Moq;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.Client.CMS.PlotFactory;
@@ -38,6 +39,7 @@ namespace Normevex.Tests.CoreDisplay
         private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-factory-" + Guid.NewGuid().ToString("N"));
         private readonly Dictionary<Stores, Store> stores = new Dictionary<Stores, Store>();
         private readonly Mock<IProvider> provider = new Mock<IProvider>();
+        private readonly Mock<IActiveReferenceData> activeReferences = new Mock<IActiveReferenceData>();
         private readonly Dictionary<(Guid, string), object> attributes = new Dictionary<(Guid, string), object>();
         private readonly List<Location> elements = new List<Location>();
 
@@ -64,13 +66,16 @@ namespace Normevex.Tests.CoreDisplay
                 return store;
             }
 
-            // One preference store under the keys the factories and records read, as the module
-            // keys one store several ways; the locations of the current view and the factories'.
+            // One preference store under the keys the records read, as the module keys one store
+            // several ways; the UI store, whose control preferences the window edits and the
+            // factories read (Trend); the locations of the current view and the factories'.
             var preferences = NewStore(Stores.Preferences, new MeasurementType(), new ControlPreference(), new ScaleType(), new SpectrumPreference(), new GeneralPreference(), new Unit(), new ReferenceData());
-            foreach (var key in new[] { Stores.Preferences, Stores.Preference, Stores.Trend, Stores.MeasurementType, Stores.ControlPreference, Stores.ReferenceData })
+            foreach (var key in new[] { Stores.Preferences, Stores.Preference, Stores.MeasurementType, Stores.ControlPreference, Stores.ReferenceData })
             {
                 stores[key] = preferences;
             }
+
+            stores[Stores.Ui] = stores[Stores.Trend] = NewStore(Stores.Ui, new ControlPreference(), new ScaleType());
 
             Metadata.Store = preferences;
             foreach (var key in new[] { Stores.Application, Stores.Demo })
@@ -122,7 +127,7 @@ namespace Normevex.Tests.CoreDisplay
         /// <summary>The plot factories as CMSModule.LoadFactories registers them (events on).</summary>
         private List<IPlotFactory> Factories()
         {
-            var (p, trend, demo, references) = (provider.Object, stores[Stores.Trend], stores[Stores.Demo], new Mock<IActiveReferenceData>().Object);
+            var (p, trend, demo, references) = (provider.Object, stores[Stores.Trend], stores[Stores.Demo], activeReferences.Object);
             return new List<IPlotFactory>
             {
                 new TrendFactory(trend, p, demo),
@@ -221,7 +226,7 @@ namespace Normevex.Tests.CoreDisplay
         {
             var (machine, bearing, x, y, point, overall, speed, waveform) = Machine();
             // The measurement filters the trend reads are those the client ships.
-            stores[Stores.ControlPreference].AddMany(Shipped().OfType<ControlPreference>());
+            stores[Stores.Ui].AddMany(Shipped().OfType<ControlPreference>());
 
             var plots = CreatePlots(Factories(), PlotTypes.Trend | PlotTypes.Spectrum | PlotTypes.OrbitTimebase, machine);
 
@@ -261,6 +266,28 @@ namespace Normevex.Tests.CoreDisplay
             var vectors = CreatePlots(Factories(), PlotTypes.Bode | PlotTypes.Polar, machine);
             Assert.Equal(new[] { (PlotTypes.Bode, "1X", DataConverterReference.BodeType), (PlotTypes.Polar, "1X", DataConverterReference.PolarType) },
                 vectors.Select(p => (p.Type, p.Traces.Single().TraceTitle, p.Traces.Single().ConverterTypeId)));
+        }
+
+        [Fact]
+        public void OverlaidSelectedInTheStoreTheWindowEditsTurnsTheSpectrumOverlayOn()
+        {
+            // With the overlay on, a spectrum asks for the reference data to overlay; none is
+            // answered, as building the overlay trace reflects over the trace's WPF brush, which
+            // Mono does not load.
+            var (machine, _, _, _, _, _, _, _) = Machine();
+            void Spectra() => Assert.Equal(3, CreatePlots(new[] { Factories()[7] }, PlotTypes.Spectrum, machine).Count);
+            Spectra();
+            activeReferences.Verify(r => r.Get(TimeSources.ReferenceData), Times.Never());
+
+            // The Overlaid toggle: its shipped record in the Plots control preferences, as
+            // CMSModule creates them over the UI store, selected as the toggle's binding does.
+            stores[Stores.Ui].AddMany(Shipped().OfType<ControlPreference>());
+            var plots = new ControlPreferenceViewModel(stores[Stores.Ui], ControlPreferenceViewModel.Plots, "Plot") { Active = true };
+            Assert.True(SpinWait.SpinUntil(() => plots["Overlaid"] != null, TimeSpan.FromSeconds(5)));
+            plots["Overlaid"].IsSelected = true;
+            Assert.True(SpinWait.SpinUntil(() => stores[Stores.Ui].All(new ControlPreference()).Any(c => c.Name == "Overlaid" && c.IsSelected), TimeSpan.FromSeconds(5)));
+            Spectra();
+            activeReferences.Verify(r => r.Get(TimeSources.ReferenceData), Times.Exactly(3));
         }
 
         [Fact]
@@ -335,8 +362,8 @@ namespace Normevex.Tests.CoreDisplay
 
             // Shown when the control preference of its filter is selected, or, with the
             // preferences ignored (quick view), when the filter is among the trend filters.
-            stores[Stores.ControlPreference].Add(new ControlPreference { Id = Guid.NewGuid(), Name = "speed", IsSelected = true });
-            stores[Stores.ControlPreference].Add(new ControlPreference { Id = Guid.NewGuid(), Name = "Gap", IsSelected = false });
+            stores[Stores.Ui].Add(new ControlPreference { Id = Guid.NewGuid(), Name = "speed", IsSelected = true });
+            stores[Stores.Ui].Add(new ControlPreference { Id = Guid.NewGuid(), Name = "Gap", IsSelected = false });
             Assert.True(TrendFactory.PreferredMeasurement(Measurement(speed), provider.Object));
             Assert.False(TrendFactory.PreferredMeasurement(Measurement(gap), provider.Object));
             Assert.False(TrendFactory.PreferredMeasurement(Measurement(overall), provider.Object));

@@ -48,7 +48,7 @@ namespace Normevex.Client.CMS.PlotFactory.Traces
             bool show = true;
             // The toggle is read once for each waveform. If no preference with this name exists,
             // the curve stays visible. Only an explicit unselected preference hides it.
-            ControlPreference preference = Core.Client.Helpers.All.AllStores[Stores.SetpointGlobalStore].All(new ControlPreference()).FirstOrDefault(pref => pref.Name.Equals("ShowAdiabaticCurvesToggle", StringComparison.InvariantCultureIgnoreCase));
+            ControlPreference preference = Core.Client.Helpers.All.AllStores[Stores.Session].All(new ControlPreference()).FirstOrDefault(pref => pref.Name.Equals("ShowAdiabaticCurvesToggle", StringComparison.InvariantCultureIgnoreCase));
             if (preference != null) show = preference.IsSelected;
             if (!show) return null;
 

@@ -184,14 +184,15 @@ namespace Normevex.Core.Domain
         }
 
         /// <summary>
-        /// This returns the first preference whose name matches without regard to case. When the
-        /// preferences store is missing or closed, or nothing matches, it returns a new unsaved
+        /// This returns the first preference whose name matches without regard to case, from the
+        /// UI store (Session), which the window's control preferences edit. When that store is
+        /// missing or closed, or nothing matches, it returns a new unsaved
         /// record with default values and never null. SingleOrDefault throws if two stored
         /// preferences differ only in case.
         /// </summary>
         public static ControlPreference GetPreferenceOrDefault(string preferenceName)
         {
-            if (All.AllStores != null && All.AllStores.TryGetValue(Normevex.Core.Interfaces.Stores.Preferences, out var store) && store.IsOpen)
+            if (All.AllStores != null && All.AllStores.TryGetValue(Normevex.Core.Interfaces.Stores.Session, out var store) && store.IsOpen)
             {
                 // This tells the debugger that the query may wait on another thread, so evaluating
                 // it in a watch window does not stall.

@@ -70,16 +70,14 @@ namespace Normevex.Core.Model
 
         protected override void Load(ContainerBuilder builder)
         {
-            // One preferences store, keyed Stores.Preferences (and Stores.Trend, the name the
-            // client's plot factory registrations pass as each factory's preference store), saved
-            // to PreferenceFile under the application data path, with work-queue transactions and
-            // config migration turned on.
+            // One preferences store, keyed Stores.Preferences, saved to PreferenceFile under the
+            // application data path, with work-queue transactions and config migration turned on.
             builder.Register(c => new Store(c.ResolveNamed<ChannelWrapper<IRepositoryService>>("RepositoryChannelWrapper"),
                                             c.Resolve<IRepositoryServiceEvents>(),
                                             Stores.Preferences,
                                             RepositoryService.ApplicationDataPath,
                                             SupportedPreferenceRecordTypes, PreferenceFile, false, null, false) { UseWorkQueueTransactions = true, MigrateConfig = true, GetDiagnosticInfo = true}
-                            ).Keyed<IStore>(Stores.Preferences).Keyed<IStore>(Stores.Trend).SingleInstance().As<IStore>();
+                            ).Keyed<IStore>(Stores.Preferences).SingleInstance().As<IStore>();
 
             // The user backup goes in the application data folder, the common one in the common
             // data folder. 3000 is passed as given.
