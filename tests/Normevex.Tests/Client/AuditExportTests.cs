@@ -133,7 +133,7 @@ namespace Normevex.Tests.Client
             reader.Initialize(Export(new List<Location>(), Time(TimeSources.Absolute, Start, Start.AddDays(1))), string.Empty);
             Assert.Equal(new[] { "ExportMetadata" }, reader.GetInformationItems());
 
-            reader.Initialize(Export(new List<Location> { new Location { AssetId = Guid<IAsset>.NewGuid() } }, new TimeAndModeService(TimeSources.Data, null, null, null, null, null, "Plot Time")), string.Empty);
+            reader.Initialize(Export(new List<Location> { new Location { AssetId = Guid<IAsset>.NewGuid() } }, new TimeAndModeService(TimeSources.ReferenceData, null, null, null, null, null, "Reference Data Time")), string.Empty);
             Assert.Equal(new[] { "Audit.maud", "ExportMetadata" }, reader.GetInformationItems().OrderBy(i => i));
         }
     }

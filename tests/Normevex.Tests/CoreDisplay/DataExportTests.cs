@@ -14,6 +14,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service;
 using Normevex.CoreDisplay.DataExporters;
+using Normevex.CoreDisplay.DataSources;
 using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
 using Xunit;
@@ -76,6 +77,17 @@ namespace Normevex.Tests.CoreDisplay
             }, csv.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
             Assert.Equal(2, exporter.GetSampleCount(CrashFileTypes.FastTrend, new List<Location> { root }, new List<DateTime>(), ExportType.ToCsv,
                 new List<ITimeService> { Time(TimeSources.Absolute, Start, Start.AddHours(3)) }));
+
+            // An opened file's values, read through the retrieval the client's CSV export builds
+            // (AFBufferedDataRetrieval over the file's static and waveform sources).
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nvx-csv-" + Guid.NewGuid().ToString("N"))).FullName;
+            provider.Setup(p => p.IsActive()).Returns(true);
+            var file = FileDataSourceTests.OpenFile(folder, brg.RawGuid);
+            var opened = new AFBufferedDataRetrieval(FileDataSourceTests.NewSource(file), new FileWaveformDataSource(provider.Object, new[] { file }, null), null, provider.Object);
+            new CsvDataExporter(provider.Object, new[] { opened }, writer.Object).Export(new List<Location> { root }, ExportType.ToCsv, new List<DateTime>(),
+                new List<ITimeService> { Time(TimeSources.Plot, FileDataSourceTests.Start.AddMinutes(-1), FileDataSourceTests.Start.AddMinutes(1)) }, null, new CancellationTokenSource());
+            Directory.Delete(folder, true);
+            Assert.Equal(new[] { "1", "2", "3" }, csv.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(l => l.Split(',')[2].Trim()));
         }
 
         [Fact]

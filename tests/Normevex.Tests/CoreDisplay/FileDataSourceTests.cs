@@ -63,11 +63,17 @@ namespace Normevex.Tests.CoreDisplay
             return TimeAndModeService.CreateTemporary(null, Start.AddMinutes(-1).ToLocalTime(), Start.AddMinutes(1).ToLocalTime());
         }
 
-        /// <summary>The file static data source over the folder reader of the written trend.</summary>
-        private FileStaticDataSource NewSource()
+        /// <summary>The folder reader, opened on the id's written trend.</summary>
+        internal static IBufferedDataRetrieval OpenFile(string folder, Guid id)
         {
             var reader = new CMSHistoricalDatabaseReader(FileNameTime, FileNameTime, new ArchiveReaderCreator(), "Protobuf Folder Reader");
-            reader.Initialize(WriteTrend(folder, pump), "rack1");
+            reader.Initialize(WriteTrend(folder, id), "rack1");
+            return reader;
+        }
+
+        /// <summary>The file static data source over the opened reader.</summary>
+        internal static FileStaticDataSource NewSource(IBufferedDataRetrieval reader)
+        {
             var provider = new Mock<IProvider>();
             provider.Setup(p => p.IsActive()).Returns(true);
             return new FileStaticDataSource(provider.Object, new List<IBufferedDataRetrieval> { reader }, null, null, null, null, "File Static Data Source")
@@ -80,7 +86,7 @@ namespace Normevex.Tests.CoreDisplay
         [Fact]
         public void TrendValuesWrittenToTheFolderReadBackThroughTheFileStaticDataSource()
         {
-            var source = NewSource();
+            var source = NewSource(OpenFile(folder, pump));
             var window = Window();
 
             var series = Assert.Single(source.GetData(new List<CacheId> { TrendId(pump, window) }, new List<ITimeService> { window }, DataRetrievalAlgorithm.Recorded, 100, new CancellationTokenSource()).SelectMany(d => d));
@@ -93,7 +99,7 @@ namespace Normevex.Tests.CoreDisplay
         [Fact]
         public void TheValueAtTheCursorAndTheCountInTheWindowComeFromTheFolderTrend()
         {
-            var source = NewSource();
+            var source = NewSource(OpenFile(folder, pump));
             var cursor = new TimeAndModeService(TimeSources.User, null, null, null, null, null, "cursor");
             cursor.SetTimeAndMode(Start.AddSeconds(20).ToLocalTime(), new Range<DateTime>(Start.AddMinutes(-1).ToLocalTime(), Start.AddMinutes(1).ToLocalTime()), TimeSeriesMode.Historical);
             var single = new CacheId(pump, Guid.Empty, string.Empty, string.Empty, DataReference.HasValue, (int)TimeSources.User);

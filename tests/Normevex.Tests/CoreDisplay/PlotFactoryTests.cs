@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,7 @@ using Moq;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.Client.CMS.PlotFactory;
 using Normevex.Client.CMS.PlotFactory.Traces;
+using Normevex.Core;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
@@ -14,10 +16,14 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Model.Meta;
 using Normevex.Core.Repository;
+using Normevex.Core.Service;
+using Normevex.Core.Threading;
 using Normevex.Core.Wcf;
 using Normevex.CoreDisplay.Factory;
 using Normevex.CoreDisplay.Factory.Traces;
+using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Plots;
+using Normevex.CoreDisplay.Services;
 using Normevex.CoreDisplay.ViewModels;
 using Setpoint.Core.Repository;
 using Setpoint.Core.Service.Adapter;
@@ -261,6 +267,33 @@ namespace Normevex.Tests.CoreDisplay
             var vectors = CreatePlots(Factories(), PlotTypes.Bode | PlotTypes.Polar, machine);
             Assert.Equal(new[] { (PlotTypes.Bode, "1X", DataConverterReference.BodeType), (PlotTypes.Polar, "1X", DataConverterReference.PolarType) },
                 vectors.Select(p => (p.Type, p.Traces.Single().TraceTitle, p.Traces.Single().ConverterTypeId)));
+        }
+
+        [Fact]
+        public void TheRegisteredTrendGetsTheValuesOfAnOpenedFileInThePlotTime()
+        {
+            var (machine, _, _, _, _, overall, _, _) = Machine();
+            stores[Stores.ControlPreference].AddMany(Shipped().OfType<ControlPreference>());
+            var trend = CreatePlots(Factories(), PlotTypes.Trend, machine).Single();
+
+            // The data store as the client builds it, with its "Plot Time" (LoadTimeServices) over
+            // the file's minute and the file's data source; the trend subscribed as the page does.
+            var plotTime = new TimeAndModeService(TimeSources.Plot, null, null, null, null, null, "Plot Time");
+            plotTime.SetTimeAndMode(FileDataSourceTests.Start, Range<DateTime>.Create(FileDataSourceTests.Start.AddMinutes(-1), FileDataSourceTests.Start.AddMinutes(1)), TimeSeriesMode.Historical);
+            (TheDataStore.Request, TheDataStore.Callback) = (new SchedulerService(), new SchedulerService());
+            var store = new TheDataStore(provider.Object, null, null, null, null, new IDataSource[] { FileDataSourceTests.NewSource(FileDataSourceTests.OpenFile(folder, overall.AssetId.RawGuid)) }, null,
+                new ITimeService[] { plotTime }, null, null, null, null, new List<Record>(), "Plot Data");
+            var received = new BlockingCollection<IList<TimeSeriesData>>();
+            store.Subscribe(trend.Id, received.Add, Subscription.GetSubscriberPreferences(trend.PlotComponents, provider.Object), 100, 100, TimeSeriesType.Element);
+
+            TimeSeriesData values = null;
+            while (values == null && received.TryTake(out var data, 10000))
+            {
+                values = data.FirstOrDefault(d => d.Id == overall.AssetId.RawGuid && d.Points.Any());
+            }
+
+            Assert.Equal(new[] { 1.0, 2.0, 3.0 }, values?.Points.Select(p => p.DataValue));
+            store.Unsubscribe(trend.Id);
         }
 
         [Fact]

@@ -1108,27 +1108,27 @@ namespace Normevex.Core.Domain
         IsInstantaneousOverlay = 32, // instantaneousWave is gottn
 		None = 0, // no particular time source (no flags set)
 		Oem = 64, // the maker's (OEM) reference
-		SampleInterval = 128, // the sample interval of a trend or event query
-		Absolute = 256, // time service id
+		SampleInterval = User, // the user's time, whose mode and range the static data sources query order-0 elements in
+		Absolute = User, // the user's time that exporters and waveform sources read beside the reference times
 		BestFitMaintenance = 512, // time service id
-		CurrentTime = 1024, // time service id
-		Data = 2048, // time service id
-		DataCollection = 4096, // time service id
+		CurrentTime = User, // the user's time that live remote waveform updates follow
+		Data = User, // the user's time that the configuration and audit exporters read
+		DataCollection = User, // the user's time, trimmed for live updates of order-0 elements
 		Default = 8192, // time service id
 		Dynamic = 16384, // time service id
-		EPGServerUtcTime = 32768, // time service id
+		EPGServerUtcTime = User, // the user's time that the CSV data source reads for order-0 elements
 		Global = 65536, // time service id
-		ManualSource = 131072, // time service id
-		Overall = 262144, // time service id
-		Playback = 524288, // time service id
-		Process = 1048576, // time service id
-		ProductionTime = 2097152, // time service id
-		RequestedTime = 4194304, // time service id
-		Server = 8388608, // time service id
-		Static = 16777216, // time service id
-		System = 33554432, // time service id
-		TimeStamp = 67108864, // time service id
-		hiFrequ = 134217728, // time service id
+		ManualSource = User, // the user's time, as the AF waveform source's TimeStamp
+		Overall = User, // "Overall Time", built as the plots' time
+		Playback = User, // the user's time that the waveform exporter reads
+		Process = User, // the user's time that the remote audit export reads
+		ProductionTime = User, // the user's time that the CSV, event and reference data exporters read
+		RequestedTime = User, // the user's time that the audit exporters read
+		Server = User, // the user's time that the file audit service reads
+		Static = User, // the user's time that live AF and remote static updates follow
+		System = User, // the time that buffered retrieval queries order-0 elements in
+		TimeStamp = User, // an event's time, standing in for the user's time of order-0 elements
+		hiFrequ = User, // the user's time whose span the data export limits
 		TrendService = 268435456, // time service id
 		WaveformService = 536870912, // time service id,
 		A,
@@ -1152,7 +1152,7 @@ namespace Normevex.Core.Domain
 		ReferenceData2,
 		TaggedShotStartTimeItem,
 		TaggedShotEndTimeItem,
-		Plot = Absolute, // the plots' time service ("Plot Time"): the absolute time that data sources and exporters read
+		Plot = User, // the plots' time services ("Plot Time", "Overall Time"): the user's time, the order (0) of the plots' primary traces
 		Computed = SlowRoll, // the computed compensation reference, at the slow-roll order the data table's compensation uses
 	}
 	
