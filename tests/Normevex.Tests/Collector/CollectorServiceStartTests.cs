@@ -86,6 +86,7 @@ namespace Normevex.Tests.Collector
 
                     Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                     Assert.True(service.WaitForExit(20000), "the service did not stop on SIGTERM");
+                    service.WaitForExit(); // drains the redirected output, which the timed wait does not
                     Assert.Contains("Stopping Services", Log(output));
                 }
                 finally
