@@ -47,7 +47,7 @@ namespace Normevex.Tests.Client
             Directory.Delete(folder, true);
         }
 
-        private List<Plot> Lay(int trends)
+        private List<Plot> Lay(int trends, params (double, double, double, double)[] laidOut)
         {
             var plots = Enumerable.Range(0, trends).Select(i => new Plot(PlotTypes.Trend) { Title = "trend " + i })
                 .Concat(new[] { new Plot(PlotTypes.XyPlot) { Title = "scatter" } }).ToList();
@@ -56,7 +56,9 @@ namespace Normevex.Tests.Client
             pagination.SetContextIds(plots);
 
             edit.Add(new Location { Id = Guid.NewGuid(), Name = "Compressor" });
-            Assert.True(SpinWait.SpinUntil(() => plots.Any(p => p.Column == 2), TimeSpan.FromSeconds(10)));
+            // The layout is placed on the store's thread, one plot after another: wait for the
+            // whole (row, column, row span, column span) of every trend, not for its first plot.
+            SpinWait.SpinUntil(() => plots.Take(trends).Select(p => (p.Row, p.Column, p.RowSpan, p.ColumnSpan)).SequenceEqual(laidOut), TimeSpan.FromSeconds(10));
             return plots;
         }
 
@@ -65,7 +67,7 @@ namespace Normevex.Tests.Client
         {
             preferences.Add(new GeneralPreference { Id = Guid.NewGuid(), PageLayout = PageLayout.FourPlot });
 
-            var plots = Lay(5);
+            var plots = Lay(5, (0, 0, 1, 2), (0, 2, 1, 2), (2, 0, 1, 2), (2, 2, 1, 4), (0, 0, 1, 4));
 
             // Pages of four: the fourth plot ends the first page and the fifth the second.
             Assert.Equal(new[] { "trend 3", "trend 4" }, plots.Where(p => p.ColumnSpan == 4).Select(p => p.Title));
@@ -80,7 +82,7 @@ namespace Normevex.Tests.Client
         {
             preferences.Add(new GeneralPreference { Id = Guid.NewGuid(), PageLayout = PageLayout.FourPlot });
 
-            var plots = Lay(2);
+            var plots = Lay(2, (0, 0, 2, 2), (0, 2, 2, 4));
 
             // Two side by side on one page, each the page's full height; the second ends the page.
             Assert.Equal(new[] { (0d, 0d, 2d, 2d), (0d, 2d, 2d, 4d) }, plots.Take(2).Select(p => (p.Row, p.Column, p.RowSpan, p.ColumnSpan)));
