@@ -289,8 +289,11 @@ namespace Normevex.Tests.CoreDisplay
             // CMSModule creates them over the UI store, selected as the toggle's binding does.
             stores[Stores.Ui].AddMany(Shipped().OfType<ControlPreference>());
             var plots = new ControlPreferenceViewModel(stores[Stores.Ui], ControlPreferenceViewModel.Plots, "Plot") { Active = true };
-            Assert.True(SpinWait.SpinUntil(() => plots["Overlaid"] != null, TimeSpan.FromSeconds(5)));
-            plots["Overlaid"].IsSelected = true;
+            // The store's thread fills the view model's items while this thread reads them (the
+            // window reads them on the UI thread), so a read that meets a change is tried again.
+            ControlPreference overlaid = null;
+            Assert.True(SpinWait.SpinUntil(() => { try { overlaid = plots["Overlaid"]; } catch (InvalidOperationException) { } return overlaid != null; }, TimeSpan.FromSeconds(5)));
+            overlaid.IsSelected = true;
             Assert.True(SpinWait.SpinUntil(() => stores[Stores.Ui].All(new ControlPreference()).Any(c => c.Name == "Overlaid" && c.IsSelected), TimeSpan.FromSeconds(5)));
             Spectra();
             activeReferences.Verify(r => r.Get(TimeSources.ReferenceData), Times.Exactly(3));
