@@ -28,9 +28,9 @@ namespace Normevex.Client.CMS.Controls
 				{
 					// Overlay series are recognised by "Overlay" in their NameId and keep their
 					// own size factor; only the others take this one.
-					if (((FrameworkElement)series).DataContext is Trace trace && !trace.NameId.Contains("Overlay"))
+					if (((FrameworkElement)series).DataContext is Trace trace && !trace.NameId.Contains("Overlay") && series is BarSeries barSeries)
 					{
-						((BarSeries)series).BarSizeFactor = value;
+						barSeries.BarSizeFactor = value;
 					}
 				}
 			}
