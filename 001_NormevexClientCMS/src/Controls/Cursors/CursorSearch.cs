@@ -212,6 +212,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
                 laggingPoint = cursorAt;
             }
 
+            target = target ?? startingSample;
             var targetPoint = cursor.ToScreenCoordinates(trace, target, control);
             // An interpolated or fallback result that does not move in the requested direction is
             // replaced by the starting sample and logged, so the cursor never steps backwards.

@@ -162,6 +162,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
                 oldDataPoint = inBoundsSample;
                 oldLocation = location;
             }
+            inBoundsDataPoint = inBoundsDataPoint ?? starting_sample;
             Point inBoundsLoc = cursor.ToScreenCoordinates(trace, inBoundsDataPoint);
             if(search_direction == SearchDirection.Forward)
             {
