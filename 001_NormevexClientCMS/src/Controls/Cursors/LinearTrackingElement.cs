@@ -40,12 +40,15 @@ namespace Normevex.Client.CMS.Controls.Cursors
                     if (t != null && t.Double > maxAmp)
                         maxAmp = t.Double;
                 }
-                // Picks the first sample equal to the peak; throws if every sample is null, since
-                // max would be null.
+                // Picks the first sample equal to the peak; leaves the label as it is when no
+                // sample holds a number, since max would be null.
                 DataSample max = trace.DataSamples.FirstOrDefault(x => x != null && x.Double == maxAmp);
-                display.Sample = max;
-                display.Visibility = Visibility.Visible;
-                display.Point = new Point(max.Frequency, max.Double);
+                if (max != null)
+                {
+                    display.Sample = max;
+                    display.Visibility = Visibility.Visible;
+                    display.Point = new Point(max.Frequency, max.Double);
+                }
             }
 
             return display;
