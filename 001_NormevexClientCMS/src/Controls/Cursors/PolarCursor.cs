@@ -70,7 +70,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
             // The latest real sample of the most recently updated trace anchors the cursor, and
             // every trace is then matched to it by time.
             DataSample lastSample =
-                traces.OrderByDescending(t => t.DataSamples.Last().DateTime)
+                traces.OrderByDescending(t => t.DataSamples.Last(s => s != null && !s.IsFabricated).DateTime)
                     .First()
                     .DataSamples.Last(s => s != null && !s.IsFabricated);
 
