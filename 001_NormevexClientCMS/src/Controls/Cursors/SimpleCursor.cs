@@ -82,7 +82,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
             // Every other trace gets double.MaxValue, so the focused trace ranks first and fixes
             // the target time. For example, a gap of 3 ticks gives 9.
             var intercepts = FindIntercepts(pos,
-                x => x.Trace.Id == host.Focus.Item3.Id
+                x => x.Trace.Id == host.Focus.Item3.Id && nextSample != null
                     ? (nextSample.DateTime.Ticks - x.Sample.DateTime.Ticks)*(nextSample.DateTime.Ticks - x.Sample.DateTime.Ticks)
                     : double.MaxValue);
             var labels = GetLabels(intercepts);
@@ -188,7 +188,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
                 {
                     // Fabricated samples are skipped. The chosen sample is cloned so the label
                     // never holds the trace's own instance.
-                    var sample = trace.DataSamples.LastOrDefault(x => x != null && !x.IsFabricated);
+                    var sample = trace.DataSamples != null ? trace.DataSamples.LastOrDefault(x => x != null && !x.IsFabricated) : null;
                     if (sample != null)
                     {
                         sample = sample.Clone();
