@@ -60,6 +60,12 @@ namespace Normevex.Client.CMS.Controls.Cursors
                 // side left in the list.
                 double currentFrequency = Math.Abs(host.Focus.Item2.Frequency);
                 DataSample closestSample = FindClosestSample(currentFrequency, samples);
+                if (closestSample == null)
+                {
+                    // No real sample on the positive axis: no labels are shown.
+                    return new List<ChartValueDisplay>();
+                }
+
                 dataSample = GetNextSample(currentFrequency, closestSample, samples, keys);
             }
             else
