@@ -119,7 +119,7 @@ namespace Normevex.Client.CMS.Controls
 
             // The current gap plus the drag delta, sent relative to the fundamental cursor.
             // Example: fundamental at 100, secondary at 140, offset 10 gives 50.
-            var horizontalOffset = (secondary.Position.X - fundamental.Position.X) + offset;
+            var horizontalOffset = (secondary.Position.X - fundamental.Position.X) + (modifyLeftOffset ? offset : -offset);
 
             Tracking.DifferenceTrackingMouseUp(new Point(fundamental.Position.X, fundamental.Position.Y), horizontalOffset);
         }
