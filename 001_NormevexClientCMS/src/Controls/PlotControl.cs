@@ -36,6 +36,8 @@ namespace Normevex.Client.CMS.Controls
 
         private static readonly List<Guid> HiddenUnitsIds = new List<Guid>();
 
+        private INotifyCollectionChanged hookedTraces;
+
         /// <summary>
         ///     What scan time the compressor map should use
         /// </summary>
@@ -381,6 +383,7 @@ namespace Normevex.Client.CMS.Controls
                         if (container.Traces != null)
                         {
                             container.Traces.CollectionChanged += OnChartTracesCollectionChanged;
+                            hookedTraces = container.Traces;
 
                             // Primary traces are created first, so the first eligible trace claims
                             // YPrimaryRange in AddAlternateYAxes. The rest follow in SortKey
@@ -425,13 +428,24 @@ namespace Normevex.Client.CMS.Controls
         {
             try
             {
-                // Replacing the whole Traces collection rebuilds every series. Note that this path
-                // does not resubscribe CollectionChanged on the new collection.
+                // Replacing the whole Traces collection rebuilds every series. CollectionChanged
+                // moves from the old collection to the new one.
                 if (e.PropertyName == "Traces")
                 {
                     if (!(sender is Container container))
                     {
                         return;
+                    }
+
+                    if (hookedTraces != null)
+                    {
+                        hookedTraces.CollectionChanged -= OnChartTracesCollectionChanged;
+                    }
+
+                    hookedTraces = container.Traces;
+                    if (hookedTraces != null)
+                    {
+                        hookedTraces.CollectionChanged += OnChartTracesCollectionChanged;
                     }
 
                     // CleanupSeries clears Series through UI.Update, so it may run after the
@@ -463,6 +477,14 @@ namespace Normevex.Client.CMS.Controls
             {
                 Normevex.Core.Log.It("Plot Control Collection Changed", () =>
                 {
+                    if (e.Action == NotifyCollectionChangedAction.Reset)
+                    {
+                        foreach (var trace in Series.Select(s => s.DataContext).OfType<Trace>().Distinct().ToList())
+                        {
+                            DeleteMindscapeSeries(trace);
+                        }
+                    }
+
                     if (e.OldItems != null)
                     {
                         // On a Replace action, the old items' series are removed before the new
@@ -579,8 +601,8 @@ namespace Normevex.Client.CMS.Controls
 
                 Log.AtDebug("Making new Y Axis Primary");
                 YPrimaryRange = newPrimary;
-                // The reversal is taken from the trace just removed, not from the promoted range.
-                YPrimaryRange.IsReversed = trace.ScaleType.UnitId == Unit.DegreeId;
+                // The reversal is taken from the promoted range, not from the trace just removed.
+                YPrimaryRange.IsReversed = first != null && first.IsReversed;
                 // force is true because the new primary may have the same IsReversed value as the
                 // old YAxis. Without it the YAxis min/max bindings would stay on the old,
                 // discarded range.

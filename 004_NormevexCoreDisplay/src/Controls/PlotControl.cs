@@ -98,6 +98,8 @@ namespace Normevex.CoreDisplay.Controls
 
         private static readonly List<Guid> HiddenUnitsIds = new List<Guid> { Guid.Empty, Unit.StateId, Unit.EventsId };
 
+        private INotifyCollectionChanged hookedTraces;
+
         #endregion
 
         #region Constructors
@@ -421,6 +423,7 @@ namespace Normevex.CoreDisplay.Controls
                     if (dataContext.Traces != null)
                     {
                         dataContext.Traces.CollectionChanged += this.OnChartTracesCollectionChanged;
+                        this.hookedTraces = dataContext.Traces;
 
                         // Initial series are created in SortKey order, which sets their draw
                         // order. Rebuilds from a Traces replacement or from collection changes
@@ -469,6 +472,10 @@ namespace Normevex.CoreDisplay.Controls
                         return;
                     }
 
+                    if (this.hookedTraces != null) this.hookedTraces.CollectionChanged -= this.OnChartTracesCollectionChanged;
+                    this.hookedTraces = container.Traces;
+                    if (this.hookedTraces != null) this.hookedTraces.CollectionChanged += this.OnChartTracesCollectionChanged;
+
                     // When the Traces property is replaced, every series is cleared and rebuilt
                     // from the new collection.
                     this.CleanupSeries();
@@ -498,6 +505,9 @@ namespace Normevex.CoreDisplay.Controls
                     () =>
                         {
                             // update the series
+                            if (e.Action == NotifyCollectionChangedAction.Reset)
+                            foreach (var trace in this.Series.Select(s => s.DataContext).OfType<Trace>().Distinct().ToList()) this.DeleteMindscapeSeries(trace);
+
                             if (e.OldItems != null)
                             foreach (var trace in e.OldItems) this.DeleteMindscapeSeries(trace as Trace);
 
