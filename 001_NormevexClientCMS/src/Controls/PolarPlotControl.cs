@@ -40,10 +40,24 @@ namespace Normevex.Client.CMS.Controls
             // created.
             ClipToBounds = false;
             Unloaded += PlotControl_Unloaded;
+            Loaded += PlotControl_Loaded;
+        }
+
+        private void PlotControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            var container = Container;
+            if (container == null) return;
+            container.Traces.CollectionChanged -= OnChartTracesCollectionChanged;
+            container.Traces.CollectionChanged += OnChartTracesCollectionChanged;
+            Cleanup();
+            foreach (var trace in container.Traces)
+                CreateMindscapeSeries(trace);
         }
 
         private void PlotControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            var container = Container;
+            if (container != null) container.Traces.CollectionChanged -= OnChartTracesCollectionChanged;
             Cleanup();
         }
 
@@ -105,6 +119,15 @@ namespace Normevex.Client.CMS.Controls
             {
                 Core.Log.It("Polar Plot Control Collection Changed", () =>
                 {
+                    if (e.Action == NotifyCollectionChangedAction.Reset)
+                    {
+                        Cleanup();
+                        var container = Container;
+                        if (container != null)
+                            foreach (var trace in container.Traces)
+                                CreateMindscapeSeries(trace);
+                    }
+
                     if (e.OldItems != null)
                         foreach (var o in e.OldItems)
                             DeleteMindscapeSeries(o as Trace);

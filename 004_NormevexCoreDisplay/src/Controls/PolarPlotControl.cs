@@ -29,13 +29,29 @@ namespace Normevex.CoreDisplay.Controls
         {
             this.Focusable = true;
             this.ClipToBounds = false;
-            // Unloading clears every series and its ItemsSource binding, so a control loaded again
-            // starts empty until Container changes.
+            // Unloading clears every series and its ItemsSource binding, and loading again
+            // rebuilds them from the current Container.
             this.Unloaded += PlotControl_Unloaded;
+            this.Loaded += PlotControl_Loaded;
+        }
+
+        void PlotControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            var container = this.Container;
+            if (container == null) return;
+            container.Traces.CollectionChanged -= this.OnChartTracesCollectionChanged;
+            container.Traces.CollectionChanged += this.OnChartTracesCollectionChanged;
+            this.Cleanup();
+            foreach (var trace in container.Traces)
+            {
+                this.CreateMindscapeSeries(trace);
+            }
         }
 
         void PlotControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            var container = this.Container;
+            if (container != null) container.Traces.CollectionChanged -= this.OnChartTracesCollectionChanged;
             this.Cleanup();
         }
 
@@ -111,6 +127,19 @@ namespace Normevex.CoreDisplay.Controls
                 string message = "Polar Plot Control Collection Changed";
                 Action callback = () =>
                     {
+                        if (e.Action == NotifyCollectionChangedAction.Reset)
+                        {
+                            this.Cleanup();
+                            var container = this.Container;
+                            if (container != null)
+                            {
+                                foreach (var trace in container.Traces)
+                                {
+                                    this.CreateMindscapeSeries(trace);
+                                }
+                            }
+                        }
+
                         // Removals run before additions, so a Replace change with the same trace
                         // Id ends with fresh series rather than deleting the ones just created.
                         if (e.OldItems != null)
