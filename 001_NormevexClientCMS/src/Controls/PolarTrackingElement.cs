@@ -64,6 +64,7 @@ namespace Normevex.Client.CMS.Controls
             {
                 chart.SizeChanged -= Chart_SizeChanged;
                 chart.ChartMouseLeftButtonUp -= PolarMouseUp;
+                chart.KeyDown -= ChartKeyDown;
                 chart.Series.CollectionChanged -= Series_CollectionChanged;
                 chart.ThetaAxis.AxisUpdated -= ReloadCursors;
                 chart.RhoAxis.AxisUpdated -= ReloadCursors;

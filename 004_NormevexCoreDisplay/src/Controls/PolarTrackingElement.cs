@@ -62,6 +62,7 @@ namespace Normevex.CoreDisplay.Controls
             {
                 this.chart.SizeChanged -= this.Chart_SizeChanged;
                 this.chart.ChartMouseLeftButtonUp -= this.PolarMouseUp;
+                this.chart.KeyDown -= ChartKeyDown;
                 this.chart.Series.CollectionChanged -= this.Series_CollectionChanged;
                 this.chart.ThetaAxis.AxisUpdated -= ReloadCursors;
                 this.chart.RhoAxis.AxisUpdated -= ReloadCursors;

@@ -104,10 +104,12 @@ namespace Normevex.CoreDisplay.Controls
             {
                 this.chart.SizeChanged -= this.Chart_SizeChanged;
                 this.chart.ChartMouseLeftButtonUp -= this.Chart_ChartMouseLeftButtonUp;
+                this.chart.KeyDown -= ChartKeyDown;
                 this.chart.ChartZoomed -= this.ChartZoomed;
                 this.chart.PreviewMouseWheel -= this.OnPreviewMouseWheel;
                 this.chart.Series.CollectionChanged -= this.Series_CollectionChanged;
                 this.chart.FinishedPlottingData -= ReloadCursors;
+                this.chart.MouseMove -= this.Chart_MouseMove;
             }
         }
 
