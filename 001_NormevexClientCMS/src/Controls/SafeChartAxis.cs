@@ -121,7 +121,7 @@ namespace Normevex.Client.CMS.Controls
             {
                 // Same idea for a reversed axis, where the expected order of the bounds is
                 // swapped.
-                if (double.IsNaN((double) Minimum) || localSafeMinimum < (double) Maximum)
+                if (double.IsNaN((double) Maximum) || localSafeMinimum > (double) Maximum)
                 {
                     Minimum = localSafeMinimum;
                     Maximum = localSafeMaximum;
