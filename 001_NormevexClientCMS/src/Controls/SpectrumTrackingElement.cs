@@ -144,9 +144,12 @@ namespace Normevex.Client.CMS.Controls
                 // When several samples share the largest value, the first one is used.
                 var maxSample = trace.DataSamples.FirstOrDefault(x => x != null && x.Double == maxValue);
 
-                chartValueDisplay.Sample = maxSample;
-                chartValueDisplay.Visibility = Visibility.Visible;
-                chartValueDisplay.Point = new Point(maxSample.Frequency, maxSample.Double);
+                if (maxSample != null)
+                {
+                    chartValueDisplay.Sample = maxSample;
+                    chartValueDisplay.Visibility = Visibility.Visible;
+                    chartValueDisplay.Point = new Point(maxSample.Frequency, maxSample.Double);
+                }
             }
 
             return chartValueDisplay;
