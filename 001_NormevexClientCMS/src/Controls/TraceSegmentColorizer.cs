@@ -16,6 +16,7 @@ namespace Normevex.Client.CMS.Controls
     public class TraceSegmentColorizer
     {
         private readonly Trace trace;
+        private ManualObservableCollection<DataSample> observedSamples;
         private readonly List<ManualObservableCollection<DataSample>> segments = new List<ManualObservableCollection<DataSample>>();
 
         //Called for each trace segment with the trace, the references to the segment's datasamples and the color brush.
@@ -31,7 +32,8 @@ namespace Normevex.Client.CMS.Controls
             this.trace = trace;
             this.seriesFactory = seriesFactory;
             // Any change to the samples rebuilds every segment from scratch.
-            trace.DataSamples.CollectionChanged += DataSamples_CollectionChanged;
+            observedSamples = trace.DataSamples;
+            observedSamples.CollectionChanged += DataSamples_CollectionChanged;
             trace.PropertyChanged += Trace_PropertyChanged;
             ColorSegments(trace.DataSamples);
         }
@@ -42,6 +44,11 @@ namespace Normevex.Client.CMS.Controls
             if (e.PropertyName == nameof(Trace.DataSamples))
             {
                 Log.AtDebug("DataSamples were replaced");
+                if (observedSamples != null)
+                    observedSamples.CollectionChanged -= DataSamples_CollectionChanged;
+                observedSamples = trace.DataSamples;
+                if (observedSamples != null)
+                    observedSamples.CollectionChanged += DataSamples_CollectionChanged;
                 Reset();
             }
         }

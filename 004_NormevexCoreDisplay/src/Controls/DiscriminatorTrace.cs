@@ -22,6 +22,7 @@ namespace Normevex.CoreDisplay.Controls
         readonly List<ManualObservableCollection<DataSample>> allSegments = new List<ManualObservableCollection<DataSample>>();
 
         readonly Trace trace;
+        ManualObservableCollection<DataSample> observedSamples;
         readonly Action<Trace, ManualObservableCollection<DataSample>, LineStyle, Brush> createAndAddSegment;
 
         public IReadOnlyList<ManualObservableCollection<DataSample>> Segments
@@ -35,7 +36,8 @@ namespace Normevex.CoreDisplay.Controls
             this.createAndAddSegment = createAndAddSegment;
 
             // Any change to the sample collection rebuilds every segment from scratch.
-            trace.DataSamples.CollectionChanged += DataSamples_CollectionChanged;
+            observedSamples = trace.DataSamples;
+            observedSamples.CollectionChanged += DataSamples_CollectionChanged;
 
             // Replacing the DataSamples collection also triggers a rebuild.
             trace.PropertyChanged += Trace_PropertyChanged;
@@ -50,6 +52,9 @@ namespace Normevex.CoreDisplay.Controls
             if (e.PropertyName == "DataSamples")
             {
                 Log.AtDebug("DataSamples were replaced");
+                observedSamples.CollectionChanged -= DataSamples_CollectionChanged;
+                observedSamples = trace.DataSamples;
+                observedSamples.CollectionChanged += DataSamples_CollectionChanged;
                 Reset();
             }
         }
