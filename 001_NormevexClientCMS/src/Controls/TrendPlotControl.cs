@@ -345,10 +345,11 @@ namespace Normevex.Client.CMS.Controls
             // inside GetTraceTitle.
             var newPrim = AxisRange.GetTraceTitle((Trace)arg2);
             // The primary only changes when the current one holds traces and has a different
-            // title.
-            if (YPrimaryRange != null && !YPrimaryRange.NoTraces && YPrimaryRange.Title != newPrim)
+            // title, and a visible range has the new title.
+            if (YPrimaryRange != null && !YPrimaryRange.NoTraces && YPrimaryRange.Title != newPrim &&
+                VisibleRanges.Any(x => x.Title == newPrim))
             {
-                // Null if no visible range has this title, which makes the next line throw.
+                // A visible range with this title exists, checked above.
                 YPrimaryRange = VisibleRanges.FirstOrDefault(x => x.Title == newPrim);
                 // Ranges in degrees are drawn reversed.
                 YPrimaryRange.IsReversed = ((Trace)arg2).ScaleType.UnitId == Unit.DegreeId;
