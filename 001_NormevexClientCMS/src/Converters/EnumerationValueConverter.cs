@@ -67,6 +67,10 @@ public class EnumerationValueConverter : IValueConverter
                 Log.AtDebug("Enum Converter returning Null, cause value or targettype is null");
                 return Binding.DoNothing;
             }
+            if (!UseTranslations)
+            {
+                return Enum.IsDefined(enumType, value.ToString()) ? Enum.Parse(enumType, value.ToString()) : Binding.DoNothing;
+            }
             // The lookup is built only once per type, so StringTable texts that change afterwards
             // are not picked up for a type already cached.
             BuildLookup(enumType);
