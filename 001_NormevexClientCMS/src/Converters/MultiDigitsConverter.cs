@@ -36,10 +36,9 @@ public class MultiDigitsConverter : IMultiValueConverter, IValueConverter
                 };
 
                 var unitString = values.Length > 2 ? " " + values[2]?.ToString() : string.Empty;
-                // The IsNotNullOrEmpty check calls ToString on values[3] and values[4] directly,
-                // so a null there throws, and the catch then returns values[0] unformatted.
-                var additionalInfo = values.Length > 3 && values[3].ToString().IsNotNullOrEmpty() ? " " + values[3]?.ToString() : string.Empty;
-                var noteCount = values.Length > 4 && values[4].ToString().IsNotNullOrEmpty() ? " ("  + values[4]?.ToString() + ")": string.Empty;
+                // A null or empty value in values[3] or values[4] leaves that suffix out.
+                var additionalInfo = values.Length > 3 && !string.IsNullOrEmpty(values[3]?.ToString()) ? " " + values[3]?.ToString() : string.Empty;
+                var noteCount = values.Length > 4 && !string.IsNullOrEmpty(values[4]?.ToString()) ? " ("  + values[4]?.ToString() + ")": string.Empty;
 
                 // Example: 12.345 with "mm/s", "pk" and 3 gives "12.35 mm/s pk (3)".
                 result = string.Format("{0}{1}{2}{3}", result, unitString, additionalInfo, noteCount);
