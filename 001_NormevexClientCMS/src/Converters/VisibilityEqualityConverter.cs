@@ -30,9 +30,9 @@ namespace Normevex.Client.CMS.Converters
 				// Evaluate the remaining items in the bound collection for equality with  "startingItem"
 				foreach (var item in values.Skip(1))
 				{
-					// This compares references, so equal boxed values such as two separate boxed
-					// ints count as different.
-					if (startingItem == item)
+					// This compares values, so equal boxed values such as two separate boxed
+					// ints count as equal.
+					if (Equals(startingItem, item))
 					{
 						continue;
 					}
