@@ -70,8 +70,8 @@ namespace Normevex.Client.CMS.DataConverters
             var throwRelation = trace.Relationships.First(r => r.Name == "Throw");
             var throwId = Guid<IAsset>.FromRaw(throwRelation.ChildId);
 
-            // Missing attributes fall back to 0, which makes the swept volume 0 and the
-            // percentages that divide by it non-finite.
+            // Missing attributes fall back to 0, which makes the swept volume 0; no curve is then
+            // drawn (checked below).
             var stroke = (float)(Container.Provider.GetAttributeValue(ref throwId, "Stroke", DateTime.MaxValue, Unit.MeterId) ?? 0.0f);
             
             var pistonDiameter = (float)(Container.Provider.GetAttributeValue(ref cylId, "HeadRodDiameterProperty", DateTime.MaxValue, Unit.MeterId) ?? 0.0f);
@@ -110,7 +110,7 @@ namespace Normevex.Client.CMS.DataConverters
 
             // Also rejects NaN; the note is set before this check, so it shows the exponent even
             // when no curve is drawn.
-            if (!(k > 0))
+            if (!(k > 0) || !(stroke_AREA > 0))
             {
                 return resultSamples;
             }

@@ -308,6 +308,20 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Equal(90, samples[90].Y);
         }
 
+        [Fact]
+        public void WithoutAStrokeTheAdiabaticCurveLeavesTheMeasuredSamples()
+        {
+            Attributes(new Dictionary<string, object> { ["BoreDiameterProperty"] = 0.3f, ["HeadIsentropicExponentProperty"] = 1.3f, ["CrankIsentropicExponentProperty"] = 1.3f });
+            trace.Relationships.Add(new Relationship { ChildId = Guid.NewGuid(), Name = "Cylinder", TypeId = DataReference.HasAsset });
+            trace.Relationships.Add(new Relationship { ChildId = Guid.NewGuid(), Name = "Throw", TypeId = DataReference.HasAsset });
+            var measured = new[] { 5.0, 50, 95 }.Select((volume, i) => new DataSample(Start.AddMilliseconds(i), 10 - i) { TimeOffset = volume }).ToList();
+            trace.NextSamples = measured;
+
+            Converter<AdiabaticCurveConverter>(DataConverterReference.RecipAdiabaticType).Convert(new List<TimeSeriesData>(), trace, new Container(), null);
+
+            Assert.Same(measured, trace.NextSamples);
+        }
+
         #endregion
 
         #region Air gap
