@@ -282,11 +282,10 @@ namespace Normevex.Client.CMS.DataConverters
                 referenceSamples.Append(temp);
             }
 
-            // Indexing reference by the user count requires the reference to be at least as long
-            // as the user data.
+            // Indexing wraps around the reference, so it may be shorter than the user data.
             for (var i = 0; i < userSamples.Count; i++)
             {
-                userSamples[i].Double -= referenceSamples[i].Double;
+                userSamples[i].Double -= referenceSamples[i % referenceSamples.Count].Double;
             }
         }
 

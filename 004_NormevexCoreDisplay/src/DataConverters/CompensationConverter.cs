@@ -249,7 +249,7 @@ namespace Normevex.CoreDisplay.DataConverters
             // in place. Both lists must start on a phase trigger, as checked above.
             for (int i = 0; i < userSamples.Count; i++)
             {
-                userSamples[i].Double = userSamples[i].Double - refSamples[i].Double;
+                userSamples[i].Double = userSamples[i].Double - refSamples[i % refSamples.Count].Double;
             }
         }
 

@@ -264,6 +264,22 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Contains(Strings.UnequalWaveformLength, trace.TraceError);
         }
 
+        [Fact]
+        public void CursorBandCompensationRepeatsTheReferenceOverEveryRevolutionOfTheUser()
+        {
+            List<DataSample> Revolutions(params double[] values)
+            {
+                var samples = values.Select((v, i) => new DataSample(Start.AddMilliseconds(i), v)).ToList();
+                samples[0].IsPhaseTrigger = true;
+                return samples;
+            }
+
+            var user = Revolutions(11, 12, 14, 21, 22, 24, 31, 32, 34);
+            CompensationConverter.Compensate(Revolutions(1, 2, 4), user);
+
+            Assert.Equal(new[] { 10.0, 10, 10, 20, 20, 20, 30, 30, 30 }, user.Select(s => s.Double));
+        }
+
         #endregion
 
         #region Recip
