@@ -78,13 +78,15 @@ namespace Normevex.Client.CMS.DataConverters
             // can be null, and such entries are skipped.
             foreach (var correlatedList in new TimeSeriesCorrelation(new List<TimeSearch> { new TimeSearch(xValues, null), new TimeSearch(yValues, null) }))
             {
-                prevXValue = correlatedList.First();
-                prevYValue = correlatedList.Skip(1).First();
+                var xValue = correlatedList.First();
+                var yValue = correlatedList.Skip(1).First();
+                prevXValue = xValue ?? prevXValue;
+                prevYValue = yValue ?? prevYValue;
 
 
-                if (prevYValue != null && prevXValue != null)
+                if (yValue != null && xValue != null)
                 {
-                    var newSample = NewSample(prevXValue, prevYValue, prevXValue.TimeValue);
+                    var newSample = NewSample(xValue, yValue, xValue.TimeValue);
                     samples.Add(newSample);
                 }
             }
@@ -93,7 +95,8 @@ namespace Normevex.Client.CMS.DataConverters
 
             var lastX = xValues.Last();
             var lastY = yValues.Last();
-            // If no correlated entry had both values, samples is empty and Last throws.
+            // If no correlated entry had both values, samples is empty and there is nothing to follow.
+            if (samples.Count == 0) return samples;
             var existingLastSample = samples.Last();
 
             // Make sure we follow the last X value if Y ends early
