@@ -98,8 +98,8 @@ namespace Normevex.Client.CMS.DataConverters
         }
 
         /// <summary>
-        /// Splits a flat sample stream into the runs found between start and end markers; samples
-        /// outside a marked run, including nulls, are dropped. Null or empty input gives an empty
+        /// Splits a flat sample stream into the runs found between start and end markers; null
+        /// samples and samples outside a marked run are dropped. Null or empty input gives an empty
         /// list.
         /// </summary>
         public static IList<List<DataSample>> ParseMultipleWaveforms(IList<DataSample> samples)
@@ -122,13 +122,19 @@ namespace Normevex.Client.CMS.DataConverters
                     if (peek != null && peek.IsWaveformStart)
                     {
                         alldata.Dequeue();
-                        // Assumes every start marker is later followed by an end marker; a run
-                        // with no end marker empties the queue and Peek throws.
-                        while (!alldata.Peek().IsWaveformEnd)
+                        // A run with no end marker takes the rest of the stream.
+                        while (alldata.Count > 0 && (alldata.Peek() == null || !alldata.Peek().IsWaveformEnd))
                         {
-                            waveforms[currentWave].Add(alldata.Dequeue());
+                            var sample = alldata.Dequeue();
+                            if (sample != null)
+                            {
+                                waveforms[currentWave].Add(sample);
+                            }
                         }
-                        alldata.Dequeue();
+                        if (alldata.Count > 0)
+                        {
+                            alldata.Dequeue();
+                        }
 
                         // A new empty list is only opened while samples remain, so the trailing
                         // list is dropped when the stream ends on an end marker but kept, empty,

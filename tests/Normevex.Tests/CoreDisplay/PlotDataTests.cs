@@ -280,6 +280,21 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Equal(new[] { 10.0, 10, 10, 20, 20, 20, 30, 30, 30 }, user.Select(s => s.Double));
         }
 
+        [Fact]
+        public void InterleavedWaveformsAreTheMarkedRunsWithoutNullSamples()
+        {
+            DataSample Sample(int second, bool start = false, bool end = false)
+            {
+                return new DataSample(Start.AddSeconds(second), second) { IsWaveformStart = start, IsWaveformEnd = end };
+            }
+
+            // The second run has no end marker: it takes the rest of the stream.
+            var stream = new List<DataSample> { Sample(0, start: true), Sample(1), null, Sample(2), Sample(3, end: true), Sample(4, start: true), Sample(5) };
+            var waveforms = DataConverterHelpers.ParseMultipleWaveforms(stream);
+
+            Assert.Equal(new[] { new[] { 1.0, 2 }, new[] { 5.0 } }, waveforms.Select(w => w.Select(s => s.Double).ToArray()));
+        }
+
         #endregion
 
         #region Recip
