@@ -73,12 +73,12 @@ namespace Normevex.Client.CMS.DataConverters
                     }
                     var normevexValue = timeSeries.Points[i];
                     DataSample existingSample = null;
-                    // A match needs the same description type and Id; the cast in the lookup
-                    // assumes every existing sample carries the same description type.
+                    // A match needs the same description type and Id; existing samples of another
+                    // description type are skipped in the lookup.
                     if (normevexValue.Description is CmsEventRecordView cmsEventRecord)
-                        existingSample = existingSamples.FirstOrDefault(ds => ((CmsEventRecordView)ds.Description).Id == cmsEventRecord.Id);
+                        existingSample = existingSamples.FirstOrDefault(ds => ds.Description is CmsEventRecordView dsRecord && dsRecord.Id == cmsEventRecord.Id);
                     else if (normevexValue.Description is ReferenceData refData)
-                        existingSample = existingSamples.FirstOrDefault(ds => ((ReferenceData)ds.Description).Id == refData.Id);
+                        existingSample = existingSamples.FirstOrDefault(ds => ds.Description is ReferenceData dsRefData && dsRefData.Id == refData.Id);
 
 
                     if (existingSample == null)

@@ -98,15 +98,15 @@ namespace Normevex.CoreDisplay.DataConverters
                         // Need to find sample
                         DataSample sample = null;
                         // An existing sample with the same record id keeps its place and only
-                        // takes the new description; the casts expect every current sample to
-                        // carry the same description type.
+                        // takes the new description; current samples of the other description
+                        // type are skipped.
                         if (point.Description is CmsEventRecordView)
                         {
-                            sample = dataSamples.FirstOrDefault(ds => ((Record)((CmsEventRecordView)ds.Description)).Id == ((Record)((CmsEventRecordView)point.Description)).Id);
+                            sample = dataSamples.FirstOrDefault(ds => ds.Description is CmsEventRecordView && ((Record)((CmsEventRecordView)ds.Description)).Id == ((Record)((CmsEventRecordView)point.Description)).Id);
                         }
                         else if (point.Description is ReferenceData)
                         {
-                            sample = dataSamples.FirstOrDefault(ds => ((Record)((ReferenceData)ds.Description)).Id == ((Record)((ReferenceData)point.Description)).Id);
+                            sample = dataSamples.FirstOrDefault(ds => ds.Description is ReferenceData && ((Record)((ReferenceData)ds.Description)).Id == ((Record)((ReferenceData)point.Description)).Id);
                         }
                         
                         

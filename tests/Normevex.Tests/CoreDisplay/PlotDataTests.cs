@@ -355,6 +355,24 @@ namespace Normevex.Tests.CoreDisplay
 
         #endregion
 
+        #region Events
+
+        [Fact]
+        public void AnEventMarkerJoinsATraceThatAlreadyHoldsAReferenceMarker()
+        {
+            trace.DataSamples.Add(new DataSample(Start, 0) { Description = new ReferenceData { Id = Guid.NewGuid(), Name = "Run-up" } });
+            var events = Series(DataReference.HasEvent, TimeSources.None, 60, 1);
+            events.ClearData = false;
+            var alarm = new CmsEventRecordView { Id = Guid.NewGuid() };
+            events.Points[0].Description = alarm;
+
+            Converter<EventDataConverter>(DataConverterReference.EventType).Convert(new List<TimeSeriesData> { events }, trace, new Container(), null);
+
+            Assert.Same(alarm, Assert.Single(trace.AddSamples).Description);
+        }
+
+        #endregion
+
         #region Air gap
 
         [Fact]
