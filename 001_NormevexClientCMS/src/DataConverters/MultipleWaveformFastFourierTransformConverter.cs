@@ -28,7 +28,7 @@ namespace Normevex.Client.CMS.DataConverters
 
             int length = 2048;
             var deltaX = Container.Provider.ResolvePath(trace.Relationships.FirstOrDefault(x => DataReference.IsSpectralWaveformReference(x.TypeId)), "Data Length", String.Empty);
-            int pointsSpacing = System.Convert.ToInt32(deltaX);
+            int pointsSpacing = String.IsNullOrEmpty(System.Convert.ToString(deltaX)) ? 0 : System.Convert.ToInt32(deltaX);
 
             // A length of zero keeps the 2048 default.
             if (pointsSpacing != 0)
