@@ -119,7 +119,7 @@ namespace Normevex.Client.CMS.DataConverters
 
             var speedTimeSeriesData = new FastTrendList(new List<IFastTrend>
             {
-                FastTrendData.Create(Guid.Empty, speedSeries.Points)
+                FastTrendData.Create(Guid.Empty, speedSeries?.Points ?? new List<NormevexValue>())
             });
 
             var rawSpeedTimeSeriesData =
