@@ -265,7 +265,7 @@ namespace Normevex.Client.CMS.DataConverters
             // The end marker time comes from this formula, not from the last sample's time.
             nextSamples.Add(new DataSample(
                 firstSampleTime.Add(
-                    TimeSpan.FromSeconds((secondsPerWindow / samples) * 2047)), 0)
+                    TimeSpan.FromSeconds(secondsPerWindow * samples)), 0)
             { IsWaveformEnd = true, Status = status, Speed = speed, SpeedStatus = speedStatus, Description = description });
 
             return nextSamples;

@@ -245,9 +245,9 @@ namespace Normevex.CoreDisplay.DataConverters
 	            });
 	        }
 
-	        // The end marker is placed from its own fixed count, not from the last sample's
-	        // timestamp.
-	        var endTime = startTime.Add(TimeSpan.FromSeconds(sample_rate_SEC / duration * 2047));
+	        // The end marker is placed at the end of the window, one sample period after the last
+	        // sample.
+	        var endTime = startTime.Add(TimeSpan.FromSeconds(sample_rate_SEC * duration));
 
 	        datalist.Add(new DataSample(endTime, 0.0)
 	        {
