@@ -112,14 +112,14 @@ namespace Normevex.Client.CMS.DataConverters
             }
 
             // An empty result leaves the trace lists as they were instead of overwriting them with
-            // nothing.
+            // nothing. Samples taken from DataSamples are unwrapped in place and not staged again.
             if (samples.Count > 0)
             {
                 if (isStartingOrReset)
                 {
                     trace.NextSamples = samples.ToList();
                 }
-                else
+                else if (trace.AddSamples != null)
                 {
                     trace.AddSamples = samples.ToList();
                 }

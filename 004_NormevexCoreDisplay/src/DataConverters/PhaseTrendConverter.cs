@@ -115,15 +115,15 @@ namespace Normevex.CoreDisplay.DataConverters
                     returnValue.Add(sample);
                 }
             }
-            // An empty result leaves the trace's lists unchanged. Results taken from DataSamples
-            // are written back to AddSamples.
+            // An empty result leaves the trace's lists unchanged. Samples taken from DataSamples
+            // are unwrapped in place and not staged again.
             if (returnValue.Count > 0)
             {
                 if (nextSamples)
                 {
                     trace.NextSamples = returnValue.ToList();
                 }
-                else
+                else if (trace.AddSamples.IsNotNull())
                 {
                     trace.AddSamples = returnValue.ToList();
                 }

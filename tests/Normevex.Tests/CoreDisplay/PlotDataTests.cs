@@ -158,6 +158,22 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Equal(new[] { 1000.0, 1200, 1400 }, samples.Select(s => s.Speed));
         }
 
+        [Fact]
+        public void APhaseTrendWithoutNewSamplesKeepsItsOneCurve()
+        {
+            var phase = Series(DataReference.HasManyPhase, TimeSources.None, 0, 350, 10, 30);
+            var converter = Converter<PhaseTrendConverter>(DataConverterReference.TraceType);
+            trace.NextSamples = phase.Points.Select(p => new DataSample(p.TimeValue, p.DataValue) { Status = (uint)DataStatus.Valid }).ToList();
+            converter.Convert(new List<TimeSeriesData> { phase }, trace, new Container(), null);
+            trace.UpdateUI();
+            Assert.Equal(new[] { 350.0, 370, 390 }, trace.DataSamples.Select(s => s.Double));
+
+            // A batch that stages no samples leaves the shown curve as it is.
+            converter.Convert(new List<TimeSeriesData> { phase }, trace, new Container(), null);
+            trace.UpdateUI();
+            Assert.Equal(new[] { 350.0, 370, 390 }, trace.DataSamples.Select(s => s.Double));
+        }
+
         #endregion
 
         #region Shaft centreline
