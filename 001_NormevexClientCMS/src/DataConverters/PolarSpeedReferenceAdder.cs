@@ -71,7 +71,7 @@ namespace Normevex.Client.CMS.DataConverters
             var previous = samples[i - 1];
             var next = samples[i];
             var difference = previous.Speed - next.Speed;
-            var intervals = (int)difference/RPMInterval;
+            var intervals = (int)((long)next.Speed/RPMInterval - (long)previous.Speed/RPMInterval);
             var interval = (difference <= 0) ? RPMInterval : -1*RPMInterval;
             intervals = System.Math.Abs(intervals);
 
@@ -96,9 +96,14 @@ namespace Normevex.Client.CMS.DataConverters
             if ((long)previous.Speed == previous.Speed && remainder == 0)
             {
                 previous.Size = 6;
+                if (difference > 0)
+                {
+                    newValue += interval;
+                    intervals--;
+                }
             }
 
-            do
+            while (intervals > 0)
             {
                 var newSample = PointInterpolater.InterpolateSampleByRatio(previous, next, previous.Speed, next.Speed, newValue);
                 // A marker is inserted only if it is far enough in amplitude from the last one,
@@ -114,7 +119,7 @@ namespace Normevex.Client.CMS.DataConverters
                 intervals--;
                 newValue += interval;
 
-            } while (intervals > 0);
+            }
 
             return i;
         }

@@ -75,7 +75,7 @@ namespace Normevex.CoreDisplay.DataConverters
             double diff = prevSample.Speed - curSample.Speed;
             // This is the number of whole RPM intervals crossed, e.g. going from 23 to 47 with an
             // interval of 10 gives 2.
-            int count = ((int)diff / this.RPMInterval);
+            int count = (int)((long)curSample.Speed / this.RPMInterval - (long)prevSample.Speed / this.RPMInterval);
 
             int direction = (diff <= 0) ? this.RPMInterval : -1 * this.RPMInterval;
             count = Math.Abs(count);
@@ -102,11 +102,16 @@ namespace Normevex.CoreDisplay.DataConverters
             if ((long)prevSample.Speed == prevSample.Speed && remainder == 0)
             {
                 prevSample.Size = 6;
+                // Falling from a boundary: that boundary is the start sample itself, so the
+                // markers start at the next one below.
+                if (diff > 0)
+                {
+                    startSpeed += direction;
+                    count--;
+                }
             }
 
-            // do-while always tries at least one point, even when count has already dropped to
-            // zero.
-            do
+            while (count > 0)
             {
                 DataSample newSample = PointInterpolater.InterpolateSampleByRatio(prevSample, curSample, prevSample.Speed, curSample.Speed, startSpeed);
                 // A point is kept only when it differs enough in amplitude, or in phase when the
@@ -125,7 +130,6 @@ namespace Normevex.CoreDisplay.DataConverters
                 count--;
                 startSpeed += direction;
             }
-            while (count > 0);
 
             return i;
         }

@@ -427,5 +427,23 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         #endregion
+
+        #region Polar
+
+        [Fact]
+        public void PolarSpeedMarksFallOnEachBoundaryOfTenRpmThatTheSpeedCrosses()
+        {
+            // 1239 to 1251 crosses 1240 and 1250; falling from 1250 to 1235 crosses 1240 only, as
+            // the 1250 boundary is the sample itself.
+            var speeds = new[] { 1239.0, 1251, 1250, 1235 };
+            var phases = new[] { 0.0, 240, 240, 0 };
+            trace.NextSamples = speeds.Select((speed, i) => new DataSample(Start.AddSeconds(i), 1) { Speed = speed, Y = phases[i], Status = (uint)DataStatus.Valid }).ToList();
+
+            Converter<PolarSpeedReferenceAdder>(DataConverterReference.PolarType).Convert(new List<TimeSeriesData>(), trace, new Container(), null);
+
+            Assert.Equal(new[] { 1239.0, 1240, 1250, 1251, 1250, 1240, 1235 }, trace.NextSamples.Select(s => Math.Round(s.Speed, 4)));
+        }
+
+        #endregion
     }
 }
