@@ -106,6 +106,8 @@ namespace Normevex.Client.CMS.DataConverters
 				else
 				{
 					timeStamp = precdingPoint.TimeValue;
+					if (followingPoint.TimeValue == precdingPoint.TimeValue)
+						preceding++;
 					followingPoint = InterpolateOtherPoint(probePair.Following.Points, precdingPoint);
 					following++;
 				}

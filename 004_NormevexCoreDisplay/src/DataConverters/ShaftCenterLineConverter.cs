@@ -138,8 +138,8 @@ namespace Normevex.CoreDisplay.DataConverters
                 NormevexValue probe1point = (NormevexValue) probePair.Following.Points[index];
                 NormevexValue probe2point = (NormevexValue)probePair.Preceeding.Points[index2];
                 DateTime dataTime;
-                // On equal timestamps the second probe's index advances, and the first probe is
-                // interpolated exactly at that time.
+                // On equal timestamps both indices advance, and the first probe is interpolated
+                // exactly at that time.
                 if (probe1point.TimeValue < probe2point.TimeValue)
                 {
                     dataTime = probe1point.TimeValue;
@@ -149,6 +149,8 @@ namespace Normevex.CoreDisplay.DataConverters
                 else
                 {
                     dataTime = probe2point.TimeValue;
+                    if (probe1point.TimeValue == probe2point.TimeValue)
+                        ++index;
                     probe1point = InterpolateOtherPoint(probePair.Following.Points, probe2point);
                     ++index2;
                 }

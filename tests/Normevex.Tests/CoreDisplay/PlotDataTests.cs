@@ -190,11 +190,11 @@ namespace Normevex.Tests.CoreDisplay
             return config.Object;
         }
 
-        private List<DataSample> ShaftCenterline(IObjectIndexer probes, double[] a, double[] b)
+        private List<DataSample> ShaftCenterline(IObjectIndexer probes, double[] a, double[] b, double bStart = 0.5)
         {
-            // The B probe reads half a second after the A probe: each reading is paired with the
-            // other probe's value interpolated at its time.
-            var data = new List<TimeSeriesData> { Series(DataReference.HasManyValuesA, TimeSources.None, 0, a), Series(DataReference.HasManyValuesB, TimeSources.None, 0.5, b) };
+            // The B probe reads bStart seconds (half a second unless given) after the A probe: each
+            // reading is paired with the other probe's value interpolated at its time.
+            var data = new List<TimeSeriesData> { Series(DataReference.HasManyValuesA, TimeSources.None, 0, a), Series(DataReference.HasManyValuesB, TimeSources.None, bStart, b) };
             Converter<ShaftCenterlineConverter>(DataConverterReference.ShaftCenterlineType).Convert(data, trace, new Container(), probes);
             return trace.NextSamples;
         }
@@ -222,6 +222,15 @@ namespace Normevex.Tests.CoreDisplay
 
             ShaftCenterline(Probes(0, 60), new[] { 5.0, 6 }, new[] { 10.0, 10 });
             Assert.Contains(Strings.NotOrthogonalProbePlacements, trace.TraceError);
+        }
+
+        [Fact]
+        public void ShaftCenterlineOfProbesReadTogetherHasOneSampleForEachTime()
+        {
+            var samples = ShaftCenterline(Probes(0, 90), new[] { 5.0, 6, 7 }, new[] { 10.0, 10.5, 11 }, 0);
+
+            Assert.Equal(new[] { 0.0, 1, 2 }, samples.Select(s => (s.DateTime - Start).TotalSeconds));
+            Assert.Equal(new[] { 0.0, 1, 2 }, samples.Select(s => Math.Round(s.Y, 4)));
         }
 
         #endregion
