@@ -38,9 +38,9 @@ namespace Normevex.Client.CMS.DataConverters
             var earliestTimestamp = timeSeriesData.First().TimeSeriesDynamicTimestamp;
             // A scaling factor of zero is treated as 1 so the X values do not collapse to zero.
             var scaling = trace.XScalingFactor == 0 ? 1 : trace.XScalingFactor;
-            var xValues = x.Points.Where(pt => pt != null).ToList()
-                .ConvertAll(item => item.DataValue * scaling);
-            var yValues = y.Points.Where(pt => pt != null).ToList().ConvertAll(item => item.DataValue);
+            var pairs = x.Points.Zip(y.Points, (xPoint, yPoint) => (xPoint, yPoint)).Where(pair => pair.xPoint != null && pair.yPoint != null).ToList();
+            var xValues = pairs.ConvertAll(pair => pair.xPoint.DataValue * scaling);
+            var yValues = pairs.ConvertAll(pair => pair.yPoint.DataValue);
             trace.NextSamples = Create(xValues, yValues, earliestTimestamp);
         }
         private static List<DataSample> Create(IList<double> xValues, IList<double> yValues, DateTime timestamp)

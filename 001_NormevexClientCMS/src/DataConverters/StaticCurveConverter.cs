@@ -38,12 +38,13 @@ namespace Normevex.Client.CMS.DataConverters
             }
 
             // Pre-multiply X data, since trace.NextSamples can't do that itself
-            var samplesX = xData.Points.Where(pt => pt != null).ToList()
+            var pairedCount = Math.Min(xData.Points.Count, yData.Points.Count);
+            var samplesX = xData.Points.Take(pairedCount).Where((pt, i) => pt != null && yData.Points.ElementAt(i) != null).ToList()
                 .ConvertAll(item => item.DataValue * trace.XScalingFactor);
 
-            // Null points are dropped from each axis separately, so a gap in only one axis shifts
-            // the pairing of later X and Y values.
-            var samplesY = yData.Points.Where(pt => pt != null).ToList().ConvertAll(item => item.DataValue);
+            // A null point on either axis drops the whole X/Y pair at that index, so later X and Y
+            // values keep their partners.
+            var samplesY = yData.Points.Take(pairedCount).Where((pt, i) => pt != null && xData.Points.ElementAt(i) != null).ToList().ConvertAll(item => item.DataValue);
 
             trace.NextSamples = GetSamples(samplesX, samplesY);
         }

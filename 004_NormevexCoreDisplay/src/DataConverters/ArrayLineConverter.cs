@@ -41,10 +41,11 @@ namespace Normevex.CoreDisplay.DataConverters
             // input list.
             System.DateTime timestamp = timeSeriesData.First().TimeSeriesDynamicTimestamp;
 
-            // Nulls are removed from each series on its own, so a null in one series shifts the
-            // pairing of all later points.
-            List<double> x_values = xRelation.Points.Where(pt => pt.IsNotNull() && pt.DataValue.IsNotNull()).ToList().ConvertAll(item => item.DataValue);
-            List<double> y_values = yRelation.Points.Where(pt => pt.IsNotNull() && pt.DataValue.IsNotNull()).ToList().ConvertAll(item => item.DataValue);
+            // A null point in either series drops the whole x/y pair at that index, so later points
+            // keep their partners.
+            var pairedCount = System.Math.Min(xRelation.Points.Count, yRelation.Points.Count);
+            List<double> x_values = xRelation.Points.Take(pairedCount).Where((pt, i) => pt.IsNotNull() && yRelation.Points[i].IsNotNull()).ToList().ConvertAll(item => item.DataValue);
+            List<double> y_values = yRelation.Points.Take(pairedCount).Where((pt, i) => pt.IsNotNull() && xRelation.Points[i].IsNotNull()).ToList().ConvertAll(item => item.DataValue);
 
             trace.NextSamples = Create(x_values, y_values, timestamp);
         }

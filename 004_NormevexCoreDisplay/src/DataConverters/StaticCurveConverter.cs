@@ -29,10 +29,11 @@ namespace Normevex.CoreDisplay.DataConverters
                     xSamples.Points.Where(pt => pt.IsNotNull()).Count() == 0 || ySamples.Points.Where(pt => pt.IsNotNull()).Count() == 0)
                 return;
 
-            // Points are filtered separately in each series, so removing points from one series
-            // can shift which X value is paired with which Y value.
-            var xvalues = xSamples.Points.Where(pt => pt.IsNotNull() && pt.DataValue.IsNotNull()).ToList().ConvertAll(item => item.DataValue);
-            var yvalues = ySamples.Points.Where(pt => pt.IsNotNull() && pt.DataValue.IsNotNull()).ToList().ConvertAll(item => item.DataValue);
+            // A null point on either axis drops the whole X/Y pair at that index, so later X and Y
+            // values keep their partners.
+            var pairedCount = Math.Min(xSamples.Points.Count, ySamples.Points.Count);
+            var xvalues = xSamples.Points.Take(pairedCount).Where((pt, i) => pt.IsNotNull() && ySamples.Points[i].IsNotNull()).ToList().ConvertAll(item => item.DataValue);
+            var yvalues = ySamples.Points.Take(pairedCount).Where((pt, i) => pt.IsNotNull() && xSamples.Points[i].IsNotNull()).ToList().ConvertAll(item => item.DataValue);
             
             trace.NextSamples = GetSamples(xvalues, yvalues);
         }

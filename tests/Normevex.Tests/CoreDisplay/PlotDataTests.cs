@@ -437,6 +437,22 @@ namespace Normevex.Tests.CoreDisplay
 
         #endregion
 
+        #region Static curve
+
+        [Fact]
+        public void AStaticCurvePairsEachXWithTheYOfTheSameIndex()
+        {
+            var x = Series(DataReference.HasSingleX, TimeSources.None, 0, 1, 2, 3);
+            var y = Series(DataReference.HasSingleY, TimeSources.None, 0, 10, 20, 30);
+            x.Points[1] = null;
+
+            Converter<StaticCurveConverter>(DataConverterReference.StaticCurveType).Convert(new List<TimeSeriesData> { x, y }, trace, new Container(), null);
+
+            Assert.Equal(new[] { (1.0, 10.0), (3.0, 30.0) }, trace.NextSamples.Select(s => (s.Double, s.Y)));
+        }
+
+        #endregion
+
         #region Polar
 
         [Fact]
