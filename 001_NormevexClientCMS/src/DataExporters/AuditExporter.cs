@@ -230,6 +230,7 @@ namespace Normevex.Client.CMS.DataExporters
                 {
                     var mStoreFile = new MetFile(MetFileType.StoreConfiguration);
                     mStoreFile.ToStream(stream, reader.GetConfiguration().ToStream(), useSpecialFileName: false);
+                    stream.Position = 0;
 
                     Writer.WriteInformation(stream, "storeConfiguration.txt");
                 }
