@@ -79,8 +79,8 @@ namespace Normevex.Client.CMS.DataExporters
 
             var serverList = GetServerNames();
             var version = Provider.GetVersion();
-            // The inner loop runs once for every server name, and nothing inside depends on
-            // server, so each waveform is audited and stored once per server.
+            // Nothing inside the inner loop depends on server, so it runs only for the first
+            // server name and each waveform is audited and stored once.
             foreach (var server in serverList)
             {
                 var channelInterestingnessTagName = new List<Tuple<Core.Model.Guid<IAsset>, string, string>>();
@@ -221,6 +221,7 @@ namespace Normevex.Client.CMS.DataExporters
                         failure.Log("Failed to get point name: " + wfRange.Id);
                     }
                 }
+                break;
             }
 
 

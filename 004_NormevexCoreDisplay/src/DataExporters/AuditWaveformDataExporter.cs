@@ -53,8 +53,8 @@ using System;
             IList<string> serverNames = GetServerNames();
             var version = Provider.GetVersion();
 
-            // This loop walks every id in idRangeList once per server name, so with several server
-            // names each channel is added to auditStore more than once.
+            // Nothing inside the inner loop depends on serverName, so it runs only for the first
+            // server name and each channel is added to auditStore once.
             foreach (string serverName in serverNames)
             {
                 var factoryGatewayChannels = new List<Tuple<Guid, string, string>>();
@@ -182,6 +182,7 @@ using System;
                         Normevex.Core.Log.AtError($"Audit Channel: {serverId}  No Interestingness Tag found!");
                     }
                 }
+                break;
             }
 
             return true;
