@@ -245,7 +245,7 @@ namespace Normevex.Client.CMS.DataExporters
                         {
                             // Rows hold id, month-day time with milliseconds, value and status. A
                             // null point writes "id, NULL".
-                            textFile.WriteLine($"{data.Id}, {value.TimeValue:MM dd HH:mm:ss.000}, {value.DataValue}, {value.Status}");
+                            textFile.WriteLine($"{data.Id}, {value.TimeValue:MM dd HH:mm:ss.fff}, {value.DataValue}, {value.Status}");
                         }
                         else
                         {

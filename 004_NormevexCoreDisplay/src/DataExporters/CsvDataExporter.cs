@@ -205,7 +205,7 @@ namespace Normevex.CoreDisplay.DataExporters
                                 // Timestamps have no year and use a comma-space separator, so
                                 // values or paths that contain commas will split into extra
                                 // columns.
-                                textFile.WriteLine(String.Format("{0}, {1:MM dd HH:mm:ss.000}, {2}, {3}",
+                                textFile.WriteLine(String.Format("{0}, {1:MM dd HH:mm:ss.fff}, {2}, {3}",
                                                                  d.Id,
                                                                  normevexValue.TimeValue,
                                                                  normevexValue.DataValue,
