@@ -22,7 +22,7 @@ using ITimeService = Normevex.Core.Interfaces.ITimeService;
 
 namespace Normevex.Client.CMS.Modules
 {
-    public class CMSModule : ApplicationModule
+    public partial class CMSModule : ApplicationModule
     {
         override protected void Load(ContainerBuilder builder)
         {
