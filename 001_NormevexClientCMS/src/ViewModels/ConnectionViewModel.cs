@@ -77,8 +77,8 @@ namespace Normevex.Client.CMS.ViewModels
             {
                 UI.Update(() =>
                 {
-                    // The first active database wins; when none is active only the title is
-                    // cleared and CurrentConnection keeps its old value.
+                    // The first active database wins; when none is active the current
+                    // connection is cleared along with the title.
                     var activeDatabase = Items.FirstOrDefault(db => (db as Database)?.isActive == true);
                     if (activeDatabase != null)
                     {
@@ -87,7 +87,7 @@ namespace Normevex.Client.CMS.ViewModels
                     }
                     else
                     {
-                        SetApplicationTitle(null);
+                        CurrentConnection = null;
                     }
                 });
 

@@ -86,8 +86,8 @@ namespace Normevex.Client.ViewModels
         }
         
         /// <summary>
-        /// Picks the first active Database row as the current connection; with no active row only
-        /// the title is cleared, CurrentConnection keeps its old value.
+        /// Picks the first active Database row as the current connection; with no active row the
+        /// current connection is cleared along with the title.
         /// </summary>
         private void SetCurrentConnection()
         {
@@ -102,7 +102,7 @@ namespace Normevex.Client.ViewModels
                         Notify("IsLoading");
                     }
                     else // deactivated a connection, must be cleared current connection and set databases as null.
-                        SetApplicationTitle(database_info: null);
+                        CurrentConnection = null;
                 });
 
             // Raised on every call, after the queued selection, so bindings re-read the derived
