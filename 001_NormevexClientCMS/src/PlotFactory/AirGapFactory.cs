@@ -89,9 +89,9 @@ namespace Normevex.Client.CMS.PlotFactory
                 if (parentLocation == null)
                 {
                     Log.AtInfo("Failed to find parent in hierarchy");
-                    // A parent missing from the hierarchy stops the loop and returns only the
-                    // plots built so far; later parents are skipped.
-                    return results;
+                    // A parent missing from the hierarchy is skipped; later parents are still
+                    // built.
+                    continue;
                 }
 
                 List<Plot> updatedPlots = BuildAirGapPlot(types, parentLocation, containerType, origPlots, containerType.Name());

@@ -73,7 +73,7 @@ namespace Normevex.CoreDisplay.Factory {
                 var parent = AssetProvider.GetElement(id);
                 if (parent == null) {
                     Log.AtInfo("Failed to find parent in hierarchy");
-                    return retVal;
+                    continue;
                 }
                 foreach (var plot in BuildAirGapPlot(types, parent, containerType,
                                                           origPlots, containerType.Name())) {
