@@ -292,9 +292,9 @@ namespace Normevex.Client.CMS.PlotFactory
                     // measurement then gets "1Phase" or "2Phase".
                     string filterPeriodName = filterPeriod == NXFilters.FilterNX ? "N" : nMeasurementTypeInt.ToString();
 
-                    // measurementType comes from an attribute cast to string and has no null
-                    // check, so a measurement with N set but no "Measurement Type" throws here.
-                    if (measurementType.ToLower().Contains("nxphase"))
+                    // measurementType comes from an attribute cast to string and is null when a
+                    // measurement with N set has no "Measurement Type".
+                    if (measurementType != null && measurementType.ToLower().Contains("nxphase"))
                     {
                         filterPeriodName = filterPeriodName + PhaseTrace;
                     }
