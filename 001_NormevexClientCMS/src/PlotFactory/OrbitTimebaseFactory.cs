@@ -87,11 +87,11 @@ namespace Normevex.Client.CMS.PlotFactory
 
             foreach (var bearingLocation in bearingLocations)
             {
-                // The first and last child locations are taken as the two probe channels. First()
-                // throws when the bearing has no children. With a single child, both points are
+                // The first and last child locations are taken as the two probe channels. Both
+                // are null when the bearing has no children. With a single child, both points are
                 // the same location.
-                var location1 = bearingLocation.ChildLocations.First();
-                var location2 = bearingLocation.ChildLocations.Last();
+                var location1 = bearingLocation.ChildLocations.FirstOrDefault();
+                var location2 = bearingLocation.ChildLocations.LastOrDefault();
 
                 // A synchronous orbit needs a synchronous waveform on both probe channels. An
                 // asynchronous orbit has no such check.
