@@ -66,7 +66,7 @@ namespace Normevex.Client.CMS.PlotFactory
         /// Maps each throw AssetId to the channels that reference it, and returns the distinct
         /// throws through the out parameter. A channel is skipped if its attribute is not a Guid or
         /// names no element. A channel that references a RecipElement is filed under that element's
-        /// parent, and only when that parent is also a RecipElement. A reference of any other type
+        /// parent, and only when that parent is a Recip throw. A reference of any other type
         /// is ignored.
         /// </summary>
         private IDictionary<Guid<IAsset>, IList<Location>> GetThrowRelatedChannels(IEnumerable<Location> points, out IList<Location> throws)
@@ -99,7 +99,7 @@ namespace Normevex.Client.CMS.PlotFactory
 
                     case NormevexAFElementType.RecipElement:
                         var parentElement = AssetProvider.GetElement(relatedElement.ParentId);
-                        if (parentElement is { AssetType: NormevexAFElementType.RecipElement })
+                        if (parentElement is { AssetType: NormevexAFElementType.Recip })
                         {
                             AddToDictionary(pointsDictionary, parentElement.AssetId, point);
                             throws.Add(parentElement);
@@ -561,8 +561,9 @@ namespace Normevex.Client.CMS.PlotFactory
             var pressureTraces = recipChannelTraces
                 .Where(x => x.ScaleType.UnitId == pressureScaleType.UnitId).ToList();
             // Pressure traces are grouped under the first pressure trace. If no trace has the
-            // pressure unit, First() throws; the exception is caught and logged by the caller.
-            GroupTraces(pressureTraces, pressureTraces.First());
+            // pressure unit, no grouping is done.
+            if (pressureTraces.Count > 0)
+                GroupTraces(pressureTraces, pressureTraces.First());
 
             newPlot.PlotComponents
                 .Append(mainContainer)
