@@ -86,7 +86,10 @@ namespace Normevex.Client.CMS.PlotFactory
                 point2 = bearing.ChildLocations.FirstOrDefault(tbl => tbl.AssetId == firstChannelId);
             }
 
-            // If either point was not found, BuildXY and the lookups below throw on null.
+            // If either point was not found, the bearing gets no plot.
+            if (point1 == null || point2 == null)
+                return null;
+
             BuildXY (point1, point2, out var xLocation, out var yLocation);
 
             var xLocation_dataStreamId = AssetProvider.GetGuids(xLocation.AssetId,NormevexAFElementType.DataStream).
