@@ -90,8 +90,8 @@ namespace Normevex.Client.CMS.PlotFactory
             {
                 foreach (var bearing in locations.Bearings)
                 {
-                    var location = bearing.ChildLocations.First();
-                    var location1 = bearing.ChildLocations.Last();
+                    var location = bearing.ChildLocations.FirstOrDefault();
+                    var location1 = bearing.ChildLocations.LastOrDefault();
 
                     // Both channels need a synchronous waveform; otherwise each point falls
                     // through to its own single-channel spectrum.
@@ -136,13 +136,14 @@ namespace Normevex.Client.CMS.PlotFactory
                 var wfParentId = AssetProvider.GetParent(waveform.AssetId);
                 // Waveforms whose parent point was already handled in the point loop are skipped,
                 // so each waveform-settings parent yields plots only once across both loops.
-                var isFullSpectrum = spectrumLocations.Any((s) => s.AssetId == wfParentId);
+                var isFullSpectrum = spectrumLocations.Any((s) => s.AssetId == wfParentId) || fullSpectrumLocations.Any((s) => s.AssetId == wfParentId);
 
                 if (isFullSpectrum == false)
                 {
                     var point = AssetProvider.GetElement(wfParentId);
                     if (point != null)
                     {
+                        spectrumLocations.Add(point);
                         var spectrumPlots = BuildSpectrumPlots(types, point, containerType, origPlots, containerType.Name());
                         foreach (var spectrumPlot in spectrumPlots)
                         {
