@@ -62,6 +62,7 @@ namespace Normevex.Client.CMS.PlotFactory
                     // A generator that is not selected is still plotted if at least one of its
                     // channels is selected. It is skipped only when it and all of its channels are
                     // unselected.
+                    if (generator == null) continue;
                     if (generator.IsSelected == false)
                     {
                         if (oneGeneratorBatch.All(c => c.IsSelected == false))
