@@ -65,9 +65,12 @@ namespace Normevex.Client.CMS.PlotFactory
             
             foreach (var point in pointsToConsider)
             {
-                applicableMeas.Add(GetPrimaryMeasurement(point));
-                // A point's speed channel is added even when the point has no primary measurement,
-                // so the list can hold a null followed by a speed location.
+                Location primaryMeas = GetPrimaryMeasurement(point);
+                if (primaryMeas != null)
+                {
+                    applicableMeas.Add(primaryMeas);
+                }
+                // A point's speed channel is added even when the point has no primary measurement.
                 object speedRefID = AssetProvider.GetAttributeValue(point.AssetId, "Speed Reference ID", AssetProvider.GetServerTime(), null);
                 if (speedRefID != null && !speedRefID.Equals(System.Guid.Empty))
                 {
@@ -92,8 +95,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 AddAssociatedSpeedChannelIfAny(applicableMeas, meas);
             }
 
-            // Distinct drops a speed channel shared by several points, and also collapses repeated
-            // nulls from points that have no primary measurement into one null entry.
+            // Distinct drops a speed channel shared by several points.
             return applicableMeas.Distinct().ToList();
         }
 

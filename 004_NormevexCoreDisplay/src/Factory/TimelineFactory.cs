@@ -96,7 +96,11 @@ namespace Normevex.CoreDisplay.Factory
             {
 
                 //Primary measurements
-                primaryAndSpeedChannels.Add(GetPrimaryMeasurement(pointLoc));
+                var primaryMeasurement = GetPrimaryMeasurement(pointLoc);
+                if (primaryMeasurement.IsNotNull())
+                {
+                    primaryAndSpeedChannels.Add(primaryMeasurement);
+                }
 
                 //Speed Reference measurements
                 var speedReferenceAttr = AssetProvider.GetAttributeValue(pointLoc.AssetId, "Speed Reference ID", AssetProvider.GetServerTime());
@@ -111,8 +115,7 @@ namespace Normevex.CoreDisplay.Factory
                 }
             }
 
-            // The fallback runs only when no point produced any channel. A single null primary
-            // counts as a channel, so it also blocks the fallback.
+            // The fallback runs only when no point produced any channel.
             if (primaryAndSpeedChannels.Count == 0 && measurementAndAttributeLocations.Any())
             {
                 var measurementLocation = measurementAndAttributeLocations.FirstOrDefault();
