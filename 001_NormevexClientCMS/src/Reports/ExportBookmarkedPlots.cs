@@ -40,10 +40,10 @@ namespace Normevex.Client.CMS.Reports
 
         protected override IDisposable InitializeWriter()
         {
-            // The template is copied to the output path before the writer opens, and File.Copy
-            // throws if the output file already exists.
+            // The template is copied to the output path before the writer opens, replacing
+            // any existing output file.
             if(!string.IsNullOrEmpty(TemplateFile))
-                File.Copy(TemplateFile, OutputFile);
+                File.Copy(TemplateFile, OutputFile, true);
             return base.InitializeWriter();
         }
         protected override void ProcessArguments(object arguments)
