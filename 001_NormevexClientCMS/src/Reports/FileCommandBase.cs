@@ -198,8 +198,7 @@ namespace Normevex.Client.CMS.Reports
 
         private void ExecuteFileCommand(object arguments)
         {
-            // Non-string arguments leave filePath null. Open Document then passes an empty quoted
-            // argument to explorer.
+            // Non-string arguments leave filePath null. Open Document opens OutputFile instead.
             filePath = (arguments as string);
             Log.AtInfo("ExecuteFileCommand file path: " + filePath);
             
@@ -461,7 +460,7 @@ namespace Normevex.Client.CMS.Reports
         {
             try
             {
-                var directoryName = filePath;
+                var directoryName = OutputFile;
                 // Quotes are stripped from the path before it is wrapped in quotes, so it reaches
                 // explorer as a single argument.
                 var process = new Process { StartInfo = { UseShellExecute = true, FileName = "explorer", Arguments = "\"" + (directoryName ?? string.Empty).Replace("\"", string.Empty) + "\"" } };
