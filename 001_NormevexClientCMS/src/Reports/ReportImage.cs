@@ -48,6 +48,8 @@ namespace Normevex.Client.CMS.Reports {
 
 			var cx = (long)(width * 9525f);
 			var cy = (long)(height * 9525f);
+			var docPropertiesId = wordDoc.MainDocumentPart.Document.Descendants<Wordprocessing.DocProperties>()
+				.Select(p => p.Id != null ? p.Id.Value : 0U).DefaultIfEmpty(0U).Max() + 1U;
 			// Page size is in twentieths of a point: 16840 x 12070 is the width and height of the
 			// landscape section.
 			UInt32Value w = 16840; // A3
@@ -58,7 +60,7 @@ namespace Normevex.Client.CMS.Reports {
 					new Wordprocessing.Inline(
 						new Wordprocessing.Extent() { Cx = cx, Cy = cy },
 						new Wordprocessing.EffectExtent() { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },
-						new Wordprocessing.DocProperties() { Id = (UInt32Value)1U, Name = "Picture 1", Title = path, Description = relationshipId },
+						new Wordprocessing.DocProperties() { Id = (UInt32Value)docPropertiesId, Name = "Picture 1", Title = path, Description = relationshipId },
 						new Wordprocessing.NonVisualGraphicFrameDrawingProperties(new A.GraphicFrameLocks() { NoChangeAspect = true }),
 						new A.Graphic(
 							new A.GraphicData(new Pictures.Picture(
@@ -98,14 +100,21 @@ namespace Normevex.Client.CMS.Reports {
 
 			// The image paragraph is appended before the section properties, so the landscape
 			// section break closes the section that holds this image.
-			wordDoc.MainDocumentPart.Document.Body.AppendChild(new Paragraph(run));
+			var body = wordDoc.MainDocumentPart.Document.Body;
+			var paragraph = new Paragraph(run);
+			var bodySectionProperties = body.LastChild as SectionProperties;
+			if (bodySectionProperties != null) {
+				body.InsertBefore(paragraph, bodySectionProperties);
+			} else {
+				body.AppendChild(paragraph);
+			}
 			// When the flag is false, no section break is added and the image flows on the current
 			// page.
 			if (isOnePlotPerPage) {
-				wordDoc.MainDocumentPart.Document.Body.Append(
+				paragraph.PrependChild(new ParagraphProperties(
 					new SectionProperties(
 						// New PageSize settings
-						new PageSize() { Width = w, Height = h, Orient = PageOrientationValues.Landscape }));
+						new PageSize() { Width = w, Height = h, Orient = PageOrientationValues.Landscape })));
 			}
 
 			return run;

@@ -22,7 +22,9 @@ namespace Normevex.CoreDisplay.Reports
             this.doc = doc;
             this.table = Initialize(header);
             new ReportWhiteSpace(doc).Append();
-            this.doc.MainDocumentPart.Document.Body.Append(table);
+            // The table goes before the body's closing section properties, which must stay last.
+            var body = this.doc.MainDocumentPart.Document.Body;
+            body.InsertBefore(table, body.LastChild as SectionProperties);
             
         }
         /// <summary>

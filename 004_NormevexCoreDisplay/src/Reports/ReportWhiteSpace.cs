@@ -14,7 +14,10 @@ namespace Normevex.CoreDisplay.Reports
         }
         public void Append()
         {
-            doc.MainDocumentPart.Document.Body.AppendChild(GenerateParagraph());
+            // The paragraph goes before the body's closing section properties, which must stay
+            // last.
+            var body = doc.MainDocumentPart.Document.Body;
+            body.InsertBefore(GenerateParagraph(), body.LastChild as SectionProperties);
         }
          /// <summary>
          /// This is an empty paragraph used only to space report blocks apart.

@@ -45,7 +45,7 @@ namespace Normevex.Tests.CoreDisplay
             {
                 var body = doc.MainDocumentPart.Document.Body;
                 Assert.Equal(2, doc.MainDocumentPart.ImageParts.Count());
-                Assert.Single(body.Elements<SectionProperties>());
+                Assert.Single(body.Descendants<SectionProperties>());
                 var rows = body.Descendants<Table>().Single().Elements<TableRow>().Select(r => r.InnerText).ToList();
                 Assert.Equal(new[] { "MeasurementValue", "Brg 1T T" }, rows);
             }
