@@ -57,6 +57,7 @@ namespace Normevex.Client.CMS.Reports {
 
 			Table1.Append(tblProp);
 			var tblGrid = new TableGrid();
+			Table1.Append(tblGrid);
 			foreach (var _ in info) {
 				// Every column gets the same grid width of 1000 twentieths of a point.
 				var grid = new GridColumn() { Width = "1000" };
@@ -135,17 +136,18 @@ namespace Normevex.Client.CMS.Reports {
 						new FontSize() { Val = "16" },
 						new FontSizeComplexScript() { Val = "16" }
 					);
-					runSpace.Append(text2);
 					runSpace.Append(runProperties2);
+					runSpace.Append(text2);
 					var paragraphMarkRunProperties2 = new ParagraphProperties(
 						new ParagraphMarkRunProperties(
 							new FontSize() { Val = "16" },
 							new FontSizeComplexScript() { Val = "16" }
 						)
 					);
-					// Paragraph properties are appended once for each separator, so a cell with
-					// several entries holds more than one properties element.
-					hp.Append(paragraphMarkRunProperties2);
+					// Paragraph properties are set once, at the first separator, ahead of all runs.
+					if (hp.ParagraphProperties == null) {
+						hp.ParagraphProperties = paragraphMarkRunProperties2;
+					}
 					hp.Append(runSpace);
 				}
 

@@ -79,7 +79,9 @@ namespace Normevex.CoreDisplay.Reports
                 new TableWidth() { Width = "0", Type = TableWidthUnitValues.Auto },
                 new TableLook() { Val = "0000" }
             );
+            table.Append(tblProp);
             TableGrid grid = new TableGrid();
+            table.Append(grid);
             //Table grid sets the overall grid, 
             //one column per header, each 1000 twips wide
             //Create columns
@@ -187,7 +189,11 @@ namespace Normevex.CoreDisplay.Reports
                     parMarkh.Append(fontSize1);
                     parMarkh.Append(fontSizeCs1);
                     pPrh.Append(parMarkh);
-                    p.Append(pPrh);
+                    // Paragraph properties are set once, at the first spacer, ahead of all runs.
+                    if (p.ParagraphProperties == null)
+                    {
+                        p.ParagraphProperties = pPrh;
+                    }
                     p.Append(spacer);
                 }
                 Text txt = new Text();

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Normevex.CoreDisplay.Reports;
 using Xunit;
@@ -46,6 +48,9 @@ namespace Normevex.Tests.CoreDisplay
                 var body = doc.MainDocumentPart.Document.Body;
                 Assert.Equal(2, doc.MainDocumentPart.ImageParts.Count());
                 Assert.Single(body.Descendants<SectionProperties>());
+                // Unique picture ids, section properties last in the body, each table with its
+                // properties and grid, and paragraph properties ahead of the runs.
+                Assert.Empty(new OpenXmlValidator(FileFormatVersions.Office2010).Validate(doc));
                 var rows = body.Descendants<Table>().Single().Elements<TableRow>().Select(r => r.InnerText).ToList();
                 Assert.Equal(new[] { "MeasurementValue", "Brg 1T T" }, rows);
             }
