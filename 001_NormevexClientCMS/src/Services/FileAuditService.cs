@@ -165,8 +165,8 @@ namespace Normevex.Client.CMS.Services
 
             if (recordedData != null)
             {
-                // Append here is the LINQ extension and returns a new sequence, so recordedData
-                // itself is not filled by this call.
+                // Append here is the Core extension for lists, which adds each recorded item to
+                // recordedData itself.
                 recordedData.Append(GetRecordedInformation(tagList, progress));
                 status = true;
             }
