@@ -125,7 +125,7 @@ namespace Normevex.CoreDisplay.Files
                 loc = provider.GetElement(path);
             }
 
-            return loc.AssetId;
+            return loc.IsNull() ? Guid.Empty : loc.AssetId;
         }
 
         protected Range<DateTime> GetRange()

@@ -127,5 +127,25 @@ namespace Normevex.Tests.CoreDisplay
                 "OKAY: [14 @ 200] (cms/r) 14 |", "FAIL: [15 @ 200] (cms/r) 15.32 |", "OKAY: [16 @ 200] (cms/r) 16 |" },
                 report.Where(l => l.StartsWith("   ")).Select(l => l.Substring(3, l.IndexOf('|') + 1 - 3)));
         }
+
+        [Fact]
+        public void AMeasurementMissingFromTheDatabaseDoesNotEndTheComparison()
+        {
+            var speed = Enumerable.Repeat(500.0, 20).ToArray();
+            Measurement("Speed", speed, speed);
+            var file = Enumerable.Range(1, 20).Select(v => (double)v).ToArray();
+            // In the file only: found under neither path form, the data store has nothing for it.
+            var missing = new Measurement { Id = Guid.NewGuid(), ChannelId = channel.Id, Name = "Brg 2 X" };
+            config.Add(missing);
+            data.Add(new FastTrendCompressedData(missing.Id, Series(missing.Id, file).Points, new MediaFileTimeIdAdapter()));
+            cms[Guid.Empty] = new double[0];
+            var database = file.ToArray();
+            database[2] = 9;
+            Measurement("Brg 1 X", file, database);
+
+            var report = Compare();
+
+            Assert.Contains(report, l => l.StartsWith("Measurement: ") && l.Contains(@"\Brg 1 X(cms: 20)"));
+        }
     }
 }

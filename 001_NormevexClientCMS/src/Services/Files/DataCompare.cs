@@ -113,7 +113,7 @@ namespace Normevex.Client.CMS.Services.Files
 				path = path.Substring(path.IndexOf("\\", 1));
 				location = Provider.GetElement(path);
 			}
-			return location.AssetId;
+			return null == location ? default(Guid<IAsset>) : location.AssetId;
 		}
 
 		protected Range<DateTime> GetRange()
