@@ -58,8 +58,8 @@ namespace Normevex.CoreDisplay.Files
         }
 
         /// <summary>
-        /// Returns false only when the user cancels. It returns true when nothing is open, nothing
-        /// is dirty, or an error is logged.
+        /// Returns false when the user cancels or the save fails. It returns true when nothing is
+        /// open, nothing is dirty, or another error is logged.
         /// </summary>
         public bool CheckNeedsSaving(bool prompt, bool reprocess)
         {
@@ -100,7 +100,7 @@ namespace Normevex.CoreDisplay.Files
                     UI.Update(() => questionResult = MessageBox.Show(UI.MainControl as Window, "SaveAttributeChangesQuestion".Translate(), "UnsavedChanges".Translate(), MessageBoxButton.YesNoCancel), "", DispatcherPriority.Normal);
                 }
                 // Without a prompt the changes are always saved. No ends with nothing saved, and
-                // only Cancel returns false so the caller can stop.
+                // Cancel or a failed save returns false so the caller can stop.
                 if (!prompt || questionResult == MessageBoxResult.Yes)
                 {
                     UpdateFile();
@@ -113,6 +113,7 @@ namespace Normevex.CoreDisplay.Files
             catch (Exception exc)
             {
                 exc.Log("Failed to save changes");
+                ret = false;
             }
 
             return ret;
@@ -158,16 +159,22 @@ namespace Normevex.CoreDisplay.Files
                                     // data service currently names. The service is pointed at the
                                     // new file first, so edits go into the rewritten copy and the
                                     // damaged file stays as it was.
-                                    UpdateFile();
-
-                                    //Force close the saved write file
-                                    dataService.Initialize(currentFile, string.Empty);
+                                    try
+                                    {
+                                        UpdateFile();
+                                    }
+                                    finally
+                                    {
+                                        //Force close the saved write file
+                                        dataService.Initialize(currentFile, string.Empty);
+                                    }
                                 }
                             }
                             catch (Exception exc)
                             {
                                 exc.Log(exc.Message);
                                 Log.AtError("Save Failed");
+                                ret = false;
                                 UI.Notifier.Notify = "Save Failed";
                             }
                             finally
@@ -260,6 +267,7 @@ namespace Normevex.CoreDisplay.Files
             {
                 exc.Log("Failed to update cms file");
                 UI.Update(() => UI.Notifier.Notify = "Failed to save CMS file", "", DispatcherPriority.Normal);
+                throw;
             }
         }
         protected void InitializeEventStore(Location root, IBufferedDataRetrieval dataRetrievalService)

@@ -107,6 +107,7 @@ namespace Normevex.Client.CMS.Services.Files
             catch (Exception ex)
             {
                 ex.Log("Failed to save changes");
+                result = false;
             }
             return result;
         }
@@ -159,16 +160,23 @@ namespace Normevex.Client.CMS.Services.Files
                                 // file that was opened.
                                 string orginalFile = dataService.DatabaseName;
                                 dataService.Initialize(fileName, string.Empty);
-                                UpdateFile();
-                                // Go back to the inital file
-                                dataService.Initialize(orginalFile, string.Empty);
+                                try
+                                {
+                                    UpdateFile();
+                                }
+                                finally
+                                {
+                                    // Go back to the inital file
+                                    dataService.Initialize(orginalFile, string.Empty);
+                                }
                             }
                         }
                         catch (Exception e)
                         {
                             e.Log("Save failed");
-                            // If the copy or write throws, the result keeps its last value and the
-                            // user only gets a notification.
+                            // If the copy or write throws, the result is false and the user gets
+                            // a notification.
+                            result = false;
                             UI.Notifier.Notify = "Save Failed";
                         }
                         finally
@@ -259,8 +267,8 @@ namespace Normevex.Client.CMS.Services.Files
 
                 }
 
-                // The writer is closed only on success; after an exception it is left as it was
-                // and only a notification is shown.
+                // The writer is closed only on success; after an exception it is left as it was,
+                // a notification is shown and the exception is passed to the caller.
                 CmsFileDataWriter.CloseWriter();
             }
             catch (Exception e)
@@ -270,6 +278,7 @@ namespace Normevex.Client.CMS.Services.Files
                 {
                     UI.Notifier.Notify = "Failed to save CMS file";
                 });
+                throw;
             }
         }
 
