@@ -189,6 +189,7 @@ namespace Normevex.CoreDisplay.Files
             catch (Exception ex)
             {
                 ex.Log("Failed to update remote file");
+                throw;
             }
         }
     }

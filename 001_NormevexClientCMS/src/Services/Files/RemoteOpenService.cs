@@ -168,6 +168,7 @@ namespace Normevex.Client.CMS.Services.Files
             catch (Exception ex)
             {
                 ex.Log("Failed to update remote file");
+                throw;
             }
          }
         public List<Record> GetXcRecordsToSend(IList<Record> configRecords)
