@@ -423,7 +423,7 @@ namespace Normevex.Client.CMS.Services
             bool IsPhase(Location point)
             {
                 var channelType = assetProvider.GetAttributeValue(point.AssetId, "Channel Type", DateTime.UtcNow);
-                return channelType.ToString() == Strings.Gen_PhaseTrigger;
+                return channelType?.ToString() == Strings.Gen_PhaseTrigger;
             }
             
             bool IsTacho(Location point)
@@ -509,8 +509,8 @@ namespace Normevex.Client.CMS.Services
 
         /// <summary>
         /// Handles the crash-store name notification. For a machine, the new name is written onto
-        /// the location whose AssetId equals the machine's ParentId. First() throws when that
-        /// parent is not in the store. Any other record goes through the path update, but only when
+        /// the location whose AssetId equals the machine's AssetId, when that location is in the
+        /// store. Any other record goes through the path update, but only when
         /// the property is Name.
         /// </summary>
         private void NameAttributeUpdated(Record rec, object propValue, string propName, dynamic config)
@@ -522,9 +522,12 @@ namespace Normevex.Client.CMS.Services
             if (location.AssetType == NormevexAFElementType.Machine)
             {
                 var allLocs = locStore.All(new Location());
-                var mach = allLocs.First(loc => loc.AssetId == location.ParentId);
-                mach.Name = propValue.ToString();
-                locStore.Update(mach);
+                var mach = allLocs.FirstOrDefault(loc => loc.AssetId == location.AssetId);
+                if (mach != null)
+                {
+                    mach.Name = propValue.ToString();
+                    locStore.Update(mach);
+                }
             }
             else if (propName == "Name")
             {
