@@ -168,8 +168,9 @@ namespace Normevex.Client.CMS.Services
                     // The dictionary key always exists because it was built from the same asset
                     // list.
                     storeEvents.Append(eventStoreAssetValues[asset.AssetId]);
+                    storeEvents = storeEvents.OrderByDescending(ev => ev.Event.CursorTime).ToList();
                     result.Append(storeEvents.Where(ev => ev.Event.CursorTime >= fromTimeUtc && ev.Event.CursorTime <= toTimeUtc));
-                    // storeEvents is mostly newest-first, so the first event before fromTimeUtc is
+                    // storeEvents is newest-first, so the first event before fromTimeUtc is
                     // the last state in effect when the window opens. It is added so the window
                     // has a starting state. Only one such event is added per asset.
                     var stateControlEvent = storeEvents.FirstOrDefault(ev => ev.Event.CursorTime < fromTimeUtc);
