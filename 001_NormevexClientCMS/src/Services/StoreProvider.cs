@@ -688,18 +688,20 @@ namespace Normevex.Client.CMS.Services
             }
             else
             {
-                // List values are converted in place. The original list instance is cleared and
-                // refilled, so any other holder of that list sees the converted values.
+                // List values are converted into a new list of the same type, so the original
+                // list instance keeps its native values.
                 if (value is System.Collections.IList list)
                 {
-                    // remove all native datatype entries and replace with converted versions
+                    // copy the native datatype entries as converted versions into a new list
                     var valuesList = new List<dynamic>(list.Cast<dynamic>());
-                    list.Clear();
+                    var convertedList = (System.Collections.IList)Activator.CreateInstance(list.GetType());
                     foreach (dynamic memberWith in valuesList)
                     {
                         // convert the data based on the values that we got
-                        list.Add(attributeUnit.ConvertTo(memberWith, unit));
+                        convertedList.Add(attributeUnit.ConvertTo(memberWith, unit));
                     }
+
+                    value = convertedList;
                 }
                 else if (unit != null)
                 {
@@ -1468,9 +1470,10 @@ namespace Normevex.Client.CMS.Services
             var bearingpoints = this.crashStore.All(new Location()).Where(b => b.AssetType == NormevexAFElementType.Bearing);
             // Every bearing's first and second ids are read with a hard (Guid) cast, so a bearing
             // that lacks either attribute throws here instead of being skipped. Only bearings
-            // whose first id matches the renamed point pass this filter, so the FirstOrDefault
-            // below sees only those.
-            var bearingsWithMatchingBrgFirstIdGuid = bearingpoints.Where(b => modifiedPointLoc.AssetId == (Guid)this.GetAttributeValue(b.AssetId, "BearingFirstId", DateTime.Now));
+            // whose first or second id matches the renamed point pass this filter, so the
+            // FirstOrDefault below sees only those.
+            var bearingsWithMatchingBrgFirstIdGuid = bearingpoints.Where(b => modifiedPointLoc.AssetId == (Guid)this.GetAttributeValue(b.AssetId, "BearingFirstId", DateTime.Now) ||
+                            modifiedPointLoc.AssetId == (Guid)this.GetAttributeValue(b.AssetId, "BearingSecondId", DateTime.Now));
             var bearing = bearingsWithMatchingBrgFirstIdGuid
                 .FirstOrDefault(b => modifiedPointLoc.AssetId == (Guid)this.GetAttributeValue(b.AssetId, "BearingFirstId", DateTime.Now) ||
                             modifiedPointLoc.AssetId == (Guid)this.GetAttributeValue(b.AssetId, "BearingSecondId", DateTime.Now));
