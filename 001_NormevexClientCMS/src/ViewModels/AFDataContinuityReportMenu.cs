@@ -231,11 +231,22 @@ namespace Normevex.Client.CMS.ViewModels
             try
             {
                 // Pages through up to 50000 recorded values per call. Each next page starts at the
-                // last timestamp returned, and paging stops once that timestamp passes endTime.
+                // last timestamp returned, and paging stops once that timestamp passes endTime or
+                // a page brings no new values.
+                var isFirstPage = true;
                 do
                 {
                     var afValues = piWrapper.RecordedValuesByCount(wfData, rangeStart, 50000, true,
                         AFBoundaryType.Inside, null, string.Empty);
+
+                    // Later pages begin with the values already taken at the previous last timestamp.
+                    while (!isFirstPage && afValues.Count > 0 && afValues[0].Timestamp.ToLocalTime() <= rangeStart)
+                    {
+                        afValues.RemoveAt(0);
+                    }
+
+                    if (afValues.Count == 0) break;
+                    isFirstPage = false;
                     mergedValues.Append(AFWaveformDataSource.ConvertAFSamplesToNormevexValues(afValues, new List<AFValue>()));
 
                     // get the last afValue time (as Normevex UTC time) and use this as the nextvalet search boundary...
