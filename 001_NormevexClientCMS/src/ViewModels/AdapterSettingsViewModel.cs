@@ -238,9 +238,10 @@ namespace Normevex.Client.CMS.ViewModels
                     ReplaceDescendants(doc.GetElementsByTagName("AFAttributeTemplate"), replacements, "Name", "Description", "TypeQualifier", "Value", "ConfigString", "DefaultUOM");
                     ReplaceDescendants(doc.GetElementsByTagName("AFAnalysisTemplate"), replacements, "Name", "Description", "Target");
                     ReplaceDescendants(doc.GetElementsByTagName("AFAnalysisRule"), replacements, "ConfigString", "VariableMapping");
-                    // The output goes to a "Russian" subfolder next to the source file, which must
-                    // already exist for Save to succeed. Every ".xml" in the name is removed, so
+                    // The output goes to a "Russian" subfolder next to the source file, which is
+                    // created when missing. Every ".xml" in the name is removed, so
                     // "Rules.xml" becomes "Russian\Rules_RU.xml".
+                    Directory.CreateDirectory(Path.GetDirectoryName(file) + "\\Russian");
                     doc.Save(Path.GetDirectoryName(file) + "\\Russian\\" + Path.GetFileName(file).Replace(".xml", "") + "_RU.xml");
                 }
             }
@@ -536,24 +537,45 @@ namespace Normevex.Client.CMS.ViewModels
                 {
                     if (tags.Contains(elem.Name))
                     {
-                        foreach (Tuple<string, string, string> replacement in replacements)
-                        {
-                            var before = elem.InnerText;
-                            // Each replacement acts on the text left by the ones before it. This
-                            // is why longer English strings are ordered first. The counter counts
-                            // replacements that changed the text, not the number of occurrences.
-                            elem.InnerText = elem.InnerText.Replace(replacement.Item3, replacement.Item2);
-                            // Applied after every single replacement, so a later replacement
-                            // cannot rebuild the excluded text.
-                            Exclusions(elem);
-                            if (elem.InnerText != before)
-                            {
-                                replacementsCount++;
-                            }
-                        }
+                        // All replacements are applied in one pass over the original text, so
+                        // replaced text is never searched again. At each position the first
+                        // matching English string wins, which is why longer ones are ordered
+                        // first. The counter counts replacements that changed the text, not the
+                        // number of occurrences.
+                        elem.InnerText = ReplaceInOnePass(elem.InnerText, replacements);
+                        // Applied after the pass to restore the excluded text.
+                        Exclusions(elem);
                     }
                 }
             }
+        }
+
+        private string ReplaceInOnePass(string text, List<Tuple<string, string, string>> replacements)
+        {
+            var result = new StringBuilder();
+            var used = new HashSet<Tuple<string, string, string>>();
+            var i = 0;
+            while (i < text.Length)
+            {
+                var match = replacements.FirstOrDefault(r => r.Item3.Length > 0 && string.CompareOrdinal(text, i, r.Item3, 0, r.Item3.Length) == 0);
+                if (match == null)
+                {
+                    result.Append(text[i]);
+                    i++;
+                }
+                else
+                {
+                    result.Append(match.Item2);
+                    if (match.Item2 != match.Item3)
+                    {
+                        used.Add(match);
+                    }
+                    i += match.Item3.Length;
+                }
+            }
+
+            replacementsCount += used.Count;
+            return result.ToString();
         }
 
         private static void Exclusions(XmlElement element)
