@@ -183,7 +183,7 @@ namespace Normevex.Client.CMS.ViewModels
 
                 // Spectral bands stay disabled unless the time provider is a ConnectionService
                 // with at least one provider that supports bandpass.
-                if (UserTimeService.GetProvider() is ConnectionService conn)
+                if (UserTimeService?.GetProvider() is ConnectionService conn)
                 {
                     isBandpassSupported = conn.Providers.FirstOrDefault(x => x.CanSupportBandpass) != null;
                 }
