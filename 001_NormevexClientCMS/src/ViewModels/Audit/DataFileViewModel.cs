@@ -237,14 +237,13 @@ namespace Normevex.Client.CMS.ViewModels.Audit
                         if (count > 100000)
                         {
                             // Sequence starts at 1 for the first full chunk, so the remainder
-                            // written after the loop reuses the last number; when no chunk filled,
+                            // written after the loop takes the next number; when no chunk filled,
                             // the remainder goes to _000.
                             ++sequence;
 
-                            // Output name comes from the source file name, not from destFilePath,
-                            // so the numbered names chosen by ExtractFileType are ignored for
-                            // .mdat files.
-                            newFilePath = Path.Combine(Path.GetDirectoryName(destFilePath), Path.GetFileNameWithoutExtension(sourceFilePath) + 
+                            // Output name comes from destFilePath, so the numbered names chosen
+                            // by ExtractFileType are kept for .mdat files.
+                            newFilePath = Path.Combine(Path.GetDirectoryName(destFilePath), Path.GetFileNameWithoutExtension(destFilePath) + 
                                     string.Format("_{0:000}", sequence) + ".csv");
 
                             using (var textWriter = new StreamWriter(newFilePath, false, System.Text.Encoding.Unicode))
@@ -261,7 +260,8 @@ namespace Normevex.Client.CMS.ViewModels.Audit
                     }
 
                     // write remaining data
-                    newFilePath = Path.Combine(Path.GetDirectoryName(destFilePath), Path.GetFileNameWithoutExtension(sourceFilePath) +
+                    if (sequence > 0) ++sequence;
+                    newFilePath = Path.Combine(Path.GetDirectoryName(destFilePath), Path.GetFileNameWithoutExtension(destFilePath) +
                                     string.Format("_{0:000}", sequence) + ".csv");
 
                     using (var textWriter = new StreamWriter(newFilePath, false, System.Text.Encoding.Unicode))
