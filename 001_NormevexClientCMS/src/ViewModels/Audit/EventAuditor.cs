@@ -57,9 +57,9 @@ namespace Normevex.Client.CMS.ViewModels.Audit
         private void ExecuteEvaluateEvents()
         {
             var eventRange = this.eventDataService.GetEventRange();
-            // Days are counted from Start's date at midnight, so a range that crosses midnight but
-            // spans less than a day can leave its last part unqueried.
-            var totalDays = eventRange.End - eventRange.Start;
+            // Days are counted from Start's date at midnight, so the span is measured from there
+            // to include the final partial day.
+            var totalDays = eventRange.End - eventRange.Start.Date;
             long totalEvents = 0;
 
             for (int day = 0; day < Math.Ceiling(totalDays.TotalDays); day++)

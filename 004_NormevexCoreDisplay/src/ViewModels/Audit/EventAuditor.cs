@@ -45,11 +45,10 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
         private void ExecuteEvaluateEvents(string notUsed)
         {
             var range = this.eventDataService.GetEventRange();
-            var diff = range.End - range.Start;
+            var diff = range.End - range.Start.Date;
             long eventCount = 0;
-            // Days start at midnight of range.Start; the count rounds the span up, so a range of
-            // 1.2 days gives two windows. Because the first window starts before range.Start, a
-            // final partial day past midnight can still fall outside every window.
+            // Days start at midnight of range.Start; the span from there is rounded up, so a range
+            // of 1.2 days from midnight gives two windows and the final partial day is included.
             for (var i = 0; i < Math.Ceiling(diff.TotalDays); i++)
             {
                 var auditEventTypeCount = new System.Collections.Generic.Dictionary<EventAuditType, int>();
