@@ -247,7 +247,7 @@ namespace Normevex.Client.CMS.ViewModels
                 // A name that matches any existing attribute under the same parent adds a
                 // duplicate message. This message is appended to any invalid-character message, so
                 // both can show at once.
-                if (attributes.Any(x => x.Name == attribute.StringValue))
+                if (attributes != null && attributes.Any(x => x.Name == attribute.StringValue))
                 {
                     errorMessage += BandpassDuplicateAttributeNameError.Translate();
                 }

@@ -17,7 +17,8 @@ namespace Normevex.Tests.Client
     /// the provider) give a band three spectrum lines wide around the chosen frequency, kept below
     /// the spectrum's maximum and named apart from the channel's other bands; in CPM the edges are
     /// given in CPM. The edges are checked: the high edge above the low one, at least three lines
-    /// apart and not above the maximum, the low edge at least two lines up.
+    /// apart and not above the maximum, the low edge at least two lines up. A name is checked for
+    /// invalid characters also where the channel lists no attributes.
     /// </summary>
     public class SpectralBandTests
     {
@@ -69,6 +70,19 @@ namespace Normevex.Tests.Client
             Assert.Equal((false, true), Check(100, 105));
             Assert.Equal((false, true), Check(990, 1001));
             Assert.Equal((true, false), Check(4, 20));
+        }
+
+        [Fact]
+        public void ANameIsCheckedWhenTheChannelListsNoAttributes()
+        {
+            provider.Setup(p => p.GetAttributes(channel)).Returns((IList<AssetAttribute>)null);
+            var bands = new BandpassAttributesViewModel(provider.Object);
+            var name = bands.CreateAssetAttributes(channel, "Band", ("Pump DE", 1000, 2.5, Hertz), 100, false, SubUnits.DynamicCPM)[0];
+
+            name.SetValue("Band [1]");
+            bands.Validate(name);
+
+            Assert.True(name.IsInvalid);
         }
     }
 }
