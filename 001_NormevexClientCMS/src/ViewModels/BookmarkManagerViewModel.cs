@@ -66,12 +66,12 @@ namespace Normevex.Client.CMS.ViewModels
             return bookmarkList;
         }
         /// <summary>
-        /// Only the private list loads at start; the shared list is filled on the first update
-        /// event.
+        /// Both the private list and the shared list load at start.
         /// </summary>
         protected override void LoadData()
         {
             UpdateBookmarkList();
+            UpdateQuickViewList();
         }
 
         protected override void ClearData()
