@@ -73,7 +73,7 @@ namespace Normevex.Client.CMS.ViewModels
 
                 try
                 {
-                    System.Diagnostics.Process.Start(source);
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(source) { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {
