@@ -414,6 +414,7 @@ namespace Normevex.Client.CMS.ViewModels.Export
         if (showError)
         {
           errorList.Add(string.Format(Strings.FailedToExport, GetExportTypeName(exportType)));
+          success = false;
         }
       }
 

@@ -283,11 +283,11 @@ namespace Normevex.CoreDisplay.ViewModels.Export
                 }
                 catch (Exception e)
                 {
-                    // An exception stops the remaining exporters and adds a line to errorList.
-                    // That line is repeated in every later progress message, while result keeps
-                    // the value gathered before the throw.
+                    // An exception stops the remaining exporters, adds a line to errorList and
+                    // fails the task. That line is repeated in every later progress message.
                     e.Log("Failed to export task: " + exportType + " Title: " + taskTitle);
                     errorList.Add(string.Format(BaseKeys.FailedToExport.Translate(), this.GetExportTypeName(exportType)));
+                    result = false;
                 }
             }
 
