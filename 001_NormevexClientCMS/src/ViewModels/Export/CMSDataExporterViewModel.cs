@@ -48,7 +48,7 @@ namespace Normevex.Client.CMS.ViewModels.Export
         protected override void ExecuteDebugExportCMS(object fileName)
         {
             string filename = fileName as string;
-            if (string.IsNullOrEmpty(filename))
+            if (!string.IsNullOrEmpty(filename))
                 ExportSync(filename);
         }
 

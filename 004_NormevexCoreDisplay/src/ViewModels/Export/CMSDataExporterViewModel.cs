@@ -40,7 +40,7 @@ namespace Normevex.CoreDisplay.ViewModels.Export
     protected override void ExecuteDebugExportCMS(object file_name)
     {
       var fileName = file_name as string;
-      if (String.IsNullOrEmpty(fileName))
+      if (!String.IsNullOrEmpty(fileName))
       {
         ExportSync(fileName);
       }
