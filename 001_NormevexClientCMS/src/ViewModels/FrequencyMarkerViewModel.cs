@@ -86,7 +86,7 @@ namespace Normevex.Client.CMS.ViewModels
 			if (!Markers.Any() || Markers.All(x => x.FaultName != faultTrace.Name))
 			{
 				Markers.Add(new TraceViewModel { Trace = faultTrace, SpectrumTrace = spectrumTrace });
-				var faultMarkerViewModel = Markers.First();
+				var faultMarkerViewModel = Markers.Last();
 				faultMarkerViewModel.PropertyChanged -= TraceViewModelPropertyChanged;
 				faultMarkerViewModel.PropertyChanged += TraceViewModelPropertyChanged;
 				Log.AtDebug(string.Format("added trace: {0}", Markers.Last()));
