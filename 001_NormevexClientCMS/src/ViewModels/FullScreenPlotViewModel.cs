@@ -47,7 +47,7 @@ namespace Normevex.Client.CMS.ViewModels
         {
             this.plotsContextViewModel = plotsContextViewModel;
 
-            FullScreen = new DelegateCommand<ContentControl>(item => true, ExecuteFullScreen);
+            FullScreen = new DelegateCommand<ContentControl>(item => true, item => ExecuteFullScreen(item?.Content as PlotViewModel ?? item?.DataContext));
             ExitFullScreen = new ParameterlessDelegateCommand(ExecuteExitFullScreen);
 
             UI.AddApplicationCommandBinding(CmsCommands.FullScreen, (_, args) => ExecuteFullScreen(args));
