@@ -83,13 +83,12 @@ namespace Normevex.Client.CMS.ViewModels
         }
 
         /// <summary>
-        /// Returns trace colours in turn; the last entry is never returned, e.g. with three colours
-        /// the sequence is 0, 1, 0, 1.
+        /// Returns trace colours in turn, e.g. with three colours the sequence is 0, 1, 2, 0, 1, 2.
         /// </summary>
         public long Get()
         {
             var c = color;
-            c = c >= colorSet.Count - 1 ? 0 : c;
+            c = c >= colorSet.Count ? 0 : c;
             color = color >= colorSet.Count - 1 ? 0 : color + 1;
             return colorSet[c];
         }
