@@ -76,10 +76,10 @@ namespace Normevex.Client.CMS.ViewModels
                                 {
                                     Directory.CreateDirectory(dirPath);
                                 }
-                                // File.Copy without overwrite throws if the target exists; the
-                                // catch below then ends the whole copy, leaving files copied so
-                                // far in place.
-                                File.Copy(currentFile, newFile);
+                                // File.Copy replaces a target that already exists; any other
+                                // failure reaches the catch below, which ends the whole copy,
+                                // leaving files copied so far in place.
+                                File.Copy(currentFile, newFile, true);
                             }
                         }
                     }

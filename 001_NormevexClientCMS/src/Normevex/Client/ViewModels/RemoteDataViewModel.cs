@@ -94,9 +94,9 @@ namespace Normevex.Client.ViewModels
                                 {
                                     Directory.CreateDirectory(local_folder);
                                 }
-                                // Copy does not overwrite; an existing target throws and the catch
-                                // below ends the whole copy.
-                                File.Copy(f, local);
+                                // Copy replaces a target that already exists; any other failure
+                                // reaches the catch below, which ends the whole copy.
+                                File.Copy(f, local, true);
                             }
                         }
                     }
