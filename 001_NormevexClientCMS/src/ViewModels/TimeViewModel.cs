@@ -958,7 +958,6 @@ namespace Normevex.Client.CMS.ViewModels {
                 internalEndMax = endMax;
                 startMax = endMax.SafeSubtract(desiredViewPortPeriod);
                 internalStartMax = startMax;
-                startRange = startMax;
             } else if (endRange.AddMinutes(1) > internalEndMax && endRange <= GetNowTime()) {
                 var desiredViewPortMax = startRange.Add(desiredViewPortPeriod).SafeSubtract(TimeSpan.FromMinutes(10));
                 SetViewPortMax(desiredViewPortMax);
