@@ -20,7 +20,7 @@ namespace Normevex.Client.CMS.Windows
             return (bool)elem.GetValue(RegisterProperty);
         }
 
-        public static void SetRegister(FrameworkElement elem, FrameworkElement value)
+        public static void SetRegister(FrameworkElement elem, bool value)
         {
             elem.SetValue(RegisterProperty, value);
         }
