@@ -167,12 +167,16 @@ namespace Normevex.Client.ViewModels
 
         /// <summary>
         /// Uses the default PI system configured on this machine; with no default configured,
-        /// piSystem is null and reading its Name throws, and this handler has no catch.
+        /// piSystem is null and the reimport is skipped.
         /// </summary>
         public void ExecuteReimportAFUnits()
         {
             PISystems piSystems = new PISystems();
             PISystem piSystem = piSystems.DefaultPISystem;
+            if (piSystem == null)
+            {
+                return;
+            }
 
             AFHelper.ReimportAFUoms(piSystem.Name, All.AllStores[Stores.TordaTor]);
         }
