@@ -958,11 +958,11 @@ namespace Normevex.Client.ViewModels
         var modified = this.currentGraphRecordChanges.Values.Where(rec => rec.IsNotNull()).ToList();
         if (modified.Any())
         {
-            this.Store1.UpdateMany(modified);
             // Entries are nulled instead of removed so the key set stays stable while
-            // OnGraphChange may be writing concurrently; the null filter above skips records that
-            // were already saved.
-            new List<Guid>(this.currentGraphRecordChanges.Keys).Each(key => { this.currentGraphRecordChanges[key] = null; });
+            // OnGraphChange may be writing concurrently; only entries still holding the taken
+            // record are nulled, and the null filter above skips records already taken for saving.
+            modified.Each(rec => this.currentGraphRecordChanges.TryUpdate(rec.Id, null, rec));
+            this.Store1.UpdateMany(modified);
         }
     }
 
