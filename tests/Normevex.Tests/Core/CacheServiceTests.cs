@@ -68,5 +68,15 @@ namespace Normevex.Tests.Core
 
             Assert.Equal(new[] { "True", "1800,0.5,", "Mode=Run,Speed=1500,Speed=1800" }, result);
         }
+
+        [Fact]
+        public void AKeySetToNullTakesItsNextValue()
+        {
+            var cache = new CacheService(() => null);
+            cache.Set("Speed", null);
+            cache.Set("Speed", 1500);
+
+            Assert.Equal(1500, cache.Get("Speed"));
+        }
     }
 }

@@ -48,6 +48,7 @@ namespace Normevex.Core.Cache
 
         public object Get(string Id)
         {
+            lock (this.cache)
             if (cache.ContainsKey(Id))
             {
                 return cache[Id];
@@ -61,10 +62,11 @@ namespace Normevex.Core.Cache
         /// </summary>
         public void Set(string Id, object value)
         {
+            lock (this.cache)
             if (cache.ContainsKey(Id))
             {
-                // A stored null throws NullReferenceException here.
-                if (!this.cache[Id].Equals(value))
+                // A stored null is compared without being dereferenced.
+                if (!object.Equals(this.cache[Id], value))
                 {
                     this.cache[Id] = value;
                     // Unlike the add path, a CommunicationException from notifying clients
@@ -91,9 +93,10 @@ namespace Normevex.Core.Cache
         /// </summary>
         public void SetNotify(string Id, object value, bool notifyClients)
         {
+            lock (this.cache)
             if (cache.ContainsKey(Id))
             {
-                if (!this.cache[Id].Equals(value))
+                if (!object.Equals(this.cache[Id], value))
                 {
                     this.cache[Id] = value;
                     this.clientEventsCollection.RaiseEvent(x => x.CacheChanged(Id, value));
@@ -121,6 +124,7 @@ namespace Normevex.Core.Cache
         /// </summary>
         public void Remove(string Id)
         {
+            lock (this.cache)
             if (cache.ContainsKey(Id))
             {
                 cache.Remove(Id);
