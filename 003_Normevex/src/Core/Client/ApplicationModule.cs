@@ -254,6 +254,7 @@ namespace Normevex.Core.Client
             // When true, the success path has already released and disposed the mutex, so the
             // finally block skips doing it again.
             var all = false;
+            var owned = false;
             // The named mutex keeps the app to one instance; without an Application name the
             // built-in name is used. initiallyOwned is true, so this thread holds it whenever the
             // creator gets ownership.
@@ -263,7 +264,8 @@ namespace Normevex.Core.Client
             {
                 // A zero timeout makes this a non-blocking check; if another instance holds the
                 // mutex, nothing starts and the method ends.
-                if (m.WaitOne(TimeSpan.Zero, false))
+                owned = m.WaitOne(TimeSpan.Zero, false);
+                if (owned)
                 {
                     UI.Notifier = container.Resolve<Notifier>();
                     // Stores and migrators start before the window is built, so view models
@@ -303,7 +305,11 @@ namespace Normevex.Core.Client
             {
                 if (!all)
                 {
-                    m.ReleaseMutex();
+                    if (owned)
+                    {
+                        m.ReleaseMutex();
+                    }
+
                     m.Dispose();
                 }
             }
