@@ -185,9 +185,8 @@ namespace Normevex.Core.Client
             {
                 foreach (var bncLine in activeBNCs[channelId])
                 {
-                    // This checks the channel and the line separately, not as a pair, so a channel
-                    // stays enabled if it is assigned any line and some channel is assigned this
-                    // line.
+                    // This checks the channel and the line as a pair, so a channel stays enabled
+                    // only if it is assigned this line.
                     if (!ChannelAssignedAndLineAssignedMatchDriving(channelId, bncLine))
                     {
                         var newCommand = new ControlCommand();
@@ -229,7 +228,7 @@ namespace Normevex.Core.Client
                 foreach (var channelId in bncUserAssignments.Keys.ToList())
                 {
                     var channelBNCLine = bncUserAssignments[channelId].Item1;
-                    if (channelBNCLine == bncDrivingLine)
+                    if (channelId == bncDrivingChannelId && channelBNCLine == bncDrivingLine)
                     {
                         foundBNCDrivingLine = true;
                         break;
@@ -237,7 +236,7 @@ namespace Normevex.Core.Client
                 }
             }
 
-            // False unless both the channel and the line appear among the assignments.
+            // False unless the channel is assigned this line.
             if (foundBNCDrivingChannelId.Not() || foundBNCDrivingLine.Not())
             {
                 return false;
