@@ -38,10 +38,10 @@ namespace Normevex.Core.Client
                             // There is an 8 second wait after a connection is seen, before the
                             // file is opened.
                             Thread.Sleep(8000);
-                            // The file is always Data.csv on the desktop. OpenOrCreate does not
-                            // truncate, so each new connection writes from the start of any
-                            // existing file. FileShare.Read allows other readers while logging.
-                            using (var sw = new StreamWriter(new FileStream(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Data.csv"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read)))
+                            // The file is always Data.csv on the desktop. Create truncates, so
+                            // each new connection replaces any existing file. FileShare.Read
+                            // allows other readers while logging.
+                            using (var sw = new StreamWriter(new FileStream(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Data.csv"), FileMode.Create, FileAccess.ReadWrite, FileShare.Read)))
                             {
 
                                 // The measurement set is rebuilt on each connection. Because the
@@ -65,11 +65,12 @@ namespace Normevex.Core.Client
                                     {
                                         Data d = data.FirstOrDefault(dd => dd.Id == meas.Id);
 
-                                        // A measurement with no reading is skipped with no empty
-                                        // cell, so the later values on that row shift left under
-                                        // the wrong headers.
+                                        // A measurement with no reading gets an empty cell, so the
+                                        // later values on that row stay under their headers.
                                         if (d.IsNotNull())
                                             sw.Write(d.Value + ",");
+                                        else
+                                            sw.Write(",");
                                     }
                                     sw.Write(sw.NewLine);
                                     // The row is flushed each time so readers see it while logging
