@@ -221,14 +221,14 @@ namespace Normevex.Core.Client.Controls
             // display and the editing styles. The display and edit looks therefore stay the same.
             if (@this.TextEnabledPath.IsNotNullOrEmpty())
             {
-                textboxStyle.Setters.Add(new Setter(ForegroundProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterForeground, Mode = BindingMode.TwoWay }));
-                style.Setters.Add(new Setter(ForegroundProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterForeground, Mode = BindingMode.TwoWay }));
+                textboxStyle.Setters.Add(new Setter(ForegroundProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterForeground, Mode = BindingMode.OneWay }));
+                style.Setters.Add(new Setter(ForegroundProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterForeground, Mode = BindingMode.OneWay }));
 
-                textboxStyle.Setters.Add(new Setter(TextBlock.BackgroundProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterBackground, Mode = BindingMode.TwoWay }));
-                style.Setters.Add(new Setter(TextBlock.BackgroundProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterBackground, Mode = BindingMode.TwoWay }));
+                textboxStyle.Setters.Add(new Setter(TextBlock.BackgroundProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterBackground, Mode = BindingMode.OneWay }));
+                style.Setters.Add(new Setter(TextBlock.BackgroundProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterBackground, Mode = BindingMode.OneWay }));
 
-                textboxStyle.Setters.Add(new Setter(UIElement.OpacityProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterOpacity, Mode = BindingMode.TwoWay }));
-                style.Setters.Add(new Setter(UIElement.OpacityProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterOpacity, Mode = BindingMode.TwoWay }));
+                textboxStyle.Setters.Add(new Setter(UIElement.OpacityProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterOpacity, Mode = BindingMode.OneWay }));
+                style.Setters.Add(new Setter(UIElement.OpacityProperty, new Binding(@this.TextEnabledPath) { Converter = DisabledBindingConverterOpacity, Mode = BindingMode.OneWay }));
             }
 
             // If the Enable path does not resolve on a row, EnableFallback decides whether the
@@ -280,11 +280,13 @@ namespace Normevex.Core.Client.Controls
             }
 
             // A row with no unit gives an empty string instead of an unset value.
-            multiBinding.Bindings.Add(new Binding(column.UnitPath)
-            {
-                FallbackValue = string.Empty,
-                Mode = BindingMode.OneWay
-            });
+            multiBinding.Bindings.Add(column.UnitPath.IsNotNullOrEmpty()
+                ? new Binding(column.UnitPath)
+                {
+                    FallbackValue = string.Empty,
+                    Mode = BindingMode.OneWay
+                }
+                : new Binding { Source = string.Empty });
 
             return multiBinding;
         }
