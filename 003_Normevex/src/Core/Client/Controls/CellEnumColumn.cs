@@ -166,10 +166,9 @@ namespace Normevex.Core.Client.Controls
                             UpdateSourceExceptionFilter = OnException
                         }));
 
-                // The enable setters are added only when the change being handled is to Enable
-                // itself. A rebuild caused by another property leaves them out.
-                if (Equals(e.Property, EnableColumnProperty)
-                    && @this.Enable.IsNotNull())
+                // The enable setters are added whenever Enable is set, whichever property caused
+                // the rebuild.
+                if (@this.Enable.IsNotNull())
                 {
                     style.Setters.Add(new Setter(UIElement.IsEnabledProperty, new Binding(@this.Enable)));
 
@@ -208,8 +207,7 @@ namespace Normevex.Core.Client.Controls
                             UpdateSourceExceptionFilter = OnException,
                         }));
 
-                if (Equals(e.Property, EnableColumnProperty)
-                    && @this.Enable.IsNotNull())
+                if (@this.Enable.IsNotNull())
                 {
                     style.Setters.Add(new Setter(UIElement.IsEnabledProperty, new Binding(@this.Enable)));
 
