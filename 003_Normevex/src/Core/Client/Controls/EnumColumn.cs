@@ -74,7 +74,7 @@ namespace Normevex.Core.Client.Controls
 
         public EnumColumn()
         {
-            SelectedValuePath = "Item1";
+            SelectedValuePath = "Item2";
             DisplayMemberPath = "Item1";
         }
 
