@@ -53,6 +53,7 @@ namespace Normevex.Core.Client.Controls
             // Every paste is cancelled and replaced by a full address parse.
             DataObject.AddPastingHandler(this, MaskedTextBox_Paste);
             EnterDefaultMask();
+            this.Text = GetDefaultText();
         }
 
         protected override void OnInitialized(EventArgs e)
@@ -248,6 +249,7 @@ namespace Normevex.Core.Client.Controls
             // innerText.
             replaceText = false;
             innerText = this.Text;
+            caretIndex = this.CaretIndex;
             if (maskChars.Count == 0)
                 return;
             if (e.Key == Key.Delete)
@@ -434,6 +436,10 @@ namespace Normevex.Core.Client.Controls
                 SetText();
             }
             catch (FormatException ex)
+            {
+                ex.Log("Cannot paste the value.  It is not a correctly formatted IP address.");
+            }
+            catch (OverflowException ex)
             {
                 ex.Log("Cannot paste the value.  It is not a correctly formatted IP address.");
             }
