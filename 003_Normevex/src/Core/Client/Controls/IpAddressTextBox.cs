@@ -183,7 +183,11 @@ namespace Normevex.Core.Client.Controls
 
 			if (section < MaxSections)
 			{
-				// innerText must hold the full 15-character layout, or Substring throws.
+				// A missing or short innerText is replaced by the blank 15-character layout first.
+				if (innerText == null || innerText.Length < GetMaxCharacters())
+				{
+					innerText = GetDefaultText();
+				}
 				result = innerText.Substring(section * 4, MaxDigitsPerSection).Trim();
 			}
 
