@@ -69,7 +69,7 @@ namespace Normevex.Core.Client.Controls
             SelectedCellsChanged += NormevexDataGrid_SelectedCellsChanged;
             BeginningEdit += NormevexDataGrid_BeginningEdit;
             ContextMenuOpening += NormevexDataGrid_ContextMenuOpening;
-            CommandManager.RegisterClassCommandBinding(GetType(), new CommandBinding(
+            CommandBindings.Add(new CommandBinding(
                    NormevexCommands.CopyWithHeaders, ExecuteCopyWithHeaders, CanExecuteCopyWithHeaders));
         }
 
@@ -237,6 +237,10 @@ namespace Normevex.Core.Client.Controls
         void NormevexDataGrid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
             Log.AtInfo("end cell edit: " + e.EditAction.ToString());
+            if (e.EditAction == DataGridEditAction.Cancel)
+            {
+                editingCell = false;
+            }
             // The flag keeps the CommitEdit calls inside CommitAll from coming back here and
             // recursing.
             if (!isManualEditCommit && e.EditAction == DataGridEditAction.Commit)
@@ -256,7 +260,6 @@ namespace Normevex.Core.Client.Controls
                 // of the edit are closed.
                 CommitEdit();
                 CommitEdit();
-                editingCell = false;
             }
             catch(Exception ex)
             {
@@ -269,6 +272,7 @@ namespace Normevex.Core.Client.Controls
             finally
             {
                 isManualEditCommit = false;
+                editingCell = false;
             }
             Log.AtInfo("Completed Commit All");
         }
@@ -300,6 +304,10 @@ namespace Normevex.Core.Client.Controls
             }
             try
             {
+                if (SetGridLoadedAsCurrentGrid)
+                {
+                    UI.CurrentGrid = this;
+                }
                 Items.SortDescriptions.Clear();
                 // Sorts already present are removed first, so an empty path or a grid without
                 // columns ends with no sort.
@@ -318,10 +326,6 @@ namespace Normevex.Core.Client.Controls
                     }
                 }
                 Items.Refresh();
-                if (SetGridLoadedAsCurrentGrid)
-                {
-                    UI.CurrentGrid = this;
-                }
             }
             catch (Exception)
             {
@@ -408,7 +412,7 @@ namespace Normevex.Core.Client.Controls
         void NormevexDataGrid_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Keys are ignored during an edit, so typing inside the editor is left untouched.
-            if (editingCell || currentGrid.IsNull())
+            if (editingCell || currentGrid != this)
             {
                 return;
             }
@@ -431,10 +435,19 @@ namespace Normevex.Core.Client.Controls
                     {
                         if (e.Key == Key.Delete)
                         {
-                            // Delete clears the text shown in the cell while it enters edit mode,
-                            // so the value is emptied without opening the editor first.
+                            // Delete enters edit mode and clears the editor text, so the value is
+                            // emptied when the edit is committed.
                             BeginEdit();
-                            cell.Text = string.Empty;
+                            var editor = currentGridCell.Content as TextBox;
+                            if (editor != null)
+                            {
+                                editor.Text = string.Empty;
+                            }
+                            else
+                            {
+                                cell.Text = string.Empty;
+                            }
+                            e.Handled = true;
                             return;
                         }
                         if (IsValidDescriptionKey(e.Key))
@@ -589,6 +602,13 @@ namespace Normevex.Core.Client.Controls
                         callectionView.CommitEdit();
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                ex.Log("Failed to commit edits on focus loss");
+            }
+            try
+            {
                 base.OnPropertyChanged(e);
 
                 if (e.Property.Name == "ItemsSource")
