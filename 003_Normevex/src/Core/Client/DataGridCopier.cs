@@ -23,12 +23,14 @@ namespace Normevex.Core.Client
                 return;
             }
 
+            var text = new System.Text.StringBuilder();
             foreach (var cell in dataGrid.SelectedCells)
             {
-                // Each selected cell's row item text goes to the console output, one line per
+                // Each selected cell's row item text goes to the clipboard, one line per
                 // cell. A row with several selected cells is written several times.
-                Console.Out.WriteLine(cell.Item.ToString());
+                text.AppendLine(cell.Item.ToString());
             }
+            Clipboard.SetText(text.ToString());
 
         }
 
