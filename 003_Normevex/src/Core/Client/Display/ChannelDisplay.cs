@@ -221,11 +221,10 @@ namespace Normevex.Core.Client.Display
             EventView eventView = newEvent.Clone<EventView>();
             EventView olderEvent = LastTwoAlarmEvents.FirstOrDefault(e => e.TimeStamp <= eventView.TimeStamp);
             EventView existingEvent = LastTwoAlarmEvents.FirstOrDefault(e => e.Id == eventView.Id);
-            // If no stored event is older, the index is 0, so the new event goes to the front even
-            // when it is older than all of them. Example with two stored events, both newer: the
-            // index is 0 and the new event is inserted first. The trim below then drops the last
-            // stored event.
-            int insertIndex = olderEvent == null ? 0 : LastTwoAlarmEvents.IndexOf(olderEvent);
+            // If no stored event is older, the index is the count, so the new event goes to the
+            // end. Example with two stored events, both newer: the index is 2 and nothing is
+            // inserted.
+            int insertIndex = olderEvent == null ? LastTwoAlarmEvents.Count : LastTwoAlarmEvents.IndexOf(olderEvent);
             if (existingEvent.IsNull())
             {
                 // Outgoing events are marked acknowledged, so only incoming alarms can start the
