@@ -74,7 +74,7 @@ namespace Normevex.Core.Client.Display{
         [IgnoreDataMember, SubSonicIgnore, ProtoIgnore]
         public bool IsSelected{
             // Selection is inferred from the number brush being blue, which only the ActiveItem
-            // setter assigns; RelayColor overwrites it with a themed stroke.
+            // setter assigns; RelayColor leaves it in place while the relay is selected.
             get{
                 var isSelected = false;
                 RelayNumberColor.IsNotNull().If(() => {
@@ -126,17 +126,19 @@ namespace Normevex.Core.Client.Display{
 
         [IgnoreDataMember, SubSonicIgnore]
         public SolidColorBrush RelayColor{
-            // This getter also sets RelayNumberColor and raises its change, so reading it clears a
-            // blue selection brush.
+            // This getter also sets RelayNumberColor when the relay is not selected and raises its
+            // change, so reading it keeps a blue selection brush.
             get{
                 SolidColorBrush color;
                 if (RelayIsTripped.Equals(true)) {
                     color = (SolidColorBrush)UI.MainControl.FindResource("RelayTrippedBrush");
-                    RelayNumberColor = (SolidColorBrush)UI.MainControl.FindResource("RelayTrippedStroke");
+                    if (!relaySelected)
+                        RelayNumberColor = (SolidColorBrush)UI.MainControl.FindResource("RelayTrippedStroke");
                 }
                 else {
                     color = (SolidColorBrush)UI.MainControl.FindResource("TransparentBrush");
-                    RelayNumberColor = (SolidColorBrush)UI.MainControl.FindResource("RelayNotTrippedStroke");
+                    if (!relaySelected)
+                        RelayNumberColor = (SolidColorBrush)UI.MainControl.FindResource("RelayNotTrippedStroke");
                 }
                 Notify("RelayNumberColor");
                 return color;
