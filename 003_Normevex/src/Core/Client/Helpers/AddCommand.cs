@@ -50,11 +50,11 @@ namespace Normevex.Core.Client.Helpers
                     {
                         // Buzy close
                         UI.Notifier.Notify = String.Format(StringTable.Get("AddedItems"), record);
-                        // Busy is released only on the success path; the exception handler sets
-                        // the failure notice alone.
+                        // Busy is released here on success; the exception handler sets
+                        // the failure notice and releases it on failure.
                         UI.NotBusy(busy, true);
                     })
-                        .OnException(() => { UI.Notifier.Notify = "Add Items Failed"; });
+                        .OnException(() => { UI.Notifier.Notify = "Add Items Failed"; UI.NotBusy(busy, true); });
             }
         }
     }

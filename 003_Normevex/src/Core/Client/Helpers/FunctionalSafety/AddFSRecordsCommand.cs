@@ -74,8 +74,8 @@ namespace Normevex.Core.Client.Helpers.FunctionalSafety
 								RelationshipType = RelationshipTypes.Association,
 							};
 
-							// Busy is cleared in the UIUpdate continuation; the exception handler
-							// sets only a message.
+							// Busy is cleared in the UIUpdate continuation, and by the exception
+							// handler on failure.
 							UI.Busy(true);
 							var t = Task.Factory.StartNew(() =>
 							{
@@ -87,6 +87,7 @@ namespace Normevex.Core.Client.Helpers.FunctionalSafety
 							}).OnException(() =>
 							{
 								UI.Notifier.Notify = "Add FS Item Failed";
+								UI.NotBusy();
 							});
 						}
 						else
