@@ -222,9 +222,8 @@ namespace Normevex.Core.Client.Helpers
                     try
                     {
                         // Values are compared as strings, so the match depends on the property's
-                        // ToString output; a null property value throws outside the
-                        // ArgumentException catch.
-                        if (rec.GetProperty(FilterProperty).ToString().Equals(FilterValue))
+                        // ToString output; a record whose property value is null does not match.
+                        if (String.Equals(rec.GetProperty(FilterProperty)?.ToString(), FilterValue))
                         {
                             returnRecords.Add(rec);
                         }
