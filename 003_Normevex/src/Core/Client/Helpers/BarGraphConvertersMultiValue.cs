@@ -165,11 +165,10 @@ namespace Normevex.Core.Client.Helpers
                 }
                 else if(parameter.Equals("DynamicStandardBarGraphHeightDetails"))
                 {
-                    // The string "Invalid" gives an int 0 rather than a double, so a double target
-                    // may reject it.
+                    // The string "Invalid" gives a height of 0.
                     if(values[0] is string && (values[0] as string) == "Invalid")
                     {
-                        return 0;
+                        return 0d;
                     }
 
                     double height = 0.0;
