@@ -172,6 +172,9 @@ namespace Normevex.Core.Client.Helpers.CMS
                 result = owner.GetProperty(property.Name);
             }
 
+            if (!property.IsArray && result.IsNotNull() && property.SubProperty.IsNotNull())
+                result = GetMember(property.SubProperty, result, resolveHigherOrder);
+
             return result;
         }
 

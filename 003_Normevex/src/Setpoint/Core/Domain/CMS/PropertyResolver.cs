@@ -90,6 +90,11 @@ namespace Setpoint.Core.Domain.CMS
                 member = owner.GetProperty(property.Name);
             }
 
+            if (!property.IsArray && member.IsNotNull() && property.SubProperty.IsNotNull())
+            {
+                member = GetMember(property.SubProperty, member, resolveHigherOrder);
+            }
+
             return member;
         }
 
