@@ -84,6 +84,19 @@ namespace Normevex.Tests.Core
             }
         }
 
+        /// <summary>
+        /// The location tree the collector writes beside its configuration leaves the rack's
+        /// records as configured: a recip cylinder keeps its clearance.
+        /// </summary>
+        [Fact]
+        public void LocationTreeKeepsTheConfiguredCylinderClearance()
+        {
+            var cylinder = new RecipCylinder { Id = Guid.NewGuid(), Name = "Cylinder 1", Clearance = 12.5f };
+            var time = DateTime.UtcNow;
+            Assert.NotEmpty(CoreConfigurationHelper.CreateLocations(new List<Record> { cylinder }, time.AddHours(-1), time, true));
+            Assert.Equal(12.5f, cylinder.Clearance);
+        }
+
         private IContainer BuildContainer()
         {
             Directory.CreateDirectory(folder);

@@ -504,9 +504,12 @@ namespace Normevex.Core.Client.Helpers
                     }
                     foreach (var cylinder in rawConfig.OfType<RecipCylinder>())
                     {
-                        // This writes a fixed clearance of 5 into every cylinder record in
-                        // rawConfig. That mutates the caller's records, not the returned result.
-                        cylinder.Clearance = 5f;
+                        // A cylinder with no configured clearance gets a default of 5. Configured
+                        // values in the caller's records are kept.
+                        if (cylinder.Clearance <= 0f)
+                        {
+                            cylinder.Clearance = 5f;
+                        }
                     }
                 }
                 else
