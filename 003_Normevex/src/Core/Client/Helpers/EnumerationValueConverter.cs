@@ -68,8 +68,11 @@ namespace Normevex.Core.Client.Helpers
                     return Binding.DoNothing;
                 }
 
-                // Reverse mapping goes through StringTable text, so ConvertBack expects the
-                // displayed string, not the raw member name.
+                if (!this.UseTranslations)
+                    return Enum.Parse(type, value.ToString());
+
+                // With translations, reverse mapping goes through StringTable text, so ConvertBack
+                // expects the displayed string, not the raw member name.
                 BuildLookup(type);
 
                 if (!reverseLookupTable.ContainsKey(type) || !reverseLookupTable[type].ContainsKey(value.ToString()))
