@@ -20,7 +20,7 @@ namespace Normevex.Core.Client.Helpers
             // The offset is parsed before the null check; Convert.ToInt16 turns a null parameter
             // into 0.
             var offset = System.Convert.ToInt16(parameter);
-            if (parameter != null && ((double)values.First() != 0))
+            if (parameter != null && !(values.First() is double && (double)values.First() == 0))
             {
                 return Minimum(values) + offset;
             }
