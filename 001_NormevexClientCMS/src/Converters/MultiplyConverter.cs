@@ -18,7 +18,7 @@ public class MultiplyConverter : IValueConverter
         try
         {
             var v = System.Convert.ToDouble(value);
-            var p = System.Convert.ToDouble(parameter);    
+            var p = System.Convert.ToDouble(parameter, CultureInfo.InvariantCulture);
             result = v * p;
         }
         catch (Exception e)

@@ -16,9 +16,9 @@ namespace Normevex.Core.Client.Helpers
             try
             {
                 Double val1 = System.Convert.ToDouble(value);
-                // Parsing uses the current thread culture, not the binding culture, so "0.5"
-                // depends on system settings.
-                Double val2 = System.Convert.ToDouble(parameter);
+                // A parameter written in markup is culture-invariant text, so "0.5" is parsed
+                // the same whatever the system or binding culture.
+                Double val2 = System.Convert.ToDouble(parameter, System.Globalization.CultureInfo.InvariantCulture);
                 result = val1 * val2;
             }
             catch (Exception e)
