@@ -39,7 +39,7 @@ namespace Normevex.Core.Client.Helpers
          }
          catch (Exception ex)
          {
-            Log.AtWarning(string.Format("Data Template Not Found ({0}) with error {1}", arg.NameId, ex.Message));
+            Log.AtWarning(string.Format("Data Template Not Found ({0}) with error {1}", item.GetType().Name, ex.Message));
          }
             return notFoundTemplate;
       }
