@@ -16,7 +16,7 @@ namespace Normevex.Core.Client.Helpers
    {
       public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
       {
-         string sString = value.ToString();
+         string sString = value == null ? string.Empty : value.ToString();
 
          try
          {
