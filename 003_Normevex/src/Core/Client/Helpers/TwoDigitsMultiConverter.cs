@@ -37,7 +37,7 @@ namespace Normevex.Core.Client.Helpers
             {
             }
             // Conversion failures show "X", placed into the caller's format when one is given.
-            return string.IsNullOrEmpty(format) ? string.Format("X") : string.Format(format, "X");
+            return string.IsNullOrEmpty(format) ? string.Format("X") : string.Format(format, new object[] { "X" }.Concat((values ?? new object[0]).Skip(1)).ToArray());
 
         }
 
