@@ -123,7 +123,9 @@ namespace Normevex.Core.Client.Helpers
                     tmp[tmp.Length - 1] = "Structure/DocStructure.struct";
                     string structPath = string.Join("/", tmp);
                     List<Dictionary<string, string>> structs =
-                        GetPackValues(pack, structPath
+                        !pack.PartExists(new Uri(structPath, UriKind.Relative))
+                        ? new List<Dictionary<string, string>>()
+                        : GetPackValues(pack, structPath
                         , "_:DocumentStructure/_:DocumentStructure.Outline/_:DocumentOutline/_:OutlineEntry");
 
                     foreach (Dictionary<string, string> lt in lts)
@@ -170,7 +172,7 @@ namespace Normevex.Core.Client.Helpers
                 XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
                 // XPath has no default namespace, so the root's namespace is bound to the "_"
                 // prefix used in the queries.
-                ns.AddNamespace("_", doc.FirstChild.NamespaceURI);
+                ns.AddNamespace("_", doc.DocumentElement.NamespaceURI);
                 foreach (XmlNode node in doc.SelectNodes(xpath, ns))
                 {
                     Dictionary<string, string> dback = new Dictionary<string, string>();
