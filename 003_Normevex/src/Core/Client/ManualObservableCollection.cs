@@ -149,15 +149,14 @@ namespace Normevex.Core.Client
 
         /// <summary>
         /// After the set-based update, order differences are fixed by clearing and re-adding
-        /// everything, which raises one Add notice from index 0.
+        /// everything, which raises one Reset notice.
         /// </summary>
         public void UpdateAllChanges(IEnumerable<T> collection)
         {
             Update(collection);
             if (!collection.SequenceEqual(Items))
             {
-                Items.Clear();
-                AddRange(collection);
+                ReplaceRange(collection);
             }
         }
 
