@@ -99,18 +99,17 @@ namespace Normevex.Core.Client {
                         ex.Log("Exception exporting Custom ModbusMap");
                     }
 
-                    // The file is still written after a failure in the loop, holding whatever
-                    // registers were added before the exception. This assignment replaces the
-                    // earlier success flag.
-                    success = WriteModbusMap(fileName, append, RegisterMap, true);
+                    // The file is written only when the loop finished without an exception, so a
+                    // partial map is never exported.
+                    success = success && WriteModbusMap(fileName, append, RegisterMap, true);
                     if (success) {
                         UI.Update(() => {
                             UI.Notifier.Notify = StringTable.Get("ModbusExportSuccess");
                         }, "", DispatcherPriority.Normal);
                         return;
                     }
-                    // Only reached when the write failed. The successful path returns above after
-                    // posting its own notice.
+                    // Only reached when the loop or the write failed. The successful path returns
+                    // above after posting its own notice.
                     UI.Update(() => {
                         UI.Notifier.Notify = StringTable.Get("ModbusExportFailed");
                     }, "", DispatcherPriority.Normal);
