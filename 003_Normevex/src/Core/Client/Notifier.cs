@@ -154,6 +154,7 @@ namespace Normevex.Core.Client
             set
             {
                 Set(ref showSafeModeNotification, value, nameof(ShowSafeModeNotification));
+                Change(nameof(SafeModeBannerVisibility));
             }
         }
          
