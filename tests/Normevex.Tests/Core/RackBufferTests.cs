@@ -1,11 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.ServiceModel;
+using Moq;
 using Normevex.Core.Collection;
+using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Domain.Service;
+using Normevex.Core.Extensions;
+using Normevex.Core.Interfaces;
 using Normevex.Core.Service.Adapter;
 using Normevex.Core.Threading;
+using Normevex.Core.Wcf;
 using Xunit;
 using Record = Normevex.Core.Model.Record;
 
@@ -56,6 +62,34 @@ namespace Normevex.Tests.Core
             rack.SetSnapshot(Values(400, channelA));
             Assert.Equal(new[] { 3ul, 4ul, 5ul }, buffer.GetBufferedData(DateTime.MinValue, DateTime.MaxValue, int.MaxValue).Select(s => s.SequenceId));
             Assert.Null(buffer.GetRecords(6));
+        }
+
+        [Fact]
+        public void ANamedRackThatStopsAnsweringGoesIntoError()
+        {
+            var buffer = new RackBuffer(new Poller(3600000, "DataTime Poller"), null, null, null);
+            var setpointRack = new Mock<ISetpointRack>();
+            setpointRack.Setup(r => r.GetConfig()).Returns(() => new List<Record> { new SystemRecord { Id = Guid.NewGuid(), RackName = "Turbine" } }.ToStream());
+            setpointRack.Setup(r => r.GetSnapshot(It.IsAny<SnapshotId>())).Throws(new CommunicationException("rack gone"));
+            var baseRack = new Mock<IRack>();
+            baseRack.Setup(r => r.RackVersion).Throws(new CommunicationException("rack gone"));
+            var protocols = new DeviceProtocols
+            {
+                DeviceProtocolFactory = new SimpleFactory<ISetpointRack>(setpointRack.Object),
+                DeviceProtocolBaseFactory = new SimpleFactory<IRack>(baseRack.Object),
+                DeviceProtocolEvents = new SetpointRackEvents()
+            };
+            Action poll = null;
+            var poller = new Mock<IPoller>();
+            poller.Setup(p => p.Loop(It.IsAny<Action>())).Callback<Action>(a => poll = a);
+            var rack = new BufferedRackAdapter(Guid.NewGuid(), protocols, buffer, buffer, buffer, buffer, null, null, RackConfigurationState.Created, poller.Object, 1000);
+
+            // The rack answers with its configuration, then neither its snapshots nor its version.
+            rack.Start();
+            poll();
+
+            Assert.Equal("Turbine", rack.RackName);
+            Assert.Equal(RackConfigurationState.InError, rack.GetStatus().State);
         }
 
         private static IList<Record> Values(int second, params Guid[] ids)

@@ -95,7 +95,7 @@ namespace Normevex.Core.Collection
                 }
                 catch (Exception exc)
                 {
-                    exc.Log("Failed to get rack version", this.GetRackDisplayName());
+                    exc.Log("Failed to get rack version", this.RackName);
                     return "*X*";
                 }
             }
