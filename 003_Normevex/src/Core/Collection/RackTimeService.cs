@@ -16,7 +16,7 @@ namespace Normevex.Core.Collection
         /// </summary>
         private ISetpointRackBuffer rackBuffer;
         private TimeSpan setTimeThresholdTimeSpan = new TimeSpan(0, 1, 0);
-        private DateTime setTimeStart = DateTime.UtcNow;
+        private DateTime setTimeStart = DateTime.MinValue;
 
         /// <summary>
         /// Gets or sets the obsolete threshold, in seconds, default is <see cref="int.MaxValue"/>
