@@ -44,13 +44,16 @@ namespace Normevex.Core.Collection
 
         public void AddedRecords(Stream records)
         {
-            // Handlers run on a pool thread, so the callback returns before they finish and the
-            // handlers may still read the stream after that.
+            // Handlers run on a pool thread, so the callback returns before they finish; the
+            // handlers therefore read a copy taken while the call is still open.
+            var copy = new MemoryStream();
+            records.CopyTo(copy);
+            copy.Position = 0;
             Task.Factory.StartNew(() =>
             {
                 try
                 {
-                    AddedRecordsEvent?.Invoke(records);
+                    AddedRecordsEvent?.Invoke(copy);
                 }
                 catch (Exception ex)
                 {
@@ -62,11 +65,14 @@ namespace Normevex.Core.Collection
 
         public void UpdatedRecords(Stream records)
         {
+            var copy = new MemoryStream();
+            records.CopyTo(copy);
+            copy.Position = 0;
             Task.Factory.StartNew(() =>
             {
                 try
                 {
-                    UpdatedRecordsEvent?.Invoke(records);
+                    UpdatedRecordsEvent?.Invoke(copy);
                 }
                 catch (Exception ex)
                 {
@@ -78,11 +84,14 @@ namespace Normevex.Core.Collection
 
         public void DeletedRecords(Stream records)
         {
+            var copy = new MemoryStream();
+            records.CopyTo(copy);
+            copy.Position = 0;
             Task.Factory.StartNew(() =>
             {
                 try
                 {
-                    DeletedRecordsEvent?.Invoke(records);
+                    DeletedRecordsEvent?.Invoke(copy);
                 }
                 catch (Exception ex)
                 {
