@@ -245,6 +245,7 @@ namespace Normevex.Core.CommunicationDevice
                     ConnectionEstablished();
                 Notify("IsConnected");
                 Notify("ActiveDevice");
+                Notify("IsRemoteConnection");
                 // Changed is invoked only when Disconnect is the command built in the constructor,
                 // so a replacement ICommand is left alone.
                 if (Disconnect is DelegateCommand<string>)
