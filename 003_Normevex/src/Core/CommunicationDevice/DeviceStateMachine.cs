@@ -37,11 +37,13 @@ namespace Normevex.Core.CommunicationDevice
         void cache_NewDatabase()
         {
             // The old dictionary and active device belong to the previous database, so they are
-            // cleared before the reload is queued.
-            devices.Clear();
-            activeDevice = null;
+            // cleared at the start of the queued reload.
             Queue.Add(new Task(()=> 
             {                
+                if (activeDevice.IsNotNull())
+                    connected.Disconnect(activeDevice.Id);
+                devices.Clear();
+                activeDevice = null;
                 var records = cache.All<Device>(new Device()).Select(r => r);
                 if(records.Count() > 0)
                 {
