@@ -74,16 +74,16 @@ namespace Normevex.Core.CommunicationDevice
         {
             FTDI.FT_STATUS status;
              
-            // The whole stream from its start is sent; the length parameter is not used, and a
-            // stream longer than the write buffer does not fit in it.
+            // The first length bytes of the stream are sent; a length larger than the write
+            // buffer does not fit in it.
             stream.Position = 0;
             
             UInt32 bytesWritten = 0;
 
-            stream.Read(write_buffer, 0, (int)stream.Length);
+            int count = stream.Read(write_buffer, 0, length);
             
             
-            status = usbDevice.Write(write_buffer, (int)stream.Length, ref bytesWritten);
+            status = usbDevice.Write(write_buffer, count, ref bytesWritten);
 
             if (status != FTDI.FT_STATUS.FT_OK)
             {
