@@ -562,7 +562,7 @@ namespace Normevex.Core.CommunicationDevice
                             }
                         }
 
-                        foreach (var imposter in imposters)
+                        foreach (var imposter in success ? imposters : new List<Record>())
                         {
                             var newGuid = Guid.NewGuid();
                             // Adds a fabricated-record association whose ChildId is the shared id
@@ -822,6 +822,11 @@ namespace Normevex.Core.CommunicationDevice
 
                         foreach (var m in rec.Measurements)
                         {
+                            if (getMeasurement(m) == null)
+                            {
+                                sb.AppendLine("  Measurement: " + m + " Lookup: NULL");
+                                continue;
+                            }
                             sb.AppendLine("  Channel: ");
                             sb.AppendLine("       Channel.Id: " + getMeasurement(m).ParentId);
                             sb.AppendLine("       Channel.ToString: " + getChannel(getMeasurement(m).ParentId));
