@@ -101,5 +101,22 @@ namespace Normevex.Tests.Core
             Assert.True(MigrateConfig.Check(Sam(4, 2, 1279), 4, 2, 1280));
             Assert.False(MigrateConfig.Check(Sam(4, 3, 0), 4, 2, 1280));
         }
+
+        [Fact]
+        public void EachSamOfAPre51ConfigurationGetsItsOwnDiagnosticsChannel()
+        {
+            var templates = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => null)), new RepositoryServiceEvents(), Stores.Templates, string.Empty, new List<Record>());
+            templates.Add(new Channel { Id = Channel.TemplateDiagnosticsChannelId, TypeId = Channel.SimulatedDataChannelType, Name = "SAM Diagnostics" });
+            All.AllStores[Stores.Templates] = templates;
+            Module first = Sam(5, 0, 0), second = Sam(5, 0, 0);
+            var records = Rack(first, second);
+            records.Add(new Channel { Id = Guid.NewGuid(), ModuleId = first.Id, TypeId = Channel.SimulatedDataChannelType, Name = "SAM Diagnostics" });
+
+            new MigrateConfig().Migrate(records);
+
+            var diagnostics = records.OfType<Channel>().Where(c => c.Name.Contains(Channel.DiagnosticsChannelNameId)).ToList();
+            Assert.Single(diagnostics, c => c.ModuleId == first.Id);
+            Assert.Single(diagnostics, c => c.ModuleId == second.Id);
+        }
     }
 }

@@ -714,7 +714,7 @@ namespace Normevex.Core.Config
             foreach (Module module in samModules)
             {
                 // Is there already a diagnostics channel in the configuration?
-                Channel sdChannel = records.OfType<Channel>().FirstOrDefault (ch => ch.TypeId == Channel.SimulatedDataChannelType && ch.Name.Contains(Channel.DiagnosticsChannelNameId));
+                Channel sdChannel = records.OfType<Channel>().FirstOrDefault (ch => ch.TypeId == Channel.SimulatedDataChannelType && ch.ModuleId == module.Id && ch.Name.Contains(Channel.DiagnosticsChannelNameId));
 
                 // If there is no diagnostics channel, create one from the template for this SAM. 
                 if (sdChannel.IsNull ())
