@@ -77,8 +77,8 @@ namespace Normevex.CoreDisplay.DataSources
 				NormevexValue nextValue;
 
 				// The sample that ended the previous range's loop was already consumed from the
-				// lists, so it is reused when it falls inside this range.
-				if (prevValue != null && prevValue.TimeValue >= queryStart && prevValue.TimeValue <= queryEnd)
+				// lists, so it is reused unless it falls before this range.
+				if (prevValue != null && prevValue.TimeValue >= queryStart)
 				{
 					nextValue = prevValue;
 				}
@@ -87,7 +87,7 @@ namespace Normevex.CoreDisplay.DataSources
 					nextValue = GetNextValueAndStatus(values, statuses, null, queryStart, isDiscrete, isStep, ref valueIndex, ref statusIndex);
 				}
 
-				if (nextValue != null)
+				if (nextValue != null && nextValue.TimeValue <= queryEnd)
 				{
                     // The first range and discrete measures get no synthesized start sample. Later
                     // ranges get one at the range start so the series resumes at the boundary.

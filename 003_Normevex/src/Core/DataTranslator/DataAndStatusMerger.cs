@@ -62,7 +62,7 @@ namespace Normevex.Core.DataTranslator {
                 int lastValueIndex = valueIndex;
                 NormevexValue valueAndStatus = null;
                 // Of previous time range has metrixvalue's after current time range start time then we add it to the current range, else we go GetNextValueAndStatus
-                if (valueStatusOnRangeBoundary.IsNotNull() && valueStatusOnRangeBoundary.TimeValue >= timeRangeStart && valueStatusOnRangeBoundary.TimeValue <= timeRangeEnd) {
+                if (valueStatusOnRangeBoundary.IsNotNull() && valueStatusOnRangeBoundary.TimeValue >= timeRangeStart) {
                     valueAndStatus = valueStatusOnRangeBoundary;
                 }
                 else {
@@ -70,7 +70,7 @@ namespace Normevex.Core.DataTranslator {
                 }
                 NormevexValue interpolatedValue;
 
-                if (valueAndStatus.IsNotNull()) {
+                if (valueAndStatus.IsNotNull() && valueAndStatus.TimeValue <= adjustedTimeRange.End) {
                     // Ranges after the first get a sample at their clipped start, so the line
                     // begins at the boundary and not at the first real sample. Discrete series are
                     // never interpolated.
