@@ -659,7 +659,10 @@ namespace Normevex.Core.DataTranslator
             try
             {
                 var assetAttributes = configRecords.OfType<AssetAttribute>().ToList();
-                var measAttributes = assetAttributes.Where(att => att.Key == AppConstants.MeasName || att.Key == AppConstants.Maximum || att.Key == AppConstants.Minimum).ToList();
+                var measAttributes = assetAttributes.Where(att => att.Key == AppConstants.MeasName || att.Key == AppConstants.Maximum || att.Key == AppConstants.Minimum
+                    || att.Key == "Subunit" || att.Key == "Measurement Unit Id"
+                    || att.Key == "Measurement Type Id" || att.Key == "Scale Factor" || att.Key == "Scale Factor UOM ID"
+                    || att.Key == "Is Process Variable" || att.Key == "Danger Method" || att.Key == "Danger Over" || att.Key == "Danger Under").ToList();
                 var transducerScaleFactorAttributes = assetAttributes.Where(att => att.Key == "Transducer Scale Factor" || att.Key == "Transducer Scale Factor UOM" || att.Key == "Channel Type");
 
                 var subunitAtt = measAttributes.FirstOrDefault(att => att.Key == "Subunit");
