@@ -162,9 +162,9 @@ namespace Normevex.Core.DataTranslator
                 var data = fastTrend.GetRange(startTime,endTime, algorithm, excDev, ref next, intervals/Count+1);
 	            if (data.Count > 0)
 	            {
-	                // The opening point is skipped when it falls exactly at startTime, because the
-	                // sample found at startTime was already added.
-	                var firstPointIndex = data.First().TimeValue == startTime ? 1 : 0;
+	                // For algorithms other than Recorded, the opening point is skipped when it falls
+	                // exactly at startTime, because the sample found at startTime was already added.
+	                var firstPointIndex = algorithm != DataRetrievalAlgorithm.Recorded && data.First().TimeValue == startTime ? 1 : 0;
 	                result.Append(data.Skip(firstPointIndex));
 	            }
 	        }
