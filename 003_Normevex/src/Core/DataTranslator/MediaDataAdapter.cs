@@ -371,8 +371,8 @@ namespace Normevex.Core.DataTranslator {
                         var lastIndex = ftd.TickOffsetList.Count - 1;
                         ftd.TickOffsetList.RemoveAt(lastIndex);
                         ftd.DataList.RemoveAt(lastIndex);
-                        // If StatusIndexList is empty, this reads index -1 and throws.
-                        if (ftd.StatusIndexList[ftd.StatusIndexList.Count - 1] >= lastIndex) {
+                        // The last status entry is checked only when StatusIndexList is not empty.
+                        if (ftd.StatusIndexList.Count > 0 && ftd.StatusIndexList[ftd.StatusIndexList.Count - 1] >= lastIndex) {
                             var slLastIndex = ftd.StatusIndexList.Count - 1;
                             ftd.StatusIndexList.RemoveAt(slLastIndex);
                             ftd.StatusList.RemoveAt(slLastIndex);
