@@ -847,8 +847,8 @@ namespace Normevex.Core.DataTranslator
             this.hydroValuePoleCount = StringExtensions.Translate("TemplateName_Attribute_Poles", culture);
             this.hydroValueLeadingPole = StringExtensions.Translate("TemplateName_Attribute_LeadingPole", culture);
             this.hydroValuePoleCountDirection = StringExtensions.Translate("TemplateName_Attribute_PoleCountDirection", culture);
-            this.hydroValueSensorLowerTriggerLevel = StringExtensions.Translate("TemplateName_Attribute_UpperOKLimit", culture);
-            this.hydroValueSensorUpperTriggerLevel = StringExtensions.Translate("TemplateName_Attribute_LowerOKLimit", culture);
+            this.hydroValueSensorLowerTriggerLevel = StringExtensions.Translate("TemplateName_Attribute_LowerOKLimit", culture);
+            this.hydroValueSensorUpperTriggerLevel = StringExtensions.Translate("TemplateName_Attribute_UpperOKLimit", culture);
             this.hydroValueHistogramBinWidthVoltage = StringExtensions.Translate("TemplateName_Attribute_HistogramBinWidthVoltage", culture);
             this.hydroValuePoleSamplePercentage = StringExtensions.Translate("TemplateName_Attribute_PoleSamplePercentage", culture);
             this.hydroValueName = StringExtensions.Translate("TemplateName_Attribute_HydroName", culture);
