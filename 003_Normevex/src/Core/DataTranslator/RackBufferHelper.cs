@@ -375,14 +375,17 @@ namespace Normevex.Core.DataTranslator
         {
             var retVal = new SortedList<DateTime, IList<Record>>();
 
-            recordList.ToList().Each(rec =>
+            lock (_lock)
             {
-                if (rec.Key < startTime || (startTime <= rec.Key && rec.Key <= endTime))
+                recordList.ToList().Each(rec =>
                 {
-                    retVal[rec.Key] = rec.Value;
-                    processedList[rec.Key] = rec.Value;
-                }
-            });
+                    if (rec.Key < startTime || (startTime <= rec.Key && rec.Key <= endTime))
+                    {
+                        retVal[rec.Key] = rec.Value;
+                        processedList[rec.Key] = rec.Value;
+                    }
+                });
+            }
 
             return retVal;
         }
