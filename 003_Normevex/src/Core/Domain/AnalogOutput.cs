@@ -148,10 +148,13 @@ namespace Normevex.Core.Domain
                 for (var i = 0; i < analogOutputsWithoutMeasurement.Count; i++) //Iterate over Analog Outputs with no Measurement assigned
                 {
                     var analogOutput = analogOutputsWithoutMeasurement[i];
-                    // First throws if no channel matches or the channel has no primary
-                    // measurement, for example an output numbered below the highest channel whose
-                    // channel number is absent.
-                    analogOutput.MeasurementId = (channelsInModule.First(c => c.Number == analogOutput.Number || (analogOutput.Number > maxChannel && c.Number == 0))).MeasurementsConfig.
+                    // First throws if the channel has no primary measurement. An output with no
+                    // matching channel, for example one numbered below the highest channel whose
+                    // channel number is absent, is left unlinked.
+                    var matchingChannel = channelsInModule.FirstOrDefault(c => c.Number == analogOutput.Number || (analogOutput.Number > maxChannel && c.Number == 0));
+                    if (matchingChannel == null)
+                        continue;
+                    analogOutput.MeasurementId = matchingChannel.MeasurementsConfig.
                                                  First(m => m.IsPrimary).Id;
                 }
                 Log.AtDebug("Analog Output Updating to existing measurement");
