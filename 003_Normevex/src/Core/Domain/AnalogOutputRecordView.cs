@@ -45,10 +45,11 @@ namespace Normevex.Core.Domain
             string csMeas = string.Empty;
             if (AvailableMeasurements.IsNotNull() && AvailableMeasurements.Any())
             {
-                // First throws if no available measurement matches the current measurement Id; a
-                // non-empty list alone does not prevent this.
-                MeasurementRecordView avail = AvailableMeasurements.First(m => m.Id == SafeMeasurementId);
-                csMeas += avail.NamePath;
+                // No measurement part is added if no available measurement matches the current
+                // measurement Id.
+                MeasurementRecordView avail = AvailableMeasurements.FirstOrDefault(m => m.Id == SafeMeasurementId);
+                if (avail != null)
+                    csMeas += avail.NamePath;
             }
             return base.ToSearchString(criteria) + " " + csMeas;
         }
