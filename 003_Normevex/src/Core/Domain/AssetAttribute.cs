@@ -602,8 +602,8 @@ namespace Normevex.Core.Domain
 				case DataType.String:
 					// 36 characters is the length of a hyphenated Guid string, such as 8-4-4-4-12
 					// hex digits plus four hyphens. Strings of that length are shown as a Guid.
-					if (StringValue.Length == 36)
-						return new System.Guid(StringValue);
+					if (StringValue.Length == 36 && System.Guid.TryParse(StringValue, out var parsedGuid))
+						return parsedGuid;
 					break;
 
 				case DataType.Enum:
