@@ -96,6 +96,7 @@ namespace Normevex.Core.Domain
             var tagMap = repo.All<Tag>().ToDictionary(t => Tuple.Create(t.TagTypeId, t.SourceId));
 
             var usedBearings = new List<Guid>();
+            var suggestedChannels = new List<Guid>();
             var result = new List<BearingRecordView>();
 
             foreach (var channel in availableChannels)
@@ -117,7 +118,7 @@ namespace Normevex.Core.Domain
                 {
                     var pairedChannel = ChannelPairHelper.GetPairForThisChannel(channel, records);
 
-                    if (pairedChannel.IsNotNull())
+                    if (pairedChannel.IsNotNull() && suggestedChannels.Contains(channel.Id).Not())
                     {
                         // The suggestion is skipped when the paired channel already belongs to a
                         // stored bearing, so that pair is covered by the stored one instead.
@@ -143,6 +144,8 @@ namespace Normevex.Core.Domain
                                 TrainName = train.IsNotNull() ? train.TagName : string.Empty,
                                 CaseName = dSeries.IsNotNull() ? dSeries.TagName : string.Empty
                             };
+
+                            suggestedChannels.Add(pairedChannel.Id);
                         }
                     }
                 }
