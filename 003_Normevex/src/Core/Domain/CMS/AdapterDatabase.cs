@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.Serialization;
 using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
@@ -69,11 +70,10 @@ namespace Normevex.Core.Domain.CMS
         protected override IQueryableRecord GetQuery() { return new RecordQuery<AdapterDatabase>(this); }
 
         /// <summary>
-        /// Includes Id although Equals does not, and hashes names case-sensitively while Equals
-        /// compares them ignoring case, so equal instances can give different hashes; a null name
-        /// set later throws here.
+        /// Uses the same fields as Equals and hashes names ignoring case, as Equals compares them;
+        /// a null name set later throws here.
         /// </summary>
-        public override int GetHashCode() { return Id.GetHashCode() + serverName.GetHashCode() + databaseName.GetHashCode() + DatabaseType.GetHashCode(); }
+        public override int GetHashCode() { return StringComparer.CurrentCultureIgnoreCase.GetHashCode(serverName) + StringComparer.CurrentCultureIgnoreCase.GetHashCode(databaseName) + DatabaseType.GetHashCode(); }
 
         public override bool Equals(object obj)
         {
