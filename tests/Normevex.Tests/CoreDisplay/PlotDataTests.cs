@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Moq;
 using Normevex.Client.CMS.DataConverters;
 using Normevex.Core;
@@ -16,6 +17,7 @@ using Normevex.Core.Wcf;
 using Normevex.CoreDisplay.DataConverters;
 using Normevex.CoreDisplay.Interfaces;
 using Setpoint.Core;
+using Setpoint.Core.Client.Helpers;
 using Setpoint.Core.Repository;
 using Setpoint.Core.Service;
 using Xunit;
@@ -137,6 +139,16 @@ namespace Normevex.Tests.CoreDisplay
             var hanning = fft.GetGenericWindow(WindowingType.Hanning, 5);
             Assert.Equal(new[] { 0, 0.5, 1, 0.5, 0 }, hanning.Select(w => Math.Round(w, 6)));
             Assert.Equal(new[] { 1f, 1, 1, 1, 1 }, fft.GetGenericWindow(WindowingType.None, 5));
+        }
+
+        [Fact]
+        public void SpectrumAxisAcrossZeroWithAVeryLargeEndIsCentredOnZeroAndCoversIt()
+        {
+            // A spectrum from -1 to 1e12: the axis is symmetric about zero and reaches the end.
+            var scaling = Task.Run(() => AutoScale.Scale(new Interval(-1, 1e12), 5, PlotTypes.Spectrum));
+
+            Assert.True(scaling.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal((-1e12, 1e12), (scaling.Result.Start, scaling.Result.End));
         }
 
         #endregion

@@ -58,15 +58,15 @@ namespace Normevex.Core.Domain.CMS
                 var absMax = Math.Max(-range.Start, range.End);
                 var maxAxisRange = newMax / 2;
 
-                // The loop only runs for finite ends. Each pass grows the span by one step until
-                // half the axis covers absMax.
+                // The loop only runs for finite ends. Each pass grows the span by one step, or by
+                // the shortfall when that is larger, until half the axis covers absMax.
                 if (!double.IsInfinity(range.End) &&
                     !double.IsInfinity(range.Start) &&
                     maxAxisRange < absMax)
                 {
                     do
                     {
-                        span += base_unit;
+                        span += Math.Max(base_unit, 2 * absMax - newMax);
                         newMax = Math.Ceiling(span / numberOfMajorTicks / roundingDigits) * roundingDigits * numberOfMajorTicks;
                         maxAxisRange = newMax / 2;
                     }
