@@ -161,15 +161,14 @@ namespace Normevex.Core.Domain.CMS
         }
 
         /// <summary>
-        /// Hashes the strings case-sensitively although Equals ignores case, so two equal records
-        /// differing only in case can hash differently. Hash-based collections should therefore
-        /// hold consistently cased names.
+        /// Hashes the strings case-insensitively, as Equals compares them, so two equal records
+        /// differing only in case hash alike.
         /// </summary>
         public override int GetHashCode()
         {
             var hashCode = -1576086711;
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(serverName);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(databaseName);
+            hashCode = hashCode * -1521134295 + (serverName == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(serverName));
+            hashCode = hashCode * -1521134295 + (databaseName == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(databaseName));
             hashCode = hashCode * -1521134295 + type.GetHashCode();
             return hashCode;
         }
