@@ -9,6 +9,7 @@ using Normevex.Core;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
+using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Repository;
@@ -121,6 +122,22 @@ namespace Normevex.Tests.Client
                 All.AllStores = null;
                 RepositoryService.CommonApplicationDataPath = common;
             }
+        }
+
+        [Fact]
+        public void TheGeneralPreferenceReadsBackWithPeakHoldAndUpdatingTurnedOff()
+        {
+            // Auto All turns peak hold on; the user then turns it off and stops the updates.
+            var preference = new GeneralPreference { Id = Guid.NewGuid(), AutoScaleBehavior = AutoScaleBehaviors.AutoAll };
+            preference.UsePeakHold = false;
+            preference.IsUpdating = false;
+
+            // The record set form the preferences file and the stores' streams carry.
+            var read = new List<GeneralPreference> { preference }.ToStream().ToObjects<GeneralPreference>().Single();
+
+            Assert.Equal(AutoScaleBehaviors.AutoAll, read.AutoScaleBehavior);
+            Assert.False(read.UsePeakHold);
+            Assert.False(read.IsUpdating);
         }
     }
 }

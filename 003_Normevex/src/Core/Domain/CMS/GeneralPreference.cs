@@ -72,7 +72,7 @@ namespace Normevex.Core.Domain.CMS
         }
 
         [IgnoreDataMember]
-        [ProtoMember(2)]
+        [ProtoMember(2, IsRequired = true)]
         public bool IsUpdating
         {
             get => isUpdating;
@@ -273,7 +273,7 @@ namespace Normevex.Core.Domain.CMS
         }
 
         [DataMember]
-        [ProtoMember(15)]
+        [ProtoMember(15, IsRequired = true)]
         public bool UsePeakHold
         {
             get => usePeakHold;
