@@ -94,7 +94,7 @@ namespace Normevex.Core.Domain.CMS
         }
 
         /// <summary>
-        /// Only copies Id; Location stays null. A record that is not a Location makes `a` null and
+        /// Copies Id and Location. A record that is not a Location makes `a` null and
         /// Id access throws.
         /// </summary>
         static LocationRecordView ConvertFrom(SubSonic.Repository.IRepository repo, Record rec)
@@ -103,6 +103,7 @@ namespace Normevex.Core.Domain.CMS
             return new LocationRecordView
             {
                 Id = a.Id,
+                Location = a
             };
         }
 
