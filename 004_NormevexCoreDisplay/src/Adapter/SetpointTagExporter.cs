@@ -506,7 +506,7 @@ namespace Normevex.CoreDisplay.Adapter
         /// </summary>
         /// <param name="tagName">The name of the PiTag</param>
         /// <returns>True if the PiTag represents an interestingness measurement</returns>
-        private static bool IsInterestingnessTag(string tagName) => tagName.EndsWith(".Interestingness");
+        private static bool IsInterestingnessTag(string tagName) => tagName.EndsWith(".Interestingness") || tagName.Contains(".Interestingness.");
 
         /// <summary>
         ///     Returns true if the tag represents a Status PiTag

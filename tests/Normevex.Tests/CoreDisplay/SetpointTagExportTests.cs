@@ -3,7 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Moq;
+using Normevex.Core.Client.Helpers;
 using Normevex.Core.Domain;
+using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Interfaces;
 using Normevex.CoreDisplay.Adapter;
 using Normevex.CoreDisplay.ViewModels;
 using Xunit;
@@ -46,6 +50,28 @@ namespace Normevex.Tests.CoreDisplay
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void AnInterestingnessPointIsAPercentFromZeroToOneHundred()
+        {
+            // A 0-500 measurement with a waveform, and its interestingness point, named with the
+            // measurement's index last as the tag map names it.
+            var measurement = new Measurement { Id = Guid.NewGuid(), Minimum = 0, Maximum = 500 };
+            var records = new List<Record> { measurement, new Waveform { Id = Guid.NewGuid(), MeasurementId = measurement.Id } };
+            All.AllStores = new Dictionary<Stores, IStore> { [Stores.Templates] = new Mock<IStore>().Object };
+            try
+            {
+                var info = new SetpointTagExporter(new InstrumentResolver(), Encoding.Default.CodePage)
+                    .GetDefaultAttributes(measurement.Id, "RACK1.1.1.Interestingness.0", "RACK1.1.1.Interestingness.0", records);
+
+                Assert.Equal(100f, info.Span);
+                Assert.Equal("%", info.EngineeringUnits);
+            }
+            finally
+            {
+                All.AllStores = null;
             }
         }
     }

@@ -384,7 +384,7 @@ namespace Normevex.Core.Domain.CMS
 
 		public static bool IsInterestingnessTag(string tagName)
 		{
-			return tagName.EndsWith(".Interestingness");
+			return tagName.EndsWith(".Interestingness") || tagName.Contains(".Interestingness.");
 		}
 
 		public static bool IsStatusTag(string tagName)
