@@ -897,9 +897,18 @@ namespace Normevex.Core.Domain.CMS
         public IEnumerable<DataSample> GetEffectiveSamples_Contiguous()
         {
             // A pending NextSamples batch takes priority over the displayed DataSamples. Both are
-            // copied so the overlap removal below does not modify them. DataSamples is read here
-            // without taking DataSamplesLock.
-            var dataList = NextSamples.IsNotNull() ? NextSamples.ToList() : (DataSamples.IsNotNull() ? DataSamples.ToList() : null);
+            // copied so the overlap removal below does not modify them. The copy is taken under
+            // DataSamplesLock.
+            List<DataSample> dataList;
+            try
+            {
+                DataSamplesLock.EnterReadLock();
+                dataList = NextSamples.IsNotNull() ? NextSamples.ToList() : (DataSamples.IsNotNull() ? DataSamples.ToList() : null);
+            }
+            finally
+            {
+                DataSamplesLock.ExitReadLock();
+            }
             var addSamplesConditioned = AddSamples;
             if (dataList != null)
             {
@@ -938,15 +947,14 @@ namespace Normevex.Core.Domain.CMS
             try
             {
                 DataSamplesLock.EnterReadLock();
-                // The returned sequence is lazy and still refers to the live lists. It is
-                // enumerated after the lock has already been released, so the lock only covers
-                // choosing the sources.
+                // The sequence is copied while the lock is held, so callers enumerate a snapshot
+                // rather than the live lists.
                 IEnumerable<DataSample> results = NextSamples == null ? (IEnumerable<DataSample>)DataSamples : NextSamples;
                 if (AddSamples != null)
                 {
                     results = results.Concat(AddSamples);
                 }
-                return results;
+                return results.ToList();
             }
             finally
             {
@@ -1273,7 +1281,7 @@ namespace Normevex.Core.Domain.CMS
         public string RelationshipsToString()
         {
             Func<Relationship, string> toString = x => $"relationship to {x.Name} ({x.ChildId})";
-            return string.Join("; ", Relationships.Select(toString));
+            return string.Join("; ", (Relationships ?? new List<Relationship>()).Select(toString));
         }
 
         [IgnoreDataMember, ProtoIgnore, SubSonicIgnore]
