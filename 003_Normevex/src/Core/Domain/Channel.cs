@@ -1025,9 +1025,9 @@ namespace Normevex.Core.Domain
 
         public bool IsOnHardwarePhaseTriggerLine()
         {
-            // Number 3 on a module in slots 3 to 8 sits on the hardware trigger line. Parent must
-            // not be null here.
-            return ((Number == 3) && (Parent.SlotNumber >= 3) && (Parent.SlotNumber <= 8));
+            // Number 3 on a module in slots 3 to 8 sits on the hardware trigger line. Without a
+            // parent, the channel is not on the line.
+            return ((Number == 3) && Parent != null && (Parent.SlotNumber >= 3) && (Parent.SlotNumber <= 8));
         }
 
         public string NameId
@@ -2031,7 +2031,7 @@ namespace Normevex.Core.Domain
             }
 
             // calculate the range
-            if (pairedChannel.IsNotNull())
+            if (pairedChannel.IsNotNull() && this.Transducer.IsNotNull() && pairedChannel.Transducer.IsNotNull())
             {
                 // A transducer mounted Opposite has its orientation mirrored, so 90 becomes 270
                 // and 0 stays 0 after the modulo. Both angles are mirrored the same way before
@@ -3552,7 +3552,8 @@ namespace Normevex.Core.Domain
                         return assocRecip.Name;
                     }
                 }
-                else if (AssociatedRecipId == Guid.Empty)
+
+                if (AssociatedRecipId == Guid.Empty)
                 {
                     return NoneWord.Translate();
                 }
