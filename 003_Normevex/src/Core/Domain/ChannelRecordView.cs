@@ -285,9 +285,9 @@ namespace Normevex.Core.Domain
         {
             get 
             {
-                // Returns the shared static field without building it, so this is null until
-                // AllPhaseTriggers has been read once.
-                return availablePhaseTriggers; 
+                // Returns the shared static list, building it on first read through
+                // AllPhaseTriggers.
+                return AllPhaseTriggers; 
             }
         }
 
