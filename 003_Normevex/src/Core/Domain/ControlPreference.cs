@@ -187,8 +187,8 @@ namespace Normevex.Core.Domain
         /// This returns the first preference whose name matches without regard to case, from the
         /// UI store (Session), which the window's control preferences edit. When that store is
         /// missing or closed, or nothing matches, it returns a new unsaved
-        /// record with default values and never null. SingleOrDefault throws if two stored
-        /// preferences differ only in case.
+        /// record with default values and never null. If two stored preferences differ only
+        /// in case, the first of them is returned.
         /// </summary>
         public static ControlPreference GetPreferenceOrDefault(string preferenceName)
         {
@@ -197,7 +197,7 @@ namespace Normevex.Core.Domain
                 // This tells the debugger that the query may wait on another thread, so evaluating
                 // it in a watch window does not stall.
                 Debugger.NotifyOfCrossThreadDependency();
-                return store.All(new ControlPreference()).SingleOrDefault(c => c.Name.Equals(preferenceName, StringComparison.OrdinalIgnoreCase)) ?? new ControlPreference();
+                return store.All(new ControlPreference()).FirstOrDefault(c => c.Name.Equals(preferenceName, StringComparison.OrdinalIgnoreCase)) ?? new ControlPreference();
             }
 
             return new ControlPreference();
