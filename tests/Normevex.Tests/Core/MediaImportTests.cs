@@ -76,5 +76,17 @@ namespace Normevex.Tests.Core
             Assert.Equal(new[] { 1.0, 2.0, 3.0, 4.0, 5.0 }, trends.SelectMany(t => t.GetAll()).Select(v => v.DataValue));
             reader.Close();
         }
+
+        [Fact]
+        public void ACompressedTrendWithoutAFileTimeHoldsAllItsValuesAndAnEmptyOneHasNoPlotValues()
+        {
+            // Without a file time there is no interval to split at: the one record holds them all.
+            var values = new[] { 1.0, 2.0, 3.0 }.Select((v, i) => new NormevexValue(Start.AddSeconds(10 * i), v, (uint)DataStatus.Valid)).ToList();
+            Assert.Equal(new[] { 1.0, 2.0, 3.0 }, new FastTrendCompressedData(Guid.NewGuid(), values, null).GetAll().Select(v => v.DataValue));
+
+            NormevexValue last = null;
+            var empty = new FastTrendCompressedData(Guid.NewGuid(), new List<NormevexValue>(), null);
+            Assert.Empty(empty.GetRange(Start, Start.AddHours(1), DataRetrievalAlgorithm.PlotValues, 0f, ref last));
+        }
     }
 }

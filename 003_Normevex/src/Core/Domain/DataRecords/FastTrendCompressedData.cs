@@ -91,9 +91,9 @@ namespace Normevex.Core.Domain.DataRecords
 
         private IList<IFastTrend> Add(IList<NormevexValue> orderedValues, int startIndex, IFileTimeHelper fileTimeHelper)
         {
-            // With no file time helper this stays at long.MinValue, and no positive tick count can
+            // With no file time helper this stays at long.MaxValue, and no tick count can
             // exceed it, so every value goes into this record and none is split off.
-            long maximumTimeDeltaTicks = long.MinValue;
+            long maximumTimeDeltaTicks = long.MaxValue;
 
             // short circuit processing if there is nothing new
             if (orderedValues.Count <= startIndex)
@@ -334,9 +334,9 @@ namespace Normevex.Core.Domain.DataRecords
             // begin scanning
             int statusIndex = 0;
             bool gapIndicator = false;
-            // This throws on an empty StatusList, so it assumes the record holds at least one
-            // sample.
-            uint oldStatus = StatusList[0];
+            // An empty StatusList falls back to the current status, as the record may hold no
+            // samples.
+            uint oldStatus = StatusList.Count > 0 ? StatusList[0] : status;
             float oldValue = 0;
             long oldOffsetTime = 0;
 
