@@ -238,9 +238,9 @@ namespace Normevex.Core.Domain.DataRecords
                 {
                     DataList.Add((float)value.DataValue);
                     StatusList.Add(value.Status);
-                    // Unlike Create, this does not convert to UTC first, so local times are stored
-                    // as if they were UTC.
-                    TimestampList.Add(value.TimeValue.Subtract(BaseTime).Ticks);
+                    // Like Create, this converts to UTC first, so local times are stored
+                    // as UTC.
+                    TimestampList.Add(ToFirmwareTime(value.TimeValue));
                 }
             }
         }
@@ -257,7 +257,7 @@ namespace Normevex.Core.Domain.DataRecords
                 // always holds only this record.
                 this.dataList.Add((float)value.DataValue);
                 this.statusList.Add(value.Status);
-                this.timestampList.Add(value.TimeValue.Subtract(BaseTime).Ticks);
+                this.timestampList.Add(ToFirmwareTime(value.TimeValue));
             }
 
             return new List<IFastTrend>() { this };
