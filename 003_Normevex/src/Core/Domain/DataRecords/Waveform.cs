@@ -105,7 +105,7 @@ namespace Normevex.Core.Domain.DataRecords
 
                 if (UseActiveRecord && Store.IsNotNull())
                 {
-                    var parentChannel = Parent.Parent;
+                    var parentChannel = Parent?.Parent;
                     if (parentChannel.IsNotNull())
                     {
                         var associatedRecipThrow = Store.All(new RecipThrow()).FirstOrDefault(r => r.Id == parentChannel.AssociatedRecipId);
