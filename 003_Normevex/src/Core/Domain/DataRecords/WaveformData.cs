@@ -105,12 +105,12 @@ namespace Normevex.Core.Domain.DataRecords
                     individualWaveform.WaveformSize = FirmwareWaveformSize;
                     individualWaveform.WaveformSamples = WaveformSamples.Skip(x * FirmwareWaveformSize).Take(FirmwareWaveformSize).ToList();
                     // With one timestamp or fewer per chunk, each chunk gets a single timestamp:
-                    // the first one plus numberOfChunks * WaveformSize / DataRate seconds in 100
-                    // ns ticks, the same value for every chunk.
+                    // the first one plus the chunk's start offset, x * FirmwareWaveformSize / DataRate
+                    // seconds in 100 ns ticks.
                     individualWaveform.TimeStamps = (numberOfTimestampsPerChunk <= 1)
                         ? new List<long>
                         {
-                                TimeStamps.First() +  Convert.ToUInt32(((float)numberOfChunks * (float)WaveformSize / DataRate) * 10000000)
+                                TimeStamps.First() +  Convert.ToInt64(((double)x * (double)FirmwareWaveformSize / DataRate) * 10000000)
                         }
                         : TimeStamps.Skip(x * numberOfTimestampsPerChunk).Take(numberOfTimestampsPerChunk + 1).ToList();
                     // Only the first chunk keeps the interestingness; later chunks get -1.
@@ -193,6 +193,11 @@ namespace Normevex.Core.Domain.DataRecords
             // The data rate is rounded to the nearest whole number of samples per interval, e.g.
             // 31.6 becomes 32.
             int dataRate = (int)Math.Floor(DataRate + 0.5);
+            if (dataRate <= 0)
+            {
+                return new List<NormevexValue>();
+            }
+
             int numIntervals = WaveformSamples.Count / dataRate;
             // Capacity covers the samples, one -1234567 separator per interval and the two
             // markers.
@@ -336,9 +341,8 @@ namespace Normevex.Core.Domain.DataRecords
             {
                 if (Waveform != null)
                 {
-                    // Module and Channel are used without null checks whenever a waveform is
-                    // present.
-                    return Module.SlotNumberUI + "/" + Channel.DisplayName + "/" + Waveform.DisplayName;
+                    // A missing Module or Channel leaves its part of the path empty.
+                    return Module?.SlotNumberUI + "/" + Channel?.DisplayName + "/" + Waveform.DisplayName;
                 }
 
                 return "Empty".Translate();
@@ -493,11 +497,11 @@ namespace Normevex.Core.Domain.DataRecords
                 localized.Add(w.Id, result);
             }
 
-            // Sorting happens only when the first view has a module; the sort then reads Module
-            // and Channel on every view.
+            // Sorting happens only when the first view has a module; views without a module or
+            // channel sort first.
             if (localized.Values.Count > 0 && localized.Values.First().Module.IsNotNull())
             {
-                return localized.Values.OrderBy(r => r.Module.SlotNumber).ThenBy(r => r.Channel.Number).ThenBy(r => r.Waveform.Id);
+                return localized.Values.OrderBy(r => r.Module?.SlotNumber).ThenBy(r => r.Channel?.Number).ThenBy(r => r.Waveform.Id);
             }
 
             return localized.Values;
