@@ -111,7 +111,7 @@ namespace Normevex.Core.Domain
         }
 
         /// <summary>
-        /// Equal revisions return -1, not 0; only a null or non-FileRevision argument returns 0.
+        /// Equal revisions return 0; a null or non-FileRevision argument also returns 0.
         /// </summary>
         public int CompareTo(object obj)
         {
@@ -119,6 +119,8 @@ namespace Normevex.Core.Domain
 
             if (other != null)
             {
+                if (MajorRevision == other.MajorRevision && MinorRevision == other.MinorRevision)
+                    return 0;
                 if (MajorRevision > other.MajorRevision)
                     return 1;
                 if (MajorRevision == other.MajorRevision && MinorRevision > other.MinorRevision)
