@@ -220,9 +220,12 @@ namespace Normevex.Core.Domain
 								if (glInGroup.SharedOrInputBlockId != Guid.Empty) 
 								{
 									var sharedOrInput = store.Single(new SharedOrInput() { Id = glInGroup.SharedOrInputBlockId });
-									sharedOrInput.SharedGroupLineNumber = currentLineNumber;
+									if (sharedOrInput != null)
+									{
+										sharedOrInput.SharedGroupLineNumber = currentLineNumber;
 		
-									orderedGroupLines.Add(sharedOrInput);
+										orderedGroupLines.Add(sharedOrInput);
+									}
 								}
 								else
 								{
@@ -967,7 +970,9 @@ namespace Normevex.Core.Domain
 		{
 			Func<Guid, Module> GetModule = moduleId => allModules.Where(mod => mod.Id == moduleId).SingleOrDefault();
 
-			if (samModules.Any(sm => sm.SlotNumberUI == GetModule((group_line.ModuleId)).SlotNumberUI) && group_line.IsWrite)
+			var glModule = GetModule(group_line.ModuleId);
+
+			if (glModule != null && samModules.Any(sm => sm.SlotNumberUI == glModule.SlotNumberUI) && group_line.IsWrite)
 			{
 				GroupLine.Delete(group_line, deletes, group_lines);
 			}
