@@ -144,7 +144,7 @@ namespace Normevex.Core.Domain
         /// <summary>
         /// Hydro Channel's Custom Number of Revolutions when Averaging
         /// </summary>
-        private int hydroChannelCustomAveraging;
+        private int hydroChannelCustomAveraging = CustomAveragingRevsDefault;
 
         /// <summary>
         /// Whether this hydro channel is on the secondary plane of the hydro asset
