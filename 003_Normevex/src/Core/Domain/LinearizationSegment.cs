@@ -216,7 +216,8 @@ namespace Normevex.Core.Domain
             minSegment.LowerFirmwareRange = minX < maxX ? minX : maxX;
             minSegment.UpperFirmwareRange = minX < maxX ? maxX : minX;
 
-            // Equal Y values would divide by zero, so a flat segment gets no slope and offset.
+            // Equal Y values would divide by zero, so a flat segment gets a zero slope and its
+            // constant Y as offset below.
             if (minSegment.UpperYUserValue != minSegment.YValue)
             {
                 // denom is scaled X per unit Y, the inverse of slope; e.g. X 0 to 2000 over Y 0 to
@@ -230,6 +231,11 @@ namespace Normevex.Core.Domain
                     float rangeOffset = minSegment.YValue - (minX / denom) - offset;
                     slopeAndOffset = Tuple.Create((float)transducer.DisplayScaleFactor / denom, rangeOffset * (float)transducer.DisplayScaleFactor);
                 }                
+            }
+
+            if (minSegment.UpperYUserValue == minSegment.YValue)
+            {
+                slopeAndOffset = Tuple.Create(0f, (minSegment.YValue - offset) * (float)transducer.DisplayScaleFactor);
             }
 
             return slopeAndOffset;
