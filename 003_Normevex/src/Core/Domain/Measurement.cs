@@ -755,9 +755,9 @@ namespace Normevex.Core.Domain
             var alert = setpoints.SingleOrDefault(x => x.Severity == Severity.AlertSeverity) as SetPoint;
             var danger = setpoints.SingleOrDefault(x => x.Severity == Severity.DangerSeverity) as SetPoint;
 
-            // The additional-state checks run only when an alert setpoint exists. Each of states 1
+            // The additional-state checks run only when both an alert and a danger setpoint exist. Each of states 1
             // to 15 is added only when that state is enabled on the alert or the danger setpoint.
-            if (alert.IsNotNull() || alert.IsNotNull() && danger.IsNotNull())
+            if (alert.IsNotNull() && danger.IsNotNull())
             {
                 // Check only if Overvalue enabled
                 AddConsolidatedValidation(CrossCheckAdditionalSetpoints("Value", s => s.OverValueEnabled, LessThanOrEqualStatesSetpoint, 1, setpoints, alert, danger, "AlertLessThanDangerState"),
@@ -1958,7 +1958,7 @@ namespace Normevex.Core.Domain
                         {
                             Set(ref averagingTime, 1f, "SetAveragingTimeDefaults");
                         }
-                        else if (ConfigurableRippleFilterCorner == 0.2 && !UseActiveRecord)
+                        else if (ConfigurableRippleFilterCorner == 0.2f && !UseActiveRecord)
                         {   //To match the firmware, enclosure is in design mode to force 1 sec. Default from Expert. not factory default 
                             Set(ref averagingTime, 1f, "SetAveragingTimeDefaults");
                         }
