@@ -613,9 +613,9 @@ namespace Normevex.Core.Domain
                             new Tuple<string, int>(WaveformSampleRate_Async.SampleRate51_2K.Name().Translate(), (int)WaveformSampleRate_Async.SampleRate51_2K),
                         };
                         // The extra 102.4K async rate is offered only for modules with this
-                        // capability id. The backing field module is read directly, so a null
-                        // module here throws.
-                        if (module.CapabilityId == ConfigurationRetrieve.UMM_HS_CAPABILITY_ID)
+                        // capability id. The backing field module is read directly, and a null
+                        // module gets no extra rate.
+                        if (module.IsNotNull() && module.CapabilityId == ConfigurationRetrieve.UMM_HS_CAPABILITY_ID)
                         {
                             this.availableWaveformSampleRates.Add(new Tuple<string, int>(WaveformSampleRate_Async.SampleRate102_4K.Name().Translate(), (int)WaveformSampleRate_Async.SampleRate102_4K));
                         }
