@@ -301,7 +301,7 @@ namespace Normevex.Core.Domain
               Order = cntr,
               RelationshipType = RelationshipTypes.Association,
               Name = sample.DisplayName.SpaceAfter().AppendAfter( (cntr+1).ToString() ),
-              TypeId = Store.All( new RelationshipType() ).First( relType => relType.AssociationInputParentId == Id ).Id
+              TypeId = sample.Id
             };
 
             availableRelationshipInputs.Add( newRelationship );
