@@ -2767,8 +2767,7 @@ namespace Normevex.Core.Domain
         /// <summary>
         /// Over a remote connection the primary SAM's DAQ address, gateway and mask must equal
         /// those of the online SAM in UI slot 2. Any difference is flagged. Text that
-        /// IPAddress.Parse rejects throws FormatException out of this check, since nothing here
-        /// catches it.
+        /// IPAddress.Parse rejects is flagged in the same way.
         /// </summary>
         private Advisory RemoteConnectionHasNotBeenChanged(IStore store)
         {
@@ -2779,7 +2778,8 @@ namespace Normevex.Core.Domain
                 Module device = OnlineModules.FirstOrDefault(module => (module.TypeId == ConfigurationRetrieve.SAM_TYPE_ID) && (module.SlotNumberUI == 2));
                 if (device.IsNotNull())
                 {
-
+                    try
+                    {
                     IPAddress deviceDAQIP = IPAddress.Parse(device.IPAddressDAQ.Replace(" ", string.Empty));
                     IPAddress currentDAQIP = IPAddress.Parse(IPAddressDAQ.Replace(" ", string.Empty));
                     IPAddress deviceSubnetMaskDAQ = IPAddress.Parse(device.SubnetMaskDAQ.Replace(" ", string.Empty));
@@ -2792,6 +2792,11 @@ namespace Normevex.Core.Domain
                         && CompareIPAddress(deviceSubnetMaskDAQ, currentSubnetMaskDAQ);
 
                     if (!allEqual)
+                    {
+                        advisory.Message = Module.RemoteConnectionHasNotBeenChangedError.Translate();
+                    }
+                    }
+                    catch (System.FormatException)
                     {
                         advisory.Message = Module.RemoteConnectionHasNotBeenChangedError.Translate();
                     }
