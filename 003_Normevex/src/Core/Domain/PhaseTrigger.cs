@@ -245,9 +245,9 @@ namespace Normevex.Core.Domain
                     // First() throws if the primary measurement has no Speed child, and that
                     // happens inside the transaction.
                     var speed = Store.GetSome<Speed>(Descriptor.Children<Speed>(primaryMeasurement)).First();
-                    // This reads the Ratio property, which still holds the old value because Set
-                    // runs after this method returns.
-                    speed.Ratio = Ratio;
+                    // This uses the incoming value, since the Ratio property still holds the old
+                    // value until Set runs after this method returns.
+                    speed.Ratio = value;
                     s.Update(speed);
                 }
             });
