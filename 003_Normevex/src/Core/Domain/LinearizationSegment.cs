@@ -217,7 +217,7 @@ namespace Normevex.Core.Domain
             minSegment.UpperFirmwareRange = minX < maxX ? maxX : minX;
 
             // Equal Y values would divide by zero, so a flat segment gets a zero slope and its
-            // constant Y as offset below.
+            // constant Y as offset instead.
             if (minSegment.UpperYUserValue != minSegment.YValue)
             {
                 // denom is scaled X per unit Y, the inverse of slope; e.g. X 0 to 2000 over Y 0 to
@@ -232,8 +232,7 @@ namespace Normevex.Core.Domain
                     slopeAndOffset = Tuple.Create((float)transducer.DisplayScaleFactor / denom, rangeOffset * (float)transducer.DisplayScaleFactor);
                 }                
             }
-
-            if (minSegment.UpperYUserValue == minSegment.YValue)
+            else
             {
                 slopeAndOffset = Tuple.Create(0f, (minSegment.YValue - offset) * (float)transducer.DisplayScaleFactor);
             }
