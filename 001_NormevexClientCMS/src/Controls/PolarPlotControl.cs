@@ -49,9 +49,7 @@ namespace Normevex.Client.CMS.Controls
             if (container == null) return;
             container.Traces.CollectionChanged -= OnChartTracesCollectionChanged;
             container.Traces.CollectionChanged += OnChartTracesCollectionChanged;
-            Cleanup();
-            foreach (var trace in container.Traces)
-                CreateMindscapeSeries(trace);
+            RebuildSeries();
         }
 
         private void PlotControl_Unloaded(object sender, RoutedEventArgs e)
@@ -70,6 +68,18 @@ namespace Normevex.Client.CMS.Controls
             foreach (var polarSeries in Series)
                 BindingOperations.ClearBinding(polarSeries, PolarSeries.ItemsSourceProperty);
             Series.Clear();
+        }
+
+        /// <summary>
+        /// Clears every series and creates them again from the traces of the current Container.
+        /// </summary>
+        private void RebuildSeries()
+        {
+            Cleanup();
+            var container = Container;
+            if (container != null)
+                foreach (var trace in container.Traces)
+                    CreateMindscapeSeries(trace);
         }
 
         public Container Container
@@ -99,12 +109,7 @@ namespace Normevex.Client.CMS.Controls
             // Series is rebuilt only when the container reference actually changes.
             if (oldContainer != newContainer)
             {
-                p.Cleanup();
-                if (newContainer != null)
-                {
-                    foreach (var trace in newContainer.Traces)
-                        p.CreateMindscapeSeries(trace);
-                }
+                p.RebuildSeries();
             }
         }
 
@@ -121,11 +126,7 @@ namespace Normevex.Client.CMS.Controls
                 {
                     if (e.Action == NotifyCollectionChangedAction.Reset)
                     {
-                        Cleanup();
-                        var container = Container;
-                        if (container != null)
-                            foreach (var trace in container.Traces)
-                                CreateMindscapeSeries(trace);
+                        RebuildSeries();
                     }
 
                     if (e.OldItems != null)

@@ -41,11 +41,7 @@ namespace Normevex.CoreDisplay.Controls
             if (container == null) return;
             container.Traces.CollectionChanged -= this.OnChartTracesCollectionChanged;
             container.Traces.CollectionChanged += this.OnChartTracesCollectionChanged;
-            this.Cleanup();
-            foreach (var trace in container.Traces)
-            {
-                this.CreateMindscapeSeries(trace);
-            }
+            this.RebuildSeries();
         }
 
         void PlotControl_Unloaded(object sender, RoutedEventArgs e)
@@ -64,6 +60,22 @@ namespace Normevex.CoreDisplay.Controls
                 BindingOperations.ClearBinding(series, PolarSeries.ItemsSourceProperty);
             }
             Series.Clear();
+        }
+
+        /// <summary>
+        /// Clears every series and creates them again from the traces of the current Container.
+        /// </summary>
+        void RebuildSeries()
+        {
+            this.Cleanup();
+            var container = this.Container;
+            if (container != null)
+            {
+                foreach (var trace in container.Traces)
+                {
+                    this.CreateMindscapeSeries(trace);
+                }
+            }
         }
 
         #region Container DependencyProperty
@@ -107,14 +119,7 @@ namespace Normevex.CoreDisplay.Controls
             }
             if (oldContainer != newContainer)
             {
-                control.Cleanup();
-                if (newContainer != null)
-                {
-                    foreach (var trace in newContainer.Traces)
-                    {
-                        control.CreateMindscapeSeries(trace);
-                    }
-                }
+                control.RebuildSeries();
             }
         }
         
@@ -129,15 +134,7 @@ namespace Normevex.CoreDisplay.Controls
                     {
                         if (e.Action == NotifyCollectionChangedAction.Reset)
                         {
-                            this.Cleanup();
-                            var container = this.Container;
-                            if (container != null)
-                            {
-                                foreach (var trace in container.Traces)
-                                {
-                                    this.CreateMindscapeSeries(trace);
-                                }
-                            }
+                            this.RebuildSeries();
                         }
 
                         // Removals run before additions, so a Replace change with the same trace
