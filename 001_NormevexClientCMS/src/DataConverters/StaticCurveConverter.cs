@@ -37,14 +37,13 @@ namespace Normevex.Client.CMS.DataConverters
                 return;
             }
 
-            // Pre-multiply X data, since trace.NextSamples can't do that itself
-            var pairedCount = Math.Min(xData.Points.Count, yData.Points.Count);
-            var samplesX = xData.Points.Take(pairedCount).Where((pt, i) => pt != null && yData.Points.ElementAt(i) != null).ToList()
-                .ConvertAll(item => item.DataValue * trace.XScalingFactor);
-
             // A null point on either axis drops the whole X/Y pair at that index, so later X and Y
             // values keep their partners.
-            var samplesY = yData.Points.Take(pairedCount).Where((pt, i) => pt != null && xData.Points.ElementAt(i) != null).ToList().ConvertAll(item => item.DataValue);
+            var pairs = xData.Points.Zip(yData.Points, (x, y) => (x, y)).Where(pair => pair.x != null && pair.y != null).ToList();
+
+            // Pre-multiply X data, since trace.NextSamples can't do that itself
+            var samplesX = pairs.ConvertAll(pair => pair.x.DataValue * trace.XScalingFactor);
+            var samplesY = pairs.ConvertAll(pair => pair.y.DataValue);
 
             trace.NextSamples = GetSamples(samplesX, samplesY);
         }

@@ -43,9 +43,9 @@ namespace Normevex.CoreDisplay.DataConverters
 
             // A null point in either series drops the whole x/y pair at that index, so later points
             // keep their partners.
-            var pairedCount = System.Math.Min(xRelation.Points.Count, yRelation.Points.Count);
-            List<double> x_values = xRelation.Points.Take(pairedCount).Where((pt, i) => pt.IsNotNull() && yRelation.Points[i].IsNotNull()).ToList().ConvertAll(item => item.DataValue);
-            List<double> y_values = yRelation.Points.Take(pairedCount).Where((pt, i) => pt.IsNotNull() && xRelation.Points[i].IsNotNull()).ToList().ConvertAll(item => item.DataValue);
+            var pairs = xRelation.Points.Zip(yRelation.Points, (x, y) => (x, y)).Where(pair => pair.x.IsNotNull() && pair.y.IsNotNull()).ToList();
+            List<double> x_values = pairs.ConvertAll(pair => pair.x.DataValue);
+            List<double> y_values = pairs.ConvertAll(pair => pair.y.DataValue);
 
             trace.NextSamples = Create(x_values, y_values, timestamp);
         }

@@ -31,9 +31,9 @@ namespace Normevex.CoreDisplay.DataConverters
 
             // A null point on either axis drops the whole X/Y pair at that index, so later X and Y
             // values keep their partners.
-            var pairedCount = Math.Min(xSamples.Points.Count, ySamples.Points.Count);
-            var xvalues = xSamples.Points.Take(pairedCount).Where((pt, i) => pt.IsNotNull() && ySamples.Points[i].IsNotNull()).ToList().ConvertAll(item => item.DataValue);
-            var yvalues = ySamples.Points.Take(pairedCount).Where((pt, i) => pt.IsNotNull() && xSamples.Points[i].IsNotNull()).ToList().ConvertAll(item => item.DataValue);
+            var pairs = xSamples.Points.Zip(ySamples.Points, (x, y) => (x, y)).Where(pair => pair.x.IsNotNull() && pair.y.IsNotNull()).ToList();
+            var xvalues = pairs.ConvertAll(pair => pair.x.DataValue);
+            var yvalues = pairs.ConvertAll(pair => pair.y.DataValue);
             
             trace.NextSamples = GetSamples(xvalues, yvalues);
         }
