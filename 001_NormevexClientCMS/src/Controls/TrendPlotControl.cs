@@ -344,13 +344,13 @@ namespace Normevex.Client.CMS.Controls
             // The argument must be a Trace; any other type throws here and a null argument throws
             // inside GetTraceTitle.
             var newPrim = AxisRange.GetTraceTitle((Trace)arg2);
+            var newPrimaryRange = VisibleRanges.FirstOrDefault(x => x.Title == newPrim);
             // The primary only changes when the current one holds traces and has a different
             // title, and a visible range has the new title.
             if (YPrimaryRange != null && !YPrimaryRange.NoTraces && YPrimaryRange.Title != newPrim &&
-                VisibleRanges.Any(x => x.Title == newPrim))
+                newPrimaryRange != null)
             {
-                // A visible range with this title exists, checked above.
-                YPrimaryRange = VisibleRanges.FirstOrDefault(x => x.Title == newPrim);
+                YPrimaryRange = newPrimaryRange;
                 // Ranges in degrees are drawn reversed.
                 YPrimaryRange.IsReversed = ((Trace)arg2).ScaleType.UnitId == Unit.DegreeId;
                 HandleYAxisChangingStyles(YPrimaryRange, true);
