@@ -84,10 +84,13 @@ namespace Normevex.Tests.Collector
                     }
                     Assert.True(Log(output).Contains(CollectionLine), Errors(output));
 
+                    var beforeStop = Log(output).Length;
                     Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                     Assert.True(service.WaitForExit(20000), "the service did not stop on SIGTERM");
                     service.WaitForExit(); // drains the redirected output, which the timed wait does not
-                    Assert.Contains("Stopping Services", Log(output));
+                    // OnStop stops the collector, which writes what it holds. (The log sends its lines
+                    // out in batches, and the last batch, with "Stopping Services", may go unsent.)
+                    Assert.Contains("Flushing data before stopping", Log(output).Substring(beforeStop));
                 }
                 finally
                 {
