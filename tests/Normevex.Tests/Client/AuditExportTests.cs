@@ -78,11 +78,12 @@ namespace Normevex.Tests.Client
         /// </summary>
         private static IEnumerable<T> Listed<T>(Normevex.Core.Client.ViewModel list, int count)
         {
-            for (var i = 0; i < 50 && list.Items.OfType<T>().Count() < count; i++)
-            {
-                Thread.Sleep(100);
-            }
-            return list.Items.OfType<T>();
+            // The store's thread may reload the list (a new database clears it and queries again)
+            // while this thread reads it, so the items are copied, and a read that meets a change
+            // is tried again.
+            List<T> items = null;
+            SpinWait.SpinUntil(() => { try { items = list.Items.OfType<T>().ToList(); } catch (InvalidOperationException) { } return items != null && items.Count >= count; }, TimeSpan.FromSeconds(5));
+            return items;
         }
 
         [Fact]
