@@ -80,9 +80,11 @@ namespace Normevex.Tests.CoreDisplay
                 analyze.Active = true;
                 plots.Active = true;
 
-                // the view model loads its items and saves a change on its own tasks
-                Assert.True(SpinWait.SpinUntil(() => plots["Trend"] != null, TimeSpan.FromSeconds(5)));
-                plots["Trend"].IsSelected = true;
+                // the view model loads its items and saves a change on its own tasks; a read that
+                // meets the store's thread changing the items is tried again
+                ControlPreference trendChoice = null;
+                Assert.True(SpinWait.SpinUntil(() => { try { trendChoice = plots["Trend"]; } catch (InvalidOperationException) { } return trendChoice != null; }, TimeSpan.FromSeconds(5)));
+                trendChoice.IsSelected = true;
                 Assert.True(SpinWait.SpinUntil(() => Selected(service) != 0, TimeSpan.FromSeconds(5)));
                 Assert.Equal((int)PlotTypes.Trend, Selected(service));
 
