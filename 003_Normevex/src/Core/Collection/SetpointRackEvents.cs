@@ -46,9 +46,7 @@ namespace Normevex.Core.Collection
         {
             // Handlers run on a pool thread, so the callback returns before they finish; the
             // handlers therefore read a copy taken while the call is still open.
-            var copy = new MemoryStream();
-            records.CopyTo(copy);
-            copy.Position = 0;
+            var copy = records.ToMemoryStream();
             Task.Factory.StartNew(() =>
             {
                 try
@@ -65,9 +63,7 @@ namespace Normevex.Core.Collection
 
         public void UpdatedRecords(Stream records)
         {
-            var copy = new MemoryStream();
-            records.CopyTo(copy);
-            copy.Position = 0;
+            var copy = records.ToMemoryStream();
             Task.Factory.StartNew(() =>
             {
                 try
@@ -84,9 +80,7 @@ namespace Normevex.Core.Collection
 
         public void DeletedRecords(Stream records)
         {
-            var copy = new MemoryStream();
-            records.CopyTo(copy);
-            copy.Position = 0;
+            var copy = records.ToMemoryStream();
             Task.Factory.StartNew(() =>
             {
                 try
