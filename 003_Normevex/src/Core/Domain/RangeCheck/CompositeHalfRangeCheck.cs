@@ -53,8 +53,9 @@ namespace Normevex.Core.Domain.RangeCheck
 
                 // ScaleFactor is per volt, so dividing by 1000 gives per millivolt. Abs keeps the
                 // value positive whatever the transducer polarity.
-                var maxOk = Math.Abs(channel.Store.Single<Transducer>(compositeMeasurement.Parent.TransducerId).ScaleFactor / 1000f);
-                var okRange = Math.Abs(CalculateOkRange(1f, transducer.MaximumOK, transducer.ZeroPosition,
+                var compositeTransducer = channel.Store.Single<Transducer>(compositeMeasurement.Parent.TransducerId);
+                var maxOk = Math.Abs(compositeTransducer.ScaleFactor / 1000f);
+                var okRange = Math.Abs(CalculateOkRange(1f, compositeTransducer.MaximumOK, compositeTransducer.ZeroPosition,
                     maxOk, FSR_ZeroPositionRangeBuffer));
                 var measurementUnit = compositeMeasurement.Unit;
 
@@ -101,8 +102,9 @@ namespace Normevex.Core.Domain.RangeCheck
                     compositeMeasurement.UseActiveRecord = true;
                     compositeMeasurement.Store = channel.Store;
 
-                    var maxOk = Math.Abs(channel.Store.Single<Transducer>(compositeMeasurement.Parent.TransducerId).ScaleFactor / 1000f);
-                    var okRange = Math.Abs(CalculateOkRange(1f, transducer.MaximumOK, transducer.ZeroPosition,
+                    var compositeTransducer = channel.Store.Single<Transducer>(compositeMeasurement.Parent.TransducerId);
+                    var maxOk = Math.Abs(compositeTransducer.ScaleFactor / 1000f);
+                    var okRange = Math.Abs(CalculateOkRange(1f, compositeTransducer.MaximumOK, compositeTransducer.ZeroPosition,
                         maxOk, FSR_ZeroPositionRangeBuffer));
                     var measurementUnit = compositeMeasurement.Unit;
 
