@@ -45,8 +45,8 @@ namespace Normevex.Core.Domain.RangeCheck
             // between both ends.
             var direction = (transducer.MinimumOK + (((TransducerType)transducer.Meta).OKCheckBuffer / 2f)) / (scaleFactor / 1000f);
 
-            // max is dereferenced here even on the default-range path.
-            Unit measurementUnit = max.Unit;
+            // With no max measurement, no unit is available and the default is passed on.
+            Unit measurementUnit = max.IsNotNull() ? max.Unit : default(Unit);
             NormalErrorMessage(transducer, measurementMin, measurementMin + range, direction, direction + okRange, measurementUnit);
 
             return okRange < range;
@@ -77,7 +77,7 @@ namespace Normevex.Core.Domain.RangeCheck
             var okRange = ((transducer.MaximumOK - transducer.MinimumOK - ((TransducerType)transducer.Meta).OKCheckBuffer) / (scaleFactor / 1000f));
             var direction = (transducer.MinimumOK + (((TransducerType)transducer.Meta).OKCheckBuffer / 2f)) / (scaleFactor / 1000f);
 
-            Unit measurementUnit = max.Unit;
+            Unit measurementUnit = max.IsNotNull() ? max.Unit : default(Unit);
             TripMultiplyErrorMessage(transducer, measurementMin, measurementMin + range, direction, direction + okRange, measurementUnit);
 
             return okRange < range;
