@@ -31,9 +31,8 @@ namespace Normevex.Core.Domain
 
         public override string ToSearchString(string criteria)
         {
-            // Throw is dereferenced without a check, so a cylinder whose throw is missing throws
-            // here.
-            return string.Format("{0} {1}", base.ToSearchString(criteria), Throw.Name);
+            // A cylinder whose throw is missing contributes no throw name.
+            return string.Format("{0} {1}", base.ToSearchString(criteria), Throw == null ? null : Throw.Name);
         }
 
         public override IList<Record> GetItems()
