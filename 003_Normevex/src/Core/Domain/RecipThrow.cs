@@ -782,9 +782,10 @@ namespace Normevex.Core.Domain
             string errorString = string.Empty;
             // The throw counts as unused only if every cylinder has no crank, head, vertical or
             // horizontal channel and no recip vibration channel exists. A throw with zero
-            // cylinders passes All() and counts as unused unless it is an assigned rod-drop throw.
+            // cylinders passes All() and counts as unused unless it has a recip vibration channel
+            // or is an assigned rod-drop throw.
             if (store.All<RecipCylinder>(new RecipCylinder()).ToList().Where(cyl => cyl.ThrowId == this.Id).All(cyl => cyl.CrankChannelId == Guid.Empty && cyl.HeadChannelId == Guid.Empty
-            && cyl.VerticalChannelId == Guid.Empty && cyl.HorizontalChannelId == Guid.Empty && AssociatedRecipVibrationChannels(store, this.Id).Any() == false) && !this.IsAssignedRodDropThrow(store))
+            && cyl.VerticalChannelId == Guid.Empty && cyl.HorizontalChannelId == Guid.Empty) && AssociatedRecipVibrationChannels(store, this.Id).Any() == false && !this.IsAssignedRodDropThrow(store))
             {
                 errorString = StringTable.Get(UnusedRecipThrowCheckError);
             }
