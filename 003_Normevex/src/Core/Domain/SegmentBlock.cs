@@ -376,7 +376,7 @@ namespace Normevex.Core.Domain
                 {
                     output = GetSegmentRangeIds();
                     // cache the result, in case someone wants to know our membership later
-                    SegmentRangeIdsCached = output;
+                    if (output != null) SegmentRangeIdsCached = output;
                 }
 
                 // if (!result) use the most recently assigned cached list.
