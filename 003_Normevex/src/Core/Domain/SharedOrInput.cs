@@ -271,6 +271,7 @@ namespace Normevex.Core.Domain
               var lineNumber = inputBlock.NextGroupLine(groupLines, ModuleId, int.MaxValue, Store);
 
               groupLineNameAssociation.LineNumber = lineNumber;
+              Store.UpdateMany(new List<Record> { groupLineNameAssociation });
               SharedGroupLineNumber = lineNumber;
               GroupLineName = groupLineNameAssociation.Name;
               UpdateGroupLines(Store, groupLineNameAssociation);
@@ -464,7 +465,7 @@ namespace Normevex.Core.Domain
       var sharedInputGroupLines = store.All<GroupLine>(new GroupLine()).Where(g => g.AssociatedSharedOrBlockId == Id).ToList();
 
       // get associated shared output's GroupLine
-      var sharedOutputGroupLine = store.All<GroupLine>(new GroupLine()).Where(g => g.GroupLineNameAssociationId == this.GroupLineNameAssociationId && this.GroupLineNameAssociationId != Guid.Empty).FirstOrDefault();
+      var sharedOutputGroupLine = store.All<GroupLine>(new GroupLine()).Where(g => g.GroupLineNameAssociationId == this.GroupLineNameAssociationId && this.GroupLineNameAssociationId != Guid.Empty && g.IsWrite).FirstOrDefault();
 
       var updates = new List<Record>();
 
