@@ -421,6 +421,7 @@ namespace Normevex.Core.Domain
                             // limit, and stored on both the association and this block.
                             groupLineNumber = inputBlockGroupLine.NextGroupLine(grouplines, this.ModuleId, int.MaxValue, this.Store);
                             groupLineNameAssociation.LineNumber = groupLineNumber;
+                            this.Store.UpdateMany(new List<Record> { groupLineNameAssociation });
                             SharedGroupLineNumber = groupLineNumber;
                             GroupLineName = groupLineNameAssociation.Name;
                             // Update SharedGroupLine table with group line in case it needs to be revised.
