@@ -730,7 +730,7 @@ namespace Normevex.Core.Domain
                 if ((hdStatusValue & 0x00010000) > 0)
                 {
                     isHdOKFullFaultValue = false;
-                    hdStatus = StringTable.Get("HdStatus");
+                    hdStatus = StringTable.Get("HdStatusFault");
                 }
                 else if ((hdStatusValue & 0x00040000) > 0)
                 {
