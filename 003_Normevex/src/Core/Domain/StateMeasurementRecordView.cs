@@ -364,7 +364,7 @@ namespace Normevex.Core.Domain
                         // Each state is matched to its machine by MachineId among the master
                         // machines passed in.
                         var machine = allMachines.Where(mach => mach.Id == state.MachineId).SingleOrDefault();
-                        if (machine.MachineAsset == trainTagName || machine.MachineAsset == caseTagName)
+                        if (machine != null && (machine.MachineAsset == trainTagName || machine.MachineAsset == caseTagName))
                         {
                             machineStates.Add(state);
                         }
@@ -516,7 +516,7 @@ namespace Normevex.Core.Domain
                     TrackingFilter = trackingFilters.LookUpOrDefault(meas.Id),
                     Waveform = waveforms.FirstOrDefault(wf => wf.MeasurementId == meas.Id),
                 };
-                if(AddTags)
+                if(AddTags && view.Channel.IsNotNull())
                 {
                     Tag train;
                     tags.TryGetValue(Tuple.Create(0, view.Channel.Id), out train);
@@ -557,8 +557,8 @@ namespace Normevex.Core.Domain
             // If it has none, the rows are returned in dictionary order.
             if (results.Values.Count > 0 && results.Values.First().Module.IsNotNull())
             {
-                var items = results.Values.OrderBy(r => r.Module.SlotNumber)
-                    .ThenBy(r => r.Channel.Number)
+                var items = results.Values.OrderBy(r => r.Module?.SlotNumber)
+                    .ThenBy(r => r.Channel?.Number)
                     .ThenBy(r => r.Measurement.Name);
                 return items;
             }
