@@ -976,6 +976,7 @@ namespace Normevex.Core.Domain
             var joinedData =
                 from r in repository.All<Relationship>()
                 join reg in repository.All<ModbusRegister>() on r.ParentId equals reg.Id
+                where reg.SystemRecordId == Id
                 select r;
             item.Append(joinedData.ToList());
             return item;
