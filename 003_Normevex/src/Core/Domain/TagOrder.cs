@@ -210,9 +210,10 @@ namespace Normevex.Core.Domain
 					var _case = cases.FirstOrDefault (t => t.TagType == TagType.MachineCase && t.TagName == tagOrder.TagName);
 					if (_case.IsNotNull ())
 					{
-						// Single throws when no tag or more than one tag with TagTypeId 0 shares
+						// Train stays null when no tag or more than one tag with TagTypeId 0 shares
 						// the case's SourceId.
-						var train = allTags.Single (t => t.TagTypeId == 0 && t.SourceId == _case.SourceId);
+						var matches = allTags.Where (t => t.TagTypeId == 0 && t.SourceId == _case.SourceId).Take (2).ToList ();
+						var train = matches.Count == 1 ? matches[0] : null;
 						tagOrder.Train = train;
 					}
 				}
