@@ -96,6 +96,12 @@ namespace Normevex.Core.Domain
 
             set
             {
+                if (this.category != value)
+                {
+                    this.templateItems = null;
+                    this.Clear();
+                }
+
                 Set(ref this.category, value, "Category");
             }
         }
@@ -127,7 +133,7 @@ namespace Normevex.Core.Domain
         public IEnumerable<Template> TemplateItems
         {
             // The templates of this category are loaded once and kept. A later change to Category
-            // does not reload them.
+            // causes them to be reloaded.
             get
             {
                 if (this.templateItems.IsNull())
