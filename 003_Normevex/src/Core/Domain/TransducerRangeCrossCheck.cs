@@ -116,7 +116,7 @@ namespace Normevex.Core.Domain
                   Measurement min_alarm = alarms.Aggregate(alarms.First(), (before, current) => Unit.ConvertToBase(channel, current, current.Minimum) < Unit.ConvertToBase(channel, before, before.Minimum) ? current : before);
 
                   // Gap Differential Measurement all have the same scale factor, it's merely a pseudonym, use the transducers scale factor
-                  if (!max_alarm.IsIntegrated && Math.Abs(transducer.ScaleFactor) * (max_alarm.Unit.ConvertBackToBase(max_alarm.Maximum) - max_alarm.Unit.ConvertBackToBase(min_alarm.Minimum)) < 30f)
+                  if (!max_alarm.IsIntegrated && Math.Abs(transducer.ScaleFactor) * (max_alarm.Unit.ConvertBackToBase(max_alarm.Maximum) - min_alarm.Unit.ConvertBackToBase(min_alarm.Minimum)) < 30f)
                   {
                      // Non-integrated spans whose base span times the absolute scale factor is
                      // under 30 are rejected before any range test; for example a scale factor of
