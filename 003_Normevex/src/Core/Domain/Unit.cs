@@ -506,6 +506,7 @@ namespace Normevex.Core.Domain {
 							e.Log("Failed to convert value: " + prop.Name);
 						}
 					} else if(prop.HasAttribute(typeof (ScaleTypeAttribute))) {
+						rec.Store = resolver;
 						list.Add(Tuple.Create(rec, prop));
 					}
 				}
