@@ -560,7 +560,10 @@ namespace Normevex.Core.Events {
       if(records != null && records.Count > 0) {
         var newEvents = ExtendEvents( records, resource, timeZoneId );
 
-        NotifyInAlarms( newEvents );
+        // The latest event fetched after a reset (update_counters false) comes again in the
+        // loop that follows, and is notified only there.
+        if(update_counters)
+          NotifyInAlarms( newEvents );
 
         eventsStore.AddMany( newEvents );
 
