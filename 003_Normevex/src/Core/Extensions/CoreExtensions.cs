@@ -651,6 +651,9 @@ namespace Normevex.Core.Extensions
                         Thread.Sleep(wait);
                         e.Log("Operation is Busy".AppendBefore("CoreExtensions.cs "));
                     }
+                    else {
+                        throw;
+                    }
                 }
             }
         }
