@@ -474,7 +474,7 @@ namespace Normevex.Core
                 }
                 else if ( span.TotalMilliseconds > Log.MinimumThresholdMilliSeconds )
                 {
-                    Log.It( level, $"[{span.ToString()}] " + message );
+                    Log.It( level, "{0}", $"[{span.ToString()}] " + message );
                 }
             }
         }
@@ -500,6 +500,7 @@ namespace Normevex.Core
         static LogAt           previousLevel;
         static Stopwatch       logCollectionStopwatch = new Stopwatch();
         static int             maxCollectionTimeIntervalMilliseconds = 25 * 1000; // 25 seconds
+        static readonly object collectionLock = new object();
 
         static void SendMessageCollection(string message, LogAt level)
         {
@@ -555,6 +556,7 @@ namespace Normevex.Core
                 threadMessage = identifier + "::" + threadMessage;
             }
 
+            lock ( collectionLock )
             try
             {
                 // Start has no effect while the watch is already running; it only matters on the
