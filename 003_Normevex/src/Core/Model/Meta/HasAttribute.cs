@@ -28,10 +28,11 @@ namespace Normevex.Core.Model.Meta
 		}
 
 		/// <summary>
-		/// This constructor leaves ErrorId null, so Translate is called on null when reporting.
+		/// This constructor uses the default ErrorId when reporting.
 		/// </summary>
 		public HasAttribute( int minimum, int maximum )
 		{
+			ErrorId = "HasAttributeError";
 			this.Cardinality = Cardinality.Fixed;
 			this.minimum = minimum;
 			this.maximum = maximum;
