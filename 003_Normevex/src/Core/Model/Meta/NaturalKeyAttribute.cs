@@ -40,7 +40,7 @@ namespace Normevex.Core.Model.Meta
 						// With no extra properties, a match on the single property alone is a
 						// duplicate.
 						if ( values.Any() == false ||
-							values.All( v => r.Value<object>( v.Item1 ).Equals( v.Item2 ) ) )
+							values.All( v => object.Equals( r.Value<object>( v.Item1 ), v.Item2 ) ) )
 						{
 							return "Duplicate Natural Key on Properties: " + property +
 								properties.Aggregate( string.Empty, ( old, next ) => old + ", " + next );
