@@ -280,7 +280,9 @@ namespace Normevex.Core.Model
 
                 // An AdapterDevice is added for every rack, even one whose DeviceType matches no
                 // branch. That device then has no attributes.
-                addRecords.Add(new AdapterDevice{Id = (Guid)guid, DeviceType = rack.DeviceType});
+                var adapterDevice = new AdapterDevice{Id = (Guid)guid, DeviceType = rack.DeviceType};
+                addRecords.Add(adapterDevice);
+                adapterDevices.Add(adapterDevice);
                 addRecords.Append(device);
             }
 
