@@ -7,7 +7,9 @@ using System.Threading;
 using Autofac;
 using Normevex.Core.Domain;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using Normevex.Core.Repository;
+using Normevex.Core.Wcf;
 using Setpoint.Core.Repository;
 using Xunit;
 using Record = Normevex.Core.Model.Record;
@@ -130,6 +132,26 @@ namespace Normevex.Tests.Core
             Assert.Contains(x.Id, added);
             Assert.Contains(y.Id, added);
             Assert.Throws<FaultException<InvalidOperationException>>(() => repository.AddMany(Stores.InMemory, null));
+        }
+
+        [Fact]
+        public void ATransactionAskedForWhileTheStoreIsFreezingDoesNotHangTheCaller()
+        {
+            var events = new RepositoryServiceEvents();
+            var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events)), events, Stores.InMemory, string.Empty, new List<Record>()) { UseWorkQueueTransactions = true };
+            store.Start();
+            var running = new ManualResetEventSlim();
+            store.BeginTransaction(s => running.Wait());
+            store.BeginTransaction(s => { });
+            var freezing = new Thread(store.Freeze) { IsBackground = true };
+            freezing.Start();
+            Thread.Sleep(500);
+
+            var caller = new Thread(() => store.Transaction(s => { })) { IsBackground = true };
+            caller.Start();
+            Assert.True(caller.Join(TimeSpan.FromSeconds(5)));
+            running.Set();
+            Assert.True(freezing.Join(TimeSpan.FromSeconds(10)));
         }
     }
 }

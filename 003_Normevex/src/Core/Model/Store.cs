@@ -1436,11 +1436,11 @@ namespace Normevex.Core.Model
                     }
                 });
 
-            // While Freeze is draining the queue, new work is returned unstarted and is never run,
-            // so a caller that waits on it would block.
+            // While Freeze is draining the queue, new work is not run and a completed task is
+            // returned, so a caller that waits on it does not block.
             if (freezingWorkQueueTransactions)
             {
-                return work; // do nothing
+                return Task.FromResult(0); // do nothing
             }
 
             if (UseWorkQueueTransactions)
@@ -1448,7 +1448,7 @@ namespace Normevex.Core.Model
                 // =============== CAUTION ==============
                 // If workCount gets out of sync with the number of tasks actually in the queue at any given time then IsBusy
                 // will be permanently stuck on true. So DO NOT add to or satisfy workQueue without going through these methods!
-                workCount++; // do not decrement workCount in DoWork foreach loop as we likely added a work after?
+                Interlocked.Increment(ref workCount); // do not decrement workCount in DoWork foreach loop as we likely added a work after?
 
                 string diagnosticInfo = "Stack trace available when Config.UseDiagnosticInfo=True";
                 if (GetDiagnosticInfo)
@@ -1500,9 +1500,9 @@ namespace Normevex.Core.Model
                                     System.Environment.NewLine + "Stack Trace: " + item.Item2);
                     }
                     // Decremented only here, after the task finishes, so IsBusy stays true until
-                    // the last queued task has run; workCount is not touched atomically, so it is
-                    // only correct while increments and decrements keep pace.
-                    workCount--; // decrement the work count after the work is done, so IsBusy stays true until all the work is done
+                    // the last queued task has run; workCount is changed atomically, so concurrent
+                    // increments and decrements are not lost.
+                    Interlocked.Decrement(ref workCount); // decrement the work count after the work is done, so IsBusy stays true until all the work is done
                 }
             }
             catch (Exception ex1)
@@ -1658,11 +1658,11 @@ namespace Normevex.Core.Model
 
                 var multicastDelegate = callback as MulticastDelegate;
                 var methodUID = multicastDelegate.Method.GetHashCode();
-                var targetId = multicastDelegate.Target.GetHashCode();
+                var targetId = multicastDelegate.Target?.GetHashCode() ?? 0;
                 // Duplicates are detected by the hash codes of method and target, so registering
-                // the same handler twice is ignored; a static method has a null target and makes
-                // this check throw, which is logged below.
-                if (callbackStoreItem.Item1.FirstOrDefault(callBackItem => callBackItem.Method.GetHashCode() == methodUID && callBackItem.Target.GetHashCode() == targetId).IsNull())
+                // the same handler twice is ignored; a static method has a null target, which
+                // counts as zero.
+                if (callbackStoreItem.Item1.FirstOrDefault(callBackItem => callBackItem.Method.GetHashCode() == methodUID && (callBackItem.Target?.GetHashCode() ?? 0) == targetId).IsNull())
                 {
                     callbackStoreItem.Item1.Add(callback);
                 }
