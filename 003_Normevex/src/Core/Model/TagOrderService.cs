@@ -110,6 +110,11 @@ namespace Normevex.Core.Model
 
 			var toChange = new List<TagOrder>();
 
+			// Runs before the deletion checks. It can re-link case entries whose train or
+			// name is missing by matching the train and case names against the current channel
+			// pairs. Each match is saved right away, apart from the later UpdateMany.
+			ManageCaseEmptyStrings(trainCasePairs, caseOrders);
+
 			var missingCaseOrders = ManageCaseDeletions(trainCasePairs, caseOrders);
 			var missingCaseTagOrders = ManageMissingTagOrders(missingCaseOrders, caseOrders);
 
@@ -121,11 +126,6 @@ namespace Normevex.Core.Model
 			// in memory.
 			toDelete.Append(missingCaseOrders).Append(missingTrainOrders);
 			toChange.Append(missingCaseTagOrders).Append(missingTrainTagOrders);
-
-			// Runs after the gaps have been closed. It can re-link case entries whose train or
-			// name is missing by matching the train and case names against the current channel
-			// pairs. Each match is saved right away, apart from the later UpdateMany.
-			ManageCaseEmptyStrings(trainCasePairs, caseOrders);
 
 			editStore.UpdateMany(toChange);
 
@@ -267,11 +267,13 @@ namespace Normevex.Core.Model
 						var caseTag = distinctByTypeTags.FirstOrDefault(t => t.TagType == TagType.MachineCase && t.TagName == tagOrder.TagName);
 						if (caseTag.IsNotNull())
 						{
-							// Single throws if the case's source has no Train tag or has more than
-							// one.
-							var trainTag = allTags.Single(t => t.TagTypeId == (int)TagType.Train && t.SourceId == caseTag.SourceId);
-							tagOrder.TrainId = trainTag.Id;
-							toBeUpdated.Add(tagOrder);
+							// The entry is linked only if the case's source has exactly one Train tag.
+							var trainTags = allTags.Where(t => t.TagTypeId == (int)TagType.Train && t.SourceId == caseTag.SourceId).ToList();
+							if (trainTags.Count == 1)
+							{
+								tagOrder.TrainId = trainTags[0].Id;
+								toBeUpdated.Add(tagOrder);
+							}
 						}
 					}
 					else if (tagOrder.TagType == TagType.Train)
