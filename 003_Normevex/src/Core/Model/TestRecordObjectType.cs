@@ -26,7 +26,7 @@ namespace Normevex.Core.Model
         public string Name
         {
             get => name;
-            // Set raises change notification, unlike MetaMinimum which is a plain property.
+            // Set raises change notification.
             set => Set(ref name, value);
         }
 
@@ -45,9 +45,14 @@ namespace Normevex.Core.Model
         /// <summary>
         /// Meta data for minimum value.
         /// </summary>
+        private float minimum;
         [DataMember]
         [ProtoMember(3)]
-        public float MetaMinimum { get; set; }
+        public float MetaMinimum
+        {
+            get => minimum;
+            set => Set(ref minimum, value);
+        }
         /// <summary>
         /// The firmware revisions carry neither DataMember nor ProtoMember, so neither serializer
         /// writes them.
