@@ -577,6 +577,7 @@ namespace Normevex.Core.Model
                     // The store is frozen before the final merge rereads the file and writes the
                     // result. disposedValue is set only afterwards.
                     targetStore.Freeze();
+                    UpdateBackup();
                     MergeBackupAndStore();
                 }
                 disposedValue = true;
