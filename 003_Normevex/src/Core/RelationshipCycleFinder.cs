@@ -30,12 +30,12 @@ namespace Normevex.Core
             {
                 graphRelationships = new List<Relationship>();
             }
-            // The stored list accumulates, but the graph below is built from this call's
-            // relationships alone. AddRelationship rebuilds from the full stored list.
+            // The stored list accumulates, and the graph below is rebuilt from the full
+            // stored list, as AddRelationship does.
             graphRelationships.AddRange(relationships);
 
             // Parent Devs get multiple children
-            relationshipsVertexGraph = GetRelationshipGraph(relationships);
+            relationshipsVertexGraph = GetRelationshipGraph(graphRelationships);
         }
 
         public void AddRelationship(Relationship relationship)
@@ -56,6 +56,7 @@ namespace Normevex.Core
                 () =>
                     graphRelationships = null
             );
+            relationshipsVertexGraph = new List<Vertex<Guid>>();
         }
 
         /// <summary>
