@@ -206,6 +206,7 @@ namespace Normevex.Core.Repository
             {
                 var recordNames = string.Join(", ", records.Select(x => x.DisplayName));
                 ex.Log("AddManyToDatabase with records: " + recordNames + " failed due to");
+                throw;
             }
 
             return records.ToList();
@@ -660,17 +661,21 @@ namespace Normevex.Core.Repository
             SimpleRepository repo;
             try
             {
-                if(storeIndexer.ContainsKey(store))
+                string dbName;
+                lock(storeIndexer)
                 {
-                    storeIndexer[store] = storeIndexer[store] + 1;
-                }
-                else
-                {
-                    storeIndexer.Add(store, 1);
-                }
+                    if(storeIndexer.ContainsKey(store))
+                    {
+                        storeIndexer[store] = storeIndexer[store] + 1;
+                    }
+                    else
+                    {
+                        storeIndexer.Add(store, 1);
+                    }
 
-                var dbName = FindDatabaseName(store, path);
-                Log.AtWarning("Initializing database: " + store.ToString() + " Counter: " + storeIndexer[store]);
+                    dbName = FindDatabaseName(store, path);
+                    Log.AtWarning("Initializing database: " + store.ToString() + " Counter: " + storeIndexer[store]);
+                }
                 provider = GetDataProvider(dbName, path);
                 // RunMigrations lets SubSonic create or alter tables to match the record types on
                 // first use.
