@@ -144,6 +144,31 @@ namespace Normevex.Tests.Core
         }
 
         [Fact]
+        public void AnArchiveWhoseLastSnapshotIsCutShortStillGivesTheRangeOfTheSnapshotsItHolds()
+        {
+            var pump = Guid.NewGuid();
+            var fileName = NewFile(Start, Trend(pump, 0, 1.0, 2.0));
+            CMSDatabaseReaderWriter.AppendFile(fileName, new List<Record> { Trend(pump, 600, 3.0) }, new Range<DateTime>(Start.AddSeconds(600), Start.AddSeconds(600)), null);
+            long lastBody;
+            using (var reader = new ArchiveReader(fileName, null, "test"))
+            {
+                Assert.Equal(3, reader.GetRecords(new List<Guid> { pump }, Start, Start.AddHours(1)).SelectMany(r => r).Cast<FastTrendData>().SelectMany(ft => ft.GetAll()).Count());
+                lastBody = reader.Snapshots[1].DataPosition;
+            }
+            using (var stream = File.Open(fileName, FileMode.Open, FileAccess.ReadWrite))
+            {
+                stream.SetLength(lastBody + 1);
+            }
+
+            using (var reader = new ArchiveReader(fileName, null, "test"))
+            {
+                var all = reader.GetRecords(new List<Guid> { pump }, Start, Start.AddHours(1)).SelectMany(r => r).Cast<FastTrendData>();
+                Assert.Equal(new[] { 1.0, 2.0 }, all.SelectMany(ft => ft.GetAll()).Select(v => v.DataValue));
+                Assert.Equal(Start.AddSeconds(1), reader.FileContentRange.End);
+            }
+        }
+
+        [Fact]
         public void ARecordSetFilePaddedToWholeUnitsIsReadBackWhole()
         {
             var fileName = Path.Combine(folder, "events.cmev");

@@ -81,12 +81,13 @@ namespace Normevex.Core.Service.Adapter.File
                 var startTime = DateTime.MinValue;
                 var endTime = DateTime.MinValue;
 
-                if (this.snapshotCount > 0)
+                var indexedCount = this.snapshotHeaders.Count;
+                if (indexedCount > 0)
                 {
                     startTime = this.snapshotHeaders[0].StartTime;
-                    // Uses the count from the large header, not the list size, so skipped or
-                    // truncated snapshots can push this index past the end of the list.
-                    endTime = this.snapshotHeaders[this.snapshotCount - 1].EndTime;
+                    // Uses the list size, not the count from the large header, since skipped or
+                    // truncated snapshots leave the list shorter than the declared count.
+                    endTime = this.snapshotHeaders[indexedCount - 1].EndTime;
                 }
 
                 return new Range<DateTime>(startTime, endTime);
@@ -165,7 +166,12 @@ namespace Normevex.Core.Service.Adapter.File
                     var hasFoundAfter = false;
                     var startTimeUtc = startTime.ToUniversalTime();
                     var endTimeUtc = endTime.ToUniversalTime();
-                    foreach (var snapshotHeader in this.snapshotHeaders)
+                    List<ProtoSnapshotHeader> headersCopy;
+                    lock (snapshotCountLock)
+                    {
+                        headersCopy = this.snapshotHeaders.ToList();
+                    }
+                    foreach (var snapshotHeader in headersCopy)
                     {
                         // Selects snapshots that start inside the range, or whose span contains
                         // the range start. For example, with range 10:00–11:00, snapshot
