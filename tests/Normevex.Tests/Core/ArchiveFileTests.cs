@@ -200,6 +200,25 @@ namespace Normevex.Tests.Core
         }
 
         [Fact]
+        public void OverlappingRecordedSpansAreListedAsOneIntervalFromTheFirstStart()
+        {
+            var site = Path.Combine(folder, "site");
+            Directory.CreateDirectory(Path.Combine(site, MediaBase.FastTrendRangeFolder));
+            foreach (var span in new[] { Tuple.Create(0, 5), Tuple.Create(4, 10) })
+            {
+                var name = MediaBase.GetProtoFileName(new List<IFileTimeId> { FileNameTime.GetFileTime(Start.AddMinutes(span.Item1)), FileNameTime.GetFileTime(Start.AddMinutes(span.Item2)) },
+                    MediaBase.FastTrendRangeFolder, string.Empty, MediaBase.FastTrendRangeFileExtension, false);
+                File.WriteAllText(Path.Combine(site, name), string.Empty);
+            }
+            var categories = new CategorizeDatabase("test");
+
+            Assert.True(categories.Initialize(site, "rack1"));
+            var interval = Assert.Single(categories.GetFileIntervals());
+            Assert.Equal(Start, interval.Start);
+            Assert.Equal(Start.AddMinutes(11), interval.End);
+        }
+
+        [Fact]
         public void DataReplayedAfterARestartIsAppendedOnlyWhereItIsNewerThanTheStoredData()
         {
             var pump = Guid.NewGuid();

@@ -12,8 +12,8 @@ namespace Normevex.Core.Service.Adapter.File
     /// <summary>
     /// In-memory index of a recorder database folder: data files keyed by file type, then source id
     /// (Guid.Empty when there is no per-source id), then directory start time, plus the recorded
-    /// time spans. Mutating calls take _lock; GetFileList, GetFileListInRange and
-    /// GetFilesInDirectory read without it.
+    /// time spans. Mutating calls and GetFilesInDirectory take _lock; GetFileList and
+    /// GetFileListInRange read without it.
     /// </summary>
     public class CategorizeDatabase
     {
@@ -71,6 +71,8 @@ namespace Normevex.Core.Service.Adapter.File
                 Log.It($"Initial File Categorization Complete for: {baseFolder} ({NameId})",
                     new Action(() =>
                     {
+                        lock (_lock)
+                        {
                         // Clearing first means a missing folder leaves an empty index that still
                         // records the new path and rack, so AddFiles and RemoveFiles start
                         // accepting entries for it.
@@ -99,6 +101,7 @@ namespace Normevex.Core.Service.Adapter.File
                         else
                         {
                             Log.AtWarning($"Initialization did not occur for: {baseFolder}({NameId})");
+                        }
                         }
                     }));
             }
@@ -519,12 +522,15 @@ namespace Normevex.Core.Service.Adapter.File
 
         /// <summary>
         /// Matches on a plain string prefix, so the results also include any sibling folder whose
-        /// name starts with the same text. Reads allFiles without taking the lock.
+        /// name starts with the same text. Reads allFiles under the lock.
         /// </summary>
         public IList<string> GetFilesInDirectory(string subDirectory)
         {
             var searchFolder = Path.Combine(DatabasePath, subDirectory).ToLower();
-            return allFiles.Where(file => file.StartsWith(searchFolder)).ToList();
+            lock (_lock)
+            {
+                return allFiles.Where(file => file.StartsWith(searchFolder)).ToList();
+            }
         }
 
         /// <summary>
@@ -731,11 +737,15 @@ namespace Normevex.Core.Service.Adapter.File
                     {
                         var parentDir = Path.GetDirectoryName(entryName);
                         var fileTime = GetTimeId(parentDir);
+                        if (fileType == CrashFileTypes.Reference)
+                        {
+                            fileTime = CrashFileTimeId.CreateMin();
+                        }
                         if (fileTime != null)
                         {
-                            // The key is computed with the file's own type, while AddFiles used
-                            // Waveform for WaveformFastTrend.
-                            var key = GetDirectoryKey(parentDir, fileTime, fileType);
+                            // WaveformFastTrend is keyed with the Waveform data start, as in
+                            // AddFiles.
+                            var key = GetDirectoryKey(parentDir, fileTime, fileType == CrashFileTypes.WaveformFastTrend ? CrashFileTypes.Waveform : fileType);
                             var removeTime = fileNameTimeIdHelper.GetMinTimeForInterval(fileTimeIds.Item1);
                             if (idFileListPair.TryGetValue(crashId, out var timeFileListPair) && timeFileListPair.TryGetValue(key, out var fileList))
                             {
@@ -850,9 +860,9 @@ namespace Normevex.Core.Service.Adapter.File
                         if (dataEndTime >= range.Start)
                         {
                             dataEndTime = (dataEndTime < range.End) ? range.End : dataEndTime;
-                            // The start moves forward to each merged span's start, so a merged
-                            // interval reports the start of its last piece rather than its first.
-                            dataStartTime = range.Start;
+                            // The start keeps the earliest merged span's start, so a merged
+                            // interval reports the start of its first piece.
+                            dataStartTime = (dataStartTime < range.Start) ? dataStartTime : range.Start;
                         }
                         else if (dataEndTime < range.Start)
                         {
