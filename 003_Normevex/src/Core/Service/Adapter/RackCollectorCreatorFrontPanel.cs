@@ -96,8 +96,7 @@ namespace Normevex.Core.Service.Adapter
 		{
 			IDeviceCollectorOnline newRc = null;
 
-			// Nothing in this class adds to hostMap, so this check only matches entries added
-			// elsewhere.
+			// Each collector built below is added to hostMap, so a repeated id is found here.
 			if (hostMap.ContainsKey(deviceConfig.Id) == true)
 			{
 				Log.AtError("Rack already exists: " + deviceConfig.Id);
@@ -126,6 +125,7 @@ namespace Normevex.Core.Service.Adapter
                                 
 				// Applies the device record once at creation.
 				newRc.Update(deviceConfig);
+				hostMap[deviceConfig.Id] = newRc;
 			}
 			return newRc;
 		}
