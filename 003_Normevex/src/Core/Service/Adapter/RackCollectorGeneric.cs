@@ -142,6 +142,10 @@ namespace Normevex.Core.Service.Adapter
                 collectorEvent.ProcessedDataTimestampEvent -= action;
                 processedDateTimestampEventActions.Remove(collector.Id);
             }
+            lock (@_lock)
+            {
+                collectorLastProcessedTimeMap.Remove(collector.Id);
+            }
         }
 
         /// <summary>
