@@ -269,6 +269,11 @@ namespace Normevex.Core.Service.Adapter
                     this.processedDateTimestampEventActions.Remove(collector.Id);
                 }
             }
+
+            lock (_lock)
+            {
+                this.collectorLastProcessedTimeMap.Remove(collector.Id);
+            }
         }
 
         /// <summary>
