@@ -60,7 +60,7 @@ namespace Normevex.Core.Service.Adapter
 			var recordsToValidate = GetRecordsToValidate(recordList);
 			// All names are collected up front so that each rack's name can be compared against
 			// every other rack's name.
-			IList<string> currentAfNames = AdapterService.GetAllAttributeNames(recordsToValidate, "AFAlias");
+			IList<string> currentAfNames = AdapterService.GetAllAttributeNames(recordsToValidate, "PIAlias");
 			IList<string> currentXcDatabaseNames = AdapterService.GetAllAttributeNames(recordsToValidate, "XCFileDatabaseName");
 
 			foreach (var rec in recordsToValidate)
