@@ -125,7 +125,7 @@ namespace Normevex.Core.Service.Adapter
 
         /// <summary>
         /// Unhooks the rack events before clearing state, so handlers do not run against emptied
-        /// caches. The instance is then dropped from both static lists by InstanceId, so a later
+        /// caches. This instance itself is then dropped from the static lists, so a later
         /// Instance call for the same address builds a new server. The static lists are changed
         /// here without taking _lock.
         /// </summary>
@@ -145,12 +145,12 @@ namespace Normevex.Core.Service.Adapter
                 rackMap.Initialize(new List<Record>());
 
                 // Remove the reference to this from the static list so that Dispose can be called if needed.
-                var item = InstanceList.FirstOrDefault(rds => rds.InstanceId == InstanceId);
+                var item = InstanceList.FirstOrDefault(rds => ReferenceEquals(rds, this));
                 if (item != null)
                 {
                     InstanceList.Remove(item);
                 }
-                var itemToYank = InstanceListForAdapter.FirstOrDefault(rds => rds.InstanceId == InstanceId);
+                var itemToYank = InstanceListForAdapter.FirstOrDefault(rds => ReferenceEquals(rds, this));
                 if (itemToYank != null)
                 {
                     InstanceListForAdapter.Remove(itemToYank);
