@@ -424,7 +424,7 @@ namespace Normevex.Core.Service
                     // descending. Only derived state events after it are merged, which avoids
                     // duplicates.
                     var filteredStates = userStates.IsNullOrEmpty() ? stateEvents : stateEvents.Where(x => x.Event.CursorTime > userStates[0].Event.CursorTime).ToList();
-                    this.UpdateBufferedEvents(this.BufferedTimeRange.Start, this.BufferedTimeRange.End, maxCount, this.BufferedEvents.Concat(filteredStates).ToList(), false);
+                    this.UpdateBufferedEvents(this.BufferedTimeRange.Start, this.BufferedTimeRange.End, maxCount, this.BufferedEvents.Union(filteredStates).OrderByDescending(x => x.Event.CursorTime).ToList(), false);
                 }
             }
 
@@ -455,13 +455,13 @@ namespace Normevex.Core.Service
 
                             // With nothing newer, the buffered end is kept when it lies later than
                             // the requested end. The post check below applies the same rule to the
-                            // start.
+                            // start when the new window reaches the buffered range.
                             if (!pre.Any())
                             {
                                 bufferEnd = bufferEnd > this.BufferedTimeRange.End ? bufferEnd : this.BufferedTimeRange.End;
                             }
 
-                            if (!post.Any())
+                            if (!post.Any() && fromTimeUtc <= this.BufferedTimeRange.End)
                             {
                                 bufferStart = bufferStart < this.BufferedTimeRange.Start ? bufferStart : this.BufferedTimeRange.Start;
                             }
