@@ -306,7 +306,7 @@ namespace Normevex.Core.Service
                     tmpDataBuffer.Each(db => flushedIds.Add(db.Key));
                     
                     //Flush everything
-                    var updatedItems = FlushData(tmpDataBuffer, bufferFileType, DateTime.MaxValue, Guid.Empty, writers);
+                    var updatedItems = FlushData(tmpDataBuffer, fileType, DateTime.MaxValue, Guid.Empty, writers);
 
                     foreach (var id in flushedIds)
                     {
@@ -340,7 +340,7 @@ namespace Normevex.Core.Service
                 return updatedItems;
             }
 
-            while (sampleTime < maxTime)
+            while (fileTimeHelper.IsNotNull() && sampleTime < maxTime)
             {
                 if (UpdateTypeForEach(crashFileType))
                 {
