@@ -461,6 +461,7 @@ namespace Normevex.Core.Service
 					if ( string.Compare( baseFolder, this.lastBaseFolderName, true ) != 0 )
 					{
 						this.lastBaseFolderName = baseFolder;
+						this.lastFileNameMap.Clear();
 						if ( Directory.Exists( baseFolder ) )
 						{
 							IList<Record> configRecords = new List<Record>();
