@@ -108,6 +108,7 @@ namespace Normevex.Core.Service
         public bool Subscribe(Guid subscriberId)
         {
             var subscribed = false;
+            var subscribeDone = new System.Threading.ManualResetEventSlim(false);
       
             try
             {
@@ -117,8 +118,10 @@ namespace Normevex.Core.Service
                     // state until it reports.
                     subscriberStateMap[subscriberId] = 0; // initialize the state.
                     subscribed = true;
+                    subscribeDone.Set();
                     return;
                 });
+                subscribeDone.Wait();
             }
             catch (Exception e)
             {
@@ -156,6 +159,7 @@ namespace Normevex.Core.Service
         public bool Unsubscribe(Guid subscriberId)
         {
             var unsubscribed = false;
+            var unsubscribeDone = new System.Threading.ManualResetEventSlim(false);
 
             try 
             {
@@ -168,7 +172,9 @@ namespace Normevex.Core.Service
                             // stay on the device until the next update or reconnection.
                             unsubscribed = subscriberStateMap.TryRemove(subscriberId, out throwAwayState);
                         }
+                        unsubscribeDone.Set();
                     });  
+                unsubscribeDone.Wait();
             }
             catch (Exception e)
             {
