@@ -39,8 +39,8 @@ namespace Normevex.CoreDisplay.Services
         private IReferenceDataProviderEvents referenceDataProviderEvents;
         /// <summary>
         /// Provider writes are queued as unstarted tasks and started one by one by
-        /// DoReferenceProviderDataWork in the order they were added. The loop starts each task
-        /// without waiting for it, so a slow write can still overlap the next one.
+        /// DoReferenceProviderDataWork in the order they were added. The loop runs each task to
+        /// completion before the next one, so writes never overlap.
         /// </summary>
         private BlockingCollection<Tuple<Task, String>> work_queue = new BlockingCollection<Tuple<Task, String>>();
 
@@ -1202,7 +1202,7 @@ namespace Normevex.CoreDisplay.Services
         {
             foreach (var co in this.work_queue.GetConsumingEnumerable())
             {
-                co.Item1.Start();
+                co.Item1.RunSynchronously();
             }
 
         }

@@ -1287,11 +1287,11 @@ namespace Normevex.Core.Service
         private void DoReferenceProviderDataWork()
         {
             // This loop runs for the lifetime of the service on the task started in Start(). Each
-            // queued task is started in turn, but it is not awaited. Provider calls are therefore
-            // dispatched in queue order, yet they may run concurrently and finish out of order.
+            // queued task runs to completion before the next one starts. Provider calls are
+            // therefore performed one at a time, in queue order.
             foreach (var work in work_queue.GetConsumingEnumerable())
             {
-                work.Item1.Start();
+                work.Item1.RunSynchronously();
             }
         }
 
