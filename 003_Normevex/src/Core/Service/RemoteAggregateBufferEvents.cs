@@ -53,6 +53,14 @@ namespace Normevex.Core.Service
                         existing.HasNewEventsEvent += HasNewEvents;
                     }
                 }
+                else if (!ReferenceEquals(existing, bufferEvents) && bufferEventsMap.TryUpdate(itemId, bufferEvents, existing))
+                {
+                    Log.AtWarning($"Remote: Updating {itemId} with online buffer events");
+                    existing.HasNewDataEvent -= HasNewData;
+                    existing.HasNewEventsEvent -= HasNewEvents;
+                    bufferEvents.HasNewDataEvent += HasNewData;
+                    bufferEvents.HasNewEventsEvent += HasNewEvents;
+                }
             }
         }
 

@@ -75,6 +75,19 @@ namespace Normevex.Core.Service
                         NewConfiguration();
                     }
                 }
+                else if (!ReferenceEquals(existing, rackEvents) && rackEventsMap.TryUpdate(itemId, rackEvents, existing))
+                {
+                    Log.AtWarning($"Remote: Updating {itemId} with online rack events");
+                    existing.NewConfigurationEvent -= NewConfiguration;
+                    existing.AddedRecordsEvent -= AddedRecords;
+                    existing.UpdatedRecordsEvent -= UpdatedRecords;
+                    existing.DeletedRecordsEvent -= DeletedRecords;
+                    rackEvents.NewConfigurationEvent += NewConfiguration;
+                    rackEvents.AddedRecordsEvent += AddedRecords;
+                    rackEvents.UpdatedRecordsEvent += UpdatedRecords;
+                    rackEvents.DeletedRecordsEvent += DeletedRecords;
+                    NewConfiguration();
+                }
             }
         }
 
