@@ -81,7 +81,10 @@ namespace Normevex.Core.Service
         public void RemoveItem(Guid itemId)
         {
             Log.AtWarning("Remote: Removing reader: " + itemId);
-            Readers.Remove(itemId);
+            lock (_readerLock)
+            {
+                Readers.Remove(itemId);
+            }
         }
 
         /// <summary>
