@@ -239,7 +239,10 @@ namespace Normevex.Core.Service
 
         public void RemoveItem(Guid itemId)
         {
-            Writers.Remove(itemId);
+            lock (_lock)
+            {
+                Writers.Remove(itemId);
+            }
         }
 
         public bool ClearData(CrashFileTypes fileType)
