@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using Moq;
 using Normevex.Core.Client;
+using Normevex.Core.DataTranslator;
+using Normevex.Core.Interfaces;
 using Normevex.Core.Service;
 using Normevex.Core.Service.Adapter;
 using Normevex.Core.Service.Adapter.File;
@@ -89,6 +92,21 @@ namespace Normevex.Tests.Core
             var files = server.GetRemoteFiles();
 
             Assert.Equal(new[] { string.Empty, "usr/share/Setpoint/Software" }, new[] { files.DriveLetter, files.StoragePath });
+        }
+
+        [Fact]
+        public void AFileIsYieldedOnceWhenTheServerIsGoneBeforeTheNextPage()
+        {
+            var server = new Mock<IRemoteFileTransfer>();
+            server.Setup(s => s.GetNextFile(It.IsAny<RemoteFileRequest>()))
+                .Returns(() => new RemoteFileResponse { RelativeFilePath = "rack1\\ev\\1.cmdc", Content = new MemoryStream(new byte[] { 1, 2 }) });
+            var factory = new Mock<IFactory<IRemoteFileTransfer>>();
+            factory.SetupSequence(f => f.Get()).Returns(server.Object).Returns((IRemoteFileTransfer)null);
+
+            var start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+            var files = new RemoteFileTransferProxy(factory.Object, 1).GetFiles(CrashFileTypes.Event, Guid.NewGuid(), start, start.AddHours(1)).Take(3).ToList();
+
+            Assert.Equal(new[] { "rack1\\ev\\1.cmdc" }, files.Select(f => f.RelativeFileName));
         }
     }
 }

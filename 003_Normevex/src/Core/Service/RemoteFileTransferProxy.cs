@@ -123,8 +123,9 @@ namespace Normevex.Core.Service
                     FileType = fileType,
                     LastFile = lastFile
                 };
-                // If the factory returns null, remoteFileInfo keeps its previous value, so the
-                // loop can only end through the checks below.
+                // Cleared first, so if the factory returns null, remoteFileInfo stays null and
+                // the loop ends through the checks below.
+                remoteFileInfo = null;
                 Log.It(@"Getting remote file: " + fileType + " Last file: " + lastFile,()=>{
                     var remoteFile = remoteFileServer.Get();
                     if (remoteFile.IsNotNull())
