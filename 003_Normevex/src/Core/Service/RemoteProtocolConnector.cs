@@ -142,6 +142,7 @@ namespace Normevex.Core.Service
                 ex.Log(message);
                 ConnectionUserError += "ConnectionUnauthorized".Translate();
                 remotingProtocolItems.Dispose();
+                remotingProtocolItems = null;
             }
             catch (System.ServiceModel.Security.SecurityAccessDeniedException ex)
             {   // authentication failure
@@ -149,6 +150,7 @@ namespace Normevex.Core.Service
                 ex.Log(message);
                 ConnectionUserError += "ConnectionUnauthorized".Translate();
                 remotingProtocolItems.Dispose();
+                remotingProtocolItems = null;
             }
             catch (Exception ex)
             {
@@ -162,6 +164,7 @@ namespace Normevex.Core.Service
                     Environment.NewLine +
                     (ex.InnerException != null ? ex.InnerException.Message : ex.Message);
                 remotingProtocolItems.Dispose();
+                remotingProtocolItems = null;
             }
             return result;
         }

@@ -112,9 +112,8 @@ namespace Normevex.Core.Services
                 var message = "Failed to authenticate the remote protocol connection: " + remoteConnectionString;
                 e.Log(message);
                 ConnectionUserError += "ConnectionUnauthorized".Translate();
-                // Disposed but not nulled here, which leaves currentConnection empty so
-                // IsConnected returns false.
                 remotingProtocolItems.Dispose();
+                remotingProtocolItems = null;
             }
             catch (System.ServiceModel.Security.SecurityAccessDeniedException e)
             {
@@ -122,6 +121,7 @@ namespace Normevex.Core.Services
                 e.Log(message);
                 ConnectionUserError += "ConnectionUnauthorized".Translate();
                 remotingProtocolItems.Dispose();
+                remotingProtocolItems = null;
             }
             catch (Exception e)
             {
@@ -131,6 +131,7 @@ namespace Normevex.Core.Services
                 // endpoint error.
                 ConnectionUserError += "ConnectionFailed".Translate() + Environment.NewLine + (e.InnerException == null ? e.Message : e.InnerException.Message);
                 remotingProtocolItems.Dispose();
+                remotingProtocolItems = null;
             }
             return result;
         }
