@@ -282,16 +282,14 @@ namespace Normevex.CoreDisplay.Services
         }
 
         /// <summary>
-        /// Splits each page into one TimeSeriesData per requested id. With several pages, each id
-        /// gets one entry per page, so an id can appear more than once in the result.
+        /// Splits the records of all pages into one TimeSeriesData per requested id.
         /// </summary>
         private IList<TimeSeriesData> DataResponseToTimeSeriesData(CrashFileTypes fileType, IList<CacheId> idList, DateTime startTimeUtc, DateTime endTimeUtc, IList<RemoteDataResponse> dataResponses)
         {
             IList<TimeSeriesData> allData = new List<TimeSeriesData>();
 
-            foreach (var response in dataResponses)
-            {
-                IList<Record> dataRecords = response.Data.ToObjects();
+            // Records from all response pages are gathered in order, so each id gets one series.
+            IList<Record> dataRecords = dataResponses.SelectMany(response => response.Data.ToObjects()).ToList();
 
                 foreach (var id in idList)
                 {
@@ -323,7 +321,7 @@ namespace Normevex.CoreDisplay.Services
                             if (fileType == CrashFileTypes.Waveform)
                             {
                                 // For waveforms, only the first record that yields points is kept
-                                // for each id in each page. Later records are skipped.
+                                // for each id. Later records are skipped.
                                 if (!foundOne)
                                 {
                                     points.Append(dataView.GetAll());
@@ -343,7 +341,6 @@ namespace Normevex.CoreDisplay.Services
 
                     tsd.Points.Append(points);
                 }
-            }
 
             return allData;
         }

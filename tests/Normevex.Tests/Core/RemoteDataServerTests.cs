@@ -5,12 +5,20 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Threading;
 using Autofac;
+using Moq;
 using Normevex.Core.Collection;
+using Normevex.Core.DataTranslator;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Modules;
 using Normevex.Core.Repository;
+using Normevex.Core.Service;
 using Normevex.Core.Service.Adapter;
 using Normevex.Core.Wcf;
 using Xunit;
@@ -83,6 +91,25 @@ namespace Normevex.Tests.Core
                 $"<service name=\"Normevex.Core.Service.Adapter.{s.Split('|')[0]}\" behaviorConfiguration=\"Remote\"><endpoint address=\"{addresses[i]}\" binding=\"netTcpBinding\" bindingConfiguration=\"Remote\" contract=\"{s.Split('|')[1]}\" /></service>"));
             return "<?xml version=\"1.0\"?><configuration><system.serviceModel><bindings><netTcpBinding><binding name=\"Remote\"><security mode=\"None\" /></binding></netTcpBinding></bindings><behaviors><serviceBehaviors><behavior name=\"Remote\" /></serviceBehaviors></behaviors>"
                 + "<services>" + services + "</services></system.serviceModel></configuration>";
+        }
+
+        [Fact]
+        public void ARemoteReaderGivesOneSeriesPerIdWithThePointsOfEveryPage()
+        {
+            var pump = Guid.NewGuid();
+            var start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+            RemoteDataResponse Page(int second, bool hasMore) => new RemoteDataResponse
+            {
+                HasMore = hasMore, LastTime = start.AddSeconds(second),
+                Data = new List<Record> { new FastTrendData(pump, new List<NormevexValue> { new NormevexValue(start.AddSeconds(second), second, (uint)DataStatus.Valid) }) }.ToStream()
+            };
+            var server = new Mock<IRemoteDataServer>();
+            server.SetupSequence(s => s.RecordedValues(It.IsAny<RemoteDataRequest>())).Returns(Page(1, true)).Returns(Page(2, false));
+
+            var series = new RemoteReaderProxy(new SimpleFactory<IRemoteDataServer>(server.Object), 1).GetValues(CrashFileTypes.FastTrend,
+                new List<CacheId> { new CacheId(pump, Guid.Empty) }, start, start.AddMinutes(1), 100, DataRetrievalAlgorithm.Recorded, new CancellationTokenSource());
+
+            Assert.Equal(new[] { 1.0, 2.0 }, Assert.Single(series).Points.Select(p => p.DataValue));
         }
 
         /// <summary>

@@ -271,11 +271,9 @@ namespace Normevex.Core.Service
 		{
 			IList<TimeSeriesData> output = new List<TimeSeriesData>();
 
-            // One series is added per id for every response page, so a paged reply gives several
-            // series per id, each covering the full requested range.
-            foreach( var dataResponse in dataResponses )
-            {
-                var records = dataResponse.Data.ToObjects<Record>();
+            // Records from all response pages are gathered in order, and one series covering the
+            // full requested range is added per id.
+            var records = dataResponses.SelectMany(dataResponse => dataResponse.Data.ToObjects<Record>()).ToList();
                 foreach (CacheId id in idList)
                 {
                     // make data object
@@ -328,7 +326,6 @@ namespace Normevex.Core.Service
                     }
 					series.Points.Append( values );
                 }
-            }
 
 			return output;
 		}
