@@ -58,5 +58,13 @@ namespace Normevex.Tests.Core
             var root = new Location { Id = Guid.NewGuid(), Name = "Plant", AssetType = NormevexAFElementType.InstrumentRoot };
             Assert.Equal(@"Area\Compressor", SetpointConfigExtractor.GetMachinePath(machine, new List<Record> { overall, root }));
         }
+
+        [Fact]
+        public void AMachineWithoutAnOverallChannelAnchorsAtItsNavigationPath()
+        {
+            var machine = new Machine { Id = Guid.NewGuid(), CMSNavigationPath = @"Area\Compressor" };
+
+            Assert.Equal(@"Area\Compressor", SetpointConfigExtractor.GetMachinePath(machine, new List<Record> { Channel("Other", @"Plant\Area") }));
+        }
     }
 }

@@ -98,7 +98,8 @@ namespace Normevex.Core.Service {
         public static string GetMachinePath(Machine machine, IList<Record> configRecords) {
             // The channel whose MachineId matches is used as the machine's overall channel. This
             // is the same lookup GetMachineAttributes uses.
-            var assetPath = GetAssetPath(configRecords.OfType<Channel>().FirstOrDefault(x => x.MachineId == machine.Id), configRecords);
+            var overallChannel = configRecords.OfType<Channel>().FirstOrDefault(x => x.MachineId == machine.Id);
+            var assetPath = overallChannel != null ? GetAssetPath(overallChannel, configRecords) : string.Empty;
 
             var rootLoc = configRecords.OfType<Location>().FirstOrDefault(rec => rec.AssetType == NormevexAFElementType.InstrumentRoot);
             // With no instrument root, the name compared against is empty.
@@ -604,7 +605,7 @@ namespace Normevex.Core.Service {
 
             // Drop any attributes that are already part of the config
             var configAttributes = configRecords.OfType<AssetAttribute>().Where(att => att.ParentId == loc.AssetId).ToList();
-            foreach (var att in result.OfType<AssetAttribute>().Where(att => configAttributes.Any(configAtt => att.Id == configAtt.Id)).ToList()) {
+            foreach (var att in result.OfType<AssetAttribute>().Where(att => configAttributes.Any(configAtt => att.Key == configAtt.Key)).ToList()) {
                 result.Remove(att);
             }
 
