@@ -472,7 +472,7 @@ namespace Normevex.CoreDisplay.Services
                             else
                             {
                                 // Save to fallback/clear out custom map
-                                withUpdate = !customFallbackTimeMap.ContainsKey(id) || customTimeMap.ContainsKey(id);
+                                withUpdate = withUpdate || !customFallbackTimeMap.ContainsKey(id) || customTimeMap.ContainsKey(id);
                                 customFallbackTimeMap[id] = fallbackTimeService;
                                 customTimeMap.Remove(id);
                             }

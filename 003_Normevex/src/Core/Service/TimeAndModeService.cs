@@ -468,7 +468,7 @@ namespace Normevex.Core.Service
                             }
                             else
                             {
-                                didChange = !customFallbackTimeMap.ContainsKey(childId) || customTimeMap.ContainsKey(childId);
+                                didChange = didChange || !customFallbackTimeMap.ContainsKey(childId) || customTimeMap.ContainsKey(childId);
                                 customFallbackTimeMap[childId] = fallbackTimeService;
 
                                 Tuple<DateTime, Range<DateTime>, TimeSeriesMode> customTimeObj;
