@@ -100,13 +100,18 @@ namespace Normevex.Core
             // reference do not see the converted times.
             Points = Points.ConvertTime(kind);
 
-            // Only the local conversion touches the requested window and timestamp; converting to
-            // UTC changes the points alone, leaving the requested times as they were.
+            // The requested window and timestamp are converted to the same kind as the points.
             if (kind == DateTimeKind.Local)
             {
                 RequestedEnd = RequestedEnd.ToLocalTime();
                 RequestedStart = RequestedStart.ToLocalTime();
                 RequestedTimestamp = RequestedTimestamp.ToLocalTime();
+            }
+            else if (kind == DateTimeKind.Utc)
+            {
+                RequestedEnd = RequestedEnd.ToUniversalTime();
+                RequestedStart = RequestedStart.ToUniversalTime();
+                RequestedTimestamp = RequestedTimestamp.ToUniversalTime();
             }
         }
 
