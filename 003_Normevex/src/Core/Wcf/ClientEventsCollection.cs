@@ -14,10 +14,18 @@ namespace Normevex.Core.Wcf
     {
         private readonly List<T> clientEvents = new List<T>();
 
+        private readonly object syncRoot = new object();
+
         public void RaiseEvent(Action<T> action)
         {
             // Iterates a copy because failing clients are removed from the list during the loop.
-            foreach (T clientEvent in new List<T>(clientEvents))
+            List<T> snapshot;
+            lock (syncRoot)
+            {
+                snapshot = new List<T>(clientEvents);
+            }
+
+            foreach (T clientEvent in snapshot)
             {
                 try
                 {
@@ -48,9 +56,21 @@ namespace Normevex.Core.Wcf
             }
         }
 
-        public bool Any() => clientEvents.Any();
+        public bool Any()
+        {
+            lock (syncRoot)
+            {
+                return clientEvents.Any();
+            }
+        }
 
-        public int Count() => clientEvents.Count;
+        public int Count()
+        {
+            lock (syncRoot)
+            {
+                return clientEvents.Count;
+            }
+        }
 
         public void AddEvent(T clientEvent)
         {
@@ -65,9 +85,12 @@ namespace Normevex.Core.Wcf
             CleanUpFaultedProxies();
 
             // Duplicates are ignored, but the handlers above are attached again on each call.
-            if (clientEvents.Contains(clientEvent) == false)
+            lock (syncRoot)
             {
-                clientEvents.Add(clientEvent);
+                if (clientEvents.Contains(clientEvent) == false)
+                {
+                    clientEvents.Add(clientEvent);
+                }
             }
         }
 
@@ -108,7 +131,10 @@ namespace Normevex.Core.Wcf
         {
             try
             {
-                clientEvents.Remove(client);
+                lock (syncRoot)
+                {
+                    clientEvents.Remove(client);
+                }
             }
             catch (Exception e)
             {
@@ -121,7 +147,13 @@ namespace Normevex.Core.Wcf
         private void CleanUpFaultedProxies()
         {
             // Copied to a list because RemoveClient changes the collection.
-            foreach (ICommunicationObject co in clientEvents.OfType<ICommunicationObject>().ToList())
+            List<ICommunicationObject> snapshot;
+            lock (syncRoot)
+            {
+                snapshot = clientEvents.OfType<ICommunicationObject>().ToList();
+            }
+
+            foreach (ICommunicationObject co in snapshot)
             {
                 CommunicationState state = co.State;
 
