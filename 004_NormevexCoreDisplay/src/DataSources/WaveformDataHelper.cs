@@ -225,11 +225,11 @@ namespace Normevex.CoreDisplay.DataSources
         public WaveformDataHelper Clone()
         {
             // The copy shares the cancellation source and the id and information collections with
-            // this instance. Samples, waveforms and overlap are not copied; the constructor resets
-            // them.
+            // this instance. Samples and waveforms are not copied; the constructor resets them.
             return new WaveformDataHelper(waveformId, associatedIds, waveformInformation, MaxWaveforms)
             {
                 CancelToken = CancelToken,
+                PercentOverlap = PercentOverlap,
                 WaveformQuerySize = WaveformQuerySize,
                 RawWaveformSampleCount = RawWaveformSampleCount,
                 ContinuousWaveformSampleDeltaPercentTolerance = ContinuousWaveformSampleDeltaPercentTolerance,

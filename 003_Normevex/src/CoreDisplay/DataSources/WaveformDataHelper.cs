@@ -107,6 +107,7 @@ namespace Normevex.CoreDisplay.DataSources
             return new WaveformDataHelper(Id, IsSync, DataRate, AssociatedIds, WaveformInformation, MaxWaveforms)
             {
                 CancelToken = CancelToken,
+                PercentOverlap = PercentOverlap,
                 WaveformQuerySize = WaveformQuerySize,
                 RawWaveformSampleCount = RawWaveformSampleCount,
                 ContinuousWaveformSampleDeltaPercentTolerance = ContinuousWaveformSampleDeltaPercentTolerance,
