@@ -102,9 +102,10 @@ namespace Normevex.Client.CMS.Commands
 
         private void ObserverOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
-            // Only a change to the property named by IsCheckedPropertyPath is forwarded, and it is
-            // forwarded as an IsChecked change.
-            if (propertyChangedEventArgs.PropertyName.Equals(IsCheckedPropertyPath))
+            // A change to the property named by IsCheckedPropertyPath, or to all properties (a null
+            // or empty name), is forwarded as an IsChecked change.
+            if (string.IsNullOrEmpty(propertyChangedEventArgs.PropertyName) ||
+                propertyChangedEventArgs.PropertyName.Equals(IsCheckedPropertyPath))
             {
                 OnPropertyChanged("IsChecked");
             }

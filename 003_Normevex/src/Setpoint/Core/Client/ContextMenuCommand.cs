@@ -55,8 +55,9 @@ namespace Setpoint.Core.Client
 
         private void ObserverOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
-            // Throws if a change event carries a null property name.
-            if (propertyChangedEventArgs.PropertyName.Equals(IsCheckedPropertyPath))
+            // A null or empty property name means all properties changed.
+            if (string.IsNullOrEmpty(propertyChangedEventArgs.PropertyName) ||
+                propertyChangedEventArgs.PropertyName.Equals(IsCheckedPropertyPath))
                 OnPropertyChanged("IsChecked");
         }
 
