@@ -69,7 +69,7 @@ namespace Setpoint.Core.Config
                 // This check also runs when the user answered no or cancel, so lockFileModule is
                 // still null, validation fails and the failure prompt is shown before the gate
                 // closes.
-                if (!LockFileValid(allOnlineFSIds, lockFileModule, primarySamModule.IdOnline))
+                if (!LockFileValid(allOnlineFSIds, lockFileModule, primarySamModule.IsNotNull() ? primarySamModule.IdOnline : Guid.Empty))
                 {
                     result = PresentLockFileFailed(lockFileRequstedAction.IsNotNull());
                     lockFailed = true;
