@@ -622,9 +622,8 @@ namespace Setpoint.Core.Domain
 
                     if (channelSource.IsNull())
                     {
-                        // The machine is not null-checked on this branch, so the machine must
-                        // exist whenever the channel is missing.
-                        messageText = string.Format(InputSourcesMustDefinedErrorText.Translate(),machine.MachineAsset);
+                        // When the machine is missing as well, the machine asset is shown as empty.
+                        messageText = string.Format(InputSourcesMustDefinedErrorText.Translate(), machine.IsNotNull() ? machine.MachineAsset : string.Empty);
                     }
 
                     else if (machine.IsNotNull() &&
