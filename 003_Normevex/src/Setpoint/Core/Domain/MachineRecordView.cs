@@ -856,7 +856,18 @@ namespace Setpoint.Core.Domain
 				.Append((Record)DefaultState).Append((Record)MachineInput1).Append((Record)MachineInput2)
 				.Append((Record)State1).Append((Record)State2).Append((Record)State3).Append((Record)State4).Append((Record)State5)
 				.Append((Record)State6).Append((Record)State7).Append((Record)State8).Append((Record)State9).Append((Record)State10)
-				.Append((Record)State11).Append((Record)State12).Append((Record)State13).Append((Record)State14).Append((Record)State15);
+				.Append((Record)State11).Append((Record)State12).Append((Record)State13).Append((Record)State14).Append((Record)State15)
+				.Append((Record)MachineInput3).Append((Record)MachineInput4).Append((Record)MachineInput5).Append((Record)MachineInput6).Append((Record)MachineInput7)
+				.Append((Record)MachineInput8).Append((Record)MachineInput9).Append((Record)MachineInput10).Append((Record)MachineInput11).Append((Record)MachineInput12)
+				.Append((Record)MachineInput13).Append((Record)MachineInput14).Append((Record)MachineInput15).Append((Record)MachineInput16).Append((Record)MachineInput17)
+				.Append((Record)MachineInput18).Append((Record)MachineInput19).Append((Record)MachineInput20).Append((Record)MachineInput21).Append((Record)MachineInput22)
+				.Append((Record)MachineInput23).Append((Record)MachineInput24).Append((Record)MachineInput25).Append((Record)MachineInput26).Append((Record)MachineInput27)
+				.Append((Record)MachineInput28).Append((Record)MachineInput29).Append((Record)MachineInput30).Append((Record)MachineInput31).Append((Record)MachineInput32)
+				.Append((Record)MachineInput33).Append((Record)MachineInput34).Append((Record)MachineInput35).Append((Record)MachineInput36).Append((Record)MachineInput37)
+				.Append((Record)MachineInput38).Append((Record)MachineInput39).Append((Record)MachineInput40).Append((Record)MachineInput41).Append((Record)MachineInput42)
+				.Append((Record)MachineInput43).Append((Record)MachineInput44).Append((Record)MachineInput45).Append((Record)MachineInput46).Append((Record)MachineInput47)
+				.Append((Record)MachineInput48).Append((Record)MachineInput49).Append((Record)MachineInput50).Append((Record)MachineInput51).Append((Record)MachineInput52)
+				.Append((Record)MachineInput53).Append((Record)MachineInput54).Append((Record)MachineInput55).Append((Record)MachineInput56);
 		}
 	}
 }
