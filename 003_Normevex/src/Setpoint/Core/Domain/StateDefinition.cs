@@ -145,10 +145,9 @@ namespace Setpoint.Core.Domain
 						}
 						else
 						{
-							// Non-numeric text or an out-of-range number throws here, after the
-							// text has already been stored. A value with decimals throws too,
-							// since Convert.ToInt32 does not accept them.
-							DefinitionValue = Convert.ToInt32(ManualEntryValue);
+							// Text that is not a whole number in range leaves the value undefined.
+							int parsedValue;
+							DefinitionValue = int.TryParse(ManualEntryValue, out parsedValue) ? parsedValue : Undefined;
 						}
 					}
 				}
