@@ -482,9 +482,10 @@ namespace Setpoint.Core.Domain
     {
       foreach ( var stateDefinitionRecordView in stateDefinitionRecordViews )
       {
-        // Definitions must match both this row's machine and its definition line. Machine is
-        // dereferenced here without a null check, so a row whose master machine was not found
-        // throws.
+        // Definitions must match both this row's machine and its definition line. A row whose
+        // master machine was not found gets no states or definitions.
+        if ( stateDefinitionRecordView.Machine == null )
+          continue;
         foreach ( var definitionItem in stateDefinitionList.Where( definitionItem => definitionItem.MachineId == stateDefinitionRecordView.Machine.Id && definitionItem.StateDefinitionLineId == stateDefinitionRecordView.StateDefinitionLine.Id ) )
         {
           // Only states of this row's machine that are flagged IsMaster are candidates. The same
