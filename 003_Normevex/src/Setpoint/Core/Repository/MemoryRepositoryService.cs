@@ -530,11 +530,19 @@ namespace Setpoint.Core.Repository
         {
             // A store that is already known is replaced by an empty one. An unknown store is left
             // to be created on first use.
-            if (repositories.ContainsKey(store))
+            lockSlim.EnterWriteLock();
+            try
             {
-                Log.AtDebug("Deleting Memory Database " + store.Name());
-                repositories.Remove(store);
-                GetRepository(store);
+                if (repositories.ContainsKey(store))
+                {
+                    Log.AtDebug("Deleting Memory Database " + store.Name());
+                    repositories.Remove(store);
+                    GetRepository(store);
+                }
+            }
+            finally
+            {
+                lockSlim.ExitWriteLock();
             }
         }
 
