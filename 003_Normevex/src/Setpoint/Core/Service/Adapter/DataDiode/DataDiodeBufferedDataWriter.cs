@@ -136,8 +136,9 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
             }
             catch (Exception ex)
             {
-                // The failure is only logged, and the caller never sees it.
+                // The failure is logged and then passed on to the caller.
                 Log.AtError(ex.ToString(), ex.StackTrace);
+                throw;
             }
         }
 
