@@ -84,5 +84,22 @@ namespace Normevex.Tests.Core
             Assert.Equal(new ulong[] { 5 }, rack.GetBufferedData(Start, Start, 10).Select(s => s.SequenceId));
             Assert.Throws<InvalidOperationException>(() => writer.WriteData("rack1", new List<SnapshotRecord>(), "none"));
         }
+
+        [Fact]
+        public void ABatchIsStillReadBesideAFileWhoseNameHasNoSequenceId()
+        {
+            var root = Path.Combine(folder, "Diode");
+            var writer = new DataDiodeBufferedDataWriter(root, "127.0.0.1");
+            writer.Initialize("rack1");
+            writer.WriteData("rack1", new List<SnapshotRecord> { Snapshot(5, Guid.NewGuid(), 5.0) }, "5");
+            File.WriteAllBytes(Path.Combine(writer.SnapshotsPath, "copy." + DataDiodeBufferedDataWriter.FileExtension), new byte[0]);
+
+            var rack = new DataDiodeFileStreamReader(root, "127.0.0.1", DataDiodeBufferedDataWriter.ConfigurationFileName,
+                DataDiodeBufferedDataWriter.FileExtension, DataDiodeBufferedDataWriter.SnapshotsDirectoryName);
+
+            rack.GetBufferedDataCount(Start);
+            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(writer.SnapshotsPath).Length == 0, TimeSpan.FromSeconds(20)));
+            Assert.Equal(new ulong[] { 5 }, rack.GetBufferedData(Start, Start, 10).Select(s => s.SequenceId));
+        }
     }
 }

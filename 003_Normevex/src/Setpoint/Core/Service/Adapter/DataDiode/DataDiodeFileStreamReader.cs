@@ -5,6 +5,7 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
     using Normevex.Core;
     using Normevex.Core.Collection;
@@ -35,6 +36,8 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
         private ulong? lastSequenceId;
 
         private readonly ConcurrentQueue<SnapshotRecord> snapshotQueue = new ConcurrentQueue<SnapshotRecord>();
+
+        private int readRunning;
 
         public DataDiodeFileStreamReader(string rootDirectory, string rackName, string configurationFileName, string fileExtension, string snapshotsDirectoryName)
         {
@@ -103,9 +106,23 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
         public int GetBufferedDataCount(DateTime fromTime)
         {
             int result = this.snapshotQueue.Count;
-            if (result == 0)
+            if (result == 0 && Interlocked.CompareExchange(ref this.readRunning, 1, 0) == 0)
             {
-                Task.Run(() => this.ReadSnapshotRecords());
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        this.ReadSnapshotRecords();
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.AtWarning($"failed to read snapshots: {ex}");
+                    }
+                    finally
+                    {
+                        Interlocked.Exchange(ref this.readRunning, 0);
+                    }
+                });
             }
             Log.AtInfo($"DataDiodeFSR:GetBufferedDataCount: {result}");
 
@@ -114,12 +131,14 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
 
         /// <summary>
         /// Expects names like "42_x.ext" and takes the digits before the first "_", giving 42. A
-        /// name with no "." or no "_" before it throws; unparsable text gives 0.
+        /// name with no "." or no "_" uses the whole remaining text; unparsable text gives 0.
         /// </summary>
         private static ulong ToSequenceId(string text)
         {
-            string withoutExtension = text.Remove(text.IndexOf(".", StringComparison.Ordinal));
-            string sequenceIdText = withoutExtension.Remove(withoutExtension.IndexOf("_", StringComparison.Ordinal));
+            int dotIndex = text.IndexOf(".", StringComparison.Ordinal);
+            string withoutExtension = dotIndex < 0 ? text : text.Remove(dotIndex);
+            int underscoreIndex = withoutExtension.IndexOf("_", StringComparison.Ordinal);
+            string sequenceIdText = underscoreIndex < 0 ? withoutExtension : withoutExtension.Remove(underscoreIndex);
 
             if (ulong.TryParse(sequenceIdText, out ulong sequenceId))
             {
