@@ -77,6 +77,7 @@ namespace Normevex.Core.Service.Adapter.File
 					}
 
 					// Once connected, a dropped link moves the collector to InError.
+					remoteFileTransferConnector.HasDisconnectedEvent -= ConnectionEvents_HasDisconnectedEvent;
 					remoteFileTransferConnector.HasDisconnectedEvent += ConnectionEvents_HasDisconnectedEvent;
 
 					fileRetrieval = remoteFileTransferConnector.FileTransferProxy;

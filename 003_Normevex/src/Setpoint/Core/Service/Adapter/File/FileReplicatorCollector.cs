@@ -108,6 +108,7 @@ namespace Setpoint.Core.Service.Adapter.File
 
 				// A drop in the connection moves the collector to InError. StopInner removes this
 				// handler.
+				remoteFileTransferConnector.HasDisconnectedEvent -= ConnectionEventsHasDisconnectedEvent;
 				remoteFileTransferConnector.HasDisconnectedEvent += ConnectionEventsHasDisconnectedEvent;
 
 				fileRetrieval = remoteFileTransferConnector.FileTransferProxy;
