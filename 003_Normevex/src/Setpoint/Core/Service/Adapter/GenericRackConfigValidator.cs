@@ -59,7 +59,7 @@ using Normevex.Core.Service.Adapter;
                         IList<AdapterDeviceRecordView> devices = GetRecordsToValidate(recordList);
                         // Names are collected across all checked devices once, before the loop, so
                         // that each device can be checked for duplicate names.
-                        IList<string> allRackNamesAf = AdapterService.GetAllAttributeNames(devices, "AFAlias");
+                        IList<string> allRackNamesAf = AdapterService.GetAllAttributeNames(devices, "PIAlias");
                         IList<string> allRackNamesXc = AdapterService.GetAllAttributeNames(devices, "XCFileDatabaseName");
                         foreach (AdapterDeviceRecordView device in devices)
 {
