@@ -115,11 +115,14 @@ namespace Setpoint.Core.Service
 
 			// Each message is stripped before it is appended, so repeated checks never stack the
 			// same text twice.
+			var notConnectedMsg = "MqttAccessNotAvailable".Translate();
+			if (adapterRecheck)
+			{
+				CleanMessage(notConnectedMsg);
+			}
 			if (!protocols.IsConnected() && adapterRecheck)
 			{
 				ComponentStatus.State = RackConfigurationState.InError;
-				var notConnectedMsg = "MqttAccessNotAvailable".Translate();
-				CleanMessage(notConnectedMsg);
 				deviceRecheck = DateTime.UtcNow;
 
 				ComponentStatus.ErrorString += notConnectedMsg;
