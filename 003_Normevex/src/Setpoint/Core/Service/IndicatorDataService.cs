@@ -104,22 +104,25 @@ namespace Setpoint.Core.Service
 
         protected void ProcessWaveforms(Stream stream)
         {
+            List<MeasurementSubscriber> subscribers;
+            lock (_lock)
+                subscribers = configuration.ToList();
             // Only waveforms that some configured region depends on are read. A stream with none
             // ends the work here.
-            var waveforms = stream.ToObjects<Record>().Where(r => r is WaveformData && configuration.Any(c => c.HasDependency(r.Id)))
+            var waveforms = stream.ToObjects<Record>().Where(r => r is WaveformData && subscribers.Any(c => c.HasDependency(r.Id)))
                                 .Select(r => r as WaveformData).ToList();
             if (waveforms.Count == 0)
                 return;
 
             var transformedWaveforms = new List<Tuple<MeasurementSubscriber,List<DataSample>>>();
-            Log.AtDebug($"{configuration.Count} subscribers");
-            foreach (var m in configuration)
+            Log.AtDebug($"{subscribers.Count} subscribers");
+            foreach (var m in subscribers)
             {
                 var dependencies = waveforms.Where(w => m.HasDependency(w.Id)).ToList();
                 List<DataSample> samples;
-                // Regions that share a source waveform reuse the spectrum already computed, so
+                // Regions with the same source waveforms reuse the spectrum already computed, so
                 // each waveform set is transformed once per stream.
-                var existing = transformedWaveforms.FirstOrDefault(r => dependencies.Any(d => r.Item1.HasDependency(d.Id)));
+                var existing = transformedWaveforms.FirstOrDefault(r => r.Item1.Dependencies.Count == m.Dependencies.Count && m.Dependencies.All(d => r.Item1.HasDependency(d.Id)));
                 if (existing != null)
                     samples = existing.Item2;
                 else
