@@ -64,7 +64,7 @@ namespace Setpoint.Core.Service.SetpointConnector
             // A root path has no directory name, so it is rejected here.
             var containingFolder = Path.GetDirectoryName(pathToFile) 
                 ?? throw new ArgumentException("Could not extract directory name from path", nameof(pathToFile));
-            if (!FolderExists(containingFolder))
+            if (containingFolder.Length > 0 && !FolderExists(containingFolder))
             {
                 CreateDirectory(containingFolder);
             }
