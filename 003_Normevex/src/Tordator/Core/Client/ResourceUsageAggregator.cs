@@ -86,7 +86,7 @@ namespace Tordator.Core.Client
             if (ethernetAdapterName.IsNotNullOrEmpty()) return;
 
             // The first adapter whose name and description mention none of Virtual, Loopback,
-            // Bluetooth or Wi-Fi is used. First throws if no adapter qualifies.
+            // Bluetooth or Wi-Fi is used. If no adapter qualifies, only the disk is sampled.
             var ethernetAdapter = NetworkInterface.GetAllNetworkInterfaces()
                                                     .Where(adapt =>
                                                                !adapt.Name.Contains("Virtual")
@@ -97,9 +97,9 @@ namespace Tordator.Core.Client
                                                                && !adapt.Description.Contains("Bluetooth")
                                                                && !adapt.Name.Contains("Wi-Fi")
                                                                && !adapt.Description.Contains("Wi-Fi"))
-                                                    .First();
+                                                    .FirstOrDefault();
 
-            ethernetAdapterName = ethernetAdapter.Description;
+            ethernetAdapterName = ethernetAdapter != null ? ethernetAdapter.Description : null;
 
             CoreExtensions.If(logicalDiskCategory.IsNotNull(), () => { AddCategoryAndCounters_LogicalDisk(fixedDiskName, false); });
             CoreExtensions.If(ethernetCategory.IsNotNull(), () => { AddCategoryAndCounters_EthernetAdapter(ethernetAdapterName); } );
