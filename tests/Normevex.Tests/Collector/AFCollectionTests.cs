@@ -18,6 +18,7 @@ using Normevex.Core.Model;
 using Normevex.Core.Modules;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.Adapter.AF;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.CoreDisplay.Services;
 using Normevex.Tests.Core;
@@ -117,6 +118,22 @@ namespace Normevex.Tests.Collector
             // The measurement's record is written as the measurement's value.
             var measurementElement = Assert.Single(OSIsoft.AF.Asset.AFElement.FindElements(new PISystems()[server].Databases["Setpoint"], null, "Direct", AFSearchField.Name, true, AFSortField.Name, AFSortOrder.Ascending, 10));
             Assert.Equal(4.5, Convert.ToDouble(provider.GetAttributeValue(measurementElement.Id(), "Data", first.AddMinutes(6))));
+        }
+
+        [Fact]
+        public void AFastTrendRecordThatArrivesAgainAddsNoSamplesTheSecondTime()
+        {
+            var measurement = Rack().Config.OfType<Measurement>().Single();
+            var first = DateTime.UtcNow.AddMinutes(-10);
+            var trend = new FastTrendData(measurement.Id, new List<NormevexValue> { new NormevexValue(first, 4.5, (uint)DataStatus.Valid), new NormevexValue(first.AddMinutes(5), 5.5, (uint)DataStatus.Valid) });
+            var intake = new AFFastTrendData();
+            intake.Initialize(new List<Record> { measurement }, null, null, new Dictionary<Guid, Tuple<long, DateTime>>(), null);
+            intake.ProcessData(new List<Record> { trend }, new List<TimeSeriesData>(), new List<TimeSeriesData>(), "test", false);
+
+            var again = new List<TimeSeriesData>();
+            intake.ProcessData(new List<Record> { trend }, again, new List<TimeSeriesData>(), "test", false);
+
+            Assert.Empty(again.SelectMany(d => d.Points));
         }
 
         [Fact]

@@ -162,6 +162,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         else
                         {
                             // We've already processed this data.
+                            normevexValues.Clear();
                             Diagnostics.IncrementResetMapBy(displayName + " Obsolete Data Count " + ftData.Id, 1);
                             Diagnostics.Set(displayName + " Obsolete Current Sample Time " + ftData.Id, newestFtData.TimeValue.Ticks);
                             Diagnostics.Set(displayName + " Obsolete Last Processed Sample Time " + ftData.Id, previousSampleTimestamp.Item2.Ticks);
