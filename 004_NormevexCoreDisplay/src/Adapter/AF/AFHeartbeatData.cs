@@ -93,7 +93,11 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 // ends up first in the list.
                 compressedData.Insert(0, StartHeartbeat(rackId, new DateTime(dataTime.Start.Ticks - 20000L/* Subtract 2 ms*/, DateTimeKind.Utc), rackDropoutTickTolerance));
                 compressedData.Insert(0, StartHeartbeat(Guid.Empty, new DateTime(dataTime.Start.Ticks, DateTimeKind.Utc), serviceDropoutTickTolerance));
-                uncompressedData = GetStartupWaveformValues(dataTime.Start).Append(uncompressedData);
+                var startupValues = GetStartupWaveformValues(dataTime.Start);
+                for (var i = 0; i < startupValues.Count; i++)
+                {
+                    uncompressedData.Insert(i, startupValues[i]);
+                }
                 isStartingUp = false;
             }
 
