@@ -267,12 +267,14 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     // AFValue, so the change takes effect even if the returned batch is never
                     // written.
                     var scaledZeroPositionStr = element.Attributes[scaledZeroPositionPath].DataReference.ConfigString;
-                    // Any existing ";UOM=" suffix is cut off before a new one is appended below,
+                    // Any existing ";UOM=" entry is removed before a new one is appended below,
                     // so repeated runs leave at most one UOM entry and never stack them.
                     if (scaledZeroPositionStr.Contains(";UOM="))
                     {
                         // Change "file.ext;UOM=foo;EVID=bar" -> file.ext;EVID=bar
-                        element.Attributes[scaledZeroPositionPath].DataReference.ConfigString = scaledZeroPositionStr.Remove(scaledZeroPositionStr.IndexOf(";UOM=", StringComparison.InvariantCultureIgnoreCase));
+                        int uomIndex = scaledZeroPositionStr.IndexOf(";UOM=", StringComparison.InvariantCultureIgnoreCase);
+                        int uomEnd = scaledZeroPositionStr.IndexOf(';', uomIndex + 1);
+                        element.Attributes[scaledZeroPositionPath].DataReference.ConfigString = scaledZeroPositionStr.Remove(uomIndex, (uomEnd < 0 ? scaledZeroPositionStr.Length : uomEnd) - uomIndex);
                     }
 
                     // With no unit or an empty abbreviation, no UOM entry is appended, so the
@@ -305,6 +307,10 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     }
                     else
                     {
+                        if (element.Attributes[statusPath].DataReference == null)
+                        {
+                            AFHelper.SetDataReferenceType(element.Attributes[statusPath], dataStatusElement.Attributes[dataStatusPath].DataReference.PlugIn.Name, dataStatusElement.Attributes[dataStatusPath].DataReference.ConfigString, null);
+                        }
                         element.Attributes[statusPath].DataReference.ConfigString = dataStatusElement.Attributes[dataStatusPath].DataReference.ConfigString;
                     }
                 }

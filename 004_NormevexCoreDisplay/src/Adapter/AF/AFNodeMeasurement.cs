@@ -104,12 +104,14 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     element.Attributes[dataPath].DataReference.UOM = measurementUom;
 
                     var scaledDataConfigString = element.Attributes[scaledDataPath].DataReference.ConfigString;
-                    // Any earlier ";UOM=" suffix is cut off first so repeated runs do not pile up
-                    // suffixes; everything after the first match is dropped. Example:
+                    // Any earlier ";UOM=" entry is removed first so repeated runs do not pile up
+                    // suffixes; entries after it are kept. Example:
                     // "\\h\t;UOM=mm" becomes "\\h\t" before "mm/s" is appended.
                     if (scaledDataConfigString.Contains(";UOM="))
                     {
-                        element.Attributes[scaledDataPath].DataReference.ConfigString = scaledDataConfigString.Remove(scaledDataConfigString.IndexOf(";UOM="));
+                        int uomIndex = scaledDataConfigString.IndexOf(";UOM=");
+                        int uomEnd = scaledDataConfigString.IndexOf(';', uomIndex + 1);
+                        element.Attributes[scaledDataPath].DataReference.ConfigString = scaledDataConfigString.Remove(uomIndex, (uomEnd < 0 ? scaledDataConfigString.Length : uomEnd) - uomIndex);
                     }
 
                     // With no transducer unit the scaled data reference is left with no unit
