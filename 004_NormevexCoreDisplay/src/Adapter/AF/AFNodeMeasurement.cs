@@ -322,12 +322,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
             list.Add(new AFValue { Value = under ? setpoint.UnderValue : setpoint.Value, UOM = measurementUom, Attribute = stateDefinitionsChild });
 
             // Loop stops at the first missing SetpointValueState property or when the attribute
-            // has fewer than i children, so later states are never written even if they exist on
+            // has no more than i children, so later states are never written even if they exist on
             // the setpoint.
             for (int i = 1; i <= 15; ++i)
             {
                 SetpointValue sv = setpoint.GetProperty("SetpointValueState" + i.ToString()) as SetpointValue;
-                if (sv == null || stateDefinitionsAttr.Attributes.Count < i)
+                if (sv == null || stateDefinitionsAttr.Attributes.Count <= i)
                 {
                     // ran out of setpoints
                     break;
