@@ -104,7 +104,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // and it may be null.
             Module samModule = configRecords.OfType<Module>().FirstOrDefault((Module m) => m.SlotNumberUI == 2);
 
-            if (17 <= version)
+            if (17 <= version && samModule != null)
             {
                 foreach (Channel simChan in configRecords.OfType<Channel>().Where<Channel>((Channel rec) => rec.TypeId == Channel.SimulatedDataChannelType && rec.ParentId == samModule.Id).ToList())
                 {
