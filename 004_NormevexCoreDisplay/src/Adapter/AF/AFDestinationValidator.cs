@@ -127,7 +127,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             bool rackConfigsNeedsValidation = false;
             foreach (var recordToValidate in adapterRecords)
             {
-                var serverName = recordToValidate["AFServerName"].ToString();
+                var serverName = recordToValidate["AFServerName"]?.ToString();
                 var afActive = Convert.ToBoolean(recordToValidate["AFActive"]);
                 var backfillingOnly = Convert.ToBoolean(recordToValidate["WritePiDataOnly"]);
 

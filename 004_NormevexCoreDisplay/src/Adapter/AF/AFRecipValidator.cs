@@ -77,9 +77,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
             foreach (var recordToValidate in recordsToValidate)
             {
-                // Unlike the de-duplication step, this indexer has no null guard. A missing server
-                // name throws here, before the try block.
-                var afServerName = recordToValidate["AFServerName"].ToString();
+                // As in the de-duplication step, this indexer read is null-guarded. A missing server
+                // name leaves an empty part in the component name.
+                var afServerName = recordToValidate["AFServerName"]?.ToString();
                 // Convert.ToBoolean returns false for null, so a record with no setting takes the
                 // disabled branch and reports Info.
                 var isRecipScalarService = Convert.ToBoolean(recordToValidate["RecipScalarsEnabled"]);
