@@ -96,7 +96,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
             foreach (var recordToValidate in recordsToValidate)
             {
-                string afServerName = recordToValidate["AFServerName"].ToString();
+                string afServerName = recordToValidate["AFServerName"]?.ToString();
                 bool SpectralBandEnabled = Convert.ToBoolean(recordToValidate["SpectralBandEnabled"]);
                 string componentName = string.Format("{0} [{1}]", afComponentName, afServerName);
                 try
