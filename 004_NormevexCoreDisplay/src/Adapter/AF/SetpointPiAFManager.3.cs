@@ -255,8 +255,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 List<AFValue> groupResult = null;
                 var workCompleted = false;
                 // A FaultException carrying a SetpointFaultDataContract is logged and the whole
-                // group is retried. The loop has no attempt limit, so a fault that keeps recurring
-                // keeps this task running and blocks the WaitAll below.
+                // group is retried once. A fault on the retry is rethrown and surfaces from the
+                // WaitAll below.
+                var retried = false;
                 while (!workCompleted)
                 {
                     try
@@ -270,6 +271,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     catch (FaultException<SetpointFaultDataContract> a)
                     {
                         AFManagedRuntimeService.Instance.LogFault(ClientContext.Locate().SessionToken, a.Detail, SetpointTenantConnectionService.GetTenantDatabaseName(), SetpointTenantConnectionService.GetEnclaveName(), GetEnclaveManager().AFServerName);
+                        if (retried)
+                            throw;
+                        retried = true;
                     }
                 }
                 values.Append(groupResult);
