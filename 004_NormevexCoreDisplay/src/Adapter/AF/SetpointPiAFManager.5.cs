@@ -88,7 +88,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             if (element == null) // let PiManager provider suggest the element
             {
                 element = CreateRecipThrow(recipThrow, configRecords, rackElement, rootPath, channel, assetNodes, afElementMap);
-                Log.AtInfo($"[{threadId}] throw AF element created {element.Name} ({element.ID}) for channel {channel.AssetPath}/{channel.Name}");
+                Log.AtInfo($"[{threadId}] throw AF element created {element?.Name} ({element?.ID}) for channel {channel.AssetPath}/{channel.Name}");
             }
             else
             {
@@ -103,7 +103,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // The map entry is written even when no element could be created, so the throw id maps
             // to null.
             afElementMap[recipThrow.Id] = element;
-            return ValidateRecipThrow(recipThrow, rackRecord, configRecords, element);
+            return element == null ? new List<AFValue>() : ValidateRecipThrow(recipThrow, rackRecord, configRecords, element);
         }
 
         private IList<AFValue> ConfigureAsset(AFElement assetElement, IDictionary<Guid, AFElement> afElementMap)
@@ -177,9 +177,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 bearingElement.ApplyChanges();
             }
 
-            afElementMap[bearingElement.ID] = bearingElement;
+            if (bearingElement != null)
+            {
+                afElementMap[bearingElement.ID] = bearingElement;
+            }
 
-            return ValidateBearing(rackRecord, bearingElement, chan1Element, chan2Element);
+            return bearingElement == null ? new List<AFValue>() : ValidateBearing(rackRecord, bearingElement, chan1Element, chan2Element);
         }
 
 
@@ -251,8 +254,11 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 measElement = GetElement(measRecord.Id, afElementMap);
             }
 
-            Log.AtDebug($"Validating channel record: {channel.AssetPath}\\{channel.Name}({channel.Id}) with element: {element.GetPath()}");
-            returnValues.Append(ValidateChannel(channel, rackRecord, configRecords, element, rackElement, speedReferenceElement, measElement, relatedThrowElement, afElementMap));
+            Log.AtDebug($"Validating channel record: {channel.AssetPath}\\{channel.Name}({channel.Id}) with element: {element?.GetPath()}");
+            if (element != null)
+            {
+                returnValues.Append(ValidateChannel(channel, rackRecord, configRecords, element, rackElement, speedReferenceElement, measElement, relatedThrowElement, afElementMap));
+            }
 
             return returnValues;
         }
