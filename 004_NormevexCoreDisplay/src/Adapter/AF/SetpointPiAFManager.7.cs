@@ -134,10 +134,10 @@ namespace Normevex.CoreDisplay.Adapter.AF
 			}
 			else if (translatedCategoryName.IsNotNullOrEmpty() || keyedCategoryName.IsNotNullOrEmpty())
 			{
-				// If no category matches, setpointCategories is empty and All() is true for every
-				// template, so the first template in the database is returned.
+				// If no category matches, setpointCategories is empty and no template is
+				// returned.
 				var setpointCategories = databaseManager.GetCategories(TestDatabase).Where(c => c.Name == translatedCategoryName || c.Name == keyedCategoryName).ToList();
-                template = databaseManager.GetTemplates(TestDatabase).FirstOrDefault(t => setpointCategories.All(cat => t.Categories.Contains(cat)));
+                template = databaseManager.GetTemplates(TestDatabase).FirstOrDefault(t => setpointCategories.Count > 0 && setpointCategories.All(cat => t.Categories.Contains(cat)));
 			}
 
 			// Clearing TestDatabase before throwing means the next call has to obtain a database
