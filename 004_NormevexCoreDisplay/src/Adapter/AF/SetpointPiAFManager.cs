@@ -396,7 +396,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
         foreach (var tagInfo in tagNameKvp.Value)
         {
           var type = tagInfo.Item1;
-          var instrumentTag = tagInfo.Item2;
+          var instrumentTag = tagInfo.Item3;
           // Matching is by instrument tag with a case-insensitive compare under the manager's
           // culture. FindPiPointWithInstrumentTag compares under the current culture, so the two
           // may treat some characters differently.
