@@ -7,8 +7,7 @@ namespace Normevex.CoreDisplay.Controls.Automation
     using System.Windows.Media;
 
     /// <summary>
-    /// Automation peer that adds the owner's visual descendants to the children the base peer
-    /// reports.
+    /// Automation peer that reports the owner's visual descendants as its children.
     /// </summary>
     public class RawAutomationPeer : UIElementAutomationPeer
     {
@@ -19,7 +18,7 @@ namespace Normevex.CoreDisplay.Controls.Automation
 
         protected override List<AutomationPeer> GetChildrenCore()
         {
-            var children = base.GetChildrenCore() ?? new List<AutomationPeer>();
+            var children = new List<AutomationPeer>();
             children.AddRange(GetChildPeers(Owner));
             return children;
         }
