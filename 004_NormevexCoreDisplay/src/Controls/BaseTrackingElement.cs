@@ -630,8 +630,8 @@ namespace Normevex.CoreDisplay.Controls
                 trace = t;
                 if (t != null && t.DataSamples != null)
                 {
-                    // Starts from the first non-null sample of the trace.
-                    sample = t.DataSamples.FirstOrDefault(ds => ds != null );
+                    // Starts from the first sample at or after the requested value.
+                    sample = t.DataSamples.FirstOrDefault(ds => ds != null && find(ds).CompareTo(newValue) >= 0);
                     if (sample != null)
                     {
                         // Interpolation only happens when a preceding sample is found. A break
