@@ -18,7 +18,7 @@ public class CornerButton : RadioButton
             DependencyProperty.Register("CornerRadius",
                                         typeof(CornerRadius),
                                         typeof(CornerButton),
-                                        new UIPropertyMetadata(null));
+                                        new UIPropertyMetadata(new CornerRadius()));
     
           public CornerRadius CornerRadius
           {
