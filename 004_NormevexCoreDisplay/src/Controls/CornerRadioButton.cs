@@ -9,14 +9,13 @@ namespace Normevex.CoreDisplay.Controls
     public class CornerRadioButton : RadioButton
     {
         /// <summary>
-        /// Same registration default problem as in CornerButton: a struct property cannot default
-        /// to null.
+        /// A struct property cannot default to null, so the default is an empty CornerRadius.
         /// </summary>
         public static readonly DependencyProperty CornerRadiusProperty =
           DependencyProperty.Register("CornerRadius",
                                       typeof(CornerRadius),
                                       typeof(CornerRadioButton),
-                                      new UIPropertyMetadata(null));
+                                      new UIPropertyMetadata(new CornerRadius()));
 
         public CornerRadius CornerRadius
         {
@@ -25,15 +24,12 @@ namespace Normevex.CoreDisplay.Controls
         }
 
         /// <summary>
-        /// Hides Control.BorderThickness with a separate property. Templates and setters that use
-        /// Control.BorderThicknessProperty will not see values set here, and the null default
-        /// cannot work for a Thickness struct.
+        /// Shares Control.BorderThickness through AddOwner. Templates and setters that use
+        /// Control.BorderThicknessProperty see values set here, and the Thickness default
+        /// comes from the base property.
         /// </summary>
         public new static readonly DependencyProperty BorderThicknessProperty =
-          DependencyProperty.Register("BorderThickness",
-                                      typeof(Thickness),
-                                      typeof(CornerRadioButton),
-                                      new UIPropertyMetadata(null));
+          Control.BorderThicknessProperty.AddOwner(typeof(CornerRadioButton));
 
         public new Thickness BorderThickness
         {
