@@ -37,6 +37,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             if (intercepts.Any(x => x.Trace.IsNotNull()))
             {
                 var closest = intercepts.First(x => x.Trace.IsNotNull());
+                result[0] = closest;
                 var otherTraces = traces.Where(t => t.Id != closest.Trace.Id).ToList();
                 foreach (var trace in otherTraces)
                 {
