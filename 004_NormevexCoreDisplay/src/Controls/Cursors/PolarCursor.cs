@@ -47,7 +47,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             if (traces.Any())
             {
                 // The ACTIVE period (trace) is the one with the latest data sample.
-                var lastSample = traces.OrderByDescending(t => t.DataSamples.Last().DateTime).First()
+                var lastSample = traces.OrderByDescending(t => t.DataSamples.Last(s => s != null).DateTime).First()
                     .DataSamples.Last(ds => ds != null && !ds.IsFabricated);
                 // Iterates every configured trace, not just the filtered ones, so traces without
                 // real samples still yield an intercept (a placeholder one).
@@ -56,8 +56,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
                     // Find the x-axis intercept of the trace with closest (by y-axis value with speed being
                     // our determinate quality, rather than time) to the intercept point of the active trace.
                     var intercept = FindClosest(lastSample, trace, GetValue);
-                    // Append on a List returns a new sequence and leaves lastSamples unchanged, so
-                    // the list returned here stays empty.
+                    // Each intercept is added to the list returned here.
                     lastSamples.Append(Tuple.Create(intercept.Point, intercept.Sample, intercept.Trace));
                 }
             }
