@@ -101,7 +101,8 @@ namespace Normevex.Client.CMS.Controls.Cursors
                 Point currentPoint = Host.ToScreenCoordinates(series, currentFrequency, amplitude);
 
                 var labels = base.GetLabels(FindIntercepts(currentPoint, null), startCount + i);
-                var topmost = labels.First();
+                var topmost = labels.FirstOrDefault();
+                if (topmost == null) continue;
                 topmost.TraceIntercepts = labels
                    .Select(x => new VisualIntercept
                    {

@@ -97,9 +97,10 @@ namespace Normevex.CoreDisplay.Controls.Cursors
                 var intercept = FindIntercepts(screenPoint);
                 var labels = base.GetLabels(intercept, middle + sideband);
 
-                // First() throws if a sideband frequency hits no trace. Every label is given a
+                // A sideband frequency that hits no trace is skipped. Every label is given a
                 // position relative to this topmost one.
-                var topmost = labels.First();
+                var topmost = labels.FirstOrDefault();
+                if (topmost == null) continue;
                 topmost.TraceIntercepts = labels.Select(x => new VisualIntercept()
                 {
                     Pos = new Point(0, x.Point.Y - topmost.Y),
