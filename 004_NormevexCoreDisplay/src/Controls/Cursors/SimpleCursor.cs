@@ -68,8 +68,8 @@ namespace Normevex.CoreDisplay.Controls.Cursors
         {
             Host = host;
 
-            // A key value of 0 only redraws at the current focus.
-            if (keys == 0 && host.Focus != null)
+            // A key value of 0, or a missing focus, only redraws.
+            if (keys == 0 || host.Focus == null)
             {
                 return Refresh(host);
             }
