@@ -294,6 +294,6 @@ namespace Normevex.CoreDisplay.Controls
 
         public static readonly DependencyProperty UseIntegerSpacingProperty =
             DependencyProperty.Register("UseIntegerSpacing", typeof(bool), typeof(FormatAxis),
-        new UIPropertyMetadata(null));
+        new UIPropertyMetadata(false));
     }
 }
