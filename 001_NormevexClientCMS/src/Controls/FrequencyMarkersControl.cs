@@ -35,6 +35,8 @@ namespace Normevex.Client.CMS.Controls
         static void OnDependencyPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (!(d is FrequencyMarkersControl control)) return;
+            if (e.OldValue is System.Collections.ObjectModel.ObservableCollection<Trace> oldTraces)
+                oldTraces.CollectionChanged -= control.OnContainerTracesCollectionChanged;
             control.UpdateControl();
         }
 

@@ -37,6 +37,7 @@ namespace Normevex.CoreDisplay.Controls
 
     private static void OnDependencyPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
+      if (e.OldValue is ObservableCollection<Trace> oldTraces) { oldTraces.CollectionChanged -= (d as FrequencyMarkersControl).OnContainerTracesCollectionChanged; }
       (d as FrequencyMarkersControl).UpdateControl();
     }
 
