@@ -120,7 +120,19 @@ namespace Normevex.CoreDisplay.Controls
 			{
 				var chart = d as HydroPlotControl;
 				if (chart != null)
+				{
+					var oldContainer = e.OldValue as Container;
+					if (oldContainer != null)
+						oldContainer.PropertyChanged -= chart.ContainerOnPropertyChanged;
 					chart.label = (Container)e.NewValue;
+					if (chart.IsLoaded && chart.label != null)
+					{
+						chart.label.PropertyChanged -= chart.ContainerOnPropertyChanged;
+						chart.label.PropertyChanged += chart.ContainerOnPropertyChanged;
+						chart.ContainerOnPropertyChanged(chart.label, new PropertyChangedEventArgs("Label"));
+						chart.ClearPlot();
+					}
+				}
 			}
 			catch (Exception ex)
 			{
@@ -584,9 +596,8 @@ namespace Normevex.CoreDisplay.Controls
 				var maxSample = double.MaxValue;
 				foreach (var trace in Traces)
 				{
-					// Indexing by i assumes every non-empty active trace has at least Poles
-					// samples.
-					if (trace.DataSamples.Count != 0 && !double.IsNaN(trace.DataSamples[i].Double) && trace.DataSamples[i].Double < maxSample)
+					// Traces without a sample at index i are skipped.
+					if (trace.DataSamples.Count > i && !double.IsNaN(trace.DataSamples[i].Double) && trace.DataSamples[i].Double < maxSample)
 					{
 						maxSample = trace.DataSamples[i].Double;
 						sector.Tag = trace.DataSamples[i];
@@ -1176,6 +1187,7 @@ namespace Normevex.CoreDisplay.Controls
 					double angleValue, amplitudeValue;
 					// get the angle position and amplitude given the position
 					LightningChart.ViewPolar.Axes[0].CoordToValue(pointLineSeriesX, pointLineSeriesY, out angleValue, out amplitudeValue);
+					selectedPole = GetHighlightedPoleIndex();
 					UpdateCursor();
 					UpdateCursorLabel();
 				}
@@ -1193,7 +1205,7 @@ namespace Normevex.CoreDisplay.Controls
 				if (LightningChart.ViewPolar != null && LightningChart.ViewPolar.Sectors != null && LightningChart.ViewPolar.Sectors.Count > 0)
 				{
 					LightningChart.BeginUpdate();
-					var highLighted = GetHighlightedPoleIndex();
+					var highLighted = LightningChart.ViewPolar.Sectors.Any(s => s.IsHighlighted()) || selectedPole >= LightningChart.ViewPolar.Sectors.Count ? GetHighlightedPoleIndex() : selectedPole;
 					// remove highlight from all other sectors
 					foreach (var sector in LightningChart.ViewPolar.Sectors)
 					{
@@ -1202,8 +1214,8 @@ namespace Normevex.CoreDisplay.Controls
 					}
 					if (highLighted >= 0)
 					{
-						// The highlighted sector comes from the chart's own mouse highlight and
-						// becomes the selected pole.
+						// The sector under the chart's own mouse highlight, or else the current
+						// selection, becomes the selected pole.
 						LightningChart.ViewPolar.Sectors[highLighted].Fill.Color = selectedColor;
 						selectedPole = highLighted;
 					}
@@ -1249,11 +1261,11 @@ namespace Normevex.CoreDisplay.Controls
 		{
 			var change = false;
 			var ychartMaximum = yCurrentMaximum;
-			// The axis is read before the null and empty checks, so an empty axis list throws here
-			// rather than returning 0.
-			var xAxis = LightningChart.ViewPolar.Axes[0];
+			// The axis is read after the null and empty checks, so a missing chart or an empty
+			// axis list returns 0.
 			if (LightningChart.IsNull() || !LightningChart.ViewPolar.Axes.Any())
 				return 0;
+			var xAxis = LightningChart.ViewPolar.Axes[0];
 
 			if (!isAutoScale)
 			{
@@ -1297,12 +1309,14 @@ namespace Normevex.CoreDisplay.Controls
 				KeyDown -= HydroPlotControl_KeyDown;
 				if (setDisplay != null)
 					setDisplay.Dispose();
-				// AllTraces includes inactive traces so every trace handler subscribed in
+				// Every trace of the container is visited so each handler subscribed in
 				// ContainerOnPropertyChanged is released.
-				foreach (var trace in AllTraces)
+				foreach (var trace in Container.Traces)
 				{
 					trace.PropertyChanged -= TraceOnPropertyChanged;
+					trace.DataSamples.CollectionChanged -= samples_CollectionChanged;
 				}
+				Container.PropertyChanged -= ContainerOnPropertyChanged;
 
 				// CleanUp disposes the chart, so nothing after this point may touch
 				// LightningChart.
