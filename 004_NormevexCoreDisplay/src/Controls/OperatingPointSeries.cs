@@ -33,6 +33,13 @@ namespace Normevex.CoreDisplay.Controls
 
         private static void OnItemsSourceUnfilteredPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            var oldCollection = e.OldValue as ManualObservableCollection<DataSample>;
+            var oldSeries = d as OperatingPointSeries;
+            if ((oldCollection != null) && (oldSeries != null))
+            {
+                oldCollection.CollectionChanged -= oldSeries.OnCollectionChanged;
+            }
+
             var observableCollection = e.NewValue as ManualObservableCollection<DataSample>;
             if (observableCollection == null)
             {
