@@ -58,7 +58,7 @@ namespace Normevex.CoreDisplay.Controls
             {
                 (e.OldValue as Container).PropertyChanged -= OnContainerPropertyChanged;
             }
-            if (e.NewValue is Container)
+            if (IsLoaded && e.NewValue is Container)
             {
                 (e.NewValue as Container).PropertyChanged += OnContainerPropertyChanged;
             }
