@@ -39,13 +39,16 @@ namespace Normevex.CoreDisplay.Controls
         }
 
         /// <summary>
-        /// Both DateTime properties are registered with a null default.
+        /// Both DateTime properties are registered with the default DateTime value.
         /// </summary>
-        public static readonly DependencyProperty MaximumTimeProperty = DependencyProperty.Register("MaximumTime", typeof(DateTime), typeof(TimeAxis), new UIPropertyMetadata(null));
-        public static readonly DependencyProperty MinimumTimeProperty = DependencyProperty.Register("MinimumTime", typeof(DateTime), typeof(TimeAxis), new UIPropertyMetadata(null));
+        public static readonly DependencyProperty MaximumTimeProperty = DependencyProperty.Register("MaximumTime", typeof(DateTime), typeof(TimeAxis), new UIPropertyMetadata(default(DateTime)));
+        public static readonly DependencyProperty MinimumTimeProperty = DependencyProperty.Register("MinimumTime", typeof(DateTime), typeof(TimeAxis), new UIPropertyMetadata(default(DateTime)));
+
+        private readonly double _defaultMajorTickSpacing;
 
         public TimeAxis()
         {
+            _defaultMajorTickSpacing = MajorTickSpacing;
             TitleVisibility = Visibility.Collapsed;
             LabelFormat = DayFormat;
             ValueConverter = new DateTimeAxisValueConverter() { IntervalUnit = DateTimeUnit.Day };
@@ -61,6 +64,7 @@ namespace Normevex.CoreDisplay.Controls
                 // Picks the label format by visible span. Each threshold has 10% slack, so a span
                 // of exactly one hour still uses the seconds format.
                 TimeSpan difference = MaximumTime - MinimumTime;
+                MajorTickSpacing = _defaultMajorTickSpacing;
 
                 if (difference < TimeSpan.FromMinutes(1.1))
                 {
@@ -72,13 +76,13 @@ namespace Normevex.CoreDisplay.Controls
                 {
                     LabelFormat = HourFormatSeconds;
                     LabelStep = 0;
-                    // Minutes component divided by 4 in integer arithmetic, e.g. 30 minutes gives
-                    // 7. A span of 1 to 3 minutes gives 0.
-                    MajorTickSpacing = (Double)(difference.Minutes / 4);
+                    // Total minutes divided by 4, e.g. 30 minutes gives
+                    // 7.5.
+                    MajorTickSpacing = (Double)(difference.TotalMinutes / 4);
                 }
                 else if (difference < TimeSpan.FromHours(24.1))
                 {
-                    // Spans above the minute range keep the last MajorTickSpacing that was set.
+                    // Spans above the minute range use the axis's initial MajorTickSpacing.
                     LabelFormat = HourFormatNoSeconds;
                     LabelStep = 1;
                 }
