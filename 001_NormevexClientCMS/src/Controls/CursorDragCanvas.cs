@@ -110,11 +110,14 @@ namespace Normevex.Client.CMS.Controls
 
             if (ElementBeingDragged == null) return;
 
-            //Hide every dot of cursors with this name
-            Tracking.GetCanvases(Name).ForEach(c => c.ShowDot = Visibility.Hidden);
+            if (Tracking != null)
+            {
+                //Hide every dot of cursors with this name
+                Tracking.GetCanvases(Name).ForEach(c => c.ShowDot = Visibility.Hidden);
 
-            //Deselect every cursor then select the clicked on
-            Tracking.ClearSelection();
+                //Deselect every cursor then select the clicked on
+                Tracking.ClearSelection();
+            }
             IsSelected = true;
         }
 

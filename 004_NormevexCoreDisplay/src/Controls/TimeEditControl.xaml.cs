@@ -121,11 +121,14 @@ namespace Normevex.CoreDisplay.Controls
             if (ElementBeingDragged == null)
                 return;
 
-            // Hide the dot on cursors in the same row
-            Tracking.GetCanvases(Name).ForEach(c => c.ShowDot = Visibility.Hidden);
+            if (Tracking != null)
+            {
+                // Hide the dot on cursors in the same row
+                Tracking.GetCanvases(Name).ForEach(c => c.ShowDot = Visibility.Hidden);
 
-            // Clear the selection
-            Tracking.ClearSelection();
+                // Clear the selection
+                Tracking.ClearSelection();
+            }
 
             // Mark this canvas as selected
             IsSelected = true;
