@@ -32,7 +32,6 @@ namespace Normevex.CoreDisplay.Controls
         public override ChartValueDisplay GetLabel(Trace trace, string cursorName, Guid type, int order)
         {
             var label = base.GetLabel(trace, cursorName, type, order);
-            this.DragCursorsCanvases.Clear();
             return label;
         }
 
