@@ -104,6 +104,7 @@ namespace Normevex.CoreDisplay.Controls
                     margin.Left = 5;
                     margin.Right = 5;
                     tElement.Margin = margin;
+                    element.Width = double.NaN;
                     // Forces a layout pass so ActualWidth includes the new text and margins before
                     // it is used as the box width.
                     tElement.UpdateLayout();
