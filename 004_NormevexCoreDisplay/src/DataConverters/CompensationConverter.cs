@@ -378,7 +378,7 @@ namespace Normevex.CoreDisplay.DataConverters
         {
             var works = new List<Tuple<TimeSeriesData, TimeSeriesData>>();
 
-            foreach (var reference in reference_types)
+            foreach (var reference in reference_types.Distinct())
             {
                 // The raw waveform of the same reference type serves as the reference to subtract.
                 var refWaveform = DataConverterHelpers.GetSpecificSeries(relavantSeries, reference, TimeSources.RawWaveform);
