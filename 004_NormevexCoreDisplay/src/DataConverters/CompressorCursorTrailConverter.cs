@@ -82,7 +82,12 @@ namespace Normevex.CoreDisplay.DataConverters
 
             var lastXValue = xValues.Last();
             var lastYValue = yValues.Last();
-            // Throws if no group held both values, since Last on an empty list fails.
+            // If no group held both values there is no paired sample to extend.
+            if (samples.Count == 0)
+            {
+                return samples;
+            }
+
             var lastSample = samples.Last();
 
             // If one axis has a later final value than the last paired sample, it is added paired
