@@ -119,14 +119,17 @@ namespace Normevex.CoreDisplay.DataConverters
                     sampleQueue.Dequeue();
 
                     //add all the points to the current returnList
-                    while (!sampleQueue.Peek().IsWaveformEnd)
+                    while (sampleQueue.Count > 0 && !sampleQueue.Peek().IsWaveformEnd)
                     {
                         returnList[returnListIndex].Add(sampleQueue.Dequeue());
                     }
 
                     //pop off the waveform end, and if there are more points
                     //add another collection
-                    sampleQueue.Dequeue();
+                    if (sampleQueue.Count > 0)
+                    {
+                        sampleQueue.Dequeue();
+                    }
 
                     // A new list is opened only when samples remain, so a trailing end marker
                     // leaves no empty list behind.
