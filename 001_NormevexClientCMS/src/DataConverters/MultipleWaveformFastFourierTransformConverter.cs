@@ -24,7 +24,7 @@ namespace Normevex.Client.CMS.DataConverters
                 return;
             }
             var samplerate = Container.Provider.ResolvePath(trace.Relationships.FirstOrDefault(x => DataReference.IsSpectralWaveformReference(x.TypeId)), "Data Rate", String.Empty);
-            int sampleRate = System.Convert.ToInt32(samplerate);
+            int sampleRate = String.IsNullOrEmpty(System.Convert.ToString(samplerate)) ? 0 : System.Convert.ToInt32(samplerate);
 
             int length = 2048;
             var deltaX = Container.Provider.ResolvePath(trace.Relationships.FirstOrDefault(x => DataReference.IsSpectralWaveformReference(x.TypeId)), "Data Length", String.Empty);
@@ -119,9 +119,6 @@ namespace Normevex.Client.CMS.DataConverters
                     {
                         waveform2 = waveforms2.Current;
 
-                        CompensationConverter.Compensate(timestampSamples, waveform);
-                        CompensationConverter.Compensate(timestampSamples2, waveform2);
-
                         //safety measure, in case the spectrum has not been computed for each waveform
                         if (Math.Abs((waveform.First().DateTime - waveform2.First().DateTime).TotalMilliseconds) > TimeSpan.FromMilliseconds(1).TotalMilliseconds)
                         {
@@ -132,6 +129,9 @@ namespace Normevex.Client.CMS.DataConverters
                                 finished |= !waveforms.MoveNext();
                             continue;
                         }
+
+                        CompensationConverter.Compensate(timestampSamples, waveform);
+                        CompensationConverter.Compensate(timestampSamples2, waveform2);
 
                         finished |= !waveforms2.MoveNext();
                     }

@@ -32,10 +32,10 @@ namespace Normevex.CoreDisplay.DataConverters
             var dataRate = Container.Provider.ResolvePath(trace.Relationships.FirstOrDefault(x => DataReference.IsSpectralWaveformReference(x.TypeId)), "Data Rate", "");
             // System.Convert.ToInt32 throws on a non-numeric string, and the empty-string default
             // converts to 0, so a missing rate gives a sample rate of 0.
-            var sampleRate = System.Convert.ToInt32(dataRate);
+            var sampleRate = string.IsNullOrEmpty(System.Convert.ToString(dataRate)) ? 0 : System.Convert.ToInt32(dataRate);
             var fftSize = 2048; // Just chose a default number
             var dataLength = Container.Provider.ResolvePath(trace.Relationships.FirstOrDefault(x => DataReference.IsSpectralWaveformReference(x.TypeId)), "Data Length", "");
-            var length = System.Convert.ToInt32(dataLength);
+            var length = string.IsNullOrEmpty(System.Convert.ToString(dataLength)) ? 0 : System.Convert.ToInt32(dataLength);
 
             if (length != 0)
             {
@@ -149,9 +149,6 @@ namespace Normevex.CoreDisplay.DataConverters
                     {
                         verticalCompensationList = iteratorHB.Current;
 
-                        CompensationConverter.Compensate(horizontalCompensationSamples, horizontalCompensationList);
-                        CompensationConverter.Compensate(verticalCompensationSamples, verticalCompensationList);
-
                         // Pairs more than 1 ms apart are treated as unmatched; for example A at
                         // 10:00:00.000 and B at 10:00:00.002 do not pair.
                         var diff = horizontalCompensationList.First().DateTime - verticalCompensationList.First().DateTime;
@@ -170,10 +167,13 @@ namespace Normevex.CoreDisplay.DataConverters
                                 isFinished |= !iteratorHA.MoveNext();
                             }
 
-                            // The next pass calls Compensate again on the kept list, so any
-                            // waveform retried here is compensated more than once.
+                            // Compensation runs only after a pair matches, so a waveform kept
+                            // for the next pass is compensated once.
                             continue;
                         }
+
+                        CompensationConverter.Compensate(horizontalCompensationSamples, horizontalCompensationList);
+                        CompensationConverter.Compensate(verticalCompensationSamples, verticalCompensationList);
 
                         // Advancing B here and A below moves both channels after a matched pair.
                         isFinished |= !iteratorHB.MoveNext();
