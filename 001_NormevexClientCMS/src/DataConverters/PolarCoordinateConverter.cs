@@ -315,6 +315,7 @@ namespace Normevex.Client.CMS.DataConverters
             // and previous is kept.
             if (previous == null || sample == null || previous.DateTime > stateTransitionTime)
             {
+                samples.Skip(lastStateIndex).Each(s => s.State = previousState);
                 return previousSample;
             }
 

@@ -445,6 +445,7 @@ namespace Normevex.CoreDisplay.DataConverters
             // time; then only the previous sample is returned.
             if (previous == null || sample == null || previous.DateTime > stateTransitionTime)
             {
+                UpdateSamplesState(samples.Skip(lastStateIndex).ToList(), defaultColor, previousColor, previousState);
                 return lastSample;
             }
 
@@ -471,6 +472,7 @@ namespace Normevex.CoreDisplay.DataConverters
         {
             if (previous == null || sample == null || previous.DateTime > stateTransitionTime)
             {
+                samples.Skip(lastStateIndex).Each(s => s.State = previousState);
                 return previous;
             }
 
