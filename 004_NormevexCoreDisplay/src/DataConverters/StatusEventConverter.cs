@@ -119,10 +119,9 @@ namespace Normevex.CoreDisplay.DataConverters
                 * Minimum Amplitude". For this sample we want to insert the last measured value (if it exists) and 
                 * set the dot color to blue, indicating bad data.*/
                 sample.DotColor = Brushes.Blue;
-                // The value is first reset to 0 so that, without a predecessor, a below-minimum
-                // sample plots at zero.
-                sample.Double = 0;
-                if (lastSample.IsNotNull() && sample.IsNotNull())
+                // A below-minimum sample keeps its measured value; only an invalid one (value 0)
+                // takes the previous value, and without a predecessor it plots at zero.
+                if (sample.Double == 0 && lastSample.IsNotNull() && sample.IsNotNull())
                 {
                     sample.Double = lastSample.Double;
                 }
