@@ -138,8 +138,8 @@ namespace Normevex.CoreDisplay.DataExporters
             versions.Add(new AuditVersionItem { Name = "Setpoint PI Adapter", Version = adapterVersion });
             versions.Add(new AuditVersionItem { Name = "Database", Version = dbVersion.ToString() });
 
-            var serverName = Provider.GetServerName();
-            var databaseName = Provider.GetDatabaseName();
+            var serverName = Provider.IsNotNull() ? Provider.GetServerName() : string.Empty;
+            var databaseName = Provider.IsNotNull() ? Provider.GetDatabaseName() : string.Empty;
             var summaryItem = new AuditDataSummaryItem
             {
                 Id = Guid.NewGuid(),
