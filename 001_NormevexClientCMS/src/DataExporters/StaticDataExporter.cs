@@ -59,10 +59,11 @@ namespace Normevex.Client.CMS.DataExporters
 
           success &= ExportSingleValues(idSingleList, postTimestamps, () => { progress(1, priorTimestamps.Count + iterationTimes.Count + postTimestamps.Count); }, cancellationToken, isSingleGrouping);
 
-          // A failed final flush is only logged; the returned result reflects the exports alone.
+          // A failed final flush is logged and marks the export as failed.
           if (!BufferService.Flush(DateTime.MaxValue, new List<IBufferedDataWriter> { Writer }, null))
           {
               Log.AtError("StaticDataExporter:: did not completely flush successfully.");
+              success = false;
           }
           return success;
       }

@@ -66,10 +66,11 @@ namespace Normevex.CoreDisplay.DataExporters
                 cancellationToken, isSingleGrouping);
 
             // Flushing up to DateTime.MaxValue pushes out whatever the earlier per-step flushes
-            // left buffered; a failure is only logged and does not change the result.
+            // left buffered; a failure is logged and marks the export as failed.
             if (!BufferService.Flush(DateTime.MaxValue, new List<IBufferedDataWriter> { Writer }))
             {
                 Log.AtError("StaticDataExporter:: did not completely flush successfully.");
+                success = false;
             }
 
             return success;
