@@ -175,15 +175,14 @@ namespace Normevex.CoreDisplay.DataSources
 				var tsd = tsdList.FirstOrDefault(id.IsSameId);
 				if (tsd == null) return;
 
-				var newValues = tsd.Points;
+				IList<NormevexValue> newValues = tsd.Points.Select(p => p == null ? null : new NormevexValue(p.TimeValue, p.DataValue, p.Status)).ToList();
 				// The reference, scaling and conversion steps below change the point objects in
-				// place, and they run once per entry in idList, so repeated ids that share a
-				// series are processed once for each repeat.
+				// place, so each entry in idList works on its own copy of the series points.
 				if (id.RelationshipOrder == 0)
 				{
 					// Only relationship order 0 gets null gap markers for periods outside the
 					// collecting ranges.
-					newValues = GetValidDataRanges(Guid<IAsset>.FromRaw(id.Id), tsd.Points, Range<DateTime>.Create(startRange, endRange));
+					newValues = GetValidDataRanges(Guid<IAsset>.FromRaw(id.Id), newValues, Range<DateTime>.Create(startRange, endRange));
 				}
 				// For relationship orders 2 and 4, values without applied reference data are
 				// marked invalid during unit conversion rather than converted.
