@@ -159,7 +159,7 @@ namespace Normevex.CoreDisplay.DataSources
             // after 51 more, 76 more, and every 101 after that.
             if (!subscriptionInfo.CancelToken.IsCancellationRequested && eventDataValues.Count > maxEventsProcessed)
             {
-              SendEvents(nodeIds, subscriptionInfo, times, eventDataValues, clearData);
+              SendEvents(nodeIds, subscriptionInfo, times, eventDataValues.ConvertTime(DateTimeKind.Local).ToList(), clearData);
 
               // Only the first batch of a refresh clears the display; later batches append to it.
               clearData = false;
