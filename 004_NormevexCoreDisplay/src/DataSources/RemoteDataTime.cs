@@ -39,9 +39,11 @@ namespace Normevex.CoreDisplay.DataSources
         /// <param name="timestamp"> The timestamp to compare to. </param>
         public void SetLatestTime(DateTime timestamp)
         {
-            // Local and unspecified kinds are converted so that every comparison below is made in
-            // UTC.
-            timestamp = timestamp.ToUniversalTime();
+            // Local kinds are converted and unspecified kinds are taken as UTC so that every
+            // comparison below is made in UTC.
+            timestamp = timestamp.Kind == DateTimeKind.Unspecified
+                ? DateTime.SpecifyKind(timestamp, DateTimeKind.Utc)
+                : timestamp.ToUniversalTime();
 
             // Only a strictly later time replaces the stored one, so the value never moves
             // backwards and repeating the same time changes nothing.
