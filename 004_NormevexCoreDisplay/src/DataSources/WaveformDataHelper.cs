@@ -408,13 +408,12 @@ namespace Normevex.CoreDisplay.DataSources
                 // Found a cycle start and end, now append the complete data as one cycle
                 if (startPhaseTrigger.IsNotNull() && endPhaseTrigger.IsNotNull())
                 {
-                    revSamples.Insert(0, startPhaseTrigger);
-                    cSamples.Append(revSamples);
-
                     // if the time interval is in tolerance, determine if it is a
                     // valid rev (revolution) - else, simply break and prepare the waveform from the samples collected so far...
                     if (isSyncContinuous && (revDiff == TimeSpan.MinValue || IsSyncContinuous(endPhaseTrigger.TimeValue - startPhaseTrigger.TimeValue, revDiff, ContinuousWaveformSampleDeltaPercentTolerance)))
                     {// continue
+                        revSamples.Insert(0, startPhaseTrigger);
+                        cSamples.Append(revSamples);
                         revDiff = endPhaseTrigger.TimeValue - startPhaseTrigger.TimeValue;
                         // The end trigger becomes the start of the next revolution, so each
                         // trigger is shared by two neighbouring revolutions and is added only
@@ -691,7 +690,7 @@ namespace Normevex.CoreDisplay.DataSources
                         // Moves forward by the samples actually consumed, minus those still
                         // sitting in the unfinished buffer, so the next search starts at the
                         // buffer's first sample.
-                        AllWaveformSampleIndex += processedSamples - continuousSampleBuffer.Count;
+                        AllWaveformSampleIndex += processedSamples - continuousSampleBuffer.Count(v => !v.IsWaveformStart);
                         if (AllWaveformSampleIndex < AllWaveformSamples.Count)
                         {
                             NextQueryTime = AllWaveformSamples[AllWaveformSampleIndex].TimeValue.ToUniversalTime();

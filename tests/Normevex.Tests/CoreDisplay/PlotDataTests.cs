@@ -15,6 +15,7 @@ using Normevex.Core.Model;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
 using Normevex.CoreDisplay.DataConverters;
+using Normevex.CoreDisplay.DataSources;
 using Normevex.CoreDisplay.Interfaces;
 using Setpoint.Core;
 using Setpoint.Core.Client.Helpers;
@@ -388,6 +389,26 @@ namespace Normevex.Tests.CoreDisplay
             Converter<AdiabaticCurveConverter>(DataConverterReference.RecipAdiabaticType).Convert(new List<TimeSeriesData>(), trace, new Container(), null);
 
             Assert.Same(measured, trace.NextSamples);
+        }
+
+        #endregion
+
+        #region Waveforms
+
+        [Fact]
+        public void ASynchronousWaveformRunEndsBeforeTheRevolutionThatBreaksIt()
+        {
+            // Two revolutions of 100 ms, then one of 200 ms that is not continuous with them.
+            var samples = new List<NormevexValue>();
+            foreach (var ms in new[] { 0, 25, 50, 75, 100, 125, 150, 175, 200, 250, 300, 350, 400 })
+            {
+                samples.Add(new NormevexValue(Start.AddMilliseconds(ms), ms, (uint)DataStatus.Valid, ms % 100 == 0 && ms != 300));
+            }
+            var helper = new WaveformDataHelper(CacheId.Empty, true, 40, new List<CacheId>(), new Dictionary<CacheId, object>(), 1) { ContinuousWaveformSampleDeltaPercentTolerance = 0.1f };
+
+            var run = helper.FindContiguousSampleForward(samples, Start);
+
+            Assert.Equal(new[] { 0.0, 25, 50, 75, 100, 125, 150, 175 }, run.Select(v => (v.TimeValue - Start).TotalMilliseconds));
         }
 
         #endregion

@@ -239,12 +239,9 @@ namespace Normevex.CoreDisplay.DataSources
 
                 if (firstPhaseTrigger.IsNotNull() && secondPhaseTrigger.IsNotNull())
                 {
-                    lastSampledWaveform.Insert(0, firstPhaseTrigger);
-                    contiguousSampleList.Append(lastSampledWaveform);
-
                     // The run stops at the first revolution that has a gap, or that is longer than
-                    // the previous revolution plus its tolerance. The revolution that fails is
-                    // still added before the run stops.
+                    // the previous revolution plus its tolerance. The revolution that fails is not
+                    // added.
                     if (!hasContiguousRev || (previousSpanOfRev != TimeSpan.MinValue && !IsSyncContinuous(secondPhaseTrigger.TimeValue - firstPhaseTrigger.TimeValue,
                         previousSpanOfRev, ContinuousWaveformSampleDeltaPercentTolerance)))
                     {
@@ -252,6 +249,8 @@ namespace Normevex.CoreDisplay.DataSources
                         break;
                     }
 
+                    lastSampledWaveform.Insert(0, firstPhaseTrigger);
+                    contiguousSampleList.Append(lastSampledWaveform);
                     previousSpanOfRev = secondPhaseTrigger.TimeValue - firstPhaseTrigger.TimeValue;
                     firstPhaseTrigger = secondPhaseTrigger;
                     secondPhaseTrigger = null;
