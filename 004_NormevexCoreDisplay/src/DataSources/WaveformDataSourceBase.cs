@@ -191,6 +191,7 @@ namespace Normevex.CoreDisplay.DataSources
 					// advanced once per absolute batch, so its data rides along with it.
 					while (finishedCount < absoluteEnumerators.Count)
 					{
+						finishedCount = 0;
 						List<TimeSeriesData> resultList = null;
 						foreach (IEnumerator<IList<TimeSeriesData>> absoluteEnumerator in absoluteEnumerators)
 						{
@@ -973,8 +974,8 @@ namespace Normevex.CoreDisplay.DataSources
 
 		private DateTime FindPhaseTriggerToStartWaveform(DateTime dataTimestamp, ref IList<NormevexValue> waveformSamplesAfterTimestamp, ref IList<NormevexValue> waveformSamplesBeforeTimestamp)
 		{
-			// The default start is the last forward sample, which is used when the first forward
-			// sample is already a trigger within 500 ms.
+			// The default start is the last forward sample. When the first forward sample is
+			// already a trigger within 500 ms, that trigger is the start.
 			DateTime startTimestamp = ((waveformSamplesAfterTimestamp.Count > 0) ? waveformSamplesAfterTimestamp[waveformSamplesAfterTimestamp.Count - 1].TimeValue : dataTimestamp);
 			DateTime triggerTime;
 			if (waveformSamplesAfterTimestamp.Count > 0 && waveformSamplesAfterTimestamp[0].IsPhaseTrigger)
@@ -982,7 +983,7 @@ namespace Normevex.CoreDisplay.DataSources
 				triggerTime = waveformSamplesAfterTimestamp[0].TimeValue;
 				if (IsInTolerance(triggerTime.ToUniversalTime(), dataTimestamp.ToUniversalTime()))
 				{
-					return startTimestamp;
+					return triggerTime.ToUniversalTime();
 				}
 			}
 			// Otherwise the code searches backwards for the nearest earlier phase trigger.
@@ -1188,7 +1189,7 @@ namespace Normevex.CoreDisplay.DataSources
 					int index = indexMap[entry.Key];
 					// Each per-element list must be ascending for this forward-only index walk to
 					// find matches.
-					while (index < entry.Value.Count && entry.Value[index].TimeValue < time)
+					while (index < entry.Value.Count && entry.Value[index].TimeValue < lowerBound)
 					{
 						index++;
 					}
