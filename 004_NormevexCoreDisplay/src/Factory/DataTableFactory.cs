@@ -85,7 +85,7 @@ namespace Normevex.CoreDisplay.Factory
             Plot plot = GetPlot(originalPlots, plotFlags, plotType, pointLocations, measLocations, context);
             // Compensation is only shown on the data table, never on the Bode input table, even
             // when the Compensated flag is set.
-            plot.IsCompensated = plotFlags.HasFlag(PlotTypes.Compensated) && plotFlags.HasFlag(PlotTypes.DataTable);
+            plot.IsCompensated = plotFlags.HasFlag(PlotTypes.Compensated) && plotType == PlotTypes.DataTable;
             res.Add(plot);
 
             return res;
