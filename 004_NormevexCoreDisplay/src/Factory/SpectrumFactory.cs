@@ -144,7 +144,8 @@ namespace Normevex.CoreDisplay.Factory
         {
             Guid wfParentId = AssetProvider.GetParent(location.AssetId);
             bool needFull =
-                spectrumLocations.Any(l => l.AssetId == wfParentId);
+                spectrumLocations.Any(l => l.AssetId == wfParentId) ||
+                fullSpectrumLocations.Any(l => l.AssetId == wfParentId);
             if (!needFull)
             {
                 Location elementFromWaveformLocationParent = AssetProvider.GetElement(wfParentId);
@@ -152,6 +153,7 @@ namespace Normevex.CoreDisplay.Factory
                 // skipped.
                 if (elementFromWaveformLocationParent.IsNotNull())
                 {
+                    spectrumLocations.Add(elementFromWaveformLocationParent);
                     foreach (Plot plot in BuildSpectrumPlots(types, elementFromWaveformLocationParent,
                         containerType, origPlots, containerType.Name()))
                     {
@@ -241,8 +243,9 @@ namespace Normevex.CoreDisplay.Factory
             {
                 return null;
             }
-            // IsIntegrated is read from the reused plot, so an integrated state left from an
-            // earlier build carries over here.
+            // IsIntegrated follows the Integrate flag and the scale, matching the trace's
+            // converters.
+            newPlot.IsIntegrated = types.HasFlag(PlotTypes.Integrate) && IsIntegrable(scaleType);
             if (newPlot.IsIntegrated)
             {
                 scaleType = ConvertToIntegratedUnit(scaleType);
@@ -434,7 +437,7 @@ namespace Normevex.CoreDisplay.Factory
             }
             // Order of running speed, then direct speed determines wantSync.
             var preference = All.AllStores[Stores.Preference].All(new SpectrumPreference()).FirstOrDefaultRecord<SpectrumPreference>();
-            return preference.OrderOfRunningSpeed;
+            return preference.IsNotNull() ? preference.OrderOfRunningSpeed : !types.HasFlag(PlotTypes.SpectralAsync);
         }
 
         /// <summary>
