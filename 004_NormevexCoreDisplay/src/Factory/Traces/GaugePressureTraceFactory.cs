@@ -71,7 +71,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
             {
                 // Only selected channels are traced; a GetTrace result of null means that channel
                 // is skipped or hidden.
-                if (channelWaveformOrderHead.Item1.IsSelected)
+                if (channelWaveformOrderHead.Item1 == null || channelWaveformOrderHead.Item1.IsSelected)
                     ts.Append(GetTrace(recipThrow, channelWaveformOrderHead, xScaleType));
             }
             return ts;
