@@ -303,7 +303,7 @@ namespace Normevex.Client.CMS.PlotFactory
             var nCoefficient = 0f;
             if (p.Traces.Any())
             {
-                nCoefficient = (float)AssetProvider.GetAttributeValue(Guid<IAsset>.FromRaw(p.Traces.First().Relationships.First().ChildId), "N", AssetProvider.GetServerTime());
+                nCoefficient = (float)(AssetProvider.GetAttributeValue(Guid<IAsset>.FromRaw(p.Traces.First().Relationships.First().ChildId), "N", AssetProvider.GetServerTime()) ?? 0f);
             }
             // The path is taken from the first point, so points must not be empty.
             p.AssetPath = points.First().NameAndPath;

@@ -293,7 +293,7 @@ namespace Normevex.CoreDisplay.Factory
             {
                 // The N shown in the title is read from the first relationship of the first trace;
                 // it stays 0 when the plot has no traces.
-                nCoeff = (float)AssetProvider.GetAttributeValue(plot.Traces.First().Relationships.First().ChildId, "N", AssetProvider.GetServerTime());
+                nCoeff = (float)(AssetProvider.GetAttributeValue(plot.Traces.First().Relationships.First().ChildId, "N", AssetProvider.GetServerTime()) ?? 0.0f);
             }
 
             // Requires at least one point; First throws on an empty list.
