@@ -40,9 +40,9 @@ namespace Normevex.CoreDisplay.Files
         {
             if (!string.IsNullOrEmpty(file_name))
             {
-                // OpenOrCreate does not truncate, so a shorter report leaves the tail of an
+                // Create truncates, so a shorter report replaces the whole of an
                 // earlier longer one in the file.
-                using (output = new StreamWriter(new FileStream(file_name + "_comparison.txt", System.IO.FileMode.OpenOrCreate)))
+                using (output = new StreamWriter(new FileStream(file_name + "_comparison.txt", System.IO.FileMode.Create)))
                 {
                     OpenFile(file_name);
 

@@ -129,6 +129,20 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void AComparisonReplacesTheWholeOfAnEarlierLongerReport()
+        {
+            var speed = Enumerable.Repeat(500.0, 20).ToArray();
+            Measurement("Speed", speed, speed);
+            var values = Enumerable.Range(1, 20).Select(v => (double)v).ToArray();
+            Measurement("Brg 1 X", values, values);
+            File.WriteAllLines(Path.Combine(folder, "export.cms_comparison.txt"), Enumerable.Repeat("an earlier report", 1000));
+
+            var report = Compare();
+
+            Assert.DoesNotContain(report, l => l.Contains("an earlier report"));
+        }
+
+        [Fact]
         public void AMeasurementMissingFromTheDatabaseDoesNotEndTheComparison()
         {
             var speed = Enumerable.Repeat(500.0, 20).ToArray();
