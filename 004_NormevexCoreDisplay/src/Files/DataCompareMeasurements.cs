@@ -191,7 +191,7 @@ namespace Normevex.CoreDisplay.Files
             var lastDateValue = DateTime.MinValue;
             foreach (var value in values)
             {
-                if ((lastDateValue - value.TimeValue).TotalMinutes > 1)
+                if (index > 0 && (value.TimeValue - lastDateValue).TotalMinutes > 1)
                 {
                     has_time_gap = true;
                     Write("   FAIL: (" + source + ") Time Gap [" + index + "] " + lastDateValue + " >> " + value);
