@@ -188,11 +188,11 @@ namespace Normevex.CoreDisplay.Plots
 							deletedPlots.Enqueue(delete);
 						}
 					}
-					else
+					else if (factoryPlots != null)
 					{
 						// A factory that returns null or nothing deactivates all of its unflagged
-						// stored plots. ProcessPlot also returns null when the factory throws, so
-						// a failing factory has the same effect.
+						// stored plots. ProcessPlot returns null only when the factory throws, and
+						// then the factory's stored plots are left as they are.
 						var plotsToDelete = storedPlots.Where(
 							r =>
 								!r.IsFlagged && IsRelevantToFactory(f, r)).ToList();
@@ -357,7 +357,7 @@ namespace Normevex.CoreDisplay.Plots
 			try
 			{
 				// The int is cast to uint, so a negative value wraps to a large flag set.
-				plots = factory.CreatePlots((uint)types, rootLocation, currentContext, selectedLocations, storedPlots);
+				plots = factory.CreatePlots((uint)types, rootLocation, currentContext, selectedLocations, storedPlots) ?? new List<Plot>();
 			}
 			catch (Exception ex)
 			{
@@ -388,7 +388,6 @@ namespace Normevex.CoreDisplay.Plots
 		private bool MatchesNaturalKey(Plot one, Plot other)
 		{
 			return one.IsNotNull() && other.IsNotNull() && (
-				one.Id == other.Id &&
 				one.Types == other.Types &&
 				one.AssetId == other.AssetId &&
 				one.Title == other.Title &&

@@ -98,5 +98,41 @@ namespace Normevex.Tests.CoreDisplay
                 RepositoryService.CommonApplicationDataPath = common;
             }
         }
+
+        [Fact]
+        public void AStoredPlotStaysWhenItsFactoryFailsOnARebuild()
+        {
+            var events = new RepositoryServiceEvents();
+            var repository = new MemoryRepositoryService(() => events);
+            var edit = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, Stores.Location, string.Empty,
+                new List<Record> { new Location(), new Plot(), new Container(), new Trace(), new Relationship(), Scale.CreateFromScaleType(ScaleType.Empty) });
+            var locations = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, Stores.Intermediate, string.Empty, new List<Record> { new Location() });
+            edit.Start();
+            locations.Start();
+
+            // A trend with one container and one trace, proposed again with the same ids on a
+            // rebuild; on the third build the factory throws.
+            var trend = new Plot(PlotTypes.Trend) { Id = Guid.NewGuid(), Title = "Trend" };
+            var container = new Container { Id = Guid.NewGuid(), PlotId = trend.Id, Traces = new System.Collections.ObjectModel.ObservableCollection<Trace>() };
+            var trace = new Trace { Id = Guid.NewGuid(), ContainerId = container.Id };
+            container.Traces.Add(trace);
+            trend.Containers.Add(container);
+            trend.PlotComponents.Add(container);
+            trend.PlotComponents.Add(trace);
+            var builds = 0;
+            var factory = new Mock<IPlotFactory>();
+            factory.Setup(f => f.GetRelevantPlotTypes()).Returns(PlotTypes.Trend);
+            factory.Setup(f => f.CreatePlots(It.IsAny<uint>(), It.IsAny<Location>(), It.IsAny<Location>(), It.IsAny<FactoryLocations>(), It.IsAny<IList<Plot>>()))
+                .Returns(() => ++builds < 3 ? new List<Plot> { trend } : throw new InvalidOperationException("the historian did not answer"));
+            var plots = new AggregateFactory(edit, locations, new Mock<IProvider>().Object, new List<IPlotFactory> { factory.Object });
+            Func<bool> stored = () => edit.All(new Plot()).Any(p => p.Id == trend.Id && p.Active)
+                && edit.All(new Container()).Any(c => c.Id == container.Id) && edit.All(new Trace()).Any(t => t.Id == trace.Id);
+
+            for (var build = 1; build <= 3; build++)
+            {
+                plots.CreatePlots(new Location { Id = Guid.NewGuid() }, (int)PlotTypes.Trend);
+                Assert.True(stored(), "after build " + build);
+            }
+        }
     }
 }
