@@ -831,7 +831,10 @@ namespace Normevex.CoreDisplay.Services
                             return;
                         }
 
-                        staticIds.Add(wfId);
+                        if (!cancelToken.IsCancellationRequested && !isInError)
+                        {
+                            staticIds.Add(wfId);
+                        }
 
                         //Wait for flatline to update
                         if (null != lastBfData)
@@ -1148,7 +1151,6 @@ namespace Normevex.CoreDisplay.Services
                                 }
                             }
                         }
-                        backfillProgressMap[CrashFileTypes.Config] = new List<Guid> { Guid.Empty };
                     }
                 }
                 catch (Exception ex)
@@ -1165,6 +1167,10 @@ namespace Normevex.CoreDisplay.Services
                     Log.AtInfo("Backfill static data queued for range: " + curRange.Start + " to " + curRange.End + " Data count: " + count);
                     WriteBackfillData(sourceWaveformData);
                     Log.AtInfo("Backfill static data written for range: " + curRange.Start + " to " + curRange.End + " Data count: " + count);
+                    if (!isInError)
+                    {
+                        backfillProgressMap[CrashFileTypes.Config] = new List<Guid> { Guid.Empty };
+                    }
                 }
             }
         }
@@ -1245,9 +1251,12 @@ namespace Normevex.CoreDisplay.Services
                         Log.AtInfo("Backfill event data written for range: " + curRange.Start + " to " + curRange.End + " Data count: " + count);
                     }
 
-                    // Marked done even when cancelled, so a later attempt at this same range skips
-                    // events.
-                    allIds.Add(Guid.Empty);
+                    // Marked done only when the write went through, so a later attempt at this
+                    // same range fetches events again otherwise.
+                    if (!cancelToken.IsCancellationRequested && !isInError && GetStatus().State != RackConfigurationState.ERROR)
+                    {
+                        allIds.Add(Guid.Empty);
+                    }
                 }
             }
         }

@@ -843,9 +843,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
                             throw;
                         }
 
-                        // Recorded only after every file has been handled. A throw leaves the id
-                        // to be retried.
-                        backFilledWaveformIds.Add(id);
+                        // Recorded only after every file has been written. A throw, a cancel or a
+                        // failed write leaves the id to be retried.
+                        if (!CancellationToken.IsCancellationRequested && !IsInError)
+                        {
+                            backFilledWaveformIds.Add(id);
+                        }
                     }
                 }
             }
@@ -1057,12 +1060,6 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         }
 
 
-                        // Marked done before the write below. If the write fails, IsInError keeps
-                        // the range in the queue, and the progress map is only cleared after a
-                        // successful range.
-                        BackFillProgressMap[CrashFileTypes.Static] = new List<Guid>() { Guid.Empty };
-
-
                     }
                 }
                 catch (Exception ex)
@@ -1076,6 +1073,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     // Forced: static data is written with no check of the historian first.
                     WriteBackFillData(curRange, backFillData, "static data", true);
                     updateProgress(configuredIds.Count);
+                    // Marked done only after the write went through, so a retry of this range
+                    // reads the static data again otherwise.
+                    if (!IsInError)
+                    {
+                        BackFillProgressMap[CrashFileTypes.Static] = new List<Guid>() { Guid.Empty };
+                    }
                 }
 
                 
@@ -1141,9 +1144,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         updateProgress(1);
                     }
 
-                    // Also marked done when cancelled, but the map is cleared when the range is
-                    // retried or completed.
-                    backFilledEventIds.Add(Guid.Empty);
+                    // Marked done only when the write went through, so a retry of this range
+                    // reads the events again otherwise.
+                    if (!CancellationToken.IsCancellationRequested && !IsInError)
+                    {
+                        backFilledEventIds.Add(Guid.Empty);
+                    }
                 }
             }
         }
