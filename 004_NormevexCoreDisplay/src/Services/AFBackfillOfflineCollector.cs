@@ -137,7 +137,7 @@ namespace Normevex.CoreDisplay.Services
                 string symbolicPath = "Import";
 
                 // "Import" is the symbolic path used when configuring the writer. A stored rack
-                // version, if one is found, overwrites the local variable later, after this call.
+                // version, if one is found and differs, reconfigures the writer later with that path.
                 piWriter = afManager.Configure(configRecords, this.RackConfiguration.PIServerName, this.RackConfiguration.RackRootName, this.InstrumentRootPath, symbolicPath, this.RackConfiguration.AFRackAlias);
                 // Backfill replaces stored values, so a destination that cannot replace them
                 // faults the collector through the catch block below.
@@ -193,9 +193,10 @@ namespace Normevex.CoreDisplay.Services
                     // destination has no rack with that name.
                     rack = locations.First(loc => 0 == string.Compare(loc.Name, sysRec.RackName, true));
                     var version = Provider.GetAttributeValue(rack.AssetId, "Rack Version", Provider.GetServerTime());
-                    if (version != null)
+                    if (version != null && version.ToString() != symbolicPath)
                     {
                         symbolicPath = version.ToString();
+                        piWriter = afManager.Configure(configRecords, this.RackConfiguration.PIServerName, this.RackConfiguration.RackRootName, this.InstrumentRootPath, symbolicPath, this.RackConfiguration.AFRackAlias);
                     }
 
                     //Now that we are configured, we need to set our state up for running so that DataReceived will know how to handle the data that it receives
