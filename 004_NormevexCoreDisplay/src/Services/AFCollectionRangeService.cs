@@ -218,8 +218,8 @@ namespace Normevex.CoreDisplay.Services
                 {
                     if (ValidRackDataRanges.TryGetValue(rackElement, out var ranges))
                     {
-                        // A rack with an empty list keeps requiresUpdate false, so it is never
-                        // re-queried until Reset removes it.
+                        // A rack with an empty list is always re-queried.
+                        requiresUpdate = ranges.Count == 0;
                         if (ranges.Count > 0)
                         {
                             var startTime = ranges[0].Start;
@@ -339,9 +339,9 @@ namespace Normevex.CoreDisplay.Services
                         }
                         else
                         {
-                            // When fresh, the start of the open period, or DateTime.MaxValue if no
-                            // period opened, becomes the startup time for the next poll.
-                            rackCurrentStartupTimeUtc = endTimeUtc;
+                            // When fresh, the start of the open period, or the last value's time if
+                            // no period opened, becomes the startup time for the next poll.
+                            rackCurrentStartupTimeUtc = endTimeUtc != DateTime.MaxValue ? endTimeUtc : lastValue.Timestamp.UtcTime;
                         }
 
                         if (isFirstQueryTime && newRanges.Count > 0)
@@ -452,16 +452,16 @@ namespace Normevex.CoreDisplay.Services
                                     new Range<DateTime>(curCollRangeStartUtc, curCollRangeEndUtc));
                                 Log.AtInfo("Update AF Collection range (insert) Position: " + pos + " of: " + validRackCollectionRangeList.Count + " Inserted range: " + curCollRangeStartUtc +  "-" + curCollRangeEndUtc + " Before range: " + validRange.Start + "-" + validRange.End);
                             }
-                            else if (curCollRangeStartUtc < validRange.Start && curCollRangeEndUtc > validRange.End)
+                            else if (curCollRangeStartUtc <= validRange.Start && curCollRangeEndUtc > validRange.End)
                             {
                                 //replace range because it subsumes the entire range
                                 validRackCollectionRangeList.RemoveAt(pos);
 
                                 var endingRange = curCollRangeEndUtc;
 
-                                // Never runs, because every range from pos onward starts at or
-                                // after curCollRangeStartUtc.
-                                while (pos < validRackCollectionRangeList.Count && validRackCollectionRangeList[pos].Start < curCollRangeStartUtc)
+                                // Removes the later stored ranges that start before the new end,
+                                // merging the last one that reaches past it.
+                                while (pos < validRackCollectionRangeList.Count && validRackCollectionRangeList[pos].Start < curCollRangeEndUtc)
                                 {
                                     if (validRackCollectionRangeList[pos].End < curCollRangeEndUtc)
                                     {
@@ -470,6 +470,7 @@ namespace Normevex.CoreDisplay.Services
                                     else
                                     {
                                         endingRange = validRackCollectionRangeList[pos].End;
+                                        validRackCollectionRangeList.RemoveAt(pos);
                                         break;
                                     }
                                 }
@@ -590,7 +591,7 @@ namespace Normevex.CoreDisplay.Services
                         // not collecting, GetStartupTime returns MaxValue, so the startup < end
                         // check fails.
                         if (rackLastKnownValue.TryGetValue(rackId, out var lastValue) &&
-                            lastValue != null && lastValue.IsGood && (int)lastValue.Value > 0)
+                            lastValue != null && lastValue.IsGood && lastValue.ToInt() > 0)
                         {
                             //If previously collecting, but the value is 1 then the record is stale.
                             var startupTimeUtc = GetStartupTime(rackId).ToUniversalTime();
