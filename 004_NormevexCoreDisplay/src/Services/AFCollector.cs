@@ -514,7 +514,13 @@ namespace Normevex.CoreDisplay.Services
             }
             if (values.Count > 0)
             {
-                this.WriteData(values, true);
+                try
+                {
+                    this.WriteData(values, true);
+                }
+                catch (SetpointPiConnectionException)
+                {
+                }
             }
         }
 
@@ -528,6 +534,10 @@ namespace Normevex.CoreDisplay.Services
             {
                 ex.Log(string.Format("Failed to write data to PI.  IsCompressed: {0} ReplaceValues: {1}", isCompressed, toBeReplaced));
                 this.SetErrorState(ex);
+                if (ex is SetpointPiConnectionException)
+                {
+                    throw;
+                }
             }
         }
 
@@ -730,9 +740,8 @@ namespace Normevex.CoreDisplay.Services
         private void DoSnapshotProcessing(IEnumerable<Record> snapshot, IList<TimeSeriesData> compressedValues, IList<TimeSeriesData> uncompressedValues, ref DateTime minTimestamp, ref DateTime maxTimestamp)
         {
             // Adaptive filtering runs first, and the fixed PI exception/deviation filter runs on
-            // its output. Both services must already be created by ConfigureInner, or this call
-            // fails.
-            var adFiltered = this.adaptiveExceptionDeviationService.ProcessAllData(snapshot.ToList());
+            // its output. Adaptive filtering is skipped when no adaptive service was created.
+            var adFiltered = this.adaptiveExceptionDeviationService.IsNull() ? snapshot.ToList() : this.adaptiveExceptionDeviationService.ProcessAllData(snapshot.ToList());
             IList<Normevex.Core.Model.Record> dataToProcess = this.piExceptionDeviationService.ProcessAllData(adFiltered);
 
             var minTime = minTimestamp;

@@ -559,7 +559,13 @@ namespace Normevex.CoreDisplay.Adapter.AF
             }
             if (adjustedSamples.Count > 0)
             {
-                WriteData(adjustedSamples, true);
+                try
+                {
+                    WriteData(adjustedSamples, true);
+                }
+                catch (SetpointPiConnectionException)
+                {
+                }
             }
         }
 
@@ -588,6 +594,10 @@ namespace Normevex.CoreDisplay.Adapter.AF
             {
                 ex.Log("Failed to write data to PI.  IsCompressed: " + isCompressed + " ReplaceValues: " + toBeReplaced);
                 SetErrorState(ex);
+                if (ex is SetpointPiConnectionException)
+                {
+                    throw;
+                }
             }
             return writeDuration;
         }
