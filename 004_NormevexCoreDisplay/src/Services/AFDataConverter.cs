@@ -141,11 +141,16 @@ namespace Normevex.CoreDisplay.Services
                             //need to interpolate
                             // skip back to the last valid waveform sample
                             int posWaveIteratorIndex = sampleIterator - 1;
-                            // The loop stops at index 0 without checking it, so index 0 is used
-                            // even if it is a marker or bad value.
-                            while (posWaveIteratorIndex > 0 && !IsGoodWaveformSample(waveformSamples[posWaveIteratorIndex], storedUom))
+                            // The loop checks index 0 as well. If no good sample lies before,
+                            // there is no anchor and this grid point is skipped.
+                            while (posWaveIteratorIndex >= 0 && !IsGoodWaveformSample(waveformSamples[posWaveIteratorIndex], storedUom))
                             {
                                 posWaveIteratorIndex--;
+                            }
+
+                            if (posWaveIteratorIndex < 0)
+                            {
+                                continue;
                             }
 
                             AFValue waveBeforeStart = waveformSamples[posWaveIteratorIndex];
