@@ -290,7 +290,7 @@ int cacheCapacity)
                                 var matchingColorValue = machineStateColorNames.FirstOrDefault(x => x.Timestamp == timeStamp);
 
                                 // convert machine running state to setpoint event view
-                                var csmEvent = this.autoStateGenerator.NewState(assetId, afElement.Name, (DateTime)timeStamp, machineState.ValueAsInt32(), matchingNameValue.ToString(), matchingColorValue.ToString());
+                                var csmEvent = this.autoStateGenerator.NewState(assetId, afElement.Name, (DateTime)timeStamp, machineState.ValueAsInt32(), matchingNameValue?.ToString() ?? string.Empty, matchingColorValue?.ToString() ?? string.Empty);
                                 csmEvents.Add(csmEvent);
                             } //next machineState 
                         }
@@ -838,6 +838,7 @@ int cacheCapacity)
                     });
 
                     AFHelper.CheckInChanges(afDb, eventFramesToDelete);
+                    this.lruCache.Clear();
                 }
             }
         }
@@ -871,6 +872,7 @@ int cacheCapacity)
                         });
 
                         AFHelper.CheckInChanges(afDb, eventFramesToDelete);
+                        this.lruCache.Clear();
                     }
                 }
             }
