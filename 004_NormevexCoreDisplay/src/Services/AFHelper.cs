@@ -69,9 +69,9 @@ namespace Normevex.CoreDisplay.Services
 
                 if (missingValues.Any())
                 {
-                    // AFUpdateOption.Remove is passed straight through, so the missing values go
+                    // AFUpdateOption.Insert is passed straight through, so the missing values go
                     // through the same batched, timeout-guarded path as WritePiValues.
-                    piAfErrors = WritePiValues(missingValues, piPoint.Server, AFUpdateOption.Remove, maxPiValues);
+                    piAfErrors = WritePiValues(missingValues, piPoint.Server, AFUpdateOption.Insert, maxPiValues);
                 }
             }
 
@@ -243,7 +243,7 @@ namespace Normevex.CoreDisplay.Services
 
             // On timeout the message tells the caller the service is expected to restart. A
             // captured exception takes priority over the generic timeout message.
-            if (!wasWriteSuccessful)
+            if (!wasWriteSuccessful || piWriteException != null)
             {
                 if (piWriteException != null)
                 {
@@ -289,7 +289,7 @@ namespace Normevex.CoreDisplay.Services
                     .StartNew(piGetTask)
                     .Wait(MaxPiReadTimeoutInMilliseconds);
 
-                if (!wasGetSuccessful)
+                if (!wasGetSuccessful || piGetException != null)
                 {
                     if (piGetException != null)
                     {
