@@ -435,6 +435,7 @@ namespace Normevex.CoreDisplay.Services
 
         private void ProcessUpdates(IList<AFDataPipeEvent> orderedResults, IDictionary<Action<IList<AFDataPipeEvent>, AFTime>, IList<Tuple<PIPoint, int>>> subscriberList, bool processIfNoEvents)
         {
+            lock (_lock)
             foreach (var subscriber in subscriberList)
             {
                 var callback = subscriber.Key;
@@ -591,9 +592,9 @@ namespace Normevex.CoreDisplay.Services
                 var subscriber = this.waveformSubscribers.FirstOrDefault(s => s.Key == piEventSubscriber);
                 if (subscriber.Key != null)
                 {
-                    // The subscriber is dropped only when none of the removed points is still
-                    // referenced.
-                    if (!RemoveFromPiDataPipe(piPoints, subscriber.Value, this.piWaveformDataPipe))
+                    // The subscriber is dropped only when it has no points left.
+                    RemoveFromPiDataPipe(piPoints, subscriber.Value, this.piWaveformDataPipe);
+                    if (subscriber.Value.Count == 0)
                     {
                         this.waveformSubscribers.Remove(subscriber);
                     }
@@ -626,13 +627,13 @@ namespace Normevex.CoreDisplay.Services
                     {
                         // decrement ref count
                         this.piPointSubscriptionCount[piPoint]--;
+                        subscriberPoints.Remove(subscriberPoints.FirstOrDefault(v => v.Item1 == piPoint));
                         remainingPointsSubscribedTo = true;
                     }
                 }
             }
 
-            // Returns true when any of the given points is still referenced elsewhere. In that
-            // case the caller keeps the subscriber's entry.
+            // Returns true when any of the given points is still referenced elsewhere.
             return remainingPointsSubscribedTo;
         } 
 
