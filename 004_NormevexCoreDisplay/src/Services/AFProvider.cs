@@ -875,7 +875,7 @@ namespace Normevex.CoreDisplay.Services
                 var matchingElements = new List<AFElement>();
 
                 //Dont have any matching elements the datas simply returned if there are any matching                
-                if (null!= parentElement.Elements) //check parent has valid members we should avoid null reference exception
+                if (null!= parentElement?.Elements) //check parent has valid members we should avoid null reference exception
                 {
                     foreach (var member in parentElement.Elements)//single element doesn't have elements 
                     {
@@ -887,7 +887,7 @@ namespace Normevex.CoreDisplay.Services
                 }
 
                 //there might be cases when we are in single element and  need to treat self as greater
-                if (ContainsCategory(attributeCategories, parentElement.CategoriesString.Split(';')))
+                if (parentElement != null && ContainsCategory(attributeCategories, parentElement.CategoriesString.Split(';')))
                 {
                     matchingElements.Add(parentElement);//found elements and added into list
                 }
