@@ -117,13 +117,23 @@ namespace Normevex.CoreDisplay.Services
 
             try
             {
-                // Returns an empty list when the provider is missing or inactive, or when
-                // converting a frame throws.
+                // Returns an empty list when the provider is missing or inactive. A frame that
+                // fails to convert is skipped.
                 if (this.afProvider != null && this.afProvider.IsActive())
                 {
                     lock (this.eventFrameCacheLock)
                     {
-                        this.eventFrameCache.Each(ef => result.Add(ProcessEventFrame(ef)));
+                        this.eventFrameCache.Each(ef =>
+                        {
+                            try
+                            {
+                                result.Add(ProcessEventFrame(ef));
+                            }
+                            catch (Exception ex)
+                            {
+                                ex.Log("AFReferenceDataProvider::Failed to process event frame: " + ef.Name);
+                            }
+                        });
                     }
                 }
             }
@@ -222,7 +232,14 @@ namespace Normevex.CoreDisplay.Services
 
                     // Regrouping works on a snapshot copy of the cache, because it adds new frames
                     // to the cache while it iterates.
-                    AssignReferenceDataToNearestAsset(this.eventFrameCache.ToList());
+                    try
+                    {
+                        AssignReferenceDataToNearestAsset(this.eventFrameCache.ToList());
+                    }
+                    catch (Exception ex)
+                    {
+                        ex.Log("Failed to regroup reference data.");
+                    }
 
                     // The loaded event is raised only after regrouping, so listeners receive the
                     // markers with their final parents.
@@ -687,6 +704,10 @@ namespace Normevex.CoreDisplay.Services
                             var childRd = ProcessEventFrame(ef);
 
                             var newRdEf = AFHelper.CreateReferenceDataEventFrame(afProvider, ef.Database, rdAsset.AssetId, childRd.Name, Tuple.Create(childRd.DynamicTimestamp, new Range<DateTime>(childRd.TimeRangeStart, childRd.TimeRangeEnd)), childRd.Annotation, (int)childRd.Flags);
+                            if (newRdEf == null)
+                            {
+                                continue;
+                            }
 
                             // Changing the template marks the moved frame as manual, so the next
                             // load sanitizes it as a child and does not regroup it again.
