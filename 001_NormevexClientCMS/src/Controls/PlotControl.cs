@@ -371,6 +371,7 @@ namespace Normevex.Client.CMS.Controls
                     if (oldContainer.Traces != null)
                     {
                         oldContainer.Traces.CollectionChanged -= OnChartTracesCollectionChanged;
+                        oldContainer.Traces.Each(t => t.PropertyChanged -= OnTracePropertyChanged);
                     }
                 }
 
@@ -482,6 +483,7 @@ namespace Normevex.Client.CMS.Controls
                         foreach (var trace in Series.Select(s => s.DataContext).OfType<Trace>().Distinct().ToList())
                         {
                             DeleteMindscapeSeries(trace);
+                            trace.PropertyChanged -= OnTracePropertyChanged;
                         }
                     }
 
@@ -493,6 +495,7 @@ namespace Normevex.Client.CMS.Controls
                         foreach (var item in e.OldItems)
                         {
                             DeleteMindscapeSeries(item as Trace);
+                            if (item is Trace oldTrace) oldTrace.PropertyChanged -= OnTracePropertyChanged;
                         }
                     }
 
@@ -501,6 +504,7 @@ namespace Normevex.Client.CMS.Controls
                         foreach (var item in e.NewItems)
                         {
                             CreateMindscapeSeries(item as Trace);
+                            if (item is Trace newTrace) newTrace.PropertyChanged += OnTracePropertyChanged;
                         }
                     }
                 }, 0);

@@ -414,6 +414,7 @@ namespace Normevex.CoreDisplay.Controls
                     this.Cleanup(container);
                     container.PropertyChanged -= this.OnChartDataPropertyChanged;
                     if (container.Traces != null) container.Traces.CollectionChanged -= this.OnChartTracesCollectionChanged;
+                    if (container.Traces != null) container.Traces.Each(t => t.PropertyChanged -= this.OnTracePropertyChanged);
                 }
 
                 if (e.Property.Name == "DataContext" && this.DataContext is Container dataContext)
@@ -431,8 +432,8 @@ namespace Normevex.CoreDisplay.Controls
                         foreach (var trace in dataContext.Traces.OrderBy(t => t.SortKey))
                         {
                             this.CreateMindscapeSeries(trace);
-                            // The trace PropertyChanged handler is attached here but is not
-                            // removed in Cleanup.
+                            // The trace PropertyChanged handler is attached here and is
+                            // removed when the data context changes or the trace is removed.
                             trace.PropertyChanged += this.OnTracePropertyChanged;
                         }
                     }
@@ -506,13 +507,25 @@ namespace Normevex.CoreDisplay.Controls
                         {
                             // update the series
                             if (e.Action == NotifyCollectionChangedAction.Reset)
-                            foreach (var trace in this.Series.Select(s => s.DataContext).OfType<Trace>().Distinct().ToList()) this.DeleteMindscapeSeries(trace);
+                            foreach (var trace in this.Series.Select(s => s.DataContext).OfType<Trace>().Distinct().ToList())
+                            {
+                                this.DeleteMindscapeSeries(trace);
+                                trace.PropertyChanged -= this.OnTracePropertyChanged;
+                            }
 
                             if (e.OldItems != null)
-                            foreach (var trace in e.OldItems) this.DeleteMindscapeSeries(trace as Trace);
+                            foreach (var trace in e.OldItems)
+                            {
+                                this.DeleteMindscapeSeries(trace as Trace);
+                                if (trace is Trace oldTrace) oldTrace.PropertyChanged -= this.OnTracePropertyChanged;
+                            }
 
                             if (e.NewItems != null)
-                            foreach (var trace in e.NewItems) this.CreateMindscapeSeries(trace as Trace);
+                            foreach (var trace in e.NewItems)
+                            {
+                                this.CreateMindscapeSeries(trace as Trace);
+                                if (trace is Trace newTrace) newTrace.PropertyChanged += this.OnTracePropertyChanged;
+                            }
                         });
             }
             catch (Exception ex)
