@@ -520,6 +520,8 @@ namespace Normevex.CoreDisplay.Services
                 }
                 catch (SetpointPiConnectionException)
                 {
+                    // WriteData has logged it and set the error state; this runs while
+                    // disposing or faulting, so the connection error goes no further.
                 }
             }
         }

@@ -565,6 +565,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 }
                 catch (SetpointPiConnectionException)
                 {
+                    // WriteData has logged it and set the error state; this runs while
+                    // disposing or faulting, so the connection error goes no further.
                 }
             }
         }
