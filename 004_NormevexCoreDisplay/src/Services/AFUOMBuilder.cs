@@ -224,6 +224,9 @@ namespace Normevex.CoreDisplay.Services
                     }
                 }
             }
+
+            afUOMDatabase.ApplyChanges();
+            afUOMDatabase.Refresh();
         }
 
         private static UOMClass AddUnitGroupToUomDatabase(UOMDatabase afUOMDatabase, string unitGroupName, Unit baseUnit, CultureInfo afCulture)
