@@ -124,7 +124,7 @@ namespace Normevex.CoreDisplay.Services
                         var slash = path.IndexOf('\\', 2);
                         if (slash >= 0)
                         {
-                            slash = path.IndexOf('\\', slash);
+                            slash = path.IndexOf('\\', slash + 1);
 
                             if (slash >= 0)
                             {

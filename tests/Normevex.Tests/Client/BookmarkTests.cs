@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Autofac;
+using Moq;
 using Normevex.Client.CMS.Services;
 using Normevex.Client.CMS.ViewModels;
 using Normevex.Core.Client.Helpers;
@@ -111,6 +112,31 @@ namespace Normevex.Tests.Client
             Assert.True(SpinWait.SpinUntil(() => bookmarks.SortedBookmarkList.Count() == 2, TimeSpan.FromSeconds(10)));
             Assert.Equal(new[] { "Before overhaul", "Pump 2" }, bookmarks.SortedBookmarkList.Select(b => b.UserName));
             Assert.Equal("Motor DE", records.OfType<Location>().Single(l => !l.IsBookmarkLocation).Name);
+        }
+
+        /// <summary>
+        /// A link in a new bookmark to a selected location takes the provider's full path less its
+        /// server and database alias.
+        /// </summary>
+        [Fact]
+        public void BookmarkLinksSkipServerAndDatabaseAlias()
+        {
+            var provider = new Mock<IAttributeProvider>();
+            provider.Setup(p => p.GetPath(It.Ref<Guid<IAsset>>.IsAny, It.Ref<Guid<IAsset>>.IsAny)).Returns(@"\\PISRV\Plant\Area\Pump");
+            Normevex.Core.Domain.CMS.Container.Provider = provider.Object;
+            All.AllStores = container.Resolve<IEnumerable<IStore>>().ToDictionary(s => s.StoreType);
+            container.ResolveKeyed<IStore>(Stores.AssetClassificationAttribute).Add(new Location { Id = Guid.NewGuid(), Name = "Pump", IsSelected = true });
+            var edit = container.ResolveKeyed<IStore>(Stores.Application);
+            edit.Add(new Location { Id = Guid.NewGuid(), AssetId = new Guid<IAsset>(Guid.NewGuid()), Name = "Area" });
+            try
+            {
+                var records = new Bookmark(edit.All(new Location()).Single(l => l.Name == "Area")).Create("Pump", string.Empty);
+                Assert.Equal(@"cms:\Area\Pump", records.OfType<Normevex.Core.Domain.Relationship>().Single().ChildSource);
+            }
+            finally
+            {
+                Normevex.Core.Domain.CMS.Container.Provider = null;
+            }
         }
 
         /// <summary>

@@ -128,13 +128,13 @@ namespace Setpoint.Core.Domain.CMS
                 {
                     string uri = Container.Provider.GetPath(root, id);
                     // For a UNC-style path the code searches for a later backslash to drop the
-                    // leading server part before the first-backslash trim below.
+                    // leading server and alias parts before the first-backslash trim below.
                     if (uri.StartsWith(@"\\"))
                     {
                         var sec = uri.IndexOf('\\', 2);
                         if (sec >= 0)
                         {
-                            var ter = uri.IndexOf('\\', sec);
+                            var ter = uri.IndexOf('\\', sec + 1);
                             if (ter >= 0)
                             {
                                 uri = uri.Substring(ter);
