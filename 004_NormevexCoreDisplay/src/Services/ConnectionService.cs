@@ -482,8 +482,7 @@ namespace Normevex.CoreDisplay.Services
     public IList<AssetAttribute> GetAttributes(in Guid<IAsset> assetId, bool returnAll = false, string subAttributeTree = "")
     {
       var localAssetId = assetId;
-      // subAttributeTree is not forwarded; providers always receive an empty subtree.
-      return Providers.Aggregate(new List<AssetAttribute>(), (l, p) => l.Append(p.GetAttributes(in localAssetId, returnAll, "")));
+      return Providers.Aggregate(new List<AssetAttribute>(), (l, p) => l.Append(p.GetAttributes(in localAssetId, returnAll, subAttributeTree)));
     }
 
     public void SetAttribute(AssetAttribute attribute)
