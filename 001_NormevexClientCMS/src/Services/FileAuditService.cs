@@ -103,7 +103,7 @@ namespace Normevex.Client.CMS.Services
 
             foreach (string minMaxCounter in minMaxCounters)
             {
-                Tuple<double, double, double> minMaxAverage = Core.Client.Diagnostics.GetMinMaxAverage(minMaxCounter);
+                Tuple<double, double, double, double> minMaxAverage = Core.Client.Diagnostics.GetMinMaxAverage(minMaxCounter);
 
                 AuditDataPerformanceItem item = new()
                 {
@@ -135,13 +135,12 @@ namespace Normevex.Client.CMS.Services
 
                 performanceList.Add(item);
 
-                // The "Count" row holds Item1, the same value as the "Minimum" row.
                 item = new AuditDataPerformanceItem()
                 {
                     Id = Guid.NewGuid(),
                     PerformanceIndicator = minMaxCounter,
                     PerformanceDescription = "Count",
-                    PerformanceValueWhenAudited = new Data() { Id = Guid.NewGuid(), TimeStamp = DateTime.Now, Value = (float)minMaxAverage.Item1, Status = 2 },
+                    PerformanceValueWhenAudited = new Data() { Id = Guid.NewGuid(), TimeStamp = DateTime.Now, Value = (float)minMaxAverage.Item4, Status = 2 },
                 };
 
                 performanceList.Add(item);
@@ -241,15 +240,15 @@ namespace Normevex.Client.CMS.Services
             {
                 // When searching from the high end, the threshold sits targetCount places below
                 // the largest value, so about targetCount samples lie above it. If targetCount
-                // reaches the list size, the index is clamped to the largest value.
-                sampleIndex = (targetCount >= orderedList.Count) ? (orderedList.Count - 1) : (orderedList.Count - 1 - targetCount);
+                // reaches the list size, the index is clamped to the smallest value.
+                sampleIndex = (targetCount >= orderedList.Count) ? 0 : (orderedList.Count - 1 - targetCount);
             }
             else
             {
                 // When searching from the low end, the threshold sits targetCount places above the
                 // smallest value. If targetCount reaches the list size, the index is clamped to
-                // the smallest value.
-                sampleIndex = (targetCount >= orderedList.Count) ? 0 : targetCount;
+                // the largest value.
+                sampleIndex = (targetCount >= orderedList.Count) ? (orderedList.Count - 1) : targetCount;
             }
 
             // The value is narrowed to float before being widened back to double, which matches

@@ -291,14 +291,14 @@ namespace Normevex.Client.CMS.Services
             var targetIndex = 0;
             if (searchFromHigh)
             {
-                // When the allowance reaches the sample count, the index clamps to the last or
-                // first sample. For example, with 100 samples and a count of 5, the index is 94
+                // When the allowance reaches the sample count, the index clamps to the first or
+                // last sample. For example, with 100 samples and a count of 5, the index is 94
                 // when searching from high and 5 otherwise.
-                targetIndex = (nargetCount >= sortedData.Count) ? sortedData.Count - 1 : sortedData.Count - 1 - nargetCount;
+                targetIndex = (nargetCount >= sortedData.Count) ? 0 : sortedData.Count - 1 - nargetCount;
             }
             else
             {
-                targetIndex = (nargetCount >= sortedData.Count) ? 0 : nargetCount;
+                targetIndex = (nargetCount >= sortedData.Count) ? sortedData.Count - 1 : nargetCount;
             }
 
             // Narrowed to float before widening back to double, so the setting carries float

@@ -157,7 +157,7 @@ namespace Normevex.CoreDisplay.Services
 						PerformanceValueWhenAudited = new Data {
 							Id = Guid.NewGuid(),
 							TimeStamp = DateTime.Now,
-							Value = (float)values.Item1,
+							Value = (float)values.Item4,
 							Status = 2u
 						}
 					};
@@ -243,14 +243,14 @@ namespace Normevex.CoreDisplay.Services
 				var index = 0;
 				// With 10 sorted samples and a target of 6, the high search gives index 10-1-6 = 3
 				// and the low search gives index 6. A target at or above the sample count clamps
-				// to the top or bottom sample.
+				// to the bottom or top sample.
 				if (searchFromHigh)
 				{
-					index = (totalTargetCount >= sortedValue.Count()) ? (sortedValue.Count() - 1) : (sortedValue.Count() - 1 - totalTargetCount);
+					index = (totalTargetCount >= sortedValue.Count()) ? 0 : (sortedValue.Count() - 1 - totalTargetCount);
 				}
 				else
 				{
-					index = (totalTargetCount >= sortedValue.Count()) ? 0 : totalTargetCount;
+					index = (totalTargetCount >= sortedValue.Count()) ? (sortedValue.Count() - 1) : totalTargetCount;
 				}
 
 				retValue = (float)sortedValue[index];

@@ -268,15 +268,15 @@ namespace Normevex.CoreDisplay.Services
                 {
                     // When searching from the high end, the index counts back from the largest
                     // value, so the target count of samples lies above it. If the span asks for
-                    // more samples than exist, this falls back to the largest value.
-                    tmpIndex = targetSampleIndex >= outlierList.Count ? outlierList.Count - 1 : outlierList.Count - 1 - targetSampleIndex;
+                    // more samples than exist, this falls back to the smallest value.
+                    tmpIndex = targetSampleIndex >= outlierList.Count ? 0 : outlierList.Count - 1 - targetSampleIndex;
                 }
                 else
                 {
                     // When searching from the low end, the index counts up from the smallest
                     // value. If the target is past the end of the list, this falls back to the
-                    // smallest value, not the largest.
-                    tmpIndex = targetSampleIndex >= outlierList.Count ? 0 : targetSampleIndex;
+                    // largest value.
+                    tmpIndex = targetSampleIndex >= outlierList.Count ? outlierList.Count - 1 : targetSampleIndex;
                 }
                 
                 // The cast to float narrows the double before it is stored, so the setting carries

@@ -137,6 +137,18 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void AuditPerformanceCountRowHoldsTheNumberOfSamples()
+        {
+            var name = "AuditCount" + Guid.NewGuid().ToString("N");
+            Diagnostics.AppendMinMaxAverage(name, 5);
+            Diagnostics.AppendMinMaxAverage(name, 7);
+            var items = new List<AuditDataPerformanceItem>();
+
+            Assert.True(new FileAuditService(provider.Object, new IBufferedDataRetrieval[0], new ITimeService[0], null).GetPerformance("PISRV01", Start, Start, items, null));
+            Assert.Equal(2f, items.Single(i => i.PerformanceIndicator == name && i.PerformanceDescription == "Count").PerformanceValueWhenAudited.Value);
+        }
+
+        [Fact]
         public void AuditTargetIsTheSampleThatTheTargetCountOfCrossingsLeavesBeyondIt()
         {
             var audit = new FileAuditService(provider.Object, new IBufferedDataRetrieval[0], new ITimeService[0], null);
@@ -148,7 +160,7 @@ namespace Normevex.Tests.CoreDisplay
 
             Assert.Equal((true, 10, 6, 3.0, -9.0, 0.0), (low.TargetFound, low.SamplesEvaluated, low.SampleIndex, low.RecommendedSetting, low.MinValue, low.MaxValue));
             Assert.Equal((3, 6.0), (high.SampleIndex, high.RecommendedSetting));
-            Assert.Equal((9, 0.0), (many.SampleIndex, many.RecommendedSetting));
+            Assert.Equal((0, 9.0), (many.SampleIndex, many.RecommendedSetting));
             Assert.False(audit.FindTarget(new List<Normevex.Core.Domain.DataRecords.Data>(), 3, 1, true).TargetFound);
         }
     }

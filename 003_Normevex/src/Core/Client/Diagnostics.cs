@@ -192,19 +192,19 @@ namespace Normevex.Core.Client
         }
 
         /// <summary>
-        /// Minimum, maximum and average of the series <paramref name="name"/>; zeros when empty.
+        /// Minimum, maximum, average and count of the series <paramref name="name"/>; zeros when empty.
         /// </summary>
-        public static Tuple<double, double, double> GetMinMaxAverage(string name)
+        public static Tuple<double, double, double, double> GetMinMaxAverage(string name)
         {
             Series series;
             if (!averageMap.TryGetValue(name, out series))
             {
-                return Tuple.Create(0d, 0d, 0d);
+                return Tuple.Create(0d, 0d, 0d, 0d);
             }
 
             lock (series)
             {
-                return Tuple.Create(series.Minimum, series.Maximum, series.Count == 0 ? 0 : series.Sum / series.Count);
+                return Tuple.Create(series.Minimum, series.Maximum, series.Count == 0 ? 0 : series.Sum / series.Count, (double)series.Count);
             }
         }
 
