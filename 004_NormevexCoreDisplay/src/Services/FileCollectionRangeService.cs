@@ -207,7 +207,7 @@ namespace Normevex.CoreDisplay.Services
 
 			foreach (var item in fileIntervals.OrderBy(fi => fi.Start.Ticks))
 			{
-				if (item.Start < startRange) { startRange = item.Start; }
+				if (item.Start < startRange) { startRange = item.Start; endRange = item.End; }
 				// Files are taken in start order, and a new range starts only when a file begins
 				// more than the gap tolerance after the end of the previous file. With a 10 minute
 				// tolerance, files 10:00–10:30 and 10:35–11:00 merge into 10:00–11:00, but a file
@@ -216,8 +216,9 @@ namespace Normevex.CoreDisplay.Services
 				{
 					validRegionRanges.Add(item: Range<DateTime>.Create(start: startRange, end: endRange));
 					startRange = item.Start;
+					endRange = item.End;
 				}
-				endRange = item.End == DateTime.MaxValue ? DateTime.MaxValue : item.End;
+				if (item.End > endRange) { endRange = item.End; }
 			}
 
 			// startRange is still MaxValue only when no intervals were given, so empty input

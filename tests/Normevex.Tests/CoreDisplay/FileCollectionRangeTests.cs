@@ -165,5 +165,27 @@ namespace Normevex.Tests.CoreDisplay
 
             Assert.Equal(Range<DateTime>.Create(Start, Start.AddMinutes(20)), service.GetDataRange(rack.AssetId));
         }
+
+        [Fact]
+        public void AnIntervalInsideAnEarlierOneKeepsTheEarlierEnd()
+        {
+            Directory.CreateDirectory(folder);
+            var root = Place(NormevexAFElementType.Database, "site");
+            var rack = Place(NormevexAFElementType.Rack, "rack1", root);
+            var proxy = new Mock<IBufferedDataRetrieval>();
+            proxy.Setup(p => p.DatabaseName).Returns("rack1");
+            proxy.Setup(p => p.GetFileIntervals(It.Ref<Guid<IAsset>>.IsAny)).Returns(new List<Range<DateTime>> { Range<DateTime>.Create(Start, Start.AddMinutes(30)), Range<DateTime>.Create(Start.AddMinutes(5), Start.AddMinutes(7)) });
+            var connector = new Mock<IRemoteConnector>();
+            connector.Setup(c => c.DataProxy).Returns(proxy.Object);
+            var provider = NewRackProvider(folder, root, rack);
+            var service = new Normevex.Client.CMS.Services.RemoteCollectionRangeService(provider, provider, null, connector.Object);
+            var loaded = new ManualResetEventSlim();
+            service.InitializedEvent += id => loaded.Set();
+            service.Start();
+            Assert.True(provider.Connect(RackFile(Path.Combine(folder, "rack1"))));
+            Assert.True(loaded.Wait(TimeSpan.FromSeconds(20)));
+
+            Assert.Equal(Range<DateTime>.Create(Start, Start.AddMinutes(30)), service.GetDataRange(rack.AssetId));
+        }
     }
 }
