@@ -342,10 +342,12 @@ namespace Normevex.CoreDisplay.Services
             {
                 if (ef.PrimaryReferencedElement != null)
                 {
-                    // Casting an empty AFTime end gives a value that AddJobRange treats as an end
-                    // time, not as null, so a new frame is stored with that end rather than as an
-                    // open range.
-                    this.AddJobRange((DateTime)ef.StartTime, (DateTime)ef.EndTime, ef.PrimaryReferencedElement);
+                    // An empty AFTime end is passed to AddJobRange as null, so a new frame that is
+                    // still open is stored as an open range.
+                    lock (_lock)
+                    {
+                        this.AddJobRange((DateTime)ef.StartTime, ef.EndTime.IsEmpty ? (DateTime?)null : (DateTime)ef.EndTime, ef.PrimaryReferencedElement);
+                    }
 
                     var assets = this.GetAffectedAssets(ef.PrimaryReferencedElement.ID);
                     postedAssets.Append(assets);
@@ -366,7 +368,10 @@ namespace Normevex.CoreDisplay.Services
                 // leave local ranges alone.
                 if (!ef.EndTime.IsEmpty && ef.PrimaryReferencedElement != null)
                 {
-                    this.CloseJobRange(ef.EndTime.ToUniversalTime(), ef.PrimaryReferencedElement);
+                    lock (_lock)
+                    {
+                        this.CloseJobRange(ef.EndTime.ToUniversalTime(), ef.PrimaryReferencedElement);
+                    }
 
                     var assets = this.GetAffectedAssets(ef.PrimaryReferencedElement.ID);
                     postedAssets.Append(assets);
