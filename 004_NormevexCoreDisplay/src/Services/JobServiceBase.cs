@@ -202,6 +202,11 @@ namespace Normevex.CoreDisplay.Services
                     // start is preserved.
                     var index = retval.IndexOf(overlap);
                     retval.RemoveAt(index);
+                    while (index < retval.Count && retval[index].Start <= merge.End)
+                    {
+                        if (retval[index].End > merge.End) merge = Range<DateTime>.Create(merge.Start, retval[index].End);
+                        retval.RemoveAt(index);
+                    }
                     retval.Insert(index, merge);
                 }
                 else

@@ -63,6 +63,15 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void ARunThatBridgesTwoJobRangesMergesThemIntoOne()
+        {
+            store.Setup(s => s.All(It.IsAny<TestRun>())).Returns(new[] { Run(1, 2), Run(3, 4), Run(1.5, 3.5) });
+            providerEvents.Raise(p => p.DatabaseInitializedEvent += null);
+
+            Assert.Equal(new[] { (Day.AddHours(1), Day.AddHours(4)) }, Ranges(0, 24).Select(r => (r.Start, r.End)));
+        }
+
+        [Fact]
         public void RunsWhileNoDatabaseIsOpenAreDroppedAndClosingForgetsTheJobs()
         {
             store.Setup(s => s.All(It.IsAny<TestRun>())).Returns(new TestRun[0]);
