@@ -79,8 +79,11 @@ namespace Normevex.CoreDisplay.Services
                 {
                     var locations = locStore.All<Location>(new Location {});
                     Location matchedArea = locations.FirstOrDefault(loc => loc.AssetId == (rec as Location).AssetId && loc.AssetType == NormevexAFElementType.Area);
-                    matchedArea.Name = propValue.ToString();
-                    locStore.Update<Location>(matchedArea);
+                    if (matchedArea.IsNotNull())
+                    {
+                        matchedArea.Name = propValue.ToString();
+                        locStore.Update<Location>(matchedArea);
+                    }
                 }
                 else if (rec is Location && propName == "Name")
                 {
@@ -364,7 +367,7 @@ namespace Normevex.CoreDisplay.Services
                 foundLocations = foundLocations.Where(loc => !instrumentLocations.Any(instLoc => instLoc.AssetId == loc.AssetId)).ToList();
             }
 
-            foundLocations.GroupBy(p => new { p.Id }).Select(g => g.First()).ToList();
+            foundLocations = foundLocations.GroupBy(p => new { p.Id }).Select(g => g.First()).ToList();
             return foundLocations;
         }
 
