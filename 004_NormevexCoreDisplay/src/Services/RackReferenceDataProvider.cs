@@ -251,7 +251,7 @@ namespace Normevex.CoreDisplay.Services
                         updateReferenceData.Add(refData);
                     }
                 }
-                else
+                else if (parentAssetLocation.IsNotNull())
                 {
                     // When the asset no longer exists, the item falls back to the first Location
                     // returned for an empty parent id.

@@ -5,6 +5,7 @@ using System.Threading;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
+using Normevex.CoreDisplay.Services;
 using Normevex.CoreDisplay.ViewModels;
 using Xunit;
 using static Normevex.Tests.CoreDisplay.FileCollectionRangeTests;
@@ -58,6 +59,18 @@ namespace Normevex.Tests.CoreDisplay
             pumpPoint.IsSelected = true;
             locations.UpdateMany(new[] { trainPoint, pumpPoint });
             Assert.Equal(new[] { "Baseline" }, Listed(list, "Baseline"));
+        }
+
+        [Fact]
+        public void FileOpensWhenAReferencesAssetIsGone()
+        {
+            var root = Place(NormevexAFElementType.Database, "Plant.cms");
+            var provider = NewRackProvider(folder, root, Place(NormevexAFElementType.Root, "Compressor train", root));
+            var references = NewStore(folder, Stores.ReferenceData, new ReferenceData());
+            references.Add(new ReferenceData { Id = Guid.NewGuid(), AssetId = Place(NormevexAFElementType.Root, "Old pump", root).AssetId, Name = "Run-up" });
+            new RackReferenceDataProvider(references, provider, provider);
+
+            Assert.True(provider.Connect(RackFile("Plant.cms")));
         }
 
         /// <summary>
