@@ -381,8 +381,8 @@ namespace Normevex.CoreDisplay.Services
             // fileType, ids and range arguments are ignored.
             if (minDataTime == DateTime.MinValue)
             {
-                // GetFileIntervals also sets minDataTime as a side effect, from the first record's
-                // raw start time, without converting it to UTC.
+                // GetFileIntervals also sets minDataTime as a side effect for the all-racks query,
+                // from the first record's start time converted to UTC.
                 var intervals = GetFileIntervals(Guid<IAsset>.Empty);
 
                 if (intervals.Any())
@@ -411,9 +411,9 @@ namespace Normevex.CoreDisplay.Services
                 {
                     // The field is set from the first record only, so record order from the server
                     // decides the minimum time.
-                    if (!isFirst)
+                    if (!isFirst && rackId.Equals(Guid<IAsset>.Empty))
                     {
-                        minDataTime = record.StartTime;
+                        minDataTime = record.StartTime == DateTime.MinValue ? DateTime.MinValue : record.StartTime.ToUniversalTime();
                         isFirst = true;
                     }
 

@@ -112,6 +112,22 @@ namespace Normevex.Tests.Core
             Assert.Equal(new[] { 1.0, 2.0 }, Assert.Single(series).Points.Select(p => p.DataValue));
         }
 
+        [Fact]
+        public void ARemoteReaderGivesTheFirstTimeOfAllRacksAfterOneRackWasAskedFor()
+        {
+            var rack = Guid.NewGuid();
+            var start = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+            RemoteDataResponse Runs(DateTime from) => new RemoteDataResponse { Data = new List<Record> { new TestRun { StartTime = from, EndTime = from.AddHours(1) } }.ToStream() };
+            var server = new Mock<IRemoteDataServer>();
+            server.Setup(s => s.GetDataAvailability(It.Is<RemoteRackId>(r => r.Id == rack))).Returns(() => Runs(start.AddDays(1)));
+            server.Setup(s => s.GetDataAvailability(It.Is<RemoteRackId>(r => r.Id == Guid.Empty))).Returns(() => Runs(start));
+            var reader = new RemoteReaderProxy(new SimpleFactory<IRemoteDataServer>(server.Object), 1);
+
+            reader.GetFileIntervals(new Guid<IAsset>(rack));
+
+            Assert.Equal(start, reader.GetMinDataTime(CrashFileTypes.FastTrend, new List<CacheId>(), DateTime.MinValue, DateTime.MaxValue));
+        }
+
         /// <summary>
         /// The collector side, in a domain of its own that reads the WCF configuration above. The
         /// collection store and device collector creator stand for what the collection modules

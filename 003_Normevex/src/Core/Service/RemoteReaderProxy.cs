@@ -362,8 +362,8 @@ namespace Normevex.Core.Service
 		{
 			var output = DateTime.MinValue;
 
-			// Cached after the first lookup, and GetFileIntervals also overwrites it. The
-			// fileType, ids and range arguments are not used. Stays MinValue when no intervals
+			// Cached after the first lookup, and GetFileIntervals for all racks also overwrites it.
+			// The fileType, ids and range arguments are not used. Stays MinValue when no intervals
 			// exist, so the server is asked again next time.
 			if (minDataTime == DateTime.MinValue)
 			{
@@ -392,10 +392,10 @@ namespace Normevex.Core.Service
 				var timeSet = false;
 				foreach (var interval in intervals.Cast<TestRun>())
 				{
-					if (!timeSet)
+					if (!timeSet && rackId.Equals(Guid<IAsset>.Empty))
 					{
-						// Taken from the first interval as received, before UTC conversion.
-						minDataTime = interval.StartTime;
+						// Taken from the first interval of the all-racks query, converted to UTC.
+						minDataTime = interval.StartTime == DateTime.MinValue ? DateTime.MinValue : interval.StartTime.ToUniversalTime();
 						timeSet = true;
 					}
 
