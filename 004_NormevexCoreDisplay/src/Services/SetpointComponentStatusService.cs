@@ -77,6 +77,7 @@ namespace Normevex.CoreDisplay.Services {
 		public void SetStatus(IList<RackComponentStatus> statusList) {
 			try {
 				var changedStatusList = new List<RackComponentStatus>();
+				lock (_lock) {
 				foreach (var status in statusList) {
 					IList<RackComponentStatus> rackStatuses = null;
 					// A status for a rack not seen before creates that rack's entry.
@@ -100,6 +101,7 @@ namespace Normevex.CoreDisplay.Services {
 						result.ErrorString = status.ErrorString;
 						changedStatusList.Add(status);
 					}
+				}
 				}
 				if (changedStatusList.Any() && clientEventsCollection.Count() > 0) {
 					Task.Factory.StartNew(() => {
