@@ -533,7 +533,7 @@ namespace Normevex.CoreDisplay.Services
                 {
                     eds.UserEventDataDeletedEvent += (userEvents) => { UserEventDataUpdated(userEvents, true); };
                     eds.UserEventDataUpdatedEvent += (userEvents) => { UserEventDataUpdated(userEvents, false); };
-                    eds.EventsLoadedEvent += () => { EventDataUpdated(new List<CmsEventRecordView>()); };
+                    eds.EventsLoadedEvent += () => { RefreshSubscribers(); };
                 });
             }
             if (collectionRangeServiceEvents != null && collectionRangeServiceEvents.Count > 0)
