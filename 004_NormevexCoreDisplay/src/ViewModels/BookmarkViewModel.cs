@@ -34,14 +34,17 @@ namespace Normevex.CoreDisplay.ViewModels
 
         public void ExecuteCopyPathToClipboard(Guid id, object nothing)
         {
-            Clipboard.SetText(GetBookmarkPath());
+            var path = GetBookmarkPath();
+            if (path != null)
+                Clipboard.SetText(path);
         }
 
         public string GetBookmarkPath()
         {
-            // FirstOrDefault yields null on an empty store, and the next lines then dereference
-            // it.
+            // FirstOrDefault yields null on an empty store, and then no path is returned.
             var context = editStore.All<Location>(new Location()).FirstOrDefault();
+            if (context == null)
+                return null;
             string locationArguments = Location.BuildDefaultLocationArguments(Time.StartRange, Time.EndRange, Time.DynamicTime);
             // The "#" separators in the location arguments become spaces so the copied path reads
             // as a quoted location followed by plain arguments.
@@ -51,8 +54,10 @@ namespace Normevex.CoreDisplay.ViewModels
 
         public void ExecuteMakeBookmark(Guid id, object parameter)
         {
-            // First throws when the edit store holds no Location, before any dialog is shown.
-            var context = editStore.All<Location>(new Location()).First();
+            // Nothing is done when the edit store holds no Location, before any dialog is shown.
+            var context = editStore.All<Location>(new Location()).FirstOrDefault();
+            if (context == null)
+                return;
             var bookmarkName = UI.ShowInputDialog("NewBookmarkDialogMessage".Translate(), "NewBookmarkDialogTitle".Translate(), context.Path + " " + Time.StartRange);
             // Creation runs off the UI thread so the dialog closes without waiting on the
             // preferences write.
