@@ -64,7 +64,11 @@ namespace Normevex.CoreDisplay.ViewModels
         {
             // currentLocation may still be null here; GetJobs then returns an empty list and the
             // menu item is built with its command disabled.
-            this.MenuItemChanged(this.GetJobMenuItem(this.currentLocation));
+            var handler = this.MenuItemChanged;
+            if (handler != null)
+            {
+                handler(this.GetJobMenuItem(this.currentLocation));
+            }
         }
 
         // Returns collection of all the jobs for given asset
