@@ -405,6 +405,7 @@ namespace Normevex.Client.CMS.ViewModels {
 
             // Drops trailing pages left over from a longer previous layout or plot list.
             while (pageIdx < pages.Count) {
+                pages[pageIdx].Plots.Each(p => Unsubscribe(p.Id));
                 pages.RemoveAt(pageIdx);
             }
             // lastGoodPage is 1-based. It is kept across repagination unless the page count shrank

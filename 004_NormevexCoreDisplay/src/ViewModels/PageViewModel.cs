@@ -529,6 +529,7 @@ namespace Normevex.CoreDisplay.ViewModels
             // Trim leftover pages from pagecollection
             while (actualPageIndex < pages.Count)
             {
+                pages[actualPageIndex].Plots.Each(p => Unsubscribe(p.Id));
                 pages.RemoveAt(actualPageIndex);
             }
 
