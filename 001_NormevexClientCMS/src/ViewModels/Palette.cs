@@ -104,12 +104,11 @@ namespace Normevex.Client.CMS.ViewModels
             int count = 0;
             while (!found)
             {
-                // A zero result is treated as not found, so a stored colour of value 0 can never
-                // be chosen this way.
-                var unused = colorSet.FirstOrDefault(c => count >= usedColorBrushList.Count(used => used == c));
-                if (unused != 0)
+                // A negative index means no colour is used at most count times yet.
+                var unused = colorSet.FindIndex(c => count >= usedColorBrushList.Count(used => used == c));
+                if (unused >= 0)
                 {
-                    newColor = unused;
+                    newColor = colorSet[unused];
                     found = true;
                 }
                 count++;

@@ -92,12 +92,11 @@ namespace Normevex.CoreDisplay.ViewModels
             var count = 0;
             while (!reusedColorFound)
             {
-                var newColorCandidate = colorSet.FirstOrDefault(color => count >= usedColorBrushList.Count(used => used == color));
-                // A zero result is treated as no match, so a stored colour of 0 is never chosen by
-                // this loop.
-                if (newColorCandidate != 0)
+                var newColorIndex = colorSet.FindIndex(color => count >= usedColorBrushList.Count(used => used == color));
+                // A negative index means no colour is used at most count times yet.
+                if (newColorIndex >= 0)
                 {
-                    usedColor = newColorCandidate;
+                    usedColor = colorSet[newColorIndex];
                     reusedColorFound = true;
                 }
 

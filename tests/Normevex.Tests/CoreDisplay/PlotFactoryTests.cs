@@ -490,6 +490,18 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void AStoredTraceColourOfZeroIsGivenToTheNextTrace()
+        {
+            stores[Stores.Preferences].Add(new ControlPreference { Id = Guid.NewGuid(), PreferenceType = "Theme" });
+            stores[Stores.Preferences].Add(new ControlPreference { Id = Guid.NewGuid(), PreferenceType = "Palette", Name = "TraceColor", Value = 0 });
+            var palette = new Palette();
+
+            var next = System.Threading.Tasks.Task.Run(() => palette.GetNextUnusedColor(new List<long>()));
+            Assert.True(next.Wait(5000));
+            Assert.Equal(0, next.Result);
+        }
+
+        [Fact]
         public void SpectrumXScaleIsTheCascadeBeforeTheWaterfallInOrdersWhenSynchronous()
         {
             // The kinds the module registers its three spectrum factories under.
