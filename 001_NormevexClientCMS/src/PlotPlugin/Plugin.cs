@@ -139,7 +139,10 @@ namespace Normevex.Client.CMS.PlotPlugin
 
             if (existingPlot == null)
             {
-                LocalPlotContext.Add(plotView.Plot);
+                lock (_lock)
+                {
+                    LocalPlotContext.Add(plotView.Plot);
+                }
 
                 UI.Update(() =>
                 {
@@ -310,7 +313,12 @@ namespace Normevex.Client.CMS.PlotPlugin
                 {
                     // Callbacks are enabled again for every plot still listed, whether or not its
                     // id was in updatedContextIds, even when processing threw.
-                    foreach (var plot in LocalPlotContext)
+                    List<Plot> remaining;
+                    lock (_lock)
+                    {
+                        remaining = LocalPlotContext.ToList();
+                    }
+                    foreach (var plot in remaining)
                     {
                         TheDataStore.Callback.Enable(plot.Id);
                     }

@@ -200,7 +200,10 @@ namespace Normevex.CoreDisplay.ViewModels
             {
                 // The model is registered right away; the view model is built later on the UI
                 // thread, so the two collections can briefly differ.
-                LocalPlotContext.Add(plotView.Plot);
+                lock (_lock)
+                {
+                    LocalPlotContext.Add(plotView.Plot);
+                }
                 UI.Update(() =>
                 {
                     if (plotView.Plot != null)
@@ -384,7 +387,12 @@ namespace Normevex.CoreDisplay.ViewModels
                 {
                     // Re-enables callbacks for whatever plots remain, even if the change failed;
                     // ids removed in the change stay disabled.
-                    foreach (var plot in LocalPlotContext)
+                    List<Plot> remaining;
+                    lock (_lock)
+                    {
+                        remaining = LocalPlotContext.ToList();
+                    }
+                    foreach (var plot in remaining)
                         TheDataStore.Callback.Enable(plot.Id);
                 }
             }
