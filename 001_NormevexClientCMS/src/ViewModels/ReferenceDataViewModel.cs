@@ -25,7 +25,7 @@ namespace Normevex.Client.CMS.ViewModels
         private readonly IProvider provider;
         private readonly IStore locationStore;
         private readonly IDataStore dataStore;
-        private IList<Location> assetList;
+        private IList<Location> assetList = new List<Location>();
 
         private readonly IDictionary<Guid<IAsset>, Location> assetCache;
 
@@ -41,13 +41,12 @@ namespace Normevex.Client.CMS.ViewModels
             EnableAdds = true;
 
             where = WhereIsParentReferenceData;
-            // Orders by the timestamp's string form, so the order follows the text of the default
-            // DateTime format rather than time itself.
-            OrderBy = i => ((ReferenceDataRecordView)i).RefData.DynamicTimestamp.ToString();
+            // Orders by the timestamp's round-trip string form, so the text order is the time order.
+            OrderBy = i => ((ReferenceDataRecordView)i).RefData.DynamicTimestamp.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
             assetCache = new Dictionary<Guid<IAsset>, Location>();
 
-            // A null location store leaves assetList unset, so the where clause and UpdateContext
-            // would fail on null if they ever ran.
+            // A null location store leaves assetList empty, so the where clause lists nothing and
+            // no refresh on selection change is wired.
             if (this.locationStore != null)
             {
                 locationStore.Added += UpdateContext;

@@ -53,9 +53,9 @@ namespace Normevex.CoreDisplay.ViewModels
         /// </summary>
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (values.Length > 0)
+            if (values.Length > 1)
             {
-                if (values[0] is string)
+                if (values[0] is string && values[1] is ReferenceDataName)
                 {
                     string field = (string) values[0];
 
@@ -78,7 +78,7 @@ namespace Normevex.CoreDisplay.ViewModels
         private IProvider provider;
         private IStore locationStore;
         private IDataStore dataStore;
-        private IList<Location> AssetList;
+        private IList<Location> AssetList = new List<Location>();
 
         public ReferenceDataViewModel(IStore store, IStore locStore, string nameId, IProvider provider, IDataStore dataStore)
             : base(nameId, store, false, null, v => true)
@@ -93,7 +93,7 @@ namespace Normevex.CoreDisplay.ViewModels
 
             where = WhereIsParentReferenceData;
 
-            this.OrderBy = i => (i as ReferenceDataRecordView).RefData.DynamicTimestamp.ToString();
+            this.OrderBy = i => (i as ReferenceDataRecordView).RefData.DynamicTimestamp.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
             
             // Without a location store no context assets are loaded and no refresh on selection
             // change is wired.

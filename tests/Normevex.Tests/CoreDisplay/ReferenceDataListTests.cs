@@ -62,6 +62,28 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void ReferencesAreListedInTimeOrder()
+        {
+            var root = Place(NormevexAFElementType.Database, "Plant.cms");
+            var train = Place(NormevexAFElementType.Root, "Compressor train", root);
+            var point = Place(NormevexAFElementType.Measurement, "Brg 1 X", train);
+            var provider = NewRackProvider(folder, root, train, point);
+            provider.Connect(RackFile("Plant.cms"));
+            var locations = NewStore(folder, Stores.Intermediate, new Location());
+            point.IsSelected = true;
+            locations.Add(point);
+            var references = NewStore(folder, Stores.Transient, new ReferenceData(), new ReferenceDataRecordView());
+            references.AddMany(new[]
+            {
+                new ReferenceData { Id = Guid.NewGuid(), AssetId = train.AssetId, Name = "Run-up", DynamicTimestamp = new DateTime(2026, 1, 5, 0, 0, 0, DateTimeKind.Utc) },
+                new ReferenceData { Id = Guid.NewGuid(), AssetId = train.AssetId, Name = "Baseline", DynamicTimestamp = new DateTime(2025, 12, 20, 0, 0, 0, DateTimeKind.Utc) },
+            });
+
+            var list = new ReferenceDataViewModel(references, locations, "ReferenceDataView", provider, null) { Active = true };
+            Assert.Equal(new[] { "Baseline", "Run-up" }, Listed(list, "Run-up"));
+        }
+
+        [Fact]
         public void FileOpensWhenAReferencesAssetIsGone()
         {
             var root = Place(NormevexAFElementType.Database, "Plant.cms");
