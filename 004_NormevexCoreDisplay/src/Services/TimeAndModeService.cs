@@ -239,25 +239,28 @@ namespace Normevex.CoreDisplay.Services
             try
             {
                 var idToUse = GetCacheIdToUse(id);
-                // The lookup order is the item's own stored times, then a saved fallback service,
-                // then the shared window.
-                if (customTimeMap.TryGetValue(idToUse, out Tuple<DateTime, Range<DateTime>, TimeSeriesMode> time))
+                lock (_lock)
                 {
-                    dynamicTimestamp = time.Item1;
-                    timeRange = time.Item2;
-                    mode = time.Item3;
-                }
-                else if (customFallbackTimeMap.TryGetValue(idToUse, out ITimeService fallbackService) &&
-                         fallbackService != null)
-                {
-                    var time2 = fallbackService.GetTime(idToUse);
-                    dynamicTimestamp = time2.Item1;
-                    timeRange = time2.Item2;
-                    mode = time2.Item3;
-                }
-                else
-                {
-                    timeRange = GetTimes(out dynamicTimestamp, out mode);
+                    // The lookup order is the item's own stored times, then a saved fallback service,
+                    // then the shared window.
+                    if (customTimeMap.TryGetValue(idToUse, out Tuple<DateTime, Range<DateTime>, TimeSeriesMode> time))
+                    {
+                        dynamicTimestamp = time.Item1;
+                        timeRange = time.Item2;
+                        mode = time.Item3;
+                    }
+                    else if (customFallbackTimeMap.TryGetValue(idToUse, out ITimeService fallbackService) &&
+                             fallbackService != null)
+                    {
+                        var time2 = fallbackService.GetTime(idToUse);
+                        dynamicTimestamp = time2.Item1;
+                        timeRange = time2.Item2;
+                        mode = time2.Item3;
+                    }
+                    else
+                    {
+                        timeRange = GetTimes(out dynamicTimestamp, out mode);
+                    }
                 }
 
                 // Times encoded in the item's own attribute string override every other source.
@@ -292,7 +295,10 @@ namespace Normevex.CoreDisplay.Services
             {
                 // The values are stored as given, with no conversion to UTC. GetTime later applies
                 // ToLocalTime to them.
-                customTimeMap[GetCacheIdToUse(id)] = Tuple.Create(dynamicTimestamp, timeRange, mode);
+                lock (_lock)
+                {
+                    customTimeMap[GetCacheIdToUse(id)] = Tuple.Create(dynamicTimestamp, timeRange, mode);
+                }
             }
             catch (Exception ex)
             {

@@ -83,25 +83,28 @@ namespace Normevex.Core.Service
                 CacheId newId = GetCacheIdToUse(id);
                 Tuple<DateTime, Range<DateTime>, TimeSeriesMode> customData;
                 ITimeService currentTimeService;
-                // Lookup order is an explicit custom time, then a per-measurement fallback
-                // service, then this service's own time and mode.
-                if (customTimeMap.TryGetValue(newId, out customData))
+                lock (_lock)
                 {
-                    dynamicTime = customData.Item1;
-                    range = customData.Item2;
-                    mode = customData.Item3;
+                    // Lookup order is an explicit custom time, then a per-measurement fallback
+                    // service, then this service's own time and mode.
+                    if (customTimeMap.TryGetValue(newId, out customData))
+                    {
+                        dynamicTime = customData.Item1;
+                        range = customData.Item2;
+                        mode = customData.Item3;
 
-                }
-                else if (customFallbackTimeMap.TryGetValue(newId, out currentTimeService) && currentTimeService.IsNotNull())
-                {
-                    Tuple<DateTime, Range<DateTime>, TimeSeriesMode> customTimeForAsset = currentTimeService.GetTime(newId);
-                    dynamicTime = customTimeForAsset.Item1;
-                    range = customTimeForAsset.Item2;
-                    mode = customTimeForAsset.Item3;
-                }
-                else
-                {
-                    range = GetTimes(out dynamicTime, out mode);
+                    }
+                    else if (customFallbackTimeMap.TryGetValue(newId, out currentTimeService) && currentTimeService.IsNotNull())
+                    {
+                        Tuple<DateTime, Range<DateTime>, TimeSeriesMode> customTimeForAsset = currentTimeService.GetTime(newId);
+                        dynamicTime = customTimeForAsset.Item1;
+                        range = customTimeForAsset.Item2;
+                        mode = customTimeForAsset.Item3;
+                    }
+                    else
+                    {
+                        range = GetTimes(out dynamicTime, out mode);
+                    }
                 }
 
                 // The attribute string can carry its own dynamic, start and end times, and these
@@ -130,7 +133,10 @@ namespace Normevex.Core.Service
         {
             try
             {
-                customTimeMap[GetCacheIdToUse(id)] = Tuple.Create(dynamicTimestamp, timeRange, mode);
+                lock (_lock)
+                {
+                    customTimeMap[GetCacheIdToUse(id)] = Tuple.Create(dynamicTimestamp, timeRange, mode);
+                }
             }
             catch (Exception e)
             {
