@@ -57,12 +57,12 @@ namespace Normevex.Client.CMS.ViewModels.Audit
         private void ExecuteEvaluateEvents()
         {
             var eventRange = this.eventDataService.GetEventRange();
-            // Days are counted from Start's date at midnight, so the span is measured from there
-            // to include the final partial day.
-            var totalDays = eventRange.End - eventRange.Start.Date;
+            // Days are counted from Start's date at midnight through End's date, so the final
+            // partial day, or the one day of a zero span, is included.
+            var totalDays = eventRange.End.Date - eventRange.Start.Date;
             long totalEvents = 0;
 
-            for (int day = 0; day < Math.Ceiling(totalDays.TotalDays); day++)
+            for (int day = 0; day <= totalDays.TotalDays; day++)
             {
                 IDictionary<EventAuditType, int> EventTypeCount = new Dictionary<EventAuditType, int>();
                 DateTime startDate = eventRange.Start.Date.AddDays(day);

@@ -45,11 +45,11 @@ namespace Normevex.CoreDisplay.ViewModels.Audit
         private void ExecuteEvaluateEvents(string notUsed)
         {
             var range = this.eventDataService.GetEventRange();
-            var diff = range.End - range.Start.Date;
+            var diff = range.End.Date - range.Start.Date;
             long eventCount = 0;
-            // Days start at midnight of range.Start; the span from there is rounded up, so a range
-            // of 1.2 days from midnight gives two windows and the final partial day is included.
-            for (var i = 0; i < Math.Ceiling(diff.TotalDays); i++)
+            // Days start at midnight of range.Start; every calendar day from the date of
+            // range.Start through the date of range.End gets its own window, partial days included.
+            for (var i = 0; i <= diff.TotalDays; i++)
             {
                 var auditEventTypeCount = new System.Collections.Generic.Dictionary<EventAuditType, int>();
                 var begin = range.Start.Date.AddDays(i);
