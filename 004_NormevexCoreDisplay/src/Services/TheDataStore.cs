@@ -808,17 +808,6 @@ namespace Normevex.CoreDisplay.Services
             }
         }
 
-        private void EventDataUpdated(IList<CmsEventRecordView> eventList)
-        {
-            var userSource = timeSources.First(ts => ts.TimeSourceId == TimeSources.User);
-            var times = userSource.GetTime(CacheId.Empty);
-            if (eventList.Any(ev => ((ev.Event.LocalTime >= times.Item2.Start) && (ev.Event.LocalTime <= times.Item2.End))))
-            {
-                GetSubscriberCopy().Where(s => s.Elements.Any((e) => e.RelationshipTypeId == DataReference.HasManyAlarmEvents))
-                                   .ToList().Each(s => RefreshSubscriber(s.Id));
-            }
-        }
-
         /// <summary>
         /// Refreshes every subscriber holding an element with this id, whatever its relationship.
         /// </summary>
