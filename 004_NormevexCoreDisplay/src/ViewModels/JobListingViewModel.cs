@@ -64,11 +64,7 @@ namespace Normevex.CoreDisplay.ViewModels
         {
             // currentLocation may still be null here; GetJobs then returns an empty list and the
             // menu item is built with its command disabled.
-            var handler = this.MenuItemChanged;
-            if (handler != null)
-            {
-                handler(this.GetJobMenuItem(this.currentLocation));
-            }
+            this.MenuItemChanged?.Invoke(this.GetJobMenuItem(this.currentLocation));
         }
 
         // Returns collection of all the jobs for given asset
