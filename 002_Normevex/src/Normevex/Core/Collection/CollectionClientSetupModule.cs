@@ -76,15 +76,15 @@ namespace Normevex.Core.Collection
             builder.Register<ValidationService>(context => new ValidationService(context.ResolveKeyed<IStore>(Stores.Present), ValidationIn.RootDomain)).As<IClientService>().As<IValidationEngine>().SingleInstance();
             // Each destination view model filters the stored adapter databases by type, so AF, PI,
             // File and Remote each show only their own entries.
-            builder.Register<AFDestinationViewModel>(context => new AFDestinationViewModel("AF", this.serviceName, context.ResolveKeyed<IStore>(Stores.Present), context.Resolve<ChannelWrapper<IServiceValidationService>>(), context.Resolve<IServiceValidationEvents>(), (Func<AdapterDatabase, bool>)(d => d.DatabaseType == DatabaseType.AF)) {
+            builder.Register<AFDestinationViewModel>(context => new AFDestinationViewModel("AF", this.serviceName, context.ResolveKeyed<IStore>(Stores.Present), context.Resolve<ChannelWrapper<IServiceValidationService>>(), context.Resolve<IServiceValidationEvents>(), d => d.DatabaseType == DatabaseType.AF) {
                 EnableEditsAndUpdates = true,
                 IncludeAF = this.IncludeAF
             }).SingleInstance().Named<AFDestinationViewModel>("AF").As<ViewModel>();
-            builder.Register<PiServerDestinationViewModel>(context => new PiServerDestinationViewModel("PI", this.serviceName, context.ResolveKeyed<IStore>(Stores.Present), (Func<AdapterDatabase, bool>)(d => d.DatabaseType == DatabaseType.PI))
+            builder.Register<PiServerDestinationViewModel>(context => new PiServerDestinationViewModel("PI", this.serviceName, context.ResolveKeyed<IStore>(Stores.Present), d => d.DatabaseType == DatabaseType.PI)
             {
                 IncludeAF = this.IncludeAF
             }).SingleInstance().Named<PiServerDestinationViewModel>("PI").As<ViewModel>();
-            builder.Register<FileDestinationViewModel>(context => new FileDestinationViewModel("Backup", context.ResolveKeyed<IStore>(Stores.Present), (Func<AdapterDatabase, bool>)(d => d.DatabaseType == DatabaseType.File))
+            builder.Register<FileDestinationViewModel>(context => new FileDestinationViewModel("Backup", context.ResolveKeyed<IStore>(Stores.Present), d => d.DatabaseType == DatabaseType.File)
             {
                 EnableAdds = true,
                 EnableEditsAndUpdates = true
@@ -92,7 +92,7 @@ namespace Normevex.Core.Collection
             
             // Generic view model for remote destinations; unlike AF and PI it has no service name
             // and passes false and null for its extra constructor arguments.
-            builder.Register<ViewModel<AdapterDatabase>>(context => new ViewModel<AdapterDatabase>("Remote", context.ResolveKeyed<IStore>(Stores.Present), false, null, (Func<AdapterDatabase, bool>)(d => d.DatabaseType == DatabaseType.Remote))
+            builder.Register<ViewModel<AdapterDatabase>>(context => new ViewModel<AdapterDatabase>("Remote", context.ResolveKeyed<IStore>(Stores.Present), false, null, d => d.DatabaseType == DatabaseType.Remote)
             {
                 EnableAdds = true,
                 EnableEditsAndUpdates = true
@@ -102,7 +102,7 @@ namespace Normevex.Core.Collection
             builder.Register<Poller>(context => new Poller(this.RackStatusPollRateMs, "Rack Status Poller")).Named<IPoller>("Rack Status Poller").As<IPoller>().SingleInstance();
             // The "Uploads" view shows only offline racks; the second registration has a null
             // filter and therefore shows every rack.
-            builder.Register<RackConfigurationViewModel>(context => new RackConfigurationViewModel(context.ResolveKeyed<IStore>(Stores.Present), context.Resolve<ChannelWrapper<IServiceComponentStatusService>>(), context.Resolve<ChannelWrapper<IServiceValidationService>>(), context.Resolve<IServiceComponentStatusEvents>(), context.Resolve<IServiceValidationEvents>(), context.Resolve<IValidationEngine>(), context.ResolveNamed<IPoller>("Rack Status Poller"), (Func<RackCollectionConfigurationView, bool>)(r => r.RackConfiguration.IsOfflineRack)) {
+            builder.Register<RackConfigurationViewModel>(context => new RackConfigurationViewModel(context.ResolveKeyed<IStore>(Stores.Present), context.Resolve<ChannelWrapper<IServiceComponentStatusService>>(), context.Resolve<ChannelWrapper<IServiceValidationService>>(), context.Resolve<IServiceComponentStatusEvents>(), context.Resolve<IServiceValidationEvents>(), context.Resolve<IValidationEngine>(), context.ResolveNamed<IPoller>("Rack Status Poller"), r => r.RackConfiguration.IsOfflineRack) {
                 NameId = "Uploads",
                 IsBackfillSupported = this.IncludeBackfill
             }).SingleInstance().As<ViewModel>();

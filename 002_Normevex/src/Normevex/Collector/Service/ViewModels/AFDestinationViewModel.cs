@@ -386,7 +386,7 @@ namespace Normevex.Collector.Service.ViewModels
 					// The dialog runs through UI.Update with the main window as owner, so it shows
 					// on the UI thread.
 					UI.Update(
-						() => selectedDatabase = AFOperations.SelectDatabase(windowForm, (PISystem)piSystem, afDatabase),
+						() => selectedDatabase = AFOperations.SelectDatabase(windowForm, piSystem, afDatabase),
 						string.Empty, DispatcherPriority.Normal);
 
 					// A cancelled dialog leaves selectedDatabase null, and the destination is not

@@ -25,7 +25,7 @@ namespace Normevex.Collector.Service.ViewModels
 		#region Constructors
 
 		public RackConfigurationViewModel(IStore store, ChannelWrapper<IServiceComponentStatusService> statusFactory, ChannelWrapper<IServiceValidationService> validationFactory, IServiceComponentStatusEvents statusEvents, IServiceValidationEvents validationEvents, IValidationEngine engine, IPoller statusPoller, Func<RackCollectionConfigurationView, bool> where)
-			: base("Racks", store, false, false, engine, where == null ? (Func<RackCollectionConfigurationView, string, bool>)null : (r, s) => where(r))
+			: base("Racks", store, false, false, engine, where == null ? null : (r, s) => where(r))
 		{
 			this.statusFactory = statusFactory;
 			this.validationFactory = validationFactory;
