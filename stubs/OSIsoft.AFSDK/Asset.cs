@@ -1080,7 +1080,7 @@ namespace OSIsoft.AF.Asset
         /// <summary>The current value (the newest one written).</summary>
         public AFValue GetValue()
         {
-            return GetValue((UOM)null);
+            return GetValue(null);
         }
 
         public AFValue GetValue(UOM desiredUOM)

@@ -323,7 +323,7 @@ namespace OSIsoft.AF.Search
 
         internal override IEnumerable<AFElement> Candidates(AFElement root)
         {
-            return InMemoryServer.WalkElements(root == null ? (IEnumerable<AFElement>)Database.Elements : root.Elements);
+            return InMemoryServer.WalkElements(root == null ? Database.Elements : root.Elements);
         }
     }
 

@@ -160,7 +160,7 @@ namespace SubSonic
             var type = key.GetType();
             if (IsWholeNumber(type))
             {
-                return key is ulong big && big > long.MaxValue ? (object)big : Convert.ToInt64(key, CultureInfo.InvariantCulture);
+                return key is ulong big && big > long.MaxValue ? big : Convert.ToInt64(key, CultureInfo.InvariantCulture);
             }
             var raw = type.GetProperty("RawGuid", BindingFlags.Public | BindingFlags.Instance);
             if (raw != null && raw.PropertyType == typeof(Guid) && raw.GetIndexParameters().Length == 0)
