@@ -34,8 +34,8 @@ namespace Normevex.Tests.Client
             Directory.CreateDirectory(folder);
             var events = new RepositoryServiceEvents();
             var repository = new MemoryRepositoryService(() => events);
-            edit = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, Stores.Edit, folder, new List<Record> { new Location() });
-            preferences = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, Stores.Ui, folder, new List<Record> { new GeneralPreference() });
+            edit = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, Stores.Edit, folder, new List<Record> { new Location() });
+            preferences = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, Stores.Ui, folder, new List<Record> { new GeneralPreference() });
             edit.Start();
             preferences.Start();
             All.AllStores = new Dictionary<Stores, IStore> { [Stores.Ui] = preferences };

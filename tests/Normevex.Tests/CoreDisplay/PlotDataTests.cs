@@ -262,7 +262,7 @@ namespace Normevex.Tests.CoreDisplay
         {
             Directory.CreateDirectory(folder);
             var events = new RepositoryServiceEvents();
-            var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), (IClientEvents)events), events, Stores.ReferenceData, folder, new List<Record> { new ReferenceData() });
+            var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), events), events, Stores.ReferenceData, folder, new List<Record> { new ReferenceData() });
             store.Start();
             All.AllStores = new Dictionary<Stores, IStore> { [Stores.ReferenceData] = store };
             store.AddMany(references.ToList());

@@ -67,7 +67,7 @@ namespace Normevex.Tests.CoreDisplay
             var repository = new MemoryRepositoryService(() => events);
             Store NewStore(Stores key, params Record[] templates)
             {
-                var store = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, key, folder, templates.ToList());
+                var store = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, key, folder, templates.ToList());
                 store.Start();
                 return store;
             }

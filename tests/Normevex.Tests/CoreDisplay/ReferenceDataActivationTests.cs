@@ -29,7 +29,7 @@ namespace Normevex.Tests.CoreDisplay
             Directory.CreateDirectory(folder);
             var events = new RepositoryServiceEvents();
             var repository = new MemoryRepositoryService(() => events);
-            store = new Store(new SimpleFactory<IRepositoryService>(repository, (IClientEvents)events), events, Stores.ReferenceData, folder, new List<Record> { new ReferenceData() });
+            store = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, Stores.ReferenceData, folder, new List<Record> { new ReferenceData() });
             store.Start();
             All.AllStores = new Dictionary<Stores, IStore> { [Stores.ReferenceData] = store };
         }
