@@ -45,7 +45,7 @@ namespace Normevex.Core.Collection
             // adds a null entry to the list rather than failing resolution.
             builder.Register<RackCollectorCreatorAdapter>(delegate (IComponentContext c)
             {
-                RackCollectorCreatorAdapter adapter = new RackCollectorCreatorAdapter(c.Resolve<IEnumerable<IDeviceFactory>>(), new List<IServiceCollectorCreator>
+                return new RackCollectorCreatorAdapter(c.Resolve<IEnumerable<IDeviceFactory>>(), new List<IServiceCollectorCreator>
                 {
                     c.ResolveOptionalNamed<IServiceCollectorCreator>("Iness"),
                     c.ResolveOptionalNamed<IServiceCollectorCreator>("AF"),
@@ -61,7 +61,6 @@ namespace Normevex.Core.Collection
                     SyncTimeEnabled = this.SyncTimeEnabled,
                     UseExceptionDeviation = this.useExceptionDeviation
                 };
-                return adapter;
             }).Named<IDeviceCollectorCreator>("Adapter").As<IDeviceCollectorCreator>().SingleInstance();
             Log.AtInfo("CollectionClientModule::Load.  IsServer=False");
             // Migrator reads the backup.met file under the common application data path; the

@@ -319,12 +319,10 @@ namespace Normevex.Collector.Service.ViewModels
 
         protected RackCollectionConfigurationView CreateRackRecords(string ipAddress)
         {
-            RackCollectionConfigurationView retVal = null;
-
             // The view and its rack configuration share one Id. The job configuration gets its own
             // Id and links back through RackConfigurationId.
             Guid id = Guid.NewGuid();
-            RackCollectionConfigurationView collectionView = new RackCollectionConfigurationView()
+            return new RackCollectionConfigurationView()
             {
                 Id = id,
                 RackConfiguration = new RackCollectionConfiguration()
@@ -347,10 +345,6 @@ namespace Normevex.Collector.Service.ViewModels
                     IsSetRackTimeSuppressed = true
                 }
             };
-
-            retVal = collectionView;
-
-            return retVal;
         }
 
         protected RackBackfillConfigurationView CreateExtractorRecords(string ipAddress)
@@ -364,7 +358,7 @@ namespace Normevex.Collector.Service.ViewModels
             if (dest.IsNotNull())
             {
                 Guid id = Guid.NewGuid();
-                RackBackfillConfigurationView extractorView = new RackBackfillConfigurationView()
+                retVal = new RackBackfillConfigurationView()
                 {
                     RackConfig = new RackCollectionConfiguration()
                     {
@@ -394,8 +388,6 @@ namespace Normevex.Collector.Service.ViewModels
                         IsActive = true
                     }
                 };
-
-                retVal = extractorView;
             }
 
             return retVal;
@@ -411,7 +403,7 @@ namespace Normevex.Collector.Service.ViewModels
             if (dest.IsNotNull())
             {
                 Guid id = Guid.NewGuid();
-                RackBackfillConfigurationView extractorView = new RackBackfillConfigurationView()
+                retVal = new RackBackfillConfigurationView()
                 {
                     RackConfig = new RackCollectionConfiguration()
                     {
@@ -437,8 +429,6 @@ namespace Normevex.Collector.Service.ViewModels
                         IsActive = true
                     }
                 };
-
-                retVal = extractorView;
             }
 
             return retVal;
@@ -446,8 +436,7 @@ namespace Normevex.Collector.Service.ViewModels
 
         protected AdapterDatabase GetDestination(DatabaseType dbType)
         {
-            var retval = store.All(new AdapterDatabase()).FirstOrDefault((dest) => dest.DatabaseType == dbType);
-            return retval;
+            return store.All(new AdapterDatabase()).FirstOrDefault((dest) => dest.DatabaseType == dbType);
         }
 
     }
