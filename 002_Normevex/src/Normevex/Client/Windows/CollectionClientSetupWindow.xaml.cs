@@ -37,9 +37,9 @@ namespace Normevex.Client.Windows
                 // failure is only logged as a warning, and the copy still goes ahead.
                 Clipboard.Clear();
             }
-            catch (System.Exception je)
+            catch (System.Exception ex)
             {
-                Core.Log.AtWarning("Failed to clear clipboard" + je.Message);
+                Core.Log.AtWarning("Failed to clear clipboard" + ex.Message);
             }
         }
 

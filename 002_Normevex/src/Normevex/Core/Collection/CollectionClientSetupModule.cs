@@ -152,9 +152,9 @@ namespace Normevex.Core.Collection
         {
             // The chosen folder becomes the database name, since a File destination is identified
             // by its folder.
-            builder.Register<BrowseFolderCommand>(c => new BrowseFolderCommand(delegate (object obj, string folder)
+            builder.Register<BrowseFolderCommand>(c => new BrowseFolderCommand(delegate (object parameter, string folder)
             {
-                (obj as AdapterDatabase).DatabaseName = folder;
+                (parameter as AdapterDatabase).DatabaseName = folder;
             })).As<IClientService>();
             builder.Register<AdapterClientWatchDog>(c => new AdapterClientWatchDog(this.serviceName, c.ResolveNamed<IPoller>("Fast"))).As<IClientService>();
             builder.Register<DataGridSimpleDeleter>(a => new DataGridSimpleDeleter()).As<IClientService>().SingleInstance();
