@@ -64,7 +64,7 @@ namespace Normevex.Core.Collection
             }).Named<IDeviceCollectorCreator>("Adapter").As<IDeviceCollectorCreator>().SingleInstance();
             Log.AtInfo("CollectionClientModule::Load.  IsServer=False");
             // Migrator reads the backup.met file under the common application data path; the
-            // trailing 1, 0 and 3000 are passed through unchanged.
+            // trailing 1, 0 and 3000 are the software major and minor version and idle write time.
             builder.Register<RevisionMigratorAdapter>(c => new RevisionMigratorAdapter(c.ResolveKeyed<IStore>(Stores.Present), System.IO.Path.Combine(RepositoryService.CommonApplicationDataPath, "backup.met"), c.Resolve<IEnumerable<Setpoint.Core.Model.MigrationRules.MigrationRule>>(), 1, 0, 3000)).As<RevisionMigrator>().SingleInstance();
             Log.AtInfo("CollectionClientModule Made");
             base.Load(builder);

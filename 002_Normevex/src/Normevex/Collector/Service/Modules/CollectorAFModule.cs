@@ -119,7 +119,7 @@ namespace Normevex.Collector.Service.Modules
             builder.Register(c => new SetpointPiAFManager(new CultureInfo(AFCulture), CodePage, c.ResolveKeyed<IStore>(Stores.Normevex), c.ResolveKeyed<IStore>(Stores.CollectionMetadata), c.Resolve<InstrumentResolver>(), c.Resolve<IJobService>(), new DataQueue("AF", MaxProcessingSnapshotsInQueue)) { IsBackFillSupported = IsBackfillSupported })
                 .As<SetpointPiAFManager>()
                 .SingleInstance();
-            // The value 1000 is passed positionally; its meaning is defined by AFCollectorCreator.
+            // 1000 is the collection rate handed to each collector the creator builds.
             builder.Register(c => new AFCollectorCreator(c.ResolveNamed<IAFProvider>("AF"), c.ResolveKeyed<IStore>(Stores.Normevex), c.Resolve<InstrumentResolver>(), c.ResolveNamed<IExceptionDeviationHelper>("Collection"), c.ResolveNamed<ITransientDetection>("Collection"), 1000, c.ResolveNamed<IBufferedDataRetrieval>("AF"), c.ResolveNamed<IAFPIWrapper>("AF"), c.ResolveNamed<ICollectionRangeService>("AF"), c.ResolveNamed<ICollectionRangeServiceEvents>("AF"), c.Resolve<SetpointPiAFManager>())
                    {
                        NoCompressionInTransient = NoCompressionInTransient,
