@@ -290,12 +290,12 @@ namespace Normevex.Core.Domain
 
         public override IList<Record> GetDependencies()
         {
-            List<Record> dependencies = ((IStoreQuery)Store).RetrieveBranch(this).ToList();
+            List<Record> dependencies = Store.RetrieveBranch(this).ToList();
 
             // The dual channel's branch is also a dependency.
             if (DualChannel != null)
             {
-                dependencies.Append<Record>(((IStoreQuery)Store).RetrieveBranch(DualChannel));
+                dependencies.Append<Record>(Store.RetrieveBranch(DualChannel));
             }
 
             // Channels and relationships are given together, because the pair lookup needs both.
@@ -1878,7 +1878,7 @@ namespace Normevex.Core.Domain
 
                 // If the machine input doesn't support the newly configured
                 // channel type, remove configured association
-                if (doesNotSupportChannelType && machInput.ChannelSourceId == (record as Record).Id)
+                if (doesNotSupportChannelType && machInput.ChannelSourceId == record.Id)
                 {
                     // The association is cleared only on inputs that point at the changed channel.
                     machInput.ChannelSourceId = Guid.Empty;

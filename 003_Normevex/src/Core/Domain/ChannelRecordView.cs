@@ -625,7 +625,7 @@ namespace Normevex.Core.Domain
         {
             get
             {
-                var channelView = ((IStoreQuery)Store).All<ChannelRecordView>(new ChannelRecordView());
+                var channelView = Store.All<ChannelRecordView>(new ChannelRecordView());
                 var channelPair = GetPairableChannelViews(channelView, this);
                 var aChannelView = channelPair.Item1;
                 var bChannelView = channelPair.Item2;

@@ -28,7 +28,7 @@ namespace Normevex.Core.Domain
         public override IList<Record> GetItems()
         {
             // The record itself is appended after its query items, so it comes last in the list.
-            return Query.Items.ToList().Append(this as Record);
+            return Query.Items.ToList().Append(this);
         }
 
         protected override IQueryableRecord GetQuery()

@@ -357,7 +357,7 @@ namespace Normevex.Core.Domain
             var store = Client.Helpers.All.AllStores[Stores.InMemory];
             if (store.IsNotNull())
             {
-                var moduleInformation = ((IStoreQuery)store).All(new ModuleInformation()).FirstOrDefault(mi => mi.Id == moduleId);
+                var moduleInformation = store.All(new ModuleInformation()).FirstOrDefault(mi => mi.Id == moduleId);
                 if (moduleInformation.IsNotNull())
                 {
                     isModuleInfoCmsLicensed = moduleInformation.CmsLicense;

@@ -269,7 +269,7 @@ namespace Normevex.Core.Domain
 			{
 				// With SequenceNumber2 = 1 and SequenceNumber = 5, the result is 4294967296 + 5 =
 				// 4294967301.
-				return (((long)SequenceNumber2 << 32) + (long)SequenceNumber);
+				return (((long)SequenceNumber2 << 32) + SequenceNumber);
 			}
 			set
 			{

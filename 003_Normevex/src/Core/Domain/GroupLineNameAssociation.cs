@@ -100,7 +100,7 @@ namespace Normevex.Core.Domain
                         var ln = iBlock.NextGroupLine(groups, System.Guid.Empty, -1, this.Store);
                         // The assigned number is written straight to the field, bypassing Set, and
                         // then saved.
-                        this.lineNumber = (int)ln;
+                        this.lineNumber = ln;
                         this.Store.Update<GroupLineNameAssociation>(this);
                     }
                     else

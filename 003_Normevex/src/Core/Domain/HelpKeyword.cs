@@ -66,7 +66,7 @@ namespace Normevex.Core.Domain
             {
                 // The resolved list is every bookmark in the Help store, not only those for this
                 // topic; the setter lets a caller supply it through the cache.
-                return this.Resolve(() => ((IStoreQuery)All.AllStores[Stores.Help])
+                return this.Resolve(() => All.AllStores[Stores.Help]
                                                .All(new HelpBookmark()));
             }
             set { this.Cache(value); }

@@ -524,10 +524,10 @@ namespace Normevex.Core.Domain
 
                 if (UseActiveRecord && InputType == BlockInput.VisionInput)
                 {
-                    var myModule = Store.All(new Module()).FirstOrDefault(x => x.SlotNumber == (int)SlotNumber);
+                    var myModule = Store.All(new Module()).FirstOrDefault(x => x.SlotNumber == SlotNumber);
                     if (myModule != null)
                     {
-                        var c = Store.All(new Channel()).FirstOrDefault(x => x.Number == (int)Number && x.ModuleId == myModule.Id);
+                        var c = Store.All(new Channel()).FirstOrDefault(x => x.Number == Number && x.ModuleId == myModule.Id);
                         if (c != null)
                         {
                             channelName = myModule.Name + "\\" + c.Name;
@@ -968,7 +968,7 @@ namespace Normevex.Core.Domain
                     {
                         // Measurement index 99 and waveform measurements are never offered for
                         // selection.
-                        if (view.Module.SlotNumber == (int)this.SlotNumber && view.Channel.Number == (int)this.Number &&
+                        if (view.Module.SlotNumber == this.SlotNumber && view.Channel.Number == this.Number &&
                             view.Measurement.Index != 99 &&
                             view.Measurement.IsActive && view.Waveform == null)
                         {

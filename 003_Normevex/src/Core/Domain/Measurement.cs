@@ -752,8 +752,8 @@ namespace Normevex.Core.Domain
             var advisories = new List<Func<IStore, Advisory>>();
 
             var setpoints = Store.All(new SetPoint()).Where(sp => sp.MeasurementId == Id).ToList();
-            var alert = setpoints.SingleOrDefault(x => x.Severity == Severity.AlertSeverity) as SetPoint;
-            var danger = setpoints.SingleOrDefault(x => x.Severity == Severity.DangerSeverity) as SetPoint;
+            var alert = setpoints.SingleOrDefault(x => x.Severity == Severity.AlertSeverity);
+            var danger = setpoints.SingleOrDefault(x => x.Severity == Severity.DangerSeverity);
 
             // The additional-state checks run only when both an alert and a danger setpoint exist. Each of states 1
             // to 15 is added only when that state is enabled on the alert or the danger setpoint.
@@ -924,7 +924,7 @@ namespace Normevex.Core.Domain
                 if (!((MeasurementType)Meta).IsRegion)
                 {
                     var setPoints = store.All(new SetPoint()).Where(sp => sp.MeasurementId == Id).ToList();
-                    var alert = setPoints.SingleOrDefault(x => x.Severity == Severity.AlertSeverity) as SetPoint;
+                    var alert = setPoints.SingleOrDefault(x => x.Severity == Severity.AlertSeverity);
                     if (alert != null)
                     {
                         // Ordering is checked only when every setpoint of this measurement has the
@@ -932,7 +932,7 @@ namespace Normevex.Core.Domain
                         // danger setpoint.
                         if (setPoints.All(s => condition(s)))
                         {
-                            var danger = setPoints.Single(x => x.Severity == Severity.DangerSeverity) as SetPoint;
+                            var danger = setPoints.Single(x => x.Severity == Severity.DangerSeverity);
                             var message = string.Empty;
                             if (!check(alert, danger))
                             {
@@ -1988,7 +1988,7 @@ namespace Normevex.Core.Domain
                 // None store the corner 3 / (2π · t), so t = 1 s gives a corner of about 0.477.
                 if (UseCustomAveraging && value > 0 && UseActiveRecord) //set Corner or Time Const from time constant
                 {
-                    float calculatedFilterCorner = (3f / ((float)2 * (float)Math.PI * value));
+                    float calculatedFilterCorner = (3f / (2 * (float)Math.PI * value));
                     float calculatedTimeConstant = value;
 
                     if (subunit == SubUnits.RMS)
@@ -2009,7 +2009,7 @@ namespace Normevex.Core.Domain
                     }
                     if ((subunit == SubUnits.Peak || subunit == SubUnits.None) && configurableRippleFilterCorner != 0)
                     {
-                        float calculatedTimeConstant = (3f / ((float)2 * (float)Math.PI * configurableRippleFilterCorner));
+                        float calculatedTimeConstant = (3f / (2 * (float)Math.PI * configurableRippleFilterCorner));
                         Set(ref averagingTime, calculatedTimeConstant, "AveragingTime");
                     }
                 }

@@ -669,7 +669,7 @@ namespace Normevex.Core.Domain
             {
                 // Templates are read from the template store on every access; the setter only
                 // caches the value.
-                return ((IStoreQuery)Normevex.Core.Client.Helpers.All.AllStores[Stores.Templates]).All<ChannelTemplateRecord>(new ChannelTemplateRecord());
+                return Normevex.Core.Client.Helpers.All.AllStores[Stores.Templates].All<ChannelTemplateRecord>(new ChannelTemplateRecord());
             }
             set
             {

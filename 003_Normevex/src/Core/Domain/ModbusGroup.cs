@@ -206,7 +206,7 @@ namespace Normevex.Core.Domain
                 // Loaded from Metadata.Store on first access; every later call returns this same
                 // sequence.
                 if (measurementTypeList == null)
-                    measurementTypeList = ((IStoreQuery) Metadata.Store).All<MeasurementType>(new MeasurementType());
+                    measurementTypeList = Metadata.Store.All<MeasurementType>(new MeasurementType());
 
                 return measurementTypeList;
             }

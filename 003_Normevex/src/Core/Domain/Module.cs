@@ -2121,7 +2121,7 @@ namespace Normevex.Core.Domain
 
             if (myMachine.IsNotNull())
             {
-                IList<Record> moduleBranch = Store.Retrieve().ToObjects() as IList<Record>;
+                IList<Record> moduleBranch = Store.Retrieve().ToObjects();
 
                 var recordsToDelete = new List<Record>();
                 recordsToDelete.Append(

@@ -22,7 +22,7 @@ namespace Normevex.Core.Domain
             // Reloads all module types from the Templates store; a duplicate Id would make Add
             // throw.
             moduleTypeIdMap = new Dictionary<Guid, string>();
-            var moduleTypes = ((IStoreQuery)All.AllStores[Stores.Templates]).All(new ModuleType());
+            var moduleTypes = All.AllStores[Stores.Templates].All(new ModuleType());
             foreach (var moduleType in moduleTypes)
             {
                 moduleTypeIdMap.Add(moduleType.Id, moduleType.Name);

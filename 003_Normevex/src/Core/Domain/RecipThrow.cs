@@ -697,9 +697,9 @@ namespace Normevex.Core.Domain
             set { this.Set(ref this.templateId, value, nameof(TemplateId)); }
         }
         [SubSonicIgnore, IgnoreDataMember]
-        public float MinimumPercentage { get { return (float)0; } }
+        public float MinimumPercentage { get { return 0; } }
         [SubSonicIgnore, IgnoreDataMember]
-        public float MaximumPercentage { get { return (float)100; } }
+        public float MaximumPercentage { get { return 100; } }
         [DataMember, ProtoMember(28), Range, Minimum(nameof(MinimumPercentage)), Maximum(nameof(MaximumPercentage))]
         public float RodReversalThreshold
         {

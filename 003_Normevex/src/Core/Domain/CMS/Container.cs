@@ -723,7 +723,7 @@ namespace Normevex.Core.Domain.CMS
         {
             if (UseActiveRecord && Traces != null && this.Traces.Count > 0 && Traces.First().XScaleType != null)
             {
-                SpectrumPreference specPref = ((IStoreQuery)All.AllStores[Stores.Preferences]).All(new SpectrumPreference()).FirstOrDefault();
+                SpectrumPreference specPref = All.AllStores[Stores.Preferences].All(new SpectrumPreference()).FirstOrDefault();
                 // A spectrum not shown in full starts at the scale's minimum; otherwise the axis
                 // is symmetric, -Maximum..Maximum. specPref is used without a null check.
                 if (this.Type.HasFlag(PlotTypes.Spectrum) && false == specPref.IsShowFullSpectrum)
@@ -816,7 +816,7 @@ namespace Normevex.Core.Domain.CMS
 
                         // Manual speed range comes from the first stored speed-unit (CPM or RPM)
                         // scale preference whose plot types overlap this container's type.
-                        var mrPrefResult = ((IStoreQuery)All.AllStores[Stores.Preferences]).All(new ScaleType())
+                        var mrPrefResult = All.AllStores[Stores.Preferences].All(new ScaleType())
                             .Where(s => speedUnitIds.Contains((Guid<Unit>)s.Unit.Id))
                             .FirstOrDefault(x => Type.HasFlag(x.PlotTypes));
 
@@ -840,7 +840,7 @@ namespace Normevex.Core.Domain.CMS
                 }
                 if ( UseActiveRecord )
                 {
-                    var mrPrefResult = ((IStoreQuery)All.AllStores[Stores.Preferences]).All(new ScaleType()).FirstOrDefault(s => s.Unit.Name.Contains("RPM")
+                    var mrPrefResult = All.AllStores[Stores.Preferences].All(new ScaleType()).FirstOrDefault(s => s.Unit.Name.Contains("RPM")
                         && Type.HasFlag(s.PlotTypes));
                     
                     if (mrPrefResult != null)

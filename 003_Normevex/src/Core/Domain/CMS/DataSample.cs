@@ -62,7 +62,7 @@ namespace Normevex.Core.Domain.CMS
         /// <summary>
         /// Blank dots give null so a chart can leave a gap instead of plotting Y.
         /// </summary>
-        public double? NullY => IsBlankDot ? null : (double?)Y;
+        public double? NullY => IsBlankDot ? null : Y;
         public double RawY { get; set; }
         public double Size { get; set; }
         public double TimeOffset { get; set; }
@@ -224,7 +224,7 @@ namespace Normevex.Core.Domain.CMS
         public object GetValue(string path)
         {
             var value = GetXValue(path);
-            return value.IsDateTime ? (object)value.DateTimeValue : value.DoubleValue;
+            return value.IsDateTime ? value.DateTimeValue : value.DoubleValue;
         }
 
         public double GetXValueAsDouble(string path)

@@ -343,7 +343,7 @@ namespace Normevex.Core.Domain.CMS
                 Debugger.NotifyOfCrossThreadDependency();
                 // SingleOrDefault throws if the store holds more than one GeneralPreference, so
                 // only one shared record may exist.
-                globalPreference = ((IStoreQuery)store).All(new GeneralPreference()).SingleOrDefault();
+                globalPreference = store.All(new GeneralPreference()).SingleOrDefault();
             }
 
             return globalPreference ?? new GeneralPreference();

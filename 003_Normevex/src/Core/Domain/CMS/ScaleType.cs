@@ -814,7 +814,7 @@ namespace Normevex.Core.Domain.CMS
         {
             // The lookup goes only to the Preferences store, using a probe record that carries
             // just the id.
-            return ((IStoreQuery)All.AllStores[Stores.Preferences]).Single(new ScaleType { Id = scaleTypeId });
+            return All.AllStores[Stores.Preferences].Single(new ScaleType { Id = scaleTypeId });
         }
 
         /// <summary>

@@ -802,7 +802,7 @@ namespace Normevex.Core.Domain.CMS
                     // Unlike CurrentValue, fabricated padding is not skipped here, so a padded
                     // trace can report the zero from its end padding.
                     DataSample dataSample = DataSamples.LastOrDefault(ds => ds != null);
-                    return dataSample == null ? null : (double?)dataSample.Double;
+                    return dataSample == null ? null : dataSample.Double;
                 }
                 finally
                 {
@@ -949,7 +949,7 @@ namespace Normevex.Core.Domain.CMS
                 DataSamplesLock.EnterReadLock();
                 // The sequence is copied while the lock is held, so callers enumerate a snapshot
                 // rather than the live lists.
-                IEnumerable<DataSample> results = NextSamples == null ? (IEnumerable<DataSample>)DataSamples : NextSamples;
+                IEnumerable<DataSample> results = NextSamples == null ? DataSamples : NextSamples;
                 if (AddSamples != null)
                 {
                     results = results.Concat(AddSamples);

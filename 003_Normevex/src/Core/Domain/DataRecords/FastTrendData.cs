@@ -96,7 +96,7 @@ namespace Normevex.Core.Domain.DataRecords
                     float bounded = Convert.ToSingle(
                             prevNormevexValue.DataValue - (deviation / 2) + padding);
                     fastTrend.DataList.Add(bounded);
-                    fastTrend.StatusList.Add((uint)prevNormevexValue.Status);
+                    fastTrend.StatusList.Add(prevNormevexValue.Status);
                     fastTrend.TimestampList.Add(endTimeSlice.Ticks - offsetTicks);
                 }
                 currentTime = endTimeSlice;

@@ -97,7 +97,7 @@ namespace Normevex.Core.Domain.DataRecords
                 var numberOfChunks = WaveformSamples.Count / FirmwareWaveformSize;
                 // Timestamps are shared out evenly, e.g. 9 timestamps over 4 chunks gives 2 per
                 // chunk; the remainder is dropped.
-                var numberOfTimestampsPerChunk = Convert.ToInt32(Math.Floor((double)TimeStamps.Count / (double)numberOfChunks));
+                var numberOfTimestampsPerChunk = Convert.ToInt32(Math.Floor((double)TimeStamps.Count / numberOfChunks));
                 list = new List<WaveformData>();
                 numberOfChunks.Times(x =>
                 {
@@ -110,7 +110,7 @@ namespace Normevex.Core.Domain.DataRecords
                     individualWaveform.TimeStamps = (numberOfTimestampsPerChunk <= 1)
                         ? new List<long>
                         {
-                                TimeStamps.First() +  Convert.ToInt64(((double)x * (double)FirmwareWaveformSize / DataRate) * 10000000)
+                                TimeStamps.First() +  Convert.ToInt64(((double)x * FirmwareWaveformSize / DataRate) * 10000000)
                         }
                         : TimeStamps.Skip(x * numberOfTimestampsPerChunk).Take(numberOfTimestampsPerChunk + 1).ToList();
                     // Only the first chunk keeps the interestingness; later chunks get -1.
