@@ -105,7 +105,7 @@ namespace Normevex.Core.Model
                 rec = rec.Query.Single(repository);
                 return convertFrom(repository, rec);
             }
-            return (Record)repository.Single<T>(record.Id);
+            return repository.Single<T>(record.Id);
         }
 
         public IEnumerable<Record> All(IRepository repository)

@@ -266,7 +266,7 @@ namespace Normevex.Core.Model
         {
             var id = ((IChild2)source).ParentId;
             // This always returns one element, which is whatever Single returns for the parent id.
-            return new List<TTarget> { repo.Single<TTarget>((object)id) };
+            return new List<TTarget> { repo.Single<TTarget>(id) };
 
         }
     }

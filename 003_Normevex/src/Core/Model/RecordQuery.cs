@@ -37,7 +37,7 @@ namespace Normevex.Core.Model
         /// <summary>
         /// Fetches the stored row matching this record's Id, not the in-memory instance.
         /// </summary>
-        public Record Single(IRepository repository) => (Record)repository.Single<T>(record.Id);
+        public Record Single(IRepository repository) => repository.Single<T>(record.Id);
 
         /// <summary>
         /// ToList forces the query to run at once rather than being deferred.

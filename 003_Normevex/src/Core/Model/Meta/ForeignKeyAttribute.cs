@@ -31,7 +31,7 @@ namespace Normevex.Core.Model.Meta
 
 		public List<Record> GetAvailableItems( IStore store = null )
 		{
-			return ((IStoreQuery)(store ?? All.AllStores[Store]))
+			return (store ?? All.AllStores[Store])
 				.All( (Record)Activator.CreateInstance( ForeignType ) )
 				.ToList();
 		}

@@ -43,7 +43,7 @@ namespace Normevex.Core.Model.Meta
 			{
 				// The "/" path returns the parent record, taken to be the owning module.
 				Guid moduleId = record.Store.GetRecord( record, "/" ).Id; // grab the module the monitoring record is attached to
-				ModuleInformation monitoring = ((IStoreQuery)All.AllStores[Stores.InMemory])
+				ModuleInformation monitoring = All.AllStores[Stores.InMemory]
 						.Single( new ModuleInformation { Id = moduleId } ); // fetch the monitoring module information record
 
 				// Ignore null since this build fails in test environment

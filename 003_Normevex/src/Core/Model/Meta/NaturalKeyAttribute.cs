@@ -27,7 +27,7 @@ namespace Normevex.Core.Model.Meta
 			// Values are captured up front so each candidate is compared against a fixed snapshot.
 			properties.Each( ( i, prop ) => values[i] = Tuple.Create( prop, record.Value<object>( prop ) ) );
 
-			using ( var allRecords = ((IStoreQuery)record.Store).All( record ).GetEnumerator() )
+			using ( var allRecords = record.Store.All( record ).GetEnumerator() )
 			{
 				while ( allRecords.MoveNext() )
 				{

@@ -63,7 +63,7 @@ namespace Normevex.Core.Model.Meta
 				var module = record.GetProperty( module_property ) as Normevex.Core.Domain.Module;
 				// Get the module id for this record manually and ask the information store
 				// for that information.
-				Normevex.Core.Domain.ModuleInformation info = ((IStoreQuery)All.AllStores[Stores.InMemory])
+				Normevex.Core.Domain.ModuleInformation info = All.AllStores[Stores.InMemory]
 					.All( new Normevex.Core.Domain.ModuleInformation() )
 					.FirstOrDefault( m => m.Number == module.SlotNumber );
 
