@@ -3618,23 +3618,19 @@ namespace Normevex.Core.Domain
         public bool IsNewerRecipChannelType()
         {
             // Cylinder-pressure and rod-position channels count as the newer recip types.
-            bool result = ((this.TypeId == Channel.CylinderPressureChannelType) ||
-                           (this.TypeId == Channel.RodPositionChannelType));
-
-            return result;
+            return ((this.TypeId == Channel.CylinderPressureChannelType) ||
+                    (this.TypeId == Channel.RodPositionChannelType));
         }
         public bool IsHydroRotorShapeChannelType()
         {
             // Air gap and magnetic flux channels count as hydro rotor shape types.
-            bool result = ((TypeId == AirGapChannelType) || (TypeId == ChannelType.MagneticFluxType));
-            return result;
+            return ((TypeId == AirGapChannelType) || (TypeId == ChannelType.MagneticFluxType));
         }
 
         public bool ChannelTypeSupportsSampleRate720()
         {
             // Acceleration, velocity and recip impact channels support the 720 sample rate.
-            bool result = ((TypeId == AccelerationChannelType) || (TypeId == VelocityChannelType) || (TypeId == RecipImpactChannelType));
-            return result;
+            return ((TypeId == AccelerationChannelType) || (TypeId == VelocityChannelType) || (TypeId == RecipImpactChannelType));
         }
         #endregion
 

@@ -601,7 +601,7 @@ namespace Normevex.Core.Domain
         {
             // Each function is called with the store and returns an Advisory. An empty message
             // means that check passed.
-            List<Func<IStore, Advisory>> method = new List<Func<IStore, Advisory>>
+            return new List<Func<IStore, Advisory>>
             {
                 HydroGeneratorIsAssigned,
                 LowerTriggerLevelValueCheck,
@@ -613,8 +613,6 @@ namespace Normevex.Core.Domain
                 SecondaryPlaneHydroChannelsOverlapCheck,
                 PrimaryPlaneHydroChannelsOverlapCheck
             };
-                
-            return method;
         }
 
         /// <summary>
@@ -790,9 +788,7 @@ namespace Normevex.Core.Domain
                 }
             }
 
-            Advisory advisory = new Advisory(Id, "HydroGeneratorAsset", message, "SecondaryPlaneVerticalityCheck", typeof(HydroChannel));
-
-            return advisory;
+            return new Advisory(Id, "HydroGeneratorAsset", message, "SecondaryPlaneVerticalityCheck", typeof(HydroChannel));
         }
 
 
@@ -835,9 +831,7 @@ namespace Normevex.Core.Domain
                 }
             }
 
-            Advisory advisory = new Advisory(Id, "HydroGeneratorAsset", message, "SecondaryPlaneHydroChannelsOverlapCheck", typeof(HydroChannel));
-
-            return advisory;
+            return new Advisory(Id, "HydroGeneratorAsset", message, "SecondaryPlaneHydroChannelsOverlapCheck", typeof(HydroChannel));
         }
 
         /// <summary>
@@ -879,9 +873,7 @@ namespace Normevex.Core.Domain
                 }
             }
 
-            Advisory advisory = new Advisory(Id, "HydroGeneratorAsset", message, "PrimaryPlaneHydroChannelsOverlapCheck", typeof(HydroChannel));
-
-            return advisory;
+            return new Advisory(Id, "HydroGeneratorAsset", message, "PrimaryPlaneHydroChannelsOverlapCheck", typeof(HydroChannel));
         }
         /// <summary>
         /// Validates the Hydro Channel's Custom Number of Revolutions when Averaging.
@@ -1012,8 +1004,7 @@ namespace Normevex.Core.Domain
                 // installed sensor thickness would produce at the transducer's scale factor.
                 // Example: with a scale factor of 8000 the millimetre scale is 8, so a 2 mm gap
                 // plus 1 mm thickness at 25 V gives 25 - 8 * 3 = 1 V.
-                float newZeroPosition = SensorGapVoltage - (scaleMissingInMillimetres * (sensorGapDistanceInMM + installedSensorThicknessInMM));
-                transducer.ZeroPosition = newZeroPosition;
+                transducer.ZeroPosition = SensorGapVoltage - (scaleMissingInMillimetres * (sensorGapDistanceInMM + installedSensorThicknessInMM));
             }
             catch (Exception)
             {

@@ -81,14 +81,12 @@ namespace Normevex.Core.Domain
 			// A record that is not a Module leaves v null and the next line throws.
 			var v = rec as Module;
 
-			var newModuleGroupView = new ModuleRecordView
+			return new ModuleRecordView
 			{
 				Id = v.Id,
 				Module = v,
 				SystemRecord = repo.All<SystemRecord>().FirstOrDefault( t => v.Id == t.ModuleId)
 			};
-
-			return newModuleGroupView;
 		}
 
 		/// <summary>

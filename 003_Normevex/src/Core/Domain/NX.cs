@@ -214,8 +214,7 @@ namespace Normevex.Core.Domain
                     // Engineering = millivolts / scale factor, then passed through the unit's
                     // slope conversion for display.
                     var millvolt = (value) / check;
-                    var engUnit = transducer.Unit.ConvertSlopeBackToCurrentUnit(millvolt);
-                    BmaLowerValueEngineeringUnit = engUnit;
+                    BmaLowerValueEngineeringUnit = transducer.Unit.ConvertSlopeBackToCurrentUnit(millvolt);
                 }
             }
         }
@@ -232,8 +231,7 @@ namespace Normevex.Core.Domain
                     // The reverse of bmaMvToEng: engineering value times scale factor, then the
                     // unit's slope conversion gives millivolts.
                     var enginetoMillivolt = (value)*check;
-                    var mV = transducer.Unit.ConvertSlope(enginetoMillivolt);
-                    BmaLowerValueMillivolt = mV;
+                    BmaLowerValueMillivolt = transducer.Unit.ConvertSlope(enginetoMillivolt);
                 }
             }
         }

@@ -47,10 +47,8 @@ namespace Normevex.Core.Domain
             var insertCriteria = typeof (RecipCylinder);
             // Stored records are RecipCylinder rows; the view itself is never stored, and its
             // members are rebuilt from cylinders on each read.
-            var queryCriteria = new CustomRecordQuery<RecipRecordView>(this, insertCriteria, All,
+            return new CustomRecordQuery<RecipRecordView>(this, insertCriteria, All,
                 view => new List<Record> {view.Cylinder}.Append(view.Throw), ConvertFrom);
-
-            return queryCriteria;
         }
 
         IEnumerable<RecipRecordView> All(IRepository repo)

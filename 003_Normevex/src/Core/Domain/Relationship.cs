@@ -377,7 +377,7 @@ namespace Normevex.Core.Domain
         {
             // A new Id is made on every call, so each call gives a distinct record. ParentId stays
             // empty and must be set before the link is stored. Order takes the time source value.
-            var rel = new Relationship
+            return new Relationship
                           {
                               // ReSharper disable once HeapView.ObjectAllocation.Evident
                               Id = Guid.NewGuid(), 
@@ -387,7 +387,6 @@ namespace Normevex.Core.Domain
                               ChildSource = childSource, 
                               Order = (int)timeSource
                           };
-            return rel;
         }
 
         /// <summary>

@@ -30,9 +30,7 @@ namespace Normevex.Core.Domain
         /// </summary>
         public override IList<Func<IStore, Advisory>> GetValidations()
         {
-            var list = new List<Func<IStore, Advisory>> ();
-
-            return list;
+            return new List<Func<IStore, Advisory>> ();
         }
 
         [ProtoMember(1), DataMember]

@@ -1048,7 +1048,7 @@ namespace Normevex.Core.Domain
         public override IList<Func<IStore, Advisory>> GetValidations()
         {
             var funcSafetyHelper = new SharedOrOutputSourceValidationFS(this);
-            var advisories = new List<Func<IStore, Advisory>>
+            return new List<Func<IStore, Advisory>>
             {
                 funcSafetyHelper.FSCheckRelatedSharedInputBlocksSources,
                 funcSafetyHelper.FSCheckOnlySingleSharedOutputAllowed,    
@@ -1062,7 +1062,6 @@ namespace Normevex.Core.Domain
                 this.ValidateSharedOrOutputGroupLines,
                 this.CheckGroupLineMaximumsGeneral
             };
-            return advisories;
         }
 
         private Advisory CheckGroupLineAssignment(IStore store)

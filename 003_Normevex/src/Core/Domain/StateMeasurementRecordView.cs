@@ -557,10 +557,9 @@ namespace Normevex.Core.Domain
             // If it has none, the rows are returned in dictionary order.
             if (results.Values.Count > 0 && results.Values.First().Module.IsNotNull())
             {
-                var items = results.Values.OrderBy(r => r.Module?.SlotNumber)
+                return results.Values.OrderBy(r => r.Module?.SlotNumber)
                     .ThenBy(r => r.Channel?.Number)
                     .ThenBy(r => r.Measurement.Name);
-                return items;
             }
             return results.Values;
         }

@@ -213,8 +213,7 @@ namespace Normevex.Core.Domain
 						// Train stays null when no tag or more than one tag with TagTypeId 0 shares
 						// the case's SourceId.
 						var matches = allTags.Where (t => t.TagTypeId == 0 && t.SourceId == _case.SourceId).Take (2).ToList ();
-						var train = matches.Count == 1 ? matches[0] : null;
-						tagOrder.Train = train;
+						tagOrder.Train = matches.Count == 1 ? matches[0] : null;
 					}
 				}
 			} 

@@ -661,9 +661,7 @@ namespace Normevex.Core.Domain.CMS
                 // it.
                 var noMinMaxTraces = Traces.Where((t) => t.NoData == false).ToList();
                 var traceMinimum = noMinMaxTraces.Any() ? noMinMaxTraces.Min(t => t.AmplitudeMinimum) : 0;
-                var localValue = System.Math.Min(traceMinimum, this.TraceAmplitudeMinimumOverride ?? double.MaxValue);
-
-                return localValue;
+                return System.Math.Min(traceMinimum, this.TraceAmplitudeMinimumOverride ?? double.MaxValue);
             }
         }
 
@@ -682,9 +680,7 @@ namespace Normevex.Core.Domain.CMS
                 // Unlike TraceAmplitudeMaximum this includes NoData traces. IsAutoScalingY uses it
                 // to test for an all-zero raw maximum.
                 var traceMaximum = Traces.Any() ? this.Traces.Max(t => t.AmplitudeMaximum) : 0;
-                var localValue = System.Math.Max(traceMaximum, this.TraceAmplitudeMaximumOverride ?? double.MinValue);
-
-                return localValue;
+                return System.Math.Max(traceMaximum, this.TraceAmplitudeMaximumOverride ?? double.MinValue);
             }
         }
 
@@ -699,9 +695,7 @@ namespace Normevex.Core.Domain.CMS
                 }
                 var noMinMaxTraces = Traces.Where((t) => t.NoData == false).ToList();
                 var traceMaximum = noMinMaxTraces.Any() ? noMinMaxTraces.Max(t => t.AmplitudeMaximum) : 0;
-                var localValue = System.Math.Max(traceMaximum, this.TraceAmplitudeMaximumOverride ?? double.MinValue);
-
-                return localValue;
+                return System.Math.Max(traceMaximum, this.TraceAmplitudeMaximumOverride ?? double.MinValue);
             }
         }
 

@@ -296,10 +296,8 @@ namespace Normevex.Core.Domain.CMS
         {
             // Bearings carry no validations, so the error-key constants above are not raised from
             // this method.
-            IList<Func<IStore, Advisory>> list = new List<Func<IStore, Advisory>>();
-
             // Empty list
-            return list;
+            return new List<Func<IStore, Advisory>>();
         }
 
         public Record GetDefaultTemplateQuery()

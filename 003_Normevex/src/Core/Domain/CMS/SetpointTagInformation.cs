@@ -66,8 +66,7 @@ namespace Normevex.Core.Domain.CMS
 					});
 				}
 
-				IExceptionDeviation returnValue = (IExceptionDeviation)GetAttribute("EXCEPTIONDEVIATIONSETTING");
-				return returnValue;
+				return (IExceptionDeviation)GetAttribute("EXCEPTIONDEVIATIONSETTING");
 			}
 			set
 			{

@@ -67,8 +67,7 @@ namespace Normevex.Core.Domain.DataRecords
         public static ProtoFileHeader FromStream(Stream source)
         {
             // This must use the same prefix style as ToStream.
-            ProtoFileHeader header = Serializer.DeserializeWithLengthPrefix<ProtoFileHeader>(source, PrefixStyle.Base128);
-            return header;
+            return Serializer.DeserializeWithLengthPrefix<ProtoFileHeader>(source, PrefixStyle.Base128);
         }
     }
 }
