@@ -198,8 +198,7 @@ namespace Normevex.Core.Model
         {
             // Every TTarget row is loaded and filtered in memory, and each row must be IChild2 or
             // the cast throws. A null source gives an empty list.
-            var test = repo.All<TTarget>().ToList().Where(r => source.IsNotNull() && ((IChild2)r).ParentId == source.Id).ToList();
-            return test;
+            return repo.All<TTarget>().ToList().Where(r => source.IsNotNull() && ((IChild2)r).ParentId == source.Id).ToList();
         }
     }
 

@@ -36,8 +36,7 @@ namespace Normevex.Core.Model.Meta
         {
             get
             {
-                var scale = All.AllStores[Interfaces.Stores.Preferences].Single<Scale>(ScaleId);
-                return scale;
+                return All.AllStores[Interfaces.Stores.Preferences].Single<Scale>(ScaleId);
             }
         }
 
