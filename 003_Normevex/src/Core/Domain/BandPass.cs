@@ -245,26 +245,26 @@ namespace Normevex.Core.Domain
                     Measurement parentMeasurement = this.Store.All(new Measurement()).FirstOrDefault(m => m.Id == this.MeasurementId);
                     if (parentMeasurement.IsNotNull() && parentMeasurement.IsFirstSegmentMeasurement())
                     {
-                        List<Record> otherBandPass = new List<Record>();
+                        List<Record> otherBandPasses = new List<Record>();
                         foreach (Guid relatedOtherSegmentGuid in this.Store.All(new Relationship()).Where(r => r.ParentId == parentMeasurement.Id && r.RelationshipType == RelationshipTypes.StrongAssociation).Select(r => r.ChildId).ToList())
                         {
                             Measurement otherSegment = this.Store.All(new Measurement()).FirstOrDefault(meas => meas.Id == relatedOtherSegmentGuid && meas.IsOthersSegmentMeasurement());
                             if (otherSegment.IsNotNull())
                             {
-                                BandPass otherBandPass2 = this.Store.All(new BandPass()).FirstOrDefault(bp => bp.MeasurementId == otherSegment.Id);
-                                if (otherBandPass2.IsNotNull())
+                                BandPass otherBandPass = this.Store.All(new BandPass()).FirstOrDefault(bp => bp.MeasurementId == otherSegment.Id);
+                                if (otherBandPass.IsNotNull())
                                 {
-                                    otherBandPass2.HighPassCorner = value;
-                                    otherBandPass.Add(otherBandPass2);
+                                    otherBandPass.HighPassCorner = value;
+                                    otherBandPasses.Add(otherBandPass);
                                 }
                             }
                         }
-                        if (otherBandPass.Any())
+                        if (otherBandPasses.Any())
                         {
                             // Copies are stored and then revalidated together, so their advisories
                             // reflect the new corner.
-                            this.Store.UpdateMany(otherBandPass);
-                            this.Engine.Validate(otherBandPass);
+                            this.Store.UpdateMany(otherBandPasses);
+                            this.Engine.Validate(otherBandPasses);
                         }
                     }
                 }
@@ -301,25 +301,25 @@ namespace Normevex.Core.Domain
                     Measurement parentMeasurement = this.Store.All(new Measurement()).FirstOrDefault(m => m.Id == this.MeasurementId);
                     if (parentMeasurement.IsNotNull() && parentMeasurement.IsFirstSegmentMeasurement())
                     {
-                        List<Record> otherBandPass = new List<Record>();
+                        List<Record> otherBandPasses = new List<Record>();
                         foreach (Guid relatedOtherSegmentGuid in this.Store.All(new Relationship()).Where(r => r.ParentId == parentMeasurement.Id && r.RelationshipType == RelationshipTypes.StrongAssociation).Select(r => r.ChildId).ToList())
 
                         {
                             Measurement otherSegment = this.Store.All(new Measurement()).FirstOrDefault(meas => meas.Id == relatedOtherSegmentGuid && meas.IsOthersSegmentMeasurement());
                             if (otherSegment.IsNotNull())
                             {
-                                BandPass otherBandPass2 = this.Store.All(new BandPass()).FirstOrDefault(bp => bp.MeasurementId == otherSegment.Id);
-                                if (otherBandPass2.IsNotNull())
+                                BandPass otherBandPass = this.Store.All(new BandPass()).FirstOrDefault(bp => bp.MeasurementId == otherSegment.Id);
+                                if (otherBandPass.IsNotNull())
                                 {
-                                    otherBandPass2.LowPassCorner = value;
-                                    otherBandPass.Add(otherBandPass2);
+                                    otherBandPass.LowPassCorner = value;
+                                    otherBandPasses.Add(otherBandPass);
                                 }
                             }
                         }
-                        if (otherBandPass.Any())
+                        if (otherBandPasses.Any())
                         {
-                            this.Store.UpdateMany(otherBandPass);
-                            this.Engine.Validate(otherBandPass);
+                            this.Store.UpdateMany(otherBandPasses);
+                            this.Engine.Validate(otherBandPasses);
                         }
                     }
                 }

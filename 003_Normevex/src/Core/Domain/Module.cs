@@ -1384,20 +1384,20 @@ namespace Normevex.Core.Domain
                      where !masterMachines.Any(mm => mm.MachineAsset == machine.MachineAsset)
                      select machine).ToList())
                 {
-                    foreach (var unused in (from mod in allModules
+                    foreach (var module in (from mod in allModules
                                             where ConfigurationRetrieve.CanModuleTypeSupportStates(mod.TypeId)|| ConfigurationRetrieve.IsModuleOfTypeNonPrimarySAM(mod)
                                             select mod))
                     {
                         // On states-capable modules the channels survive with their machine
                         // cleared. On the non-primary SAM the machine's channels are deleted with
                         // their branches.
-                        if (ConfigurationRetrieve.CanModuleTypeSupportStates(unused.TypeId))
+                        if (ConfigurationRetrieve.CanModuleTypeSupportStates(module.TypeId))
                         {
-                            unused.DeleteMachineBranch(unAssociatedMachine.MachineAsset, false);
+                            module.DeleteMachineBranch(unAssociatedMachine.MachineAsset, false);
                         }
-                        else if (ConfigurationRetrieve.IsModuleOfTypeNonPrimarySAM(unused))
+                        else if (ConfigurationRetrieve.IsModuleOfTypeNonPrimarySAM(module))
                         {
-                            unused.DeleteMachineBranch(unAssociatedMachine.MachineAsset, true);
+                            module.DeleteMachineBranch(unAssociatedMachine.MachineAsset, true);
                         }
                     }
                 }

@@ -210,10 +210,10 @@ namespace Normevex.Core.Domain
                 if (measurement != null)
                 {
                     var transducer = Store.Single<Transducer>(measurement.Parent.TransducerId);
-                    var check = transducer.ScaleFactor;
+                    var scaleFactor = transducer.ScaleFactor;
                     // Engineering = millivolts / scale factor, then passed through the unit's
                     // slope conversion for display.
-                    var millvolt = (value) / check;
+                    var millvolt = (value) / scaleFactor;
                     BmaLowerValueEngineeringUnit = transducer.Unit.ConvertSlopeBackToCurrentUnit(millvolt);
                 }
             }
@@ -227,10 +227,10 @@ namespace Normevex.Core.Domain
                 if (measurement != null)
                 {
                     var transducer = Store.Single<Transducer>(measurement.Parent.TransducerId);
-                    var check = transducer.ScaleFactor;
+                    var scaleFactor = transducer.ScaleFactor;
                     // The reverse of bmaMvToEng: engineering value times scale factor, then the
                     // unit's slope conversion gives millivolts.
-                    var enginetoMillivolt = (value)*check;
+                    var enginetoMillivolt = (value)*scaleFactor;
                     BmaLowerValueMillivolt = transducer.Unit.ConvertSlope(enginetoMillivolt);
                 }
             }

@@ -402,8 +402,8 @@ namespace Normevex.Core.Domain.DataRecords
       {
         if (this.Max == 0.0f)
           return 0.0f;
-        float num = Data.Value >= 0.0f ? Data.Value / Max : Data.Value / Min;
-        return Math.Abs(num * 100f);
+        float fraction = Data.Value >= 0.0f ? Data.Value / Max : Data.Value / Min;
+        return Math.Abs(fraction * 100f);
       }
     }
 
