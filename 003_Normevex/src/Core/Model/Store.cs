@@ -1012,7 +1012,7 @@ namespace Normevex.Core.Model
 
         public void Send(Stream stream, bool migrateConfiguration)
         {
-            bool temp = MigrateConfig;
+            bool previousMigrateConfig = MigrateConfig;
             try
             {
                 // The flag is swapped only for this send and restored in finally, even when Send
@@ -1022,7 +1022,7 @@ namespace Normevex.Core.Model
             }
             finally
             {
-                MigrateConfig = temp;
+                MigrateConfig = previousMigrateConfig;
             }
         }
 
