@@ -87,7 +87,7 @@ namespace Normevex.Core.Domain
         }
 
         /// <summary>
-        /// BUG #2665: This function will reconcile the value passed in, in case
+        /// This function will reconcile the value passed in, in case
         /// the incoming value really should be in universal time (which would
         /// indicate that we had an error somewhere earlier in the chain).
         /// 
