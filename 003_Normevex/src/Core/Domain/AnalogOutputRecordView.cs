@@ -32,7 +32,7 @@ namespace Normevex.Core.Domain
                 // Measurements with index 99 are excluded, and the list is limited to the same
                 // module and passed through RemoveNotIsMonitorTemplateInstantiations.
                 return this.Resolve(() => Store.All(new MeasurementRecordView())
-                .Where(m => m.Module.Id == Module.Id && m.Measurement.Index != 99).RemoveNotIsMonitorTemplateInstantiations(), "AvailableMeasurements");
+                .Where(m => m.Module.Id == Module.Id && m.Measurement.Index != Measurement.HiddenMeasurement).RemoveNotIsMonitorTemplateInstantiations(), "AvailableMeasurements");
             }
             set
             {

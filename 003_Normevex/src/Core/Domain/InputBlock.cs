@@ -969,7 +969,7 @@ namespace Normevex.Core.Domain
                         // Measurement index 99 and waveform measurements are never offered for
                         // selection.
                         if (view.Module.SlotNumber == this.SlotNumber && view.Channel.Number == this.Number &&
-                            view.Measurement.Index != 99 &&
+                            view.Measurement.Index != Measurement.HiddenMeasurement &&
                             view.Measurement.IsActive && view.Waveform == null)
                         {
                             availableMeasurements.Add(view.Measurement);

@@ -2034,7 +2034,7 @@ namespace Normevex.Core.Domain
                                     {
                                         Id = Guid.NewGuid(),
                                         ChannelId = channelToMeasure.Id,
-                                        Index = 99,
+                                        Index = Normevex.Core.Domain.Measurement.HiddenMeasurement,
                                         IsActive = true,
                                         TypeId = Normevex.Core.Domain.Measurement.SpeedTypeId,
                                         TripMultiply = 1,

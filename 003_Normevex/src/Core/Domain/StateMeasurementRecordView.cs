@@ -499,7 +499,7 @@ namespace Normevex.Core.Domain
             var waveforms = repo.All<Waveform>().ToList();
             // Measurements with Index 99 are left out here, and ConvertFrom returns null for them,
             // so both paths produce the same set of rows.
-            var measurements = repo.All<Measurement>().Where(m => m.Index != 99).ToList();
+            var measurements = repo.All<Measurement>().Where(m => m.Index != Measurement.HiddenMeasurement).ToList();
             // Keyed by measurement id so the alarm pass below can attach set points in one lookup
             // each. An alarm whose measurement is not in this set is ignored.
             var results = new Dictionary<Guid, StateMeasurementRecordView>();
@@ -575,7 +575,7 @@ namespace Normevex.Core.Domain
             {
                 throw new NullReferenceException();
             }
-            if (measurement.Index == 99)
+            if (measurement.Index == Measurement.HiddenMeasurement)
             {
                 return null;
             }
