@@ -1468,9 +1468,9 @@ namespace Normevex.Core.Domain
 			int moduleFWMinor = moduleInfo.FirmwareMinorRevision;
 			int moduleFWBuild = moduleInfo.FirmwareBuildNumber;
 
-			if(((moduleFWMajor >  7) ||
-			   ((moduleFWMajor == 7) && (moduleFWMinor >  increaedGroupLineFirmwareMinorRevision)) ||
-			   ((moduleFWMajor == 7) && (moduleFWMinor == increaedGroupLineFirmwareMinorRevision) && (moduleFWBuild >= 9029))))
+			if(((moduleFWMajor >  increasedGroupLineFirmwareMajorRevision) ||
+			   ((moduleFWMajor == increasedGroupLineFirmwareMajorRevision) && (moduleFWMinor >  increaedGroupLineFirmwareMinorRevision)) ||
+			   ((moduleFWMajor == increasedGroupLineFirmwareMajorRevision) && (moduleFWMinor == increaedGroupLineFirmwareMinorRevision) && (moduleFWBuild >= 9029))))
 			{
 				return true;
 			}

@@ -1325,8 +1325,8 @@ namespace Normevex.Core.Domain
 
             foreach (var groupLine in localGrouplinesList)
             {
-                if ((!GroupLine.ModuleTypeEligibleforWaveformSyncLineGroupLineMaximum(groupLine.Parent) && groupLine.LineNumber > 18)
-                    || (GroupLine.ModuleTypeEligibleforWaveformSyncLineGroupLineMaximum(groupLine.Parent) && groupLine.LineNumber > 31))
+                if ((!GroupLine.ModuleTypeEligibleforWaveformSyncLineGroupLineMaximum(groupLine.Parent) && groupLine.LineNumber > GroupLine.increasedMaxLineNumber)
+                    || (GroupLine.ModuleTypeEligibleforWaveformSyncLineGroupLineMaximum(groupLine.Parent) && groupLine.LineNumber > GroupLine.waveformSLEnabledIncreasedMaxLineNumber))
                 {
                     advisoryType = AdvisoryType.Error;
                 }
@@ -1358,8 +1358,8 @@ namespace Normevex.Core.Domain
 
             foreach (var groupLine in localGroupLines)
             {
-                if ((!GroupLine.ModuleTypeEligibleforWaveformSyncLineGroupLineMaximum(groupLine.Parent) && groupLine.LineNumber > 18)
-                    || (GroupLine.ModuleTypeEligibleforWaveformSyncLineGroupLineMaximum(groupLine.Parent) && groupLine.LineNumber > 31))
+                if ((!GroupLine.ModuleTypeEligibleforWaveformSyncLineGroupLineMaximum(groupLine.Parent) && groupLine.LineNumber > GroupLine.increasedMaxLineNumber)
+                    || (GroupLine.ModuleTypeEligibleforWaveformSyncLineGroupLineMaximum(groupLine.Parent) && groupLine.LineNumber > GroupLine.waveformSLEnabledIncreasedMaxLineNumber))
                 {
                     advisoryType = AdvisoryType.Error;
                 }
