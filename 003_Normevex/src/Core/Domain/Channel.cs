@@ -1905,7 +1905,7 @@ namespace Normevex.Core.Domain
                 && enableAdaptiveIness)
             {
                 var firmware =
-                    storeInMemory.All<ModuleInformation>().ToList().FirstOrDefault(mi => mi.Number == 101);
+                    storeInMemory.All<ModuleInformation>().ToList().FirstOrDefault(mi => mi.Number == ModuleInformation.CMSMODULE_MODULE_INFO_ID_PRIMARY);
                 if (firmware.IsNotNull())
                 {
                     // Firmware older than the minimum version, compared by major number and then

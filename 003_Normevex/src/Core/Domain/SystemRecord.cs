@@ -1286,10 +1286,10 @@ namespace Normevex.Core.Domain
             switch(samModuleInfo.Number)
             {
                 case 1:
-                    result = all_module_infos.FirstOrDefault(mi => mi.Number == 101);
+                    result = all_module_infos.FirstOrDefault(mi => mi.Number == ModuleInformation.CMSMODULE_MODULE_INFO_ID_PRIMARY);
                     break;
                 case 2:
-                    result = all_module_infos.FirstOrDefault(mi => mi.Number == 201);
+                    result = all_module_infos.FirstOrDefault(mi => mi.Number == ModuleInformation.CMSMODULE_MODULE_INFO_ID_SECONDARY);
                     break;
                 default:
                     // There is no CMS paired with this module

@@ -594,7 +594,7 @@ namespace Normevex.Core.Domain.DataRecords
             var moduleInformations = Core.Client.Helpers.All.AllStores[Stores.InMemory].All(new ModuleInformation());
             // This default only takes part when module info exists, because the module limit below
             // is applied only in that case.
-            int maximumSupportedWaveformLength = 2048;
+            int maximumSupportedWaveformLength = ModuleInformation.LegacyMaxWaveformLength;
             ModuleInformation myModuleInformation = null;
 
             // Find maximumSupportedWaveformLength for this waveform's module
