@@ -58,7 +58,7 @@ namespace Normevex.Core.Domain
 
         private float configurableRippleFilterCorner = 0.2f;
 
-        private int averagingBins = 10;
+        private int averagingBins = NumberOfAveragingBinsFirmwareDefault;
 
         public const string GapMeasurementTypeGUID = "5f0bba19-f596-41ad-b3c4-00ceff89e480";
         public const string PeakRodCompressionTypeGUID = "cd0efec2-3b04-4898-98f1-f3f30808d0e6";

@@ -186,7 +186,7 @@ namespace Normevex.Core.Domain
                             bmaCurrentAlteredType = bmaAlteredType.engUnit;
                             // An engineering value of zero resets the millivolt threshold to its 5
                             // mV default instead of converting.
-                            BmaLowerValueMillivolt = 5;
+                            BmaLowerValueMillivolt = DefaultBelowMinimumAmplitudeLowerValue;
                         } else if (bmaCurrentAlteredType == bmaAlteredType.Waiting)
                         {
                             bmaCurrentAlteredType = bmaAlteredType.engUnit;
@@ -238,7 +238,7 @@ namespace Normevex.Core.Domain
 
         [DataMember]
         [ProtoMember(6)]
-        [DefaultValue(5F)]
+        [DefaultValue(DefaultBelowMinimumAmplitudeLowerValue)]
         [Range(BMALowerValueMinimumRange, BMALowerValueMaximumRange)]
         public float BmaLowerValueMillivolt
         {
@@ -253,11 +253,11 @@ namespace Normevex.Core.Domain
                 // is not recorded.
                 if (bmaHasCustomBmaDict.ContainsKey(this.Id) && this.Id != Guid.Empty)
                 {
-                    bmaHasCustomBmaDict[this.Id] = (value != 5);
+                    bmaHasCustomBmaDict[this.Id] = (value != DefaultBelowMinimumAmplitudeLowerValue);
                 }
                 else if (this.Id != Guid.Empty)
                 {
-                    bmaHasCustomBmaDict.Add(this.Id, (value != 5));
+                    bmaHasCustomBmaDict.Add(this.Id, (value != DefaultBelowMinimumAmplitudeLowerValue));
                 }
 
                 // Values within 0.01 of 5 are snapped to the exact default so comparisons against
