@@ -2407,7 +2407,7 @@ namespace Normevex.Core.Domain
             var systemManagerApp = All.AllStores[Stores.InMemory];
             // A static DAQ IP is read from the SAM module shown in UI slot 2, not from this
             // channel's parent.
-            var parentModule = store.All<Module>().FirstOrDefault(r => r.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && r.SlotNumberUI == 2);
+            var parentModule = store.All<Module>().FirstOrDefault(r => r.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && r.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI);
             bool isSAMStaticIP = false;
             if (parentModule.IsNotNull())
             {

@@ -411,7 +411,7 @@ namespace Normevex.Core.Domain
                 var inMemStore = All.AllStores[Stores.InMemory];
                 // Only the SAM entry whose NumberUI is 2 is checked. When no such entry exists,
                 // the check passes.
-                var samInfo = inMemStore.All(new ModuleInformation()).FirstOrDefault(mi => mi.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && mi.NumberUI == 2);
+                var samInfo = inMemStore.All(new ModuleInformation()).FirstOrDefault(mi => mi.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && mi.NumberUI == ConfigurationRetrieve.PrimarySAMSlotUI);
 
                 if (samInfo.IsNotNull() && !CheckFirmwareRevision(samInfo))
                 {

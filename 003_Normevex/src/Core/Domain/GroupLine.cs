@@ -1557,7 +1557,7 @@ namespace Normevex.Core.Domain
 				{
 					// The secondary SAM is taken to be the SAM type module at UI slot 3.
 					Module samModule = store.All(new Normevex.Core.Domain.Module()).Where(module => 
-											(module.TypeId == ConfigurationRetrieve.SAM_TYPE_ID) && (module.SlotNumberUI == 3)).FirstOrDefault();
+											(module.TypeId == ConfigurationRetrieve.SAM_TYPE_ID) && (module.SlotNumberUI == ConfigurationRetrieve.SecondarySAMSlotUI)).FirstOrDefault();
 					if(samModule.IsNotNull())
 					{
 						if(samModule.ModuleInfo.IsNotNull())

@@ -1087,7 +1087,7 @@ namespace Normevex.Core.Domain
             if (DeviceSelector.Selector.IsConnected &&
                  All.AllStores.ContainsKey(Stores.InMemory) && functionalSafetyModule.IsNotNull())
             {
-                var moduleInformation = ModuleInfos.FirstOrDefault(mi => mi.TypeId.Equals(ConfigurationRetrieve.SAM_TYPE_ID) && mi.NumberUI == 2);
+                var moduleInformation = ModuleInfos.FirstOrDefault(mi => mi.TypeId.Equals(ConfigurationRetrieve.SAM_TYPE_ID) && mi.NumberUI == ConfigurationRetrieve.PrimarySAMSlotUI);
 
                 // Only the major number is compared with 7.0, so any 7.x or later passes and 6.x
                 // fails. The SAM is looked up by UI slot 2, and the check runs only when the store
@@ -2520,7 +2520,7 @@ namespace Normevex.Core.Domain
         private bool IsHalfRack(List<ModuleInformation> allModuleInformations)
         {
             int slotCount = 0;
-            var samSlot2 = allModuleInformations.FirstOrDefault(mi => mi.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && (mi.NumberUI == 2));
+            var samSlot2 = allModuleInformations.FirstOrDefault(mi => mi.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && (mi.NumberUI == ConfigurationRetrieve.PrimarySAMSlotUI));
 
             if (samSlot2.IsNotNull())
             {
@@ -2660,7 +2660,7 @@ namespace Normevex.Core.Domain
 
             if (ConfigurationRetrieve.IsModuleOfTypeSAM(this.TypeId))
             {
-                if (this.SlotNumberUI == 3)
+                if (this.SlotNumberUI == ConfigurationRetrieve.SecondarySAMSlotUI)
                 {
                     var systemRecords = store.All<SystemRecord>(new SystemRecord());
                     if (systemRecords.Any(x => x.ModuleId == Id && x.SerialEnabled && x.UseCustomModbusMap))
@@ -2775,7 +2775,7 @@ namespace Normevex.Core.Domain
 
             if (DeviceSelector.Selector.IsNotNull() && DeviceSelector.Selector.IsRemoteConnection && ConfigurationRetrieve.IsModuleOfTypePrimarySAM(this))
             {
-                Module device = OnlineModules.FirstOrDefault(module => (module.TypeId == ConfigurationRetrieve.SAM_TYPE_ID) && (module.SlotNumberUI == 2));
+                Module device = OnlineModules.FirstOrDefault(module => (module.TypeId == ConfigurationRetrieve.SAM_TYPE_ID) && (module.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI));
                 if (device.IsNotNull())
                 {
                     try
@@ -2944,10 +2944,10 @@ namespace Normevex.Core.Domain
             ISecurityManager security = DeviceSelector.Selector.ActiveDevice.SecurityManager;
             Module primarySamInAllModules = null;
 
-            var primarySamModule = All.AllStores[Stores.Online].All(new Module()).ToList().Where(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && (m.SlotNumberUI == 2)).FirstOrDefault();
+            var primarySamModule = All.AllStores[Stores.Online].All(new Module()).ToList().Where(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && (m.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI)).FirstOrDefault();
             if (primarySamModule.IsNotNull())
             {
-                primarySamInAllModules = All.AllStores[Stores.Edit].All(new Module()).ToList().Where(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && (m.SlotNumberUI == 2)).FirstOrDefault();
+                primarySamInAllModules = All.AllStores[Stores.Edit].All(new Module()).ToList().Where(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && (m.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI)).FirstOrDefault();
 
                 if (security.GetPassword(PasswordType.Config, true).IsNotNullOrEmpty())
                 {

@@ -940,7 +940,7 @@ namespace Normevex.Core.Domain
             get
             {
                 // A module counts as primary only in UI slot 2. A missing module is never primary.
-                return Module.IsNotNull() && Module.SlotNumberUI == 2;
+                return Module.IsNotNull() && Module.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI;
             }
         }
 
@@ -1200,7 +1200,7 @@ namespace Normevex.Core.Domain
 
                     // This slot test is the same one IsPrimary uses. Only the primary SAM keeps a
                     // diagnostics channel, and any other SAM has one removed if it exists.
-                    if (samModule.SlotNumberUI == 2)
+                    if (samModule.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI)
                     {
                         UpdateDiagnosticMeasurements(samModule, systemRecord);
                     }
