@@ -659,8 +659,8 @@ namespace Normevex.Core.Domain.CMS
                 // Traces flagged NoData are skipped so empty traces don't pull the range to 0. If
                 // all are skipped, 0 is used. The override can only extend the range, never narrow
                 // it.
-                var noMinMaxTraces = Traces.Where((t) => t.NoData == false).ToList();
-                var traceMinimum = noMinMaxTraces.Any() ? noMinMaxTraces.Min(t => t.AmplitudeMinimum) : 0;
+                var tracesWithData = Traces.Where((t) => t.NoData == false).ToList();
+                var traceMinimum = tracesWithData.Any() ? tracesWithData.Min(t => t.AmplitudeMinimum) : 0;
                 return System.Math.Min(traceMinimum, this.TraceAmplitudeMinimumOverride ?? double.MaxValue);
             }
         }
@@ -693,8 +693,8 @@ namespace Normevex.Core.Domain.CMS
                 {
                     return 0;
                 }
-                var noMinMaxTraces = Traces.Where((t) => t.NoData == false).ToList();
-                var traceMaximum = noMinMaxTraces.Any() ? noMinMaxTraces.Max(t => t.AmplitudeMaximum) : 0;
+                var tracesWithData = Traces.Where((t) => t.NoData == false).ToList();
+                var traceMaximum = tracesWithData.Any() ? tracesWithData.Max(t => t.AmplitudeMaximum) : 0;
                 return System.Math.Max(traceMaximum, this.TraceAmplitudeMaximumOverride ?? double.MinValue);
             }
         }
