@@ -97,10 +97,9 @@ namespace Normevex.Core.Domain
                         // -1 are passed as the exclude arguments.
                         InputBlock iBlock = new InputBlock();
                         var groups = this.Store.All<GroupLine>(new GroupLine()).ToList();
-                        var ln = iBlock.NextGroupLine(groups, System.Guid.Empty, -1, this.Store);
                         // The assigned number is written straight to the field, bypassing Set, and
                         // then saved.
-                        this.lineNumber = ln;
+                        this.lineNumber = iBlock.NextGroupLine(groups, System.Guid.Empty, -1, this.Store);
                         this.Store.Update<GroupLineNameAssociation>(this);
                     }
                     else
