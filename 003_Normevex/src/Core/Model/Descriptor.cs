@@ -182,10 +182,9 @@ namespace Normevex.Core.Model
         {
             //Simple 2-way join...
             //As opposed to the hasAttribute and the "ThroughAttribute...)
-            var results = repo.All<Relationship>().Where(r => source.Id == r.ChildId)
+            return repo.All<Relationship>().Where(r => source.Id == r.ChildId)
                 .Join(repo.All<TTarget>(), 
                 r => r.ParentId, t => t.Id, (r, t) => t).ToList();
-            return results;
         }
     }
 
