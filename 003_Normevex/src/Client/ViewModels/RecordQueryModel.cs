@@ -231,7 +231,7 @@ namespace Normevex.Client.ViewModels
         /// <param name="parameter">The parameter.</param>
         private void OnIncludeCloneSubgraphChanged(RecordDiffView parameter)
         {
-            var subGraphBranch = ((IStoreQuery)this.Store1).RetrieveBranch(parameter.Record1);
+            var subGraphBranch = this.Store1.RetrieveBranch(parameter.Record1);
             // Marks every graph view whose first record is in the chosen branch with the same
             // CloneIncluded flag; the branch is read from the first store.
             foreach (var branchItem in subGraphBranch)
@@ -300,8 +300,8 @@ namespace Normevex.Client.ViewModels
                 return;
             }
 
-            var branch = ((IStoreQuery)this.Store1).RetrieveBranch(parameter.Record1);
-            var savedObjectContainers = ((IStoreQuery)this.Store1).All(new ObjectContainer()).ToList();
+            var branch = this.Store1.RetrieveBranch(parameter.Record1);
+            var savedObjectContainers = this.Store1.All(new ObjectContainer()).ToList();
 
             UI.Update(
                 () =>
@@ -389,7 +389,7 @@ namespace Normevex.Client.ViewModels
                     // before the new Id is assigned. Guid.Parse throws if the edited text is not a
                     // valid Guid.
                     var id = Guid.Parse(diff.Id);
-                    ((ITransaction<IStore>)this.Store1).Transaction(
+                    this.Store1.Transaction(
                         s =>
                         {
                             // Delete must run before the Id is reassigned, otherwise it would
@@ -1058,7 +1058,7 @@ namespace Normevex.Client.ViewModels
 
             // With a specific type only that type is queried from the first store; with "All" the
             // preloaded list is reused, including the empty Record appended above.
-            var records1 = record != null ? ((IStoreQuery)store1).All(record) : allRecords;
+            var records1 = record != null ? store1.All(record) : allRecords;
             var records2 = BuildRecords2(store2, record);
 
             records1.Each(
@@ -1081,14 +1081,14 @@ namespace Normevex.Client.ViewModels
                 {
                     // ToDictionary throws if records1 repeats a record; that case is caught below
                     // and the path maps are left as they were before the throw.
-                    this.path1 = records1.ToDictionary(r => r, r => ((IStoreQuery)store1).GetPath(r));
+                    this.path1 = records1.ToDictionary(r => r, r => store1.GetPath(r));
 
                     this.path2 = new Dictionary<string, Record>();
 
                     records2.Each(
                         r =>
                         {
-                            var key = ((IStoreQuery)store2).GetPath(r);
+                            var key = store2.GetPath(r);
                             // When two records in the second store share a path, the later one
                             // wins and the duplicate is only logged.
                             if (this.path2.ContainsKey(key))
@@ -1339,7 +1339,7 @@ namespace Normevex.Client.ViewModels
             // Returns an empty list when the second store is missing; with a type only that type
             // is queried, otherwise every record.
             return store2 != null ? (recordType != null 
-                ? ((IStoreQuery)store2).All(recordType) : store2.Retrieve().ToObjects()) : new List<Record>();
+                ? store2.All(recordType) : store2.Retrieve().ToObjects()) : new List<Record>();
         }
 
         /// <summary>
@@ -1469,7 +1469,7 @@ namespace Normevex.Client.ViewModels
             {
                 // The branch is read from the record's own store, which may be either store;
                 // pasting always goes into the first store.
-                this.copyBuffer = ((IStoreQuery)parameter.Record1.Store).RetrieveBranch(parameter.Record1).ToList();
+                this.copyBuffer = parameter.Record1.Store.RetrieveBranch(parameter.Record1).ToList();
             }
         }
 
@@ -1621,7 +1621,7 @@ namespace Normevex.Client.ViewModels
                         }
                       }
 
-                      ((IDatabaseManagement)store).Send(distinctRecords.Values.ToStream());
+                      store.Send(distinctRecords.Values.ToStream());
                     }
                     
                     this.loadDataTask.Set();
