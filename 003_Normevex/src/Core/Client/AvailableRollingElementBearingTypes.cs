@@ -111,7 +111,7 @@ namespace Normevex.Core.Client
             // Each call queries every bearing in the store. The placeholder is shown at the top
             // only when the owner's AssetDBId matches no bearing, including Guid.Empty, and is
             // removed as soon as a real entry exists.
-            RollingElementBearing configuredBearing = ((IStoreQuery)storeAssetDatabase).All<RollingElementBearing>(new RollingElementBearing()).FirstOrDefault(reb => reb.Id == this.ownerBearing.AssetDBId);
+            RollingElementBearing configuredBearing = storeAssetDatabase.All<RollingElementBearing>(new RollingElementBearing()).FirstOrDefault(reb => reb.Id == this.ownerBearing.AssetDBId);
             if (!configuredBearing.IsNotNull())
             {
                 if (!this.items.Contains(this.ConfiguredItemPlaceholder))

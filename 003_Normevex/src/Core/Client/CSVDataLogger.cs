@@ -49,7 +49,7 @@ namespace Normevex.Core.Client
                                 // out in the same Guid order.
                                 measurements.Clear();
                                 sw.Write("Time stamp,");
-                                ((IStoreQuery)All.AllStores[Stores.Online]).All(new Measurement()).Each(m => measurements.Add(m.Id, m));
+                                All.AllStores[Stores.Online].All(new Measurement()).Each(m => measurements.Add(m.Id, m));
 
                                 // Each header cell is followed by a comma, so every line ends with
                                 // a trailing comma.

@@ -120,7 +120,7 @@ namespace Normevex.Core.Client
             {
                 // After a configuration load, every stored event is replayed as if newly added so
                 // the new displays are populated.
-                var events = (eventsStore as IStoreQuery).All<EventView>(new EventView());
+                var events = eventsStore.All<EventView>(new EventView());
 
                 EventsStore_Added(events);
             }, "ClientEventService", "activeDisplayConfig_ConfigurationLoaded");

@@ -88,7 +88,7 @@ namespace Normevex.Core.Client {
                 Type = record1.GetType().Name;
                 // If the path lookup fails, the error is logged and Path stays null.
                 try {
-                    Path = ((IStoreQuery)record1.Store).GetPath(record1, null);
+                    Path = record1.Store.GetPath(record1, null);
                 } catch (Exception e) {
                     e.Log("Yo");
                     Debugger.Break();
@@ -98,7 +98,7 @@ namespace Normevex.Core.Client {
                 Name   = record2.DisplayName;
                 Type   = record2.GetType().Name;
                 try {
-                    Path = ((IStoreQuery)record2.Store).GetPath(record2, null);
+                    Path = record2.Store.GetPath(record2, null);
                 } catch (Exception e) {
                     e.Log("Yo");
                     Debugger.Break();
@@ -212,7 +212,7 @@ namespace Normevex.Core.Client {
                 try {
                     viewName       = "Record";
                     availableItems = CachedAvailableItems.Check("", prop.PropertyType, type => {
-                        return ((IStoreQuery)All.AllStores[Interfaces.Stores.Templates]).All((Record) Activator.CreateInstance(type)).Select(r => Tuple.Create<string, object>(r.DisplayName, r)).ToList();
+                        return All.AllStores[Interfaces.Stores.Templates].All((Record) Activator.CreateInstance(type)).Select(r => Tuple.Create<string, object>(r.DisplayName, r)).ToList();
                     });
 
                     var val = prop.GetAttribute<ValueAttribute>();

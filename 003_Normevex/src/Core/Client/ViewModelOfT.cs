@@ -106,7 +106,7 @@ namespace Normevex.Core.Client
 		/// only, not at the user name.
 		/// </summary>
 		public ViewModel(string nameId, IStore store, bool showBusyOnViewLoad, IValidationEngine engine, Func<T, bool> @where)
-			: this(nameId, store, showBusyOnViewLoad, false, engine, @where == null ? null : (Func<T, string, bool>)((r, s) => @where(r)))
+			: this(nameId, store, showBusyOnViewLoad, false, engine, @where == null ? null : (r, s) => @where(r))
 		{
 		}
 

@@ -67,11 +67,11 @@ namespace Normevex.Core.Client.Controls
             caretIndex = this.CaretIndex;
 
             // Clicking a blank slot selects the whole field so typing fills it.
-            if(caretIndex < (Text.Count()) && Text[caretIndex] == (char)' ')
+            if(caretIndex < (Text.Count()) && Text[caretIndex] == ' ')
             {
                 int section = GetSection(caretIndex);
 
-                if (Text[caretIndex] == (char)' ' || string.IsNullOrEmpty(GetSectionStringValue(section)))
+                if (Text[caretIndex] == ' ' || string.IsNullOrEmpty(GetSectionStringValue(section)))
                 {
                     HighlightSection(section);
                 }
@@ -505,7 +505,7 @@ namespace Normevex.Core.Client.Controls
             while (pos < maskChars.Count && pos < Text.Count())
             {
                 // Stops on the next non-blank digit slot or at the end.
-                if (++pos == maskChars.Count || !IsDelimiter(maskChars[pos].MaskChar) && pos != Text.Count() && Text[pos] != (char)' ')
+                if (++pos == maskChars.Count || !IsDelimiter(maskChars[pos].MaskChar) && pos != Text.Count() && Text[pos] != ' ')
                 {
                     caretIndex = CaretIndex = pos;
                     break;
@@ -519,7 +519,7 @@ namespace Normevex.Core.Client.Controls
 
             while (pos > 0 && pos <= maskChars.Count && pos <= Text.Count())
             {
-                if (--pos == 0 || !IsDelimiter(maskChars[pos].MaskChar) && Text[pos] != (char)' ')
+                if (--pos == 0 || !IsDelimiter(maskChars[pos].MaskChar) && Text[pos] != ' ')
                 {
                     caretIndex = CaretIndex = pos;
                     break;
@@ -536,7 +536,7 @@ namespace Normevex.Core.Client.Controls
 
             while (pos > 0 && pos <= Text.Count())
             {
-                if (--pos == 0 || Text[pos] != (char)' ')
+                if (--pos == 0 || Text[pos] != ' ')
                 {
                     caretIndex = CaretIndex = pos;
                     break;
@@ -550,7 +550,7 @@ namespace Normevex.Core.Client.Controls
 
             while (pos < maskChars.Count && pos < Text.Count())
             {
-                if (++pos == maskChars.Count || pos == Text.Count() || Text[pos] != (char)' ')
+                if (++pos == maskChars.Count || pos == Text.Count() || Text[pos] != ' ')
                 {
                     caretIndex = CaretIndex = pos;
                     break;

@@ -384,7 +384,7 @@ namespace Normevex.Core.Client.Display
                     // primary value against the state Number. With no matching state the result is
                     // an empty string.
                     var mstate =
-                        ((IStoreQuery)Parent.Store).All(new MachineState()).Where(st => st.MachineId == Parent.MachineId).ToList()
+                        Parent.Store.All(new MachineState()).Where(st => st.MachineId == Parent.MachineId).ToList()
                         .FirstOrDefault(st => st.Number == primaryMeasurementData.Value);
                     if (mstate.IsNotNull())
                     { 
@@ -408,7 +408,7 @@ namespace Normevex.Core.Client.Display
             {
                 if (Parent.UseActiveRecord) {
                     var mstate =
-                        ((IStoreQuery)Parent.Store).All(new MachineState()).Where(st => st.MachineId == Parent.MachineId).ToList()
+                        Parent.Store.All(new MachineState()).Where(st => st.MachineId == Parent.MachineId).ToList()
                         .FirstOrDefault(st => st.Number == primaryMeasurementData.Value);
                     if (mstate.IsNotNull())
                     {

@@ -285,7 +285,7 @@ namespace Normevex.Core.Client.Display
                 if (Measurement.UnitId == Unit.DigitalStateUnitId)
                 {
                     var correspondingContact =
-                        ((IStoreQuery)All.AllStores[Stores.Online])
+                        All.AllStores[Stores.Online]
                             .All<Contact>(new Contact())
                             .FirstOrDefault(cont => cont.MeasurementId == this.Measurement.Id);
                     if (correspondingContact.IsNotNull())
@@ -437,7 +437,7 @@ namespace Normevex.Core.Client.Display
             {
                 // Takes bits 21 to 24 of the status as a number from 0 to 15. For example, a
                 // status of 0x00600000 gives 3.
-                return (int)(((int)this.Data.Status & 0x01E00000) >> 21);
+                return ((int)this.Data.Status & 0x01E00000) >> 21;
             }
             set { }
         }

@@ -45,7 +45,7 @@ namespace Normevex.Core.Client.Helpers
                 // added as new records on a background task; the notice and busy release run
                 // through UIUpdate.
                 Task.Factory
-                    .StartNew(add = () => this.store.AddMany<Model.Record>(Model.Record.ReassignIds((IEnumerable<Model.Record>)record.Query.Items.Clone(), true)))
+                    .StartNew(add = () => this.store.AddMany<Model.Record>(Model.Record.ReassignIds(record.Query.Items.Clone(), true)))
                     .UIUpdate(() =>
                     {
                         // Buzy close

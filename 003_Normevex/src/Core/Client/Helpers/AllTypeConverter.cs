@@ -22,7 +22,7 @@ namespace Normevex.Core.Client.Helpers
         {
             // Starts as Binding.DoNothing so a failed conversion leaves the target unchanged
             // rather than showing a bad value.
-            var query = Binding.DoNothing as object;
+            var query = Binding.DoNothing;
 
             try
             {

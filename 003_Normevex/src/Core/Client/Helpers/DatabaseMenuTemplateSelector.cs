@@ -39,7 +39,7 @@ namespace Normevex.Core.Client.Helpers
                 }
                 // Cast to dynamic so Type and DatabaseName are bound at run time; an item without
                 // them throws and is caught below, keeping the default.
-                dynamic menuitem = (object)item;
+                dynamic menuitem = item;
                 if (!FE.IsNull())
                 {
                     try

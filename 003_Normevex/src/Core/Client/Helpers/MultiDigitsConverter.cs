@@ -126,7 +126,7 @@ namespace Normevex.Core.Client.Helpers
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var result = (object)Binding.DoNothing;
+            var result = Binding.DoNothing;
             try
             {
                 return System.Convert.ChangeType(value, targetType, culture);

@@ -200,7 +200,7 @@ namespace Normevex.Core.Client.Helpers
             {
                 return null;
             }
-            return string.Equals(entry.SchemaClassName, "group", StringComparison.OrdinalIgnoreCase) ? new WindowsGroupSecurityPrincipal(entry) : (ISecurityPrincipal)new WindowsUserSecurityPrincipal(entry);
+            return string.Equals(entry.SchemaClassName, "group", StringComparison.OrdinalIgnoreCase) ? new WindowsGroupSecurityPrincipal(entry) : new WindowsUserSecurityPrincipal(entry);
         }
 
         public string Name => Entry.Name;
