@@ -33,7 +33,7 @@ namespace Setpoint.Core.Client
             {
                 // Only the first stored preference of this type is used. Any further matches are
                 // ignored.
-                var storedpreferences = ((IStoreQuery)All.AllStores[Stores.Preferences]).All(new ControlPreference()).Where<ControlPreference>(c => c.PreferenceType == "CMSArchiveTimestamp");
+                var storedpreferences = All.AllStores[Stores.Preferences].All(new ControlPreference()).Where<ControlPreference>(c => c.PreferenceType == "CMSArchiveTimestamp");
                 if (storedpreferences.Any())
                 {
                     return new Range<DateTime>(storedpreferences.First().Start, storedpreferences.First().End);
@@ -76,7 +76,7 @@ namespace Setpoint.Core.Client
                         // equal range arriving out of order is dropped.
                         if (archiveRange.End > LastArchive.End)
                         {
-                            var storedpreferences = ((IStoreQuery)All.AllStores[Stores.Preferences]).All(new ControlPreference()).Where<ControlPreference>(c => c.PreferenceType == "CMSArchiveTimestamp");
+                            var storedpreferences = All.AllStores[Stores.Preferences].All(new ControlPreference()).Where<ControlPreference>(c => c.PreferenceType == "CMSArchiveTimestamp");
                             ControlPreference archiveRangePreference = null;
                             if (storedpreferences.Any())
                             {

@@ -852,22 +852,22 @@ namespace Setpoint.Core.Domain
 		public override IList<Record> GetItems()
 		{
 			return new List<Record>{this}
-				.Append((Record)Machine)
-				.Append((Record)DefaultState).Append((Record)MachineInput1).Append((Record)MachineInput2)
-				.Append((Record)State1).Append((Record)State2).Append((Record)State3).Append((Record)State4).Append((Record)State5)
-				.Append((Record)State6).Append((Record)State7).Append((Record)State8).Append((Record)State9).Append((Record)State10)
-				.Append((Record)State11).Append((Record)State12).Append((Record)State13).Append((Record)State14).Append((Record)State15)
-				.Append((Record)MachineInput3).Append((Record)MachineInput4).Append((Record)MachineInput5).Append((Record)MachineInput6).Append((Record)MachineInput7)
-				.Append((Record)MachineInput8).Append((Record)MachineInput9).Append((Record)MachineInput10).Append((Record)MachineInput11).Append((Record)MachineInput12)
-				.Append((Record)MachineInput13).Append((Record)MachineInput14).Append((Record)MachineInput15).Append((Record)MachineInput16).Append((Record)MachineInput17)
-				.Append((Record)MachineInput18).Append((Record)MachineInput19).Append((Record)MachineInput20).Append((Record)MachineInput21).Append((Record)MachineInput22)
-				.Append((Record)MachineInput23).Append((Record)MachineInput24).Append((Record)MachineInput25).Append((Record)MachineInput26).Append((Record)MachineInput27)
-				.Append((Record)MachineInput28).Append((Record)MachineInput29).Append((Record)MachineInput30).Append((Record)MachineInput31).Append((Record)MachineInput32)
-				.Append((Record)MachineInput33).Append((Record)MachineInput34).Append((Record)MachineInput35).Append((Record)MachineInput36).Append((Record)MachineInput37)
-				.Append((Record)MachineInput38).Append((Record)MachineInput39).Append((Record)MachineInput40).Append((Record)MachineInput41).Append((Record)MachineInput42)
-				.Append((Record)MachineInput43).Append((Record)MachineInput44).Append((Record)MachineInput45).Append((Record)MachineInput46).Append((Record)MachineInput47)
-				.Append((Record)MachineInput48).Append((Record)MachineInput49).Append((Record)MachineInput50).Append((Record)MachineInput51).Append((Record)MachineInput52)
-				.Append((Record)MachineInput53).Append((Record)MachineInput54).Append((Record)MachineInput55).Append((Record)MachineInput56);
+				.Append(Machine)
+				.Append(DefaultState).Append(MachineInput1).Append(MachineInput2)
+				.Append(State1).Append(State2).Append(State3).Append(State4).Append(State5)
+				.Append(State6).Append(State7).Append(State8).Append(State9).Append(State10)
+				.Append(State11).Append(State12).Append(State13).Append(State14).Append(State15)
+				.Append(MachineInput3).Append(MachineInput4).Append(MachineInput5).Append(MachineInput6).Append(MachineInput7)
+				.Append(MachineInput8).Append(MachineInput9).Append(MachineInput10).Append(MachineInput11).Append(MachineInput12)
+				.Append(MachineInput13).Append(MachineInput14).Append(MachineInput15).Append(MachineInput16).Append(MachineInput17)
+				.Append(MachineInput18).Append(MachineInput19).Append(MachineInput20).Append(MachineInput21).Append(MachineInput22)
+				.Append(MachineInput23).Append(MachineInput24).Append(MachineInput25).Append(MachineInput26).Append(MachineInput27)
+				.Append(MachineInput28).Append(MachineInput29).Append(MachineInput30).Append(MachineInput31).Append(MachineInput32)
+				.Append(MachineInput33).Append(MachineInput34).Append(MachineInput35).Append(MachineInput36).Append(MachineInput37)
+				.Append(MachineInput38).Append(MachineInput39).Append(MachineInput40).Append(MachineInput41).Append(MachineInput42)
+				.Append(MachineInput43).Append(MachineInput44).Append(MachineInput45).Append(MachineInput46).Append(MachineInput47)
+				.Append(MachineInput48).Append(MachineInput49).Append(MachineInput50).Append(MachineInput51).Append(MachineInput52)
+				.Append(MachineInput53).Append(MachineInput54).Append(MachineInput55).Append(MachineInput56);
 		}
 	}
 }

@@ -10,7 +10,7 @@ namespace Setpoint.Core.Extensions
         public static long EncodeAsLong(this Color color)
         {
             // Only the low 32 bits are used. For example, A=255, B=0, G=128, R=1 gives 0xFF008001.
-            return (((long)color.A) << 24) | (((long)color.B)) << 16 | (((long)color.G)) << 8 | (((long)color.R));
+            return (((long)color.A) << 24) | (((long)color.B)) << 16 | (((long)color.G)) << 8 | color.R;
         }
 
         /// <summary>

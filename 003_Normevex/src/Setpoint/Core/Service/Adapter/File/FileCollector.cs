@@ -214,7 +214,7 @@ namespace Setpoint.Core.Service.Adapter.File
                 }
 
                 DateTime currentCollectionTime = DateTime.Now;
-                int historicalDataCount = (int)SetpointRackService.GetBufferedDataCount(lastCollectionTime);
+                int historicalDataCount = SetpointRackService.GetBufferedDataCount(lastCollectionTime);
                 TimeSpan dataCollectionTime = currentCollectionTime.Subtract(lastCollectionTime);
 
                 // Example with the default 5 minute span: 2 minutes since the last write with 450

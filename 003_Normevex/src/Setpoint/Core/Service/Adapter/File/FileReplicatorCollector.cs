@@ -148,7 +148,7 @@ namespace Setpoint.Core.Service.Adapter.File
 			GetFileList(); //Rebuild the list
 			// The rebuilt list shows how many files remain on the rack. For example, 20 before and
 			// 5 after gives "75.00% (Deleted 15 of 20)".
-			string status = string.Format("{0:0.00}% (Deleted {1} of {2})", ((double)(initialCount - fileListCount) / (double)initialCount) * 100, (initialCount - fileListCount), initialCount);
+			string status = string.Format("{0:0.00}% (Deleted {1} of {2})", ((double)(initialCount - fileListCount) / initialCount) * 100, (initialCount - fileListCount), initialCount);
 			SetState(RackConfigurationState.Partial, false, status);
 			Thread.Sleep(5000); //Give the system a 5 seconds 
 			// An unchanged count means the clear removed nothing, so the collector stops rather
@@ -216,7 +216,7 @@ namespace Setpoint.Core.Service.Adapter.File
 
 				// Progress counts finished files against the total found at configuration. For
 				// example, 10 queued with 3 left gives "70.00% (name) (7 of 10)".
-				string status = string.Format("{0:0.00}% ({1}) ({2} of {3})", ((double)(fileListCount - fileListQueue.Count) / (double)fileListCount) * 100, fileName, (fileListCount - fileListQueue.Count), fileListCount);
+				string status = string.Format("{0:0.00}% ({1}) ({2} of {3})", ((double)(fileListCount - fileListQueue.Count) / fileListCount) * 100, fileName, (fileListCount - fileListQueue.Count), fileListCount);
 				SetState(RackConfigurationState.Partial, false, status);
 				if (isInError)
 				{
