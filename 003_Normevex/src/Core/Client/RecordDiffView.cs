@@ -242,8 +242,7 @@ namespace Normevex.Core.Client {
                 availableItems = Bools;
             } else if (prop.PropertyType.IsSubclassOf(typeof(Enum))) {
                 viewName       = "Combo";
-                var val = CachedAvailableItems.Check("enum", prop.PropertyType, id => Enumeration.BuildResultUntranslated(prop.PropertyType).Select(e => new Tuple<string, object>(e.Item1, e.Item2)).ToList());
-                availableItems = val;
+                availableItems = CachedAvailableItems.Check("enum", prop.PropertyType, id => Enumeration.BuildResultUntranslated(prop.PropertyType).Select(e => new Tuple<string, object>(e.Item1, e.Item2)).ToList());
             } else if (prop.PropertyType == typeof(Guid) && record1 != null && allRecords != null) {
                 LoadGuidOptions(prop, out viewName, out availableItems);
             }

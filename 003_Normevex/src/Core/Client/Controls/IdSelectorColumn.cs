@@ -24,8 +24,7 @@ namespace Normevex.Core.Client.Controls
         {
             // Throws if the resource is not in the application resources; this style is replaced
             // once SetupProperties runs.
-            var style = (Style)Application.Current.FindResource("EnumColumnEditElementStyle");
-            EditingElementStyle = style;
+            EditingElementStyle = (Style)Application.Current.FindResource("EnumColumnEditElementStyle");
         }
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)

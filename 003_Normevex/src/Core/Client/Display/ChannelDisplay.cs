@@ -968,8 +968,7 @@ namespace Normevex.Core.Client.Display
             get 
             {
                 // The status enum name is used as the string-table key.
-                string retValue = StringTable.Get(ActiveStatus.Name());
-                statusText = retValue;
+                statusText = StringTable.Get(ActiveStatus.Name());
                 return statusText; 
             }
             set { statusText = value; }

@@ -585,8 +585,7 @@ namespace Normevex.Core.Client.Helpers
            // account for canvas being smaller than destination Grid
             setPoint = setPoint + adjustment;
             // where does the set point go - from center to top of the data bar
-            double finalPlace = (returnPosition - setPoint) * -1;
-            return finalPlace;
+            return (returnPosition - setPoint) * -1;
         }
 
         /// <summary>

@@ -19,8 +19,7 @@ namespace Normevex.Core.Client.Helpers
                 // Index 0 becomes the string part and index 1 the Record part. Values of the wrong
                 // type become null fields rather than errors. Fewer than two values throws here,
                 // and the result stays DoNothing.
-                var tuple = new Tuple<string, Record>(values[0] as string, values[1] as Record);
-                returnTuple = tuple;
+                returnTuple = new Tuple<string, Record>(values[0] as string, values[1] as Record);
             }
             catch(Exception e)
             {

@@ -24,8 +24,7 @@ namespace Normevex.Core.Client.Helpers.CMS
                     Double x = Math.Pow(System.Convert.ToDouble(values[0]), 2);
                     Double y = Math.Pow(System.Convert.ToDouble(values[1]), 2);
                     Double vectorAxbX = Math.Sqrt(x + y);
-                    String vectorValue = string.Format("{0:F2}", vectorAxbX);
-                    result = vectorValue;                   
+                    result = string.Format("{0:F2}", vectorAxbX);
                 }
             }
             catch (Exception ex)
