@@ -554,9 +554,7 @@ namespace Setpoint.Core.Config
                     }
 
                     // Only the first object read from the file is used, cast to Module.
-                    var result = fileStream.ToObjects().Select(r => r as Module).First();
-
-                    moduleResult = result;
+                    moduleResult = fileStream.ToObjects().Select(r => r as Module).First();
                 }
             }
 

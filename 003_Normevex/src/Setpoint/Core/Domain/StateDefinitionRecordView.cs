@@ -457,11 +457,9 @@ namespace Setpoint.Core.Domain
 
         // Machine and input are re-read from the repository for every definition line and
         // restricted to master records. If no master matches, the property is left null.
-        var machList = repo.All<Machine>().FirstOrDefault( mach => definitionLine.MachineId == mach.Id && mach.IsMaster );
-        viewrec.Machine = machList;
+        viewrec.Machine = repo.All<Machine>().FirstOrDefault( mach => definitionLine.MachineId == mach.Id && mach.IsMaster );
 
-        var inpts = repo.All<MachineInput>().FirstOrDefault( mi => mi.Id == definitionLine.MachineInputId && mi.IsMaster );
-        viewrec.MachineInput = inpts;
+        viewrec.MachineInput = repo.All<MachineInput>().FirstOrDefault( mi => mi.Id == definitionLine.MachineInputId && mi.IsMaster );
 
         return viewrec;
       } );
@@ -625,7 +623,7 @@ namespace Setpoint.Core.Domain
     /// </summary>
     public override IList<Record> GetItems()
     {
-      var records = new List<Record> { this }
+      return new List<Record> { this }
       .Append( Machine )
       .Append( MachineInput )
       .Append( StateDefinitionLine )
@@ -662,8 +660,6 @@ namespace Setpoint.Core.Domain
       .Append( State14 )
       .Append( StateDefinition15 )
       .Append( State15 );
-
-      return records;
     }
   }
 }

@@ -22,15 +22,13 @@ namespace Setpoint.Core.Extensions
             // lowest, so it holds R.
             byte[] colorBytes = System.BitConverter.GetBytes(encodedColor);
 
-            Color color = new Color
+            return new Color
             {
                 A = colorBytes[3],
                 R = colorBytes[0],
                 G = colorBytes[1],
                 B = colorBytes[2]
             };
-
-            return color;
         }
     }
 }

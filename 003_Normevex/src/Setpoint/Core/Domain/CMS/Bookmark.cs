@@ -106,10 +106,9 @@ namespace Setpoint.Core.Domain.CMS
             edit_context.IsBookmarkLocation = false;
             if (edit_context.BookmarkId != Guid.Empty) {
                 var bookmark = new Location() { Id = edit_context.BookmarkId };
-                List<Record> retrievedData = edit_context.Store.RetrieveBranch(bookmark)
+                return edit_context.Store.RetrieveBranch(bookmark)
                                                                .Clone()
                                                                .ToList();
-                return retrievedData;
             }
             return new List<Record>();
             

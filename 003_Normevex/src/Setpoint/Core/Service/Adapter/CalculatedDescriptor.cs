@@ -87,8 +87,7 @@ namespace Setpoint.Core.Service.Adapter
                 Id = typeId,
                 Name = MeasurementTypeNames[typeId]
             };
-            var scaleId = ScaleTypeIds[typeId];
-            measurementType.ScaleId = scaleId;
+            measurementType.ScaleId = ScaleTypeIds[typeId];
             measurementType.UnitSetId = UnitSet.PositionSetId;
             return measurementType;
         }
