@@ -169,9 +169,7 @@ namespace Tordator.Core.Client
 
             var instances1 = instanceMappingCollection.OrderBy(item => item.Item1).ToList();
             var instance1 = instances1.First();
-            var perfCounterCategoryName = instance1.Item2;
-
-            return perfCounterCategoryName;
+            return instance1.Item2;
         }
 
         private void AddInstanceCounters(PerformanceCounterCategory category, CategoryInstance instance)
