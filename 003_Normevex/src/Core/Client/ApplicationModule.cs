@@ -577,14 +577,14 @@ namespace Normevex.Core.Client
         {
             int firstPart = Convert.ToInt32(Math.Floor(version));
 
-            double temp = Math.Round((version - firstPart) * 100, 4);
+            double minorAndPatch = Math.Round((version - firstPart) * 100, 4);
 
-            int sec = firstPart;
-            int secp1 = Convert.ToInt32(Math.Floor(temp));
+            int major = firstPart;
+            int minor = Convert.ToInt32(Math.Floor(minorAndPatch));
 
-            int thirdp1 = Convert.ToInt32(Math.Floor(Math.Round(((temp - secp1) * 10000), 0)));
+            int patch = Convert.ToInt32(Math.Floor(Math.Round(((minorAndPatch - minor) * 10000), 0)));
 
-            return string.Format("{0}.{1}.{2}", sec, secp1, thirdp1);
+            return string.Format("{0}.{1}.{2}", major, minor, patch);
         }
 
         /// <summary>
