@@ -104,7 +104,7 @@ namespace Normevex.Core.Client.Translations
             // cntr counts fields 1..4 within the current group. The group is flushed when the
             // fourth field arrives, before that field is placed.
             var cntr = 0;
-            var temp = new List<string>();
+            var groupFields = new List<string>();
             foreach (var field in fields)
             {
               cntr += 1;
@@ -117,24 +117,24 @@ namespace Normevex.Core.Client.Translations
                 // Keys are deduplicated case-insensitively within this run: the first occurrence
                 // wins, and later variants differing only in case are dropped. Rows with an empty
                 // key or empty translation are skipped.
-                if (!entries.ContainsKey(temp[0].ToLower()) && temp[0].IsNotNullOrEmpty() && temp[1].IsNotNullOrEmpty())
+                if (!entries.ContainsKey(groupFields[0].ToLower()) && groupFields[0].IsNotNullOrEmpty() && groupFields[1].IsNotNullOrEmpty())
                 {
-                  sw.WriteLine(temp[0] + "=" + temp[1]);
-                  entries.Add(temp[0].ToLower(), new Tuple<string, string>(string.Empty, string.Empty));
+                  sw.WriteLine(groupFields[0] + "=" + groupFields[1]);
+                  entries.Add(groupFields[0].ToLower(), new Tuple<string, string>(string.Empty, string.Empty));
                 }
 
-                temp.Clear();
+                groupFields.Clear();
               }
 
               // After a flush cntr is 0, so the fourth field itself is discarded.
               switch (cntr)
               {
                 case 1:
-                  temp.Insert(0, field);
+                  groupFields.Insert(0, field);
                   break;
 
                 case 3:
-                  temp.Insert(1, field);
+                  groupFields.Insert(1, field);
                   break;
               }
             }
@@ -280,26 +280,26 @@ namespace Normevex.Core.Client.Translations
           //Processing row
           var fields = ReadFields(parser);
           var cntr = 0;
-          var temp = new List<string>();
+          var groupFields = new List<string>();
           foreach (var field in fields)
           {
             cntr += 1;
             switch (cntr)
             {
               case 1:
-                temp.Insert(0, field);
+                groupFields.Insert(0, field);
                 break;
 
               case 2:
-                temp.Insert(1, field);
+                groupFields.Insert(1, field);
                 cntr = 0;
 
-                if (!entries.ContainsKey(temp[0]))
+                if (!entries.ContainsKey(groupFields[0]))
                 {
-                  entries.Add(temp[0], temp[1]);
+                  entries.Add(groupFields[0], groupFields[1]);
                 }
 
-                temp.Clear();
+                groupFields.Clear();
                 break;
             }
           }
@@ -331,36 +331,36 @@ namespace Normevex.Core.Client.Translations
             //Processing row
             var fields = ReadFields(parser);
             var cntr = 0;
-            var temp = new List<string>();
+            var groupFields = new List<string>();
             foreach (var field in fields)
             {
               cntr += 1;
               switch (cntr)
               {
                 case 1:
-                  temp.Insert(0, field);
+                  groupFields.Insert(0, field);
                   break;
 
                 case 2:
-                  temp.Insert(1, field);
+                  groupFields.Insert(1, field);
                   break;
 
                 case 3:
-                  temp.Insert(2, field);
+                  groupFields.Insert(2, field);
                   break;
 
                 // Rows are consumed in groups of four fields. The fourth field acts only as the
                 // trigger and is not copied.
                 case 4:
                   cntr = 0;
-                  var fieldKey = temp[0];
+                  var fieldKey = groupFields[0];
                   string fieldValue;
 
                   // When the key is not found, fieldValue is null, so the translation column is
                   // written as an empty quoted string.
                   var alreadyTranslated = knownTranslations.TryGetValue(fieldKey, out fieldValue);
 
-                  var entry = temp[0] + ",\"" + temp[1] + "\",\"" + fieldValue + "\",\"" + temp[2] + "\"" + ",";
+                  var entry = groupFields[0] + ",\"" + groupFields[1] + "\",\"" + fieldValue + "\",\"" + groupFields[2] + "\"" + ",";
                   if (includeAllStrings)
                   {
                     sw.WriteLine(entry);
