@@ -90,8 +90,8 @@ using Normevex.Core.Extensions;
                             // whatever the parameter.
                             if (o is double)
                             {
-                                var value1 = (double)o;
-                                return value1 > Convert.ToDouble(parameter);
+                                var number = (double)o;
+                                return number > Convert.ToDouble(parameter);
                             }
                             return false;
                         };
@@ -102,8 +102,8 @@ using Normevex.Core.Extensions;
                         {
                             if (o is double)
                             {
-                                var value1 = (double)o;
-                                return value1 <= Convert.ToDouble(parameter);
+                                var number = (double)o;
+                                return number <= Convert.ToDouble(parameter);
                             }
                             return false;
                         };

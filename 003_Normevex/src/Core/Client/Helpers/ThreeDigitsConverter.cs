@@ -19,14 +19,14 @@ namespace Normevex.Core.Client.Helpers
 		{
 			try
 			{
-				var temp = System.Convert.ToDouble(value);
-				if (Math.Abs(temp) > 100)
+				var number = System.Convert.ToDouble(value);
+				if (Math.Abs(number) > 100)
 				{
-					return string.Format("{0:F0}", temp);
+					return string.Format("{0:F0}", number);
 				}
 				else
 				{
-					return string.Format("{0:G3}", temp);
+					return string.Format("{0:G3}", number);
 				}
 			}
 			catch {}

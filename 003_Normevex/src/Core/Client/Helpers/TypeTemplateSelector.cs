@@ -29,30 +29,30 @@ namespace Normevex.Core.Client.Helpers
 
             try
             {
-                DataTemplate temp = null;
+                DataTemplate found = null;
                 try
                 {
                     // Lookup order is the type name, then the item's ViewName, then "Fallback",
                     // each with Append added; the first DataTemplate found wins.
-                    temp = element.TryFindResource(item.GetType().Name + this.Append) as DataTemplate;
+                    found = element.TryFindResource(item.GetType().Name + this.Append) as DataTemplate;
 
-                    if (temp == null)
+                    if (found == null)
                     {
                         if (item is IViewSelectable && ((IViewSelectable)item).ViewName != string.Empty)
                         {
-                            temp = element.TryFindResource(((IViewSelectable)item).ViewName + this.Append) as DataTemplate;
+                            found = element.TryFindResource(((IViewSelectable)item).ViewName + this.Append) as DataTemplate;
                         }
-                        if (temp == null)
+                        if (found == null)
                         {
-                            temp = element.TryFindResource("Fallback" + this.Append) as DataTemplate;
+                            found = element.TryFindResource("Fallback" + this.Append) as DataTemplate;
                         }
                     }
 
                     // When every lookup fails, the unsuffixed fallback found earlier stays in
                     // place.
-                    if (temp != null)
+                    if (found != null)
                     {
-                        template = temp;
+                        template = found;
                     }
                 }
                 catch (Exception exc)

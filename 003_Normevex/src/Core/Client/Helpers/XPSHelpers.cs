@@ -119,9 +119,9 @@ namespace Normevex.Core.Client.Helpers
                     // document part, so its path replaces the last path segment. For example
                     // "/Documents/1/FixedDoc.fdoc" becomes
                     // "/Documents/1/Structure/DocStructure.struct".
-                    string[] tmp = (d[string.Empty]).Split('/');
-                    tmp[tmp.Length - 1] = "Structure/DocStructure.struct";
-                    string structPath = string.Join("/", tmp);
+                    string[] pathSegments = (d[string.Empty]).Split('/');
+                    pathSegments[pathSegments.Length - 1] = "Structure/DocStructure.struct";
+                    string structPath = string.Join("/", pathSegments);
                     List<Dictionary<string, string>> structs =
                         !pack.PartExists(new Uri(structPath, UriKind.Relative))
                         ? new List<Dictionary<string, string>>()
