@@ -65,7 +65,7 @@ namespace Setpoint.Core.Client
             poller.Loop(CollectMeasurements);
             poller.Start();
 
-            UI.AddApplicationCommandBinding(NormevexCommands.CMSDatabaseArchived, ( Guid seerId, Object archiveRangeIn) =>
+            UI.AddApplicationCommandBinding(NormevexCommands.CMSDatabaseArchived, ( Guid ownerId, Object archiveRangeIn) =>
             {
                 try
                 {
