@@ -490,18 +490,18 @@ namespace Setpoint.Core.Domain
           // filtered sequence feeds both the numbered-state lookup and the default-state lookup
           // below. This Where is deferred, so it is re-evaluated for every definition item of the
           // row.
-          var list1 = allStatesList.Where( state => state.MachineId == stateDefinitionRecordView.machine.Id && state.IsMaster );
+          var machineMasterStates = allStatesList.Where( state => state.MachineId == stateDefinitionRecordView.machine.Id && state.IsMaster );
 
           // SingleOrDefault throws if more than one master state of this machine shares the
           // definition's StateId. It yields null when none matches, and that definition is then
           // skipped.
-          var singleRec = list1.Where( state => state.Id == definitionItem.StateId )
+          var singleRec = machineMasterStates.Where( state => state.Id == definitionItem.StateId )
                         .SingleOrDefault();
 
           // The default state is the master state numbered 0. It is looked up again for every
           // definition item but always gives the same result for a row. A row with no definitions
           // therefore never gets a DefaultState.
-          var defaultState = list1.Where( state => state.Number == 0 && state.IsMaster )
+          var defaultState = machineMasterStates.Where( state => state.Number == 0 && state.IsMaster )
                         .FirstOrDefault();
           if ( defaultState.IsNotNull() )
             stateDefinitionRecordView.DefaultState = defaultState;
