@@ -167,9 +167,9 @@ namespace Tordator.Core.Client
                 instanceMappingCollection.Add(new Tuple<int, string>(instance.StringDistance(systemName), instance));
             }
 
-            var instances1 = instanceMappingCollection.OrderBy(item => item.Item1).ToList();
-            var instance1 = instances1.First();
-            return instance1.Item2;
+            var instancesByDistance = instanceMappingCollection.OrderBy(item => item.Item1).ToList();
+            var closestInstance = instancesByDistance.First();
+            return closestInstance.Item2;
         }
 
         private void AddInstanceCounters(PerformanceCounterCategory category, CategoryInstance instance)
