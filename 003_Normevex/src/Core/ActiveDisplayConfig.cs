@@ -739,7 +739,7 @@ namespace Normevex.Core
             }
 
             var SAM = slots.FirstOrDefault(slot => slot.SlotModule.IsNotNull() &&
-                            slot.SlotModule.SlotNumberUI == 2 &&
+                            slot.SlotModule.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI &&
                             slot.SlotModule.TypeId == ConfigurationRetrieve.SAM_TYPE_ID);
 
             if (SAM.IsNotNull())
@@ -748,7 +748,7 @@ namespace Normevex.Core
             }
 
             var secondarySAM = slots.FirstOrDefault(slot => slot.SlotModule.IsNotNull() &&
-                                                       slot.SlotModule.SlotNumberUI == 3 &&
+                                                       slot.SlotModule.SlotNumberUI == ConfigurationRetrieve.SecondarySAMSlotUI &&
                                                        slot.SlotModule.TypeId == ConfigurationRetrieve.SAM_TYPE_ID);
 
             if (secondarySAM.IsNotNull())

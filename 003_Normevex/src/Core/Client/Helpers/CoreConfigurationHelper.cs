@@ -102,7 +102,7 @@ namespace Normevex.Core.Client.Helpers
 
             // The SAM module in slot 2 is the one whose system record holds the rack name. Having
             // no SAM module, or having an empty name, throws.
-            var samModule = modules.FirstOrDefault(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == 2);
+            var samModule = modules.FirstOrDefault(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI);
             if (samModule.IsNull())
             {
                 throw new MissingSAMModuleException();

@@ -456,12 +456,12 @@ namespace Setpoint.Core.Config
         {
             // The primary SAM is the SAM-type module in UI slot 2; the secondary is in slot 3.
             // Either may be null when absent.
-            return allModulesEdit.Where(m => m.IsNotNull() && m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == 2).FirstOrDefault();
+            return allModulesEdit.Where(m => m.IsNotNull() && m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI).FirstOrDefault();
         }
 
         private Module GetSecondarySAMModule(List<Module> allModulesEdit)
         {
-            return allModulesEdit.Where(m => m.IsNotNull() && m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == 3).FirstOrDefault();
+            return allModulesEdit.Where(m => m.IsNotNull() && m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == ConfigurationRetrieve.SecondarySAMSlotUI).FirstOrDefault();
         }
 
         public static List<Module> GetFunctionalSafetyModules(List<Module> allModulesEdit)

@@ -631,7 +631,7 @@ namespace Setpoint.Core.Service.Adapter.File
 
             // The enable flags are read from the system record that belongs to the SAM module in
             // UI slot 2. Without that module SD and HD stay disabled.
-            Module samModule = modules.FirstOrDefault(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == 2);
+            Module samModule = modules.FirstOrDefault(m => m.TypeId == ConfigurationRetrieve.SAM_TYPE_ID && m.SlotNumberUI == ConfigurationRetrieve.PrimarySAMSlotUI);
             if (samModule.IsNotNull())
             {
                 SystemRecord systemRecord = systemRecords.FirstOrDefault(s => s.ModuleId == samModule.Id);
