@@ -1107,7 +1107,7 @@ namespace Normevex.Client.ViewModels
 
             // Matching is by path when UsePath is set and by Id otherwise. ById scans the whole of
             // records2 for every record, so it is quadratic in the record count.
-            var findByPath = this.UsePath
+            var findMatch = this.UsePath
                                  ? (Func<Record, Record>)this.ByPath
                                  : r => ById(r, records2);
 
@@ -1117,7 +1117,7 @@ namespace Normevex.Client.ViewModels
                 {
                     // Without CompareStores no partner is looked up, so every view shows only the
                     // first store's record.
-                    var two = this.CompareStores ? findByPath(child) : null;
+                    var two = this.CompareStores ? findMatch(child) : null;
                     this.AddView(child, two, allRecords);
                     if (two != null)
                     {
