@@ -58,12 +58,12 @@ namespace Normevex.Core.Client.Helpers
                 if (parameter is string && (string)parameter == "AND")
                 {
                     var result = true;
-                    var bResult = false;
+                    var anyBool = false;
                     foreach (var value in values)
                         if (value is bool)
                         {
                             var bValue = (bool)value;
-                            bResult = true;
+                            anyBool = true;
 
                             if (!bValue)
                             {
@@ -71,7 +71,7 @@ namespace Normevex.Core.Client.Helpers
                                 break;
                             }
                         }
-                    viewTrend = result && bResult;
+                    viewTrend = result && anyBool;
                 }
                 else
                 {

@@ -60,24 +60,24 @@ namespace Normevex.Core.Client.Helpers
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
             var result = Visibility.Collapsed;
-            var OrSign = false;
+            var visible = false;
             try
             {
                 // A non-string parameter makes this cast throw; the failure is logged and the
                 // result stays Collapsed.
                 if ((string)parameter == "AND")
                 {
-                    var anySignal = true;
+                    var allTrue = true;
                     foreach (var value in values)
                     {
                         if (value is bool)
                         {
                             var booleanValue = (bool)value;
-                            anySignal &= booleanValue;
+                            allTrue &= booleanValue;
                         }
                     }
 
-                    OrSign = anySignal;
+                    visible = allTrue;
                 }
                 else
                 {
@@ -87,13 +87,13 @@ namespace Normevex.Core.Client.Helpers
                         {
                             var booleanValue = (bool)value;
                             if (booleanValue)
-                                OrSign = true;
+                                visible = true;
                         }
                     }
                 }
 
 
-                if (OrSign)
+                if (visible)
                     result = Visibility.Visible;
             }
             catch (Exception e)

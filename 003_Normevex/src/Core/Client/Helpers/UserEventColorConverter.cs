@@ -36,12 +36,12 @@ namespace Normevex.Core.Client.Helpers
                     var attribute = eventObj.Attributes.FirstOrDefault(att => att.Key == "EventColor");
                     if (attribute.IsNotNull())
                     {
-                        var mydata = System.Convert.ToInt64(attribute.StringValue);
+                        var packedColor = System.Convert.ToInt64(attribute.StringValue);
                         // GetBytes follows machine byte order; on little-endian hosts byte 0 is
                         // the low byte, so 255 gives red with alpha 0.
-                        var cData = BitConverter.GetBytes(mydata);
-                        var mycolor = new Color() { A = cData[3], R = cData[0], G = cData[1], B = cData[2] };
-                        converted = new SolidColorBrush(mycolor);
+                        var cData = BitConverter.GetBytes(packedColor);
+                        var color = new Color() { A = cData[3], R = cData[0], G = cData[1], B = cData[2] };
+                        converted = new SolidColorBrush(color);
                     }
                 }
             }
