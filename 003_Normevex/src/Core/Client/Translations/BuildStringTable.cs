@@ -75,23 +75,23 @@ namespace Normevex.Core.Client.Translations
         return;
       }
 
-      var mydocpath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+      var desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 
       // Example: dialect "Russian" and version "3.0" give "RussianStringsV3.0Master.txt", assuming
       // AppendAfter concatenates.
       var destinationTable = dialect + "StringsV".AppendAfter(version) + "Master.txt";
 
-      if (File.Exists(Path.Combine(mydocpath, sourceTable)).Not())
+      if (File.Exists(Path.Combine(desktopPath, sourceTable)).Not())
       {
-        MessageBox.Show("Directory: " + mydocpath + " does not contain specified translations file: ".AppendAfter(sourceTable));
+        MessageBox.Show("Directory: " + desktopPath + " does not contain specified translations file: ".AppendAfter(sourceTable));
         return;
       }
 
-      using (var sw = new StreamWriter(File.Open(Path.Combine(mydocpath, destinationTable), FileMode.Append, FileAccess.Write)))
+      using (var sw = new StreamWriter(File.Open(Path.Combine(desktopPath, destinationTable), FileMode.Append, FileAccess.Write)))
       {
         try
         {
-          var parser = new TextFieldParser(Path.Combine(mydocpath, sourceTable));
+          var parser = new TextFieldParser(Path.Combine(desktopPath, sourceTable));
           parser.HasFieldsEnclosedInQuotes = true;
           parser.TextFieldType = FieldType.Delimited;
           var entries = new Dictionary<string, Tuple<string, string>>();
@@ -185,13 +185,13 @@ namespace Normevex.Core.Client.Translations
         entries[entityKeyValue] = new KeyValuePair<string, string>((string)((dynamic)item).Name, types);
       }
 
-      string mydocpath;
+      string desktopPath;
       string applicationDirPath;
       string applicationSourcesDirPath;
 
       var exeLocation = Assembly.GetExecutingAssembly().Location;
 
-      mydocpath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+      desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
       // The worksheet's XSLT and the string table it exports ship beside the program: the Core
       // project copies both to the build output folder.
       applicationDirPath = exeLocation.UpOneDirectory();
@@ -204,9 +204,9 @@ namespace Normevex.Core.Client.Translations
         return;
       }
 
-      if (File.Exists(Path.Combine(mydocpath, translationTable)).Not())
+      if (File.Exists(Path.Combine(desktopPath, translationTable)).Not())
       {
-        MessageBox.Show("Directory: " + mydocpath + " does not contain specified translations file: ".AppendAfter(translationTable));
+        MessageBox.Show("Directory: " + desktopPath + " does not contain specified translations file: ".AppendAfter(translationTable));
         return;
       }
 
@@ -242,9 +242,9 @@ namespace Normevex.Core.Client.Translations
       xslCompiledTransform.Load(Path.Combine(applicationDirPath, "exportcsv.xslt"));
       // Transform creates or overwrites the worksheet. The entity rows and merged rows below must
       // come after it, because they open the file in Append mode.
-      xslCompiledTransform.Transform(Path.Combine(applicationSourcesDirPath, stringTableFileName), Path.Combine(mydocpath, currentDbVersionStringsTable));
+      xslCompiledTransform.Transform(Path.Combine(applicationSourcesDirPath, stringTableFileName), Path.Combine(desktopPath, currentDbVersionStringsTable));
 
-      using (var sw = new StreamWriter(File.Open(Path.Combine(mydocpath, currentDbVersionStringsTable), FileMode.Append, FileAccess.Write)))
+      using (var sw = new StreamWriter(File.Open(Path.Combine(desktopPath, currentDbVersionStringsTable), FileMode.Append, FileAccess.Write)))
       {
         foreach (var entry in entries)
         {
@@ -254,11 +254,11 @@ namespace Normevex.Core.Client.Translations
         }
       }
 
-      var knownTranslations = GetTranslatedValues(mydocpath, translationTable);
+      var knownTranslations = GetTranslatedValues(desktopPath, translationTable);
       // Arguments are passed in the order (existingTable = worksheet, destinationTable =
       // ToTranslate file). The merge therefore reads the worksheet just written and appends into
       // the ToTranslate table.
-      MergeTranslations(mydocpath, includeAllStrings, knownTranslations, currentDbVersionStringsTable, existingTable);
+      MergeTranslations(desktopPath, includeAllStrings, knownTranslations, currentDbVersionStringsTable, existingTable);
     }
 
     /// <summary>
