@@ -314,9 +314,9 @@ namespace Setpoint.Core.Client
                         // before comparing. A converted value under 1000 selects the 1000 scale,
                         // and anything else selects 100. When no measurement exists for the owner,
                         // the default of 100 is returned.
-                        var LargestValueCheck = unit.ConvertTo(megaBitsPerSecond, kbpsUnit);
+                        var rateInKbps = unit.ConvertTo(megaBitsPerSecond, kbpsUnit);
 
-                        if (LargestValueCheck < 1000)
+                        if (rateInKbps < 1000)
                         {
                             bandwidth = 1000;
                         }
