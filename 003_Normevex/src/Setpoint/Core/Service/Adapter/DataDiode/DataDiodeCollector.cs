@@ -422,14 +422,14 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
 
         private void ClearBufferData()
         {
-            foreach (var i1 in this.dataBufferMap.Values)
+            foreach (var guidMap in this.dataBufferMap.Values)
             {
-                foreach (var i2 in i1.Values)
+                foreach (var records in guidMap.Values)
                 {
-                    i2.Clear();
+                    records.Clear();
                 }
 
-                i1.Clear();
+                guidMap.Clear();
             }
 
             this.dataBufferMap.Clear();
