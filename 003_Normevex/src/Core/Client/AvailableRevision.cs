@@ -94,8 +94,8 @@ namespace Normevex.Core.Client
 					// BB.RR[.BB]
 					try
 					{
-						major = Convert.ToInt32(parts[1]);
-						minor = Convert.ToInt32(parts[2]);
+						major = Convert.ToInt32(parts[MajorRevisionSection]);
+						minor = Convert.ToInt32(parts[MinorRevisionSection]);
 					}
 					catch (Exception e)
 					{
@@ -106,32 +106,32 @@ namespace Normevex.Core.Client
 
 					// The version string pads minor to two digits and appends a zero build, so
 					// "02" and "5" give "02.05.0000"; the file path is kept alongside.
-					var partized = new Tuple<string, string, int, int, int>(parts[1] + "." + parts[2].PadLeft(2, '0') + ".0000", file, major, minor, build);
+					var partized = new Tuple<string, string, int, int, int>(parts[MajorRevisionSection] + "." + parts[MinorRevisionSection].PadLeft(2, '0') + ".0000", file, major, minor, build);
 					Tuple<string, string, int, int, int> existing = Tuple.Create("", "", 0, 0, 0);
-					if (versionedPaths.TryGetValue(parts[0], out existing))
+					if (versionedPaths.TryGetValue(parts[PartNumberSection], out existing))
 					{
 						// A newer file wins by comparing major, then minor, then build; on a tie
 						// the first file seen is kept.
 						if (existing.Item3 < major || (existing.Item3 == major && existing.Item4 < minor) || (existing.Item3 == major && existing.Item4 == minor && existing.Item5 < build))
 						{
-							versionedPaths[parts[0]] = partized;
+							versionedPaths[parts[PartNumberSection]] = partized;
 						}
 					}
 					else
 					{
-						versionedPaths[parts[0]] = partized;
+						versionedPaths[parts[PartNumberSection]] = partized;
 					}
 				}
-				else if ((parts.Length == 4 && upgradeType == UpgradeTypes.Firmware && !Enum.GetNames(typeof(UpgradeTypes)).Any(name => name == parts[3])) || (parts.Length == 5 && upgradeType.Name() == parts[4]))
+				else if ((parts.Length == 4 && upgradeType == UpgradeTypes.Firmware && !Enum.GetNames(typeof(UpgradeTypes)).Any(name => name == parts[3])) || (parts.Length == 5 && upgradeType.Name() == parts[UpgradeTypeSection]))
 				{
 					// PH03FF.00.06A8_DPcTrFt_W01Bsc.bin
 					// PH03FF.00.06A8_DPcTrFt_Personality.bin
 					// BB.RR.BB[.BB]
 					try
 					{
-						major = Convert.ToInt32(parts[1]);
-						minor = Convert.ToInt32(parts[2]);
-						build = Convert.ToInt32(parts[3]);
+						major = Convert.ToInt32(parts[MajorRevisionSection]);
+						minor = Convert.ToInt32(parts[MinorRevisionSection]);
+						build = Convert.ToInt32(parts[BuildNumberSection]);
 					}
 					catch (Exception e)
 					{
@@ -140,18 +140,18 @@ namespace Normevex.Core.Client
 
 					// PH03FF.00.06A8 gives "00.06.06A8"; a hex-like build such as 06A8 fails the
 					// integer parse, so build stays 0 for comparison.
-					var partized = new Tuple<string, string, int, int, int>(parts[1] + "." + parts[2].PadLeft(2, '0') + "." + parts[3].PadLeft(4, '0'), file, major, minor, build);
+					var partized = new Tuple<string, string, int, int, int>(parts[MajorRevisionSection] + "." + parts[MinorRevisionSection].PadLeft(2, '0') + "." + parts[BuildNumberSection].PadLeft(4, '0'), file, major, minor, build);
 					Tuple<string, string, int, int, int> existing = Tuple.Create("", "", 0, 0, 0);
-					if (versionedPaths.TryGetValue(parts[0], out existing))
+					if (versionedPaths.TryGetValue(parts[PartNumberSection], out existing))
 					{
 						if (existing.Item3 < major || (existing.Item3 == major && existing.Item4 < minor) || (existing.Item3 == major && existing.Item4 == minor && existing.Item5 < build))
 						{
-							versionedPaths[parts[0]] = partized;
+							versionedPaths[parts[PartNumberSection]] = partized;
 						}
 					}
 					else
 					{
-						versionedPaths[parts[0]] = partized;
+						versionedPaths[parts[PartNumberSection]] = partized;
 					}
 				}
 			}
