@@ -151,7 +151,7 @@ namespace Normevex.Core.Client.Display
         {
             // Only these measurement indices switch between kilo and mega data-rate units. For
             // every other index DisplayUnit keeps whatever was last assigned.
-            if (Measurement.Index == 15 || Measurement.Index == 16 || Measurement.Index == 17 || Measurement.Index == 18 || Measurement.Index == 12 || Measurement.Index == 11)
+            if (Measurement.Index == (int)DiagnosticsDataType.DiskWrittenRateHD || Measurement.Index == (int)DiagnosticsDataType.DiskReadRateHD || Measurement.Index == (int)DiagnosticsDataType.DiskWrittenRateSD || Measurement.Index == (int)DiagnosticsDataType.DiskReadRateSD || Measurement.Index == (int)DiagnosticsDataType.EthrAdptRcvedRate || Measurement.Index == (int)DiagnosticsDataType.EthrAdptrSentRate)
             {
                 Unit sendSpecificDisplayUnit = null;
                 // Each threshold is compared against the raw value in the measurement's own unit.
