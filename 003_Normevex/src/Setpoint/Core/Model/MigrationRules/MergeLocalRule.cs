@@ -30,47 +30,47 @@ namespace Setpoint.Core.Model.MigrationRules
         {
             // Gathers every record once by Id, earlier sources winning: updated backup records
             // first, then the backup cache, then added records, then defaults.
-            var tempRecords = new List<Record>();
+            var distinctRecords = new List<Record>();
 
             foreach (var rec in updatedBackupRecords)
             {
-                if (tempRecords.All(r => r.Id != rec.Id))
+                if (distinctRecords.All(r => r.Id != rec.Id))
                 {
-                    tempRecords.Add(rec);
+                    distinctRecords.Add(rec);
                 }
             }
 
             foreach (var rec in backupCache.Values)
             {
-                if (tempRecords.All(r => r.Id != rec.Id))
+                if (distinctRecords.All(r => r.Id != rec.Id))
                 {
-                    tempRecords.Add(rec);
+                    distinctRecords.Add(rec);
                 }
             }
 
             foreach (var rec in addRecords)
             {
-                if (tempRecords.All(r => r.Id != rec.Id))
+                if (distinctRecords.All(r => r.Id != rec.Id))
                 {
-                    tempRecords.Add(rec);
+                    distinctRecords.Add(rec);
                 }
             }
 
             foreach (var rec in defaultRecords)
             {
-                if (tempRecords.All(r => r.Id != rec.Id))
+                if (distinctRecords.All(r => r.Id != rec.Id))
                 {
-                    tempRecords.Add(rec);
+                    distinctRecords.Add(rec);
                 }
             }
 
             // Each record type is split out so racks, databases and job configs can be matched to
             // one another below.
-            var adapterDatabases = tempRecords.OfType<AdapterDatabase>().ToList();
-            var rackConfigs = tempRecords.OfType<RackCollectionConfiguration>().ToList();
-            var rackJobConfigs = tempRecords.OfType<RackJobConfiguration>().ToList();
-            var adapterDevices = tempRecords.OfType<AdapterDevice>().ToList();
-            var statuses = tempRecords.OfType<RackComponentStatus>().ToList();
+            var adapterDatabases = distinctRecords.OfType<AdapterDatabase>().ToList();
+            var rackConfigs = distinctRecords.OfType<RackCollectionConfiguration>().ToList();
+            var rackJobConfigs = distinctRecords.OfType<RackJobConfiguration>().ToList();
+            var adapterDevices = distinctRecords.OfType<AdapterDevice>().ToList();
+            var statuses = distinctRecords.OfType<RackComponentStatus>().ToList();
 
             // Any database type may be absent; the values below fall back to empty strings or
             // false so device definitions still build.
