@@ -591,7 +591,7 @@ namespace Normevex.Core
                 {
                     Row Trainrow = train as Row;
 
-                    var TempMachines = new List<Record>();
+                    var taggedMachines = new List<Record>();
                     bool attach = false;
                     foreach (Machine findMachine in Trainrow.Children)
                     {
@@ -599,7 +599,7 @@ namespace Normevex.Core
                         if (findMachine.TagName.Trim() != string.Empty)
                         {
                             attach = true;
-                            TempMachines.Add(findMachine);
+                            taggedMachines.Add(findMachine);
                         }
                     }
 
@@ -611,7 +611,7 @@ namespace Normevex.Core
                         Trainrow.Children.Clear();
                         if (attach == true)
                         {
-                            Trainrow.Children = TempMachines;
+                            Trainrow.Children = taggedMachines;
                             trains.Add(Trainrow);
                         }
                     }
