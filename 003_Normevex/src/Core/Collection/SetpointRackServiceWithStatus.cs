@@ -121,7 +121,7 @@ namespace Normevex.Core.Collection
             Stream systemConfiguration = onlineStore.Retrieve();
             IList<Record> records = systemConfiguration.ToObjects();
             Record statusChannel = records.OfType<Channel>()
-                .FirstOrDefault(ch => (ch is Channel) && (ch as Channel).TypeId == Channel.SimulatedDataChannelType && ch.Name.Contains(Channel.SystemStatusChannelNameId));
+                .FirstOrDefault(ch => (ch is Channel) && ch.TypeId == Channel.SimulatedDataChannelType && ch.Name.Contains(Channel.SystemStatusChannelNameId));
 
             if (statusChannel.IsNotNull())
             {

@@ -205,7 +205,7 @@ namespace Normevex.Core.CommunicationDevice
 				// An empty body is sent with CRC 0, which matches the receive side, where a zero
 				// CRC skips the check.
 				var crc =
-					(uint)(length > 0 ? CRC32.Calculate(body_stream) : 0);
+					length > 0 ? CRC32.Calculate(body_stream) : 0;
 
 				Log.AtDebug(
 					$"Process Packet Header:  BodyLength: {length} Command: {command} Resource: {resource} SourceSlot: {(uint)Device.SlotNumber} TargetSlot: {slot} BodyCRC: {crc} Format: {(Representation)(resource == Resource.FirmwareImage ? 1 : 0)} PacketNumber: {(uint)currentPacket} TotalPackets: {(uint)totalPackets} SequenceNumber: {(uint)sequenceNumber}");

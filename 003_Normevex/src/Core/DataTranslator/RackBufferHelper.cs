@@ -244,7 +244,7 @@ namespace Normevex.Core.DataTranslator
                     }
 
 
-                    waveformData.Add((Record)wr);
+                    waveformData.Add(wr);
                 }
 
                 else if (item is EventView)
@@ -255,7 +255,7 @@ namespace Normevex.Core.DataTranslator
 
                     retVal += BytesPerEvent / 1048576.0;
 
-                    eventData.Add((Record)cer);
+                    eventData.Add(cer);
                 }
                 //There are times when the old format v1/19 still needs to be accepted.  For example, while the consumers are being upgraded, the publishers may
                 // get upgraded first so there may be messages from old publishers end up on the queue after the full consumer upgrade has been finished.

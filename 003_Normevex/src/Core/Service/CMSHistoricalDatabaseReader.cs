@@ -525,7 +525,7 @@ namespace Normevex.Core.Service
                 // TimeStamps[0] holds ticks counted from FastTrendData.BaseTime. The newest
                 // waveform that starts at or before the sample time is picked. An id with no such
                 // waveform is left out of the result.
-                var wf = waveformList.Where(w => w.Id == id.Id && (FastTrendData.BaseTime.AddTicks((long)(w.TimeStamps[0])) <= sampleTime.ToUniversalTime())).ElementAtMax(w => w.TimeStamps[0]);
+                var wf = waveformList.Where(w => w.Id == id.Id && (FastTrendData.BaseTime.AddTicks(w.TimeStamps[0]) <= sampleTime.ToUniversalTime())).ElementAtMax(w => w.TimeStamps[0]);
                 if (wf.IsNotNull())
                 {
                     var tsd = new TimeSeriesData(id, Range<DateTime>.Create(sampleTime, sampleTime), sampleTime) { Points = wf.ToNormevexValues() };

@@ -890,7 +890,7 @@ namespace Normevex.Core.Service
 			} );
 			if ( !File.Exists( cmsConfigFile ) )
 			{
-				CMSDatabaseReaderWriter.WriteFile( cmsConfigFile, FileInterpretationType.RecordSet, (IList<Record>)cmsRecords, f => this.Written( this.DatabaseName, f ) );
+				CMSDatabaseReaderWriter.WriteFile( cmsConfigFile, FileInterpretationType.RecordSet, cmsRecords, f => this.Written( this.DatabaseName, f ) );
 				return;
 			}
 			IList<Record> mergedRecords = new List<Record>();

@@ -435,7 +435,7 @@ namespace Normevex.Core.Service
                     IList<Location> channelComponents = provider.GetElements(channel.AssetId, NormevexAFElementType.Measurement);
                     Location primaryComponent = channelComponents.FirstOrDefault(locObj =>
                     {
-                        Location loc = locObj as Location;
+                        Location loc = locObj;
                         bool result = false;
                         if (loc.IsNotNull() && loc.AssetType == NormevexAFElementType.Measurement)
                         {

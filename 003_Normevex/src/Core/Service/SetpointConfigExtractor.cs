@@ -321,7 +321,7 @@ namespace Normevex.Core.Service {
 
                     // The element is always named after the measurement's DisplayName, even when
                     // it is keyed and typed as a waveform.
-                    CreateLocation(existingLoc, meas.DisplayName, string.Empty, waveform.IsNotNull() ? NormevexAFElementType.Waveform : NormevexAFElementType.Measurement, channelLoc, waveform.IsNotNull() ? (Record)waveform : meas, locId, configRecords, hierarchy);
+                    CreateLocation(existingLoc, meas.DisplayName, string.Empty, waveform.IsNotNull() ? NormevexAFElementType.Waveform : NormevexAFElementType.Measurement, channelLoc, waveform.IsNotNull() ? waveform : meas, locId, configRecords, hierarchy);
                 }
             }
         }

@@ -37,7 +37,7 @@ namespace Normevex.Core.Service
                 var id = rec.Id;
                 // Event views are pooled under Guid.Empty, so lines 64-65 later replace their own
                 // bounds with the snapshot-wide ones.
-                if ((object)rec is EventView) id = Guid.Empty;
+                if (rec is EventView) id = Guid.Empty;
 
                 // Only the first record seen for an id with a usable time sets its minimum. Later
                 // records for that id never lower it.
