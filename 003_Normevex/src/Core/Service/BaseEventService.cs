@@ -476,11 +476,9 @@ namespace Normevex.Core.Service
                             // The maxCount newest events are kept. Editable user state events past
                             // the cap are also kept, so user-made states are not lost from the
                             // buffer.
-                            var eventList = descendingOrderedEvents.Take(maxCount).ToList()
+                            this.BufferedEvents = descendingOrderedEvents.Take(maxCount).ToList()
                                 .Append(descendingOrderedEvents.Skip(maxCount)
                                      .Where(x => x.Event.IsNotNull() && x.Event.IsEditable && x.EventType == EventType.UserDefinedState));
-
-                            this.BufferedEvents = eventList;
                             this.BufferedTimeRange = new Range<DateTime>(bufferStart, bufferEnd);
                             return;
 
@@ -921,7 +919,7 @@ namespace Normevex.Core.Service
                 var selectedAssets = GetSelectedElements(locationStore);
                 // When a cache is given, lookups are stored in it, including misses. Null assets
                 // are dropped from the result.
-                var results = selectedAssets.DistinctBy(e => e.AssetId).Select(e =>
+                return selectedAssets.DistinctBy(e => e.AssetId).Select(e =>
                     {
                         if (assetCache == null)
                             return ReferenceDataService.FindAsset(e.AssetId, provider);
@@ -937,7 +935,6 @@ namespace Normevex.Core.Service
                     })
                     .Where(a => a != null)
                     .DistinctBy(e => e.AssetId).ToList();
-                return results;
             }
 
             #endregion

@@ -503,12 +503,10 @@ namespace Normevex.Core.Service
         /// <returns>config file name</returns>
         private static string GetConfigFileName(string configFolder, string fileTypeIndicator)
         {
-            string fileName = Directory.EnumerateFiles(configFolder,
+            return Directory.EnumerateFiles(configFolder,
                 MediaBase.ConfigFileIndicator + fileTypeIndicator +
                     MediaBase.FileExtensionSeparator + MediaBase.CrashConfigFileExtension,
                 SearchOption.TopDirectoryOnly).OrderByDescending(name => name).FirstOrDefault();
-
-            return fileName;
         }
 
         /// <summary>
@@ -818,8 +816,7 @@ namespace Normevex.Core.Service
                 endTime = DateTime.MinValue;
             }
 
-            Range<DateTime> result = new Range<DateTime>(startTime, endTime);
-            return result;
+            return new Range<DateTime>(startTime, endTime);
         }
 
         /// <summary>

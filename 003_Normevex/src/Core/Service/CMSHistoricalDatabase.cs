@@ -448,7 +448,7 @@ namespace Normevex.Core.Service
         /// </summary>
         protected float GetExceptionDeviation(CacheId id)
         {
-            float excDev = excDevCache.Check("ExceptionDeviation", id
+            return excDevCache.Check("ExceptionDeviation", id
                 , cid =>
                     {
                         float excDeviation = 0;
@@ -465,7 +465,6 @@ namespace Normevex.Core.Service
                         }
                         return excDeviation;
                     });
-            return excDev;
         }
 
         protected IList<TimeSeriesData> GetValuesInner(CrashFileTypes fileType, IList<string> fileList,

@@ -509,8 +509,7 @@ namespace Normevex.Core.Service
             var tmpList = filePaths.RunForEach(fileName =>
             {
                 Log.AtDebug("Getting waveform data from: " + fileName);
-                IEnumerable<IList<Record>> tmp = GetFileData(fileName, recordIds, sampleTime, sampleTime, true);
-                return tmp;
+                return GetFileData(fileName, recordIds, sampleTime, sampleTime, true);
             });
 
 
@@ -590,8 +589,7 @@ namespace Normevex.Core.Service
             }
             // Every id receives the same full list of events, sorted by time. The events are not
             // filtered by the id's own Id here.
-            var res = idList.Select(id => new TimeSeriesData(id, Range<DateTime>.Create(startTime, endTime), startTime) { Points = recList.OrderBy(ev => ev.TimeStamp).Select(ev => new NormevexValue { Description = ev, TimeValue = ev.TimeStamp }).ToList() }).ToList();
-            return res;
+            return idList.Select(id => new TimeSeriesData(id, Range<DateTime>.Create(startTime, endTime), startTime) { Points = recList.OrderBy(ev => ev.TimeStamp).Select(ev => new NormevexValue { Description = ev, TimeValue = ev.TimeStamp }).ToList() }).ToList();
         }
 
         private IList<TimeSeriesData> GetReferenceValues(IList<string> fileList, IList<CacheId> idList, DateTime startTime, DateTime endTime, CancellationTokenSource cancelToken)

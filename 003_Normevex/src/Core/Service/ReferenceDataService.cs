@@ -1000,8 +1000,7 @@ namespace Normevex.Core.Service
         private IList<ReferenceData> GetParentReferenceData(Guid assetId)
         {
             var refDataList = referenceStore.All<ReferenceData>(new ReferenceData()).ToList();
-            var parentRefDataList = refDataList.Where(rd => rd.AssetId == assetId && rd.ParentId == Guid.Empty).ToList();
-            return parentRefDataList;
+            return refDataList.Where(rd => rd.AssetId == assetId && rd.ParentId == Guid.Empty).ToList();
         }
         /// <summary>
         /// when you pass in a valid guid asset it returns the reference data list (even if empty)

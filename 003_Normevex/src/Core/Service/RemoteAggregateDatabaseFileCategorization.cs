@@ -66,8 +66,7 @@ namespace Normevex.Core.Service
             {
                 var fileRelative = fileRelativeEntry.Value;
                 Log.AtInfo($"Getting remote file: {fileRelative}");
-                var fileContent = new CMSFileContent { RelativeFileName = fileRelative, AbsoluteFileName = fileRelativeEntry.Key };
-                yield return fileContent;
+                yield return new CMSFileContent { RelativeFileName = fileRelative, AbsoluteFileName = fileRelativeEntry.Key };
             }
         }
 

@@ -109,7 +109,7 @@ namespace Normevex.Core.Service
 
         private IList<Record> GetMyAssociatedRecords(IList<Record> configRecords, IList<Location> hierarchy)
         {
-            var retVal = configRecords.Where(rec =>
+            return configRecords.Where(rec =>
             {
                 var assetAttribute = rec as AssetAttribute;
                 if (assetAttribute != null)
@@ -134,7 +134,6 @@ namespace Normevex.Core.Service
 
                 return false;
             }).ToList();
-            return retVal;
         }
 
         private IList<Location> GetMyHierarchy(IList<Record> configRecords, Location parent)

@@ -340,9 +340,7 @@ namespace Normevex.Core.Service
 
             string[] uri = connectionString.Split('/');
             string[] parts = uri[2].Split(':');
-            string clientId = parts[0];
-
-            return clientId;
+            return parts[0];
         }
 
 

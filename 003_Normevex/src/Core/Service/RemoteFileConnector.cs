@@ -169,8 +169,7 @@ public sealed class RemoteFileConnector : IDisposable, IRemoteFileTransferConnec
             // Each connection gets a new instance number, so a proxy can be told apart from those
             // of earlier connections.
             _connectionInstance++;
-            var proxy = new RemoteFileTransferProxy(_remotingItems.RemoteFactory, _connectionInstance);
-            FileTransferProxy = proxy;
+            FileTransferProxy = new RemoteFileTransferProxy(_remotingItems.RemoteFactory, _connectionInstance);
 
             // The connection string is recorded before testing, so IsConnected can compare against
             // it even when the test fails.

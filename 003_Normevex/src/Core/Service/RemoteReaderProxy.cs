@@ -129,9 +129,7 @@ namespace Normevex.Core.Service
 
 		public bool UnlockItems(IList<string> itemNames)
 		{
-			bool output = false;
-
-			return output;
+			return false;
 		}
 
 		public IList<TimeSeriesData> GetValue(CrashFileTypes fileType, IList<CacheId> idList, DateTime sampleTimeUtc)
@@ -428,8 +426,7 @@ namespace Normevex.Core.Service
         public bool IsActive()
         {
 			// Calls the server directly with no catch, so communication errors reach the caller.
-			var output = !String.IsNullOrEmpty(remoteDataServer.Get().GetConnectionName());
-			return output;			
+			return !String.IsNullOrEmpty(remoteDataServer.Get().GetConnectionName());			
 		}
 
 		#endregion
@@ -491,7 +488,7 @@ namespace Normevex.Core.Service
 				if (!distinctIds.Any(did => did.Id == id.Id))
 					distinctIds.Add(id);
 			});
-            var dataRequest = new RemoteDataRequest
+            return new RemoteDataRequest
             {
                 Ids = distinctIds.ConvertAll(cid => new RemoteRequestId { Id = cid.Id, DataType = cid.RelationshipTypeId }),
                 StartTime = startTime.ToUniversalTime(),
@@ -501,8 +498,6 @@ namespace Normevex.Core.Service
                 IsCanceled = isCanceled,
                 SequenceNumber = sequenceNumber,
             };
-
-            return dataRequest;
 		}
 
         /// <summary>

@@ -466,8 +466,7 @@ namespace Normevex.Core.Service
                                 ITimeService currentTime = null;
                                 if (customFallbackTimeMap.TryGetValue(childId, out currentTime) && currentTime.IsNotNull())
                                 {
-                                    Tuple<DateTime, Range<DateTime>, TimeSeriesMode> timeParts = currentTime.GetTime(childId);
-                                    customTimeMap[childId] = timeParts; // Trust this to move the time locked to the other
+                                    customTimeMap[childId] = currentTime.GetTime(childId); // Trust this to move the time locked to the other
                                     didChange = true;
                                     customFallbackTimeMap.Remove(childId);
                                 }

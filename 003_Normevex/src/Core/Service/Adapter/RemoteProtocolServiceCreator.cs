@@ -72,8 +72,7 @@ namespace Normevex.Core.Service.Adapter
                         RemoteProtocolServiceProxy.RemoteProtocolServiceFactory = () => {
                             // OperationContext.Current is set only during a WCF call, so the
                             // callback channel is fetched lazily inside the delegate.
-                            var proxy = RemoteProtocolService.Instance( lowerIdentifier, () => OperationContext.Current.GetCallbackChannel<IRemoteProtocolEvents>(), dataService, progressEvents, memoryStore, onlineStore, userAccount, securityManager );
-                            return proxy;
+                            return RemoteProtocolService.Instance( lowerIdentifier, () => OperationContext.Current.GetCallbackChannel<IRemoteProtocolEvents>(), dataService, progressEvents, memoryStore, onlineStore, userAccount, securityManager );
                         };
 
                         var item = new RemoteProtocolServiceProxy();
