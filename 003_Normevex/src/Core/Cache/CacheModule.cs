@@ -15,8 +15,7 @@ namespace Normevex.Core.Cache
                 new CacheService(() =>
                 {
                     //Get the client callback channel
-                    var channel = System.ServiceModel.OperationContext.Current.GetCallbackChannel<ICacheServiceEvents>();
-                    return channel;
+                    return System.ServiceModel.OperationContext.Current.GetCallbackChannel<ICacheServiceEvents>();
                 })
         ).As<ICacheService>().SingleInstance();
             builder.RegisterType<SelfHostingWcfService<ICacheService, CacheService>>().As<IHostedService>().SingleInstance();

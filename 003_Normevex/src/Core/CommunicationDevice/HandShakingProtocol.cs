@@ -494,7 +494,7 @@ namespace Normevex.Core.CommunicationDevice
 
         private Stream ReadHeader(DateTime finish)
         {
-            var result = 
+            return
                 ProcessInputData(new MemoryStream(), finish, 
                     s => {
 						
@@ -509,8 +509,6 @@ namespace Normevex.Core.CommunicationDevice
                         var barch = s.Length >= 12; 
                         return barch && s.Length >= wait_for_length + PreHeaderLength;
                     } , PreHeaderLength);
-
-            return result;
         }
 
         public static PacketHeader ParseHeader(Stream stream)

@@ -290,15 +290,13 @@ namespace Normevex.Core.DataTranslator
                 new AssetAttribute { Id = Guid.NewGuid(), ParentId = assetId, Key = "EventCategory", DataType = DataType.Int, IntValue = (int)mpsEventView.EventType, Name = propertyMap.GetMappedPath("EventCategory", 0) }
             };
 
-            var cmsEventView = new CmsEventRecordView
+            return new CmsEventRecordView
             {
                 Id = cms.Id,
                 Event = cms,
                 Categories = categories,
                 Attributes = assetAttributes
             };
-
-            return cmsEventView;
         }
 
         /// <summary>
@@ -361,7 +359,7 @@ namespace Normevex.Core.DataTranslator
                 eventSourceId = new Guid(eventSourceAttribute.StringValue);
             }
 
-            var mpsEvent = new EventView
+            return new EventView
             {
                 Id = mpsEventView.Id,
                 AssetPath = assetPath,
@@ -375,8 +373,6 @@ namespace Normevex.Core.DataTranslator
                 Source = eventSourceId,
                 TimeStamp = startTime
             };
-
-            return mpsEvent;
         }
     }
 }

@@ -628,7 +628,7 @@ namespace Normevex.Core.DataTranslator
             }
 
             // The running average stays 0 seconds for every deviation built here.
-            var exceptionDeviation = new RackExceptionDeviationSetting(exceptionUsingSpan)
+            return new RackExceptionDeviationSetting(exceptionUsingSpan)
             {
                 ExceptionMaxTimeSpanInSeconds = new TimeSpan(0, 0, maxTimeSpanInSeconds),
                 ExceptionMinTimeSpanInSeconds = new TimeSpan(0, 0, ExcDevMinTimeInSeconds),
@@ -637,7 +637,6 @@ namespace Normevex.Core.DataTranslator
                 MeasurementTypeId = measurementTypeId,
                 RunningAverageSeconds = dfltRunningAverageSeconds
             };
-            return exceptionDeviation;
         }
 
 

@@ -218,8 +218,7 @@ namespace Normevex.Core.DataTranslator
                     lastTime = fastTrend.GetLast().TimeValue;
             }
 
-            FastTrendList compressedList = new FastTrendList(AddToCompressedFastTrendList(id, orderedInput,fileTimeHelper));
-            return compressedList;
+            return new FastTrendList(AddToCompressedFastTrendList(id, orderedInput,fileTimeHelper));
         }
 
         private static IList<IFastTrend> AddToCompressedFastTrendList(Guid id, IList<NormevexValue> orderedInput, IFileTimeHelper fileTimeHelper)

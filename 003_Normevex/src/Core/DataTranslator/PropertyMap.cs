@@ -1603,8 +1603,7 @@ namespace Normevex.Core.DataTranslator
             // separate empty list.
             if (!this.attributeElementTypeMap.TryGetValue(assetType, out var AttributeList))
             {
-                IList<QueryValue> emptyAttributeList = new List<QueryValue>();
-                return emptyAttributeList;
+                return new List<QueryValue>();
             }
 
             return AttributeList;

@@ -711,8 +711,7 @@ namespace Normevex.Core.Events {
       if(sourceId.Equals( Guid.Empty ) && eventItem.SlotId > 0)
         return activeDisplayConfig.Modules.FirstOrDefault( x => x.SlotNumber == eventItem.SlotId );
 
-      var result = activeDisplayConfig.GetRecord( sourceId );
-      return result;
+      return activeDisplayConfig.GetRecord( sourceId );
     }
 
     /// <summary>

@@ -424,8 +424,7 @@ namespace Normevex.Core.Extensions
         public static object TryGetProperty(this object subject, string propertyName) {
             var type = subject.GetType();
             var prop = type.GetProperty(propertyName);
-            var val = prop?.GetValue(subject, null);
-            return val;
+            return prop?.GetValue(subject, null);
         }
 
         public static object GetProperty(this object subject, string property)

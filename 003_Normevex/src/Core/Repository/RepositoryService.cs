@@ -607,8 +607,7 @@ namespace Normevex.Core.Repository
         {
             if(!repositories.ContainsKey(store))
             {
-                var tuple = InitializeDatabase(store, path);
-                repositories[store] = tuple;
+                repositories[store] = InitializeDatabase(store, path);
             }
         }
 
