@@ -533,16 +533,16 @@ namespace Normevex.Core.Service
                 IList<CmsEventRecordView> catEvs = new List<CmsEventRecordView>();
                 foreach (var asset in assetList)
                 {
-                    var tempEvs =
+                    var assetCategoryEvents =
                         eventList.Where(
                             ev =>
                                 ev.Source == asset.AssetId && ev.Categories.Any(cat => categoryList.Contains(cat.Template))).ToList();
 
-                    catEvs.Append(tempEvs.Where(ev => ev.Event.CursorTime >= fromTimeUtc && ev.Event.CursorTime <= toTimeUtc).ToList());
+                    catEvs.Append(assetCategoryEvents.Where(ev => ev.Event.CursorTime >= fromTimeUtc && ev.Event.CursorTime <= toTimeUtc).ToList());
 
                     // eventList is expected newest first, so this is the latest category event
                     // before the window.
-                    CmsEventRecordView lastEv = tempEvs.FirstOrDefault(ev => ev.Event.CursorTime < fromTimeUtc);
+                    CmsEventRecordView lastEv = assetCategoryEvents.FirstOrDefault(ev => ev.Event.CursorTime < fromTimeUtc);
 
                     if (lastEv.IsNotNull())
                     {

@@ -242,22 +242,22 @@ namespace Normevex.Core.Service
 
                 if (dataBufferMap.TryGetValue(bufferFileType, out var dataBuffer))
                 {
-                    ConcurrentDictionary<Guid, SortedList<DateTime, IList<Record>>> tmpDataBuffer;
+                    ConcurrentDictionary<Guid, SortedList<DateTime, IList<Record>>> bufferToFlush;
 
                     if (fileType == CrashFileTypes.WaveformFastTrend)
                     {
-                        tmpDataBuffer = GetFastTrendData(dataBuffer, true);
+                        bufferToFlush = GetFastTrendData(dataBuffer, true);
                     }
                     else if (fileType == CrashFileTypes.FastTrend)
                     {
-                        tmpDataBuffer = GetFastTrendData(dataBuffer, false);
+                        bufferToFlush = GetFastTrendData(dataBuffer, false);
                     }
                     else
                     {
-                        tmpDataBuffer = dataBuffer;
+                        bufferToFlush = dataBuffer;
                     }
 
-                    var updatedItems = FlushData(tmpDataBuffer, fileType, maxTime, id, writers);
+                    var updatedItems = FlushData(bufferToFlush, fileType, maxTime, id, writers);
                     Log.AtDebug("CMSSD::BufferService::FlushSpecific::Max Time: " + maxTime + " File Type: " + fileType + " Id: " + id + " Count: " + updatedItems);
                 }
 
@@ -288,25 +288,25 @@ namespace Normevex.Core.Service
 
                 if (dataBufferMap.TryGetValue(bufferFileType, out var dataBuffer))
                 {
-                    ConcurrentDictionary<Guid, SortedList<DateTime, IList<Record>>> tmpDataBuffer;
+                    ConcurrentDictionary<Guid, SortedList<DateTime, IList<Record>>> bufferToFlush;
 
                     if (fileType == CrashFileTypes.WaveformFastTrend)
                     {
-                        tmpDataBuffer = GetFastTrendData(dataBuffer, true);
+                        bufferToFlush = GetFastTrendData(dataBuffer, true);
                     }
                     else if (fileType == CrashFileTypes.FastTrend)
                     {
-                        tmpDataBuffer = GetFastTrendData(dataBuffer, false);
+                        bufferToFlush = GetFastTrendData(dataBuffer, false);
                     }
                     else
                     {
-                        tmpDataBuffer = dataBuffer;
+                        bufferToFlush = dataBuffer;
                     }
 
-                    tmpDataBuffer.Each(db => flushedIds.Add(db.Key));
+                    bufferToFlush.Each(db => flushedIds.Add(db.Key));
                     
                     //Flush everything
-                    var updatedItems = FlushData(tmpDataBuffer, fileType, DateTime.MaxValue, Guid.Empty, writers);
+                    var updatedItems = FlushData(bufferToFlush, fileType, DateTime.MaxValue, Guid.Empty, writers);
 
                     foreach (var id in flushedIds)
                     {
@@ -411,13 +411,13 @@ namespace Normevex.Core.Service
 
                     var allSampleRecords = new List<Record>();
 
-                    var tmpList = new SortedList<DateTime, IList<Record>>();
+                    var intervalRecords = new SortedList<DateTime, IList<Record>>();
                     var recordList = recordListMap[guid];
                     bufferHelper.GetRecordsForInterval(startDateTime,
                                                        endDateTime,
-                                                       recordList, tmpList);
+                                                       recordList, intervalRecords);
 
-                    tmpList.Each(r =>
+                    intervalRecords.Each(r =>
                     {
                         allSampleRecords.Append(r.Value);
                         recordList.Remove(r.Key);
@@ -469,15 +469,15 @@ namespace Normevex.Core.Service
                     continue;
 
                 var allRecords = new List<Record>();
-                var tmpList = new SortedList<DateTime, IList<Record>>();
+                var intervalRecords = new SortedList<DateTime, IList<Record>>();
                 var recordList = recordDict[guid];
                 
                 bufferHelper.GetRecordsForInterval(startDateTime,
                                                    endDateTime,
-                                                   recordList, tmpList)
+                                                   recordList, intervalRecords)
                                   .Values.Each(idv => allRecords.Append(idv));
 
-                tmpList.Each(r => recordList.Remove(r.Key));
+                intervalRecords.Each(r => recordList.Remove(r.Key));
 
                 if (recordList.Count == 0)
                 {

@@ -198,11 +198,11 @@ namespace Normevex.Core.Service
                             Points = new List<NormevexValue>()
                         };
 
-                        List<NormevexValue> tempPts = new List<NormevexValue>();
+                        List<NormevexValue> bufferedPoints = new List<NormevexValue>();
 
                         if (bufferedResult.IsNotNull())
                         {
-                            tempPts.Append(bufferedResult.Points);
+                            bufferedPoints.Append(bufferedResult.Points);
                         }
 
                         if (savedResult.IsNotNull())
@@ -211,9 +211,9 @@ namespace Normevex.Core.Service
                             // are kept only if they are strictly earlier than the first buffered
                             // point. For example, with the first buffered point at 10:05, archive
                             // points at 10:00 and 10:04 are kept and one at 10:05 is dropped.
-                            if (tempPts.Any())
+                            if (bufferedPoints.Any())
                             {
-                                var limit = tempPts.First().TimeValue;
+                                var limit = bufferedPoints.First().TimeValue;
                                 newResult.Points.Append(savedResult.Points.Where(pt => pt.TimeValue < limit));
                             }
                             else
@@ -224,7 +224,7 @@ namespace Normevex.Core.Service
 
                         // Buffered points go after the kept archive points, so the series stays in
                         // time order as long as each source is ordered.
-                        newResult.Points.Append(tempPts);
+                        newResult.Points.Append(bufferedPoints);
 
                         result.Add(newResult);
                     }

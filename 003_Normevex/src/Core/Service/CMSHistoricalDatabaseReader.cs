@@ -506,14 +506,14 @@ namespace Normevex.Core.Service
             var filePaths = idList.SelectMany(id => GetApplicableFiles(fileList.Where(fName => fName.Contains(id.Id.ToString())).ToList(), sampleTime, sampleTime)).ToList();
             var recordIds = idList.Select(x => x.Id).ToList();
 
-            var tmpList = filePaths.RunForEach(fileName =>
+            var fileData = filePaths.RunForEach(fileName =>
             {
                 Log.AtDebug("Getting waveform data from: " + fileName);
                 return GetFileData(fileName, recordIds, sampleTime, sampleTime, true);
             });
 
 
-            return GetBestWaveform(idList, sampleTime, tmpList.SelectMany(r => r).Cast<WaveformData>().ToList());
+            return GetBestWaveform(idList, sampleTime, fileData.SelectMany(r => r).Cast<WaveformData>().ToList());
         }
 
         public static IList<TimeSeriesData> GetBestWaveform(IList<CacheId> idList, DateTime sampleTime, IList<WaveformData> waveformList)
@@ -547,7 +547,7 @@ namespace Normevex.Core.Service
             // the maxEvents budget first.
             foreach (var file in fileList.Reverse())
             {
-                IList<EventView> tmpRecList = new List<EventView>();
+                IList<EventView> fileEvents = new List<EventView>();
                 if (ShouldStopProcessing(cancelToken))
                 {
                     break;
@@ -560,14 +560,14 @@ namespace Normevex.Core.Service
                     }
                     // Take limits what is kept, but eventCount adds the full record count. The
                     // loop stops once the count goes past maxEvents.
-                    tmpRecList.Append(records.Select(rec => rec as EventView).Take(maxEvents - eventCount));
+                    fileEvents.Append(records.Select(rec => rec as EventView).Take(maxEvents - eventCount));
                     eventCount += records.Count;
                     if (eventCount > maxEvents)
                     {
                         break;
                     }
                 }
-                recList = tmpRecList.Append(recList);
+                recList = fileEvents.Append(recList);
                 if (eventCount > maxEvents)
                 {
                     break;
@@ -819,9 +819,9 @@ namespace Normevex.Core.Service
                     // Shared-file queries are widened by one minute on each side, so samples right
                     // at an edge are found in neighbouring files. MinValue and MaxValue are not
                     // shifted, because that would throw.
-                    var tmpStartTimeUtc = startTimeUtc == DateTime.MinValue ? startTimeUtc : startTimeUtc.AddMinutes(-MinutesToExtendDataQuery);
-                    var tmpEndTimeUtc = endTimeUtc == DateTime.MaxValue ? endTimeUtc : endTimeUtc.AddMinutes(MinutesToExtendDataQuery);
-                    fileList.Append(DatabaseCategories.GetFileListInRange(fileListPerIdMap, Guid.Empty, tmpStartTimeUtc, tmpEndTimeUtc));
+                    var widenedStartTimeUtc = startTimeUtc == DateTime.MinValue ? startTimeUtc : startTimeUtc.AddMinutes(-MinutesToExtendDataQuery);
+                    var widenedEndTimeUtc = endTimeUtc == DateTime.MaxValue ? endTimeUtc : endTimeUtc.AddMinutes(MinutesToExtendDataQuery);
+                    fileList.Append(DatabaseCategories.GetFileListInRange(fileListPerIdMap, Guid.Empty, widenedStartTimeUtc, widenedEndTimeUtc));
                     if (fileType == CrashFileTypes.FastTrend) // Gets appended files when loading FT because it can have wf FT.
                     {
                         var secondFileListPerIdMap = DatabaseCategories.GetFileList(CrashFileTypes.WaveformFastTrend);

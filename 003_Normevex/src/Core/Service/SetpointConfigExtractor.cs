@@ -1200,12 +1200,12 @@ namespace Normevex.Core.Service {
                 // A state property found here is assumed to be a SetpointValue. Any other type
                 // makes the cast throw.
                 Setpoint.Core.Domain.SetpointValue spValue = (Setpoint.Core.Domain.SetpointValue)prop;
-                var tempVal = 0f;
+                var stateValue = 0f;
                 if (spValue.Enabled) {
-                    tempVal = under ? spValue.UnderValue : spValue.Value;
+                    stateValue = under ? spValue.UnderValue : spValue.Value;
                 }
                 
-                result.Add(tempVal);
+                result.Add(stateValue);
             }
 
             return result;

@@ -214,21 +214,21 @@ namespace Normevex.Core.Service.Adapter.File
                     {
                         excDev = cid.Item2;
                     }
-                    var tempRecords = PlotValues.Select(tsd.Points, maxValues, excDev);
+                    var thinnedPoints = PlotValues.Select(tsd.Points, maxValues, excDev);
 
                     // These neighbours are taken from the unthinned points so the interpolated
                     // ends use the real samples either side of each boundary.
                     var lastBeforeRange = tsd.Points.LastOrDefault(v => v.TimeValue < startTime); //can be null
-                    var lastBeforeRangeInPlot = tempRecords.FirstOrDefault(v => v.TimeValue == startTime); //can be null
+                    var lastBeforeRangeInPlot = thinnedPoints.FirstOrDefault(v => v.TimeValue == startTime); //can be null
                     var firstAfterRange = tsd.Points.FirstOrDefault(v => v.TimeValue > startTime); //can be null
 
                     var lastInRange = tsd.Points.LastOrDefault(v => v.TimeValue < endTime); //can be null
-                    var firstInRangeInPlot = tempRecords.FirstOrDefault(v => v.TimeValue == endTime); //can be null
+                    var firstInRangeInPlot = thinnedPoints.FirstOrDefault(v => v.TimeValue == endTime); //can be null
                     var firstAfterRangeEnd = tsd.Points.FirstOrDefault(v => v.TimeValue > endTime); //can be null
 
                     // Trimming happens after the neighbour lookups, otherwise points outside the
                     // range would already be gone.
-                    tsd.Points = tempRecords.Where(v => v.TimeValue >= startTime && v.TimeValue <= endTime).ToList();
+                    tsd.Points = thinnedPoints.Where(v => v.TimeValue >= startTime && v.TimeValue <= endTime).ToList();
 
                     //In plotValues mode we need to sort out our ends points:
                     //If we did not plot a value at the given 'start' time
