@@ -265,12 +265,12 @@ namespace Normevex.Core.DataTranslator
                 if (scaleFactor != 0)
                 {
                     // reverse the conversion to convert back to the original data not the conversion of it.
-                    var tempResult = measUnit.ConvertSlopeBackToCurrentUnit(ExcDevInchPerSecondValueDividedByScaleFactor / scaleFactor);
-                    var tempResult1 = measUnit.ConvertSlopeBackToCurrentUnit(ExcDevInchPerSecondMinValue);
+                    var scaledValue = measUnit.ConvertSlopeBackToCurrentUnit(ExcDevInchPerSecondValueDividedByScaleFactor / scaleFactor);
+                    var floorValue = measUnit.ConvertSlopeBackToCurrentUnit(ExcDevInchPerSecondMinValue);
                     // Both candidates pass through the same back-conversion, so the larger one is
                     // picked in one unit. Example before conversion: 0.2 / 200 = 0.001 loses to
                     // the floor 0.02.
-                    result = tempResult > tempResult1 ? tempResult : tempResult1;
+                    result = scaledValue > floorValue ? scaledValue : floorValue;
                 }
             }
 
@@ -331,11 +331,11 @@ namespace Normevex.Core.DataTranslator
                 if (scaleFactor != 0)
                 {
                     // reverse the conversion to convert back to the original data not the conversion of it.
-                    float tempResult = measUnit.ConvertSlopeBackToCurrentUnit(ExcDevGravityValueDividedByScaleFactor / scaleFactor);
-                    float tempResult1 = measUnit.ConvertSlopeBackToCurrentUnit(ExcDevGravityMinValue);
+                    float scaledValue = measUnit.ConvertSlopeBackToCurrentUnit(ExcDevGravityValueDividedByScaleFactor / scaleFactor);
+                    float floorValue = measUnit.ConvertSlopeBackToCurrentUnit(ExcDevGravityMinValue);
                     // A scaled value below the gravity floor is raised to that floor. Both are
                     // compared after the same back-conversion.
-                    result = tempResult > tempResult1 ? tempResult : tempResult1;
+                    result = scaledValue > floorValue ? scaledValue : floorValue;
                 }
             }
 

@@ -622,12 +622,12 @@ namespace Normevex.Core.DataTranslator
 
 
             var result = new SortedList<DateTime, IFileTimeId>();
-            SortedList<DateTime, IFileTimeId> tempList;
+            SortedList<DateTime, IFileTimeId> sharedFiles;
 
-            if (guidList.TryGetValue(Guid.Empty, out tempList))
+            if (guidList.TryGetValue(Guid.Empty, out sharedFiles))
             {
                 var maxInterval = 0;
-                foreach (var element in tempList)
+                foreach (var element in sharedFiles)
                 {
                     if (element.Value.BaseTime == 0)
                     {

@@ -155,13 +155,13 @@ namespace Normevex.Core.DataTranslator
                         {
                             if (PreconditionExtensions.IsNotNull(stream))
                             {
-                                var tempMetFile = new MetFile(MetFileType.Preferences);
-                                var bm = tempMetFile.Validate(stream).ToObjects().FirstOrDefault(r => r is ExportMetadata) as ExportMetadata;
-                                if (PreconditionExtensions.IsNotNull(bm))
+                                var metFile = new MetFile(MetFileType.Preferences);
+                                var exportMetadata = metFile.Validate(stream).ToObjects().FirstOrDefault(r => r is ExportMetadata) as ExportMetadata;
+                                if (PreconditionExtensions.IsNotNull(exportMetadata))
                                 {
                                     // The interval length comes from the archive so time ids match
                                     // how it was written.
-                                    DataTimeIdHelper.MinutesPerInterval = bm.FileIntervalTime;
+                                    DataTimeIdHelper.MinutesPerInterval = exportMetadata.FileIntervalTime;
                                 }
                             }
                         }
