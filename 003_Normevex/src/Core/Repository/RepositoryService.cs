@@ -620,12 +620,12 @@ namespace Normevex.Core.Repository
             Tuple<IRepository, IDataProvider> tuple = InitializeDatabase(store, path);
             Migrate(migrations, tuple);
             AddDefaults(tuple, defaults);
-            Tuple<IRepository, IDataProvider> tempTuple;
-            if(repositories.TryGetValue(store, out tempTuple))
+            Tuple<IRepository, IDataProvider> oldTuple;
+            if(repositories.TryGetValue(store, out oldTuple))
             {
                 // The old file is deleted in the background, because open connections may still
                 // hold it.
-                Task.Factory.StartAction(() => DeleteOldFile(tempTuple));
+                Task.Factory.StartAction(() => DeleteOldFile(oldTuple));
             }
             repositories[store] = tuple;
             NewDatabaseNotifications(store);
@@ -777,10 +777,10 @@ namespace Normevex.Core.Repository
                 Tuple<IRepository, IDataProvider> tuple = InitializeDatabase(store, path);
                 Migrate(migration, tuple);
                 Send(migrateConfig, stream, tuple);
-                Tuple<IRepository, IDataProvider> tempTuple;
-                if(repositories.TryGetValue(store, out tempTuple))
+                Tuple<IRepository, IDataProvider> oldTuple;
+                if(repositories.TryGetValue(store, out oldTuple))
                 {
-                    Task.Factory.StartAction(() => DeleteOldFile(tempTuple));
+                    Task.Factory.StartAction(() => DeleteOldFile(oldTuple));
                 }
                 repositories[store] = tuple;
                 Log.AtWarning("Send end: " + store.ToString() + " Path: " + path);
@@ -837,12 +837,12 @@ namespace Normevex.Core.Repository
             var deleteAttempt = 60;
             if(File.Exists(oldPath))
             {
-                var flag = true;
-                while(flag)
+                var keepTrying = true;
+                while(keepTrying)
                 {
                     if(deleteAttempt < 0)
                     {
-                        flag = false;
+                        keepTrying = false;
                     }
                     else
                     {
@@ -852,7 +852,7 @@ namespace Normevex.Core.Repository
                     try
                     {
                         File.Delete(oldPath);
-                        flag = false;
+                        keepTrying = false;
                     }
                     catch(Exception ex)
                     {
