@@ -486,7 +486,7 @@ namespace Normevex.Core.CommunicationDevice
                         // TagTypeId, and relationships on both type ids.
                         foreach (var record in records)
                         {
-                            var flag = false;
+                            var queuedUnderOriginal = false;
 
                             if (record is Measurement imposterMeasurement && imposterMeasurement.ChannelId == dup.First().Id)
                             { }
@@ -515,29 +515,29 @@ namespace Normevex.Core.CommunicationDevice
                                 {
                                     if (record is Measurement measurement && measurement.TypeId == ((Measurement)imposter.Key).TypeId)
                                     {
-                                        flag = true;
+                                        queuedUnderOriginal = true;
                                         imposter.Value.Add(measurement);
                                     }
                                     else if (record is Tag tag && tag.TagTypeId == ((Tag)imposter.Key).TagTypeId)
                                     {
-                                        flag = true;
+                                        queuedUnderOriginal = true;
                                         imposter.Value.Add(tag);
                                     }
                                     else if (record is Relationship relationship && relationship.TypeId == ((Relationship)imposter.Key).TypeId &&
                                              relationship.RelationshipTypeId == ((Relationship)imposter.Key).RelationshipTypeId)
                                     {
-                                        flag = true;
+                                        queuedUnderOriginal = true;
                                         imposter.Value.Add(relationship);
                                     }
                                     else if (record is PhaseTrigger || record is RecipCylinder || record is Position || record is Contact || record is HydroChannel)
                                     {
-                                        flag = true;
+                                        queuedUnderOriginal = true;
                                         imposter.Value.Add(record);
                                     }
                                 }
                             }
 
-                            if (!flag)
+                            if (!queuedUnderOriginal)
                             {
                                 Log.AtWarning("Associated record found for original phase trigger: " + record.Id + " Type: " + record.GetType());
                                 imposterReferences[record] = new List<Record>();
