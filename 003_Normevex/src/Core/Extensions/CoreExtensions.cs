@@ -841,8 +841,8 @@ namespace Normevex.Core.Extensions
                             /*Pretty Print of Objects such as Guids / HadPipeLine etc*/
                             print += localTabs + pad(prop.Name) + "\t" + val + property;
                         }
-                    } catch (Exception ape) {
-                        ape.Log("Failed to parse property in pretty print");
+                    } catch (Exception ex) {
+                        ex.Log("Failed to parse property in pretty print");
                     }
                 }
             } catch (Exception ae) {
