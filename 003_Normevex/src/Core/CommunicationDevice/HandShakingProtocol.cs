@@ -506,8 +506,8 @@ namespace Normevex.Core.CommunicationDevice
                             wait_for_length = (int)ReadHeaderLength(s, HeaderLengthPosition);
                         }
 
-                        var barch = s.Length >= 12; 
-                        return barch && s.Length >= wait_for_length + PreHeaderLength;
+                        var preHeaderArrived = s.Length >= 12; 
+                        return preHeaderArrived && s.Length >= wait_for_length + PreHeaderLength;
                     } , PreHeaderLength);
         }
 
