@@ -501,12 +501,12 @@ namespace Normevex.Core.CommunicationDevice
                         int wait_for_length = -1;
                         // The header length is unknown until the 12-byte pre-header has arrived.
                         // After that, the read waits for 12 plus that length.
-                        if (s.Length >= 12)
+                        if (s.Length >= PreHeaderLength)
                         {
                             wait_for_length = (int)ReadHeaderLength(s, HeaderLengthPosition);
                         }
 
-                        var preHeaderArrived = s.Length >= 12; 
+                        var preHeaderArrived = s.Length >= PreHeaderLength; 
                         return preHeaderArrived && s.Length >= wait_for_length + PreHeaderLength;
                     } , PreHeaderLength);
         }
@@ -517,13 +517,13 @@ namespace Normevex.Core.CommunicationDevice
 			var length = (int)HandShakingProtocol.ReadHeaderLength(stream, HandShakingProtocol.HeaderLengthPosition);
 
 			// The pre-header and the full protobuf header must be present before deserializing.
-			if (stream.Length < 12 + length)
+			if (stream.Length < PreHeaderLength + length)
             {
                 throw new InvalidProgramException();
             }
 
             byte[] header = new byte[length];
-            stream.Position = 12;
+            stream.Position = PreHeaderLength;
             stream.Read(header, 0, header.Length);
             headerStream.Write(header, 0, header.Length);
             headerStream.Position = 0;
@@ -548,7 +548,7 @@ namespace Normevex.Core.CommunicationDevice
             var stream = new MemoryStream();
             // Space is left for the 12-byte pre-header, which is filled in after serialization.
             // Its CRC covers only the serialized header.
-            stream.Position = 12;
+            stream.Position = PreHeaderLength;
             Serializer.Serialize(stream, header);
 
             AddPreHeader(stream);
@@ -558,7 +558,7 @@ namespace Normevex.Core.CommunicationDevice
 
         private static void AddPreHeader(Stream stream)
         {
-            stream.Position = 12;
+            stream.Position = PreHeaderLength;
             var crc = CRC32.Calculate(stream);
 
             stream.Position = 0;
@@ -566,7 +566,7 @@ namespace Normevex.Core.CommunicationDevice
             AddWord(stream, crc);
             // The third word is the header length without the pre-header. For example, a 40-byte
             // header gives a stream length of 52 and writes 40.
-            AddWord(stream, (uint)(stream.Length - 12));
+            AddWord(stream, (uint)(stream.Length - PreHeaderLength));
             stream.Position = 0;
         }
 
