@@ -225,9 +225,9 @@ namespace Normevex.Core.DataTranslator {
                 if (wfd.IsNotNull()) {
                     result.Add(wfd);
                 } else if (algorithm == DataRetrievalAlgorithm.PlotValues) {
-                    WaveformData wfD2 = sortedResult.FirstOrDefault();
-                    if(wfD2.IsNotNull())
-                        result.Add(wfD2);
+                    WaveformData earliestWaveform = sortedResult.FirstOrDefault();
+                    if(earliestWaveform.IsNotNull())
+                        result.Add(earliestWaveform);
                 }
 
             }

@@ -269,18 +269,18 @@ namespace Normevex.Core.DataTranslator
                 // Check the time range (item2)
                 bool state = stateChanges[i].Item1;
                 DateTime st = stateChanges[i].Item2;
-                NormevexValue mv1 = stateChanges[i].Item3;
-                NormevexValue mv2 = stateChanges[i].Item4;
+                NormevexValue windowMin = stateChanges[i].Item3;
+                NormevexValue windowMax = stateChanges[i].Item4;
                 if (st >= startTime && st < endTime)
                 {
                     ret |= state;
-                    if (mv1.DataValue < minValueInWindow.DataValue)
+                    if (windowMin.DataValue < minValueInWindow.DataValue)
                     {
-                        minValueInWindow = mv1;
+                        minValueInWindow = windowMin;
                     }
-                    if (mv2.DataValue > maxValueInWindow.DataValue)
+                    if (windowMax.DataValue > maxValueInWindow.DataValue)
                     {
-                        maxValueInWindow = mv2;
+                        maxValueInWindow = windowMax;
                     }
                 }
             }
