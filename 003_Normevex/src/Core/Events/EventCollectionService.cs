@@ -480,18 +480,18 @@ namespace Normevex.Core.Events {
       if(ackAlarm == null || ackAlarm.Count == 0)
         return;
 
-      var record1 = ackAlarm.First() as Event;
+      var ackAlarmEvent = ackAlarm.First() as Event;
       ackAlarm = currentDevice.Get( Resource.AckSystemEvent );
       if(ackAlarm == null || ackAlarm.Count == 0)
         return;
 
-      var record2 = ackAlarm.First() as Event;
+      var ackSystemEvent = ackAlarm.First() as Event;
 
-      if(record1 == null || record2 == null)
+      if(ackAlarmEvent == null || ackSystemEvent == null)
         return;
 
-      currentAckAlarmEventSequenceNumber = record1.SequenceNumber;
-      currentAckSystemEventSequenceNumber = record2.SequenceNumber;
+      currentAckAlarmEventSequenceNumber = ackAlarmEvent.SequenceNumber;
+      currentAckSystemEventSequenceNumber = ackSystemEvent.SequenceNumber;
     }
 
     /// <summary>
