@@ -924,11 +924,11 @@ namespace Normevex.Core.Extensions
         /// </summary>
         public static double ToDegrees(this double val)
         {
-            double n = val * (180 / Math.PI);
-            if (n < 0) {
-                n = 360 + n;
+            double degrees = val * (180 / Math.PI);
+            if (degrees < 0) {
+                degrees = 360 + degrees;
             }
-            return n;
+            return degrees;
         }
 
         /// <summary>
@@ -981,34 +981,34 @@ namespace Normevex.Core.Extensions
 
             Core.Log.It("AssignWaveformStatus", () => {
                 if (wfStatusList.Count > 0) {
-                    NormevexValue mv1 = wfStatusList[0];
-                    NormevexValue mv2 = null;
+                    NormevexValue currentStatus = wfStatusList[0];
+                    NormevexValue nextStatusChange = null;
                     int listIdx = 0;
                     if (wfStatusList.Count > 1) {
-                        mv2 = wfStatusList[1];
+                        nextStatusChange = wfStatusList[1];
                         listIdx = 1;
                     }
-                    // Two-cursor walk: mv1 is the status in force and mv2 the next status change.
-                    // A point at or after mv2 moves the cursors forward by one change only, so
+                    // Two-cursor walk: currentStatus is the status in force and nextStatusChange the next status change.
+                    // A point at or after nextStatusChange moves the cursors forward by one change only, so
                     // several changes between two adjacent points are taken up one per point.
                     foreach (NormevexValue result in tsd.Points) {
-                        if (mv2 == null || result.TimeValue < mv2.TimeValue) {
+                        if (nextStatusChange == null || result.TimeValue < nextStatusChange.TimeValue) {
                             // Example: changes at MinValue (status 2) and 10:00:01 (status 6). A
                             // point at 10:00:00 gets 2 | 2 = 2.
-                            result.Status = 2u | mv1.Status;
+                            result.Status = 2u | currentStatus.Status;
                         }
                         else {
-                            mv1 = mv2;
+                            currentStatus = nextStatusChange;
                             if (wfStatusList.Count > listIdx + 1) {
-                                mv2 = wfStatusList[listIdx + 1];
+                                nextStatusChange = wfStatusList[listIdx + 1];
                                 listIdx = listIdx + 1;
                             }
                             else {
-                                mv2 = null;
+                                nextStatusChange = null;
                             }
                             // Continuing the example, the point at 10:00:01 reaches the change and
                             // gets 2 | 6 = 6, as do later points until the next change.
-                            result.Status = 2u | mv1.Status;
+                            result.Status = 2u | currentStatus.Status;
                         }
                     }
                 }
