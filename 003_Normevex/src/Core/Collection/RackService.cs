@@ -173,12 +173,12 @@ namespace Normevex.Core.Collection
                 {
                     try
                     {
-                        var list = applicationVersion.Split('.');
-                        if (list.Length >= 3)
+                        var versionParts = applicationVersion.Split('.');
+                        if (versionParts.Length >= 3)
                         {
-                            var major = Convert.ToInt32(list[0]);
-                            var minor = Convert.ToInt32(list[1]);
-                            var build = Convert.ToInt32(list[2]);
+                            var major = Convert.ToInt32(versionParts[0]);
+                            var minor = Convert.ToInt32(versionParts[1]);
+                            var build = Convert.ToInt32(versionParts[2]);
                             result = (((build % MaxBuildVersion) * ShiftIntOffsetBuildVersion) + ((minor % MaxMinorVersion) * ShiftIntOffsetMinorVersion) + ((major % MaxMajorVersion) * ShiftIntOffsetMajorVersion));
                         }
                     }

@@ -255,8 +255,8 @@ namespace Normevex.Core.Service
                         StringBuilder msg = new StringBuilder();
                         msg.AppendLine();
                         assetList.Each(ass => msg.AppendLine(ass.NameAndPath));
-                        string str = string.Format("MultipleAssetSelectionForRefDataDialogMessage".Translate(), msg.ToString());
-                        MessageBox.Show(str, "ReferencesDisabledDialogTitle".Translate());
+                        string dialogMessage = string.Format("MultipleAssetSelectionForRefDataDialogMessage".Translate(), msg.ToString());
+                        MessageBox.Show(dialogMessage, "ReferencesDisabledDialogTitle".Translate());
                         result = false;
                     }
                 }

@@ -70,10 +70,10 @@ namespace Normevex.Core.Service
 				// Only get config if have not get already.  This should only happend 1 time.
 				if (configRecords.Count == 0)
 				{
-					Stream output1 = remoteDataServer.Get().GetConfig();
-					if (output1.IsNotNull())
+					Stream configStream = remoteDataServer.Get().GetConfig();
+					if (configStream.IsNotNull())
 					{
-						configRecords = output1.ToObjects<Record>();
+						configRecords = configStream.ToObjects<Record>();
 					}
 				}
 

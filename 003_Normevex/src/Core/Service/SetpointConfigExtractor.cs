@@ -106,16 +106,16 @@ namespace Normevex.Core.Service {
             var rootLocName = rootLoc != null ? rootLoc.Name : string.Empty;
 
             // We need to get rid of the instrumentRoot if the location path is within it
-            var arr = new List<string>();
-            // Split always returns at least one element, so arr[0] exists even for an empty path.
+            var segments = new List<string>();
+            // Split always returns at least one element, so segments[0] exists even for an empty path.
             // An empty path gives one empty segment.
-            arr.Append(assetPath.Trim('\\', '/', ' ').Split('\\', '/'));
+            segments.Append(assetPath.Trim('\\', '/', ' ').Split('\\', '/'));
             // An empty first segment that differs from the root name gives a result starting with
             // a backslash. CreateMachine trims that off before splitting.
-            if (arr.Count > 0 && arr[0] != rootLocName) {
+            if (segments.Count > 0 && segments[0] != rootLocName) {
                 // Only the top-level segment is kept. The rest of the anchor comes from the
                 // navigation path.
-                return arr[0] + @"\" + machine.CMSNavigationPath;
+                return segments[0] + @"\" + machine.CMSNavigationPath;
             }
 
             return machine.CMSNavigationPath;
