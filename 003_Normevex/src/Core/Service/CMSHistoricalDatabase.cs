@@ -482,7 +482,7 @@ namespace Normevex.Core.Service
                 {
                     // Waveform FastTrend data is always read recorded-only, whatever algorithm the
                     // caller asked for, so those values are never interpolated.
-                    fastTrendAlgorithm = DataRetrievalAlgorithm.OnlyRecorded; // Do not allow waveform FastTrends to interpolate (Bug71968)
+                    fastTrendAlgorithm = DataRetrievalAlgorithm.OnlyRecorded; // Do not allow waveform FastTrends to interpolate
                 }
 
                 IList<Tuple<CacheId, float>> idListWithExcDev = new List<Tuple<CacheId, float>>();
@@ -661,7 +661,7 @@ namespace Normevex.Core.Service
             {
                 Log.AtInfo("Getting waveform data from: " + file);
                 // Get the records in the file for the corresponting waveform ids between the given time range
-                // Bug 72315:  if clicking into the plot area - it should display the Wf points clicked on or even exact time the
+                // If clicking into the plot area - it should display the Wf points clicked on or even exact time the
                 // waveform event took place if no points were clicked on, instead of empty wf display.
                 foreach (var fileRecList in GetFileData(file, idList.Select(x => x.Id).ToList(), sampleTime, sampleTime, true))
                 {
@@ -1074,7 +1074,7 @@ namespace Normevex.Core.Service
                         fileListPerIdMap, Guid.Empty,
                         startQueryTime, endQueryTime));
 
-                    // Defect 63942, 63949  Exception Deviation calcs may require us to scan an additional FastTrend file
+                    // Exception Deviation calcs may require us to scan an additional FastTrend file
                     // because the exception deviation calc is performed over a Max 20 minute interval,
                     // and FastTrend files may contain a max of 46 hours of data.
 

@@ -144,7 +144,6 @@ namespace Normevex.Core.Service.Adapter
 
             if (collector.IsNotNull() && collector.CanSetTime())
             {
-                // CR1414 - Per AF team
                 bufferedRack.SetRackTime(false, collector.GetTime());
             }
 
