@@ -155,7 +155,7 @@ namespace Normevex.Core.CommunicationDevice
                                         ConnectionType = ConnectionType.Rack,
                                     };
 
-                                    IProtocol ftdi = new HandShakingProtocol(new FTDIUsbAccessor(usb, UsbAccessor.BufferSize), device, 10000, 3, 1, false, 10000, 6000);
+                                    IProtocol ftdi = new HandShakingProtocol(new FTDIUsbAccessor(usb, UsbAccessor.BufferSize), device, HandShakingProtocol.DefaultPacketSize, HandShakingProtocol.MaximumTimeouts, HandShakingProtocol.MaximumRetries, false, HandShakingProtocol.LongTimeout, HandShakingProtocol.DefaultTimeout);
                                     if (IsAlive(ftdi))
                                     {
                                         protocolsFound.Add(ftdi);

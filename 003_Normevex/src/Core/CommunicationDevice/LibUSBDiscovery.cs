@@ -79,7 +79,7 @@ namespace Normevex.Core.CommunicationDevice
 
                     // Each new device gets its own accessor and protocol; if the slot check fails
                     // the protocol is disposed so the USB device is closed again.
-                    IProtocol libUsb = new HandShakingProtocol(new UsbAccessor(registry.Device, usbConfig, usbInterface), device, 10000, 3, 1, true, 6000, 4000);
+                    IProtocol libUsb = new HandShakingProtocol(new UsbAccessor(registry.Device, usbConfig, usbInterface), device, HandShakingProtocol.DefaultPacketSize, HandShakingProtocol.MaximumTimeouts, HandShakingProtocol.MaximumRetries, true, 6000, 4000);
                     if (IsAlive(libUsb))
                     {
                         protocolsFound.Add(libUsb);
