@@ -72,7 +72,7 @@ namespace Normevex.Core.Collection
         {
             try
             {
-                uint InitialMask = 2u; 
+                uint InitialMask = (uint)DataStatus.Valid; 
                 uint correctedSysMask = InitialMask;
 
                 DateTime now = DateTime.Now;

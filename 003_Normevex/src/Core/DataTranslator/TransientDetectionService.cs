@@ -141,7 +141,7 @@ namespace Normevex.Core.DataTranslator
                                                                                     metValues[j].TimeValue.Ticks,
                                                                                     metValues[j].DataValue,
                                                                                     startSampleTime.AddTicks(TimeSpan.TicksPerSecond * TransientWindowInSeconds).Ticks),
-                                                      2u);
+                                                      (uint)DataStatus.Valid);
                         }
                         /******** END - Change the current sample if needed to fit window ********/
 
@@ -258,8 +258,8 @@ namespace Normevex.Core.DataTranslator
         {
             var ret = false;
             // Sentinels: the first window in range always replaces both.
-            minValueInWindow = new NormevexValue(DateTime.MaxValue, double.MaxValue, 2u);
-            maxValueInWindow = new NormevexValue(DateTime.MinValue, double.MinValue, 2u);
+            minValueInWindow = new NormevexValue(DateTime.MaxValue, double.MaxValue, (uint)DataStatus.Valid);
+            maxValueInWindow = new NormevexValue(DateTime.MinValue, double.MinValue, (uint)DataStatus.Valid);
             // Build one list comprised of all state changes to states
             var stateChanges = CreateEnteringStates(values.Where(v => v.IsNotNull() && v.IsValid()).ToList(), limitOverride);
 

@@ -995,7 +995,7 @@ namespace Normevex.Core.Extensions
                         if (nextStatusChange == null || result.TimeValue < nextStatusChange.TimeValue) {
                             // Example: changes at MinValue (status 2) and 10:00:01 (status 6). A
                             // point at 10:00:00 gets 2 | 2 = 2.
-                            result.Status = 2u | currentStatus.Status;
+                            result.Status = (uint)DataStatus.Valid | currentStatus.Status;
                         }
                         else {
                             currentStatus = nextStatusChange;
@@ -1008,7 +1008,7 @@ namespace Normevex.Core.Extensions
                             }
                             // Continuing the example, the point at 10:00:01 reaches the change and
                             // gets 2 | 6 = 6, as do later points until the next change.
-                            result.Status = 2u | currentStatus.Status;
+                            result.Status = (uint)DataStatus.Valid | currentStatus.Status;
                         }
                     }
                 }
@@ -1024,7 +1024,7 @@ namespace Normevex.Core.Extensions
         private static IList<NormevexValue> GetWaveformStatus(CacheId id, DateTime wfStartTime, DateTime wfEndTime, IList<Record> configRecords,
             Func<CrashFileTypes, IList<CacheId>, DateTime, DateTime, int, DataRetrievalAlgorithm, CancellationTokenSource, IList<TimeSeriesData>> getValuesFunc)
         {
-            var wfStatusList = new List<NormevexValue>() { new NormevexValue(DateTime.MinValue, 0, 2u) };
+            var wfStatusList = new List<NormevexValue>() { new NormevexValue(DateTime.MinValue, 0, (uint)DataStatus.Valid) };
             // The id may be either the waveform's own id or its measurement id.
             var wfRec = configRecords.OfType<Waveform>().FirstOrDefault(wf => wf.Id == id.Id || wf.MeasurementId == id.Id);
             if (wfRec.IsNull()) return wfStatusList;
@@ -1041,7 +1041,7 @@ namespace Normevex.Core.Extensions
             if (statusList.Count <= 0) return wfStatusList;
             // Starts from the leading entry's status, so a first value with status 2 adds nothing.
             // Only points whose status differs from the one before are kept.
-            uint prevStatus = 2u;
+            uint prevStatus = (uint)DataStatus.Valid;
             foreach (var point in statusList.First().Points) {
                 if (point.Status != prevStatus) {
                     wfStatusList.Add(point);

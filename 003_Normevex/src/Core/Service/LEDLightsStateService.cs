@@ -78,7 +78,7 @@ namespace Normevex.Core.Service
             {
                 var logMessage = Environment.NewLine + "LEDLightsStateService::Updating SD Card status: " + state + Environment.NewLine;
 
-                if ((state & 131072u) == 0)
+                if ((state & (uint)DataStatusTwo.SDCardPresent) == 0)
                 {
                     logMessage += "LEDLightsStateService::SD Card Stated Updated: NOT SDCardPresent" + Environment.NewLine;
                 }
