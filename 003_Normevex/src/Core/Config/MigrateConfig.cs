@@ -462,7 +462,7 @@ namespace Normevex.Core.Config
                             TypeId = Measurement.SpeedTypeId,
                             Maximum = 10000,
                             Minimum = 0,
-                            Index = 99,
+                            Index = Measurement.HiddenMeasurement,
                             TripMultiply = 1,
                             UnitId = Unit.RPMId,
                             SubUnit = SubUnits.None
