@@ -71,7 +71,7 @@ namespace Normevex.Core.DataTranslator
 
         protected string CrashFileName;
 
-        protected readonly string cbh;
+        protected readonly string nameId;
 
         private readonly IDictionary<CrashFileTypes,
             IDictionary<Guid, SortedList<DateTime, IFileTimeId>>> crashFileContents =
@@ -85,7 +85,7 @@ namespace Normevex.Core.DataTranslator
 
         protected MediaBase(string nameId, IFileTimeHelper fileTimeHelper)
         {
-            cbh = nameId;
+            this.nameId = nameId;
             DataTimeIdHelper = fileTimeHelper;
         }
 

@@ -78,7 +78,7 @@ namespace Normevex.Core.Service
         #region Public Properties
         public string NameId
         {
-            get { return cbh + " CMSHistoricalDatabase: " + DatabaseName; }
+            get { return nameId + " CMSHistoricalDatabase: " + DatabaseName; }
         }
         public int NumberOfWeeksToCache { get; set; }
 

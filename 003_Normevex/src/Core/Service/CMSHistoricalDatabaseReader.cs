@@ -65,7 +65,7 @@ namespace Normevex.Core.Service
         #endregion
 
         #region IDataRetrieval interface
-        public string NameId => cbh + " CMSHistoricalDatabase: " + DatabaseName;
+        public string NameId => nameId + " CMSHistoricalDatabase: " + DatabaseName;
 
         public int NumberOfWeeksToCache { get; set; }
 
