@@ -97,16 +97,16 @@ namespace Normevex.Core.Service.Adapter
 			var controller = new ServiceController(serviceName);
 			try
 			{
-				int millisec1 = Environment.TickCount;
+				int stopStartedAt = Environment.TickCount;
 				TimeSpan wait = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 				controller.Stop();
 				controller.WaitForStatus(ServiceControllerStatus.Stopped, wait);
 
 				// count the rest of the timeout
-				int millisec2 = Environment.TickCount;
+				int stopEndedAt = Environment.TickCount;
 				// For example, a 30000 ms timeout with a stop that took 12000 ms leaves 18000 ms
 				// to reach Running.
-				wait = TimeSpan.FromMilliseconds(timeoutMilliseconds - (millisec2 - millisec1));
+				wait = TimeSpan.FromMilliseconds(timeoutMilliseconds - (stopEndedAt - stopStartedAt));
 				controller.Start();
 				controller.WaitForStatus(ServiceControllerStatus.Running, wait);
 			}

@@ -1060,19 +1060,19 @@ namespace Normevex.Core.Service.Adapter.File
         public void Close()
         {
             Log.AtInfo($"Closing CategorizeDatabase for DB: {DatabasePath} ({NameId})_ clear collectionRanges");
-            foreach (var ipt in dataFileMap.Values)
+            foreach (var filesPerId in dataFileMap.Values)
             {
-                foreach (var tflm in ipt.Values)
+                foreach (var filesPerTime in filesPerId.Values)
                 {
-                    foreach (var fiList in tflm.Values)
+                    foreach (var fiList in filesPerTime.Values)
                     {
                         fiList.Clear();
                     }
 
-                    tflm.Clear();
+                    filesPerTime.Clear();
                 }
 
-                ipt.Clear();
+                filesPerId.Clear();
             }
 
             dataFileMap.Clear();
