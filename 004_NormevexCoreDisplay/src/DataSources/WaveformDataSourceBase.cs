@@ -84,15 +84,15 @@ namespace Normevex.CoreDisplay.DataSources
 				return;
 			}
 			ClearData(waveformSubscriptionInfo, timeSources);
-			List<ITimeService> timeServices = Enumerable.ToList<Tuple<ITimeService, TimeChanges>>((IEnumerable<Tuple<ITimeService, TimeChanges>>)timeSources).ConvertAll((Tuple<ITimeService, TimeChanges> ts) => ts.Item1);
+			List<ITimeService> timeServices = Enumerable.ToList<Tuple<ITimeService, TimeChanges>>(timeSources).ConvertAll((Tuple<ITimeService, TimeChanges> ts) => ts.Item1);
 			IList<NormevexValue> utcForceTimestamps = null;
-			ITimeService absoluteTimeService = Enumerable.FirstOrDefault<ITimeService>((IEnumerable<ITimeService>)timeServices, (Func<ITimeService, bool>)((ITimeService ts) => ts.TimeSourceId == TimeSources.Absolute));
+			ITimeService absoluteTimeService = Enumerable.FirstOrDefault<ITimeService>(timeServices, (ITimeService ts) => ts.TimeSourceId == TimeSources.Absolute);
 			if (absoluteTimeService != null)
 			{
 				Tuple<DateTime, Range<DateTime>, TimeSeriesMode> time = absoluteTimeService.GetTime(CacheId.Empty);
 				// In static mode with single-value references, the exact absolute time is forced
 				// as the only timestamp, which also disables overlap.
-				if (time.Item3 == TimeSeriesMode.Static && Enumerable.Any<CacheId>((IEnumerable<CacheId>)waveformSubscriptionInfo.Elements, (Func<CacheId, bool>)((CacheId d) => DataReference.IsSingleValueReference(d.RelationshipTypeId))))
+				if (time.Item3 == TimeSeriesMode.Static && Enumerable.Any<CacheId>(waveformSubscriptionInfo.Elements, (CacheId d) => DataReference.IsSingleValueReference(d.RelationshipTypeId)))
 				{
 					utcForceTimestamps = new List<NormevexValue>
 					{
@@ -115,7 +115,7 @@ namespace Normevex.CoreDisplay.DataSources
 				Log.AtDebug("WaveformDataSourceBase::SubscriberData cancelled::" + ex.Message);
 			}
 			Log.AtDebug($"WaveformDataSourceBase::SubscriberData got {allResult.Count} results");
-			EnumerableExtensions.Each<TimeSeriesData>((IEnumerable<TimeSeriesData>)allResult, (Action<TimeSeriesData>)delegate(TimeSeriesData tsd)
+			EnumerableExtensions.Each<TimeSeriesData>(allResult, delegate(TimeSeriesData tsd)
 			{
 				tsd.ConvertToLocalTime();
 			});
@@ -127,7 +127,7 @@ namespace Normevex.CoreDisplay.DataSources
 			IList<Range<DateTime>> collectingRanges = new List<Range<DateTime>> { range };
 			// Collection ranges are looked up only when some element is not single-value, and then
 			// only for the first element's asset.
-			if (localSubscriber.Elements.Count > 0 && !Enumerable.All<CacheId>((IEnumerable<CacheId>)localSubscriber.Elements, (Func<CacheId, bool>)((CacheId r) => DataReference.IsSingleValueReference(r.RelationshipTypeId))))
+			if (localSubscriber.Elements.Count > 0 && !Enumerable.All<CacheId>(localSubscriber.Elements, (CacheId r) => DataReference.IsSingleValueReference(r.RelationshipTypeId)))
 			{
 				Guid<IAsset> asset = Guid<IAsset>.FromRaw(localSubscriber.Elements[0].Id);
 				collectingRanges = GetCollectingRanges(range, in asset);
@@ -138,7 +138,7 @@ namespace Normevex.CoreDisplay.DataSources
 		private DataSourceSubscriptionInfo GetLocalSubscriber(DataSourceSubscriptionInfo baseSubscriber, ITimeService specificTimesource)
 		{
 			DataSourceSubscriptionInfo localSubscriber = null;
-			if (Enumerable.Any<CacheId>((IEnumerable<CacheId>)baseSubscriber.Elements, (Func<CacheId, bool>)((CacheId e) => e.RelationshipOrder == (int)specificTimesource.TimeSourceId)))
+			if (Enumerable.Any<CacheId>(baseSubscriber.Elements, (CacheId e) => e.RelationshipOrder == (int)specificTimesource.TimeSourceId))
 			{
 				localSubscriber = GetWaveformSubscriptionInfo(new DataSourceSubscriptionInfo(baseSubscriber.Id, baseSubscriber.Callback, baseSubscriber.Type, baseSubscriber.SampleCount, baseSubscriber.MaxCount)
 				{
@@ -154,8 +154,8 @@ namespace Normevex.CoreDisplay.DataSources
 		private void GetWaveformsForValidRegion(IList<ITimeService> timeSources, DataSourceSubscriptionInfo subscriber, IList<NormevexValue> forceTimestamps, bool isRawWaveform, IList<TimeSeriesData> allResult)
 		{
 			List<IEnumerator<IList<TimeSeriesData>>> relativeEnumerators = new List<IEnumerator<IList<TimeSeriesData>>>();
-			bool hasReference = Enumerable.Any<CacheId>((IEnumerable<CacheId>)subscriber.Elements, (Func<CacheId, bool>)((CacheId x) => DataReference.IsManyWaveformReference(x.RelationshipTypeId)));
-			foreach (ITimeService relativeTimeService in Enumerable.Where<ITimeService>((IEnumerable<ITimeService>)timeSources, (Func<ITimeService, bool>)((ITimeService ts) => ts.TimeSourceId != TimeSources.Absolute)))
+			bool hasReference = Enumerable.Any<CacheId>(subscriber.Elements, (CacheId x) => DataReference.IsManyWaveformReference(x.RelationshipTypeId));
+			foreach (ITimeService relativeTimeService in Enumerable.Where<ITimeService>(timeSources, (ITimeService ts) => ts.TimeSourceId != TimeSources.Absolute))
 			{
 				DataSourceSubscriptionInfo relativeSubscriber = GetLocalSubscriber(subscriber, relativeTimeService);
 				if (relativeSubscriber != null)
@@ -169,11 +169,11 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			List<IEnumerator<IList<TimeSeriesData>>> absoluteEnumerators = new List<IEnumerator<IList<TimeSeriesData>>>();
 			// First throws if no absolute time source is present.
-			ITimeService absoluteTimeService = Enumerable.First<ITimeService>((IEnumerable<ITimeService>)timeSources, (Func<ITimeService, bool>)((ITimeService ts) => ts.TimeSourceId == TimeSources.Absolute));
+			ITimeService absoluteTimeService = Enumerable.First<ITimeService>(timeSources, (ITimeService ts) => ts.TimeSourceId == TimeSources.Absolute);
 			DataSourceSubscriptionInfo absoluteSubscriber;
 			if ((absoluteSubscriber = GetLocalSubscriber(subscriber, absoluteTimeService)) != null)
 			{
-				Tuple<DateTime, Range<DateTime>, TimeSeriesMode> time = absoluteTimeService.GetTime(Enumerable.FirstOrDefault<CacheId>((IEnumerable<CacheId>)absoluteSubscriber.Elements));
+				Tuple<DateTime, Range<DateTime>, TimeSeriesMode> time = absoluteTimeService.GetTime(Enumerable.FirstOrDefault<CacheId>(absoluteSubscriber.Elements));
 				IList<Range<DateTime>> validCollectionRegions = GetValidCollectionRegions(absoluteSubscriber, time.Item2);
 				Tuple<DateTime, IList<Range<DateTime>>> timeAndRegions = Tuple.Create<DateTime, IList<Range<DateTime>>>(time.Item1, validCollectionRegions);
 				int count = validCollectionRegions.Count;
@@ -255,7 +255,7 @@ namespace Normevex.CoreDisplay.DataSources
 				{
 					// A batch is yielded only when every non-speed series has points. Speed series
 					// may be empty.
-					if (Enumerable.All<TimeSeriesData>(Enumerable.Where<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformResults.Data, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID))), (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => tsd.Points != null && tsd.Points.Count > 0)))
+					if (Enumerable.All<TimeSeriesData>(Enumerable.Where<TimeSeriesData>(waveformResults.Data, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)), (TimeSeriesData tsd) => tsd.Points != null && tsd.Points.Count > 0))
 					{
 						yield return waveformResults.Data;
 					}
@@ -279,7 +279,7 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				return ranges[rangeIndex];
 			}
-			return Enumerable.Last<Range<DateTime>>((IEnumerable<Range<DateTime>>)ranges);
+			return Enumerable.Last<Range<DateTime>>(ranges);
 		}
 
 		private static int GetMaxIterations(List<WaveformDataHelper> waveformHelperList)
@@ -306,17 +306,17 @@ namespace Normevex.CoreDisplay.DataSources
 			ConcurrentQueue<WaveformResults> waveformResultsIntermediate = new ConcurrentQueue<WaveformResults>();
 			// Single-value elements that have another single-value element with the same
 			// RelationshipOrder are fetched together through GetPairedWaveforms.
-			List<CacheId> pairedElements = Enumerable.ToList<CacheId>(Enumerable.Where<CacheId>((IEnumerable<CacheId>)subscriber.Elements, (Func<CacheId, bool>)((CacheId el) => Enumerable.FirstOrDefault<CacheId>((IEnumerable<CacheId>)subscriber.Elements, (Func<CacheId, bool>)((CacheId pairEl) => pairEl.RelationshipTypeId != el.RelationshipTypeId && pairEl.RelationshipOrder == el.RelationshipOrder && DataReference.IsSingleValueReference(pairEl.RelationshipTypeId))) != null && DataReference.IsSingleValueReference(el.RelationshipTypeId))));
-			List<CacheId> unpairedElements = Enumerable.ToList<CacheId>(Enumerable.Where<CacheId>((IEnumerable<CacheId>)subscriber.Elements, (Func<CacheId, bool>)((CacheId el) => !pairedElements.Contains(el))));
-			if (Enumerable.Any<CacheId>((IEnumerable<CacheId>)pairedElements))
+			List<CacheId> pairedElements = Enumerable.ToList<CacheId>(Enumerable.Where<CacheId>(subscriber.Elements, (CacheId el) => Enumerable.FirstOrDefault<CacheId>(subscriber.Elements, (CacheId pairEl) => pairEl.RelationshipTypeId != el.RelationshipTypeId && pairEl.RelationshipOrder == el.RelationshipOrder && DataReference.IsSingleValueReference(pairEl.RelationshipTypeId)) != null && DataReference.IsSingleValueReference(el.RelationshipTypeId)));
+			List<CacheId> unpairedElements = Enumerable.ToList<CacheId>(Enumerable.Where<CacheId>(subscriber.Elements, (CacheId el) => !pairedElements.Contains(el)));
+			if (Enumerable.Any<CacheId>(pairedElements))
 			{
 				waveformResultsIntermediate.Enqueue(GetPairedWaveforms(waveformHelperList, queryTimeRange, queryTimestamp, isRawWaveform));
 			}
-			((IEnumerable<CacheId>)unpairedElements).RunForEach((Action<CacheId>)delegate(CacheId wf)
+			unpairedElements.RunForEach(delegate(CacheId wf)
 			{
 				if (!subscriber.CancelToken.IsCancellationRequested)
 				{
-					WaveformDataHelper waveformDataHelper = Enumerable.FirstOrDefault<WaveformDataHelper>((IEnumerable<WaveformDataHelper>)waveformHelperList, (Func<WaveformDataHelper, bool>)((WaveformDataHelper wfh) => wfh.Id == wf));
+					WaveformDataHelper waveformDataHelper = Enumerable.FirstOrDefault<WaveformDataHelper>(waveformHelperList, (WaveformDataHelper wfh) => wfh.Id == wf);
 					// Each element works on a copy of the region so parallel runs do not share a
 					// cursor. The copy's index is written back afterwards.
 					WaveformRegion waveformRegion = new WaveformRegion(region.StartTime, region.EndTime, region.Timestamps, region.MaxWaveformsBeforeSending, region.IsSingleWaveform, region.TimestampIndexInterval, region.TimestampIndexSubInterval)
@@ -331,7 +331,7 @@ namespace Normevex.CoreDisplay.DataSources
 				}
 			}, false);
 			int sumOfWaveforms = 0;
-			EnumerableExtensions.Each<WaveformResults>((IEnumerable<WaveformResults>)waveformResultsIntermediate, (Action<WaveformResults>)delegate(WaveformResults wfr)
+			EnumerableExtensions.Each<WaveformResults>(waveformResultsIntermediate, delegate(WaveformResults wfr)
 			{
 				sumOfWaveforms += wfr.SumOfWaveforms;
 				intermediateResult.Append(wfr.Data);
@@ -355,7 +355,7 @@ namespace Normevex.CoreDisplay.DataSources
 				{
 					int dataLength = 2048;
 					Guid<IAsset> id = Guid<IAsset>.FromRaw(element.Id);
-					int configuredDataLength = Convert.ToInt32(((IAttributeProvider)Provider).GetAttributeValue(ref id, "Data Length", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null));
+					int configuredDataLength = Convert.ToInt32(Provider.GetAttributeValue(ref id, "Data Length", DateTime.UtcNow, null, false, null));
 					if (configuredDataLength != 0)
 					{
 						dataLength = configuredDataLength;
@@ -364,7 +364,7 @@ namespace Normevex.CoreDisplay.DataSources
 					// example, a data length of 2048 and a query size of 600 gives ceil(3.41) = 4.
 					// The variable is not reset per element, so an element whose query size is 0
 					// reuses the previous element's value.
-					waveformsPerDataLength = (int)System.Math.Ceiling((double)dataLength / (double)querySize);
+					waveformsPerDataLength = (int)System.Math.Ceiling((double)dataLength / querySize);
 				}
 				bool getIsSynchronous = GetIsSynchronous(element);
 				float getDataRate = GetDataRate(element);
@@ -406,12 +406,12 @@ namespace Normevex.CoreDisplay.DataSources
 				// 100 gives 1 - 20/100 = 0.8, which is then capped by MaxOverlapThreshold.
 				if (timestamps.Count > 0 && overlapThreshold > timestamps.Count * waveformsPerDataLength)
 				{
-					percentOverlap = 1f - (float)(timestamps.Count * waveformsPerDataLength) / (float)overlapThreshold;
+					percentOverlap = 1f - (float)(timestamps.Count * waveformsPerDataLength) / overlapThreshold;
 					// MaxOverlapThreshold is a percentage, while percentOverlap is a fraction from
 					// 0 to 1, hence the factors of 100.
-					if (percentOverlap * 100f > (float)MaxOverlapThreshold)
+					if (percentOverlap * 100f > MaxOverlapThreshold)
 					{
-						percentOverlap = (float)MaxOverlapThreshold / 100f;
+						percentOverlap = MaxOverlapThreshold / 100f;
 					}
 				}
 				// Raw waveforms and forced single timestamps are always sent without overlap,
@@ -432,7 +432,7 @@ namespace Normevex.CoreDisplay.DataSources
 				// every subInterval indices. Example: 250 timestamps, MaxCount 100 gives interval
 				// 3, then subInterval = ceil(250 / (100 - 83.3)) = 15, which is already a multiple
 				// of 3.
-				subInterval = (int)System.Math.Ceiling((double)synchedTimestamps.Count / ((double)subscriber.MaxCount - (double)synchedTimestamps.Count / (double)interval));
+				subInterval = (int)System.Math.Ceiling((double)synchedTimestamps.Count / (subscriber.MaxCount - (double)synchedTimestamps.Count / interval));
 				// subInterval is rounded up to a multiple of interval so that the extra-pick test
 				// in GetIntervaledIndividualWaveforms, which only sees indices stepped by
 				// interval, can still match it. For example, a subInterval of 16 with interval 3
@@ -452,7 +452,7 @@ namespace Normevex.CoreDisplay.DataSources
 			bool getIsSynchronous = GetIsSynchronous(id);
 			Guid<IAsset> assetId = Guid<IAsset>.FromRaw(id.Id);
 			int dataLength = 2048;
-			int configuredDataLength = Convert.ToInt32(((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Data Length", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null));
+			int configuredDataLength = Convert.ToInt32(Provider.GetAttributeValue(ref assetId, "Data Length", DateTime.UtcNow, null, false, null));
 			if (configuredDataLength != 0)
 			{
 				dataLength = configuredDataLength;
@@ -461,7 +461,7 @@ namespace Normevex.CoreDisplay.DataSources
 			if (getIsSynchronous)
 			{
 				int extraSamples = 0;
-				object attributeValue = ((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null);
+				object attributeValue = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
 				if (attributeValue != null)
 				{
 					int dataRate = Convert.ToInt32(attributeValue);
@@ -485,7 +485,7 @@ namespace Normevex.CoreDisplay.DataSources
 		{
 			Guid<IAsset> assetId = Guid<IAsset>.FromRaw(id.Id);
 			int dataLength = 2048;
-			int configuredDataLength = Convert.ToInt32(((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Data Length", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null));
+			int configuredDataLength = Convert.ToInt32(Provider.GetAttributeValue(ref assetId, "Data Length", DateTime.UtcNow, null, false, null));
 			if (configuredDataLength != 0)
 			{
 				dataLength = configuredDataLength;
@@ -498,7 +498,7 @@ namespace Normevex.CoreDisplay.DataSources
 				{
 					int dataRate = 0;
 					int revolutions = 0;
-					object attributeValue = ((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null);
+					object attributeValue = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
 					if (attributeValue != null)
 					{
 						dataRate = Convert.ToInt32(attributeValue);
@@ -512,7 +512,7 @@ namespace Normevex.CoreDisplay.DataSources
 					dataLength += revolutions;
 					if (!isRawWaveform)
 					{
-						object preferred = ((IAttributeProvider)Provider).GetPreferred(ref assetId, id.Attribute, PreferenceType.TimebaseRevolutions);
+						object preferred = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.TimebaseRevolutions);
 						if (preferred != null)
 						{
 							revolutions = Convert.ToInt32(preferred);
@@ -533,18 +533,18 @@ namespace Normevex.CoreDisplay.DataSources
 					float duration = 0f;
 					if (!isRawWaveform)
 					{
-						object attributeValue2 = ((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null);
+						object attributeValue2 = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
 						if (attributeValue2 != null)
 						{
 							dataRate = Convert.ToInt32(attributeValue2);
 						}
-						object preferred2 = ((IAttributeProvider)Provider).GetPreferred(ref assetId, id.Attribute, PreferenceType.TimebaseDuration);
+						object preferred2 = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.TimebaseDuration);
 						if (preferred2 != null)
 						{
 							duration = Convert.ToSingle(preferred2);
 						}
 					}
-					int samples = Convert.ToInt32((float)dataRate * duration);
+					int samples = Convert.ToInt32(dataRate * duration);
 					querySize = (isRawWaveform ? dataLength : ((!hasReference) ? samples : ((dataLength >= samples) ? samples : dataLength)));
 				}
 			}
@@ -554,7 +554,7 @@ namespace Normevex.CoreDisplay.DataSources
 				{
 					int dataRate = 0;
 					int revolutions = 0;
-					object attributeValue3 = ((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null);
+					object attributeValue3 = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
 					if (attributeValue3 != null)
 					{
 						dataRate = Convert.ToInt32(attributeValue3);
@@ -566,7 +566,7 @@ namespace Normevex.CoreDisplay.DataSources
 					dataLength += revolutions;
 					if (!isRawWaveform)
 					{
-						object preferred3 = ((IAttributeProvider)Provider).GetPreferred(ref assetId, id.Attribute, PreferenceType.RecipRevolutions);
+						object preferred3 = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.RecipRevolutions);
 						if (preferred3 != null)
 						{
 							revolutions = Convert.ToInt32(preferred3);
@@ -580,7 +580,7 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			else
 			{
-				object preferred4 = ((IAttributeProvider)Provider).GetPreferred(ref assetId, id.Attribute, PreferenceType.SpectrumLines);
+				object preferred4 = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.SpectrumLines);
 				if (preferred4 != null)
 				{
 					// The sample count is spectrum lines times 2.56. For example, 800 lines gives
@@ -605,7 +605,7 @@ namespace Normevex.CoreDisplay.DataSources
 				if (getIsSynchronous)
 				{
 					int dataRate = 0;
-					object attributeValue4 = ((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null);
+					object attributeValue4 = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
 					if (attributeValue4 != null)
 					{
 						dataRate = Convert.ToInt32(attributeValue4);
@@ -635,7 +635,7 @@ namespace Normevex.CoreDisplay.DataSources
 		{
 			float result = 0f;
 			Guid<IAsset> assetId = Guid<IAsset>.FromRaw(id.Id);
-			object attributeValue = ((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null);
+			object attributeValue = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
 			if (attributeValue != null)
 			{
 				result = Convert.ToSingle(attributeValue);
@@ -647,7 +647,7 @@ namespace Normevex.CoreDisplay.DataSources
 		{
 			bool result = false;
 			Guid<IAsset> assetId = Guid<IAsset>.FromRaw(id.Id);
-			object attributeValue = ((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Is Synchronous", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null);
+			object attributeValue = Provider.GetAttributeValue(ref assetId, "Is Synchronous", DateTime.UtcNow, null, false, null);
 			if (attributeValue != null)
 			{
 				result = Convert.ToBoolean(attributeValue);
@@ -657,31 +657,31 @@ namespace Normevex.CoreDisplay.DataSources
 
 		private WaveformResults GetPairedWaveforms(IList<WaveformDataHelper> waveformHelpers, Range<DateTime> queryTimeRange, DateTime queryTimestamp, bool isRawWaveform)
 		{
-			waveformHelpers.Each((Action<WaveformDataHelper>)delegate(WaveformDataHelper wfh)
+			waveformHelpers.Each(delegate(WaveformDataHelper wfh)
 			{
 				wfh.InitializeForWaveformBucket();
-				wfh.AllWaveformSamples = (IList<NormevexValue>)new List<NormevexValue>();
+				wfh.AllWaveformSamples = new List<NormevexValue>();
 			});
 			IList<TimeSeriesData> results = new List<TimeSeriesData>();
 			IList<TimeSeriesData> samplesAfterTimestamp = GetConvertedPairedWaveformSamples(waveformHelpers, queryTimestamp, DateTime.MaxValue, isForward: true, isRawWaveform);
 			IList<TimeSeriesData> samplesBeforeTimestamp = GetConvertedPairedWaveformSamples(waveformHelpers, queryTimestamp, DateTime.MaxValue, false, false);
-			using (IEnumerator<WaveformDataHelper> enumerator = ((IEnumerable<WaveformDataHelper>)waveformHelpers).GetEnumerator())
+			using (IEnumerator<WaveformDataHelper> enumerator = waveformHelpers.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
 					WaveformDataHelper wfh = enumerator.Current;
 					IList<TimeSeriesData> afterData = new List<TimeSeriesData>();
 					IList<TimeSeriesData> beforeData = new List<TimeSeriesData>();
-					if (Enumerable.Any<TimeSeriesData>((IEnumerable<TimeSeriesData>)samplesAfterTimestamp))
+					if (Enumerable.Any<TimeSeriesData>(samplesAfterTimestamp))
 					{
-						afterData.Add(Enumerable.First<TimeSeriesData>((IEnumerable<TimeSeriesData>)samplesAfterTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => tsd.Id == wfh.Id.Id)));
+						afterData.Add(Enumerable.First<TimeSeriesData>(samplesAfterTimestamp, (TimeSeriesData tsd) => tsd.Id == wfh.Id.Id));
 					}
-					if (Enumerable.Any<TimeSeriesData>((IEnumerable<TimeSeriesData>)samplesBeforeTimestamp))
+					if (Enumerable.Any<TimeSeriesData>(samplesBeforeTimestamp))
 					{
-						beforeData.Add(Enumerable.First<TimeSeriesData>((IEnumerable<TimeSeriesData>)samplesBeforeTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => tsd.Id == wfh.Id.Id)));
+						beforeData.Add(Enumerable.First<TimeSeriesData>(samplesBeforeTimestamp, (TimeSeriesData tsd) => tsd.Id == wfh.Id.Id));
 					}
-					afterData.Append(Enumerable.Where<TimeSeriesData>((IEnumerable<TimeSeriesData>)samplesAfterTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => DataReference.IsSpeed(tsd.RelationshipTypeID))));
-					beforeData.Append(Enumerable.Where<TimeSeriesData>((IEnumerable<TimeSeriesData>)samplesBeforeTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => DataReference.IsSpeed(tsd.RelationshipTypeID))));
+					afterData.Append(Enumerable.Where<TimeSeriesData>(samplesAfterTimestamp, (TimeSeriesData tsd) => DataReference.IsSpeed(tsd.RelationshipTypeID)));
+					beforeData.Append(Enumerable.Where<TimeSeriesData>(samplesBeforeTimestamp, (TimeSeriesData tsd) => DataReference.IsSpeed(tsd.RelationshipTypeID)));
 					results.Append(ProcessSingleWaveform(wfh, queryTimeRange, queryTimestamp, queryTimestamp, isRawWaveform, GetIsDcCoupled(wfh), afterData, beforeData));
 				}
 			}
@@ -709,7 +709,7 @@ namespace Normevex.CoreDisplay.DataSources
 				stopwatch.Start();
 				int dataLength = 2048;
 				Guid<IAsset> id = Guid<IAsset>.FromRaw(wf.Id);
-				int configuredDataLength = Convert.ToInt32(((IAttributeProvider)Provider).GetAttributeValue(ref id, "Data Length", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null));
+				int configuredDataLength = Convert.ToInt32(Provider.GetAttributeValue(ref id, "Data Length", DateTime.UtcNow, null, false, null));
 				if (configuredDataLength != 0)
 				{
 					dataLength = configuredDataLength;
@@ -764,13 +764,13 @@ namespace Normevex.CoreDisplay.DataSources
 				queries.Add(new WaveformQuery(waveformHelper, this, queryTimeRange, queryTimestamp, region.Timestamps[region.Timestamps.Count - 1].TimeValue, region.EndTime, isRawWaveform, isDcCoupled));
 				waveformHelper.SentWaveformCount++;
 			}
-			List<TimeSeriesData> queryResults = ((IEnumerable<WaveformQuery>)queries).RunForEach((Func<WaveformQuery, IEnumerable<TimeSeriesData>>)((WaveformQuery q) => q.Get()), new ParallelOptions
+			List<TimeSeriesData> queryResults = queries.RunForEach((WaveformQuery q) => q.Get(), new ParallelOptions
 			{
 				MaxDegreeOfParallelism = 2
 			}).ToList();
 			// Parallel queries return in any order. Results are sorted by time before merging,
 			// because AppendWaveformData drops points not later than those already held.
-			foreach (TimeSeriesData item in Enumerable.OrderBy<TimeSeriesData, DateTime>((IEnumerable<TimeSeriesData>)queryResults, (Func<TimeSeriesData, DateTime>)((TimeSeriesData x) => x.TimeSeriesDynamicTimestamp)))
+			foreach (TimeSeriesData item in Enumerable.OrderBy<TimeSeriesData, DateTime>(queryResults, (TimeSeriesData x) => x.TimeSeriesDynamicTimestamp))
 			{
 				AppendWaveformData(results, item);
 			}
@@ -782,7 +782,7 @@ namespace Normevex.CoreDisplay.DataSources
 
 		protected void PrependWaveformData(IList<TimeSeriesData> waveformTimeSeriesData, TimeSeriesData wfTsd)
 		{
-			TimeSeriesData existing = Enumerable.FirstOrDefault<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformTimeSeriesData, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => tsd.Id == wfTsd.Id && tsd.Attribute == wfTsd.Attribute));
+			TimeSeriesData existing = Enumerable.FirstOrDefault<TimeSeriesData>(waveformTimeSeriesData, (TimeSeriesData tsd) => tsd.Id == wfTsd.Id && tsd.Attribute == wfTsd.Attribute);
 			if (existing != null)
 			{
 				DateTime firstDataTime = DateTime.MaxValue;
@@ -792,8 +792,8 @@ namespace Normevex.CoreDisplay.DataSources
 				}
 				// Only points earlier than the existing first point are prepended, so the overlap
 				// is not duplicated.
-				List<NormevexValue> earlierPoints = Enumerable.ToList<NormevexValue>(Enumerable.Where<NormevexValue>((IEnumerable<NormevexValue>)wfTsd.Points, (Func<NormevexValue, bool>)((NormevexValue pt) => pt.TimeValue < firstDataTime)));
-				existing.Points = (IList<NormevexValue>)earlierPoints.Append((IEnumerable<NormevexValue>)existing.Points);
+				List<NormevexValue> earlierPoints = Enumerable.ToList<NormevexValue>(Enumerable.Where<NormevexValue>(wfTsd.Points, (NormevexValue pt) => pt.TimeValue < firstDataTime));
+				existing.Points = earlierPoints.Append(existing.Points);
 			}
 			else
 			{
@@ -804,7 +804,7 @@ namespace Normevex.CoreDisplay.DataSources
 
 		protected void AppendWaveformData(IList<TimeSeriesData> waveformTimeSeriesData, TimeSeriesData wfTsd)
 		{
-			TimeSeriesData existing = Enumerable.FirstOrDefault<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformTimeSeriesData, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => tsd.Id == wfTsd.Id && tsd.Attribute == wfTsd.Attribute));
+			TimeSeriesData existing = Enumerable.FirstOrDefault<TimeSeriesData>(waveformTimeSeriesData, (TimeSeriesData tsd) => tsd.Id == wfTsd.Id && tsd.Attribute == wfTsd.Attribute);
 			if (existing != null)
 			{
 				DateTime lastDataTime = DateTime.MinValue;
@@ -814,7 +814,7 @@ namespace Normevex.CoreDisplay.DataSources
 				}
 				// Only points later than the existing last point are appended, so the series stays
 				// ascending with no duplicates.
-				existing.Points.Append(Enumerable.Where<NormevexValue>((IEnumerable<NormevexValue>)wfTsd.Points, (Func<NormevexValue, bool>)((NormevexValue pt) => pt.TimeValue > lastDataTime)));
+				existing.Points.Append(Enumerable.Where<NormevexValue>(wfTsd.Points, (NormevexValue pt) => pt.TimeValue > lastDataTime));
 			}
 			else
 			{
@@ -826,15 +826,15 @@ namespace Normevex.CoreDisplay.DataSources
 		private IList<TimeSeriesData> GetConvertedPairedWaveformSamples(IList<WaveformDataHelper> waveformHelpers, DateTime queryTimestamp, DateTime queryEnd, bool isForward, bool isForwardOnly)
 		{
 			IList<TimeSeriesData> result = new List<TimeSeriesData>();
-			GetPairedWaveformSamples(waveformHelpers, queryTimestamp, queryEnd, isForward, isForwardOnly).Each((Action<TimeSeriesData>)delegate(TimeSeriesData tsd)
+			GetPairedWaveformSamples(waveformHelpers, queryTimestamp, queryEnd, isForward, isForwardOnly).Each(delegate(TimeSeriesData tsd)
 			{
-				WaveformDataHelper waveformDataHelper = Enumerable.FirstOrDefault<WaveformDataHelper>((IEnumerable<WaveformDataHelper>)waveformHelpers, (Func<WaveformDataHelper, bool>)((WaveformDataHelper wfh) => wfh.Id.Id == tsd.Id));
+				WaveformDataHelper waveformDataHelper = Enumerable.FirstOrDefault<WaveformDataHelper>(waveformHelpers, (WaveformDataHelper wfh) => wfh.Id.Id == tsd.Id);
 				if (waveformDataHelper != null)
 				{
 					Unit waveformUnit = GetWaveformUnit(waveformDataHelper);
 					Unit toUnit = GetToUnit(waveformDataHelper.Id);
-					List<NormevexValue> points = Enumerable.ToList<NormevexValue>(Enumerable.Select<NormevexValue, NormevexValue>((IEnumerable<NormevexValue>)tsd.Points, (Func<NormevexValue, NormevexValue>)((NormevexValue pt) => ConvertWaveformSample(pt, waveformUnit, toUnit))));
-					tsd.Points = (IList<NormevexValue>)points;
+					List<NormevexValue> points = Enumerable.ToList<NormevexValue>(Enumerable.Select<NormevexValue, NormevexValue>(tsd.Points, (NormevexValue pt) => ConvertWaveformSample(pt, waveformUnit, toUnit)));
+					tsd.Points = points;
 				}
 				result.Add(tsd);
 			});
@@ -847,16 +847,16 @@ namespace Normevex.CoreDisplay.DataSources
 			IList<TimeSeriesData> waveformSamples = GetWaveformSamples(waveformHelper, queryTimestamp, queryEnd, querySize, isForward, isForwardOnly);
 			Unit waveformUnit = GetWaveformUnit(waveformHelper);
 			Unit toUnit = GetToUnit(waveformHelper.Id);
-			((IEnumerable<TimeSeriesData>)waveformSamples).Each((Action<TimeSeriesData>)delegate(TimeSeriesData tsd)
+			waveformSamples.Each(delegate(TimeSeriesData tsd)
 			{
 				if (tsd.Id == waveformHelper.Id.Id)
 				{
 					List<NormevexValue> convertedSamples = new List<NormevexValue>();
-					((IEnumerable<NormevexValue>)tsd.Points).Each((Action<NormevexValue>)delegate(NormevexValue pt)
+					tsd.Points.Each(delegate(NormevexValue pt)
 					{
 						convertedSamples.Add(ConvertWaveformSample(pt, waveformUnit, toUnit));
 					});
-					tsd.Points = (IList<NormevexValue>)convertedSamples;
+					tsd.Points = convertedSamples;
 				}
 				result.Add(tsd);
 			});
@@ -878,10 +878,10 @@ namespace Normevex.CoreDisplay.DataSources
 
 		public IList<TimeSeriesData> GetWaveform(WaveformDataHelper waveformHelper, Range<DateTime> queryTimeRange, DateTime queryTimestamp, DateTime dataTimestamp, DateTime endRangeTimestamp, bool isRawWaveform, bool isDcCoupled)
 		{
-			waveformHelper.AllWaveformSamples = (IList<NormevexValue>)new List<NormevexValue>();
+			waveformHelper.AllWaveformSamples = new List<NormevexValue>();
 			// Queries 10% beyond the waveform size so there is slack for trimming to a phase
 			// trigger or a contiguous run. For example, 2048 becomes 2252.
-			int querySize = (int)((double)waveformHelper.WaveformQuerySize + (double)waveformHelper.WaveformQuerySize * 0.1);
+			int querySize = (int)(waveformHelper.WaveformQuerySize + waveformHelper.WaveformQuerySize * 0.1);
 			// Samples are fetched both forward from and back before the timestamp. If the forward
 			// run is short, the backward samples complete the waveform in ProcessSingleWaveform.
 			IList<TimeSeriesData> samplesAfterTimestamp = GetConvertedWaveformSamples(waveformHelper, dataTimestamp, DateTime.MaxValue, querySize, isForward: true, isRawWaveform);
@@ -891,19 +891,19 @@ namespace Normevex.CoreDisplay.DataSources
 
 		private IList<TimeSeriesData> ProcessSingleWaveform(WaveformDataHelper waveformHelper, Range<DateTime> queryTimeRange, DateTime queryTimestamp, DateTime dataTimestamp, bool isRawWaveform, bool isDcCoupled, IList<TimeSeriesData> waveformDataAfterTimestamp, IList<TimeSeriesData> waveformDataBeforeTimestamp)
 		{
-			if (!Enumerable.Any<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformDataAfterTimestamp) && !Enumerable.Any<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformDataBeforeTimestamp))
+			if (!Enumerable.Any<TimeSeriesData>(waveformDataAfterTimestamp) && !Enumerable.Any<TimeSeriesData>(waveformDataBeforeTimestamp))
 			{
 				return new List<TimeSeriesData> { EmptyTimeSeriesData(queryTimeRange, queryTimestamp, waveformHelper.Id) };
 			}
 			IList<NormevexValue> samplesAfter = new List<NormevexValue>();
-			if (Enumerable.Any<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformDataAfterTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID))))
+			if (Enumerable.Any<TimeSeriesData>(waveformDataAfterTimestamp, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)))
 			{
-				samplesAfter = Enumerable.ToList<NormevexValue>((IEnumerable<NormevexValue>)Enumerable.First<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformDataAfterTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID))).Points);
+				samplesAfter = Enumerable.ToList<NormevexValue>(Enumerable.First<TimeSeriesData>(waveformDataAfterTimestamp, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)).Points);
 			}
 			IList<NormevexValue> samplesBefore = new List<NormevexValue>();
-			if (Enumerable.Any<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformDataBeforeTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID))))
+			if (Enumerable.Any<TimeSeriesData>(waveformDataBeforeTimestamp, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)))
 			{
-				samplesBefore = Enumerable.ToList<NormevexValue>((IEnumerable<NormevexValue>)Enumerable.First<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformDataBeforeTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID))).Points);
+				samplesBefore = Enumerable.ToList<NormevexValue>(Enumerable.First<TimeSeriesData>(waveformDataBeforeTimestamp, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)).Points);
 			}
 			DateTime utcStartTimestamp = dataTimestamp;
 			if (waveformHelper.IsSync)
@@ -914,7 +914,7 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			else if (samplesBefore.Count == 0 && samplesAfter.Count > 0)
 			{
-				utcStartTimestamp = Enumerable.First<NormevexValue>((IEnumerable<NormevexValue>)samplesAfter).TimeValue;
+				utcStartTimestamp = Enumerable.First<NormevexValue>(samplesAfter).TimeValue;
 			}
 			IList<NormevexValue> contiguousSamples = waveformHelper.FindContiguousSampleForward(samplesAfter, utcStartTimestamp);
 			// The forward run alone is not a full waveform, so it is extended backwards with
@@ -928,17 +928,17 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				foreach (CacheId associatedId in waveformHelper.AssociatedIds)
 				{
-					TimeSeriesData beforeData = Enumerable.FirstOrDefault<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformDataBeforeTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => tsd.Id == associatedId.Id && tsd.Attribute == associatedId.Attribute));
-					TimeSeriesData afterData = Enumerable.FirstOrDefault<TimeSeriesData>((IEnumerable<TimeSeriesData>)waveformDataAfterTimestamp, (Func<TimeSeriesData, bool>)((TimeSeriesData tsd) => tsd.Id == associatedId.Id && tsd.Attribute == associatedId.Attribute));
+					TimeSeriesData beforeData = Enumerable.FirstOrDefault<TimeSeriesData>(waveformDataBeforeTimestamp, (TimeSeriesData tsd) => tsd.Id == associatedId.Id && tsd.Attribute == associatedId.Attribute);
+					TimeSeriesData afterData = Enumerable.FirstOrDefault<TimeSeriesData>(waveformDataAfterTimestamp, (TimeSeriesData tsd) => tsd.Id == associatedId.Id && tsd.Attribute == associatedId.Attribute);
 					if (beforeData != null)
 					{
-						waveformHelper.AssociatedValues[associatedId] = Enumerable.ToList<NormevexValue>((IEnumerable<NormevexValue>)beforeData.Points);
+						waveformHelper.AssociatedValues[associatedId] = Enumerable.ToList<NormevexValue>(beforeData.Points);
 					}
 					if (afterData != null)
 					{
 						// This indexer assumes an entry already exists for associatedId, either
 						// from the before data above or from earlier initialization of the helper.
-						waveformHelper.AssociatedValues[associatedId].Append((IEnumerable<NormevexValue>)Enumerable.ToList<NormevexValue>((IEnumerable<NormevexValue>)afterData.Points));
+						waveformHelper.AssociatedValues[associatedId].Append(Enumerable.ToList<NormevexValue>(afterData.Points));
 					}
 				}
 			}
@@ -955,7 +955,7 @@ namespace Normevex.CoreDisplay.DataSources
 				// empty series.
 				if (IsInValidRange(in id, bestWaveform[0].TimeSeriesDynamicTimestamp))
 				{
-					EnumerableExtensions.Each<TimeSeriesData>((IEnumerable<TimeSeriesData>)bestWaveform, (Action<TimeSeriesData>)delegate(TimeSeriesData tsd)
+					EnumerableExtensions.Each<TimeSeriesData>(bestWaveform, delegate(TimeSeriesData tsd)
 					{
 						// ClearData is set so the display replaces earlier data with this waveform
 						// rather than appending to it.
@@ -1006,15 +1006,15 @@ namespace Normevex.CoreDisplay.DataSources
 				// after list so it appears only once.
 				if (waveformSamplesAfterTimestamp[0].TimeValue == waveformSamplesBeforeTimestamp[waveformSamplesBeforeTimestamp.Count - 1].TimeValue)
 				{
-					waveformSamplesAfterTimestamp = Enumerable.Skip<NormevexValue>((IEnumerable<NormevexValue>)waveformSamplesBeforeTimestamp, triggerIndex).ToList().Append(Enumerable.Skip<NormevexValue>((IEnumerable<NormevexValue>)waveformSamplesAfterTimestamp, 1)).ToList();
+					waveformSamplesAfterTimestamp = Enumerable.Skip<NormevexValue>(waveformSamplesBeforeTimestamp, triggerIndex).ToList().Append(Enumerable.Skip<NormevexValue>(waveformSamplesAfterTimestamp, 1)).ToList();
 				}
 				else
 				{
-					waveformSamplesAfterTimestamp = Enumerable.Skip<NormevexValue>((IEnumerable<NormevexValue>)waveformSamplesBeforeTimestamp, triggerIndex).ToList().Append((IEnumerable<NormevexValue>)waveformSamplesAfterTimestamp).ToList();
+					waveformSamplesAfterTimestamp = Enumerable.Skip<NormevexValue>(waveformSamplesBeforeTimestamp, triggerIndex).ToList().Append(waveformSamplesAfterTimestamp).ToList();
 				}
 				// The before list keeps only the samples ahead of the trigger. The after list now
 				// begins at the trigger, which becomes the start time.
-				waveformSamplesBeforeTimestamp = Enumerable.Take<NormevexValue>((IEnumerable<NormevexValue>)waveformSamplesBeforeTimestamp, triggerIndex).ToList();
+				waveformSamplesBeforeTimestamp = Enumerable.Take<NormevexValue>(waveformSamplesBeforeTimestamp, triggerIndex).ToList();
 				triggerTime = waveformSamplesAfterTimestamp[0].TimeValue;
 				startTimestamp = triggerTime.ToUniversalTime();
 			}
@@ -1030,7 +1030,7 @@ namespace Normevex.CoreDisplay.DataSources
 			if (version >= 3)
 			{
 				Guid<IAsset> id = Guid<IAsset>.FromRaw(wfHelper.Id.Id);
-				object attributeValue = ((IAttributeProvider)Provider).GetAttributeValue(ref id, "Is DC Coupled", DateTime.UtcNow, (object)null, false, (IBufferedDataRetrieval)null);
+				object attributeValue = Provider.GetAttributeValue(ref id, "Is DC Coupled", DateTime.UtcNow, null, false, null);
 				if (attributeValue != null)
 				{
 					result = Convert.ToBoolean(attributeValue);
@@ -1057,23 +1057,23 @@ namespace Normevex.CoreDisplay.DataSources
 			TimeSpan timeOffset = default(TimeSpan);
 			if (samplesToSend.Count > 0)
 			{
-				DateTime firstSampleTime = Enumerable.First<NormevexValue>((IEnumerable<NormevexValue>)samplesToSend).TimeValue;
+				DateTime firstSampleTime = Enumerable.First<NormevexValue>(samplesToSend).TimeValue;
 				start = firstSampleTime.ToLocalTime();
-				end = Enumerable.Last<NormevexValue>((IEnumerable<NormevexValue>)samplesToSend).TimeValue.ToLocalTime();
+				end = Enumerable.Last<NormevexValue>(samplesToSend).TimeValue.ToLocalTime();
 				timeOffset = start - firstSampleTime;
 			}
 			results.Add(new TimeSeriesData(waveformHelper.Id, Range<DateTime>.Create(start, end), start)
 			{
 				ClearData = false,
 				DataType = TimeSeriesType.Waveform,
-				Points = Enumerable.ToList<NormevexValue>((IEnumerable<NormevexValue>)samplesToSend).ConvertAll((NormevexValue mv) => mv.AddTimeOffset(timeOffset, DateTimeKind.Local)),
+				Points = Enumerable.ToList<NormevexValue>(samplesToSend).ConvertAll((NormevexValue mv) => mv.AddTimeOffset(timeOffset, DateTimeKind.Local)),
 				RequestedTimeRange = queryTimeRange,
 				RequestedTimestamp = queryTimestamp
 			});
 			foreach (KeyValuePair<CacheId, List<NormevexValue>> associatedValue in waveformHelper.AssociatedValues)
 			{
 				IList<NormevexValue> associatedSamplesToSend = new List<NormevexValue>();
-				((IEnumerable<NormevexValue>)associatedValue.Value).Each((Action<NormevexValue>)delegate(NormevexValue v)
+				associatedValue.Value.Each(delegate(NormevexValue v)
 				{
 					associatedSamplesToSend.Add(new NormevexValue(v.TimeValue.ToLocalTime(), v.DataValue, v.Status, v.IsPhaseTrigger));
 				});
@@ -1106,7 +1106,7 @@ namespace Normevex.CoreDisplay.DataSources
 					if (waveformHelper.SentWaveformCount < waveformHelper.MaxWaveforms && i + j * (interval / 2) < waveformHelper.MultipleWaveforms.Count && waveformHelper.MultipleWaveforms[i + j * (interval / 2)][0].TimeValue.ToUniversalTime() >= queryTimeRange.Start.ToUniversalTime() && waveformHelper.MultipleWaveforms[i + j * (interval / 2)][0].TimeValue.ToUniversalTime() <= queryTimeRange.End.ToUniversalTime())
 					{
 						waveformHelper.SentWaveformCount++;
-						samples.Append((IEnumerable<NormevexValue>)waveformHelper.MultipleWaveforms[i + j * (interval / 2)]);
+						samples.Append(waveformHelper.MultipleWaveforms[i + j * (interval / 2)]);
 					}
 				}
 			}
@@ -1114,11 +1114,11 @@ namespace Normevex.CoreDisplay.DataSources
 			// as well, so the display reaches the range end. It is sent past MaxWaveforms.
 			if (waveformHelper.SentWaveformCount == waveformHelper.MaxWaveforms)
 			{
-				IList<NormevexValue> lastWaveform = Enumerable.LastOrDefault<IList<NormevexValue>>((IEnumerable<IList<NormevexValue>>)waveformHelper.MultipleWaveforms, (Func<IList<NormevexValue>, bool>)((IList<NormevexValue> mvl) => mvl[0].TimeValue.ToUniversalTime() <= queryTimeRange.End.ToUniversalTime()));
+				IList<NormevexValue> lastWaveform = Enumerable.LastOrDefault<IList<NormevexValue>>(waveformHelper.MultipleWaveforms, (IList<NormevexValue> mvl) => mvl[0].TimeValue.ToUniversalTime() <= queryTimeRange.End.ToUniversalTime());
 				if (lastWaveform != null)
 				{
 					waveformHelper.SentWaveformCount++;
-					samples.Append((IEnumerable<NormevexValue>)lastWaveform);
+					samples.Append(lastWaveform);
 				}
 			}
 			return samples;
@@ -1134,7 +1134,7 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			DateTime firstSampleTime = waveformHelper.MultipleWaveforms[0][0].TimeValue.ToLocalTime();
 			DateTime lastSampleTime = waveformHelper.MultipleWaveforms[waveformHelper.MultipleWaveforms.Count - 1][waveformHelper.MultipleWaveforms[waveformHelper.MultipleWaveforms.Count - 1].Count - 1].TimeValue.ToLocalTime();
-			int timestampsInRange = Enumerable.Count<NormevexValue>((IEnumerable<NormevexValue>)region.Timestamps, (Func<NormevexValue, bool>)((NormevexValue ts) => ts.TimeValue.ToLocalTime() >= firstSampleTime && ts.TimeValue.ToLocalTime() < lastSampleTime));
+			int timestampsInRange = Enumerable.Count<NormevexValue>(region.Timestamps, (NormevexValue ts) => ts.TimeValue.ToLocalTime() >= firstSampleTime && ts.TimeValue.ToLocalTime() < lastSampleTime);
 			if (region.Timestamps.Count <= 0)
 			{
 				return;
@@ -1142,7 +1142,7 @@ namespace Normevex.CoreDisplay.DataSources
 			// This scales the MaxWaveforms budget by the share of region timestamps that fall
 			// inside the fetched samples. For example, 30 of 120 timestamps with a budget of 100
 			// gives 25.
-			int waveformsToSend = (int)((double)timestampsInRange / (double)region.Timestamps.Count * (double)waveformHelper.MaxWaveforms);
+			int waveformsToSend = (int)((double)timestampsInRange / region.Timestamps.Count * waveformHelper.MaxWaveforms);
 			if (waveformsToSend != 0)
 			{
 				// This is a ceiling division of the fetched waveform count by waveformsToSend. For
@@ -1153,7 +1153,7 @@ namespace Normevex.CoreDisplay.DataSources
 				// ceil(60/5) = 12, already a multiple of 3.
 				if (interval != 0 && waveformsToSend != waveformHelper.MultipleWaveforms.Count / interval)
 				{
-					subInterval = (int)System.Math.Ceiling((double)waveformHelper.MultipleWaveforms.Count / ((double)waveformsToSend - (double)waveformHelper.MultipleWaveforms.Count / (double)interval));
+					subInterval = (int)System.Math.Ceiling((double)waveformHelper.MultipleWaveforms.Count / (waveformsToSend - (double)waveformHelper.MultipleWaveforms.Count / interval));
 				}
 			}
 			if (interval != 0 && subInterval % interval != 0)
@@ -1171,9 +1171,9 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			// The first entry's timestamps drive the matching. A timestamp is kept only when every
 			// element has one within tolerance.
-			IList<NormevexValue> referenceTimestamps = Enumerable.First<KeyValuePair<CacheId, IList<NormevexValue>>>((IEnumerable<KeyValuePair<CacheId, IList<NormevexValue>>>)timestampMap).Value;
+			IList<NormevexValue> referenceTimestamps = Enumerable.First<KeyValuePair<CacheId, IList<NormevexValue>>>(timestampMap).Value;
 			IDictionary<CacheId, int> indexMap = new Dictionary<CacheId, int>();
-			((IEnumerable<KeyValuePair<CacheId, IList<NormevexValue>>>)timestampMap).Each((Action<KeyValuePair<CacheId, IList<NormevexValue>>>)delegate(KeyValuePair<CacheId, IList<NormevexValue>> item)
+			timestampMap.Each(delegate(KeyValuePair<CacheId, IList<NormevexValue>> item)
 			{
 				indexMap.Add(item.Key, 0);
 			});
@@ -1223,17 +1223,17 @@ namespace Normevex.CoreDisplay.DataSources
 		{
 			// The primary measurement for each waveform is cached. When none is marked Is Primary,
 			// Empty is cached and returned.
-			return waveformToMeasurementCache.Check("WF", waveformId.Id, (Func<System.Guid, Guid<IAsset>>)delegate(System.Guid id)
+			return waveformToMeasurementCache.Check("WF", waveformId.Id, delegate(System.Guid id)
 			{
 				Guid<IAsset> waveformAssetId = Guid<IAsset>.FromRaw(id);
 				Guid<IAsset> parent = Provider.GetParent(ref waveformAssetId);
-				return Enumerable.ToList<Location>(Provider.GetElements(ref parent, NormevexAFElementType.Measurement)).FirstOrDefault((Func<Location, bool>)delegate(Location measLoc)
+				return Enumerable.ToList<Location>(Provider.GetElements(ref parent, NormevexAFElementType.Measurement)).FirstOrDefault(delegate(Location measLoc)
 				{
 					bool result = false;
 					if (measLoc != null)
 					{
 						Guid<IAsset> assetId = measLoc.AssetId;
-						object attributeValue = ((IAttributeProvider)Provider).GetAttributeValue(ref assetId, "Is Primary", timestamp, (object)null, false, (IBufferedDataRetrieval)null);
+						object attributeValue = Provider.GetAttributeValue(ref assetId, "Is Primary", timestamp, null, false, null);
 						if (attributeValue != null)
 						{
 							result = Convert.ToBoolean(attributeValue);
