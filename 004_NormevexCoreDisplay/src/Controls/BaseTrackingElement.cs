@@ -1260,7 +1260,7 @@ namespace Normevex.CoreDisplay.Controls
             // Trace and brush are refreshed on every call, so a cached label follows the trace
             // instance passed in.
             label.Trace = trace;
-            label.Brush = (Brush) trace.Brush;
+            label.Brush = trace.Brush;
             return label;
         }
 

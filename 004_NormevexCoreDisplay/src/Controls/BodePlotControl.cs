@@ -54,7 +54,7 @@ namespace Normevex.CoreDisplay.Controls
     
             // Series visibility follows the trace's Active flag: true shows it, false collapses
             // it.
-            var isEnabledBinding = new BoolBinding("Active", (object)Visibility.Visible, (object)Visibility.Collapsed)
+            var isEnabledBinding = new BoolBinding("Active", Visibility.Visible, Visibility.Collapsed)
                                        {
                                            Source = trace
                                        };

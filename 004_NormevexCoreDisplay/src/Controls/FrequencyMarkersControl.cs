@@ -93,7 +93,7 @@ namespace Normevex.CoreDisplay.Controls
       // that asset only add fault traces to it.
       if (!FrequencyMarkers.Any() || FrequencyMarkers.All(x => x.AssetId != assetId))
       {
-        var faultTracesPreference = ((IStoreQuery) All.AllStores[Stores.ControlPreferences])
+        var faultTracesPreference = All.AllStores[Stores.ControlPreferences]
           .All(new ControlPreference())
           .FirstOrDefault(x => x.Name == "ShowRebMarkersToggle");
 

@@ -35,7 +35,7 @@ namespace Normevex.CoreDisplay.Controls
 
         public object Source
         {
-            get { return (object)GetValue(SourceProperty); }
+            get { return GetValue(SourceProperty); }
             set { SetValue(SourceProperty, value); }
         }
 

@@ -38,7 +38,7 @@ namespace Normevex.CoreDisplay.Controls
             Control control;
             if (this.LineSeries.TryGetValue(trace.Id, out control))
             {
-                var newLogical = ((control as PolarLineSeries) as PolarSeries).ConvertLogicalToPhysicalPoint(new PolarPoint(logical.X, logical.Y));
+                var newLogical = (control as PolarLineSeries).ConvertLogicalToPhysicalPoint(new PolarPoint(logical.X, logical.Y));
 
                 return new Point(newLogical.X - XAdjustmentHack, newLogical.Y - YAdjustmentHack);
             }
