@@ -102,11 +102,11 @@ namespace Normevex.CoreDisplay.DataConverters
                         // type are skipped.
                         if (point.Description is CmsEventRecordView)
                         {
-                            sample = dataSamples.FirstOrDefault(ds => ds.Description is CmsEventRecordView && ((Record)((CmsEventRecordView)ds.Description)).Id == ((Record)((CmsEventRecordView)point.Description)).Id);
+                            sample = dataSamples.FirstOrDefault(ds => ds.Description is CmsEventRecordView && ((CmsEventRecordView)ds.Description).Id == ((CmsEventRecordView)point.Description).Id);
                         }
                         else if (point.Description is ReferenceData)
                         {
-                            sample = dataSamples.FirstOrDefault(ds => ds.Description is ReferenceData && ((Record)((ReferenceData)ds.Description)).Id == ((Record)((ReferenceData)point.Description)).Id);
+                            sample = dataSamples.FirstOrDefault(ds => ds.Description is ReferenceData && ((ReferenceData)ds.Description).Id == ((ReferenceData)point.Description).Id);
                         }
                         
                         

@@ -155,7 +155,7 @@ namespace Normevex.CoreDisplay.DataConverters
             var numberOfLines = 0;
             var result = ComputeFFT(
                 samples,
-                secondary_samples as IList<DataSample>,
+                secondary_samples,
                 is_full_spec, 
                 speed,
                 trace.XScaleType.UnitId,
@@ -239,7 +239,7 @@ namespace Normevex.CoreDisplay.DataConverters
             {
                 // n is the largest power of two not above the sample count. For example, 1000
                 // samples give 512 and 1024 give 1024.
-                var n = (int)samples.Count;
+                var n = samples.Count;
 
                 if (!IsPowerOfTwo((ulong)samples.Count))
                 {

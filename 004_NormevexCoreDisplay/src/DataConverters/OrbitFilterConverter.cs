@@ -193,7 +193,7 @@ namespace Normevex.CoreDisplay.DataConverters
 	        var startTime = AmpAndPhase.AmplitudeData.TimeSeriesDynamicTimestamp;
 
 	        // Sets the angle step: n = 2 cycles over 128 samples means one cycle every 64 samples.
-	        var sampleDensity = (double)samplesPerRev / n;
+	        var sampleDensity = samplesPerRev / n;
 
 	        // This is the seconds per sample: at 3000 rpm a revolution takes 0.02 s, and over 128
 	        // samples that is about 156 µs each.

@@ -89,7 +89,7 @@ namespace Normevex.CoreDisplay.DataConverters
             }
 
             long remainder;
-            Math.DivRem((long)curSample.Speed, (long)this.RPMInterval, out remainder);
+            Math.DivRem((long)curSample.Speed, this.RPMInterval, out remainder);
             // An end sample that lands exactly on a boundary is enlarged instead of being
             // duplicated, which is why one fewer point is inserted.
             if ((long)curSample.Speed == curSample.Speed && remainder == 0)
@@ -98,7 +98,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 count--;
             }
 
-            Math.DivRem((long)prevSample.Speed, (long)this.RPMInterval, out remainder);
+            Math.DivRem((long)prevSample.Speed, this.RPMInterval, out remainder);
             if ((long)prevSample.Speed == prevSample.Speed && remainder == 0)
             {
                 prevSample.Size = 6;

@@ -123,7 +123,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 {
                     Status = xValue.Status,
                     Speed = speedAtTimeStamp.IsNotNull() ? speedAtTimeStamp.DataValue : 0,
-                    SpeedStatus = (uint)(speedAtTimeStamp.IsNotNull() ? speedAtTimeStamp.Status : 0),
+                    SpeedStatus = speedAtTimeStamp.IsNotNull() ? speedAtTimeStamp.Status : 0,
                     RawY = yValue.DataValue,
                     Y = yValue.DataValue
                 };
