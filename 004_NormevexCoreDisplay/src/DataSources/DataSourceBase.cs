@@ -941,7 +941,7 @@ namespace Normevex.CoreDisplay.DataSources
 			var trimmedDataTimeService = GetTemporaryTime(lastestTime.ToLocalTime(), new Range<DateTime>(cappedQueryTime.ToLocalTime(), lastestTime.ToLocalTime()));
 			
 			var options = timeSources.Where(ts => ts.TimeSourceId != TimeSources.DataCollection).ToList().ConvertAll(ts => Tuple.Create(ts, TimeChanges.TimestampHasChanged | TimeChanges.TimeRangeHasChanged));
-			options.Add(Tuple.Create((ITimeService)trimmedDataTimeService, TimeChanges.TimestampHasChanged | TimeChanges.TimeRangeHasChanged));
+			options.Add(Tuple.Create(trimmedDataTimeService, TimeChanges.TimestampHasChanged | TimeChanges.TimeRangeHasChanged));
 			var sampleCountMap = new Dictionary<CacheId, CollectionTimeAndCount>();
 			// The copy has no callback and new element lists, so BaseSubscriberData can change the
 			// lists without touching the live subscriber.

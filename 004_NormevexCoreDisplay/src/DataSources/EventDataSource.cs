@@ -79,7 +79,7 @@ namespace Normevex.CoreDisplay.DataSources
         if (times1.Start <= evTime && evTime <= times1.End)
         {
           // We don't know value and quality
-          var mv = new NormevexValue(ev.Event.CursorTime, 0.0, (uint)0x02 ) { Description = ev };
+          var mv = new NormevexValue(ev.Event.CursorTime, 0.0, 0x02 ) { Description = ev };
           convertedMeasuredValues.Add(mv);
         }
       }
@@ -151,7 +151,7 @@ namespace Normevex.CoreDisplay.DataSources
               Log.AtWarning("EventDataSource::UpdateEvents::Max Samples encountered -- may be more events available.");
               break;
             }
-            var mv = new NormevexValue(ev.Event.CursorTime, 0.0, (uint)0x02) { Description = ev };
+            var mv = new NormevexValue(ev.Event.CursorTime, 0.0, 0x02) { Description = ev };
             eventDataValues.Add(mv);
             sampleCount++;
 
@@ -285,7 +285,7 @@ namespace Normevex.CoreDisplay.DataSources
       var convertedMeasuredValues = new List<NormevexValue>();
       foreach (var ev in eventData)
       {
-        var mv = new NormevexValue(ev.Event.CursorTime, 0.0, (uint)0x02) { Description = ev };
+        var mv = new NormevexValue(ev.Event.CursorTime, 0.0, 0x02) { Description = ev };
         convertedMeasuredValues.Add(mv);
       }
 

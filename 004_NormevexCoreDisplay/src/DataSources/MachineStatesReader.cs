@@ -206,7 +206,7 @@ namespace Normevex.CoreDisplay.DataSources
                     {
                         state.Add(new NormevexValue
                         {
-                            DataValue = (double)status,
+                            DataValue = status,
                             TimeValue = timeSeriesData.Points[index].TimeValue
                         });
 
