@@ -44,7 +44,7 @@ namespace Normevex.CoreDisplay.Interfaces
             this.configTask = configTask;
             // Takes the display limit of the first stored spectrum preference; First throws if the
             // store holds none.
-            var templateId = ((IStoreQuery)All.AllStores[Stores.Cms]).All(new SpectrumPreference()).First().DisplayLimitId;
+            var templateId = All.AllStores[Stores.Cms].All(new SpectrumPreference()).First().DisplayLimitId;
             dataStore.Subscribe(Id, timeSeries => WaitForConfigThenCallback(timeSeries, dataCallback), existingPreferences, SampleCount, templateId, TimeSeriesType.Spectrum);
         }
 

@@ -28,7 +28,7 @@ namespace Normevex.CoreDisplay.ViewModels
                     {
                         // The grandparent must be a Module, or the cast throws
                         // InvalidCastException.
-                        slot = ((Module)measurement.Parent.Parent).SlotNameOrSlotNumberUI();
+                        slot = measurement.Parent.Parent.SlotNameOrSlotNumberUI();
                     }
                     chanNo = measurement.Parent.ChannelNumberUI.ToString();
                 }

@@ -222,7 +222,7 @@ namespace Normevex.CoreDisplay.ViewModels
 			{
 				// Each attribute takes its selection from the matching location in the store, if
 				// there is one. Change notification is attached either way.
-				var loc = Store.All(new Location()).FirstOrDefault(item => attributesViewModel.DoesAssetMatchLocation(att, item as Location));
+				var loc = Store.All(new Location()).FirstOrDefault(item => attributesViewModel.DoesAssetMatchLocation(att, item));
 				if (loc.IsNotNull())
 				{
 					att.IsSelected = loc.IsSelected;

@@ -28,7 +28,7 @@ namespace Normevex.CoreDisplay.ViewModels
         {
             try
             {
-                var controlPreferences = ((IStoreQuery)Core.Client.Helpers.All.AllStores[Stores.Preferences]).All<ControlPreference>(new ControlPreference()).ToList();
+                var controlPreferences = Core.Client.Helpers.All.AllStores[Stores.Preferences].All<ControlPreference>(new ControlPreference()).ToList();
                 // First throws when no Theme preference exists; the outer catch then leaves every
                 // default in place.
                 var palette = controlPreferences.First(p => p.PreferenceType == "Theme"); //get theme so we can determine what pallet of color we need

@@ -96,7 +96,7 @@ namespace Normevex.CoreDisplay.ViewModels.Export
             // The roots are read after the configuration export so the audit walks the hierarchy
             // that was just exported.
             var configRoots = configExporter.GetRoots();
-            ((IDatabaseManagement)auditStore).InitializeToEmptyStore();
+            auditStore.InitializeToEmptyStore();
 
             // The compound assignment evaluates its right side every time, so every step runs even
             // after an earlier one fails. A single failure still makes the overall result false.
