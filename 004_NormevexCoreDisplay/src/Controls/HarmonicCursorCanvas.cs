@@ -283,8 +283,7 @@ namespace Normevex.CoreDisplay.Controls
         /// </summary>
         private Tuple<int, double, DateTime, string, string> GetRowTuple(int row)
         {
-            Tuple<int, double, DateTime, string, string>  retval = this.FirstOrDefault(tup => tup.Item1 == row);
-            return retval;
+            return this.FirstOrDefault(tup => tup.Item1 == row);
         }
         private List<double> GetRowSpeeds()
         {

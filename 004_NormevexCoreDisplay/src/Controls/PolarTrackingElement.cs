@@ -103,9 +103,7 @@ namespace Normevex.CoreDisplay.Controls
 
         protected override double YValue(Trace trace, DataSample found)
         {
-            var val = this.chart.ThetaAxis.ValueConverter != null ? (double) this.chart.ThetaAxis.ValueConverter.GetDataObjectAt((double) found.Double) : found.Double;
-
-            return val;
+            return this.chart.ThetaAxis.ValueConverter != null ? (double) this.chart.ThetaAxis.ValueConverter.GetDataObjectAt((double) found.Double) : found.Double;
         }
 
 

@@ -31,8 +31,7 @@ namespace Normevex.CoreDisplay.Controls
 
         public override ChartValueDisplay GetLabel(Trace trace, string cursorName, Guid type, int order)
         {
-            var label = base.GetLabel(trace, cursorName, type, order);
-            return label;
+            return base.GetLabel(trace, cursorName, type, order);
         }
 
         public void RegisterCanvas(CursorDragCanvas canvas)

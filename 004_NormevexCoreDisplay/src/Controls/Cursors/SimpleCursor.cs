@@ -59,9 +59,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             // happens. If there are no traces, the snap yields a default Intercept.
             var point = searchForPoint ? FindClosest(target, useVertical).Point : target;
             var intercepts = FindIntercepts(point);
-            var labels = GetLabels(intercepts);
-
-            return labels;
+            return GetLabels(intercepts);
         }
 
         public virtual IEnumerable<ChartValueDisplay> PressKey(ICursorHost host, int keys)
@@ -210,8 +208,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
         {
             // The caller's key ranks first and squared screen distance breaks ties. This lets
             // PressKey rank by time while clicks rank by distance.
-            var closest = traces.SelectMany(t => FindXAxisIntercepts(point, t)).OrderBy(orderBy).ThenBy(x => x.DistanceSquared).ToList();
-            return closest;
+            return traces.SelectMany(t => FindXAxisIntercepts(point, t)).OrderBy(orderBy).ThenBy(x => x.DistanceSquared).ToList();
         }
         public System.Windows.Media.Color ConvertToColor(long code)
         {

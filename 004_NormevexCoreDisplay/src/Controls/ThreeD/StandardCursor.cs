@@ -393,8 +393,7 @@ namespace Normevex.CoreDisplay.Controls.ThreeD
 		protected virtual SurfacePoint PositivePosition()
 		{
 			int column = host.GetXColumnForPositive(this.currentRow, this.currentColumn);
-			var point = host.GetPoint(this.currentRow, column);
-			return point;
+			return host.GetPoint(this.currentRow, column);
 		}
 
 		protected virtual SurfacePoint NegativePosition()
@@ -402,8 +401,7 @@ namespace Normevex.CoreDisplay.Controls.ThreeD
 			int column = host.GetXColumnForNegative(this.currentRow, this.currentColumn);
 			if (column >= 0)
 			{
-				var point = host.GetPoint(this.currentRow, column);
-				return point;
+				return host.GetPoint(this.currentRow, column);
 			}
 
 			return default(SurfacePoint);
