@@ -26,9 +26,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 var x = (float)this.provider.GetAttributeValue(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(chanId), "Orientation", DateTime.MinValue);
                 var d = (OrientationDirection)this.provider.GetAttributeValue(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(chanId), "Direction", DateTime.MinValue);
 
-                var y = d == OrientationDirection.Clockwise ? (360 - x) % 360 : x;
-
-                return y;
+                return d == OrientationDirection.Clockwise ? (360 - x) % 360 : x;
             }
             catch (Exception ex)
             {

@@ -515,8 +515,7 @@ namespace Normevex.CoreDisplay.DataConverters
         private int NextSmallerPowerOfTwo(ulong n)
         {
             var power = Math.Floor(Math.Log(n, 2));
-            var result = (int)Math.Pow(2, power);
-            return result;
+            return (int)Math.Pow(2, power);
         }
 
         public float[] GetGenericWindow(WindowingType windowType, int windowSize)
@@ -686,7 +685,7 @@ namespace Normevex.CoreDisplay.DataConverters
 
             int numberOfLines;
 
-            var result = ComputeFFT(
+            return ComputeFFT(
                 xSamples.ToNormevexValues().Select(m => m.ToDataSample()).ToList(),
                 ySamples == null ? new List<DataSample>() : ySamples.ToNormevexValues().Select(m => m.ToDataSample()).ToList(),
                 false,
@@ -698,7 +697,6 @@ namespace Normevex.CoreDisplay.DataConverters
                 false,
                 subUnits,
                 out numberOfLines);
-            return result;
         }
         #endregion
     }

@@ -116,9 +116,7 @@ namespace Normevex.CoreDisplay.DataConverters
 
             // Channel A samples come first and channel B samples follow in the same list, each
             // with its own start and end markers.
-            var data = this.FilterCompensate(scale, speed, n, trace, dataPairA).Append(this.FilterCompensate(scale, speed, n, trace, dataPairB));
-
-			return data;
+            return this.FilterCompensate(scale, speed, n, trace, dataPairA).Append(this.FilterCompensate(scale, speed, n, trace, dataPairB));
 		}
 
 	    private List<DataSample> FilterCompensate(double scale, double speed, double n, Trace trace, Tuple<VectorTimeSeriesData, VectorTimeSeriesData> dataPair)
@@ -278,9 +276,7 @@ namespace Normevex.CoreDisplay.DataConverters
 			var ampData = relevantSeries.GetSpecificSeries(ampDataRef, source);
 			var phaseData = relevantSeries.GetSpecificSeries(phaseDataRef, source);
 
-            var data = new VectorTimeSeriesData(ampData, phaseData);
-
-			return data;
+            return new VectorTimeSeriesData(ampData, phaseData);
 		}
 	}
 }

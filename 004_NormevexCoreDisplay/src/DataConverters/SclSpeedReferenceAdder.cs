@@ -221,8 +221,7 @@ namespace Normevex.CoreDisplay.DataConverters
         /// <returns>The distance between the two x-coordinates</returns>
         private double CalculateDeltaX(Point previous, Point current)
         {
-            var deltaX = current.X - previous.X;
-            return deltaX;
+            return current.X - previous.X;
         }
 
         /// <summary>
@@ -233,8 +232,7 @@ namespace Normevex.CoreDisplay.DataConverters
         /// <returns>The distance between the two y-coordinates</returns>
         private double CalculateDeltaY(Point previous, Point current)
         {
-            var deltaY = current.Y - previous.Y;
-            return deltaY;
+            return current.Y - previous.Y;
         }
 
         /// <summary>

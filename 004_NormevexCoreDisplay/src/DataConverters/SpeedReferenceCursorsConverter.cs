@@ -191,9 +191,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 }
 
                 var s = scale_distance / SectionsPerPlot;
-                var x = s / PointsPerSection;
-
-                var delta_x = x;
+                var delta_x = s / PointsPerSection;
                 var delta_y = delta_x;
 
                 int i = 0;

@@ -59,11 +59,10 @@ namespace Normevex.CoreDisplay.DataConverters
         {
             // Every sample is stamped with the current time, so the time stamp carries no
             // measurement meaning.
-            var newSampleX = new DataSample(DateTime.Now, sampleX)
+            return new DataSample(DateTime.Now, sampleX)
                 {
                     Y = sampleY
                 };
-            return newSampleX;
         }
     }
 }
