@@ -204,7 +204,7 @@ namespace Normevex.CoreDisplay.DataSources{
             collectionRangeService.Reset(in rackId);
             // Asks for every range over the whole DateTime span for the rack, with an empty
             // element id.
-            var intervals = collectionRangeService.GetCollectionRanges(in rackId, Guid<IAsset>.Empty, new Range<DateTime>(DateTime.MinValue, DateTime.MaxValue))
+            return collectionRangeService.GetCollectionRanges(in rackId, Guid<IAsset>.Empty, new Range<DateTime>(DateTime.MinValue, DateTime.MaxValue))
                 .Where(rng => rng.Start != DateTime.MinValue || rng.End != DateTime.MaxValue)
                 .ToList()
                 .ConvertAll(rng =>
@@ -215,7 +215,6 @@ namespace Normevex.CoreDisplay.DataSources{
                     var end = rng.End == DateTime.MaxValue ? DateTime.MaxValue : rng.End.ToUniversalTime();
                     return new Range<DateTime>(start, end);
                 });
-            return intervals;
         }
     }
 }

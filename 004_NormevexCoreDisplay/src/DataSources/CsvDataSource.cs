@@ -65,8 +65,7 @@ namespace Normevex.CoreDisplay.DataSources
 
         private TimeSeriesData UpdateElement(CacheId measurementId, Guid measurementRecordId, Range<DateTime> queryTimeRange, DateTime queryTimestamp, int maxSamples)
         {
-            TimeSeriesData responseData = CsvGetData(measurementId, measurementRecordId, queryTimeRange, queryTimestamp);
-            return responseData;
+            return CsvGetData(measurementId, measurementRecordId, queryTimeRange, queryTimestamp);
         }
 
         private TimeSeriesData CsvGetData(CacheId measurementId, Guid measurementRecordId, Range<DateTime> queryTimeRange, DateTime queryTimestamp)
@@ -168,9 +167,8 @@ namespace Normevex.CoreDisplay.DataSources
 
         public override int GetDataCount(CacheId id, ITimeService timeSource, CancellationTokenSource cancelToken)
         {
-            int count = 0;
             // Always reports zero samples for this source.
-            return count;
+            return 0;
         }
 
         public override IEnumerable<IList<TimeSeriesData>> GetData(IList<CacheId> idList, IList<ITimeService> timeSourceList, DataRetrievalAlgorithm algorithm, int maxSamples, CancellationTokenSource cancelToken)

@@ -246,8 +246,7 @@ namespace Normevex.CoreDisplay.DataSources
       var eventElements = subscriber.Elements.Where(el => el.RelationshipTypeId == DataReference.HasManyAlarmEvents).ToList();
 
       // The copy keeps the caller's Id, so subscribe and unsubscribe still match the original.
-      var eventSubscriber = new DataSourceSubscriptionInfo(subscriber.Id, subscriber.Callback, subscriber.Type, subscriber.SampleCount, subscriber.MaxCount) { Elements = eventElements, CancelToken = new CancellationTokenSource() };
-      return eventSubscriber;
+      return new DataSourceSubscriptionInfo(subscriber.Id, subscriber.Callback, subscriber.Type, subscriber.SampleCount, subscriber.MaxCount) { Elements = eventElements, CancelToken = new CancellationTokenSource() };
     }
 
     public override int GetDataCount(CacheId id, ITimeService timeSource, CancellationTokenSource cancelToken)

@@ -91,8 +91,7 @@ namespace Normevex.CoreDisplay.DataSources
       if (activeDataSource != null)
         return UpdateElementsInternal(idList, timeSources, activeDataSource);
 
-      IList<TimeSeriesData> result = new List<TimeSeriesData>();
-      return result;
+      return new List<TimeSeriesData>();
     }
 
     private IList<TimeSeriesData> UpdateElementsInternal(

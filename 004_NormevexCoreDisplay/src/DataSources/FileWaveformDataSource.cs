@@ -268,15 +268,13 @@ namespace Normevex.CoreDisplay.DataSources {
           // Keeps points at or after the query time and drops waveform start and end marker
           // points. The backward branch below keeps only points strictly before the query time, so
           // a point at the query time lands on the forward side only.
-          var mvList = val.Points.Where(t => t.TimeValue >= lQueryTime && !t.IsWaveformEnd && !t.IsWaveformStart).ToList();
-          val.Points = mvList;
+          val.Points = val.Points.Where(t => t.TimeValue >= lQueryTime && !t.IsWaveformEnd && !t.IsWaveformStart).ToList();
           rval.Add(val);
         }
       }
       else {
         foreach (var val in outvals) {
-          var mvList = val.Points.Where(t => t.TimeValue < lQueryTime && !t.IsWaveformEnd && !t.IsWaveformStart).ToList();
-          val.Points = mvList;
+          val.Points = val.Points.Where(t => t.TimeValue < lQueryTime && !t.IsWaveformEnd && !t.IsWaveformStart).ToList();
           rval.Add(val);
         }
       }
@@ -346,15 +344,13 @@ namespace Normevex.CoreDisplay.DataSources {
         //We need to break up the waveform into points before and after
         foreach (var val in outvals) {
           // Point times are converted to UTC before comparing, unlike the paired path.
-          var mvList = val.Points.Where(t => t.TimeValue.ToUniversalTime() >= lQueryTime && !t.IsWaveformEnd && !t.IsWaveformStart).ToList();
-          val.Points = mvList;
+          val.Points = val.Points.Where(t => t.TimeValue.ToUniversalTime() >= lQueryTime && !t.IsWaveformEnd && !t.IsWaveformStart).ToList();
           rval.Add(val);
         }
       }
       else {
         foreach (var val in outvals) {
-          var mvList = val.Points.Where(t => t.TimeValue.ToUniversalTime() < lQueryTime && !t.IsWaveformEnd && !t.IsWaveformStart).ToList();
-          val.Points = mvList;
+          val.Points = val.Points.Where(t => t.TimeValue.ToUniversalTime() < lQueryTime && !t.IsWaveformEnd && !t.IsWaveformStart).ToList();
           rval.Add(val);
         }
       }
