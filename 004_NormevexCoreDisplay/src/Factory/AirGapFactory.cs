@@ -126,12 +126,10 @@ namespace Normevex.CoreDisplay.Factory {
                 var measurements = AssetProvider.GetElements(channel.AssetId, NormevexAFElementType.Measurement).ToList();
                 // The first measurement whose "Is Synchronous" attribute is true is used. If none
                 // is marked, this returns null and the channel is left out of the plot.
-                var syncWaveform =
-                    measurements.FirstOrDefault(
+                return measurements.FirstOrDefault(
                         meas =>
                         Convert.ToBoolean(AssetProvider.GetAttributeValue(meas.AssetId, "Is Synchronous",
                                                                           AssetProvider.GetServerTime())));
-            return syncWaveform;
         }
 
         private static bool IsHydroChannel(Location chan) {

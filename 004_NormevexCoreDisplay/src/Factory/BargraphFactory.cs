@@ -201,7 +201,7 @@ namespace Normevex.CoreDisplay.Factory
             // Every relationship is re-parented to the new trace's id before the trace is built.
             relationships.ForEach(r => r.ParentId = trace_id);
 
-            Trace trace = new Trace
+            return new Trace
             {
                 Id = trace_id,
                 ContainerId = container_id,
@@ -218,8 +218,6 @@ namespace Normevex.CoreDisplay.Factory
                 SupportsNoData = true,
                 IsReversed = false
             };
-
-            return trace;
         }
     }
 }

@@ -295,7 +295,7 @@ namespace Normevex.CoreDisplay.Factory
 
             // Id is a new random Guid on every call. Two Locations for the same element therefore
             // differ in Id and share only AssetId.
-            Location locationNode = new Location()
+            return new Location()
             {
                 Id = Guid.NewGuid(),
                 AssetId = (Guid<IAsset>)leaf,
@@ -304,8 +304,6 @@ namespace Normevex.CoreDisplay.Factory
                 IsSelected = true,
                 AssetType = type
             };
-
-            return locationNode;
         }
     }
 }

@@ -210,7 +210,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
         private static Relationship CreateAssetRelationship(Guid assetId, string relationshipName)
         {
 
-            var t = new Relationship
+            return new Relationship
             {
                 Id = Guid.NewGuid(),
                 ChildId = assetId,
@@ -220,7 +220,6 @@ namespace Normevex.CoreDisplay.Factory.Traces
                 Name = relationshipName,
                 ChildSource = ""
             };
-            return t;
         }
 
         public static bool HasCylinderPressure(this Location that)
@@ -245,7 +244,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
 
         private static Relationship CreateSyncWaveformRelationship(Guid channelAssetId, string relationshipName, Guid dataReferenceId)
         {
-            var t = new Relationship()
+            return new Relationship()
             {
                 Id = Guid.NewGuid(),
                 ChildId = GetSyncWaveform(channelAssetId),
@@ -255,7 +254,6 @@ namespace Normevex.CoreDisplay.Factory.Traces
                 Name = relationshipName,
                 ChildSource = ""
             };
-            return t;
         }
 
         public static Guid<IAsset> GetSyncWaveform(Guid id)
@@ -264,8 +262,7 @@ namespace Normevex.CoreDisplay.Factory.Traces
             var elements = ccc.GetGuids((Guid<IAsset>)id, NormevexAFElementType.Waveform);
 
             //retrieve the first sync waveform
-            var f = elements.FirstOrDefault(wf => Convert.ToBoolean(Container.Provider.GetAttributeValue(wf, "Is Synchronous", DateTime.MaxValue)));
-            return f;
+            return elements.FirstOrDefault(wf => Convert.ToBoolean(Container.Provider.GetAttributeValue(wf, "Is Synchronous", DateTime.MaxValue)));
         }
     }
 }
