@@ -129,11 +129,9 @@ namespace Normevex.CoreDisplay.ViewModels
       public ControlPreference this[string key]
       {
          get {
-            var entry = Items
+            return Items
                .OfType<ControlPreference>()
                .FirstOrDefault( cp => cp.Name.ToUpper() == key.ToUpper() );
-
-            return entry;
          }
       }
 

@@ -184,7 +184,7 @@ namespace Normevex.CoreDisplay.ViewModels
             // next rebuild.
             bool canExecute = menuItemChildLocations.Count > 0;
 
-            var jobsMenuItem = new Location()
+            return new Location()
             {
                 Id = this.jobsId,
                 Name = "Jobs".Translate(),
@@ -195,8 +195,6 @@ namespace Normevex.CoreDisplay.ViewModels
                 ChildLocations = menuItemChildLocations,
                 Tooltip = "Jobs".Translate()
             };
-
-            return jobsMenuItem;
         }
 
         // Interface Methods
@@ -206,8 +204,7 @@ namespace Normevex.CoreDisplay.ViewModels
         {
             var jobList = new List<Location> { this.GetJobMenuItem(this.currentLocation) };
             // 3.0 is the sort position of this group among menu providers.
-            Tuple<float, IEnumerable<Location>> sortMenuItem = Tuple.Create(3.0f, (IEnumerable<Location>)jobList);
-            return sortMenuItem;
+            return Tuple.Create(3.0f, (IEnumerable<Location>)jobList);
         }
 
         public event Action<Location> MenuItemChanged;

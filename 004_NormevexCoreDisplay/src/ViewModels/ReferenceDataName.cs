@@ -107,8 +107,7 @@ namespace Normevex.CoreDisplay.ViewModels
             {
                 string name = (string) values[0];
                 ReferenceDataName data = (ReferenceDataName)values[1];
-                string ret = data[name, TimeSources.ReferenceData];
-                return ret;
+                return data[name, TimeSources.ReferenceData];
             }
             return string.Empty;
         }

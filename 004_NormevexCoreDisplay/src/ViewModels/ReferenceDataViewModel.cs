@@ -60,8 +60,7 @@ namespace Normevex.CoreDisplay.ViewModels
                     string field = (string) values[0];
 
                     var refData = (ReferenceDataName) values[1];
-                    var value = refData[field, TimeSources.Dynamic];
-                    return value;
+                    return refData[field, TimeSources.Dynamic];
                 }
             }
 

@@ -407,8 +407,7 @@ namespace Normevex.CoreDisplay.ViewModels.Export
             var factoryLocations = AggregateFactory.GetSelectedLocationsDescendants(this.locationStore, this.provider, false);
             // The export works on a cloned list of the selected locations' descendants, cast to
             // Location.
-            var results = factoryLocations.PlotLocations.Clone().Cast<Location>().ToList();
-            return results;
+            return factoryLocations.PlotLocations.Clone().Cast<Location>().ToList();
         }
 
         protected virtual string GetExportDialogTitle()
@@ -500,7 +499,7 @@ namespace Normevex.CoreDisplay.ViewModels.Export
         /// <returns></returns>
         public virtual Tuple<float, IEnumerable<Location>> GetMenuItems()
         {
-            var result = new Tuple<float, IEnumerable<Location>>(this.GetMenuItemOrder(),
+            return new Tuple<float, IEnumerable<Location>>(this.GetMenuItemOrder(),
                 new List<Location>()
                 {
                     new Location()
@@ -515,7 +514,6 @@ namespace Normevex.CoreDisplay.ViewModels.Export
                     }
                 }
             );
-            return result;
         }
 
         #endregion
