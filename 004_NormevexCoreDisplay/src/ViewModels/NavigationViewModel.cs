@@ -102,17 +102,17 @@ namespace Normevex.CoreDisplay.ViewModels
 				// Locations where this is false always pass the filter. Where it is true they pass
 				// only if the next test holds and the location is among the model groups gathered
 				// by GetDescendents.
-				var boom = show_all_points || location.ParentId != Context.AssetId
+				var mustBeDescendentGroup = show_all_points || location.ParentId != Context.AssetId
 					|| location.AssetType == NormevexAFElementType.ModelGroup || location.AssetType == NormevexAFElementType.MeasurementGroup
 					|| location.AssetType == NormevexAFElementType.Global
 					|| (!UseDebug && location.AssetType == NormevexAFElementType.Instrument || location.AssetType == NormevexAFElementType.PublishedVariable);
 
-				var moo = (show_all_points && location.AssetId != Context.AssetId) && (location.AssetType == NormevexAFElementType.Collection ||
+				var isShowableGroup = (show_all_points && location.AssetId != Context.AssetId) && (location.AssetType == NormevexAFElementType.Collection ||
 					location.AssetType == NormevexAFElementType.PublishedGroup || location.AssetType == NormevexAFElementType.ModelGroup ||
 					location.AssetType == NormevexAFElementType.MeasurementGroup);
 
-				if (boom)
-					return moo && descendents.Any(d => d.AssetId == location.AssetId);
+				if (mustBeDescendentGroup)
+					return isShowableGroup && descendents.Any(d => d.AssetId == location.AssetId);
 				else
 					return true;
 			}
