@@ -1244,13 +1244,11 @@ namespace Normevex.CoreDisplay.Controls
 
 		private List<PolarSeriesPoint> InterpolatePoints(double startPhase, double stopPhase, double mag)
 		{
-			var startPhase2 = startPhase;
-			var stopPhase2 = stopPhase;
 			var interpolatedPoints = new List<PolarSeriesPoint>();
 			var deltaPhases = 1;
 			// Steps of one degree; the end is reached only if the span is a whole number of
 			// degrees, otherwise the arc stops short of stopPhase.
-			for (var currentPhase = startPhase2; currentPhase <= stopPhase2; currentPhase += deltaPhases)
+			for (var currentPhase = startPhase; currentPhase <= stopPhase; currentPhase += deltaPhases)
 			{
 				interpolatedPoints.Add(new PolarSeriesPoint(currentPhase, mag));
 			}

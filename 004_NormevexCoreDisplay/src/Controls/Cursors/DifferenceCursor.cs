@@ -191,7 +191,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
                     // labels carry only their own.
                     label.TraceIntercepts = j++ != 0
                         ? new List<VisualIntercept> { new VisualIntercept { Pos = new Point(0, label.Point.Y - label.Y), Brush = label.Brush, Amplitude = label.Sample.Double, Frequency = xValue, Label = label } }
-                        : labels.Select(x1 => new VisualIntercept { Pos = new Point(0, x1.Point.Y - label.Y), Brush = x1.Brush, Amplitude = x1.Sample.Double, Frequency = x1.XDouble, Label = x1 }).ToList();
+                        : labels.Select(traceLabel => new VisualIntercept { Pos = new Point(0, traceLabel.Point.Y - label.Y), Brush = traceLabel.Brush, Amplitude = traceLabel.Sample.Double, Frequency = traceLabel.XDouble, Label = traceLabel }).ToList();
 
                     CursorLines.Append(label);
                 }
@@ -200,8 +200,8 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             // Sorting by trace id keeps each trace's two lines next to each other.
             CursorLines = CursorLines.OrderBy(r => r.Trace.Id).ToList();
 
-            var selectedLine = CursorLines.FirstOrDefault(x1 => x1.IsLineSelected);
-            var topMost = CursorLines.FirstOrDefault(x1 => x1.Order == 1);
+            var selectedLine = CursorLines.FirstOrDefault(line => line.IsLineSelected);
+            var topMost = CursorLines.FirstOrDefault(line => line.Order == 1);
 
             // Selects the line with Order 1 when nothing is selected yet, so UpdateCursorLines has
             // a line to move.

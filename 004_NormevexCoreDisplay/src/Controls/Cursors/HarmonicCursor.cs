@@ -133,9 +133,9 @@ namespace Normevex.CoreDisplay.Controls.Cursors
 
                 // Overlay labels keep their collapsed state; only the harmonic lines take the
                 // cursor brush and the host's ShowHarmonic setting.
-                var CursorLines2 = CursorLines.Where(x => x.IsOverlayLabel == false);
+                var harmonicLines = CursorLines.Where(x => x.IsOverlayLabel == false);
 
-                foreach (var item in CursorLines2)
+                foreach (var item in harmonicLines)
                 {
                     item.CursorForeground = GetBrush();
                     item.IsMainHeader = false;
@@ -188,9 +188,9 @@ namespace Normevex.CoreDisplay.Controls.Cursors
                 CursorLines = CursorLines.OrderBy(r => r.Sample.Frequency).ToList();
 
 
-                var CursorLines2 = CursorLines.Where(x => x.IsOverlayLabel == false);
+                var harmonicLines = CursorLines.Where(x => x.IsOverlayLabel == false);
 
-                foreach (var item in CursorLines2)
+                foreach (var item in harmonicLines)
                 {
                     item.CursorForeground = GetBrush();
                     item.IsMainHeader = false;
