@@ -23,10 +23,10 @@ namespace Normevex.CoreDisplay.DataConverters
         {
             try
             {
-                var x = (float)this.provider.GetAttributeValue(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(chanId), "Orientation", DateTime.MinValue);
-                var d = (OrientationDirection)this.provider.GetAttributeValue(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(chanId), "Direction", DateTime.MinValue);
+                var orientation = (float)this.provider.GetAttributeValue(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(chanId), "Orientation", DateTime.MinValue);
+                var direction = (OrientationDirection)this.provider.GetAttributeValue(Normevex.Core.Model.Guid<Normevex.Core.Interfaces.IAsset>.FromRaw(chanId), "Direction", DateTime.MinValue);
 
-                return d == OrientationDirection.Clockwise ? (360 - x) % 360 : x;
+                return direction == OrientationDirection.Clockwise ? (360 - orientation) % 360 : orientation;
             }
             catch (Exception ex)
             {

@@ -206,27 +206,27 @@ namespace Normevex.CoreDisplay.DataConverters
 
             foreach (var points in correlator)
             {
-                var mv1 = points[0];
-                var mv2 = points[1];
-                var mv3 = points[2];
+                var ampPoint = points[0];
+                var phasePoint = points[1];
+                var speedPoint = points[2];
 
                 // The correlator yields one point per series in constructor order: amplitude,
                 // phase, speed. Rows missing any of them are skipped, as are rows whose speed is
                 // not valid.
-                if (mv2 == null || mv1 == null || mv3 == null)
+                if (phasePoint == null || ampPoint == null || speedPoint == null)
                 {
                     Core.Log.AtWarning("Yo did not find both amp and phase");
                     continue;
                 }
 
-                if (!mv3.Status.HasFlag(DataStatus.Valid))
+                if (!speedPoint.Status.HasFlag(DataStatus.Valid))
                 {
                     continue;
                 }
 
-                var sample = DataSample.Create(mv1.TimeValue, mv1.TimeValue, mv1.DataValue, mv1.Status, mv3.DataValue, 0, mv2.DataValue, false);
-                sample.RawDouble = mv1.DataValue;
-                sample.RawY = mv2.DataValue;
+                var sample = DataSample.Create(ampPoint.TimeValue, ampPoint.TimeValue, ampPoint.DataValue, ampPoint.Status, speedPoint.DataValue, 0, phasePoint.DataValue, false);
+                sample.RawDouble = ampPoint.DataValue;
+                sample.RawY = phasePoint.DataValue;
 
                 modifier(sample);
 
@@ -234,12 +234,12 @@ namespace Normevex.CoreDisplay.DataConverters
                 // and this one. An interpolated sample at the transition time closes the old
                 // state's run, and offset marks where the new state's run starts.
                 int stateIndex = lastUserStateIndex;
-                var userStateInfo = GetSampleColorFromState(orderedUserStateSeries, mv1.TimeValue, stateIndex);
+                var userStateInfo = GetSampleColorFromState(orderedUserStateSeries, ampPoint.TimeValue, stateIndex);
                 lastUserStateIndex = userStateInfo.Item2;
 
                 if (stateIndex != lastUserStateIndex)
                 {
-                    previous = ExpandStateData(phaseConverter.Convert, mv2.Status, wasInvalid, previous, sample,
+                    previous = ExpandStateData(phaseConverter.Convert, phasePoint.Status, wasInvalid, previous, sample,
                                       samples, defaultColor, previousColor, previousState, userStateInfo.Item4, offset);
 
                     offset = samples.Count();
@@ -253,7 +253,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 previousColor = userStateInfo.Item1 != 0 ? userStateInfo.Item1 : previousColor;
                 previousState = userStateInfo.Item1 != 0 ? userStateInfo.Item3 : previousState;
 
-                var dataSample = ProcessPhaseData(phaseConverter.Convert, samples, mv2.Status, previous, wasInvalid, sample);
+                var dataSample = ProcessPhaseData(phaseConverter.Convert, samples, phasePoint.Status, previous, wasInvalid, sample);
                 previous = dataSample.Item1;
                 wasInvalid = dataSample.Item2;
             }

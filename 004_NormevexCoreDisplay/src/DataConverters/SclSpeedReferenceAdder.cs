@@ -100,8 +100,8 @@ namespace Normevex.CoreDisplay.DataConverters
             }
             else
             {
-                var start1 = curSamples.FirstOrDefault();
-                previousPoint = new Point(start1.Double, start1.Y);
+                var firstSample = curSamples.FirstOrDefault();
+                previousPoint = new Point(firstSample.Double, firstSample.Y);
                 GetXAndYStepSize(
                     curSamples,
                     out stepDistanceX,

@@ -70,9 +70,9 @@ namespace Normevex.CoreDisplay.DataConverters
 
             // Subtracts the reference vector from the measured vector. Unlike the vector
             // converter, the output layout does not depend on the trace name.
-            var value1 = PolarVector.FromDataSample(value);
-            var value2 = new PolarVector(aValue.DataValue, pValue.DataValue);
-            var result = value1 - value2;
+            var measuredVector = PolarVector.FromDataSample(value);
+            var referenceVector = new PolarVector(aValue.DataValue, pValue.DataValue);
+            var result = measuredVector - referenceVector;
             value.Double = result.Amplitude;
             value.RawY = value.Y = result.Phase;
             return true;

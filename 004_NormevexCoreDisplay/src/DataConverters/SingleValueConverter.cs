@@ -192,11 +192,11 @@ namespace Normevex.CoreDisplay.DataConverters
 
             foreach (var searchType in xReferences)
             {
-                var series2 = DataConverterHelpers.GetSpecificSeries(series, searchType, timeSource);
+                var specificSeries = DataConverterHelpers.GetSpecificSeries(series, searchType, timeSource);
 
-                if (series2.IsNotNull())
+                if (specificSeries.IsNotNull())
                 {
-                    theSeries = series2;
+                    theSeries = specificSeries;
                     break;
                 }
             }
