@@ -283,7 +283,7 @@ namespace Normevex.CoreDisplay.DataSources
         protected override DataSourceSubscriptionInfo GetWaveformSubscriptionInfo(DataSourceSubscriptionInfo subscriber, bool all,
             IList<Tuple<ITimeService, TimeChanges>> timeSources)
         {
-            var measurementPoints7 = new Dictionary<CacheId, AFAttribute>();
+            var measurementPoints = new Dictionary<CacheId, AFAttribute>();
             var waveformPoints = new Dictionary<CacheId, AFAttribute>();
             var otherElements = new List<CacheId>();
             var elements = new List<CacheId>();
@@ -343,9 +343,9 @@ namespace Normevex.CoreDisplay.DataSources
                     }
                     else
                     {
-                        if (isSingleValueReference && !measurementPoints7.TryGetValue(unitId, out _))
+                        if (isSingleValueReference && !measurementPoints.TryGetValue(unitId, out _))
                         {
-                            measurementPoints7.Add(unitId, attribute);
+                            measurementPoints.Add(unitId, attribute);
                             associatedElements.Add(unitId);
                         }
                     }
@@ -363,7 +363,7 @@ namespace Normevex.CoreDisplay.DataSources
                 AssociatedElements = associatedElements,
                 OtherElements = otherElements,
                 WaveformPoints = waveformPoints,
-                MeasurementPoints = measurementPoints7,
+                MeasurementPoints = measurementPoints,
                 RemovedPoints = subscriber.RemovedPoints,
                 CancelToken = subscriber.CancelToken
             };

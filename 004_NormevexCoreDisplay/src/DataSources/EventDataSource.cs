@@ -68,7 +68,7 @@ namespace Normevex.CoreDisplay.DataSources
       //using UTC until ConvertTime is called
       var start = times.Item2.Start.ToLocalTime();
       var end = times.Item2.End.ToLocalTime();
-      var times1 = new Range<DateTime>(start, end);
+      var localRange = new Range<DateTime>(start, end);
 
       var convertedMeasuredValues = new List<NormevexValue>();
       foreach (var ev in eventList.Reverse())
@@ -76,7 +76,7 @@ namespace Normevex.CoreDisplay.DataSources
         var evTime = ev.Event.CursorTime.ToLocalTime();
         // Only events inside the overall window, inclusive at both ends, are pushed; all others
         // are ignored.
-        if (times1.Start <= evTime && evTime <= times1.End)
+        if (localRange.Start <= evTime && evTime <= localRange.End)
         {
           // We don't know value and quality
           var mv = new NormevexValue(ev.Event.CursorTime, 0.0, 0x02 ) { Description = ev };
@@ -95,10 +95,10 @@ namespace Normevex.CoreDisplay.DataSources
         {
           // Each subscriber gets its own converted list, so one subscriber's callback cannot
           // change another's points.
-          var convertedMeasuredValues2 = convertedMeasuredValues.ConvertTime(DateTimeKind.Local).ToList();
+          var localValues = convertedMeasuredValues.ConvertTime(DateTimeKind.Local).ToList();
           // Live additions never clear existing data and are sent straight away, not through the
           // scheduler.
-          SendEvents(sub.Elements, sub, times, convertedMeasuredValues2, false);
+          SendEvents(sub.Elements, sub, times, localValues, false);
         }
       }
       finally { subscriberListLock.ExitReadLock(); }

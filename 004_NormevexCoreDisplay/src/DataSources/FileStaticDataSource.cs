@@ -345,12 +345,12 @@ namespace Normevex.CoreDisplay.DataSources
 
             foreach (var tsd in result)
             {
-              var pt1 = tsd.Points.FirstOrDefault((x) => { return x != null; });
-              var pt2 = tsd.Points.LastOrDefault((x) => { return x != null; });
-              if (pt1 != null && (pt1.TimeValue < minTime))
-                minTime = pt1.TimeValue;
-              if (pt2 != null && (pt2.TimeValue > maxTime))
-                maxTime = pt2.TimeValue;
+              var firstPoint = tsd.Points.FirstOrDefault((x) => { return x != null; });
+              var lastPoint = tsd.Points.LastOrDefault((x) => { return x != null; });
+              if (firstPoint != null && (firstPoint.TimeValue < minTime))
+                minTime = firstPoint.TimeValue;
+              if (lastPoint != null && (lastPoint.TimeValue > maxTime))
+                maxTime = lastPoint.TimeValue;
             }
 
             if (minTime == DateTime.MaxValue)

@@ -533,15 +533,15 @@ namespace Normevex.CoreDisplay.DataSources
 					float duration = 0f;
 					if (!isRawWaveform)
 					{
-						object attributeValue2 = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
-						if (attributeValue2 != null)
+						object attributeValue = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
+						if (attributeValue != null)
 						{
-							dataRate = Convert.ToInt32(attributeValue2);
+							dataRate = Convert.ToInt32(attributeValue);
 						}
-						object preferred2 = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.TimebaseDuration);
-						if (preferred2 != null)
+						object preferred = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.TimebaseDuration);
+						if (preferred != null)
 						{
-							duration = Convert.ToSingle(preferred2);
+							duration = Convert.ToSingle(preferred);
 						}
 					}
 					int samples = Convert.ToInt32(dataRate * duration);
@@ -554,10 +554,10 @@ namespace Normevex.CoreDisplay.DataSources
 				{
 					int dataRate = 0;
 					int revolutions = 0;
-					object attributeValue3 = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
-					if (attributeValue3 != null)
+					object attributeValue = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
+					if (attributeValue != null)
 					{
-						dataRate = Convert.ToInt32(attributeValue3);
+						dataRate = Convert.ToInt32(attributeValue);
 						if (dataRate != 0)
 						{
 							revolutions = dataLength / dataRate;
@@ -566,10 +566,10 @@ namespace Normevex.CoreDisplay.DataSources
 					dataLength += revolutions;
 					if (!isRawWaveform)
 					{
-						object preferred3 = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.RecipRevolutions);
-						if (preferred3 != null)
+						object preferred = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.RecipRevolutions);
+						if (preferred != null)
 						{
-							revolutions = Convert.ToInt32(preferred3);
+							revolutions = Convert.ToInt32(preferred);
 						}
 					}
 					// Recip waveforms take one revolution more than requested. For example, a rate
@@ -580,12 +580,12 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			else
 			{
-				object preferred4 = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.SpectrumLines);
-				if (preferred4 != null)
+				object preferred = Provider.GetPreferred(ref assetId, id.Attribute, PreferenceType.SpectrumLines);
+				if (preferred != null)
 				{
 					// The sample count is spectrum lines times 2.56. For example, 800 lines gives
 					// 2048 samples.
-					int spectrumSamples = Convert.ToInt32(Convert.ToSingle(preferred4) * 2.56);
+					int spectrumSamples = Convert.ToInt32(Convert.ToSingle(preferred) * 2.56);
 					if (isRawWaveform)
 					{
 						querySize = dataLength;
@@ -605,10 +605,10 @@ namespace Normevex.CoreDisplay.DataSources
 				if (getIsSynchronous)
 				{
 					int dataRate = 0;
-					object attributeValue4 = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
-					if (attributeValue4 != null)
+					object attributeValue = Provider.GetAttributeValue(ref assetId, "Data Rate", DateTime.UtcNow, null, false, null);
+					if (attributeValue != null)
 					{
-						dataRate = Convert.ToInt32(attributeValue4);
+						dataRate = Convert.ToInt32(attributeValue);
 					}
 					if (dataRate != 0)
 					{
