@@ -45,14 +45,14 @@ namespace Normevex.CoreDisplay.Extensions
         throw new ArgumentNullException("collection");
       if (n < 0)
         throw new ArgumentOutOfRangeException("n", "n must be 0 or greater");
-      LinkedList<T> temp = new LinkedList<T>();
+      LinkedList<T> lastItems = new LinkedList<T>();
       foreach (var x in collection)
       {
-        temp.AddLast(x);
-        if (temp.Count > n)
-          temp.RemoveFirst();
+        lastItems.AddLast(x);
+        if (lastItems.Count > n)
+          lastItems.RemoveFirst();
       }
-      return temp;
+      return lastItems;
     }
 
     /// <summary>

@@ -37,22 +37,22 @@ namespace Normevex.CoreDisplay.Factory
         private IList<Plot> BuildRecip(IList<Plot> originalPlots, IList<Location> recipLocations, Location context)
         {
             // Get recips
-            List<Location> tmp = new List<Location>();
+            List<Location> locationsToCheck = new List<Location>();
             foreach (Location loc in recipLocations)
             {
                 if (loc.AssetType == NormevexAFElementType.ReciprocatingCompressorCylinder)
                 {
-                    tmp.Add(loc);
+                    locationsToCheck.Add(loc);
                 }
                 else
                 {
-                    tmp.Append(loc.ChildLocations);
+                    locationsToCheck.Append(loc.ChildLocations);
                 }
             }
             List<Plot> retVal = new List<Plot>();
-            foreach (Location recipLocation in tmp)
+            foreach (Location recipLocation in locationsToCheck)
             {
-                List<Plot> tmpPlots = new List<Plot>();
+                List<Plot> locationPlots = new List<Plot>();
                 // Only cylinders with both channel attributes set get a plot. Other locations and
                 // cylinders missing a channel are passed over without any error.
                 if (ContainsRodPosition(recipLocation) == true)
@@ -63,11 +63,11 @@ namespace Normevex.CoreDisplay.Factory
                     {
                         Plot rodPositionPlot = BuildRodPositionPlot(originalPlots, recipLocation, context);                      // Build the rod position plot
                         if (rodPositionPlot.IsNotNull() == true)
-                            tmpPlots.Add(rodPositionPlot);
+                            locationPlots.Add(rodPositionPlot);
                     }
                     catch (Exception err) { err.Log("Faild to create rod position plot"); }                           // A bad horizontal channel id so just ignore
                 }
-                retVal.Append(tmpPlots);
+                retVal.Append(locationPlots);
             }
             // Every plot is tagged with the current context's id, not the id of the cylinder it
             // was built for.

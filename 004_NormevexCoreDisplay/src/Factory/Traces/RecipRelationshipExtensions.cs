@@ -190,15 +190,15 @@ namespace Normevex.CoreDisplay.Factory.Traces
         private static Relationship GetSpeedReferenceRelationships(Guid channel)
         {
             //recip channel has speed attribute id.
-            var temp = Container.Provider.GetAttributeValue((Guid<IAsset>)channel, "Speed Reference ID", DateTime.MaxValue);
+            var speedReferenceId = Container.Provider.GetAttributeValue((Guid<IAsset>)channel, "Speed Reference ID", DateTime.MaxValue);
             // An attribute that is absent or set to an empty id means no speed link.
-            if (temp == null || temp.Equals(Guid.Empty))
+            if (speedReferenceId == null || speedReferenceId.Equals(Guid.Empty))
                 return null;
 
             return new Relationship
             {
                 Id = Guid.NewGuid(),
-                ChildId = (Guid) temp,
+                ChildId = (Guid) speedReferenceId,
                 RelationshipType = RelationshipTypes.Speed,
                 Order = 0,
                 TypeId = DataReference.HasAssociatedSpeed,
@@ -258,8 +258,8 @@ namespace Normevex.CoreDisplay.Factory.Traces
 
         public static Guid<IAsset> GetSyncWaveform(Guid id)
         {
-            var ccc = Container.Provider as IProvider;
-            var elements = ccc.GetGuids((Guid<IAsset>)id, NormevexAFElementType.Waveform);
+            var provider = Container.Provider as IProvider;
+            var elements = provider.GetGuids((Guid<IAsset>)id, NormevexAFElementType.Waveform);
 
             //retrieve the first sync waveform
             return elements.FirstOrDefault(wf => Convert.ToBoolean(Container.Provider.GetAttributeValue(wf, "Is Synchronous", DateTime.MaxValue)));
