@@ -433,10 +433,10 @@ namespace Normevex.CoreDisplay.ViewModels.Export
                         // export proto cmsdb and cmstsdat files
                         if (!this.cancellationToken.IsCancellationRequested)
                         {
-                            IFileTimeId io1 = this.fileNameTimeHelper.GetFileTime(io.Start);
-                            IFileTimeId io2 = this.fileNameTimeHelper.GetFileTime(io.End);
+                            IFileTimeId startFileTime = this.fileNameTimeHelper.GetFileTime(io.Start);
+                            IFileTimeId endFileTime = this.fileNameTimeHelper.GetFileTime(io.End);
 
-                            string ioProto = MediaBase.GetProtoFileName(new List<IFileTimeId> { io1, io2 },
+                            string ioProto = MediaBase.GetProtoFileName(new List<IFileTimeId> { startFileTime, endFileTime },
                                                                      MediaBase.FastTrendRangeFolder,
                                                                      string.Empty,
                                                                      MediaBase.FastTrendRangeFileExtension,
