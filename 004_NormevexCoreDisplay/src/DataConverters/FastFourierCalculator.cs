@@ -144,7 +144,7 @@ namespace Normevex.CoreDisplay.DataConverters
 				for (var bin = 0; bin <= linesCount; bin++)
 				{
 					var amp = 0.0;
-					var amp1 = 0.0;
+					var negativeAmplitude = 0.0;
 					var negativeFrequencyBin = fftLength - bin; //total frequency bins - bin. To get positive portion. Do a reverse.
 
 					// bin never reaches linesCount + 1, so only bin 0 is excluded and its
@@ -154,31 +154,31 @@ namespace Normevex.CoreDisplay.DataConverters
 						if (isFullSpectrum)
 						{
 							//since we're seeing a full spectrum then we need to use both low and high frequencies for each bin
-							var negativeFrequency = complexSignal[bin];
-							var positiveFrequency = complexSignal[negativeFrequencyBin];
+							var positiveComponent = complexSignal[bin];
+							var negativeComponent = complexSignal[negativeFrequencyBin];
 
 							//Calculate amplitude and energy
 							// amp = 0.5 * sqrt(2 ^ 2 + 2 ^ 2) * integration factor / (N/2)); 
 							//integration factor multiple same as multiplying amp by 2
-							var imaginary = negativeFrequency.Im / 2;
+							var imaginary = positiveComponent.Im / 2;
 							var imaginarySquare = imaginary * imaginary;
-							var real = negativeFrequency.Re / 2;
+							var real = positiveComponent.Re / 2;
 							var realSquared = real * real;
 							// Halving Re and Im then multiplying by 0.5 and 2 leaves half the
 							// magnitude; the divisor uses length, not fftLength.
 							amp = (0.5 * Math.Sqrt(imaginarySquare + realSquared) * 2.0) / (length / 2);
 
-							imaginary = positiveFrequency.Im / 2;
+							imaginary = negativeComponent.Im / 2;
 							imaginarySquare = imaginary * imaginary;
-							real = positiveFrequency.Re / 2;
+							real = negativeComponent.Re / 2;
 							realSquared = real * real;
-							amp1 = (0.5 * Math.Sqrt(imaginarySquare + realSquared) * 2.0) / (length / 2);
+							negativeAmplitude = (0.5 * Math.Sqrt(imaginarySquare + realSquared) * 2.0) / (length / 2);
 						}
 						else
 						{
 							amp = Math.Sqrt(complexSignal[bin].Im * complexSignal[bin].Im + complexSignal[bin].Re * complexSignal[bin].Re) / (length / 2);
-							// amp1 is computed here but only added to the output in full spectrum.
-							amp1 = Math.Sqrt(complexSignal[negativeFrequencyBin].Im * complexSignal[negativeFrequencyBin].Im + complexSignal[negativeFrequencyBin].Re * complexSignal[negativeFrequencyBin].Re) / (length / 2);
+							// negativeAmplitude is computed here but only added to the output in full spectrum.
+							negativeAmplitude = Math.Sqrt(complexSignal[negativeFrequencyBin].Im * complexSignal[negativeFrequencyBin].Im + complexSignal[negativeFrequencyBin].Re * complexSignal[negativeFrequencyBin].Re) / (length / 2);
 						}
 					}
 
@@ -186,26 +186,26 @@ namespace Normevex.CoreDisplay.DataConverters
 					if (linesCount < originalLength)
 					{
 						amp *= integrationFactor;
-						amp1 *= integrationFactor;
+						negativeAmplitude *= integrationFactor;
 					}
 
 					if (bin != 0)
 						amp *= 2; //Angular frequency.	
 
-					// Bin 0 keeps its single factor; other positive bins get 2 * correction; amp1
+					// Bin 0 keeps its single factor; other positive bins get 2 * correction; negativeAmplitude
 					// always gets 2 * correction.
-					amp1 *= (2 * windowCorrectionFactor);
+					negativeAmplitude *= (2 * windowCorrectionFactor);
 
 					amp *= windowCorrectionFactor;
 
 					var frequency = bin * frequencyStep;
-					var frequency1 = -1 * bin * frequencyStep;
+					var negativeFrequency = -1 * bin * frequencyStep;
 
 					if (waveFormIsInCPM)
 					{
 						// Hertz to cycles per minute.
 						frequency *= 60;
-						frequency1 *= 60;
+						negativeFrequency *= 60;
 					}
 
 					if (computeDateTime)
@@ -216,7 +216,7 @@ namespace Normevex.CoreDisplay.DataConverters
 						finalSamples.Add(new DataSample(arbitraryDate.Add(new TimeSpan(TimeSpan.TicksPerMillisecond * (bin + 1))), amp) {Frequency = frequency, Speed = speed, Status = (int) DataSources.WaveformSampleStatus.IsNotTriggered});
 						if (isFullSpectrum && bin != 0)
 						{
-							finalSamples.Add(new DataSample(arbitraryDate.Subtract(new TimeSpan(TimeSpan.TicksPerMillisecond * (bin + 1))), amp1) { Frequency = frequency1, Speed = speed, Status = (int)DataSources.WaveformSampleStatus.IsNotTriggered });
+							finalSamples.Add(new DataSample(arbitraryDate.Subtract(new TimeSpan(TimeSpan.TicksPerMillisecond * (bin + 1))), negativeAmplitude) { Frequency = negativeFrequency, Speed = speed, Status = (int)DataSources.WaveformSampleStatus.IsNotTriggered });
 						}
 					}
 					else
@@ -224,7 +224,7 @@ namespace Normevex.CoreDisplay.DataConverters
 						finalSamples.Add(new DataSample(samples.First().DateTime, amp) { Frequency = frequency, Speed = speed, Status = (int)DataSources.WaveformSampleStatus.IsNotTriggered });
 						if (isFullSpectrum && bin != 0)
 						{
-							finalSamples.Add(new DataSample(samples.First().DateTime, amp1) { Frequency = frequency1, Speed = speed, Status = (int)DataSources.WaveformSampleStatus.IsNotTriggered });
+							finalSamples.Add(new DataSample(samples.First().DateTime, negativeAmplitude) { Frequency = negativeFrequency, Speed = speed, Status = (int)DataSources.WaveformSampleStatus.IsNotTriggered });
 						}
 					}
 				}
