@@ -49,8 +49,8 @@ namespace Normevex.CoreDisplay.DataConverters
                 foundMV = compressedrList.FindSample(series.First().Points[series.First().Points.Count - 1].TimeValue, 3600);
             }
 
-            var relTypeIds = DataConverterHelpers.GetSeriesWithTypeIds(series, this.dataReferenceTypeIds);
-            if (relTypeIds.IsNotNull() && relTypeIds.Count > 0)
+            var seriesWithTypeIds = DataConverterHelpers.GetSeriesWithTypeIds(series, this.dataReferenceTypeIds);
+            if (seriesWithTypeIds.IsNotNull() && seriesWithTypeIds.Count > 0)
             {
                 clientTrace.ClearErrors();
                 SolidColorBrush defaultColor = null;
@@ -68,18 +68,18 @@ namespace Normevex.CoreDisplay.DataConverters
                 if (!this.multipleWaveformSources)
                 {
                     //Only add samples for the first Waveform reference.
-                    clientTrace.NextSamples = SetTimeOffsets(relTypeIds.First().Points, foundMV?.DataValue ?? 0, defaultColor, eventPoints);
+                    clientTrace.NextSamples = SetTimeOffsets(seriesWithTypeIds.First().Points, foundMV?.DataValue ?? 0, defaultColor, eventPoints);
                 }
                 else
                 {
-                    foreach (var series1 in relTypeIds)
+                    foreach (var typedSeries in seriesWithTypeIds)
                     {
-                        if (series1.Points.Count() > 0)
+                        if (typedSeries.Points.Count() > 0)
                         {
                             // In multi-source mode each non-empty series is stored under its
                             // relationship type, so two series with the same type would collide in
                             // the map.
-                            clientTrace.DataSamplesMap.AddKeyValue(series1.RelationshipTypeID, SetTimeOffsets(series1.Points, foundMV?.DataValue ?? 0, defaultColor, eventPoints));
+                            clientTrace.DataSamplesMap.AddKeyValue(typedSeries.RelationshipTypeID, SetTimeOffsets(typedSeries.Points, foundMV?.DataValue ?? 0, defaultColor, eventPoints));
                         }
                     }
                 }

@@ -113,15 +113,15 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             }
 
             int i = 0;
-            foreach (var i1 in intercepts)
+            foreach (var traceIntercept in intercepts)
             {
-                var intercepts1 = new List<ChartValueDisplay>();
+                var traceLines = new List<ChartValueDisplay>();
 
                 foreach (var cursorLine in CursorLines)
                 {
-                    if (cursorLine.Trace.Id == i1.Item3.Id)
+                    if (cursorLine.Trace.Id == traceIntercept.Item3.Id)
                     {
-                        intercepts1.Add(cursorLine);
+                        traceLines.Add(cursorLine);
                         // Only the first trace's lines can be shown, and only on a tracking host
                         // with ShowDifference set.
                         cursorLine.CursorVisibility = i == 0 ? Host is BaseTrackingElement && ((BaseTrackingElement)Host).ShowDifference ? Visibility.Visible : Visibility.Collapsed : Visibility.Collapsed;
@@ -130,7 +130,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
                     cursorLine.CursorForeground = GetBrush();
                 }
 
-                CalculateDifference(i1.Item3, intercepts1);
+                CalculateDifference(traceIntercept.Item3, traceLines);
                 i++;
             }
 
@@ -231,7 +231,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
             var selectedPoint = Host.ToLogicalCoordinates(trace, selectedLine.X, 0d);
             // The partner is placed at the selected line's new X minus its DeltaX, keeping the gap
             // between the pair fixed.
-            var sample2 =
+            var partnerSample =
                 new DataSample(sample.DateTime, sample.Double)
                 {
                     Frequency = selectedPoint.X - selectedLine.DeltaX,
@@ -239,7 +239,7 @@ namespace Normevex.CoreDisplay.Controls.Cursors
                     TimeOffset = selectedPoint.X - selectedLine.DeltaX
                 };
 
-            UpdateSelectedCursorLine(sample2, trace);
+            UpdateSelectedCursorLine(partnerSample, trace);
 
             // Restores the selection to the line the user had chosen.
             CursorLines.Each(x => x.IsLineSelected = x.Order == orderOfSelected);
