@@ -35,7 +35,7 @@ namespace Normevex.CoreDisplay.ViewModels {
             Items = new ObservableCollection<Record>();
         }
 
-        void JobEvents_JobsUpdatedEvent(IList<Guid> arg1, EventArgs arg2) {
+        void JobEvents_JobsUpdatedEvent(IList<Guid> assetIds, EventArgs args) {
             LoadJobs();
         }
 

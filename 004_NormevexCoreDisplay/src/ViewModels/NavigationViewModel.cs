@@ -292,10 +292,10 @@ namespace Normevex.CoreDisplay.ViewModels
 				{
 					attLocs.Each(attLoc =>
 					{
-						var att = Attributes.FirstOrDefault(att1 =>
+						var att = Attributes.FirstOrDefault(attribute =>
 						{
-							if ((att1 as AssetAttribute).ParentId == (attLoc as Location).AssetId &&
-							(att1 as AssetAttribute).Key == (attLoc as Location).Description)
+							if ((attribute as AssetAttribute).ParentId == (attLoc as Location).AssetId &&
+							(attribute as AssetAttribute).Key == (attLoc as Location).Description)
 								return true;
 							else
 								return false;
