@@ -444,7 +444,7 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			// A single-waveform region sends one waveform per batch. Otherwise a batch holds
 			// MaxCount waveforms, capped at 20 (MaximumNumberOfWaveformsToSendAtOnce).
-			return new WaveformRegion(queryTimeRange.Start, queryTimeRange.End, synchedTimestamps, isSingleWaveform ? 1 : System.Math.Min(subscriber.MaxCount, 20), isSingleWaveform, interval, subInterval);
+			return new WaveformRegion(queryTimeRange.Start, queryTimeRange.End, synchedTimestamps, isSingleWaveform ? 1 : System.Math.Min(subscriber.MaxCount, MaximumNumberOfWaveformsToSendAtOnce), isSingleWaveform, interval, subInterval);
 		}
 
 		private int GetRawWaveformSize(CacheId id)
@@ -595,7 +595,7 @@ namespace Normevex.CoreDisplay.DataSources
 						querySize = (dataLength >= spectrumSamples) ? spectrumSamples : dataLength;
 						// With a reference the size is limited to both the stored length and 8192
 						// (MaximumSizeForMultipleWaveformQuery).
-						querySize = ((querySize <= 8192) ? querySize : 8192);
+						querySize = ((querySize <= MaximumSizeForMultipleWaveformQuery) ? querySize : MaximumSizeForMultipleWaveformQuery);
 					}
 					else
 					{
@@ -624,9 +624,9 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				querySize = dataLength;
 			}
-			else if (querySize > 100000)
+			else if (querySize > WaveformDataHelper.MaxWaveformSampleCount)
 			{
-				querySize = 100000;
+				querySize = WaveformDataHelper.MaxWaveformSampleCount;
 			}
 			return querySize;
 		}
@@ -700,7 +700,7 @@ namespace Normevex.CoreDisplay.DataSources
 				result = WaveformResults.Create(1, GetWaveform(waveformHelper, queryTimeRange, queryTimestamp, queryTimestamp, queryTimestamp.AddMilliseconds(500.0), isRawWaveform, isDcCoupled));
 				stopwatch.Stop();
 			}
-			else if (region.TimestampIndexInterval > 5)
+			else if (region.TimestampIndexInterval > WaveformIntervalThreshold)
 			{
 				result = GetIntervaledIndividualWaveforms(waveformHelper, region, queryTimeRange, queryTimestamp, isRawWaveform, isDcCoupled);
 			}
@@ -1216,7 +1216,7 @@ namespace Normevex.CoreDisplay.DataSources
 		private bool IsInTolerance(DateTime t1, DateTime t2)
 		{
 			// The tolerance of 500 ms is ToleranceForForwardSeekingWaveformInMs.
-			return System.Math.Abs((t1 - t2).TotalMilliseconds) <= 500.0;
+			return System.Math.Abs((t1 - t2).TotalMilliseconds) <= ToleranceForForwardSeekingWaveformInMs;
 		}
 
 		protected Guid<IAsset> GetPrimaryMeasurement(CacheId waveformId, DateTime timestamp)
