@@ -61,8 +61,8 @@ namespace Normevex.CoreDisplay.DataConverters
                 return false;
             }
 
-            // Both reference readings must carry valid bit 2u.
-            if (!aValue.Status.HasFlag(2u) || !pValue.Status.HasFlag(2u))
+            // Both reference readings must carry the Valid bit.
+            if (!aValue.Status.HasFlag(DataStatus.Valid) || !pValue.Status.HasFlag(DataStatus.Valid))
             {
                 trace.AppendError("InvalidReferenceDataError".Translate() + " " + trace.NameId);
                 return false;
