@@ -21,7 +21,7 @@ namespace Normevex.CoreDisplay.Extensions
       return Convert.ToDateTime((DateTime)afTime).ToLocalTime();
     }
 
-    // JIRA #DEVINT-9977 the times that we receive from HIS are UTC
+    // The times that we receive from HIS are UTC;
     // previously converting these to local time resulting in excessively long load times.
     public static DateTime ToUniversalTime(this AFTime afTime)
     {
