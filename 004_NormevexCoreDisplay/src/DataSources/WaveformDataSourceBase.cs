@@ -432,7 +432,7 @@ namespace Normevex.CoreDisplay.DataSources
 				// every subInterval indices. Example: 250 timestamps, MaxCount 100 gives interval
 				// 3, then subInterval = ceil(250 / (100 - 83.3)) = 15, which is already a multiple
 				// of 3.
-				subInterval = (int)System.Math.Ceiling((double)synchedTimestamps.Count / (subscriber.MaxCount - (double)synchedTimestamps.Count / interval));
+				subInterval = (int)System.Math.Ceiling(synchedTimestamps.Count / (subscriber.MaxCount - (double)synchedTimestamps.Count / interval));
 				// subInterval is rounded up to a multiple of interval so that the extra-pick test
 				// in GetIntervaledIndividualWaveforms, which only sees indices stepped by
 				// interval, can still match it. For example, a subInterval of 16 with interval 3
@@ -1153,7 +1153,7 @@ namespace Normevex.CoreDisplay.DataSources
 				// ceil(60/5) = 12, already a multiple of 3.
 				if (interval != 0 && waveformsToSend != waveformHelper.MultipleWaveforms.Count / interval)
 				{
-					subInterval = (int)System.Math.Ceiling((double)waveformHelper.MultipleWaveforms.Count / (waveformsToSend - (double)waveformHelper.MultipleWaveforms.Count / interval));
+					subInterval = (int)System.Math.Ceiling(waveformHelper.MultipleWaveforms.Count / (waveformsToSend - (double)waveformHelper.MultipleWaveforms.Count / interval));
 				}
 			}
 			if (interval != 0 && subInterval % interval != 0)
