@@ -833,8 +833,7 @@ namespace Normevex.CoreDisplay.DataSources
 				{
 					Unit waveformUnit = GetWaveformUnit(waveformDataHelper);
 					Unit toUnit = GetToUnit(waveformDataHelper.Id);
-					List<NormevexValue> points = Enumerable.ToList<NormevexValue>(Enumerable.Select<NormevexValue, NormevexValue>(tsd.Points, (NormevexValue pt) => ConvertWaveformSample(pt, waveformUnit, toUnit)));
-					tsd.Points = points;
+					tsd.Points = Enumerable.ToList<NormevexValue>(Enumerable.Select<NormevexValue, NormevexValue>(tsd.Points, (NormevexValue pt) => ConvertWaveformSample(pt, waveformUnit, toUnit)));
 				}
 				result.Add(tsd);
 			});
