@@ -2362,7 +2362,7 @@ namespace Normevex.CoreDisplay.Services
                 // with a unit gets the element's subunit.
                 if (null != res && subUnitVal != SubUnits.Unknown)
                 {
-                    a.Subunit = ((object) res.GetValue()).ToString().Translate();
+                    a.Subunit = res.GetValue().ToString().Translate();
                 }
                 else if (!string.IsNullOrEmpty(a.UOM) && subUnitVal != SubUnits.Unknown)
                 {
@@ -2597,12 +2597,12 @@ namespace Normevex.CoreDisplay.Services
             {
                 var dummy = new AssetAttribute();
                 dummy.SetValue(value.Value);
-                result = ((object)dummy.GetValue());
+                result = dummy.GetValue();
                 successfullyObtained = true;
             }
             else
             {
-                result = ((object)value.Value);
+                result = value.Value;
                 successfullyObtained = false;
             }
 

@@ -472,7 +472,7 @@ namespace Normevex.CoreDisplay.Services
                                                                                         rd.Name, 
                                                                                         Tuple.Create(rd.DynamicTimestamp, new Range<DateTime>(rd.TimeRangeStart, rd.TimeRangeEnd)), 
                                                                                         rd.Annotation, 
-                                                                                        (int)rd.Flags);
+                                                                                        rd.Flags);
                             if(newEventFrame != null)
                             {
                                 lock(this.eventFrameCacheLock)
@@ -552,7 +552,7 @@ namespace Normevex.CoreDisplay.Services
                                                                                         parentEventFrame.Name,
                                                                                         Tuple.Create(refData.DynamicTimestamp, new Range<DateTime>(refData.TimeRangeStart, refData.TimeRangeEnd)),
                                                                                         refData.Annotation,
-                                                                                        (int)refData.Flags);
+                                                                                        refData.Flags);
 
                         if (newChildEventFrame != null)
                         {
@@ -703,7 +703,7 @@ namespace Normevex.CoreDisplay.Services
                         {
                             var childRd = ProcessEventFrame(ef);
 
-                            var newRdEf = AFHelper.CreateReferenceDataEventFrame(afProvider, ef.Database, rdAsset.AssetId, childRd.Name, Tuple.Create(childRd.DynamicTimestamp, new Range<DateTime>(childRd.TimeRangeStart, childRd.TimeRangeEnd)), childRd.Annotation, (int)childRd.Flags);
+                            var newRdEf = AFHelper.CreateReferenceDataEventFrame(afProvider, ef.Database, rdAsset.AssetId, childRd.Name, Tuple.Create(childRd.DynamicTimestamp, new Range<DateTime>(childRd.TimeRangeStart, childRd.TimeRangeEnd)), childRd.Annotation, childRd.Flags);
                             if (newRdEf == null)
                             {
                                 continue;

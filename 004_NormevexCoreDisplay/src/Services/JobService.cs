@@ -346,7 +346,7 @@ namespace Normevex.CoreDisplay.Services
                     // still open is stored as an open range.
                     lock (_lock)
                     {
-                        this.AddJobRange((DateTime)ef.StartTime, ef.EndTime.IsEmpty ? (DateTime?)null : (DateTime)ef.EndTime, ef.PrimaryReferencedElement);
+                        this.AddJobRange((DateTime)ef.StartTime, ef.EndTime.IsEmpty ? null : (DateTime)ef.EndTime, ef.PrimaryReferencedElement);
                     }
 
                     var assets = this.GetAffectedAssets(ef.PrimaryReferencedElement.ID);

@@ -198,7 +198,7 @@ namespace Normevex.CoreDisplay.Services
         {
             var allLocations = locStore.All(new Location());
             List<Location> updatedLocations = new List<Location>();
-                List<Location> locationTable = this.assetProvider.GetElements(currentLoc.AssetId, NormevexAFElementType.Location).ToList().ConvertAll(o => (Location)o);
+                List<Location> locationTable = this.assetProvider.GetElements(currentLoc.AssetId, NormevexAFElementType.Location).ToList().ConvertAll(o => o);
                 IEnumerable<Location> childLocations = locationTable.Where(allItem => descendants.Any(descItem => descItem.AssetId == allItem.AssetId));
 
                 childLocations.Each(p =>

@@ -264,7 +264,7 @@ namespace Normevex.CoreDisplay.Services
             {
                 // The whole store is read back, patched in place and sent as one stream, rather
                 // than updating single records.
-                IList<Record> allRecords = ((IStore)this.refDataStore).Retrieve().ToObjects<Record>();
+                IList<Record> allRecords = this.refDataStore.Retrieve().ToObjects<Record>();
 
                 updateReferenceData.Each(rd =>
                 {
