@@ -501,7 +501,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         var instrTag = point.GetAttribute("instrumenttag");
                         if (instrTag.IsNotNull())
                         {
-                            tagManager.ResetAttributes(rec.IsNotNull() ? rec.Id : Guid.Empty, instrTag.ToString(), MyConfigRecords, point, (ITagResolver)Resolver);
+                            tagManager.ResetAttributes(rec.IsNotNull() ? rec.Id : Guid.Empty, instrTag.ToString(), MyConfigRecords, point, Resolver);
                         }
                     }
                 }
@@ -651,7 +651,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 rackData.Append(rec.SnapshotRecords);
             }
 
-            Core.Client.Diagnostics.AppendMinMaxAverage(DisplayName + " SnapshotsRetrievedAtATime", (double)snapshotRecords.Count, true);
+            Core.Client.Diagnostics.AppendMinMaxAverage(DisplayName + " SnapshotsRetrievedAtATime", snapshotRecords.Count, true);
 
             return rackData;
         }
