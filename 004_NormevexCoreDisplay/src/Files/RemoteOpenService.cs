@@ -167,10 +167,10 @@ namespace Normevex.CoreDisplay.Files
 
                     if (userEventAndReferenceStore.IsNotNull() && userEventAndReferenceStore.IsDirty)
                     {
-                        var referenceData = userEventAndReferenceStore.All(new ReferenceData()).ToList().ConvertAll<Record>(rd => rd as Record);
+                        var referenceData = userEventAndReferenceStore.All(new ReferenceData()).ToList().ConvertAll<Record>(rd => rd);
                         // Only user events are written back; other event types come from the
                         // server and are left out.
-                        var eventData = userEventAndReferenceStore.All(new CmsEventRecordView()).Where(ev => ev.EventType == EventType.UserEvent).ToList().ConvertAll<Record>(rd => rd as Record);
+                        var eventData = userEventAndReferenceStore.All(new CmsEventRecordView()).Where(ev => ev.EventType == EventType.UserEvent).ToList().ConvertAll<Record>(rd => rd);
 
                         var outputRecords = new List<Record>();
                         outputRecords.Append(referenceData);
