@@ -140,7 +140,7 @@ namespace Normevex.CoreDisplay.DataExporters
             {
                 // Reads each waveform's speed reference at the current server time; missing or
                 // empty references are skipped.
-                var value = ((IAttributeProvider)this.Provider).GetAttributeValue(wvfId, "Speed Reference ID", this.Provider.GetServerTime(), null, false, null);
+                var value = this.Provider.GetAttributeValue(wvfId, "Speed Reference ID", this.Provider.GetServerTime(), null, false, null);
                 if (value.IsNotNull() && !value.Equals(Guid.Empty))
                 {
                     speedIdList.Add((Guid)value);

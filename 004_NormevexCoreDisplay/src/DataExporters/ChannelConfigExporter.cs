@@ -95,7 +95,7 @@ namespace Normevex.CoreDisplay.DataExporters
                             var channelTypeList = Normevex.Core.Client.Helpers.All.AllStores[Stores.NormevexCmsTime].All(
                                 new ChannelType());
 
-                            var channelType2 = channelTypeList.FirstOrDefault(ct => ((Record)ct).Id == (Guid)channelTypeObject);
+                            var channelType2 = channelTypeList.FirstOrDefault(ct => ct.Id == (Guid)channelTypeObject);
 
                             if (channelType2.IsNotNull())
                             {
