@@ -709,16 +709,13 @@ int cacheCapacity)
                     }
                 }
             }
-            var eventRecord = new CmsEventRecordView
+            return new CmsEventRecordView
             {
                 Id = cmsEvent.Id,
                 Event = cmsEvent,
                 Categories = categories,
                 Attributes = attributes
             };
-
-            // return the result
-            return eventRecord;
         }
 
         /// <summary>

@@ -653,8 +653,7 @@ namespace Normevex.CoreDisplay.Services
         {
             try
             {
-                var values = data.Summary(timeRange, summaryType, calculationBasis, timestampCalculation);
-                return values;
+                return data.Summary(timeRange, summaryType, calculationBasis, timestampCalculation);
             }
             catch (Exception exception)
             {
@@ -668,8 +667,7 @@ namespace Normevex.CoreDisplay.Services
         {
             try
             {
-                var values = piPoint.Summary(timeRange, summaryType, calculationBasis, timestampCalculation);
-                return values;
+                return piPoint.Summary(timeRange, summaryType, calculationBasis, timestampCalculation);
             }
             catch (Exception exception)
             {
@@ -704,8 +702,7 @@ namespace Normevex.CoreDisplay.Services
         {
             try
             {
-                var values = data.FilteredSummaries(timeRange, summaryDuration, filterExpression, summaryType, calculationBasis, sampleType, sampleInterval, timestampCalculation);
-                return values;
+                return data.FilteredSummaries(timeRange, summaryDuration, filterExpression, summaryType, calculationBasis, sampleType, sampleInterval, timestampCalculation);
             }
             catch (Exception exception)
             {
@@ -720,8 +717,7 @@ namespace Normevex.CoreDisplay.Services
         {
             try
             {
-                var values = piPoint.FilteredSummaries(timeRange, summaryDuration, filterExpression, summaryType, calculationBasis, sampleType, sampleInterval, timestampCalculation);
-                return values;
+                return piPoint.FilteredSummaries(timeRange, summaryDuration, filterExpression, summaryType, calculationBasis, sampleType, sampleInterval, timestampCalculation);
             }
             catch (Exception exception)
             {

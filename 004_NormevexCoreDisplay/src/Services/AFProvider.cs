@@ -509,8 +509,7 @@ namespace Normevex.CoreDisplay.Services
         private PISystem GetPiSystem(string serverName)
         {
             var servers = new PISystems();
-            var result = servers[serverName];
-            return result;
+            return servers[serverName];
         }
 
         private bool Connect(string serverName, string databaseName, string domainName, string userName,
@@ -926,8 +925,7 @@ namespace Normevex.CoreDisplay.Services
                     {
                         var point = elementItem.DefaultAttribute.PIPoint;
                         point.LoadAttributes("excdev");
-                        var exceptionD = point.GetAttribute("excdev");
-                        return exceptionD;
+                        return point.GetAttribute("excdev");
                     }
                 }
                 catch (Exception e)
@@ -1469,11 +1467,10 @@ namespace Normevex.CoreDisplay.Services
 
         public IList<Normevex.Core.Domain.CMS.Location> InitializeDatabase()
         {
-            var result = EnsureConnected() ?
+            return EnsureConnected() ?
                 AFHelper.GetElements(db, null, 
                 AFSortOrder.Descending, AFSortField.Name, null, int.MaxValue, this).Select(ConvertElementToLocation).ToList() :
                 new List<Location>();
-            return result; 
         }
 
         private IList<Guid<IAsset>> GetElementsNoCache(in Guid<IAsset> assetId, NormevexAFElementType elementType)
@@ -1646,8 +1643,7 @@ namespace Normevex.CoreDisplay.Services
         /// <returns></returns>
         private IList<AFElement> GetNodeElements(IList<AFElement> securityClearedElements)
         {
-            var result = securityClearedElements.Where(e => GetElementType(e).Equals(NormevexAFElementType.Generic)).ToList();
-            return result;
+            return securityClearedElements.Where(e => GetElementType(e).Equals(NormevexAFElementType.Generic)).ToList();
         }
 
         private AFElementTemplate GetTemplate(IList<string> templateKeyList, CultureInfo culture)
@@ -2276,7 +2272,7 @@ namespace Normevex.CoreDisplay.Services
             Log.AtDebug($"{entries.Length} rows matching filter {filterExpression}. " +
                         $"Machine attribute {key} has value {string.Join(";", rows)}");
 
-            var result = new AssetAttribute
+            return new AssetAttribute
             {
                 Id = Guid.NewGuid(),
                 Key = key,
@@ -2286,7 +2282,6 @@ namespace Normevex.CoreDisplay.Services
                 ParentId = assetId,
                 IsHidden = true,
             };
-            return result;
         }
 
         public IList<AssetAttribute> GetAttributes(in Guid<IAsset> assetId, bool returnAll = false, string subAttributeTree = "")

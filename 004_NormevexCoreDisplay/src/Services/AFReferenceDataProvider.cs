@@ -375,7 +375,7 @@ namespace Normevex.CoreDisplay.Services
 
             // The timestamp and range attributes are cast straight to DateTime, so a frame missing
             // one of these values fails the whole conversion.
-            var result = new ReferenceData
+            return new ReferenceData
             {
                 Id = eventFrame.ID,
                 Name = eventFrame.Name,
@@ -391,8 +391,6 @@ namespace Normevex.CoreDisplay.Services
                 Annotation = annotation,
                 ParentId = foundAssociatedParentRefDataId
             };
-
-            return result;
         }
 
         public void DeleteReferenceData(IList<Guid> refDataIdList)

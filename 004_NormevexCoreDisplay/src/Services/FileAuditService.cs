@@ -196,8 +196,7 @@ namespace Normevex.CoreDisplay.Services
 		/// </summary>
 		public IList<AuditDataItem> GetAuditInformation(string serverName, IList<CacheId> idList, DateTime startTime, DateTime endTime, Action<int,int> setProgress)
 		{
-			var retVal = GetAuditInformationInner(idList, startTime, endTime, setProgress);
-			return retVal;
+			return GetAuditInformationInner(idList, startTime, endTime, setProgress);
 		}
 
 		/// <summary>
