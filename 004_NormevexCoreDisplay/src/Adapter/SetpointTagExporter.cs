@@ -381,7 +381,7 @@ namespace Normevex.CoreDisplay.Adapter
                 isStep = true;
             }
 
-            var info = new SetpointTagInformation(tagName, recordId, typeId, pointName, new Dictionary<string, object>())
+            return new SetpointTagInformation(tagName, recordId, typeId, pointName, new Dictionary<string, object>())
             {
                 Source = "SETPOINT",
                 IsCompressing = isCompressing,
@@ -403,8 +403,6 @@ namespace Normevex.CoreDisplay.Adapter
                 ExceptionDeviationSetting = excDevSetting,
                 Shutdown = shutdown
             };
-
-            return info;
         }
 
         /// <summary>

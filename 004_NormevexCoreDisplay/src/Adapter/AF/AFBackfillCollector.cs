@@ -380,15 +380,13 @@ namespace Normevex.CoreDisplay.Adapter.AF
         protected string GetConnectionString()
         {
             var ipAddress = RackConfiguration.IPAddress.Replace(" ", "").Trim();
-            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointDataSource", ipAddress, RemoteDataServer.DefaultPort);
-            return connectionString;
+            return String.Format("net.tcp://{0}:{1}/SetpointDataSource", ipAddress, RemoteDataServer.DefaultPort);
         }
 
         protected string GetFileTransferConnectionString()
         {
             var ipAddress = RackConfiguration.IPAddress.Replace(" ", "").Trim();
-            var connectionString = String.Format("net.tcp://{0}:{1}/SetpointFileDataSource", ipAddress, RemoteFileTransferServer.DefaultPort);
-            return connectionString;
+            return String.Format("net.tcp://{0}:{1}/SetpointFileDataSource", ipAddress, RemoteFileTransferServer.DefaultPort);
         }
 
         /// <summary>
@@ -858,9 +856,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
         {
             // Administrators always rewrite. Others write only when the last points are not found
             // in the historian yet.
-            var needsBackfill = IsAdministrator || !HasDataWrittenToPi(curRange, backFillData, false);
-
-            return needsBackfill;
+            return IsAdministrator || !HasDataWrittenToPi(curRange, backFillData, false);
         }
 
         /// <summary>

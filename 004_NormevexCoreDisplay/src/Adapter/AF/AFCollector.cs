@@ -406,8 +406,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     // The status channel is the simulated-data channel whose name contains the
                     // system status marker. The data link status is the child measurement with
                     // Index 2. Guid.Empty is returned when either one is missing.
-                    var isNotNull = channel.IsNotNull() && channel.TypeId == Channel.SimulatedDataChannelType && channel.Name.Contains(Channel.SystemStatusChannelNameId);
-                    return isNotNull;
+                    return channel.IsNotNull() && channel.TypeId == Channel.SimulatedDataChannelType && channel.Name.Contains(Channel.SystemStatusChannelNameId);
                 });
 
             if (statusChannel.IsNotNull())

@@ -53,8 +53,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // and "Y1" give "Bearing X1 - Y1", with the translated word in place of "Bearing".
             string name = String.Format("{2} {0} - {1}", chan1.Name, chan2.Name, "Bearing".Translate()).Trim();
             AFElementTemplate afBrgElementTemplate = GetTemplate(NormevexAFElementType.BearingNavbox);
-            AFElement element = afNodeBearing.Create(name, TestDatabase, parent, afBrgElementTemplate);
-            return element;
+            return afNodeBearing.Create(name, TestDatabase, parent, afBrgElementTemplate);
         }
         private IList<AFValue> ConfigureRecipCylinder(RecipCylinder recipCylinder, SystemRecord rackRecord, IList<Record> configRecords,
                                                      AFElement element, AFElement recipThrowElement, AFElement rackElement, string rootPath,

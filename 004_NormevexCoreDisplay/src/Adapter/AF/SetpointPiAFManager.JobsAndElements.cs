@@ -349,8 +349,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // The rack id is stored under both the rack id and the record id properties.
             var extraProperties = new Dictionary<string, object> { { GetRackIdProperty(), rackRecord.Id }, { GetRecordIdProperty(), rackRecord.Id } };
             var customPropertyList = new List<string> { piServer.Name, rootPath, rackVersion };
-            var result = validate.Validate(element, rackRecord, rackName, configRecords, null, myPropertyMap, TestDatabase, GetVersion(), customPropertyList, afElementMap, extraProperties, piTagMap);
-            return result;
+            return validate.Validate(element, rackRecord, rackName, configRecords, null, myPropertyMap, TestDatabase, GetVersion(), customPropertyList, afElementMap, extraProperties, piTagMap);
         }
 
         private IList<AFValue> ConfigureInstrumentRoot(IList<Record> configRecords, SystemRecord rackRecord, string rackName, AFElement existingInstrumentRoot, 
