@@ -28,8 +28,7 @@ namespace Normevex.CoreDisplay.Reports
         {
             // Only the first comment start with this id is used; null is returned when none
             // matches.
-            var res = doc.MainDocumentPart.Document.Descendants<CommentRangeStart>().FirstOrDefault(crs => crs.Id.Value == id);
-            return res;
+            return doc.MainDocumentPart.Document.Descendants<CommentRangeStart>().FirstOrDefault(crs => crs.Id.Value == id);
         }
         protected T FindSibling<T>(CommentRangeStart commentRangeStart) where T: OpenXmlElement
         {

@@ -110,8 +110,7 @@ namespace Normevex.CoreDisplay.Reports
         {
             // The fixed revision ids are the same for every row, so rows carry no distinct
             // revision tracking.
-            TableRow row = new TableRow() { RsidTableRowMarkRevision = "00894993", RsidTableRowAddition = "00D96191", RsidTableRowProperties = "00894993" };
-            return row;
+            return new TableRow() { RsidTableRowMarkRevision = "00894993", RsidTableRowAddition = "00D96191", RsidTableRowProperties = "00894993" };
         }
 
         /// <summary>

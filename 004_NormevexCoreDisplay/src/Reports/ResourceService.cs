@@ -284,14 +284,13 @@ namespace Normevex.CoreDisplay.Reports
             UI.Update(() =>
             {
                 viewContainer.DataContext = plot;
-                var cc = new ContentControl
+                viewContainer.Child = new ContentControl
                 {
                     Width = 1000,
                     Height = 1000,
                     Content = plot,
                     ContentTemplate = (DataTemplate)viewContainer.FindResource("ReportPlot")
                 };
-                viewContainer.Child = cc;
             });
             // Measure and arrange run in a separate UI step after the content is set, forcing
             // layout while the element is off-screen and never shown in a window.
