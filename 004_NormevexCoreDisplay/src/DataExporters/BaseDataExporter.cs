@@ -189,14 +189,13 @@ namespace Normevex.CoreDisplay.DataExporters
         
         protected CacheId GetCacheId(Guid id, Guid associatedId, string attribute, Guid dataReferenceType, int dataTimeSource = 0)
         {
-            var result = new CacheId(
+            return new CacheId(
                 id, 
                 associatedId,
                 attribute,
                 string.Empty,
                 dataReferenceType,
                 dataTimeSource);
-            return result;
         }
 
         protected IList<DateTime> GetIterationTimes(IList<ITimeService> timeSourceList)

@@ -36,12 +36,11 @@ namespace Normevex.CoreDisplay.DataExporters
         public IList<Location> GetRoots()
         {
             var locations = this.store.All(new Location());
-            var rootList =
+            return
                 locations.Where(
                     loc =>
                         loc.AssetType == NormevexAFElementType.AssetServer ||
                         loc.AssetType == NormevexAFElementType.FactoryGatewayServer).ToList();
-            return rootList;
         }
 
         public bool Export(IList<Location> roots, Action<float, string> progress, CancellationTokenSource cancellationToken)
