@@ -72,7 +72,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             var hasEventData = new TimeSeriesData(new CacheId(rackId, DataReference.HasEvent), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow) { Points = new List<NormevexValue>() };
             foreach (var eventData in eventViewList)
             {
-                // OSI-1026 - Changed "Value" column to "0" while preserving the event record.
+                // The "Value" column is written as 0; the event record is kept as the description.
                 hasEventData.Points.Add(new NormevexValue(eventData.TimeStamp, 0, 2u) { Description = eventData });
             }
 

@@ -171,7 +171,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                             // counted, while one 15 s behind clears the map for all measurements.
                             if (Math.Abs(newestFtData.TimeValue.Subtract(previousSampleTimestamp.Item2).TotalSeconds) > ObsoleteThresholdInSeconds)
                             {
-                                // In some scenarios the time can go back (OSI-761)... force LastTimestampMap to be cleared.
+                                // In some scenarios the time can go back... force LastTimestampMap to be cleared.
                                 // This has since been updated to ignore minor differences in time
                                 Log.AtError("Sample timestamp for " + ftData.Id + " (" + newestFtData.TimeValue
                                         + ") is more than " + ObsoleteThresholdInSeconds + " behind last processed sample timestamp ("
