@@ -347,7 +347,7 @@ int cacheCapacity)
                     {
                         var machineTemplate = afDb
                             .ElementTemplates
-                            .FirstOrDefault(temp => temp.BaseTemplate == eventTemplate && temp.Categories.Contains("Setpoint.Category.EventFrame.State"));
+                            .FirstOrDefault(template => template.BaseTemplate == eventTemplate && template.Categories.Contains("Setpoint.Category.EventFrame.State"));
 
                         var stateCategory = afDb
                             .ElementCategories
@@ -363,7 +363,7 @@ int cacheCapacity)
                         var machinePaths =
                             assetsAndMachines
                                 .DistinctBy(arg => arg.AssetId)
-                                .Where(bla => allAssets.Any(aBla => aBla.AssetId == bla.AssetId))
+                                .Where(loc => allAssets.Any(asset => asset.AssetId == loc.AssetId))
                                 .ToList()
                                 .ConvertAll(loc => loc.AssetId.ToString())
                                 .Select(id=>id.ToString())
@@ -674,9 +674,9 @@ int cacheCapacity)
                 // lets see if we can find the "original" attribute name, in case we're using SP mapping.
                 var originalAtt = categoryRequiredAttributes.FirstOrDefault(reqAtt =>
                 {
-                    var s = reqAtt.Item1;
-                    var mappedShortName = propertyMap.GetMappedPath(s, 0);
-                    return (attributeName == s || attributeName == mappedShortName);
+                    var requiredName = reqAtt.Item1;
+                    var mappedShortName = propertyMap.GetMappedPath(requiredName, 0);
+                    return (attributeName == requiredName || attributeName == mappedShortName);
                 });
 
                 if (originalAtt != null && originalAtt.Item1.IsNotNullOrEmpty())

@@ -2590,9 +2590,9 @@ namespace Normevex.CoreDisplay.Services
             }
             else if (AssetAttribute.IsSupportedType(value.Value))
             {
-                var dummy = new AssetAttribute();
-                dummy.SetValue(value.Value);
-                result = dummy.GetValue();
+                var conversionAttribute = new AssetAttribute();
+                conversionAttribute.SetValue(value.Value);
+                result = conversionAttribute.GetValue();
                 successfullyObtained = true;
             }
             else

@@ -294,10 +294,10 @@ namespace Normevex.CoreDisplay.Services
 				string tagName = string.Empty;
 				// Results are matched back to tags by Id. An unmatched result keeps an empty tag
 				// name.
-				var t = tagList.FirstOrDefault(tt => tt.Item1 == tsd.Id);
-				if (t.IsNotNull())
+				var tagEntry = tagList.FirstOrDefault(tt => tt.Item1 == tsd.Id);
+				if (tagEntry.IsNotNull())
 				{
-					tagName = t.Item3;
+					tagName = tagEntry.Item3;
 				}
 				
 				foreach( var v in tsd.Points )

@@ -267,12 +267,12 @@ namespace Normevex.CoreDisplay.Services
                     if (afProvider != null && afProvider.GetVersion() >= 9)
                     {
                         var db = afProvider.GetServerAndDatabase().Item2 as AFDatabase;
-                        var tmp = afProvider.GetATemplate(NormevexAFElementType.JobModel) as AFElementTemplate;
+                        var jobTemplate = afProvider.GetATemplate(NormevexAFElementType.JobModel) as AFElementTemplate;
                         if (db != null)
                         {
                             // At most 5000 event frames are read, so older jobs past that limit do
                             // not appear in JobRanges.
-                            var afs = AFHelper.GetEventsFrames(db, tmp, DateTime.Now, afProvider, 5000, "");
+                            var afs = AFHelper.GetEventsFrames(db, jobTemplate, DateTime.Now, afProvider, 5000, "");
                             foreach (var ev in afs)
                             {
                                 // Frames whose primary element the user cannot read are skipped,
