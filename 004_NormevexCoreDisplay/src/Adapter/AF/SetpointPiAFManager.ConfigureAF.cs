@@ -139,13 +139,13 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
             if (diagramNodeTemplate != null)
             {
-                AFNamedCollectionList<AFElement> temp = AFElement.FindElements(TestDatabase, null, string.Empty, null,
+                AFNamedCollectionList<AFElement> foundNodes = AFElement.FindElements(TestDatabase, null, string.Empty, null,
                     diagramNodeTemplate, AFElementType.Any, true,
                     AFSortField.Name, AFSortOrder.Ascending, int.MaxValue);
                 // Each diagram node that has a parent is deleted and its parent diagram collected.
                 // Both stay in the element map under their IDs so that later check-in includes
                 // them.
-                foreach (AFElement node in temp)
+                foreach (AFElement node in foundNodes)
                 {
                     AFElement diagram = node.Parent;
                     if (diagram != null)

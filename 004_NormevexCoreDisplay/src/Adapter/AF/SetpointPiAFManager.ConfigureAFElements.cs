@@ -268,9 +268,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
                                  out groupResult);
                         workCompleted = true;
                     }
-                    catch (FaultException<SetpointFaultDataContract> a)
+                    catch (FaultException<SetpointFaultDataContract> fault)
                     {
-                        AFManagedRuntimeService.Instance.LogFault(ClientContext.Locate().SessionToken, a.Detail, SetpointTenantConnectionService.GetTenantDatabaseName(), SetpointTenantConnectionService.GetEnclaveName(), GetEnclaveManager().AFServerName);
+                        AFManagedRuntimeService.Instance.LogFault(ClientContext.Locate().SessionToken, fault.Detail, SetpointTenantConnectionService.GetTenantDatabaseName(), SetpointTenantConnectionService.GetEnclaveName(), GetEnclaveManager().AFServerName);
                         if (retried)
                             throw;
                         retried = true;

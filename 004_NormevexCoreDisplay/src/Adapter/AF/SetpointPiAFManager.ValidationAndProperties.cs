@@ -277,7 +277,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     var newName = DatabaseLibraryObjectNewPrefix + template.Name.Substring(DatabaseLibraryObjectOldPrefix.Length);
                     // The rename is skipped when an object already has the new name, ignoring
                     // case. The old object then stays, and only a warning is logged.
-                    if (templates.All(temp => string.Compare(temp.Name, newName, true, GetCulture()) != 0))
+                    if (templates.All(existing => string.Compare(existing.Name, newName, true, GetCulture()) != 0))
                     {
                         template.Name = newName;
                         AFObjectsNeedRenaming = true;
@@ -295,7 +295,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 if (enumeration.Name.StartsWith(DatabaseLibraryObjectOldPrefix))
                 {
                     var newName = DatabaseLibraryObjectNewPrefix + enumeration.Name.Substring(DatabaseLibraryObjectOldPrefix.Length);
-                    if (enumerations.All(temp => string.Compare(temp.Name, newName, true, GetCulture()) != 0))
+                    if (enumerations.All(existing => string.Compare(existing.Name, newName, true, GetCulture()) != 0))
                     {
                         enumeration.Name = newName;
                         AFObjectsNeedRenaming = true;
@@ -313,7 +313,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 if (category.Name.StartsWith(DatabaseLibraryObjectOldPrefix))
                 {
                     var newName = DatabaseLibraryObjectNewPrefix + category.Name.Substring(DatabaseLibraryObjectOldPrefix.Length);
-                    if (categories.All(temp => string.Compare(temp.Name, newName, true, GetCulture()) != 0))
+                    if (categories.All(existing => string.Compare(existing.Name, newName, true, GetCulture()) != 0))
                     {
                         category.Name = newName;
                         AFObjectsNeedRenaming = true;
@@ -333,7 +333,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 if (propertyName.StartsWith("Normevex.Setpoint."))
                 {
                     var newName = DatabaseLibraryObjectNewPrefix + propertyName.Substring(DatabaseLibraryObjectOldPrefix.Length + DatabaseLibraryObjectNewPrefix.Length);
-                    if (extendedPropertyNames.All(temp => string.Compare(temp, newName, true, GetCulture()) != 0))
+                    if (extendedPropertyNames.All(existing => string.Compare(existing, newName, true, GetCulture()) != 0))
                     {
                         this.databaseManager.RenameExtendedProperty(TestDatabase, propertyName, newName);
                         AFObjectsNeedRenaming = true;
@@ -501,9 +501,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
         {
             AFElement parentNode = null;
             var assetNodes = assetPath.Trim('\\', '/', ' ').Split('\\', '/');
-            foreach (var node1 in assetNodes)
+            foreach (var segment in assetNodes)
             {
-                var newAssetName = node1.TrimEnd('*').Trim();
+                var newAssetName = segment.TrimEnd('*').Trim();
                 if (String.IsNullOrEmpty(newAssetName))
                 {
                     continue;
@@ -530,19 +530,19 @@ namespace Normevex.CoreDisplay.Adapter.AF
         {
             AFElement parentNode = null;
 
-            var assetNodes1 = new List<string>();
+            var pathSegments = new List<string>();
             if (jobPrefix.IsNotNullOrEmpty())
             {
-                assetNodes1.Append(SplitAssetPath(jobPrefix));
+                pathSegments.Append(SplitAssetPath(jobPrefix));
             }
             if (assetRoot.IsNotNullOrEmpty())
             {
-                assetNodes1.Append(SplitAssetPath(assetRoot));
+                pathSegments.Append(SplitAssetPath(assetRoot));
             }
 
-            foreach (var node1 in assetNodes1)
+            foreach (var segment in pathSegments)
             {
-                var nodeName = node1.Trim();
+                var nodeName = segment.Trim();
                 if (String.IsNullOrEmpty(nodeName)) { continue; }
                 var isAsset = nodeName.EndsWith("*");
                 nodeName = nodeName.TrimEnd('*').Trim();
@@ -595,20 +595,20 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // The '[' must come after at least one character. "Pump [Motor]" gives the name "Pump"
             // and the template "Motor". "[Motor]" alone keeps the display template and the full
             // text as the name.
-            int index1 = assetName.IndexOf('[');
-            if (index1 > 0)
+            int openBracketIndex = assetName.IndexOf('[');
+            if (openBracketIndex > 0)
             {
-                int index2 = assetName.IndexOf(']', index1);
-                if (index2 > 0)
+                int closeBracketIndex = assetName.IndexOf(']', openBracketIndex);
+                if (closeBracketIndex > 0)
                 {
-                    var tempName = assetName.Substring(0, index1).Trim();
-                    var tempTemplateName = assetName.Substring(index1 + 1, (index2 - (index1 + 1))).Trim();
-                    if (tempName.IsNotNullOrEmpty() && tempTemplateName.IsNotNullOrEmpty())
+                    var namePart = assetName.Substring(0, openBracketIndex).Trim();
+                    var templateNamePart = assetName.Substring(openBracketIndex + 1, (closeBracketIndex - (openBracketIndex + 1))).Trim();
+                    if (namePart.IsNotNullOrEmpty() && templateNamePart.IsNotNullOrEmpty())
                     {
-                        newAssetName = tempName;
+                        newAssetName = namePart;
                         // Only the first template by name is taken. If none matches, the template
                         // becomes null rather than the display template.
-                        template = AFElementTemplate.FindElementTemplates(afDatabase, tempTemplateName, AFSearchField.Name, AFSortField.Name, AFSortOrder.Ascending, 1).FirstOrDefault();
+                        template = AFElementTemplate.FindElementTemplates(afDatabase, templateNamePart, AFSearchField.Name, AFSortField.Name, AFSortOrder.Ascending, 1).FirstOrDefault();
                     }
                 }
             }
