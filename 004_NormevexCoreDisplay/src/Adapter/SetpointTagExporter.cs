@@ -198,9 +198,9 @@ namespace Normevex.CoreDisplay.Adapter
 
                 // The directory is created first because StreamWriter does not create missing
                 // folders.
-                string loc1 = Path.GetDirectoryName(filePath);
-                if (!Directory.Exists(loc1))
-                    Directory.CreateDirectory(loc1);
+                string directory = Path.GetDirectoryName(filePath);
+                if (!Directory.Exists(directory))
+                    Directory.CreateDirectory(directory);
 
                 // Quoting is switched off, so a tab or newline inside a field would shift columns;
                 // fields are separated only by tabs.
@@ -304,10 +304,10 @@ namespace Normevex.CoreDisplay.Adapter
                     // stored string is the configured bytes read under that page.
                     description = Encoding.Default.GetString(bytes);
 
-                    var channelType2 = CoreConfigurationHelper.GetChannelType(channel);
+                    var channelTypeRecord = CoreConfigurationHelper.GetChannelType(channel);
 
-                    if (channelType2 != null)
-                        channelType = channelType2.DisplayName;
+                    if (channelTypeRecord != null)
+                        channelType = channelTypeRecord.DisplayName;
                 }
 
                 var unit = CoreConfigurationHelper.GetUnit(meas.UnitId);

@@ -485,12 +485,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 {
                     // Measurement matching the PI point map key. When there is none, Guid.Empty is
                     // passed and the attributes are still reset from the instrument tag.
-                    var rec = MyConfigRecords.FirstOrDefault(rec1 =>
+                    var rec = MyConfigRecords.FirstOrDefault(configRecord =>
                                                                 {
                                                                     var ret = false;
-                                                                    if (rec1 is Measurement)
+                                                                    if (configRecord is Measurement)
                                                                     {
-                                                                        ret = rec1.Id == piPointList.Key;
+                                                                        ret = configRecord.Id == piPointList.Key;
                                                                     }
                                                                     return ret;
                                                                 }) as Measurement;

@@ -275,10 +275,10 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         attr = element.Attributes.Add(xnPhasePath);
                     }
 
-                    string f = string.Format("A={0};[if A > 360 then A - 360 else A]", dataPath);
+                    string formula = string.Format("A={0};[if A > 360 then A - 360 else A]", dataPath);
                     attr.Type = typeof(float);
 
-                    AFHelper.SetDataReferenceType(attr, "Formula", f, measurementUom != null ? measurementUom.Abbreviation : null);
+                    AFHelper.SetDataReferenceType(attr, "Formula", formula, measurementUom != null ? measurementUom.Abbreviation : null);
                 }
             }
 
@@ -352,8 +352,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
             // attributes, and is written straight to the parent attribute rather than returned for
             // the caller to write.
             float[] setpointValues = list.Select(x => x.ValueAsSingle()).ToArray();
-            AFValue value2 = new AFValue { Value = setpointValues, UOM = measurementUom, Attribute = stateDefinitionsAttr };
-            stateDefinitionsAttr.SetValue(value2);
+            AFValue setpointArrayValue = new AFValue { Value = setpointValues, UOM = measurementUom, Attribute = stateDefinitionsAttr };
+            stateDefinitionsAttr.SetValue(setpointArrayValue);
 
             return list;
         }

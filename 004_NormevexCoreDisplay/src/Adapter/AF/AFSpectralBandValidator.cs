@@ -526,13 +526,13 @@ namespace Normevex.CoreDisplay.Adapter.AF
             {
                 // Read rights on the PIUSER table are needed to resolve identities. Without that
                 // table the check returns false.
-                var p = piServer.DatabaseSecurities.FirstOrDefault(db => db.Name == "PIUSER");
+                var piUserSecurity = piServer.DatabaseSecurities.FirstOrDefault(db => db.Name == "PIUSER");
 
-                if (p != null)
+                if (piUserSecurity != null)
                 {
-                    Log.AtInfo("Validation: PIUser Table: " + p.SecurityString);
+                    Log.AtInfo("Validation: PIUser Table: " + piUserSecurity.SecurityString);
 
-                    var rights = PIDatabaseSecurity.GetSecurityRights(p.SecurityString);
+                    var rights = PIDatabaseSecurity.GetSecurityRights(piUserSecurity.SecurityString);
 
                     piServer.CurrentUserIdentities.Each(id =>
                     {
@@ -565,12 +565,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
             {
                 // Write or ReadWrite on the PIPOINT table is what this treats as the right to
                 // create points. An identity holding only Read fails.
-                var p = piServer.DatabaseSecurities.FirstOrDefault(db => db.Name == "PIPOINT"); // Control the creation of PI points
-                if (p != null)
+                var piPointSecurity = piServer.DatabaseSecurities.FirstOrDefault(db => db.Name == "PIPOINT"); // Control the creation of PI points
+                if (piPointSecurity != null)
                 {
-                    Log.AtInfo("Validation: PIPoint Table: "+ p.SecurityString);
+                    Log.AtInfo("Validation: PIPoint Table: "+ piPointSecurity.SecurityString);
 
-                    var rights = PIDatabaseSecurity.GetSecurityRights(p.SecurityString);
+                    var rights = PIDatabaseSecurity.GetSecurityRights(piPointSecurity.SecurityString);
 
                     piServer.CurrentUserIdentities.Each(id => {
                         Log.AtInfo("Validation: PiServer (" + piServer.Name +") Identity: " + id.Name);
