@@ -35,14 +35,14 @@ namespace Normevex.CoreDisplay.Files
 
         protected override bool CompareData()
         {
-            var r = GetRange();
+            var range = GetRange();
 
             var measurement = measurements.FirstOrDefault(x => x.Name.ToLower().Contains("speed"));
-            var speed_series = GetFileValues(CrashFileTypes.FastTrend, r.Start, r.End, measurement.Id);
+            var speed_series = GetFileValues(CrashFileTypes.FastTrend, range.Start, range.End, measurement.Id);
 
             foreach (var measure in measurements)
             {
-                CompareMeasurement(r, speed_series, measure);
+                CompareMeasurement(range, speed_series, measure);
             }
             return false;
         }

@@ -355,9 +355,9 @@ namespace Normevex.CoreDisplay.Files
             var strippedRecords = input_records.Where(r => !(r is ModuleInformation)).ToList();
 
             ISetpointConfigExtractor extractor = new SetpointConfigExtractor();
-            var t = extractor.ExtractGenericConfig(strippedRecords);
+            var configRecords = extractor.ExtractGenericConfig(strippedRecords);
 
-            var locations = t.Where(r => r is Location).Select(r => r as Location).ToList();
+            var locations = configRecords.Where(r => r is Location).Select(r => r as Location).ToList();
 
             // All locations are loaded unselected. Only the saved root can get a selection state,
             // copied from the bookmark root below.
@@ -404,7 +404,7 @@ namespace Normevex.CoreDisplay.Files
             // location gets a path.
             UpdatePath(savedRoot, string.Empty, locations);
 
-            dataStore.Send(t.ToStream());
+            dataStore.Send(configRecords.ToStream());
 
             return savedRoot;
         }
@@ -473,12 +473,12 @@ namespace Normevex.CoreDisplay.Files
                         }
                     }
 
-                    Location root2 = null;
+                    Location storeRoot = null;
 
-                    Log.It("File Open Init Data Store: " + inputRecords.Count, () => root2 = InitializeDataStore(source, inputRecords, DatabaseType.File, fileOpenRange));
+                    Log.It("File Open Init Data Store: " + inputRecords.Count, () => storeRoot = InitializeDataStore(source, inputRecords, DatabaseType.File, fileOpenRange));
                     // The event store is filled after the data store, because the root it returns
                     // decides whether reference flags are reallocated.
-                    InitializeEventStore(root2, fileDataService);
+                    InitializeEventStore(storeRoot, fileDataService);
                     var informationItemIds = fileDataService.GetInformationItems();
                     // Duplicate information item ids mark the file as one to rewrite.
                     // CheckNeedsSaving with reprocess set then offers to save it as a new file.
