@@ -138,11 +138,11 @@ namespace Normevex.CoreDisplay.DataExporters
                     idTrendList,
                     timeList,
                     timeSourceList,
-                    (num, expected) =>
+                    (done, expected) =>
                     {
                         // The counter adds up across all callbacks, so the reported percentage is
                         // based on the total so far, not on the current batch.
-                        exportCounter += num;
+                        exportCounter += done;
                         if (expected > 0)
                         {
                             var percentDone = (float)exportCounter / expected;

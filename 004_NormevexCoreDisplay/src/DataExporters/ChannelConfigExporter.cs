@@ -95,11 +95,11 @@ namespace Normevex.CoreDisplay.DataExporters
                             var channelTypeList = Normevex.Core.Client.Helpers.All.AllStores[Stores.NormevexCmsTime].All(
                                 new ChannelType());
 
-                            var channelType2 = channelTypeList.FirstOrDefault(ct => ct.Id == (Guid)channelTypeObject);
+                            var channelTypeRecord = channelTypeList.FirstOrDefault(ct => ct.Id == (Guid)channelTypeObject);
 
-                            if (channelType2.IsNotNull())
+                            if (channelTypeRecord.IsNotNull())
                             {
-                                channelType = channelType2.Name;
+                                channelType = channelTypeRecord.Name;
                             }
                         }
                         else
