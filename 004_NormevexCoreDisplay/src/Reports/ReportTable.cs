@@ -182,11 +182,11 @@ namespace Normevex.CoreDisplay.Reports
                     spacer.Append(spacer_text);
                     ParagraphProperties pPrh = new ParagraphProperties();
                     ParagraphMarkRunProperties parMarkh = new ParagraphMarkRunProperties();
-                    FontSize fontSize1 = new FontSize() { Val = "16" };
-                    FontSizeComplexScript fontSizeCs1 = new FontSizeComplexScript() { Val = "16" };
+                    FontSize markFontSize = new FontSize() { Val = "16" };
+                    FontSizeComplexScript markFontSizeCs = new FontSizeComplexScript() { Val = "16" };
 
-                    parMarkh.Append(fontSize1);
-                    parMarkh.Append(fontSizeCs1);
+                    parMarkh.Append(markFontSize);
+                    parMarkh.Append(markFontSizeCs);
                     pPrh.Append(parMarkh);
                     // Paragraph properties are set once, at the first spacer, ahead of all runs.
                     if (p.ParagraphProperties == null)

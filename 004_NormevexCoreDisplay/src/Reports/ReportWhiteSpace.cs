@@ -24,28 +24,28 @@ namespace Normevex.CoreDisplay.Reports
          /// </summary>
          private Paragraph GenerateParagraph()
         {
-            Paragraph paragraph1 = new Paragraph() { RsidParagraphAddition = "00282AAA", RsidParagraphProperties = "00BF5973", RsidRunAdditionDefault = "00282AAA" };
+            Paragraph paragraph = new Paragraph() { RsidParagraphAddition = "00282AAA", RsidParagraphProperties = "00BF5973", RsidRunAdditionDefault = "00282AAA" };
 
-            ParagraphProperties paragraphProperties1 = new ParagraphProperties();
+            ParagraphProperties paragraphProperties = new ParagraphProperties();
             // Line 240 with the auto rule is single spacing, counted in 240ths of a line. With
             // auto spacing on, the before and after values of 100 give way to the application's
             // automatic spacing.
-            SpacingBetweenLines spacingBetweenLines1 = new SpacingBetweenLines() { Line = "240", LineRule = LineSpacingRuleValues.Auto, Before = "100", BeforeAutoSpacing = true, After = "100", AfterAutoSpacing = true };
+            SpacingBetweenLines spacingBetweenLines = new SpacingBetweenLines() { Line = "240", LineRule = LineSpacingRuleValues.Auto, Before = "100", BeforeAutoSpacing = true, After = "100", AfterAutoSpacing = true };
 
-            ParagraphMarkRunProperties paragraphMarkRunProperties1 = new ParagraphMarkRunProperties();
-            RunFonts runFonts1 = new RunFonts() { EastAsia = "Times New Roman", ComplexScriptTheme = ThemeFontValues.MajorBidi };
+            ParagraphMarkRunProperties paragraphMarkRunProperties = new ParagraphMarkRunProperties();
+            RunFonts runFonts = new RunFonts() { EastAsia = "Times New Roman", ComplexScriptTheme = ThemeFontValues.MajorBidi };
             // A value of 22 half-points is 11 pt for complex-script text on the paragraph mark.
-            FontSizeComplexScript fontSizeComplexScript1 = new FontSizeComplexScript() { Val = "22" };
+            FontSizeComplexScript fontSizeComplexScript = new FontSizeComplexScript() { Val = "22" };
 
-            paragraphMarkRunProperties1.Append(runFonts1);
-            paragraphMarkRunProperties1.Append(fontSizeComplexScript1);
+            paragraphMarkRunProperties.Append(runFonts);
+            paragraphMarkRunProperties.Append(fontSizeComplexScript);
 
-            paragraphProperties1.Append(spacingBetweenLines1);
-            paragraphProperties1.Append(paragraphMarkRunProperties1);
+            paragraphProperties.Append(spacingBetweenLines);
+            paragraphProperties.Append(paragraphMarkRunProperties);
 
-            paragraph1.Append(paragraphProperties1);
+            paragraph.Append(paragraphProperties);
 
-            return paragraph1;
+            return paragraph;
         }
     }
 }
