@@ -53,9 +53,9 @@ namespace Normevex.CoreDisplay.Services
 
             if (piPoint != null && afValues.Count > 0)
             {
-                var time1 = afValues.Min(v => v.Timestamp);
-                var time2 = afValues.Max(v => v.Timestamp);
-                var timeRange = new AFTimeRange(time1, time2);
+                var firstTime = afValues.Min(v => v.Timestamp);
+                var lastTime = afValues.Max(v => v.Timestamp);
+                var timeRange = new AFTimeRange(firstTime, lastTime);
 
                 // Reads recorded values strictly inside the min..max timestamp span of the input,
                 // capped at maxPiValues. If more values exist than the cap, some present values
@@ -113,9 +113,9 @@ namespace Normevex.CoreDisplay.Services
                 // taken.
                 var toSave = afValues.ToList().GetRange(offset, toCopy);
 
-                var time1 = toSave.Min(v => v.Timestamp);
-                var time2 = toSave.Max(v => v.Timestamp);
-                var timeRange = new AFTimeRange(time1, time2);
+                var firstTime = toSave.Min(v => v.Timestamp);
+                var lastTime = toSave.Max(v => v.Timestamp);
+                var timeRange = new AFTimeRange(firstTime, lastTime);
 
                 piAfErrors = piPoint.ReplaceValues(timeRange, toSave);
                 // Any error stops processing immediately. Earlier batches stay written and later
@@ -1268,14 +1268,14 @@ namespace Normevex.CoreDisplay.Services
         /// <summary>
         /// Shifts by the same 2 ms (20 000 ticks) used by IsTimeWithinTolerance.
         /// </summary>
-        public static AFTime AddTimeTolerance(AFTime time1)
+        public static AFTime AddTimeTolerance(AFTime time)
         {
-            return new AFTime(time1.Ticks() + (TimestampToleranceInMilliseconds * TimeSpan.TicksPerMillisecond));
+            return new AFTime(time.Ticks() + (TimestampToleranceInMilliseconds * TimeSpan.TicksPerMillisecond));
         }
 
-        public static AFTime SubtractTimeTolerance(AFTime time1)
+        public static AFTime SubtractTimeTolerance(AFTime time)
         {
-            return new AFTime(time1.Ticks() - (TimestampToleranceInMilliseconds * TimeSpan.TicksPerMillisecond));
+            return new AFTime(time.Ticks() - (TimestampToleranceInMilliseconds * TimeSpan.TicksPerMillisecond));
         }
 
         /// <summary>
