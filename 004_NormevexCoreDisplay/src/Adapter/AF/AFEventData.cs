@@ -35,16 +35,16 @@ namespace Normevex.CoreDisplay.Adapter.AF
         public void Initialize(IList<Record> configRecords, IExceptionDeviationService adaptiveException, IExceptionDeviationService piException, IDictionary<Guid, Tuple<long, DateTime>> lastTimestampMap, IAFManager afManager)
         {
             // Get rack Id of slot2 rack
-            var tempId = Guid.Empty;
+            var slot2RackId = Guid.Empty;
             // Picks the first SystemRecord whose module sits in UI slot 2; with none, events are
             // keyed by Guid.Empty.
             var slot2 = configRecords.OfType<SystemRecord>().FirstOrDefault(sysRec => configRecords.OfType<Module>().FirstOrDefault(m => m.Id == sysRec.ModuleId && m.SlotNumberUI == 2) != null);
             if (slot2 != null)
             {
-                tempId = slot2.Id;
+                slot2RackId = slot2.Id;
             }
 
-            rackId = tempId;
+            rackId = slot2RackId;
         }
 
         /// <summary>
