@@ -926,7 +926,7 @@ int cacheCapacity)
         {
             // The newer search is used only when both the local AF SDK and the server's version
             // reach the 2018 R2 level. If either is older, the older query is used.
-            if (this.afProvider.IsSupportedByAfSdk(2.100005f) && MinAfVersionForAfSdk2018R2Features <= new Version(afDb.PISystem.ServerVersion))
+            if (this.afProvider.IsSupportedByAfSdk(AFProvider.AfSDKVersion2018R2) && MinAfVersionForAfSdk2018R2Features <= new Version(afDb.PISystem.ServerVersion))
             {
                 return this.GetEventsByAttributeNew(afDb, template, category, sortOrder, attribute, attributeValues, valueType, startTime, endTime, count);
             }
@@ -1064,7 +1064,7 @@ int cacheCapacity)
             int count)
         {
             IList<AFEventFrame> allEvents;
-            if (this.afProvider.IsSupportedByAfSdk(2.100005f) && MinAfVersionForAfSdk2018R2Features <= new Version(afDb.PISystem.ServerVersion))
+            if (this.afProvider.IsSupportedByAfSdk(AFProvider.AfSDKVersion2018R2) && MinAfVersionForAfSdk2018R2Features <= new Version(afDb.PISystem.ServerVersion))
             {
                 allEvents = GetEventsByCountNew(afDb, template, category, sortOrder, startTime, endTime, count);
             }

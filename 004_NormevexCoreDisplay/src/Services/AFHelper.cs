@@ -917,7 +917,7 @@ namespace Normevex.CoreDisplay.Services
         {
             // The SDK version decides between the search-token API and the older Find methods,
             // with the same threshold for elements and event frames.
-            if (afProvider.IsSupportedByAfSdk(2.100005f))
+            if (afProvider.IsSupportedByAfSdk(AFProvider.AfSDKVersion2018R2))
             {
                 return GetElementsNew(afDatabase, template, sortOrder, sortField, rootElement, maxToQuery);
             }
@@ -963,7 +963,7 @@ namespace Normevex.CoreDisplay.Services
         /// <returns>list of event frames</returns>
         public static IList<AFEventFrame> GetEventsFrames(AFDatabase afDatabase, AFElementTemplate template, DateTime timestamp, IAFProvider afProvider, int maxToQuery = MaxNumberOfEventFramesToQuery, string filter = "")
         {
-            if (afProvider.IsSupportedByAfSdk(2.100005f))
+            if (afProvider.IsSupportedByAfSdk(AFProvider.AfSDKVersion2018R2))
             {
                 return GetEventFramesNew(afDatabase, template, timestamp, maxToQuery, filter);
             }
