@@ -56,9 +56,9 @@ using Normevex.Core.Domain;
                 // Each range becomes three samples: 1 at Start, 1 at End, then 0 at End. The 0
                 // closes the run, so touching ranges stay separate. For example, 08:00–09:00 gives
                 // (08:00,1), (09:00,1), (09:00,0), which yields one range of 08:00–09:00.
-                normevexValueList.Add(new NormevexValue(range.Start, 1.0, 2));
-                normevexValueList.Add(new NormevexValue(range.End, 1.0, 2));
-                normevexValueList.Add(new NormevexValue(range.End, 0.0, 2));
+                normevexValueList.Add(new NormevexValue(range.Start, 1.0, (uint)DataStatus.Valid));
+                normevexValueList.Add(new NormevexValue(range.End, 1.0, (uint)DataStatus.Valid));
+                normevexValueList.Add(new NormevexValue(range.End, 0.0, (uint)DataStatus.Valid));
             }
             // Zero-width range at the current time. It is stored only when timeRanges is empty, so
             // the rack still reports a valid range.

@@ -269,7 +269,7 @@ namespace Normevex.CoreDisplay.Services
                 // stored point.
                 if (result != null)
                 {
-                    var item = new NormevexValue(time, Convert.ToDouble(result),2);
+                    var item = new NormevexValue(time, Convert.ToDouble(result),(uint)DataStatus.Valid);
                     resultData.Points.Add(item);
                 }
                 updatedData.Add(resultData);

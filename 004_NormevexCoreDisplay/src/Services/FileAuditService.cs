@@ -72,7 +72,7 @@ namespace Normevex.CoreDisplay.Services
 							Id = Guid.NewGuid(),
 							TimeStamp = DateTime.Now,
 							Value = value,
-							Status = 2u
+							Status = (uint)DataStatus.Valid
 
 						}
 					};
@@ -95,7 +95,7 @@ namespace Normevex.CoreDisplay.Services
 							Id = Guid.NewGuid(),
 							TimeStamp = DateTime.Now,
 							Value = (float)value,
-							Status = 2u
+							Status = (uint)DataStatus.Valid
 						}
 					};
 					performanceList.Add(performanceItem);
@@ -119,7 +119,7 @@ namespace Normevex.CoreDisplay.Services
 							Id = Guid.NewGuid(),
 							TimeStamp = DateTime.Now,
 							Value = (float)values.Item1,
-							Status = 2u
+							Status = (uint)DataStatus.Valid
 						}
 					};
 					performanceList.Add(performanceItem);
@@ -132,7 +132,7 @@ namespace Normevex.CoreDisplay.Services
 							Id = Guid.NewGuid(),
 							TimeStamp = DateTime.Now,
 							Value = (float)values.Item2,
-							Status = 2u
+							Status = (uint)DataStatus.Valid
 						}
 					};
 					performanceList.Add(performanceItem);
@@ -145,7 +145,7 @@ namespace Normevex.CoreDisplay.Services
 							Id = Guid.NewGuid(),
 							TimeStamp = DateTime.Now,
 							Value = (float)values.Item3,
-							Status = 2u
+							Status = (uint)DataStatus.Valid
 						}
 					};
 					performanceList.Add(performanceItem);
@@ -158,7 +158,7 @@ namespace Normevex.CoreDisplay.Services
 							Id = Guid.NewGuid(),
 							TimeStamp = DateTime.Now,
 							Value = (float)values.Item4,
-							Status = 2u
+							Status = (uint)DataStatus.Valid
 						}
 					};
 
@@ -309,7 +309,7 @@ namespace Normevex.CoreDisplay.Services
 							Id = Guid.NewGuid(),
 							TimeStamp = v.TimeValue.ToLocalTime(),
 							Value = (float)v.DataValue,
-							Status = 2u
+							Status = (uint)DataStatus.Valid
 						};
 						values.Add(newValue);
 					}
