@@ -55,8 +55,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 if (!lastValueTimestamp.TryGetValue(rec.Id, out previousSampleTimestamp) || !(previousSampleTimestamp.Item2 >= rec.TimeStamp) || forceProcessing)
                 {
                     // Forward data pushed into cache pipeline.
-                    compressedData.Add(new TimeSeriesData(new CacheId(rec.Id, Normevex.Core.Domain.CMS.DataReference.HasHeartbeat), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow) { Points = new List<NormevexValue>{ new NormevexValue(rec.TimeStamp, 0, 2u) } });
-                    compressedData.Add(new TimeSeriesData(new CacheId(rec.Id, Normevex.Core.Domain.CMS.DataReference.HasStatus), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow) { Points = new List<NormevexValue>{ new NormevexValue(rec.TimeStamp, rec.Status, 2u) } });
+                    compressedData.Add(new TimeSeriesData(new CacheId(rec.Id, Normevex.Core.Domain.CMS.DataReference.HasHeartbeat), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow) { Points = new List<NormevexValue>{ new NormevexValue(rec.TimeStamp, 0, (uint)DataStatus.Valid) } });
+                    compressedData.Add(new TimeSeriesData(new CacheId(rec.Id, Normevex.Core.Domain.CMS.DataReference.HasStatus), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow) { Points = new List<NormevexValue>{ new NormevexValue(rec.TimeStamp, rec.Status, (uint)DataStatus.Valid) } });
                     // The long part is stored as 0 here, unlike the fast-trend path, so only the
                     // DateTime part is compared.
                     lastValueTimestamp[rec.Id] = Tuple.Create((long)0, rec.TimeStamp);

@@ -73,7 +73,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
             foreach (var eventData in eventViewList)
             {
                 // The "Value" column is written as 0; the event record is kept as the description.
-                hasEventData.Points.Add(new NormevexValue(eventData.TimeStamp, 0, 2u) { Description = eventData });
+                hasEventData.Points.Add(new NormevexValue(eventData.TimeStamp, 0, (uint)DataStatus.Valid) { Description = eventData });
             }
 
             // Events are currently expected only to appear in primary

@@ -187,7 +187,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                     // Add primary data (either primary or redundant).
                     primaryData.Add(new TimeSeriesData(new CacheId(ftData.Id, DataReference.HasData), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow) { Points = normevexValues });
                     // Add status data (either primary or redundant).
-                    compressedData.Add(new TimeSeriesData(new CacheId(ftData.Id, DataReference.HasStatus), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow) { Points = normevexValues.ConvertAll(d => new NormevexValue(d.TimeValue, d.Status, 2u)) });
+                    compressedData.Add(new TimeSeriesData(new CacheId(ftData.Id, DataReference.HasStatus), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow) { Points = normevexValues.ConvertAll(d => new NormevexValue(d.TimeValue, d.Status, (uint)DataStatus.Valid)) });
                     
                 }
             }

@@ -106,9 +106,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
             if (!lastValueTimestamp.TryGetValue(rackId, out var tuple) || tuple.Item2 < dataTime.End)
             {
                 compressedData.Add(new TimeSeriesData(new CacheId(rackId, DataReference.HasHeartbeat), dataTime, dataTime.End)
-                { Points = new List<NormevexValue> { new NormevexValue(dataTime.End, RackAvailable, 2) } });
+                { Points = new List<NormevexValue> { new NormevexValue(dataTime.End, RackAvailable, (uint)DataStatus.Valid) } });
                 compressedData.Add(new TimeSeriesData(new CacheId(Guid.Empty, DataReference.HasHeartbeatAttribute), dataTime, dataTime.End)
-                { Points = new List<NormevexValue> { new NormevexValue(dataTime.End, RackAvailable, 2) } });
+                { Points = new List<NormevexValue> { new NormevexValue(dataTime.End, RackAvailable, (uint)DataStatus.Valid) } });
                 lastValueTimestamp[rackId] = Tuple.Create(dataTime.End.Ticks, dataTime.End);
                 Diagnostics.IncrementResetMapBy(displayName + " SnapshotsIncrementingRackHeartBeat", 1);
             }
@@ -167,9 +167,9 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 {
                     var points = new List<NormevexValue>
                     {
-                        new NormevexValue(timestamp, 810000, 2),
-                        new NormevexValue(timestamp, 810001, 2),
-                        new NormevexValue(timestamp, 810002, 2)
+                        new NormevexValue(timestamp, 810000, (uint)DataStatus.Valid),
+                        new NormevexValue(timestamp, 810001, (uint)DataStatus.Valid),
+                        new NormevexValue(timestamp, 810002, (uint)DataStatus.Valid)
                     };
 
                     result.Add(new TimeSeriesData(new CacheId(item.Key, DataReference.HasWaveformData), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow)
@@ -211,12 +211,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
 
         private static IList<NormevexValue> GetRackStatusAvailableValue(DateTime timestamp)
         {
-            return new List<NormevexValue> { new NormevexValue(timestamp, RackAvailable, 2) };
+            return new List<NormevexValue> { new NormevexValue(timestamp, RackAvailable, (uint)DataStatus.Valid) };
         }
 
         private static IList<NormevexValue> GetRackStatusUnavailableValue(DateTime timestamp)
         {
-            return new List<NormevexValue> { new NormevexValue(timestamp, RackUnavailable, 2) };
+            return new List<NormevexValue> { new NormevexValue(timestamp, RackUnavailable, (uint)DataStatus.Valid) };
         }
 
         private TimeSeriesData GetLastStatus(Guid id)

@@ -61,12 +61,12 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         var polarity = (waveform.IsSynchronous) ? 1 : -1;
                         // The closing point shares the end timestamp of the last sample and is
                         // added after all samples.
-                        values.Add(new NormevexValue(end, 810002, 2));
+                        values.Add(new NormevexValue(end, 810002, (uint)DataStatus.Valid));
                         if (waveform.InterestingNess >= 0)
                         {
-                            processedPoints.Add(new NormevexValue(start, interestingness * polarity, 2));
+                            processedPoints.Add(new NormevexValue(start, interestingness * polarity, (uint)DataStatus.Valid));
                         }
-                        interestingnessPoints.Add(new NormevexValue(start, waveform.Status, 2));
+                        interestingnessPoints.Add(new NormevexValue(start, waveform.Status, (uint)DataStatus.Valid));
 
                         uncompressedData.Add(new TimeSeriesData(new CacheId(waveform.Id, DataReference.HasWaveformData), Range<DateTime>.Create(DateTime.UtcNow, DateTime.UtcNow), DateTime.UtcNow)
                         { Points = values });
