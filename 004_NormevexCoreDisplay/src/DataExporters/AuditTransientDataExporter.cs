@@ -83,7 +83,7 @@ namespace Normevex.CoreDisplay.DataExporters
                     // query used UTC.
                     dataList.Append(tsd.Points.Where(p => p.IsNotNull()).ToList().ConvertAll(p => new Data
                         {
-                            Status = 2,
+                            Status = (uint)DataStatus.Valid,
                             TimeStamp = p.TimeValue.ToLocalTime(),
                             Value = (float)p.DataValue
                         }));
