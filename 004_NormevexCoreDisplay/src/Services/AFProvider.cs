@@ -56,7 +56,7 @@ namespace Normevex.CoreDisplay.Services
         public float AfSdkVersion { get; set; }
         public bool WritePiDataOnly { get; set; }
 
-        private bool noTemplates = true;
+        private bool hasMeasurementAndWaveformTemplates = true;
         private bool hasEnsured = false;
         private AFDatabase db;
         private UOMDatabase uomDb;
@@ -133,7 +133,7 @@ namespace Normevex.CoreDisplay.Services
             InitializeTemplates();
             InitializeCategories();
             db.EnumerationSets.Refresh();
-            noTemplates = templateMap.ContainsKey(NormevexAFElementType.Measurement) &&
+            hasMeasurementAndWaveformTemplates = templateMap.ContainsKey(NormevexAFElementType.Measurement) &&
                           templateMap.ContainsKey(NormevexAFElementType.Waveform);
             return true;
         }
