@@ -263,28 +263,28 @@ namespace Normevex.CoreDisplay.Services
                         outlierList.Add(item.Value);
                     }
                 }
-                var tmpIndex = 0;
+                var sampleIndex = 0;
                 if (searchFromHigh)
                 {
                     // When searching from the high end, the index counts back from the largest
                     // value, so the target count of samples lies above it. If the span asks for
                     // more samples than exist, this falls back to the smallest value.
-                    tmpIndex = targetSampleIndex >= outlierList.Count ? 0 : outlierList.Count - 1 - targetSampleIndex;
+                    sampleIndex = targetSampleIndex >= outlierList.Count ? 0 : outlierList.Count - 1 - targetSampleIndex;
                 }
                 else
                 {
                     // When searching from the low end, the index counts up from the smallest
                     // value. If the target is past the end of the list, this falls back to the
                     // largest value.
-                    tmpIndex = targetSampleIndex >= outlierList.Count ? outlierList.Count - 1 : targetSampleIndex;
+                    sampleIndex = targetSampleIndex >= outlierList.Count ? outlierList.Count - 1 : targetSampleIndex;
                 }
                 
                 // The cast to float narrows the double before it is stored, so the setting carries
                 // float precision. If every sample falls in the same instant, the span is zero,
                 // targetSampleIndex is 0, and the extreme value is picked.
-                newsetting = (float)outlierList[tmpIndex];
+                newsetting = (float)outlierList[sampleIndex];
 
-                wt.SampleIndex = tmpIndex;
+                wt.SampleIndex = sampleIndex;
                 wt.MaxValue = maxError;
                 wt.MinValue = minError;
                 // The setting is reported as a magnitude, so a negative sample value yields a

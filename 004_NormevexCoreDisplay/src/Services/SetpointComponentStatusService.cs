@@ -60,10 +60,10 @@ namespace Normevex.CoreDisplay.Services {
 							statusList.Append(pair.Value.Clone().ToList().ConvertAll(rec => rec));
 						}
 					} else {
-						IList<RackComponentStatus> tmpStatusList;
+						IList<RackComponentStatus> rackStatuses;
 						// An unknown rack id gives an empty list, never null.
-						if (rackStatusMap.TryGetValue(rackId, out tmpStatusList)) {
-							statusList.Append(tmpStatusList.Clone().ToList().ConvertAll(rec => rec));
+						if (rackStatusMap.TryGetValue(rackId, out rackStatuses)) {
+							statusList.Append(rackStatuses.Clone().ToList().ConvertAll(rec => rec));
 						}
 					}
 				}
