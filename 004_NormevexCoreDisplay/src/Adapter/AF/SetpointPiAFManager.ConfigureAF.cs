@@ -196,11 +196,11 @@ namespace Normevex.CoreDisplay.Adapter.AF
                 foreach (AFElement deletable in deletableElements)
                 {
                     // check properties
-                    if (deletable.ExtendedProperties.TryGetValue(GetRecordIdProperty(), out object tempid))
+                    if (deletable.ExtendedProperties.TryGetValue(GetRecordIdProperty(), out object propertyValue))
                     {
                         // The record id property is assumed to hold a boxed Guid. Any other type
                         // makes this cast throw.
-                        Guid id = (Guid)tempid;
+                        Guid id = (Guid)propertyValue;
                         if (id == BearingGuid)
                         {
                             bearingElements.Add(deletable);
@@ -211,7 +211,7 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         }
                     }
                     else
-                    if (deletable.ExtendedProperties.TryGetValue(GetIsBearingProperty(), out tempid))
+                    if (deletable.ExtendedProperties.TryGetValue(GetIsBearingProperty(), out propertyValue))
                     {
                         bearingElements.Add(deletable);
                     }
