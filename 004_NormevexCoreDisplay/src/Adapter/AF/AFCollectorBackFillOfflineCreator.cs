@@ -76,8 +76,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
             var creators = new List<ICollector>();
             // Only AF archive destinations are candidates; every other destination type in the
             // list is ignored.
-            var sortedArchiveDestinations = matchingDestinations.Where(dest => dest.DatabaseType == DatabaseType.ArchiveFolder);
-            foreach (AdapterDatabase afDest in sortedArchiveDestinations)
+            var archiveDestinations = matchingDestinations.Where(dest => dest.DatabaseType == DatabaseType.ArchiveFolder);
+            foreach (AdapterDatabase afDest in archiveDestinations)
             {
                 AdapterDatabase afDest1 = afDest;
                 // A companion destination pairs the rack with this AF database. It stores the rack

@@ -113,8 +113,8 @@ namespace Normevex.CoreDisplay.Adapter.AF
             ISetpointRackBufferEvents bufferEvents)
         {
             var creators = new List<ICollector>();
-            var sortedArchiveDestinations = matchingDestinations.Where(dest => dest.DatabaseType == DatabaseType.ArchiveFolder);
-            foreach (AdapterDatabase afDest in sortedArchiveDestinations)
+            var archiveDestinations = matchingDestinations.Where(dest => dest.DatabaseType == DatabaseType.ArchiveFolder);
+            foreach (AdapterDatabase afDest in archiveDestinations)
             {
                 // this is to separate driver that shouldn't run (eg xcdata)
                 if (!rackConfiguration.IsOfflineRack)
