@@ -283,7 +283,7 @@ namespace Normevex.CoreDisplay.Services
 			var source = timeSources.First(ts => ts.TimeSourceId == TimeSources.Server);
 			var timeInfo = source.GetTime(CacheId.Empty);
 
-			var ds = dataSources.First(ds2 => ds2.IsActive());
+			var ds = dataSources.First(dataSource => dataSource.IsActive());
 			var tsdItems = ds.GetValues(CrashFileTypes.FastTrend, cacheIdList, timeInfo.Item2.Start.ToUniversalTime(), timeInfo.Item2.End.ToUniversalTime(), MaxEventsToQuery, DataRetrievalAlgorithm.Interpolation, new System.Threading.CancellationTokenSource());
 
 			var i = 0;
