@@ -377,39 +377,39 @@ namespace Normevex.CoreDisplay.Adapter.AF
         /// </summary>
         private bool GetDatabasePermissions(AFDatabase db)
         {
-            AFSecurity db_attribute_category_sec = db.GetSecurity(AFSecurityItem.AttributeCategory);
-            Normevex.Core.Log.AtInfo("Validation: Has Database Category permission on " + db.Name + ": " + db_attribute_category_sec.CanWrite);
-            bool hasCategoryPermission = db_attribute_category_sec.CanWrite;
+            AFSecurity security = db.GetSecurity(AFSecurityItem.AttributeCategory);
+            Normevex.Core.Log.AtInfo("Validation: Has Database Category permission on " + db.Name + ": " + security.CanWrite);
+            bool hasCategoryPermission = security.CanWrite;
 
-            db_attribute_category_sec = db.GetSecurity(AFSecurityItem.Default);
-            Normevex.Core.Log.AtInfo("Validation: Has Database Default permission on " + db.Name + ": " + db_attribute_category_sec.CanWrite);
-            bool defaultPermission = hasCategoryPermission && db_attribute_category_sec.CanWrite;
+            security = db.GetSecurity(AFSecurityItem.Default);
+            Normevex.Core.Log.AtInfo("Validation: Has Database Default permission on " + db.Name + ": " + security.CanWrite);
+            bool defaultPermission = hasCategoryPermission && security.CanWrite;
 
-            db_attribute_category_sec = db.GetSecurity(AFSecurityItem.Element);
+            security = db.GetSecurity(AFSecurityItem.Element);
             // Elements, element templates and event frames also require CanWriteData. The other
             // items only need CanWrite.
-            Normevex.Core.Log.AtInfo("Validation: Has Database Element permission on " + db.Name + ": " + (db_attribute_category_sec.CanWrite && db_attribute_category_sec.CanWriteData));
-            bool hasElementPermission = defaultPermission && (db_attribute_category_sec.CanWrite && db_attribute_category_sec.CanWriteData);
+            Normevex.Core.Log.AtInfo("Validation: Has Database Element permission on " + db.Name + ": " + (security.CanWrite && security.CanWriteData));
+            bool hasElementPermission = defaultPermission && (security.CanWrite && security.CanWriteData);
 
-            db_attribute_category_sec = db.GetSecurity(AFSecurityItem.ElementTemplate);
-            Normevex.Core.Log.AtInfo("Validation: Has Database ElementTemplate permission on " + db.Name + ": " + (db_attribute_category_sec.CanWrite && db_attribute_category_sec.CanWriteData));
-            bool hasElementTemplatePermission = hasElementPermission && (db_attribute_category_sec.CanWrite && db_attribute_category_sec.CanWriteData);
+            security = db.GetSecurity(AFSecurityItem.ElementTemplate);
+            Normevex.Core.Log.AtInfo("Validation: Has Database ElementTemplate permission on " + db.Name + ": " + (security.CanWrite && security.CanWriteData));
+            bool hasElementTemplatePermission = hasElementPermission && (security.CanWrite && security.CanWriteData);
 
-            db_attribute_category_sec = db.GetSecurity(AFSecurityItem.EnumerationSet);
-            Normevex.Core.Log.AtInfo("Validation: Has Database EnumerationSet permission on " + db.Name + ": " + db_attribute_category_sec.CanWrite);
-            bool hasEnumerationSetPermission = hasElementTemplatePermission && db_attribute_category_sec.CanWrite;
+            security = db.GetSecurity(AFSecurityItem.EnumerationSet);
+            Normevex.Core.Log.AtInfo("Validation: Has Database EnumerationSet permission on " + db.Name + ": " + security.CanWrite);
+            bool hasEnumerationSetPermission = hasElementTemplatePermission && security.CanWrite;
 
-            db_attribute_category_sec = db.GetSecurity(AFSecurityItem.EventFrame);
-            Normevex.Core.Log.AtInfo("Validation: Has Database EventFrame permission on " + db.Name + ": " + (db_attribute_category_sec.CanWrite && db_attribute_category_sec.CanWriteData));
-            bool hasEventFramePermission = hasEnumerationSetPermission && (db_attribute_category_sec.CanWrite && db_attribute_category_sec.CanWriteData);
+            security = db.GetSecurity(AFSecurityItem.EventFrame);
+            Normevex.Core.Log.AtInfo("Validation: Has Database EventFrame permission on " + db.Name + ": " + (security.CanWrite && security.CanWriteData));
+            bool hasEventFramePermission = hasEnumerationSetPermission && (security.CanWrite && security.CanWriteData);
 
-            db_attribute_category_sec = db.GetSecurity(AFSecurityItem.ReferenceType);
-            Normevex.Core.Log.AtInfo("Validation: Has Database ReferenceType permission on " + db.Name + ": " + db_attribute_category_sec.CanWrite);
-            bool hasReferenceTypePermission = hasEventFramePermission && db_attribute_category_sec.CanWrite;
+            security = db.GetSecurity(AFSecurityItem.ReferenceType);
+            Normevex.Core.Log.AtInfo("Validation: Has Database ReferenceType permission on " + db.Name + ": " + security.CanWrite);
+            bool hasReferenceTypePermission = hasEventFramePermission && security.CanWrite;
 
-            db_attribute_category_sec = db.GetSecurity(AFSecurityItem.AnalysisTemplate);
-            Normevex.Core.Log.AtInfo("Validation: Has Database Analysis Template permission on " + db.Name + ": " + db_attribute_category_sec.CanWrite);
-            bool hasAnalysisTemplatePermission = hasReferenceTypePermission && db_attribute_category_sec.CanWrite;
+            security = db.GetSecurity(AFSecurityItem.AnalysisTemplate);
+            Normevex.Core.Log.AtInfo("Validation: Has Database Analysis Template permission on " + db.Name + ": " + security.CanWrite);
+            bool hasAnalysisTemplatePermission = hasReferenceTypePermission && security.CanWrite;
 
             return hasAnalysisTemplatePermission;
         }
