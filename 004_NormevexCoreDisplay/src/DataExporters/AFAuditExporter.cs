@@ -72,23 +72,23 @@ namespace Normevex.CoreDisplay.DataExporters
                 try
                 {
                     // find AFFiles and export
-                    var isRackConfigAttribute = Provider.GetAttributeValue((Guid<IAsset>)rackDbId, "Rack Config",
+                    var rackConfigValue = Provider.GetAttributeValue((Guid<IAsset>)rackDbId, "Rack Config",
                         Provider.GetServerTime());
 
-                    if (isRackConfigAttribute.IsNotNull())
+                    if (rackConfigValue.IsNotNull())
                     {
-                        var file = isRackConfigAttribute as AFFile;
+                        var file = rackConfigValue as AFFile;
                         Writer.WriteInformation(file.Download(), file.Name);
                     }
 
                     // The tag config is read whether or not a rack config was found; each file is
                     // optional on its own.
-                    var isTagConfigAttribute = Provider.GetAttributeValue((Guid<IAsset>)rackDbId, "Rack Tag Config",
+                    var tagConfigValue = Provider.GetAttributeValue((Guid<IAsset>)rackDbId, "Rack Tag Config",
                         Provider.GetServerTime());
 
-                    if (isTagConfigAttribute.IsNotNull())
+                    if (tagConfigValue.IsNotNull())
                     {
-                        var file = isTagConfigAttribute as AFFile;
+                        var file = tagConfigValue as AFFile;
                         Writer.WriteInformation(file.Download(), file.Name);
                     }
                 }
