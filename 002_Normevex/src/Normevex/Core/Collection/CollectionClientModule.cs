@@ -22,8 +22,8 @@ namespace Normevex.Core.Collection
         {
             // Defaults: collection every 2000 ms and rack heartbeat every 30000 ms, both passed to
             // the rack collector creator as they stand.
-            this.CollectionRate = 0x7d0;
-            this.RackHeartbeatRate = 0x7530;
+            this.CollectionRate = 2000;
+            this.RackHeartbeatRate = 30000;
             this.MaxMinutesToBuffer = 1;
             this.AdaptiveRecalculationRateInMinutes = 1;
             this.IsRemotingEnabled = true;

@@ -174,7 +174,7 @@ namespace Normevex.Core.Collection
             // The wait runs on a pool thread; the close goes back to the window's dispatcher,
             // because WPF windows can only be touched from the thread that owns them.
             Task.Factory.StartNew(delegate {
-                System.Threading.Thread.Sleep(0x1f40);
+                System.Threading.Thread.Sleep(8000);
                 splash.Dispatcher.BeginInvoke(new System.Windows.Threading.DispatcherOperationCallback(param0 => {
                     splash.Close();
                     return null;
