@@ -175,7 +175,7 @@ namespace Normevex.Core.Collection
             // because WPF windows can only be touched from the thread that owns them.
             Task.Factory.StartNew(delegate {
                 System.Threading.Thread.Sleep(8000);
-                splash.Dispatcher.BeginInvoke(new System.Windows.Threading.DispatcherOperationCallback(param0 => {
+                splash.Dispatcher.BeginInvoke(new System.Windows.Threading.DispatcherOperationCallback(splashWindow => {
                     splash.Close();
                     return null;
                 }), new object[] { splash });
