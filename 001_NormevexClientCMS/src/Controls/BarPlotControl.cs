@@ -28,7 +28,7 @@ namespace Normevex.Client.CMS.Controls
 				{
 					// Overlay series are recognised by "Overlay" in their NameId and keep their
 					// own size factor; only the others take this one.
-					if (((FrameworkElement)series).DataContext is Trace trace && !trace.NameId.Contains("Overlay") && series is BarSeries barSeries)
+					if (series.DataContext is Trace trace && !trace.NameId.Contains("Overlay") && series is BarSeries barSeries)
 					{
 						barSeries.BarSizeFactor = value;
 					}
@@ -42,7 +42,7 @@ namespace Normevex.Client.CMS.Controls
 			set { SetValue(BarSizeFactorProperty, value); }
 		}
 
-		public static readonly DependencyProperty BarSizeFactorOverlayProperty = DependencyProperty.Register("BarSizeFactorOverlay", typeof(double), typeof(BarPlotControl), new PropertyMetadata((double)0.3, OnBarSizeFactorOverlay));
+		public static readonly DependencyProperty BarSizeFactorOverlayProperty = DependencyProperty.Register("BarSizeFactorOverlay", typeof(double), typeof(BarPlotControl), new PropertyMetadata(0.3, OnBarSizeFactorOverlay));
 
 		private static void OnBarSizeFactorOverlay(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
@@ -52,7 +52,7 @@ namespace Normevex.Client.CMS.Controls
 				{
 					// Only overlay series take this factor, default 0.3, so they draw narrower
 					// than the main bars.
-					if (((FrameworkElement)series).DataContext is Trace trace && trace.NameId.Contains("Overlay"))
+					if (series.DataContext is Trace trace && trace.NameId.Contains("Overlay"))
 					{
 						((BarSeries)series).BarSizeFactor = value;
 					}

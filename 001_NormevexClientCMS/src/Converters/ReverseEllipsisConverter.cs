@@ -39,7 +39,7 @@ namespace Normevex.Client.CMS.Converters
 			}
 			catch (Exception e)
 			{
-				e.Log($"ReverseEllipsisConverter with parameter {parameter ?? (object) "null"} failed");
+				e.Log($"ReverseEllipsisConverter with parameter {parameter ?? "null"} failed");
 			}
 			return string.Empty;
 		}
