@@ -94,7 +94,7 @@ namespace Normevex.Client.CMS.DataConverters
                 Description = primSpeedHzPoint.Description,
                 Status = primSpeedHzPoint.Status,
                 Speed = speedValues?.DataValue ?? 0,
-                SpeedStatus = (uint)(speedValues?.Status ?? 0)
+                SpeedStatus = speedValues?.Status ?? 0
             };
 
             // Without status bit 2 the value is forced to zero.

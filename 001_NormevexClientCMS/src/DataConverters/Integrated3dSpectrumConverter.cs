@@ -19,7 +19,7 @@ namespace Normevex.Client.CMS.DataConverters
             double waveFormLength = GetConfiguredNumberOfSamples(trace.Relationships);
             var waveFormSamples = waveFormLength;
 
-            var spectrumPreference = ((IStoreQuery)All.AllStores[Stores.Profile]).All(new SpectrumPreference()).FirstOrDefault();
+            var spectrumPreference = All.AllStores[Stores.Profile].All(new SpectrumPreference()).FirstOrDefault();
             if (spectrumPreference != null)
             {
                 // Lines are capped at 3200 here and each line takes 2.56 samples. For example,

@@ -45,7 +45,7 @@ namespace Normevex.Client.CMS.DataConverters
 
             // Takes the first recip preference, so each revolution window below is sampleRate
             // samples long and there are numRevs of them.
-            var numRevs = ((IStoreQuery)All.AllStores[Stores.Preferences]).All(new RecipPreference()).First().NumberOfRecipRevolutions;
+            var numRevs = All.AllStores[Stores.Preferences].All(new RecipPreference()).First().NumberOfRecipRevolutions;
             // The data rate is read from the first relationship that is a raw waveform reference;
             // First throws if the trace has none.
             var revRateObj = config.GetObject("Data Rate", trace.Relationships.First(r => DataReference.IsRecipRawWaveformReference(r.TypeId)));

@@ -51,7 +51,7 @@ namespace Normevex.Client.CMS.DataConverters
                 Description = lastSample.Description,
                 Status = lastSample.Status,
                 Speed = speedSample?.DataValue ?? 0,
-                SpeedStatus = (uint)(speedSample?.Status ?? 0u)
+                SpeedStatus = speedSample?.Status ?? 0u
             };
 
             //null primary if not valid

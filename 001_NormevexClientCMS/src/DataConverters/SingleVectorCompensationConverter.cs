@@ -95,7 +95,7 @@ namespace Normevex.Client.CMS.DataConverters
             {
                 Status = xSample.Status,
                 Speed = speedSample?.DataValue ?? 0,
-                SpeedStatus = (uint)(speedSample?.Status ?? 0),
+                SpeedStatus = speedSample?.Status ?? 0,
                 RawY = ySample.DataValue,
                 Y = ySample.DataValue
             };
