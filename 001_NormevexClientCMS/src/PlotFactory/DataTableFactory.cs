@@ -328,7 +328,7 @@ namespace Normevex.Client.CMS.PlotFactory
                     if ((measurementTypeId == MeasurementType.DifferentialExpansionDirectTypeId ||
                          measurementTypeId == MeasurementType.CaseExpansionDirectTypeId ||
                          measurementTypeId == MeasurementType.SpeedBTypeId) &&
-                        channelTypeValue != null && ((IEnumerable<object>)positionChannels).Contains(channelTypeValue))
+                        channelTypeValue != null && positionChannels.Contains(channelTypeValue))
                     {
                         continue;
                     }

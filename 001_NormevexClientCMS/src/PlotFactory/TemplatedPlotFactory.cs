@@ -373,12 +373,12 @@ namespace Normevex.Client.CMS.PlotFactory
             if (scalingFactor == null)
             {
                 Log.AtInfo("Scaling Factor was not found.");
-                return (double)1000;
+                return 1000;
             }
             if (scalingFactor.GetType() != typeof(double))
             {
                 Log.AtWarning($"Scaling Factor has type {scalingFactor.GetType().Name}. Expected type is double.");
-                return (double)1000;
+                return 1000;
             }
             return (double)scalingFactor;
         }

@@ -416,7 +416,7 @@ namespace Normevex.Client.CMS.PlotFactory
             bool isDirect = n.ToLower().Contains("direct");
             var converter = isDirect ? DataConverterReference.DirectVSpeedType : converterTypeId;
 
-            return BuildTrendRecords(new List<Location> { point }, isDirect ? (Predicate<Guid<IAsset>>)IsPrimary : isAmp, isDirect ? "Direct" : "TrendTrace",
+            return BuildTrendRecords(new List<Location> { point }, isDirect ? IsPrimary : isAmp, isDirect ? "Direct" : "TrendTrace",
             converter,
             type, isDirect ? GetDirect : getRelationships,
             a =>

@@ -185,7 +185,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 // This reuses the id of the old plot's container with the same NameId. Otherwise
                 // it takes a new Guid.
                 var existingContainerId = oldPlot.Coalesce(p =>
-                      p.ContainerPlotComponents.FirstOrDefault(c => c.NameId == containerName), (Container)null).Coalesce(o => o.Id, Guid.NewGuid());
+                      p.ContainerPlotComponents.FirstOrDefault(c => c.NameId == containerName), null).Coalesce(o => o.Id, Guid.NewGuid());
 
                 var container = BuildContainer(existingContainerId, containerName);
                 if (i < traces.Count)
