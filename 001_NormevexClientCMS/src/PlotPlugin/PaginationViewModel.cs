@@ -24,7 +24,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 		private readonly IPaginator paginator;
 
 		public PaginationViewModel(IStore store, IPaginator paginator)
-			: base("Pagination", store, false, false, (IValidationEngine)null, (Func<Location, string, bool>)null)
+			: base("Pagination", store, false, false, null, null)
 		{
 			this.paginator = paginator;
 			EnableUpdates = true;

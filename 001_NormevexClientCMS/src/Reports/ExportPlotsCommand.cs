@@ -39,7 +39,7 @@ namespace Normevex.Client.CMS.Reports
             var plotRecordViews = GetPlots();
 
             var isAutoScaled = GeneralPreference.GetGlobalPreference().IsAutoScaled;
-            var rootLocation = ((IStoreQuery)All.AllStores[Stores.AssetClassificationAttribute]).All(new Location()).First();
+            var rootLocation = All.AllStores[Stores.AssetClassificationAttribute].All(new Location()).First();
 
             // Prepare runs and the global auto-scale setting is applied before sorting, so every
             // exported image uses the same scaling choice.

@@ -241,7 +241,7 @@ public class ResourceService(IDataStore dataStore, IStore preferencesStore, IPro
     {
         var ret = new List<TimeSeriesData>();
         var subscriber = Subscription.GetSubscriberPreferences(
-            (IList<Record>)CoreExtensions.Append<Record>(
+            CoreExtensions.Append<Record>(
                 CoreExtensions.Append<Record>(
                     new List<Record>(),
                     plot.PlotComponents.OfType<Relationship>()),

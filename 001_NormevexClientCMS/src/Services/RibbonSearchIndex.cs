@@ -66,7 +66,7 @@ namespace Normevex.Client.CMS.Services
 			{
 				// Quick access copies are indexed rather than the ribbon controls themselves, with
 				// style removed so they stretch to fill the result row.
-				var control = hasQuickAccessControl.CreateQuickAccessItem() as FrameworkElement;
+				var control = hasQuickAccessControl.CreateQuickAccessItem();
 				control.Style = null;
 
 				control.HorizontalAlignment = HorizontalAlignment.Stretch;

@@ -881,10 +881,10 @@ namespace Normevex.Client.CMS.Services
             {
                 if (dependency.Item2.Config == AssetAttribute.AFConfig.PIPoint)
                 {
-                    var timeSeries = ((IEnumerable<Core.TimeSeriesData>)dataSource.GetValue(
+                    var timeSeries = dataSource.GetValue(
                         CrashFileTypes.Unknown,
                         new List<CacheId> { new CacheId(dependency.Item2.Id, DataReference.HasData) },
-                        timeStamp.ToUniversalTime())).FirstOrDefault();
+                        timeStamp.ToUniversalTime()).FirstOrDefault();
                     var defaultTs = new NormevexValue() { DataValue = double.NaN };
 
                     if (timeSeries != null)

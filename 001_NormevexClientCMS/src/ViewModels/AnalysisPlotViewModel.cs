@@ -158,11 +158,11 @@ namespace Normevex.Client.CMS.ViewModels
                         }
                     }
 
-                    yield return new ContextMenuCommand<Plot>((ICommand)null) { Name = Strings.LeftAxis, Parameter = plot, SubItems = subItems };
+                    yield return new ContextMenuCommand<Plot>(null) { Name = Strings.LeftAxis, Parameter = plot, SubItems = subItems };
 
                     // The right axis needs at least two distinct units to choose from. With one or
                     // none it is shown disabled and has no entries.
-                    yield return new ContextMenuCommand<Plot>((ICommand)null) { Name = Strings.RightAxis, Parameter = plot, SubItems = rightSubItems.Count <= 1 ? new List<ICommand>() : rightSubItems, IsEnabled = rightSubItems.Count > 1 };
+                    yield return new ContextMenuCommand<Plot>(null) { Name = Strings.RightAxis, Parameter = plot, SubItems = rightSubItems.Count <= 1 ? new List<ICommand>() : rightSubItems, IsEnabled = rightSubItems.Count > 1 };
                 }
             }
 

@@ -259,7 +259,7 @@ namespace Normevex.Client.CMS.ViewModels
 
                 foreach (var record in deletes)
                 {
-                    var item = (Record)Items.FirstOrDefault(x => x.Id == record.Id);
+                    var item = Items.FirstOrDefault(x => x.Id == record.Id);
                     if (item == null) continue;
                     DetachChangeNotification(item);
                     // A removed item stops tracking the active record, so later store changes no
