@@ -829,8 +829,7 @@ namespace Normevex.Client.CMS.Controls
                 return YPrimaryRange;
             }
 
-            var range = CreateAlternateYAxes(trace);
-            return range;
+            return CreateAlternateYAxes(trace);
         }
 
         protected AxisRange CreateAlternateYAxes(Trace trace)

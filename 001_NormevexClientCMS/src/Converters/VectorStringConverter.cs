@@ -25,8 +25,7 @@ namespace Normevex.Client.CMS.Converters
                     // Example: x = 3, y = 4 gives "5.00". The current culture sets the decimal
                     // separator.
                     var module = Math.Sqrt((x * x) + (y * y));
-                    var moduleString = $"{module:F2}";
-                    moduleText = moduleString;
+                    moduleText = $"{module:F2}";
                 }
             }
             catch (Exception ex)

@@ -22,8 +22,7 @@ namespace Normevex.Client.CMS.DataConverters
             try
             {
                 var assetId = id;
-                var value = provider.GetAttributeValueOrDefault<float>(ref assetId, attributeName, uom: unit);
-                return value;
+                return provider.GetAttributeValueOrDefault<float>(ref assetId, attributeName, uom: unit);
             }
             catch(Exception e)
             {

@@ -584,8 +584,7 @@ namespace Normevex.Client.CMS.PlotFactory
                         // Sort rule 2 keeps path segments 0, 4 and 5 of the machine order; paths
                         // with fewer than six segments give an empty description.
                         var path = AssetProvider.GetMachineOrder(in guid).Split('.');
-                        var description = path != null && path.Length > 5 ? string.Join(".", path[0], path[4], path[5]) : string.Empty;
-                        return description;
+                        return path != null && path.Length > 5 ? string.Join(".", path[0], path[4], path[5]) : string.Empty;
                     }
                 default:
                     {

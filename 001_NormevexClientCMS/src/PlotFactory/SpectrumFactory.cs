@@ -240,13 +240,11 @@ namespace Normevex.Client.CMS.PlotFactory
                 scaleType = ConvertToIntegratedUnit(PreferenceStore, scaleType);
             }
 
-            var scale = Scale.CreateFromScaleType(scaleType);
-            newContainer.Scale = scale;
+            newContainer.Scale = Scale.CreateFromScaleType(scaleType);
             newContainer.UnitId = scaleType.UnitId;
             newContainer.Traces.Each(t =>
             {
-                var newScale = Scale.CreateFromScaleType(scaleType);
-                t.Scale = newScale;
+                t.Scale = Scale.CreateFromScaleType(scaleType);
                 t.UnitId = scaleType.UnitId;
 
                 if (newPlot.IsIntegrated)

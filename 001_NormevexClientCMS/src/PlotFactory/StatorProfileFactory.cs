@@ -83,8 +83,7 @@ namespace Normevex.Client.CMS.PlotFactory
             if (chan?.CategoryStrings == null) return false;
 
             // A unit counts as a hydro channel only if it carries this exact category string.
-            var r = chan.CategoryStrings.Contains("Setpoint.Category.Element.HydroChannel");
-            return r;
+            return chan.CategoryStrings.Contains("Setpoint.Category.Element.HydroChannel");
         }
         private List<Location> AirGapFilter(List<Location> allHydroChannels)
         {
@@ -204,8 +203,7 @@ namespace Normevex.Client.CMS.PlotFactory
             var allM = AssetProvider.GetElements(channel.AssetId, NormevexAFElementType.Measurement).ToList();
             // Only the first measurement flagged "Is Synchronous" is taken. A channel with none
             // yields null and is filtered out by the caller.
-            var syncWaveFormLocation = allM.FirstOrDefault(meas => Convert.ToBoolean(AssetProvider.GetAttributeValue(meas.AssetId, "Is Synchronous", AssetProvider.GetServerTime(), null, false)));
-            return syncWaveFormLocation;
+            return allM.FirstOrDefault(meas => Convert.ToBoolean(AssetProvider.GetAttributeValue(meas.AssetId, "Is Synchronous", AssetProvider.GetServerTime(), null, false)));
         }
     }
 }

@@ -202,8 +202,7 @@ namespace Normevex.Client.CMS.PlotFactory.Traces
 
             // No container id is set on the trace.
             var trace = CreateTrace (recipThrow, point, Guid.Empty, assetName, relationships, scaleType.UnitId, xScaleType);
-            var cyclic = SubUnits.Cyclic;
-            trace.SubUnit = cyclic;
+            trace.SubUnit = SubUnits.Cyclic;
             trace.Scale = Scale.CreateFromScaleType (scaleType);
             trace.ConverterTypeId = DataConverters.DataConverterReference.RecipTimeType;
             // Replaces the point's name-and-path title set by CreateTrace with just the point

@@ -31,8 +31,7 @@ namespace Normevex.Client.CMS.PlotFactory.Traces
 			// Sub-unit, scale, unit and converter are set together after creation so the trace
 			// reads force values through the rod load crank converter.
 			trace.SubUnit = SubUnits.Percent;
-			var scale = Normevex.Core.Domain.CMS.Scale.CreateFromScaleType(Force);
-			trace.Scale = scale;
+			trace.Scale = Normevex.Core.Domain.CMS.Scale.CreateFromScaleType(Force);
 			trace.UnitId = Force.UnitId;
 			trace.ConverterTypeId = DataConverterReference.RodLoadCrankType;
 			trace.TraceTitle = trace.NameId.Translate();

@@ -25,15 +25,13 @@ namespace Normevex.Client.CMS.PlotFactory.Traces
 			// The base class builds the full waveform traces first, and only then are they cut
 			// into segments. Both entry points must keep this order.
 			var results = base.CreateTracesFromRelatedChannels(aThrow, relatedChannels, xScaleType);
-			var transformed = TransformToSegments(aThrow, results);
-			return transformed;
+			return TransformToSegments(aThrow, results);
 		}
 
 		protected override IEnumerable<Trace> Create(Location recipThrow, ScaleType xScaleType)
 		{
 			var results = base.Create(recipThrow, xScaleType);
-			var transformed = TransformToSegments(recipThrow, results);
-			return transformed;
+			return TransformToSegments(recipThrow, results);
 		}
 
 		/// <summary>
