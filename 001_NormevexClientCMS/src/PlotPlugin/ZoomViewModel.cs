@@ -134,8 +134,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 		{
 			if (data is TimeSeriesMode)
 			{
-				TimeSeriesMode dataTimeMode = (TimeSeriesMode)data;
-				Mode = dataTimeMode;
+				Mode = (TimeSeriesMode)data;
 			}
 		}
 

@@ -33,8 +33,7 @@ namespace Normevex.Client.CMS.Reports
             var root = Core.Client.Helpers.All.AllStores[Stores.AssetClassificationAttribute].All<Location>(new Location()).First();
             // The first bookmark location whose user name contains the requested text is used, so
             // an empty bookmark matches the first bookmark location.
-            var result = bookmarkManager.RetrieveViews(Store.All<Location>(new Location()).FirstOrDefault(l => l.IsBookmarkLocation && l.UserName.Contains(bookmark)),root);
-            return result;
+            return bookmarkManager.RetrieveViews(Store.All<Location>(new Location()).FirstOrDefault(l => l.IsBookmarkLocation && l.UserName.Contains(bookmark)),root);
 
         }
 

@@ -250,9 +250,7 @@ namespace Normevex.Client.CMS.Services
             var server = pair[0];
             var database = pair[1];
 
-            var result = new Tuple<string, string>(server, database);
-
-            return result;
+            return new Tuple<string, string>(server, database);
         }
 
         private string GetAFPath(object argument)
@@ -293,8 +291,7 @@ namespace Normevex.Client.CMS.Services
         private static string GetDefaultPath(Tuple<ArgumentType, List<string>> arguments)
         {
             var paths = arguments.Item2;
-            var longest = GetLongestCommonPrefix(paths.Cast<string>().ToArray());
-            return longest;
+            return GetLongestCommonPrefix(paths.Cast<string>().ToArray());
         }
 
         private void NavigateToLocation(bool isNewConnection, object incoming)

@@ -71,8 +71,7 @@ namespace Normevex.Client.CMS.Services
             // Only events still present in the store are returned, so edits or deletes aimed at
             // events removed elsewhere are dropped.
             List<CmsEventRecordView> currentUserEvents = UserEventAndReferenceStore.All(new CmsEventRecordView()).ToList();
-            List<CmsEventRecordView> existingUserEvents = userEvents.Where(ev => currentUserEvents.Any(userEv => userEv.Id == ev.Id)).ToList();
-            return existingUserEvents;
+            return userEvents.Where(ev => currentUserEvents.Any(userEv => userEv.Id == ev.Id)).ToList();
         }
 
         protected override void UpdateEventsAtSource(IList<CmsEventRecordView> addEvents, IList<CmsEventRecordView> editEvents, IList<CmsEventRecordView> deleteEvents, bool useEventTimes)

@@ -115,12 +115,10 @@ namespace Normevex.Client.CMS.Services
             // The path is matched by a lowercase substring test, so callers must pass a lowercased
             // path. When several locations contain it, the lexically first NameAndPath wins, and
             // that may not be an exact match.
-            var result = this.crashStore.All(new Location())
+            return this.crashStore.All(new Location())
                 .Where(loc => loc.NameAndPath.ToLower().Contains(fullPath))
                 .OrderBy(x => x.NameAndPath)
                 .FirstOrDefault();
-
-            return result;
         }
 
         /// <summary>
@@ -416,9 +414,7 @@ namespace Normevex.Client.CMS.Services
         {
             var unit = this.GetPreferredUnitOfMeasure(assetId, uomAttribute);
 
-            var result = this.ElementAndUnitInSameClassInner(unitName, unitDescription, unit);
-
-            return result;
+            return this.ElementAndUnitInSameClassInner(unitName, unitDescription, unit);
         }
 
         /// <summary>Is the element and the UnitOfMeasurement in the same class (e.g. Both Velocity). </summary>
@@ -997,15 +993,13 @@ namespace Normevex.Client.CMS.Services
             if (location != null && attributeString.StartsWith(ParentBranchCommand))
             {
                 var parent = location.ParentId;
-                var branches = this.GetElements(parent, attributeString.Split('*').Last());
-                result = branches;
+                result = this.GetElements(parent, attributeString.Split('*').Last());
             }
 
             if (location != null && attributeString.StartsWith(ParentAttributesCommand))
             {
                 var parent = location.ParentId;
-                var attributes = this.GetAttributes(parent, attributeString.Split('*').Last());
-                result = attributes;
+                result = this.GetAttributes(parent, attributeString.Split('*').Last());
             }
 
             return result;
@@ -1057,10 +1051,8 @@ namespace Normevex.Client.CMS.Services
         /// <returns>The unit by name.</returns>
         private Unit GetUnitByName(string unitName)
         {
-            var unit = this.templateStore.All(new Unit())
+            return this.templateStore.All(new Unit())
                 .FirstOrDefault(u => CoreConfigurationHelper.IsMatchingUnit(u, unitName));
-
-            return unit;
         }
 
         /// <summary>
@@ -1070,10 +1062,8 @@ namespace Normevex.Client.CMS.Services
         /// <returns>The unit.</returns>
         private Unit GetUnit(Guid unitId)
         {
-            var unit = this.templateStore.All(new Unit())
+            return this.templateStore.All(new Unit())
                 .FirstOrDefault(u => u.Id == unitId);
-
-            return unit;
         }
 
         /// <summary>

@@ -334,8 +334,7 @@ namespace Normevex.Client.CMS.ViewModels
         {
             // A single menu entry whose ids are generated fresh on every call. Its command runs
             // the report without a parameter.
-            var menuItems = Tuple.Create<float, IEnumerable<Location>>(12f, new List<Location>() { new Location() { Id = Guid.NewGuid(), Name = "Waveform Continuity Report", AssetId = Normevex.Core.Model.Guid<IAsset>.NewGuid(), Command = new ParameterlessDelegateCommand(ExecuteRunContinuityReport), Tooltip = "Creates CSV Files with waveform continuity time ranges" } });
-            return menuItems;
+            return Tuple.Create<float, IEnumerable<Location>>(12f, new List<Location>() { new Location() { Id = Guid.NewGuid(), Name = "Waveform Continuity Report", AssetId = Normevex.Core.Model.Guid<IAsset>.NewGuid(), Command = new ParameterlessDelegateCommand(ExecuteRunContinuityReport), Tooltip = "Creates CSV Files with waveform continuity time ranges" } });
         }
     }
 

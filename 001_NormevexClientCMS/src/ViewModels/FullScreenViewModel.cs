@@ -50,8 +50,7 @@ namespace Normevex.Client.CMS.ViewModels
 
 				// The control's DataContext becomes the content shown full screen. A null control
 				// fails at this point.
-				var selected = state_control.DataContext;
-				Selected = selected;
+				Selected = state_control.DataContext;
 
 				IsFullScreen = true;
 			});

@@ -320,8 +320,7 @@ namespace Normevex.Client.CMS.ViewModels {
 
         private IList<Plot> GetRelevantPlots()
         {
-            var relevantPlots = Items.OfType<Plot>().Where(PlotIsRelevant).ToList();
-            return relevantPlots;
+            return Items.OfType<Plot>().Where(PlotIsRelevant).ToList();
         }
 
         private void FilterPlotsByPlotType()

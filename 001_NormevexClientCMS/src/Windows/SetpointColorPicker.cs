@@ -61,8 +61,7 @@ namespace Normevex.Client.CMS.Windows
 
             if (entry.Key != null)
             {
-                var localizedKey = entry.Key.Translate();
-                return localizedKey;
+                return entry.Key.Translate();
             }
 
             return "! No Entry, go back to start!";

@@ -79,8 +79,7 @@ namespace Normevex.Client.ViewModels
 				}
 			}
 
-			var parsed = new string(items).Split('\n');
-			return parsed;
+			return new string(items).Split('\n');
 		}
 
 		/// <summary>
