@@ -64,10 +64,10 @@ namespace Normevex.Client.CMS.PlotPlugin
 		{
 			// User, scatter and text-editor plots take no part in pagination.
 			var containedPlots = currentContexts.Where((Plot tp) => tp.Type != PlotTypes.User && tp.Type != PlotTypes.ScatterPlot && tp.Type != PlotTypes.TextEditor);
-			List<Plot> list = Paginator.Sort(containedPlots);
+			List<Plot> sortedPlots = Paginator.Sort(containedPlots);
 			// Fewer than two charts always use one chart per page, and fewer than three turn a
 			// two-by-two layout into one-by-two, so a page is never left mostly empty.
-			pageLayout = ((list.Count < 2) ? PageLayout.OnePlot : ((list.Count < 3 && pageLayout == PageLayout.FourPlot) ? PageLayout.TwoPlotsHorizontal : pageLayout));
+			pageLayout = ((sortedPlots.Count < 2) ? PageLayout.OnePlot : ((sortedPlots.Count < 3 && pageLayout == PageLayout.FourPlot) ? PageLayout.TwoPlotsHorizontal : pageLayout));
 			(int, int, int) tuple = pageLayout switch
 			{
 				PageLayout.OnePlot => (1, 1, 1), 
@@ -76,20 +76,20 @@ namespace Normevex.Client.CMS.PlotPlugin
 				PageLayout.FourPlot => (2, 2, 4), 
 				_ => (1, 1, 1), 
 			};
-			(int columnsPerRow, int rowsPerPage, int chartsPerPage) = tuple;
+			(int rowsPerPage, int columnsPerRow, int chartsPerPage) = tuple;
 			// The paginator advances the slot counter in pairs, so a page holds twice
 			// chartsPerPage slots. For TwoByTwo that is 4 charts and 8 slots.
-			int num = chartsPerPage * 2;
+			int slotsPerPage = chartsPerPage * 2;
 			Plot plot = null;
-			int num2 = 0;
-			while (num2 < list.Count)
+			int plotIndex = 0;
+			while (plotIndex < sortedPlots.Count)
 			{
-				int num3 = 0;
+				int slot = 0;
 				// A chart is only placed while two slots remain on the current page, and the outer
 				// loop then starts a new page at slot zero.
-				while (num3 < num && num2 < list.Count && num3 + 2 <= num)
+				while (slot < slotsPerPage && plotIndex < sortedPlots.Count && slot + 2 <= slotsPerPage)
 				{
-					plot = paginator.Paginate(list[num2++], ref num3, columnsPerRow, rowsPerPage);
+					plot = paginator.Paginate(sortedPlots[plotIndex++], ref slot, rowsPerPage, columnsPerRow);
 				}
 
 				if (plot != null)
