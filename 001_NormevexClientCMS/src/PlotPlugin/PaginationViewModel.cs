@@ -68,7 +68,7 @@ namespace Normevex.Client.CMS.PlotPlugin
 			// Fewer than two charts always use one chart per page, and fewer than three turn a
 			// two-by-two layout into one-by-two, so a page is never left mostly empty.
 			pageLayout = ((sortedPlots.Count < 2) ? PageLayout.OnePlot : ((sortedPlots.Count < 3 && pageLayout == PageLayout.FourPlot) ? PageLayout.TwoPlotsHorizontal : pageLayout));
-			(int, int, int) tuple = pageLayout switch
+			(int rowsPerPage, int columnsPerRow, int chartsPerPage) = pageLayout switch
 			{
 				PageLayout.OnePlot => (1, 1, 1), 
 				PageLayout.TwoPlotsHorizontal => (1, 2, 2), 
@@ -76,7 +76,6 @@ namespace Normevex.Client.CMS.PlotPlugin
 				PageLayout.FourPlot => (2, 2, 4), 
 				_ => (1, 1, 1), 
 			};
-			(int rowsPerPage, int columnsPerRow, int chartsPerPage) = tuple;
 			// The paginator advances the slot counter in pairs, so a page holds twice
 			// chartsPerPage slots. For TwoByTwo that is 4 charts and 8 slots.
 			int slotsPerPage = chartsPerPage * 2;
