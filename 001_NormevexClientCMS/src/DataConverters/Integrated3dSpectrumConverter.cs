@@ -39,11 +39,11 @@ namespace Normevex.Client.CMS.DataConverters
             var numberOfSamples = 2048;
             var dataLength = Container.Provider.ResolvePath(relationships.FirstOrDefault(x => DataReference.IsSpectralWaveformReference(x.TypeId)), "Data Length");
 
-            var num = System.Convert.ToInt32(dataLength);
+            var storedLength = System.Convert.ToInt32(dataLength);
             // A stored length of 0 keeps the default of 2048.
-            if (num != 0)
+            if (storedLength != 0)
             {
-                numberOfSamples = num;
+                numberOfSamples = storedLength;
             }
 
             return numberOfSamples;
