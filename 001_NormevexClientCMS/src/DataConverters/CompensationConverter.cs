@@ -278,8 +278,8 @@ namespace Normevex.Client.CMS.DataConverters
             {
                 var numberToPull = userSamples.Count() - referenceSamples.Count();
 
-                var temp = new List<DataSample>(referenceSamples.Take(numberToPull));
-                referenceSamples.Append(temp);
+                var leadingReferenceSamples = new List<DataSample>(referenceSamples.Take(numberToPull));
+                referenceSamples.Append(leadingReferenceSamples);
             }
 
             // Indexing wraps around the reference, so it may be shorter than the user data.
