@@ -500,23 +500,23 @@ namespace Normevex.Client.CMS.Services
             // The current DBType is copied onto the result because elements from the provider may
             // not carry it.
             var context = Context.DBType;
-            Location temp = null;
+            Location target = null;
 
             if (child != null)
             {
-                temp = child;
+                target = child;
             }
             else if (asset != null)
             {
-                temp = asset;
+                target = asset;
             }
 
-            if (temp != null)
+            if (target != null)
             {
-                temp.DBType = context;
+                target.DBType = context;
             }
 
-            return temp;
+            return target;
         }
 
         private void SetApplicationDataRange(Location context)
@@ -945,13 +945,13 @@ namespace Normevex.Client.CMS.Services
             //strip partial paths
             if (i + 1 <= args[0].Length)
             {
-                var temp = args[0].Substring(0, i + 1);
+                var extendedPrefix = args[0].Substring(0, i + 1);
                 var j = 0;
                 // If the character just after the prefix is already a backslash, j stays 0 and
-                // temp is kept with that separator on the end.
-                if (temp.Last() != '\\')
+                // extendedPrefix is kept with that separator on the end.
+                if (extendedPrefix.Last() != '\\')
                 {
-                    IEnumerable<char> rvrsd = temp.Reverse();
+                    IEnumerable<char> rvrsd = extendedPrefix.Reverse();
                     foreach (var c in rvrsd)
                     {
                         j++;
@@ -962,9 +962,9 @@ namespace Normevex.Client.CMS.Services
                     }
                 }
 
-                // When temp holds no backslash, j reaches temp.Length and the prefix becomes
+                // When extendedPrefix holds no backslash, j reaches its length and the prefix becomes
                 // empty.
-                prefix = temp.Substring(0, temp.Length - j);
+                prefix = extendedPrefix.Substring(0, extendedPrefix.Length - j);
             }
 
             return prefix;
@@ -1096,8 +1096,8 @@ namespace Normevex.Client.CMS.Services
 
             // The file text is split at each "\\" server prefix. The first piece comes before any
             // asset path and is skipped.
-            var temp = text.Split(new[] { @"\\" }, StringSplitOptions.None);
-            foreach (var s in temp.ToList().Skip(1))
+            var pieces = text.Split(new[] { @"\\" }, StringSplitOptions.None);
+            foreach (var s in pieces.ToList().Skip(1))
             {
                 //each item looks like: \\<server>\<database>/<element path>|path
                 //strip out anything after the bar char
