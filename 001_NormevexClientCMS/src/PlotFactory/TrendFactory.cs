@@ -716,7 +716,7 @@ namespace Normevex.Client.CMS.PlotFactory
             {
                 // A bandpass or enveloped measurement with a unitless unit goes to "Other".
                 var unitIdAttr = assetProvider.GetAttributeValue(measurementId, "Measurement Unit Id", assetProvider.GetServerTime());
-                if (unitIdAttr is Guid x1 && x1 == Unit.UnitlessId)
+                if (unitIdAttr is Guid unitId && unitId == Unit.UnitlessId)
                 {
                     measFilterName = "Other";
                 }
