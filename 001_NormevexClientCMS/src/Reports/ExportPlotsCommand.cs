@@ -165,13 +165,13 @@ namespace Normevex.Client.CMS.Reports
                 var v = result == Strings.NoData ? string.Empty : magnitude.Item2;
                 var u = result == Strings.NoData ? string.Empty : m.Unit.DisplayName.Trim();
                 var r = result == Strings.NoData ? string.Empty : m.SubUnitName.IsNotNullOrEmpty() ? m.SubUnitName.Trim() : string.Empty;
-                var p2 = resultp == Strings.NoData ? string.Empty : p.Unit.DisplayName.Trim();
-                var p1 = resultp == Strings.NoData ? string.Empty : phase.Item2;
+                var phaseUnit = resultp == Strings.NoData ? string.Empty : p.Unit.DisplayName.Trim();
+                var phaseValue = resultp == Strings.NoData ? string.Empty : phase.Item2;
 
                 if (string.IsNullOrEmpty(n))
-                    f = string.Format(Strings.VectorReportFormat, v, u, r, result, p1, p2, resultp);
+                    f = string.Format(Strings.VectorReportFormat, v, u, r, result, phaseValue, phaseUnit, resultp);
                 else
-                    f = string.Format(Strings.NVectorReportFormat, magnitude.Item2, u, r, result, phase.Item2, p2, resultp, n);
+                    f = string.Format(Strings.NVectorReportFormat, magnitude.Item2, u, r, result, phase.Item2, phaseUnit, resultp, n);
             }
             return f;
         }
