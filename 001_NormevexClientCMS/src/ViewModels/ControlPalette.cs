@@ -96,7 +96,7 @@ namespace Normevex.Client.CMS.ViewModels
             }
         }
 
-        private void UpdateResources(IEnumerable<Record> obj)
+        private void UpdateResources(IEnumerable<Record> preferences)
         {
             var themeOverrides = new Dictionary<string,long>();
             // With no theme type, no overrides are collected and every preference applies as
@@ -104,7 +104,7 @@ namespace Normevex.Client.CMS.ViewModels
             if (!String.IsNullOrEmpty(themeType))
             {
                 string themeIndicator = GetThemeIndicator();
-                var items = obj.Cast<ControlPreference>();
+                var items = preferences.Cast<ControlPreference>();
 
                 // For example, with theme "Dark" and indicator "dark_", a preference named
                 // "dark_Accent" overrides "Accent".
@@ -123,7 +123,7 @@ namespace Normevex.Client.CMS.ViewModels
                 }
             }
 
-            foreach (var v in obj)
+            foreach (var v in preferences)
             {
                 var pref = v as ControlPreference;
                 try
