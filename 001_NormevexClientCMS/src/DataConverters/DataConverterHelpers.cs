@@ -170,7 +170,7 @@ namespace Normevex.Client.CMS.DataConverters
             // Every remaining relationship type must be carried by at least one related series;
             // the loop does not stop early, so the result is false if any type is missing.
             foreach (
-                // CM-1432 attributes, asset relationships, and data are loaded differently, hence straight up to ignore validating certain relationships that are not data
+                // Attributes, asset relationships, and data are loaded differently, hence straight up to ignore validating certain relationships that are not data
                 var rel in trace.Relationships.Where(r => r.TypeId != DataReference.HasAttribute && r.TypeId != DataReference.HasAsset))
             {
                 var match = relatedSeries.FirstOrDefault(m => m.RelationshipTypeID == rel.TypeId);
