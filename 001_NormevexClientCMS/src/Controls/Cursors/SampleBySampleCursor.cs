@@ -74,7 +74,7 @@ namespace Normevex.Client.CMS.Controls.Cursors
         /// </summary>
         private DataSample GetSampleInDirection(DataSample currentSample, DataSample nearestSample, IList<DataSample> samples, int keys)
         {
-            if (Math.Abs(keys) >= 10000)
+            if (Math.Abs(keys) >= CursorSearch.UltimateIncrementThreshold)
             {
                 return keys >= 0 ? samples.LastOrDefault() : samples.FirstOrDefault();
             }
