@@ -170,7 +170,7 @@ namespace Normevex.Client.CMS.ViewModels {
         #region Private Properties
 
         private readonly IPaginator paginator = new Paginator();
-        private int lastGoodPage = 1;
+        private int lastGoodPage = DefaultPage;
 
         #endregion
 
