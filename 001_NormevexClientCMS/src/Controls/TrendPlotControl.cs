@@ -339,11 +339,11 @@ namespace Normevex.Client.CMS.Controls
         /// <summary>
         /// Sets the primary (left) axis. 
         /// </summary>
-        public void SetPrimaryAxis(Guid arg1, object arg2)
+        public void SetPrimaryAxis(Guid id, object parameter)
         {
             // The argument must be a Trace; any other type throws here and a null argument throws
             // inside GetTraceTitle.
-            var newPrim = AxisRange.GetTraceTitle((Trace)arg2);
+            var newPrim = AxisRange.GetTraceTitle((Trace)parameter);
             var newPrimaryRange = VisibleRanges.FirstOrDefault(x => x.Title == newPrim);
             // The primary only changes when the current one holds traces and has a different
             // title, and a visible range has the new title.
@@ -352,7 +352,7 @@ namespace Normevex.Client.CMS.Controls
             {
                 YPrimaryRange = newPrimaryRange;
                 // Ranges in degrees are drawn reversed.
-                YPrimaryRange.IsReversed = ((Trace)arg2).ScaleType.UnitId == Unit.DegreeId;
+                YPrimaryRange.IsReversed = ((Trace)parameter).ScaleType.UnitId == Unit.DegreeId;
                 HandleYAxisChangingStyles(YPrimaryRange, true);
             }
             UpdatePrimaryScaleTraces();
@@ -362,9 +362,9 @@ namespace Normevex.Client.CMS.Controls
         /// <summary>
         /// Sets the secondary (right) axis.
         /// </summary>
-        public void SetSecondaryAxis(Guid arg1, object arg2)
+        public void SetSecondaryAxis(Guid id, object parameter)
         {
-            var trace = (Trace)arg2;
+            var trace = (Trace)parameter;
             var newSecondaryRangeTitle = AxisRange.GetTraceTitle(trace);
             // Returning early leaves trace flags and the inside ranges as they are.
             if (SecondaryRange.Title == newSecondaryRangeTitle)
