@@ -125,8 +125,8 @@ namespace Normevex.Client.CMS.Controls.Cursors
             var actualStart = cursor.ToScreenCoordinates(trace, startingSample, control);
             // The two points form a box around the current screen position, delta steps wide in
             // each direction; the cursor moves once a sample leaves this box.
-            var barrier = new Point(actualStart.X - xRatioDelta, actualStart.Y - yRatioDelta);
-            var barrier2 = new Point(actualStart.X + xRatioDelta, actualStart.Y + yRatioDelta);
+            var boxMinimum = new Point(actualStart.X - xRatioDelta, actualStart.Y - yRatioDelta);
+            var boxMaximum = new Point(actualStart.X + xRatioDelta, actualStart.Y + yRatioDelta);
             var movement = direction == SearchDirection.Forward ? +1 : -1;
             // The neighbour behind the start in the direction of travel seeds interpolation for
             // the first sample examined.
@@ -157,8 +157,8 @@ namespace Normevex.Client.CMS.Controls.Cursors
                         // if either the x or y is different then we need to do some magick to find 
                         // a location between this point and the last that attaches the time value to the 
                         // value on the last sample
-                        if (cursorAt.X >= barrier2.X || cursorAt.X <= barrier.X || cursorAt.Y >= barrier2.Y ||
-                            cursorAt.Y <= barrier.Y)
+                        if (cursorAt.X >= boxMaximum.X || cursorAt.X <= boxMinimum.X || cursorAt.Y >= boxMaximum.Y ||
+                            cursorAt.Y <= boxMinimum.Y)
                         {
                             if (laggingSample != null && startIndex < trace.DataSamples.Count && target != null && !target.IsFabricated)
                             {
@@ -174,30 +174,30 @@ namespace Normevex.Client.CMS.Controls.Cursors
 
                             // if actual position will put the "cursor" off the edge the chart, then estimate where 
                             // cursor should be placed on the edge of the chart
-                            if (laggingSample != null && SpeedFinder.Between(cursorAt.Y, laggingPoint.Y, barrier.Y))
+                            if (laggingSample != null && SpeedFinder.Between(cursorAt.Y, laggingPoint.Y, boxMinimum.Y))
                             {
-                                target = PointInterpolater.InterpolateSampleByRatio(laggingSample, sample, laggingPoint.Y, cursorAt.Y, barrier.Y);
+                                target = PointInterpolater.InterpolateSampleByRatio(laggingSample, sample, laggingPoint.Y, cursorAt.Y, boxMinimum.Y);
                                 break;
                             }
 
                             // next chance
-                            if (laggingSample != null && SpeedFinder.Between(cursorAt.Y, laggingPoint.Y, barrier2.Y))
+                            if (laggingSample != null && SpeedFinder.Between(cursorAt.Y, laggingPoint.Y, boxMaximum.Y))
                             {
-                                target = PointInterpolater.InterpolateSampleByRatio(laggingSample, sample, laggingPoint.Y, cursorAt.Y, barrier2.Y);
+                                target = PointInterpolater.InterpolateSampleByRatio(laggingSample, sample, laggingPoint.Y, cursorAt.Y, boxMaximum.Y);
                                 break;
                             }
 
                             // next chance
-                            if (laggingSample != null && SpeedFinder.Between(cursorAt.X, laggingPoint.X, barrier.X))
+                            if (laggingSample != null && SpeedFinder.Between(cursorAt.X, laggingPoint.X, boxMinimum.X))
                             {
-                                target = PointInterpolater.InterpolateSampleByRatio(laggingSample, sample, laggingPoint.X, cursorAt.X, barrier.X);
+                                target = PointInterpolater.InterpolateSampleByRatio(laggingSample, sample, laggingPoint.X, cursorAt.X, boxMinimum.X);
                                 break;
                             }
 
                             // next chance
-                            if (laggingSample != null && SpeedFinder.Between(cursorAt.X, laggingPoint.X, barrier2.X))
+                            if (laggingSample != null && SpeedFinder.Between(cursorAt.X, laggingPoint.X, boxMaximum.X))
                             {
-                                target = PointInterpolater.InterpolateSampleByRatio(laggingSample, sample, laggingPoint.X, cursorAt.X, barrier2.X);
+                                target = PointInterpolater.InterpolateSampleByRatio(laggingSample, sample, laggingPoint.X, cursorAt.X, boxMaximum.X);
                                 break;
                             }
 
@@ -219,12 +219,12 @@ namespace Normevex.Client.CMS.Controls.Cursors
             if (direction == SearchDirection.Forward && (target.DateTime <= startingSample.DateTime))
             {
                 target = startingSample; // Use the starting sample instead of fake sample for bode cursor assignment
-                $"cursor went backwards! {actualStart} |box {barrier} : {barrier2} |actual {laggingPoint} : {cursorAt} => {targetPoint}".AtError();
+                $"cursor went backwards! {actualStart} |box {boxMinimum} : {boxMaximum} |actual {laggingPoint} : {cursorAt} => {targetPoint}".AtError();
             }
             else if (direction == SearchDirection.Backward && (target.DateTime >= startingSample.DateTime))
             {
                 target = startingSample;
-                $"cursor when forwards! {actualStart} |box {barrier} : {barrier2} |actual {laggingPoint} : {cursorAt} => {targetPoint}".AtError();
+                $"cursor when forwards! {actualStart} |box {boxMinimum} : {boxMaximum} |actual {laggingPoint} : {cursorAt} => {targetPoint}".AtError();
             }
 
             return target;
