@@ -29,11 +29,11 @@ namespace Normevex.Client.CMS.DataConverters
         public void Convert(IList<TimeSeriesData> timeSeriesData, Trace trace, Container container, IObjectIndexer config)
         {
             IEnumerable<DataSample> values = trace.NextSamples ?? Enumerable.Empty<DataSample>();
-            IEnumerable<DataSample> values2 = trace.AddSamples ?? Enumerable.Empty<DataSample>();
+            IEnumerable<DataSample> addSamples = trace.AddSamples ?? Enumerable.Empty<DataSample>();
 
             // Do not consider samples without a dot color. These are blank dots in which we should not modify the height.
             List<DataSample> samples = values
-                .Concat(values2)
+                .Concat(addSamples)
                 .Where(x => x != null && !x.IsBlankDot)
                 .ToList();
 
