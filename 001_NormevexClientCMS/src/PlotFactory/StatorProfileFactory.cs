@@ -40,10 +40,10 @@ namespace Normevex.Client.CMS.PlotFactory
             var allLocations = locationStore.All<Location>(new Location()).ToList();
             var allGenerators = allLocations.Where(x => x.AssetType == NormevexAFElementType.GeneratorElement).ToList();
             var allUnits = allLocations.Where(x => x.AssetType == NormevexAFElementType.Unit).ToList();
-            var allGenerators2 = allUnits.Where(x => IsHydroChannel(x)).ToList();
+            var allHydroChannels = allUnits.Where(x => IsHydroChannel(x)).ToList();
             // Only channels whose "Channel Type" is exactly "Air Gap" are kept. The comparison is
             // case-sensitive.
-            var hydroChannelsRaw = AirGapFilter(allGenerators2);
+            var hydroChannelsRaw = AirGapFilter(allHydroChannels);
             var hydroChannelsByGenerator = GroupHydroChannelsByGenerator(hydroChannelsRaw);
             foreach (var oneGeneratorBatch in hydroChannelsByGenerator)
             {
