@@ -140,10 +140,10 @@ namespace Normevex.Client.CMS.PlotFactory
             var recipThrows = locations.Throws.ToList();
 
             //find related Recipe locations
-            var relatedThrowChannelsLookup = GetThrowRelatedChannels(locations.Points, out var recipThrows1);
+            var relatedThrowChannelsLookup = GetThrowRelatedChannels(locations.Points, out var relatedThrows);
 
             //create a list of all trows
-            var completeListOfThrows = recipThrows.Append(recipThrows1).DistinctBy(x => x.AssetId).ToList();
+            var completeListOfThrows = recipThrows.Append(relatedThrows).DistinctBy(x => x.AssetId).ToList();
 
             // Compressors are found as the parents of the collected throws, so a compressor with
             // no throw in either source gets no plot.

@@ -128,7 +128,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 ChildSource = DataReference.ChildSourceScaledData,
             };
 
-            var reference = new Relationship
+            var gapReferenceA = new Relationship
             {
                 Id = Guid.NewGuid(),
                 ChildId = xLocation_dataStreamId,
@@ -138,7 +138,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 ChildSource = DataReference.ChildSourceScaledData,
                 Order = 4
             };
-            var reference2 = new Relationship
+            var gapReferenceB = new Relationship
             {
                 Id = Guid.NewGuid(),
                 ChildId = yLocation_dataStreamId,
@@ -154,8 +154,8 @@ namespace Normevex.Client.CMS.PlotFactory
             speedRelationships.Insert(0, timingONE);
             speedRelationships.Insert(0, timingTWO);
 
-            speedRelationships.Add(reference);
-            speedRelationships.Add(reference2);
+            speedRelationships.Add(gapReferenceA);
+            speedRelationships.Add(gapReferenceB);
             speedRelationships.Append(GetUserEventRelationship(xLocation_dataStreamId));
 
             // The description comes from point1, and the title lists point1 then point2, so both

@@ -90,14 +90,14 @@ namespace Normevex.Client.CMS.PlotFactory
             {
                 foreach (var bearing in locations.Bearings)
                 {
-                    var location = bearing.ChildLocations.FirstOrDefault();
-                    var location1 = bearing.ChildLocations.LastOrDefault();
+                    var firstLocation = bearing.ChildLocations.FirstOrDefault();
+                    var lastLocation = bearing.ChildLocations.LastOrDefault();
 
                     // Both channels need a synchronous waveform; otherwise each point falls
                     // through to its own single-channel spectrum.
-                    if (location != null && location1 != null && HasSyncWaveform(location) && HasSyncWaveform(location1))
+                    if (firstLocation != null && lastLocation != null && HasSyncWaveform(firstLocation) && HasSyncWaveform(lastLocation))
                     {
-                        var plot = CreateFullSpectrumPlot(types, bearing, location, location1, origPlots, containerType.Name());
+                        var plot = CreateFullSpectrumPlot(types, bearing, firstLocation, lastLocation, origPlots, containerType.Name());
                         if (plot != null)
                         {
                             // Full-spectrum plots keep all samples, and the user cannot change the
@@ -106,8 +106,8 @@ namespace Normevex.Client.CMS.PlotFactory
                             plot.AllowSampleCountChange = false;
                             plot.LocationId = currentContext.Id;
                             plots.Add(plot);
-                            fullSpectrumLocations.Add(location);
-                            fullSpectrumLocations.Add(location1);
+                            fullSpectrumLocations.Add(firstLocation);
+                            fullSpectrumLocations.Add(lastLocation);
                         }
                     }
                 }
