@@ -327,9 +327,9 @@ namespace Normevex.Client.CMS.ViewModels
                 if (itemsUpdated)
                     OnUpdateComplete();
             }
-            catch (Exception e123)
+            catch (Exception e)
             {
-                e123.Log($"UpdateInner");
+                e.Log($"UpdateInner");
             }
         }
     }
