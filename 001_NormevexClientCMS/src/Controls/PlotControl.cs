@@ -762,7 +762,7 @@ namespace Normevex.Client.CMS.Controls
 
         protected void SetupBindings(DataSeries series, Trace trace, string dataSource)
         {
-            HackToSetupTimeline(trace, series);
+            ForceYAxisTitle(trace, series);
             SetupToolTipBinding(series, trace);
 
             var binding = new Normevex.Core.Client.Helpers.BoolBinding(nameof(Trace.Active), Visibility.Visible, Visibility.Collapsed) { Source = trace };
@@ -794,7 +794,7 @@ namespace Normevex.Client.CMS.Controls
             series.ToolTip = sp;
         }
 
-        protected static void HackToSetupTimeline(Trace trace, DataSeries series)
+        protected static void ForceYAxisTitle(Trace trace, DataSeries series)
         {
             // The axis title is forced for the speed trend and "iness" traces before the series is
             // added. This overrides any YAxisTitle set from a range.

@@ -45,7 +45,7 @@ namespace Normevex.CoreDisplay.Controls
                                  SeriesBrush = color, Title = trace.TraceTitle, LineStyle = GetLineStyle(trace.NameId)
                              };
     
-            HackToSetupTimeline(trace, series);
+            ForceYAxisTitle(trace, series);
     
     #pragma warning disable 0618 // Type or member is obsolete, but using it at all is fine!
             SetupToolTipBinding(series, trace);
