@@ -335,11 +335,11 @@ namespace Normevex.Client.CMS.Reports
                     }
                 }
             }
-            catch (System.IO.IOException e2)
+            catch (System.IO.IOException e)
             {
                 // IO errors are shown to the user but leave success true. Unless cancelled, the
                 // result message still reads complete.
-                UI.ShowMessage<IProgressViewer>(e2.Message);
+                UI.ShowMessage<IProgressViewer>(e.Message);
             }
             catch (Exception e)
             {
