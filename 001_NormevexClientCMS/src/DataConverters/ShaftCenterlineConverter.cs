@@ -234,9 +234,7 @@ namespace Normevex.Client.CMS.DataConverters
 				xTimeSeries.RequestedTimeRange
 			);
 			// Probe two is passed first, and the A series feeds probe one.
-			var probePair = ProbePair.FromProbes(probeTwo, probeOne);
-			
-			return probePair;
+			return ProbePair.FromProbes(probeTwo, probeOne);
 		}
 	}
 }

@@ -335,9 +335,7 @@ namespace Normevex.Client.CMS.PlotFactory
             // rotation direction is read at the given server time.
             var machine = GetAssociatedSpeedMeasurement(channelId);
             var shaft = AssetProvider.GetElement(machine.ParentId);
-            var rotationDirection = (DirectionOfRotation)AssetProvider.GetAttributeValue(shaft.AssetId, "Direction Of Rotation", serverTime);
-
-            return rotationDirection;
+            return (DirectionOfRotation)AssetProvider.GetAttributeValue(shaft.AssetId, "Direction Of Rotation", serverTime);
         }
 
         private Trace MakeFullSpectrumTrace(Location point1, Location point2, PlotTypes types, Location bearing, bool wantSync, TimeSources source, string name, Normevex.CoreDisplay.ViewModels.Palette palette)
