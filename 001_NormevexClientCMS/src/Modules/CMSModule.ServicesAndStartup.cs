@@ -239,12 +239,12 @@ namespace Normevex.Client.CMS.Modules
                 {
                     // Get is called three times; each call goes through the factory, so all three
                     // may not return the same object.
-                    var nav1 = container.Resolve<IFactory<IApplicationNavigator>>();
+                    var navigatorFactory = container.Resolve<IFactory<IApplicationNavigator>>();
                     // Startup arguments are forwarded only when the running navigator has loaded
                     // and is not loading, otherwise they are dropped.
-                    if (nav1.Get().IsLoaded() && !nav1.Get().IsLoading())
+                    if (navigatorFactory.Get().IsLoaded() && !navigatorFactory.Get().IsLoading())
                     {
-                        nav1.Get().NavigateToStartupArgs(Args);
+                        navigatorFactory.Get().NavigateToStartupArgs(Args);
                     }
                 }
             }
