@@ -49,7 +49,7 @@ namespace Normevex.CoreDisplay.ViewModels
 
         /// <summary>
         /// Places a plot in a grid of two-unit cells and advances count by two. The grid row comes
-        /// from the quotient and the column from the remainder despite the variable names.
+        /// from the quotient and the column from the remainder.
         /// </summary>
         public Plot Paginate(Plot plot, ref int count, int rowCount, int columnCount)
         {
@@ -59,26 +59,23 @@ namespace Normevex.CoreDisplay.ViewModels
                 count++;
             }
 
-            var rowsCount = rowCount;
-            var columnsCount = columnCount;
-
-            int rowRemainder;
+            int columnRemainder;
             // With 3 columns and count 8: 8 / 6 gives 1, so Row 2, and the remainder 2 becomes
             // Column 2.
-            var columnIndex = Math.DivRem(count, columnsCount * 2, out rowRemainder) * 2;
+            var rowIndex = Math.DivRem(count, columnCount * 2, out columnRemainder) * 2;
 
             // In a single-column layout a half plot has its column offset doubled.
             if (columnCount == 1 && plot.IsHalfPlot)
             {
-                rowRemainder *= 2;
+                columnRemainder *= 2;
             }
 
-            plot.Row = columnIndex;
-            plot.Column = rowRemainder;
+            plot.Row = rowIndex;
+            plot.Column = columnRemainder;
 
             // One row or one column makes the plot span the whole height or width.
-            plot.RowSpan = rowsCount <= 1 ? 2 : 1;
-            plot.ColumnSpan = columnsCount <= 1 ? 4 : 2;
+            plot.RowSpan = rowCount <= 1 ? 2 : 1;
+            plot.ColumnSpan = columnCount <= 1 ? 4 : 2;
             count += 2;
 
             return plot;
