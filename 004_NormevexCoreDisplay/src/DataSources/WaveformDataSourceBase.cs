@@ -33,7 +33,7 @@ namespace Normevex.CoreDisplay.DataSources
 
 		public int MaxOverlapThreshold { get; set; }
 
-		private readonly Cache<Guid<IAsset>, System.Guid, System.Guid> waveformToMeasurementCache = new Cache<Guid<IAsset>, System.Guid, System.Guid>((System.Guid id, string des) => id, 1000, true);
+		private readonly Cache<Guid<IAsset>, System.Guid, System.Guid> waveformToMeasurementCache = new Cache<Guid<IAsset>, System.Guid, System.Guid>((id, des) => id, 1000, true);
 
 		public WaveformDataSourceBase(IProvider assetProvider, ICollectionRangeService collectionRangeService, IEnumerable<IBufferedDataRetrieval> bufferedDataSources, IEventDataService eventDataService, string name = "", IDataTime dataTime = null)
 			: base(assetProvider, null, collectionRangeService, bufferedDataSources, null, eventDataService, name, dataTime)
@@ -84,15 +84,15 @@ namespace Normevex.CoreDisplay.DataSources
 				return;
 			}
 			ClearData(waveformSubscriptionInfo, timeSources);
-			List<ITimeService> timeServices = Enumerable.ToList<Tuple<ITimeService, TimeChanges>>(timeSources).ConvertAll((Tuple<ITimeService, TimeChanges> ts) => ts.Item1);
+			List<ITimeService> timeServices = timeSources.ToList().ConvertAll(ts => ts.Item1);
 			IList<NormevexValue> utcForceTimestamps = null;
-			ITimeService absoluteTimeService = Enumerable.FirstOrDefault<ITimeService>(timeServices, (ITimeService ts) => ts.TimeSourceId == TimeSources.Absolute);
+			ITimeService absoluteTimeService = timeServices.FirstOrDefault(ts => ts.TimeSourceId == TimeSources.Absolute);
 			if (absoluteTimeService != null)
 			{
 				Tuple<DateTime, Range<DateTime>, TimeSeriesMode> time = absoluteTimeService.GetTime(CacheId.Empty);
 				// In static mode with single-value references, the exact absolute time is forced
 				// as the only timestamp, which also disables overlap.
-				if (time.Item3 == TimeSeriesMode.Static && Enumerable.Any<CacheId>(waveformSubscriptionInfo.Elements, (CacheId d) => DataReference.IsSingleValueReference(d.RelationshipTypeId)))
+				if (time.Item3 == TimeSeriesMode.Static && waveformSubscriptionInfo.Elements.Any(d => DataReference.IsSingleValueReference(d.RelationshipTypeId)))
 				{
 					utcForceTimestamps = new List<NormevexValue>
 					{
@@ -127,7 +127,7 @@ namespace Normevex.CoreDisplay.DataSources
 			IList<Range<DateTime>> collectingRanges = new List<Range<DateTime>> { range };
 			// Collection ranges are looked up only when some element is not single-value, and then
 			// only for the first element's asset.
-			if (localSubscriber.Elements.Count > 0 && !Enumerable.All<CacheId>(localSubscriber.Elements, (CacheId r) => DataReference.IsSingleValueReference(r.RelationshipTypeId)))
+			if (localSubscriber.Elements.Count > 0 && !localSubscriber.Elements.All(r => DataReference.IsSingleValueReference(r.RelationshipTypeId)))
 			{
 				Guid<IAsset> asset = Guid<IAsset>.FromRaw(localSubscriber.Elements[0].Id);
 				collectingRanges = GetCollectingRanges(range, in asset);
@@ -138,13 +138,13 @@ namespace Normevex.CoreDisplay.DataSources
 		private DataSourceSubscriptionInfo GetLocalSubscriber(DataSourceSubscriptionInfo baseSubscriber, ITimeService specificTimesource)
 		{
 			DataSourceSubscriptionInfo localSubscriber = null;
-			if (Enumerable.Any<CacheId>(baseSubscriber.Elements, (CacheId e) => e.RelationshipOrder == (int)specificTimesource.TimeSourceId))
+			if (baseSubscriber.Elements.Any(e => e.RelationshipOrder == (int)specificTimesource.TimeSourceId))
 			{
 				localSubscriber = GetWaveformSubscriptionInfo(new DataSourceSubscriptionInfo(baseSubscriber.Id, baseSubscriber.Callback, baseSubscriber.Type, baseSubscriber.SampleCount, baseSubscriber.MaxCount)
 				{
-					Elements = baseSubscriber.Elements.Where((CacheId e) => e.RelationshipOrder == (int)specificTimesource.TimeSourceId).ToList()
-						.Append(baseSubscriber.AssociatedElements.Where((CacheId e) => e.RelationshipOrder == (int)specificTimesource.TimeSourceId)).ToList()
-						.Append(baseSubscriber.OtherElements.Where((CacheId e) => e.RelationshipOrder == (int)specificTimesource.TimeSourceId)).ToList(),
+					Elements = baseSubscriber.Elements.Where(e => e.RelationshipOrder == (int)specificTimesource.TimeSourceId).ToList()
+						.Append(baseSubscriber.AssociatedElements.Where(e => e.RelationshipOrder == (int)specificTimesource.TimeSourceId)).ToList()
+						.Append(baseSubscriber.OtherElements.Where(e => e.RelationshipOrder == (int)specificTimesource.TimeSourceId)).ToList(),
 					CancelToken = baseSubscriber.CancelToken
 				}, true, new List<Tuple<ITimeService, TimeChanges>> { Tuple.Create<ITimeService, TimeChanges>(specificTimesource, TimeChanges.TimestampHasChanged | TimeChanges.TimeRangeHasChanged) });
 			}
@@ -154,8 +154,8 @@ namespace Normevex.CoreDisplay.DataSources
 		private void GetWaveformsForValidRegion(IList<ITimeService> timeSources, DataSourceSubscriptionInfo subscriber, IList<NormevexValue> forceTimestamps, bool isRawWaveform, IList<TimeSeriesData> allResult)
 		{
 			List<IEnumerator<IList<TimeSeriesData>>> relativeEnumerators = new List<IEnumerator<IList<TimeSeriesData>>>();
-			bool hasReference = Enumerable.Any<CacheId>(subscriber.Elements, (CacheId x) => DataReference.IsManyWaveformReference(x.RelationshipTypeId));
-			foreach (ITimeService relativeTimeService in Enumerable.Where<ITimeService>(timeSources, (ITimeService ts) => ts.TimeSourceId != TimeSources.Absolute))
+			bool hasReference = subscriber.Elements.Any(x => DataReference.IsManyWaveformReference(x.RelationshipTypeId));
+			foreach (ITimeService relativeTimeService in timeSources.Where(ts => ts.TimeSourceId != TimeSources.Absolute))
 			{
 				DataSourceSubscriptionInfo relativeSubscriber = GetLocalSubscriber(subscriber, relativeTimeService);
 				if (relativeSubscriber != null)
@@ -169,11 +169,11 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			List<IEnumerator<IList<TimeSeriesData>>> absoluteEnumerators = new List<IEnumerator<IList<TimeSeriesData>>>();
 			// First throws if no absolute time source is present.
-			ITimeService absoluteTimeService = Enumerable.First<ITimeService>(timeSources, (ITimeService ts) => ts.TimeSourceId == TimeSources.Absolute);
+			ITimeService absoluteTimeService = timeSources.First(ts => ts.TimeSourceId == TimeSources.Absolute);
 			DataSourceSubscriptionInfo absoluteSubscriber;
 			if ((absoluteSubscriber = GetLocalSubscriber(subscriber, absoluteTimeService)) != null)
 			{
-				Tuple<DateTime, Range<DateTime>, TimeSeriesMode> time = absoluteTimeService.GetTime(Enumerable.FirstOrDefault<CacheId>(absoluteSubscriber.Elements));
+				Tuple<DateTime, Range<DateTime>, TimeSeriesMode> time = absoluteTimeService.GetTime(absoluteSubscriber.Elements.FirstOrDefault());
 				IList<Range<DateTime>> validCollectionRegions = GetValidCollectionRegions(absoluteSubscriber, time.Item2);
 				Tuple<DateTime, IList<Range<DateTime>>> timeAndRegions = Tuple.Create<DateTime, IList<Range<DateTime>>>(time.Item1, validCollectionRegions);
 				int count = validCollectionRegions.Count;
@@ -255,7 +255,7 @@ namespace Normevex.CoreDisplay.DataSources
 				{
 					// A batch is yielded only when every non-speed series has points. Speed series
 					// may be empty.
-					if (Enumerable.All<TimeSeriesData>(Enumerable.Where<TimeSeriesData>(waveformResults.Data, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)), (TimeSeriesData tsd) => tsd.Points != null && tsd.Points.Count > 0))
+					if (waveformResults.Data.Where(tsd => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)).All(tsd => tsd.Points != null && tsd.Points.Count > 0))
 					{
 						yield return waveformResults.Data;
 					}
@@ -279,7 +279,7 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				return ranges[rangeIndex];
 			}
-			return Enumerable.Last<Range<DateTime>>(ranges);
+			return ranges.Last();
 		}
 
 		private static int GetMaxIterations(List<WaveformDataHelper> waveformHelperList)
@@ -306,9 +306,9 @@ namespace Normevex.CoreDisplay.DataSources
 			ConcurrentQueue<WaveformResults> waveformResultsIntermediate = new ConcurrentQueue<WaveformResults>();
 			// Single-value elements that have another single-value element with the same
 			// RelationshipOrder are fetched together through GetPairedWaveforms.
-			List<CacheId> pairedElements = Enumerable.ToList<CacheId>(Enumerable.Where<CacheId>(subscriber.Elements, (CacheId el) => Enumerable.FirstOrDefault<CacheId>(subscriber.Elements, (CacheId pairEl) => pairEl.RelationshipTypeId != el.RelationshipTypeId && pairEl.RelationshipOrder == el.RelationshipOrder && DataReference.IsSingleValueReference(pairEl.RelationshipTypeId)) != null && DataReference.IsSingleValueReference(el.RelationshipTypeId)));
-			List<CacheId> unpairedElements = Enumerable.ToList<CacheId>(Enumerable.Where<CacheId>(subscriber.Elements, (CacheId el) => !pairedElements.Contains(el)));
-			if (Enumerable.Any<CacheId>(pairedElements))
+			List<CacheId> pairedElements = subscriber.Elements.Where(el => subscriber.Elements.FirstOrDefault(pairEl => pairEl.RelationshipTypeId != el.RelationshipTypeId && pairEl.RelationshipOrder == el.RelationshipOrder && DataReference.IsSingleValueReference(pairEl.RelationshipTypeId)) != null && DataReference.IsSingleValueReference(el.RelationshipTypeId)).ToList();
+			List<CacheId> unpairedElements = subscriber.Elements.Where(el => !pairedElements.Contains(el)).ToList();
+			if (pairedElements.Any())
 			{
 				waveformResultsIntermediate.Enqueue(GetPairedWaveforms(waveformHelperList, queryTimeRange, queryTimestamp, isRawWaveform));
 			}
@@ -316,7 +316,7 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				if (!subscriber.CancelToken.IsCancellationRequested)
 				{
-					WaveformDataHelper waveformDataHelper = Enumerable.FirstOrDefault<WaveformDataHelper>(waveformHelperList, (WaveformDataHelper wfh) => wfh.Id == wf);
+					WaveformDataHelper waveformDataHelper = waveformHelperList.FirstOrDefault(wfh => wfh.Id == wf);
 					// Each element works on a copy of the region so parallel runs do not share a
 					// cursor. The copy's index is written back afterwards.
 					WaveformRegion waveformRegion = new WaveformRegion(region.StartTime, region.EndTime, region.Timestamps, region.MaxWaveformsBeforeSending, region.IsSingleWaveform, region.TimestampIndexInterval, region.TimestampIndexSubInterval)
@@ -672,16 +672,16 @@ namespace Normevex.CoreDisplay.DataSources
 					WaveformDataHelper wfh = enumerator.Current;
 					IList<TimeSeriesData> afterData = new List<TimeSeriesData>();
 					IList<TimeSeriesData> beforeData = new List<TimeSeriesData>();
-					if (Enumerable.Any<TimeSeriesData>(samplesAfterTimestamp))
+					if (samplesAfterTimestamp.Any())
 					{
-						afterData.Add(Enumerable.First<TimeSeriesData>(samplesAfterTimestamp, (TimeSeriesData tsd) => tsd.Id == wfh.Id.Id));
+						afterData.Add(samplesAfterTimestamp.First(tsd => tsd.Id == wfh.Id.Id));
 					}
-					if (Enumerable.Any<TimeSeriesData>(samplesBeforeTimestamp))
+					if (samplesBeforeTimestamp.Any())
 					{
-						beforeData.Add(Enumerable.First<TimeSeriesData>(samplesBeforeTimestamp, (TimeSeriesData tsd) => tsd.Id == wfh.Id.Id));
+						beforeData.Add(samplesBeforeTimestamp.First(tsd => tsd.Id == wfh.Id.Id));
 					}
-					afterData.Append(Enumerable.Where<TimeSeriesData>(samplesAfterTimestamp, (TimeSeriesData tsd) => DataReference.IsSpeed(tsd.RelationshipTypeID)));
-					beforeData.Append(Enumerable.Where<TimeSeriesData>(samplesBeforeTimestamp, (TimeSeriesData tsd) => DataReference.IsSpeed(tsd.RelationshipTypeID)));
+					afterData.Append(samplesAfterTimestamp.Where(tsd => DataReference.IsSpeed(tsd.RelationshipTypeID)));
+					beforeData.Append(samplesBeforeTimestamp.Where(tsd => DataReference.IsSpeed(tsd.RelationshipTypeID)));
 					results.Append(ProcessSingleWaveform(wfh, queryTimeRange, queryTimestamp, queryTimestamp, isRawWaveform, GetIsDcCoupled(wfh), afterData, beforeData));
 				}
 			}
@@ -764,13 +764,13 @@ namespace Normevex.CoreDisplay.DataSources
 				queries.Add(new WaveformQuery(waveformHelper, this, queryTimeRange, queryTimestamp, region.Timestamps[region.Timestamps.Count - 1].TimeValue, region.EndTime, isRawWaveform, isDcCoupled));
 				waveformHelper.SentWaveformCount++;
 			}
-			List<TimeSeriesData> queryResults = queries.RunForEach((WaveformQuery q) => q.Get(), new ParallelOptions
+			List<TimeSeriesData> queryResults = queries.RunForEach(q => q.Get(), new ParallelOptions
 			{
 				MaxDegreeOfParallelism = 2
 			}).ToList();
 			// Parallel queries return in any order. Results are sorted by time before merging,
 			// because AppendWaveformData drops points not later than those already held.
-			foreach (TimeSeriesData item in Enumerable.OrderBy<TimeSeriesData, DateTime>(queryResults, (TimeSeriesData x) => x.TimeSeriesDynamicTimestamp))
+			foreach (TimeSeriesData item in queryResults.OrderBy(x => x.TimeSeriesDynamicTimestamp))
 			{
 				AppendWaveformData(results, item);
 			}
@@ -782,7 +782,7 @@ namespace Normevex.CoreDisplay.DataSources
 
 		protected void PrependWaveformData(IList<TimeSeriesData> waveformTimeSeriesData, TimeSeriesData wfTsd)
 		{
-			TimeSeriesData existing = Enumerable.FirstOrDefault<TimeSeriesData>(waveformTimeSeriesData, (TimeSeriesData tsd) => tsd.Id == wfTsd.Id && tsd.Attribute == wfTsd.Attribute);
+			TimeSeriesData existing = waveformTimeSeriesData.FirstOrDefault(tsd => tsd.Id == wfTsd.Id && tsd.Attribute == wfTsd.Attribute);
 			if (existing != null)
 			{
 				DateTime firstDataTime = DateTime.MaxValue;
@@ -792,7 +792,7 @@ namespace Normevex.CoreDisplay.DataSources
 				}
 				// Only points earlier than the existing first point are prepended, so the overlap
 				// is not duplicated.
-				List<NormevexValue> earlierPoints = Enumerable.ToList<NormevexValue>(Enumerable.Where<NormevexValue>(wfTsd.Points, (NormevexValue pt) => pt.TimeValue < firstDataTime));
+				List<NormevexValue> earlierPoints = wfTsd.Points.Where(pt => pt.TimeValue < firstDataTime).ToList();
 				existing.Points = earlierPoints.Append(existing.Points);
 			}
 			else
@@ -804,7 +804,7 @@ namespace Normevex.CoreDisplay.DataSources
 
 		protected void AppendWaveformData(IList<TimeSeriesData> waveformTimeSeriesData, TimeSeriesData wfTsd)
 		{
-			TimeSeriesData existing = Enumerable.FirstOrDefault<TimeSeriesData>(waveformTimeSeriesData, (TimeSeriesData tsd) => tsd.Id == wfTsd.Id && tsd.Attribute == wfTsd.Attribute);
+			TimeSeriesData existing = waveformTimeSeriesData.FirstOrDefault(tsd => tsd.Id == wfTsd.Id && tsd.Attribute == wfTsd.Attribute);
 			if (existing != null)
 			{
 				DateTime lastDataTime = DateTime.MinValue;
@@ -814,7 +814,7 @@ namespace Normevex.CoreDisplay.DataSources
 				}
 				// Only points later than the existing last point are appended, so the series stays
 				// ascending with no duplicates.
-				existing.Points.Append(Enumerable.Where<NormevexValue>(wfTsd.Points, (NormevexValue pt) => pt.TimeValue > lastDataTime));
+				existing.Points.Append(wfTsd.Points.Where(pt => pt.TimeValue > lastDataTime));
 			}
 			else
 			{
@@ -828,12 +828,12 @@ namespace Normevex.CoreDisplay.DataSources
 			IList<TimeSeriesData> result = new List<TimeSeriesData>();
 			GetPairedWaveformSamples(waveformHelpers, queryTimestamp, queryEnd, isForward, isForwardOnly).Each(delegate(TimeSeriesData tsd)
 			{
-				WaveformDataHelper waveformDataHelper = Enumerable.FirstOrDefault<WaveformDataHelper>(waveformHelpers, (WaveformDataHelper wfh) => wfh.Id.Id == tsd.Id);
+				WaveformDataHelper waveformDataHelper = waveformHelpers.FirstOrDefault(wfh => wfh.Id.Id == tsd.Id);
 				if (waveformDataHelper != null)
 				{
 					Unit waveformUnit = GetWaveformUnit(waveformDataHelper);
 					Unit toUnit = GetToUnit(waveformDataHelper.Id);
-					tsd.Points = Enumerable.ToList<NormevexValue>(Enumerable.Select<NormevexValue, NormevexValue>(tsd.Points, (NormevexValue pt) => ConvertWaveformSample(pt, waveformUnit, toUnit)));
+					tsd.Points = tsd.Points.Select(pt => ConvertWaveformSample(pt, waveformUnit, toUnit)).ToList();
 				}
 				result.Add(tsd);
 			});
@@ -890,19 +890,19 @@ namespace Normevex.CoreDisplay.DataSources
 
 		private IList<TimeSeriesData> ProcessSingleWaveform(WaveformDataHelper waveformHelper, Range<DateTime> queryTimeRange, DateTime queryTimestamp, DateTime dataTimestamp, bool isRawWaveform, bool isDcCoupled, IList<TimeSeriesData> waveformDataAfterTimestamp, IList<TimeSeriesData> waveformDataBeforeTimestamp)
 		{
-			if (!Enumerable.Any<TimeSeriesData>(waveformDataAfterTimestamp) && !Enumerable.Any<TimeSeriesData>(waveformDataBeforeTimestamp))
+			if (!waveformDataAfterTimestamp.Any() && !waveformDataBeforeTimestamp.Any())
 			{
 				return new List<TimeSeriesData> { EmptyTimeSeriesData(queryTimeRange, queryTimestamp, waveformHelper.Id) };
 			}
 			IList<NormevexValue> samplesAfter = new List<NormevexValue>();
-			if (Enumerable.Any<TimeSeriesData>(waveformDataAfterTimestamp, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)))
+			if (waveformDataAfterTimestamp.Any(tsd => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)))
 			{
-				samplesAfter = Enumerable.ToList<NormevexValue>(Enumerable.First<TimeSeriesData>(waveformDataAfterTimestamp, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)).Points);
+				samplesAfter = waveformDataAfterTimestamp.First(tsd => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)).Points.ToList();
 			}
 			IList<NormevexValue> samplesBefore = new List<NormevexValue>();
-			if (Enumerable.Any<TimeSeriesData>(waveformDataBeforeTimestamp, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)))
+			if (waveformDataBeforeTimestamp.Any(tsd => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)))
 			{
-				samplesBefore = Enumerable.ToList<NormevexValue>(Enumerable.First<TimeSeriesData>(waveformDataBeforeTimestamp, (TimeSeriesData tsd) => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)).Points);
+				samplesBefore = waveformDataBeforeTimestamp.First(tsd => !DataReference.IsSpeedReference(tsd.RelationshipTypeID)).Points.ToList();
 			}
 			DateTime utcStartTimestamp = dataTimestamp;
 			if (waveformHelper.IsSync)
@@ -913,7 +913,7 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			else if (samplesBefore.Count == 0 && samplesAfter.Count > 0)
 			{
-				utcStartTimestamp = Enumerable.First<NormevexValue>(samplesAfter).TimeValue;
+				utcStartTimestamp = samplesAfter.First().TimeValue;
 			}
 			IList<NormevexValue> contiguousSamples = waveformHelper.FindContiguousSampleForward(samplesAfter, utcStartTimestamp);
 			// The forward run alone is not a full waveform, so it is extended backwards with
@@ -927,17 +927,17 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				foreach (CacheId associatedId in waveformHelper.AssociatedIds)
 				{
-					TimeSeriesData beforeData = Enumerable.FirstOrDefault<TimeSeriesData>(waveformDataBeforeTimestamp, (TimeSeriesData tsd) => tsd.Id == associatedId.Id && tsd.Attribute == associatedId.Attribute);
-					TimeSeriesData afterData = Enumerable.FirstOrDefault<TimeSeriesData>(waveformDataAfterTimestamp, (TimeSeriesData tsd) => tsd.Id == associatedId.Id && tsd.Attribute == associatedId.Attribute);
+					TimeSeriesData beforeData = waveformDataBeforeTimestamp.FirstOrDefault(tsd => tsd.Id == associatedId.Id && tsd.Attribute == associatedId.Attribute);
+					TimeSeriesData afterData = waveformDataAfterTimestamp.FirstOrDefault(tsd => tsd.Id == associatedId.Id && tsd.Attribute == associatedId.Attribute);
 					if (beforeData != null)
 					{
-						waveformHelper.AssociatedValues[associatedId] = Enumerable.ToList<NormevexValue>(beforeData.Points);
+						waveformHelper.AssociatedValues[associatedId] = beforeData.Points.ToList();
 					}
 					if (afterData != null)
 					{
 						// This indexer assumes an entry already exists for associatedId, either
 						// from the before data above or from earlier initialization of the helper.
-						waveformHelper.AssociatedValues[associatedId].Append(Enumerable.ToList<NormevexValue>(afterData.Points));
+						waveformHelper.AssociatedValues[associatedId].Append(afterData.Points.ToList());
 					}
 				}
 			}
@@ -1005,15 +1005,15 @@ namespace Normevex.CoreDisplay.DataSources
 				// after list so it appears only once.
 				if (waveformSamplesAfterTimestamp[0].TimeValue == waveformSamplesBeforeTimestamp[waveformSamplesBeforeTimestamp.Count - 1].TimeValue)
 				{
-					waveformSamplesAfterTimestamp = Enumerable.Skip<NormevexValue>(waveformSamplesBeforeTimestamp, triggerIndex).ToList().Append(Enumerable.Skip<NormevexValue>(waveformSamplesAfterTimestamp, 1)).ToList();
+					waveformSamplesAfterTimestamp = waveformSamplesBeforeTimestamp.Skip(triggerIndex).ToList().Append(waveformSamplesAfterTimestamp.Skip(1)).ToList();
 				}
 				else
 				{
-					waveformSamplesAfterTimestamp = Enumerable.Skip<NormevexValue>(waveformSamplesBeforeTimestamp, triggerIndex).ToList().Append(waveformSamplesAfterTimestamp).ToList();
+					waveformSamplesAfterTimestamp = waveformSamplesBeforeTimestamp.Skip(triggerIndex).ToList().Append(waveformSamplesAfterTimestamp).ToList();
 				}
 				// The before list keeps only the samples ahead of the trigger. The after list now
 				// begins at the trigger, which becomes the start time.
-				waveformSamplesBeforeTimestamp = Enumerable.Take<NormevexValue>(waveformSamplesBeforeTimestamp, triggerIndex).ToList();
+				waveformSamplesBeforeTimestamp = waveformSamplesBeforeTimestamp.Take(triggerIndex).ToList();
 				triggerTime = waveformSamplesAfterTimestamp[0].TimeValue;
 				startTimestamp = triggerTime.ToUniversalTime();
 			}
@@ -1056,16 +1056,16 @@ namespace Normevex.CoreDisplay.DataSources
 			TimeSpan timeOffset = default(TimeSpan);
 			if (samplesToSend.Count > 0)
 			{
-				DateTime firstSampleTime = Enumerable.First<NormevexValue>(samplesToSend).TimeValue;
+				DateTime firstSampleTime = samplesToSend.First().TimeValue;
 				start = firstSampleTime.ToLocalTime();
-				end = Enumerable.Last<NormevexValue>(samplesToSend).TimeValue.ToLocalTime();
+				end = samplesToSend.Last().TimeValue.ToLocalTime();
 				timeOffset = start - firstSampleTime;
 			}
 			results.Add(new TimeSeriesData(waveformHelper.Id, Range<DateTime>.Create(start, end), start)
 			{
 				ClearData = false,
 				DataType = TimeSeriesType.Waveform,
-				Points = Enumerable.ToList<NormevexValue>(samplesToSend).ConvertAll((NormevexValue mv) => mv.AddTimeOffset(timeOffset, DateTimeKind.Local)),
+				Points = samplesToSend.ToList().ConvertAll(mv => mv.AddTimeOffset(timeOffset, DateTimeKind.Local)),
 				RequestedTimeRange = queryTimeRange,
 				RequestedTimestamp = queryTimestamp
 			});
@@ -1113,7 +1113,7 @@ namespace Normevex.CoreDisplay.DataSources
 			// as well, so the display reaches the range end. It is sent past MaxWaveforms.
 			if (waveformHelper.SentWaveformCount == waveformHelper.MaxWaveforms)
 			{
-				IList<NormevexValue> lastWaveform = Enumerable.LastOrDefault<IList<NormevexValue>>(waveformHelper.MultipleWaveforms, (IList<NormevexValue> mvl) => mvl[0].TimeValue.ToUniversalTime() <= queryTimeRange.End.ToUniversalTime());
+				IList<NormevexValue> lastWaveform = waveformHelper.MultipleWaveforms.LastOrDefault(mvl => mvl[0].TimeValue.ToUniversalTime() <= queryTimeRange.End.ToUniversalTime());
 				if (lastWaveform != null)
 				{
 					waveformHelper.SentWaveformCount++;
@@ -1133,7 +1133,7 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			DateTime firstSampleTime = waveformHelper.MultipleWaveforms[0][0].TimeValue.ToLocalTime();
 			DateTime lastSampleTime = waveformHelper.MultipleWaveforms[waveformHelper.MultipleWaveforms.Count - 1][waveformHelper.MultipleWaveforms[waveformHelper.MultipleWaveforms.Count - 1].Count - 1].TimeValue.ToLocalTime();
-			int timestampsInRange = Enumerable.Count<NormevexValue>(region.Timestamps, (NormevexValue ts) => ts.TimeValue.ToLocalTime() >= firstSampleTime && ts.TimeValue.ToLocalTime() < lastSampleTime);
+			int timestampsInRange = region.Timestamps.Count(ts => ts.TimeValue.ToLocalTime() >= firstSampleTime && ts.TimeValue.ToLocalTime() < lastSampleTime);
 			if (region.Timestamps.Count <= 0)
 			{
 				return;
@@ -1170,7 +1170,7 @@ namespace Normevex.CoreDisplay.DataSources
 			}
 			// The first entry's timestamps drive the matching. A timestamp is kept only when every
 			// element has one within tolerance.
-			IList<NormevexValue> referenceTimestamps = Enumerable.First<KeyValuePair<CacheId, IList<NormevexValue>>>(timestampMap).Value;
+			IList<NormevexValue> referenceTimestamps = timestampMap.First().Value;
 			IDictionary<CacheId, int> indexMap = new Dictionary<CacheId, int>();
 			timestampMap.Each(delegate(KeyValuePair<CacheId, IList<NormevexValue>> item)
 			{
@@ -1226,7 +1226,7 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				Guid<IAsset> waveformAssetId = Guid<IAsset>.FromRaw(id);
 				Guid<IAsset> parent = Provider.GetParent(ref waveformAssetId);
-				return Enumerable.ToList<Location>(Provider.GetElements(ref parent, NormevexAFElementType.Measurement)).FirstOrDefault(delegate(Location measLoc)
+				return Provider.GetElements(ref parent, NormevexAFElementType.Measurement).ToList().FirstOrDefault(delegate(Location measLoc)
 				{
 					bool result = false;
 					if (measLoc != null)
