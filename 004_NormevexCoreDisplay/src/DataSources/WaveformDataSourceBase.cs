@@ -115,7 +115,7 @@ namespace Normevex.CoreDisplay.DataSources
 				Log.AtDebug("WaveformDataSourceBase::SubscriberData cancelled::" + ex.Message);
 			}
 			Log.AtDebug($"WaveformDataSourceBase::SubscriberData got {allResult.Count} results");
-			EnumerableExtensions.Each<TimeSeriesData>(allResult, delegate(TimeSeriesData tsd)
+			allResult.Each(delegate(TimeSeriesData tsd)
 			{
 				tsd.ConvertToLocalTime();
 			});
@@ -331,7 +331,7 @@ namespace Normevex.CoreDisplay.DataSources
 				}
 			}, false);
 			int sumOfWaveforms = 0;
-			EnumerableExtensions.Each<WaveformResults>(waveformResultsIntermediate, delegate(WaveformResults wfr)
+			waveformResultsIntermediate.Each(delegate(WaveformResults wfr)
 			{
 				sumOfWaveforms += wfr.SumOfWaveforms;
 				intermediateResult.Append(wfr.Data);
@@ -954,7 +954,7 @@ namespace Normevex.CoreDisplay.DataSources
 				// empty series.
 				if (IsInValidRange(in id, bestWaveform[0].TimeSeriesDynamicTimestamp))
 				{
-					EnumerableExtensions.Each<TimeSeriesData>(bestWaveform, delegate(TimeSeriesData tsd)
+					bestWaveform.Each(delegate(TimeSeriesData tsd)
 					{
 						// ClearData is set so the display replaces earlier data with this waveform
 						// rather than appending to it.
