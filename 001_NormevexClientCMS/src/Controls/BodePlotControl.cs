@@ -48,7 +48,7 @@ namespace Normevex.Client.CMS.Controls
             var xp = trace.XPath;
             // A non-empty AlternateYPath overrides the trace's own Y path for every segment.
             var yp = string.IsNullOrEmpty(AlternateYPath)? trace.YPath : AlternateYPath;
-            HackToSetupTimeline(trace, series);
+            ForceYAxisTitle(trace, series);
             SetupToolTipBinding(series, trace);
 
             // Series visibility follows the trace's Active flag, so inactive traces collapse

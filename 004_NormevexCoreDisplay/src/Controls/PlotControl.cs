@@ -770,7 +770,7 @@ namespace Normevex.CoreDisplay.Controls
 
         protected void SetupBindings(DataSeries series, Trace trace, string dataSource)
         {
-            HackToSetupTimeline(trace, series);
+            ForceYAxisTitle(trace, series);
 
             // Tooltip
             SetupToolTipBinding(series, trace);
@@ -813,7 +813,7 @@ namespace Normevex.CoreDisplay.Controls
             series.ToolTip = block;
         }
 
-        protected static void HackToSetupTimeline(Trace trace, DataSeries series)
+        protected static void ForceYAxisTitle(Trace trace, DataSeries series)
         {
             // HACK to setup timeline
             if (trace.NameId == "SpeedTrendTrace")
