@@ -142,22 +142,8 @@ namespace Normevex.Tests.CoreDisplay
         [Fact]
         public void RemoteRackRangesComeFromTheDataProxyAndTheirLastEndFollowsIt()
         {
-            Directory.CreateDirectory(folder);
-            var root = Place(NormevexAFElementType.Database, "site");
-            var rack = Place(NormevexAFElementType.Rack, "rack1", root);
-            var proxy = new Mock<IBufferedDataRetrieval>();
-            proxy.Setup(p => p.DatabaseName).Returns("rack1");
             var intervals = new List<Range<DateTime>> { Range<DateTime>.Create(Start, Start.AddMinutes(3)), Range<DateTime>.Create(Start.AddMinutes(5), Start.AddMinutes(7)) };
-            proxy.Setup(p => p.GetFileIntervals(It.Ref<Guid<IAsset>>.IsAny)).Returns(() => intervals);
-            var connector = new Mock<IRemoteConnector>();
-            connector.Setup(c => c.DataProxy).Returns(proxy.Object);
-            var provider = NewRackProvider(folder, root, rack);
-            var service = new Normevex.Client.CMS.Services.RemoteCollectionRangeService(provider, provider, null, connector.Object);
-            var loaded = new ManualResetEventSlim();
-            service.InitializedEvent += id => loaded.Set();
-            service.Start();
-            Assert.True(provider.Connect(RackFile(Path.Combine(folder, "rack1"))));
-            Assert.True(loaded.Wait(TimeSpan.FromSeconds(20)));
+            var service = StartRemoteRackService(intervals, out var rack);
             Assert.Equal(Range<DateTime>.Create(Start, Start.AddMinutes(7)), service.GetDataRange(rack.AssetId));
 
             intervals.Add(Range<DateTime>.Create(Start.AddMinutes(8), Start.AddMinutes(20)));
@@ -169,12 +155,23 @@ namespace Normevex.Tests.CoreDisplay
         [Fact]
         public void AnIntervalInsideAnEarlierOneKeepsTheEarlierEnd()
         {
+            var service = StartRemoteRackService(new List<Range<DateTime>> { Range<DateTime>.Create(Start, Start.AddMinutes(30)), Range<DateTime>.Create(Start.AddMinutes(5), Start.AddMinutes(7)) }, out var rack);
+
+            Assert.Equal(Range<DateTime>.Create(Start, Start.AddMinutes(30)), service.GetDataRange(rack.AssetId));
+        }
+
+        /// <summary>
+        /// Starts a remote collection range service over one rack whose data proxy reports the
+        /// intervals of the list as it stands at each call, and waits until the rack is loaded.
+        /// </summary>
+        private Normevex.Client.CMS.Services.RemoteCollectionRangeService StartRemoteRackService(List<Range<DateTime>> intervals, out Location rack)
+        {
             Directory.CreateDirectory(folder);
             var root = Place(NormevexAFElementType.Database, "site");
-            var rack = Place(NormevexAFElementType.Rack, "rack1", root);
+            rack = Place(NormevexAFElementType.Rack, "rack1", root);
             var proxy = new Mock<IBufferedDataRetrieval>();
             proxy.Setup(p => p.DatabaseName).Returns("rack1");
-            proxy.Setup(p => p.GetFileIntervals(It.Ref<Guid<IAsset>>.IsAny)).Returns(new List<Range<DateTime>> { Range<DateTime>.Create(Start, Start.AddMinutes(30)), Range<DateTime>.Create(Start.AddMinutes(5), Start.AddMinutes(7)) });
+            proxy.Setup(p => p.GetFileIntervals(It.Ref<Guid<IAsset>>.IsAny)).Returns(() => intervals);
             var connector = new Mock<IRemoteConnector>();
             connector.Setup(c => c.DataProxy).Returns(proxy.Object);
             var provider = NewRackProvider(folder, root, rack);
@@ -184,8 +181,7 @@ namespace Normevex.Tests.CoreDisplay
             service.Start();
             Assert.True(provider.Connect(RackFile(Path.Combine(folder, "rack1"))));
             Assert.True(loaded.Wait(TimeSpan.FromSeconds(20)));
-
-            Assert.Equal(Range<DateTime>.Create(Start, Start.AddMinutes(30)), service.GetDataRange(rack.AssetId));
+            return service;
         }
     }
 }
