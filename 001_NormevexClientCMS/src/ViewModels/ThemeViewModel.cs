@@ -49,10 +49,10 @@ namespace Normevex.Client.CMS.ViewModels
             if (Items.Count > 0 && isCurrentThemeLight != isLightTheme)
             {
                 isLightTheme = isCurrentThemeLight;
-                SetCategory();
                 // The palette is deactivated during remapping and reactivated afterwards, around
                 // the category change and the batch trace update.
                 palette.Active = false;
+                SetCategory();
                 MapExistingColors();
                 palette.Active = true;
             }
