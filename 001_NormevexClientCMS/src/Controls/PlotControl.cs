@@ -284,8 +284,9 @@ namespace Normevex.Client.CMS.Controls
         protected void ClearMultipleAxis()
         {
             BindingOperations.ClearAllBindings(YAxis);
-            // This clears every binding on the control itself as well, not just those on the axis.
-            BindingOperations.ClearAllBindings(this);
+            // Only the axes' bindings are cleared; those on the control itself (its DataContext
+            // and options) stay.
+            AlternativeYAxes?.Each(BindingOperations.ClearAllBindings);
             Ranges.Each(r => { r.Clear(); });
             Ranges.Clear();
             YPrimaryRange?.Clear();

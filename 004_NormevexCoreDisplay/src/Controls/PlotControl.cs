@@ -197,7 +197,7 @@ namespace Normevex.CoreDisplay.Controls
         private void ClearMultipleAxis()
         {
             BindingOperations.ClearAllBindings(this.YAxis);
-            BindingOperations.ClearAllBindings(this);
+            if (this.AlternativeYAxes != null) this.AlternativeYAxes.Each(BindingOperations.ClearAllBindings);
             // Each range is cleared before the collection is emptied, so ranges still referenced
             // by bindings hold no traces.
             this.Ranges.Each(r => r.Clear());
