@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Autofac;
+using Moq;
 using Normevex.Core.Cache;
+using Normevex.Core.Client;
 using Normevex.Core.CommunicationDevice;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
@@ -135,6 +137,28 @@ namespace Normevex.Tests.Core
                 var latest = simulator.Get(Resource.AlarmEvents, new List<Record> { EventCollectionService.RequestEvent(EventCollectionService.REQUEST_LATEST_SEQUENCE) });
                 Assert.Equal(2u, ((Event)latest.Single()).SequenceNumber);
             }
+        }
+
+        /// <summary>
+        /// The client's event service takes deleted alarm events off the displays ten a poll; the
+        /// rest are taken off at the next poll.
+        /// </summary>
+        [Fact]
+        public void AlarmEventsDeletedBeyondTenBetweenTwoPollsLeaveTheDisplaysAtTheNextPoll()
+        {
+            Directory.CreateDirectory(folder);
+            Action poll = null;
+            var poller = new Mock<IPoller>();
+            poller.Setup(p => p.Loop(It.IsAny<Action>())).Callback<Action>(a => poll = a);
+            var config = new Mock<IActiveDisplayConfig>();
+            var service = new ClientEventService(config.Object, new Mock<IStore>().Object, poller.Object);
+            var deleted = Enumerable.Range(0, 12).Select(i => new EventView { Id = Guid.NewGuid(), Source = Guid.NewGuid(), EventType = Resource.AlarmEvents }).ToList();
+
+            service.EventsStore_Deleted(deleted);
+            poll();
+            poll();
+
+            deleted.Each(e => config.Verify(c => c.GetCorrespondingChannel(e.Source), Times.Once()));
         }
     }
 }

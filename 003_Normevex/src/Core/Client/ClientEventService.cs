@@ -69,7 +69,7 @@ namespace Normevex.Core.Client
                     int qCount = 0;
 
                     Record ev = null;
-                    // At most 10 deletions are applied per poll.
+                    // At most 10 deletions are applied per poll; the rest stay queued for the next poll.
                     while (qCount < 10 && delete_events.TryDequeue(out ev))
                     {
                         qCount++;
@@ -94,10 +94,6 @@ namespace Normevex.Core.Client
                             }
                         }
                     }
-
-                    // Anything beyond the first 10 is discarded, not deferred to the next poll.
-                    while (delete_events.TryDequeue(out ev))
-                    { }
                 }
                 catch (Exception e)
                 {
