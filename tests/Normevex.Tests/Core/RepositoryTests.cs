@@ -8,8 +8,10 @@ using Autofac;
 using Normevex.Core.Domain;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.Core.Model.Meta;
 using Normevex.Core.Repository;
 using Normevex.Core.Wcf;
+using Normevex.Tests.CoreDisplay;
 using Setpoint.Core.Repository;
 using Xunit;
 using Record = Normevex.Core.Model.Record;
@@ -104,6 +106,31 @@ namespace Normevex.Tests.Core
 
             Assert.Equal(new[] { "child" }, All(repository, Stores.Configuration).Select(t => t.Name));
             Assert.Empty(repository.All(Stores.Configuration, new Relationship()));
+        }
+
+        [Fact]
+        public void APlaceHoldersParentIsTheRecordItsRelationshipNames()
+        {
+            Directory.CreateDirectory(folder);
+            var metadata = Metadata.Store;
+            try
+            {
+                var holds = new RelationshipType { Id = Guid.NewGuid(), ParentType = typeof(Transducer), ChildType = typeof(PlaceHolder) };
+                Metadata.Store = FileCollectionRangeTests.NewStore(folder, Stores.Templates, new RelationshipType());
+                Metadata.Store.Add(holds);
+                var store = FileCollectionRangeTests.NewStore(folder, Stores.Configuration, new Transducer(), new PlaceHolder(), new Relationship());
+                var parent = Probe("parent", 1f);
+                var slot = new PlaceHolder { Id = Guid.NewGuid(), Name = "slot" };
+                var link = Relationship.Create(slot.Id, holds.Id, TimeSources.User);
+                link.ParentId = parent.Id;
+                store.AddMany(new List<Record> { parent, slot, link });
+
+                Assert.Equal("parent", Assert.IsType<Transducer>(store.Single(new PlaceHolder { Id = slot.Id }).GetParent()).Name);
+            }
+            finally
+            {
+                Metadata.Store = metadata;
+            }
         }
 
         [Fact]

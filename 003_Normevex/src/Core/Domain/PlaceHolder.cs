@@ -77,9 +77,9 @@ namespace Normevex.Core.Domain
 
         public Record GetParent()
         {
-            // Returns the first relationship naming this record as child, or null when none
-            // exists.
-            return Store.All(new Relationship()).FirstOrDefault(rel => rel.ChildId == Id);
+            // Returns the parent of the first relationship naming this record as child, or null
+            // when none exists.
+            return Store.All(new Relationship()).FirstOrDefault(rel => rel.ChildId == Id)?.GetParent();
         }
     }
 }
