@@ -43,7 +43,7 @@ namespace Normevex.Core.Client.Display
         public MeasurementDisplay(Data data) : base()
         {
             Data = data;
-            // Recomputes the shared flags so that StatusColor and StatusText match this data
+            // Recomputes the flags so that StatusColor and StatusText match this data
             // straight away.
             SetBarColorStatusFlags(Data.Status);
             // When Status changes on the data, the bound properties that depend on it are raised
@@ -421,6 +421,7 @@ namespace Normevex.Core.Client.Display
             get
             {
                 Measurement.SetCurrentState(MeasurementState);
+                SetBarColorStatusFlags(Data.Status);
                 return StringTable.Get(barColorsHierarchy.First(keyValue => barColorsHierarchy[keyValue.Key].FlagSet).Key.Name());
             }
             set
@@ -445,12 +446,11 @@ namespace Normevex.Core.Client.Display
         public static Color NotVisible = default(Color);
 
         /// <summary>
-        /// Shared by every instance because it is static, so each SetBarColorStatusFlags call
-        /// overwrites the flags that other displays read. Status and colour are picked as the first
-        /// entry with FlagSet in the dictionary's enumeration order, which gives the priority
-        /// Underspeed, Invalid, Danger, Alert, Valid.
+        /// Held by each display, so SetBarColorStatusFlags sets only this display's flags. Status
+        /// and colour are picked as the first entry with FlagSet in the dictionary's enumeration
+        /// order, which gives the priority Underspeed, Invalid, Danger, Alert, Valid.
         /// </summary>
-        private static readonly Dictionary<DataStatus, BarColorHierarchy> barColorsHierarchy =
+        private readonly Dictionary<DataStatus, BarColorHierarchy> barColorsHierarchy =
             new Dictionary<DataStatus, BarColorHierarchy>
             {
                 {
