@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using Moq;
 using Normevex.Core.DataTranslator;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.DataRecords;
+using Normevex.Core.Interfaces;
 using Setpoint.Core.Service;
 using Xunit;
 using Record = Normevex.Core.Model.Record;
@@ -64,6 +67,36 @@ namespace Normevex.Tests.Core
 
             service.Initialize(new List<Record>(), false);
             Assert.Same(data, service.ProcessAllData(data));
+        }
+
+        [Fact]
+        public void AConfigurationReloadWaitsForTheSampleBeingJudgedBeforeItChangesTheTransientState()
+        {
+            var channel = new Channel { Id = Guid.NewGuid() };
+            var speed = new Measurement { Id = Guid.NewGuid(), ChannelId = channel.Id, Index = 99, TypeId = Measurement.SpeedTypeId };
+            var pump = new Measurement { Id = Guid.NewGuid(), ChannelId = channel.Id };
+            var detector = new Mock<ITransientDetection>();
+            NormevexValue min, max;
+            var detecting = detector.Setup(d => d.IsTransient(It.IsAny<IList<NormevexValue>>(), It.IsAny<DateTime>(), It.IsAny<DateTime>(), It.IsAny<float>(), out min, out max));
+            detecting.Returns(true);
+            var service = new ExceptionDeviationService(null, null, null, detector.Object, "test") { IsActive = true };
+            service.Initialize(new List<Record> { channel, speed }, false);
+            service.ProcessFastTrendData(new List<IFastTrend> { Trend(speed.Id, 0, 100.0) });
+
+            // While the next speed sample is judged, a reload that maps the pump to the speed runs.
+            var reload = new Thread(() => service.Initialize(new List<Record> { channel, speed, pump }, false));
+            var pumpTransientMidSample = false;
+            detecting.Callback(() =>
+            {
+                reload.Start();
+                reload.Join(500);
+                pumpTransientMidSample = service.IsTransient(pump.Id);
+            });
+            service.ProcessFastTrendData(new List<IFastTrend> { Trend(speed.Id, 1, 100.0) });
+            reload.Join();
+
+            Assert.False(pumpTransientMidSample);
+            Assert.True(service.IsTransient(pump.Id));
         }
     }
 }

@@ -67,7 +67,10 @@ namespace Normevex.Core.Service
             // An inactive service reports nothing as transient.
             if (IsActive)
             {
-                isTransient = transientDectectionService.IsTransient(measId);
+                lock (_lock)
+                {
+                    isTransient = transientDectectionService.IsTransient(measId);
+                }
             }
 
 		    return isTransient;
@@ -303,10 +306,10 @@ namespace Normevex.Core.Service
 					}
 				}
 
-				transientDectectionService.Initialize(configRecords);
-
+				// The transient state is rebuilt under the same lock that its readers hold.
 				lock (_lock)
 				{
+					transientDectectionService.Initialize(configRecords);
 					exceptionMap = newExceptionMap;
                     // When not adaptive the tracker map is left as it was, which may be null and
                     // skips tracking.

@@ -72,7 +72,10 @@ namespace Setpoint.Core.Service
             var isTransient = false;
             if (IsActive)
             {
-                isTransient = transientDetectionService.IsTransient(measId);
+                lock (_lock)
+                {
+                    isTransient = transientDetectionService.IsTransient(measId);
+                }
             }
             return isTransient;
         }
@@ -297,11 +300,12 @@ namespace Setpoint.Core.Service
                     }
                 }
 
-                transientDetectionService.Initialize(configRecords);
                 // The new maps are built outside the lock and swapped in as whole objects, so
-                // readers see either the old set or the new one.
+                // readers see either the old set or the new one; the transient state is rebuilt
+                // under the same lock that its readers hold.
                 lock (_lock)
                 {
+                    transientDetectionService.Initialize(configRecords);
                     exceptionMap = excDevMap;
                     if (isAdaptive)
                     {
