@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Normevex.Core.Client.Helpers;
 using Normevex.Core.DataTranslator;
@@ -181,6 +182,17 @@ namespace Normevex.Tests.Core
             {
                 Assert.Equal(records.Select(r => r.Id), reader.GetAllRecords().SelectMany(r => r).Select(r => r.Id));
             }
+        }
+
+        [Fact]
+        public void AStreamFileIsReadBackWithoutThePaddingOfItsLastUnit()
+        {
+            var fileName = Path.Combine(folder, "notes.txt");
+            Directory.CreateDirectory(folder);
+            var content = Encoding.UTF8.GetBytes("checked");
+            CMSDatabaseReaderWriter.WriteFile(fileName, FileInterpretationType.Stream, new MemoryStream(content), null);
+
+            Assert.Equal(content, ((MemoryStream)CMSDatabaseReaderWriter.GetFileStream(fileName)).ToArray());
         }
 
         [Fact]

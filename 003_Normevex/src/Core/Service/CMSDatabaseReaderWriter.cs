@@ -169,7 +169,7 @@ namespace Normevex.Core.Service
                 using (FileStream writer = File.Create(fileName, CopyBufferSize, FileFlagNoBuffering))
                 {
                     // Same round-up as above: the file is sized to the next 512-byte multiple past
-                    // the data.
+                    // the data while the unbuffered handle writes.
                     int randomFileSize = ((Convert.ToInt32(dataStream.Length) / CopyBufferSize) + 1) * CopyBufferSize;
                     writer.SetLength(randomFileSize);
                     writer.Position = 0;
@@ -187,6 +187,11 @@ namespace Normevex.Core.Service
                         writer.Write(buffer, 0, CopyBufferSize);
                     }
                 }
+                // The header keeps no body length and a reader takes the body to the file's end,
+                // so the zero padding is cut off through a buffered handle, which may end the
+                // file anywhere.
+                using (FileStream trimmer = new FileStream(fileName, FileMode.Open, FileAccess.Write))
+                    trimmer.SetLength(dataStream.Length);
             }
         }
 
