@@ -34,17 +34,21 @@ namespace Normevex.Tests.Core
             Assert.Equal(new[] { "True", "Monitor", "7" }, result);
         }
 
-        private static void HostAndSendConfiguration()
+        private static RemoteProtocolServiceCreator NewCreator(out Store online)
         {
             var events = new RepositoryServiceEvents();
             var repository = new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events));
             var types = new List<Record> { new Module(), new SystemRecord(), new ModuleInformation() };
             var memory = new Store(repository, events, Stores.InMemory, string.Empty, types);
-            var online = new Store(repository, events, Stores.Online, string.Empty, types);
+            online = new Store(repository, events, Stores.Online, string.Empty, types);
             memory.Start();
             online.Start();
+            return new RemoteProtocolServiceCreator(null, null, memory, online, null, new SecurityManager(online, memory));
+        }
 
-            var creator = new RemoteProtocolServiceCreator(null, null, memory, online, null, new SecurityManager(online, memory));
+        private static void HostAndSendConfiguration()
+        {
+            var creator = NewCreator(out _);
             creator.Create("NVX-TEST");
 
             var connector = new RemoteProtocolConnector();
@@ -62,6 +66,30 @@ namespace Normevex.Tests.Core
             // The connector is not disposed: under Mono its disconnect waits a minute for the
             // duplex session. The domain stays loaded anyway.
             creator.Destroy("NVX-TEST");
+        }
+
+        [Fact]
+        public void ASecondHostThatCannotOpenLeavesTheSessionsOfTheOpenHostWithItsOwnRack()
+        {
+            Assert.Equal(new[] { "Monitor", "" }, (string[])WcfDomain.Run(HostTwoAndSendConfiguration));
+        }
+
+        private static void HostTwoAndSendConfiguration()
+        {
+            var first = NewCreator(out var firstOnline);
+            var second = NewCreator(out var secondOnline);
+            first.Create("NVX-FIRST");
+            // The second host names the same configured address, so it does not open.
+            second.Create("NVX-SECOND");
+
+            var connector = new RemoteProtocolConnector();
+            connector.Connect(WcfDomain.RemoteProtocolAddress, string.Empty, string.Empty, string.Empty, false, false);
+            var config = new List<Record> { new SystemRecord { Id = Guid.NewGuid(), SequenceNumber = 1 }, new Module { Id = Guid.NewGuid(), Name = "Monitor", SlotNumber = 2 } };
+            connector.ProtocolProxy.Set(config.ToStream(), new Set { MessageId = Guid.NewGuid(), Resource = Resource.MainConfig });
+
+            AppDomain.CurrentDomain.SetData("result", new[] { firstOnline, secondOnline }.Select(s => string.Join(",", s.All(new Module()).Select(m => m.Name))).ToArray());
+            second.Destroy("NVX-SECOND");
+            first.Destroy("NVX-FIRST");
         }
     }
 }

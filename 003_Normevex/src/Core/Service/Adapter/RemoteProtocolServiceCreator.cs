@@ -62,13 +62,15 @@ namespace Normevex.Core.Service.Adapter
         /// try and is only logged.
         /// </summary>
         public void Create( string identifier ) {
+            var openHostFactory = RemoteProtocolServiceProxy.RemoteProtocolServiceFactory;
             try {
                 var lowerIdentifier = identifier.ToLower();
                 RemoteProtocolServiceItems serviceItems = null;
                 lock( _lock ) {
                     if( !hostMap.TryGetValue( lowerIdentifier, out serviceItems ) ) {
                         // The factory is static, so it must be set before the host opens. It
-                        // captures this call's identifier.
+                        // captures this call's identifier; if the host does not open, the catch
+                        // below puts back the factory of the host already open.
                         RemoteProtocolServiceProxy.RemoteProtocolServiceFactory = () => {
                             // OperationContext.Current is set only during a WCF call, so the
                             // callback channel is fetched lazily inside the delegate.
@@ -87,6 +89,7 @@ namespace Normevex.Core.Service.Adapter
                     }
                 }
             } catch( Exception exc ) {
+                RemoteProtocolServiceProxy.RemoteProtocolServiceFactory = openHostFactory;
                 exc.Log( "Failed to create remote protocol service" );
             }
         }
