@@ -51,10 +51,6 @@ namespace Normevex.Core.Service.Adapter
             setpointRackService = rackService;
             setpointRackEvents  = rackServiceEvents;
 
-            // Start Collector
-            stateMachinePoller.Loop(ProcessCollector);
-            stateMachinePoller.Start();
-
             // Initialize the component status
             componentStatus = new RackComponentStatus()
             {
@@ -66,6 +62,10 @@ namespace Normevex.Core.Service.Adapter
                 Status           = Convert.ToInt32(DataStatus.OK),
                 ErrorString      = String.Empty
             };
+
+            // Start Collector
+            stateMachinePoller.Loop(ProcessCollector);
+            stateMachinePoller.Start();
 
             // Subscribe to New Configuration Events
             if(setpointRackEvents != null)

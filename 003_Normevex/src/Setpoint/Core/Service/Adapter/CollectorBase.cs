@@ -45,16 +45,6 @@ namespace Setpoint.Core.Service.Adapter
             displayName = collectorType + "::" + collectorName;
             Type = collectorType;
 
-            // this can be null
-            if (pollRate > 0)
-            {
-                stateMachinePoller = new DisposablePoller(pollRate, displayName);
-                // The poll loop begins before componentStatus is assigned below, so a very early
-                // tick may run while the status is still null.
-                stateMachinePoller.Loop(ProcessCollector);
-                stateMachinePoller.Start();
-            }
-
             componentStatus = new RackComponentStatus
             {
                 Id = Guid.NewGuid(),
@@ -66,6 +56,15 @@ namespace Setpoint.Core.Service.Adapter
                 Status = Convert.ToInt32(65538u),
                 ErrorString = string.Empty
             };
+
+            // this can be null
+            if (pollRate > 0)
+            {
+                stateMachinePoller = new DisposablePoller(pollRate, displayName);
+                // componentStatus is assigned above, so even a very early tick reads a status.
+                stateMachinePoller.Loop(ProcessCollector);
+                stateMachinePoller.Start();
+            }
 
             // A new configuration event is handled as a start request, so the next poll re-runs
             // StartInner and moves the state to Created.
