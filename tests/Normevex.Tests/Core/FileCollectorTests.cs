@@ -61,6 +61,27 @@ namespace Normevex.Tests.Core
         }
 
         /// <summary>
+        /// An active drive kind whose settings lack its folder and database name is skipped alone:
+        /// the device's other kinds still get their collectors.
+        /// </summary>
+        [Fact]
+        public void KindWithoutFolderSettingsIsSkippedAndTheOtherKindsAreStillBuilt()
+        {
+            using (var container = BuildContainer())
+            {
+                var device = Vc8000Device(new Dictionary<string, object>
+                {
+                    { "DeviceIPAddress", "127.0.0.1" }, { "XCFileType", "XC" }, { "XCFileActive", true },
+                    { "HDFileType", "CMS" }, { "HDFileActive", true }, { "HDFileFolder", folder }, { "HDFileDatabaseName", "Rack1" }
+                });
+
+                var collector = Assert.Single(container.ResolveNamed<IServiceCollectorCreator>("File").Create(device, new TestRack(), null, null, null, null));
+                Assert.Equal("HD", collector.Type);
+                collector.Dispose();
+            }
+        }
+
+        /// <summary>
         /// A collector removed from its rack (Stop, then Dispose, as the service's stop does) writes
         /// the snapshots it took since its last write, long before its five-minute interval.
         /// </summary>

@@ -164,13 +164,13 @@ namespace Setpoint.Core.Service.Adapter.File
                         continue;
                     }
 
-                    // Missing folder or database name settings throw here and are caught below,
-                    // skipping only this kind.
-                    string fileFolder = device[typeSupported + "FileFolder"].ToString();
-                    string fileDatabaseName = device[typeSupported + "FileDatabaseName"].ToString();
-                   
                     try
                     {
+                        // Missing folder or database name settings throw here and are caught
+                        // below, skipping only this kind.
+                        string fileFolder = device[typeSupported + "FileFolder"].ToString();
+                        string fileDatabaseName = device[typeSupported + "FileDatabaseName"].ToString();
+
                         IBufferedDataWriter dataWriter = onlineStorageDataWriter;
                         IBufferedDataRetrieval dataReader = onlineStorageDataReader;
 
