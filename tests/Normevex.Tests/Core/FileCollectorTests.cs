@@ -14,6 +14,7 @@ using Normevex.Core.Interfaces;
 using Normevex.Core.Modules;
 using Normevex.Core.Client.Helpers;
 using Setpoint.Core.Model;
+using Setpoint.Core.Service.Adapter.DataDiode;
 using Xunit;
 using Module = Normevex.Core.Domain.Module;
 using Record = Normevex.Core.Model.Record;
@@ -102,6 +103,41 @@ namespace Normevex.Tests.Core
                 collector.Stop();
                 collector.Dispose();
                 Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "Rack1", "FTC"), "*", SearchOption.AllDirectories));
+            }
+        }
+
+        /// <summary>
+        /// A batch of snapshots that the one-way-link collector fails to write is kept, and written
+        /// once the collector is started and configured again.
+        /// </summary>
+        [Fact]
+        public void DiodeBatchWhoseWriteFailedIsWrittenOnTheNextPass()
+        {
+            using (var container = BuildContainer())
+            {
+                var sam = new Module { Id = Guid.NewGuid(), TypeId = ConfigurationRetrieve.SAM_TYPE_ID, SlotNumber = 1 };
+                var channel = new Channel { Id = Guid.NewGuid(), ModuleId = sam.Id, Name = "Channel 1", IsActive = true, AssetPath = "Rack1/Channel 1" };
+                var rack = new TestRack(sam, new SystemRecord { Id = Guid.NewGuid(), ModuleId = sam.Id, RackName = "Rack1" }, channel);
+                var root = Path.Combine(folder, "Diode");
+                var device = Vc8000Device(new Dictionary<string, object>
+                {
+                    { "DeviceIPAddress", "127.0.0.1" }, { "DDFileType", "DD" }, { "DDFileActive", true }, { "DDCollectionEnabled", true }, { "DDWriteFileFolder", root }
+                });
+                var collector = Assert.Single(container.ResolveNamed<IServiceCollectorCreator>("File").Create(device, rack, null, null, null, null));
+                AssertConfigured(collector);
+                var snapshots = new DataDiodeBufferedDataWriter(root, "127.0.0.1").SnapshotsPath;
+
+                // Without the writer's temp folder beside the link folder, writing the batch fails.
+                Directory.Delete(Path.Combine(folder, DataDiodeBufferedDataWriter.TempDirectoryName), true);
+                var time = DateTime.UtcNow;
+                rack.AddShot(time, new FastTrendData(channel.Id, new List<NormevexValue> { new NormevexValue(time, 4.5, (uint)DataStatus.Valid) }));
+                Assert.True(SpinWait.SpinUntil(() => ((IComponentStatus)collector).GetStatus().State == RackConfigurationState.InError, TimeSpan.FromSeconds(30)));
+                Assert.Empty(Directory.GetFiles(snapshots));
+
+                // A start (as a new configuration makes) configures it again, which makes the temp folder anew.
+                collector.Start();
+                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(snapshots).Length > 0, TimeSpan.FromSeconds(30)));
+                collector.Dispose();
             }
         }
 

@@ -164,7 +164,7 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
 
         /// <summary>
         /// Accumulates snapshots with content between writes. WriteFile swaps in a new list only
-        /// when there is something to write.
+        /// after it has written them.
         /// </summary>
         private List<SnapshotRecord> SnapshotRecords { get; set; } = new List<SnapshotRecord>();
 
@@ -271,9 +271,6 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
                 return;
             }
 
-            // Replaced before writing. If WriteData throws, these snapshots are dropped and are
-            // not retried.
-            this.SnapshotRecords = new List<SnapshotRecord>();
             var writeTimer = Stopwatch.StartNew();
 
             // Assumes snapshots arrive in sequence order. The range label is the first and last
@@ -284,6 +281,9 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
             // Never incremented, so the log line always reports 0.
             var count = 0;
             this.dataWriter.WriteData(databaseName, oldBuffers, $"[{minSeqId}; {maxSeqId}]");
+            // Replaced only once written. If WriteData throws, these snapshots stay and are
+            // written on the next pass.
+            this.SnapshotRecords = new List<SnapshotRecord>();
 
             Normevex.Core.Log.AtInfo($"{this.Type}.WriteFile: {count} (sequence IDs: {minSeqId} to {maxSeqId}) took {writeTimer.ElapsedMilliseconds}ms");
         }
