@@ -100,11 +100,17 @@ namespace Normevex.CoreDisplay.DataConverters
         public Interval GetFrequencyRange(double speedInCpm)
         {
             var frequencyRange = RawFrequencyRange;
-            // Hz and orders ranges come back unchanged. Orders are not multiplied by the speed
-            // here, so speedInCpm is never read on this path.
-            if (FrequencyUnit.Id == Unit.HertzId || FrequencyUnit.Id == Unit.OrdersId)
+            // Hz ranges come back unchanged.
+            if (FrequencyUnit.Id == Unit.HertzId)
             {
                 return frequencyRange;
+            }
+
+            // Orders are multiples of the speed in CPM, so order times speed over 60 gives Hz.
+            // Example: orders 1 to 2 at 3000 CPM become 50 to 100 Hz.
+            if (FrequencyUnit.Id == Unit.OrdersId)
+            {
+                return frequencyRange.ScaleBy(speedInCpm / 60.0);
             }
 
             // CPM is cycles per minute, so dividing by 60 gives Hz. Example: 600 to 6000 CPM

@@ -5,9 +5,12 @@ using Moq;
 using Normevex.Client.CMS.ViewModels;
 using Normevex.Core.Client;
 using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
+using Normevex.CoreDisplay.DataConverters;
 using Setpoint.Core;
+using Setpoint.Core.Client.Helpers;
 using Xunit;
 
 namespace Normevex.Tests.Client
@@ -18,7 +21,8 @@ namespace Normevex.Tests.Client
     /// the spectrum's maximum and named apart from the channel's other bands; in CPM the edges are
     /// given in CPM. The edges are checked: the high edge above the low one, at least three lines
     /// apart and not above the maximum, the low edge at least two lines up. A name is checked for
-    /// invalid characters also where the channel lists no attributes.
+    /// invalid characters also where the channel lists no attributes. A configured band in orders
+    /// gives its range in Hz at the speed.
     /// </summary>
     public class SpectralBandTests
     {
@@ -83,6 +87,17 @@ namespace Normevex.Tests.Client
             bands.Validate(name);
 
             Assert.True(name.IsInvalid);
+        }
+
+        [Fact]
+        public void ABandsFrequencyRangeIsInHertzForTheSpeed()
+        {
+            SpectralBandConfiguration Configured(Guid<Unit> frequencyUnit) => new SpectralBandConfiguration("Band", new Guid<SpectralBandConfiguration>(Guid.NewGuid()), new Interval(1, 2),
+                NumberOfLines.FourHundred, false, new Unit { Id = frequencyUnit }, Hertz, Hertz, SubUnits.Peak);
+
+            // Orders 1 to 2 at 3000 CPM are 50 to 100 Hz; a band in Hz does not move with the speed.
+            Assert.Equal(new Interval(50, 100), Configured(Unit.OrdersId).GetFrequencyRange(3000));
+            Assert.Equal(new Interval(1, 2), Configured(Unit.HertzId).GetFrequencyRange(3000));
         }
     }
 }
