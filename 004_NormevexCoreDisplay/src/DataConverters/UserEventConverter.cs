@@ -63,7 +63,7 @@ namespace Normevex.CoreDisplay.DataConverters
 
         protected bool IsDisplayableEventType(EventType eventType)
         {
-            return eventType == EventType.Sensor || eventType == EventType.Analysis;
+            return eventType == EventType.CmsUserEvent || eventType == EventType.CmsEvent;
         }
     }
 }
