@@ -69,8 +69,8 @@ namespace Normevex.CoreDisplay.DataConverters
                 }
 
                 ProbePair probePair;
-                // The preceding probe's waveform is passed first, and it is the one corrected
-                // using the other.
+                // True when waveform A's probe precedes. The following probe's waveform is passed
+                // first and corrected using the preceding one, as the orbit corrects its X probe.
                 var ySamplesIsPreceeding = GetProbeOrder(timeSeriesData, out probePair);
 
                 if (probePair.HasProbes)
@@ -628,8 +628,8 @@ namespace Normevex.CoreDisplay.DataConverters
             List<DataSample> xSamples,
             List<DataSample> ySamples)
         {
-            // Only orthogonal pairs are corrected. Otherwise both lists stay unchanged.
-            if (!probePair.IsOrthogonal)
+            // Orthogonal pairs need no correction, so both lists stay unchanged.
+            if (probePair.IsOrthogonal)
             {
                 return;
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Moq;
 using Normevex.Client.CMS.DataConverters;
@@ -140,6 +141,24 @@ namespace Normevex.Tests.CoreDisplay
             var hanning = fft.GetGenericWindow(WindowingType.Hanning, 5);
             Assert.Equal(new[] { 0, 0.5, 1, 0.5, 0 }, hanning.Select(w => Math.Round(w, 6)));
             Assert.Equal(new[] { 1f, 1, 1, 1, 1 }, fft.GetGenericWindow(WindowingType.None, 5));
+        }
+
+        [Fact]
+        public void FullSpectrumCorrectsTheWaveformOfProbesNotAtRightAnglesOnly()
+        {
+            // The waveform of the probe at 60 degrees is turned to lie at right angles to the one
+            // at 0: (2 - 1 * cos 60) / sin 60. A pair at right angles is left as it is.
+            double Corrected(double followingAngle)
+            {
+                var pair = ProbePair.FromProbes(new Probe { Angle = 0, Direction = OrientationDirection.Clockwise }, new Probe { Angle = followingAngle, Direction = OrientationDirection.Clockwise });
+                var following = new List<DataSample> { new DataSample(Start, 2) };
+                typeof(FastFourierTransformConverter).GetMethod("AdjustWaveformValues", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType), new object[] { pair, following, new List<DataSample> { new DataSample(Start, 1) } });
+                return following[0].Double;
+            }
+
+            Assert.Equal(1.5 / Math.Sin(Math.PI / 3), Corrected(60), 9);
+            Assert.Equal(2, Corrected(90));
         }
 
         [Fact]
