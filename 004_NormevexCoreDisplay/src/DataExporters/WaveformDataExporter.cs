@@ -72,8 +72,8 @@ namespace Normevex.CoreDisplay.DataExporters
         {
             bool result = true;
 
-            // At most two waveforms are exported at once, and the shared result flag is combined
-            // from both workers.
+            // At most two waveforms are exported at once; the workers only ever clear the shared
+            // result flag, so one worker's success cannot overwrite the other's failure.
             exportRangeList.RunForEach(new ParallelOptions { MaxDegreeOfParallelism = 2 }, wfId =>
             {
                 // The timestamps come from the static sources, not the waveform source, and these
@@ -122,7 +122,10 @@ namespace Normevex.CoreDisplay.DataExporters
                                 iterationService.SetTimeAndMode(iterationStartTime, Range<DateTime>.Create(iterationStartTime, iterationEndTime), TimeSeriesMode.Historical);
                                 // int.MaxValue lets a batch return every raw value inside its
                                 // window.
-                                result &= GetAndBufferWaveformData(new List<CacheId> { wfId }, new List<ITimeService> { iterationService }, DataRetrievalAlgorithm.Recorded, false, int.MaxValue);
+                                if (!GetAndBufferWaveformData(new List<CacheId> { wfId }, new List<ITimeService> { iterationService }, DataRetrievalAlgorithm.Recorded, false, int.MaxValue))
+                                {
+                                    result = false;
+                                }
                             }
 
                             // Flushing after each batch keeps only one batch of this waveform
@@ -171,7 +174,10 @@ namespace Normevex.CoreDisplay.DataExporters
                 // skipped without progress.
                 if (cancellationToken.IsCancellationRequested) return;
                 // retrieve wf data for timeList one by one
-                result &= BufferWaveformValueAtTime(wfId, timeList);     
+                if (!BufferWaveformValueAtTime(wfId, timeList))
+                {
+                    result = false;
+                }
 
                 // calling flush here proves better performance than buffering all of the waveforms, then flushing them all at the end
                 if (!BufferService.Flush(wfId.Id, new List<IBufferedDataWriter> { Writer }))

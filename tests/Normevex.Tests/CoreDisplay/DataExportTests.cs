@@ -91,6 +91,50 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void WaveformRangeExportReportsAFailedBatchWhileTheOtherWorkerSucceeds()
+        {
+            var good = Guid<IAsset>.NewGuid();
+            var bad = Guid<IAsset>.NewGuid();
+            provider.Setup(p => p.GetGuids(It.Ref<Guid<IAsset>>.IsAny, NormevexAFElementType.Waveform)).Returns(new List<Guid<IAsset>> { good, bad });
+            var timestamps = new Mock<IBufferedDataRetrieval>();
+            timestamps.Setup(s => s.IsActive()).Returns(true);
+            timestamps.Setup(s => s.GetValues(CrashFileTypes.Static, It.IsAny<IList<CacheId>>(), It.IsAny<DateTime>(), It.IsAny<DateTime>(), int.MaxValue, DataRetrievalAlgorithm.Recorded, It.IsAny<CancellationTokenSource>()))
+                .Returns((CrashFileTypes t, IList<CacheId> ids, DateTime from, DateTime to, int max, DataRetrievalAlgorithm a, CancellationTokenSource c) =>
+                    new List<TimeSeriesData> { new TimeSeriesData { Id = ids.Single().Id, Points = new List<NormevexValue> { new NormevexValue(Start.AddMinutes(1), 1, 2u) } } });
+            // The good waveform's batch is under way when the bad one fails, and finishes after it.
+            var goodStarted = new ManualResetEventSlim();
+            var badFailed = new ManualResetEventSlim();
+            var waveforms = new Mock<IBufferedDataRetrieval>();
+            waveforms.Setup(s => s.IsActive()).Returns(true);
+            waveforms.Setup(s => s.GetValues(CrashFileTypes.Waveform, It.IsAny<IList<CacheId>>(), It.IsAny<DateTime>(), It.IsAny<DateTime>(), It.IsAny<int>(), DataRetrievalAlgorithm.Recorded, It.IsAny<CancellationTokenSource>()))
+                .Returns((CrashFileTypes t, IList<CacheId> ids, DateTime from, DateTime to, int max, DataRetrievalAlgorithm a, CancellationTokenSource c) =>
+                {
+                    if (max == int.MaxValue && ids.Single().Id == good.RawGuid)
+                    {
+                        goodStarted.Set();
+                        badFailed.Wait(5000);
+                    }
+                    else if (max == int.MaxValue)
+                    {
+                        goodStarted.Wait(5000);
+                        throw new TimeoutException("batch lost");
+                    }
+
+                    return new List<TimeSeriesData>();
+                });
+            var buffer = new Mock<IBufferService>();
+            buffer.Setup(b => b.Flush(bad.RawGuid, It.IsAny<IList<IBufferedDataWriter>>())).Callback(() =>
+            {
+                if (goodStarted.IsSet)
+                    badFailed.Set();
+            }).Returns(true);
+            var exporter = new WaveformDataExporter(provider.Object, new[] { waveforms.Object }, new[] { timestamps.Object }, buffer.Object, new Mock<IBufferedDataWriter>().Object);
+
+            Assert.False(exporter.Export(new List<Location> { root }, ExportType.WaveformData, new List<DateTime>(),
+                new List<ITimeService> { Time(TimeSources.Playback, Start, Start.AddHours(1)) }, null, new CancellationTokenSource()));
+        }
+
+        [Fact]
         public void CsvExportOfOtherTypesOrWithoutMeasurementsWritesNothing()
         {
             var writer = new Mock<IBufferedDataWriter>();
