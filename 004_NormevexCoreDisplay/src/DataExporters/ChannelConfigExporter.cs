@@ -118,11 +118,11 @@ namespace Normevex.CoreDisplay.DataExporters
                     }
                     
                     // Get parent element of channel to read attributes about cycle and trigger
-                    var parentObject = Provider.GetElements(Guid<IAsset>.FromRaw(item.Id), NormevexAFElementType.Group).FirstOrDefault();
+                    var parentObject = Provider.GetElement(Provider.GetParent(Guid<IAsset>.FromRaw(item.Id)));
 
                     // Without a group, the three group values keep their defaults of 0, 0 and
                     // empty.
-                    if (parentObject.IsNotNull())
+                    if (parentObject.IsNotNull() && Provider.IsTypeOf(parentObject, NormevexAFElementType.Group))
                     {
                         // Get configured minimum minutes for waveform
                         var configuredMinimumMinutesObj = Provider.GetAttributeValue(parentObject.AssetId, 

@@ -181,6 +181,29 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void ChannelConfigExportReadsRateThresholdAndUnitFromTheChannelsGroup()
+        {
+            var group = new Location { Id = Guid.NewGuid(), AssetId = Guid<IAsset>.NewGuid(), Name = "Group 1" };
+            provider.Setup(p => p.GetElements(It.Ref<Guid<IAsset>>.IsAny, NormevexAFElementType.BroadbandChannel)).Returns(new List<Location> { new Location { Id = Guid.NewGuid(), AssetId = Guid<IAsset>.NewGuid() } });
+            provider.Setup(p => p.GetElements(It.Ref<Guid<IAsset>>.IsAny, NormevexAFElementType.Group)).Returns(new List<Location>());
+            provider.Setup(p => p.GetParent(It.Ref<Guid<IAsset>>.IsAny)).Returns(group.AssetId);
+            provider.Setup(p => p.GetElement(It.Ref<Guid<IAsset>>.IsAny)).Returns(group);
+            provider.Setup(p => p.IsTypeOf(group, NormevexAFElementType.Group)).Returns(true);
+            provider.Setup(p => p.GetAttributeValue(It.Ref<Guid<IAsset>>.IsAny, "Minimum Collection Rate", It.IsAny<DateTime>(), null, false, null)).Returns(30f);
+            provider.Setup(p => p.GetAttributeValue(It.Ref<Guid<IAsset>>.IsAny, "Change Threshold", It.IsAny<DateTime>(), null, false, null)).Returns(5f);
+            provider.Setup(p => p.GetAttributeValue(It.Ref<Guid<IAsset>>.IsAny, "Scale Factor UOM", It.IsAny<DateTime>(), null, false, null)).Returns("mm/s");
+            var stored = new List<Record>();
+            var auditStore = new Mock<IStore>();
+            auditStore.Setup(s => s.AddMany(It.IsAny<IEnumerable<Record>>())).Callback((IEnumerable<Record> items) => stored.AddRange(items));
+
+            Assert.True(new ChannelConfigExporter(provider.Object, auditStore.Object).Export(new List<Location> { root }, ExportType.AuditWaveformData, new List<DateTime>(),
+                new List<ITimeService>(), null, new CancellationTokenSource()));
+
+            var item = (AuditDynamicChannelConfigItem)stored.Single();
+            Assert.Equal((30f, 5f, "mm/s"), (item.ConfiguredMinimumMinutesForWaveform, item.ConfiguredPercentChangeThreshold, item.StoredUnit));
+        }
+
+        [Fact]
         public void AuditPerformanceCountRowHoldsTheNumberOfSamples()
         {
             var name = "AuditCount" + Guid.NewGuid().ToString("N");
