@@ -243,12 +243,15 @@ namespace Normevex.CoreDisplay.DataSources
 
         public override void UnsubscribeForData(DataSourceSubscriptionInfo subscriptionInfo)
         {
-            // The existing subscribers are looked up now, at request time; the removal itself runs
-            // later on the serial scheduler.
-            DataSourceSubscriptionInfo existingSubscriber = subscriberList.FirstOrDefault(s => s.Id == subscriptionInfo.Id);
-            DataSourceSubscriptionInfo existingDynamicSubscriber = dynamicSubscriberList.FirstOrDefault(s => s.Id == subscriptionInfo.Id);
+            // The existing subscribers are looked up when the removal runs on the serial scheduler,
+            // so a subscribe queued before this request is found.
+            subscriptionSchedulerService.Add(Guid.Empty, () =>
+            {
+                DataSourceSubscriptionInfo existingSubscriber = subscriberList.FirstOrDefault(s => s.Id == subscriptionInfo.Id);
+                DataSourceSubscriptionInfo existingDynamicSubscriber = dynamicSubscriberList.FirstOrDefault(s => s.Id == subscriptionInfo.Id);
 
-            subscriptionSchedulerService.Add(Guid.Empty, () => { InternalUnsubscribe(subscriptionInfo, existingSubscriber, existingDynamicSubscriber); });
+                InternalUnsubscribe(subscriptionInfo, existingSubscriber, existingDynamicSubscriber);
+            });
         }
 
         private void InternalUnsubscribe(DataSourceSubscriptionInfo subscriptionInfo, DataSourceSubscriptionInfo existingSubscriber, DataSourceSubscriptionInfo existingDynamicSubscriber)

@@ -455,10 +455,9 @@ namespace Normevex.CoreDisplay.DataSources
         /// <param name="subscriptionInfo">subscriber info.</param>
         public override void UnsubscribeForData(DataSourceSubscriptionInfo subscriptionInfo)
         {
-            // The existing entry is captured now, before the queued work runs, so a subscription
-            // still waiting in the queue will not be found here.
-            var existingSubscriber = this.subscriberList.FirstOrDefault(s => s != null && s.Id == subscriptionInfo.Id);
-            this.subscriptionSchedulerService.Add(Guid.Empty, () => this.InternalUnsubscribe(subscriptionInfo, existingSubscriber));
+            // The existing entry is looked up when the queued work runs, so a subscription queued
+            // before this request is found.
+            this.subscriptionSchedulerService.Add(Guid.Empty, () => this.InternalUnsubscribe(subscriptionInfo, this.subscriberList.FirstOrDefault(s => s != null && s.Id == subscriptionInfo.Id)));
         }
 
         /// <summary>

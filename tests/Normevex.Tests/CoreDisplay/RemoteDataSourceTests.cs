@@ -7,8 +7,11 @@ using System.Threading;
 using Moq;
 using Normevex.Core;
 using Normevex.Core.Client;
+using Normevex.Core.Client.Helpers;
+using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
 using Normevex.Core.Service;
 using Normevex.Core.Service.Adapter;
 using Normevex.Core.Service.Adapter.File;
@@ -83,6 +86,65 @@ namespace Normevex.Tests.CoreDisplay
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        private static Mock<IRemoteConnector> Connector(Mock<IRemoteDataServer> server)
+        {
+            var factory = new Mock<IFactory<IRemoteDataServer>>();
+            factory.Setup(f => f.Get()).Returns(server.Object);
+            var connector = new Mock<IRemoteConnector>();
+            connector.Setup(c => c.DataProxy).Returns(new Mock<IBufferedDataRetrieval>().Object);
+            connector.Setup(c => c.ConnectionInterface).Returns(factory.Object);
+            return connector;
+        }
+
+        private static ITimeService LiveTime()
+        {
+            var live = new TimeAndModeService(TimeSources.CurrentTime, null, null, null, null, null, "Live");
+            live.SetTimeAndMode(FileDataSourceTests.Start, Range<DateTime>.Create(FileDataSourceTests.Start.AddMinutes(-1), FileDataSourceTests.Start), TimeSeriesMode.Running);
+            return live;
+        }
+
+        /// <summary>
+        /// Subscribes two ids and unsubscribes the second while its subscribe still waits behind
+        /// the first on the source's serial scheduler; true when the server is told to drop it.
+        /// </summary>
+        private static bool UnsubscribeWhileItsSubscribeIsQueued(Guid relationship, Func<IRemoteConnector, DataSourceBase> create)
+        {
+            var first = new DataSourceSubscriptionInfo(Guid.NewGuid(), null, TimeSeriesType.Forward, 1, 1) { Elements = { new CacheId(Guid.NewGuid(), Guid.Empty, "", "", relationship, 0) } };
+            var second = new DataSourceSubscriptionInfo(Guid.NewGuid(), null, TimeSeriesType.Forward, 1, 1) { Elements = { new CacheId(Guid.NewGuid(), Guid.Empty, "", "", relationship, 0) } };
+            var firstRunning = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            var unsubscribed = new ManualResetEventSlim();
+            var server = new Mock<IRemoteDataServer>();
+            server.Setup(r => r.SubscribeForWaveforms(It.Is<RemoteHasData>(h => h.IdList.Contains(first.Elements[0].Id)))).Callback(() =>
+            {
+                firstRunning.Set();
+                release.Wait(5000);
+            });
+            server.Setup(r => r.UnsubscribeForWaveforms(It.Is<RemoteHasData>(h => h.IdList.Contains(second.Elements[0].Id)))).Callback(() => unsubscribed.Set());
+            var source = create(Connector(server).Object);
+            var times = new List<Tuple<ITimeService, TimeChanges>> { Tuple.Create(LiveTime(), TimeChanges.TimeRangeHasChanged) };
+
+            source.SubscribeForData(first, times);
+            Assert.True(firstRunning.Wait(5000));
+            source.SubscribeForData(second, times);
+            source.UnsubscribeForData(second);
+            release.Set();
+
+            return unsubscribed.Wait(5000);
+        }
+
+        [Fact]
+        public void AnUnsubscribeRequestedWhileItsSubscribeIsStillQueuedRemovesThatSubscription()
+        {
+            var provider = new Mock<IProvider>();
+            provider.Setup(p => p.GetElement(It.Ref<Guid<IAsset>>.IsAny)).Returns(new Location { AssetType = NormevexAFElementType.Waveform });
+
+            Assert.True(UnsubscribeWhileItsSubscribeIsQueued(DataReference.HasManyInterestingnesses, connector =>
+                new RemoteStaticDataSource(connector, provider.Object, new Mock<IProviderEvents>().Object, null, null, null, null, null, null)));
+            Assert.True(UnsubscribeWhileItsSubscribeIsQueued(DataReference.HasManyWaveforms, connector =>
+                new RemoteWaveformDataSource(provider.Object, new Mock<IProviderEvents>().Object, connector, new Mock<IRemoteEvents>().Object, null, null, null)));
         }
     }
 }
