@@ -85,7 +85,7 @@ namespace Normevex.CoreDisplay.DataSources
 
             this.remoteProviderEvents = providerEvents ?? throw new ArgumentNullException("providerEvents", "Did not provide provider events");
             // Stored as given, and CheckForUpdates divides its PollRate by 1000 when it builds
-            // each data request.
+            // each data request; without a poller that rate counts as 0.
             this.subscriptionPoller = runningPoller;
         }
 
@@ -141,7 +141,7 @@ namespace Normevex.CoreDisplay.DataSources
                         // argument is 5000 / 1000 + 1 = 6; integer division means 999 ms gives 1.
                         // This throws if the subscriber has no entry in the dictionary, and the
                         // catch below logs it.
-                        this.subscriptionLastQueryTime[subscriber.Id] = this.GetCurrentSubscriptionData(subscriber, this.subscriptionTimeSources, this.subscriptionLastQueryTime[subscriber.Id], 20, (this.subscriptionPoller.PollRate / 1000) + 1, DataRetrievalAlgorithm.Recorded);
+                        this.subscriptionLastQueryTime[subscriber.Id] = this.GetCurrentSubscriptionData(subscriber, this.subscriptionTimeSources, this.subscriptionLastQueryTime[subscriber.Id], 20, ((this.subscriptionPoller?.PollRate ?? 0) / 1000) + 1, DataRetrievalAlgorithm.Recorded);
                     });
                 }
             }

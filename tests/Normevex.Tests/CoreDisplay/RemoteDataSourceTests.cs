@@ -146,5 +146,28 @@ namespace Normevex.Tests.CoreDisplay
             Assert.True(UnsubscribeWhileItsSubscribeIsQueued(DataReference.HasManyWaveforms, connector =>
                 new RemoteWaveformDataSource(provider.Object, new Mock<IProviderEvents>().Object, connector, new Mock<IRemoteEvents>().Object, null, null, null)));
         }
+
+        [Fact]
+        public void AServerDataNoticeWithoutAPollerStillQueriesTheSubscribedWaveforms()
+        {
+            var provider = new Mock<IProvider>();
+            provider.Setup(p => p.IsActive()).Returns(true);
+            provider.Setup(p => p.GetElement(It.Ref<Guid<IAsset>>.IsAny)).Returns(new Location { AssetType = NormevexAFElementType.Waveform });
+            var subscribed = new ManualResetEventSlim();
+            var server = new Mock<IRemoteDataServer>();
+            server.Setup(r => r.SubscribeForWaveforms(It.IsAny<RemoteHasData>())).Callback(() => subscribed.Set());
+            var remoteEvents = new Mock<IRemoteEvents>();
+            var source = new RemoteWaveformDataSource(provider.Object, new Mock<IProviderEvents>().Object, Connector(server).Object, remoteEvents.Object, null, null, null);
+            source.Start();
+            var waveform = new DataSourceSubscriptionInfo(Guid.NewGuid(), null, TimeSeriesType.Forward, 1, 1) { Elements = { new CacheId(Guid.NewGuid(), Guid.Empty, "", "", DataReference.HasManyWaveforms, 0) } };
+            source.SubscribeForData(waveform, new List<Tuple<ITimeService, TimeChanges>> { Tuple.Create(LiveTime(), TimeChanges.TimeRangeHasChanged) });
+            Assert.True(subscribed.Wait(5000));
+            var queried = new ManualResetEventSlim();
+            provider.Setup(p => p.GetServerTime()).Callback(() => queried.Set()).Returns(FileDataSourceTests.Start);
+
+            remoteEvents.Raise(e => e.HasDataEvent += null, new RemoteHasData());
+
+            Assert.True(queried.Wait(5000));
+        }
     }
 }
