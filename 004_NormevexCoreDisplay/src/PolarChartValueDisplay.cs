@@ -69,7 +69,14 @@ namespace Normevex.CoreDisplay
         public DataSample Sample
         {
             get { return this.sample; }
-            set { Set(ref this.sample, value, "Sample"); }
+            set
+            {
+                // Visibility is worked out from the sample, so it changes with it.
+                if (Set(ref this.sample, value, "Sample"))
+                {
+                    RaisePropertyChanged("Visibility");
+                }
+            }
         }
     }
 }

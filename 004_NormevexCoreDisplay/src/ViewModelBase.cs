@@ -19,8 +19,13 @@ namespace Normevex.CoreDisplay
                 return false;
             }
             field = value;
-            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            this.RaisePropertyChanged(propertyName);
             return true;
+        }
+
+        protected void RaisePropertyChanged(string propertyName)
+        {
+            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }
