@@ -323,8 +323,7 @@ namespace Normevex.Client.CMS.ViewModels
 				this.allTreeItems = this.LocationItems.Where(item => item.AssetType != NormevexAFElementType.Property).Select(CreateTreeLocation).ToList();
 
 				// Handlers are taken off the old tree's root nodes before the new tree is
-				// assigned. If AssetsTree is still null at this point, the exception is caught
-				// below and the load stops early.
+				// assigned. On the first load AssetsTree is still null, and Each does nothing.
 				this.AssetsTree.Each(t => t.PropertyChanged -= this.HandleTreeNodeLocationSelectionChanged);
 				this.allTreeItems.Each(t => t.PropertyChanged += this.HandleTreeNodeLocationSelectionChanged);
 
