@@ -744,7 +744,12 @@ namespace Setpoint.Core.Service.Adapter.DataDiode
 
         protected override void DisposeInner()
         {
-            this.ClearBufferData();
+            // A write pass may still be running on the poller's thread, and it holds this lock.
+            lock (this.writeLock)
+            {
+                this.ClearBufferData();
+            }
+
             base.DisposeInner();
         }
 

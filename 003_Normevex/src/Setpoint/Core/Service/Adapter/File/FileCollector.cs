@@ -1630,7 +1630,12 @@ namespace Setpoint.Core.Service.Adapter.File
         /// </summary>
         protected override void DisposeInner()
         {
-            ClearBufferData();
+            // A write pass may still be running on the poller's thread, and it holds this lock.
+            lock (writeLock)
+            {
+                ClearBufferData();
+            }
+
             driveFolder.ReadyDriveInserted -= DriveDetectorReadyDriveInserted;
             driveFolder.ReadyDriveRemoved -= DriveDetectorReadyDriveRemoved;
 
