@@ -78,7 +78,7 @@ namespace Normevex.Client.CMS.DataConverters
                 {
                     return;
                 }
-                // True means B precedes A, so B is the channel corrected against A.
+                // True means A precedes B, so B is the channel corrected against A.
                 var isReversedProbeOrder = GetProbeOrder(timeSeriesData, out var probePair);
                 // if orthogonal we dont need to apply shift correction
                 if (probePair.HasProbes)
