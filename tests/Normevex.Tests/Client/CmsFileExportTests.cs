@@ -150,7 +150,7 @@ namespace Normevex.Tests.Client
                 {
                     askedIds = ids;
                     return new List<TimeSeriesData> { new TimeSeriesData { Id = root.RawGuid, Points = new[] { 5, 20 }.Select(m => new NormevexValue(Start.AddMinutes(m), 0, 0)
-                        { Description = new EventView { Id = Guid.NewGuid(), TimeStamp = Start.AddMinutes(m), AssetPath = @"Pump\Brg 1 X", Severity = EventSeverity.Alert } }).ToList() } };
+                        { Description = new EventView { Id = Guid.NewGuid(), TimeStamp = Start.AddMinutes(m), AssetPath = @"Pump\Brg 1 X", Severity = EventSeverity.Alert, Event = EventType.Danger } }).ToList() } };
                 });
             var file = Path.Combine(folder, "events.cms");
             var writer = container.ResolveNamed<IBufferedDataWriter>("Export");
@@ -169,7 +169,7 @@ namespace Normevex.Tests.Client
             // The file holds them as CMS event records.
             var events = new MediaDataAdapter(media).GetAllEventData(new CancellationTokenSource()).OfType<CmsEventRecordView>().ToList();
             Assert.Equal(2, events.Count);
-            Assert.All(events, e => Assert.Equal((EventSeverity.Alert, @"Pump\Brg 1 X"), (e.Severity, e.AssetPath)));
+            Assert.All(events, e => Assert.Equal((EventSeverity.Alert, @"Pump\Brg 1 X", EventType.Danger), (e.Severity, e.AssetPath, e.EventType)));
         }
     }
 }

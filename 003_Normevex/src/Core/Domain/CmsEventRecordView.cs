@@ -42,7 +42,7 @@ namespace Normevex.Core.Domain
     }
 
     [DataMember]
-    [ProtoMember(3)]
+    [ProtoMember(3, OverwriteList = true)]
     public IList<AssetAttribute> Attributes
     {
       get => attributes;
