@@ -58,5 +58,14 @@ namespace Normevex.Tests.Core
             var cms = CMSDatabaseReaderWriter.GetConfigRecords(Path.Combine(configFolder, MediaBase.CMSConfigFolderIndicator), MediaBase.CMSConfigFileIndicator);
             Assert.Equal(new[] { "new speed", "load", "flow" }, cms.Cast<AssetAttribute>().Select(a => a.Name));
         }
+
+        [Fact]
+        public void AnAttributeHoldingAnEnumOfAnotherAssemblyReadsAsItsNumber()
+        {
+            var day = Attribute(Guid.NewGuid(), "Day", "day");
+            day.SetValue(DayOfWeek.Monday);
+
+            Assert.Equal("1", day.ToString());
+        }
     }
 }

@@ -607,7 +607,9 @@ namespace Normevex.Core.Domain
 					break;
 
 				case DataType.Enum:
-					return Enum.ToObject(GetTypeByName(enumTypeName), EnumIntValue);
+					// An enum type that the lookup does not find, such as one from another assembly,
+					// reads back as its number.
+					return GetTypeByName(enumTypeName) is Type enumType ? Enum.ToObject(enumType, EnumIntValue) : EnumIntValue;
 			}
 
 			return GetValue();
