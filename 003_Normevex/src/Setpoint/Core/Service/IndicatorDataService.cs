@@ -118,7 +118,8 @@ namespace Setpoint.Core.Service
             Log.AtDebug($"{subscribers.Count} subscribers");
             foreach (var m in subscribers)
             {
-                var dependencies = waveforms.Where(w => m.HasDependency(w.Id)).ToList();
+                // In the order of Dependencies, which TransducerInfo follows, not the stream's.
+                var dependencies = waveforms.Where(w => m.HasDependency(w.Id)).OrderBy(w => m.Dependencies.FindIndex(d => d.Id == w.Id)).ToList();
                 List<DataSample> samples;
                 // Regions with the same source waveforms reuse the spectrum already computed, so
                 // each waveform set is transformed once per stream.
