@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Threading;
 using Autofac;
+using Moq;
 using Normevex.Core.Cache;
 using Normevex.Core.Threading;
 using Normevex.Core.Wcf;
@@ -13,7 +14,7 @@ namespace Normevex.Tests.Core
     /// <summary>
     /// Cache service: the cache module hosts the shared cache at its configured endpoint; clients
     /// set and read values through it and registered clients hear of new and changed values (not
-    /// of equal ones, nor of new ones set without notification).
+    /// of equal ones, nor of new or changed ones set without notification).
     /// </summary>
     public class CacheServiceTests
     {
@@ -77,6 +78,19 @@ namespace Normevex.Tests.Core
             cache.Set("Speed", 1500);
 
             Assert.Equal(1500, cache.Get("Speed"));
+        }
+
+        [Fact]
+        public void AKeyChangedWithoutNotificationIsNotHeard()
+        {
+            var client = new Mock<ICacheServiceEvents>();
+            var cache = new CacheService(() => client.Object);
+            cache.Register();
+            cache.SetNotify("Load", 0.5, false);
+            cache.SetNotify("Load", 0.7, false);
+
+            Assert.Equal(0.7, cache.Get("Load"));
+            client.Verify(c => c.CacheChanged(It.IsAny<string>(), It.IsAny<object>()), Times.Never());
         }
     }
 }

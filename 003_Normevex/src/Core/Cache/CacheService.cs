@@ -88,8 +88,7 @@ namespace Normevex.Core.Cache
         }
 
         /// <summary>
-        /// Like Set, but notifyClients only controls the event for a new key; changing an existing
-        /// key always notifies.
+        /// Like Set, but notifyClients chooses whether clients hear of a new key or a changed one.
         /// </summary>
         public void SetNotify(string Id, object value, bool notifyClients)
         {
@@ -99,7 +98,8 @@ namespace Normevex.Core.Cache
                 if (!object.Equals(this.cache[Id], value))
                 {
                     this.cache[Id] = value;
-                    this.clientEventsCollection.RaiseEvent(x => x.CacheChanged(Id, value));
+                    if (notifyClients)
+                        this.clientEventsCollection.RaiseEvent(x => x.CacheChanged(Id, value));
                 }
             }
             else
