@@ -19,8 +19,8 @@ namespace Normevex.Core.Client.Helpers
             {
                 var initialValue = ((string)value).Trim();
 
-                // Any value containing "ok" in any case, such as "Not OK", becomes just "OK".
-                if (initialValue.ToUpper().Contains("OK"))
+                // "ok" in any case becomes "OK"; other values, such as "Not OK", are abbreviated.
+                if (initialValue.ToUpper() == "OK")
                 {
                     return "OK";
                 }
