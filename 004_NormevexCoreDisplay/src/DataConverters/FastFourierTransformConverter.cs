@@ -536,7 +536,7 @@ namespace Normevex.CoreDisplay.DataConverters
                 case WindowingType.BlackmanHarris:
                     coefficients.Add(.42659);
                     coefficients.Add(-.49656);
-                    coefficients.Add(-.076849);
+                    coefficients.Add(.076849);
                     break;
                 case WindowingType.None:
                 default:

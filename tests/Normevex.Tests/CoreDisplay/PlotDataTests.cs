@@ -144,6 +144,16 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void BlackmanHarrisWindowIsSmallButPositiveAtTheEndsAndOneInTheMiddle()
+        {
+            var window = Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType).GetGenericWindow(WindowingType.BlackmanHarris, 5);
+
+            // .42659 - .49656 + .076849 at the ends, .42659 - .076849 between, and the sum of all three in
+            // the middle.
+            Assert.Equal(new[] { 0.00688, 0.34974, 1, 0.34974, 0.00688 }, window.Select(w => Math.Round(w, 5)));
+        }
+
+        [Fact]
         public void FullSpectrumCorrectsTheWaveformOfProbesNotAtRightAnglesOnly()
         {
             // The waveform of the probe at 60 degrees is turned to lie at right angles to the one
