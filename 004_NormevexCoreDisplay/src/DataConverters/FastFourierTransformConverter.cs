@@ -692,8 +692,8 @@ namespace Normevex.CoreDisplay.DataConverters
                 3600,
                 xUnit,
                 xSamples.DataRate,
-                WindowingType.None,
-                400,
+                windowingType,
+                lines,
                 false,
                 subUnits,
                 out numberOfLines);

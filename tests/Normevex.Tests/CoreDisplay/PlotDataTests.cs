@@ -89,7 +89,7 @@ namespace Normevex.Tests.CoreDisplay
         /// under Mono, so the transform is run through its other entry (the same computation
         /// without the trace colours).
         /// </summary>
-        private static IList<DataSample> Spectrum(SubUnits subUnits, Guid<Unit> xUnit, double hertz, int count, float rate)
+        private static IList<DataSample> Spectrum(SubUnits subUnits, Guid<Unit> xUnit, double hertz, int count, float rate, int lines = 400, WindowingType window = WindowingType.None)
         {
             var sine = new WaveformData
             {
@@ -97,7 +97,7 @@ namespace Normevex.Tests.CoreDisplay
                 WaveformSamples = Enumerable.Range(0, count).Select(i => (float)(2 * Math.Sin(2 * Math.PI * hertz * i / rate))).ToList()
             };
             IFastFourier fft = Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType);
-            return fft.Process(new List<WaveformData> { sine }, new List<Tuple<float, OrientationDirection>>(), 400, WindowingType.None, subUnits, xUnit);
+            return fft.Process(new List<WaveformData> { sine }, new List<Tuple<float, OrientationDirection>>(), lines, window, subUnits, xUnit);
         }
 
         [Fact]
@@ -131,6 +131,17 @@ namespace Normevex.Tests.CoreDisplay
             Assert.Equal(2, short512.Max(l => l.Double), 3);
 
             Assert.Empty(Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType).Process(new List<WaveformData>(), null, 400, WindowingType.None, SubUnits.Peak, Unit.HertzId));
+        }
+
+        [Fact]
+        public void SpectrumTakesTheLineCountAndWindowItIsAskedFor()
+        {
+            // 200 of the 400 possible lines, 2 Hz apart; the Hanning window spreads the line at
+            // 100 Hz into its neighbours at half its height.
+            var lines = Spectrum(SubUnits.Peak, Unit.HertzId, 100, 1024, 1024, 200, WindowingType.Hanning);
+
+            Assert.Equal(201, lines.Count);
+            Assert.Equal(new[] { 1.0, 2, 1 }, lines.Where(l => l.Frequency >= 98 && l.Frequency <= 102).Select(l => Math.Round(l.Double, 1)));
         }
 
         [Fact]
