@@ -161,11 +161,14 @@ namespace Normevex.Client.CMS.DataConverters
                 trace.StateColor = currentSample.State.Color.ToString();
             }
 
-            // Max throws on an empty result. A full spectrum is symmetric, so the X range is -max
-            // to max, otherwise 0 to max.
-            var max = fftSamples.Max(t => t.Frequency);
-            container.MaximumX = max;
-            container.MinimumX = isFullSpectrum ? -1 * max : 0;
+            // An empty result leaves the X range as it was. A full spectrum is symmetric, so the X
+            // range is -max to max, otherwise 0 to max.
+            if (fftSamples.Any())
+            {
+                var max = fftSamples.Max(t => t.Frequency);
+                container.MaximumX = max;
+                container.MinimumX = isFullSpectrum ? -1 * max : 0;
+            }
 
             return fftSamples;
         }

@@ -182,11 +182,15 @@ namespace Normevex.CoreDisplay.DataConverters
                 trace.StateColor = stateSample.DataDotColor;
             }
 
-            container.MaximumX = result.Max(t => t.Frequency);
-            // A full spectrum gets an axis symmetric about zero. A half spectrum starts at zero.
-            container.MinimumX = is_full_spec 
-                ? (-1.0) * container.MaximumX 
-                : 0;
+            // An empty result (a failed FFT or no real samples) leaves the x range as it was.
+            if (result.Any())
+            {
+                container.MaximumX = result.Max(t => t.Frequency);
+                // A full spectrum gets an axis symmetric about zero. A half spectrum starts at zero.
+                container.MinimumX = is_full_spec 
+                    ? (-1.0) * container.MaximumX 
+                    : 0;
+            }
 
             return result;
         }
