@@ -309,7 +309,7 @@ namespace Normevex.CoreDisplay.DataSources
           // A start of DateTime.MaxValue leaves the end at MinValue, so the while condition fails
           // and no chunk is queried.
           if (iterationStartTime != DateTime.MaxValue)
-            iterationEndTime = iterationStartTime.AddHours(iterationDurationInHours) > endQueryTime ? endQueryTime : iterationStartTime.AddHours(iterationDurationInHours);
+            iterationEndTime = (endQueryTime - iterationStartTime).TotalHours < iterationDurationInHours ? endQueryTime : iterationStartTime.AddHours(iterationDurationInHours);
 
           // Trend mode starts with isFirst false; every other mode marks the first chunk.
           bool isFirst = (dataValueTimestamp.Item3 != TimeSeriesMode.Trend);
@@ -393,7 +393,7 @@ namespace Normevex.CoreDisplay.DataSources
             iterationStartTime = iterationEndTime.AddTicks(1600);  // add 1600 ticks to avoid overlapping query iterations
             // The last chunk is clamped to endQueryTime, so no chunk reaches past the requested
             // range.
-            iterationEndTime = iterationStartTime.AddHours(iterationDurationInHours) > endQueryTime ? endQueryTime : iterationStartTime.AddHours(iterationDurationInHours);
+            iterationEndTime = (endQueryTime - iterationStartTime).TotalHours < iterationDurationInHours ? endQueryTime : iterationStartTime.AddHours(iterationDurationInHours);
             // Only the first chunk keeps the first flag; every later chunk is created with isFirst
             // false.
             isFirst = false;

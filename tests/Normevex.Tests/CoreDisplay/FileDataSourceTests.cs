@@ -97,6 +97,19 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void WithItsDefaultChunkLimitsTheFileStaticDataSourceReadsTheWindowAsOneChunk()
+        {
+            var provider = new Mock<IProvider>();
+            provider.Setup(p => p.IsActive()).Returns(true);
+            var source = new FileStaticDataSource(provider.Object, new List<IBufferedDataRetrieval> { OpenFile(folder, pump) }, null, null, null, null, "File Static Data Source");
+            var window = Window();
+
+            var series = Assert.Single(source.GetData(new List<CacheId> { TrendId(pump, window) }, new List<ITimeService> { window }, DataRetrievalAlgorithm.Recorded, 100, new CancellationTokenSource()).SelectMany(d => d));
+
+            Assert.Equal(new[] { 1.0, 2.0, 3.0 }, series.Points.Select(p => p.DataValue));
+        }
+
+        [Fact]
         public void TheValueAtTheCursorAndTheCountInTheWindowComeFromTheFolderTrend()
         {
             var source = NewSource(OpenFile(folder, pump));
