@@ -337,9 +337,11 @@ namespace Normevex.CoreDisplay.DataSources
                         () =>
                         {
                             // The window in seconds is the poll rate in ms divided by 1000, plus
-                            // 1; for example 2500 ms gives 2 + 1 = 3.
+                            // 1; for example 2500 ms gives 2 + 1 = 3. A subscriber with no last
+                            // query time (no static time source, or a database reset) starts from
+                            // MinValue, which GetCurrentSubscriptionData caps to the last 5 minutes.
                             DateTime lastTimestamp = GetCurrentSubscriptionData(subscriber, subscriptionTimeSources,
-                                staticSubscriptionLastQueryTime[subscriber.Id], 5, subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.PlotValues);
+                                staticSubscriptionLastQueryTime.TryGetValue(subscriber.Id, out DateTime lastQueryTime) ? lastQueryTime : DateTime.MinValue, 5, subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.PlotValues);
 
                             // if we are still the newest data on static, update last timestamp
                             if (!staticSubscriptionLastQueryTime.TryGetValue(subscriber.Id, out DateTime currentTs))
