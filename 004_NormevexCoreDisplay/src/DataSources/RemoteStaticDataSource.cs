@@ -361,9 +361,10 @@ namespace Normevex.CoreDisplay.DataSources
                         () =>
                         {
                             // Dynamic polling asks for 20 samples with Recorded, against 5 with
-                            // PlotValues for static, and stores whatever timestamp comes back.
+                            // PlotValues for static, and stores whatever timestamp comes back;
+                            // a missing last query time starts from MinValue, capped to 20 minutes.
                             dynamicSubscriptionLastQueryTime[subscriber.Id] = GetCurrentSubscriptionData(subscriber, subscriptionTimeSources,
-                                dynamicSubscriptionLastQueryTime[subscriber.Id], 20, subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.Recorded);
+                                dynamicSubscriptionLastQueryTime.TryGetValue(subscriber.Id, out DateTime lastQueryTime) ? lastQueryTime : DateTime.MinValue, 20, subscriptionPoller.PollRate / 1000 + 1, DataRetrievalAlgorithm.Recorded);
                         });
                 }
             }
