@@ -139,9 +139,10 @@ namespace Normevex.CoreDisplay.DataSources
                         // The returned time becomes the start of the next query, so each poll asks
                         // only for data after the last one. With a poll rate of 5000 ms the window
                         // argument is 5000 / 1000 + 1 = 6; integer division means 999 ms gives 1.
-                        // This throws if the subscriber has no entry in the dictionary, and the
-                        // catch below logs it.
-                        this.subscriptionLastQueryTime[subscriber.Id] = this.GetCurrentSubscriptionData(subscriber, this.subscriptionTimeSources, this.subscriptionLastQueryTime[subscriber.Id], 20, ((this.subscriptionPoller?.PollRate ?? 0) / 1000) + 1, DataRetrievalAlgorithm.Recorded);
+                        // A subscriber with no entry in the dictionary (no current-time source, or
+                        // a database reset) starts from MinValue, which GetCurrentSubscriptionData
+                        // caps to the last 20 minutes.
+                        this.subscriptionLastQueryTime[subscriber.Id] = this.GetCurrentSubscriptionData(subscriber, this.subscriptionTimeSources, this.subscriptionLastQueryTime.TryGetValue(subscriber.Id, out var lastQueryTime) ? lastQueryTime : DateTime.MinValue, 20, ((this.subscriptionPoller?.PollRate ?? 0) / 1000) + 1, DataRetrievalAlgorithm.Recorded);
                     });
                 }
             }

@@ -147,8 +147,11 @@ namespace Normevex.Tests.CoreDisplay
                 new RemoteWaveformDataSource(provider.Object, new Mock<IProviderEvents>().Object, connector, new Mock<IRemoteEvents>().Object, null, null, null)));
         }
 
-        [Fact]
-        public void AServerDataNoticeWithoutAPollerStillQueriesTheSubscribedWaveforms()
+        /// <summary>
+        /// Subscribes a waveform in the given time on a remote waveform source without a poller and
+        /// raises a server data notice; true when the source then queries.
+        /// </summary>
+        private static bool QueriesOnAServerDataNotice(ITimeService time)
         {
             var provider = new Mock<IProvider>();
             provider.Setup(p => p.IsActive()).Returns(true);
@@ -160,14 +163,29 @@ namespace Normevex.Tests.CoreDisplay
             var source = new RemoteWaveformDataSource(provider.Object, new Mock<IProviderEvents>().Object, Connector(server).Object, remoteEvents.Object, null, null, null);
             source.Start();
             var waveform = new DataSourceSubscriptionInfo(Guid.NewGuid(), null, TimeSeriesType.Forward, 1, 1) { Elements = { new CacheId(Guid.NewGuid(), Guid.Empty, "", "", DataReference.HasManyWaveforms, 0) } };
-            source.SubscribeForData(waveform, new List<Tuple<ITimeService, TimeChanges>> { Tuple.Create(LiveTime(), TimeChanges.TimeRangeHasChanged) });
+            source.SubscribeForData(waveform, new List<Tuple<ITimeService, TimeChanges>> { Tuple.Create(time, TimeChanges.TimeRangeHasChanged) });
             Assert.True(subscribed.Wait(5000));
             var queried = new ManualResetEventSlim();
             provider.Setup(p => p.GetServerTime()).Callback(() => queried.Set()).Returns(FileDataSourceTests.Start);
 
             remoteEvents.Raise(e => e.HasDataEvent += null, new RemoteHasData());
 
-            Assert.True(queried.Wait(5000));
+            return queried.Wait(5000);
+        }
+
+        [Fact]
+        public void AServerDataNoticeWithoutAPollerStillQueriesTheSubscribedWaveforms()
+        {
+            Assert.True(QueriesOnAServerDataNotice(LiveTime()));
+        }
+
+        [Fact]
+        public void AServerDataNoticeQueriesAWaveformSubscribedWithoutTheLiveTime()
+        {
+            var reference = new TimeAndModeService(TimeSources.ReferenceData, null, null, null, null, null, "Reference");
+            reference.SetTimeAndMode(FileDataSourceTests.Start, Range<DateTime>.Create(FileDataSourceTests.Start.AddMinutes(-1), FileDataSourceTests.Start), TimeSeriesMode.Historical);
+
+            Assert.True(QueriesOnAServerDataNotice(reference));
         }
     }
 }
