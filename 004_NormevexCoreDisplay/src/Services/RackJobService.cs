@@ -24,6 +24,7 @@ namespace Normevex.CoreDisplay.Services
     {
         private IStore configStore;
         private bool isInitialized;
+        private readonly IDictionary<Guid, Range<DateTime>> testRunRanges = new Dictionary<Guid, Range<DateTime>>();
 
         public RackJobService(
             IStore configStore,
@@ -65,20 +66,26 @@ namespace Normevex.CoreDisplay.Services
                 foreach (TestRun testRun in testRuns)
                 {
                     IList<Range<DateTime>> ranges = null;
-                    // A repeated or updated run appends another range to its asset; existing
-                    // ranges are never replaced, so the same run seen twice yields two identical
-                    // ranges.
+                    // A repeated or updated run replaces the range it added before, so each run
+                    // keeps one range, the latest.
+                    var range = Range<DateTime>.Create(testRun.StartTime.ToUniversalTime(), testRun.EndTime.ToUniversalTime());
                     if (this.JobRanges.TryGetValue(testRun.TestRunAssetId, out ranges))
                     {
-                        ranges.Add(Range<DateTime>.Create(testRun.StartTime.ToUniversalTime(), testRun.EndTime.ToUniversalTime()));
+                        Range<DateTime> oldRange;
+                        if (this.testRunRanges.TryGetValue(testRun.Id, out oldRange))
+                        {
+                            ranges.Remove(oldRange);
+                        }
+                        ranges.Add(range);
                     }
                     else
                     {
-                        this.JobRanges.Add(testRun.TestRunAssetId, new List<Range<DateTime>> { Range<DateTime>.Create(testRun.StartTime.ToUniversalTime(), testRun.EndTime.ToUniversalTime()) });
+                        this.JobRanges.Add(testRun.TestRunAssetId, new List<Range<DateTime>> { range });
                         // Children are attached only the first time an asset gets a range, so
                         // later runs for the same asset do not add them again.
                         this.AddChildrenToJob(testRun.TestRunAssetId, testRun.TestRunAssetId);
                     }
+                    this.testRunRanges[testRun.Id] = range;
                 }
 
                 // An empty batch, such as an update that held no TestRun records, raises no
@@ -112,6 +119,7 @@ namespace Normevex.CoreDisplay.Services
         protected override void DatabaseClosed()
         {
             base.DatabaseClosed();
+            this.testRunRanges.Clear();
             // Cleared after the base cleanup so that store events arriving while closed are
             // ignored until the next initialization.
             this.isInitialized = false;

@@ -72,6 +72,19 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void AnUpdatedRunReplacesItsEarlierRange()
+        {
+            var run = Run(1, 5);
+            store.Setup(s => s.All(It.IsAny<TestRun>())).Returns(new[] { run });
+            providerEvents.Raise(p => p.DatabaseInitializedEvent += null);
+
+            run.EndTime = Day.AddHours(2);
+            store.Raise(s => s.Updated += null, new List<Record> { run });
+
+            Assert.Equal(new[] { (Day.AddHours(1), Day.AddHours(2)) }, Ranges(0, 24).Select(r => (r.Start, r.End)));
+        }
+
+        [Fact]
         public void RunsWhileNoDatabaseIsOpenAreDroppedAndClosingForgetsTheJobs()
         {
             store.Setup(s => s.All(It.IsAny<TestRun>())).Returns(new TestRun[0]);
