@@ -40,7 +40,7 @@ namespace OSIsoft.AF.EventFrame
             : base(name)
         {
             Database = database ?? throw new ArgumentNullException(nameof(database));
-            EventFrames = new List<AFEventFrame>();
+            EventFrames = new ChildFrameList(this);
             ReferencedElements = new AFElementList(this);
             IsNew = true;
             lock (InMemoryServer.Lock)
@@ -56,7 +56,7 @@ namespace OSIsoft.AF.EventFrame
 
         public TimeSpan Duration => EndTime.IsEmpty ? AFTime.Now - StartTime : EndTime - StartTime;
 
-        public AFEventFrame Parent { get; private set; }
+        public AFEventFrame Parent { get; internal set; }
 
         /// <summary>The frames this one is a child of.</summary>
         public IList<AFEventFrame> Parents => Parent == null ? new List<AFEventFrame>() : new List<AFEventFrame> { Parent };
@@ -207,6 +207,29 @@ namespace OSIsoft.AF.EventFrame
         /// <summary>Everything is in memory already: nothing to load.</summary>
         public static void LoadEventFrames(IList<AFEventFrame> eventFrames)
         {
+        }
+    }
+
+    /// <summary>The child frames of an event frame: a frame added here has the owner as its Parent.</summary>
+    public class ChildFrameList : System.Collections.ObjectModel.Collection<AFEventFrame>
+    {
+        private readonly AFEventFrame owner;
+
+        internal ChildFrameList(AFEventFrame owner)
+        {
+            this.owner = owner;
+        }
+
+        protected override void InsertItem(int index, AFEventFrame item)
+        {
+            base.InsertItem(index, item);
+            item.Parent = owner;
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            this[index].Parent = null;
+            base.RemoveItem(index);
         }
     }
 

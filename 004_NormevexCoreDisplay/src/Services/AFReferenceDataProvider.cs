@@ -264,10 +264,10 @@ namespace Normevex.CoreDisplay.Services
             {
                 if(ef.Template == manualReferenceDataTemplate)
                 {
-                    // A manual marker is kept only when one of its parents is in the same incoming
-                    // batch. A child whose parent falls in another batch is dropped here and then
-                    // deleted by the caller.
-                    if (ef.Parents != null && ef.Parents.Any(p => eventFrameList.Any(e => e.ID == p.ID)))
+                    // A manual marker is kept only when it has a parent, which may come in another
+                    // batch. A child without a parent is dropped here and then deleted by the
+                    // caller.
+                    if (ef.Parents != null && ef.Parents.Any())
                     {
                         try
                         {

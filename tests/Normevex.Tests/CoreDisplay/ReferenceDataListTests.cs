@@ -2,11 +2,17 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Moq;
+using Normevex.Core.Client;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.CMS;
 using Normevex.Core.Interfaces;
+using Normevex.CoreDisplay.Interfaces;
 using Normevex.CoreDisplay.Services;
 using Normevex.CoreDisplay.ViewModels;
+using OSIsoft.AF;
+using OSIsoft.AF.Asset;
+using OSIsoft.AF.EventFrame;
 using Xunit;
 using static Normevex.Tests.CoreDisplay.FileCollectionRangeTests;
 
@@ -15,6 +21,7 @@ namespace Normevex.Tests.CoreDisplay
     /// <summary>
     /// Reference data list: the reference data view model lists the references captured on the
     /// assets of the selected points (not their per-channel children), and follows the selection.
+    /// The AF reference data provider keeps the manual children of the references it loads.
     /// </summary>
     public class ReferenceDataListTests : IDisposable
     {
@@ -93,6 +100,50 @@ namespace Normevex.Tests.CoreDisplay
             new RackReferenceDataProvider(references, provider, provider);
 
             Assert.True(provider.Connect(RackFile("Plant.cms")));
+        }
+
+        [Fact]
+        public void AManualChildLoadedInAnotherBatchThanItsParentIsKept()
+        {
+            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Setpoint.Core.Strings));
+            var system = new PISystems()["refs-" + Guid.NewGuid().ToString("N")];
+            system.Connect();
+            var db = system.Databases.Add("Setpoint");
+            var referenceTemplate = db.ElementTemplates.Add("Reference Data");
+            var manualTemplate = db.ElementTemplates.Add("Manual Reference Data");
+            manualTemplate.BaseTemplate = referenceTemplate;
+            manualTemplate.AttributeTemplates.Add("Is Manual");
+            manualTemplate.AttributeTemplates.Add("Timestamp byte[ ]");
+            var now = DateTime.UtcNow.AddHours(-1);
+            var newest = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, DateTimeKind.Utc);
+            Func<AFElementTemplate, DateTime, AFEventFrame> frame = (template, start) =>
+            {
+                var ef = new AFEventFrame(db, "Run-up", template);
+                ef.SetStartTime(start);
+                ef.SetEndTime(start.AddSeconds(1));
+                return ef;
+            };
+            // The child is the newest frame and its parent the oldest: the first batch of 100
+            // holds the child and 99 other references, the next one the parent.
+            var parent = frame(referenceTemplate, newest.AddHours(-5));
+            Enumerable.Range(1, 100).ToList().ForEach(i => frame(referenceTemplate, newest.AddMinutes(-i)));
+            var child = frame(manualTemplate, newest);
+            child.Attributes["Is Manual"].SetValue(new AFValue { Value = true });
+            parent.EventFrames.Add(child);
+            var afProvider = new Mock<IAFProvider>();
+            afProvider.Setup(p => p.GetServerAndDatabase()).Returns(Tuple.Create<object, object>(system, db));
+            afProvider.Setup(p => p.GetATemplate(NormevexAFElementType.ReferenceData)).Returns(referenceTemplate);
+            afProvider.Setup(p => p.GetATemplate(NormevexAFElementType.ManualReferenceData)).Returns(manualTemplate);
+            afProvider.Setup(p => p.IsSupportedByAfSdk(It.IsAny<float>())).Returns(true);
+            var providerEvents = new Mock<IProviderEvents>();
+            var references = new AFReferenceDataProvider(afProvider.Object, providerEvents.Object);
+            var loaded = new ManualResetEventSlim();
+            references.LoadedEvent += list => loaded.Set();
+
+            providerEvents.Raise(p => p.DatabaseInitializedEvent += null);
+
+            Assert.True(loaded.Wait(TimeSpan.FromSeconds(20)));
+            Assert.False(child.IsDeleted);
         }
 
         /// <summary>
