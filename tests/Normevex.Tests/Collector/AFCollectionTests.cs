@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Autofac;
+using Moq;
 using Normevex.Collector.Service.Modules;
 using Normevex.Core;
 using Normevex.Core.Collection;
@@ -13,16 +14,20 @@ using Normevex.Core.Domain.DataRecords;
 using Normevex.Core.Domain.Service;
 using Normevex.Core.Client;
 using Normevex.Core.Client.Helpers;
+using Normevex.Core.DataTranslator;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Modules;
 using Normevex.Core.Repository;
+using Normevex.Core.Service;
+using Normevex.Core.Service.Adapter.File;
 using Normevex.Core.Wcf;
 using Normevex.CoreDisplay.Adapter.AF;
 using Normevex.CoreDisplay.Extensions;
 using Normevex.CoreDisplay.Services;
 using Normevex.Tests.Core;
 using OSIsoft.AF;
+using OSIsoft.AF.PI;
 using Setpoint.Core.Model;
 using Setpoint.Core.Repository;
 using Xunit;
@@ -36,6 +41,7 @@ namespace Normevex.Tests.Collector
     /// collection client module hands to the rack collector creator) builds the AF collector of a
     /// rack device whose AF destination is active; the collector configures the rack in the AF
     /// stand-in and writes the rack's buffered records, which read back through the AF provider.
+    /// A backfill writes each archive file of a waveform once.
     /// </summary>
     public class AFCollectionTests : IDisposable
     {
@@ -134,6 +140,56 @@ namespace Normevex.Tests.Collector
             intake.ProcessData(new List<Record> { trend }, again, new List<TimeSeriesData>(), "test", false);
 
             Assert.Empty(again.SelectMany(d => d.Points));
+        }
+
+        [Fact]
+        public void EachFileOfAWaveformIsWrittenOnceWhenBackFilled()
+        {
+            var measurement = Rack().Config.OfType<Measurement>().Single();
+            var start = DateTime.UtcNow.AddMinutes(-30);
+            // Two files of the one id in the range, holding the values 0 and 1.
+            var files = new[] { start.AddMinutes(5), start.AddMinutes(10) }.Select((time, i) =>
+            {
+                var file = CMSDatabaseReaderWriter.CreateCompressedFile(Path.Combine(folder, "site.db"), CrashFileTypes.Waveform,
+                    FileInterpretationType.IndexedCompressed, time, string.Empty, 64 * 1024, new MediaFileTimeIdAdapter { MinutesPerInterval = 1 });
+                CMSDatabaseReaderWriter.AppendFile(file, new List<Record> { new FastTrendData(measurement.Id, new List<NormevexValue> { new NormevexValue(time, i, (uint)DataStatus.Valid) }) },
+                    new Range<DateTime>(time, time.AddMinutes(1)), null);
+                return new CMSFileContent { AbsoluteFileName = file, RelativeFileName = Path.GetFileName(file) };
+            }).ToList();
+            var retrieval = new Mock<IBulkFileDataRetrieval>();
+            retrieval.Setup(r => r.GetFiles(CrashFileTypes.Waveform, measurement.Id, It.IsAny<DateTime>(), It.IsAny<DateTime>())).Returns(files);
+            var written = new List<NormevexValue>();
+            var manager = new Mock<IAFManager>();
+            manager.Setup(m => m.GetTagMap(It.IsAny<Guid>())).Returns(new Dictionary<Guid, IDictionary<SetpointTagType, PIPoint>>());
+            manager.Setup(m => m.WriteData(It.IsAny<Guid>(), It.IsAny<IList<TimeSeriesData>>(), It.IsAny<bool>(), It.IsAny<bool>(), It.IsAny<string>()))
+                .Callback<Guid, IList<TimeSeriesData>, bool, bool, string>((rack, data, isCompressed, toBeReplaced, owner) => written.AddRange(data.Where(d => d.RelationshipTypeID == DataReference.HasData).SelectMany(d => d.Points)));
+
+            new WaveformBackFill(manager.Object, retrieval.Object, measurement).BackFill(new Range<DateTime>(start, start.AddMinutes(30)), measurement.Id);
+
+            Assert.Equal(new[] { 0.0, 1.0 }, written.Select(v => v.DataValue));
+        }
+
+        /// <summary>
+        /// A backfill collector over the given files, whose records become values of the
+        /// measurement.
+        /// </summary>
+        private class WaveformBackFill : AFBackFillCollector
+        {
+            public WaveformBackFill(IAFManager manager, IBulkFileDataRetrieval files, Measurement measurement)
+                : base(Guid.NewGuid(), RackConfigurationState.BackFilling, null, 0, "test", null, null, null, null, null, null, null)
+            {
+                AFManager = manager;
+                Provider = Mock.Of<IProvider>(p => p.GetServerTimeUniversal() == DateTime.UtcNow);
+                FileDataRetrieval = files;
+                CancellationToken = new CancellationTokenSource();
+                UseExceptionDeviation = false;
+                ExceptionDeviationService.Initialize(new List<Record>(), false);
+                var values = new AFFastTrendData();
+                values.Initialize(new List<Record> { measurement }, null, null, new Dictionary<Guid, Tuple<long, DateTime>>(), null);
+                DataProcessors.Add(values);
+            }
+
+            public void BackFill(Range<DateTime> range, Guid id) => GetSourceDynamicData(range, new List<Guid> { id }, progress => { });
         }
 
         [Fact]

@@ -791,8 +791,6 @@ namespace Normevex.CoreDisplay.Adapter.AF
                         var queryStartTime = GetQueryStartTime(idToUse, curRange.Start);
                         var backFillRange = new Range<DateTime>(queryStartTime, curRange.End);
 
-                        var backFillData = new List<TimeSeriesData>();
-                        var lastSnapShotData = new List<TimeSeriesData>();
                         try
                         {
                             foreach (var file in FileDataRetrieval.GetFiles(CrashFileTypes.Waveform, id, backFillRange.Start, backFillRange.End))
@@ -801,6 +799,10 @@ namespace Normevex.CoreDisplay.Adapter.AF
                                 {
                                     break;
                                 }
+
+                                // Each file's data is written on its own, so no file is written twice.
+                                var backFillData = new List<TimeSeriesData>();
+                                var lastSnapShotData = new List<TimeSeriesData>();
 
                                 IArchiveReader testReader = new ArchiveReaderCreator().Create(file.RelativeFileName, s =>
                                 {
