@@ -130,7 +130,7 @@ namespace Normevex.Client.CMS.DataConverters
             if (setTraceTimeSeriesRange)
             {
                 var upper = timeSeries.First().RequestedTimeRange.End;
-                if (trace.ClearData)
+                if (timeSeries.First().ClearData)
                 {
                     var lower = timeSeries.First().RequestedTimeRange.Start;
                     trace.TimeSeriesRange = new Range<DateTime>(lower, upper);

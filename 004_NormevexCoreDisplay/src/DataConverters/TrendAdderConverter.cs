@@ -130,7 +130,7 @@ namespace Normevex.CoreDisplay.DataConverters
                     // is reset only when the trace is being cleared, otherwise the existing start
                     // is kept.
                     history_time = series.FirstOrDefault().RequestedTimeRange.End;
-                    if (trace.ClearData)
+                    if (series.FirstOrDefault().ClearData)
                     {
                         var live_time = series.FirstOrDefault().RequestedTimeRange.Start;
                         trace.TimeSeriesRange = new Range<DateTime>(live_time, history_time);
@@ -141,8 +141,6 @@ namespace Normevex.CoreDisplay.DataConverters
                     }
                 }
 
-                // Read after the range update above, so that update sees the previous update's
-                // flag.
                 trace.ClearData = series.FirstOrDefault().ClearData;
 
                 var new_series = series.Where(t => t.RelationshipTypeID != DataReference.HasManySpeeds).ToList();

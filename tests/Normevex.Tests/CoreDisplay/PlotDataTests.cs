@@ -212,6 +212,31 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void ATrailRangeStartsWhereAClearingUpdateAsksAndAnAppendingUpdateKeepsThatStart()
+        {
+            // The operating point trail sets its range as the trend adder does, with no step
+            // ahead of it that sets the trace's clear flag.
+            var converter = Converter<CompressorCursorTrailConverter>(DataConverterReference.OperatingPointCurveType);
+            var x = Series(DataReference.HasManyNonTransientValuesA, TimeSources.None, 0, 1.5);
+            var y = Series(DataReference.HasManyNonTransientValuesB, TimeSources.None, 0, 2.5);
+            DateTime[] Update(bool clear, int firstMinute)
+            {
+                foreach (var series in new[] { x, y })
+                {
+                    series.ClearData = clear;
+                    series.RequestedTimeRange = new Range<DateTime>(Start.AddMinutes(firstMinute), Start.AddMinutes(firstMinute + 1));
+                }
+
+                converter.Convert(new List<TimeSeriesData> { x, y }, trace, new Container(), null);
+                return new[] { trace.TimeSeriesRange.Start, trace.TimeSeriesRange.End };
+            }
+
+            Assert.Equal(new[] { Start, Start.AddMinutes(1) }, Update(true, 0));
+            Assert.Equal(new[] { Start, Start.AddMinutes(2) }, Update(false, 1));
+            Assert.Equal(new[] { Start.AddMinutes(5), Start.AddMinutes(6) }, Update(true, 5));
+        }
+
+        [Fact]
         public void APhaseTrendWithoutNewSamplesKeepsItsOneCurve()
         {
             var phase = Series(DataReference.HasManyPhase, TimeSources.None, 0, 350, 10, 30);
