@@ -203,6 +203,14 @@ namespace Normevex.Client.CMS.PlotFactory
             var wantSync = WantsSync(types);
             var isCompensated = IsCompensated(types, wantSync);
 
+            // A pair without a waveform of the wanted kind on both probes has no full spectrum, and
+            // its points get single plots.
+            var waveforms = GetWaveforms(point1, point2, wantSync);
+            if (waveforms.Item1 == Guid<IAsset>.Empty || waveforms.Item2 == Guid<IAsset>.Empty)
+            {
+                return null;
+            }
+
             var newPlot = MakeFullSpectrumBasePlot(bearing, isCompensated, wantSync, name, originalPlots);
 
             var newContainer = newPlot.ContainerPlotComponents.First();

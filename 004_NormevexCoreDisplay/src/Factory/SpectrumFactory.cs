@@ -98,8 +98,9 @@ namespace Normevex.CoreDisplay.Factory
                     if (point1 != null && point2 != null &&
                         HasSyncWaveform(point1) && HasSyncWaveform(point2))
                     {
-                        // A null result means the pair resolved to a voltage scale, which has no
-                        // full spectrum; the points then fall through to single spectra below.
+                        // A null result means the pair has no full spectrum (a voltage scale, or
+                        // no waveform of the wanted kind); the points then fall through to single
+                        // spectra below.
                         Plot fullplot = CreateFullSpectrumPlot(types, bearing, point1, point2, origPlots, containerType.Name());
 
                         if (fullplot != null)
@@ -223,6 +224,13 @@ namespace Normevex.CoreDisplay.Factory
         {
             bool wantSync = WantsSync(types);
             bool isCompensated = IsCompensated(types, wantSync);
+            // A pair without a waveform of the wanted kind on both probes has no full spectrum.
+            Tuple<Guid, Guid> waveforms = GetWaveforms(point1, point2, wantSync);
+            if (waveforms.Item1 == Guid.Empty || waveforms.Item2 == Guid.Empty)
+            {
+                return null;
+            }
+
             Plot newPlot = MakeFullSpectrumBasePlot(bearing, isCompensated, wantSync, name, originalPlots);
 
             // The base plot always adds exactly one container, so First is safe here.

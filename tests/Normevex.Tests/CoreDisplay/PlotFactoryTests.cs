@@ -353,6 +353,22 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void AFullSpectrumInFrequencyOfABearingWithOnlySynchronousWaveformsLeavesEachProbeItsSpectrum()
+        {
+            // The spectrum preference is in frequency by default (not orders of running speed), so
+            // a full spectrum wants the probes' asynchronous waveforms, which they do not have. The
+            // speed reference and rotation are what a full spectrum of the pair reads.
+            var (machine, _, x, _, point, _, speed, _) = Machine();
+            attributes[(x.AssetId, "Speed Reference ID")] = speed.AssetId.RawGuid;
+            attributes[(point.AssetId, "Direction Of Rotation")] = DirectionOfRotation.Clockwise;
+
+            var spectra = CreatePlots(new[] { Factories()[7] }, PlotTypes.Spectrum | PlotTypes.FullSpectrum, machine);
+
+            Assert.Equal(new[] { @"1X\1X Sync", @"1Y\1Y Sync", @"Motor DE\DE Sync" }, spectra.Select(p => p.Title).OrderBy(t => t));
+            Assert.All(spectra, p => Assert.False(p.IsFull));
+        }
+
+        [Fact]
         public void WaterfallAndCascadeSpectraStackTheWaveformsAndACascadeNeedsASpeedReference()
         {
             var (machine, _, _, _, _, _, speed, waveform) = Machine();
