@@ -385,7 +385,7 @@ namespace Normevex.Client.CMS.ViewModels
 		/// </summary>
 		private void InvokeUpdateManyOneTime()
 		{
-			var locs = this.allTreeItems.Where(x => x.WrappedLocationNeedUpdate).ToList();
+			var locs = this.allTreeItems?.Where(x => x.WrappedLocationNeedUpdate).ToList();
 
 			if (locs.IsNullOrEmpty())
 			{

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Moq;
+using Normevex.Client.CMS.ViewModels;
+using Normevex.Core.Domain;
+using Normevex.Core.Domain.CMS;
+using Normevex.Core.Interfaces;
+using Normevex.Core.Model;
+using Normevex.Core.Repository;
+using Normevex.Core.Wcf;
+using Normevex.CoreDisplay.Interfaces;
+using Normevex.CoreDisplay.ViewModels;
+using Setpoint.Core.Repository;
+using Xunit;
+using Record = Normevex.Core.Model.Record;
+
+namespace Normevex.Tests.Client
+{
+    /// <summary>
+    /// The navigator's asset tree (TreeHierarchyViewModel) over the locations of the connected
+    /// database: the bookmark selections it takes.
+    /// </summary>
+    public class AssetTreeTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "nvx-assettree-" + Guid.NewGuid().ToString("N"));
+        private readonly Store locations;
+        private readonly Store edit;
+        private readonly Mock<IProvider> provider = new Mock<IProvider>();
+        private readonly Mock<IBookmarkManager> bookmarks = new Mock<IBookmarkManager>();
+
+        public AssetTreeTests()
+        {
+            Directory.CreateDirectory(folder);
+            var events = new RepositoryServiceEvents();
+            var repository = new MemoryRepositoryService(() => events);
+            Store NewStore(Stores key)
+            {
+                var store = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, key, folder, new List<Record> { new Location() });
+                store.Start();
+                return store;
+            }
+
+            locations = NewStore(Stores.Location);
+            edit = NewStore(Stores.Application);
+            provider.Setup(p => p.GetAttributes(It.Ref<Guid<IAsset>>.IsAny, It.IsAny<bool>(), It.IsAny<string>())).Returns(new List<AssetAttribute>());
+            bookmarks.As<IBookmarkManagerEvents>();
+            bookmarks.Setup(b => b.GetBookmarks(It.IsAny<bool>())).Returns(new List<Location>());
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        private Location Add(string name, NormevexAFElementType type, Location parent)
+        {
+            var location = new Location { Id = Guid.NewGuid(), AssetId = new Guid<IAsset>(Guid.NewGuid()), ParentId = parent?.AssetId ?? Guid<IAsset>.Empty, Name = name, AssetType = type, Database = "Plant" };
+            locations.Add(location);
+            return location;
+        }
+
+        /// <summary>The tree as the client creates it, for the "Plant" database.</summary>
+        private TreeHierarchyViewModel Tree()
+        {
+            return new TreeHierarchyViewModel(edit, locations, new Mock<IStore>().Object, new AssetAttributesViewModel(provider.Object, locations), "Tree",
+                provider.Object, new Mock<IProviderEvents>().Object, bookmarks.Object, null) { ConnectedDatabase = "Plant", UseAsyncQuery = false };
+        }
+
+        [Fact]
+        public void ABookmarkSelectionBeforeAnyTreeIsLoadedChangesNothing()
+        {
+            var tree = Tree();
+            var raised = false;
+            tree.LocationSelectionsChanged += (s, e) => raised = true;
+
+            bookmarks.As<IBookmarkManagerEvents>().Raise(b => b.LocationSelectionChangedEvent += null, (IList<Location>)new List<Location> { new Location { Name = "Pump" } });
+
+            Assert.False(raised);
+        }
+    }
+}
