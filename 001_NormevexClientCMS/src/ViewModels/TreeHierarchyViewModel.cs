@@ -544,9 +544,8 @@ namespace Normevex.Client.CMS.ViewModels
 					{
 						this.SelectedItem = selected;
 						this.SelectedItem.IsItemSelected = true;
-						// Expands the ancestors of the first folder in the list, not of the newly
-						// selected node.
-						var item = this.allTreeItems.FirstOrDefault(loc => loc.AssetType == NormevexAFElementType.Folder);
+						// Expands the ancestors of the newly selected node, so that it shows.
+						var item = this.allTreeItems.FirstOrDefault(loc => loc.AssetId == selected.ParentId);
 						this.ExpandAncestors(item);
 					}
 				});

@@ -20,7 +20,7 @@ namespace Normevex.Tests.Client
 {
     /// <summary>
     /// The navigator's asset tree (TreeHierarchyViewModel) over the locations of the connected
-    /// database: the bookmark selections it takes.
+    /// database: the node a new location selects and the bookmark selections it takes.
     /// </summary>
     public class AssetTreeTests : IDisposable
     {
@@ -33,16 +33,17 @@ namespace Normevex.Tests.Client
         public AssetTreeTests()
         {
             Directory.CreateDirectory(folder);
-            var events = new RepositoryServiceEvents();
-            var repository = new MemoryRepositoryService(() => events);
             Store NewStore(Stores key)
             {
-                var store = new Store(new SimpleFactory<IRepositoryService>(repository, events), events, key, folder, new List<Record> { new Location() });
+                var events = new RepositoryServiceEvents();
+                var store = new Store(new SimpleFactory<IRepositoryService>(new MemoryRepositoryService(() => events), events), events, key, folder, new List<Record> { new Location() });
                 store.Start();
                 return store;
             }
 
-            locations = NewStore(Stores.Location);
+            // The locations the tree shows and the one location the client edits, in stores of
+            // their own as CMSModule gives them.
+            locations = NewStore(Stores.Intermediate);
             edit = NewStore(Stores.Application);
             provider.Setup(p => p.GetAttributes(It.Ref<Guid<IAsset>>.IsAny, It.IsAny<bool>(), It.IsAny<string>())).Returns(new List<AssetAttribute>());
             bookmarks.As<IBookmarkManagerEvents>();
@@ -61,11 +62,40 @@ namespace Normevex.Tests.Client
             return location;
         }
 
-        /// <summary>The tree as the client creates it, for the "Plant" database.</summary>
+        /// <summary>
+        /// The tree as the client creates it, for the "Plant" database; it loads its locations on
+        /// the calling thread.
+        /// </summary>
         private TreeHierarchyViewModel Tree()
         {
             return new TreeHierarchyViewModel(edit, locations, new Mock<IStore>().Object, new AssetAttributesViewModel(provider.Object, locations), "Tree",
                 provider.Object, new Mock<IProviderEvents>().Object, bookmarks.Object, null) { ConnectedDatabase = "Plant", UseAsyncQuery = false };
+        }
+
+        [Fact]
+        public void ANewLocationSelectsItsNodeAndExpandsTheFoldersAboveIt()
+        {
+            // Two areas of units, each unit holding a pump with a point: the tree shows the areas
+            // and their units, all closed but the database.
+            var plant = Add("Plant", NormevexAFElementType.Database, null);
+            Location unit = null;
+            foreach (var area in new[] { "Area A", "Area B" }.Select(name => Add(name, NormevexAFElementType.Folder, plant)))
+            {
+                unit = Add("Unit " + area.Name, NormevexAFElementType.Folder, area);
+                Add("Point", NormevexAFElementType.Point, Add("Pump " + area.Name, NormevexAFElementType.Machine, unit));
+            }
+
+            var tree = Tree();
+            tree.OrderBy = r => ((Location)r).Name;
+            tree.Active = true;
+            var areas = tree.AssetsTree.Single().ChildTreeLocations;
+            Assert.Equal(new[] { ("Area A", false), ("Area B", false) }, areas.Select(a => (a.Name, a.IsExpanded)));
+
+            tree.SetNewLocation(unit);
+
+            Assert.Equal("Unit Area B", tree.SelectedItem.Name);
+            Assert.Same(tree.SelectedItem, areas[1].ChildTreeLocations.Single());
+            Assert.Equal(new[] { ("Area A", false), ("Area B", true) }, areas.Select(a => (a.Name, a.IsExpanded)));
         }
 
         [Fact]
