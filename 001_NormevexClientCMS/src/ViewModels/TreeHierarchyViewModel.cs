@@ -616,8 +616,9 @@ namespace Normevex.Client.CMS.ViewModels
 				return;
 			}
 
-			// A null TreeSelection counts as not selected, so toggling sets it to true. The change
-			// is not saved right away.
+			// Only a node that is not selected (false) becomes selected; a selected or partly
+			// selected (null) node is cleared, as its check box does on a click. The change is not
+			// saved right away.
 			this.SelectedItem.SetTreeSelection(this.SelectedItem.TreeSelection == false, updateWrappedLocation: false);
 		}
 
