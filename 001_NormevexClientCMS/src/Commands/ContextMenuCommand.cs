@@ -27,6 +27,7 @@ namespace Normevex.Client.CMS.Commands
         /// constructor subscribed.
         /// </summary>
         private ICommand proxyCommand;
+        private EventHandler proxyHandler;
         private T parameter;
 
         public string Id { get; set; } = string.Empty;
@@ -56,7 +57,12 @@ namespace Normevex.Client.CMS.Commands
             // to listen for CanExecuteChanged.
             if (!routedCommand)
             {
-                this.proxyCommand.CanExecuteChanged += ProxyCommandOnCanExecuteChanged;
+                // The handler holds this instance weakly, so a proxy that outlives the menu item
+                // does not keep it reachable and the finalizer can unhook the handler.
+                var command = new WeakReference(this);
+                proxyHandler = (sender, eventArgs) =>
+                    (command.Target as ContextMenuCommand<T>)?.ProxyCommandOnCanExecuteChanged(sender, eventArgs);
+                this.proxyCommand.CanExecuteChanged += proxyHandler;
             }
         }
 
@@ -68,7 +74,7 @@ namespace Normevex.Client.CMS.Commands
         {
             if (proxyCommand != null)
             {
-                this.proxyCommand.CanExecuteChanged -= ProxyCommandOnCanExecuteChanged;
+                this.proxyCommand.CanExecuteChanged -= proxyHandler;
                 proxyCommand = null;
             }
 
