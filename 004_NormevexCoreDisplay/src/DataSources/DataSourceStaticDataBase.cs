@@ -534,8 +534,8 @@ namespace Normevex.CoreDisplay.DataSources
 			{
 				foreach (var speedTsd in speedTsdList)
 				{
-					// The == comparison here is reference or operator equality, unlike the Equals
-					// used when merging in SubscriberData.
+					// TimeSeriesData's == calls Equals, so a later chunk of the same series joins the
+					// one already listed.
 					var existingSpeedTsd = timeSeriesDatas.FirstOrDefault(tsd => tsd == speedTsd);
 					if (existingSpeedTsd != null)
 					{
