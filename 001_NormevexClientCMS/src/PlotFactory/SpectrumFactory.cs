@@ -242,7 +242,7 @@ namespace Normevex.Client.CMS.PlotFactory
                 return null;
             }
 
-            newPlot.IsIntegrated = types.HasFlag(PlotTypes.Integrated) && IsIntegrable(scaleType) && IsWaveformTypeIntegrable(GetWaveforms(point1, point2, wantSync).Item1);
+            newPlot.IsIntegrated = types.HasFlag(PlotTypes.Integrated) && IsIntegrable(scaleType) && IsWaveformTypeIntegrable(waveforms.Item1);
             if (newPlot.IsIntegrated)
             {
                 scaleType = ConvertToIntegratedUnit(PreferenceStore, scaleType);
