@@ -38,7 +38,25 @@ namespace Normevex.Core
         static RemovableDriveDetector _deviceDetector;
         public static string AppId = string.Empty;
         public static bool IsDebug = true;
-        public static bool IsNamedLog = true;
+        static bool isNamedLog = true;
+
+        /// <summary>
+        /// The host sets this to false before first use to log to a plugin file. Setting it runs
+        /// the static constructor first, which configures the named log, so a change configures
+        /// the log again for the new choice.
+        /// </summary>
+        public static bool IsNamedLog
+        {
+            get { return isNamedLog; }
+            set
+            {
+                if ( isNamedLog == value )
+                    return;
+
+                isNamedLog = value;
+                ConfigureLog();
+            }
+        }
         public static bool IsTimeOffset = false;
         public static TimeSpan TimeOffset;
         public static string LogPath = string.Empty;
@@ -605,7 +623,15 @@ namespace Normevex.Core
         static Log()
         {
             Watch.Start();
+            ConfigureLog();
 
+            // The banner goes through the batching path, so it appears in log4net only when its
+            // batch is flushed.
+            AtInfo(Environment.NewLine + Environment.NewLine + "---------------------- Beginning logging service ----------------------" + Environment.NewLine + Environment.NewLine);
+        }
+
+        static void ConfigureLog()
+        {
             // Takes the text after the last backslash of the command line and splits it on spaces;
             // any argument after the executable name selects the UI log name.
             var commandArgs = Environment.CommandLine.Split( '\\' ).IsEmpty() ? Array.Empty<string>() : Environment.CommandLine.Split( '\\' )[Environment.CommandLine.Split( '\\' ).Length - 1].Split( ' ' );
@@ -630,10 +656,6 @@ namespace Normevex.Core
                 appender.ActivateOptions();
                 BasicConfigurator.Configure(appender);
             }
-
-            // The banner goes through the batching path, so it appears in log4net only when its
-            // batch is flushed.
-            AtInfo(Environment.NewLine + Environment.NewLine + "---------------------- Beginning logging service ----------------------" + Environment.NewLine + Environment.NewLine);
         }
 
         static void Log4Net( LogAt level, string message )
