@@ -42,6 +42,19 @@ namespace Normevex.Tests.Core
         }
 
         [Fact]
+        public void ANodeNamedLikeOneUnderAnotherParentIsAddedUnderItsOwnParent()
+        {
+            var x = Channel("Motor X", @"Plant\Pump1\Motor");
+            var y = Channel("Motor Y", @"Plant\Pump2\Motor");
+
+            var locations = new SetpointConfigExtractor().ExtractGenericConfig(new List<Record> { x, y }).OfType<Location>().ToList();
+
+            Location Parent(Location l) => locations.Single(p => p.AssetId == l.ParentId);
+            string Anchor(Channel c) { var node = Parent(locations.Single(l => l.AssetId.RawGuid == c.Id)); return Parent(node).Name + @"\" + node.Name; }
+            Assert.Equal(new[] { @"Pump1\Motor", @"Pump2\Motor" }, new[] { x, y }.Select(Anchor));
+        }
+
+        [Fact]
         public void PathTokensResolveFromTheChannelAndItsModuleAndMachinesAnchorUnderTheTopSegment()
         {
             var module = new Module { Id = Guid.NewGuid(), SoftwareMajorRevision = 7 };

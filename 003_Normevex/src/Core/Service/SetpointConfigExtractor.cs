@@ -203,7 +203,7 @@ namespace Normevex.Core.Service {
                 IList<Location> possibleParentList = new List<Location>();
                 foreach (var pathElement in path) {
                     // Same '*' stripping as CreateMachine, so nodes made for machines and nodes
-                    // made for channels with the same name are shared.
+                    // made for channels with the same name under the same parent are shared.
                     var realAssetName = pathElement.TrimEnd('*').Trim();
                     if (realAssetName.IsNotNullOrEmpty()) {
                         var assetLoc = GetAssetLocation(hierarchy, currentLoc, possibleParentList, isFirst, realAssetName);
@@ -251,11 +251,12 @@ namespace Normevex.Core.Service {
         /// <returns>location anchor</returns>
         private static Location GetAssetLocation(IList<Record> hierarchy, Location parent, IList<Location> possibleParentList, bool isFirst, string realAssetName) {
             // Finds the location named after this path segment and decides which location should
-            // anchor it. The global match is case-insensitive and takes the first location with
-            // that name anywhere in the hierarchy. The scoped searches further down are
-            // case-sensitive (string.Compare with ignoreCase false). A null result means no
-            // matching location; the caller then creates one.
-            Location matchingLoc = hierarchy.OfType<Location>().FirstOrDefault(rec => string.Compare(rec.Name, realAssetName, comparisonType: StringComparison.OrdinalIgnoreCase) == 0);
+            // anchor it. The name match is case-insensitive. For the first segment it takes the
+            // first location with that name anywhere in the hierarchy; for a later one only a child
+            // of the parent, so a same-named node under another parent is not reused. The scoped
+            // searches further down are case-sensitive (string.Compare with ignoreCase false). A
+            // null result means no matching location; the caller then creates one.
+            Location matchingLoc = hierarchy.OfType<Location>().FirstOrDefault(rec => (isFirst || rec.ParentId == parent.AssetId) && string.Compare(rec.Name, realAssetName, comparisonType: StringComparison.OrdinalIgnoreCase) == 0);
 
             // For the first segment, a global name match is redirected to the location whose Name
             // equals the match's Path. The match itself is remembered as a possible parent.
@@ -284,7 +285,7 @@ namespace Normevex.Core.Service {
                 }
             } else {
                 // Later segments fall back to a child of a remembered first-level match, but only
-                // when the global name search found nothing.
+                // when the parent has no child of that name.
                 if (matchingLoc.IsNull() && possibleParentList.Any()) {
                     matchingLoc = hierarchy.OfType<Location>().FirstOrDefault(rec => possibleParentList.Any(p => p.AssetId.RawGuid == rec.ParentId) && string.Compare(rec.Name, realAssetName, false) == 0);
                 }
