@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.ServiceModel;
 using System.Threading;
 using Normevex.Core.Client;
+using Normevex.Core.Collection;
 using Normevex.Core.Domain;
 using Normevex.Core.Domain.Service;
+using Normevex.Core.Extensions;
 using Normevex.Core.Interfaces;
 using Normevex.Core.Model;
 using Normevex.Core.Service.Adapter;
@@ -90,6 +94,51 @@ namespace Normevex.Tests.Core
                 "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Fail|InvalidIPAddress",
                 "ValidationRackConfigDeviceTypeNameVc8000 [rack-7 Rack Rack]|Fail|ValidationRackConnected",
             }, result);
+        }
+
+        /// <summary>A rack that answers its configuration over the new interface.</summary>
+        [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+        private sealed class Rack : ISetpointRack
+        {
+            public int RackVersion => 1;
+            public Stream GetEvents() => new MemoryStream();
+            public Stream GetConfig() => new List<Record> { new SystemRecord { Id = Guid.NewGuid(), RackName = "Rack" } }.ToStream();
+            public Snapshot GetSnapshot(SnapshotId sequenceId) => null;
+            public void Register() { }
+            public void HeartBeat() { }
+        }
+
+        private static void ValidateReachableRacks()
+        {
+            StringTable.Table = new StringTable("Setpoint.Core.Strings", typeof(Strings));
+            var port = (int)AppDomain.CurrentDomain.GetData("port");
+            var host = new ServiceHost(new Rack());
+            host.AddServiceEndpoint(typeof(ISetpointRack), new NetTcpBinding("tcpBinding"), $"net.tcp://127.0.0.1:{port}/SetpointRack");
+            host.Open();
+            try
+            {
+                var racks = Enumerable.Range(0, 3).Select(i => Device(DeviceType.Vc8000, "127.0.0.1", port)).ToList();
+                racks[2]["PIAlias"] = racks[2]["XCFileDatabaseName"] = "Rack 3";
+                var statuses = new List<ValidationStatus>();
+                new RackConfigValidator().Validate(racks.Cast<Record>().ToList(), statuses.AddRange, new CancellationTokenSource());
+                AppDomain.CurrentDomain.SetData("result", statuses.Where(s => s.ValidationText.StartsWith("ValidationRackDuplicateName")).Select(s => Result(s.ValidationResult)).ToArray());
+            }
+            finally
+            {
+                host.Abort();
+            }
+        }
+
+        /// <summary>
+        /// With AF and XC sharing off, names that two reachable racks share warn and the third
+        /// rack's own names pass.
+        /// </summary>
+        [Fact]
+        public void ReachableRacksWarnOfSharedNamesAndPassUniqueOnes()
+        {
+            var result = (string[])WcfDomain.Run(ValidateReachableRacks, ("port", WcfDomain.FreePort()));
+
+            Assert.Equal(new[] { "Warning", "Warning", "Warning", "Warning", "Pass", "Pass" }, result);
         }
 
         /// <summary>

@@ -118,7 +118,7 @@ namespace Normevex.Core.Service.Adapter
 						var xcDatabaseName = rec["XCFileDatabaseName"].ToString();
 
 						// A duplicate name is a Fail only while that kind of sharing is active.
-						// Otherwise it is reported as a Warning.
+						// Otherwise it is reported as a Warning. A unique name passes.
 						var continueAfValidation = AdapterService.IsDuplicateName(afPiaName, currentAfNames);
 						var continueXcValidation = AdapterService.IsDuplicateName(xcDatabaseName, currentXcDatabaseNames);
 
@@ -127,7 +127,7 @@ namespace Normevex.Core.Service.Adapter
 							Id = Guid.NewGuid(),
 							AssociatedRecordId = rec.Id,
 							ComponentName = componentName,
-							ValidationResult = activeAfSharing && continueAfValidation ? ValidationResultType.Fail : ValidationResultType.Warning,
+							ValidationResult = !continueAfValidation ? ValidationResultType.Pass : activeAfSharing ? ValidationResultType.Fail : ValidationResultType.Warning,
 							ValidationText = string.Format(StringExtensions.Translate("ValidationRackDuplicateNameAf"), afPiaName)
 						});
 						// An empty database name while XC sharing is active is reported on its
@@ -150,7 +150,7 @@ namespace Normevex.Core.Service.Adapter
 								Id = Guid.NewGuid(),
 								AssociatedRecordId = rec.Id,
 								ComponentName = componentName,
-								ValidationResult = activeXcSharing && continueXcValidation ? ValidationResultType.Fail : ValidationResultType.Warning,
+								ValidationResult = !continueXcValidation ? ValidationResultType.Pass : activeXcSharing ? ValidationResultType.Fail : ValidationResultType.Warning,
 								ValidationText = string.Format(StringExtensions.Translate("ValidationRackDuplicateNameXc"), xcDatabaseName)
 							});
 						}
