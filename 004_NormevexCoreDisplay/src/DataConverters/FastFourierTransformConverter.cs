@@ -664,7 +664,8 @@ namespace Normevex.CoreDisplay.DataConverters
             WaveformData ySamples = null;
 
             // Probe order is applied only when there are exactly two waveforms and two orientation
-            // entries. Otherwise the first waveform is transformed alone.
+            // entries, and the pair then gives a full spectrum. Otherwise the first waveform is
+            // transformed alone.
             if (info.Count == 2 && waveform.Count == 2)
             {
                 ProbePair probePair;
@@ -692,7 +693,7 @@ namespace Normevex.CoreDisplay.DataConverters
             return ComputeFFT(
                 xSamples.ToNormevexValues().Select(m => m.ToDataSample()).ToList(),
                 ySamples == null ? new List<DataSample>() : ySamples.ToNormevexValues().Select(m => m.ToDataSample()).ToList(),
-                false,
+                ySamples != null,
                 3600,
                 xUnit,
                 xSamples.DataRate,

@@ -134,6 +134,27 @@ namespace Normevex.Tests.CoreDisplay
         }
 
         [Fact]
+        public void TwoProbesGiveAFullSpectrumWithTheOrbitsWhirlAtItsAmplitude()
+        {
+            // Probes at 0 and 90 degrees read 2 cos and 2 sin of 100 Hz: a forward circle of
+            // radius 2, one line at +100 Hz and nothing at -100 Hz.
+            WaveformData Probe(Func<double, double> wave) => new WaveformData
+            {
+                Id = Guid.NewGuid(), DataRate = 1024, TimeStamps = new List<long> { 0 },
+                WaveformSamples = Enumerable.Range(0, 1024).Select(i => (float)(2 * wave(2 * Math.PI * 100 * i / 1024))).ToList()
+            };
+            IFastFourier fft = Converter<FastFourierTransformConverter>(DataConverterReference.SpectrumType);
+            var info = new List<Tuple<float, OrientationDirection>> { Tuple.Create(0f, OrientationDirection.Clockwise), Tuple.Create(90f, OrientationDirection.Clockwise) };
+
+            var lines = fft.Process(new List<WaveformData> { Probe(Math.Cos), Probe(Math.Sin) }, info, 400, WindowingType.None, SubUnits.Peak, Unit.HertzId);
+
+            Assert.Equal(-400, lines.Min(l => l.Frequency));
+            var peak = lines.OrderByDescending(l => l.Double).First();
+            Assert.Equal((100, 2), (peak.Frequency, Math.Round(peak.Double, 3)));
+            Assert.True(lines.Single(l => l.Frequency == -100).Double < 0.001);
+        }
+
+        [Fact]
         public void SpectrumTakesTheLineCountAndWindowItIsAskedFor()
         {
             // 200 of the 400 possible lines, 2 Hz apart; the Hanning window spreads the line at
