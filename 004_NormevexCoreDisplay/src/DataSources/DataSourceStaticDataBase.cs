@@ -179,8 +179,8 @@ namespace Normevex.CoreDisplay.DataSources
 				ITimeService timeService = timeSources.FirstOrDefault(ts => ts.Item1.TimeSourceId == TimeSources.SampleInterval)
 					?.Item1;
 				// Event data is added only when something was collected and the request is not
-				// cancelled. Local time conversion runs after the callback, so subscribers receive
-				// the series before conversion.
+				// cancelled. EnqueueCallback turns the series to local time before it queues the
+				// callback, so the conversion below leaves them as they are.
 				allItemsList.Append(GetEventData(subscribers, timeService, false));
 				EnqueueCallback(subscribers, allItemsList);
 
