@@ -485,8 +485,9 @@ namespace Normevex.Client.CMS.ViewModels
 			var bookmarks = this.bookmarkManager.GetBookmarks(true);
 
 			// Matches by name prefix on the path, so a location named "A" also picks up bookmarks
-			// under "AB". StartsWith with one string argument is culture-sensitive.
-			qvAttributes.AddRange(bookmarks.Where(b => b.Path.StartsWith(context.Name)).Select(bookmark => new AssetAttribute()
+			// under "AB". StartsWith with one string argument is culture-sensitive. With no
+			// location selected no bookmark matches.
+			qvAttributes.AddRange(bookmarks.Where(b => context != null && b.Path.StartsWith(context.Name)).Select(bookmark => new AssetAttribute()
 			{
 				Name = bookmark.Name,
 				DisplayName = bookmark.UserName,

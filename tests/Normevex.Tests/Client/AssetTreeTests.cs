@@ -20,7 +20,7 @@ namespace Normevex.Tests.Client
 {
     /// <summary>
     /// The navigator's asset tree (TreeHierarchyViewModel) over the locations of the connected
-    /// database: the node a new location selects and the bookmark selections it takes.
+    /// database: the node a new location selects and the bookmark selections and updates it takes.
     /// </summary>
     public class AssetTreeTests : IDisposable
     {
@@ -69,7 +69,7 @@ namespace Normevex.Tests.Client
         private TreeHierarchyViewModel Tree()
         {
             return new TreeHierarchyViewModel(edit, locations, new Mock<IStore>().Object, new AssetAttributesViewModel(provider.Object, locations), "Tree",
-                provider.Object, new Mock<IProviderEvents>().Object, bookmarks.Object, null) { ConnectedDatabase = "Plant", UseAsyncQuery = false };
+                provider.Object, new Mock<IProviderEvents>().Object, bookmarks.Object, bookmarks.As<IBookmarkManagerEvents>().Object) { ConnectedDatabase = "Plant", UseAsyncQuery = false };
         }
 
         [Fact]
@@ -108,6 +108,17 @@ namespace Normevex.Tests.Client
             bookmarks.As<IBookmarkManagerEvents>().Raise(b => b.LocationSelectionChangedEvent += null, (IList<Location>)new List<Location> { new Location { Name = "Pump" } });
 
             Assert.False(raised);
+        }
+
+        [Fact]
+        public void ABookmarkUpdateWithNoNodeSelectedLeavesTheQuickViewsEmpty()
+        {
+            var tree = Tree();
+            bookmarks.Setup(b => b.GetBookmarks(true)).Returns(new List<Location> { new Location { Name = "Pump", Path = "Plant\\Pump" } });
+
+            bookmarks.As<IBookmarkManagerEvents>().Raise(b => b.UpdatedEvent += null, (IList<Location>)new List<Location>());
+
+            Assert.Empty(tree.QuickViews);
         }
     }
 }
