@@ -23,6 +23,6 @@ namespace Normevex.Client.CMS.PlotFactory.Traces
 
     public enum RecipChannelOptions
     {
-        Head, Crank, GenericRecip, Other
+        Head, Crank, GenericRecip, Other, Cylinder
     }
 }

@@ -211,7 +211,7 @@ namespace Normevex.Client.CMS.PlotFactory.Traces
             {
                 Id = Guid.NewGuid (),
                 ChildId = (Guid)id,
-                RelationshipType = RelationshipTypes.Reference,
+                RelationshipType = RelationshipTypes.Speed,
                 Order = 0,
                 TypeId = DataReference.HasAssociatedSpeed,
                 Name = "Speed"
